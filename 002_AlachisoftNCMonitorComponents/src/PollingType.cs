@@ -1,0 +1,8 @@
+namespace Alachisoft.NCMonitor.Components
+{
+    public enum PollingType
+    {
+        Script = 0,
+        Ncache,
+    }
+}

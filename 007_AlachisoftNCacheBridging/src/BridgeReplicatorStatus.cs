@@ -1,0 +1,11 @@
+namespace Alachisoft.NCache.Bridging
+{
+    class BridgeReplicatorStatus
+    {
+        /// <summary>
+        /// Numeric replicator connection states; only these two values are defined here.
+        /// </summary>
+        public const int DISCONNECTED = 1;
+        public const int CONNECTED = 2;
+    }
+}

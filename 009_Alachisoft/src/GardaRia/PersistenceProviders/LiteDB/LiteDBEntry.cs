@@ -1,0 +1,11 @@
+namespace Alachisoft.GardaRia.PersistenceProviders.LiteDB
+{
+    /// <summary>
+    /// Document shape stored in LiteDB; _id maps to the document key.
+    /// </summary>
+    internal struct LiteDBEntry
+    {
+        public string _id { get; set; }
+        public string Value { get; set; }
+    }
+}

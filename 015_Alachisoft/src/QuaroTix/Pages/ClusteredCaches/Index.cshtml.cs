@@ -1,0 +1,588 @@
+using Alachisoft.GardaRia.Bridge;
+using Alachisoft.GardaRia.Common.Client;
+using Alachisoft.GardaRia.Common.Enum;
+using Alachisoft.GardaRia.Common.Mirror.Api.Paths;
+using Alachisoft.GardaRia.Common.Util;
+using Alachisoft.GardaRia.Config.NewDom;
+using Alachisoft.GardaRia.Management;
+using Alachisoft.GardaRia.PremiseProvider;
+using Alachisoft.GardaRia.PremiseProvider.Model;
+using Alachisoft.GardaRia.PremiseProvider.Utility;
+using Alachisoft.GardaRia.WebManager.Dependency;
+using Alachisoft.GardaRia.WebManager.DependencyInjection;
+using Alachisoft.GardaRia.WebManager.Middleware;
+using Alachisoft.GardaRia.WebManager.Pages;
+using Alachisoft.GardaRia.WebManager.State.Management;
+using Alachisoft.GardaRia.WebManager.State.Model;
+using Alachisoft.GardaRia.WebManagerCore.Data;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using QuaroTix.DataSource.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+using System.Threading.Tasks;
+using System.Threading;
+using Alachisoft.GardaRia.PremiseProvider.ErrorHandling;
+using Alachisoft.GardaRia.Runtime.Exceptions;
+using Alachisoft.GardaRia.ServiceControl;
+using Alachisoft.GardaRia.PremiseProvider.Management;
+using Alachisoft.GardaRia.PremiseProvider.Manager.ManagementApiVersion82.Results;
+
+namespace QuaroTix.Pages.ClusteredCaches
+{
+    public class IndexModel : AbstractPageModel
+    {
+        private ILogger _logger;
+        private readonly NodeManager _nodeManager = NodeManager.Instance;
+
+        [BindProperty]
+        public bool Registered
+        {
+            get
+            {
+                return Helper.GetMachineStatus();
+            }
+        }
+
+        [BindProperty]
+        public string CacheID { get; } = PlaygroundState.CacheID;
+
+        [BindProperty]
+        public bool IsPlaygroundEnv { get; } = PlaygroundState.PlaygroundEnvironment;
+        public IDictionary<string, CacheDetails> ExistingCaches { get; set; }
+
+        public IndexModel(ILogger<IndexModel> logger, IDependencyInverter inverter) : base(inverter)
+        {
+            _logger = logger;
+        }
+        public void OnGet()
+        {
+            PreOnGet();
+            var sessionCacheManager = SessionCacheManager;
+            OnPostRefreshCache(sessionCacheManager.GetCachesConfigKeys().ToArray());
+            ExistingCaches = sessionCacheManager.GetExistingClusteredCaches();
+
+            if (ExistingCaches.Count < 1)
+            {
+                if (PersistentStateStore.IsFirstSession(StateId, CacheType.Clustered))
+                    LoadLocalNodeCaches(sessionCacheManager, true);
+                else
+                    LoadCachesFromLastState(sessionCacheManager, PersistentStateStore.GetClusteredCaches(StateId));
+            }
+            LoadLocalNodeCaches(sessionCacheManager, false);
+            sessionCacheManager.UpdateExistingClusteredCaches(ExistingCaches);
+        }
+
+        public string GetStoreDisplayName(string storeName)
+        {
+            return StoreTypeUtil.GetStoreDisplayName(storeName);
+        }
+
+        public JsonResult OnPostRemoveCachesFromView(string[] selectedcaches)
+        {
+            var sessionCacheManager = SessionCacheManager;
+            for (int x = 0; x < selectedcaches.Length; x++)
+            {
+                sessionCacheManager.RemoveCacheManager(selectedcaches[x]);
+                sessionCacheManager.AddCacheInRemovedViewList(selectedcaches[x]);
+            }
+            return new JsonResult(true);
+        }
+
+        public JsonResult OnPostSavePerfmonLogs(string[] selectedcaches)
+        {
+            string dumpPath = DataContext.GetManagerSettings("PerfmonLogsPath");
+            if (dumpPath.Equals(string.Empty))
+                dumpPath = Constants.PERFMON_DUMP_PATH;
+
+            if (string.IsNullOrEmpty(dumpPath))
+                return new JsonResult(true);
+
+            var t = new CancellationToken();
+            var sessionCacheManager = SessionCacheManager;
+            for (int x = 0; x < selectedcaches.Length; x++)
+            {
+                try
+                {
+                    ClusterCacheManager cacheManager = sessionCacheManager.GetCacheManager(selectedcaches[x]) as ClusterCacheManager;
+                    cacheManager.SavePerfmonLogs(dumpPath, t);
+                }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Exception Occurred While Saving Perfmon Logs for Cache Against ConfigID {0}", selectedcaches[x]);
+                }
+
+            }
+            return new JsonResult(true);
+        }
+
+        public ActionResult OnPostStartCache(string[] selectedcaches)
+        {
+            CancellationToken cancellationToken = new CancellationToken();
+
+            var sessionCacheManager = SessionCacheManager;
+            for (int x = 0; x < selectedcaches.Length; x++)
+            {
+                try
+                {
+                    ClusterCacheManager cacheManager = sessionCacheManager.GetCacheManager(selectedcaches[x]) as ClusterCacheManager;
+                    cacheManager.StartCacheAsync(securityModel, cancellationToken);
+                }
+                catch (SecurityException se)
+                {
+                    string serverIP = se.Data["ServerIP"].ToString();
+                    string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+
+                    return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
+                }
+            }
+            return new JsonResult(true);
+        }
+
+        public JsonResult OnPostStopCache(string[] selectedcaches)
+        {
+            CancellationToken cancellationToken = new CancellationToken();
+
+            var sessionCacheManager = SessionCacheManager;
+            for (int x = 0; x < selectedcaches.Length; x++)
+            {
+                try
+                {
+                    ClusterCacheManager cacheManager = sessionCacheManager.GetCacheManager(selectedcaches[x]) as ClusterCacheManager;
+                    cacheManager.StopCacheAsync(securityModel, cancellationToken, false);
+                }
+                catch (SecurityException se)
+                {
+                    string serverIP = se.Data["ServerIP"].ToString();
+                    string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+
+                    return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
+                }
+            }
+
+            return new JsonResult(true);
+        }
+
+        public JsonResult OnPostRestartCache(string[] selectedcaches)
+        {
+            CancellationToken cancellationToken = new CancellationToken();
+
+            var sessionCacheManager = SessionCacheManager;
+            List<Task> taskList = new List<Task>();
+            for (int x = 0; x < selectedcaches.Length; x++)
+            {
+                try
+                {
+                    ClusterCacheManager cacheManager = sessionCacheManager.GetCacheManager(selectedcaches[x]) as ClusterCacheManager;
+                    var task = cacheManager.RestartCacheAsync(securityModel, cancellationToken);
+                    taskList.Add(task);
+                }
+                catch (SecurityException se)
+                {
+                    string serverIP = se.Data["ServerIP"].ToString();
+                    string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+
+                    return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
+                }
+            }
+
+            Task.WaitAll(taskList.ToArray());
+            return new JsonResult(true);
+        }
+
+        public JsonResult OnPostCheckDirectoryPath(string path)
+        {
+            return new JsonResult(Helper.CheckOrCreateDirectoryPath(path));
+        }
+
+        public JsonResult OnPostRemoveCaches(string[] selectedcaches, bool removePersistedData,bool askedToRemovedemoCache)
+        {
+            CancellationToken cancellationToken = new CancellationToken();
+            ClusterCacheManager cacheManager = null;
+            List<string> lstError = new List<string>();
+            var sessionCacheManager = SessionCacheManager;
+            for (int x = 0; x < selectedcaches.Length; x++)
+            {
+                try
+                {
+                    sessionCacheManager.RemoveCacheFromRemovedViewList(selectedcaches[x]);
+                    cacheManager = sessionCacheManager.GetCacheManager(selectedcaches[x]) as ClusterCacheManager;
+                    if(cacheManager != null)
+                    {
+                        bool isPlaygroundInstalled = cacheManager.IsPlaygroundInstalled(cancellationToken).Result;
+                        if (!askedToRemovedemoCache &&isPlaygroundInstalled )
+                        {
+                            if (cacheManager.CacheName.ToLower() == "democache")
+                            {
+                                string msg = "demoCache require for playground";
+                                lstError.Add(msg);
+                                return new JsonResult(lstError);
+                            }
+                        }
+                        string bridgeName;
+                        if (cacheManager.IsConnectedToBridge(cacheManager.CacheSettings.CacheDeployment.Servers.ServerNodeList, out bridgeName, cancellationToken))
+                        {
+                            string msg = "Cannot not remove cache " + cacheManager.CacheName + " as it is part of bridge " + bridgeName + ". First remove cluster cache from bridge.";
+                            lstError.Add(msg);                            
+                        }
+                        else
+                        {
+                            cacheManager.RemoveCacheAsync(securityModel, cancellationToken, removePersistedData);
+                            sessionCacheManager.RemoveCacheManager(selectedcaches[x]);
+                        }
+                    }
+                }
+                catch (SecurityException se)
+                {
+                    string serverIP = se.Data["ServerIP"].ToString();
+                    string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+
+                    return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
+                }
+                catch(Exception ex)
+                {
+                    lstError.Add("Cache '" + selectedcaches[x] + "' is not removed; error: " + ex.Message);
+                    _logger.LogError("Cache '" + selectedcaches[x] + "' is not removed; error: " + ex.StackTrace);
+                }
+            }
+
+            return new JsonResult(lstError);
+        }
+
+        public JsonResult OnGetPollForCacheStatus(string configId)
+        {
+            ClusterCacheManager manager = SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager;
+            return new JsonResult(manager.GetServerStatus());
+        }
+
+        public JsonResult OnPostExitMaintenanceMode(string configId)
+        {
+            ClusterCacheManager manager = SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager;
+            manager.ExitMaintenanceMode(securityModel, new CancellationToken());
+            return new JsonResult(true);
+        }
+        public JsonResult OnPostClearCacheContents(string configId)
+        {
+            try
+            {
+                ClusterCacheManager cacheManager = SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager;
+                Alachisoft.GardaRia.PremiseProvider.Model.SecurityModel securityModel = GetSessionValue<Alachisoft.GardaRia.PremiseProvider.Model.SecurityModel>("GetSecurityModel");
+                cacheManager.ClearCacheAsync(securityModel, new CancellationToken());
+            }
+            catch (SecurityException se)
+            {
+                string serverIP = se.Data["ServerIP"].ToString();
+                string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+
+                return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
+            }
+            catch (Exception e)
+            {
+                _logger.LogError(e, "Exception Occurred While Clearing Contents of Cache Against ConfigID {0}", configId);
+            }
+
+            return new JsonResult(true);
+        }
+
+        public JsonResult OnPostRefreshCache(string[] configIds)
+        {
+            CancellationToken cancellationToken = new CancellationToken();
+            List<Task> taskList = new List<Task>();
+
+            var sessionCacheManager = SessionCacheManager;
+            foreach (string configId in configIds)
+            {
+                try
+                {
+                    ClusterCacheManager cacheManager = sessionCacheManager.GetCacheManager(configId) as ClusterCacheManager;
+                    if (cacheManager == null)
+                        continue;
+                    taskList.Add(cacheManager.SynchronizeConfiguration(securityModel, cancellationToken, ConfigurationVersionOption.Current));
+                }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Exception Occurred While Refreshing Contents of Cache Against ConfigID {0}", configId);
+                }
+            }
+
+            try
+            {
+                Task.WaitAll(taskList.ToArray(), Helper.DefualtTimeout);
+            }
+            catch (AggregateException ae)
+            {
+                foreach (Exception error in ae.InnerExceptions)
+                {
+                    _logger.LogError(error, "Exception Occurred While Refreshing Contents of Caches");
+                }
+            }
+
+            return new JsonResult(true);
+        }
+
+
+        public JsonResult OnPostSaveSecurityCredentials(string serverIP, string userName, string password)
+        {
+            Alachisoft.GardaRia.PremiseProvider.Model.SecurityModel securityModel = new Alachisoft.GardaRia.PremiseProvider.Model.SecurityModel();
+            securityModel.UserName = userName;
+            securityModel.Password = password;
+
+            bool? connected = _nodeManager.CreateSecureConnection(serverIP, securityModel);
+
+            if (connected.GetValueOrDefault())
+            {
+                return new JsonResult(true);
+            }
+            else
+            {
+                return new JsonResult(false);
+            }
+        }
+
+        public JsonResult OnPostDeployLibraries(List<Microsoft.AspNetCore.Http.IFormFile> files, string configId)
+        {
+            try
+            {
+                var cacheManager = SessionCacheManager.GetCacheManager(configId);
+                Helper.DeployLibraries(files, cacheManager, new CancellationToken());
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("Error occurred while deploying provider" + ex);
+                return new JsonResult(ex.Message);
+            }
+            return new JsonResult("");
+        }
+        public JsonResult OnPostLeaveBridge(string configId)
+        {
+            try
+            {
+                ClusterCacheManager cacheManager = SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager;
+                cacheManager.LeaveBridge(securityModel,new CancellationToken());                
+            }
+            catch (Exception ex)
+            {
+                return new JsonResult("Unable to leave cache. Error: " + ex.Message);
+            }
+            return new JsonResult(true);
+        }
+
+        public JsonResult OnPostCheckIfBridgeAvailable(string configId)
+        {
+            ClusterCacheManager cacheManager = SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager;            
+            if(cacheManager.CacheSettings.CacheSettings.Bridge != null)
+            {
+                var bridgeServers = cacheManager.CacheSettings.CacheSettings.Bridge.Servers;
+                var node = BridgeNodeManager.Instance;
+                bool bridgeAvailable = false;               
+                foreach (BridgeServerInfo server in bridgeServers)
+                {                    
+
+                    try
+                    {
+                        NCBridgeRPCService cBridge = new NCBridgeRPCService(server.ServerName, BridgeConfigurationManager.GardaRiaTcpPort);
+                        cBridge.GetBridgeServer(Helper.DefualtTimeout);
+
+                        bridgeAvailable = true;
+                    }
+                    catch(Exception)
+                    {
+
+                    }
+                }
+
+                return new JsonResult(bridgeAvailable);
+            }
+            return new JsonResult("No bridge information exists for cache '" + cacheManager.CacheName + "'.");
+        }
+
+        public ActionResult OnPostStartTestStress(string configID, string executionTime)
+        {
+            try
+            {
+                ClusterCacheManager cacheManager = SessionCacheManager.GetCacheManager(configID) as ClusterCacheManager;
+                cacheManager.StartStressTestAsync(Convert.ToInt32(executionTime), securityModel, new CancellationToken(), false).Wait();
+            }
+            catch (SecurityException se)
+            {
+                string serverIP = se.Data["ServerIP"].ToString();
+                string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+
+                return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
+            }
+            catch (Exception e)
+            {
+                _logger.LogError(e, "Exception occurred while start test stress cache against configID {0}", configID);
+                return new JsonResult(e.Message + "\n" + e.StackTrace);
+            }
+            return new JsonResult(true);
+        }
+
+        public Dictionary<string, CacheDetails> GetNonlocalNodeCaches()
+        {
+            var nonLocalCaches = new Dictionary<string, CacheDetails>();
+            string binIPAddress = Helper.GetBindedIPAddressNode().IP;
+
+            foreach (KeyValuePair<string, CacheDetails> entry in ExistingCaches)
+            {
+                CacheDetails cd = entry.Value;
+                bool flag = false;
+                foreach (ServerNode server in cd.Servers)
+                {
+                    if (server.IP.Equals(binIPAddress))
+                    {
+                        flag = true;
+                    }
+                }
+                if (flag == false)
+                {
+                    nonLocalCaches.Add(entry.Key, cd);
+                }
+            }
+
+            return nonLocalCaches;
+        }
+        public void LoadLocalNodeCaches(SessionCacheManager sessionCacheManager, bool loadRemovedFromView = true)
+        {
+            CacheNode node = Helper.GetBindedIPAddressNode();
+            ExistingCaches = GetNonlocalNodeCaches();
+            if (node != null)
+            {
+                string osInfo = node.GetHostInfo().ToString();
+                foreach (var cacheEntry in node.GetCachesAsync(CacheTopology.Clustered).Result)
+                {
+                    if (ExistingCaches.ContainsKey(cacheEntry.Value.ConfigID))
+                    {
+                        sessionCacheManager.CreateOrGetClusterCacheManager(new CacheManagerParams { Logger = _logger, CacheConfig = cacheEntry.Value }, false);
+                    }
+                    else if (loadRemovedFromView || !sessionCacheManager.IsCacheRemovedFromView(cacheEntry.Value.ConfigID))
+                    {
+                        var cacheManager = sessionCacheManager.CreateOrGetClusterCacheManager(new CacheManagerParams { Logger = _logger, CacheConfig = cacheEntry.Value }, false);
+                        cacheManager.OSPlatform = osInfo;
+                        var cacheDetails = new CacheDetails
+                        {
+                            ConfigId = cacheEntry.Value.ConfigID,
+                            Name = cacheEntry.Value.Name,
+                            Servers = cacheEntry.Value.CacheDeployment.Servers.NodesList,
+                            Topology = cacheEntry.Value.CacheSettings.CacheTopology.Topology,
+                            ClientCacheConfigId = cacheManager.GetClientCacheConfigId,
+                            ClientCacheEnabled = cacheManager.CacheSettings.CacheSettings.ClientCache != null && cacheManager.CacheSettings.CacheSettings.ClientCache.Enabled,
+                            StoreType = cacheManager.CacheSettings.Store
+                        };
+                        if (cacheEntry.Value.CacheSettings.Bridge != null)
+                        {
+                            cacheDetails.IsBridgeCache = true;
+                        }
+                        cacheDetails.ServerInfos = new System.Collections.ArrayList();
+                        cacheDetails.OSPlatform = cacheManager.OSPlatform;
+                        foreach (ServerNode server in cacheEntry.Value.CacheDeployment.Servers.NodesList)
+                        {
+                            var serverStatus = new ServerStatus
+                            {
+                                NodeIP = server.IP,
+                                NodeStatus = "--",
+                                LicenseStatus = "--"
+                            };
+
+                            cacheDetails.ServerInfos.Add(serverStatus);
+                        }
+
+                        ExistingCaches.Add(cacheEntry.Value.ConfigID, cacheDetails);
+                    }
+                }
+            }
+        }
+
+        private void LoadCachesFromLastState(SessionCacheManager sessionCacheManager, IList<ClusteredCacheState> clusteredCacheStates)
+        {
+            List<Task<CacheServerConfig>> tasks = new List<Task<CacheServerConfig>>();
+            foreach (var state in clusteredCacheStates)
+            {
+                tasks.Add(GetConfigurationAsync(state, sessionCacheManager));
+            }
+
+            Task[] taskArray = tasks.ToArray();
+            Task.WaitAll(taskArray, 60000);
+            foreach (Task<CacheServerConfig> task in tasks)
+            {
+                ClusteredCacheState current = task.AsyncState as ClusteredCacheState;
+                if (task.IsCompletedSuccessfully)
+                {
+                    var config = task.Result;
+
+                    if (config == null)
+                    {
+                        PersistentStateStore.RemoveState(StateId, current);
+                        continue;
+                    }
+                    var cacheManager = sessionCacheManager.CreateOrGetClusterCacheManager(new CacheManagerParams { Logger = _logger, CacheConfig = config }, false);
+
+                    CacheDetails cacheDetails = new CacheDetails
+                    {
+                        Name = config.Name,
+                        ServerInfos = new System.Collections.ArrayList(),
+                        ConfigId = config.ConfigID,
+                        OSPlatform = cacheManager.OSPlatform,
+                        Servers = config.CacheDeployment.Servers.NodesList,
+                        Topology = config.CacheSettings.CacheTopology.Topology,
+                        ClientCacheConfigId = cacheManager.GetClientCacheConfigId,
+                        ClientCacheEnabled = cacheManager.CacheSettings.CacheSettings.ClientCache != null && cacheManager.CacheSettings.CacheSettings.ClientCache.Enabled,
+                        StoreType = cacheManager.CacheSettings.Store
+                    };
+                    if (config.CacheSettings.Bridge != null)
+                    {
+                        cacheDetails.IsBridgeCache = true;
+                    }
+
+                    foreach (ServerNode node in config.CacheDeployment.Servers.NodesList)
+                    {
+                        var serverStatus = new ServerStatus
+                        {
+                            NodeStatus = "--",
+                            LicenseStatus = "--",
+                            NodeIP = node.IP
+                        };
+                        cacheDetails.ServerInfos.Add(serverStatus);
+                    }
+
+                    ExistingCaches[config.ConfigID] = cacheDetails;
+                }
+                else
+                {
+                    PersistentStateStore.RemoveState(StateId, current);
+                }
+            }
+        }
+
+        private Task<CacheServerConfig> GetConfigurationAsync(ClusteredCacheState clusteredCacheState, SessionCacheManager sessionCacheManager)
+        {
+            Task<CacheServerConfig> task = new Task<CacheServerConfig>((state) =>
+            {
+                foreach (string cacheNode in clusteredCacheState.CacheNodes)
+                {
+                    CacheNode node = Helper.GetNodeFromAddress(cacheNode);
+                    if (node != null)
+                    {
+                        var serverConfig = node.GetCacheAsync(clusteredCacheState.CacheName).Result;
+                        if (serverConfig != null)
+                        {
+                            var cacheManager = sessionCacheManager.CreateOrGetClusterCacheManager(new CacheManagerParams { Logger = _logger, CacheConfig = serverConfig }, false);
+                            cacheManager.OSPlatform = node.GetHostInfo().ToString();
+                            return serverConfig;
+                        }
+                    }
+                }
+
+                return null;
+
+            }, clusteredCacheState);
+
+            task.Start();
+            return task;
+        }
+    }
+}

@@ -1,0 +1,151 @@
+using Alachisoft.GardaRia.Common;
+using Alachisoft.GardaRia.Common.CacheLoader;
+using Alachisoft.GardaRia.Common.CacheLoader.Interfaces;
+using Alachisoft.GardaRia.Common.Communication;
+using Alachisoft.GardaRia.Common.Logger;
+using Alachisoft.GardaRia.Common.Protobuf;
+using Alachisoft.GardaRia.Common.RPCFramework;
+using Alachisoft.GardaRia.Runtime;
+using Alachisoft.GardaRia.Runtime.CacheLoader;
+using Alachisoft.GardaRia.Runtime.Exceptions;
+using System;
+using System.Collections.Generic;
+
+namespace Alachisoft.GardaRia.Caching.CacheLoader
+{
+    public class RemoteLoaderServer : RemoteServerBase, ILoaderServer
+    {
+        public RemoteLoaderServer(string server, int port) : base(server, port) { }
+
+        protected override IChannelFormatter GetChannelFormatter()
+        {
+            return new LoaderChannelFormatter();
+        }
+
+        /// <summary>
+        /// Returns null without sending anything when no request manager exists, and also when no
+        /// response or a non-ManagementResponse comes back.
+        /// </summary>
+        protected object ExecuteCommandOnLoaderServer(ManagementCommand command)
+        {
+            ManagementResponse response = null;
+            if (_requestManager != null)
+            {
+                try
+                {
+                    response = _requestManager.SendRequest(command, null) as ManagementResponse;
+                }
+                catch (Exception ex)
+                {
+                    // Transport failures are rewrapped as a plain Exception with the same message;
+                    // the original stays available as the inner exception.
+                    throw new Exception(ex.Message, ex);
+                }
+
+                // Remote errors are mapped by type code to typed exceptions. Any unmapped code
+                // becomes OperationFailedException, keeping the remote error code and stack trace.
+                if (response != null && response.exception != null)
+                {
+                    if (response.exception.type == (int)OperationErrorType.SecurityError)
+                    {
+                        throw new SecurityException(response.exception.message);
+                    }
+                    else if (response.exception.type == (int)OperationErrorType.ConfigurationError)
+                    {
+                        throw new ConfigurationException(response.exception.message);
+                    }
+                    else if (response.exception.type == (int)OperationErrorType.StateTransferError)
+                    {
+                        // State-transfer errors reach callers as MaintenanceException.
+                        throw new MaintenanceException(response.exception.message);
+                    }
+                    else
+                    {
+                        throw new OperationFailedException(response.exception.errorCode, response.exception.message, response.exception.stackTrace);
+                    }
+                }
+            }
+
+            return response != null ? response.ReturnValue : null;
+        }
+
+        private ManagementCommand GetManagementCommand(String method)
+        {
+            return GetManagementCommand(method, (int)Overload.Default);
+        }
+
+        /// <summary>
+        /// Every command targets the remote "LoaderServer" object as an admin request, so the
+        /// method name must match the remote method's name.
+        /// </summary>
+        private ManagementCommand GetManagementCommand(String method, int overload)
+        {
+            var cmd = new ManagementCommand
+            {
+                methodName = method,
+                overload = overload,
+                objectName = "LoaderServer",
+                source = ManagementCommand.SourceType.ADMIN
+            };
+            return cmd;
+        }
+
+        public void Initialize(GardaRiaLogger logger, string loggerLevel)
+        {
+            base.Initialize(null, null, null);
+        }
+
+        public object StartLoader(string cacheId, LoaderConfig config)
+        {
+            var command = GetManagementCommand("StartLoader");
+            // Parameters are positional: cacheId goes first, then config.
+            command.Parameters.AddParameter(cacheId);
+            command.Parameters.AddParameter(config);
+            return ExecuteCommandOnLoaderServer(command);
+        }
+
+        public object StopLoader(String cacheId)
+        {
+            var command = GetManagementCommand("StopLoader");
+            command.Parameters.AddParameter(cacheId);
+            return ExecuteCommandOnLoaderServer(command);
+        }
+
+        public LoaderStatusInfo TaskCompletedStatus(String cacheId)
+        {
+            var command = GetManagementCommand("TaskCompletedStatus");
+            command.Parameters.AddParameter(cacheId);
+            return (LoaderStatusInfo)ExecuteCommandOnLoaderServer(command);
+        }
+
+        public bool IsRunning()
+        {
+            var command = GetManagementCommand("IsRunning");
+            return (bool)ExecuteCommandOnLoaderServer(command);
+        }
+
+        public IDictionary<string, RefreshPreference> GetRefreshedDatasets(String cacheId, LoaderConfig config)
+        {
+            var command = GetManagementCommand("GetRefreshedDatasets");
+            command.Parameters.AddParameter(cacheId);
+            command.Parameters.AddParameter(config);
+            return (IDictionary<string, RefreshPreference>)ExecuteCommandOnLoaderServer(command);
+        }
+
+        public bool IsServiceAlive()
+        {
+            var command = GetManagementCommand("IsServiceAlive");
+            return (bool)ExecuteCommandOnLoaderServer(command);
+        }
+
+        #region IDisposable Members
+
+        ~RemoteLoaderServer()
+        {
+            // This is a safety net to release server connection,
+            // in case dispose has not been called on this server.
+            base.Dispose();
+        }
+        #endregion
+    }
+}

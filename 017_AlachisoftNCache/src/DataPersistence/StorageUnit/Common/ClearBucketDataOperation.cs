@@ -1,0 +1,9 @@
+namespace Alachisoft.NCache.DataPersistence.StorageUnit.Common
+{
+    internal class ClearBucketDataOperation : AbstractPersistenceOperation
+    {
+        public ClearBucketDataOperation(int bucketId) : base(bucketId)
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using Alachisoft.NCache.Common.Monitoring;
+
+namespace Alachisoft.NCache.Licensing
+{
+    public class ProductVersion
+    {
+        public static string GetVersion()
+        {
+            return Version.GetVersion();
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using Alachisoft.NCache.Runtime.DataPersistence;
+using System;
+namespace Alachisoft.NCache.Common.DataPersistence
+{
+    public static class PersistenceUtil
+    {
+        public static DatasetIdentifier CreateUniqueDatasetId(Int32 bucketId, PersistedDataType dataType)
+        {
+            return new DatasetIdentifier()
+            {
+                DatasetId = dataType.ToCustomString() + "_" + bucketId,
+                IsMetaDataDataset = dataType == PersistedDataType.MetaInformation,
+            };
+        }
+
+        public static string ToCustomString(this PersistedDataType value)
+        {
+            switch (value)
+            {
+                case PersistedDataType.MapItems:
+                    return "ce";
+                case PersistedDataType.DataStructureItem:
+                    return "dse";
+                case PersistedDataType.MetaInformation:
+                    return "metainfo";
+                default:
+                    return null;
+            }
+        }
+    }
+}

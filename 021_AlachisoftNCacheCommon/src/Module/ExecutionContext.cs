@@ -1,0 +1,32 @@
+using System;
+
+namespace Alachisoft.NCache.Common.Module
+{
+    /// <summary>
+    /// Carries whether partial results are acceptable and which operation is running. The operation
+    /// type is fixed at construction, while the partial flag can be changed later.
+    /// </summary>
+    [Serializable]
+    public class ExecutionContext
+    {
+        private bool _allowPartial;
+
+        private OperationType _operationType;
+
+        public ExecutionContext(bool allowPartial, OperationType operationType)
+        {
+            _allowPartial = allowPartial;
+            _operationType = operationType;
+        }
+
+        public bool AllowPartialResult
+        {
+            get { return _allowPartial; }
+            set { _allowPartial = value; }
+        }
+        public OperationType OperationType
+        {
+            get { return _operationType; }
+        }
+    }
+}

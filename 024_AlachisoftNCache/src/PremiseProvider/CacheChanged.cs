@@ -1,0 +1,19 @@
+using Alachisoft.NCache.PremiseProvider.Hook;
+
+namespace Alachisoft.NCache.PremiseProvider
+{
+    /// <summary>
+    /// Kind of change reported to CacheChanged subscribers; byte-backed with Added fixed at zero.
+    /// </summary>
+    public enum CacheChangeType : byte
+    {
+        Added = 0,
+        Updated,
+        Removed
+    }
+
+    /// <summary>
+    /// Raised with the hook, the affected cache manager and the kind of change.
+    /// </summary>
+    public delegate void CacheChanged(ICacheUpdateOperationHook managementOperationDataDelegator, CacheManagerBase manager, CacheChangeType changeType);
+}

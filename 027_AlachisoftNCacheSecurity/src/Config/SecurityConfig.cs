@@ -1,0 +1,92 @@
+using System;
+using Alachisoft.NCache.Common.Configuration;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
+
+namespace Alachisoft.NCache.Security.Config
+{
+    [Serializable]
+    [ConfigurationRoot("cache-security")]
+    public class SecurityConfig  :ICompactSerializable, ICloneable
+    {
+        private bool _enabled;
+       
+        private DomainController _domainController;
+        private DomainController _secondaryDC;
+
+        private Administrators _administrator;
+
+
+        public SecurityConfig()
+        {
+            _domainController = new DomainController();
+            _secondaryDC = new DomainController();
+            _administrator = new Administrators();
+        }
+
+
+        [ConfigurationAttribute("enabled")]
+        public bool Enabled
+        {
+            get { return _enabled; }
+            set { _enabled = value; }
+        }
+
+        [ConfigurationSection("ldap")]
+        public DomainController DomainController
+        {
+            get { return _domainController; }
+            set { _domainController = value; }
+        }
+
+        [ConfigurationSection("ldap-secondary")]
+        public DomainController SecondaryDomainController
+        {
+            get { return _secondaryDC; }
+            set { _secondaryDC = value;  }
+        }
+
+        [ConfigurationSection("administrators")]
+        public Administrators Administrator
+        {
+            get { return _administrator; }
+            set { _administrator = value; }
+        }
+
+        #region ICloneable Members
+
+        public object Clone()
+        {
+            SecurityConfig securityConfig = new SecurityConfig();
+            securityConfig.Enabled = this._enabled;
+
+            securityConfig.DomainController = this.DomainController != null ? (DomainController)this.DomainController.Clone() : null;
+            securityConfig.SecondaryDomainController = this.SecondaryDomainController != null ? (DomainController)this.SecondaryDomainController.Clone() : null;
+            securityConfig.Administrator = this.Administrator != null ? (Administrators)this.Administrator.Clone() : null;
+
+            return securityConfig;
+        }
+
+        #endregion
+
+        #region ICompactSerializable Members
+
+        public void Deserialize(CompactReader reader)
+        {
+            _enabled = reader.ReadBoolean();
+            _domainController = reader.ReadObject() as DomainController;
+            _secondaryDC = reader.ReadObject() as DomainController;
+            _administrator = reader.ReadObject() as Administrators;
+        }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(_enabled);
+            writer.WriteObject(_domainController);
+            writer.WriteObject(_secondaryDC);
+            writer.WriteObject(_administrator);
+        }
+        #endregion
+
+    }
+}
