@@ -46,13 +46,13 @@ namespace Alachisoft.NCache.Common.DataPersistence
             switch (delimeter)
             {
                 case Enum.Delimeter.CR:
-                    delimeterString = "\n";
+                    delimeterString = "\r";
                     break;
                 case Enum.Delimeter.CRLF:
                     delimeterString = Environment.NewLine;
                     break;
                 case Enum.Delimeter.LF:
-                    delimeterString = "\r";
+                    delimeterString = "\n";
                     break;
                 case Enum.Delimeter.Semicolon:
                     delimeterString = ";";

@@ -7,6 +7,7 @@ using Alachisoft.NCache.Common.Logger;
 
 namespace Alachisoft.NCache.Common.TLS
 {
+#if TLS_NESTED_DTO_COPIES // the fuller standalone LeafCertificateRequest.cs and SigningResponse.cs are built instead
     /// <summary>
     /// JSON contract sent from the NCache client to the signing service.
     /// </summary>
@@ -28,6 +29,8 @@ namespace Alachisoft.NCache.Common.TLS
         public string Message { get; set; }
         public string Error { get; set; }
     }
+
+#endif
 
     /// <summary>
     /// Calls the signing service to obtain a leaf certificate for a certificate signing request.

@@ -6,6 +6,7 @@ using Alachisoft.NCache.Common.Logger;
 
 namespace Alachisoft.NCache.Common.TLS
 {
+#if TLS_NESTED_DTO_COPIES // the fuller standalone ProvisioningResult.cs is built instead
     /// <summary>
     /// Result of client certificate provisioning. The generated private key is embedded in
     /// <see cref="LeafChainPem"/>; it is held in memory only and is never written to disk here.
@@ -15,6 +16,8 @@ namespace Alachisoft.NCache.Common.TLS
         /// <summary>Concatenated PEM: PRIVATE KEY block followed by leaf + intermediate certificates.</summary>
         public string LeafChainPem { get; set; }
     }
+
+#endif
 
     /// <summary>
     /// Provisions a customer's client certificate via the signing service.

@@ -401,6 +401,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
             }
 
             // General inline BinaryArray
+            if (TypeHelpers.GetBinaryType(elemType, out var libInfo) == BinaryType.Class) EnsureLibrary((Type)libInfo);
             _w.WriteRecordType(RecordType.BinaryArray);
             _w.WriteInt32(arrId);
 

@@ -25,7 +25,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
             [typeof(uint)]           = PrimitiveType.UInt32,
             [typeof(long)]           = PrimitiveType.Int64,
             [typeof(ulong)]          = PrimitiveType.UInt64,
-            [typeof(float)]          = PrimitiveType.Float,
+            [typeof(float)]          = PrimitiveType.Single,
             [typeof(double)]         = PrimitiveType.Double,
             [typeof(char)]           = PrimitiveType.Char,
             [typeof(decimal)]        = PrimitiveType.Decimal,

@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
-using Alachisoft.GardaRia.Serialization.Formatters.Wire.Enums;
+using Alachisoft.NCache.Serialization.Formatters;
 
-namespace Alachisoft.GardaRia.Serialization.Formatters.Wire;
+namespace Alachisoft.NCache.Serialization.Formatters.Wire;
 
 /// <summary>
 /// Core NRBF decode engine. Produces ARBITRARY CLR object graphs — no Alachisoft.* types required.
@@ -22,7 +22,7 @@ internal sealed class NrbfDeserializerEngine
 
     // Logging is gated by the AllowSerializationLogging appSetting (default false).
     private const string LogFile = @"C:\nrbf_debug.txt";
-    private const string RuntimeTypeSentinel = "RuntimeType:";
+    private const string RuntimeTypeSentinel = "\x01RuntimeType:";
 
     private static bool _allowSerializationLogging;
 

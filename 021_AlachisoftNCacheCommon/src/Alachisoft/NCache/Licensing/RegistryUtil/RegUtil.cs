@@ -1,0 +1,65 @@
+using System.IO;
+using System.Xml.Serialization;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Licensing.DOM;
+
+namespace Alachisoft.NCache.Licensing.RegistryUtil
+{
+    /// <summary>
+    /// The machine's registration store, kept in the install folder's config directory:
+    /// registration.xml holds the registration record and cloud.info the cloud activation record.
+    /// </summary>
+    public static class RegUtil
+    {
+        private static readonly object s_lock = new object();
+        private static LicenseProperties s_licenseProperties;
+
+        private static string ConfigDir => Path.Combine(AppUtil.InstallDir, "config");
+        private static string PropertiesFile => Path.Combine(ConfigDir, "registration.xml");
+        private static string CloudFile => Path.Combine(ConfigDir, "cloud.info");
+
+        /// <summary>The registration record; read from the store on first use.</summary>
+        public static LicenseProperties LicenseProperties
+        {
+            get
+            {
+                lock (s_lock)
+                {
+                    if (s_licenseProperties == null) LoadRegistry();
+                    return s_licenseProperties;
+                }
+            }
+            set
+            {
+                lock (s_lock) s_licenseProperties = value;
+            }
+        }
+
+        /// <summary>Reads the registration record again; an empty record when none is stored.</summary>
+        public static void LoadRegistry()
+        {
+            lock (s_lock)
+            {
+                if (!File.Exists(PropertiesFile))
+                {
+                    s_licenseProperties = new LicenseProperties();
+                    return;
+                }
+                using (var stream = File.OpenRead(PropertiesFile))
+                    s_licenseProperties = (LicenseProperties)new XmlSerializer(typeof(LicenseProperties)).Deserialize(stream);
+                s_licenseProperties.UserInfo ??= new UserInfo();
+            }
+        }
+
+        /// <summary>The stored cloud activation record; null when none is stored.</summary>
+        public static string CloudRegistryInfo
+        {
+            get => File.Exists(CloudFile) ? File.ReadAllText(CloudFile) : null;
+            set
+            {
+                Directory.CreateDirectory(ConfigDir);
+                File.WriteAllText(CloudFile, value ?? string.Empty);
+            }
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using Alachisoft.NCache.Runtime.Caching;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
+
+namespace Alachisoft.NCache.Common.DataTypes
+{
+    /// <summary>
+    /// Common part of every data structure request: the structure's name and kind, and the lock it
+    /// is made under. Subclasses write their own fields after these.
+    /// </summary>
+    public abstract class DataTypesOperationBase : ICompactSerializable
+    {
+        protected DataTypesOperationBase(string name, DistributedDataType type, string lockId, TimeSpan lockTimeout)
+        {
+            Name = name;
+            Type = type;
+            LockId = lockId;
+            LockTimeout = lockTimeout;
+        }
+
+        public string Name { get; set; }
+        public DistributedDataType Type { get; set; }
+        public string LockId { get; set; }
+        public TimeSpan LockTimeout { get; set; }
+
+        public virtual void Deserialize(CompactReader reader)
+        {
+            Name = reader.ReadString();
+            Type = (DistributedDataType)reader.ReadByte();
+            LockId = reader.ReadString();
+            LockTimeout = reader.ReadTimeSpan();
+        }
+
+        public virtual void Serialize(CompactWriter writer)
+        {
+            writer.Write(Name);
+            writer.Write((byte)Type);
+            writer.Write(LockId);
+            writer.Write(LockTimeout);
+        }
+    }
+}

@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Text;
+using Alachisoft.NCache.Serialization.Formatters;
+using Xunit;
+
+namespace Alachisoft.NCache.Tests.Serialization
+{
+    public class Customer { public string Name; public Customer Referrer; }
+    public class LineItem { public string Sku; public int Quantity; public Customer Owner; }
+    public class Order
+    {
+        public string Id;
+        public Customer Buyer;
+        public Customer Payer;
+        public LineItem[] Items;
+        public int[] Counts;
+        public List<LineItem> Extra;
+        public decimal Total;
+        public DateTime Placed;
+        public object Tag;
+    }
+    public class TypeHolder { public Type Kind; }
+    public class Point { public int X; }
+
+    public class BinaryFormatterTests
+    {
+        [Fact]
+        public void GraphWithSharedReferenceAndArrayRoundTrips()
+        {
+            var ann = new Customer { Name = "ann" };
+            ann.Referrer = ann;
+            var order = new Order
+            {
+                Id = "o-1", Buyer = ann, Payer = ann,
+                Items = new[] { new LineItem { Sku = "a", Quantity = 2, Owner = ann }, null },
+                Counts = new[] { 3, 4 },
+                Extra = new List<LineItem> { new LineItem { Sku = "b" } },
+                Total = 12.5m, Placed = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), Tag = 42,
+            };
+
+            var copy = new BinaryFormatter().RoundTrip(order);
+
+            Assert.Equal("o-1", copy.Id);
+            Assert.Equal("ann", copy.Buyer.Name);
+            Assert.Same(copy.Buyer, copy.Payer);
+            Assert.Same(copy.Buyer, copy.Buyer.Referrer);
+            Assert.Same(copy.Buyer, copy.Items[0].Owner);
+            Assert.Equal(2, copy.Items[0].Quantity);
+            Assert.Null(copy.Items[1]);
+            Assert.Equal(new[] { 3, 4 }, copy.Counts);
+            Assert.Equal("b", copy.Extra[0].Sku);
+            Assert.Equal(12.5m, copy.Total);
+            Assert.Equal(order.Placed, copy.Placed);
+            Assert.Equal(DateTimeKind.Utc, copy.Placed.Kind);
+            Assert.Equal(42, copy.Tag);
+        }
+
+        // A root array of a user class is the first use of its assembly, and a Type value travels
+        // as a marked string: both must come back as written.
+        [Fact]
+        public void RootArrayOfClassesWithTypeValuesRoundTrips()
+        {
+            var copy = new BinaryFormatter().RoundTrip(new[] { new TypeHolder { Kind = typeof(int) } });
+
+            Assert.Equal(typeof(int), copy[0].Kind);
+        }
+
+        [Fact]
+        public void ConsecutiveGraphsInOneStreamAreReadInTurn()
+        {
+            var formatter = new BinaryFormatter();
+            using var ms = new MemoryStream();
+            formatter.Serialize(ms, new Customer { Name = "first" });
+            formatter.Serialize(ms, new Customer { Name = "second" });
+            ms.Position = 0;
+
+            Assert.Equal("first", ((Customer)formatter.Deserialize(ms)).Name);
+            Assert.Equal("second", ((Customer)formatter.Deserialize(ms)).Name);
+        }
+
+        // Records and encodings of the format that this writer never emits but other writers do:
+        // ClassWithId reusing metadata, a library declared inline, a run of nulls, and primitives
+        // as the format encodes them (decimal as text, DateTime kind in the top bits, UTF-8 char).
+        [Fact]
+        public void ReadsRecordsOtherWritersEmit()
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms, Encoding.UTF8);
+            Header(w);
+            w.Write((byte)16); w.Write(1); w.Write(7);                      // ArraySingleObject id 1, 7 elements
+            w.Write((byte)12); w.Write(2); w.Write(typeof(Point).Assembly.FullName);
+            w.Write((byte)5); w.Write(3); w.Write(typeof(Point).FullName);  // ClassWithMembersAndTypes
+            w.Write(1); w.Write("X"); w.Write((byte)0); w.Write((byte)8); w.Write(2); w.Write(7);
+            w.Write((byte)1); w.Write(4); w.Write(3); w.Write(9);            // ClassWithId id 4 -> metadata 3
+            w.Write((byte)13); w.Write((byte)2);                            // two nulls
+            w.Write((byte)8); w.Write((byte)5); w.Write("1.25");            // decimal
+            w.Write((byte)8); w.Write((byte)13); w.Write(new DateTime(2021, 5, 6).Ticks | (1L << 62));
+            w.Write((byte)8); w.Write((byte)3); w.Write(new byte[] { 0xC3, 0xA9 }); // 'é'
+            w.Write((byte)11);
+            ms.Position = 0;
+
+            var arr = (object[])new BinaryFormatter().Deserialize(ms);
+
+            Assert.Equal(7, ((Point)arr[0]).X);
+            Assert.Equal(9, ((Point)arr[1]).X);
+            Assert.Null(arr[2]);
+            Assert.Null(arr[3]);
+            Assert.Equal(1.25m, arr[4]);
+            Assert.Equal(new DateTime(2021, 5, 6, 0, 0, 0, DateTimeKind.Utc), arr[5]);
+            Assert.Equal(DateTimeKind.Utc, ((DateTime)arr[5]).Kind);
+            Assert.Equal('é', arr[6]);
+        }
+
+        public static IEnumerable<object[]> MalformedStreams()
+        {
+            yield return new object[] { new byte[] { 5, 1, 0, 0, 0 }, typeof(SerializationException), "Expected SerializedStreamHeader" };
+            yield return new object[] { new byte[] { 0, 1, 0 }, typeof(EndOfStreamException), null };
+            yield return new object[] { Bytes(w => { Header(w); w.Write((byte)99); }), typeof(SerializationException), "Unexpected top-level record type" };
+            yield return new object[] { Bytes(w => { Header(w); w.Write((byte)16); w.Write(1); w.Write(1); w.Write((byte)99); w.Write((byte)0xAB); }),
+                typeof(SerializationException), "Unexpected inline record type: 99 (value=99)" };
+        }
+
+        [Theory]
+        [MemberData(nameof(MalformedStreams))]
+        public void MalformedStreamRaisesTheNamedError(byte[] bytes, Type expected, string message)
+        {
+            var ex = Record.Exception(() => new BinaryFormatter().Deserialize(new MemoryStream(bytes)));
+
+            Assert.IsType(expected, ex);
+            if (message != null) Assert.Contains(message, ex.Message);
+        }
+
+        private static void Header(BinaryWriter w)
+        {
+            w.Write((byte)0); w.Write(1); w.Write(-1); w.Write(1); w.Write(0);
+        }
+
+        private static byte[] Bytes(Action<BinaryWriter> write)
+        {
+            var ms = new MemoryStream();
+            using (var w = new BinaryWriter(ms)) write(w);
+            return ms.ToArray();
+        }
+    }
+}
