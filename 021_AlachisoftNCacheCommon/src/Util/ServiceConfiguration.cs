@@ -14,7 +14,8 @@ namespace Alachisoft.NCache.Common.Util
 {
     /// <summary>
     /// Settings of the cache service, read from the appSettings of its configuration file
-    /// (install folder bin/service/&lt;assembly&gt;.config), keys "NCacheServer.&lt;Name&gt;".
+    /// (install folder bin/service/&lt;assembly&gt;.config); each key is the setting's name after the
+    /// service prefix below.
     /// A setting that is absent or unreadable keeps its default.
     /// </summary>
     public static class ServiceConfiguration
