@@ -63,6 +63,12 @@ namespace Alachisoft.NCache.Common
         /// <summary>Base URL of the cloud activation service, from NCACHE_CLOUD_HOST. Empty when not set.</summary>
         public static string GetCloudHost() => HostSetting("NCACHE_CLOUD_HOST");
 
+        /// <summary>
+        /// Base URL that cloud instance metadata requests go to, from NCACHE_CLOUD_METADATA_HOST. Empty
+        /// when not set: then no metadata is asked for and the machine counts as no cloud VM.
+        /// </summary>
+        public static string GetCloudMetadataHost() => HostSetting("NCACHE_CLOUD_METADATA_HOST");
+
         private static string HostSetting(string name)
         {
             return (Environment.GetEnvironmentVariable(name) ?? string.Empty).Trim().TrimEnd('/');

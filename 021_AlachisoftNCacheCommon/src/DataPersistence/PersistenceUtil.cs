@@ -9,7 +9,7 @@ namespace Alachisoft.NCache.Common.DataPersistence
             return new DatasetIdentifier()
             {
                 DatasetId = dataType.ToCustomString() + "_" + bucketId,
-                IsMetaDataDataset = dataType == PersistedDataType.MetaInformation,
+                IsMetaDataDataset = dataType == PersistedDataType.MetaInformation || dataType == PersistedDataType.MetaInfo,
             };
         }
 
@@ -18,10 +18,13 @@ namespace Alachisoft.NCache.Common.DataPersistence
             switch (value)
             {
                 case PersistedDataType.MapItems:
+                case PersistedDataType.CacheEntry:
                     return "ce";
                 case PersistedDataType.DataStructureItem:
+                case PersistedDataType.ExtractedDSItem:
                     return "dse";
                 case PersistedDataType.MetaInformation:
+                case PersistedDataType.MetaInfo:
                     return "metainfo";
                 default:
                     return null;

@@ -22,7 +22,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Bridge
             clazz = JClass.ForName("com/alachisoft/ncache/runtime/bridge/ProviderBridgeItem");
             // This constructor takes the opcode and version as Java enum objects, while
             // BridgeUtil's factory takes ints.
-            _ctr = clazz.GetConstructor("(Ljava/lang/String;Ljava/lang/Object;Lcom/alachisoft/ncache/runtime/bridge/BridgeItemOpCodes;Lcom/alachisoft/ncache/runtime/bridge/BridgeItemVersion;)V)");
+            _ctr = clazz.GetConstructor("(Ljava/lang/String;Ljava/lang/Object;Lcom/alachisoft/ncache/runtime/bridge/BridgeItemOpCodes;Lcom/alachisoft/ncache/runtime/bridge/BridgeItemVersion;)V");
 
             _getKey = clazz.GetMethod("getKey", "()Ljava/lang/Object;");
             _getValue = clazz.GetMethod("getValue", "()Ljava/lang/Object;");

@@ -61,7 +61,7 @@ namespace Alachisoft.NCache.JNIBridge.Util
             if (dbcacheDepType != null)
             {
                 // The cast assumes Java's type codes line up with the DBDependencyType values.
-                switch ((DBDependencyType)JDependencyUtil.GetDependencyTypeInfo(dbcacheDepType))
+                switch ((DBDependencyType)JDependencyUtil.GetDBDependencyTypeInfo(dbcacheDepType))
                 {
                     case DBDependencyType.Sql:
                         return DBDependencyFactory.CreateSqlCacheDependency(jDBDependency.GetConnectionString(), jDBDependency.GetPrimaryKey());                        

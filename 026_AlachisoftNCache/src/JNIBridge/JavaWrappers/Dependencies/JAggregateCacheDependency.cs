@@ -1,6 +1,5 @@
 using Alachisoft.NCache.JNIBridge.Net;
 using Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies;
-using Alachisoft.NCache.NetJNIBridge.Collection;
 using Alachisoft.NCache.NetJNIBridge.Net;
 
 namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies

@@ -2,10 +2,8 @@ using System;
 using Alachisoft.NCache.Runtime.Dependencies;
 using Alachisoft.NCache.NetJNIBridge.Util;
 using Alachisoft.NCache.NetJNIBridge.Net;
-using Alachisoft.NCache.NetJNIBridge.Source;
 using Alachisoft.NCache.JNIBridge.Util;
 using Alachisoft.NCache.JNIBridge.Net;
-using Alachisoft.NCache.JNIBridge.Source;
 
 namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
 {

@@ -1,5 +1,4 @@
 using Alachisoft.NCache.JNIBridge.Net;
-using Alachisoft.NCache.JNIBridge.Source;
 using Alachisoft.NCache.JNIBridge.Util;
 using Alachisoft.NCache.Runtime.Dependencies;
 using System;

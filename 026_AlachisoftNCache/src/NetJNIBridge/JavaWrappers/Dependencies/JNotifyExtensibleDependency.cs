@@ -22,7 +22,7 @@ namespace Alachisoft.NCache.NetJNIBridge.JavaWrappers.Dependencies
 			_ctr = _notifyExtensibleDependency.GetConstructor();
 			// The returned object is a Java DependencyChangedListener; callers receive it as a raw
 			// JObject.
-			_getDependencyChangedListener = _notifyExtensibleDependency.GetMethod("getDependencyChangedListener", "()Lcom/alachisoft/ncache/runtime/dependencies/DependencyChangedListener");
+			_getDependencyChangedListener = _notifyExtensibleDependency.GetMethod("getDependencyChangedListener", "()Lcom/alachisoft/ncache/runtime/dependencies/DependencyChangedListener;");
 		}
 
 		/// <summary>

@@ -18,5 +18,17 @@ namespace Alachisoft.NCache.Licensing.Crypto
         {
             throw new LicensingException("The licence record cannot be written by this build.");
         }
+
+        /// <summary>Codec of the evaluation stub's data area; refuses like the record codec.</summary>
+        public static void EncryptDecryptBytes(byte[] data, int length, int offset)
+        {
+            throw new LicensingException("The evaluation data cannot be read or written by this build.");
+        }
+
+        /// <summary>Fill of a new evaluation stub's data area; refuses like the record codec.</summary>
+        public static void Scramble(byte[] data, int offset, int size)
+        {
+            throw new LicensingException("The evaluation data cannot be written by this build.");
+        }
     }
 }

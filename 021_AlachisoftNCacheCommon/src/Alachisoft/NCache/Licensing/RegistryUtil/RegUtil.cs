@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Xml.Serialization;
 using Alachisoft.NCache.Common;
@@ -17,6 +18,26 @@ namespace Alachisoft.NCache.Licensing.RegistryUtil
         private static string ConfigDir => Path.Combine(AppUtil.InstallDir, "config");
         private static string PropertiesFile => Path.Combine(ConfigDir, "registration.xml");
         private static string CloudFile => Path.Combine(ConfigDir, "cloud.info");
+
+        /// <summary>Edition ids of the server and the client installation: their slots in the evaluation data.</summary>
+        public const int ServerEditionId = 1;
+        public const int ClientEditionId = 7;
+
+        /// <summary>Folder and file names of the evaluation data's copy in isolated storage.</summary>
+        public const string IsolatedStorageDirectoryName = "evaluation";
+        public const string ServerIsolatedStorageFileName = "server.dat";
+        public const string ClientIsolatedStorageFileName = "client.dat";
+
+        /// <summary>The registered product's version as one number of its digits (5.3.1 gives 531); 0 when none is registered.</summary>
+        public static int ProductVersion
+        {
+            get
+            {
+                string version = LicenseProperties.Product?.Version ?? string.Empty;
+                int.TryParse(new string(Array.FindAll(version.ToCharArray(), char.IsDigit)), out int number);
+                return number;
+            }
+        }
 
         /// <summary>The registration record; read from the store on first use.</summary>
         public static LicenseProperties LicenseProperties
@@ -48,6 +69,18 @@ namespace Alachisoft.NCache.Licensing.RegistryUtil
                 using (var stream = File.OpenRead(PropertiesFile))
                     s_licenseProperties = (LicenseProperties)new XmlSerializer(typeof(LicenseProperties)).Deserialize(stream);
                 s_licenseProperties.UserInfo ??= new UserInfo();
+            }
+        }
+
+        /// <summary>Writes the registration record to the store; throws when the store cannot be written.</summary>
+        public static void Save()
+        {
+            lock (s_lock)
+            {
+                LicenseProperties properties = LicenseProperties;
+                Directory.CreateDirectory(ConfigDir);
+                using (var stream = File.Create(PropertiesFile))
+                    new XmlSerializer(typeof(LicenseProperties)).Serialize(stream, properties);
             }
         }
 

@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+
+namespace Alachisoft.NCache.Common.ErrorHandling
+{
+    /// <summary>
+    /// Text of the error codes the cache reports; {0}, {1}, ... take the given parameters.
+    /// </summary>
+    public static class ErrorMessages
+    {
+        private static readonly Dictionary<int, string> _messages = new Dictionary<int, string>
+        {
+            { 45013, "Only primitive types, strings and decimals can be added to a HashSet." },
+        };
+
+        public static string GetErrorMessage(int errorCode, params string[] parameters)
+        {
+            if (!_messages.TryGetValue(errorCode, out string message))
+                return "Error " + errorCode + (parameters != null && parameters.Length > 0 ? ": " + string.Join(", ", parameters) : ".");
+            return parameters != null && parameters.Length > 0 ? string.Format(message, parameters) : message;
+        }
+    }
+}

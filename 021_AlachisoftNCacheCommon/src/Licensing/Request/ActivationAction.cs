@@ -1,0 +1,9 @@
+namespace Alachisoft.NCache.Common.Licensing.Request
+{
+    /// <summary>What an on-premises activation request asks the licensing service for.</summary>
+    public enum ActivationAction
+    {
+        Activate,
+        Deactivate
+    }
+}

@@ -1,0 +1,10 @@
+namespace Alachisoft.NCache.Runtime.Bridge
+{
+    public enum BridgeItemOpCodes
+    {
+        Add,
+        Update,
+        Remove,
+        Clear
+    }
+}

@@ -1,0 +1,8 @@
+namespace Alachisoft.NCache.Runtime.Bridge
+{
+    public enum ResolutionAction
+    {
+        KeepExistingValue,
+        ReplaceExistingValue
+    }
+}

@@ -1,0 +1,9 @@
+namespace Alachisoft.NCache.Runtime.DatasourceProviders
+{
+    public enum WriteOperationType
+    {
+        Add,
+        Update,
+        Delete
+    }
+}

@@ -1,0 +1,28 @@
+using Alachisoft.NCache.JNIBridge.JavaWrappers;
+using Alachisoft.NCache.Runtime.Caching;
+using Alachisoft.NCache.Runtime.DatasourceProviders;
+using Xunit;
+
+namespace Alachisoft.NCache.Tests.JNI
+{
+    [Collection("Java VM")]
+    public class JWriteThruProviderTests
+    {
+        [Fact]
+        public void ExceptionInJavaResultBecomesTheResultsException()
+        {
+            using IWriteThruProvider provider = new JWriteThruProvider("test.RejectingWriteThru", "books");
+            provider.Init(null, "books");
+            var operation = new WriteOperation("isbn-9", new ProviderCacheItem("row-9") { Group = "books" }, WriteOperationType.Update, 2);
+
+            OperationResult result = provider.WriteToDataSource(operation);
+
+            Assert.Equal(OperationResult.Status.Failure, result.OperationStatus);
+            Assert.Equal("java.lang.IllegalArgumentException: bad row isbn-9 row-9", result.Exception.Message);
+            Assert.Equal("isbn-9", result.Operation.Key);
+            Assert.Equal(WriteOperationType.Update, result.Operation.OperationType);
+            Assert.Equal(2, result.Operation.RetryCount);
+            Assert.Equal("books", result.Operation.ProviderItem.Group);
+        }
+    }
+}
