@@ -1,4 +1,3 @@
-using Alachisoft.NCache.Common.Runtime;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.ErrorHandling;
 using Alachisoft.NCache.Common.Licensing;
@@ -7,7 +6,6 @@ using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Licensing;
 using Alachisoft.NCache.Licensing.Crypto;
-using Alachisoft.NCache.Monitoring;
 using System;
 using System.IO;
 using System.Reflection;
@@ -15,7 +13,6 @@ using System.Security.Cryptography;
 using Alachisoft.NCache.NActivateCommon;
 using System.Runtime.InteropServices;
 using Alachisoft.NCache.Licensing.RegistryUtil;
-using Alachisoft.NCache.Licensing.IO;
 
 namespace Alachisoft.NCache.Activate
 {
@@ -537,7 +534,7 @@ namespace Alachisoft.NCache.Activate
                                     // activated, yet the run still returns 0.
                                     if (!localActivation)
                                     {
-                                        activation.Activate(actData, ref logFile);
+                                        activation.Activate(actData, out logFile);
                                         // The registry is reloaded after activation to pick up the
                                         // auth code that activation just wrote, so it can be
                                         // copied to ETCD.
@@ -555,7 +552,7 @@ namespace Alachisoft.NCache.Activate
                             }
                             else
                             {
-                                activation.Activate(actData, ref logFile);
+                                activation.Activate(actData, out logFile);
                             }
                         }
                         else
@@ -768,7 +765,7 @@ namespace Alachisoft.NCache.Activate
             // registration fails.
             actData.Save();
 
-            Console.WriteLine(Common.RegisterNCacheEvaluation(trialKey, offlineEvalKey, email, fname, lname, company, actData));
+            Console.WriteLine(Common.RegisterNCacheEvaluation(trialKey, email, fname, lname, company, actData, false));
 
             return 0;
         }

@@ -549,7 +549,7 @@ namespace Alachisoft.NCache.NActivateCommon
                         MachineInfo.MacAddresses[3] = licActInfo[3];
                     }
 
-                    ret = VerifyResult.Success;
+                    ret = VerifyResult.Ok;
                     break;
                 }
 
@@ -723,7 +723,7 @@ namespace Alachisoft.NCache.NActivateCommon
                         MachineInfo.MacAddresses[3] = licActInfo[3];
                     }
 
-                    ret = VerifyResult.Success;
+                    ret = VerifyResult.Ok;
                     break;
                 }
 
@@ -762,7 +762,7 @@ namespace Alachisoft.NCache.NActivateCommon
 
         private static IEnumerable<string> GetAllMacAddresses()
         {
-            return NetworkInterface.GetAllNetworkInterfaces()
+            return System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
                 .Where(nic => nic.OperationalStatus == OperationalStatus.Up)
                 .Select(nic => nic.GetPhysicalAddress().ToString());
         }

@@ -1,11 +1,14 @@
+using System;
+using System.Text;
 using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.Licensing.Crypto
 {
     /// <summary>
-    /// Codec of the stored licence and activation records. The record format is not part of this
-    /// source, so no record can be read or written: both directions refuse with a
-    /// <see cref="LicensingException"/>, which callers report as a missing or corrupt activation.
+    /// Codec of the stored licence and activation records. The stored record format is not part of
+    /// this source, so no record can be read: decoding refuses with a <see cref="LicensingException"/>,
+    /// which callers report as a missing or corrupt activation. Encoding only packs the text of a
+    /// request for the licence service (base64 of its UTF-8 bytes).
     /// </summary>
     public static class NCCryptoCode
     {
@@ -16,7 +19,7 @@ namespace Alachisoft.NCache.Licensing.Crypto
 
         public static string Encode(string text)
         {
-            throw new LicensingException("The licence record cannot be written by this build.");
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(text ?? string.Empty));
         }
 
         /// <summary>Codec of the evaluation stub's data area; refuses like the record codec.</summary>
