@@ -383,6 +383,9 @@ namespace NActivateWizard
                     case Page.SelectActivationPage:
                         nextPage = (Model.WizardEntries.Instance.ActivationModel == Model.Enum.ActivationModel.Manual) ? Page.ManualActivationChoice : Page.ActivateNowPage;
                         break;
+                    case Page.ManualActivationChoice:
+                        nextPage = Model.WizardEntries.Instance.HasAuthorizationCode ? Page.ProceedWithActivation : Page.CopyTheContentManual;
+                        break;
                     case Page.CopyTheContentManual:
                         nextPage = Page.ProceedWithActivation;
                         break;

@@ -2,6 +2,7 @@ using Alachisoft.NCache.NActivateCommon;
 using NActivateWizard.Model;
 using NActivateWizard.Model.Enum;
 using NActivateWizard.NetCore.Model;
+using NActivateWizard.Util;
 using System;
 using System.ComponentModel;
 using System.Drawing;
