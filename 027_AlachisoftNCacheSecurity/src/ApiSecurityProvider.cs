@@ -9,7 +9,6 @@ using Alachisoft.NCache.Security.Authentication ;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using System.Security.Principal;
-using Alachisoft.NCache.Security.DirectoryAuthentication;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Runtime.Exceptions;
@@ -256,7 +255,7 @@ namespace Alachisoft.NCache.Security
             {
                 if (_groupsList.Count > 0)
                 {
-                    String[] _rights = _securityProvider.AuthorizeUserUsingGroups(userName, password, _groupsList.ToArray(), out failureReason);
+                    Group _rights = _securityProvider.AuthorizeUserUsingGroups(userName, password, _groupsList.ToArray(), out failureReason);
                     if (_rights != null)
                         return true;
                 }
@@ -272,7 +271,7 @@ namespace Alachisoft.NCache.Security
             }
 
             UserInfo user = new UserInfo() { UserId = userName, Password = password, UserDn = userDN.ToString() };
-            CacheIdentity principalIdentity = _securityProvider.GetCacheIdentityOfUser(user, out failureReason);
+            CacheIdentity principalIdentity = _securityProvider.GetCacheIdentityOfUser(user, out failureReason) as CacheIdentity;
 
             if (principalIdentity == null)
             {

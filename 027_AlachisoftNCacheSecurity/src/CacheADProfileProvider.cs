@@ -5,7 +5,6 @@ using Alachisoft.NCache.Common.Logger;
 using System.DirectoryServices.Protocols;
 
 using DirectoryServices = System.DirectoryServices.Protocols;
-using Alachisoft.NCache.Security.DirectoryAuthentication;
 using LdapForNet;
 using static LdapForNet.Native.Native;
 

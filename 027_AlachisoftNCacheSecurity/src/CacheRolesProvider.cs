@@ -2,7 +2,6 @@ using System;
 using System.Security.Principal ;
 using System.Collections.Specialized;
 using Alachisoft.NCache.Security.Authentication;
-using Alachisoft.NCache.Security.DirectoryAuthentication;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Security.AuthorizationHelper;
 using Alachisoft.NCache.Common.Logger;

@@ -166,6 +166,11 @@ namespace Alachisoft.NCache.Security
             }
         }
 
+        public DirectoryAccountSearchResult SearchDirectoryAccounts(UserInfo credentials, string searchBase, string term, bool includeGmsa, System.Threading.CancellationToken cancellationToken)
+        {
+            return _innerSecurityProvider.SearchDirectoryAccounts(credentials, searchBase, term, includeGmsa, cancellationToken);
+        }
+
         public bool VerifyConnection(UserInfo userInformation)
         {
             return _innerSecurityProvider.VerifyConnection(userInformation);

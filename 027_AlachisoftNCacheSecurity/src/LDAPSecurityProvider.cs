@@ -119,6 +119,12 @@ namespace Alachisoft.NCache.Security
             return ExtractDomainName(searchBase);
         }
 
+        public DirectoryAccountSearchResult SearchDirectoryAccounts(UserInfo credentials, string searchBase, string term, bool includeGmsa, System.Threading.CancellationToken cancellationToken)
+        {
+            return DirectoryAccountQuery.Execute(credentials, searchBase, term, includeGmsa, _domainController, _port, _secondaryDomainController, _secondaryPort,
+                (host, port, user, password) => new WindowsDirectorySearchConnection(host, port, user, password), cancellationToken);
+        }
+
         /// <summary>
         /// The secondary controller is optional. SecondaryDCConfigured is false while it is null or
         /// empty, and failover is then never attempted. IsInitialized depends only on the primary

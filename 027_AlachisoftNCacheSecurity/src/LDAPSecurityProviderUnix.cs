@@ -39,6 +39,8 @@ namespace Alachisoft.NCache.Security
             get { return _port; }
         }
 
+        public bool IsInitialized => DomainController != null;
+
         public string SecondaryDomainController
         {
             get { return _secondaryDomainController; }
@@ -152,6 +154,12 @@ namespace Alachisoft.NCache.Security
         public string GetDomainName(UserInfo userInformation, string searchBase)
         {
             return ExtractDomainName(searchBase);
+        }
+
+        public DirectoryAccountSearchResult SearchDirectoryAccounts(UserInfo credentials, string searchBase, string term, bool includeGmsa, System.Threading.CancellationToken cancellationToken)
+        {
+            return DirectoryAccountQuery.Execute(credentials, searchBase, term, includeGmsa, _domainController, _port, _secondaryDomainController, _secondaryPort,
+                (host, port, user, password) => new UnixDirectorySearchConnection(host, port, user, password), cancellationToken);
         }
 
         public bool VerifyUser(UserInfo userInformation, out string failureReason)
@@ -446,6 +454,11 @@ namespace Alachisoft.NCache.Security
                 throw e;
             }
             return result;
+        }
+
+        public List<GmsaUser> GetGmsaUserDNs(string[] userIds, UserInfo adminUserInfo, string searchBase)
+        {
+            return GetAllDomainGmsaUsers(adminUserInfo, searchBase)?.Where(user => userIds.Any(id => id.Equals(user.Id, StringComparison.OrdinalIgnoreCase))).ToList();
         }
 
         public List<User> GetUserDNs(string [] userIds, UserInfo adminUserInfo, string searchBase)

@@ -95,7 +95,7 @@ namespace Alachisoft.NCache.Security
 
                         _securityProvider.Initialize(_logger, CacheXMLAuthorizationProvider.Configuration.DomainController.DomainControllerName, CacheXMLAuthorizationProvider.Configuration.DomainController.Port, CacheXMLAuthorizationProvider.Configuration.SecondaryDomainController.DomainControllerName, CacheXMLAuthorizationProvider.Configuration.SecondaryDomainController.Port);
 
-                        UserInfo userInfo = _securityProvider.AuthorizeUserUsingGroups(userName, password, grp, out failureReason);
+                        Group userInfo = _securityProvider.AuthorizeUserUsingGroups(userName, password, grp, out failureReason);
                         if(userInfo!= null)
                         {
                             return true;

@@ -24,6 +24,15 @@ namespace Alachisoft.NCache.Common.DataTypes
         public string LockId { get; set; }
         public TimeSpan LockTimeout { get; set; }
 
+        private WriteThruOptions _writeThruOptions;
+
+        /// <summary>How the change reaches the data source; no write-through unless set.</summary>
+        public WriteThruOptions WriteThruOptions
+        {
+            get { return _writeThruOptions ??= new WriteThruOptions(); }
+            set { _writeThruOptions = value; }
+        }
+
         public virtual void Deserialize(CompactReader reader)
         {
             Name = reader.ReadString();

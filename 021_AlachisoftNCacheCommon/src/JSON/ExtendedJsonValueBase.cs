@@ -1,3 +1,4 @@
+using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Runtime.Serialization.IO;
 
@@ -8,6 +9,24 @@ namespace Alachisoft.NCache.Common.JSON
     /// </summary>
     public abstract class ExtendedJsonValueBase : ICompactSerializable
     {
+        /// <summary>Id the collection holding the value gave it.</summary>
+        public int Id { get; set; }
+
+        public abstract JsonValueType JsonType { get; }
+
+        /// <summary>Bytes of the content.</summary>
+        public abstract int Size { get; }
+
+        /// <summary>Bytes the value takes in memory.</summary>
+        public virtual int InMemorySize
+        {
+            get { return Size; }
+        }
+
+        public abstract string ToJson();
+
+        public abstract UserBinaryObject ToUserBinaryObject();
+
         public abstract void Serialize(CompactWriter writer);
 
         public abstract void Deserialize(CompactReader reader);

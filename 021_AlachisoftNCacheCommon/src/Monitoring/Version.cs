@@ -11,5 +11,12 @@ namespace Alachisoft.NCache.Common.Monitoring
             System.Version version = typeof(Version).Assembly.GetName().Version;
             return string.Concat(version.Major, version.Minor, version.Build < 0 ? 0 : version.Build);
         }
+
+        /// <summary>Major, minor and build digits with dots (5.3.1).</summary>
+        public static string GetVersion()
+        {
+            System.Version version = typeof(Version).Assembly.GetName().Version;
+            return string.Join(".", version.Major, version.Minor, version.Build < 0 ? 0 : version.Build);
+        }
     }
 }

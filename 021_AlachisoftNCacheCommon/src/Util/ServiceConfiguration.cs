@@ -43,6 +43,8 @@ namespace Alachisoft.NCache.Common.Util
         public static bool EnablePrometheusMonitoring { get; private set; }
         public static int MetricServerPort { get; private set; } = 8257;
         public static int MetricServerPersistanceInterval { get; private set; } = 60;
+        /// <summary>Port of the service's HTTP endpoints (health, liveness, readiness, metrics).</summary>
+        public static int ServiceHttpPort { get; private set; } = 8258;
 
         public static bool PerfmonEnable { get; private set; }
         public static int PerfmonInterval { get; private set; } = 300;
@@ -105,6 +107,7 @@ namespace Alachisoft.NCache.Common.Util
             EnablePrometheusMonitoring = Bool("EnablePrometheusMonitoring", EnablePrometheusMonitoring);
             MetricServerPort = Int("MetricServerPort", MetricServerPort);
             MetricServerPersistanceInterval = Int("MetricServerPersistanceInterval", MetricServerPersistanceInterval);
+            ServiceHttpPort = Int("ServiceHttpPort", ServiceHttpPort);
 
             PerfmonEnable = Bool("PerfmonEnable", PerfmonEnable);
             PerfmonInterval = Int("PerfmonInterval", PerfmonInterval);

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
-using Alachisoft.NCache.Runtime.Util;
 
 namespace Alachisoft.NCache.Security.Encryption
 {

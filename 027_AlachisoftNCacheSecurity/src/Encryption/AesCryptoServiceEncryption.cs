@@ -1,4 +1,3 @@
-using Alachisoft.NCache.Runtime.Util;
 using System;
 using System.Collections;
 using System.Collections.Generic;

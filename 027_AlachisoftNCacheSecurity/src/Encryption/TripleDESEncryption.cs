@@ -32,6 +32,7 @@ namespace Alachisoft.NCache.Security.Encryption
                 byte[] keyArray = ConvertStringToByteArray(key);
 
                 byte[] iv = ConvertStringToByteArray(s_iv);
+                Array.Resize(ref iv, blocksize / 8);
                 dataEncryptor.IV = iv;
                 dataEncryptor.Key = keyArray;
                 dataEncryptor.Padding = PaddingMode.PKCS7;
@@ -53,6 +54,7 @@ namespace Alachisoft.NCache.Security.Encryption
                 byte[] keyArray = ConvertStringToByteArray(key);
 
                 byte[] iv = ConvertStringToByteArray(s_iv);
+                Array.Resize(ref iv, dataEncryptor.BlockSize / 8);
                 dataEncryptor.IV = iv;
                 dataEncryptor.Key = keyArray;
                 dataEncryptor.Padding = PaddingMode.PKCS7;

@@ -24,6 +24,7 @@ namespace Alachisoft.NCache.Common.Collections.Operations
             Count,
             Clear,
             GetChunk,
+            GetCount = Count,
         }
         public OpType OperationType { get; set; }
 

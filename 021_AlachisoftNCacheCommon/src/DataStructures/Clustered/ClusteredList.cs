@@ -7,12 +7,35 @@ namespace Alachisoft.NCache.Common.DataStructures.Clustered
     /// </summary>
     public class ClusteredList<T> : List<T>
     {
+        private List<T> _transactionStart;
+
         public ClusteredList()
         {
         }
 
         public ClusteredList(IEnumerable<T> collection) : base(collection)
         {
+        }
+
+        /// <summary>Remembers the items, so a rollback can put them back.</summary>
+        public bool BeginTransaction()
+        {
+            _transactionStart = new List<T>(this);
+            return true;
+        }
+
+        public void CommitTransaction()
+        {
+            _transactionStart = null;
+        }
+
+        public void RollbackTransaction()
+        {
+            if (_transactionStart == null)
+                return;
+            Clear();
+            AddRange(_transactionStart);
+            _transactionStart = null;
         }
     }
 }

@@ -19,6 +19,30 @@ namespace Alachisoft.NCache.Common.DataStructures.Clustered
         public HashVector(IEqualityComparer<TKey> comparer) : base(comparer)
         {
         }
+
+        private Dictionary<TKey, TValue> _transactionStart;
+
+        /// <summary>Remembers the pairs, so a rollback can put them back.</summary>
+        public bool BeginTransaction()
+        {
+            _transactionStart = new Dictionary<TKey, TValue>(this, Comparer);
+            return true;
+        }
+
+        public void CommitTransaction()
+        {
+            _transactionStart = null;
+        }
+
+        public void RollbackTransaction()
+        {
+            if (_transactionStart == null)
+                return;
+            Clear();
+            foreach (KeyValuePair<TKey, TValue> pair in _transactionStart)
+                Add(pair.Key, pair.Value);
+            _transactionStart = null;
+        }
     }
 
     /// <summary>

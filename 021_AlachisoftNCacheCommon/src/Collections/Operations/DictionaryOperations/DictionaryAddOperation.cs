@@ -27,7 +27,10 @@ namespace Alachisoft.NCache.Common.Collections.Operations.DictionaryOperations
         public enum OpType : byte
         {
             Insert = 1,
-            Add
+            Add,
+            Update = Insert,
+            AddForceful = Insert,
+            AddIfAbsent = Add,
         }
         public OpType OperationType { get; set; }
 

@@ -8,6 +8,8 @@ namespace Alachisoft.NCache.Common.Collections.Operations.DictionaryOperations
     {
         Add = 1,
         Remove,
+        Get,
+        Contains,
         DictionaryAdd = Add,
         DictionaryRemove = Remove,
     }

@@ -27,7 +27,8 @@ namespace Alachisoft.NCache.Common.Collections.Operations.HashSetOperations
         public enum OpType : byte
         {
             Insert = 1,
-            Add
+            Add,
+            AddRangeForceful = Insert,
         }
         public OpType OperationType { get; set; }
 

@@ -35,6 +35,10 @@ namespace Alachisoft.NCache.Common.Collections.Operations.ListOperations
             AddRange = 1,
             InsertAtHead,
             InsertAtTail,
+            AddRangeAtEnd = AddRange,
+            AddAtStart = InsertAtHead,
+            AddAtEnd = InsertAtTail,
+            Add = AddRange,
         }
         public OpType OperationType { get; set; }
 

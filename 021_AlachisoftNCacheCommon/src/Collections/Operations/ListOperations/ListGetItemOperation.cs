@@ -27,7 +27,11 @@ namespace Alachisoft.NCache.Common.Collections.Operations.ListOperations
         {
             First = 1,
             Last,
-            Index
+            Index,
+            GetHead = First,
+            GetTail = Last,
+            GetFromIndex = Index,
+            Get = Index,
         }
         /// <summary>
         /// Index is always sent, even for First and Last, which keeps the layout fixed at one byte

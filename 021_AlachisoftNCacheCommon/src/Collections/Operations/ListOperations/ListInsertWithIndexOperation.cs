@@ -19,7 +19,8 @@ namespace Alachisoft.NCache.Common.Collections.Operations.ListOperations
         public enum OpType : byte
         {
             Add = 1,
-            Update
+            Update,
+            Insert = Add,
         }
         public OpType OperationType { get; set; }
 

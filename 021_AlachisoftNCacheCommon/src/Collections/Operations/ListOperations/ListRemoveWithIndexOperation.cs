@@ -35,7 +35,11 @@ namespace Alachisoft.NCache.Common.Collections.Operations.ListOperations
         {
             Trim=1,
             RemoveRange,
-            RemoveAt
+            RemoveAt,
+            Resize = Trim,
+            AddRange = RemoveAt,
+            RemoveSingle = RemoveAt,
+            RemoveWithReturnValue = RemoveRange,
         }
         public OpType OperationType { get; set; }
 

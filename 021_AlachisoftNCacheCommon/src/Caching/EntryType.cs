@@ -1,0 +1,39 @@
+namespace Alachisoft.NCache.Common.Caching
+{
+    /// <summary>
+    /// Kind of an item the cache holds. The later names are the same kinds under the names other
+    /// parts use for them.
+    /// </summary>
+    public enum EntryType : byte
+    {
+        CacheItem,
+        List,
+        Queue,
+        Set,
+        Dictionary,
+        Counter,
+        SortedSet,
+        Stack,
+        Application,
+        PersistedCacheEntry,
+        PersistentList,
+        PersistentQueue,
+        PersistentHashSet,
+        PersistentDictionary,
+        PersistentCounter,
+
+        String = CacheItem,
+        Normal = CacheItem,
+        CacheData = CacheItem,
+        ListValue = List,
+        QueueValue = Queue,
+        SetValue = Set,
+        HashSet = Set,
+        Array = Set,
+        DictionaryValue = Dictionary,
+        DistributedDictionaryEntry = Dictionary,
+        Hash = Dictionary,
+        CounterValue = Counter,
+        CounterBigInt = Counter,
+    }
+}

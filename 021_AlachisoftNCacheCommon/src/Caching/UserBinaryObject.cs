@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using Alachisoft.NCache.Common.Pooling;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
+
+namespace Alachisoft.NCache.Common.Caching
+{
+    /// <summary>
+    /// The bytes of an item's value as the client sent them; the cache stores them without
+    /// looking inside.
+    /// </summary>
+    public class UserBinaryObject : ICompactSerializable
+    {
+        private byte[] _data;
+
+        private UserBinaryObject(byte[] data)
+        {
+            _data = data;
+        }
+
+        public static UserBinaryObject CreateUserBinaryObject(byte[] data, PoolManager poolManager = null)
+        {
+            return new UserBinaryObject(data);
+        }
+
+        /// <summary>The bytes as one list of buffers, the shape the client protocol carries.</summary>
+        public IList<byte[]> DataList
+        {
+            get { return new List<byte[]> { _data }; }
+        }
+
+        /// <summary>The stored array itself, not a copy.</summary>
+        public byte[] GetInternalArray()
+        {
+            return _data;
+        }
+
+        public byte[] GetFullObject()
+        {
+            return _data;
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            _data = reader.ReadBytes();
+        }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(_data);
+        }
+    }
+}

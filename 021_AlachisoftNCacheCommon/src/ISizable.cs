@@ -1,0 +1,12 @@
+namespace Alachisoft.NCache.Common
+{
+    /// <summary>
+    /// An object that can tell how many bytes it takes.
+    /// </summary>
+    public interface ISizable
+    {
+        int Size { get; }
+
+        int InMemorySize { get; }
+    }
+}

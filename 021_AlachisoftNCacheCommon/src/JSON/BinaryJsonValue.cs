@@ -1,0 +1,94 @@
+using System;
+using System.Text;
+using Alachisoft.NCache.Common.Caching;
+using Alachisoft.NCache.Runtime.Serialization.IO;
+
+namespace Alachisoft.NCache.Common.JSON
+{
+    /// <summary>
+    /// A data structure value held as bytes; two values are equal when their bytes are.
+    /// </summary>
+    public class BinaryJsonValue : ExtendedJsonValueBase
+    {
+        /// <summary>Object header and array header of the held bytes.</summary>
+        private const int Overhead = 48;
+
+        private UserBinaryObject _value;
+        private int _size;
+        private int _inMemorySize;
+
+        public BinaryJsonValue(UserBinaryObject value)
+        {
+            _value = value;
+            _size = Bytes.Length;
+            _inMemorySize = _size + Overhead;
+        }
+
+        /// <summary>A value that stands for another and keeps the sizes that one was counted with.</summary>
+        internal BinaryJsonValue(UserBinaryObject value, int size, int inMemorySize)
+        {
+            _value = value;
+            _size = size;
+            _inMemorySize = inMemorySize;
+        }
+
+        private byte[] Bytes
+        {
+            get { return _value.GetFullObject() ?? Array.Empty<byte>(); }
+        }
+
+        public override JsonValueType JsonType
+        {
+            get { return JsonValueType.Binary; }
+        }
+
+        public override int Size
+        {
+            get { return _size; }
+        }
+
+        public override int InMemorySize
+        {
+            get { return _inMemorySize; }
+        }
+
+        public override string ToJson()
+        {
+            return Encoding.UTF8.GetString(Bytes);
+        }
+
+        public override UserBinaryObject ToUserBinaryObject()
+        {
+            return _value;
+        }
+
+        public override bool Equals(object obj)
+        {
+            BinaryJsonValue other = obj as BinaryJsonValue;
+            return other != null && Bytes.AsSpan().SequenceEqual(other.Bytes);
+        }
+
+        public override int GetHashCode()
+        {
+            HashCode hash = new HashCode();
+            hash.AddBytes(Bytes);
+            return hash.ToHashCode();
+        }
+
+        public override void Serialize(CompactWriter writer)
+        {
+            writer.WriteObject(_value);
+            writer.Write(_size);
+            writer.Write(_inMemorySize);
+            writer.Write(Id);
+        }
+
+        public override void Deserialize(CompactReader reader)
+        {
+            _value = (UserBinaryObject)reader.ReadObject();
+            _size = reader.ReadInt32();
+            _inMemorySize = reader.ReadInt32();
+            Id = reader.ReadInt32();
+        }
+    }
+}
