@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Common.Collections.Operations;
 using Alachisoft.NCache.Common.Collections.Operations.DictionaryOperations;
 using Alachisoft.NCache.Common.Collections.Operations.HashSetOperations;
@@ -32,6 +33,14 @@ namespace Alachisoft.NCache.Tests.Common
         public override bool Equals(object obj) => obj is TextJsonValue other && other.Text == Text;
 
         public override int GetHashCode() => Text.GetHashCode();
+
+        public override JsonValueType JsonType => JsonValueType.Binary;
+
+        public override int Size => Text.Length;
+
+        public override string ToJson() => Text;
+
+        public override UserBinaryObject ToUserBinaryObject() => UserBinaryObject.CreateUserBinaryObject(System.Text.Encoding.UTF8.GetBytes(Text));
     }
 
     public class CollectionOperationSerializationTests
