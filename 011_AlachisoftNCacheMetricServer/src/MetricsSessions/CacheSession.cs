@@ -111,7 +111,7 @@ namespace Alachisoft.NCache.MetricServer.MetricsSessions
         {
             // Built locally from cache metadata because the publisher never sends this counter
             // itself.
-            DataModel.Counter counter = CreateCounter("configured_servers_count", "Total number of configured servers", Common.Monitoring.CounterType.Counter, Publisher.Cache);
+            DataModel.Counter counter = CreateCounter("configured_servers_count", "Total number of configured servers", Common.Monitoring.CounterType.Counter, Common.Monitoring.Publisher.Cache);
             DataModel.CounterData counterVal = new DataModel.CounterData { Data = _cacheMetadata.ConfiguredServersCount, CounterMetadata = counter };
 
             // Produces the same instance-name shape as publisher counters, so Dispose can find it
@@ -138,7 +138,7 @@ namespace Alachisoft.NCache.MetricServer.MetricsSessions
         /// </summary>
         private void PublishTotalCacheSizeCounter()
         {
-            DataModel.Counter counter = CreateCounter("total_cache_size", "Total size of the cache", Common.Monitoring.CounterType.Counter, Publisher.Cache);
+            DataModel.Counter counter = CreateCounter("total_cache_size", "Total size of the cache", Common.Monitoring.CounterType.Counter, Common.Monitoring.Publisher.Cache);
             // The value comes from the session's cache metadata, not from a counter sent by the
             // publisher.
             DataModel.CounterData counterVal = new DataModel.CounterData { Data = _cacheMetadata.CacheSize , CounterMetadata = counter };
