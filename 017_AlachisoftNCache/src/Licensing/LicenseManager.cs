@@ -50,6 +50,10 @@ namespace Alachisoft.NCache.Licensing
             get { return isInproc; }
             set { isInproc = value; }
         }
+        public static BuildType NCacheBuildType
+        {
+            get { return _ncBuildType; }
+        }
         public static string NCVersionType
         {
             get
@@ -1532,6 +1536,7 @@ namespace Alachisoft.NCache.Licensing
             PROFO = 6,
             PCNTO = 7,
             DEV = 8,
+            Developer = DEV,
             PDEV = 9,
             INVALID = 10,
             NONE = 11,

@@ -1,5 +1,4 @@
 using Alachisoft.NCache.Caching.AutoExpiration;
-using Alachisoft.NCache.Caching.DataTypes.Context;
 using Alachisoft.NCache.Caching.DataTypes.Collection;
 using Alachisoft.NCache.Caching.DataTypes.Dictionary;
 using Alachisoft.NCache.Caching.DataTypes.Enums;

@@ -16,7 +16,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
     /// Static helpers for persistence: metadata stored in bucket 0, packing of cache, data type and
     /// list entries into StorageEntryInfo, and reading persistence flags from an OperationContext.
     /// </summary>
-    static internal class PersistenceStoreUtil
+    static internal partial class PersistenceStoreUtil
     {
         public const string PersistenceOperations = "PersistenceOperations";
         public const string DataExists = "Data-Exists";
@@ -74,30 +74,6 @@ namespace Alachisoft.NCache.DataPersistence.Util
                     cacheHandler.Dispose(0, PersistedDataType.Metainfo);
                 }
             }
-        }
-
-        internal static bool IsPersistenceEnabled(OperationContext context)
-        {
-            // A null context, or one without the field, means persistence is off.
-            if (context != null && context.Contains(OperationContextFieldName.PersistenceContext))
-            {
-                return Convert.ToBoolean(context.GetValueByField(OperationContextFieldName.PersistenceContext));
-
-            }
-
-            return false;
-
-        }
-
-        internal static bool IsPersistenceLoggedOperation(OperationContext context)
-        {
-            if (context != null && context.Contains(OperationContextFieldName.IsBulkPersistenceIgnored))
-            {
-                // True means the IsBulkPersistenceIgnored field is set on this context.
-                return Convert.ToBoolean(context.GetValueByField(OperationContextFieldName.IsBulkPersistenceIgnored));
-            }
-
-            return false;
         }
 
         /// <summary>

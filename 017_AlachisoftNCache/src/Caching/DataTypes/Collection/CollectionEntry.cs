@@ -3,9 +3,7 @@ using System.Collections.Generic;
 
 using Alachisoft.NCache.Runtime.Serialization.IO;
 using Alachisoft.NCache.Common.Collections.Operations;
-using Alachisoft.NCache.Common.Collections.Requests;
 using Alachisoft.NCache.Common.Collections.Responses;
-using Alachisoft.NCache.Common.Collections.ComparisonOps;
 using Alachisoft.NCache.Caching.DataTypes.Responses;
 using Alachisoft.NCache.Common.Transactions;
 using Alachisoft.NCache.Caching.Topologies.Clustered.StateTransfer.Collections;

@@ -388,7 +388,7 @@ namespace Alachisoft.NCache.Caching.DataTypes.List
                 block.Add(page);
                 blockIndex += 1;
                 blockSize += page.Size;
-                if (blockSize >= Util.ServiceConfiguration.CollectionChunkSize)
+                if (blockSize >= ServiceConfiguration.CollectionChunkSize)
                     break;
             }
             // blockIndex is returned as the next start index, and the chunk is marked last when it

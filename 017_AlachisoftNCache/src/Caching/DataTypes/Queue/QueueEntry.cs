@@ -15,7 +15,6 @@ using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Caching.DataTypes.Collection;
 using Alachisoft.NCache.Caching.DataTypes.Responses;
-using Alachisoft.NCache.Caching.DataTypes.Handlers;
 using Alachisoft.NCache.Common.Collections.Operations;
 using Alachisoft.NCache.Common.Collections.Operations.ListOperations;
 using Alachisoft.NCache.Common.Collections.Operations.QueueOperations;
@@ -152,7 +151,7 @@ namespace Alachisoft.NCache.Caching.DataTypes.Queue
 
             switch (operation.OperationType)
             {
-                case QueueOperationBase.OpType.Dequeue:
+                case QueueDequeueOperation.OpType.Dequeue:
                     result = _data.Dequeue();
                     dequeueResponse.Values = new ClusteredList<ExtendedJsonValueBase>() { result };
                     // Dequeue on an empty queue is expected to be rejected before this point;
@@ -161,7 +160,7 @@ namespace Alachisoft.NCache.Caching.DataTypes.Queue
                     response = true;
                     break;
 
-                case QueueOperationBase.OpType.DequeueBulk:
+                case QueueDequeueOperation.OpType.DequeueBulk:
                     IList<ExtendedJsonValueBase> data = _data.DequeueBulk(operation.MaxItems);
 
                     ClusteredList<ExtendedJsonValueBase> list = new ClusteredList<ExtendedJsonValueBase>();

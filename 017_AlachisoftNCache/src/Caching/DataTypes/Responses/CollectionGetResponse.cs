@@ -1,5 +1,3 @@
-using Alachisoft.NCache.Caching.DataTypes.Context;
-using Alachisoft.NCache.Caching.DataTypes.Util;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.JSON;

@@ -1,16 +1,12 @@
 using System.Collections;
 using System.Collections.Generic;
 
-using Alachisoft.NCache.Common.DataReader;
-using Alachisoft.NCache.Runtime.CacheLoaders;
 using Alachisoft.NCache.Runtime.Serialization.IO;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Runtime.Caching;
-using Alachisoft.NCache.Expiration;
-using Alachisoft.NCache.Common.Serialization;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Common.JSON;
 

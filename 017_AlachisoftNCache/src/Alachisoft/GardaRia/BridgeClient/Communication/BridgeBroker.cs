@@ -1,4 +1,4 @@
-namespace Alachisoft.GardaRia.BridgeClient.Communication
+namespace Alachisoft.NCache.BridgeClient.Communication
 {
     /// <summary>
     /// Representation of broker, which is stand alone in function.
@@ -8,7 +8,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         #region Private Fields
         #region --------- Connection Fields ---------
 
-        internal Alachisoft.GardaRia.BridgeClient.Configuration.ClientConfiguration _clientConfig;
+        internal Alachisoft.NCache.BridgeClient.Configuration.ClientConfiguration _clientConfig;
 
         private OnCommandRecieved _commandReieved;
         /// <summary> The event that should be called if the server is lost due to some fault </summary>
@@ -53,12 +53,12 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         private int _port;
 
         /// <summary>Callback Notified after replicator has been intialized.</summary>
-        private Alachisoft.GardaRia.BridgeClient.Communication.BridgeReplicatorInitializedCallback _replicatorInitializedCallback;
+        private Alachisoft.NCache.BridgeClient.Communication.BridgeReplicatorInitializedCallback _replicatorInitializedCallback;
 
         private int _operationTimeout = 90000;
         private System.Net.IPAddress _loadBalancerIP;
 
-        private Alachisoft.GardaRia.Common.Logger.ILogger _gardariaLog;
+        private Alachisoft.NCache.Common.Logger.ILogger _gardariaLog;
 
         int _loadBalancerConnectionRetries = 10;
 
@@ -83,7 +83,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         private bool _disposed = false;
         #endregion
 
-        private Alachisoft.GardaRia.Common.Logger.ILogger GardaRiaLog
+        private Alachisoft.NCache.Common.Logger.ILogger GardaRiaLog
         {
             get { return _gardariaLog; }
         }
@@ -99,13 +99,13 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
 
         #region Constructors
 
-        public BridgeBroker(Alachisoft.GardaRia.Common.Logger.ILogger GardaRiaLog, string clientId, IBridgeEventListener listener, BridgeReplicatorInitializedCallback replicatorInitializedCallback,OnReconnectedWithBridge reconectCallback)
+        public BridgeBroker(Alachisoft.NCache.Common.Logger.ILogger GardaRiaLog, string clientId, IBridgeEventListener listener, BridgeReplicatorInitializedCallback replicatorInitializedCallback,OnReconnectedWithBridge reconectCallback)
         {
             _gardariaLog = GardaRiaLog;
             _clientId = clientId;
             // This is set on the type, so it applies to every user in the process, not only to
             // this broker.
-            Alachisoft.GardaRia.Common.Communication.Secure.SslConfiguration.IsClient = true;
+            Alachisoft.NCache.Common.Communication.Secure.SslConfiguration.IsClient = true;
             _commandReieved = new OnCommandRecieved(this.CommandReceived);
             _serverLost = new OnServerLost(this.ServerLost);
             _evtListener = listener;
@@ -127,7 +127,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         /// <summary>
         /// Start services of broker. reconnect, keep alive and detect requests.
         /// </summary>
-        internal void StartServices(string bridgeId, System.Collections.Generic.Dictionary<string, bool> servers, int port,Alachisoft.GardaRia.Config.ServerMapping serverMapping)
+        internal void StartServices(string bridgeId, System.Collections.Generic.Dictionary<string, bool> servers, int port,Alachisoft.NCache.Config.ServerMapping serverMapping)
         {
             _bridgeId = bridgeId;
 
@@ -138,7 +138,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                 if (_clientConfig == null)
                 {
                     _clientConfig =
-                        new Alachisoft.GardaRia.BridgeClient.Configuration.ClientConfiguration(_bridgeId, servers, port,serverMapping);
+                        new Alachisoft.NCache.BridgeClient.Configuration.ClientConfiguration(_bridgeId, servers, port,serverMapping);
                 }
 
 
@@ -173,7 +173,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                     // SecurityException is the only exception logged here before it is passed on.
                     TryNextServer(true);
                 }
-                catch (Alachisoft.GardaRia.Runtime.Exceptions.SecurityException e)
+                catch (Alachisoft.NCache.Runtime.Exceptions.SecurityException e)
                 {
                     if (GardaRiaLog.IsErrorEnabled) GardaRiaLog.Error("Broker.StartServices", e.ToString());
                     throw;
@@ -186,11 +186,11 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
 
         internal void InitializeBridge(System.Net.IPAddress address, int port, out bool isTlsEnabledOnBridge)
         {
-            Alachisoft.GardaRia.BridgeClient.Commands.InitCommand command = new Alachisoft.GardaRia.BridgeClient.Commands.InitCommand(_clientId,_bridgeId,CacheNameWithAlias,SrcUniqueID);
+            Alachisoft.NCache.BridgeClient.Commands.InitCommand command = new Alachisoft.NCache.BridgeClient.Commands.InitCommand(_clientId,_bridgeId,CacheNameWithAlias,SrcUniqueID);
             // checkConnected is false because the status latch is only moved to the connected
             // state at the end of ConnectRemoteServer, after this handshake.
             DoSendCommand(command, false);
-            Alachisoft.GardaRia.BridgeClient.Commands.CommandResponse response = _connection.RecieveCommandResponse();
+            Alachisoft.NCache.BridgeClient.Commands.CommandResponse response = _connection.RecieveCommandResponse();
             // The init reply is read directly off the connection, not routed through
             // ProcessResponse. So the entry that DoSendCommand added has to be removed here.
             lock (_requestTable.SyncRoot)
@@ -237,7 +237,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         internal int BridgeProtocolVersion {  get; private set; }
 
         
-        internal void CommandReceived(Alachisoft.GardaRia.BridgeClient.Commands.CommandResponse result) { ProcessResponse(result); }
+        internal void CommandReceived(Alachisoft.NCache.BridgeClient.Commands.CommandResponse result) { ProcessResponse(result); }
         #endregion
 
         #region ------ BridgeEventListener ----------
@@ -247,30 +247,30 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         /// process that response and if required check for the notifiers.
         /// </summary>
         /// <param name="response">Compact binary response</param>
-        private void ProcessResponse(Alachisoft.GardaRia.BridgeClient.Commands.CommandResponse response)
+        private void ProcessResponse(Alachisoft.NCache.BridgeClient.Commands.CommandResponse response)
         {
-            Alachisoft.GardaRia.BridgeClient.Commands.CommandBase command = null;
+            Alachisoft.NCache.BridgeClient.Commands.CommandBase command = null;
             lock (_requestTable.SyncRoot)
             {
                 // The Hashtable indexer returns null for an unknown id. Replies to untracked or
                 // already timed-out commands are therefore dropped below.
-                command = (Alachisoft.GardaRia.BridgeClient.Commands.CommandBase)_requestTable[response.RequestId];
+                command = (Alachisoft.NCache.BridgeClient.Commands.CommandBase)_requestTable[response.RequestId];
             }
             response.CacheId = _bridgeId;
             switch (response.ResponseType)
             {
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.INIT:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.STATUS:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.NAK:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.LOGIN_MULTIPLE:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.ACK:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.ITEM_ADD_BULK:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.ITEM_UPDATE_BULK:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.ITEM_REMOVE_BULK:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.CLEAR:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.BRIDGE_SYNC:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.BRIDGE_STATE:
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.REPLICATOR_CONFIG:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.INIT:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.STATUS:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.NAK:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.LOGIN_MULTIPLE:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.ACK:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.ITEM_ADD_BULK:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.ITEM_UPDATE_BULK:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.ITEM_REMOVE_BULK:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.CLEAR:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.BRIDGE_SYNC:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.BRIDGE_STATE:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.REPLICATOR_CONFIG:
                     {
                         if (command == null) return;
 
@@ -285,40 +285,40 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                         if (GardaRiaLog.IsInfoEnabled) GardaRiaLog.Info("Broker.SendCommand", "RequestID :" + command.RequestId + " " + command.CommandName + " received respose from server");
                         break;
                     }
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.BRIDGE_FUNCTIONAL:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.BRIDGE_FUNCTIONAL:
                     if (_evtListener != null) _evtListener.OnBridgeFunctional();
                     break;
 
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.BRIDGE_SOURCE_QUEUE_FULL:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.BRIDGE_SOURCE_QUEUE_FULL:
                     if (_evtListener != null) _evtListener.OnQueueFull();
                     break;
 
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.BRIDGE_SOURCE_BLOCK:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.BRIDGE_SOURCE_BLOCK:
                     if (_evtListener != null) _evtListener.OnStartStateTransfer();
                     break;
 
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.SERVER_ADDED:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.SERVER_ADDED:
 
                     // Announcements without a usable port are ignored instead of adding an
                     // unreachable server.
                     if (response.Port <= 0) break;
-                    Alachisoft.GardaRia.BridgeClient.Configuration.RemoteServer member = new Alachisoft.GardaRia.BridgeClient.Configuration.RemoteServer(response.IP, response.Port);
+                    Alachisoft.NCache.BridgeClient.Configuration.RemoteServer member = new Alachisoft.NCache.BridgeClient.Configuration.RemoteServer(response.IP, response.Port);
                     _clientConfig.AddServer(member);
                     break;
 
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.HEART_BEAT:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.HEART_BEAT:
                     if (_evtListener != null) _evtListener.OnHeartBeatReceived();
                     break;
 
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.BROKER_STOPPED:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.BROKER_STOPPED:
                     if (_evtListener != null) _evtListener.OnBridgeStopped();
                     break;
 
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.BRIDGE_TO_CACHE_EVENT:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.BRIDGE_TO_CACHE_EVENT:
                     if (_evtListener != null) _evtListener.OnBridgeToCacheEvent(response.BridgeToCacheEventType);
                     break;
 
-                case Alachisoft.GardaRia.Common.Protobuf.Response.Type.GET_REPLICATOR_STATUS:
+                case Alachisoft.NCache.Common.Protobuf.Response.Type.GET_REPLICATOR_STATUS:
                    if (_evtListener != null) _evtListener.OnGetReplicatorStatus(response.ReplicatorEventType);
                     break; 
 
@@ -341,7 +341,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         /// </summary>
         /// <param name="command">array of o
         /// bjects which has the arguments.</param>
-        internal void SendCommand(Alachisoft.GardaRia.BridgeClient.Commands.CommandBase command)
+        internal void SendCommand(Alachisoft.NCache.BridgeClient.Commands.CommandBase command)
         {
             SendCommand(command, true);
         }
@@ -352,7 +352,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         /// </summary>
         /// <param name="command">array of o
         /// bjects which has the arguments.</param>
-        private void SendCommand(Alachisoft.GardaRia.BridgeClient.Commands.CommandBase command, bool checkConnected)
+        private void SendCommand(Alachisoft.NCache.BridgeClient.Commands.CommandBase command, bool checkConnected)
         {
             // Blocks on the status latch for value 6 before sending. The init handshake passes
             // checkConnected false to skip this wait.
@@ -384,16 +384,16 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                 catch (ConnectionException)
                 {
                     if (GardaRiaLog.IsErrorEnabled) GardaRiaLog.Error("Broker.SendCommand", "RequestID :" + command.RequestId + " " + command.CommandName + " can not sent to server");
-                    throw new Alachisoft.GardaRia.Runtime.Exceptions.OperationFailedException(35002, Alachisoft.GardaRia.Common.ErrorHandling.ErrorMessages.GetErrorMessage(35002));
+                    throw new Alachisoft.NCache.Runtime.Exceptions.OperationFailedException(35002, Alachisoft.NCache.Common.ErrorHandling.ErrorMessages.GetErrorMessage(35002));
                 }
                 catch (System.Exception ex)
                 {
                     if (GardaRiaLog.IsErrorEnabled) GardaRiaLog.Error("Broker.SendCommand", "RequestID :" + command.RequestId + " " + command.CommandName + " can not sent to server " + ex.ToString());
-                    throw new Alachisoft.GardaRia.Runtime.Exceptions.OperationFailedException(ex.Message, ex);
+                    throw new Alachisoft.NCache.Runtime.Exceptions.OperationFailedException(ex.Message, ex);
                 }
 
             }
-            catch (Alachisoft.GardaRia.Runtime.Exceptions.OperationFailedException ex)
+            catch (Alachisoft.NCache.Runtime.Exceptions.OperationFailedException ex)
             {
                 if (GardaRiaLog.IsErrorEnabled) GardaRiaLog.Error("Broker.SendCommand", "RequestID :" + command.RequestId + " " + command.CommandName + " can not sent to server " + ex.ToString());
                 throw;
@@ -401,7 +401,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
             catch (System.Exception ex)
             {
                 if (GardaRiaLog.IsErrorEnabled) GardaRiaLog.Error("Broker.SendCommand", "RequestID :" + command.RequestId + " " + command.CommandName + " can not sent to server " + ex.ToString());
-                throw new Alachisoft.GardaRia.Runtime.Exceptions.OperationFailedException(ex.Message, ex);
+                throw new Alachisoft.NCache.Runtime.Exceptions.OperationFailedException(ex.Message, ex);
             }
             // The reply can arrive on the receive side before this lock is taken. That is why
             // Response is checked under the command lock before waiting, and why ProcessResponse
@@ -423,7 +423,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                             }
 
                             if (GardaRiaLog.IsErrorEnabled) GardaRiaLog.Error("Broker.SendCommand", "Operation timed out. No response from the server [" + _connection.IPAddress + "]");
-                            throw new Alachisoft.GardaRia.Runtime.Exceptions.OperationFailedException(35003, Alachisoft.GardaRia.Common.ErrorHandling.ErrorMessages.GetErrorMessage(35003, new string[] { _connection.IPAddress, command.CommandName }));
+                            throw new Alachisoft.NCache.Runtime.Exceptions.OperationFailedException(35003, Alachisoft.NCache.Common.ErrorHandling.ErrorMessages.GetErrorMessage(35003, new string[] { _connection.IPAddress, command.CommandName }));
                         }
                     }
                     else
@@ -431,12 +431,12 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                         // The request id is no longer tracked, so no reply can come for it. The
                         // command gets the same reset response that ResetBroker hands to pending
                         // commands.
-                        command.Response = new Alachisoft.GardaRia.BridgeClient.Commands.CommandResponse(true, _connection.IPAddress);
+                        command.Response = new Alachisoft.NCache.BridgeClient.Commands.CommandResponse(true, _connection.IPAddress);
                     }
 
                     if (command.Response == null)
                     {
-                        command.Response = new Alachisoft.GardaRia.BridgeClient.Commands.CommandResponse(true, _connection.IPAddress);
+                        command.Response = new Alachisoft.NCache.BridgeClient.Commands.CommandResponse(true, _connection.IPAddress);
                     }
                 }
                // A reset response marks a command that lost its connection or whose entry had
@@ -468,7 +468,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         /// Send command asynchronously and return immediately
         /// </summary>
         /// <param name="command"></param>
-        private void DoSendCommand(Alachisoft.GardaRia.BridgeClient.Commands.CommandBase command, bool checkConnected)
+        private void DoSendCommand(Alachisoft.NCache.BridgeClient.Commands.CommandBase command, bool checkConnected)
         {
            
             // A fire-and-forget async command gets id -1 and is never put in the table, so any
@@ -572,13 +572,13 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
 
                 while (it.MoveNext())
                 {
-                    Alachisoft.GardaRia.BridgeClient.Commands.CommandBase pendingCommand = (Alachisoft.GardaRia.BridgeClient.Commands.CommandBase)it.Current;
+                    Alachisoft.NCache.BridgeClient.Commands.CommandBase pendingCommand = (Alachisoft.NCache.BridgeClient.Commands.CommandBase)it.Current;
                     // Each waiting sender is woken with a reset response instead of running into
                     // its operation timeout.
-                    pendingCommand.Response = new Alachisoft.GardaRia.BridgeClient.Commands.CommandResponse(true, _connection.IPAddress);
+                    pendingCommand.Response = new Alachisoft.NCache.BridgeClient.Commands.CommandResponse(true, _connection.IPAddress);
                     removedObjects.Add(pendingCommand);
                 }
-                foreach (Alachisoft.GardaRia.BridgeClient.Commands.CommandBase removedObject in removedObjects)
+                foreach (Alachisoft.NCache.BridgeClient.Commands.CommandBase removedObject in removedObjects)
                 {
                     lock (removedObject)
                     {
@@ -702,7 +702,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                 // 35001 instead of returning as if a connection existed.
                 if (_connection.StatusLatch.IsAnyBitsSet(System.Convert.ToByte(8)))
                 {
-                    throw new Alachisoft.GardaRia.Runtime.Exceptions.OperationFailedException(35001, Alachisoft.GardaRia.Common.ErrorHandling.ErrorMessages.GetErrorMessage(35001));
+                    throw new Alachisoft.NCache.Runtime.Exceptions.OperationFailedException(35001, Alachisoft.NCache.Common.ErrorHandling.ErrorMessages.GetErrorMessage(35001));
                 }
             }
 
@@ -721,10 +721,10 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         private void TryNextServer(out string IPAddress)
         {
             bool connected = false;
-            Alachisoft.GardaRia.BridgeClient.Configuration.RemoteServer startingServer = null;
+            Alachisoft.NCache.BridgeClient.Configuration.RemoteServer startingServer = null;
             System.Collections.ArrayList errorServers = null;
             int loopCount = _connectionRetries;
-            Alachisoft.GardaRia.Runtime.Exceptions.OperationNotSupportedException opNotSupported = null;
+            Alachisoft.NCache.Runtime.Exceptions.OperationNotSupportedException opNotSupported = null;
             IPAddress = string.Empty;
             try
             {
@@ -751,7 +751,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                             {
 
                                 // get the first server
-                                Alachisoft.GardaRia.BridgeClient.Configuration.RemoteServer server = _clientConfig.NextServer;
+                                Alachisoft.NCache.BridgeClient.Configuration.RemoteServer server = _clientConfig.NextServer;
                                 startingServer = server;
 
                                 while (!connected)
@@ -775,14 +775,14 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                                                     break;
                                                 }
                                             }
-                                            catch (Alachisoft.GardaRia.Runtime.Exceptions.SecurityException)
+                                            catch (Alachisoft.NCache.Runtime.Exceptions.SecurityException)
                                             {
                                                 // Permission failures are collected, not thrown, so
                                                 // that the remaining servers still get a chance.
                                                 if (errorServers == null) errorServers = new System.Collections.ArrayList();
                                                 errorServers.Add(server.Name);
                                             }
-                                            catch (Alachisoft.GardaRia.Runtime.Exceptions.OperationNotSupportedException e)
+                                            catch (Alachisoft.NCache.Runtime.Exceptions.OperationNotSupportedException e)
                                             {
                                                 opNotSupported = e;
                                             }
@@ -810,7 +810,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                             {
                                 // An empty server list fails right away instead of using up the
                                 // retries.
-                                throw new Alachisoft.GardaRia.Runtime.Exceptions.ConfigurationException("'BridgeClient.ncconf' not found or does not contain server information");
+                                throw new Alachisoft.NCache.Runtime.Exceptions.ConfigurationException("'BridgeClient.ncconf' not found or does not contain server information");
                             }
                         }
                         else
@@ -858,7 +858,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                             first = false;
                             buffer.Append("'" + i.Current + "'");
                         }
-                        throw new Alachisoft.GardaRia.Runtime.Exceptions.SecurityException(buffer.ToString());
+                        throw new Alachisoft.NCache.Runtime.Exceptions.SecurityException(buffer.ToString());
                     }
                     if (opNotSupported != null)
                     {
@@ -965,13 +965,13 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                 _connection.Disconnect();
                 connected = false;
             }
-            catch (Alachisoft.GardaRia.Runtime.Exceptions.SecurityException)
+            catch (Alachisoft.NCache.Runtime.Exceptions.SecurityException)
             {
                 _connection.Disconnect();
                 connected = false;
                 throw;
             }
-            catch (Alachisoft.GardaRia.Runtime.Exceptions.OperationNotSupportedException)
+            catch (Alachisoft.NCache.Runtime.Exceptions.OperationNotSupportedException)
             {
                 _connection.Disconnect();
                 connected = false;
@@ -1003,7 +1003,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
             // both sides to agree.
             if (!isTlsEnabledOnBridge)
             {
-                return Alachisoft.GardaRia.Common.Communication.Secure.SslConfiguration.SslConnectionEnabled;
+                return Alachisoft.NCache.Common.Communication.Secure.SslConfiguration.SslConnectionEnabled;
             }
             return true;
         }
@@ -1017,7 +1017,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
         private bool VerifyTlsEnabledOnLocalAndBridge(bool isTlsEnabledOnBridge, string bridgeIP)
         {
             string localIP = _connection.GetLocalIp();
-            if (Alachisoft.GardaRia.Common.Communication.Secure.SslConfiguration.SslConnectionEnabled && !isTlsEnabledOnBridge)
+            if (Alachisoft.NCache.Common.Communication.Secure.SslConfiguration.SslConnectionEnabled && !isTlsEnabledOnBridge)
             {
                 // The address of the side that has TLS enabled goes first in the message.
                 string errMessage = string.Format(Alachisoft.NGroups.Blocks.TlsLogMessages.ConfigurationMismatch, localIP, bridgeIP);
@@ -1025,7 +1025,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
                 return false;
             }
 
-            else if (isTlsEnabledOnBridge && !Alachisoft.GardaRia.Common.Communication.Secure.SslConfiguration.SslConnectionEnabled)
+            else if (isTlsEnabledOnBridge && !Alachisoft.NCache.Common.Communication.Secure.SslConfiguration.SslConnectionEnabled)
             {
                 string errMessage = string.Format(Alachisoft.NGroups.Blocks.TlsLogMessages.ConfigurationMismatch, bridgeIP, localIP);
                 LogError(errMessage);
@@ -1060,7 +1060,7 @@ namespace Alachisoft.GardaRia.BridgeClient.Communication
             // Does nothing until StartServices has created the configuration.
             if (_clientConfig != null)
             {
-                _clientConfig.AddServer(new Alachisoft.GardaRia.BridgeClient.Configuration.RemoteServer(IP, port, false));
+                _clientConfig.AddServer(new Alachisoft.NCache.BridgeClient.Configuration.RemoteServer(IP, port, false));
             }
         }
 

@@ -1,14 +1,14 @@
 using System;
-using Alachisoft.GardaRia.Common;
-using Alachisoft.GardaRia.Common.Communication;
-using Alachisoft.GardaRia.Common.Communication.Exceptions;
-using Alachisoft.GardaRia.Common.Logger;
-using Alachisoft.GardaRia.Common.Util;
-using Alachisoft.GardaRia.Common.CacheLoader;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Communication;
+using Alachisoft.NCache.Common.Communication.Exceptions;
+using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Common.CacheLoader;
 using System.Threading.Tasks;
-using Alachisoft.GardaRia.Runtime.CacheLoader;
+using Alachisoft.NCache.Runtime.CacheLoader;
 
-namespace Alachisoft.GardaRia.Caching.CacheLoader
+namespace Alachisoft.NCache.Caching.CacheLoader
 {
     public class LoaderRPCService
     {

@@ -1,14 +1,14 @@
 using System;
 using System.Threading.Tasks;
-using Alachisoft.GardaRia.Runtime.Caching;
-using Alachisoft.GardaRia.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Caching;
+using Alachisoft.NCache.Runtime.Serialization;
 using Quartz;
-using Alachisoft.GardaRia.Runtime.Serialization.IO;
-using Alachisoft.GardaRia.Common;
-using Alachisoft.GardaRia.Common.CacheLoader;
-using Alachisoft.GardaRia.Runtime.CacheLoader;
+using Alachisoft.NCache.Runtime.Serialization.IO;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.CacheLoader;
+using Alachisoft.NCache.Runtime.CacheLoader;
 
-namespace Alachisoft.GardaRia.Caching.CacheLoader
+namespace Alachisoft.NCache.Caching.CacheLoader
 {
     /// <summary>
     /// Scheduled refresh job definition; Serialize and Deserialize must keep the same field order:

@@ -1,12 +1,12 @@
-using Alachisoft.GardaRia.Caching.Enum;
-using Alachisoft.GardaRia.Common.Logger;
+using Alachisoft.NCache.Caching.Enum;
+using Alachisoft.NCache.Common.Logger;
 using System;
 using System.Threading;
-using Alachisoft.GardaRia.Common.CacheLoader;
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.Runtime.CacheLoader;
+using Alachisoft.NCache.Common.CacheLoader;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Runtime.CacheLoader;
 
-namespace Alachisoft.GardaRia.Caching.CacheLoader
+namespace Alachisoft.NCache.Caching.CacheLoader
 {
     /// <summary>
     /// Polls the loader service for the tag's loading task and reports completion or failure to the

@@ -1,17 +1,17 @@
-using Alachisoft.GardaRia.Common;
-using Alachisoft.GardaRia.Common.CacheLoader;
-using Alachisoft.GardaRia.Common.CacheLoader.Interfaces;
-using Alachisoft.GardaRia.Common.Communication;
-using Alachisoft.GardaRia.Common.Logger;
-using Alachisoft.GardaRia.Common.Protobuf;
-using Alachisoft.GardaRia.Common.RPCFramework;
-using Alachisoft.GardaRia.Runtime;
-using Alachisoft.GardaRia.Runtime.CacheLoader;
-using Alachisoft.GardaRia.Runtime.Exceptions;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.CacheLoader;
+using Alachisoft.NCache.Common.CacheLoader.Interfaces;
+using Alachisoft.NCache.Common.Communication;
+using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Common.Protobuf;
+using Alachisoft.NCache.Common.RPCFramework;
+using Alachisoft.NCache.Runtime;
+using Alachisoft.NCache.Runtime.CacheLoader;
+using Alachisoft.NCache.Runtime.Exceptions;
 using System;
 using System.Collections.Generic;
 
-namespace Alachisoft.GardaRia.Caching.CacheLoader
+namespace Alachisoft.NCache.Caching.CacheLoader
 {
     public class RemoteLoaderServer : RemoteServerBase, ILoaderServer
     {

@@ -1,8 +1,8 @@
-using Alachisoft.GardaRia.Runtime.Serialization;
-using Alachisoft.GardaRia.Runtime.Serialization.IO;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 using System;
 
-namespace Alachisoft.GardaRia.Caching.CacheLoader
+namespace Alachisoft.NCache.Caching.CacheLoader
 {
    [Serializable]
     public class TagLoaderInfo : ICompactSerializable

@@ -1,8 +1,8 @@
-namespace Alachisoft.GardaRia.Extensibility.Statistics
+namespace Alachisoft.NCache.Extensibility.Statistics
 {
-    using Alachisoft.GardaRia.Caching.Statistics;
-    using Alachisoft.GardaRia.Common.Monitoring;
-    using Alachisoft.GardaRia.Common.Caching.Statistics.CustomCounters;
+    using Alachisoft.NCache.Caching.Statistics;
+    using Alachisoft.NCache.Common.Monitoring;
+    using Alachisoft.NCache.Common.Caching.Statistics.CustomCounters;
 
     class CachingModuleCustomCountersInstaller : ICustomCountersInstaller
     {

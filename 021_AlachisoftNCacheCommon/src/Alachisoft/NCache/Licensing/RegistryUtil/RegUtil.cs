@@ -84,6 +84,30 @@ namespace Alachisoft.NCache.Licensing.RegistryUtil
             }
         }
 
+        /// <summary>Stores the installation's code in the registration record.</summary>
+        public static void UpdateInstallCode(string installCode)
+        {
+            lock (s_lock)
+            {
+                LicenseProperties properties = LicenseProperties;
+                properties.Product ??= new Product();
+                properties.Product.InstallCode = installCode;
+                Save();
+            }
+        }
+
+        /// <summary>The registered install type (e.g. Enterprise, docker); empty when none is registered.</summary>
+        public static string GetInstallType()
+        {
+            return LicenseProperties.Product?.InstallType?.Trim() ?? string.Empty;
+        }
+
+        /// <summary>The registered install type as the licensing tools compare it.</summary>
+        public static string GetCompatibleInstallTypeFormatted()
+        {
+            return GetInstallType();
+        }
+
         /// <summary>The stored cloud activation record; null when none is stored.</summary>
         public static string CloudRegistryInfo
         {

@@ -1,18 +1,18 @@
 using System;
 using System.Diagnostics;
 using System.ComponentModel;
-using Alachisoft.GardaRia.Common.Stats;
-using Alachisoft.GardaRia.Common.Caching.Statistics;
+using Alachisoft.NCache.Common.Stats;
+using Alachisoft.NCache.Common.Caching.Statistics;
 using System.Collections.Generic;
-using Alachisoft.GardaRia.Common;
+using Alachisoft.NCache.Common;
 
-using Alachisoft.GardaRia.Common.Monitoring;
-using Alachisoft.GardaRia.Caching.Statistics;
+using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.Caching.Statistics;
 
-using Alachisoft.GardaRia.Common.Logger;
+using Alachisoft.NCache.Common.Logger;
 using System.Runtime.InteropServices;
 
-namespace Alachisoft.GardaRia.Cache.DataPersistence.Statistics
+namespace Alachisoft.NCache.Cache.DataPersistence.Statistics
 {
     /// <summary>
     /// In process perfromance counters collection.
@@ -264,7 +264,7 @@ namespace Alachisoft.GardaRia.Cache.DataPersistence.Statistics
             set { _gardariaLog = value; }
         }
 
-        public Alachisoft.GardaRia.Common.Monitoring.Category Category{get; set;}
+        public Alachisoft.NCache.Common.Monitoring.Category Category{get; set;}
 
         public MetricsPublisher StatsPublisher { get; set; }
 

@@ -3,37 +3,37 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
 
-using Alachisoft.GardaRia.Common.Net;
-using Alachisoft.GardaRia.Common.Locking;
-using Alachisoft.GardaRia.Common.DataStructures.Clustered;
+using Alachisoft.NCache.Common.Net;
+using Alachisoft.NCache.Common.Locking;
+using Alachisoft.NCache.Common.DataStructures.Clustered;
 
-using Alachisoft.GardaRia.Caching.Exceptions;
-using Alachisoft.GardaRia.Caching.DatasourceProviders;
-using Alachisoft.GardaRia.Common;
-using Alachisoft.GardaRia.Runtime.Exceptions;
+using Alachisoft.NCache.Caching.Exceptions;
+using Alachisoft.NCache.Caching.DatasourceProviders;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Runtime.Exceptions;
 
 using Alachisoft.NGroups;
-using Alachisoft.GardaRia.Caching.AutoExpiration;
-using Alachisoft.GardaRia.Caching.Queries;
-using Alachisoft.GardaRia.Serialization;
-using Alachisoft.GardaRia.Caching.Events;
-using Alachisoft.GardaRia.Common.Monitoring;
-using Alachisoft.GardaRia.Cache.Caching.Statistics;
+using Alachisoft.NCache.Caching.AutoExpiration;
+using Alachisoft.NCache.Caching.Queries;
+using Alachisoft.NCache.Serialization;
+using Alachisoft.NCache.Caching.Events;
+using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.Cache.Caching.Statistics;
 
-using Alachisoft.GardaRia.Persistence;
-using Alachisoft.GardaRia.Runtime.Caching;
-using Alachisoft.GardaRia.Cache.Caching.Topologies.Clustered;
-using Alachisoft.GardaRia.Caching.Topologies;
-using HashVector = Alachisoft.GardaRia.Common.DataStructures.HashVector;
-using Alachisoft.GardaRia.Common.Configuration;
-using Alachisoft.GardaRia.Common.Util;
-using Alachisoft.GardaRia.Runtime.Serialization;
-using Alachisoft.GardaRia.Common.DataStructures;
-using Alachisoft.GardaRia.Caching.Topologies.Clustered;
-using Alachisoft.GardaRia.Util;
-using Alachisoft.GardaRia.Caching.Topologies.Clustered.Functions;
+using Alachisoft.NCache.Persistence;
+using Alachisoft.NCache.Runtime.Caching;
+using Alachisoft.NCache.Cache.Caching.Topologies.Clustered;
+using Alachisoft.NCache.Caching.Topologies;
+using HashVector = Alachisoft.NCache.Common.DataStructures.HashVector;
+using Alachisoft.NCache.Common.Configuration;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Common.DataStructures;
+using Alachisoft.NCache.Caching.Topologies.Clustered;
+using Alachisoft.NCache.Util;
+using Alachisoft.NCache.Caching.Topologies.Clustered.Functions;
 
-namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
+namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {
     /// <summary>
     /// A Partitioned replica cache. The data of cache is partitioned across the 
@@ -129,7 +129,7 @@ namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
                     Thread.Sleep(_serverFailureWaitTime);
                     continue;
                 }
-                catch (Alachisoft.GardaRia.Runtime.Exceptions.TimeoutException te)
+                catch (Alachisoft.NCache.Runtime.Exceptions.TimeoutException te)
                 {
                     if (Context.GardaRiaLog.IsInfoEnabled)
                         Context.GardaRiaLog.Info("PORServerCache.Remove", targetNode + " operation timed out");
@@ -144,7 +144,7 @@ namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
                     }
                     else
                     {
-                        throw new Alachisoft.GardaRia.Runtime.Exceptions.GeneralFailureException(te.Message, te);
+                        throw new Alachisoft.NCache.Runtime.Exceptions.GeneralFailureException(te.Message, te);
                     }
                 }
 
@@ -320,7 +320,7 @@ namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
                     // Cancellation is checked before each node is contacted, so nodes already
                     // processed keep their removals.
                     if (operationContext.CancellationToken.IsCancellationRequested)
-                        throw new OperationCanceledException(Alachisoft.GardaRia.Common.Resources.ExceptionsResource.OperationFailed);
+                        throw new OperationCanceledException(Alachisoft.NCache.Common.Resources.ExceptionsResource.OperationFailed);
                     targetNode = ide.Key as Address;
                     subValueTable = (Hashtable)ide.Value;
 
@@ -360,7 +360,7 @@ namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
                             // new routing round.
                             continue;
                         }
-                        catch (Alachisoft.GardaRia.Runtime.Exceptions.TimeoutException te)
+                        catch (Alachisoft.NCache.Runtime.Exceptions.TimeoutException te)
                         {
                             if (Context.GardaRiaLog.IsInfoEnabled)
                                 Context.GardaRiaLog.Info("PartitionedServerCache.Remove()", targetNode + " operation timed out");
@@ -376,7 +376,7 @@ namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
                             }
                             else
                             {
-                                throw new Alachisoft.GardaRia.Runtime.Exceptions.GeneralFailureException(te.Message, te);
+                                throw new Alachisoft.NCache.Runtime.Exceptions.GeneralFailureException(te.Message, te);
                             }
                         }
                         catch (BucketTransferredException)
@@ -791,14 +791,14 @@ namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
                         // With object format, the whole cloned entry is returned. With other
                         // formats, the value bytes travel as the user payload and the entry is
                         // sent without its value. This assumes the value is a UserBinaryObject.
-                        if (_context.InMemoryDataFormat.Equals(Alachisoft.GardaRia.Common.Enum.DataFormat.Object))
+                        if (_context.InMemoryDataFormat.Equals(Alachisoft.NCache.Common.Enum.DataFormat.Object))
                         {
                             operationResponse.UserPayload = null;
                             operationResponse.SerializablePayload = e.Clone();
                         }
                         else
                         {
-                            Alachisoft.GardaRia.Common.Caching.UserBinaryObject ubObject = (Alachisoft.GardaRia.Common.Caching.UserBinaryObject)e.Value;
+                            Alachisoft.NCache.Common.Caching.UserBinaryObject ubObject = (Alachisoft.NCache.Common.Caching.UserBinaryObject)e.Value;
                             operationResponse.UserPayload = ubObject.Data;
                             operationResponse.SerializablePayload = e.CloneWithoutValue();
                         }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Alachisoft.GardaRia.Cache.Caching.Topologies.Local
+namespace Alachisoft.NCache.Cache.Caching.Topologies.Local
 {
     /// <summary>
     /// Holds, for one cached item, the clients to notify of its changes and the client that made

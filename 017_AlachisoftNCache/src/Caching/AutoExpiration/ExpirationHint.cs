@@ -1,0 +1,43 @@
+using System;
+
+namespace Alachisoft.NCache.Caching.AutoExpiration
+{
+    /// <summary>
+    /// Decides when an item expires. A hint is checked against the clock by the cache and by its
+    /// expiration manager; once expired it stays expired.
+    /// </summary>
+    [Serializable]
+    public abstract class ExpirationHint
+    {
+        private bool _hasExpired;
+
+        public bool HasExpired
+        {
+            get { return _hasExpired; }
+        }
+
+        /// <summary>True for a hint whose deadline moves when the item is used (sliding).</summary>
+        public virtual bool IsVariant
+        {
+            get { return false; }
+        }
+
+        /// <summary>
+        /// Checks the hint against the clock and remembers when it has expired.
+        /// </summary>
+        public bool DetermineExpiration(CacheRuntimeContext context)
+        {
+            if (!_hasExpired && CheckExpired(context))
+                _hasExpired = true;
+            return _hasExpired;
+        }
+
+        /// <summary>Marks the item as used; a sliding hint starts its time again.</summary>
+        public virtual bool Reset(CacheRuntimeContext context)
+        {
+            return !_hasExpired;
+        }
+
+        protected abstract bool CheckExpired(CacheRuntimeContext context);
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+using Alachisoft.NCache.Common.Pooling;
+
+namespace Alachisoft.NCache.Caching.AutoExpiration
+{
+    /// <summary>
+    /// Expires an item at a fixed moment (absolute expiration).
+    /// </summary>
+    [Serializable]
+    public class FixedExpiration : ExpirationHint
+    {
+        private DateTime _absoluteTime;
+
+        public FixedExpiration(DateTime absoluteTime)
+        {
+            _absoluteTime = absoluteTime.ToUniversalTime();
+        }
+
+        public static FixedExpiration Create(PoolManager poolManager, DateTime absoluteTime)
+        {
+            return new FixedExpiration(absoluteTime);
+        }
+
+        /// <summary>The moment of expiry, in UTC.</summary>
+        public DateTime AbsoluteTime
+        {
+            get { return _absoluteTime; }
+        }
+
+        protected override bool CheckExpired(CacheRuntimeContext context)
+        {
+            return DateTime.UtcNow >= _absoluteTime;
+        }
+    }
+}

@@ -1,0 +1,212 @@
+using System;
+using Alachisoft.NCache.Caching.AutoExpiration;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Caching;
+using Alachisoft.NCache.Common.Pooling;
+
+namespace Alachisoft.NCache.Caching
+{
+    /// <summary>
+    /// An item as the cache keeps it: the value with its flags, kind, expiration, version and lock.
+    /// </summary>
+    [Serializable]
+    public class CacheEntry : ICloneable
+    {
+        private object _value;
+        private BitSet _flag;
+        private EntryType _type = EntryType.CacheItem;
+        private ExpirationHint _expirationHint;
+        private ulong _version;
+        private DateTime _creationTime;
+        private DateTime _lastModifiedTime;
+
+        private object _lockId;
+        private DateTime _lockDate;
+        private LockExpiration _lockExpiration;
+
+        public CacheEntry()
+        {
+            _creationTime = _lastModifiedTime = DateTime.UtcNow;
+        }
+
+        public static CacheEntry CreateCacheEntry(PoolManager poolManager)
+        {
+            return new CacheEntry();
+        }
+
+        public static CacheEntry CreateCacheEntry(PoolManager poolManager, object value, ExpirationHint expiryHint)
+        {
+            CacheEntry entry = new CacheEntry();
+            entry._value = value;
+            entry._expirationHint = expiryHint;
+            return entry;
+        }
+
+        public object Value
+        {
+            get { return _value; }
+            set { _value = value; }
+        }
+
+        public BitSet Flag
+        {
+            get { return _flag; }
+            set { _flag = value; }
+        }
+
+        public EntryType Type
+        {
+            get { return _type; }
+            set { _type = value; }
+        }
+
+        public ExpirationHint ExpirationHint
+        {
+            get { return _expirationHint; }
+            set { _expirationHint = value; }
+        }
+
+        /// <summary>Sets the hint; the hint it replaces is simply dropped.</summary>
+        public void SetExpirationHintWithoutReturnToPool(ExpirationHint hint)
+        {
+            _expirationHint = hint;
+        }
+
+        public ulong Version
+        {
+            get { return _version; }
+            set { _version = value; }
+        }
+
+        public DateTime CreationTime
+        {
+            get { return _creationTime; }
+            set { _creationTime = value; }
+        }
+
+        public DateTime LastModifiedTime
+        {
+            get { return _lastModifiedTime; }
+            set { _lastModifiedTime = value; }
+        }
+
+        /// <summary>The bytes the value takes, as far as the cache can tell.</summary>
+        public long DataSize
+        {
+            get
+            {
+                object value = _value;
+                if (value is byte[]) return ((byte[])value).Length;
+                if (value is ISizable) return ((ISizable)value).InMemorySize;
+                if (value is UserBinaryObject)
+                {
+                    byte[] data = ((UserBinaryObject)value).GetInternalArray();
+                    return data == null ? 0 : data.Length;
+                }
+                if (value is string) return ((string)value).Length * sizeof(char);
+                return 0;
+            }
+        }
+
+        #region Locking
+
+        public object LockId
+        {
+            get { return _lockId; }
+        }
+
+        public DateTime LockDate
+        {
+            get { return _lockDate; }
+        }
+
+        public LockExpiration LockExpiration
+        {
+            get { return _lockExpiration; }
+        }
+
+        /// <summary>
+        /// True while a lock is held on the item; a lock whose time has run out is released here.
+        /// </summary>
+        public bool IsItemLocked()
+        {
+            lock (this)
+            {
+                if (_lockId == null)
+                    return false;
+                if (_lockExpiration != null && _lockExpiration.HasExpired())
+                {
+                    ReleaseLock();
+                    return false;
+                }
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Takes the lock with the given id. When the item is already locked the holder's id and
+        /// date are handed back and false is returned.
+        /// </summary>
+        public bool Lock(LockExpiration lockExpiration, ref object lockId, ref DateTime lockDate)
+        {
+            lock (this)
+            {
+                if (IsItemLocked())
+                {
+                    lockId = _lockId;
+                    lockDate = _lockDate;
+                    return false;
+                }
+                _lockExpiration = lockExpiration;
+                if (_lockExpiration != null)
+                    _lockExpiration.Set();
+                _lockId = lockId;
+                _lockDate = lockDate;
+                return true;
+            }
+        }
+
+        public void ReleaseLock()
+        {
+            lock (this)
+            {
+                _lockId = null;
+                _lockDate = DateTime.MinValue;
+                _lockExpiration = null;
+            }
+        }
+
+        /// <summary>True when the item is not locked, or is locked with <paramref name="lockId"/>.</summary>
+        public bool CompareLock(object lockId)
+        {
+            lock (this)
+            {
+                if (!IsItemLocked())
+                    return true;
+                return lockId != null && _lockId.Equals(lockId);
+            }
+        }
+
+        #endregion
+
+        /// <summary>A copy of the entry with its own metadata; the value itself is shared.</summary>
+        public CacheEntry DeepClone(PoolManager poolManager, bool cloneLockInfo)
+        {
+            CacheEntry clone = (CacheEntry)MemberwiseClone();
+            if (_flag != null)
+                clone._flag = new BitSet(_flag.Data);
+            if (!cloneLockInfo)
+            {
+                clone._lockId = null;
+                clone._lockDate = DateTime.MinValue;
+                clone._lockExpiration = null;
+            }
+            return clone;
+        }
+
+        public object Clone()
+        {
+            return DeepClone(null, true);
+        }
+    }
+}

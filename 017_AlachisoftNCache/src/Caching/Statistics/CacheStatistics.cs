@@ -1,0 +1,64 @@
+using System;
+using System.Threading;
+
+namespace Alachisoft.NCache.Caching.Statistics
+{
+    /// <summary>
+    /// A cache's running figures: how many items it holds, how large it may grow, and how its
+    /// reads fared since it started.
+    /// </summary>
+    [Serializable]
+    public class CacheStatistics
+    {
+        private long _count;
+        private long _maxSize;
+        private long _hitCount;
+        private long _missCount;
+        private DateTime _upTime;
+
+        public CacheStatistics()
+        {
+            _upTime = DateTime.Now;
+        }
+
+        public long Count
+        {
+            get { return Interlocked.Read(ref _count); }
+            set { Interlocked.Exchange(ref _count, value); }
+        }
+
+        /// <summary>The largest size, in bytes, the cache may take.</summary>
+        public long MaxSize
+        {
+            get { return _maxSize; }
+            set { _maxSize = value; }
+        }
+
+        public long HitCount
+        {
+            get { return Interlocked.Read(ref _hitCount); }
+        }
+
+        public long MissCount
+        {
+            get { return Interlocked.Read(ref _missCount); }
+        }
+
+        /// <summary>When the cache started.</summary>
+        public DateTime UpTime
+        {
+            get { return _upTime; }
+            set { _upTime = value; }
+        }
+
+        public void BumpHitCount()
+        {
+            Interlocked.Increment(ref _hitCount);
+        }
+
+        public void BumpMissCount()
+        {
+            Interlocked.Increment(ref _missCount);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections;
+
+namespace Alachisoft.NCache.Caching.Topologies.Clustered.StateTransfer.Collections
+{
+    /// <summary>
+    /// A batch of a collection's items carried to another node; each item is a CollectionValue,
+    /// or a DictionaryValue for dictionaries.
+    /// </summary>
+    public class DataTransferOperation
+    {
+        public IList Data { get; set; }
+    }
+}

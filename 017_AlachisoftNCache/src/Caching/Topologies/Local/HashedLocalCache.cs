@@ -1,0 +1,98 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Text;
+
+namespace Alachisoft.NCache.Caching.Topologies.Local
+{
+    /// <summary>
+    /// A local cache that keeps its keys by bucket, as the partitioned topologies hand whole
+    /// buckets between nodes.
+    /// </summary>
+    public partial class HashedLocalCache : IndexedLocalCache
+    {
+        public const int MaxBuckets = 1000;
+
+        private readonly Dictionary<int, HashSet<object>> _keysByBucket = new Dictionary<int, HashSet<object>>();
+
+        public HashedLocalCache(IDictionary cacheClasses, CacheBase parentCache, IDictionary properties, ICacheEventsListener listener, CacheRuntimeContext context, bool logEntries)
+            : base(cacheClasses, parentCache, properties, listener, context)
+        {
+        }
+
+        /// <summary>The bucket of a key: a hash of its characters that is the same on every node.</summary>
+        public int GetBucketId(string key)
+        {
+            uint hash = 2166136261;
+            foreach (byte b in Encoding.UTF8.GetBytes(key))
+            {
+                hash ^= b;
+                hash *= 16777619;
+            }
+            return (int)(hash % MaxBuckets);
+        }
+
+        /// <summary>Removes every item of the bucket.</summary>
+        public void RemoveBucketData(int bucketId)
+        {
+            object[] keys;
+            lock (_syncRoot)
+            {
+                HashSet<object> bucket;
+                if (!_keysByBucket.TryGetValue(bucketId, out bucket))
+                    return;
+                keys = new object[bucket.Count];
+                bucket.CopyTo(keys);
+            }
+            foreach (object key in keys)
+                Remove(key, ItemRemoveReason.Removed, false, null, 0, Common.Locking.LockAccessType.IGNORE_LOCK, null);
+        }
+
+        internal override CacheAddResult AddInternal(object key, CacheEntry cacheEntry, bool isUserOperation, OperationContext operationContext)
+        {
+            CacheAddResult result = base.AddInternal(key, cacheEntry, isUserOperation, operationContext);
+            if (result == CacheAddResult.Success)
+                AddToBucket(key);
+            return result;
+        }
+
+        internal override CacheInsResult InsertInternal(object key, CacheEntry cacheEntry, bool isUserOperation, CacheEntry oldEntry, OperationContext operationContext, bool updateIndex)
+        {
+            CacheInsResult result = base.InsertInternal(key, cacheEntry, isUserOperation, oldEntry, operationContext, updateIndex);
+            if (result == CacheInsResult.Success)
+                AddToBucket(key);
+            return result;
+        }
+
+        internal override CacheEntry RemoveInternal(object key, ItemRemoveReason removalReason, bool isUserOperation, OperationContext operationContext, bool cloneEntry, bool needUserPayload)
+        {
+            CacheEntry e = base.RemoveInternal(key, removalReason, isUserOperation, operationContext, cloneEntry, needUserPayload);
+            if (e != null)
+            {
+                HashSet<object> bucket;
+                int bucketId = GetBucketId(key as string);
+                if (_keysByBucket.TryGetValue(bucketId, out bucket))
+                {
+                    bucket.Remove(key);
+                    if (bucket.Count == 0)
+                        _keysByBucket.Remove(bucketId);
+                }
+            }
+            return e;
+        }
+
+        internal override void ClearInternal()
+        {
+            base.ClearInternal();
+            _keysByBucket.Clear();
+        }
+
+        private void AddToBucket(object key)
+        {
+            int bucketId = GetBucketId(key as string);
+            HashSet<object> bucket;
+            if (!_keysByBucket.TryGetValue(bucketId, out bucket))
+                _keysByBucket[bucketId] = bucket = new HashSet<object>();
+            bucket.Add(key);
+        }
+    }
+}

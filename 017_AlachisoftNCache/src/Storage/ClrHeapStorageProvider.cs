@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using Alachisoft.NCache.Caching;
+
+namespace Alachisoft.NCache.Storage
+{
+    public enum StoreAddResult
+    {
+        Success,
+        KeyExists,
+        NotEnoughSpace
+    }
+
+    public enum StoreInsResult
+    {
+        Success,
+        SuccessOverwrite,
+        NotEnoughSpace
+    }
+
+    /// <summary>
+    /// Keeps the entries on the managed heap and keeps count of the bytes they take, against a
+    /// limit. Callers serialize access to it.
+    /// </summary>
+    public class ClrHeapStorageProvider : IDisposable
+    {
+        private Dictionary<object, CacheEntry> _itemDict = new Dictionary<object, CacheEntry>();
+        private Dictionary<object, long> _itemSizes = new Dictionary<object, long>();
+        private long _dataSize;
+        private long _maxSize;
+
+        /// <param name="maxSize">The most bytes the entries may take; zero or less for no limit.</param>
+        public ClrHeapStorageProvider(long maxSize)
+        {
+            _maxSize = maxSize;
+        }
+
+        public long Count
+        {
+            get { return _itemDict.Count; }
+        }
+
+        public long Size
+        {
+            get { return _dataSize; }
+        }
+
+        public long MaxSize
+        {
+            get { return _maxSize; }
+            set { _maxSize = value; }
+        }
+
+        public object[] Keys
+        {
+            get
+            {
+                object[] keys = new object[_itemDict.Count];
+                _itemDict.Keys.CopyTo(keys, 0);
+                return keys;
+            }
+        }
+
+        public bool Contains(object key)
+        {
+            return _itemDict.ContainsKey(key);
+        }
+
+        public CacheEntry Get(object key)
+        {
+            CacheEntry entry;
+            _itemDict.TryGetValue(key, out entry);
+            return entry;
+        }
+
+        public StoreAddResult Add(object key, CacheEntry item)
+        {
+            if (_itemDict.ContainsKey(key))
+                return StoreAddResult.KeyExists;
+
+            long size = SizeOf(key, item);
+            if (!HasSpace(size))
+                return StoreAddResult.NotEnoughSpace;
+
+            _itemDict[key] = item;
+            _itemSizes[key] = size;
+            _dataSize += size;
+            return StoreAddResult.Success;
+        }
+
+        public StoreInsResult Insert(object key, CacheEntry item)
+        {
+            long oldSize;
+            bool exists = _itemSizes.TryGetValue(key, out oldSize);
+
+            long size = SizeOf(key, item);
+            if (!HasSpace(size - oldSize))
+                return StoreInsResult.NotEnoughSpace;
+
+            _itemDict[key] = item;
+            _itemSizes[key] = size;
+            _dataSize += size - oldSize;
+            return exists ? StoreInsResult.SuccessOverwrite : StoreInsResult.Success;
+        }
+
+        public CacheEntry Remove(object key)
+        {
+            CacheEntry entry;
+            if (!_itemDict.TryGetValue(key, out entry))
+                return null;
+
+            _itemDict.Remove(key);
+            _dataSize -= _itemSizes[key];
+            _itemSizes.Remove(key);
+            return entry;
+        }
+
+        public void Clear()
+        {
+            _itemDict.Clear();
+            _itemSizes.Clear();
+            _dataSize = 0;
+        }
+
+        public void Dispose()
+        {
+            Clear();
+        }
+
+        private bool HasSpace(long addedSize)
+        {
+            return _maxSize <= 0 || addedSize <= 0 || _dataSize + addedSize <= _maxSize;
+        }
+
+        private static long SizeOf(object key, CacheEntry item)
+        {
+            string keyString = key as string;
+            return (keyString == null ? 0 : keyString.Length * sizeof(char)) + item.DataSize;
+        }
+    }
+}
