@@ -33,6 +33,7 @@ namespace Alachisoft.NCache.Caching
         private volatile bool _isRunning;
         private readonly object _startStopMutex = new object();
         private readonly Dictionary<string, ClientInfo> _connectedClients = new Dictionary<string, ClientInfo>();
+        private readonly IDataFormatService _socketServerDataService;
 
         /// <summary>Raised, for any cache of the process, once a cache has started.</summary>
         public static event CacheStartedCallback OnCacheStarted;
@@ -53,6 +54,7 @@ namespace Alachisoft.NCache.Caching
             _configuration = configuration;
             _context = new CacheRuntimeContext();
             _context.CacheRoot = this;
+            _socketServerDataService = new BinaryDataFormatService(_context);
         }
 
         /// <summary>The cache of the given name from a configuration file such as <c>config.ncconf</c>.</summary>
@@ -113,6 +115,12 @@ namespace Alachisoft.NCache.Caching
             get { CheckRunning(); return _context.CacheImpl.Statistics; }
         }
 
+        /// <summary>Gives values out in the form the socket server's clients take them.</summary>
+        public IDataFormatService SocketServerDataService
+        {
+            get { return _socketServerDataService; }
+        }
+
         #region Start and stop
 
         /// <summary>Builds the topology the configuration names and starts it.</summary>
@@ -124,6 +132,7 @@ namespace Alachisoft.NCache.Caching
                     return;
 
                 _context.InProc = _configuration.InProc;
+                _context.SerializationContext = Name;
 
                 NCacheLogger logger = new NCacheLogger();
                 logger.Initialize(LogProperties(_configuration.Log), null, Name, false, _configuration.InProc);

@@ -2,7 +2,7 @@ using Alachisoft.NCache.Licensing.RegistryUtil;
 
 namespace Alachisoft.NCache.Util
 {
-    public static class MiscUtil
+    public static partial class MiscUtil
     {
         private static string s_installCode;
 

@@ -23,6 +23,15 @@ namespace Alachisoft.NCache.Common.Caching
             return new UserBinaryObject(data);
         }
 
+        /// <summary>One object of the buffers of a list, joined in order.</summary>
+        public static UserBinaryObject CreateUserBinaryObject(ICollection<byte[]> dataList, PoolManager poolManager = null)
+        {
+            List<byte> joined = new List<byte>();
+            foreach (byte[] buffer in dataList)
+                joined.AddRange(buffer);
+            return new UserBinaryObject(joined.ToArray());
+        }
+
         /// <summary>The bytes as one list of buffers, the shape the client protocol carries.</summary>
         public IList<byte[]> DataList
         {

@@ -18,6 +18,7 @@ namespace Alachisoft.NCache.Common.Configuration
     {
         private readonly string _file;
         private readonly Dictionary<string, Type> _roots = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, Type> s_dynamicSections = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
         private object[] _configuration;
 
         /// <summary>Reads from a file with <see cref="ReadConfiguration"/>.</summary>
@@ -41,6 +42,12 @@ namespace Alachisoft.NCache.Common.Configuration
             if (root == null)
                 throw new ArgumentException("Type '" + type.FullName + "' has no ConfigurationRoot attribute.", nameof(type));
             _roots[root.RootSectionName] = type;
+        }
+
+        /// <summary>The type the objects of a <see cref="DynamicConfigurationSectionAttribute"/> section of that name are read as.</summary>
+        public static void RegisterDynamicSection(string sectionName, Type type)
+        {
+            lock (s_dynamicSections) s_dynamicSections[sectionName] = type;
         }
 
         /// <summary>
@@ -107,7 +114,10 @@ namespace Alachisoft.NCache.Common.Configuration
                 }
                 else
                 {
-                    property.SetValue(target, ReadObject(children[0], property.PropertyType));
+                    Type sectionType = property.PropertyType;
+                    if (section is DynamicConfigurationSectionAttribute)
+                        lock (s_dynamicSections) s_dynamicSections.TryGetValue(section.SectionName, out sectionType);
+                    if (sectionType != null) property.SetValue(target, ReadObject(children[0], sectionType));
                 }
             }
             return target;

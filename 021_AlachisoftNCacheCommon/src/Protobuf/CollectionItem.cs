@@ -68,6 +68,11 @@ namespace Alachisoft.NCache.Common.Protobuf
     public enum ItemType
     {
       CACHEITEM = 1,
+      LIST = 2,
+      QUEUE = 3,
+      SET = 4,
+      DICTIONARY = 5,
+      COUNTER = 6,
     }
   }
 }

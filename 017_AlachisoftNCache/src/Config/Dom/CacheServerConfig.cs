@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Xml;
+using Alachisoft.NCache.Common.Configuration;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Config.Dom
 {
@@ -22,7 +25,7 @@ namespace Alachisoft.NCache.Config.Dom
     /// </code>
     /// </summary>
     [Serializable]
-    public class CacheServerConfig
+    public class CacheServerConfig : ICompactSerializable
     {
         public string Name { get; set; }
 
@@ -37,6 +40,58 @@ namespace Alachisoft.NCache.Config.Dom
 
         /// <summary>The topology, such as <c>local-cache</c>.</summary>
         public string Topology { get; set; } = "local-cache";
+
+        /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
+        public string CacheType
+        {
+            get
+            {
+                switch ((Topology ?? string.Empty).ToLowerInvariant())
+                {
+                    case "local-cache":
+                    case "local":
+                        return "local-cache";
+                    case "client-cache":
+                        return "client-cache";
+                    default:
+                        return "clustered-cache";
+                }
+            }
+        }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(Name);
+            writer.Write(InProc);
+            writer.Write(Log.Enabled);
+            writer.Write(Log.TraceErrors);
+            writer.Write(Log.TraceWarnings);
+            writer.Write(Log.TraceNotices);
+            writer.Write(Log.TraceDebug);
+            writer.Write(Log.LogPath);
+            writer.Write(CleanInterval);
+            writer.Write(Storage.Type);
+            writer.Write(Storage.Size);
+            writer.Write(Topology);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            Name = reader.ReadString();
+            InProc = reader.ReadBoolean();
+            Log = new Log
+            {
+                Enabled = reader.ReadBoolean(),
+                TraceErrors = reader.ReadBoolean(),
+                TraceWarnings = reader.ReadBoolean(),
+                TraceNotices = reader.ReadBoolean(),
+                TraceDebug = reader.ReadBoolean(),
+                LogPath = reader.ReadString()
+            };
+            CleanInterval = reader.ReadInt32();
+            Storage = new Storage { Type = reader.ReadString(), Size = reader.ReadInt64() };
+            Topology = reader.ReadString();
+        }
 
         /// <summary>Reads every cache definition of a configuration file.</summary>
         public static CacheServerConfig[] LoadFile(string path)
@@ -109,16 +164,22 @@ namespace Alachisoft.NCache.Config.Dom
     [Serializable]
     public class Log
     {
+        [ConfigurationAttribute("enabled")]
         public bool Enabled { get; set; } = true;
 
+        [ConfigurationAttribute("trace-errors")]
         public bool TraceErrors { get; set; } = true;
 
+        [ConfigurationAttribute("trace-warnings")]
         public bool TraceWarnings { get; set; } = true;
 
+        [ConfigurationAttribute("trace-notices")]
         public bool TraceNotices { get; set; }
 
+        [ConfigurationAttribute("trace-debug")]
         public bool TraceDebug { get; set; }
 
+        [ConfigurationAttribute("log-path")]
         public string LogPath { get; set; }
     }
 
@@ -126,9 +187,11 @@ namespace Alachisoft.NCache.Config.Dom
     public class Storage
     {
         /// <summary>Where the items live; <c>heap</c> is the one kind there is.</summary>
+        [ConfigurationAttribute("type")]
         public string Type { get; set; } = "heap";
 
         /// <summary>The most the items may take, in MB.</summary>
+        [ConfigurationAttribute("cache-size")]
         public long Size { get; set; } = 1024;
     }
 }

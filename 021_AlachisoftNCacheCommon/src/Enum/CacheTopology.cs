@@ -1,0 +1,11 @@
+namespace Alachisoft.NCache.Common.Enum
+{
+    /// <summary>How a cache is laid out: on one server, or over a cluster and in which way.</summary>
+    public enum CacheTopology
+    {
+        Local,
+        Clustered,
+        Partitioned,
+        PartitionedReplica
+    }
+}

@@ -1,0 +1,142 @@
+using System.Collections.Generic;
+using ProtoBuf.Extended;
+
+namespace Alachisoft.NCache.Common.Protobuf
+{
+    /// <summary>
+    /// One request of a client to the service; <see cref="type"/> names which of the
+    /// command parts is filled. Replies carry <see cref="requestID"/> back.
+    /// </summary>
+    [ProtoContract]
+    public class Command
+    {
+        [ProtoContract]
+        public enum Type
+        {
+            INIT = 1,
+            ADD = 2,
+            INSERT = 3,
+            GET = 4,
+            REMOVE = 5,
+            CONTAINS = 6,
+            COUNT = 7,
+            CLEAR = 8,
+            REGISTER_KEY_NOTIF = 9,
+            DATA_TYPE = 10,
+        }
+
+        [ProtoMember(1)] public Type type { get; set; }
+        [ProtoMember(2)] public long requestID { get; set; }
+        [ProtoMember(3)] public int commandID { get; set; }
+        [ProtoMember(4)] public int MethodOverload { get; set; }
+        [ProtoMember(5)] public int commandVersion { get; set; }
+        [ProtoMember(6)] public long clientLastViewId { get; set; }
+        [ProtoMember(10)] public InitCommand initCommand { get; set; }
+        [ProtoMember(11)] public AddCommand addCommand { get; set; }
+        [ProtoMember(12)] public KeyCommand keyCommand { get; set; }
+        [ProtoMember(13)] public RegisterKeyNotifCommand registerKeyNotifCommand { get; set; }
+        [ProtoMember(14)] public DataTypes dataTypes { get; set; }
+    }
+
+    [ProtoContract]
+    public class InitCommand
+    {
+        [ProtoMember(1)] public string cacheId { get; set; }
+        [ProtoMember(2)] public string clientId { get; set; }
+        [ProtoMember(3)] public bool isDotNetClient { get; set; }
+    }
+
+    /// <summary>An add or insert: the value's bytes, its flag and its expirations in ticks.</summary>
+    [ProtoContract]
+    public class AddCommand
+    {
+        [ProtoMember(1)] public string key { get; set; }
+        [ProtoMember(2)] public List<byte[]> data { get; } = new List<byte[]>();
+        [ProtoMember(3)] public int flag { get; set; }
+        [ProtoMember(4)] public long absExpiration { get; set; }
+        [ProtoMember(5)] public long sldExpiration { get; set; }
+    }
+
+    /// <summary>The key of a get, remove or contains.</summary>
+    [ProtoContract]
+    public class KeyCommand
+    {
+        [ProtoMember(1)] public string key { get; set; }
+    }
+
+    [ProtoContract]
+    public class RegisterKeyNotifCommand
+    {
+        [ProtoMember(1)] public string key { get; set; }
+        [ProtoMember(2)] public int updateCallbackId { get; set; }
+        [ProtoMember(3)] public int removeCallbackId { get; set; }
+        [ProtoMember(4)] public bool unregister { get; set; }
+    }
+
+    /// <summary>An operation on a distributed data type named <see cref="name"/>.</summary>
+    [ProtoContract]
+    public class DataTypes
+    {
+        [ProtoMember(1)] public string name { get; set; }
+        [ProtoMember(2)] public LockInfo lockInfo { get; set; }
+        [ProtoMember(3)] public string providerName { get; set; }
+        [ProtoMember(4)] public int dsWriteOption { get; set; }
+        [ProtoMember(5)] public DataTypeManagementCommand dataTypeManagementCommand { get; set; }
+        [ProtoMember(6)] public ListCommand listCommand { get; set; }
+        [ProtoMember(7)] public DictionaryCommand dictionaryCommand { get; set; }
+        [ProtoMember(8)] public CollectionCommand collectionCommand { get; set; }
+        [ProtoMember(9)] public CollectionNotificationCommand collectionNotificationCommand { get; set; }
+    }
+
+    [ProtoContract]
+    public class DataTypeManagementCommand
+    {
+        [ProtoContract]
+        public enum Type
+        {
+            List = 1,
+            Queue = 2,
+            Dictionary = 3,
+            HashSet = 4,
+            Counter = 5,
+        }
+
+        [ProtoContract]
+        public enum Method
+        {
+            Create = 1,
+            Get = 2,
+        }
+
+        [ProtoMember(1)] public string name { get; set; }
+        [ProtoMember(2)] public Type type { get; set; }
+        [ProtoMember(3)] public Method method { get; set; }
+    }
+
+    /// <summary>Clear, count or a chunk of a collection.</summary>
+    [ProtoContract]
+    public class CollectionCommand
+    {
+        /// <summary>Numbered as <c>CollectionOperation.OpType</c>.</summary>
+        [ProtoContract]
+        public enum Method
+        {
+            Contains = 1,
+            Count = 2,
+            Clear = 3,
+            GetChunk = 4,
+        }
+
+        [ProtoMember(1)] public DataTypeManagementCommand.Type type { get; set; }
+        [ProtoMember(2)] public Method method { get; set; }
+        [ProtoMember(3)] public CollectionGetChunk collectionGetChunk { get; set; }
+    }
+
+    [ProtoContract]
+    public class CollectionGetChunk
+    {
+        [ProtoMember(1)] public int index { get; set; }
+        [ProtoMember(2)] public long version { get; set; }
+        [ProtoMember(3)] public int keyValuePairedEnumerationFilter { get; set; }
+    }
+}
