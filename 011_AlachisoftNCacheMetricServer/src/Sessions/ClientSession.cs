@@ -1,6 +1,7 @@
 using Alachisoft.NCache.Common.Caching.Statistics.CustomCounters;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.MetricServer.DataModel;
+using Counter = Alachisoft.NCache.MetricServer.DataModel.Counter;
 using System;
 using System.Collections.Generic;
 using System.Linq;

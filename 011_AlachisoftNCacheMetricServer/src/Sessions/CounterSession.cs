@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Alachisoft.NCache.MetricServer.DataModel;
+using Counter = Alachisoft.NCache.MetricServer.DataModel.Counter;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.Monitoring;
