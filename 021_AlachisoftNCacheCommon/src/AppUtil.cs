@@ -39,6 +39,9 @@ namespace Alachisoft.NCache.Common
             }
         }
 
+        /// <summary>A client running from NuGet packages alone; no layout or setting marks one, so the licence version check always applies.</summary>
+        public static bool IsNuGetOnlyInstallation => false;
+
         public static string CertsDir => Path.Combine(InstallDir, "cert");
         public static string RootsDir => Path.Combine(CertsDir, "root");
 

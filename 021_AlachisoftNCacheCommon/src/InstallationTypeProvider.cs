@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Alachisoft.NCache.Licensing.RegistryUtil;
+using Alachisoft.NCache.Common.Licensing;
 
 namespace Alachisoft.NCache.Common
 {
@@ -17,12 +17,12 @@ namespace Alachisoft.NCache.Common
         /// <summary>An install folder without the cache service holds the client only.</summary>
         public bool IsClientInstallation => !IsServerInstallation;
 
-        /// <summary>True when the registered install type is a developer installation; as last read by <see cref="ReloadProvider"/>.</summary>
+        /// <summary>True when the installation's code names a developer edition; as last read by <see cref="ReloadProvider"/>.</summary>
         public bool IsDeveloperInstallation => _isDeveloper ??= ReadIsDeveloper();
 
         private bool? _isDeveloper;
 
-        /// <summary>Reads the registration record's install type again.</summary>
+        /// <summary>Reads the installation's code again.</summary>
         public void ReloadProvider()
         {
             _isDeveloper = ReadIsDeveloper();
@@ -30,7 +30,10 @@ namespace Alachisoft.NCache.Common
 
         private static bool ReadIsDeveloper()
         {
-            return RegUtil.GetInstallType().IndexOf("Developer", StringComparison.OrdinalIgnoreCase) >= 0;
+            // The edition is the install code's second field, kept encoded (the plain install type
+            // of the record is a setting anyone can edit); an unreadable code reads as absent.
+            string[] fields = EditionInfo.ParseInstallCode(InstallCodeReader.ReadInstallCode((short)WorkingMode.AUTOMATIC).ToString());
+            return fields.Length > 1 && (fields[1] == "DEV" || fields[1] == "PDEV");
         }
     }
 }

@@ -425,6 +425,12 @@ namespace Alachisoft.NCache.Caching
 
         #region Clients
 
+        /// <summary>The clients connected now.</summary>
+        public IList<ClientInfo> ConnectedClients
+        {
+            get { lock (_connectedClients) return new List<ClientInfo>(_connectedClients.Values); }
+        }
+
         public void OnClientConnected(string clientId, string cacheId, ClientInfo clientInfo, long count)
         {
             lock (_connectedClients)

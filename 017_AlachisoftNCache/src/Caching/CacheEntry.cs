@@ -54,6 +54,12 @@ namespace Alachisoft.NCache.Caching
             set { _flag = value; }
         }
 
+        /// <summary>True when the flag marks the value as stored compressed.</summary>
+        public bool IsCompressed
+        {
+            get { return _flag != null && _flag.IsAnyBitSet(2); }
+        }
+
         public EntryType Type
         {
             get { return _type; }

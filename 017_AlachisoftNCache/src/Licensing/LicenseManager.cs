@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Management;
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -16,6 +15,7 @@ using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.ErrorHandling;
 using Alachisoft.NCache.Common.Licensing;
 using Alachisoft.NCache.Common.Licensing.Request;
+using Alachisoft.NCache.Runtime.Exceptions;
 using Newtonsoft.Json;
 
 namespace Alachisoft.NCache.Licensing
@@ -1560,7 +1560,12 @@ namespace Alachisoft.NCache.Licensing
             ActivePerProcessor = 3,
             UnRegistered = 4,
             LicenseVoilated = 5,
-            None = 6
+            None = 6,
+            // Names other parts use for these states; another version's word for the expired state
+            // stands for Expired, the rest are states this version does not report.
+            Unavailable = Expired,
+            Trial = 7, SmallDeployment, Production, Developer, Evaluation, NotActivated, EVAL,
+            UNREGISTERED_ACTIVATED, VALIDATION, Enterprise, EVALUATION_KEY, NONE, Community, EVALUATIONAL
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using Alachisoft.NCache.Common.Monitoring;
 
 namespace Alachisoft.NCache.Licensing

@@ -13,9 +13,15 @@ namespace Alachisoft.NCache.Common.Caching
     {
         private byte[] _data;
 
-        private UserBinaryObject(byte[] data)
+        protected UserBinaryObject(byte[] data)
         {
             _data = data;
+        }
+
+        /// <summary>Rebuilds the object from its JSON form (the persistence store's), the buffers joined.</summary>
+        [Newtonsoft.Json.JsonConstructor]
+        protected UserBinaryObject(IList<byte[]> dataList) : this(CreateUserBinaryObject(dataList)._data)
+        {
         }
 
         public static UserBinaryObject CreateUserBinaryObject(byte[] data, PoolManager poolManager = null)

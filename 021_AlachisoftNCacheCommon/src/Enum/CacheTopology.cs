@@ -6,6 +6,7 @@ namespace Alachisoft.NCache.Common.Enum
         Local,
         Clustered,
         Partitioned,
-        PartitionedReplica
+        PartitionedReplica,
+        PartitionOfReplicas
     }
 }

@@ -47,6 +47,14 @@ namespace Alachisoft.NCache.Common.Licensing
         public static int LogicalCores { get; private set; }
         public static int PhysicalCores { get; private set; }
 
+        /// <summary>Whether cores are counted as logical (vCPU) rather than physical, as the activation sets it.</summary>
+        public static bool VCPUBasedLicensing { get; set; }
+
+        public static int GetTotalAvailableCores(bool vCPUBasedLicensing)
+        {
+            return vCPUBasedLicensing ? LogicalCores : PhysicalCores;
+        }
+
         /// <summary>Server licences this machine needs: one per physical core.</summary>
         public static int Licenses => PhysicalCores;
 

@@ -136,7 +136,7 @@ namespace Alachisoft.NCache.Common.Protobuf
     public class CollectionGetChunk
     {
         [ProtoMember(1)] public int index { get; set; }
-        [ProtoMember(2)] public long version { get; set; }
+        [ProtoMember(2)] public int version { get; set; }
         [ProtoMember(3)] public int keyValuePairedEnumerationFilter { get; set; }
     }
 }

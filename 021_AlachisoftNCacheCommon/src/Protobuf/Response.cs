@@ -38,15 +38,6 @@ namespace Alachisoft.NCache.Common.Protobuf
         [ProtoMember(7)] public ItemCallbackResponse itemCallback { get; set; }
     }
 
-    [ProtoContract]
-    public class Exception
-    {
-        [ProtoMember(1)] public string type { get; set; }
-        [ProtoMember(2)] public string message { get; set; }
-        [ProtoMember(3)] public int errorCode { get; set; }
-        [ProtoMember(4)] public string exception { get; set; }
-    }
-
     /// <summary>What a simple operation gives back: a value with its flag, a count or a yes/no.</summary>
     [ProtoContract]
     public class ValueResponse
@@ -121,7 +112,7 @@ namespace Alachisoft.NCache.Common.Protobuf
         [ProtoMember(1)] public List<CollectionItem> data { get; } = new List<CollectionItem>();
         [ProtoMember(2)] public int nextIndex { get; set; }
         [ProtoMember(3)] public bool isLastChunk { get; set; }
-        [ProtoMember(4)] public long version { get; set; }
+        [ProtoMember(4)] public int version { get; set; }
         [ProtoMember(5)] public CacheItemType.ItemType itemType { get; set; }
     }
 }

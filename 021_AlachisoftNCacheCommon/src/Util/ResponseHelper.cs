@@ -35,7 +35,8 @@ namespace Alachisoft.NCache.Common.Util
             {
                 type = exception.GetType().Name,
                 message = exception.Message,
-                errorCode = failed != null ? failed.ErrorCode : 0
+                errorCode = failed != null ? failed.ErrorCode : 0,
+                exception = exception.ToString()
             };
         }
 

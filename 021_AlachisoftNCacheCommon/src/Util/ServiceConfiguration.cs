@@ -84,6 +84,17 @@ namespace Alachisoft.NCache.Common.Util
         /// <summary>Minutes between TLS leaf renewal checks; null leaves the watcher's default.</summary>
         public static TimeSpan? CertRenewalInterval { get; private set; }
 
+        // Licence timings are fixed, not read from the settings, so no setting can stretch a licence check.
+        /// <summary>Milliseconds between the licence monitor's checks.</summary>
+        public static double LicenseCheckInterval { get; } = 60 * 60 * 1000;
+        /// <summary>How long a licence mode is reused before it is checked again: minutes when EnableLicenseInterval, else hours.</summary>
+        public static bool EnableLicenseInterval { get; }
+        public static int LicenseInterval { get; } = 1;
+        /// <summary>Hours past a heartbeat interval after which its heartbeats count as skipped.</summary>
+        public static int SkippedHeartbeatThresholdInterval { get; } = 24;
+        /// <summary>Whether activations that allow it renew themselves.</summary>
+        public static bool AutoRenewal { get; private set; } = true;
+
         /// <summary>Reads the service's configuration file and applies its settings.</summary>
         public static void Load()
         {
@@ -146,6 +157,7 @@ namespace Alachisoft.NCache.Common.Util
 
             int renewalMinutes = Int("CertRenewalInterval", 0);
             CertRenewalInterval = renewalMinutes > 0 ? TimeSpan.FromMinutes(renewalMinutes) : null;
+            AutoRenewal = Bool("AutoRenewal", AutoRenewal);
         }
 
         /// <summary>

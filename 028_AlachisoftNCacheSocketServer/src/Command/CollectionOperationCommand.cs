@@ -1,6 +1,8 @@
+using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.Collections.Operations;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Protobuf;
+using Exception = System.Exception;
 using Alachisoft.NCache.Common.ResponseSerialization;
 using Alachisoft.NCache.Management.APILogging;
 using Alachisoft.NCache.Runtime.Caching;
@@ -11,11 +13,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Alachisoft.NCache.Common.Util;
-using Alachisoft.NCache.SocketServer.ServiceTask;
 using Alachisoft.NCache.Common.Collections.Operations.DictionaryOperations;
 using Alachisoft.NCache.Common.Collections.Responses;
 using Alachisoft.NCache.Common.Caching;
-using Alachisoft.NCache.Util.Json;
 using Alachisoft.NCache.Common.JSON;
 
 namespace Alachisoft.NCache.SocketServer.Command

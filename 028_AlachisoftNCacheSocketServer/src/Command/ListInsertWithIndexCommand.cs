@@ -4,6 +4,7 @@ using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Protobuf;
+using Exception = System.Exception;
 using Alachisoft.NCache.Common.ResponseSerialization;
 using System.Diagnostics;
 using Alachisoft.NCache.Runtime.Caching;

@@ -9,6 +9,7 @@ using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Common.Collections.Operations.ListOperations;
 using Alachisoft.NCache.Common.Protobuf;
+using Exception = System.Exception;
 using Alachisoft.NCache.Common.ResponseSerialization;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Management.APILogging;

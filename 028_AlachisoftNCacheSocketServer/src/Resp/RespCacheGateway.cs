@@ -13,6 +13,7 @@ using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.SocketServer.Resp
 {
+    using Cache = Alachisoft.NCache.Caching.Cache; // Alachisoft.NCache.Cache is also a namespace
     /// <summary>
     /// Adapts the RESP listener to an NCache cache.
     ///

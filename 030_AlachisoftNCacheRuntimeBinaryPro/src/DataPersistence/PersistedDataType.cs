@@ -6,11 +6,8 @@ namespace Alachisoft.NCache.Runtime.DataPersistence
     public enum PersistedDataType
     {
         Unknown = 0,
-        CacheData,
         CacheEntry,
-        Data,
         DataStructureItem,
-        Datastructures,
         Dictionary,
         ExtractedDSItem,
         Lock,
@@ -18,6 +15,11 @@ namespace Alachisoft.NCache.Runtime.DataPersistence
         Meta,
         MetaInfo,
         MetaInformation,
-        Metainfo
+
+        // The cache engine's names for the same datasets: one name, one dataset.
+        CacheData = CacheEntry,
+        Data = CacheEntry,
+        Datastructures = DataStructureItem,
+        Metainfo = MetaInfo
     }
 }

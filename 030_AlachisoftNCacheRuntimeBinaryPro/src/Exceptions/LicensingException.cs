@@ -18,5 +18,9 @@ namespace Alachisoft.NCache.Runtime.Exceptions
         public LicensingException(string message, Exception inner) : base(message, inner)
         {
         }
+
+        public LicensingException(int errorCode, string message) : base(errorCode, message)
+        {
+        }
     }
 }

@@ -5,6 +5,7 @@ using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Common.Locking;
 using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.Serialization.Formatters;
 using Xunit;
 using static Alachisoft.NCache.Tests.Cache.LocalCacheFixture;
 
@@ -77,6 +78,32 @@ namespace Alachisoft.NCache.Tests.Cache
                 cache.Remove("first", Flag(), null, null, 0, LockAccessType.IGNORE_LOCK, null, Context());
                 Set(cache, "second", half);
                 Assert.Equal(half.Length + "second".Length * 2, cache.Size);
+            }
+            finally
+            {
+                cache.Stop();
+            }
+        }
+
+        [Fact]
+        public void SocketServerGetsBinaryValuesAsTheyAreAndObjectsSerialized()
+        {
+            Caching.Cache cache = Start("formatCache");
+            try
+            {
+                cache.Insert("obj", "hello", null, null, null, null, null, null, Flag(), null, 0, LockAccessType.IGNORE_LOCK, null, null, Context(), null, null);
+                Set(cache, "bin", "raw");
+
+                ulong version = 0;
+                object lockId = null;
+                DateTime lockDate = DateTime.Now;
+                CompressedValueEntry obj = cache.GetGroup("obj", Flag(), null, null, ref version, ref lockId, ref lockDate, TimeSpan.Zero, LockAccessType.IGNORE_LOCK, null, Context());
+                CompressedValueEntry bin = cache.GetGroup("bin", Flag(), null, null, ref version, ref lockId, ref lockDate, TimeSpan.Zero, LockAccessType.IGNORE_LOCK, null, Context());
+
+                Common.BitSet flag = obj.Flag;
+                UserBinaryObject serialized = (UserBinaryObject)cache.SocketServerDataService.GetClientData(obj.Value, ref flag, null);
+                Assert.Equal("hello", CompactBinaryFormatter.FromByteBuffer(serialized.GetInternalArray(), "formatCache"));
+                Assert.Same(bin.Value, cache.SocketServerDataService.GetClientData(bin.Value, ref flag, null));
             }
             finally
             {

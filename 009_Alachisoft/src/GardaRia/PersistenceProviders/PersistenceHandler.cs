@@ -1,8 +1,8 @@
-using Alachisoft.GardaRia.Common;
-using Alachisoft.GardaRia.Common.DataPersistence;
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.Runtime.DataPersistence;
-using Alachisoft.GardaRia.Runtime.Exceptions;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.DataPersistence;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Runtime.DataPersistence;
+using Alachisoft.NCache.Runtime.Exceptions;
 using Newtonsoft.Json;
 using Oracle.ManagedDataAccess.Client;
 using System;
@@ -10,7 +10,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 
-namespace Alachisoft.GardaRia.PersistenceProviders
+namespace Alachisoft.NCache.PersistenceProviders
 {
     /// <summary>
     /// Static entry points for testing, creating, verifying, destroying and releasing a persistence
@@ -67,7 +67,7 @@ namespace Alachisoft.GardaRia.PersistenceProviders
             // not forwarded to the provider. Disposal at the end of the using block releases the
             // provider even when an ownership check throws.
             using (IDataPersistenceProvider persistenceProvider = PersistenceProviderFactory.CreatePersistenceProvider(storeName, connectionString, persistenceProviderType,
-                0, testConnection, cacheServerCount, parameters: null, OpenDatabaseMode.CreateStoreOrUseExisting))
+                0, testConnection, cacheServerCount, logger: null, OpenDatabaseMode.CreateStoreOrUseExisting))
             {
                 if (createNewStore)
                 {
@@ -129,7 +129,7 @@ namespace Alachisoft.GardaRia.PersistenceProviders
             // ReadWrite mode and an empty server count are fixed here, whatever the caller's test
             // settings were.
             using (IDataPersistenceProvider persistenceProvider = PersistenceProviderFactory.CreatePersistenceProvider(storeName, 
-                connectionString, persistenceProviderType, 0, PersistenceProviderTestConnection.ReadWrite, "", parameters: null, OpenDatabaseMode.CreateStoreOrUseExisting))
+                connectionString, persistenceProviderType, 0, PersistenceProviderTestConnection.ReadWrite, "", logger: null, OpenDatabaseMode.CreateStoreOrUseExisting))
             {
                 // A newly created store records its topology; the owner name is written after the
                 // if/else for both branches.
@@ -177,7 +177,7 @@ namespace Alachisoft.GardaRia.PersistenceProviders
             try
             {
                 using (IDataPersistenceProvider persistenceProvider = PersistenceProviderFactory.CreatePersistenceProvider(storeName,
-                    connectionString, persistenceProviderType, 0, PersistenceProviderTestConnection.NoOperation,"", parameters: null, OpenDatabaseMode.CreateStoreOrUseExisting))
+                    connectionString, persistenceProviderType, 0, PersistenceProviderTestConnection.NoOperation,"", logger: null, OpenDatabaseMode.CreateStoreOrUseExisting))
                 {
                     persistenceProvider.VerifyStore();
 
@@ -205,7 +205,7 @@ namespace Alachisoft.GardaRia.PersistenceProviders
             try
             {
                 using (IDataPersistenceProvider persistenceProvider = PersistenceProviderFactory.CreatePersistenceProvider(storeName, connectionString,
-                    persistenceProviderType, 0, PersistenceProviderTestConnection.NoOperation,"", parameters: null, OpenDatabaseMode.CreateStoreOrUseExisting))
+                    persistenceProviderType, 0, PersistenceProviderTestConnection.NoOperation,"", logger: null, OpenDatabaseMode.CreateStoreOrUseExisting))
                 {
                     //Fetching ownership information and verifying whether persistence store already exist and having different owner.
                     var ownerInfo = FetchOwnerInfoFormDB(MetaInfoDatasetId, persistenceProvider, Enum.StoreOwnerInfo.OwnerCacheName);
@@ -231,7 +231,7 @@ namespace Alachisoft.GardaRia.PersistenceProviders
             try
             {
                 using (IDataPersistenceProvider persistenceProvider = PersistenceProviderFactory.CreatePersistenceProvider(storeName, connectionString,
-                    persistenceProviderType, 0, PersistenceProviderTestConnection.NoOperation,"", parameters: null, OpenDatabaseMode.CreateStoreOrUseExisting))
+                    persistenceProviderType, 0, PersistenceProviderTestConnection.NoOperation,"", logger: null, OpenDatabaseMode.CreateStoreOrUseExisting))
                 {
                     try
                     {

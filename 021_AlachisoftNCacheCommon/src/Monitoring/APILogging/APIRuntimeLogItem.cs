@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 
 namespace Alachisoft.NCache.Common.Monitoring.APILogging
 {
@@ -14,5 +15,15 @@ namespace Alachisoft.NCache.Common.Monitoring.APILogging
         }
 
         public string ExceptionMessage { get; set; }
+
+        /// <summary>The server that logged the call.</summary>
+        public string InstanceID { get; set; }
+        public string ClientID { get; set; }
+        public string ClientNode { get; set; }
+        public DateTime GeneratedTime { get; set; }
+        public TimeSpan ExecutionTime { get; set; }
+        public string MethodName { get; set; }
+        /// <summary>The call's arguments by parameter name.</summary>
+        public Hashtable RuntimeParameters { get; set; }
     }
 }

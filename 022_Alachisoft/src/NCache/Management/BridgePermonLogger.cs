@@ -22,9 +22,9 @@ namespace Alachisoft.NCache.Management
         IList<string> _collectorIntervalList = new List<string>();
         public String category = "NCache Bridge";
         private Object _lock = new Object();
-        BridgeServer _bridgeServer;
+        IBridgeServer _bridgeServer;
 
-        public BridgePermonLogger(BridgeServer server)
+        public BridgePermonLogger(IBridgeServer server)
         {
             try
             {

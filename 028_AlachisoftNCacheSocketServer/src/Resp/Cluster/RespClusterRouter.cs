@@ -9,6 +9,7 @@ using Alachisoft.NCache.Caching.Topologies.Clustered;
 
 namespace Alachisoft.NCache.SocketServer.Resp.Cluster
 {
+    using Cache = Alachisoft.NCache.Caching.Cache; // Alachisoft.NCache.Cache is also a namespace
     internal sealed class RespClusterRouter
     {
         private const string Module = "RespClusterRouter";
@@ -67,6 +68,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Cluster
                 return new RespRoute(_selfIp ?? IPAddress.Loopback, _respPort);
             }
 
+#if CLUSTER_LAYER // the partitioned topology (PartitionedCommonBase, DistributionManager, HashMapBucket) is not in the build yet
             try
             {
                 // No partitioning, or nothing to ask it of, means every key lives here.
@@ -129,8 +131,12 @@ namespace Alachisoft.NCache.SocketServer.Resp.Cluster
                 }
                 return RespRoute.Local;
             }
+#else
+            return RespRoute.Local;
+#endif
         }
 
+#if CLUSTER_LAYER // the partitioned topology (PartitionedCommonBase, DistributionManager, HashMapBucket) is not in the build yet
         // ...whether an address is an actual cluster member right now. The peer table never expires an
         // entry, so the pool is not a source of truth for liveness: a node that left keeps resolving here
         // and the forward dies with nothing to say. Membership is re-read at most once per refresh
@@ -180,12 +186,17 @@ namespace Alachisoft.NCache.SocketServer.Resp.Cluster
 
             return false;
         }
+#endif
 
         public bool IsPartitioned(Cache cache)
         {
             try
             {
+#if CLUSTER_LAYER // the partitioned topology (PartitionedCommonBase, DistributionManager, HashMapBucket) is not in the build yet
                 return GetPartitioned(cache) != null;
+#else
+                return false;
+#endif
             }
             catch
             {
@@ -193,6 +204,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Cluster
             }
         }
 
+#if CLUSTER_LAYER // the partitioned topology (PartitionedCommonBase, DistributionManager, HashMapBucket) is not in the build yet
         /// <summary>
         /// Returns null for a null cache or context, and for any topology whose CacheImpl is not
         /// partitioned.
@@ -206,5 +218,6 @@ namespace Alachisoft.NCache.SocketServer.Resp.Cluster
             }
             return cache.Context.CacheImpl as PartitionedCommonBase;
         }
+#endif
     }
 }

@@ -12,6 +12,7 @@ using Alachisoft.NCache.Common.Net;
 
 namespace Alachisoft.NCache.SocketServer.Resp.Cluster
 {
+    using Cache = Alachisoft.NCache.Caching.Cache; // Alachisoft.NCache.Cache is also a namespace
     /// <summary>
     /// One node's serving range: the node at this ip and port holds [<see cref="FirstSlot"/>, <see cref="LastSlot"/>].
     /// The ip is the owning cluster member's; the port is this node's RESP port.
@@ -46,6 +47,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Cluster
         {
             if (!RedisKeyHash.Enabled) return null;
 
+#if CLUSTER_LAYER // the partitioned topology (PartitionedCommonBase, DistributionManager, HashMapBucket) is not in the build yet
             try
             {
                 PartitionedCommonBase partitioned = cache?.Context?.CacheImpl as PartitionedCommonBase;
@@ -113,8 +115,12 @@ namespace Alachisoft.NCache.SocketServer.Resp.Cluster
                 RespLog.Error(Module + ".Build", "could not build the slot map. " + ex);
                 return null;
             }
+#else
+            return null;
+#endif
         }
 
+#if CLUSTER_LAYER // the partitioned topology (PartitionedCommonBase, DistributionManager, HashMapBucket) is not in the build yet
         /// <summary>
         /// The member that can serve a bucket right now: its permanent address while that member is live, its
         /// temporary address otherwise, and null when neither is live.
@@ -127,6 +133,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Cluster
             if (IsLive(bucket.TempAddress, liveIps)) return bucket.TempAddress;
             return null;
         }
+#endif
 
         private static bool IsLive(Address address, HashSet<string> liveIps)
         {
@@ -136,6 +143,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Cluster
             return liveIps.Count == 0 || liveIps.Contains(address.IpAddress.ToString());
         }
 
+#if CLUSTER_LAYER // the partitioned topology (PartitionedCommonBase, DistributionManager, HashMapBucket) is not in the build yet
         /// <summary>
         /// The ips of the nodes that are up, taken from the cluster's server list, with this node's own ip
         /// always included.
@@ -171,6 +179,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Cluster
 
             return live;
         }
+#endif
 
         /// <summary>
         /// A 40-character hex node id, stable for a given endpoint - a client that sees this id in two

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Alachisoft.NCache.SocketServer.Resp.Streams;
 
 namespace Alachisoft.NCache.SocketServer.Resp.Compatibility
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Alachisoft.NCache.Cache;
-using Alachisoft.NCache.SocketServer.Resp.Bridge;
+using Alachisoft.NCache.SocketServer.Resp.Streams;
 
 namespace Alachisoft.NCache.SocketServer.Resp.Compatibility
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using Alachisoft.NCache.SocketServer.Resp.Streams;
 
 namespace Alachisoft.NCache.SocketServer.Resp.Compatibility
 {
@@ -23,6 +24,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Compatibility
         public double Score { get; }
     }
 
+#if RESP_COMPAT_STREAMID // the fuller copy of RespStreamId, in Streams/RespStreams.cs, is the one built
     /// <summary>A stream entry identifier, kept as its two numbers.</summary>
     internal struct RespStreamId
     {
@@ -53,6 +55,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Compatibility
                 + Sequence.ToString(CultureInfo.InvariantCulture);
         }
     }
+#endif
 
     /// <summary>One stream entry as a read returns it.</summary>
     internal sealed class RespStreamEntryView

@@ -150,6 +150,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
                     return new ListEntry(null, null);
                 case DistributedDataType.Dictionary:
                     return new DistributedDictionaryEntry(null, null);
+                case DistributedDataType.Set:
                 case DistributedDataType.HashSet:
                     return new HashSetEntry(null, null);
                 case DistributedDataType.Counter:

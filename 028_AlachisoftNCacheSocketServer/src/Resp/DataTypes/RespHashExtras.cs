@@ -5,7 +5,6 @@ using System.Text;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.JSON;
 using Alachisoft.NCache.Runtime.Caching;
-using Alachisoft.NCache.SocketServer.Resp.Commands;
 using Alachisoft.NCache.SocketServer.Resp.Protocol;
 using Alachisoft.NCache.SocketServer.Resp.PubSub;
 

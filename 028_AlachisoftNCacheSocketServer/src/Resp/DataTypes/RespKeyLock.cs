@@ -1,6 +1,5 @@
 using System;
 using Alachisoft.NCache.Caching;
-using Alachisoft.NCache.SocketServer.Resp.Commands;
 
 namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
 {

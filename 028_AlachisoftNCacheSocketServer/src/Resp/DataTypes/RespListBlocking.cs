@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Text;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Runtime.Caching;
-using Alachisoft.NCache.SocketServer.Resp.Commands;
 using Alachisoft.NCache.SocketServer.Resp.Protocol;
 using Alachisoft.NCache.SocketServer.Resp.PubSub;
 

@@ -15,6 +15,7 @@ using Message = Alachisoft.NCache.Caching.Messaging.Message;
 
 namespace Alachisoft.NCache.SocketServer.Resp.PubSub
 {
+	using Cache = Alachisoft.NCache.Caching.Cache; // Alachisoft.NCache.Cache is also a namespace
 	// Shared pub/sub plumbing over the cache's topic messaging.
 	//
 	// The node registers one messaging client of its own (one id per RESP port and

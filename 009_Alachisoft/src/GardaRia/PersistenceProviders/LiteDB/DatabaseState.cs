@@ -1,4 +1,4 @@
-namespace Alachisoft.GardaRia.PersistenceProviders.LiteDB
+namespace Alachisoft.NCache.PersistenceProviders.LiteDB
 {
     /// <summary>
     /// Represents States of LiteDatabase

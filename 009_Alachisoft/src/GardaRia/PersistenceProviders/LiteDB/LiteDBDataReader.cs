@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LiteDB;
-using Alachisoft.GardaRia.Runtime.DataPersistence;
+using Alachisoft.NCache.Runtime.DataPersistence;
 
-namespace Alachisoft.GardaRia.PersistenceProviders.LiteDB
+namespace Alachisoft.NCache.PersistenceProviders.LiteDB
 {
     /// <summary>
     /// Wraps a LiteDB enumerator. An I/O error marks the dataset for reopening, then is rethrown.

@@ -1,9 +1,9 @@
-namespace Alachisoft.GardaRia.PersistenceProviders.LiteDB
+namespace Alachisoft.NCache.PersistenceProviders.LiteDB
 {
     /// <summary>
     /// Document shape stored in LiteDB; _id maps to the document key.
     /// </summary>
-    internal struct LiteDBEntry
+    internal class LiteDBEntry
     {
         public string _id { get; set; }
         public string Value { get; set; }

@@ -1,12 +1,12 @@
 using System;
 using System.Threading;
 using LiteDB;
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.Common.Logger;
-using Alachisoft.GardaRia.Common.Threading;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Common.Threading;
 using System.IO;
 
-namespace Alachisoft.GardaRia.PersistenceProviders.LiteDB
+namespace Alachisoft.NCache.PersistenceProviders.LiteDB
 {
     /// <summary>
     /// This class hold instance of litedb database which is going to use as persistence store

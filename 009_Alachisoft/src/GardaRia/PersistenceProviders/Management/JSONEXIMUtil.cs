@@ -1,6 +1,6 @@
-using Alachisoft.GardaRia.Common;
-using Alachisoft.GardaRia.Common.DataPersistence;
-using Alachisoft.GardaRia.DataPersistence.Serialization;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.DataPersistence;
+using Alachisoft.NCache.DataPersistence.Serialization;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -8,7 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-namespace Alachisoft.GardaRia.PersistenceProviders.Management
+namespace Alachisoft.NCache.PersistenceProviders.Management
 {
     /// <summary>
     /// Exports cache data as JSON arrays and reads it back chunk by chunk, rebuilding each stored
@@ -268,12 +268,14 @@ namespace Alachisoft.GardaRia.PersistenceProviders.Management
             }
             else //if it is an item in cache
             {
-                if ((byte)int.Parse((string)payloadSection.GetValue("Type")) != 1) // If its Type is not CacheEntry, then return
+                if ((byte)int.Parse((string)payloadSection.GetValue("Type")) != (byte)Common.Caching.EntryType.PersistedCacheEntry) // If its Type is not CacheEntry, then return
                     return;
  
                 var data = payloadSection.SelectToken("Data") as JObject;
                 bitset = new BitSet(data.Value<byte>("Bitset"));
                 JToken j = JToken.Parse(PersistenceStoreSerializer.SerializeData(Common.Caching.UserBinaryObject.CreateUserBinaryObject(ExtractPayloadFromJson(cacheItemWithMetadata, cacheEncryptionConfig, bitset, cacheId))));
+                // The cache reads the value back as an object, so it needs the type the export took off with "Value".
+                ((JObject)j).AddFirst(new JProperty("$type", typeof(Common.Caching.UserBinaryObject).AssemblyQualifiedName));
                 data["Value"] = j;
             }
             cacheItemWithMetadata.Remove("payload");

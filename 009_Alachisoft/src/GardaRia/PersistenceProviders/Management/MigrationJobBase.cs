@@ -1,15 +1,14 @@
-using Alachisoft.GardaRia.Common.DataPersistence;
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.Common.Util;
-using Alachisoft.GardaRia.DataPersistence.Serialization;
-using Alachisoft.GardaRia.Runtime.DataPersistence;
+using Alachisoft.NCache.Common.DataPersistence;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Runtime.DataPersistence;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
 
-namespace Alachisoft.GardaRia.PersistenceProviders.Management
+namespace Alachisoft.NCache.PersistenceProviders.Management
 {
     /// <summary>
     /// Base class for export and import jobs that run Process on one background thread guarded by

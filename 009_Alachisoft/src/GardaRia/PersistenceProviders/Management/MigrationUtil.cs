@@ -1,12 +1,12 @@
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.PersistenceProviders.LiteDB;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.PersistenceProviders.LiteDB;
 using Microsoft.Win32.SafeHandles;
 using System;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
 
-namespace Alachisoft.GardaRia.PersistenceProviders.Management
+namespace Alachisoft.NCache.PersistenceProviders.Management
 {
     internal static class MigrationUtil
     {

@@ -17,8 +17,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         IEnumerator<(MDBValue key, MDBValue value)> _enumerator;
         LMDBDataset _dataset;
         private LightningTransaction _transaction;
+        private LightningCursor _cursor;
 
-        public LMDBDataReader(IEnumerator<(MDBValue key, MDBValue value)> enumerator, LMDBDataset lmdbDataset, LightningTransaction transaction)
+        public LMDBDataReader(IEnumerator<(MDBValue key, MDBValue value)> enumerator, LMDBDataset lmdbDataset, LightningTransaction transaction, LightningCursor cursor = null)
         {
             if (enumerator == null)
                 throw new ArgumentException("Enumerator can not be null.");
@@ -26,6 +27,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             _enumerator = enumerator;
             _dataset = lmdbDataset;
             _transaction = transaction;
+            _cursor = cursor;
         }
 
         public KeyValuePair<string, string> Current
@@ -51,6 +53,8 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
 
         public void Dispose()
         {
+            // LightningDB cursors are not released with their transaction and throw from their finalizer.
+            _cursor?.Dispose();
             _transaction?.Dispose();
             // Called after the transaction is disposed so the read lock covers the whole life of
             // the transaction.

@@ -6,7 +6,6 @@ using System.Text;
 using System.IO;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.Runtime.DataPersistence;
-using Alachisoft.NCache.Common.DataReader;
 using LightningDB;
 using Alachisoft.NCache.Common.DataPersistence.FileLocking;
 
@@ -95,7 +94,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         /// <summary>
         /// Creates the database with all the required tables.
         /// </summary>
-        public void CreateDatabase()
+        public void CreateStore()
         {
             // Creation fails if the folder already exists; this is the first place the storage
             // folder is made.
@@ -106,7 +105,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             return;
         }
 
-        public void VerifyDatabase()
+        public void VerifyStore()
         {
             if (!System.IO.Directory.Exists(_cacheFilesStoragePath))
                 throw new ConfigurationException("Database doesnot exists OR Not Accessable");
@@ -119,8 +118,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         /// exception is rethrown at once, and after MAP_FULL_RETRIES map-full failures the last one
         /// is rethrown.
         /// </summary>
-        public void StoreData(string dataSetId, string key, StorageEntryInfo entryInfo)
+        public void StoreData(DatasetIdentifier dataSetIdentifier, string key, StorageEntryInfo entryInfo)
         {
+            string dataSetId = dataSetIdentifier.DatasetId;
             int retries = MAP_FULL_RETRIES; // Retry for each item in case of multiple items.
             while (retries > 0)
             {
@@ -152,8 +152,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         /// Same retry rule as the single-entry overload. Each retry rewrites the whole batch in a
         /// new transaction, because the aborted attempt committed nothing.
         /// </summary>
-        public void StoreData(string dataSetId, IDictionary<string, StorageEntryInfo> keyValuePairs)
+        public void StoreData(DatasetIdentifier dataSetIdentifier, IDictionary<string, StorageEntryInfo> keyValuePairs)
         {
+            string dataSetId = dataSetIdentifier.DatasetId;
             int retries = MAP_FULL_RETRIES;
             while (retries > 0)
             {
@@ -181,8 +182,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             }
         }
 
-        public KeyValuePair<string, string> LoadData(string dataSetId, string key)
+        public KeyValuePair<string, string> LoadData(DatasetIdentifier dataSetIdentifier, string key)
         {
+            string dataSetId = dataSetIdentifier.DatasetId;
             // Returned unchanged when the dataset file does not exist; a missing key also gives a
             // null value.
             KeyValuePair<string, string> result = new KeyValuePair<string, string>(key, null); // Default result.
@@ -221,8 +223,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         }
 
 
-        public IDictionary<string, string> LoadData(string dataSetId, ICollection<string> keys)
+        public IDictionary<string, string> LoadData(DatasetIdentifier dataSetIdentifier, ICollection<string> keys)
         {
+            string dataSetId = dataSetIdentifier.DatasetId;
             IDictionary<string, string> result = new Dictionary<string, string>();
             LightningTransaction lmdbTransaction = null;
             LMDBDataset lmdbDataset = null;
@@ -260,8 +263,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             }
         }
 
-        public IDictionary<string, string> LoadDataset(string dataSetId)
+        public IDictionary<string, string> LoadDataset(DatasetIdentifier dataSetIdentifier)
         {
+            string dataSetId = dataSetIdentifier.DatasetId;
             IDictionary<string, string> result = new Dictionary<string, string>();
             LightningTransaction lmdbTransaction = null;
             LMDBDataset lmdbDataset = null;
@@ -277,7 +281,8 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
                 if (lmdbDataset == null) throw new Exception("Failed to initialize dataset: " + dataSetId);
                 lmdbTransaction = lmdbDataset.BeginReadTransaction();
 
-                foreach (var keyValuePair in (lmdbTransaction.CreateCursor(lmdbDataset.Database)).AsEnumerable())
+                using (var cursor = lmdbTransaction.CreateCursor(lmdbDataset.Database))
+                foreach (var keyValuePair in cursor.AsEnumerable())
                 {
                     result.Add(new KeyValuePair<string, string>(
                         Deserialize(keyValuePair.Item1.CopyToNewArray()),
@@ -302,8 +307,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         /// On success the transaction and the dataset's read slot stay open. The returned reader
         /// takes them over, so there is no finally block here to close them.
         /// </summary>
-        public IDataReader<string, string> GetDatasetReader(string dataSetId)
+        public IDataReader<string, string> GetDatasetReader(DatasetIdentifier dataSetIdentifier)
         {
+            string dataSetId = dataSetIdentifier.DatasetId;
             LightningTransaction lmdbTransaction = null;
             LMDBDataset lmdbDataset = null;
             try
@@ -318,7 +324,8 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
                 if (lmdbDataset == null) throw new Exception("Failed to initialize dataset: " + dataSetId);
                 lmdbTransaction = lmdbDataset.BeginReadTransaction();
 
-                return new LMDBDataReader(lmdbTransaction.CreateCursor(lmdbDataset.Database).AsEnumerable().GetEnumerator(), lmdbDataset, lmdbTransaction);
+                var cursor = lmdbTransaction.CreateCursor(lmdbDataset.Database);
+                return new LMDBDataReader(cursor.AsEnumerable().GetEnumerator(), lmdbDataset, lmdbTransaction, cursor);
             }
             catch (Exception)
             {
@@ -327,8 +334,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             }
         }
 
-        public void RemoveData(string dataSetId, string key)
+        public void RemoveData(DatasetIdentifier dataSetIdentifier, string key)
         {
+            string dataSetId = dataSetIdentifier.DatasetId;
             LightningTransaction lmdbTransaction = null;
             LMDBDataset lmdbDataset = null;
             try
@@ -359,8 +367,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             }
         }
 
-        public void RemoveData(string dataSetId, ICollection<string> keys)
+        public void RemoveData(DatasetIdentifier dataSetIdentifier, ICollection<string> keys)
         {
+            string dataSetId = dataSetIdentifier.DatasetId;
             if (string.IsNullOrEmpty(dataSetId)) throw new ArgumentNullException("datasetId");
             // Returns before touching the dataset, so empty input never creates a dataset file.
             if (keys == null || keys.Count == 0) return;
@@ -397,8 +406,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         {
         }
 
-        public void ClearDataset(string dataSetId)
+        public void ClearDataset(DatasetIdentifier dataSetIdentifier)
         {
+            string dataSetId = dataSetIdentifier.DatasetId;
             LightningTransaction lmdbTransaction = null;
             LMDBDataset lmdbDataset = null;
             try
@@ -433,8 +443,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         /// Closes the dataset's environment and drops it from the table, but leaves its file on
         /// disk. A later call reopens it through GetOrCreateDataset.
         /// </summary>
-        public void DisposeDataset(string datasetId)
+        public void DisposeDataset(DatasetIdentifier dataSetIdentifier)
         {
+            string datasetId = dataSetIdentifier.DatasetId;
             if (string.IsNullOrEmpty(datasetId)) throw new ArgumentNullException("datasetId");
             if (!DatasetExists(datasetId)) return;
 
@@ -502,8 +513,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         /// <summary>
         /// Returns 0 when the dataset file does not exist, without creating it.
         /// </summary>
-        public long GetDatasetItemsCount(string datasetId)
+        public long GetDatasetItemsCount(DatasetIdentifier dataSetIdentifier)
         {
+            string datasetId = dataSetIdentifier.DatasetId;
             LightningTransaction lmdbTransaction = null;
             LMDBDataset lmdbDataset = null;
             try

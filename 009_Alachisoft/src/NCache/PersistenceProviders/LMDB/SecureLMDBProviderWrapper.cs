@@ -60,7 +60,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         {
         }
 
-        public void ClearDataset(string datasetId)
+        public void ClearDataset(DatasetIdentifier datasetId)
         {
             // Re-runs logon only when no handle is held; every other method repeats this same
             // guard before impersonating.
@@ -107,7 +107,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             );
         }
 
-        public void DisposeDataset(string datasetId)
+        public void DisposeDataset(DatasetIdentifier datasetId)
         {
             if (_accessHandle == null) InitializeAccessHandle();
             WindowsIdentity.RunImpersonated(
@@ -133,7 +133,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             );
         }
 
-        public KeyValuePair<string, string> LoadData(string datasetId, string key)
+        public KeyValuePair<string, string> LoadData(DatasetIdentifier datasetId, string key)
         {
             if (_accessHandle == null) InitializeAccessHandle();
             // RunImpersonated returns the delegate's result, so the value is read under the
@@ -148,7 +148,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             );
         }
 
-        public IDictionary<string, string> LoadData(string datasetId, ICollection<string> keys)
+        public IDictionary<string, string> LoadData(DatasetIdentifier datasetId, ICollection<string> keys)
         {
             if (_accessHandle == null) InitializeAccessHandle();
             return WindowsIdentity.RunImpersonated(
@@ -161,7 +161,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             );
         }
 
-        public IDictionary<string, string> LoadDataset(string datasetId)
+        public IDictionary<string, string> LoadDataset(DatasetIdentifier datasetId)
         {
             if (_accessHandle == null) InitializeAccessHandle();
             return WindowsIdentity.RunImpersonated(
@@ -174,7 +174,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             );
         }
 
-        public long GetDatasetItemsCount(string datasetId)
+        public long GetDatasetItemsCount(DatasetIdentifier datasetId)
         {
             if (_accessHandle == null) InitializeAccessHandle();
             return WindowsIdentity.RunImpersonated(
@@ -187,7 +187,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             );
         }
 
-        public void RemoveData(string datasetId, string key)
+        public void RemoveData(DatasetIdentifier datasetId, string key)
         {
             if (_accessHandle == null) InitializeAccessHandle();
             WindowsIdentity.RunImpersonated(
@@ -200,7 +200,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             );
         }
 
-        public void RemoveData(string datasetId, ICollection<string> keys)
+        public void RemoveData(DatasetIdentifier datasetId, ICollection<string> keys)
         {
             if (_accessHandle == null) InitializeAccessHandle();
             WindowsIdentity.RunImpersonated(
@@ -213,7 +213,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             );
         }
 
-        public void StoreData(string datasetId, string key, StorageEntryInfo entryInfo)
+        public void StoreData(DatasetIdentifier datasetId, string key, StorageEntryInfo entryInfo)
         {
             if (_accessHandle == null) InitializeAccessHandle();
             WindowsIdentity.RunImpersonated(
@@ -226,7 +226,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             );
         }
 
-        public void StoreData(string datasetId, IDictionary<string, StorageEntryInfo> keyValuePairs)
+        public void StoreData(DatasetIdentifier datasetId, IDictionary<string, StorageEntryInfo> keyValuePairs)
         {
             if (_accessHandle == null) InitializeAccessHandle();
             WindowsIdentity.RunImpersonated(
@@ -252,7 +252,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             );
         }
 
-        public void CreateDatabase()
+        public void CreateStore()
         {
             if (_accessHandle == null) InitializeAccessHandle();
             WindowsIdentity.RunImpersonated(
@@ -260,12 +260,12 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             // User action
             () =>
             {
-                _lmdbProvider.CreateDatabase();
+                _lmdbProvider.CreateStore();
             }
             );
         }
 
-        public void VerifyDatabase()
+        public void VerifyStore()
         {
             if (_accessHandle == null) InitializeAccessHandle();
             WindowsIdentity.RunImpersonated(
@@ -273,7 +273,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             // User action
             () =>
             {
-                _lmdbProvider.VerifyDatabase();
+                _lmdbProvider.VerifyStore();
             }
             );
         }
@@ -292,7 +292,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
         /// Only the creation of the reader runs impersonated; any reads made through it later run
         /// under the caller's own identity.
         /// </summary>
-        public IDataReader<string,string> GetDatasetReader(string datasetId)
+        public IDataReader<string,string> GetDatasetReader(DatasetIdentifier datasetId)
         {
             if (_accessHandle == null) InitializeAccessHandle();
             return WindowsIdentity.RunImpersonated(

@@ -90,7 +90,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
 
                 if (paramaters.Contains("ConnectionOption"))
                 {
-                    this._connectionOption = (PersistenceProviderTestConnection)Enum.Parse(typeof(PersistenceProviderTestConnection), paramaters["ConnectionOption"].ToString());
+                    this._connectionOption = (PersistenceProviderTestConnection)System.Enum.Parse(typeof(PersistenceProviderTestConnection), paramaters["ConnectionOption"].ToString());
                 }
             }
 

@@ -118,7 +118,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
         /// Yields lists grouped by dataset: a new list starts whenever DatasetID changes, and a
         /// list is also cut once it holds more than ChunkSize items.
         /// </summary>
-        public override IEnumerable<List<JSONDocument>> Read(string filePath, CSVConfig csvConfig)
+        public override IEnumerable<List<JSONDocument>> ReadData(string filePath, EncryptionConfiguration _cacheEncryptionConfig, String cacheId, bool readingMetadata = false)
         {
             List<JSONDocument> documentsChunk = new List<JSONDocument>();
             using (Stream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
@@ -170,7 +170,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                 }
             }
         }
-        public override EXIMFormat ValidateReadAccess(string filePath)
+        public override void ValidateReadAccess(string filePath)
         {
             if (Directory.Exists(filePath))
             {
@@ -191,7 +191,6 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                 }
                 fs.Close();
             }
-            return format;
         }
         public override void ValidateWriteAccess(string baseDirectoryPath)
         {

@@ -1,5 +1,4 @@
 using Alachisoft.NCache.Common;
-using Alachisoft.NCache.Common.DataSharing.SqlDependency;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.DataPersistence;
 using Alachisoft.NCache.Runtime.DataPersistence;

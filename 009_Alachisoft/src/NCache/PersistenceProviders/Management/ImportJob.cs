@@ -5,11 +5,9 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
 using Alachisoft.NCache.Common;
-using Alachisoft.NCache.Common.DataSharing.SqlDependency;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Util;
-using Alachisoft.NCache.DataPersistence;
 using Alachisoft.NCache.Runtime.DataPersistence;
 using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json.Linq;
@@ -184,7 +182,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
             IDictionary<string, StorageEntryInfo> kvDictionary = new Dictionary<string, StorageEntryInfo>();
             foreach (var docList in eximBase.ReadData(filePath, _cacheEncryptionConfig, _cacheId, isMetainfo))
             {
-                DatasetIdentifier datasetId = new DatasetIdentifier();
+                DatasetIdentifier datasetId = new DatasetIdentifier() { IsMetaDataDataset = isMetainfo };
                 bool first = false;
                 foreach (var doc in docList)
                 {

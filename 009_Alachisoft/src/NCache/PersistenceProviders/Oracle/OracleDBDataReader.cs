@@ -1,7 +1,6 @@
 using System;
 using Alachisoft.NCache.Runtime.DataPersistence;
 using System.Collections.Generic;
-using Alachisoft.NCache.Runtime.Exceptions.DataPersistence;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Exceptions;
 

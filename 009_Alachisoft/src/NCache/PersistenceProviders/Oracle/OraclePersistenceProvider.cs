@@ -1,8 +1,6 @@
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.Util;
-using Alachisoft.NCache.Data;
-using Alachisoft.NCache.PersistenceProviders.BackingSource;
 using Alachisoft.NCache.PersistenceProviders.Util;
 using Alachisoft.NCache.Runtime.DataPersistence;
 using Oracle.ManagedDataAccess.Client;

@@ -8,7 +8,6 @@ using System.IO;
 using System.Data;
 using System.Data.Common;
 using Alachisoft.NCache.PersistenceProviders.Util;
-using Alachisoft.NCache.Runtime.Util;
 using Alachisoft.NCache.Runtime.DataPersistence;
 using Alachisoft.NCache.PersistenceProviders.Oracle;
 

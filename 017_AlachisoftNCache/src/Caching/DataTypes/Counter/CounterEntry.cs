@@ -56,7 +56,7 @@ namespace Alachisoft.NCache.Caching.DataTypes.Counter
 
 
         public CounterEntry(long initialValue, ExpirationHint expiryHint, EvictionPolicies.EvictionHint evictionHint)
-            : base(expiryHint, evictionHint)
+            : base(UserBinaryObject.CreateUserBinaryObject(new byte[1]), expiryHint, evictionHint)
         {
             _counterValue = initialValue;
         }

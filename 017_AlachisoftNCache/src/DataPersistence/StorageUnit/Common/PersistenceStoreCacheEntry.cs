@@ -1,7 +1,6 @@
 using System;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.Caching;
-using Alachisoft.NCache.Common.Serialization;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Common.JSON;
 using Alachisoft.NCache.Runtime.Serialization.IO;

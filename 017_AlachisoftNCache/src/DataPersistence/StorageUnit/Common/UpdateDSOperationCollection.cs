@@ -1,6 +1,7 @@
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Runtime.Serialization.IO;
+using Alachisoft.NCache.Runtime.Serialization;
 using System;
 using System.Collections;
 using System.Collections.Generic;

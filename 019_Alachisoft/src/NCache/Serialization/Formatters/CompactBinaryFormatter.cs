@@ -8,7 +8,8 @@ namespace Alachisoft.NCache.Serialization.Formatters
     /// Writes an object graph with CompactWriter.WriteObject and reads it back with
     /// CompactReader.ReadObject, to a stream or a byte array. The format records every type by
     /// name, so the cache context argument the callers pass selects nothing; a binder, when
-    /// given, maps recorded names to the types to create.
+    /// given, maps recorded names to the types to create; otherwise registered types
+    /// (CompactFormatterServices) are found by name.
     /// </summary>
     public static class CompactBinaryFormatter
     {
@@ -24,7 +25,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
 
         public static object Deserialize(Stream stream, string cacheContext, SerializationBinder binder)
         {
-            return new CompactReader(stream, binder).ReadObject();
+            return new CompactReader(stream, binder ?? CompactFormatterServices.Binder).ReadObject();
         }
 
         public static byte[] ToByteBuffer(object graph, string cacheContext)

@@ -12,6 +12,7 @@ using Alachisoft.NCache.Common.Monitoring;
 using OpenTelemetry;
 using OpenTelemetry.Exporter;
 using OpenTelemetry.Metrics;
+using OpenTelemetry.Resources;
 
 namespace Alachisoft.NCache.Management.Statistics
 {

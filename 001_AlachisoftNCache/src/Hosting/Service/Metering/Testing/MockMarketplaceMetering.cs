@@ -52,13 +52,15 @@ namespace Alachisoft.NCache.Hosting.Service.Metering.Testing
         };
 
         /// <summary>
-        /// A missing or unrecognised NC_MOCK_METER_OUTCOME value gives Success.
+        /// A missing or unrecognised NC_MOCK_METER_OUTCOME value, or one that would bill, gives
+        /// NotEntitled: only a caller's own DefaultOutcome or OnMeterUsage answers paid.
         /// </summary>
         private static MeterOutcome ReadDefaultOutcomeFromEnv()
         {
             var raw = Environment.GetEnvironmentVariable("NC_MOCK_METER_OUTCOME");
             return string.IsNullOrEmpty(raw) || !Enum.TryParse<MeterOutcome>(raw, ignoreCase: true, out var o)
-                ? MeterOutcome.Success : o;
+                || o == MeterOutcome.Success || o == MeterOutcome.IdempotentDuplicate
+                ? MeterOutcome.NotEntitled : o;
         }
     }
 }

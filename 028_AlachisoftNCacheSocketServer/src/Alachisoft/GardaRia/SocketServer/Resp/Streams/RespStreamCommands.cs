@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Text;
 using System.Globalization;
-using Alachisoft.GardaRia.SocketServer.Resp.Protocol;
+using Alachisoft.NCache.SocketServer.Resp.Protocol;
 
-namespace Alachisoft.GardaRia.SocketServer.Resp.Streams
+namespace Alachisoft.NCache.SocketServer.Resp.Streams
 {
     /// <summary>
     /// RESP stream commands (XADD / XLEN / XRANGE / XREVRANGE / XDEL / XTRIM / XREAD / XGROUP /

@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Xml;
+using Alachisoft.NCache.Caching;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Licensing;
+using Alachisoft.NCache.Management;
+using Alachisoft.NCache.SocketServer;
+using Alachisoft.NCache.SocketServer.HealthCheck;
+using Alachisoft.NCache.SocketServer.Http;
+using Alachisoft.NCache.SocketServer.Http.Endpoints;
+using Alachisoft.NCache.SocketServer.Resp;
+
+namespace Alachisoft.NCache.Hosting.Service
+{
+    /// <summary>
+    /// What the cache service runs: the caches config.ncconf starts with the service
+    /// (cache-settings auto-start="True"), a RESP listener for each of them that resp.ncconf
+    /// enables, and the HTTP endpoints. Stop ends them in reverse order.
+    /// </summary>
+    public class ServiceHost
+    {
+        private static readonly TimeSpan HealthInterval = TimeSpan.FromSeconds(5);
+
+        private readonly CacheServer _cacheServer = new CacheServer();
+        private readonly List<string> _startedCaches = new List<string>();
+        private readonly List<RespListener> _respListeners = new List<RespListener>();
+        private HealthMonitor _healthMonitor;
+        private ServiceHttpServer _httpServer;
+        private readonly ConnectionManager _connectionManager = new ConnectionManager();
+
+        /// <summary>Set once billing or the licence has stopped the caches; a later Start then starts none.</summary>
+        private volatile bool _cachesStopped;
+
+        public static string ConfigFile => Path.Combine(AppUtil.InstallDir, "config", "config.ncconf");
+
+        public void Start()
+        {
+            // The licence monitor runs on server installations and stops the caches once the licence has expired.
+            LicenseManager.OnLicenseExpiration = StopAllCaches;
+            LicenseMonitor.VerifyLicenseMonitoring();
+
+            CacheProvider.Provider = _cacheServer;
+            if (!_cachesStopped)
+                StartCaches();
+
+            _healthMonitor = new HealthMonitor(Verify, HealthInterval);
+            _healthMonitor.Start();
+            _httpServer = new ServiceHttpServer(ServiceConfiguration.ServiceHttpPort)
+                .Register(new HealthCheckEndpoint(_healthMonitor, false))
+                .Register(new LivenessEndpoint())
+                .Register(new ReadinessEndpoint(_healthMonitor, false))
+                .Register(new PrometheusMetricsEndpoint());
+            _httpServer.Start();
+            _connectionManager.Start(ServiceConfiguration.BindToClusterIP, ServiceConfiguration.Port);
+            _cacheServer.StartManagement(ServiceConfiguration.LoadBindToClusterIp(), ServiceConfiguration.ManagementPort);
+        }
+
+        public void Stop()
+        {
+            _cacheServer.StopManagement();
+            _connectionManager.Stop();
+            _httpServer?.Stop();
+            _healthMonitor?.Stop();
+            lock (_respListeners)
+            {
+                for (int i = _respListeners.Count - 1; i >= 0; i--)
+                    _respListeners[i].Stop();
+                _respListeners.Clear();
+            }
+            _cacheServer.StopAllCaches();
+            if (ReferenceEquals(CacheProvider.Provider, _cacheServer))
+                CacheProvider.Provider = null;
+        }
+
+        /// <summary>Stops every cache, for good: the service keeps running without them.</summary>
+        public void StopAllCaches()
+        {
+            _cachesStopped = true;
+            _cacheServer.StopAllCaches();
+        }
+
+        private void StartCaches()
+        {
+            foreach (string cacheName in CachesToStart(ConfigFile))
+            {
+                try
+                {
+                    _cacheServer.StartCache(ConfigFile, cacheName);
+                    lock (_startedCaches) _startedCaches.Add(cacheName);
+
+                    int errorCode = 0;
+                    RespListener listener = RespListener.Start(cacheName, ServiceConfiguration.BindToClusterIP, null, ref errorCode);
+                    if (listener != null)
+                        lock (_respListeners) _respListeners.Add(listener);
+                }
+                catch (Exception e)
+                {
+                    AppUtil.LogEvent("NCacheSvc", "ServiceHost.Start: cache '" + cacheName + "': " + e.Message, EventLogEntryType.Error, EventCategories.Error, EventID.NCacheGeneral);
+                }
+            }
+        }
+
+        /// <summary>The names of the caches the configuration file marks to start with the service.</summary>
+        private static List<string> CachesToStart(string configFile)
+        {
+            List<string> names = new List<string>();
+            if (!File.Exists(configFile))
+            {
+                AppUtil.LogEvent("NCacheSvc", "ServiceHost.Start: no cache configuration at " + configFile + "; no cache is started.", EventLogEntryType.Warning, EventCategories.Information, EventID.NCacheGeneral);
+                return names;
+            }
+
+            XmlDocument document = new XmlDocument { XmlResolver = null };
+            document.Load(configFile);
+            foreach (XmlElement cache in document.GetElementsByTagName("cache-config"))
+            {
+                XmlElement settings = cache["cache-settings"];
+                string name = cache.HasAttribute("cache-name") ? cache.GetAttribute("cache-name") : cache.GetAttribute("name");
+                if (settings != null && bool.TryParse(settings.GetAttribute("auto-start"), out bool autoStart) && autoStart && name.Length > 0)
+                    names.Add(name);
+            }
+            return names;
+        }
+
+        /// <summary>
+        /// The health of the caches this service started; they run in this process, so the process
+        /// and its management side are this service, and each cache is healthy while it runs.
+        /// </summary>
+        private HealthCheckReport Verify()
+        {
+            Stopwatch timer = Stopwatch.StartNew();
+            HealthCheckReport report = new HealthCheckReport { ObservedUtc = DateTime.UtcNow, Healthy = true };
+            string[] names;
+            lock (_startedCaches) names = _startedCaches.ToArray();
+            foreach (string name in names)
+            {
+                Caching.Cache cache = _cacheServer.GetCacheInstanceIgnoreReplica(name, null, null, false, false, false, string.Empty, false);
+                CacheHostHealth health = new CacheHostHealth
+                {
+                    CacheId = name,
+                    ProcessId = Environment.ProcessId,
+                    ProcessRunning = true,
+                    ManagementPortHealthy = true,
+                    CacheRunning = cache != null && cache.IsRunning
+                };
+                if (!health.CacheRunning)
+                {
+                    health.Error = "the cache is not running";
+                    if (report.Healthy) report.Error = name + " : " + health.Error;
+                    report.Healthy = false;
+                }
+                report.CacheHosts.Add(health);
+            }
+            report.ProbeMs = timer.ElapsedMilliseconds;
+            return report;
+        }
+    }
+}

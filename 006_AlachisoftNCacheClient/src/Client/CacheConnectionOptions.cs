@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using Alachisoft.NCache.Runtime.Caching;
+
+namespace Alachisoft.NCache.Client
+{
+    /// <summary>How a client connects to a cache: the servers to try in order, the user, the timeouts.</summary>
+    public class CacheConnectionOptions
+    {
+        public IList<ServerInfo> ServerList { get; set; }
+
+        public Credentials UserCredentials { get; set; }
+
+        /// <summary>Connect to the cache on the servers, not to a client cache in front of it.</summary>
+        public bool? IgnoreClientCache { get; set; }
+
+        public TimeSpan? ConnectionTimeout { get; set; }
+
+        public TimeSpan? ClientRequestTimeOut { get; set; }
+    }
+
+    /// <summary>A server of a cache and its client port.</summary>
+    public class ServerInfo
+    {
+        public const int DefaultPort = 9800;
+
+        public ServerInfo(string name, int port = DefaultPort)
+        {
+            Name = name;
+            Port = port;
+        }
+
+        public string Name { get; set; }
+
+        public int Port { get; set; }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+
+namespace Alachisoft.NCache.Client.DataTypes.Collections
+{
+    /// <summary>A list kept in the cache under <see cref="Key"/>.</summary>
+    public interface IDistributedList<T> : IEnumerable<T>
+    {
+        string Key { get; }
+
+        int Count { get; }
+
+        void Add(T item);
+
+        void Insert(int index, T item);
+
+        /// <summary>The index of the first equal item, -1 when there is none.</summary>
+        int IndexOf(T item);
+
+        bool Remove(T item);
+
+        void RemoveAt(int index);
+
+        void Clear();
+    }
+}

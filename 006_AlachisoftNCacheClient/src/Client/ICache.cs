@@ -1,0 +1,38 @@
+using System;
+using Alachisoft.NCache.Client.DataTypes;
+
+namespace Alachisoft.NCache.Client
+{
+    /// <summary>A cache as a client uses it.</summary>
+    public interface ICache : IDisposable
+    {
+        /// <summary>The number of items in the cache.</summary>
+        long Count { get; }
+
+        IDataTypeManager DataTypeManager { get; }
+
+        IMessagingService MessagingService { get; }
+
+        /// <summary>Adds the item; fails when the key is taken.</summary>
+        void Add(string key, object value);
+
+        void Add(string key, CacheItem item);
+
+        /// <summary>Stores the item over whatever the key holds.</summary>
+        void Insert(string key, object value);
+
+        void Insert(string key, CacheItem item);
+
+        /// <summary>The value of the key, or the default of <typeparamref name="T"/> when it holds nothing.</summary>
+        T Get<T>(string key);
+
+        /// <summary>The item of the key, or null when it holds nothing.</summary>
+        CacheItem GetCacheItem(string key);
+
+        void Remove(string key);
+
+        bool Contains(string key);
+
+        void Clear();
+    }
+}

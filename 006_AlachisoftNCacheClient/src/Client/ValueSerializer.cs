@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Alachisoft.NCache.Serialization.Formatters;
+
+namespace Alachisoft.NCache.Client
+{
+    /// <summary>
+    /// The bytes a value is stored as. Byte arrays and strings (as UTF-8) are stored as they are,
+    /// flagged binary, so every client of the cache (RESP ones too) reads the same bytes; other
+    /// values are stored in the compact format.
+    /// </summary>
+    internal static class ValueSerializer
+    {
+        internal const byte BinaryFlag = 128;
+
+        public static byte[] Serialize(object value, string cacheName, out byte flag)
+        {
+            flag = BinaryFlag;
+            if (value is byte[] bytes) return bytes;
+            if (value is string text) return Encoding.UTF8.GetBytes(text);
+            flag = 0;
+            return CompactBinaryFormatter.ToByteBuffer(value, cacheName);
+        }
+
+        public static T Deserialize<T>(IList<byte[]> data, int flag, string cacheName)
+        {
+            byte[] bytes = Join(data);
+            if ((flag & BinaryFlag) == BinaryFlag)
+            {
+                if (typeof(T) == typeof(string)) return (T)(object)Encoding.UTF8.GetString(bytes);
+                return (T)(object)bytes;
+            }
+            return (T)CompactBinaryFormatter.FromByteBuffer(bytes, cacheName);
+        }
+
+        private static byte[] Join(IList<byte[]> data)
+        {
+            if (data.Count == 1) return data[0];
+            List<byte> joined = new List<byte>();
+            foreach (byte[] chunk in data) joined.AddRange(chunk);
+            return joined.ToArray();
+        }
+    }
+}

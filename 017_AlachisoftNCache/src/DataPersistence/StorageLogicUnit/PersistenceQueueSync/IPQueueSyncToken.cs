@@ -1,0 +1,12 @@
+namespace Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceQueueSync
+{
+    /// <summary>
+    /// Marks how far a bucket's persistence queue has been written to the store.
+    /// </summary>
+    internal interface IPQueueSyncToken
+    {
+        int BucketId { get; }
+        PersistenceQueueMark QueueMark { get; }
+        bool IsPeriodic { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Alachisoft.NCache.Common.Enum
+{
+    /// <summary>
+    /// Operating system a node runs on.
+    /// </summary>
+    public enum OSInfo
+    {
+        WINDOWS,
+        UNIX,
+        Windows = WINDOWS,
+        WindowsServer = WINDOWS,
+        LINUX = UNIX
+    }
+}

@@ -1,0 +1,35 @@
+using Alachisoft.NCache.Config.Dom;
+
+namespace Alachisoft.NCache.Config.NewDom
+{
+    /// <summary>Turns a cache's definition from one form into the other.</summary>
+    public static class DomHelper
+    {
+        public static CacheServerConfig convertToNewDom(Dom.CacheServerConfig oldDom)
+        {
+            if (oldDom == null) return null;
+            CacheServerConfig newDom = new CacheServerConfig { Name = oldDom.Name };
+            newDom.CacheSettings.InProc = oldDom.InProc;
+            newDom.CacheSettings.Log = oldDom.Log;
+            newDom.CacheSettings.Cleanup.Interval = oldDom.CleanInterval;
+            newDom.CacheSettings.Storage = oldDom.Storage;
+            newDom.CacheSettings.CacheTopology.Topology = oldDom.Topology;
+            return newDom;
+        }
+
+        public static Dom.CacheServerConfig convertToOldDom(CacheServerConfig newDom)
+        {
+            if (newDom == null) return null;
+            CacheServerConfigSetting settings = newDom.CacheSettings ?? new CacheServerConfigSetting();
+            return new Dom.CacheServerConfig
+            {
+                Name = newDom.Name,
+                InProc = settings.InProc,
+                Log = settings.Log ?? new Log(),
+                CleanInterval = settings.Cleanup?.Interval ?? new Cleanup().Interval,
+                Storage = settings.Storage ?? new Dom.Storage(),
+                Topology = settings.CacheTopology?.Topology
+            };
+        }
+    }
+}

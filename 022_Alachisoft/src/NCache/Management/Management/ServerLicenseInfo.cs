@@ -1,0 +1,42 @@
+using System;
+using Alachisoft.NCache.Licensing.DOM;
+using Alachisoft.NCache.Licensing.RegistryUtil;
+
+namespace Alachisoft.NCache.Management.Management
+{
+    /// <summary>
+    /// The node's licence registration, read anew from its store when made. What the licence
+    /// checks make of it (type, expiry) is theirs to tell.
+    /// </summary>
+    [Serializable]
+    public class ServerLicenseInfo
+    {
+        /// <param name="throwException">False: a store that cannot be read leaves the fields empty instead of throwing.</param>
+        public ServerLicenseInfo(bool throwException = true)
+        {
+            try
+            {
+                RegUtil.LoadRegistry();
+            }
+            catch (Exception)
+            {
+                if (throwException) throw;
+                return;
+            }
+            Product product = RegUtil.LicenseProperties.Product;
+            if (product == null) return;
+            EditionID = product.Edition;
+            InstallationType = product.InstallType;
+            InstallationVersion = product.Version;
+            ISReactivated = product.Reactivation;
+        }
+
+        public string EditionID { get; set; }
+
+        public string InstallationType { get; set; }
+
+        public string InstallationVersion { get; set; }
+
+        public bool ISReactivated { get; set; }
+    }
+}

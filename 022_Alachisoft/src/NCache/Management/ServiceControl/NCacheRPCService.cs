@@ -1,0 +1,27 @@
+using System;
+using Alachisoft.NCache.Management.RPC;
+
+namespace Alachisoft.NCache.Management.ServiceControl
+{
+    /// <summary>Management calls to a node's cache service over its management port.</summary>
+    public class NCacheRPCService : CacheService
+    {
+        /// <summary>The name the service serves its <see cref="ICacheServer"/> under.</summary>
+        public const string ObjectName = "CacheServer";
+
+        /// <summary>At the management port of this machine's service settings.</summary>
+        public NCacheRPCService(string server) : base(server, 0)
+        {
+            Port = CacheConfigManager.NCacheTcpPort;
+        }
+
+        public NCacheRPCService(string server, int port) : base(server, port)
+        {
+        }
+
+        public override ICacheServer GetCacheServer(TimeSpan timeout)
+        {
+            return RemoteServerProxy.Connect<ICacheServer>(ServerName, Port, ObjectName, timeout);
+        }
+    }
+}

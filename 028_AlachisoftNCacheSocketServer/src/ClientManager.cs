@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.SocketServer.Command;
+
+namespace Alachisoft.NCache.SocketServer
+{
+    /// <summary>
+    /// One client connection: reads its commands in order, runs each through the command
+    /// manager and sends the replies; events for the client go out on the same connection.
+    /// </summary>
+    public sealed class ClientManager : IDisposable
+    {
+        private readonly Socket _socket;
+        private readonly NetworkStream _stream;
+        private readonly object _sendMutex = new object();
+        private readonly Action<ClientManager> _onGone;
+        private Thread _receiveThread;
+        private int _disposed;
+
+        internal ClientManager(Socket socket, Action<ClientManager> onGone)
+        {
+            _socket = socket;
+            _stream = new NetworkStream(socket, false);
+            _onGone = onGone;
+            ClientIP = ((IPEndPoint)socket.RemoteEndPoint).Address.ToString();
+        }
+
+        public string ClientID { get; internal set; }
+
+        public string ClientIP { get; }
+
+        public bool IsDotNetClient { get; internal set; }
+
+        /// <summary>The cache (or bridge) this client's commands run on; null until it has initialized.</summary>
+        public ICommandExecuter CmdExecuter { get; internal set; }
+
+        public ResponseBuilder ResponseBuilder { get; } = new ResponseBuilder();
+
+        internal void Start()
+        {
+            _receiveThread = new Thread(Receive) { IsBackground = true, Name = "ClientManager.Receive " + ClientIP };
+            _receiveThread.Start();
+        }
+
+        private void Receive()
+        {
+            try
+            {
+                while (true)
+                {
+                    Common.Protobuf.Command command = ResponseHelper.ReadFrame<Common.Protobuf.Command>(_stream);
+                    if (command == null) break;
+                    CommandBase handler = CommandManager.GetCommand(command);
+                    handler.ExecuteCommand(this, command);
+                    SendResponses(handler.SerializedResponsePackets);
+                }
+            }
+            catch (IOException) { }
+            catch (ObjectDisposedException) { }
+            catch (SocketException) { }
+            catch (Exception e)
+            {
+                SocketServer.Logger?.NCacheLog?.Error("ClientManager.Receive", ClientIP + ": " + e);
+            }
+            finally
+            {
+                Dispose();
+            }
+        }
+
+        public void SendResponses(IList<byte[]> packets)
+        {
+            lock (_sendMutex)
+            {
+                foreach (byte[] packet in packets)
+                    _stream.Write(packet, 0, packet.Length);
+            }
+        }
+
+        public void SendResponse(byte[] packet)
+        {
+            SendResponses(new[] { packet });
+        }
+
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref _disposed, 1) == 1) return;
+            try { _socket.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
+            _stream.Dispose();
+            _socket.Close();
+            CmdExecuter?.Dispose();
+            _onGone?.Invoke(this);
+        }
+    }
+}

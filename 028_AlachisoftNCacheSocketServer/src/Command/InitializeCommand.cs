@@ -1,0 +1,47 @@
+using System;
+using Alachisoft.NCache.Caching;
+using Alachisoft.NCache.Common.Protobuf;
+using Alachisoft.NCache.Common.ResponseSerialization;
+using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Runtime.Exceptions;
+
+namespace Alachisoft.NCache.SocketServer.Command
+{
+    /// <summary>Connects the client to a cache this service runs; a cache that does not run here is an error.</summary>
+    internal class InitializeCommand : CommandBase
+    {
+        public override void ExecuteCommand(ClientManager clientManager, Common.Protobuf.Command command)
+        {
+            try
+            {
+                InitCommand init = command.initCommand;
+                CacheServer server = CacheProvider.Provider;
+                Caching.Cache cache = server == null ? null : server.GetCacheInstanceIgnoreReplica(init.cacheId, null, null, init.isDotNetClient, !init.isDotNetClient, false, init.clientId, false);
+                if (cache == null || !cache.IsRunning)
+                    throw new OperationFailedException("Cache '" + init.cacheId + "' is not running on this server.");
+
+                clientManager.CmdExecuter?.Dispose();
+                clientManager.ClientID = init.clientId;
+                clientManager.IsDotNetClient = init.isDotNetClient;
+                clientManager.CmdExecuter = new NCache(cache, clientManager);
+
+                _serializedResponsePackets.Add(clientManager.ResponseBuilder.BuildResponse(new ResponseOptions
+                {
+                    Response = new ValueResponse { found = true },
+                    RequestId = command.requestID,
+                    CommandId = command.commandID,
+                    ResponseType = Response.Type.INIT
+                }));
+            }
+            catch (System.Exception e)
+            {
+                _serializedResponsePackets.Add(clientManager.ResponseBuilder.BuildExceptionResponse(new ResponseOptions
+                {
+                    Exception = e,
+                    RequestId = command.requestID,
+                    CommandId = command.commandID
+                }));
+            }
+        }
+    }
+}

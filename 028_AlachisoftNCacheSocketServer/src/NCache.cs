@@ -1,0 +1,93 @@
+using System.Collections.Generic;
+using Alachisoft.NCache.Caching;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Protobuf;
+using Alachisoft.NCache.Common.Util;
+
+namespace Alachisoft.NCache.SocketServer
+{
+    /// <summary>
+    /// The cache a client has connected to, with the key notifications the client registered:
+    /// when such a key is updated or removed, the client gets the event with its callback id.
+    /// </summary>
+    public sealed class NCache : ICommandExecuter
+    {
+        private readonly ClientManager _client;
+        private readonly Dictionary<string, int[]> _keyCallbacks = new Dictionary<string, int[]>();
+
+        public NCache(Caching.Cache cache, ClientManager client)
+        {
+            Cache = cache;
+            _client = client;
+            cache.ItemUpdated += OnItemUpdated;
+            cache.ItemRemoved += OnItemRemoved;
+        }
+
+        public Caching.Cache Cache { get; }
+
+        public string CacheId
+        {
+            get { return Cache.Name; }
+        }
+
+        public string ID
+        {
+            get { return Cache.Name; }
+        }
+
+        /// <summary>Registers (or, with <paramref name="unregister"/>, drops) the client's callbacks of a key.</summary>
+        public void RegisterKeyNotification(string key, int updateCallbackId, int removeCallbackId, bool unregister)
+        {
+            lock (_keyCallbacks)
+            {
+                if (unregister)
+                    _keyCallbacks.Remove(key);
+                else
+                    _keyCallbacks[key] = new[] { updateCallbackId, removeCallbackId };
+            }
+        }
+
+        private void OnItemUpdated(object key, EventContext eventContext)
+        {
+            Notify(key, 0, Response.Type.ITEM_UPDATED_CALLBACK, 0);
+        }
+
+        private void OnItemRemoved(object key, object value, ItemRemoveReason reason, BitSet flag, EventContext eventContext)
+        {
+            Notify(key, 1, Response.Type.ITEM_REMOVED_CALLBACK, (int)reason);
+        }
+
+        private void Notify(object key, int which, Response.Type type, int reason)
+        {
+            string name = key as string;
+            if (name == null) return;
+            int callbackId;
+            lock (_keyCallbacks)
+            {
+                int[] ids;
+                if (!_keyCallbacks.TryGetValue(name, out ids) || ids[which] < 0) return;
+                callbackId = ids[which];
+                if (type == Response.Type.ITEM_REMOVED_CALLBACK)
+                    _keyCallbacks.Remove(name);
+            }
+            try
+            {
+                _client.SendResponse(ResponseHelper.SerializeResponse(new Response
+                {
+                    responseType = type,
+                    itemCallback = new ItemCallbackResponse { key = name, callbackId = callbackId, reason = reason }
+                }));
+            }
+            catch (System.Exception e)
+            {
+                SocketServer.Logger?.NCacheLog?.Error("NCache.Notify", e.ToString());
+            }
+        }
+
+        public void Dispose()
+        {
+            Cache.ItemUpdated -= OnItemUpdated;
+            Cache.ItemRemoved -= OnItemRemoved;
+        }
+    }
+}

@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Alachisoft.NCache.Client;
+using Alachisoft.NCache.Client.DataTypes.Collections;
+using Alachisoft.NCache.Runtime.Events;
+using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.Tests.Resp;
+using Xunit;
+
+namespace Alachisoft.NCache.Tests.Client
+{
+    [Collection("Client API")]
+    public class ClientApiTests
+    {
+        private readonly ClientServerFixture _fixture;
+
+        public ClientApiTests(ClientServerFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void ClientAddsGetsUpdatesAndRemovesItems()
+        {
+            using (ICache cache = _fixture.Open())
+            {
+                long before = cache.Count;
+                cache.Add("item:1", "first");
+                Assert.Equal("first", cache.Get<string>("item:1"));
+                Assert.True(cache.Contains("item:1"));
+                Assert.Equal(before + 1, cache.Count);
+
+                OperationFailedException taken = Assert.Throws<OperationFailedException>(() => cache.Add("item:1", "again"));
+                Assert.Equal(80002, taken.ErrorCode);
+
+                cache.Insert("item:1", new CacheItem(new byte[] { 1, 2, 3 }));
+                Assert.Equal(new byte[] { 1, 2, 3 }, cache.Get<byte[]>("item:1"));
+
+                cache.Remove("item:1");
+                Assert.Null(cache.Get<string>("item:1"));
+                Assert.False(cache.Contains("item:1"));
+            }
+        }
+
+        [Fact]
+        public void ItemsOfTheClientAndOfRespClientsAreTheSame()
+        {
+            using (ICache cache = _fixture.Open())
+            using (RespClient resp = _fixture.Resp())
+            {
+                cache.Insert("shared:a", "from the client");
+                Assert.Equal("from the client", resp.Call("GET", "shared:a"));
+
+                Assert.Equal("+OK", resp.Call("SET", "shared:b", "from redis"));
+                Assert.Equal("from redis", cache.Get<string>("shared:b"));
+                Assert.Equal("from redis", cache.GetCacheItem("shared:b").Value is byte[] bytes ? System.Text.Encoding.UTF8.GetString(bytes) : null);
+            }
+        }
+
+        [Fact]
+        public void ObjectsRoundTripInTheCompactFormat()
+        {
+            using (ICache cache = _fixture.Open())
+            {
+                cache.Insert("number", 42L);
+                Assert.Equal(42L, cache.Get<long>("number"));
+            }
+        }
+
+        [Fact]
+        public void ListOfTheClientIsTheListRespClientsSee()
+        {
+            using (ICache cache = _fixture.Open())
+            using (RespClient resp = _fixture.Resp())
+            {
+                IDistributedList<string> list = cache.DataTypeManager.CreateList<string>("list:1");
+                list.Add("a");
+                list.Add("c");
+                list.Insert(1, "b");
+                Assert.Equal(new object[] { "a", "b", "c" }, resp.Call("LRANGE", "list:1", "0", "-1"));
+
+                Assert.Equal(4L, resp.Call("RPUSH", "list:1", "d"));
+                IDistributedList<string> opened = cache.DataTypeManager.GetList<string>("list:1");
+                Assert.Equal(new[] { "a", "b", "c", "d" }, opened.ToArray());
+                Assert.Equal(2, opened.IndexOf("c"));
+                Assert.Equal(-1, opened.IndexOf("z"));
+
+                opened.RemoveAt(0);
+                Assert.True(opened.Remove("c"));
+                Assert.False(opened.Remove("z"));
+                Assert.Equal(new object[] { "b", "d" }, resp.Call("LRANGE", "list:1", "0", "-1"));
+                Assert.Equal(2, opened.Count);
+
+                opened.Clear();
+                Assert.Equal(0, opened.Count);
+                Assert.Null(cache.DataTypeManager.GetList<string>("list:none"));
+            }
+        }
+
+        [Fact]
+        public void DictionaryOfTheClientIsTheHashRespClientsSee()
+        {
+            using (ICache cache = _fixture.Open())
+            using (RespClient resp = _fixture.Resp())
+            {
+                IDistributedDictionary<string, string> dictionary = cache.DataTypeManager.CreateDictionary<string, string>("hash:1");
+                dictionary["name"] = "cache";
+                dictionary.Add("kind", "memory");
+                Assert.Equal("cache", resp.Call("HGET", "hash:1", "name"));
+                Assert.Throws<OperationFailedException>(() => dictionary.Add("kind", "disk"));
+
+                resp.Call("HSET", "hash:1", "port", "9800");
+                Assert.Equal("9800", dictionary["port"]);
+                Assert.Equal(3, dictionary.Count);
+                Assert.Equal(new[] { "kind", "name", "port" }, dictionary.Select(pair => pair.Key).OrderBy(key => key).ToArray());
+
+                Assert.True(dictionary.Remove("name"));
+                Assert.False(dictionary.Remove("name"));
+                string value;
+                Assert.False(dictionary.TryGetValue("name", out value));
+                Assert.Throws<KeyNotFoundException>(() => dictionary["name"]);
+                Assert.Equal(0L, resp.Call("HEXISTS", "hash:1", "name"));
+            }
+        }
+
+        [Fact]
+        public void ItemRemovedByAnotherClientRaisesTheRegisteredCallback()
+        {
+            using (ICache watcher = _fixture.Open())
+            using (ICache other = _fixture.Open())
+            {
+                watcher.Insert("watched", "value");
+                watcher.Insert("unwatched", "value");
+                ManualResetEventSlim raised = new ManualResetEventSlim();
+                List<string> keys = new List<string>();
+                CacheEventArg arg = null;
+                watcher.MessagingService.RegisterCacheNotification("watched", (key, args) =>
+                {
+                    lock (keys) keys.Add(key);
+                    arg = args;
+                    raised.Set();
+                }, EventType.ItemRemoved);
+
+                other.Insert("watched", "updated");
+                other.Remove("unwatched");
+                other.Remove("watched");
+
+                Assert.True(raised.Wait(TimeSpan.FromSeconds(10)));
+                Thread.Sleep(200);
+                lock (keys) Assert.Equal(new[] { "watched" }, keys);
+                Assert.Equal(EventType.ItemRemoved, arg.EventType);
+                Assert.Equal(ClientServerFixture.CacheName, arg.CacheName);
+            }
+        }
+
+        [Fact]
+        public void CacheThatDoesNotRunOrServerThatDoesNotAnswerIsAnOperationFailure()
+        {
+            OperationFailedException missing = Assert.Throws<OperationFailedException>(() => _fixture.Open("noSuchCache"));
+            Assert.Contains("noSuchCache", missing.Message);
+
+            int closedPort = RespServerFixture.FreePort();
+            OperationFailedException unreachable = Assert.Throws<OperationFailedException>(() => CacheManager.GetCache(ClientServerFixture.CacheName,
+                new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", closedPort) } }));
+            Assert.Contains("No server is available", unreachable.Message);
+        }
+    }
+}

@@ -1,0 +1,273 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Alachisoft.NCache.SocketServer.HealthCheck;
+using Alachisoft.NCache.SocketServer.Http;
+using Alachisoft.NCache.SocketServer.Http.Endpoints;
+using Xunit;
+
+namespace Alachisoft.NCache.Tests.Resp
+{
+    [Collection("RESP server")]
+    public class RespServerTests
+    {
+        private readonly RespServerFixture _server;
+
+        public RespServerTests(RespServerFixture server)
+        {
+            _server = server;
+        }
+
+        private static string Key(string name)
+        {
+            return name + ":" + Guid.NewGuid().ToString("N");
+        }
+
+        [Fact]
+        public void StringsExpireAndHonourSetConditions()
+        {
+            string key = Key("str"), other = Key("str");
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal("+OK", c.Call("SET", key, "v1", "EX", "1"));
+                Assert.Equal("v1", c.Call("GET", key));
+                Assert.Equal(1L, c.Call("TTL", key));
+                Assert.Equal("+OK", c.Call("SET", other, "a", "NX"));
+                Assert.Null(c.Call("SET", other, "b", "NX"));
+                Assert.Equal("a", c.Call("GETSET", other, "b"));
+                Assert.Equal(-1L, c.Call("TTL", other));
+                Assert.Equal("-ERR invalid expire time in 'set' command", c.Call("SET", other, "c", "EX", "0"));
+                Thread.Sleep(2500);
+                Assert.Null(c.Call("GET", key));
+                Assert.Equal(-2L, c.Call("TTL", key));
+            }
+        }
+
+        [Fact]
+        public void KeyspaceCommandsWorkAndWholeKeyspaceScansAreRefused()
+        {
+            string a = Key("ks"), b = Key("ks"), h = Key("ks");
+            using (RespClient c = _server.Connect())
+            {
+                c.Call("SET", a, "1");
+                c.Call("HSET", h, "f1", "x", "f2", "y");
+                Assert.Equal(1L, c.Call("EXISTS", a, b));
+                Assert.Equal("+string", c.Call("TYPE", a));
+                Assert.Equal("+hash", c.Call("TYPE", h));
+                Assert.Equal("+none", c.Call("TYPE", b));
+                Assert.Equal("+OK", c.Call("RENAME", a, b));
+                Assert.Equal("1", c.Call("GET", b));
+                Assert.Equal(1L, c.Call("DEL", a, b));
+
+                object[] scan = (object[])c.Call("HSCAN", h, "0");
+                Assert.Equal("0", scan[0]);
+                Assert.Equal(4, ((object[])scan[1]).Length);
+                Assert.StartsWith("-ERR unsupported command 'KEYS'", (string)c.Call("KEYS", "*"));
+                Assert.StartsWith("-ERR unsupported command 'SCAN'", (string)c.Call("SCAN", "0"));
+            }
+        }
+
+        [Fact]
+        public void HashFieldsAreSetReadCountedAndDeleted()
+        {
+            string h = Key("hash");
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal(2L, c.Call("HSET", h, "name", "ann", "age", "41"));
+                Assert.Equal(0L, c.Call("HSET", h, "age", "42"));
+                Assert.Equal("42", c.Call("HGET", h, "age"));
+                Assert.Equal(43L, c.Call("HINCRBY", h, "age", "1"));
+                Assert.Equal(4, ((object[])c.Call("HGETALL", h)).Length);
+                Assert.Equal(1L, c.Call("HDEL", h, "name", "missing"));
+                Assert.Equal(1L, c.Call("HLEN", h));
+                Assert.Null(c.Call("HGET", h, "name"));
+            }
+        }
+
+        [Fact]
+        public void ListsPushPopAndRangeFromBothEnds()
+        {
+            string l = Key("list");
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal(3L, c.Call("RPUSH", l, "a", "b", "c"));
+                Assert.Equal(4L, c.Call("LPUSH", l, "z"));
+                Assert.Equal(new object[] { "z", "a", "b", "c" }, c.Call("LRANGE", l, "0", "-1"));
+                Assert.Equal("z", c.Call("LPOP", l));
+                Assert.Equal("c", c.Call("RPOP", l));
+                Assert.Equal("b", c.Call("LINDEX", l, "-1"));
+                Assert.Equal(2L, c.Call("LLEN", l));
+                Assert.Equal(0L, c.Call("LPUSHX", Key("list"), "x"));
+            }
+        }
+
+        [Fact]
+        public void SetsKeepDistinctMembers()
+        {
+            string s = Key("set");
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal(2L, c.Call("SADD", s, "a", "b", "b"));
+                Assert.Equal(1L, c.Call("SISMEMBER", s, "a"));
+                Assert.Equal(0L, c.Call("SISMEMBER", s, "x"));
+                Assert.Equal(1L, c.Call("SREM", s, "a", "x"));
+                Assert.Equal(1L, c.Call("SCARD", s));
+                Assert.Equal(new object[] { "b" }, c.Call("SMEMBERS", s));
+            }
+        }
+
+        [Fact]
+        public void CountersCountAndRefuseNonIntegers()
+        {
+            string n = Key("ctr"), text = Key("ctr");
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal(1L, c.Call("INCR", n));
+                Assert.Equal(11L, c.Call("INCRBY", n, "10"));
+                Assert.Equal(8L, c.Call("DECRBY", n, "3"));
+                Assert.Equal("8", c.Call("GET", n));
+                c.Call("SET", text, "abc");
+                Assert.Equal("-ERR value is not an integer or out of range", c.Call("INCR", text));
+                Assert.Equal("-ERR value is not an integer or out of range", c.Call("INCRBY", n, "x"));
+            }
+        }
+
+        [Fact]
+        public void WrongTypeIsRefused()
+        {
+            string k = Key("wt");
+            using (RespClient c = _server.Connect())
+            {
+                c.Call("SET", k, "v");
+                Assert.StartsWith("-WRONGTYPE", (string)c.Call("LPUSH", k, "x"));
+                Assert.StartsWith("-WRONGTYPE", (string)c.Call("HGET", k, "f"));
+            }
+        }
+
+        [Fact]
+        public void PublishReachesASubscriberOnAnotherConnection()
+        {
+            string channel = Key("chan");
+            using (RespClient subscriber = _server.Connect())
+            using (RespClient publisher = _server.Connect())
+            {
+                Assert.Equal(new object[] { "subscribe", channel, 1L }, subscriber.Call("SUBSCRIBE", channel));
+                Assert.Equal(1L, publisher.Call("PUBLISH", channel, "hello"));
+                Assert.Equal(new object[] { "message", channel, "hello" }, subscriber.Read());
+
+                Assert.StartsWith("-ERR Can't execute 'get'", (string)subscriber.Call("GET", "x"));
+                Assert.Equal(new object[] { "unsubscribe", channel, 0L }, subscriber.Call("UNSUBSCRIBE", channel));
+                Assert.Equal(0L, publisher.Call("PUBLISH", channel, "nobody"));
+            }
+        }
+
+        [Fact]
+        public void StreamsAddRangeAndRefuseOlderIds()
+        {
+            string st = Key("stream");
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal("5-1", c.Call("XADD", st, "5-1", "f", "a"));
+                Assert.Equal("5-2", c.Call("XADD", st, "5-2", "f", "b"));
+                Assert.StartsWith("-ERR The ID specified in XADD is equal or smaller", (string)c.Call("XADD", st, "5-2", "f", "c"));
+                Assert.Equal(2L, c.Call("XLEN", st));
+                object[] range = (object[])c.Call("XRANGE", st, "-", "+");
+                Assert.Equal(new object[] { "5-1", new object[] { "f", "a" } }, range[0]);
+                Assert.Equal(new object[] { "5-2", new object[] { "f", "b" } }, range[1]);
+            }
+        }
+
+        [Fact]
+        public void UnknownAndUnsupportedCommandsAreAnsweredWithErrors()
+        {
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal("-ERR unknown command 'FOO', with args beginning with: 'bar'", c.Call("FOO", "bar"));
+                Assert.StartsWith("-ERR unsupported command 'ZADD'", (string)c.Call("ZADD", "z", "1", "m"));
+                Assert.Equal("+PONG", c.Call("PING"));
+            }
+        }
+
+        [Fact]
+        public void HandshakeCommandsFollowRedis()
+        {
+            using (RespClient c = _server.Connect())
+            {
+                object[] hello = (object[])c.Call("HELLO", "2", "SETNAME", "tester");
+                Assert.Equal("proto", hello[4]);
+                Assert.Equal(2L, hello[5]);
+                Assert.Equal("tester", c.Call("CLIENT", "GETNAME"));
+                Assert.Equal("-NOPROTO unsupported protocol version", c.Call("HELLO", "3"));
+                Assert.Equal("-ERR Client names cannot contain spaces, newlines or special characters.", c.Call("CLIENT", "SETNAME", "a b"));
+                Assert.Equal("+OK", c.Call("SELECT", "0"));
+                Assert.Equal("-ERR DB index is out of range", c.Call("SELECT", "1"));
+                Assert.Equal(new object[] { "port", _server.RespPort.ToString() }, c.Call("CONFIG", "GET", "po*"));
+                Assert.Contains("name=tester", (string)c.Call("CLIENT", "INFO"));
+                Assert.Equal("-ERR Client sent AUTH, but no password is set. Did you mean AUTH <username> <password>?", c.Call("AUTH", "pw"));
+
+                c.Send("CLIENT", "REPLY", "OFF");
+                c.Send("SET", "quiet", "1");
+                Assert.Equal("+OK", c.Call("CLIENT", "REPLY", "ON"));
+                Assert.Equal("+OK", c.Call("QUIT"));
+                Assert.True(c.IsClosedByServer());
+            }
+        }
+
+        [Fact]
+        public async Task HttpEndpointsAnswer()
+        {
+            using (HttpClient http = new HttpClient())
+            {
+                string url = "http://127.0.0.1:" + _server.HttpPort;
+                HttpResponseMessage health = await http.GetAsync(url + "/health");
+                for (int i = 0; i < 50 && health.StatusCode != HttpStatusCode.OK; i++)
+                {
+                    await Task.Delay(100);
+                    health = await http.GetAsync(url + "/health");
+                }
+                Assert.Equal(HttpStatusCode.OK, health.StatusCode);
+                Assert.Contains(RespServerFixture.CacheName, await health.Content.ReadAsStringAsync());
+
+                HttpResponseMessage metrics = await http.GetAsync(url + "/metrics");
+                Assert.Equal(HttpStatusCode.OK, metrics.StatusCode);
+                Assert.StartsWith("text/plain", metrics.Content.Headers.ContentType.ToString());
+
+                Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(url + "/livez")).StatusCode);
+                Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(url + "/nowhere")).StatusCode);
+            }
+        }
+    
+        [Fact]
+        public async Task HealthAndReadinessAreUnavailableWhileVerificationFailsOrNoCacheRuns()
+        {
+            int port = RespServerFixture.FreePort();
+            using (HealthMonitor failing = new HealthMonitor(() => throw new InvalidOperationException("probe broke"), TimeSpan.FromSeconds(1)))
+            using (HealthMonitor noCache = new HealthMonitor(() => new HealthCheckReport { Healthy = true, ObservedUtc = DateTime.UtcNow }, TimeSpan.FromSeconds(1)))
+            using (ServiceHttpServer server = new ServiceHttpServer(port)
+                .Register(new HealthCheckEndpoint(failing, false))
+                .Register(new ReadinessEndpoint(noCache, true)))
+            using (HttpClient http = new HttpClient())
+            {
+                failing.Start();
+                noCache.Start();
+                server.Start();
+                string url = "http://127.0.0.1:" + port;
+                string health = null, ready = null;
+                for (int i = 0; i < 50 && (health == null || !health.Contains("probe broke") || !ready.Contains("no cache host")); i++)
+                {
+                    if (health != null) await Task.Delay(100);
+                    HttpResponseMessage h = await http.GetAsync(url + "/health");
+                    HttpResponseMessage r = await http.GetAsync(url + "/readyz");
+                    Assert.Equal(HttpStatusCode.ServiceUnavailable, h.StatusCode);
+                    Assert.Equal(HttpStatusCode.ServiceUnavailable, r.StatusCode);
+                    health = await h.Content.ReadAsStringAsync();
+                    ready = await r.Content.ReadAsStringAsync();
+                }
+                Assert.Contains("Health verification failed: probe broke", health);
+                Assert.Contains("no cache host is running on this node", ready);
+            }
+        }
+    }
+}
