@@ -100,7 +100,7 @@ namespace Alachisoft.NCache.Tests.Cache
                 CompressedValueEntry obj = cache.GetGroup("obj", Flag(), null, null, ref version, ref lockId, ref lockDate, TimeSpan.Zero, LockAccessType.IGNORE_LOCK, null, Context());
                 CompressedValueEntry bin = cache.GetGroup("bin", Flag(), null, null, ref version, ref lockId, ref lockDate, TimeSpan.Zero, LockAccessType.IGNORE_LOCK, null, Context());
 
-                Common.BitSet flag = obj.Flag;
+                Alachisoft.NCache.Common.BitSet flag = obj.Flag;
                 UserBinaryObject serialized = (UserBinaryObject)cache.SocketServerDataService.GetClientData(obj.Value, ref flag, null);
                 Assert.Equal("hello", CompactBinaryFormatter.FromByteBuffer(serialized.GetInternalArray(), "formatCache"));
                 Assert.Same(bin.Value, cache.SocketServerDataService.GetClientData(bin.Value, ref flag, null));
