@@ -496,6 +496,8 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             {
                 lmdbInfo?.Dispose();
             }
+            _metaDataDataset?.Dispose();
+            _metaDataDataset = null;
         }
 
         /// <summary>
