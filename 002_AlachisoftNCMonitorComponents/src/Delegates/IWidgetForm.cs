@@ -1,4 +1,3 @@
-using Alachisoft.NCMonitor.Data.Alert;
 using Alachisoft.NCMonitor.Components.View.Widget;
 
 namespace Alachisoft.NCMonitor.Components.Delegates

@@ -11,7 +11,7 @@ namespace Alachisoft.NCMonitor.Components.Util
     /// Registers itself with a controller as a view and forwards graph and cache-size updates to
     /// one report widget, adding this correlator's ItemConfig to each call.
     /// </summary>
-    public class StatisticsEventCorrelator : IGraphWidget, IClusterWidget, ICacheSizeWidget
+    public class StatisticsEventCorrelator : IGraphWidget, IClusterWidget, ICacheSizeWidget, IWidget
     {
         private ItemConfig _itemConfig;
         
@@ -47,6 +47,8 @@ namespace Alachisoft.NCMonitor.Components.Util
         {
             get { return null; }
         }
+
+        public System.DateTime GraphStartTime { get; set; }
 
         /// <summary>
         /// The widget must be a ReportViewWidgetFormBase, or the cast in RegisterEvents throws and

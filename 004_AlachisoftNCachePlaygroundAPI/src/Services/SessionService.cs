@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using Alachisoft.NCache.Playground.API.Helpers;
 using Alachisoft.NCache.Playground.API.Interfaces;
 using Alachisoft.NCache.Playground.API.Models.Responses;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Logger = Alachisoft.NCache.Playground.API.Helpers.Logger;
 
 namespace Alachisoft.NCache.Playground.API.Services;
 

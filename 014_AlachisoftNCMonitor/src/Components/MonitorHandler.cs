@@ -1,8 +1,6 @@
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.Stats;
-using Alachisoft.NCache.Runtime.Monitoring;
 using Alachisoft.NCMonitor.Components.DOM.View;
-using Alachisoft.NCMonitor.Components.Enums;
 using Alachisoft.NCMonitor.Components.Model.Management;
 using Alachisoft.NCMonitor.Components.Provider;
 using Alachisoft.NCMonitor.Components.Util;

@@ -1,6 +1,5 @@
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Runtime.Exceptions;
-using Alachisoft.NCache.Runtime.Monitoring;
 using Alachisoft.NCMonitor.Components.Model.Management;
 using Alachisoft.NCMonitor.Components.Delegates;
 

@@ -56,4 +56,13 @@ public abstract class NCacheController : INCacheController, IController
 	public virtual void UnRegisterNode(string cluster, Node node)
 	{
 	}
+
+	/// <summary>
+	/// The entries buffered for a web dashboard since its last poll; controllers that buffer none
+	/// have none to give.
+	/// </summary>
+	public virtual System.Collections.Generic.List<GraphEntry> GetStats()
+	{
+		return new System.Collections.Generic.List<GraphEntry>();
+	}
 }

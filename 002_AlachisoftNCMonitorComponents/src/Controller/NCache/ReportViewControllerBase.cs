@@ -9,7 +9,6 @@ using Alachisoft.NCMonitor.Components.Model.Management;
 using Alachisoft.NCMonitor.Components.Model.PerfmonStats;
 using Alachisoft.NCMonitor.Components.Provider;
 using Alachisoft.NCMonitor.Components.View.Widget;
-using Alachisoft.NCMonitor.Components.Elements;
 using Alachisoft.NCMonitor.Components.Delegates;
 using Alachisoft.NCache.Common;
 

@@ -10,6 +10,11 @@ namespace Alachisoft.NCMonitor.Components.Model.StatsLogging
     internal interface IStatsLogger : IDisposable
     {
         /// <summary>
+        /// Sets the cache and counters to log, and whether they are a server's or a client's
+        /// </summary>
+        void Initialize(string cacheId, List<CounterInfo> logInfo, View.Widget.ReportViewWidgetFormBase reportWidget);
+
+        /// <summary>
         /// Start logging
         /// </summary>
         void Start();

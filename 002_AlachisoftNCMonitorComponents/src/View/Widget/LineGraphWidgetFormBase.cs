@@ -106,6 +106,12 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
         private int _counter = 1;
         public virtual void OnDrawPoint(object sender, GraphEventArgs e)
         {
+            // Points arrive on polling threads; the graph is changed on the window's own thread.
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new DrawPoint(OnDrawPoint), sender, e);
+                return;
+            }
             lock (_syncLock)
             {
 

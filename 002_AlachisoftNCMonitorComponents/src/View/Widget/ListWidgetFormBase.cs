@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Alachisoft.NCMonitor.Components.WindowsUtil;
 using Alachisoft.NCMonitor.Components.Properties;
 
 namespace Alachisoft.NCMonitor.Components.View.Widget

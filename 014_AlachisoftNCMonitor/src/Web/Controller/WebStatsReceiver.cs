@@ -2,7 +2,6 @@ using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.Monitoring.APILogging;
 using Alachisoft.NCMonitor.Components.Delegates;
 using Alachisoft.NCMonitor.Components.DOM.View;
-using Alachisoft.NCMonitor.Components.Enums;
 using Alachisoft.NCMonitor.Components.Model.Management.ClusterHealth;
 using Alachisoft.NCMonitor.Components.View.Widget;
 using Alachisoft.NCMonitor.Components.WidgetEventArgs;

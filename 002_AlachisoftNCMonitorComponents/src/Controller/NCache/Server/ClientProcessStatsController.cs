@@ -2,7 +2,6 @@ using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCMonitor.Components.Delegates;
 using Alachisoft.NCMonitor.Components.Model.ClientProcessStats;
 using Alachisoft.NCMonitor.Components.Model.Management;
-using Alachisoft.NCMonitor.Components.Utility;
 using Alachisoft.NCMonitor.Components.View.Widget;
 using Alachisoft.NCMonitor.Components.WidgetEventArgs;
 using System;

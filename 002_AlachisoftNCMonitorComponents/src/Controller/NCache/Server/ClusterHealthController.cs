@@ -5,7 +5,6 @@ using Alachisoft.NCMonitor.Components.View.Widget;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCMonitor.Components.Model.Management;
 using Alachisoft.NCMonitor.Components.Model.Management.ClusterHealth;
-using Alachisoft.NCMonitor.Components.Utility;
 using Alachisoft.NCMonitor.Components.WidgetEventArgs;
 
 namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server

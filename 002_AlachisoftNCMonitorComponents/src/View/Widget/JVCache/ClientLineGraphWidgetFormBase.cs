@@ -7,7 +7,6 @@ using ZedGraph;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCMonitor.Components.Model.Management;
 using Alachisoft.NCMonitor.Components.WidgetEventArgs;
-using Alachisoft.NCache.Runtime.Monitoring;
 using Alachisoft.NCMonitor.Components.Controller.NCache;
 using Alachisoft.NCMonitor.Components.DOM.Preferences;
 

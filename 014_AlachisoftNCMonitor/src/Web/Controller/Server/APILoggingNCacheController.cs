@@ -6,10 +6,7 @@ using Alachisoft.NCMonitor.Components.Controller.NCache.Server;
 using Alachisoft.NCMonitor.Components.DOM.Controller;
 using Alachisoft.NCMonitor.Components.Model;
 using Alachisoft.NCMonitor.Components.Model.Management;
-using Alachisoft.NCMonitor.Components.UserToken;
 using Alachisoft.NCMonitor.Components.Util.APILogging;
-using Alachisoft.NCMonitor.Components.DataAggregators;
-using Alachisoft.NCMonitor.Web.Net;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using Alachisoft.NCache.Common.DataReader;
 using Alachisoft.NCache.Common.Monitoring;
 
 using Alachisoft.NCMonitor.Components.Controller.NCache.Server;

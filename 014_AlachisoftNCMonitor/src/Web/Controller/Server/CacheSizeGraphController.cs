@@ -5,15 +5,11 @@ using Alachisoft.NCMonitor.Components.Controller.NCache;
 using Alachisoft.NCMonitor.Components.Controller.NCache.Server;
 using Alachisoft.NCMonitor.Components.DOM.Controller;
 using Alachisoft.NCMonitor.Components.Model.Management;
-using Alachisoft.NCMonitor.Components.UserToken;
-using Alachisoft.NCMonitor.Components.Util.Controller;
 using Alachisoft.NCMonitor.Components.WidgetEventArgs;
 using Alachisoft.NCMonitor.Web.Controller;
-using Alachisoft.NCMonitor.Web.Net;
 using System;
 using System.Collections.Generic;
 using Alachisoft.NCMonitor.Components.Util.APILogging;
-using Alachisoft.NCMonitor.Components.DataAggregators;
 using Alachisoft.NCMonitor.Web.Controller.Server;
 
 namespace Alachisoft.NCMonitor.Web.Controller.Server

@@ -6,11 +6,8 @@ using Alachisoft.NCMonitor.Components.Controller.NCache.Server;
 using Alachisoft.NCMonitor.Components.DOM.Controller;
 using Alachisoft.NCMonitor.Components.Model.Management;
 using Alachisoft.NCMonitor.Components.Model.Management.ClusterHealth;
-using Alachisoft.NCMonitor.Components.UserToken;
-using Alachisoft.NCMonitor.Components.Util.Controller;
 using Alachisoft.NCMonitor.Components.WidgetEventArgs;
 using Alachisoft.NCMonitor.Web.Controller;
-using Alachisoft.NCMonitor.Web.Net;
 using System.Collections.Generic;
 
 namespace Alachisoft.NCMonitor.Web.Controller.Server

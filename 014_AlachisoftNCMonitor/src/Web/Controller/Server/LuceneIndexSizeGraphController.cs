@@ -1,6 +1,4 @@
-using Alachisoft.NCache.Common.DataReader;
 using Alachisoft.NCache.Common.Monitoring;
-using Alachisoft.NCache.Common.Statistics;
 using Alachisoft.NCache.Common.Util;
 
 using Alachisoft.NCMonitor.Components.Controller.NCache.Server;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 using Alachisoft.NCache.Common.Monitoring;
 
-using Alachisoft.NCMonitor.Web.Properties;
-using Alachisoft.NCMonitor.Web.Util;
 
 using Alachisoft.NCMonitor.Components.Controller;
 using Alachisoft.NCMonitor.Components.DOM;
@@ -13,7 +11,6 @@ using Alachisoft.NCMonitor.Components.DOM.Controller;
 using Alachisoft.NCMonitor.Components.DOM.Preferences;
 using Alachisoft.NCMonitor.Components.Model.Management;
 using Alachisoft.NCMonitor.Components.Model.SystemEvents;
-using Alachisoft.NCMonitor.Components.DOM.Events;
 
 namespace Alachisoft.NCMonitor.Web.Controller.Server
 {

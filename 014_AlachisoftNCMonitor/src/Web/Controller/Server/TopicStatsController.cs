@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using Alachisoft.NCache.Common.Monitoring;
 
 
-using Alachisoft.NCMonitor.Web.Properties;
-using Alachisoft.NCMonitor.Web.Util;
 
 using Alachisoft.NCMonitor.Components.Controller;
 using Alachisoft.NCMonitor.Components.Delegates;

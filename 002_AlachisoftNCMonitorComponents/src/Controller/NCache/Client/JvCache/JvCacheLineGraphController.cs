@@ -1,4 +1,3 @@
-using Alachisoft.NCMonitor.Components.Utility;
 using Alachisoft.NCMonitor.Components.View.Widget;
 using ZedGraph;
 

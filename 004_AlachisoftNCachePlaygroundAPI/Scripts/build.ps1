@@ -1,0 +1,3 @@
+param([string]$project)
+dotnet build $project -o (Join-Path $project 'bin') -nologo -v q
+exit $LASTEXITCODE

@@ -1,0 +1,3 @@
+param([string]$env)
+dotnet --version
+exit $LASTEXITCODE

@@ -1,0 +1,4 @@
+param([string]$env)
+if ($env) { $java = Join-Path $env 'bin/java' } else { $java = 'java' }
+& $java -version
+exit $LASTEXITCODE
