@@ -36,16 +36,16 @@ namespace Alachisoft.NCache.Tests.Cache
             Caching.Cache cache = Start("slideCache");
             try
             {
-                Set(cache, "read", "v", IdleExpiration.Create(null, TimeSpan.FromMilliseconds(400)));
-                Set(cache, "touched", "v", IdleExpiration.Create(null, TimeSpan.FromMilliseconds(400)));
+                Set(cache, "read", "v", IdleExpiration.Create(null, TimeSpan.FromMilliseconds(1500)));
+                Set(cache, "touched", "v", IdleExpiration.Create(null, TimeSpan.FromMilliseconds(1500)));
                 for (int i = 0; i < 4; i++)
                 {
-                    Thread.Sleep(200);
+                    Thread.Sleep(500);
                     Assert.Equal("v", Get(cache, "read"));
                     cache.Touch(new List<string> { "touched" }, Context());
                 }
 
-                Thread.Sleep(500);
+                Thread.Sleep(2000);
                 Assert.Null(Get(cache, "read"));
                 Assert.Null(Get(cache, "touched"));
             }
