@@ -2,14 +2,12 @@ using System;
 using Alachisoft.NCache.Util;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Enum;
-using Alachisoft.NCache.Text;
 using Alachisoft.NCache.Serialization;
 using Alachisoft.NCache.Caching;
 
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Client;
 using Alachisoft.NCache.Web.Util;
-using AsyncOperationResult = Alachisoft.NCache.Web.Caching.AsyncOperationResult;
 
 namespace Alachisoft.NCache.Web.Caching
 {
