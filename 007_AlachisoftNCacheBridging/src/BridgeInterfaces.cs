@@ -43,7 +43,6 @@ namespace Alachisoft.NCache.Bridging
 
     internal delegate bool GetIsMakeTargetActivePassive();
 
-    public delegate void EndofStateTransfer(bool isReplicatorBeingRemoved);
 
     /// <summary>
     /// An operation is identified by cache key plus item version, the same pair SimpleQueue stores

@@ -7,5 +7,7 @@ namespace Alachisoft.NCache.Bridging
         /// </summary>
         public const int DISCONNECTED = 1;
         public const int CONNECTED = 2;
+        public const byte Active = 1;
+        public const byte Passive = 2;
     }
 }

@@ -13,15 +13,10 @@ using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Util;
 using Alachisoft.NCache.Common.Threading;
 using Alachisoft.NCache.Runtime.Serialization.IO;
-using Alachisoft.NCache.IO;
 using Alachisoft.NCache.Bridging.Statistics;
-using Alachisoft.NCache.Cluster;
 using Alachisoft.NCache.Common.Logger;
-using Alachisoft.NCache.Common.FeatureUsageReporting;
-using Alachisoft.NCache.Cache.StateTransfer;
 using Alachisoft.NCache.Common.Stats;
 using Alachisoft.NCache.Common.Enum;
-using Alachisoft.NCache.Common.Resources;
 
 #if SERVER
 using Alachisoft.NCache.Common.Monitoring;
@@ -34,5 +29,4 @@ namespace Alachisoft.NCache.Bridging
 
     public delegate void TargetCacheStopped();
     public delegate void StartStateTransferCallBack(string sourceCache);
-    public delegate void TransferableKeyListReceived(ArrayList transferableKeyList);
 }

@@ -38,7 +38,7 @@ namespace Alachisoft.NCache.Bridging
         /// Every operation goes through this cache and targets one hash-vector data type stored
         /// under ONLY_KEY, so all wrapper instances on the same cache share one dictionary.
         /// </summary>
-        protected Cache _cacheStore;
+        protected Caching.Cache _cacheStore;
         /// <summary>
         /// The single cache key under which the whole dictionary lives; changing it makes existing
         /// entries unreachable through this wrapper.
@@ -50,7 +50,7 @@ namespace Alachisoft.NCache.Bridging
         /// </summary>
         protected OperationContext context = new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.DistributedCacheOperation);
 
-        internal DistributedDictionaryWrapper(Cache cache)
+        internal DistributedDictionaryWrapper(Caching.Cache cache)
         {
             _cacheStore = cache;
         }
@@ -89,7 +89,7 @@ namespace Alachisoft.NCache.Bridging
 
                 // The get operation takes a list of keys; a single-key list means at most one
                 // value comes back, so First() gives this key's value.
-                DictionaryGetOperation operation = new DictionaryGetOperation(ONLY_KEY, null);
+                DictionaryGetOperation operation = new DictionaryGetOperation(ONLY_KEY, null, TimeSpan.Zero);
                 operation.Collection = new ClusteredList<string>() { key };
                 ICollection<ExtendedJsonValueBase> result = this._cacheStore.DictionaryGet(operation, context);
 
@@ -171,7 +171,7 @@ namespace Alachisoft.NCache.Bridging
             {
                 // The count is asked of the cache on every read, so it can change between two
                 // reads when other nodes write.
-                CollectionOperation operation = new CollectionOperation(ONLY_KEY, DistributedDataType.HashVector);
+                CollectionOperation operation = new CollectionOperation(ONLY_KEY, DistributedDataType.HashVector, null, TimeSpan.Zero);
                 return _cacheStore.GetCollectionCount(operation, context);
             }
         }
@@ -195,7 +195,7 @@ namespace Alachisoft.NCache.Bridging
         {
             // The Add op type is used here, as opposed to Insert, so that an existing key is not
             // silently overwritten.
-            DictionaryAddOperation operation = new DictionaryAddOperation(ONLY_KEY, null);
+            DictionaryAddOperation operation = new DictionaryAddOperation(ONLY_KEY, null, TimeSpan.Zero);
             operation.OperationType = DictionaryAddOperation.OpType.Add;
             operation.Collection = new HashVector<string, ExtendedJsonValueBase>();
             // The value is wrapped as JSON before it is sent, which keeps its type through the
@@ -219,7 +219,7 @@ namespace Alachisoft.NCache.Bridging
         public void Clear()
         {
             // Empties the shared dictionary for every user of ONLY_KEY on this cache.
-            CollectionOperation operation = new CollectionOperation(ONLY_KEY, DistributedDataType.HashVector);
+            CollectionOperation operation = new CollectionOperation(ONLY_KEY, DistributedDataType.HashVector, null, TimeSpan.Zero);
             _cacheStore.ClearCollection(operation, context);
         }
 
@@ -250,7 +250,7 @@ namespace Alachisoft.NCache.Bridging
             }
 
             // Only presence of the key is checked; no value is fetched or deserialized.
-            DictionaryContainsOperation operation = new DictionaryContainsOperation(ONLY_KEY, null);
+            DictionaryContainsOperation operation = new DictionaryContainsOperation(ONLY_KEY, null, TimeSpan.Zero);
             operation.Key = key;
             operation.OperationType = DictionaryContainsOperation.OpType.ContainsKey;
             return _cacheStore.DictionaryContains(operation, context);
@@ -290,7 +290,7 @@ namespace Alachisoft.NCache.Bridging
         {
             // Unlike the other key-based members, this one does not reject a null or empty key
             // before calling the cache.
-            DictionaryRemoveOperation operation = new DictionaryRemoveOperation(ONLY_KEY, null);
+            DictionaryRemoveOperation operation = new DictionaryRemoveOperation(ONLY_KEY, null, TimeSpan.Zero);
             operation.Collection = new ClusteredList<string>() { key };
             operation.OperationType = DictionaryRemoveOperation.OpType.RemoveKeys;
             // The cache returns the number of keys removed, so a missing key gives 0 and the
@@ -329,7 +329,7 @@ namespace Alachisoft.NCache.Bridging
          
              // This repeats the indexer's lookup but returns false instead of throwing on an empty
              // result.
-             DictionaryGetOperation operation = new DictionaryGetOperation(ONLY_KEY, null);
+             DictionaryGetOperation operation = new DictionaryGetOperation(ONLY_KEY, null, TimeSpan.Zero);
                 operation.Collection = new ClusteredList<string>() { key };
                 ICollection<ExtendedJsonValueBase> result = this._cacheStore.DictionaryGet(operation, context);
 
@@ -367,7 +367,7 @@ namespace Alachisoft.NCache.Bridging
         /// <param name="value">data to use</param>
         private void Insert(string key, ReplicatorsKeyVersion value)
         {
-            DictionaryAddOperation operation = new DictionaryAddOperation(ONLY_KEY, null);
+            DictionaryAddOperation operation = new DictionaryAddOperation(ONLY_KEY, null, TimeSpan.Zero);
             // The Insert op type adds the key or replaces its value; the indexer setter depends on
             // this.
             operation.OperationType = DictionaryAddOperation.OpType.Insert;

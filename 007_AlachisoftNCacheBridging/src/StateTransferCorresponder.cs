@@ -6,7 +6,6 @@ using Alachisoft.NCache.Common.DataStructures;
 
 using System.Diagnostics;
 using Alachisoft.NCache.Util;
-using Alachisoft.NCache.Threading;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Runtime;
 using Alachisoft.NCache.Common.Logger;

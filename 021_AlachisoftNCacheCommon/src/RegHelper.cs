@@ -1,4 +1,3 @@
-using System;
 using Microsoft.Win32;
 
 namespace Alachisoft.NCache.Common
@@ -14,15 +13,8 @@ namespace Alachisoft.NCache.Common
         /// <summary>The value under the local machine's key; null when the key, the value or a registry is missing.</summary>
         public static object GetRegValue(string keyName, string valueName, short productId)
         {
-            try
-            {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyName))
-                    return key?.GetValue(valueName);
-            }
-            catch (PlatformNotSupportedException)
-            {
-                return null;
-            }
+            using (RegistryKey key = Registry.LocalMachine?.OpenSubKey(keyName))
+                return key?.GetValue(valueName);
         }
     }
 }

@@ -20,6 +20,12 @@ namespace Alachisoft.NCache.Bridging.Queues
         /// <summary>
         /// Indicates an unexpected failure of the operation.
         /// </summary>
-        Failure
+        Failure,
+        Full,
+        QueueFull,
+        Disposing,
+        OperationAdded,
+        MaxQueueSizeReached,
+        FailedToEnqueue
     }
 }

@@ -98,7 +98,7 @@ namespace Alachisoft.NCache.Bridging.Queues
 		#endregion
 		#region	/           --- ctor/ dtor ---	          /
 
-        internal HashQueue(Cache cache, StateTransferCorresponder stateTxfrCor, Common.Logger.ILogger NCacheLog, string bridgeId, Statistics.StatsCounter perfstatColl)
+        internal HashQueue(Caching.Cache cache, StateTransferCorresponder stateTxfrCor, Common.Logger.ILogger NCacheLog, string bridgeId, Statistics.StatsCounter perfstatColl)
             : base(stateTxfrCor, cache, NCacheLog, bridgeId, perfstatColl) { }
 
 		#endregion

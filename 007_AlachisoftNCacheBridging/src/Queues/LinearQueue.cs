@@ -9,7 +9,6 @@ using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.Util;
-using Alachisoft.NCache.Common.Synchronization;
 
 namespace Alachisoft.NCache.Bridging.Queues
 {
@@ -76,7 +75,7 @@ namespace Alachisoft.NCache.Bridging.Queues
 		#endregion
 		#region	/           --- ctor/ dtor ---	          /
 
-        internal LinearQueue(Cache cache, StateTransferCorresponder cor, Common.Logger.ILogger NCacheLog, string bridgeId, Statistics.StatsCounter perfstatColl)
+        internal LinearQueue(Caching.Cache cache, StateTransferCorresponder cor, Common.Logger.ILogger NCacheLog, string bridgeId, Statistics.StatsCounter perfstatColl)
             : base(cor, cache, NCacheLog, bridgeId, perfstatColl)
         {
             // Prefix for generated keys: the first 9 characters of a new Guid plus ':', which

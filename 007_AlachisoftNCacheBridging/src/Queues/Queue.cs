@@ -917,6 +917,7 @@ namespace Alachisoft.NCache.Bridging.Queues
         public const byte INITIALIZED = 2;
         public const byte FULL = 4;
         public const byte DISPOSING = 8;
+        public const byte UnderStateTransfer = UNDER_STATE_TXFER, Initialized = INITIALIZED, Full = FULL, Disposing = DISPOSING;
     }
     #endregion
 }

@@ -9,7 +9,7 @@ namespace Alachisoft.NCache.Bridging.Queues
     internal interface ISimpleQueue : IDisposable
     {
         long Count { get; }
-        Alachisoft.NCache.Common.Enum.EnqueuResult Enqueue(object cacheKey, int operationSize, ulong itemVersion, string srcCacheUniqueID, int redoCount);
+        EnqueuResult Enqueue(object cacheKey, int operationSize, ulong itemVersion, string srcCacheUniqueID, int redoCount);
         object Dequeue(out ulong itemVersion, out string srcCacheUniqueID, out int redoCount);
         void ClearInternal();
         void PulseQueue();

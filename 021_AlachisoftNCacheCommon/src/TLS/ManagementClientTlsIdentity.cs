@@ -46,6 +46,9 @@ public static class ManagementClientTlsIdentity
         set => CurrentPassword = string.IsNullOrEmpty(value) ? null : value;
     }
 
+    /// <summary>False lets a run the web manager starts go without a certificate of its own.</summary>
+    public static bool RequireExplicitCertificate { get; set; } = true;
+
     /// <summary>True when a path is registered, whether or not it currently resolves.</summary>
     public static bool HasExplicitCertificate => CertificatePath != null;
 

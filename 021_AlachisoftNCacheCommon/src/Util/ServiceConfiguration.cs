@@ -45,6 +45,8 @@ namespace Alachisoft.NCache.Common.Util
         public static int MetricServerPersistanceInterval { get; private set; } = 60;
         /// <summary>Port of the service's HTTP endpoints (health, liveness, readiness, metrics).</summary>
         public static int ServiceHttpPort { get; private set; } = 8258;
+        /// <summary>Port of the monitoring calls the monitor makes.</summary>
+        public static int MonitorServerPort { get; private set; } = 9803;
 
         public static bool PerfmonEnable { get; private set; }
         public static int PerfmonInterval { get; private set; } = 300;
@@ -119,6 +121,7 @@ namespace Alachisoft.NCache.Common.Util
             MetricServerPort = Int("MetricServerPort", MetricServerPort);
             MetricServerPersistanceInterval = Int("MetricServerPersistanceInterval", MetricServerPersistanceInterval);
             ServiceHttpPort = Int("ServiceHttpPort", ServiceHttpPort);
+            MonitorServerPort = Int("MonitorServerPort", MonitorServerPort);
 
             PerfmonEnable = Bool("PerfmonEnable", PerfmonEnable);
             PerfmonInterval = Int("PerfmonInterval", PerfmonInterval);

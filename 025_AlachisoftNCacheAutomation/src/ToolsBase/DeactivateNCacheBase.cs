@@ -19,7 +19,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
     /// Unregisters the licence either through the cache service on -Server or, without a server,
     /// directly on the local machine.
     /// </summary>
-    [Cmdlet(VerbsCommon.Unregister, "NCacheLicense")]
+    [Cmdlet(VerbsLifecycle.Unregister, "NCacheLicense")]
     public class DeactivateNCacheBase : DeactivateNCacheParameters, IConfiguration
     {
         private readonly NCacheRPCService NCache = new NCacheRPCService("");

@@ -19,7 +19,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
     /// Copies provider assemblies to every configured node of a clustered cache, or to the one
     /// server for other topologies.
     /// </summary>
-    [Cmdlet(VerbsData.Install, "NCacheModule")]
+    [Cmdlet(VerbsLifecycle.Install, "NCacheModule")]
     public class DeployProviderBase : DeployProviderParameters, IConfiguration
     {
         private readonly NCacheRPCService NCache = new NCacheRPCService("");

@@ -206,7 +206,8 @@ namespace Alachisoft.NCache.Management
             _lastSample = now;
             lock (_counters)
                 foreach (CacheCounters counters in _counters.Values)
-                    counters.Sample();
+                    if (counters.Cache.IsRunning)
+                        counters.Sample();
         }
 
         public void Dispose()

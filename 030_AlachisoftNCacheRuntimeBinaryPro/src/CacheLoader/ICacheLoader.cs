@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Alachisoft.NCache.Runtime.CacheLoader
@@ -5,7 +6,7 @@ namespace Alachisoft.NCache.Runtime.CacheLoader
     /// <summary>
     /// Loads datasets into the cache when it starts, and refreshes them later.
     /// </summary>
-    public interface ICacheLoader
+    public interface ICacheLoader : IDisposable
     {
         void Init(IDictionary<string, string> parameters, string cacheName);
 

@@ -11,6 +11,8 @@ using Alachisoft.NCache.Hosting.Service.Metering.Billing;
 using Alachisoft.NCache.Hosting.Service.Metering.Providers;
 using Alachisoft.NCache.Hosting.Service.Metering.Testing;
 using Alachisoft.NCache.Licensing;
+using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCMonitor.Components.Model.Management.RPC;
 using Alachisoft.NCache.SocketServer;
 using Xunit;
 
@@ -55,6 +57,78 @@ namespace Alachisoft.NCache.Tests.Service
                 {
                     await service.StopAsync(CancellationToken.None);
                     service.Dispose();
+                }
+            }
+        }
+
+        [Fact]
+        public void MonitorReadsTheRunningCacheFromTheService()
+        {
+            using (ServiceInstall install = new ServiceInstall(("demoCache", true, ServiceInstall.FreePort())))
+            {
+                ServiceConfiguration.Load();
+                ServiceHost host = new ServiceHost();
+                host.Start();
+                RemoteMonitorServer remote = new RemoteMonitorServer("127.0.0.1", install.MonitorPort);
+                try
+                {
+                    remote.InitializeService(null);
+                    remote.Initialize("demoCache");
+                    Assert.Equal(CacheNodeStatus.Running, remote.GetCacheStatistics()[0].Status);
+                }
+                finally
+                {
+                    remote.Dispose();
+                    host.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public async Task PrometheusMetricsShowTheRunningCachesCount()
+        {
+            await MetricsAfterTwoWrites("svcPromCache", "/metrics", "ncache_count{cache_id=\"svcPromCache\",config_id=\"svcPromCache\",server=\"127.0.0.1\",is_mirror=\"False\"} 2");
+        }
+
+        [Fact]
+        public async Task JsonMetricsShowTheRunningCachesCount()
+        {
+            string text = await MetricsAfterTwoWrites("jsonCache", "/metrics/json", "\"Count\": \"2\"");
+            Assert.Contains("\"cacheName\": \"jsonCache\"", text);
+        }
+
+        /// <summary>Writes two keys over RESP, then reads the endpoint until the text shows what is awaited (the publisher sends every second).</summary>
+        private static async Task<string> MetricsAfterTwoWrites(string cacheName, string path, string awaited)
+        {
+            int respPort = ServiceInstall.FreePort();
+            using (ServiceInstall install = new ServiceInstall((cacheName, true, respPort)))
+            {
+                ServiceConfiguration.Load();
+                ServiceHost host = new ServiceHost();
+                host.Start();
+                try
+                {
+                    using (TcpClient client = new TcpClient())
+                    {
+                        client.Connect(IPAddress.Loopback, respPort);
+                        ServiceInstall.Resp(client.GetStream(), "SET", "a", "1");
+                        ServiceInstall.Resp(client.GetStream(), "SET", "b", "2");
+                    }
+                    using (HttpClient http = new HttpClient())
+                    {
+                        string text = null;
+                        for (int i = 0; i < 50 && (text == null || !text.Contains(awaited)); i++)
+                        {
+                            if (text != null) await Task.Delay(100);
+                            text = await http.GetStringAsync("http://127.0.0.1:" + install.HttpPort + path);
+                        }
+                        Assert.Contains(awaited, text);
+                        return text;
+                    }
+                }
+                finally
+                {
+                    host.Stop();
                 }
             }
         }

@@ -24,6 +24,7 @@ namespace Alachisoft.NCache.Tests.Service
     {
         public string Dir { get; } = Path.Combine(Path.GetTempPath(), "ncache-svc-" + Guid.NewGuid().ToString("N"));
         public int HttpPort { get; } = FreePort();
+        public int MonitorPort { get; } = FreePort();
 
         /// <param name="caches">Name, auto-start and RESP port of each cache.</param>
         public ServiceInstall(params (string Name, bool AutoStart, int RespPort)[] caches)
@@ -37,6 +38,9 @@ namespace Alachisoft.NCache.Tests.Service
                 "<add key=\"NCacheServer.ManagementPort\" value=\"" + FreePort() + "\"/>" +
                 "<add key=\"NCacheServer.EnableRespServer\" value=\"true\"/>" +
                 "<add key=\"NCacheServer.ServiceHttpPort\" value=\"" + HttpPort + "\"/>" +
+                "<add key=\"NCacheServer.MonitorServerPort\" value=\"" + MonitorPort + "\"/>" +
+                "<add key=\"NCacheServer.EnablePrometheusMonitoring\" value=\"true\"/>" +
+                "<add key=\"NCacheServer.MetricServerPort\" value=\"" + FreePort() + "\"/>" +
                 "</appSettings></configuration>");
 
             StringBuilder config = new StringBuilder("<configuration>");

@@ -2,9 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Threading;
 using System.Xml;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.Common.RPCFramework.DotNetRPC;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Licensing;
 using Alachisoft.NCache.Management;
@@ -19,7 +23,9 @@ namespace Alachisoft.NCache.Hosting.Service
     /// <summary>
     /// What the cache service runs: the caches config.ncconf starts with the service
     /// (cache-settings auto-start="True"), a RESP listener for each of them that resp.ncconf
-    /// enables, and the HTTP endpoints. Stop ends them in reverse order.
+    /// enables, the HTTP endpoints, the monitoring calls and, when the settings enable Prometheus or
+    /// SNMP monitoring, the metric server the caches' counters are published to. Stop ends them in
+    /// reverse order.
     /// </summary>
     public class ServiceHost
     {
@@ -31,6 +37,9 @@ namespace Alachisoft.NCache.Hosting.Service
         private HealthMonitor _healthMonitor;
         private ServiceHttpServer _httpServer;
         private readonly ConnectionManager _connectionManager = new ConnectionManager();
+        private RPCService<MonitorServer> _monitorService;
+        private Alachisoft.NCache.MetricServer.MetricServer _metricServer;
+        private readonly List<MetricsPublisher> _publishers = new List<MetricsPublisher>();
 
         /// <summary>Set once billing or the licence has stopped the caches; a later Start then starts none.</summary>
         private volatile bool _cachesStopped;
@@ -44,6 +53,8 @@ namespace Alachisoft.NCache.Hosting.Service
             LicenseMonitor.VerifyLicenseMonitoring();
 
             CacheProvider.Provider = _cacheServer;
+            if (ServiceConfiguration.EnablePrometheusMonitoring || ServiceConfiguration.EnableSnmpMonitoring)
+                _metricServer = new Alachisoft.NCache.MetricServer.MetricServer();
             if (!_cachesStopped)
                 StartCaches();
 
@@ -53,14 +64,17 @@ namespace Alachisoft.NCache.Hosting.Service
                 .Register(new HealthCheckEndpoint(_healthMonitor, false))
                 .Register(new LivenessEndpoint())
                 .Register(new ReadinessEndpoint(_healthMonitor, false))
-                .Register(new PrometheusMetricsEndpoint());
+                .Register(new PrometheusMetricsEndpoint())
+                .Register(new MetricsJsonEndpoint());
             _httpServer.Start();
             _connectionManager.Start(ServiceConfiguration.BindToClusterIP, ServiceConfiguration.Port);
             _cacheServer.StartManagement(ServiceConfiguration.LoadBindToClusterIp(), ServiceConfiguration.ManagementPort);
+            _monitorService = MonitorServer.Start(_cacheServer, ServiceConfiguration.BindToClusterIP ?? IPAddress.Loopback, ServiceConfiguration.MonitorServerPort);
         }
 
         public void Stop()
         {
+            _monitorService?.Stop();
             _cacheServer.StopManagement();
             _connectionManager.Stop();
             _httpServer?.Stop();
@@ -71,7 +85,10 @@ namespace Alachisoft.NCache.Hosting.Service
                     _respListeners[i].Stop();
                 _respListeners.Clear();
             }
+            StopPublishers();
             _cacheServer.StopAllCaches();
+            _metricServer?.Dispose();
+            _metricServer = null;
             if (ReferenceEquals(CacheProvider.Provider, _cacheServer))
                 CacheProvider.Provider = null;
         }
@@ -80,7 +97,18 @@ namespace Alachisoft.NCache.Hosting.Service
         public void StopAllCaches()
         {
             _cachesStopped = true;
+            StopPublishers();
             _cacheServer.StopAllCaches();
+        }
+
+        private void StopPublishers()
+        {
+            lock (_publishers)
+            {
+                foreach (MetricsPublisher publisher in _publishers)
+                    publisher.Dispose();
+                _publishers.Clear();
+            }
         }
 
         private void StartCaches()
@@ -91,6 +119,7 @@ namespace Alachisoft.NCache.Hosting.Service
                 {
                     _cacheServer.StartCache(ConfigFile, cacheName);
                     lock (_startedCaches) _startedCaches.Add(cacheName);
+                    StartPublisher(cacheName);
 
                     int errorCode = 0;
                     RespListener listener = RespListener.Start(cacheName, ServiceConfiguration.BindToClusterIP, null, ref errorCode);
@@ -101,6 +130,82 @@ namespace Alachisoft.NCache.Hosting.Service
                 {
                     AppUtil.LogEvent("NCacheSvc", "ServiceHost.Start: cache '" + cacheName + "': " + e.Message, EventLogEntryType.Error, EventCategories.Error, EventID.NCacheGeneral);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Publishes the cache's counters every second, to the metric server when there is one and
+        /// to the snapshots /metrics/json reads.
+        /// </summary>
+        private void StartPublisher(string cacheName)
+        {
+            Caching.Cache cache = _cacheServer.GetCacheInstanceIgnoreReplica(cacheName, null, null, false, false, false, string.Empty, false);
+            if (cache == null) return;
+            CacheCounters counters = new CacheCounters(cache);
+            string server = (ServiceConfiguration.BindToClusterIP ?? IPAddress.Loopback).ToString();
+            MetricsPublisher publisher = new MetricsPublisher(_metricServer, () => new CacheMetaData
+            {
+                Identifier = new CacheIdentifier { CacheId = cacheName, ConfigId = cacheName },
+                ClusterIP = server,
+                ClientServerIP = server,
+                ClientServerPort = ServiceConfiguration.Port,
+                Topology = "local-cache",
+                ConfiguredServers = server,
+                ConfiguredServersCount = 1,
+                CacheSize = cache.Statistics.MaxSize,
+                InstallationType = "server"
+            }, CacheCounters.Metadata(cacheName), counters.Values, TimeSpan.FromSeconds(1))
+            {
+                SessionId = server + ":" + cacheName + ":NCache"
+            };
+            publisher.Initialize();
+            lock (_publishers) _publishers.Add(publisher);
+        }
+
+        /// <summary>A cache's count, size and operations per second since the last read.</summary>
+        private sealed class CacheCounters
+        {
+            private static readonly string[] Rates = { "Additions/sec", "Updates/sec", "Deletes/sec", "Hits/sec", "Misses/sec" };
+            private readonly Caching.Cache _cache;
+            private long _additions, _updates, _deletes;
+            private long[] _last = new long[5];
+            private DateTime _lastRead = DateTime.UtcNow;
+
+            public CacheCounters(Caching.Cache cache)
+            {
+                _cache = cache;
+                cache.ItemAdded += (key, context) => Interlocked.Increment(ref _additions);
+                cache.ItemUpdated += (key, context) => Interlocked.Increment(ref _updates);
+                cache.ItemRemoved += (key, value, reason, flag, context) => Interlocked.Increment(ref _deletes);
+            }
+
+            public static CounterMetadataCollection Metadata(string cacheName)
+            {
+                CounterMetadataCollection metadata = new CounterMetadataCollection { Category = Publisher.Cache, InstanceName = cacheName };
+                foreach (string name in new[] { "Count", "Cache Size" })
+                    metadata.Counters.Add(new CounterMetadata { Name = name, Description = name, Type = CounterType.NumberOfItems64, Category = Publisher.Cache });
+                foreach (string name in new List<string>(Rates) { "Fetches/sec", "Requests/sec" })
+                    metadata.Counters.Add(new CounterMetadata { Name = name, Description = name, Type = CounterType.RateOfCountsPerSecond, Category = Publisher.Cache });
+                return metadata;
+            }
+
+            public IDictionary<string, double> Values()
+            {
+                long[] totals = { Interlocked.Read(ref _additions), Interlocked.Read(ref _updates), Interlocked.Read(ref _deletes), _cache.Statistics.HitCount, _cache.Statistics.MissCount };
+                DateTime now = DateTime.UtcNow;
+                double seconds = Math.Max(0.001, (now - _lastRead).TotalSeconds);
+                Dictionary<string, double> values = new Dictionary<string, double> { ["Count"] = _cache.Count, ["Cache Size"] = _cache.Size };
+                double requests = 0;
+                for (int i = 0; i < totals.Length; i++)
+                {
+                    values[Rates[i]] = (totals[i] - _last[i]) / seconds;
+                    requests += values[Rates[i]];
+                }
+                values["Fetches/sec"] = values["Hits/sec"] + values["Misses/sec"];
+                values["Requests/sec"] = requests;
+                _last = totals;
+                _lastRead = now;
+                return values;
             }
         }
 

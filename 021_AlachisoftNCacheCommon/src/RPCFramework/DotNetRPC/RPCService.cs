@@ -21,6 +21,7 @@ namespace Alachisoft.NCache.Common.RPCFramework.DotNetRPC
     {
         private readonly TargetObject<T> _target;
         private TcpListener _listener;
+        private readonly System.Collections.Generic.List<TcpClient> _clients = new System.Collections.Generic.List<TcpClient>();
 
         public RPCService(TargetObject<T> target)
         {
@@ -57,9 +58,15 @@ namespace Alachisoft.NCache.Common.RPCFramework.DotNetRPC
             new Thread(Accept) { IsBackground = true, Name = typeof(T).Name + "RPC" }.Start();
         }
 
+        /// <summary>Stops listening and closes the connections it serves.</summary>
         public void Stop()
         {
             _listener?.Stop();
+            lock (_clients)
+            {
+                foreach (TcpClient client in _clients) client.Close();
+                _clients.Clear();
+            }
         }
 
         private void Accept()
@@ -70,6 +77,7 @@ namespace Alachisoft.NCache.Common.RPCFramework.DotNetRPC
                 try { client = _listener.AcceptTcpClient(); }
                 catch (Exception) { return; }
                 client.NoDelay = true;
+                lock (_clients) _clients.Add(client);
                 new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
         }
@@ -101,6 +109,10 @@ namespace Alachisoft.NCache.Common.RPCFramework.DotNetRPC
             catch (Exception e)
             {
                 AppUtil.LogEvent(typeof(T).Name + " connection closed: " + e.Message, EventLogEntryType.Warning);
+            }
+            finally
+            {
+                lock (_clients) _clients.Remove(client);
             }
         }
     }

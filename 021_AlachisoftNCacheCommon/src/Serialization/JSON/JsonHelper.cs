@@ -22,5 +22,20 @@ namespace Alachisoft.NCache.Serialization.JSON
             string json = JToken.Parse(serializedObject).ToString(Formatting.None);
             return new BinaryJsonValue(UserBinaryObject.CreateUserBinaryObject(Encoding.UTF8.GetBytes(json)), size, inMemorySize) { Id = id };
         }
+
+        private static readonly JsonSerializerSettings TypedSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
+
+        /// <summary>An object as a stored JSON value that records its type, read back by <see cref="GetSafeDeserializeValue"/>.</summary>
+        public static ExtendedJsonValueBase GetJsonValue(object value)
+        {
+            string json = JsonConvert.SerializeObject(value, TypedSettings);
+            return new BinaryJsonValue(UserBinaryObject.CreateUserBinaryObject(Encoding.UTF8.GetBytes(json)));
+        }
+
+        /// <summary>The object a stored JSON value written by <see cref="GetJsonValue"/> holds.</summary>
+        public static object GetSafeDeserializeValue(ExtendedJsonValueBase value)
+        {
+            return JsonConvert.DeserializeObject(value.ToJson(), TypedSettings);
+        }
     }
 }

@@ -6,6 +6,7 @@ using System.Linq;
 
 using Alachisoft.NCache.Automation.Util;
 using Alachisoft.NCache.Client;
+using Alachisoft.NCache.Runtime.Caching;
 
 namespace Alachisoft.NCache.Automation.NetCore.NCacheClient
 {

@@ -18,7 +18,8 @@ namespace Alachisoft.NCache.Common.Collections.Operations.DictionaryOperations
         public enum OpType : byte
         {
             Key = 1,
-            Pair
+            Pair,
+            ContainsKey = Key
         }
         public OpType OperationType { get; set; }
 

@@ -23,6 +23,7 @@ namespace Alachisoft.NCache.Common.Collections.Operations.DictionaryOperations
             Remove = 1,
             RemovePair,
             MultipleKeys = Remove,
+            RemoveKeys = Remove,
         }
         public OpType OperationType { get; set; }
 

@@ -3,22 +3,22 @@ using System.Collections.Generic;
 
 using System.Threading;
 
-using Alachisoft.GardaRia.Runtime.CacheLoader;
+using Alachisoft.NCache.Runtime.CacheLoader;
 using System.Reflection;
 using System.IO;
 
-using Alachisoft.GardaRia.Common;
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.Common.Util;
-using Alachisoft.GardaRia.JNIBridge.Util;
-using Alachisoft.GardaRia.JNIBridge.Net;
-using Alachisoft.GardaRia.NetJNIBridge.JavaWrappers;
-using Alachisoft.GardaRia.NetJNIBridge.Util;
-using Alachisoft.GardaRia.Runtime.Exceptions;
-using Alachisoft.GardaRia.Common.CacheLoader;
-using Alachisoft.GardaRia.Common.Logger;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.JNIBridge.Util;
+using Alachisoft.NCache.JNIBridge.Net;
+using Alachisoft.NCache.NetJNIBridge.JavaWrappers;
+using Alachisoft.NCache.NetJNIBridge.Util;
+using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.Common.CacheLoader;
+using Alachisoft.NCache.Common.Logger;
 
-namespace Alachisoft.GardaRia.SocketServer.CacheLoader
+namespace Alachisoft.NCache.SocketServer.CacheLoader
 {
     public interface ICacheStartupLoader
     {
@@ -665,22 +665,22 @@ namespace Alachisoft.GardaRia.SocketServer.CacheLoader
         /// </summary>
         static JavaCacheStartupLoader()
         {
-            _cacheStartupLoader = JClass.ForName("Alachisoft/GardaRia/SocketServer/CacheLoader/CacheStartupLoader");
-            _ctr = _cacheStartupLoader.GetConstructor("(LAlachisoft/GardaRia/Common/CacheLoader/LoaderConfig;Ljava/lang/String;Ljava/lang/String;)V");
+            _cacheStartupLoader = JClass.ForName("Alachisoft/NCache/SocketServer/CacheLoader/CacheStartupLoader");
+            _ctr = _cacheStartupLoader.GetConstructor("(LAlachisoft/NCache/Common/CacheLoader/LoaderConfig;Ljava/lang/String;Ljava/lang/String;)V");
             _start = _cacheStartupLoader.GetMethod("start", "()V");
             _stop = _cacheStartupLoader.GetMethod("stop", "()V");
             _getRefreshedDatasets = _cacheStartupLoader.GetMethod("getRefreshedDatasets", "()Ljava/util/Map;");
-            _getLoaderStatus = _cacheStartupLoader.GetMethod("getLoaderStatus", "()LAlachisoft/GardaRia/Common/Enum/LoaderStatus;");
+            _getLoaderStatus = _cacheStartupLoader.GetMethod("getLoaderStatus", "()LAlachisoft/NCache/Common/Enum/LoaderStatus;");
             _getIsCacheLoaderTaskCompleted = _cacheStartupLoader.GetMethod("getIsCacheLoaderTaskCompleted", "()Z");
             _getIsCacheloaderEnabled = _cacheStartupLoader.GetMethod("getIsCacheloaderEnabled", "()Z");
             _getNoOfRetries = _cacheStartupLoader.GetMethod("getNoOfRetries", "()I");
             _getRetryInterval = _cacheStartupLoader.GetMethod("getRetryInterval", "()I");
-            _getConfig = _cacheStartupLoader.GetMethod("getConfig", "()LAlachisoft/GardaRia/Common/CacheLoader/LoaderConfig;");
+            _getConfig = _cacheStartupLoader.GetMethod("getConfig", "()LAlachisoft/NCache/Common/CacheLoader/LoaderConfig;");
             _getDistributionHint = _cacheStartupLoader.GetMethod("getDistributionHint", "()Ljava/lang/String;");
             _getUserContext = _cacheStartupLoader.GetMethod("getUserContext", "()Ljava/lang/Object;");
             _setNoOfRetries = _cacheStartupLoader.GetMethod("setNoOfRetries", "(I)V");
             _setRetryInterval = _cacheStartupLoader.GetMethod("setRetryInterval", "(I)V");
-            _setConfig = _cacheStartupLoader.GetMethod("setConfig", "(LAlachisoft/GardaRia/Common/CacheLoader/LoaderConfig;)V");
+            _setConfig = _cacheStartupLoader.GetMethod("setConfig", "(LAlachisoft/NCache/Common/CacheLoader/LoaderConfig;)V");
             _setUserContext = _cacheStartupLoader.GetMethod("setUserContext", "(Ljava/lang/Object;)V");
 
         }

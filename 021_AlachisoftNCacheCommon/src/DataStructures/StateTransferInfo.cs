@@ -1,0 +1,21 @@
+using System.Collections;
+
+namespace Alachisoft.NCache.Common.DataStructures
+{
+    /// <summary>Progress of a bridge state transfer between two caches.</summary>
+    public enum StateTransferStatus
+    {
+        BEGIN,
+        STARTED,
+        INPROGRESS,
+        COMPLETED,
+        TIMEDOUT
+    }
+
+    /// <summary>A state transfer's status and the keys still to be transferred.</summary>
+    public class StateTransferInfo
+    {
+        public StateTransferStatus Status { get; set; }
+        public ArrayList TransferableKeys { get; set; }
+    }
+}
