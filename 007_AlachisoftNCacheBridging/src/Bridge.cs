@@ -1,5 +1,4 @@
 using Alachisoft.NCache.Caching;
-using Alachisoft.NCache.Caching.Bridge;
 using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Configuration;
@@ -11,7 +10,6 @@ using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.Threading;
 using Alachisoft.NCache.Bridging.Configuration;
 using Alachisoft.NCache.Bridging.Queues;
-using Alachisoft.NCache.Bridging.Telemetry;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.Monitoring.MetricsServer;
 using Alachisoft.NCache.Common.Util;
@@ -32,6 +30,7 @@ using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.Bridging
 {
+     using Cache = Alachisoft.NCache.Caching.Cache;
      public class Bridge : IDisposable, IPublisherContextMetaPublisher
      {
           private bool _isRunning;
@@ -387,7 +386,7 @@ namespace Alachisoft.NCache.Bridging
 
                         // Blocks until the queue signals a new item, so the loop does not spin on
                         // an empty queue. _isThreadStopped is only rechecked after this returns.
-                        _queue.WaitForItem();
+                        _queue.WaitForItem(Timeout.Infinite);
                     }
                }
                catch (ThreadAbortException tae)
@@ -1869,7 +1868,7 @@ namespace Alachisoft.NCache.Bridging
                               {
                                    if (!IsActiveNode)
                                    {
-                                        _stateTransferCorresponder.EndStateTransfer();
+                                        _stateTransferCorresponder.EndStateTransfer(false);
                                         lock (_replicatorInStateTransfer)
                                         {
                                              _replicatorInStateTransfer.Clear();
@@ -2167,7 +2166,7 @@ namespace Alachisoft.NCache.Bridging
                     Server = this.serverNode
                };
                // Metadata is keyed by the cache monitoring ID with a Bridge suffix.
-               transporter.PublishMetadata($"{_cache.MonitoringId}:Bridge", Version.GetVersion(), bridgeMeta);
+               transporter.PublishMetadata($"{_cache.MonitoringId}:Bridge", Common.Monitoring.Version.GetVersion(), bridgeMeta);
 
            }
 

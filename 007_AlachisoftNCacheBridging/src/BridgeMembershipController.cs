@@ -3,7 +3,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Alachisoft.NCache.Runtime.Util;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Logger;

@@ -10,7 +10,7 @@ using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Common.Threading;
 using System.Collections.Concurrent;
-using Alachisoft.NCache.Bridging.Bridge;
+using static Alachisoft.NCache.Bridging.Bridge;
 using Alachisoft.NCache.Bridging.Statistics;
 using System.Diagnostics;
 using Alachisoft.NCache.Runtime.Exceptions;

@@ -17,6 +17,9 @@ namespace Alachisoft.NCache.Common
         /// <summary>An install folder without the cache service holds the client only.</summary>
         public bool IsClientInstallation => !IsServerInstallation;
 
+        /// <summary>A Java installation carries the Java runtime of its user code under java/.</summary>
+        public bool IsJavaInstallation => Directory.Exists(Path.Combine(AppUtil.InstallDir, "java"));
+
         /// <summary>True when the installation's code names a developer edition; as last read by <see cref="ReloadProvider"/>.</summary>
         public bool IsDeveloperInstallation => _isDeveloper ??= ReadIsDeveloper();
 

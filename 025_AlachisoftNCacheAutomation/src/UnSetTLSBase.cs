@@ -8,7 +8,6 @@ using Alachisoft.NCache.Management;
 using Alachisoft.NCache.ServiceControl;
 using Alachisoft.NCache.Management.Util;
 using Alachisoft.NCache.Management.ServiceControl;
-using System.Management.Instrumentation;
 using Alachisoft.NCache.Tools.Common;
 using Alachisoft.NCache.Common;
 

@@ -123,6 +123,7 @@ namespace Alachisoft.NCache.Security
             }
             catch (Exception ex)
             {
+                Configuration = Configuration ?? new SecurityConfig();
                 Configuration.Enabled = false;
             }
         }

@@ -60,7 +60,18 @@ namespace Alachisoft.NCache.Client
 
         public T Get<T>(string key)
         {
-            ValueResponse value = Send(KeyCommand(Command.Type.GET, key)).value;
+            return Get<T>(key, null);
+        }
+
+        public T Get<T>(string key, ReadThruOptions readThruOptions)
+        {
+            Command get = KeyCommand(Command.Type.GET, key);
+            if (readThruOptions != null)
+            {
+                get.keyCommand.readMode = (int)readThruOptions.Mode;
+                get.keyCommand.providerName = readThruOptions.ProviderName;
+            }
+            ValueResponse value = Send(get).value;
             if (!value.found) return default(T);
             return ValueSerializer.Deserialize<T>(value.data, value.flag, Name);
         }

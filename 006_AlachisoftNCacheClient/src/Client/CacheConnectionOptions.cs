@@ -11,6 +11,11 @@ namespace Alachisoft.NCache.Client
 
         public Credentials UserCredentials { get; set; }
 
+        public SecurityOptions Security { get; set; }
+
+        /// <summary>The client certificate to present to a server that requires TLS.</summary>
+        public string TLSCertPath { get; set; }
+
         /// <summary>Connect to the cache on the servers, not to a client cache in front of it.</summary>
         public bool? IgnoreClientCache { get; set; }
 
@@ -33,5 +38,14 @@ namespace Alachisoft.NCache.Client
         public string Name { get; set; }
 
         public int Port { get; set; }
+
+        /// <summary>The address is a load balancer in front of the servers.</summary>
+        public bool IsLoadBalancer { get; set; }
+    }
+
+    /// <summary>The user a client connects as.</summary>
+    public class SecurityOptions
+    {
+        public Credentials UserCredentials { get; set; }
     }
 }

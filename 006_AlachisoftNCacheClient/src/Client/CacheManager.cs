@@ -11,6 +11,14 @@ namespace Alachisoft.NCache.Client
         private static readonly TimeSpan DefaultConnectionTimeout = TimeSpan.FromSeconds(5);
         private static readonly TimeSpan DefaultRequestTimeout = TimeSpan.FromSeconds(90);
 
+        /// <summary>As <see cref="GetCache(string, CacheConnectionOptions)"/>; this client keeps no client cache, so one named here is refused.</summary>
+        public static ICache GetCache(string cacheName, CacheConnectionOptions cacheConnectionOptions, string clientCacheName, CacheConnectionOptions clientCacheConnectionOptions)
+        {
+            if (!string.IsNullOrEmpty(clientCacheName))
+                throw new OperationFailedException("Client cache '" + clientCacheName + "' cannot be used: this client connects to the cache on its servers only.");
+            return GetCache(cacheName, cacheConnectionOptions);
+        }
+
         /// <summary>
         /// Connects to the named cache on the first of the options' servers that answers (this
         /// machine's client port when none is given).

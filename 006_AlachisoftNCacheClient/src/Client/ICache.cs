@@ -1,5 +1,6 @@
 using System;
 using Alachisoft.NCache.Client.DataTypes;
+using Alachisoft.NCache.Runtime.Caching;
 
 namespace Alachisoft.NCache.Client
 {
@@ -25,6 +26,9 @@ namespace Alachisoft.NCache.Client
 
         /// <summary>The value of the key, or the default of <typeparamref name="T"/> when it holds nothing.</summary>
         T Get<T>(string key);
+
+        /// <summary>As <see cref="Get{T}(string)"/>; on a miss the cache may load the item through its read-through provider.</summary>
+        T Get<T>(string key, ReadThruOptions readThruOptions);
 
         /// <summary>The item of the key, or null when it holds nothing.</summary>
         CacheItem GetCacheItem(string key);

@@ -1,3 +1,4 @@
+using Alachisoft.NCache.Common.Collections.Generic;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Bridging.Statistics;

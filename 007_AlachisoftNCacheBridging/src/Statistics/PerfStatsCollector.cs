@@ -8,9 +8,7 @@ using System.Collections.Generic;
 using System.Timers;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.Monitoring;
-using Alachisoft.NCache.Monitoring;
 using Alachisoft.NCache.Config.NewDom;
-using Alachisoft.NCache.Common.Monitoring.Counters.Bridging;
 
 namespace Alachisoft.NCache.Bridging.Statistics
 {

@@ -1,15 +1,65 @@
+using System.Collections;
+using System.Collections.Generic;
+using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Caching;
+using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Locking;
+using Alachisoft.NCache.Common.Logger;
 
 namespace Alachisoft.NCache.Caching
 {
     /// <summary>Raised on the cache's nodes for a notification one of them sent.</summary>
     public delegate void CustomNotificationCallback(object notifId, object data, EventContext eventContext);
 
+    /// <summary>Raised when a node joins the cache's cluster.</summary>
+    public delegate void MemberJoinedCallback(object clusterAddress, object serverAddress, bool reconnecting, EventContext eventContext);
+
+    /// <summary>Raised when a node leaves the cache's cluster.</summary>
+    public delegate void MemberLeftCallback(object clusterAddress, object serverAddress, EventContext eventContext);
+
     /// <summary>What the bridge's queue asks of the cache that stores its operations.</summary>
     public partial class Cache
     {
         public event CustomNotificationCallback CustomNotif;
+
+        /// <summary>Raised by a clustered cache's membership; these caches have no cluster, so no node joins or leaves.</summary>
+        public event MemberJoinedCallback MemberJoined;
+
+        public event MemberLeftCallback MemberLeft;
+
+        /// <summary>The id the cache's metrics are published under.</summary>
+        public string MonitoringId
+        {
+            get { return Name + ":" + System.Diagnostics.Process.GetCurrentProcess().Id; }
+        }
+
+        /// <summary>The running cache's log.</summary>
+        public ILogger NCacheLog
+        {
+            get { return _context.NCacheLog; }
+        }
+
+        public void Stop(bool isGracefulShutdown)
+        {
+            Stop();
+        }
+
+        /// <summary>Walks the cache's items: keys with their stored values.</summary>
+        public IEnumerator GetEnumerator()
+        {
+            List<string> keys = new List<string>();
+            EnumerationPointer pointer = new EnumerationPointer();
+            OperationContext context = new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation);
+            while (true)
+            {
+                EnumerationDataChunk chunk = GetNextChunk(pointer, context);
+                if (chunk == null) break;
+                if (chunk.Data != null) keys.AddRange(chunk.Data);
+                if (chunk.IsLastChunk || chunk.Pointer == null || chunk.Pointer.HasFinished) break;
+                pointer = chunk.Pointer;
+            }
+            return GetBulk(keys.ToArray(), new BitSet(), null, context).GetEnumerator();
+        }
 
         /// <summary>
         /// The first member of a cache's cluster coordinates it. The caches this engine builds have

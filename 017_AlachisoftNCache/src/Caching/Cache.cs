@@ -140,9 +140,12 @@ namespace Alachisoft.NCache.Caching
 
                 _context.CacheImpl = CreateTopology(CacheProperties(_configuration));
                 _context.ExpiryMgr.Start();
+                StartPersistence();
+                StartDatasourceMgr();
                 _isRunning = true;
 
                 logger.CriticalInfo("Cache.Start", "cache '" + Name + "' started.");
+                StartLoader();
             }
 
             CacheStartedCallback started = OnCacheStarted;
@@ -170,6 +173,9 @@ namespace Alachisoft.NCache.Caching
                 }
 
                 _isRunning = false;
+                StopLoader();
+                StopPersistence();
+                StopDatasourceMgr();
                 _context.CacheImpl.Dispose();
                 _context.NCacheLog.CriticalInfo("Cache.Dispose", "cache '" + Name + "' stopped.");
                 _context.NCacheLog.Flush();
@@ -229,7 +235,9 @@ namespace Alachisoft.NCache.Caching
             {
                 case "local-cache":
                 case "local":
-                    IndexedLocalCache store = new IndexedLocalCache(cacheClasses, null, cacheClass, null, _context);
+                    IndexedLocalCache store = _configuration.DataPersistence != null
+                        ? CreatePersistenceLocalCache(cacheClasses, cacheClass)
+                        : new IndexedLocalCache(cacheClasses, null, cacheClass, null, _context);
                     return new LocalCacheImpl(store, this, _context);
                 default:
                     throw new ConfigurationException("Cache topology '" + type + "' is not available on this node.");
@@ -300,6 +308,8 @@ namespace Alachisoft.NCache.Caching
             LockAccessType accessType, ReadThruOptions readOptions, OperationContext operationContext)
         {
             CacheEntry e = GetEntry(key, ref lockId, ref lockDate, lockTimeout, accessType, operationContext, ref version);
+            if (e == null || (readOptions != null && readOptions.Mode == ReadMode.ReadThruForced))
+                e = ReadThru(key, flagMap, group, subGroup, readOptions, operationContext) ?? e;
             if (e == null)
                 return null;
             return ToValueEntry(e);

@@ -8,17 +8,33 @@ namespace Alachisoft.NCache.Common.DataStructures
     public enum BridgeOpCodes
     {
         Enqueue,
-        Dequeue
+        Dequeue,
+        // What a target cache replays.
+        Insert,
+        Remove,
+        ClearOperation
+    }
+
+    /// <summary>An operation the optimized queues keep by key: what it carries and its size.</summary>
+    public interface IOptimizedQueueOperation
+    {
+        object Data { get; }
+        int Size { get; }
     }
 
     /// <summary>
-    /// One operation queued on the bridge: its code, the cache key it is for and when it happened.
+    /// One operation queued on the bridge: its code, the cache key it is for and when it happened,
+    /// with the data it carries and its size.
     /// </summary>
-    public class BridgeOperation : ICompactSerializable
+    public class BridgeOperation : ICompactSerializable, IOptimizedQueueOperation
     {
         private BridgeOpCodes _opCode;
         private string _key;
         private DateTime _bridgeOpTimeStamp;
+        private object _data;
+        private int _size;
+        private bool _isStateTransferOperation;
+        private bool _isCollectionOperation;
 
         public BridgeOperation()
         {
@@ -31,15 +47,43 @@ namespace Alachisoft.NCache.Common.DataStructures
             _bridgeOpTimeStamp = bridgeOpTimeStamp;
         }
 
+        public BridgeOperation(BridgeOpCodes opCode, string key, object data, int size, DateTime bridgeOpTimeStamp)
+            : this(opCode, key, bridgeOpTimeStamp)
+        {
+            _data = data;
+            _size = size;
+        }
+
         public BridgeOpCodes OpCode { get { return _opCode; } }
         public string Key { get { return _key; } }
         public DateTime BridgeOpTimeStamp { get { return _bridgeOpTimeStamp; } }
+        public object Data { get { return _data; } }
+        public int Size { get { return _size; } }
+
+        public bool IsStateTransferOperation
+        {
+            get { return _isStateTransferOperation; }
+            set { _isStateTransferOperation = value; }
+        }
+
+        public bool IsCollectionOperation
+        {
+            get { return _isCollectionOperation; }
+            set { _isCollectionOperation = value; }
+        }
+
+        /// <summary>The key the bridge's queue stores this operation under; not sent.</summary>
+        public object QueueCacheKey { get; set; }
 
         public void Serialize(CompactWriter writer)
         {
             writer.Write((int)_opCode);
             writer.Write(_key);
             writer.Write(_bridgeOpTimeStamp);
+            writer.WriteObject(_data);
+            writer.Write(_size);
+            writer.Write(_isStateTransferOperation);
+            writer.Write(_isCollectionOperation);
         }
 
         public void Deserialize(CompactReader reader)
@@ -47,6 +91,10 @@ namespace Alachisoft.NCache.Common.DataStructures
             _opCode = (BridgeOpCodes)reader.ReadInt32();
             _key = reader.ReadString();
             _bridgeOpTimeStamp = reader.ReadDateTime();
+            _data = reader.ReadObject();
+            _size = reader.ReadInt32();
+            _isStateTransferOperation = reader.ReadBoolean();
+            _isCollectionOperation = reader.ReadBoolean();
         }
     }
 }

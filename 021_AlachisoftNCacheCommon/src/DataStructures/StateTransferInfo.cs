@@ -9,7 +9,11 @@ namespace Alachisoft.NCache.Common.DataStructures
         STARTED,
         INPROGRESS,
         COMPLETED,
-        TIMEDOUT
+        TIMEDOUT,
+        // The bridge's names for the same steps: begun, key list received, ended.
+        StartTransfer = BEGIN,
+        InTransit = STARTED,
+        WrapUp = COMPLETED
     }
 
     /// <summary>A state transfer's status and the keys still to be transferred.</summary>

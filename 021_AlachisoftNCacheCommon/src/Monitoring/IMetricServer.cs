@@ -6,7 +6,7 @@ namespace Alachisoft.NCache.Common.Monitoring
     /// What publishers (cache servers, clients, bridges) call on the metric server. Every call
     /// names the publisher's session; metadata comes before counter data.
     /// </summary>
-    public interface IMetricServer
+    public interface IMetricServer : IMetricsTransporter
     {
         void PublishMetadata(string sessionId, string version, CacheMetaData cacheMeta);
 

@@ -34,13 +34,62 @@ namespace Alachisoft.NCache.Common.Monitoring
             _ids.AssignAndAddCounters(counterMetadata.Counters);
         }
 
+        private readonly IMetricsTransporterFactory _transporterFactory;
+        private readonly IPublisherContextMetaPublisher _context;
+        private readonly List<ICounterMonitorableEntity> _entities = new List<ICounterMonitorableEntity>();
+
+        /// <summary>
+        /// For a component that publishes its own metadata (<paramref name="context"/>) and registers
+        /// its counter sets; they go through the factory's transporter every five seconds.
+        /// </summary>
+        public MetricsPublisher(IMetricsTransporterFactory transporterFactory, IPublisherContextMetaPublisher context)
+        {
+            _transporterFactory = transporterFactory;
+            _context = context;
+            _interval = TimeSpan.FromSeconds(5);
+        }
+
         public string SessionId { get; set; }
+
+        public void RegisterMonitorableEntity(ICounterMonitorableEntity entity)
+        {
+            lock (_entities) _entities.Add(entity);
+        }
+
+        /// <summary>Sends the component's metadata and its counter sets' metadata again.</summary>
+        public void RepublishMetaData()
+        {
+            IMetricsTransporter transporter = _transporterFactory?.CreateTransporter();
+            if (transporter == null) return;
+            _context.PublishMetadata(transporter);
+            lock (_entities)
+                foreach (ICounterMonitorableEntity entity in _entities)
+                    transporter.PublishMetadata(SessionId, entity.Metadata);
+        }
+
+        private void PublishEntities()
+        {
+            IMetricsTransporter transporter = _transporterFactory?.CreateTransporter();
+            if (transporter == null) return;
+            ICounterMonitorableEntity[] entities;
+            lock (_entities) entities = _entities.ToArray();
+            foreach (ICounterMonitorableEntity entity in entities)
+            {
+                IntervalCounterDataCollection interval = entity.Data;
+                CounterDataCollection data = new CounterDataCollection { Category = interval.PublisherType, InstanceName = interval.InstanceName, FromReplica = interval.FromReplica };
+                data.Values.Add(interval);
+                PublishCountersDataResult result = transporter.PublishData(SessionId, data);
+                if (result == PublishCountersDataResult.ResendClientId || result == PublishCountersDataResult.ResendClientMetadata)
+                    RepublishMetaData();
+            }
+        }
 
         public string NCacheVersion => Version.GetVersion();
 
         public void Initialize()
         {
-            PublishMetadata();
+            if (_context != null) RepublishMetaData();
+            else PublishMetadata();
             _timer = new Timer(_ => Tick(), null, _interval, _interval);
         }
 
@@ -58,6 +107,11 @@ namespace Alachisoft.NCache.Common.Monitoring
         /// <summary>Reads and sends the counters once.</summary>
         public void Publish()
         {
+            if (_context != null)
+            {
+                PublishEntities();
+                return;
+            }
             IntervalCounterDataCollection interval = new IntervalCounterDataCollection
             {
                 Timestamp = DateTime.UtcNow,

@@ -57,11 +57,13 @@ namespace Alachisoft.NCache.Common.Protobuf
         [ProtoMember(5)] public long sldExpiration { get; set; }
     }
 
-    /// <summary>The key of a get, remove or contains.</summary>
+    /// <summary>The key of a get, remove or contains; a get may read through the named provider (a <c>ReadMode</c>).</summary>
     [ProtoContract]
     public class KeyCommand
     {
         [ProtoMember(1)] public string key { get; set; }
+        [ProtoMember(2)] public int readMode { get; set; }
+        [ProtoMember(3)] public string providerName { get; set; }
     }
 
     [ProtoContract]

@@ -12,11 +12,12 @@ using Alachisoft.NCache.PremiseProvider.Model;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.Runtime.CacheLoader;
 using Alachisoft.NCache.Runtime.CacheManagement;
-using Alachisoft.NCache.Security.Encryption.Asymmetric;
+using static Alachisoft.NCache.Security.Encryption.Asymmetric;
 using Alachisoft.NCache.ServiceControl;
 
 using System.Collections;
 using System.IO.Compression;
+using CacheTopology = Alachisoft.NCache.Common.Enum.CacheTopology;
 
 namespace Alachisoft.NCache.PremiseProvider
 {

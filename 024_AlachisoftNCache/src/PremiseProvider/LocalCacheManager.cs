@@ -24,6 +24,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using StringExtension = Alachisoft.NCache.PremiseProvider.Utility.StringExtension;
+using CacheServerConfig = Alachisoft.NCache.Config.NewDom.CacheServerConfig;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Alachisoft.NCache.PremiseProvider
 {

@@ -1,4 +1,3 @@
-using Alachisoft.NCache.Web.Management;
 
 
 namespace Alachisoft.NCache.PremiseProvider

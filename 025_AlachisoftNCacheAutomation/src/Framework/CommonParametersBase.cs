@@ -13,6 +13,8 @@ namespace Alachisoft.NCache.Automation.Util
         protected internal IOutputConsole OutputProvider;
         protected string TOOLNAME;
         protected bool printLogo = true;
+        /// <summary>Running as a cmdlet (prompts go through the PowerShell host), not from a command line.</summary>
+        protected internal bool isPowershell = true;
         internal string TlsCertificatePathCore;
         internal string TlsCertificatePasswordCore;
 

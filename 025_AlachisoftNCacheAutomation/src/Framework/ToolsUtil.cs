@@ -1,11 +1,19 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Linq;
+using System.Management.Automation;
+using Alachisoft.NCache.Client;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Config.NewDom;
+using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Automation.ToolsOutput;
 
 namespace Alachisoft.NCache.Automation.Util
 {
     /// <summary>Helpers the tools share.</summary>
-    public static class ToolsUtil
+    public static partial class ToolsUtil
     {
         public static void PrintLogo(IOutputConsole output, bool printLogo, string toolName)
         {
@@ -17,6 +25,55 @@ namespace Alachisoft.NCache.Automation.Util
         public static bool IsValidIP(string ip)
         {
             return IPAddress.TryParse(ip, out IPAddress address) && !IPAddress.Any.Equals(address) && !IPAddress.Broadcast.Equals(address);
+        }
+
+        /// <summary>False, and says so, when this machine has no install folder with its configuration.</summary>
+        public static bool IsNcacheInstalled(IOutputConsole output)
+        {
+            if (Directory.Exists(Path.Combine(AppUtil.InstallDir, "config"))) return true;
+            output.WriteErrorLine("Error: NCache is not installed on this machine (no config folder in " + AppUtil.InstallDir + "; set NCACHE_INSTALL_DIR).");
+            return false;
+        }
+
+        /// <summary>The servers of the cache as this machine's configuration names them: its deployment's nodes, or this node for a cache without one.</summary>
+        public static string GetDeployedServers(string cacheName)
+        {
+            CacheServerConfig config = CacheConfigManager.GetConfiguredCache(cacheName);
+            if (config == null)
+                throw new ArgumentException("No server is specified and cache '" + cacheName + "' is not configured on this machine.");
+            var nodes = config.CacheDeployment?.Servers?.NodesList;
+            return nodes != null && nodes.Count > 0 ? string.Join(",", nodes.Select(n => n.IP)) : ServiceConfiguration.LoadBindToClusterIp().ToString();
+        }
+
+        /// <summary>The options as they are: this client connects without TLS, so it has no certificate to present.</summary>
+        public static CacheConnectionOptions ApplyClientTlsIdentity(CacheConnectionOptions options)
+        {
+            if (!string.IsNullOrEmpty(options.TLSCertPath))
+                throw new InvalidOperationException("This client connects without TLS; the client certificate '" + options.TLSCertPath + "' cannot be presented.");
+            return options;
+        }
+
+        /// <summary>Asks the question and reads the answer from the PowerShell host or the console; true for Y.</summary>
+        public static bool PromptUser(string message, bool isPowershell, PSCmdlet cmdlet)
+        {
+            string answer;
+            if (isPowershell)
+            {
+                cmdlet.Host.UI.Write(message);
+                answer = cmdlet.Host.UI.ReadLine();
+            }
+            else
+            {
+                Console.Write(message);
+                answer = Console.ReadLine();
+            }
+            return string.Equals(answer?.Trim(), "Y", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The address this machine's service binds to.</summary>
+        public static string GetServiceBindedIP()
+        {
+            return ServiceConfiguration.LoadBindToClusterIp()?.ToString();
         }
 
         public static string GetErrorDetail(Exception e)

@@ -11,9 +11,7 @@ using Alachisoft.NCache.Common.Exceptions;
 using Alachisoft.NCache.Automation.ToolsOutput;
 using Alachisoft.NCache.Automation.Util;
 using Alachisoft.NCache.Automation.ToolsParametersBase;
-using Alachisoft.NCache.NCacheManagement;
 using Alachisoft.NCache.Licensing;
-using Alachisoft.NCache.Common.DataStructures.AppConfig;
 using Alachisoft.NCache.Management.Util;
 using static Alachisoft.NCache.Licensing.LicenseManager;
 

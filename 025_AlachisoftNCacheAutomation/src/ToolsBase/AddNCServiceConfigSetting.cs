@@ -2,7 +2,6 @@ using System;
 using System.Management.Automation;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Management.ServiceControl;
-using Alachisoft.NCache.ToolUtils;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.ServiceControl;
 using Alachisoft.NCache.Config.NewDom;

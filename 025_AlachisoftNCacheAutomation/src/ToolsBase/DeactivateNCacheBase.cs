@@ -7,7 +7,6 @@ using Alachisoft.NCache.Common.Exceptions;
 using Alachisoft.NCache.Management.ServiceControl;
 using Alachisoft.NCache.Tools.Common;
 using Alachisoft.NCache.Automation.Util;
-using Alachisoft.NCache.Tools.Util;
 using Alachisoft.NCache.Automation.ToolsOutput;
 using Alachisoft.NCache.Automation.ToolsParametersBase;
 using Alachisoft.NCache.Management.Management;

@@ -2,7 +2,6 @@ using System;
 using System.Management.Automation;
 using Alachisoft.NCache.Tools.Common;
 using Alachisoft.NCache.Automation.Util;
-using Alachisoft.NCache.Tools.Startup;
 
 
 namespace Alachisoft.NCache.Automation.ToolsParametersBase

@@ -22,7 +22,7 @@ namespace Alachisoft.NCache.SocketServer.Command
             object lockId = null;
             DateTime lockDate = DateTime.UtcNow;
             CompressedValueEntry entry = cache.GetGroup(command.keyCommand.key, new BitSet(), null, null, ref version, ref lockId, ref lockDate,
-                TimeSpan.Zero, LockAccessType.IGNORE_LOCK, new ReadThruOptions(ReadMode.None, null), NewContext());
+                TimeSpan.Zero, LockAccessType.IGNORE_LOCK, new ReadThruOptions((ReadMode)command.keyCommand.readMode, command.keyCommand.providerName), NewContext());
             Fill(response, entry);
             response.version = version;
         }

@@ -1,14 +1,21 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Xml;
+using Alachisoft.NCache.Caching.Statistics;
+using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.PostActionManagement;
+using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.Config.NewDom;
+using Alachisoft.NCache.Management.Management;
 using Alachisoft.NCache.Management.RPC;
 using Alachisoft.NCache.Management.ServiceControl;
 using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.SocketServer.Resp;
 
 namespace Alachisoft.NCache.Management
 {
@@ -78,7 +85,7 @@ namespace Alachisoft.NCache.Management
         public void StartCache(string cacheId, string serverName, byte[] userId, byte[] password, PostActionContext postActionContext)
         {
             CheckRegistered(cacheId);
-            StartCache(CacheConfigManager.ConfigFile, cacheId);
+            StartServedCache(cacheId);
         }
 
         public void StopCache(string cacheId, byte[] userId, byte[] password, bool isGracefulShutdown, bool isNodeSpecific, PostActionContext postActionContext = null)
@@ -95,9 +102,84 @@ namespace Alachisoft.NCache.Management
             if (hotApply && IsRunning(cacheId))
             {
                 StopCache(cacheId);
-                StartCache(CacheConfigManager.ConfigFile, cacheId);
+                StartServedCache(cacheId);
             }
             return true;
+        }
+
+        public void StartCache(string cacheId, string serverName, byte[] userId, byte[] password, bool twoPhaseInitialization, ServerLicenseInfo licenseInfo, string registerAs, PostActionContext postActionContext = null)
+        {
+            StartCache(cacheId, serverName, userId, password, postActionContext);
+        }
+
+        public bool RegisterCache(string cacheId, Config.NewDom.CacheServerConfig config, string partId, bool overwrite, byte[] userId, byte[] password, bool hotApply, ServerLicenseInfo licenseInfo, string registerAs, PostActionContext postActionContext = null, bool enableResp = false, int respPort = 0)
+        {
+            if (!RegisterCache(cacheId, config, partId, overwrite, userId, password, hotApply))
+                return false;
+            if (enableResp)
+                EnableResp(cacheId, respPort);
+            return true;
+        }
+
+        public bool UnregisterCache(string cacheId, string partId, byte[] userId, byte[] password, bool isGracefulShutdown, bool removeServerOnly, bool removePersistedData, PostActionContext postActionContext = null)
+        {
+            StopCache(cacheId);
+            return CacheConfigManager.RemoveConfiguration(cacheId);
+        }
+
+        public CacheStatusOnServerContainer IsClusteredCache(string cacheId)
+        {
+            Config.NewDom.CacheServerConfig config = CacheConfigManager.GetConfiguredCache(cacheId);
+            return new CacheStatusOnServerContainer
+            {
+                cacheStatus = config == null ? Common.Enum.CacheStatusOnServer.notRegistered
+                    : TopologyOf(config) == Common.Enum.CacheTopology.Local ? Common.Enum.CacheStatusOnServer.localCache
+                    : Common.Enum.CacheStatusOnServer.clusteredCache,
+            };
+        }
+
+        public void CopyAssemblies(string cacheId, Dictionary<string, byte[]> files)
+        {
+            string folder = DeployFolder(cacheId);
+            Directory.CreateDirectory(folder);
+            foreach (KeyValuePair<string, byte[]> file in files)
+                File.WriteAllBytes(Path.Combine(folder, Path.GetFileName(file.Key)), file.Value);
+        }
+
+        public Dictionary<string, byte[]> GetAssemblies(string cacheId)
+        {
+            string folder = DeployFolder(cacheId);
+            Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+            if (Directory.Exists(folder))
+                foreach (string file in Directory.GetFiles(folder))
+                    files[Path.GetFileName(file)] = File.ReadAllBytes(file);
+            return files;
+        }
+
+        public ConfiguredCacheInfo[] GetAllConfiguredCaches()
+        {
+            return CacheConfigManager.GetConfiguredCaches()
+                .Select(config => new ConfiguredCacheInfo { CacheId = config.Name, Topology = TopologyOf(config) })
+                .ToArray();
+        }
+
+        public Dictionary<string, Config.NewDom.CacheServerConfig> GetConfigurationOfAllCaches(Common.Enum.CacheTopology cacheTopology)
+        {
+            Dictionary<string, Config.NewDom.CacheServerConfig> caches = new Dictionary<string, Config.NewDom.CacheServerConfig>(StringComparer.OrdinalIgnoreCase);
+            foreach (Config.NewDom.CacheServerConfig config in CacheConfigManager.GetConfiguredCaches())
+                if ((TopologyOf(config) == Common.Enum.CacheTopology.Local) == (cacheTopology == Common.Enum.CacheTopology.Local))
+                    caches[config.Name] = config;
+            return caches;
+        }
+
+        public CacheStatistics GetStatistics(string cacheId)
+        {
+            return RunningCache(cacheId).Statistics;
+        }
+
+        public void ClearCache(string cacheId, byte[] userId, byte[] password)
+        {
+            RunningCache(cacheId).Clear(new Common.BitSet(), null, new Caching.OperationContext());
         }
 
         public byte[] GetConfigurationFileContent(string fileName)
@@ -120,6 +202,58 @@ namespace Alachisoft.NCache.Management
         private static string ConfigurationFilePath(string fileName)
         {
             return Path.Combine(CacheConfigManager.ConfigDirectory, Path.GetFileName(fileName));
+        }
+
+        /// <summary>
+        /// Starts the cache of <c>config.ncconf</c> as the service starts it: with its RESP
+        /// listener, which closes when the cache stops. A running cache is left as it is.
+        /// </summary>
+        private void StartServedCache(string cacheId)
+        {
+            if (IsRunning(cacheId)) return;
+            StartCache(CacheConfigManager.ConfigFile, cacheId);
+            int errorCode = 0;
+            RespListener.Start(cacheId, ServiceConfiguration.BindToClusterIP, null, ref errorCode);
+        }
+
+        /// <summary>The cache running here under the name; a ManagementException when none runs.</summary>
+        private Caching.Cache RunningCache(string cacheId)
+        {
+            Caching.Cache cache = GetCacheInstanceIgnoreReplica(cacheId, null, null, false, false, false, null, false);
+            if (cache == null || !cache.IsRunning)
+                throw new ManagementException("Cache '" + cacheId + "' is not running on this node.");
+            return cache;
+        }
+
+        /// <summary>The cache's folder of the deploy folder, where its providers are loaded from.</summary>
+        private static string DeployFolder(string cacheId)
+        {
+            return Path.Combine(Common.AppUtil.DeployedAssemblyDir, Path.GetFileName(cacheId));
+        }
+
+        private static Common.Enum.CacheTopology TopologyOf(Config.NewDom.CacheServerConfig config)
+        {
+            return DomHelper.convertToOldDom(config).CacheType == "local-cache" ? Common.Enum.CacheTopology.Local : Common.Enum.CacheTopology.Clustered;
+        }
+
+        /// <summary>Turns on the cache's RESP listener in <c>resp.ncconf</c>, on the port, for the service's next start of it.</summary>
+        private static void EnableResp(string cacheId, int port)
+        {
+            string path = Path.Combine(CacheConfigManager.ConfigDirectory, "resp.ncconf");
+            XmlDocument document = new XmlDocument();
+            if (File.Exists(path)) document.Load(path);
+            else document.LoadXml("<configuration><resp-servers/></configuration>");
+            XmlElement servers = (XmlElement)document.SelectSingleNode("/configuration/resp-servers")
+                ?? (XmlElement)document.DocumentElement.AppendChild(document.CreateElement("resp-servers"));
+            XmlElement entry = servers.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => string.Equals(e.GetAttribute("cache-id"), cacheId, StringComparison.OrdinalIgnoreCase));
+            if (entry == null)
+            {
+                entry = (XmlElement)servers.AppendChild(document.CreateElement("resp-server"));
+                entry.SetAttribute("cache-id", cacheId);
+            }
+            entry.SetAttribute("enabled", "true");
+            entry.SetAttribute("port", port.ToString());
+            document.Save(path);
         }
 
         private static void CheckRegistered(string cacheId)

@@ -12,7 +12,6 @@ namespace Alachisoft.NCache.Runtime.DataPersistence
         ExtractedDSItem,
         Lock,
         MapItems,
-        Meta,
         MetaInfo,
         MetaInformation,
 
@@ -20,6 +19,7 @@ namespace Alachisoft.NCache.Runtime.DataPersistence
         CacheData = CacheEntry,
         Data = CacheEntry,
         Datastructures = DataStructureItem,
-        Metainfo = MetaInfo
+        Metainfo = MetaInfo,
+        Meta = MetaInfo
     }
 }

@@ -59,6 +59,14 @@ namespace Alachisoft.NCache.Tests.Persistence
         {
             public Dictionary<string, CacheEntry> Items;
             public CacheEntry GetCacheEntry(string key) => Items.TryGetValue(key, out var e) ? e : null;
+            public bool IsResponsibleForQueueSync => false;
+            public void EnqueueSyncToken(Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceQueueSync.AggregateSyncToken syncToken) { }
+            public Alachisoft.NCache.Caching.Topologies.CacheInsResultWithEntry OnCacheEntryLoaded(int bucketId, string key, CacheEntry entry) { Items[key] = entry; return new Alachisoft.NCache.Caching.Topologies.CacheInsResultWithEntry(); }
+            public bool IsBucketLoaded(int bucketId) => false;
+            public void SetBucketLoadStatus(int bucketId, DataLoadState dataLoadState) { }
+            public void OnBucketCompletelyLoaded(int bucketId) { }
+            public void OnAllBucketsDataLoaded() { }
+            public ArrayList GetFunctionalBuckets() => new ArrayList { 0 };
         }
 
         /// <summary>No counters are kept in these tests.</summary>

@@ -19,7 +19,7 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             _fixture = fixture;
         }
 
-        private static PowerShell Shell()
+        internal static PowerShell Shell()
         {
             InitialSessionState state = InitialSessionState.CreateDefault2();
             state.ImportPSModule(new[] { typeof(StresstestBase).Assembly.Location });
@@ -40,6 +40,32 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
                 Assert.False(ps.HadErrors);
                 Assert.Contains(output, line => line.ToString().Contains("ended"));
                 Assert.True(cache.Contains("0:3"));
+            }
+        }
+
+        [Fact]
+        public void AddTestDataCmdletFillsTheCache()
+        {
+            using (ICache cache = _fixture.Open())
+            using (PowerShell ps = Shell())
+            {
+                cache.Clear();
+                var output = ps.AddCommand("Add-TestData").AddParameter("CacheName", ClientServerFixture.CacheName)
+                    .AddParameter("Server", "127.0.0.1:" + _fixture.Connections.Port).AddParameter("ItemCount", 3).Invoke();
+
+                Assert.False(ps.HadErrors);
+                Assert.Contains(output, line => line.ToString().Contains("New cache count :      3"));
+                Assert.True(cache.Contains("2"));
+            }
+        }
+
+        [Fact]
+        public void CmdletWithABadParameterValueIsRefused()
+        {
+            using (PowerShell ps = Shell())
+            {
+                ps.AddCommand("Add-TestData").AddParameter("CacheName", "c").AddParameter("ItemCount", "many");
+                Assert.Throws<ParameterBindingException>(() => ps.Invoke());
             }
         }
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading;
-using Alachisoft.NCache.Caching.Management;
 using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Caching.Topologies;
 using Alachisoft.NCache.Caching.Topologies.Local;

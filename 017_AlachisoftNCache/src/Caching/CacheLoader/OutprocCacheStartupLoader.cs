@@ -9,17 +9,14 @@ using System.Collections;
 using System.Collections.Specialized;
 using Alachisoft.NCache.Caching.Queries;
 using Alachisoft.NCache.Runtime.Exceptions;
-using Alachisoft.NCache.Runtime.JobScheduling;
-using Alachisoft.NCache.Caching.DataGrouping;
 using Alachisoft.NCache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Caching.Util;
-using Alachisoft.NCache.Common.Security;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Net;
-using Alachisoft.NCache.Common.Confinements;
 using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Common.CacheLoader;
 using Alachisoft.NCache.Common.FeatureUsageData;
 using Alachisoft.NCache.Common.Communication.Exceptions;
 
@@ -389,11 +386,13 @@ namespace Alachisoft.NCache.Caching.CacheLoader
             {
                 // Null for a non-clustered cache. Every multicast helper below skips the cluster
                 // call in that case.
+#if CLUSTER_LAYER
                 if (_context != null && _context.CacheImpl != null && _context.CacheImpl is ClusterCacheBase)
                 {
                     return ((ClusterCacheBase)_context.CacheImpl).ActiveServers;
                 }
                 else
+#endif
                 {
                     return null;
                 }
@@ -437,6 +436,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                                     //1. try  assigning data loadig job to myself ................
                                     if (CheckIfIAmFree() && CanIBeginFreshLoading())
                                     {
+#if CLUSTER_LAYER
                                         if (_ncacheLogger != null && _ncacheLogger.IsErrorEnabled) _ncacheLogger.CriticalInfo("OutprocStartupLoader.GenerateDistributionMaps()", "Dataset: " + tag + " is assgined to coordinator node IP Address: " + ((ClusterCacheBase)_context.CacheImpl).Cluster.LocalAddress?.ToString());
                                         if (_context.CacheImpl != null && _context.CacheImpl is ClusterCacheBase && ((ClusterCacheBase)_context.CacheImpl).Cluster != null)
                                         {
@@ -445,6 +445,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                                             unAssignedTag.TagLoaderStatus = LoaderStatus.Assigned;
                                             this.UpdateDistributionMap(tag, unAssignedTag);
                                         }
+#endif
                                     }
                                     else //2. Try assigning data loading job to any non-coordinator node ..................
                                     {
@@ -574,6 +575,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
 
                             // In a cluster, only the coordinator announces the end and stops.
                             // Other nodes wait for the coordinator's final map.
+#if CLUSTER_LAYER
                             if (_context.CacheImpl is ClusterCacheBase && ((ClusterCacheBase)_context.CacheImpl).Cluster != null)
                             {
                                 if (((ClusterCacheBase)_context.CacheImpl).Cluster.IsCoordinator)
@@ -589,6 +591,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                                 }
                             }
                             else
+#endif
                             {
                                 //Indicate that data loading job is completed on all the nodes...
                                 lock (_events)
@@ -724,9 +727,9 @@ namespace Alachisoft.NCache.Caching.CacheLoader
         private bool IsTagLoaded(string name)
         {
             bool isTagLoaded = false;
-            // True for NotStarted, Assigned and InProgress. "Loaded" here means "not Completed or
-            // Interrupted", not "finished".
-            if (_tagDistMap.ContainsKey(name) && _tagDistMap[name].TagLoaderStatus != LoaderStatus.Completed && _tagDistMap[name].TagLoaderStatus != LoaderStatus.Interrupted)
+            // Ready once its last job has Completed or was Interrupted; a dataset still NotStarted,
+            // Assigned or InProgress is not queued again.
+            if (_tagDistMap.ContainsKey(name) && (_tagDistMap[name].TagLoaderStatus == LoaderStatus.Completed || _tagDistMap[name].TagLoaderStatus == LoaderStatus.Interrupted))
             {
                 isTagLoaded = true;
             }
@@ -768,11 +771,13 @@ namespace Alachisoft.NCache.Caching.CacheLoader
             {
                 // The clustered path uses the cluster's local address. A standalone cache uses the
                 // renderer IP with port 0. Matching in GetTagAssignedToMe compares IP only.
+#if CLUSTER_LAYER
                 if (_context.CacheImpl is ClusterCacheBase && ((ClusterCacheBase)_context.CacheImpl).Cluster != null)
                 {
                     taggedLoaderInfo = GetTagAssignedToMe(((ClusterCacheBase)_context.CacheImpl).Cluster.LocalAddress);
                 }
                 else
+#endif
                 {
                     taggedLoaderInfo = GetTagAssignedToMe(new Address(_context.Render.IPAddress ?? null, 0));
                 }
@@ -871,12 +876,14 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                         }
 
 
+#if CLUSTER_LAYER
                         if (_context.CacheImpl is ClusterCacheBase && ((ClusterCacheBase)_context.CacheImpl).Cluster != null)
                         {
                             taggedLoaderInfo.LoaderDistInfo.AssignedNode = ((ClusterCacheBase)_context.CacheImpl).Cluster.LocalAddress;
                             taggedLoaderInfo.LoaderDistInfo.TagLoaderStatus = LoaderStatus.InProgress;
                             return taggedLoaderInfo;
                         }
+#endif
 
                         taggedLoaderInfo.LoaderDistInfo.AssignedNode = new Address(_context.Render.IPAddress ?? null, 0);
                         taggedLoaderInfo.LoaderDistInfo.TagLoaderStatus = LoaderStatus.InProgress;
@@ -889,12 +896,14 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                     // or a standalone cache, stops the loader.
                     if (AllTagsLoaded())
                     {
+#if CLUSTER_LAYER
                         if (_context.CacheImpl is ClusterCacheBase && ((ClusterCacheBase)_context.CacheImpl).Cluster != null)
                         {
                             if (((ClusterCacheBase)_context.CacheImpl).Cluster.IsCoordinator)
                                 Stop();
                         }
                         else
+#endif
                         {
                             Stop();
                         }
@@ -931,6 +940,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
         {
             // 94 is the cluster operation code that carries loader operations. The receiving nodes
             // must dispatch the same code.
+#if CLUSTER_LAYER
             Function function = new Function((byte)94, loaderOpertion);
 
             if (_context != null && _context.CacheImpl != null && _context.CacheImpl is ClusterCacheBase && this.AliveNodes != null)
@@ -952,10 +962,12 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                     }
                 }
             }
+#endif
         }
 
         private void UpdateMapOnServer(Address server, CacheLoaderOperation loaderOpertion)
         {
+#if CLUSTER_LAYER
             Function function = new Function((byte)94, loaderOpertion);
 
             if (_context != null && _context.CacheImpl != null && _context.CacheImpl is ClusterCacheBase && this.AliveNodes != null)
@@ -967,6 +979,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                 if (taggedinfo != null)
                     UpdateDistributionMap(taggedinfo.Tag, taggedinfo.LoaderDistInfo);
             }
+#endif
         }
 
         /// <summary>
@@ -980,6 +993,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
             // A copy is sent, so later changes to the caller's dictionary don't affect what is
             // replicated.
             opertion.ReadyJobsMap = new Dictionary<string, LoaderRefresherDatasetJob>(readyJobs);
+#if CLUSTER_LAYER
             Function function = new Function((byte)94, opertion);
 
             if (_context != null && _context.CacheImpl != null && _context.CacheImpl is ClusterCacheBase && this.AliveNodes != null)
@@ -999,6 +1013,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                     }
                 }
             }
+#endif
         }
 
         /// <summary>
@@ -1051,6 +1066,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
         private void TryNonCoordinatorNode(string tag, LoaderDistInfo loaderDistInfo)
         {
             //Try Assigning to other free node..
+#if CLUSTER_LAYER
             Address freeAddress = GetFreeNode();
             if (freeAddress != null)
             {
@@ -1068,6 +1084,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
             {
                 if (_ncacheLogger != null && _ncacheLogger.IsDebugEnabled) _ncacheLogger.Debug("OutprocStartupLoader.GenerateDistributionMaps()", "No non-coordinator node is currently free");
             }
+#endif
         }
 
         /// <summary>
@@ -1076,10 +1093,9 @@ namespace Alachisoft.NCache.Caching.CacheLoader
         /// <returns></returns>
         private bool CanIBeginFreshLoading()
         {
-            // Despite its name, this is true only while the local status is Assigned. After a
-            // completion or a release, the status is Completed or NotStarted and the coordinator
-            // stops taking datasets itself.
-            if (this._localLoaderStatus == LoaderStatus.Assigned)
+            // Free unless a dataset is already assigned to this node: it takes one dataset at a
+            // time, and the next once the previous has completed or been released.
+            if (this._localLoaderStatus != LoaderStatus.Assigned)
                 return true;
             else
                 return false;
@@ -1103,6 +1119,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
 
                 IList<string> tags = _tagDistMap.Keys.ToList<string>();
                 if (tags.Count == 0) return false;
+#if CLUSTER_LAYER
                 if (_context.CacheImpl != null && _context.CacheImpl is ClusterCacheBase)
                 {
                     foreach (string tag in tags)
@@ -1115,6 +1132,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                             return false;
                     }
                 }
+#endif
             }
             return true;
         }
@@ -1149,11 +1167,13 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                             // The local node is skipped by IP address. That makes this the
                             // non-coordinator fallback. The first free node found in ActiveServers
                             // order wins.
+#if CLUSTER_LAYER
                             if (isFree && !aliveNode.IpAddress.Equals(((ClusterCacheBase)_context.CacheImpl).Cluster.LocalAddress.IpAddress))
                             {
                                 if (_ncacheLogger != null && _ncacheLogger.IsDebugEnabled) _ncacheLogger.Debug("OutprocStartupLoader.GenerateDistributionMaps()", "The non-coordinator node with IP Address: " + aliveNode + " is available for assigning dataset.");
                                 return aliveNode;
                             }
+#endif
                         }
                     }
                 }
@@ -1238,6 +1258,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
 
                 if (_ncacheLogger != null && _ncacheLogger.IsErrorEnabled) _ncacheLogger.CriticalInfo("OutprocStartupLoader.OnTagLoadingTaskCompleted()", "Dataset: " + completedTag + "  ::: LoaderStatus: " + status.ToString());
 
+#if CLUSTER_LAYER
                 if (_context.CacheImpl is ClusterCacheBase && ((ClusterCacheBase)_context.CacheImpl).Cluster != null)
                 {
                     Address myAddress = ((ClusterCacheBase)_context.CacheImpl).Cluster.LocalAddress;
@@ -1259,6 +1280,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                     UpdateMapClusterwide(opertion);
                 }
                 else
+#endif
                 {
                     Address myAddress = new Address(_context.Render.IPAddress ?? null, 0);
 
@@ -1286,6 +1308,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
         {
             bool requestFromCoordinator = false;
             bool amICoordinator = false;
+#if CLUSTER_LAYER
             if (_context.CacheImpl is ClusterCacheBase && ((ClusterCacheBase)_context.CacheImpl).Cluster != null)
             {
                 if (((ClusterCacheBase)_context.CacheImpl).Cluster.Coordinator != null && ((ClusterCacheBase)_context.CacheImpl).Cluster.Coordinator.Equals(source))
@@ -1293,6 +1316,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
 
                 amICoordinator = ((ClusterCacheBase)_context.CacheImpl).Cluster.IsCoordinator;
             }
+#endif
             // A map from the coordinator replaces the local one outright. The received dictionary
             // becomes the live map, so the sender must not reuse it.
             if (requestFromCoordinator)
@@ -1395,7 +1419,11 @@ namespace Alachisoft.NCache.Caching.CacheLoader
         {
             bool AmICoordinator()
             {
+#if CLUSTER_LAYER
                 return _context.CacheImpl is ClusterCacheBase && ((ClusterCacheBase)_context.CacheImpl).Cluster != null && ((ClusterCacheBase)_context.CacheImpl).Cluster.IsCoordinator;
+#else
+                return false;
+#endif
             }
 
             try
@@ -1644,6 +1672,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                 {
                     // Any owner that is no longer a member counts, not only the old coordinator.
                     // This relies on the cache being clustered and would throw otherwise.
+#if CLUSTER_LAYER
                     if (this._tagDistMap[sTag].AssignedNode != null && !((ClusterCacheBase)_context.CacheImpl).Cluster.IsMember(this._tagDistMap[sTag].AssignedNode))
                     {
                         if (this._tagDistMap[sTag].TagLoaderStatus == LoaderStatus.InProgress || this._tagDistMap[sTag].TagLoaderStatus == LoaderStatus.Assigned || this._tagDistMap[sTag].TagLoaderStatus == LoaderStatus.Interrupted)
@@ -1652,6 +1681,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                             break;
                         }
                     }
+#endif
                 }
             }
             return tag;
@@ -1725,11 +1755,13 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                     }
                 }
 
+#if CLUSTER_LAYER
                 if (_context.CacheImpl is ClusterCacheBase && ((ClusterCacheBase)_context.CacheImpl).Cluster != null && ((ClusterCacheBase)_context.CacheImpl).Cluster.IsCoordinator)
                 {
                     GenerateDistributionMaps(true, null);
                 }
                 else
+#endif
                 {
                     GenerateDistributionMaps(false, null);
                 }

@@ -1,5 +1,7 @@
 using System;
 using System.Threading;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Caching.Statistics
 {
@@ -8,7 +10,7 @@ namespace Alachisoft.NCache.Caching.Statistics
     /// reads fared since it started.
     /// </summary>
     [Serializable]
-    public class CacheStatistics
+    public class CacheStatistics : ICompactSerializable
     {
         private long _count;
         private long _maxSize;
@@ -59,6 +61,24 @@ namespace Alachisoft.NCache.Caching.Statistics
         public void BumpMissCount()
         {
             Interlocked.Increment(ref _missCount);
+        }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(Count);
+            writer.Write(_maxSize);
+            writer.Write(HitCount);
+            writer.Write(MissCount);
+            writer.Write(_upTime);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            _count = reader.ReadInt64();
+            _maxSize = reader.ReadInt64();
+            _hitCount = reader.ReadInt64();
+            _missCount = reader.ReadInt64();
+            _upTime = reader.ReadDateTime();
         }
     }
 }

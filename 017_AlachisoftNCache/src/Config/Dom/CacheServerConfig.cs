@@ -41,6 +41,15 @@ namespace Alachisoft.NCache.Config.Dom
         /// <summary>The topology, such as <c>local-cache</c>.</summary>
         public string Topology { get; set; } = "local-cache";
 
+        /// <summary>The startup loader and refresher; null when the cache has none.</summary>
+        public CacheLoader CacheLoader { get; set; }
+
+        /// <summary>The persistence store; null when the cache is not persisted.</summary>
+        public DataPersistence DataPersistence { get; set; }
+
+        /// <summary>The read-through providers; null when the cache has no backing source.</summary>
+        public BackingSource BackingSource { get; set; }
+
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
         {
@@ -143,6 +152,18 @@ namespace Alachisoft.NCache.Config.Dom
                     XmlElement topology = settings["cache-topology"];
                     if (topology != null)
                         config.Topology = Attribute(topology, "topology") ?? config.Topology;
+
+                    XmlElement loader = settings["cache-loader"];
+                    if (loader != null)
+                        config.CacheLoader = CacheLoader.Load(loader);
+
+                    XmlElement persistence = settings["data-persistence"];
+                    if (persistence != null)
+                        config.DataPersistence = DataPersistence.Load(persistence);
+
+                    XmlElement backingSource = settings["backing-source"];
+                    if (backingSource != null)
+                        config.BackingSource = BackingSource.Load(backingSource);
                 }
                 configs.Add(config);
             }

@@ -25,7 +25,8 @@ namespace Alachisoft.NCache.DataPersistence.Serialization
             if (data == null)
                 throw new ArgumentNullException(nameof(data));
 
-            var retJson = JsonConvert.SerializeObject(data, _jsonSerializerSettings);
+            // Declared as object, so the stored text names its type and reads back as it was.
+            var retJson = JsonConvert.SerializeObject(data, typeof(object), _jsonSerializerSettings);
 
             return retJson;
         }

@@ -26,6 +26,14 @@ namespace Alachisoft.NCache.DataPersistence.StorageLogicUnit
         public const byte PersistenceResumed = 0x8;
 
         /// <summary>
+        /// States of a storage unit's persistence thread as its latch holds them.
+        /// </summary>
+        public const byte ThreadStarted = 0x10;
+        public const byte ThreadPausing = 0x20;
+        public const byte ThreadPaused = 0x40;
+        public const byte ThreadResuming = 0x80;
+
+        /// <summary>
         /// Returns string representation of <see cref="PersistenceThreadState"/>
         /// </summary>
         /// <param name="persistenceState"></param>

@@ -13,6 +13,13 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         public const byte LoadingFailed = 16;
         public const byte Loaded = 32;
 
+        // The names the bucket persister uses.
+        public const byte NONE = 0;
+        public const byte RUNNING = 64;
+        public const byte LOADED = Loaded;
+        public const byte Cancelled = LoadingCancelled;
+        public const byte Failed = LoadingFailed;
+
         /// <summary>
         /// Returns an empty string for any value that is not exactly one state, including combined
         /// flags and zero.
@@ -33,6 +40,8 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
                     return "LoadingFailed";
                 case Loaded:
                     return "Loaded";
+                case RUNNING:
+                    return "RUNNING";
             }
             return string.Empty;
         }
@@ -48,6 +57,11 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         public const byte Receiving = 2;
         public const byte Transfered = 4;
 
+        // The names the bucket persister uses.
+        public const byte DATA_RECEIVING = Receiving;
+        public const byte RECEIVED = 8;
+        public const byte IDLE = 16;
+
         public static string ToString(byte transferState)
         {
             switch (transferState)
@@ -58,6 +72,10 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
                     return "Receiving";
                 case Transfered:
                     return "Transfered";
+                case RECEIVED:
+                    return "RECEIVED";
+                case IDLE:
+                    return "IDLE";
             }
             return string.Empty;
         }

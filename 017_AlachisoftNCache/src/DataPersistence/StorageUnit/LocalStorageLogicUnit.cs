@@ -9,7 +9,6 @@ using Alachisoft.NCache.Common.Threading;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.DataPersistence.CacheDataHandler;
 using Alachisoft.NCache.DataPersistence.StorageUnit.Common;
-using Alachisoft.NCache.Storage.Configuration.DataPersistence;
 using Alachisoft.NCache.DataPersistence.StorageLogicUnit;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Caching;
@@ -21,13 +20,11 @@ using Alachisoft.NCache.Caching.Util;
 using Alachisoft.NCache.Common.DataPersistence;
 using Alachisoft.NCache.Cache.DataPersistence.StorageLogicUnit.Indexing;
 using Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceBatch;
-using Alachisoft.NCache.Serialization.Formatters.BinaryFormat;
-using Alachisoft.NCache.Storage.Configuration.DataPersistence.Common;
 using Alachisoft.NCache.Cache.DataPersistence.Statistics;
 using Newtonsoft.Json;
-using Alachisoft.NCache.DataPersistence.StorageUnit.Common.BucketDataLoading;
 using Alachisoft.NCache.Runtime;
 using Alachisoft.NCache.Runtime.DataPersistence;
+using Exception = System.Exception;
 namespace Alachisoft.NCache.DataPersistence.StorageUnit
 {
     internal partial class LocalStorageLogicUnit : IStorageLogicUnit, IDisposable, ISizableIndex, IPersistenceQueueSizeObserver

@@ -415,7 +415,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
                         if (operation is PersistenceListIdempotentOperation add &&
                             operation.DataTypeOp is ListOperations.ListAddWithoutIndexOperation op2)
                         {
-                            if (op2.OperationType == ListOperations.OperationType.InsertAtHead)
+                            if (op2.OperationType == ListOperations.ListAddWithoutIndexOperation.OpType.InsertAtHead)
                             {
                                 return PersistenceOperationsUtil.CreateListInsertAtHeadOperation(add);
                             }
@@ -430,7 +430,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
                         {
                             // An indexed insert flagged as Update overwrites an existing slot;
                             // otherwise it adds a new linked element.
-                            if (op3.OperationType == ListOperations.OperationType.Update)
+                            if (op3.OperationType == ListOperations.ListInsertWithIndexOperation.OpType.Update)
                             {
                                 return PersistenceOperationsUtil.CreateListUpdateOperation(add2);
                             }

@@ -26,6 +26,7 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>The port of the service's management calls, from the service's settings.</summary>
         public static int NCacheTcpPort => ServiceConfiguration.ManagementPort;
+        public static int HttpPort => ServiceConfiguration.ServiceHttpPort;
 
         public static string ConfigDirectory => string.IsNullOrEmpty(DirName) ? Path.Combine(AppUtil.InstallDir, "config") : DirName;
 
@@ -65,6 +66,18 @@ namespace Alachisoft.NCache.Management
                 if (index >= 0 && !overwrite) return false;
                 if (index >= 0) configs[index] = config;
                 else configs.Add(config);
+                SaveConfiguration(configs.ToArray());
+                return true;
+            }
+        }
+
+        /// <summary>Takes the cache's definition out of the file; false when the file has none.</summary>
+        public static bool RemoveConfiguration(string cacheName)
+        {
+            lock (s_fileLock)
+            {
+                List<CacheServerConfig> configs = new List<CacheServerConfig>(GetConfiguredCaches());
+                if (configs.RemoveAll(c => string.Equals(c.Name, cacheName, System.StringComparison.OrdinalIgnoreCase)) == 0) return false;
                 SaveConfiguration(configs.ToArray());
                 return true;
             }

@@ -1,7 +1,13 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using Alachisoft.NCache.Caching.Statistics;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.PostActionManagement;
 using Alachisoft.NCache.Config.Dom;
+using Alachisoft.NCache.Management.Management;
 
 namespace Alachisoft.NCache.Management
 {
@@ -10,7 +16,7 @@ namespace Alachisoft.NCache.Management
     /// on the node comes back as the exception it failed with when it is one of the runtime's
     /// (ManagementException, ...), otherwise as a ManagementException.
     /// </summary>
-    public interface ICacheServer : IDisposable
+    public partial interface ICacheServer : IDisposable
     {
         /// <summary>The names of the caches running on the node.</summary>
         ArrayList GetRunningCaches(string userId, string password);
@@ -49,5 +55,95 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>The address the node binds its cluster and management channels to.</summary>
         string GetBindIP();
+
+        /// <summary>As <see cref="StartCache(string, string, byte[], byte[], PostActionContext)"/>; the licence stays the node's own.</summary>
+        void StartCache(string cacheId, string serverName, byte[] userId, byte[] password, bool twoPhaseInitialization, ServerLicenseInfo licenseInfo, string registerAs, PostActionContext postActionContext = null);
+
+        /// <summary>As the shorter overload; with enableResp the cache gets its RESP listener's entry in <c>resp.ncconf</c>.</summary>
+        bool RegisterCache(string cacheId, Config.NewDom.CacheServerConfig config, string partId, bool overwrite, byte[] userId, byte[] password, bool hotApply, ServerLicenseInfo licenseInfo, string registerAs, PostActionContext postActionContext = null, bool enableResp = false, int respPort = 0);
+
+        /// <summary>Stops the cache when it runs and removes it from <c>config.ncconf</c>; false when it is not registered.</summary>
+        bool UnregisterCache(string cacheId, string partId, byte[] userId, byte[] password, bool isGracefulShutdown, bool removeServerOnly, bool removePersistedData, PostActionContext postActionContext = null);
+
+        /// <summary>Whether the node has the cache in <c>config.ncconf</c>, as a local or a clustered cache.</summary>
+        CacheStatusOnServerContainer IsClusteredCache(string cacheId);
+
+        /// <summary>Writes the files of the cache's providers to its folder of the node's deploy folder.</summary>
+        void CopyAssemblies(string cacheId, Dictionary<string, byte[]> files);
+
+        /// <summary>The files of the cache's folder of the node's deploy folder, by name.</summary>
+        Dictionary<string, byte[]> GetAssemblies(string cacheId);
+
+        /// <summary>Every cache of <c>config.ncconf</c>, with its topology.</summary>
+        ConfiguredCacheInfo[] GetAllConfiguredCaches();
+
+        /// <summary>The caches of <c>config.ncconf</c> of that topology (local, or any clustered one), by name.</summary>
+        Dictionary<string, Config.NewDom.CacheServerConfig> GetConfigurationOfAllCaches(CacheTopology cacheTopology);
+
+        /// <summary>The running cache's statistics.</summary>
+        CacheStatistics GetStatistics(string cacheId);
+
+        /// <summary>Removes every item of the running cache.</summary>
+        void ClearCache(string cacheId, byte[] userId, byte[] password);
+
+        /// <summary>The process the cache runs in; 0 when it does not run here.</summary>
+        int GetCacheProcessID(string cacheId);
+
+        /// <summary>The process of the node's service of that name (NCacheSvc, NCBridgeSvc, NCExecutionSvc); 0 when it does not run.</summary>
+        int GetServiceProcessID(string serviceName);
+
+        /// <summary>Restarts the node's bridge service to apply a changed TLS configuration; says so when it does not run here.</summary>
+        string RestartBridgeService(byte[] userId, byte[] password);
+
+        /// <summary>Restarts the node's execution service to apply a changed TLS configuration; says so when it does not run here.</summary>
+        string RestartExecutionService(byte[] userId, byte[] password);
+
+        /// <summary>Whether the user may manage the node, by the node's security configuration; anyone when its security is off.</summary>
+        bool Authorize(byte[] userId, byte[] password);
+
+        /// <summary>Reads the service's settings anew.</summary>
+        void ReloadSrvcConfig();
+
+        string GetHostName();
+
+        OSInfo GetOSPlatform();
+
+        /// <summary>The node's network interfaces: each IPv4 address with its interface's name.</summary>
+        Hashtable DetectNICs();
+
+        /// <summary>Whether nothing listens on the port of this node.</summary>
+        bool IsPortAvailable(int port, string cacheName);
+
+        bool IsJavaHomeSet();
+
+        /// <summary>The full names of the files in the folder of the node's log folder; its root when path is empty.</summary>
+        string[] GetFullFileNamesFromPath(string path);
+
+        /// <summary>The full names of the folders in the folder of the node's log folder; its root when path is empty.</summary>
+        string[] GetDirectoryNamesFromPath(string path);
+
+        /// <summary>The bytes of a file of the node's log folder.</summary>
+        byte[] ReadFileContentToByteArray(string path);
+
+        /// <summary>The node's licence registration as its store holds it now.</summary>
+        ServerLicenseInfo GetServerLicenseInfo(bool getLatestInfo);
+
+        /// <summary>The node's licence registration as the service last read it.</summary>
+        ServerLicenseInfo GetCachedServerLicenseInfo();
+
+        /// <summary>The node's TLS settings.</summary>
+        TLSInfo GetTLSConfig(byte[] encryptedUserName, byte[] encryptedPassword);
+
+        /// <summary>Turns TLS on or off on the node (<c>tls.ncconf</c>); the certificate's password comes encrypted.</summary>
+        void ApplyTLSConfiguration(bool enable, bool isMutualTls, string leafCertificatePath, byte[] leafCertificatePassword, byte[] encryptedUserName, byte[] encryptedPassword, string protocolVersion);
+
+        /// <summary>Whether the node is a developer's or a client's installation.</summary>
+        bool IsDevOrClientInstallation();
+
+        /// <summary>Activates the node's licence through the licence activation program; its answer comes back.</summary>
+        string ActivateNCache(string key, string authCode, bool reactivation, bool manualActivation, string environment, int clients, string registrationAs, string licenseDuration = "standard", bool recurring = false);
+
+        /// <summary>Registers the node for evaluation through the licence activation program; its answer comes back.</summary>
+        string RegisterNCacheEvaluation(string key, string registeredTo, string email, string registrationAs, string expiryDate);
     }
 }

@@ -17,6 +17,9 @@ namespace Alachisoft.NCache.ServiceControl
 
         public int Port { get; set; }
 
+        /// <summary>Management calls go over TCP only.</summary>
+        public bool UseTcp => true;
+
         /// <summary>Nothing to release: each connection it hands out is closed by its own Dispose.</summary>
         public virtual void Dispose()
         {

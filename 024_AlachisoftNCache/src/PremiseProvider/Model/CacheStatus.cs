@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Runtime.CacheManagement;
 using Alachisoft.NCache.Management.Management;
 

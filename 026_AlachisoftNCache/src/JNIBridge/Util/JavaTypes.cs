@@ -13,6 +13,17 @@ namespace Alachisoft.NCache.JNIBridge.Util
         charType,
         booleanType,
         dateType,
-        decimalType
+        decimalType,
+
+        // The names the provider utilities parse a named tag's recorded type from.
+        INTEGER = intType,
+        LONG = longType,
+        FLOAT = floatType,
+        DOUBLE = doubleType,
+        STRING = stringType,
+        CHAR = charType,
+        BOOLEAN = booleanType,
+        DATE_TIME = dateType,
+        DECIMAL = decimalType
     }
 }

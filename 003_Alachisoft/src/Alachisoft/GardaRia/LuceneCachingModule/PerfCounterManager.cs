@@ -1,7 +1,7 @@
-using Alachisoft.GardaRia.Extensibility.Module;
+using Alachisoft.NCache.Extensibility.Module;
 using System;
 
-namespace Alachisoft.GardaRia.LuceneCachingModule
+namespace Alachisoft.NCache.LuceneCachingModule
 {
     /// <summary>
     /// Feeds the module's performance counters with index count, document count and on-disk index

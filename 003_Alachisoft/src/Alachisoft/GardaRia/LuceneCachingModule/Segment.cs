@@ -1,12 +1,12 @@
 using System;
-using Alachisoft.GardaRia.Common.DataStructures.Clustered;
-using Alachisoft.GardaRia.Extensibility.Module;
+using Alachisoft.NCache.Common.DataStructures.Clustered;
+using Alachisoft.NCache.Extensibility.Module;
 using System.IO;
 using System.Threading;
-using Alachisoft.GardaRia.Caching.Topologies;
-using Alachisoft.GardaRia.Caching.Topologies.Clustered;
+using Alachisoft.NCache.Caching.Topologies;
+using Alachisoft.NCache.Caching.Topologies.Clustered;
 
-namespace Alachisoft.GardaRia.LuceneCachingModule
+namespace Alachisoft.NCache.LuceneCachingModule
 {
     /// <summary>
     /// One index file sent to another node in chunks of at most the buffer size, resuming from the

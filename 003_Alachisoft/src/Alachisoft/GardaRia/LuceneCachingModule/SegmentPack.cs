@@ -1,6 +1,6 @@
 using System.Collections;
 
-namespace Alachisoft.GardaRia.LuceneCachingModule
+namespace Alachisoft.NCache.LuceneCachingModule
 {
     /// <summary>
     /// Groups segments under an owner and numeric ID; Segments is an untyped table that the caller

@@ -274,8 +274,6 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                 var data = payloadSection.SelectToken("Data") as JObject;
                 bitset = new BitSet(data.Value<byte>("Bitset"));
                 JToken j = JToken.Parse(PersistenceStoreSerializer.SerializeData(Common.Caching.UserBinaryObject.CreateUserBinaryObject(ExtractPayloadFromJson(cacheItemWithMetadata, cacheEncryptionConfig, bitset, cacheId))));
-                // The cache reads the value back as an object, so it needs the type the export took off with "Value".
-                ((JObject)j).AddFirst(new JProperty("$type", typeof(Common.Caching.UserBinaryObject).AssemblyQualifiedName));
                 data["Value"] = j;
             }
             cacheItemWithMetadata.Remove("payload");

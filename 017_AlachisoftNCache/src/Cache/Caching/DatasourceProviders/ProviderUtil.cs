@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Alachisoft.NCache.Config;
 using Alachisoft.NCache.Runtime.Serialization.IO;
-using Alachisoft.NCache.Context;
-using Alachisoft.NCache.Caching.Enumeration;
 using Alachisoft.NCache.Caching.Util;
 using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.Caching.Messaging;

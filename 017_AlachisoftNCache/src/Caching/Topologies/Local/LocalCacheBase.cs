@@ -93,6 +93,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 if (cacheEntry.Version == 0)
                     cacheEntry.Version = 1;
                 result = AddInternal(key, cacheEntry, true, operationContext);
+                PersistAdd(key, result, operationContext);
             }
 
             if (notify && (result == CacheAddResult.Success || result == CacheAddResult.SuccessNearEviction))
@@ -132,6 +133,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 cacheEntry.LastModifiedTime = DateTime.UtcNow;
 
                 result.Result = InsertInternal(key, cacheEntry, true, oldEntry, operationContext, true);
+                PersistInsert(key, result.Result, operationContext);
                 result.Entry = oldEntry;
             }
 
@@ -158,6 +160,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                     throw new OperationFailedException("Item is locked.");
 
                 e = RemoveInternal(key, ir, true, operationContext, false, true);
+                PersistRemove(key, e, operationContext);
             }
 
             if (e != null && notify)
@@ -205,6 +208,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             lock (_syncRoot)
             {
                 ClearInternal();
+                PersistClear();
                 _enumerations.Clear();
             }
 
@@ -315,6 +319,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 return false;
 
             CacheEntry removed = RemoveInternal(key, ItemRemoveReason.Expired, false, operationContext, false, true);
+            PersistRemove(key, removed, operationContext);
             if (removed != null)
                 NotifyItemRemoved(key, removed, ItemRemoveReason.Expired, operationContext);
             return true;

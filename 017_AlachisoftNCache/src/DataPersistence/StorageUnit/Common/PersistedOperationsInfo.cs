@@ -77,11 +77,11 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.Common
         /// Initializes the instance with provided data.
         /// </summary>
         /// <param name="bucketId"></param>
-        /// <param name="exception"></param>
-        public PersistedOperationsInfo(int bucketId, Exception exception)
+        /// <param name="throwOutException"></param>
+        public PersistedOperationsInfo(int bucketId, Exception throwOutException)
         {
             _bucketId = bucketId;
-            _exception = exception;
+            _exception = throwOutException;
         }
     }
 }

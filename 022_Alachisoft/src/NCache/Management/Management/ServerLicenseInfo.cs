@@ -1,6 +1,8 @@
 using System;
 using Alachisoft.NCache.Licensing.DOM;
 using Alachisoft.NCache.Licensing.RegistryUtil;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Management.Management
 {
@@ -9,7 +11,7 @@ namespace Alachisoft.NCache.Management.Management
     /// checks make of it (type, expiry) is theirs to tell.
     /// </summary>
     [Serializable]
-    public class ServerLicenseInfo
+    public class ServerLicenseInfo : ICompactSerializable
     {
         /// <param name="throwException">False: a store that cannot be read leaves the fields empty instead of throwing.</param>
         public ServerLicenseInfo(bool throwException = true)
@@ -38,5 +40,21 @@ namespace Alachisoft.NCache.Management.Management
         public string InstallationVersion { get; set; }
 
         public bool ISReactivated { get; set; }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(EditionID);
+            writer.Write(InstallationType);
+            writer.Write(InstallationVersion);
+            writer.Write(ISReactivated);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            EditionID = reader.ReadString();
+            InstallationType = reader.ReadString();
+            InstallationVersion = reader.ReadString();
+            ISReactivated = reader.ReadBoolean();
+        }
     }
 }

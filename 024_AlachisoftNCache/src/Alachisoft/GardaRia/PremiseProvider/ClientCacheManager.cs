@@ -1,10 +1,10 @@
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.Config.NewDom;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Config.NewDom;
 using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Alachisoft.GardaRia.PremiseProvider
+namespace Alachisoft.NCache.PremiseProvider
 {
     public class ClientCacheManager : LocalCacheManager
     {

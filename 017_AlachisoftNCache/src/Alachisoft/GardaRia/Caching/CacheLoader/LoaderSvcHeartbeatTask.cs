@@ -1,4 +1,3 @@
-using Alachisoft.NCache.Caching.Enum;
 using Alachisoft.NCache.Common.Logger;
 using System;
 using System.Threading;

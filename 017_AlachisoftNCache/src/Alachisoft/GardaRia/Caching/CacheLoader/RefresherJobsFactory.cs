@@ -1,15 +1,15 @@
-using Alachisoft.GardaRia.Common;
+using Alachisoft.NCache.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Alachisoft.GardaRia.Common.Logger;
+using Alachisoft.NCache.Common.Logger;
 using Quartz;
 using Quartz.Impl;
 
 
 
-namespace Alachisoft.GardaRia.Caching.CacheLoader
+namespace Alachisoft.NCache.Caching.CacheLoader
 {
     internal class RefresherJobsFactory
     {

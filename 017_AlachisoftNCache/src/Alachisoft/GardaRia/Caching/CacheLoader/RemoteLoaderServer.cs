@@ -35,33 +35,33 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                 {
                     response = _requestManager.SendRequest(command, null) as ManagementResponse;
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     // Transport failures are rewrapped as a plain Exception with the same message;
                     // the original stays available as the inner exception.
-                    throw new Exception(ex.Message, ex);
+                    throw new System.Exception(ex.Message, ex);
                 }
 
                 // Remote errors are mapped by type code to typed exceptions. Any unmapped code
                 // becomes OperationFailedException, keeping the remote error code and stack trace.
                 if (response != null && response.exception != null)
                 {
-                    if (response.exception.type == (int)OperationErrorType.SecurityError)
+                    if (response.exception.type == typeof(SecurityException).FullName)
                     {
                         throw new SecurityException(response.exception.message);
                     }
-                    else if (response.exception.type == (int)OperationErrorType.ConfigurationError)
+                    else if (response.exception.type == typeof(ConfigurationException).FullName)
                     {
                         throw new ConfigurationException(response.exception.message);
                     }
-                    else if (response.exception.type == (int)OperationErrorType.StateTransferError)
+                    else if (response.exception.type == typeof(MaintenanceException).FullName)
                     {
                         // State-transfer errors reach callers as MaintenanceException.
                         throw new MaintenanceException(response.exception.message);
                     }
                     else
                     {
-                        throw new OperationFailedException(response.exception.errorCode, response.exception.message, response.exception.stackTrace);
+                        throw new OperationFailedException(response.exception.errorCode, response.exception.message);
                     }
                 }
             }
@@ -90,7 +90,20 @@ namespace Alachisoft.NCache.Caching.CacheLoader
             return cmd;
         }
 
-        public void Initialize(GardaRiaLogger logger, string loggerLevel)
+        /// <summary>A loader service that can't be reached is a broken channel to its callers.</summary>
+        public override void Initialize(System.Net.IPAddress bindIP, IChannelFormatter formatter, TimeSpan? connectTimeout)
+        {
+            try
+            {
+                base.Initialize(bindIP, formatter, connectTimeout);
+            }
+            catch (System.Exception e) when (e is System.Net.Sockets.SocketException || e is System.TimeoutException)
+            {
+                throw new Common.Communication.Exceptions.ChannelException(e.Message);
+            }
+        }
+
+        public void Initialize(ILogger logger, string loggerLevel)
         {
             base.Initialize(null, null, null);
         }

@@ -16,7 +16,6 @@ using Alachisoft.NCache.DataPersistence.StorageUnit.Common;
 using Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceQueueSync;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.Common.Enum;
-using Alachisoft.NCache.Common.StateTransfer;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.DataPersistence.StorageUnit;
 using Alachisoft.NCache.Common.DataStructures;
@@ -25,7 +24,6 @@ using Alachisoft.NCache.Common.Collections.Generic;
 using Alachisoft.NCache.DataPersistence.Serialization;
 using Alachisoft.NCache.DataPersistence.Util;
 using Alachisoft.NCache.DataPersistence.CacheDataHandler;
-using Alachisoft.NCache.DataPersistence.Memory.Configuration;
 using Alachisoft.NCache.Common.Exceptions;
 
 namespace Alachisoft.NCache.DataPersistence.StorageUnit
@@ -365,7 +363,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
                                 break;
                             opCount++;
                             dequeuedTotalSize += cacheOption.Size;
-                            if (cacheOption.OperationType == PersistenceOperation.Remove)
+                            if (cacheOption.OperationType == CacheItemOpType.Delete)
                             {
                                 removeOperations.Add(cacheOption.Key);
                             }

@@ -1,9 +1,9 @@
-using Alachisoft.GardaRia.Common.DataStructures.Clustered;
+using Alachisoft.NCache.Common.DataStructures.Clustered;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 
-namespace Alachisoft.GardaRia.PremiseProvider.NotificationHandling
+namespace Alachisoft.NCache.PremiseProvider.NotificationHandling
 {
     /// <summary>
     /// This class maps status codes from cache, node and bridge administration tasks to display
@@ -211,12 +211,12 @@ namespace Alachisoft.GardaRia.PremiseProvider.NotificationHandling
 
             // In this group, failure entries come before their success entries. Order makes no
             // difference to lookups, since every entry is reached by key.
-            s_notificationMessageMap.Add("REGISTER_GARDARIA_EVAL_FAILURE", NotificationResource.REGISTER_GARDARIA_EVAL_FAILURE);
-            s_notificationMessageMap.Add("REGISTER_GARDARIA_EVAL_SUCCESS", NotificationResource.REGISTER_GARDARIA_EVAL_SUCCESS);
-            s_notificationMessageMap.Add("REGISTER_GARDARIA_EXT_FAILURE", NotificationResource.REGISTER_GARDARIA_EXT_FAILURE);
-            s_notificationMessageMap.Add("REGISTER_GARDARIA_EXT_SUCCESS", NotificationResource.REGISTER_GARDARIA_EXT_SUCCESS);
-            s_notificationMessageMap.Add("REGISTER_GARDARIA_FAILURE", NotificationResource.REGISTER_GARDARIA_FAILURE);
-            s_notificationMessageMap.Add("REGISTER_GARDARIA_SUCCESS", NotificationResource.REGISTER_GARDARIA_SUCCESS);
+            s_notificationMessageMap.Add("REGISTER_NCACHE_EVAL_FAILURE", NotificationResource.REGISTER_NCACHE_EVAL_FAILURE);
+            s_notificationMessageMap.Add("REGISTER_NCACHE_EVAL_SUCCESS", NotificationResource.REGISTER_NCACHE_EVAL_SUCCESS);
+            s_notificationMessageMap.Add("REGISTER_NCACHE_EXT_FAILURE", NotificationResource.REGISTER_NCACHE_EXT_FAILURE);
+            s_notificationMessageMap.Add("REGISTER_NCACHE_EXT_SUCCESS", NotificationResource.REGISTER_NCACHE_EXT_SUCCESS);
+            s_notificationMessageMap.Add("REGISTER_NCACHE_FAILURE", NotificationResource.REGISTER_NCACHE_FAILURE);
+            s_notificationMessageMap.Add("REGISTER_NCACHE_SUCCESS", NotificationResource.REGISTER_NCACHE_SUCCESS);
 
             s_notificationMessageMap.Add("UPDATE_SECURITY_CONFIG_FAILURE", NotificationResource.UPDATE_SECURITY_CONFIG_FAILURE);
             s_notificationMessageMap.Add("UPDATE_SECURITY_CONFIG_SUCCESS", NotificationResource.UPDATE_SECURITY_CONFIG_SUCCESS);

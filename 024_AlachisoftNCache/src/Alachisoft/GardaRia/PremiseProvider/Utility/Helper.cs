@@ -12,41 +12,41 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.Http;
 using System.Threading;
-using Alachisoft.GardaRia.Licensing;
-using Alachisoft.GardaRia.Management;
-using Alachisoft.GardaRia.Management.Management;
-using Alachisoft.GardaRia.Runtime;
-using Alachisoft.GardaRia.Runtime.CacheManagement;
-using Alachisoft.GardaRia.Serialization.Formatters;
-using Alachisoft.GardaRia.Common;
-using Alachisoft.GardaRia.Common.Util;
-using Alachisoft.GardaRia.Config;
-using Alachisoft.GardaRia.Common.Configuration;
-using Alachisoft.GardaRia.Config.NewDom;
-using Alachisoft.GardaRia.PremiseProvider.Response.Server;
-using Alachisoft.GardaRia.PremiseProvider.Response.Cache;
-using Alachisoft.GardaRia.PremiseProvider.Response;
-using Alachisoft.GardaRia.Licensing.DOM;
-using Alachisoft.GardaRia.NetJNIBridge.JavaWrappers.Scanner;
-using Alachisoft.GardaRia.PremiseProvider.Models.Server.CacheServer;
-using Alachisoft.GardaRia.PremiseProvider.Models.Server.Client;
-using Alachisoft.GardaRia.PremiseProvider.Response.Enum;
-using Alachisoft.GardaRia.Common.PostActionManagement;
-using Alachisoft.GardaRia.Common.AssemblyBrowser;
-using TypeInfo = Alachisoft.GardaRia.Common.AssemblyBrowser.TypeInfo;
-using ServerNode = Alachisoft.GardaRia.Config.NewDom.ServerNode;
-using CacheServerConfig = Alachisoft.GardaRia.Config.NewDom.CacheServerConfig;
-using CacheServerConfigSetting = Alachisoft.GardaRia.Config.NewDom.CacheServerConfigSetting;
-using Alachisoft.GardaRia.Common.Configuration.Client;
-using Alachisoft.GardaRia.Common.Data.Client;
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.Common.Monitoring;
-using Alachisoft.GardaRia.Common.RestClient;
-using Alachisoft.GardaRia.Common.Security;
-using Alachisoft.GardaRia.Config.Dom;
-using Alachisoft.GardaRia.Licensing.Service;
+using Alachisoft.NCache.Licensing;
+using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Management.Management;
+using Alachisoft.NCache.Runtime;
+using Alachisoft.NCache.Runtime.CacheManagement;
+using Alachisoft.NCache.Serialization.Formatters;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Config;
+using Alachisoft.NCache.Common.Configuration;
+using Alachisoft.NCache.Config.NewDom;
+using Alachisoft.NCache.PremiseProvider.Response.Server;
+using Alachisoft.NCache.PremiseProvider.Response.Cache;
+using Alachisoft.NCache.PremiseProvider.Response;
+using Alachisoft.NCache.Licensing.DOM;
+using Alachisoft.NCache.NetJNIBridge.JavaWrappers.Scanner;
+using Alachisoft.NCache.PremiseProvider.Models.Server.CacheServer;
+using Alachisoft.NCache.PremiseProvider.Models.Server.Client;
+using Alachisoft.NCache.PremiseProvider.Response.Enum;
+using Alachisoft.NCache.Common.PostActionManagement;
+using Alachisoft.NCache.Common.AssemblyBrowser;
+using TypeInfo = Alachisoft.NCache.Common.AssemblyBrowser.TypeInfo;
+using ServerNode = Alachisoft.NCache.Config.NewDom.ServerNode;
+using CacheServerConfig = Alachisoft.NCache.Config.NewDom.CacheServerConfig;
+using CacheServerConfigSetting = Alachisoft.NCache.Config.NewDom.CacheServerConfigSetting;
+using Alachisoft.NCache.Common.Configuration.Client;
+using Alachisoft.NCache.Common.Data.Client;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.Common.RestClient;
+using Alachisoft.NCache.Common.Security;
+using Alachisoft.NCache.Config.Dom;
+using Alachisoft.NCache.Licensing.Service;
 
-namespace Alachisoft.GardaRia.PremiseProvider.Utility
+namespace Alachisoft.NCache.PremiseProvider.Utility
 {
     /// <summary>
     /// Static helpers for the web console. Uploaded type data lives in one process-wide dictionary
@@ -529,20 +529,20 @@ namespace Alachisoft.GardaRia.PremiseProvider.Utility
 
             return result;
         }
-        public static Dictionary<string, Alachisoft.GardaRia.Config.Dom.Type> GetType(string id)
+        public static Dictionary<string, Alachisoft.NCache.Config.Dom.Type> GetType(string id)
         {
-            Dictionary<string, Alachisoft.GardaRia.Config.Dom.Type> typeInfo = null;
+            Dictionary<string, Alachisoft.NCache.Config.Dom.Type> typeInfo = null;
             id += "typeInfo";
             if (sessionStore.ContainsKey(id))
             {
-                typeInfo = sessionStore[id] as Dictionary<string, Alachisoft.GardaRia.Config.Dom.Type>;
+                typeInfo = sessionStore[id] as Dictionary<string, Alachisoft.NCache.Config.Dom.Type>;
             }
 
             return typeInfo;
         }
-        public static Alachisoft.GardaRia.Common.PostActionManagement.PostActionContext CreatePostActionContext(CacheServerConfig cacheConfig, string node, PostActionsEnum eventType)
+        public static Alachisoft.NCache.Common.PostActionManagement.PostActionContext CreatePostActionContext(CacheServerConfig cacheConfig, string node, PostActionsEnum eventType)
         {
-            return new Alachisoft.GardaRia.Common.PostActionManagement.PostActionContext()
+            return new Alachisoft.NCache.Common.PostActionManagement.PostActionContext()
             {
                 EventType = eventType,
                 CacheName = cacheConfig.Name,
@@ -749,7 +749,7 @@ namespace Alachisoft.GardaRia.PremiseProvider.Utility
                 return maxTypeId;
             }
 
-            foreach (Alachisoft.GardaRia.Config.Dom.Type type in dataSharing.Types)
+            foreach (Alachisoft.NCache.Config.Dom.Type type in dataSharing.Types)
             {
                 int current = Convert.ToInt32(type.ID);
                 if (maxTypeId < current)

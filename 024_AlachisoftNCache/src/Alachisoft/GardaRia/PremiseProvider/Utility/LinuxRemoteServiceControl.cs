@@ -1,7 +1,7 @@
 using System;
 using Renci.SshNet;
 
-namespace Alachisoft.GardaRia.PremiseProvider.Utility
+namespace Alachisoft.NCache.PremiseProvider.Utility
 {
     /// <summary>
     /// Runs systemctl commands on a remote Linux host over SSH with password login and sudo.

@@ -1,6 +1,4 @@
-using Alachisoft.NCache.Runtime.Caching;
-
-namespace Alachisoft.NCache.Caching
+namespace Alachisoft.NCache.Runtime.Caching
 {
     /// <summary>
     /// How a read may fall back to a backing source, and through which provider.

@@ -1,0 +1,31 @@
+using System.Net;
+using Alachisoft.NCache.Caching.CacheLoader;
+using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Security;
+
+namespace Alachisoft.NCache.Caching
+{
+    public partial class CacheRuntimeContext
+    {
+        /// <summary>The cache's startup loader and refresher; null when its configuration names no loader.</summary>
+        public CacheLoaderRefresherManager CRMgr { get; set; }
+
+        /// <summary>The cache's log, by the name the loader's tasks use.</summary>
+        public ILogger GardaRiaLog
+        {
+            get { return NCacheLog; }
+        }
+
+        /// <summary>Where the cache serves its clients; a server's loading work is assigned by its address.</summary>
+        public CacheRenderer Render { get; set; } = new CacheRenderer();
+
+        /// <summary>Checks the cache's callers when the cache is secured; null when it is not.</summary>
+        public ICacheSecurityProvider CacheSecurityProvider { get; set; }
+    }
+
+    /// <summary>The address a cache serves its clients on.</summary>
+    public class CacheRenderer
+    {
+        public IPAddress IPAddress { get; set; } = IPAddress.Loopback;
+    }
+}

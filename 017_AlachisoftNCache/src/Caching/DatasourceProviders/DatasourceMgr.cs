@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Config.Dom;
+using Alachisoft.NCache.Runtime.Exceptions;
+
+namespace Alachisoft.NCache.Caching.DatasourceProviders
+{
+    /// <summary>
+    /// The backing source of a cache: its read-through providers by lower-cased name, and the
+    /// loading of an item the cache misses into the cache.
+    /// </summary>
+    public class DatasourceMgr : IDisposable
+    {
+        private readonly CacheRuntimeContext _context;
+        private readonly Dictionary<string, ReadThruProviderMgr> _readers = new Dictionary<string, ReadThruProviderMgr>();
+        private readonly string _defaultReader;
+
+        public DatasourceMgr(string cacheName, BackingSource source, CacheRuntimeContext context)
+        {
+            _context = context;
+            if (source.Readthru == null || !source.Readthru.Enabled)
+                return;
+
+            foreach (Provider provider in source.Readthru.Providers)
+            {
+                string name = provider.ProviderName.ToLower();
+                _readers[name] = new ReadThruProviderMgr(cacheName, provider);
+                if (provider.IsDefaultProvider || _defaultReader == null)
+                    _defaultReader = name;
+            }
+        }
+
+        public bool IsReadThruEnabled
+        {
+            get { return _readers.Count > 0; }
+        }
+
+        /// <summary>The provider of that name; the default one when no name is given.</summary>
+        public ReadThruProviderMgr GetReadThruProviderMgr(string providerName)
+        {
+            ReadThruProviderMgr reader;
+            _readers.TryGetValue(string.IsNullOrEmpty(providerName) ? _defaultReader : providerName.ToLower(), out reader);
+            return reader;
+        }
+
+        /// <summary>
+        /// Loads the key's item from the provider and stores it in the cache; <paramref name="entry"/>
+        /// is null when the provider has no item for the key.
+        /// </summary>
+        public void ResyncCacheItem(string key, out CacheEntry entry, ref BitSet flag, string group, string subGroup,
+            string providerName, OperationContext operationContext)
+        {
+            ReadThruProviderMgr reader = GetReadThruProviderMgr(providerName);
+            if (reader == null)
+                throw new OperationFailedException("Read-through provider '" + providerName + "' is not configured for this cache.");
+
+            entry = reader.ReadThru(key, _context);
+            if (entry == null)
+                return;
+            _context.CacheRoot.Insert(key, entry, operationContext);
+            flag = entry.Flag;
+        }
+
+        public void Dispose()
+        {
+            foreach (ReadThruProviderMgr reader in _readers.Values)
+                reader.Dispose();
+            _readers.Clear();
+        }
+    }
+}

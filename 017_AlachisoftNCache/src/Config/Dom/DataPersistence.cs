@@ -1,0 +1,97 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.Xml;
+using Alachisoft.NCache.Common.Configuration;
+
+namespace Alachisoft.NCache.Config.Dom
+{
+    /// <summary>
+    /// A cache's persistence store, the <c>data-persistence</c> element of its <c>cache-settings</c>:
+    /// <code>
+    /// &lt;data-persistence store-name="demoStore"&gt;
+    ///   &lt;provider-settings provider-type="LiteDB" connection-string="..."/&gt;
+    ///   &lt;operation-setting persistence-interval="1000" persistence-retries="3" persistence-interval-longer="60"/&gt;
+    /// &lt;/data-persistence&gt;
+    /// </code>
+    /// The connection string is the provider's, encrypted and in base64, as the store's creation
+    /// hands it out. persistence-interval is in milliseconds, persistence-interval-longer (used after
+    /// persistence-retries failed batches) in seconds.
+    /// </summary>
+    [Serializable]
+    public class DataPersistence
+    {
+        [ConfigurationAttribute(ConfigurationAttributeNames.STORE_NAME)]
+        public string StoreName { get; set; }
+
+        [ConfigurationAttribute(ConfigurationAttributeNames.PERSISTENCE_PROVIDER_TYPE)]
+        public string ProviderType { get; set; }
+
+        [ConfigurationAttribute(ConfigurationAttributeNames.PERSISTENCE_PROVIDER_CONNECTION_STRING)]
+        public string ConnectionString { get; set; }
+
+        [ConfigurationAttribute(ConfigurationAttributeNames.PERSISTENCE_OPERATION_BATCH_INTERVAL)]
+        public int PersistenceInterval { get; set; } = 1000;
+
+        [ConfigurationAttribute(ConfigurationAttributeNames.PERSISTENCE_OPERATION_BATCH_FAILOVER_RETRIES)]
+        public int PersistenceRetries { get; set; } = 3;
+
+        [ConfigurationAttribute(ConfigurationAttributeNames.PERSISTENCE_OPERATION_FAILOVER_INTERVAL)]
+        public int PersistenceIntervalLonger { get; set; } = 60;
+
+        internal static DataPersistence Load(XmlElement element)
+        {
+            DataPersistence persistence = new DataPersistence();
+            persistence.StoreName = Attribute(element, ConfigurationAttributeNames.STORE_NAME);
+
+            XmlElement provider = element[ConfigurationAttributeNames.PROVIDER_SETTINGS];
+            if (provider != null)
+            {
+                persistence.ProviderType = Attribute(provider, ConfigurationAttributeNames.PERSISTENCE_PROVIDER_TYPE);
+                persistence.ConnectionString = Attribute(provider, ConfigurationAttributeNames.PERSISTENCE_PROVIDER_CONNECTION_STRING);
+            }
+
+            XmlElement operations = element[ConfigurationAttributeNames.PERSISTENCE_OPERATION_SETTINGS];
+            if (operations != null)
+            {
+                persistence.PersistenceInterval = Int(operations, ConfigurationAttributeNames.PERSISTENCE_OPERATION_BATCH_INTERVAL, persistence.PersistenceInterval);
+                persistence.PersistenceRetries = Int(operations, ConfigurationAttributeNames.PERSISTENCE_OPERATION_BATCH_FAILOVER_RETRIES, persistence.PersistenceRetries);
+                persistence.PersistenceIntervalLonger = Int(operations, ConfigurationAttributeNames.PERSISTENCE_OPERATION_FAILOVER_INTERVAL, persistence.PersistenceIntervalLonger);
+            }
+            return persistence;
+        }
+
+        /// <summary>The settings as the persistence store reads them, under <c>data-persistence</c>.</summary>
+        internal Hashtable GetProperties()
+        {
+            Hashtable provider = new Hashtable();
+            if (ProviderType != null)
+                provider[ConfigurationAttributeNames.PERSISTENCE_PROVIDER_TYPE] = ProviderType;
+            if (ConnectionString != null)
+                provider[ConfigurationAttributeNames.PERSISTENCE_PROVIDER_CONNECTION_STRING] = ConnectionString;
+
+            Hashtable operations = new Hashtable();
+            operations[ConfigurationAttributeNames.PERSISTENCE_OPERATION_BATCH_INTERVAL] = PersistenceInterval;
+            operations[ConfigurationAttributeNames.PERSISTENCE_OPERATION_BATCH_FAILOVER_RETRIES] = PersistenceRetries;
+            operations[ConfigurationAttributeNames.PERSISTENCE_OPERATION_FAILOVER_INTERVAL] = PersistenceIntervalLonger;
+
+            Hashtable persistence = new Hashtable();
+            if (StoreName != null)
+                persistence[ConfigurationAttributeNames.STORE_NAME] = StoreName;
+            persistence[ConfigurationAttributeNames.PROVIDER_SETTINGS] = provider;
+            persistence[ConfigurationAttributeNames.PERSISTENCE_OPERATION_SETTINGS] = operations;
+            return persistence;
+        }
+
+        private static string Attribute(XmlElement element, string name)
+        {
+            return element.HasAttribute(name) ? element.GetAttribute(name) : null;
+        }
+
+        private static int Int(XmlElement element, string name, int defaultValue)
+        {
+            string value = Attribute(element, name);
+            return value == null ? defaultValue : int.Parse(value, CultureInfo.InvariantCulture);
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Threading.Tasks;
+using Alachisoft.NCache.DataPersistence.StorageLogicUnit.Common;
+using Alachisoft.NCache.DataPersistence.StorageUnit.Common;
+
+namespace Alachisoft.NCache.DataPersistence.StorageUnit
+{
+    /// <summary>
+    /// Persists and loads one bucket's data: its queued changes, its loading and its pausing.
+    /// </summary>
+    internal interface IBucketPersistenceHandler : IDisposable
+    {
+        byte PersistenceState { get; }
+
+        bool IsDataPresent { get; }
+
+        long PersistenceQueueCount { get; }
+
+        QueuePersistenceOpResult AddOperation(AbstractPersistenceOperation operation);
+
+        Task<PersistedOperationsInfo> PersistData();
+
+        void RemoveSafeDeletedRows();
+
+        LoadFromStoreResult LoadCacheEntry(string key);
+
+        bool RequestLoading(out bool isBucketReassigned);
+
+        bool LoadBucketData();
+
+        void CancelBucketLoadingTask();
+
+        void ClearBucketData(long operationId);
+
+        void DecrementQueueSizeBy(long value);
+
+        void PausePersistence();
+
+        void ValidatePause();
+
+        void ResumePersistence();
+    }
+}

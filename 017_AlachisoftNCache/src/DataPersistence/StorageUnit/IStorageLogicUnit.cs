@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using Alachisoft.NCache.DataPersistence.StorageLogicUnit.Common;
+using Alachisoft.NCache.DataPersistence.StorageUnit.Common;
+
+namespace Alachisoft.NCache.DataPersistence.StorageUnit
+{
+    /// <summary>
+    /// A cache's persistence store as the cache uses it: it takes the cache's changes, writes
+    /// them out in batches and loads the stored data back.
+    /// </summary>
+    internal interface IStorageLogicUnit : IDisposable
+    {
+        bool IsPersistenceEnabled { get; }
+
+        void Initialize();
+
+        LoadFromStoreResult LoadCacheEntry(string key, int bucketId);
+
+        QueuePersistenceOpResult AddOperation(AbstractPersistenceOperation operation);
+
+        IList<QueuePersistenceOpResult> ClearData();
+
+        bool LoadBucketData(int bucketId);
+    }
+}

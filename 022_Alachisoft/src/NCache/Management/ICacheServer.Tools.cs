@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using Alachisoft.NCache.Common.Licensing.Response;
+using Alachisoft.NCache.Management.Management;
+
+namespace Alachisoft.NCache.Management
+{
+    /// <summary>The management calls only the PowerShell cmdlets make.</summary>
+    public partial interface ICacheServer
+    {
+        /// <summary>The address the node's cluster channel binds to.</summary>
+        string GetClusterIP();
+
+        /// <summary>Whether the node's security (security.ncconf) is enabled.</summary>
+        bool IsSecurityEnabled();
+
+        /// <summary>Writes the setting into the service's configuration file; true when it takes effect without a restart.</summary>
+        bool ApplyServiceConfig(string key, string value, byte[] userId, byte[] password);
+
+        /// <summary>Turns the node's TLS off (tls.ncconf).</summary>
+        void UnRegisterTLS(byte[] encryptedUserName, byte[] encryptedPassword);
+
+        /// <summary>Sends the node's heartbeat to the licensing service now; its reply comes back.</summary>
+        HeartbeatResponse SendForcedHeartbeat();
+
+        /// <summary>The files of the node's log folder; only the cache's when a cache name is given.</summary>
+        FileMetaInfo[] GetCacheLogList(string cacheName);
+
+        /// <summary>The text of each named log file (all of them when none is named), or "ERROR: " and why it could not be read.</summary>
+        IDictionary<string, string> GetCacheLogs(IList<string> fileNames);
+    }
+}

@@ -1,0 +1,14 @@
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Management;
+
+namespace Alachisoft.NCache.Automation.Util
+{
+    public static partial class ToolsUtil
+    {
+        /// <summary>True when the node's security is off, or it authorizes the user.</summary>
+        public static bool VerifySecurity(ICacheServer server, string userId, string password)
+        {
+            return !server.IsSecurityEnabled() || server.Authorize(EncryptionUtil.Encrypt(userId), EncryptionUtil.Encrypt(password));
+        }
+    }
+}

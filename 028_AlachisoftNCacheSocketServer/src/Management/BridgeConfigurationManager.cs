@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Alachisoft.NCache.Bridging.Configuration;
+using Alachisoft.NCache.Common.Configuration;
+
+namespace Alachisoft.NCache.Management
+{
+    /// <summary>
+    /// This node's bridge configuration file, <c>bridge.ncconf</c> beside <c>config.ncconf</c>: the
+    /// bridges it defines, read by <see cref="ScanConfiguration"/>.
+    /// </summary>
+    public static class BridgeConfigurationManager
+    {
+        public const string ConfigFileName = "bridge.ncconf";
+
+        private static readonly object s_lock = new object();
+        private static BridgeConfiguration[] s_bridges = new BridgeConfiguration[0];
+
+        public static string ConfigFile => Path.Combine(CacheConfigManager.ConfigDirectory, ConfigFileName);
+
+        /// <summary>Reads the file again; no file means no bridges.</summary>
+        public static void ScanConfiguration()
+        {
+            List<BridgeConfiguration> bridges = new List<BridgeConfiguration>();
+            if (File.Exists(ConfigFile))
+            {
+                ConfigurationBuilder builder = new ConfigurationBuilder(ConfigFile);
+                builder.RegisterRootConfigurationObject(typeof(BridgeConfiguration));
+                builder.ReadConfiguration();
+                foreach (object config in builder.Configuration ?? new object[0])
+                    bridges.Add((BridgeConfiguration)config);
+            }
+            lock (s_lock) s_bridges = bridges.ToArray();
+        }
+
+        public static BridgeConfiguration[] GetConfiguredBridges()
+        {
+            lock (s_lock) return (BridgeConfiguration[])s_bridges.Clone();
+        }
+
+        /// <summary>The named bridge's configuration (name case ignored); null when the file has none.</summary>
+        public static BridgeConfiguration GetBridgeConfiguration(string bridgeId)
+        {
+            foreach (BridgeConfiguration config in GetConfiguredBridges())
+                if (string.Equals(config.ID, bridgeId, StringComparison.OrdinalIgnoreCase)) return config;
+            return null;
+        }
+    }
+}

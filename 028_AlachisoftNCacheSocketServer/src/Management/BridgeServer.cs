@@ -1,0 +1,103 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Alachisoft.NCache.Bridging;
+using Alachisoft.NCache.Bridging.Configuration;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.Runtime.Exceptions;
+
+namespace Alachisoft.NCache.Management
+{
+    /// <summary>
+    /// The bridges this process runs, by name. Every instance works on the same running bridges,
+    /// so the host, the management calls and the license check see one set.
+    /// </summary>
+    public class BridgeServer : IBridgeServer
+    {
+        private static readonly Dictionary<string, Bridge> s_bridges = new Dictionary<string, Bridge>(StringComparer.OrdinalIgnoreCase);
+        private static IMetricsTransporterFactory s_metricsTransporterFactory;
+
+        /// <summary>The port the bridge's caches connect to.</summary>
+        public static int BridgeServerPort { get; set; }
+
+        /// <summary>Makes the connections to the target caches of every bridge.</summary>
+        public IBridgeCacheFactory BridgeCacheFactory
+        {
+            get { return Bridge.BridgeCacheFactory; }
+            set { Bridge.BridgeCacheFactory = value; }
+        }
+
+        public IMetricsTransporterFactory MetricsTransporterFactory
+        {
+            get { return s_metricsTransporterFactory; }
+            set { s_metricsTransporterFactory = value; }
+        }
+
+        /// <summary>The running bridge of that name; null when it does not run here.</summary>
+        public Bridge GetBridgeInstance(string bridgeId)
+        {
+            lock (s_bridges)
+            {
+                Bridge bridge;
+                return s_bridges.TryGetValue(bridgeId, out bridge) ? bridge : null;
+            }
+        }
+
+        /// <summary>Starts the bridge bridge.ncconf defines under that name; the credentials are encrypted.</summary>
+        public void StartBridge(string bridgeName, byte[] userId, byte[] password)
+        {
+            BridgeConfiguration config = BridgeConfigurationManager.GetBridgeConfiguration(bridgeName);
+            if (config == null)
+                throw new ManagementException("Bridge '" + bridgeName + "' is not registered on this node.");
+            lock (s_bridges)
+            {
+                if (s_bridges.ContainsKey(bridgeName))
+                    throw new ManagementException("Bridge '" + bridgeName + "' is already running.");
+                Bridge bridge = new Bridge();
+                bridge.MetricsTransporterFactory = s_metricsTransporterFactory;
+                bridge.Start(config, EncryptionUtil.Decrypt(userId), EncryptionUtil.Decrypt(password));
+                s_bridges.Add(bridgeName, bridge);
+            }
+        }
+
+        public void StopBridge(string bridgeName, bool isGracefulShutdown)
+        {
+            Bridge bridge;
+            lock (s_bridges)
+            {
+                if (!s_bridges.TryGetValue(bridgeName, out bridge))
+                    throw new ManagementException("Bridge '" + bridgeName + "' is not running.");
+                s_bridges.Remove(bridgeName);
+            }
+            bridge.Stop(isGracefulShutdown);
+        }
+
+        public void StopAllBridges()
+        {
+            List<Bridge> bridges;
+            lock (s_bridges)
+            {
+                bridges = new List<Bridge>(s_bridges.Values);
+                s_bridges.Clear();
+            }
+            foreach (Bridge bridge in bridges)
+                bridge.Stop(false);
+        }
+
+        /// <summary>The running bridges: name to whether this node is the bridge's active one.</summary>
+        public Hashtable GetRunningBridges()
+        {
+            Hashtable running = new Hashtable(StringComparer.OrdinalIgnoreCase);
+            lock (s_bridges)
+                foreach (KeyValuePair<string, Bridge> bridge in s_bridges)
+                    running[bridge.Key] = bridge.Value.IsActiveNode;
+            return running;
+        }
+
+        /// <summary>Nothing is held per instance; the bridges run until stopped.</summary>
+        public void Dispose()
+        {
+        }
+    }
+}

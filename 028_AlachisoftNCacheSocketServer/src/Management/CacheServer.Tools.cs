@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Xml;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Licensing.Response;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Management.Management;
+using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.Security;
+using Newtonsoft.Json;
+
+namespace Alachisoft.NCache.Management
+{
+    /// <summary>The management calls only the PowerShell cmdlets make.</summary>
+    public partial class CacheServer
+    {
+        public string GetClusterIP()
+        {
+            return ServiceConfiguration.BindToClusterIP?.ToString() ?? GetBindIP();
+        }
+
+        public bool IsSecurityEnabled()
+        {
+            return CacheXMLAuthorizationProvider.isSecurityEnabled();
+        }
+
+        /// <summary>
+        /// Ports, bind addresses and the services' enable switches are read when the service
+        /// starts; every other setting is read again at once.
+        /// </summary>
+        public bool ApplyServiceConfig(string key, string value, byte[] userId, byte[] password)
+        {
+            string name = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "Alachisoft.NCache.Service.dll" : "Alachisoft.NCache.Daemon.dll";
+            string path = Path.Combine(AppUtil.InstallDir, "bin", "service", name + ".config");
+            if (!File.Exists(path))
+                throw new ManagementException("The service's configuration file " + path + " was not found.");
+
+            XmlDocument doc = new XmlDocument();
+            doc.Load(path);
+            XmlElement settings = (XmlElement)doc.DocumentElement.SelectSingleNode("appSettings")
+                ?? (XmlElement)doc.DocumentElement.AppendChild(doc.CreateElement("appSettings"));
+            XmlElement add = null;
+            foreach (XmlElement e in settings.SelectNodes("add"))
+                if (string.Equals(e.GetAttribute("key"), key, StringComparison.OrdinalIgnoreCase)) add = e;
+            if (add == null)
+            {
+                add = (XmlElement)settings.AppendChild(doc.CreateElement("add"));
+                add.SetAttribute("key", key);
+            }
+            add.SetAttribute("value", value);
+            doc.Save(path);
+
+            ServiceConfiguration.Load();
+            return !(key.EndsWith("Port", StringComparison.OrdinalIgnoreCase) || key.Contains("Bind", StringComparison.OrdinalIgnoreCase)
+                || key.Contains(".Enable", StringComparison.OrdinalIgnoreCase));
+        }
+
+        public void UnRegisterTLS(byte[] encryptedUserName, byte[] encryptedPassword)
+        {
+            Util.TLSRegistrationHelper.UnRegisterTLS();
+        }
+
+        /// <summary>
+        /// Posts the heartbeat (this machine's processors) as JSON to /acs/heartbeat of the cloud
+        /// licensing host; the licensing service answers from its own records.
+        /// </summary>
+        public HeartbeatResponse SendForcedHeartbeat()
+        {
+            var request = new Alachisoft.NCache.Licensing.Request.HeartbeatRequest { NumServerCPU = Environment.ProcessorCount };
+            using (var client = new HttpClient())
+            using (var content = new StringContent(request.Serialize(), Encoding.UTF8, "application/json"))
+            using (HttpResponseMessage reply = client.PostAsync(AppUtil.GetCloudHost().TrimEnd('/') + "/acs/heartbeat", content).GetAwaiter().GetResult())
+            {
+                string body = reply.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                return string.IsNullOrWhiteSpace(body) ? new HeartbeatResponse() : JsonConvert.DeserializeObject<HeartbeatResponse>(body);
+            }
+        }
+
+        public FileMetaInfo[] GetCacheLogList(string cacheName)
+        {
+            string folder = LogFolderPath(null);
+            if (!Directory.Exists(folder)) return new FileMetaInfo[0];
+            return new DirectoryInfo(folder).GetFiles()
+                .Where(f => string.IsNullOrEmpty(cacheName) || f.Name.StartsWith(cacheName + "_", StringComparison.OrdinalIgnoreCase))
+                .Select(f => new FileMetaInfo { FileName = f.Name, DateCreated = f.CreationTime.ToString("yyyy-MM-dd HH:mm:ss"), Size = f.Length })
+                .ToArray();
+        }
+
+        public IDictionary<string, string> GetCacheLogs(IList<string> fileNames)
+        {
+            if (fileNames == null || fileNames.Count == 0)
+                fileNames = GetCacheLogList(null).Select(f => f.FileName).ToList();
+            Dictionary<string, string> logs = new Dictionary<string, string>();
+            foreach (string name in fileNames)
+            {
+                try
+                {
+                    using (FileStream stream = new FileStream(LogFolderPath(name), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    using (StreamReader reader = new StreamReader(stream))
+                        logs[name] = reader.ReadToEnd();
+                }
+                catch (Exception e)
+                {
+                    logs[name] = "ERROR: " + e.Message;
+                }
+            }
+            return logs;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Alachisoft.NCache.Runtime.CacheManagement
+{
+    /// <summary>
+    /// Whether a cache runs on at least one of its nodes.
+    /// </summary>
+    public enum CacheStatus
+    {
+        Stopped,
+        Running
+    }
+}

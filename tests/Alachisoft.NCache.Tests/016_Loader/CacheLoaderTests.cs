@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Alachisoft.NCache.Caching.CacheLoader;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Runtime.CacheLoader;
+using Alachisoft.NCache.SocketServer;
+using Alachisoft.NCache.Tests.Cache;
+using Alachisoft.NCache.Tests.Resp;
+using Xunit;
+
+namespace Alachisoft.NCache.Tests.Loader
+{
+    /// <summary>
+    /// A user loader over a data source kept in <see cref="Source"/> (cache/dataset → value): each
+    /// dataset is one item, keyed by the dataset's name. The dataset "broken" can't be read.
+    /// </summary>
+    public class DatasetLoader : ICacheLoader
+    {
+        public static readonly ConcurrentDictionary<string, Caching.Cache> Caches = new ConcurrentDictionary<string, Caching.Cache>();
+        public static readonly ConcurrentDictionary<string, string> Source = new ConcurrentDictionary<string, string>();
+        private string _cacheName;
+
+        public void Init(IDictionary<string, string> parameters, string cacheName) => _cacheName = cacheName;
+        public object LoadDatasetOnStartup(string dataset) => Put(dataset);
+        public object RefreshDataset(string dataset, object userContext) => Put(dataset);
+        public IDictionary<string, RefreshPreference> GetDatasetsToRefresh(IDictionary<string, object> userContexts) => new Dictionary<string, RefreshPreference>();
+        public void Dispose() { }
+
+        private object Put(string dataset)
+        {
+            if (dataset == "broken") throw new InvalidOperationException("the source of 'broken' is down");
+            string value = Source[_cacheName + "/" + dataset];
+            LocalCacheFixture.Set(Caches[_cacheName], dataset, value);
+            return value;
+        }
+    }
+
+    /// <summary>A cache whose configuration names a loader, started the way the service starts it.</summary>
+    [Collection("Loader install")]
+    public class CacheLoaderTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "nc-cacheloader-" + Guid.NewGuid().ToString("N"));
+        private readonly int _loaderPort = RespServerFixture.FreePort();
+        private readonly List<Caching.Cache> _caches = new List<Caching.Cache>();
+
+        public CacheLoaderTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "bin", "service"));
+            File.WriteAllText(Path.Combine(_root, "bin", "service", "Alachisoft.NCache.Daemon.dll.config"),
+                "<configuration><appSettings><add key=\"NCacheServer.LoaderServicePort\" value=\"" + _loaderPort + "\"/>" +
+                "</appSettings></configuration>");
+            Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", _root);
+            ServiceConfiguration.Load();
+        }
+
+        public void Dispose()
+        {
+            foreach (Caching.Cache cache in _caches) cache.Dispose();
+            Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", null);
+            ServiceConfiguration.Load();
+            try { Directory.Delete(_root, true); } catch (IOException) { }
+        }
+
+        private Caching.Cache Start(string name, bool inProc, params string[] datasets)
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "deploy", name));
+            File.Copy(typeof(DatasetLoader).Assembly.Location, Path.Combine(_root, "deploy", name, "Alachisoft.NCache.Tests.dll"));
+            foreach (string dataset in datasets) DatasetLoader.Source[name + "/" + dataset] = "v1";
+
+            string xml =
+                "<configuration><cache-config cache-name=\"" + name + "\"><cache-settings inproc=\"" + inProc + "\">" +
+                "<logging enabled=\"True\" trace-errors=\"True\" log-path=\"" + Path.Combine(_root, "log-files") + "\"/>" +
+                "<storage type=\"heap\" cache-size=\"64\"/><cache-topology topology=\"local-cache\"/>" +
+                "<cache-loader enabled=\"True\" retries=\"0\" retry-interval=\"0\">" +
+                "<provider assembly-name=\"Alachisoft.NCache.Tests\" class-name=\"" + typeof(DatasetLoader).FullName + "\" full-name=\"Alachisoft.NCache.Tests.dll\"/>" +
+                string.Concat(datasets.Select(d => "<dataset name=\"" + d + "\" load-at-startup=\"True\"/>")) +
+                "</cache-loader></cache-settings></cache-config></configuration>";
+            Caching.Cache cache = Caching.Cache.CreateFromConfigString(xml, name);
+            DatasetLoader.Caches[name] = cache;
+            _caches.Add(cache);
+            cache.Start();
+            return cache;
+        }
+
+        private static string WaitFor(Caching.Cache cache, string key, string value)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(60);
+            string current;
+            while ((current = LocalCacheFixture.Get(cache, key)) != value && DateTime.UtcNow < end) Thread.Sleep(200);
+            return current;
+        }
+
+        [Fact]
+        public void InProcCacheIsFilledAtStartAndRefreshReplacesAChangedDataset()
+        {
+            Caching.Cache cache = Start("loaderInproc", true, "products", "customers");
+
+            Assert.Equal("v1", WaitFor(cache, "products", "v1"));
+            Assert.Equal("v1", WaitFor(cache, "customers", "v1"));
+
+            DatasetLoader.Source["loaderInproc/products"] = "v2";
+            var refresh = new LoaderRefresherDatasetJob { Name = "products", ScheduleOption = DatasetScheduleOption.EveryMinutes, ScheduleExpression = "0:0:0:1" };
+            cache.Context.CRMgr.RegisterJob(refresh, null).Wait();
+
+            Assert.Equal("v2", WaitFor(cache, "products", "v2"));
+            Assert.Equal("v1", LocalCacheFixture.Get(cache, "customers"));
+        }
+
+        [Fact]
+        public void OutProcCacheIsFilledAtStartThroughTheLoaderService()
+        {
+            var host = new NLoaderHost();
+            host.OnStart();
+            Caching.Cache cache = null;
+            try
+            {
+                cache = Start("loaderOutproc", false, "products", "customers");
+
+                Assert.Equal("v1", WaitFor(cache, "products", "v1"));
+                Assert.Equal("v1", WaitFor(cache, "customers", "v1"));
+            }
+            finally
+            {
+                cache?.Dispose();
+                host.OnStop();
+            }
+        }
+
+        [Fact]
+        public void LoaderThatThrowsLeavesTheCacheRunningAndIsLogged()
+        {
+            Caching.Cache cache = Start("loaderBroken", true, "broken", "products");
+
+            Assert.Equal("v1", WaitFor(cache, "products", "v1"));
+            Assert.True(cache.IsRunning);
+            cache.Context.NCacheLog.Flush();
+            string log = Directory.GetFiles(Path.Combine(_root, "log-files"), "loaderBroken_*")
+                .Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); })
+                .Single();
+            Assert.Contains("the source of 'broken' is down", log);
+        }
+    }
+}

@@ -1,0 +1,163 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Management.ServiceControl;
+using Alachisoft.NCache.Management.Util;
+using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.Tests.Cache;
+using Xunit;
+using NewDom = Alachisoft.NCache.Config.NewDom;
+
+namespace Alachisoft.NCache.Tests.Management
+{
+    [Collection("Management service")]
+    public class NodeManagementCallsTests
+    {
+        private static readonly TimeSpan Timeout = new TimeSpan(0, 0, 0, 30);
+        private readonly ManagementServiceFixture _fixture;
+
+        public NodeManagementCallsTests(ManagementServiceFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        private static ICacheServer Connect()
+        {
+            return new NCacheRPCService("").GetCacheServer(Timeout, true);
+        }
+
+        [Fact]
+        public void ACacheIsListedClearedAndUnregistered()
+        {
+            const string cache = "unregCache";
+            using (ICacheServer server = Connect())
+            {
+                NewDom.CacheServerConfig config = server.GetNewConfiguration(ManagementServiceFixture.CacheName);
+                Assert.True(server.RegisterCache(cache, config, "", false, null, null, false, null, "", null, true, 6390));
+                Assert.Contains("cache-id=\"" + cache + "\" enabled=\"true\" port=\"6390\"", File.ReadAllText(Path.Combine(_fixture.Dir, "config", "resp.ncconf")));
+                server.StartCache(cache, null, null, null, false, null, "", null);
+
+                Assert.Equal(CacheStatusOnServer.localCache, server.IsClusteredCache(cache).cacheStatus);
+                server.CopyAssemblies(cache, new System.Collections.Generic.Dictionary<string, byte[]> { { "../Provider.dll", new byte[] { 1, 2 } } });
+                Assert.True(File.Exists(Path.Combine(_fixture.Dir, "deploy", cache, "Provider.dll")));
+                Assert.Equal(new byte[] { 1, 2 }, server.GetAssemblies(cache)["Provider.dll"]);
+
+                ConfiguredCacheInfo info = server.GetAllConfiguredCaches().Single(c => c.CacheId == cache);
+                Assert.Equal(CacheTopology.Local, info.Topology);
+                Assert.True(server.GetConfigurationOfAllCaches(CacheTopology.Local).ContainsKey(cache));
+                Assert.Empty(server.GetConfigurationOfAllCaches(CacheTopology.Partitioned));
+
+                Caching.Cache running = _fixture.Server.GetCacheInstanceIgnoreReplica(cache, null, null, false, false, false, null, false);
+                running.Insert("k", "v", null, null, null, null, null, null, LocalCacheFixture.Flag(), null, 0, Alachisoft.NCache.Common.Locking.LockAccessType.IGNORE_LOCK, null, null, LocalCacheFixture.Context(), null, null);
+                Assert.Equal(1, server.GetStatistics(cache).Count);
+                Assert.Equal(Environment.ProcessId, server.GetCacheProcessID(cache));
+                server.ClearCache(cache, null, null);
+                Assert.Equal(0, running.Count);
+
+                Assert.True(server.UnregisterCache(cache, "", null, null, false, false, false));
+                Assert.False(server.IsRunning(cache));
+                Assert.False(server.IsCacheRegistered(cache));
+                Assert.Equal(0, server.GetCacheProcessID(cache));
+                Assert.False(server.UnregisterCache(cache, "", null, null, false, false, false));
+                Assert.Equal(CacheStatusOnServer.notRegistered, server.IsClusteredCache(cache).cacheStatus);
+                Assert.Throws<ManagementException>(() => server.GetStatistics(cache));
+                Assert.Throws<ManagementException>(() => server.ClearCache(cache, null, null));
+            }
+        }
+
+        [Fact]
+        public void TlsRestartReadsTheNodeAndLeavesServicesThatDoNotRunAlone()
+        {
+            using (ICacheServer server = Connect())
+            {
+                TlsRestartNodeState state = TlsRestartUtility.ReadNode("127.0.0.1", server, null, null, () => throw new InvalidOperationException("no bridge service runs"));
+                Assert.Contains(ManagementServiceFixture.CacheName, state.Caches);
+                Assert.False(state.BridgeServiceRunning);
+                Assert.False(state.ExecutionServiceRunning);
+                Assert.Equal(Environment.ProcessId, server.GetServiceProcessID("NCacheSvc"));
+
+                TlsRestartStep step = new TlsRestartStep { Kind = TlsRestartUtility.RestartBridgeServiceStep, Node = "127.0.0.1" };
+                Assert.Contains("not running on this node", TlsRestartUtility.RunStep(step, server, null, null, null));
+
+                // A bridge daemon of this installation runs (a stand-in process under its name): it is
+                // found, and not restarted from here.
+                string daemon = Path.Combine(_fixture.Dir, "bin", "bridge", "Alachisoft.NCache.BridgeDaemon");
+                Directory.CreateDirectory(Path.GetDirectoryName(daemon));
+                File.CreateSymbolicLink(daemon, "/bin/sleep");
+                using (System.Diagnostics.Process bridge = System.Diagnostics.Process.Start(daemon, "30"))
+                {
+                    try
+                    {
+                        Assert.Equal(bridge.Id, server.GetServiceProcessID(TlsRestartUtility.BridgeServiceProcessKey));
+                        Assert.Throws<ManagementException>(() => TlsRestartUtility.RunStep(step, server, null, null, null));
+                    }
+                    finally
+                    {
+                        bridge.Kill();
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void TlsIsTurnedOffThroughTheNodeAndABadCertificateIsRefused()
+        {
+            string tls = Path.Combine(_fixture.Dir, "config", "tls.ncconf");
+            File.Delete(tls);
+            using (ICacheServer server = Connect())
+            {
+                Assert.Throws<ConfigurationException>(() => server.ApplyTLSConfiguration(true, false, "leaf.pem", EncryptionUtil.Encrypt("secret"), null, null, "tls12"));
+                Assert.False(File.Exists(tls));
+
+                server.ApplyTLSConfiguration(false, true, "", null, null, null, "tls13");
+                TLSInfo info = server.GetTLSConfig(null, null);
+                Assert.False(info.Enable);
+                Assert.False(info.IsMutualTls);
+                Assert.Equal("tls13", info.ProtocolVersion);
+            }
+        }
+
+        [Fact]
+        public void LogFilesAreListedAndReadInTheLogFolderOnly()
+        {
+            string logs = Path.Combine(_fixture.Dir, "log-files");
+            Directory.CreateDirectory(Path.Combine(logs, "mgmtCache"));
+            File.WriteAllText(Path.Combine(logs, "mgmtCache", "cache.log"), "started");
+            using (ICacheServer server = Connect())
+            {
+                string folder = server.GetDirectoryNamesFromPath("").Single(d => d.EndsWith("mgmtCache"));
+                string file = server.GetFullFileNamesFromPath(folder).Single();
+                Assert.Equal("started", System.Text.Encoding.UTF8.GetString(server.ReadFileContentToByteArray(file)));
+                Assert.Throws<ManagementException>(() => server.ReadFileContentToByteArray(Path.Combine(_fixture.Dir, "config", "config.ncconf")));
+            }
+        }
+
+        [Fact]
+        public void APortInUseIsNotAvailable()
+        {
+            TcpListener taken = new TcpListener(IPAddress.Any, 0);
+            taken.Start();
+            try
+            {
+                using (ICacheServer server = Connect())
+                {
+                    // The node's security is off: anyone may manage it.
+                    Assert.True(server.Authorize(EncryptionUtil.Encrypt("admin"), EncryptionUtil.Encrypt("any")));
+                    Assert.False(server.IsPortAvailable(((IPEndPoint)taken.LocalEndpoint).Port, ""));
+                    Assert.True(server.IsPortAvailable(ManagementServiceFixture.FreePort(), ""));
+                    Assert.True(server.DetectNICs().ContainsKey("127.0.0.1"));
+                }
+            }
+            finally
+            {
+                taken.Stop();
+            }
+        }
+    }
+}
