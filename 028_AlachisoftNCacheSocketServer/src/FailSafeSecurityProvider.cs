@@ -9,6 +9,7 @@ using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Security;
 
 namespace Alachisoft.NCache.SocketServer
 {
@@ -542,6 +543,21 @@ namespace Alachisoft.NCache.SocketServer
                 }
                 throw;
             }
+        }
+
+        public List<GmsaUser> GetAllDomainGmsaUsers(UserInfo adminUserInformation, string searchBase)
+        {
+            return _innerSecurityProvider.GetAllDomainGmsaUsers(adminUserInformation, searchBase);
+        }
+
+        public List<GmsaUser> GetGmsaUserDNs(string[] userIds, UserInfo adminUserInformation, string searchBase)
+        {
+            return _innerSecurityProvider.GetGmsaUserDNs(userIds, adminUserInformation, searchBase);
+        }
+
+        public bool VerifyGmsaUser(UserInfo userInformation, string newUserDn, string newUserName)
+        {
+            return _innerSecurityProvider.VerifyGmsaUser(userInformation, newUserDn, newUserName);
         }
 
         /// <summary>

@@ -10,6 +10,7 @@ using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Security;
+using Exception = System.Exception;
 
 namespace Alachisoft.NCache.SocketServer
 {
@@ -92,6 +93,7 @@ namespace Alachisoft.NCache.SocketServer
                 catch (Exception) { }
                     
 
+                ServiceConfiguration.Load();
                 BridgeConfigurationManager.ScanConfiguration();
 
                 // Client and management listeners share the same send and receive buffer sizes;

@@ -9,6 +9,9 @@ namespace Alachisoft.NCache.Common.Enum
         UNIX,
         Windows = WINDOWS,
         WindowsServer = WINDOWS,
-        LINUX = UNIX
+        LINUX = UNIX,
+        Windows_Enterprise = WINDOWS,
+        Unknown = 2,
+        Other
     }
 }

@@ -44,7 +44,7 @@ namespace Alachisoft.NCache.Common.Licensing
 
         public static bool Error { get; private set; }
         public static string ComputerName { get; private set; }
-        public static int LogicalCores { get; private set; }
+        public static int LogicalCores { get; set; }
         public static int PhysicalCores { get; private set; }
 
         /// <summary>Whether cores are counted as logical (vCPU) rather than physical, as the activation sets it.</summary>
@@ -59,7 +59,10 @@ namespace Alachisoft.NCache.Common.Licensing
         public static int Licenses => PhysicalCores;
 
         /// <summary>Physical memory in GB.</summary>
-        public static decimal Memory { get; private set; }
+        public static decimal Memory { get; set; }
+
+        /// <summary>Set when the process runs in a Kubernetes pod; its limits then stand for the machine's.</summary>
+        public static bool IsKubernetes { get; set; }
 
         /// <summary>The MAC addresses an activation is bound to (hex digits, as the network stack gives them); empty entries unused.</summary>
         public static string[] MacAddresses => s_macAddresses;

@@ -8,6 +8,7 @@ using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Management.ServiceControl;
 using Alachisoft.NCache.Automation.ToolsOutput;
 
 namespace Alachisoft.NCache.Automation.Util
@@ -74,6 +75,64 @@ namespace Alachisoft.NCache.Automation.Util
         public static string GetServiceBindedIP()
         {
             return ServiceConfiguration.LoadBindToClusterIp()?.ToString();
+        }
+
+        /// <summary>
+        /// Throws when a node of the clustered cache (of the servers given, else of its deployment)
+        /// holds another version of its configuration; nothing to compare for a local cache or none.
+        /// </summary>
+        public static void VerifyClusterConfigurations(CacheServerConfig serverConfig, string cacheName, string[] servers = null)
+        {
+            if (serverConfig == null || serverConfig.CacheSettings.CacheType != "clustered-cache") return;
+            servers ??= serverConfig.CacheDeployment?.Servers?.NodesList.Select(n => n.IP).ToArray() ?? new string[0];
+            foreach (string server in servers)
+            {
+                using (var service = new NCacheRPCService(server))
+                using (ICacheServer node = service.GetCacheServer(TimeSpan.FromSeconds(30)))
+                {
+                    CacheServerConfig config = node.GetNewConfiguration(cacheName);
+                    if (config == null || config.ConfigVersion != serverConfig.ConfigVersion)
+                        throw new Exception("The configuration of cache '" + cacheName + "' on server " + server + " differs from the other nodes. Make the configuration of all nodes the same first.");
+                }
+            }
+        }
+
+        /// <summary>"true"/"false" in any case, as bool.TryParse reads them.</summary>
+        public static bool TryParseBoolean(string value, out bool result)
+        {
+            return bool.TryParse(value?.Trim(), out result);
+        }
+
+        /// <summary>
+        /// Registers the changed configuration, applied to the running cache, on every node of its
+        /// deployment (the connected node for a cache without one); false, each failure said, when
+        /// a node did not take it.
+        /// </summary>
+        public static bool HotApplyConfigurationOnAllNodes(NCacheRPCService ncache, ICacheServer cacheServer, CacheServerConfig config, string cacheName, byte[] userId, byte[] password, IOutputConsole output)
+        {
+            var nodes = config.CacheDeployment?.Servers?.NodesList.Select(n => n.IP).ToList();
+            if (nodes == null || nodes.Count == 0) nodes = new System.Collections.Generic.List<string> { ncache.ServerName };
+            bool applied = true;
+            foreach (string node in nodes)
+            {
+                try
+                {
+                    if (node == ncache.ServerName)
+                    {
+                        applied &= cacheServer.RegisterCache(cacheName, config, "", true, userId, password, true);
+                        continue;
+                    }
+                    using (var service = new NCacheRPCService(node) { Port = ncache.Port })
+                    using (ICacheServer server = service.GetCacheServer(TimeSpan.FromSeconds(30)))
+                        applied &= server.RegisterCache(cacheName, config, "", true, userId, password, true);
+                }
+                catch (Exception e)
+                {
+                    output.WriteErrorLine("Error: the configuration could not be applied on " + node + ": " + e.Message);
+                    applied = false;
+                }
+            }
+            return applied;
         }
 
         public static string GetErrorDetail(Exception e)

@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Security.Authentication;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Communication.Secure;
+using Alachisoft.NCache.Common.Configuration;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Management.Management;
@@ -75,6 +76,16 @@ namespace Alachisoft.NCache.Management
         {
             string failureReason;
             return NodeSecurityProvider.NodeSecurity.Authorize(EncryptionUtil.Decrypt(userId), EncryptionUtil.Decrypt(password), null, out failureReason);
+        }
+
+        public SecurityConfig GetSecurityMap()
+        {
+            string path = Path.Combine(AppUtil.InstallDir, "config", "security.ncconf");
+            if (!File.Exists(path)) return new SecurityConfig();
+            ConfigurationBuilder builder = new ConfigurationBuilder(path);
+            builder.RegisterRootConfigurationObject(typeof(SecurityConfig));
+            builder.ReadConfiguration();
+            return builder.Configuration?.OfType<SecurityConfig>().FirstOrDefault() ?? new SecurityConfig();
         }
 
         public void ReloadSrvcConfig()

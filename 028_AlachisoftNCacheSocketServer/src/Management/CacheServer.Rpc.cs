@@ -112,13 +112,28 @@ namespace Alachisoft.NCache.Management
             StartCache(cacheId, serverName, userId, password, postActionContext);
         }
 
-        public bool RegisterCache(string cacheId, Config.NewDom.CacheServerConfig config, string partId, bool overwrite, byte[] userId, byte[] password, bool hotApply, ServerLicenseInfo licenseInfo, string registerAs, PostActionContext postActionContext = null, bool enableResp = false, int respPort = 0)
+        public bool RegisterCache(string cacheId, Config.NewDom.CacheServerConfig config, string partId, bool overwrite, byte[] userId, byte[] password, bool hotApply, ServerLicenseInfo licenseInfo, string registerAs, PostActionContext postActionContext = null, bool enableResp = false, int respPort = 0, Hashtable respServerConfig = null)
         {
             if (!RegisterCache(cacheId, config, partId, overwrite, userId, password, hotApply))
                 return false;
+            if (respServerConfig != null)
+                WriteRespEntry(cacheId, respServerConfig);
             if (enableResp)
-                EnableResp(cacheId, respPort);
+                WriteRespEntry(cacheId, new Hashtable { { "enabled", "true" }, { "port", respPort } });
             return true;
+        }
+
+        public Hashtable GetRespServerConfig(string cacheId)
+        {
+            if (!File.Exists(RespConfigFile)) return null;
+            XmlDocument document = new XmlDocument();
+            document.Load(RespConfigFile);
+            XmlElement entry = RespEntry(document, cacheId);
+            if (entry == null) return null;
+            Hashtable config = new Hashtable();
+            foreach (XmlAttribute attribute in entry.Attributes)
+                config[attribute.Name] = attribute.Value;
+            return config;
         }
 
         public bool UnregisterCache(string cacheId, string partId, byte[] userId, byte[] password, bool isGracefulShutdown, bool removeServerOnly, bool removePersistedData, PostActionContext postActionContext = null)
@@ -236,30 +251,43 @@ namespace Alachisoft.NCache.Management
             return DomHelper.convertToOldDom(config).CacheType == "local-cache" ? Common.Enum.CacheTopology.Local : Common.Enum.CacheTopology.Clustered;
         }
 
-        /// <summary>Turns on the cache's RESP listener in <c>resp.ncconf</c>, on the port, for the service's next start of it.</summary>
-        private static void EnableResp(string cacheId, int port)
+        private static string RespConfigFile => Path.Combine(CacheConfigManager.ConfigDirectory, "resp.ncconf");
+
+        private static XmlElement RespEntry(XmlDocument document, string cacheId)
         {
-            string path = Path.Combine(CacheConfigManager.ConfigDirectory, "resp.ncconf");
+            return document.SelectNodes("/configuration/resp-servers/resp-server").OfType<XmlElement>()
+                .FirstOrDefault(e => string.Equals(e.GetAttribute("cache-id"), cacheId, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Sets the attributes of the cache's RESP listener entry in <c>resp.ncconf</c>, for the service's next start of the cache.</summary>
+        private static void WriteRespEntry(string cacheId, IDictionary attributes)
+        {
             XmlDocument document = new XmlDocument();
-            if (File.Exists(path)) document.Load(path);
+            if (File.Exists(RespConfigFile)) document.Load(RespConfigFile);
             else document.LoadXml("<configuration><resp-servers/></configuration>");
-            XmlElement servers = (XmlElement)document.SelectSingleNode("/configuration/resp-servers")
-                ?? (XmlElement)document.DocumentElement.AppendChild(document.CreateElement("resp-servers"));
-            XmlElement entry = servers.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => string.Equals(e.GetAttribute("cache-id"), cacheId, StringComparison.OrdinalIgnoreCase));
+            XmlElement entry = RespEntry(document, cacheId);
             if (entry == null)
             {
+                XmlNode servers = document.SelectSingleNode("/configuration/resp-servers")
+                    ?? document.DocumentElement.AppendChild(document.CreateElement("resp-servers"));
                 entry = (XmlElement)servers.AppendChild(document.CreateElement("resp-server"));
                 entry.SetAttribute("cache-id", cacheId);
             }
-            entry.SetAttribute("enabled", "true");
-            entry.SetAttribute("port", port.ToString());
-            document.Save(path);
+            foreach (DictionaryEntry attribute in attributes)
+                entry.SetAttribute(attribute.Key.ToString(), Convert.ToString(attribute.Value));
+            entry.SetAttribute("cache-id", cacheId);
+            document.Save(RespConfigFile);
         }
 
         private static void CheckRegistered(string cacheId)
         {
             if (CacheConfigManager.GetConfiguredCache(cacheId) == null)
                 throw new ManagementException("Cache '" + cacheId + "' is not registered on this node.");
+        }
+
+        /// <summary>Nothing to watch here: the callers' connections keep their own, and this object has no connection to drop.</summary>
+        public void ChannelDisconnected(Common.Communication.IChannelDisconnected channelDisconnected)
+        {
         }
 
         /// <summary>Nothing to release here: each caller closes its own connection.</summary>

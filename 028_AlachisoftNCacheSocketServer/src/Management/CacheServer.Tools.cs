@@ -60,6 +60,21 @@ namespace Alachisoft.NCache.Management
                 || key.Contains(".Enable", StringComparison.OrdinalIgnoreCase));
         }
 
+        public Config.NewDom.CacheServerConfig GetNewConfiguration(string cacheId, byte[] userId, byte[] password)
+        {
+            return GetNewConfiguration(cacheId);
+        }
+
+        public void CopyAssemblies(string cacheId, string assemblyFileName, byte[] buffer)
+        {
+            CopyAssemblies(cacheId, new Dictionary<string, byte[]> { { assemblyFileName, buffer } });
+        }
+
+        public void CopyAssemblies(string cacheId, string assemblyFileName, byte[] buffer, string assemblyType)
+        {
+            CopyAssemblies(cacheId, assemblyFileName, buffer);
+        }
+
         public void UnRegisterTLS(byte[] encryptedUserName, byte[] encryptedPassword)
         {
             Util.TLSRegistrationHelper.UnRegisterTLS();

@@ -146,3 +146,24 @@ namespace Alachisoft.NCache.Tests.Loader
         }
     }
 }
+
+namespace Alachisoft.NCache.Tests.Loader
+{
+    /// <summary>The refresher's "day:week:hour:minute" schedule expressions.</summary>
+    public class RefresherScheduleTests
+    {
+        [Fact]
+        public void MonthlyExpressionsExpandAndABadOneNamesItsDataset()
+        {
+            var factory = new RefresherJobsFactory(null);
+
+            Assert.Equal(4, factory.ParseExpression("1,3:2,5:10:30", "products", DatasetScheduleOption.MonthlyAtSpecificTime).Count);
+            IList<ScheduleExpression> days = factory.ParseExpression("0:1,15:2:0", "products", DatasetScheduleOption.MonthlyAtSpecificTime);
+            Assert.Equal(new[] { "1", "15" }, days.Select(d => d.Days));
+            Assert.All(days, d => Assert.Equal("0", d.Week));
+
+            Exception e = Assert.Throws<Exception>(() => factory.ParseExpression("0:0", "products", DatasetScheduleOption.EveryMinutes));
+            Assert.Contains("products", e.Message);
+        }
+    }
+}

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Enum;
@@ -34,14 +36,14 @@ namespace Alachisoft.NCache.Tests.Persistence
         }
 
         // The store made for a cache as the management side makes it, and its connection string as the config holds it.
-        private string CreateStore(string owner) => Convert.ToBase64String(EncryptionUtil.Encrypt(
-            PersistenceProvidersHandler.CreatePersistenceProvider(true, "store", PersistenceProviderType.LiteDB,
+        private string CreateStore(string owner, string store = "store") => Convert.ToBase64String(EncryptionUtil.Encrypt(
+            PersistenceProvidersHandler.CreatePersistenceProvider(true, store, PersistenceProviderType.LiteDB,
                 new Hashtable { ["Path"] = _root, ["CacheName"] = owner, ["CacheType"] = "local-cache" }).ConnectionString));
 
-        private static Caching.Cache Start(string name, string connectionString)
+        private static Caching.Cache Start(string name, string connectionString, string store = "store")
         {
             string persistence =
-                "<data-persistence store-name=\"store\">" +
+                "<data-persistence store-name=\"" + store + "\">" +
                 "<provider-settings provider-type=\"LiteDB\" connection-string=\"" + connectionString + "\"/>" +
                 "<operation-setting persistence-interval=\"100\"/>" +
                 "</data-persistence>";
@@ -71,6 +73,44 @@ namespace Alachisoft.NCache.Tests.Persistence
                 Assert.Equal("2", LocalCacheFixture.Get(restarted, "b"));
                 Assert.Null(LocalCacheFixture.Get(restarted, "c"));
                 Assert.True(SpinWait.SpinUntil(() => restarted.Count == 2, TimeSpan.FromSeconds(30)));
+            }
+        }
+
+        [Fact]
+        public void ExportedDataImportedIntoANewStore_IsWhatTheCacheStartsWith()
+        {
+            string source = CreateStore("pcache", "source");
+            using (Caching.Cache cache = Start("pcache", source, "source"))
+            {
+                LocalCacheFixture.Set(cache, "a", "1");
+                LocalCacheFixture.Set(cache, "b", "2");
+                Thread.Sleep(1500);
+            }
+
+            string exportRoot = Directory.CreateDirectory(Path.Combine(_root, "export")).FullName;
+            PersistenceProvidersHandler.ExportPersistenceData(null, null, "pcache", PersistenceProviderType.LiteDB, "source", source, exportRoot, null, false, true);
+            WaitForJob("pcache-ExportPersistenceData");
+            string exported = Directory.GetDirectories(exportRoot).Single();
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(exported, "MetaInfo.json")), TimeSpan.FromSeconds(30)));
+
+            string target = CreateStore("pcache", "target");
+            PersistenceProvidersHandler.ImportPersistenceData(null, null, null, "pcache", PersistenceProviderType.LiteDB, "target", target, exported, EXIMFormat.JSON, null);
+            WaitForJob("pcache");
+
+            using (Caching.Cache imported = Start("pcache", target, "target"))
+            {
+                Assert.Equal("1", LocalCacheFixture.Get(imported, "a"));
+                Assert.Equal("2", LocalCacheFixture.Get(imported, "b"));
+            }
+        }
+
+        private static void WaitForJob(string jobKey)
+        {
+            var clock = Stopwatch.StartNew();
+            while (PersistenceProvidersHandler.GetMigrationJobPercentage(jobKey).Percentage < 100)
+            {
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(60), jobKey + " did not finish");
+                Thread.Sleep(50);
             }
         }
 

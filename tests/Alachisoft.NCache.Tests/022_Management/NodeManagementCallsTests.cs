@@ -40,7 +40,13 @@ namespace Alachisoft.NCache.Tests.Management
             {
                 NewDom.CacheServerConfig config = server.GetNewConfiguration(ManagementServiceFixture.CacheName);
                 Assert.True(server.RegisterCache(cache, config, "", false, null, null, false, null, "", null, true, 6390));
-                Assert.Contains("cache-id=\"" + cache + "\" enabled=\"true\" port=\"6390\"", File.ReadAllText(Path.Combine(_fixture.Dir, "config", "resp.ncconf")));
+                System.Collections.Hashtable resp = server.GetRespServerConfig(cache);
+                Assert.Equal("true", resp["enabled"]);
+                Assert.Equal("6390", resp["port"]);
+                Assert.Null(server.GetRespServerConfig(ManagementServiceFixture.CacheName));
+                resp["port"] = "6391";
+                Assert.True(server.RegisterCache(cache, config, "", true, null, null, false, null, "", null, respServerConfig: resp));
+                Assert.Equal("6391", server.GetRespServerConfig(cache)["port"]);
                 server.StartCache(cache, null, null, null, false, null, "", null);
 
                 Assert.Equal(CacheStatusOnServer.localCache, server.IsClusteredCache(cache).cacheStatus);
@@ -124,6 +130,27 @@ namespace Alachisoft.NCache.Tests.Management
         }
 
         [Fact]
+        public void TheNodesSecurityConfigurationIsReadAndOffWithoutOne()
+        {
+            string security = Path.Combine(_fixture.Dir, "config", "security.ncconf");
+            using (ICacheServer server = Connect())
+            {
+                Assert.False(server.GetSecurityMap().Enabled);
+                File.WriteAllText(security, "<configuration><cache-security enabled=\"True\"><ldap host=\"127.0.0.1\" port=\"3890\"/></cache-security></configuration>");
+                try
+                {
+                    SecurityConfig config = server.GetSecurityMap();
+                    Assert.True(config.Enabled);
+                    Assert.Equal("127.0.0.1", config.DomainController.DomainControllerName);
+                }
+                finally
+                {
+                    File.Delete(security);
+                }
+            }
+        }
+
+        [Fact]
         public void LogFilesAreListedAndReadInTheLogFolderOnly()
         {
             string logs = Path.Combine(_fixture.Dir, "log-files");
@@ -135,6 +162,34 @@ namespace Alachisoft.NCache.Tests.Management
                 string file = server.GetFullFileNamesFromPath(folder).Single();
                 Assert.Equal("started", System.Text.Encoding.UTF8.GetString(server.ReadFileContentToByteArray(file)));
                 Assert.Throws<ManagementException>(() => server.ReadFileContentToByteArray(Path.Combine(_fixture.Dir, "config", "config.ncconf")));
+            }
+        }
+
+        private sealed class Disconnections : Alachisoft.NCache.Common.Communication.IChannelDisconnected
+        {
+            public string Server;
+
+            public void ChannelDisconnected(string serverIp, string reason)
+            {
+                Server = serverIp;
+            }
+        }
+
+        [Fact]
+        public void ACallerIsToldWhenTheNodeDropsItsConnection()
+        {
+            CacheServer node = new CacheServer();
+            node.StartManagement(IPAddress.Loopback, 0);
+            Disconnections told = new Disconnections();
+            using (ICacheServer server = new NCacheRPCService("127.0.0.1", node.ManagementPort).GetCacheServer(Timeout))
+            {
+                server.ChannelDisconnected(told);
+                Assert.NotNull(server.GetHostName());
+                Assert.Null(told.Server);
+
+                node.StopManagement();
+                Assert.Throws<ManagementException>(() => server.GetHostName());
+                Assert.Equal("127.0.0.1", told.Server);
             }
         }
 

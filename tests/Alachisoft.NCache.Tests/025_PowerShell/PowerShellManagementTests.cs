@@ -4,7 +4,10 @@ using System.Linq;
 using System.Management.Automation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Config.NewDom;
+using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Tests.Licensing;
 using Alachisoft.NCache.Tests.Management;
 using Xunit;
@@ -72,6 +75,79 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
                     Environment.SetEnvironmentVariable("NCACHE_CLOUD_HOST", null);
                 }
             }
+        }
+
+        [Fact]
+        public void CacheLogsAreListedAndCopiedFromTheNode()
+        {
+            string logs = Path.Combine(_fixture.Dir, "log-files");
+            Directory.CreateDirectory(logs);
+            File.WriteAllText(Path.Combine(logs, ManagementServiceFixture.CacheName + "_1.txt"), "cache started");
+            string destination = Path.Combine(_fixture.Dir, "copied");
+
+            var (list, _) = Run("Get-CacheLogsList", ("Server", "127.0.0.1"), ("CacheName", ManagementServiceFixture.CacheName));
+            var (_, errors) = Run("Get-CacheLogs", ("Server", "127.0.0.1"), ("FileNames", ManagementServiceFixture.CacheName + "_1.txt"), ("Destination", destination));
+
+            Assert.Contains(ManagementServiceFixture.CacheName + "_1.txt", list);
+            Assert.Equal("", errors);
+            Assert.Equal("cache started", File.ReadAllText(Path.Combine(destination, ManagementServiceFixture.CacheName + "_1.txt")));
+        }
+
+        [Fact]
+        public void CacheLogsOutsideTheLogFolderAreNotCopied()
+        {
+            var (_, errors) = Run("Get-CacheLogs", ("Server", "127.0.0.1"), ("FileNames", "../config/config.ncconf"), ("Destination", Path.Combine(_fixture.Dir, "copied")));
+
+            Assert.Contains("is not in the log folder", errors);
+            Assert.False(File.Exists(Path.Combine(_fixture.Dir, "copied", "config.ncconf")));
+        }
+
+        [Fact]
+        public void CacheLoggingIsSetInTheNodesConfiguration()
+        {
+            var (output, errors) = Run("Set-NCacheLogging", ("CacheName", ManagementServiceFixture.CacheName), ("Enable", "true"), ("Level", "Detail"), ("Server", "127.0.0.1"));
+            string config = File.ReadAllText(Path.Combine(_fixture.Dir, "config", "config.ncconf"));
+            Run("Set-NCacheLogging", ("CacheName", ManagementServiceFixture.CacheName), ("Enable", "false"), ("Server", "127.0.0.1"));
+
+            Assert.Equal("", errors);
+            Assert.Contains("enabled, level 'Detail'", output);
+            Assert.Contains("trace-debug=\"true\"", config);
+        }
+
+        [Fact]
+        public void CacheLoggingWithAnEnableValueThatIsNoBooleanIsRefused()
+        {
+            var (_, errors) = Run("Set-NCacheLogging", ("CacheName", ManagementServiceFixture.CacheName), ("Enable", "maybe"), ("Server", "127.0.0.1"));
+
+            Assert.Contains("Invalid value 'maybe' for -Enable", errors);
+        }
+
+        [Fact]
+        public void ProviderIsDeployedToAStoppedCache()
+        {
+            string assembly = Path.Combine(_fixture.Dir, "MyProvider.dll");
+            File.WriteAllText(assembly, "provider");
+            CacheConfigManager.SaveConfiguration(new CacheServerConfig { Name = "providerCache" }, true);
+            try
+            {
+                var (output, errors) = Run("Install-NCacheModule", ("CacheName", "providerCache"), ("AssemblyPath", assembly), ("Server", "127.0.0.1"));
+
+                Assert.Equal("", errors);
+                Assert.Contains("Provider successfully deployed", output);
+                Assert.True(File.Exists(Path.Combine(AppUtil.DeployedAssemblyDir, "providerCache", "MyProvider.dll")));
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("providerCache");
+            }
+        }
+
+        [Fact]
+        public void ProviderIsNotDeployedToARunningCache()
+        {
+            var (_, errors) = Run("Install-NCacheModule", ("CacheName", ManagementServiceFixture.CacheName), ("AssemblyPath", Path.Combine(_fixture.Dir, "none.dll")), ("Server", "127.0.0.1"));
+
+            Assert.Contains("is Running on", errors);
         }
 
         [Fact]

@@ -139,9 +139,9 @@ namespace Alachisoft.NCache.Hosting.Service
         /// </summary>
         private void StartPublisher(string cacheName)
         {
-            Caching.Cache cache = _cacheServer.GetCacheInstanceIgnoreReplica(cacheName, null, null, false, false, false, string.Empty, false);
-            if (cache == null) return;
-            CacheCounters counters = new CacheCounters(cache);
+            Func<Caching.Cache> running = () => _cacheServer.GetCacheInstanceIgnoreReplica(cacheName, null, null, false, false, false, string.Empty, false);
+            if (running() == null) return;
+            CacheCounters counters = new CacheCounters(running);
             string server = (ServiceConfiguration.BindToClusterIP ?? IPAddress.Loopback).ToString();
             MetricsPublisher publisher = new MetricsPublisher(_metricServer, () => new CacheMetaData
             {
@@ -152,7 +152,7 @@ namespace Alachisoft.NCache.Hosting.Service
                 Topology = "local-cache",
                 ConfiguredServers = server,
                 ConfiguredServersCount = 1,
-                CacheSize = cache.Statistics.MaxSize,
+                CacheSize = running()?.Statistics.MaxSize ?? 0,
                 InstallationType = "server"
             }, CacheCounters.Metadata(cacheName), counters.Values, TimeSpan.FromSeconds(1))
             {
@@ -162,21 +162,35 @@ namespace Alachisoft.NCache.Hosting.Service
             lock (_publishers) _publishers.Add(publisher);
         }
 
-        /// <summary>A cache's count, size and operations per second since the last read.</summary>
+        /// <summary>
+        /// A cache's count, size and operations per second since the last read, of the instance that
+        /// runs under its name now (a management stop and start makes a new one); zero while stopped.
+        /// </summary>
         private sealed class CacheCounters
         {
             private static readonly string[] Rates = { "Additions/sec", "Updates/sec", "Deletes/sec", "Hits/sec", "Misses/sec" };
-            private readonly Caching.Cache _cache;
+            private readonly Func<Caching.Cache> _running;
+            private Caching.Cache _cache;
             private long _additions, _updates, _deletes;
             private long[] _last = new long[5];
             private DateTime _lastRead = DateTime.UtcNow;
 
-            public CacheCounters(Caching.Cache cache)
+            public CacheCounters(Func<Caching.Cache> running)
             {
-                _cache = cache;
-                cache.ItemAdded += (key, context) => Interlocked.Increment(ref _additions);
-                cache.ItemUpdated += (key, context) => Interlocked.Increment(ref _updates);
-                cache.ItemRemoved += (key, value, reason, flag, context) => Interlocked.Increment(ref _deletes);
+                _running = running;
+            }
+
+            private Caching.Cache Current()
+            {
+                Caching.Cache cache = _running();
+                if (cache != null && cache != _cache)
+                {
+                    cache.ItemAdded += (key, context) => Interlocked.Increment(ref _additions);
+                    cache.ItemUpdated += (key, context) => Interlocked.Increment(ref _updates);
+                    cache.ItemRemoved += (key, value, reason, flag, context) => Interlocked.Increment(ref _deletes);
+                    _last[3] = _last[4] = 0;
+                }
+                return _cache = cache;
             }
 
             public static CounterMetadataCollection Metadata(string cacheName)
@@ -191,10 +205,11 @@ namespace Alachisoft.NCache.Hosting.Service
 
             public IDictionary<string, double> Values()
             {
-                long[] totals = { Interlocked.Read(ref _additions), Interlocked.Read(ref _updates), Interlocked.Read(ref _deletes), _cache.Statistics.HitCount, _cache.Statistics.MissCount };
+                Caching.Cache cache = Current();
+                long[] totals = { Interlocked.Read(ref _additions), Interlocked.Read(ref _updates), Interlocked.Read(ref _deletes), cache?.Statistics.HitCount ?? _last[3], cache?.Statistics.MissCount ?? _last[4] };
                 DateTime now = DateTime.UtcNow;
                 double seconds = Math.Max(0.001, (now - _lastRead).TotalSeconds);
-                Dictionary<string, double> values = new Dictionary<string, double> { ["Count"] = _cache.Count, ["Cache Size"] = _cache.Size };
+                Dictionary<string, double> values = new Dictionary<string, double> { ["Count"] = cache?.Count ?? 0, ["Cache Size"] = cache?.Size ?? 0 };
                 double requests = 0;
                 for (int i = 0; i < totals.Length; i++)
                 {

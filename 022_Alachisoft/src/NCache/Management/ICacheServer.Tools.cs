@@ -16,6 +16,15 @@ namespace Alachisoft.NCache.Management
         /// <summary>Writes the setting into the service's configuration file; true when it takes effect without a restart.</summary>
         bool ApplyServiceConfig(string key, string value, byte[] userId, byte[] password);
 
+        /// <summary>As <see cref="GetNewConfiguration(string)"/>, for the caller with these credentials.</summary>
+        Config.NewDom.CacheServerConfig GetNewConfiguration(string cacheId, byte[] userId, byte[] password);
+
+        /// <summary>Writes the assembly into the cache's deploy folder, where its providers are loaded from.</summary>
+        void CopyAssemblies(string cacheId, string assemblyFileName, byte[] buffer);
+
+        /// <summary>As the shorter overload; assemblies of every type go to the same folder.</summary>
+        void CopyAssemblies(string cacheId, string assemblyFileName, byte[] buffer, string assemblyType);
+
         /// <summary>Turns the node's TLS off (tls.ncconf).</summary>
         void UnRegisterTLS(byte[] encryptedUserName, byte[] encryptedPassword);
 

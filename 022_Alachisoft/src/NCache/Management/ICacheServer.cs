@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Communication;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.PostActionManagement;
@@ -20,6 +21,9 @@ namespace Alachisoft.NCache.Management
     {
         /// <summary>The names of the caches running on the node.</summary>
         ArrayList GetRunningCaches(string userId, string password);
+
+        /// <summary>Asks to be told when this connection to the node drops (a caller's connection keeps it; the node itself has none to drop).</summary>
+        void ChannelDisconnected(IChannelDisconnected channelDisconnected);
 
         /// <summary>Every cache the node has registered, by name, with its configuration.</summary>
         Hashtable GetCacheProps(byte[] userId, byte[] password);
@@ -59,8 +63,15 @@ namespace Alachisoft.NCache.Management
         /// <summary>As <see cref="StartCache(string, string, byte[], byte[], PostActionContext)"/>; the licence stays the node's own.</summary>
         void StartCache(string cacheId, string serverName, byte[] userId, byte[] password, bool twoPhaseInitialization, ServerLicenseInfo licenseInfo, string registerAs, PostActionContext postActionContext = null);
 
-        /// <summary>As the shorter overload; with enableResp the cache gets its RESP listener's entry in <c>resp.ncconf</c>.</summary>
-        bool RegisterCache(string cacheId, Config.NewDom.CacheServerConfig config, string partId, bool overwrite, byte[] userId, byte[] password, bool hotApply, ServerLicenseInfo licenseInfo, string registerAs, PostActionContext postActionContext = null, bool enableResp = false, int respPort = 0);
+        /// <summary>
+        /// As the shorter overload; the cache's RESP listener entry in <c>resp.ncconf</c> takes the
+        /// attributes of respServerConfig (as <see cref="GetRespServerConfig"/> gives them), and with
+        /// enableResp is turned on at respPort.
+        /// </summary>
+        bool RegisterCache(string cacheId, Config.NewDom.CacheServerConfig config, string partId, bool overwrite, byte[] userId, byte[] password, bool hotApply, ServerLicenseInfo licenseInfo, string registerAs, PostActionContext postActionContext = null, bool enableResp = false, int respPort = 0, Hashtable respServerConfig = null);
+
+        /// <summary>The attributes of the cache's RESP listener entry in <c>resp.ncconf</c>; null when it has none.</summary>
+        Hashtable GetRespServerConfig(string cacheId);
 
         /// <summary>Stops the cache when it runs and removes it from <c>config.ncconf</c>; false when it is not registered.</summary>
         bool UnregisterCache(string cacheId, string partId, byte[] userId, byte[] password, bool isGracefulShutdown, bool removeServerOnly, bool removePersistedData, PostActionContext postActionContext = null);
@@ -89,7 +100,7 @@ namespace Alachisoft.NCache.Management
         /// <summary>The process the cache runs in; 0 when it does not run here.</summary>
         int GetCacheProcessID(string cacheId);
 
-        /// <summary>The process of the node's service of that name (NCacheSvc, NCBridgeSvc, NCExecutionSvc); 0 when it does not run.</summary>
+        /// <summary>The process of this installation's service of that name (NCacheSvc, NCBridgeSvc, NCExecutionSvc); 0 when it does not run.</summary>
         int GetServiceProcessID(string serviceName);
 
         /// <summary>Restarts the node's bridge service to apply a changed TLS configuration; says so when it does not run here.</summary>
@@ -100,6 +111,9 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>Whether the user may manage the node, by the node's security configuration; anyone when its security is off.</summary>
         bool Authorize(byte[] userId, byte[] password);
+
+        /// <summary>The node's security configuration (<c>security.ncconf</c>); security off when it has none.</summary>
+        SecurityConfig GetSecurityMap();
 
         /// <summary>Reads the service's settings anew.</summary>
         void ReloadSrvcConfig();

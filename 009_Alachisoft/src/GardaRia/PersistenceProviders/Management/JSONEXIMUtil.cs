@@ -272,7 +272,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                     return;
  
                 var data = payloadSection.SelectToken("Data") as JObject;
-                bitset = new BitSet(data.Value<byte>("Bitset"));
+                bitset = new BitSet(data["Flag"].Value<byte>("Data"));
                 JToken j = JToken.Parse(PersistenceStoreSerializer.SerializeData(Common.Caching.UserBinaryObject.CreateUserBinaryObject(ExtractPayloadFromJson(cacheItemWithMetadata, cacheEncryptionConfig, bitset, cacheId))));
                 data["Value"] = j;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Alachisoft.NCache.Common.Configuration;
+using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Runtime.Serialization.IO;
 
@@ -13,14 +14,20 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationSection("servers")]
         public ServersNodes Servers { get; set; } = new ServersNodes();
 
+        /// <summary>Raised by one each time the cache's servers change.</summary>
+        [ConfigurationAttribute("deployment-version")]
+        public long DeploymentVersion { get; set; }
+
         public void Serialize(CompactWriter writer)
         {
             writer.WriteObject(Servers.ServerNodeList);
+            writer.Write(DeploymentVersion);
         }
 
         public void Deserialize(CompactReader reader)
         {
             Servers = new ServersNodes { ServerNodeList = (ServerNode[])reader.ReadObject() };
+            DeploymentVersion = reader.ReadInt64();
         }
     }
 
@@ -35,6 +42,12 @@ namespace Alachisoft.NCache.Config.NewDom
         {
             get { return NodesList.ToArray(); }
             set { NodesList = new List<ServerNode>(value ?? new ServerNode[0]); }
+        }
+
+        /// <summary>The address of each configured server (port 0).</summary>
+        public List<Address> GetAllConfiguredNodes()
+        {
+            return NodesList.ConvertAll(node => new Address(node.IP, 0));
         }
     }
 

@@ -20,6 +20,10 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationAttribute("config-version")]
         public long ConfigVersion { get; set; }
 
+        /// <summary>The same on every node the cache is registered on.</summary>
+        [ConfigurationAttribute("config-id")]
+        public string ConfigID { get; set; }
+
         [ConfigurationSection("cache-settings")]
         public CacheServerConfigSetting CacheSettings { get; set; } = new CacheServerConfigSetting();
 
@@ -30,6 +34,7 @@ namespace Alachisoft.NCache.Config.NewDom
         {
             writer.Write(Name);
             writer.Write(ConfigVersion);
+            writer.Write(ConfigID);
             writer.WriteObject(CacheSettings);
             writer.WriteObject(CacheDeployment);
         }
@@ -38,6 +43,7 @@ namespace Alachisoft.NCache.Config.NewDom
         {
             Name = reader.ReadString();
             ConfigVersion = reader.ReadInt64();
+            ConfigID = reader.ReadString();
             CacheSettings = (CacheServerConfigSetting)reader.ReadObject();
             CacheDeployment = (CacheDeployment)reader.ReadObject();
         }

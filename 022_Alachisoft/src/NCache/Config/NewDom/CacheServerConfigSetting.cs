@@ -29,6 +29,10 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationSection("cache-topology")]
         public CacheTopology CacheTopology { get; set; } = new CacheTopology();
 
+        /// <summary>What the cache's clients are told; none when not set.</summary>
+        [ConfigurationSection("client-settings")]
+        public ClientSettings ClientSettings { get; set; }
+
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
         {
@@ -49,6 +53,12 @@ namespace Alachisoft.NCache.Config.NewDom
             writer.Write(Storage.Type);
             writer.Write(Storage.Size);
             writer.Write(CacheTopology.Topology);
+            writer.Write(ClientSettings?.Logging != null);
+            if (ClientSettings?.Logging != null)
+            {
+                writer.Write(ClientSettings.Logging.EnableLogs);
+                writer.Write(ClientSettings.Logging.LogLevel);
+            }
         }
 
         public void Deserialize(CompactReader reader)
@@ -67,7 +77,28 @@ namespace Alachisoft.NCache.Config.NewDom
             Cleanup = new Cleanup { Interval = reader.ReadInt32() };
             Storage = new Dom.Storage { Type = reader.ReadString(), Size = reader.ReadInt64() };
             CacheTopology = new CacheTopology { Topology = reader.ReadString() };
+            if (reader.ReadBoolean())
+                ClientSettings = new ClientSettings { Logging = new ClientLogging { EnableLogs = reader.ReadBoolean(), LogLevel = reader.ReadString() } };
         }
+    }
+
+    /// <summary><c>&lt;client-settings&gt;</c>: settings the cache's clients take from it.</summary>
+    [Serializable]
+    public class ClientSettings
+    {
+        [ConfigurationSection("logging")]
+        public ClientLogging Logging { get; set; }
+    }
+
+    /// <summary>The logging of the cache's clients: on or off, at level "error" or "debug".</summary>
+    [Serializable]
+    public class ClientLogging
+    {
+        [ConfigurationAttribute("enable-logs")]
+        public bool EnableLogs { get; set; }
+
+        [ConfigurationAttribute("log-level")]
+        public string LogLevel { get; set; } = "error";
     }
 
     /// <summary><c>&lt;cleanup&gt;</c>: how often expired items are removed.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Reflection;
+using Alachisoft.NCache.Common.Communication;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.Runtime.Serialization.IO;
 
@@ -18,6 +19,8 @@ namespace Alachisoft.NCache.Management.RPC
         private readonly object _sync = new object();
         private RpcChannel _channel;
         private string _objectName;
+        private string _server;
+        private IChannelDisconnected _disconnected;
 
         /// <summary>Connects to the node's management port and returns the interface that calls the named object there.</summary>
         public static T Connect<T>(string server, int port, string objectName, TimeSpan timeout) where T : class
@@ -45,6 +48,7 @@ namespace Alachisoft.NCache.Management.RPC
             RemoteServerProxy remote = (RemoteServerProxy)(object)proxy;
             remote._channel = new RpcChannel(client);
             remote._objectName = objectName;
+            remote._server = server;
             return proxy;
         }
 
@@ -53,6 +57,12 @@ namespace Alachisoft.NCache.Management.RPC
             if (method.Name == nameof(IDisposable.Dispose) && method.GetParameters().Length == 0)
             {
                 _channel.Dispose();
+                return null;
+            }
+
+            if (method.Name == "ChannelDisconnected" && method.GetParameters().Length == 1 && method.GetParameters()[0].ParameterType == typeof(IChannelDisconnected))
+            {
+                _disconnected = (IChannelDisconnected)args[0];
                 return null;
             }
 
@@ -76,10 +86,14 @@ namespace Alachisoft.NCache.Management.RPC
                 }
                 catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
                 {
+                    _disconnected?.ChannelDisconnected(_server, e.Message);
                     throw new ManagementException("The management call " + method.Name + " failed: " + e.Message, e);
                 }
                 if (response == null)
+                {
+                    _disconnected?.ChannelDisconnected(_server, "closed by the server");
                     throw new ManagementException("The management connection was closed by the server.");
+                }
 
                 if (response.ReadBoolean())
                     return response.ReadObject();

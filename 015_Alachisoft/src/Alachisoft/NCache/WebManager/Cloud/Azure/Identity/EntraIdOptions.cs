@@ -1,4 +1,3 @@
-using Alachisoft.NCache.WebManager.Cloud.Configuration;
 
 namespace Alachisoft.NCache.WebManager.Cloud.Azure.Identity
 {

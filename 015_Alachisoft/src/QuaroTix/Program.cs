@@ -1,0 +1,40 @@
+using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.WebManager.DependencyInjection;
+using Alachisoft.NCache.WebManager.Logging;
+using Alachisoft.NCache.WebManager.State;
+using QuaroTix.DataSource.Models;
+
+// The web manager's start: Razor Pages over the session-based state ID, the SQLite state store and the
+// cloud sign-in services the installation calls for (none outside a cloud install).
+var builder = WebApplication.CreateBuilder(args);
+
+var ncacheLogger = new NCacheLogger();
+ncacheLogger.Initialize(LoggerNames.ManagementLogs);
+builder.Logging.AddProvider(new NCacheLoggerProvider(ncacheLogger));
+
+builder.Services.AddRazorPages();
+builder.Services.AddControllers();
+builder.Services.AddDistributedMemoryCache();
+builder.Services.AddSession();
+builder.Services.AddCloudAuthentication(builder.Configuration);
+builder.Services.AddSingleton<IStateIdProvider, SessionBasedStateIdProvider>();
+builder.Services.AddSingleton<IPersistentStateStore, PersistentStateSqliteStore>();
+builder.Services.AddSingleton<IDependencyInverter, DependencyInverter>();
+
+// The state store reads its cache types from the database: a new database gets them.
+using (var db = new DataContext())
+{
+    if (db.Database.EnsureCreated())
+    {
+        foreach (var type in new[] { "bridge", "localcache", "clientcache", "clusteredcache" })
+            db.CacheType.Add(new CacheType { CacheType1 = type });
+        db.SaveChanges();
+    }
+}
+
+var app = builder.Build();
+app.UseStaticFiles();
+app.UseSession();
+app.MapRazorPages();
+app.MapControllers();
+app.Run();

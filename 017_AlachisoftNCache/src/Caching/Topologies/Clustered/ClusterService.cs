@@ -1,0 +1,107 @@
+using System.Collections;
+using System.Collections.Generic;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Net;
+using Alachisoft.NGroups;
+using Alachisoft.NGroups.Util;
+
+namespace Alachisoft.NCache.Caching.Topologies.Clustered
+{
+    /// <summary>What a clustered cache answers: the calls of other members, and members that join or leave.</summary>
+    internal interface IClusterParticipant
+    {
+        object HandleClusterMessage(Address src, Function func);
+
+        bool OnMemberJoined(Address address, NodeIdentity identity);
+
+        bool OnMemberLeft(Address address, NodeIdentity identity);
+    }
+
+    /// <summary>
+    /// The cluster of a clustered cache: its members, joined over TCP from the cache's configured
+    /// servers, and the calls the cache makes on one, several or all of them. Messages go out in
+    /// the order they are sent, whatever their priority.
+    /// </summary>
+    internal class ClusterService : IRequestHandler
+    {
+        private readonly IClusterParticipant _participant;
+        private readonly TcpChannel _channel;
+        private long _lastViewId;
+
+        public ClusterService(string cacheName, Address localAddress, IEnumerable<Address> servers, NodeIdentity identity, IClusterParticipant participant, long timeout)
+        {
+            _participant = participant;
+            Timeout = timeout;
+            _channel = new TcpChannel(cacheName, localAddress, servers, this, identity);
+            _channel.MemberJoined += (member, peerIdentity) =>
+            {
+                System.Threading.Interlocked.Increment(ref _lastViewId);
+                _participant.OnMemberJoined(member, peerIdentity as NodeIdentity);
+            };
+            _channel.MemberLeft += (member, peerIdentity) =>
+            {
+                System.Threading.Interlocked.Increment(ref _lastViewId);
+                _participant.OnMemberLeft(member, peerIdentity as NodeIdentity);
+            };
+        }
+
+        /// <summary>Milliseconds a call waits for its replies.</summary>
+        public long Timeout { get; set; }
+
+        public Address LocalAddress => _channel.LocalAddress;
+
+        /// <summary>Counts the views this member has seen.</summary>
+        public long LastViewID => System.Threading.Interlocked.Read(ref _lastViewId);
+
+        public ArrayList Members => new ArrayList(_channel.Members);
+
+        public ArrayList Servers => Members;
+
+        public Address Coordinator => _channel.Coordinator;
+
+        public bool IsCoordinator => _channel.IsCoordinator;
+
+        public void Join()
+        {
+            _channel.Connect();
+        }
+
+        public void Leave()
+        {
+            _channel.Disconnect();
+        }
+
+        public object HandleRequest(Address src, object request)
+        {
+            return _participant.HandleClusterMessage(src, (Function)request);
+        }
+
+        public object SendMessage(Address dest, Function func, byte mode, bool isSeqRequired, Priority priority)
+        {
+            return _channel.SendMessage(dest, func, Timeout);
+        }
+
+        public object SendMessage(Address dest, Function func, byte mode, Priority priority)
+        {
+            return SendMessage(dest, func, mode, false, priority);
+        }
+
+        public RspList Multicast(ArrayList dests, Function func, byte mode, bool isSeqRequired)
+        {
+            return Multicast(dests, func, mode, isSeqRequired, Timeout);
+        }
+
+        public RspList Multicast(ArrayList dests, Function func, byte mode, bool isSeqRequired, long timeout)
+        {
+            return _channel.Multicast(dests, func, mode, timeout);
+        }
+
+        /// <summary>Calls every member, the caller too unless the function excludes it.</summary>
+        public RspList Broadcast(Function func, byte mode, bool isSeqRequired, Priority priority)
+        {
+            ArrayList dests = Members;
+            if (func.ExcludeSelf) dests.Remove(LocalAddress);
+            return _channel.Multicast(dests, func, mode, Timeout);
+        }
+    }
+}

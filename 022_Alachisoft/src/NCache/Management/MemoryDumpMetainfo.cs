@@ -1,0 +1,23 @@
+using System;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
+
+namespace Alachisoft.NCache.Management
+{
+    /// <summary>A memory dump a node is taking: the process that writes it.</summary>
+    [Serializable]
+    public class MemoryDumpMetainfo : ICompactSerializable
+    {
+        public int DumpProcessId { get; set; }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(DumpProcessId);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            DumpProcessId = reader.ReadInt32();
+        }
+    }
+}

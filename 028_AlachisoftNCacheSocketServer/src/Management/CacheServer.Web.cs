@@ -1,0 +1,132 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Runtime.Exceptions;
+
+namespace Alachisoft.NCache.Management
+{
+    /// <summary>The management calls the web manager's back end makes of the node.</summary>
+    public partial class CacheServer
+    {
+        /// <summary>The channels a node binds to an address.</summary>
+        public enum Channel
+        {
+            CLUSTER_PORT_RANGE,
+            CLIENT_PORT_RANGE
+        }
+
+        public ConfigurationVersion GetConfigurationVersion(string cacheId)
+        {
+            Config.NewDom.CacheServerConfig config = GetNewConfiguration(cacheId);
+            if (config == null) return new ConfigurationVersion();
+            return new ConfigurationVersion
+            {
+                ConfigID = config.ConfigID,
+                ConfigVersion = config.ConfigVersion,
+                DeploymentVersion = config.CacheDeployment?.DeploymentVersion ?? 0
+            };
+        }
+
+        public string GetConfigurationId(string cacheId)
+        {
+            return GetNewConfiguration(cacheId)?.ConfigID;
+        }
+
+        /// <summary>The service binds its client and cluster channels to the one address of BindToClusterIP.</summary>
+        public BindedIpMap BindedIp()
+        {
+            string ip = ServiceConfiguration.LoadBindToClusterIp().ToString();
+            return new BindedIpMap(new Hashtable { { Channel.CLUSTER_PORT_RANGE, ip }, { Channel.CLIENT_PORT_RANGE, ip } });
+        }
+
+        public void BindToIP(BindedIpMap bindToIp)
+        {
+            object cluster = bindToIp.Map[Channel.CLUSTER_PORT_RANGE];
+            object client = bindToIp.Map[Channel.CLIENT_PORT_RANGE] ?? cluster;
+            if (cluster == null) cluster = client;
+            if (!string.Equals(cluster?.ToString(), client?.ToString(), StringComparison.Ordinal))
+                throw new ManagementException("This node binds its client and cluster channels to one address; " + cluster + " and " + client + " differ.");
+            ApplyServiceConfig("NCacheServer.BindToClusterIP", cluster?.ToString() ?? "", null, null);
+        }
+
+        public MemoryDumpMetainfo TakeMemoryDump(int processId, string cacheName, bool waitForCompletion)
+        {
+            string folder = Path.Combine(LogFolderPath(""), "dumps");
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, cacheName + "_" + processId + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".dmp");
+            string tool = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), OperatingSystem.IsWindows() ? "createdump.exe" : "createdump");
+
+            ProcessStartInfo start = new ProcessStartInfo(tool) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add("--full");
+            start.ArgumentList.Add("-f");
+            start.ArgumentList.Add(file);
+            start.ArgumentList.Add(processId.ToString());
+            Process dump = Process.Start(start);
+            dump.OutputDataReceived += (s, e) => { };
+            dump.ErrorDataReceived += (s, e) => { };
+            dump.BeginOutputReadLine();
+            dump.BeginErrorReadLine();
+            if (waitForCompletion)
+            {
+                dump.WaitForExit();
+                if (dump.ExitCode != 0)
+                    throw new ManagementException("The memory dump of process " + processId + " failed (exit code " + dump.ExitCode + ").");
+            }
+            return new MemoryDumpMetainfo { DumpProcessId = dump.Id };
+        }
+
+        public bool isDumpCompleted(int dumpProcessId)
+        {
+            try
+            {
+                using (Process dump = Process.GetProcessById(dumpProcessId))
+                    return dump.HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return true;
+            }
+        }
+
+        /// <summary>The service publishes no performance counter categories (no perfmon on this host).</summary>
+        public Dictionary<string, string> GetPerfmonCategoryNames()
+        {
+            return new Dictionary<string, string>();
+        }
+
+        public string[] GetPerfmonInstanceNames(string categoryName)
+        {
+            throw new ManagementException("The performance counter category '" + categoryName + "' is not published on this node.");
+        }
+
+        public string[] GetPerfmonCounterNames(string categoryName, string instanceName)
+        {
+            return GetPerfmonInstanceNames(categoryName);
+        }
+
+        public List<PerfmonCounterDetails> GetPerfmonValues(List<PerfmonCounterDetails> counters, string cacheName)
+        {
+            foreach (PerfmonCounterDetails counter in counters)
+                GetPerfmonInstanceNames(counter.Category);
+            return new List<PerfmonCounterDetails>();
+        }
+
+        public bool CanApplyHotConfiguration(string cacheId, long size)
+        {
+            if (!IsRunning(cacheId)) return true;
+            return RunningCache(cacheId).Size <= size * 1024 * 1024;
+        }
+
+        public void WriteCredentialsToServiceConfig(byte[] userName, byte[] password)
+        {
+            ApplyServiceConfig("NCacheServer.AdminUserName", EncryptionUtil.Decrypt(userName), null, null);
+            ApplyServiceConfig("NCacheServer.AdminUserPassword", EncryptionUtil.Decrypt(password), null, null);
+        }
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.WebManager.Controllers;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+namespace Alachisoft.NCache.Tests.WebManager
+{
+    public class WebManagerPagesTests : IClassFixture<WebApplicationFactory<CloudAuthController>>
+    {
+        private readonly WebApplicationFactory<CloudAuthController> _factory;
+
+        public WebManagerPagesTests(WebApplicationFactory<CloudAuthController> factory)
+        {
+            _factory = factory;
+        }
+
+        /// <summary>Outside a cloud install (no NC_INSTALL_TYPE) the cloud sign-in routes do not exist.</summary>
+        [Fact]
+        public async Task CloudSignInIsOffOutsideACloudInstall()
+        {
+            Assert.True(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NC_INSTALL_TYPE")));
+            using var client = _factory.CreateClient();
+
+            var response = await client.GetAsync("/cloud/auth/login");
+
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+        }
+
+        /// <summary>The log viewer lists the web manager's log files and serves one by its name only, whatever folder the request names.</summary>
+        [Fact]
+        public async Task LogViewerListsAndServesLogFilesOfItsFolderOnly()
+        {
+            string folder = Path.Combine(AppUtil.InstallDir, "log-files", "WebManager");
+            Directory.CreateDirectory(folder);
+            string name = "web-" + Guid.NewGuid().ToString("N") + ".log";
+            File.WriteAllText(Path.Combine(folder, name), "started");
+            try
+            {
+                using var client = _factory.CreateClient();
+
+                string list = await client.GetStringAsync("/LogFileVeiwer");
+                string content = await client.GetStringAsync("/LogFileVeiwer?handler=DownloadFile&fileName=" + name + "&filePath=%2Fetc%2F" + name);
+
+                Assert.Contains(name, list);
+                Assert.Equal("started", content);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(folder, name));
+            }
+        }
+    }
+}
