@@ -14,25 +14,17 @@ using Alachisoft.NCache.Management.Management;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Common.Monitoring;
 using System.Linq;
-using Alachisoft.NCache.Config.Util;
-using Alachisoft.NCache.Monitoring;
 using Newtonsoft.Json.Linq;
-using Alachisoft.NCache.Runtime.Imdg;
 using Alachisoft.NCache.PremiseProvider.ErrorHandling;
-using Alachisoft.NCache.PremiseProvider.Utils;
 using Alachisoft.NCache.Caching.Statistics;
-using Alachisoft.NCache.PremiseProvider.ExternalStorageManager;
 using Alachisoft.NCache.Runtime;
 using System.Collections;
 using System.Data.Common;
-using Alachisoft.NCache.PremiseProvider.Validations;
 using Alachisoft.NCache.PremiseProvider.Monitor;
 using Alachisoft.NCache.Common.Enum;
 using Microsoft.Extensions.Logging;
 using Alachisoft.NCache.PremiseProvider.Hook;
 using Alachisoft.NCache.PremiseProvider.Interfaces;
-using Alachisoft.NCache.PremiseProvider.ClusterManagement;
-using Alachisoft.NCache.PremiseProvider.Settings;
 using Alachisoft.NCache.PremiseProvider.Model;
 using Alachisoft.NCache.Common.PostActionManagement;
 using Alachisoft.NCache.Common.Configuration;
@@ -350,9 +342,9 @@ namespace Alachisoft.NCache.PremiseProvider
             return TaskHelper.RunTaskAsync(() => connection.CommunicationServer.GetNewConfiguration(CacheName), cancellationToken).ContinueWith(antecedent =>
             {
                 if (antecedent.IsFaulted && antecedent.Exception.InnerExceptions.Count > 0)
-                    throw new ManagementException(ErrorMessages.GetErrorMessage(10017, CacheName));
+                    throw new ManagementException(ErrorMessages.GetErrorMessage(10017, new[] { CacheName }));
                 else if (antecedent.Result == null)
-                    throw new ManagementException(ErrorMessages.GetErrorMessage(10017, CacheName));
+                    throw new ManagementException(ErrorMessages.GetErrorMessage(10017, new[] { CacheName }));
 
                 // The fetched configuration replaces the local one before it is applied.
                 // ApplyConfigurationAsync then pushes this new copy to the servers.

@@ -18,6 +18,7 @@ using Alachisoft.NCache.ServiceControl;
 using System.Collections;
 using System.IO.Compression;
 using CacheTopology = Alachisoft.NCache.Common.Enum.CacheTopology;
+using ServerNode = Alachisoft.NCache.Runtime.CacheManagement.ServerNode;
 
 namespace Alachisoft.NCache.PremiseProvider
 {

@@ -1,7 +1,6 @@
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Common.Enum;
-using Alachisoft.NCache.Common.Enum.Monitoring;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.PostActionManagement;
@@ -26,6 +25,8 @@ using System.Threading.Tasks;
 using StringExtension = Alachisoft.NCache.PremiseProvider.Utility.StringExtension;
 using CacheServerConfig = Alachisoft.NCache.Config.NewDom.CacheServerConfig;
 using ILogger = Microsoft.Extensions.Logging.ILogger;
+using CacheNodeStatus = Alachisoft.NCache.PremiseProvider.Model.CacheNodeStatus;
+using ServerNode = Alachisoft.NCache.Runtime.CacheManagement.ServerNode;
 
 namespace Alachisoft.NCache.PremiseProvider
 {
@@ -494,7 +495,7 @@ namespace Alachisoft.NCache.PremiseProvider
             {
                 // This call passes the configured poll time, unlike the other node lookups in this
                 // class.
-                CacheNode node = _nodeManager.CreateOrGet(ServerIP, pollTime:ManagementConfiguration.GetPollTime());
+                CacheNode node = _nodeManager.CreateOrGet(ServerIP, tasktimout:ManagementConfiguration.GetPollTime());
 
                 nodeStatus.LicenseInfo = node.GetServerLicenseInfoAsync(cancellationToken, getLatestInfo).Result;
                 nodeStatus.OSInfo = node.GetHostInfo();

@@ -8,24 +8,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Communication;
-using Alachisoft.NCache.PremiseProvider.Configuration;
 using Alachisoft.NCache.Management;
-using Alachisoft.NCache.Management.Health;
 using Alachisoft.NCache.Management.Management;
 using Alachisoft.NCache.Management.ServiceControl;
 using Alachisoft.NCache.Management.ModuleManagement;
-using Alachisoft.NCache.NCNetJNIBridge.Config.ViewModel;
-using Alachisoft.NCache.NCNetJNIBridge.Config;
-using Alachisoft.NCache.NCNetJNIBridge;
-using Alachisoft.NCache.Persistence;
 using Alachisoft.NCache.PremiseProvider.ErrorHandling;
-using Alachisoft.NCache.PremiseProvider.Management.Service;
 using Alachisoft.NCache.PremiseProvider.Model;
-using Alachisoft.NCache.PremiseProvider.Models;
-using Alachisoft.NCache.PremiseProvider.NCacheCommand;
 using Alachisoft.NCache.PremiseProvider.Utility;
-using Alachisoft.NCache.PremiseProvider.Logger;
-using Alachisoft.NCache.Management.Topologies;
 using Alachisoft.NCache.Licensing;
 using Microsoft.Extensions.Logging;
 
@@ -108,7 +97,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 // throw.
                 if (!WaitUnwrapped(System.Threading.Tasks.Task.Run(() => { node.Initialize(server, timeout); }), TimeSpan.FromSeconds(tasktimout)))
                 {
-                    throw new Exception(PremiseProvider.ErrorHandling.ErrorMessages.GetErrorMessage((int)PremiseErrorCodes.ErrorInCommunicationServer, server));
+                    throw new Exception(PremiseProvider.ErrorHandling.ErrorMessages.GetErrorMessage((int)PremiseErrorCodes.ErrorInCommunicationServer, new[] { server }));
                 }
 
                 lock (_mutex)
@@ -178,7 +167,7 @@ namespace Alachisoft.NCache.PremiseProvider
             var node = new CacheNode(this);
             if (!WaitUnwrapped(Task.Run(() => { node.Initialize(server, timeout); }), TimeSpan.FromSeconds(tasktimout)))
             {
-                throw new System.Exception(ErrorMessages.GetErrorMessage((int)PremiseErrorCodes.ErrorInCommunicationServer, server));
+                throw new System.Exception(ErrorMessages.GetErrorMessage((int)PremiseErrorCodes.ErrorInCommunicationServer, new[] { server }));
             }
         }
 
@@ -206,10 +195,10 @@ namespace Alachisoft.NCache.PremiseProvider
             // CreateOrGet.
             if (!WaitUnwrapped(Task.Run(() => { node.Initialize(server, securityModel.UserName, securityModel.Password); }), TimeSpan.FromSeconds(10)))
             {
-                throw new System.Exception(PremiseProvider.ErrorHandling.ErrorMessages.GetErrorMessage((int)PremiseErrorCodes.ErrorInCommunicationServer, server));
+                throw new System.Exception(PremiseProvider.ErrorHandling.ErrorMessages.GetErrorMessage((int)PremiseErrorCodes.ErrorInCommunicationServer, new[] { server }));
             }
             // Blocks on the async authorization check; its fault comes out as AggregateException.
-            var authorized = node.IsNodeAuthorizedAsync(securityModel).Result;
+            var authorized = node.IsNodeAuthorizedAsync(securityModel, CancellationToken.None).Result;
             lock (_mutex)
             {
                 // Stored under the server string as given, not the resolved IP, replacing any node

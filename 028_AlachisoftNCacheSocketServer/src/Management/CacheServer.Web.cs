@@ -128,5 +128,17 @@ namespace Alachisoft.NCache.Management
             ApplyServiceConfig("NCacheServer.AdminUserName", EncryptionUtil.Decrypt(userName), null, null);
             ApplyServiceConfig("NCacheServer.AdminUserPassword", EncryptionUtil.Decrypt(password), null, null);
         }
+
+        public bool ValidateDirectory(string path, bool isLocalExisting)
+        {
+            if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path))
+                throw new ManagementException("The index path '" + path + "' is not a full path.");
+            bool exists = Directory.Exists(path);
+            if (isLocalExisting && !exists)
+                throw new ManagementException("The index folder '" + path + "' does not exist on this node.");
+            if (!isLocalExisting && exists && Directory.EnumerateFileSystemEntries(path).GetEnumerator().MoveNext())
+                throw new ManagementException("The folder '" + path + "' already holds files on this node.");
+            return true;
+        }
     }
 }

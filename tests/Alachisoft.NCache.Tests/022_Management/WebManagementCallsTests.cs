@@ -81,5 +81,21 @@ namespace Alachisoft.NCache.Tests.Management
                 Assert.True(server.isDumpCompleted(dump.DumpProcessId));
             }
         }
+
+        [Fact]
+        public void AnIndexFolderIsCheckedOnTheNode()
+        {
+            string existing = Path.Combine(_fixture.Dir, "index-existing");
+            Directory.CreateDirectory(existing);
+            using (ICacheServer server = Connect())
+            {
+                Assert.True(server.ValidateDirectory(existing, true));
+                Assert.True(server.ValidateDirectory(existing, false));
+                File.WriteAllText(Path.Combine(existing, "segments"), "");
+                Assert.Throws<ManagementException>(() => server.ValidateDirectory(existing, false));
+                Assert.Throws<ManagementException>(() => server.ValidateDirectory(Path.Combine(_fixture.Dir, "index-missing"), true));
+                Assert.Throws<ManagementException>(() => server.ValidateDirectory("relative/index", false));
+            }
+        }
     }
 }

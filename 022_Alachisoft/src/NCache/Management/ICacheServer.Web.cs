@@ -39,5 +39,8 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>Writes the service's administrator credentials (they come encrypted) into its configuration.</summary>
         void WriteCredentialsToServiceConfig(byte[] userName, byte[] password);
+
+        /// <summary>Whether the node can hold a search index at the path: an existing index's folder must exist, a new index's must hold nothing yet; a ManagementException says why not.</summary>
+        bool ValidateDirectory(string path, bool isLocalExisting);
     }
 }

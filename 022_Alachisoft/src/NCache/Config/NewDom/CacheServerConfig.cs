@@ -24,6 +24,10 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationAttribute("config-id")]
         public string ConfigID { get; set; }
 
+        /// <summary>What the cache is: distributed-cache, distributed-cache-persistence, distributed-lucene, ...</summary>
+        [ConfigurationAttribute("store")]
+        public string Store { get; set; }
+
         [ConfigurationSection("cache-settings")]
         public CacheServerConfigSetting CacheSettings { get; set; } = new CacheServerConfigSetting();
 
@@ -35,6 +39,7 @@ namespace Alachisoft.NCache.Config.NewDom
             writer.Write(Name);
             writer.Write(ConfigVersion);
             writer.Write(ConfigID);
+            writer.Write(Store);
             writer.WriteObject(CacheSettings);
             writer.WriteObject(CacheDeployment);
         }
@@ -44,6 +49,7 @@ namespace Alachisoft.NCache.Config.NewDom
             Name = reader.ReadString();
             ConfigVersion = reader.ReadInt64();
             ConfigID = reader.ReadString();
+            Store = reader.ReadString();
             CacheSettings = (CacheServerConfigSetting)reader.ReadObject();
             CacheDeployment = (CacheDeployment)reader.ReadObject();
         }

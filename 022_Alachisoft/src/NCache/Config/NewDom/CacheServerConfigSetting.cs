@@ -33,6 +33,10 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationSection("client-settings")]
         public ClientSettings ClientSettings { get; set; }
 
+        /// <summary>The caching modules the cache loads; none when not set.</summary>
+        [ConfigurationSection("caching-modules")]
+        public Extensibility.Configuration.ModuleConfiguration Modules { get; set; }
+
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
         {
@@ -59,6 +63,7 @@ namespace Alachisoft.NCache.Config.NewDom
                 writer.Write(ClientSettings.Logging.EnableLogs);
                 writer.Write(ClientSettings.Logging.LogLevel);
             }
+            writer.WriteObject(Modules);
         }
 
         public void Deserialize(CompactReader reader)
@@ -79,6 +84,7 @@ namespace Alachisoft.NCache.Config.NewDom
             CacheTopology = new CacheTopology { Topology = reader.ReadString() };
             if (reader.ReadBoolean())
                 ClientSettings = new ClientSettings { Logging = new ClientLogging { EnableLogs = reader.ReadBoolean(), LogLevel = reader.ReadString() } };
+            Modules = (Extensibility.Configuration.ModuleConfiguration)reader.ReadObject();
         }
     }
 
