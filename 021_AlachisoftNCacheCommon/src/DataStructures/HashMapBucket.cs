@@ -1,6 +1,8 @@
 using System;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.Threading;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Common.DataStructures
 {
@@ -17,7 +19,7 @@ namespace Alachisoft.NCache.Common.DataStructures
     /// hold) the bucket; while the bucket waits for its data, <see cref="PermanentAddress"/> is the
     /// node the data comes from. A functional bucket has both addresses equal. Buckets are equal by id.
     /// </summary>
-    public class HashMapBucket : ICloneable
+    public class HashMapBucket : ICloneable, ICompactSerializable
     {
         private int _bucketId;
         private Address _permanentAddress;
@@ -63,6 +65,22 @@ namespace Alachisoft.NCache.Common.DataStructures
             HashMapBucket clone = new HashMapBucket(_permanentAddress, _bucketId, Status);
             clone._tempAddress = _tempAddress;
             return clone;
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            _bucketId = reader.ReadInt32();
+            _permanentAddress = reader.ReadObject() as Address;
+            _tempAddress = reader.ReadObject() as Address;
+            _stateTxfrLatch = new Latch(reader.ReadByte());
+        }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(_bucketId);
+            writer.WriteObject(_permanentAddress);
+            writer.WriteObject(_tempAddress);
+            writer.Write(Status);
         }
 
         public override bool Equals(object obj)

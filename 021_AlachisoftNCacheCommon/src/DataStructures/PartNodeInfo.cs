@@ -1,10 +1,12 @@
 using System;
 using Alachisoft.NCache.Common.Net;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Common.DataStructures
 {
     /// <summary>A member of a partition-of-replicas cluster: its address, its subgroup and whether it coordinates the subgroup. Equal by address.</summary>
-    public class PartNodeInfo : IComparable
+    public class PartNodeInfo : IComparable, ICompactSerializable
     {
         private Address _address;
         private string _subGroupId;
@@ -38,6 +40,20 @@ namespace Alachisoft.NCache.Common.DataStructures
         public int CompareTo(object obj)
         {
             return _address.CompareTo((obj as PartNodeInfo)?._address);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            _address = reader.ReadObject() as Address;
+            _subGroupId = reader.ReadObject() as string;
+            _isCoordinator = reader.ReadBoolean();
+        }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.WriteObject(_address);
+            writer.WriteObject(_subGroupId);
+            writer.Write(_isCoordinator);
         }
 
         public override bool Equals(object obj)

@@ -11,6 +11,7 @@ using Alachisoft.NCache.Automation.ToolsOutput;
 using Alachisoft.NCache.Automation.ToolsParametersBase;
 using Alachisoft.NCache.Management.Management;
 using Alachisoft.NCache.Caching.Exceptions;
+using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.Automation.ToolsBase
 {

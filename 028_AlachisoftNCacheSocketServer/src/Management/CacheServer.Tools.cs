@@ -126,5 +126,29 @@ namespace Alachisoft.NCache.Management
             }
             return logs;
         }
+
+        public FileMetaInfo[] GetMemoryDumpList()
+        {
+            string folder = LogFolderPath("dumps");
+            if (!Directory.Exists(folder)) return new FileMetaInfo[0];
+            return new DirectoryInfo(folder).GetFiles()
+                .Select(f => new FileMetaInfo { FileName = f.Name, DateCreated = f.CreationTime.ToString("yyyy-MM-dd HH:mm:ss"), Size = f.Length / (1024 * 1024) })
+                .ToArray();
+        }
+
+        public bool RemoveMemoryDump(string fileName)
+        {
+            string path = LogFolderPath(Path.Combine("dumps", Path.GetFileName(fileName ?? "")));
+            if (!File.Exists(path)) return false;
+            File.Delete(path);
+            return true;
+        }
+
+        public string DeactivateNCache(string key, bool manualDeactivation)
+        {
+            string message = Util.LicensingHelper.DeactivateNCache(key, manualDeactivation);
+            GetServerLicenseInfo(true);
+            return message;
+        }
     }
 }

@@ -3,7 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Xml;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.Util;
@@ -57,6 +60,7 @@ namespace Alachisoft.NCache.Management
 
         public MemoryDumpMetainfo TakeMemoryDump(int processId, string cacheName, bool waitForCompletion)
         {
+            if (processId == 0) processId = Environment.ProcessId; // a cache's dump: its caches run in the service's own process
             string folder = Path.Combine(LogFolderPath(""), "dumps");
             Directory.CreateDirectory(folder);
             string file = Path.Combine(folder, cacheName + "_" + processId + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".dmp");
@@ -78,7 +82,7 @@ namespace Alachisoft.NCache.Management
                 if (dump.ExitCode != 0)
                     throw new ManagementException("The memory dump of process " + processId + " failed (exit code " + dump.ExitCode + ").");
             }
-            return new MemoryDumpMetainfo { DumpProcessId = dump.Id };
+            return new MemoryDumpMetainfo { DumpProcessId = dump.Id, FileName = file };
         }
 
         public bool isDumpCompleted(int dumpProcessId)
@@ -139,6 +143,77 @@ namespace Alachisoft.NCache.Management
             if (!isLocalExisting && exists && Directory.EnumerateFileSystemEntries(path).GetEnumerator().MoveNext())
                 throw new ManagementException("The folder '" + path + "' already holds files on this node.");
             return true;
+        }
+            /// <summary>The node runs no cluster, so no cache of it is under cluster maintenance.</summary>
+        public bool IsMaintenanceMode(string cacheId)
+        {
+            return false;
+        }
+
+        /// <summary>The hundred ports from the RESP default up, less those resp.ncconf gives a cache and those in use.</summary>
+        public int[] GetAvailableRespPorts()
+        {
+            HashSet<int> taken = new HashSet<int>();
+            if (File.Exists(RespConfigFile))
+            {
+                XmlDocument document = new XmlDocument();
+                document.Load(RespConfigFile);
+                foreach (XmlElement entry in document.SelectNodes("/configuration/resp-servers/resp-server"))
+                    if (int.TryParse(entry.GetAttribute("port"), out int port)) taken.Add(port);
+            }
+            List<int> free = new List<int>();
+            for (int port = SocketServer.Resp.RespServerConfig.DefaultPort; port < SocketServer.Resp.RespServerConfig.DefaultPort + 100; port++)
+            {
+                if (taken.Contains(port)) continue;
+                TcpListener probe = new TcpListener(IPAddress.Any, port);
+                try
+                {
+                    probe.Start();
+                    free.Add(port);
+                }
+                catch (SocketException) { }
+                finally { probe.Stop(); }
+            }
+            return free.ToArray();
+        }
+
+        /// <summary>The node tracks no client caches of its caches, so there are none to stop.</summary>
+        public void StopConnectedClientCaches(string cacheId, byte[] userId, byte[] password)
+        {
+        }
+
+        /// <summary>The node tracks no client caches of its caches.</summary>
+        public List<ClientCacheNode> GetConnectedClientCaches(string cacheId)
+        {
+            return new List<ClientCacheNode>();
+        }
+
+        /// <summary>The node keeps no performance counter logs (no perfmon on this host).</summary>
+        public byte[] GetPerfmonLogFiles(string cacheId)
+        {
+            return null;
+        }
+
+        /// <summary>Sets, reads and removes small items of the running cache on a thread of its own until the time is up.</summary>
+        public void StartStressTest(byte[] userId, byte[] password, string cacheId, int executionTime)
+        {
+            Caching.Cache cache = RunningCache(cacheId);
+            DateTime end = DateTime.Now.AddSeconds(executionTime);
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    object value = SocketServer.Resp.RespCacheGateway.ToUserBinaryObject(cache, new byte[1024]);
+                    for (long i = 0; DateTime.Now < end && cache.IsRunning; i++)
+                    {
+                        string key = "StressTest:" + (i % 1000);
+                        cache.Insert(key, value, null, null, null, null, null, null, new Common.BitSet(), null, 0, Common.Locking.LockAccessType.IGNORE_LOCK,
+                            null, null, SocketServer.Resp.RespCacheGateway.NewOperationContext(), null, null);
+                        if (i % 10 == 0) cache.Remove(key, new Common.BitSet(), null, null, 0, Common.Locking.LockAccessType.IGNORE_LOCK, null, SocketServer.Resp.RespCacheGateway.NewOperationContext());
+                    }
+                }
+                catch (Exception) { } // the cache stopped under the test: the test ends with it
+            }) { IsBackground = true, Name = "StressTest:" + cacheId }.Start();
         }
     }
 }

@@ -9,6 +9,13 @@ using Xunit;
 
 namespace Alachisoft.NCache.Tests.WebManager
 {
+    /// <summary>The pages read the process-wide install folder, which other tests set, so they run alone.</summary>
+    [CollectionDefinition("Web manager", DisableParallelization = true)]
+    public class WebManagerCollection
+    {
+    }
+
+    [Collection("Web manager")]
     public class WebManagerPagesTests : IClassFixture<WebApplicationFactory<CloudAuthController>>
     {
         private readonly WebApplicationFactory<CloudAuthController> _factory;

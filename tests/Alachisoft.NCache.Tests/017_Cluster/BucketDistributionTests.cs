@@ -87,5 +87,34 @@ namespace Alachisoft.NCache.Tests.Cluster
                 Assert.Equal(BucketStatus.NeedTransfer, bucket.Status);
             }
         }
+
+        [Fact]
+        public void JoiningNodeReportsItsBucketsAsWaitingUntilTheirDataArrives()
+        {
+            PartitionedReplicaDistributionManager manager = NewManager();
+            Join(manager, A, true);
+            Assert.False(manager.InStateTransfer());
+            DistributionMaps second = Join(manager, B, true);
+            manager.LocalAddress = B;
+
+            Assert.True(manager.InStateTransfer());
+            Assert.Equal(Buckets(second, B).Cast<HashMapBucket>().Select(b => b.BucketId), manager.GetBucketIdOwnedbyMe());
+            Assert.Empty(manager.GetMyFunctionalBucketIds());
+            string keyOfB = Enumerable.Range(0, 5000).Select(i => "key" + i).First(k => manager.GetBucketIdOwnedbyMe().Contains(manager.GetBucketId(k)));
+            string keyOfA = Enumerable.Range(0, 5000).Select(i => "key" + i).First(k => !manager.GetBucketIdOwnedbyMe().Contains(manager.GetBucketId(k)));
+            Assert.False(manager.IsBucketFunctional(B, keyOfB));
+            Assert.True(manager.IsBucketFunctional(A, keyOfA));
+            Assert.True(manager.VerifyPermanentOwnership(manager.GetBucketId(keyOfB), A));
+            Assert.False(manager.VerifyPermanentOwnership(manager.GetBucketId(keyOfB), B));
+
+            foreach (HashMapBucket bucket in Buckets(second, B))
+            {
+                bucket.PermanentAddress = B;
+                bucket.Status = BucketStatus.Functional;
+            }
+            Assert.False(manager.InStateTransfer());
+            Assert.Equal(500, manager.GetMyFunctionalBucketIds().Count);
+            Assert.True(manager.IsBucketFunctional(B, keyOfB));
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -59,6 +60,9 @@ namespace Alachisoft.NCache.Tests.Cluster
             Assert.True(first.Peers[b].IsStartedAsMirror);
             Assert.Equal(9801, first.Peers[b].RendererPort);
             Assert.False(second.Peers[a].IsStartedAsMirror);
+            Assert.Equal(new Address(IPAddress.Loopback, 9801), one.Renderers[b]);
+            Assert.Equal(new Address(IPAddress.Loopback, 9800), two.Renderers[a]);
+            Assert.Equal(new ArrayList { a }, two.SubCoordinators);
 
             Assert.Equal("7:key", one.SendMessage(b, new Function(7, "key"), GroupRequest.GET_FIRST, false, Priority.Normal));
             RspList others = two.Broadcast(new Function(8, "all", true), GroupRequest.GET_ALL, false, Priority.Normal);
@@ -69,6 +73,7 @@ namespace Alachisoft.NCache.Tests.Cluster
             two.Leave();
             for (int i = 0; i < 100 && first.Peers.Count > 0; i++) Thread.Sleep(50);
             Assert.Empty(first.Peers);
+            Assert.False(one.Renderers.ContainsKey(b));
             one.Leave();
         }
     }

@@ -97,5 +97,44 @@ namespace Alachisoft.NCache.Tests.Management
                 Assert.Throws<ManagementException>(() => server.ValidateDirectory("relative/index", false));
             }
         }
+            [Fact]
+        public void AClientCachesReferenceDataTypesAndAFractionalVersionAreKeptWithTheCache()
+        {
+            const string cache = "refDataCache";
+            using (ICacheServer server = Connect())
+            {
+                NewDom.CacheServerConfig config = server.GetNewConfiguration(ManagementServiceFixture.CacheName);
+                config.ConfigVersion = 1.5;
+                config.CacheSettings.ClientCache = new Alachisoft.NCache.Config.Dom.ClientCacheConfig
+                {
+                    RefDatasets = new Alachisoft.NCache.Config.Dom.RefDatasets { Enabled = true, ResyncPoint = 5, RefDataset = new[] { new Alachisoft.NCache.Config.Dom.RefDataset { TypeName = "Shop.Product" } } }
+                };
+                Assert.True(server.RegisterCache(cache, config, "", true, null, null, false));
+
+                NewDom.CacheServerConfig saved = server.GetNewConfiguration(cache);
+                Assert.Equal(1.5, saved.ConfigVersion);
+                Assert.Equal((true, 5, "Shop.Product"), (saved.CacheSettings.ClientCache.RefDatasets.Enabled, saved.CacheSettings.ClientCache.RefDatasets.ResyncPoint, saved.CacheSettings.ClientCache.RefDatasets.RefDataset[0].TypeName));
+                Assert.True(server.UnregisterCache(cache, "", null, null, false, false, false));
+            }
+        }
+
+        [Fact]
+        public void APortInUseIsNoFreeRespPortAndAStressTestLoadsTheRunningCache()
+        {
+            using (ICacheServer server = Connect())
+            {
+                int[] before = server.GetAvailableRespPorts();
+                System.Net.Sockets.TcpListener held = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, before[0]);
+                held.Start();
+                try { Assert.DoesNotContain(before[0], server.GetAvailableRespPorts()); }
+                finally { held.Stop(); }
+
+                Assert.Throws<ManagementException>(() => server.StartStressTest(null, null, "noSuchCache", 1));
+                Alachisoft.NCache.Caching.Cache running = _fixture.Server.GetCacheInstanceIgnoreReplica(ManagementServiceFixture.CacheName, null, null, false, false, false, null, false);
+                long count = running.Count;
+                server.StartStressTest(null, null, ManagementServiceFixture.CacheName, 1);
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => running.Count > count, 5000));
+            }
+        }
     }
 }

@@ -170,5 +170,48 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             Assert.Equal("", disableErrors);
             Assert.DoesNotContain("<Enable>true</Enable>", File.Exists(tlsFile) ? File.ReadAllText(tlsFile) : "");
         }
+
+        [Fact]
+        public void MemoryDumpIsStartedListedAndRemoved()
+        {
+            (string, object) port = ("Port", ServiceConfiguration.ManagementPort);
+            var (started, startErrors) = Run("New-MemoryDump", ("Server", "127.0.0.1"), port, ("ProcessId", int.MaxValue));
+            string dumps = Path.Combine(_fixture.Dir, "log-files", "dumps");
+            File.WriteAllText(Path.Combine(dumps, "old.dmp"), "dump");
+
+            var (list, _) = Run("Get-MemoryDumpList", ("Server", "127.0.0.1"), port);
+            var (removed, removeErrors) = Run("Remove-MemoryDump", ("Server", "127.0.0.1"), port, ("FileName", "old.dmp"), ("Force", null));
+            var (again, _) = Run("Remove-MemoryDump", ("Server", "127.0.0.1"), port, ("FileName", "old.dmp"), ("Force", null));
+
+            Assert.Equal("", startErrors + removeErrors);
+            Assert.Contains("It will be placed at '" + dumps + Path.DirectorySeparatorChar, started);
+            Assert.Contains("old.dmp", list);
+            Assert.Contains("memory dump removed successfully!", removed);
+            Assert.False(File.Exists(Path.Combine(dumps, "old.dmp")));
+            Assert.Contains("memory dump is not removed", again);
+        }
+
+        [Fact]
+        public void LicenceDeactivationRunsTheActivationProgramOnTheNodeAndReportsItsRefusal()
+        {
+            string registration = Path.Combine(_fixture.Dir, "config", "registration.xml");
+            File.WriteAllText(registration, "<?xml version=\"1.0\"?><LicenseProperties><UserInfo><Email>ops@example.com</Email><AuthCode>stored-code</AuthCode></UserInfo>" +
+                "<Product><ProductName>Cache Server</ProductName><Edition>Enterprise</Edition><Version>5.3.0</Version><VersionId>1</VersionId><InstallType>Enterprise</InstallType></Product></LicenseProperties>");
+            using (var licensing = new LicenseServerFixture())
+            {
+                Environment.SetEnvironmentVariable("NCACHE_SERVICES_HOST", licensing.Url);
+                try
+                {
+                    var (_, errors) = Run("Unregister-NCacheLicense", ("Key", "ABCDEFGHIJKLMNOPQRSTUVWX"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort));
+
+                    Assert.Contains("The licence record cannot be read by this build.", errors);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("NCACHE_SERVICES_HOST", null);
+                    File.Delete(registration);
+                }
+            }
+        }
     }
 }

@@ -36,5 +36,14 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>The text of each named log file (all of them when none is named), or "ERROR: " and why it could not be read.</summary>
         IDictionary<string, string> GetCacheLogs(IList<string> fileNames);
+
+        /// <summary>The memory dumps in the node's dump folder (log-files/dumps).</summary>
+        FileMetaInfo[] GetMemoryDumpList();
+
+        /// <summary>Deletes the named dump from the dump folder; false when there is no such file.</summary>
+        bool RemoveMemoryDump(string fileName);
+
+        /// <summary>Deactivates the node's licence through the licence activation program; its answer comes back.</summary>
+        string DeactivateNCache(string key, bool manualDeactivation);
     }
 }

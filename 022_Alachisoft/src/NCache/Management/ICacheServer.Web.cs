@@ -42,5 +42,23 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>Whether the node can hold a search index at the path: an existing index's folder must exist, a new index's must hold nothing yet; a ManagementException says why not.</summary>
         bool ValidateDirectory(string path, bool isLocalExisting);
+
+        /// <summary>Whether the cache is under cluster maintenance; a cache of this node runs without a cluster, so never.</summary>
+        bool IsMaintenanceMode(string cacheId);
+
+        /// <summary>The RESP ports, from the default one up, that no cache of the node is given and nothing listens on.</summary>
+        int[] GetAvailableRespPorts();
+
+        /// <summary>Stops the client caches connected to the cache; the node tracks none, so there are none to stop.</summary>
+        void StopConnectedClientCaches(string cacheId, byte[] userId, byte[] password);
+
+        /// <summary>The client caches connected to the cache; the node tracks none, so the list is empty.</summary>
+        List<ClientCacheNode> GetConnectedClientCaches(string cacheId);
+
+        /// <summary>The cache's performance counter logs; null when the node keeps none.</summary>
+        byte[] GetPerfmonLogFiles(string cacheId);
+
+        /// <summary>Starts putting load on the running cache for executionTime seconds; returns at once.</summary>
+        void StartStressTest(byte[] userId, byte[] password, string cacheId, int executionTime);
     }
 }

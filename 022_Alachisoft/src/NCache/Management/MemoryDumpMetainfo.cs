@@ -10,14 +10,18 @@ namespace Alachisoft.NCache.Management
     {
         public int DumpProcessId { get; set; }
 
+        public string FileName { get; set; }
+
         public void Serialize(CompactWriter writer)
         {
             writer.Write(DumpProcessId);
+            writer.Write(FileName);
         }
 
         public void Deserialize(CompactReader reader)
         {
             DumpProcessId = reader.ReadInt32();
+            FileName = reader.ReadString();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections;
 using Alachisoft.NCache.Common.Net;
+using Alachisoft.NCache.Common.Threading;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {
@@ -101,7 +102,19 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             VerifyDataIntegrity
         }
 
+        /// <summary>The states of this member, as bits of <see cref="_statusLatch"/> that calls wait on.</summary>
+        public static class NodeStatus
+        {
+            public const byte Initializing = 1;
+            public const byte Joining = 2;
+            public const byte StateTxfr = 4;
+            public const byte Running = 8;
+        }
+
         protected ClusterService _cluster;
+
+        /// <summary>Calls wait here until the member has joined and is running.</summary>
+        protected Latch _statusLatch = new Latch(NodeStatus.Initializing);
 
         protected ClusterCacheBase(IDictionary properties, ICacheEventsListener listener, CacheRuntimeContext context)
             : base(properties, listener, context)
@@ -118,8 +131,15 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             return null;
         }
 
+        /// <summary>Whether a node that joins may take part; a derived topology accepts only its own identities.</summary>
+        public virtual bool AuthenticateNode(Address address, NodeIdentity identity)
+        {
+            return true;
+        }
+
         public virtual bool OnMemberJoined(Address address, NodeIdentity identity)
         {
+            if (!AuthenticateNode(address, identity)) return false;
             if (NCacheLog != null) NCacheLog.CriticalInfo("ClusterCacheBase.OnMemberJoined()", address + " joined as " + identity);
             return true;
         }

@@ -27,19 +27,23 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         private readonly IClusterParticipant _participant;
         private readonly TcpChannel _channel;
         private long _lastViewId;
+        private readonly Hashtable _identities = Hashtable.Synchronized(new Hashtable());
 
         public ClusterService(string cacheName, Address localAddress, IEnumerable<Address> servers, NodeIdentity identity, IClusterParticipant participant, long timeout)
         {
             _participant = participant;
             Timeout = timeout;
             _channel = new TcpChannel(cacheName, localAddress, servers, this, identity);
+            _identities[localAddress] = identity;
             _channel.MemberJoined += (member, peerIdentity) =>
             {
+                _identities[member] = peerIdentity;
                 System.Threading.Interlocked.Increment(ref _lastViewId);
                 _participant.OnMemberJoined(member, peerIdentity as NodeIdentity);
             };
             _channel.MemberLeft += (member, peerIdentity) =>
             {
+                _identities.Remove(member);
                 System.Threading.Interlocked.Increment(ref _lastViewId);
                 _participant.OnMemberLeft(member, peerIdentity as NodeIdentity);
             };
@@ -60,6 +64,43 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         public Address Coordinator => _channel.Coordinator;
 
         public bool IsCoordinator => _channel.IsCoordinator;
+
+        /// <summary>Each member's address mapped to the address its clients connect to.</summary>
+        public Hashtable Renderers
+        {
+            get
+            {
+                Hashtable renderers = new Hashtable();
+                lock (_identities.SyncRoot)
+                {
+                    foreach (DictionaryEntry entry in _identities)
+                    {
+                        NodeIdentity identity = entry.Value as NodeIdentity;
+                        if (identity?.RendererAddress != null)
+                            renderers[entry.Key] = new Address(identity.RendererAddress, identity.RendererPort);
+                    }
+                }
+                return renderers;
+            }
+        }
+
+        /// <summary>The members that hold their subgroup's data, not a replica of it.</summary>
+        public ArrayList SubCoordinators
+        {
+            get
+            {
+                ArrayList coordinators = new ArrayList();
+                lock (_identities.SyncRoot)
+                {
+                    foreach (DictionaryEntry entry in _identities)
+                    {
+                        if (entry.Value is NodeIdentity identity && !identity.IsStartedAsMirror)
+                            coordinators.Add(entry.Key);
+                    }
+                }
+                return coordinators;
+            }
+        }
 
         public void Join()
         {

@@ -165,6 +165,49 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             return bucket != null && temOwner != null && temOwner.Equals(bucket.TempAddress);
         }
 
+        public virtual bool VerifyPermanentOwnership(int bucketId, Address perOwner)
+        {
+            HashMapBucket bucket = _installedHashMap?[bucketId] as HashMapBucket;
+            return bucket != null && perOwner != null && perOwner.Equals(bucket.PermanentAddress);
+        }
+
+        /// <summary>Whether the key's bucket, as the given node holds it, has its data.</summary>
+        public bool IsBucketFunctional(Address owner, object key)
+        {
+            HashMapBucket bucket = GetBucketForWait(GetBucketId(key as string), owner);
+            return bucket != null && bucket.Status == BucketStatus.Functional;
+        }
+
+        /// <summary>Ids of the buckets this node holds or is to hold.</summary>
+        public List<int> GetBucketIdOwnedbyMe()
+        {
+            List<int> ids = new List<int>();
+            ArrayList buckets = GetBucketsList(LocalAddress);
+            if (buckets != null)
+                foreach (HashMapBucket bucket in buckets) ids.Add(bucket.BucketId);
+            return ids;
+        }
+
+        /// <summary>Ids of this node's buckets that have their data.</summary>
+        public ArrayList GetMyFunctionalBucketIds()
+        {
+            ArrayList ids = new ArrayList();
+            ArrayList buckets = GetBucketsList(LocalAddress);
+            if (buckets != null)
+                foreach (HashMapBucket bucket in buckets)
+                    if (bucket.Status == BucketStatus.Functional) ids.Add(bucket.BucketId);
+            return ids;
+        }
+
+        /// <summary>Whether any bucket of the installed map still waits for or receives its data.</summary>
+        public bool InStateTransfer()
+        {
+            if (_installedHashMap == null) return false;
+            foreach (HashMapBucket bucket in _installedHashMap)
+                if (bucket.Status != BucketStatus.Functional) return true;
+            return false;
+        }
+
         /// <summary>Installs a distribution computed by the coordinator; members that left are dropped.</summary>
         public void InstallHashMap(DistributionMaps distributionMaps, ArrayList leftMbrs)
         {

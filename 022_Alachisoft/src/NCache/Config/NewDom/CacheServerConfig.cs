@@ -18,7 +18,7 @@ namespace Alachisoft.NCache.Config.NewDom
 
         /// <summary>Raised by one each time a changed configuration is applied.</summary>
         [ConfigurationAttribute("config-version")]
-        public long ConfigVersion { get; set; }
+        public double ConfigVersion { get; set; }
 
         /// <summary>The same on every node the cache is registered on.</summary>
         [ConfigurationAttribute("config-id")]
@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.Config.NewDom
         public void Deserialize(CompactReader reader)
         {
             Name = reader.ReadString();
-            ConfigVersion = reader.ReadInt64();
+            ConfigVersion = reader.ReadDouble();
             ConfigID = reader.ReadString();
             Store = reader.ReadString();
             CacheSettings = (CacheServerConfigSetting)reader.ReadObject();

@@ -37,6 +37,10 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationSection("caching-modules")]
         public Extensibility.Configuration.ModuleConfiguration Modules { get; set; }
 
+        /// <summary>The client cache settings; none when not set.</summary>
+        [ConfigurationSection("client-cache")]
+        public Dom.ClientCacheConfig ClientCache { get; set; }
+
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
         {
@@ -64,6 +68,7 @@ namespace Alachisoft.NCache.Config.NewDom
                 writer.Write(ClientSettings.Logging.LogLevel);
             }
             writer.WriteObject(Modules);
+            writer.WriteObject(ClientCache);
         }
 
         public void Deserialize(CompactReader reader)
@@ -85,6 +90,7 @@ namespace Alachisoft.NCache.Config.NewDom
             if (reader.ReadBoolean())
                 ClientSettings = new ClientSettings { Logging = new ClientLogging { EnableLogs = reader.ReadBoolean(), LogLevel = reader.ReadString() } };
             Modules = (Extensibility.Configuration.ModuleConfiguration)reader.ReadObject();
+            ClientCache = (Dom.ClientCacheConfig)reader.ReadObject();
         }
     }
 
@@ -123,5 +129,11 @@ namespace Alachisoft.NCache.Config.NewDom
         /// <summary>The topology, such as <c>local-cache</c>.</summary>
         [ConfigurationAttribute("topology")]
         public string Topology { get; set; } = "local-cache";
+
+        /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
+        public string CacheType
+        {
+            get { return new Dom.CacheServerConfig { Topology = Topology }.CacheType; }
+        }
     }
 }

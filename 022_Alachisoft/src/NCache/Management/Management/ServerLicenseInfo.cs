@@ -31,6 +31,7 @@ namespace Alachisoft.NCache.Management.Management
             InstallationType = product.InstallType;
             InstallationVersion = product.Version;
             ISReactivated = product.Reactivation;
+            LicenseDuration = product.LicenseDuration;
         }
 
         public string EditionID { get; set; }
@@ -41,12 +42,15 @@ namespace Alachisoft.NCache.Management.Management
 
         public bool ISReactivated { get; set; }
 
+        public string LicenseDuration { get; set; }
+
         public void Serialize(CompactWriter writer)
         {
             writer.Write(EditionID);
             writer.Write(InstallationType);
             writer.Write(InstallationVersion);
             writer.Write(ISReactivated);
+            writer.Write(LicenseDuration);
         }
 
         public void Deserialize(CompactReader reader)
@@ -55,6 +59,7 @@ namespace Alachisoft.NCache.Management.Management
             InstallationType = reader.ReadString();
             InstallationVersion = reader.ReadString();
             ISReactivated = reader.ReadBoolean();
+            LicenseDuration = reader.ReadString();
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 namespace Alachisoft.NCache.BridgeClient.Communication
 {
     /// <summary>
