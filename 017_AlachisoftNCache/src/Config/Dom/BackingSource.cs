@@ -31,22 +31,18 @@ namespace Alachisoft.NCache.Config.Dom
             if (readThru == null)
                 return source;
 
-            source.Readthru = new Readthru { Enabled = !readThru.HasAttribute("enabled") || bool.Parse(readThru.GetAttribute("enabled")) };
+            source.Readthru = new Readthru { Enabled = CacheServerConfig.Flag(readThru, "enabled", true) };
             List<Provider> providers = new List<Provider>();
             foreach (XmlElement node in readThru.GetElementsByTagName("provider"))
             {
-                List<Parameter> parameters = new List<Parameter>();
-                foreach (XmlElement parameter in node.GetElementsByTagName("parameter"))
-                    parameters.Add(new Parameter { Name = parameter.GetAttribute("name"), ParamValue = parameter.GetAttribute("value") });
-
                 providers.Add(new Provider
                 {
                     ProviderName = node.GetAttribute("provider-name"),
                     AssemblyName = node.GetAttribute("assembly-name"),
                     ClassName = node.GetAttribute("class-name"),
                     FullProviderName = node.GetAttribute("full-name"),
-                    IsDefaultProvider = node.HasAttribute("default-provider") && bool.Parse(node.GetAttribute("default-provider")),
-                    Parameters = parameters.ToArray()
+                    IsDefaultProvider = CacheServerConfig.Flag(node, "default-provider", false),
+                    Parameters = CacheServerConfig.Parameters(node)
                 });
             }
             source.Readthru.Providers = providers.ToArray();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Xml;
 using Alachisoft.NCache.Caching.CacheLoader;
 using Alachisoft.NCache.Common;
@@ -52,11 +51,11 @@ namespace Alachisoft.NCache.Config.Dom
         {
             CacheLoader loader = new CacheLoader
             {
-                Enabled = Flag(element, "enabled", true),
-                Retries = Number(element, "retries"),
-                RetryInterval = Number(element, "retry-interval"),
-                RefresherInterval = Number(element, "refresh-interval"),
-                RefreshOnEvent = Flag(element, "refresh-on-event", false)
+                Enabled = CacheServerConfig.Flag(element, "enabled", true),
+                Retries = CacheServerConfig.Number(element, "retries", 0),
+                RetryInterval = CacheServerConfig.Number(element, "retry-interval", 0),
+                RefresherInterval = CacheServerConfig.Number(element, "refresh-interval", 0),
+                RefreshOnEvent = CacheServerConfig.Flag(element, "refresh-on-event", false)
             };
             XmlElement provider = element["provider"];
             if (provider != null)
@@ -66,10 +65,7 @@ namespace Alachisoft.NCache.Config.Dom
                 loader.Provider.FullProviderName = provider.GetAttribute("full-name");
             }
 
-            List<Parameter> parameters = new List<Parameter>();
-            foreach (XmlElement parameter in element.GetElementsByTagName("parameter"))
-                parameters.Add(new Parameter { Name = parameter.GetAttribute("name"), ParamValue = parameter.GetAttribute("value") });
-            loader.Parameters = parameters.ToArray();
+            loader.Parameters = CacheServerConfig.Parameters(element);
 
             List<LoaderTag> datasets = new List<LoaderTag>();
             foreach (XmlElement dataset in element.GetElementsByTagName("dataset"))
@@ -77,7 +73,7 @@ namespace Alachisoft.NCache.Config.Dom
                 datasets.Add(new LoaderTag
                 {
                     Name = dataset.GetAttribute("name"),
-                    LoadAtStartup = Flag(dataset, "load-at-startup", true),
+                    LoadAtStartup = CacheServerConfig.Flag(dataset, "load-at-startup", true),
                     ScheduleUnit = dataset.GetAttribute("schedule-option"),
                     ScheduleExpression = dataset.GetAttribute("schedule")
                 });
@@ -125,16 +121,6 @@ namespace Alachisoft.NCache.Config.Dom
                 });
             }
             return jobs;
-        }
-
-        private static int Number(XmlElement element, string name)
-        {
-            return element.HasAttribute(name) ? int.Parse(element.GetAttribute(name), CultureInfo.InvariantCulture) : 0;
-        }
-
-        private static bool Flag(XmlElement element, string name, bool defaultValue)
-        {
-            return element.HasAttribute(name) ? bool.Parse(element.GetAttribute(name)) : defaultValue;
         }
     }
 

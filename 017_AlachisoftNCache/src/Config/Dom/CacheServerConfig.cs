@@ -170,15 +170,31 @@ namespace Alachisoft.NCache.Config.Dom
             return configs.ToArray();
         }
 
-        private static string Attribute(XmlElement element, string name)
+        // Attribute readers the configuration sections share.
+        internal static string Attribute(XmlElement element, string name)
         {
             return element.HasAttribute(name) ? element.GetAttribute(name) : null;
         }
 
-        private static bool Flag(XmlElement element, string name, bool defaultValue)
+        internal static bool Flag(XmlElement element, string name, bool defaultValue)
         {
             string value = Attribute(element, name);
             return value == null ? defaultValue : bool.Parse(value);
+        }
+
+        internal static int Number(XmlElement element, string name, int defaultValue)
+        {
+            string value = Attribute(element, name);
+            return value == null ? defaultValue : int.Parse(value, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The <c>parameter</c> elements (name, value) below the element.</summary>
+        internal static Parameter[] Parameters(XmlElement element)
+        {
+            List<Parameter> parameters = new List<Parameter>();
+            foreach (XmlElement parameter in element.GetElementsByTagName("parameter"))
+                parameters.Add(new Parameter { Name = parameter.GetAttribute("name"), ParamValue = parameter.GetAttribute("value") });
+            return parameters.ToArray();
         }
     }
 

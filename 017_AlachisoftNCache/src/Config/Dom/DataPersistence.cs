@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Globalization;
 using System.Xml;
 using Alachisoft.NCache.Common.Configuration;
 
@@ -42,21 +41,21 @@ namespace Alachisoft.NCache.Config.Dom
         internal static DataPersistence Load(XmlElement element)
         {
             DataPersistence persistence = new DataPersistence();
-            persistence.StoreName = Attribute(element, ConfigurationAttributeNames.STORE_NAME);
+            persistence.StoreName = CacheServerConfig.Attribute(element, ConfigurationAttributeNames.STORE_NAME);
 
             XmlElement provider = element[ConfigurationAttributeNames.PROVIDER_SETTINGS];
             if (provider != null)
             {
-                persistence.ProviderType = Attribute(provider, ConfigurationAttributeNames.PERSISTENCE_PROVIDER_TYPE);
-                persistence.ConnectionString = Attribute(provider, ConfigurationAttributeNames.PERSISTENCE_PROVIDER_CONNECTION_STRING);
+                persistence.ProviderType = CacheServerConfig.Attribute(provider, ConfigurationAttributeNames.PERSISTENCE_PROVIDER_TYPE);
+                persistence.ConnectionString = CacheServerConfig.Attribute(provider, ConfigurationAttributeNames.PERSISTENCE_PROVIDER_CONNECTION_STRING);
             }
 
             XmlElement operations = element[ConfigurationAttributeNames.PERSISTENCE_OPERATION_SETTINGS];
             if (operations != null)
             {
-                persistence.PersistenceInterval = Int(operations, ConfigurationAttributeNames.PERSISTENCE_OPERATION_BATCH_INTERVAL, persistence.PersistenceInterval);
-                persistence.PersistenceRetries = Int(operations, ConfigurationAttributeNames.PERSISTENCE_OPERATION_BATCH_FAILOVER_RETRIES, persistence.PersistenceRetries);
-                persistence.PersistenceIntervalLonger = Int(operations, ConfigurationAttributeNames.PERSISTENCE_OPERATION_FAILOVER_INTERVAL, persistence.PersistenceIntervalLonger);
+                persistence.PersistenceInterval = CacheServerConfig.Number(operations, ConfigurationAttributeNames.PERSISTENCE_OPERATION_BATCH_INTERVAL, persistence.PersistenceInterval);
+                persistence.PersistenceRetries = CacheServerConfig.Number(operations, ConfigurationAttributeNames.PERSISTENCE_OPERATION_BATCH_FAILOVER_RETRIES, persistence.PersistenceRetries);
+                persistence.PersistenceIntervalLonger = CacheServerConfig.Number(operations, ConfigurationAttributeNames.PERSISTENCE_OPERATION_FAILOVER_INTERVAL, persistence.PersistenceIntervalLonger);
             }
             return persistence;
         }
@@ -81,17 +80,6 @@ namespace Alachisoft.NCache.Config.Dom
             persistence[ConfigurationAttributeNames.PROVIDER_SETTINGS] = provider;
             persistence[ConfigurationAttributeNames.PERSISTENCE_OPERATION_SETTINGS] = operations;
             return persistence;
-        }
-
-        private static string Attribute(XmlElement element, string name)
-        {
-            return element.HasAttribute(name) ? element.GetAttribute(name) : null;
-        }
-
-        private static int Int(XmlElement element, string name, int defaultValue)
-        {
-            string value = Attribute(element, name);
-            return value == null ? defaultValue : int.Parse(value, CultureInfo.InvariantCulture);
         }
     }
 }
