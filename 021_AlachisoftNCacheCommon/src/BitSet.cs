@@ -1,7 +1,7 @@
 namespace Alachisoft.NCache.Common
 {
     /// <summary>Eight flags packed in one byte.</summary>
-    public class BitSet
+    public partial class BitSet
     {
         private byte _bitset;
 

@@ -13,7 +13,7 @@ namespace Alachisoft.NCache.SocketServer
     /// One client connection: reads its commands in order, runs each through the command
     /// manager and sends the replies; events for the client go out on the same connection.
     /// </summary>
-    public sealed class ClientManager : IDisposable
+    public sealed partial class ClientManager : IDisposable
     {
         private readonly Socket _socket;
         private readonly NetworkStream _stream;
@@ -40,6 +40,12 @@ namespace Alachisoft.NCache.SocketServer
         public ICommandExecuter CmdExecuter { get; internal set; }
 
         public ResponseBuilder ResponseBuilder { get; } = new ResponseBuilder();
+
+        /// <summary>The object pool of the client's cache; null until it has initialized.</summary>
+        public Common.Pooling.PoolManager CacheFakePool
+        {
+            get { NCache nCache = CmdExecuter as NCache; return nCache == null ? null : nCache.Cache.Context.FakeObjectPool; }
+        }
 
         internal void Start()
         {

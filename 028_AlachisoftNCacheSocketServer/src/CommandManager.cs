@@ -23,13 +23,15 @@ namespace Alachisoft.NCache.SocketServer
                 case Common.Protobuf.Command.Type.REGISTER_KEY_NOTIF: return new RegisterKeyNotificationCommand();
                 case Common.Protobuf.Command.Type.DATA_TYPE: return GetDataTypeCommand(command.dataTypes);
             }
+            if (command.bridgeCommand != null) return new BridgeClientCommand();
             return new UnknownCommand();
         }
 
         private static CommandBase GetDataTypeCommand(DataTypes dataTypes)
         {
             if (dataTypes == null) return new UnknownCommand();
-            if (dataTypes.dataTypeManagementCommand != null) return new CreateOrGetDataTypeCommand();
+            if (dataTypes.dataTypeManagementCommand != null) return new Command.DataTypeManagementCommand();
+            if (dataTypes.collectionNotificationCommand != null) return new CollectionNotificationRegistrationCommand();
             if (dataTypes.dictionaryCommand != null) return new DictionaryOperationCommand();
             if (dataTypes.collectionCommand != null) return new CollectionOperationCommand();
             if (dataTypes.listCommand != null)

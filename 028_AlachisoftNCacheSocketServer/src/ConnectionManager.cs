@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -12,8 +13,9 @@ namespace Alachisoft.NCache.SocketServer
     /// Listens for the clients of the client API on the service's client port and gives each
     /// connection its <see cref="ClientManager"/>.
     /// </summary>
-    public class ConnectionManager
+    public partial class ConnectionManager
     {
+        private static readonly List<ConnectionManager> s_listening = new List<ConnectionManager>();
         private readonly List<ClientManager> _clients = new List<ClientManager>();
         private TcpListener _listener;
         private Thread _acceptThread;
@@ -31,11 +33,19 @@ namespace Alachisoft.NCache.SocketServer
             _listener.Start();
             _acceptThread = new Thread(AcceptClients) { IsBackground = true, Name = "ConnectionManager.Accept" };
             _acceptThread.Start();
+            lock (s_listening) s_listening.Add(this);
+        }
+
+        /// <summary>The clients connected to every listener of this process.</summary>
+        public static ClientManager[] ConnectedClients
+        {
+            get { lock (s_listening) return s_listening.SelectMany(m => { lock (m._clients) return m._clients.ToArray(); }).ToArray(); }
         }
 
         public void Stop()
         {
             _stopped = true;
+            lock (s_listening) s_listening.Remove(this);
             _listener?.Stop();
             ClientManager[] clients;
             lock (_clients)

@@ -21,6 +21,7 @@ namespace Alachisoft.NCache.SocketServer
             _client = client;
             cache.ItemUpdated += OnItemUpdated;
             cache.ItemRemoved += OnItemRemoved;
+            cache.CollectionChanged += OnCollectionChanged;
         }
 
         public Caching.Cache Cache { get; }
@@ -57,6 +58,17 @@ namespace Alachisoft.NCache.SocketServer
             Notify(key, 1, Response.Type.ITEM_REMOVED_CALLBACK, (int)reason);
         }
 
+        /// <summary>A data type changed: the client hears of it when the callback is its own.</summary>
+        private void OnCollectionChanged(string collectionName, CollectionCallbackInfo callback, Runtime.Events.EventType eventType)
+        {
+            if (callback.Client != _client.ClientID) return;
+            Send(new Response
+            {
+                responseType = Response.Type.COLLECTION_EVENT,
+                collectionEvent = new CollectionEventResponse { name = collectionName, callbackId = callback.CallbackId, eventType = (int)eventType }
+            });
+        }
+
         private void Notify(object key, int which, Response.Type type, int reason)
         {
             string name = key as string;
@@ -70,13 +82,18 @@ namespace Alachisoft.NCache.SocketServer
                 if (type == Response.Type.ITEM_REMOVED_CALLBACK)
                     _keyCallbacks.Remove(name);
             }
+            Send(new Response
+            {
+                responseType = type,
+                itemCallback = new ItemCallbackResponse { key = name, callbackId = callbackId, reason = reason }
+            });
+        }
+
+        private void Send(Response response)
+        {
             try
             {
-                _client.SendResponse(ResponseHelper.SerializeResponse(new Response
-                {
-                    responseType = type,
-                    itemCallback = new ItemCallbackResponse { key = name, callbackId = callbackId, reason = reason }
-                }));
+                _client.SendResponse(ResponseHelper.SerializeResponse(response));
             }
             catch (System.Exception e)
             {
@@ -88,6 +105,7 @@ namespace Alachisoft.NCache.SocketServer
         {
             Cache.ItemUpdated -= OnItemUpdated;
             Cache.ItemRemoved -= OnItemRemoved;
+            Cache.CollectionChanged -= OnCollectionChanged;
         }
     }
 }

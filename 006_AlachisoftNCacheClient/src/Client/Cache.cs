@@ -38,6 +38,11 @@ namespace Alachisoft.NCache.Client
             get { return _messagingService; }
         }
 
+        internal MessagingService Messaging
+        {
+            get { return _messagingService; }
+        }
+
         public void Add(string key, object value)
         {
             Add(key, new CacheItem(value));

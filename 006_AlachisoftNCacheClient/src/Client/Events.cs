@@ -19,6 +19,17 @@ namespace Alachisoft.NCache.Client
         public EventType EventType { get; }
     }
 
+    /// <summary>Called when a data type a client registered for has items added, updated or removed.</summary>
+    public delegate void DataTypeDataNotificationCallback(string collectionName, DataTypeEventArg collectionEventArgs);
+
+    /// <summary>What happened to the items of the data type a notification is about.</summary>
+    public class DataTypeEventArg : CacheEventArg
+    {
+        public DataTypeEventArg(string cacheName, EventType eventType) : base(cacheName, eventType)
+        {
+        }
+    }
+
     /// <summary>The notifications of a cache a client registers for.</summary>
     public interface IMessagingService
     {

@@ -14,6 +14,8 @@ namespace Alachisoft.NCache.Client
         private readonly Cache _cache;
         private readonly Dictionary<int, CacheDataNotificationCallback> _callbacks = new Dictionary<int, CacheDataNotificationCallback>();
         private int _lastCallbackId;
+        private readonly Dictionary<short, DataTypeDataNotificationCallback> _collectionCallbacks = new Dictionary<short, DataTypeDataNotificationCallback>();
+        private short _lastCollectionCallbackId;
 
         internal MessagingService(Cache cache)
         {
@@ -50,8 +52,43 @@ namespace Alachisoft.NCache.Client
             });
         }
 
+        /// <summary>The id the service sends back with the data type's events of the callback.</summary>
+        internal short AddCollectionCallback(DataTypeDataNotificationCallback callback)
+        {
+            lock (_collectionCallbacks)
+            {
+                short id = ++_lastCollectionCallbackId;
+                _collectionCallbacks[id] = callback;
+                return id;
+            }
+        }
+
+        /// <summary>Drops the callback; the ids it had.</summary>
+        internal List<short> RemoveCollectionCallback(DataTypeDataNotificationCallback callback)
+        {
+            List<short> ids = new List<short>();
+            lock (_collectionCallbacks)
+            {
+                foreach (KeyValuePair<short, DataTypeDataNotificationCallback> registered in _collectionCallbacks)
+                    if (registered.Value == callback) ids.Add(registered.Key);
+                foreach (short id in ids) _collectionCallbacks.Remove(id);
+            }
+            return ids;
+        }
+
         internal void OnEvent(Response response)
         {
+            CollectionEventResponse collectionEvent = response.collectionEvent;
+            if (collectionEvent != null)
+            {
+                DataTypeDataNotificationCallback collectionCallback;
+                lock (_collectionCallbacks)
+                {
+                    if (!_collectionCallbacks.TryGetValue((short)collectionEvent.callbackId, out collectionCallback)) return;
+                }
+                ThreadPool.QueueUserWorkItem(delegate { collectionCallback(collectionEvent.name, new DataTypeEventArg(_cache.Name, (EventType)collectionEvent.eventType)); });
+                return;
+            }
             ItemCallbackResponse item = response.itemCallback;
             if (item == null) return;
             CacheDataNotificationCallback callback;

@@ -14,7 +14,6 @@ using Alachisoft.NCache.Serialization.Formatters;
 using Alachisoft.NCache.BridgeClient.Communication;
 using Alachisoft.NCache.BridgeClient.Commands;
 using Alachisoft.NCache.Common.Enum;
-using Alachisoft.NCache.Logger;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Config;

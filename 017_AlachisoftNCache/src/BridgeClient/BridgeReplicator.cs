@@ -6,7 +6,6 @@ using Alachisoft.NCache.Caching.Util;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Runtime.Exceptions;
 using System.Collections.Generic;
-using Alachisoft.NCache.Caching.CacheSynchronization;
 using Alachisoft.NCache.BridgeClient.Communication;
 using Alachisoft.NCache.Common.Stats;
 using Alachisoft.NCache.Common.Enum;
@@ -24,6 +23,7 @@ using Alachisoft.NCache.Util;
 using Alachisoft.NCache.Caching.OLDAPIs;
 #endif
 using Alachisoft.NCache.Common.Threading;
+using Alachisoft.NCache.Bridging.Queues;
 namespace Alachisoft.NCache.BridgeClient
 {
 	internal sealed class BridgeReplicator : IDisposable, Alachisoft.NCache.Common.ISizableIndex, Alachisoft.NCache.Caching.IGRShutDown
@@ -79,6 +79,29 @@ namespace Alachisoft.NCache.BridgeClient
 		private int _bridgeSizeCheckingInterval = Alachisoft.NCache.Common.Util.ServiceConfiguration.QueueSizeCheckingInterval;
 
 		private ILogger NCacheLog => _ncacheLog;
+
+		/// <summary>The replicator of the cache the context runs: its queue, clock, latches and locks.</summary>
+		internal BridgeReplicator(Alachisoft.NCache.Caching.CacheRuntimeContext context)
+		{
+			_cacheRuntimeContext = context;
+			_ncacheLog = context.NCacheLog;
+			_queue = new Alachisoft.NCache.Caching.Topologies.Clustered.OptimizedQueue();
+			_failedOperations = new Queue<Common.DataStructures.BridgeOperation>();
+			_utcBasedHPClock = new Common.Stats.UTCBasedHPClock();
+			_rwLock = new System.Threading.ReaderWriterLock();
+			_wait_mutex = new object();
+			_connection_mutex = new object();
+			_stateTransferMutex = new object();
+			_sync_mutex = new object();
+			_statusLatch = new Latch(NONFUNCTIONAL);
+			_shutdownStatusLatch = new Latch(BridgeRemoval.SHUTDOWN_IDLE);
+			_replicatorStatus = new Latch(ACTIVE);
+			_inMemoryLoggers = new Dictionary<string, Common.Logger.InMemoryLogger>();
+			_connectionRetryInterval = new int[] { 1000, 5000 };
+			_bulkOpSizeThreshhold = 512000;
+			_syncDelayInterval = 500;
+			_bulkOpFailureRetryThreshhold = Common.Util.ServiceConfiguration.BridgeOperationFailureRetries;
+		}
 
 		public Alachisoft.NCache.Caching.Topologies.CacheBase SourceCache
 		{
@@ -680,7 +703,7 @@ namespace Alachisoft.NCache.BridgeClient
 		{
 			if (_cache != null)
 			{
-				_bridgeSrcCacheId = ((Caching.Topologies.Clustered.ClusterCacheBase)_cache).BridgeSourceCacheId;
+				_bridgeSrcCacheId = _cache.BridgeSourceCacheId;
 				_cacheNameWithAlias = _cache.Name + (String.IsNullOrEmpty(_environment) ? "" : "." + _environment);
 			}
 			if (_thread != null && _thread.IsAlive)
@@ -759,7 +782,7 @@ namespace Alachisoft.NCache.BridgeClient
 				for (int i = 0; i < operations.Length; i++)
 				{
 					operations[i] = opList[i] as Common.DataStructures.BridgeOperation;
-					if (Common.Util.DebugAnalysis.EnableDetailLogging)
+					if (Common.Logger.DebugAnalysis.EnableDetailLogging)
 					{
 						GetLogger(_cacheNameWithAlias).Add((string)operations[i].Key, operations[i]);
 					}
@@ -1145,7 +1168,7 @@ namespace Alachisoft.NCache.BridgeClient
 						key = Guid.NewGuid().ToString() + Interlocked.Increment(ref _uniqueKeyNumber).ToString();
 					}
 
-					if (Common.Util.DebugAnalysis.EnableDetailLogging)
+					if (Common.Logger.DebugAnalysis.EnableDetailLogging)
 					{
 						Common.Logger.BridgeActivityMonitor.GetBridgeMonitor(_cacheNameWithAlias + _clientMgr.SrcCacheUniqueID + "--ToBridge").NodeActivity((string)operation.Key, operation);
 					}

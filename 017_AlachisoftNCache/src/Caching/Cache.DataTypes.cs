@@ -17,6 +17,25 @@ namespace Alachisoft.NCache.Caching
     /// </summary>
     public partial class Cache
     {
+        /// <summary>Raised when a data type changes in a way a client registered a callback for.</summary>
+        public event CollectionChangedCallback CollectionChanged;
+
+        public void RegisterCollectionNotification(string collectionName, CollectionCallbackInfo addCallback, CollectionCallbackInfo updateCallback, CollectionCallbackInfo removeCallback, OperationContext operationContext)
+        {
+            _context.CacheImpl.RegisterCollectionNotification(collectionName, addCallback, updateCallback, removeCallback, operationContext);
+        }
+
+        public void UnregisterCollectionNotification(string collectionName, CollectionCallbackInfo addCallback, CollectionCallbackInfo updateCallback, CollectionCallbackInfo removeCallback, OperationContext operationContext)
+        {
+            _context.CacheImpl.UnregisterCollectionNotification(collectionName, addCallback, updateCallback, removeCallback, operationContext);
+        }
+
+        internal void OnCollectionChanged(string collectionName, CollectionCallbackInfo callback, Runtime.Events.EventType eventType)
+        {
+            CollectionChangedCallback handler = CollectionChanged;
+            if (handler != null) handler(collectionName, callback, eventType);
+        }
+
         public void CreateDataType(DataTypeEntry entry, CreateOrGetOperation operation, OperationContext context)
         {
             _context.CacheImpl.CreateDataType(entry, operation, context);

@@ -142,6 +142,8 @@ namespace Alachisoft.NCache.Caching
                 _context.ExpiryMgr.Start();
                 StartPersistence();
                 StartDatasourceMgr();
+                StartBridgeReplicator();
+                StartModules();
                 _isRunning = true;
 
                 logger.CriticalInfo("Cache.Start", "cache '" + Name + "' started.");
@@ -176,6 +178,8 @@ namespace Alachisoft.NCache.Caching
                 StopLoader();
                 StopPersistence();
                 StopDatasourceMgr();
+                StopBridgeReplicator();
+                StopModules();
                 _context.CacheImpl.Dispose();
                 _context.NCacheLog.CriticalInfo("Cache.Dispose", "cache '" + Name + "' stopped.");
                 _context.NCacheLog.Flush();
@@ -266,6 +270,7 @@ namespace Alachisoft.NCache.Caching
                 case CacheAddResult.Failure:
                     throw new OperationFailedException("Generic operation failure; not enough information is available.");
             }
+            ReplicateToBridge(BridgeOpCodes.Insert, key, entry);
         }
 
         /// <returns>The version of the item now stored.</returns>
@@ -300,6 +305,7 @@ namespace Alachisoft.NCache.Caching
                 case CacheInsResult.Failure:
                     throw new OperationFailedException("Generic operation failure; not enough information is available.");
             }
+            ReplicateToBridge(BridgeOpCodes.Insert, key, entry);
             return entry.Version;
         }
 
@@ -386,13 +392,14 @@ namespace Alachisoft.NCache.Caching
             CheckKey(key);
             CheckRunning();
             CacheEntry e = _context.CacheImpl.Remove(key, ItemRemoveReason.Removed, true, lockId, version, accessType, operationContext);
+            if (e != null) ReplicateToBridge(BridgeOpCodes.Remove, key, null);
             return e == null ? null : ToValueEntry(e);
         }
 
         public void Clear(BitSet flag, object callbackEntry, OperationContext operationContext)
         {
             CheckRunning();
-            RunMaybeAsync(operationContext, "Cache.Clear", delegate { _context.CacheImpl.Clear(operationContext); });
+            RunMaybeAsync(operationContext, "Cache.Clear", delegate { _context.CacheImpl.Clear(operationContext); ReplicateToBridge(BridgeOpCodes.ClearOperation, null, null); });
         }
 
         /// <summary>Adds an expiration to an item that exists; false when there is no such item.</summary>

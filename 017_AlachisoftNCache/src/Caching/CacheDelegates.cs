@@ -6,6 +6,8 @@ namespace Alachisoft.NCache.Caching
 
     public delegate void ItemUpdatedCallback(object key, EventContext eventContext);
 
+    public delegate void CollectionChangedCallback(string collectionName, CollectionCallbackInfo callback, Alachisoft.NCache.Runtime.Events.EventType eventType);
+
     public delegate void ItemRemovedCallback(object key, object value, ItemRemoveReason reason, BitSet Flag, EventContext eventContext);
 
     public delegate void CacheClearedCallback(EventContext eventContext);

@@ -78,6 +78,23 @@ namespace Alachisoft.NCache.Caching
             _expirationHint = hint;
         }
 
+        /// <summary>True when a hint other than the time-based ones ties the entry to something outside the cache.</summary>
+        public bool HasExternalDependency
+        {
+            get { return IsDependency(_expirationHint); }
+        }
+
+        private static bool IsDependency(ExpirationHint hint)
+        {
+            if (hint is AggregateExpirationHint aggregate)
+            {
+                foreach (ExpirationHint inner in aggregate.Hints)
+                    if (IsDependency(inner)) return true;
+                return false;
+            }
+            return hint != null && !(hint is FixedExpiration) && !(hint is IdleExpiration);
+        }
+
         public ulong Version
         {
             get { return _version; }
@@ -96,11 +113,15 @@ namespace Alachisoft.NCache.Caching
             set { _lastModifiedTime = value; }
         }
 
-        /// <summary>The bytes the value takes, as far as the cache can tell.</summary>
+        private long _dataSize = -1;
+
+        /// <summary>The bytes the value takes, as far as the cache can tell, unless a size was given.</summary>
         public long DataSize
         {
+            set { _dataSize = value; }
             get
             {
+                if (_dataSize >= 0) return _dataSize;
                 object value = _value;
                 if (value is byte[]) return ((byte[])value).Length;
                 if (value is ISizable) return ((ISizable)value).InMemorySize;
@@ -112,6 +133,15 @@ namespace Alachisoft.NCache.Caching
                 if (value is string) return ((string)value).Length * sizeof(char);
                 return 0;
             }
+        }
+
+        /// <summary>When the operation that stored the entry happened, for the bridge; null when not sent to one.</summary>
+        public DateTime? BridgeOpTimeStamp { get; set; }
+
+        /// <summary>The bytes the value takes (<see cref="DataSize"/>).</summary>
+        public int Size
+        {
+            get { return (int)DataSize; }
         }
 
         #region Locking

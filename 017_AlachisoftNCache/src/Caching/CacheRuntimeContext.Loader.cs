@@ -27,5 +27,8 @@ namespace Alachisoft.NCache.Caching
     public class CacheRenderer
     {
         public IPAddress IPAddress { get; set; } = IPAddress.Loopback;
+
+        /// <summary>The port the cache's clients reach it on; 0 while no server has set it.</summary>
+        public int Port { get; set; }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 using System.Threading;
 
 namespace Alachisoft.NCache.Caching
@@ -63,9 +65,11 @@ namespace Alachisoft.NCache.Caching
 
     /// <summary>
     /// The values an operation carries with it, keyed by <see cref="OperationContextFieldName"/>.
+    /// When it travels to another member, the plain values (numbers, strings, enums and compact
+    /// types) go with it; handles that only mean something on this member stay behind.
     /// </summary>
     [Serializable]
-    public class OperationContext
+    public class OperationContext : ICompactSerializable
     {
         private Hashtable _fieldValueTable;
 
@@ -103,6 +107,29 @@ namespace Alachisoft.NCache.Caching
         public bool Contains(OperationContextFieldName fieldName)
         {
             return _fieldValueTable != null && _fieldValueTable.ContainsKey(fieldName);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            UseObjectPool = reader.ReadBoolean();
+            _fieldValueTable = reader.ReadObject() as Hashtable;
+        }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(UseObjectPool);
+            Hashtable travelling = null;
+            lock (this)
+            {
+                if (_fieldValueTable != null)
+                {
+                    travelling = new Hashtable();
+                    foreach (DictionaryEntry field in _fieldValueTable)
+                        if (field.Value == null || field.Value is string || field.Value is ICompactSerializable || field.Value.GetType().IsPrimitive || field.Value is System.Enum)
+                            travelling[field.Key] = field.Value;
+                }
+            }
+            writer.WriteObject(travelling);
         }
 
         public void RemoveValueByField(OperationContextFieldName fieldName)

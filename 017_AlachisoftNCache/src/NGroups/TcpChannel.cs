@@ -118,13 +118,13 @@ namespace Alachisoft.NGroups
         }
 
         /// <summary>Calls one member and returns its reply.</summary>
-        /// <exception cref="SuspectedException">The member is not in the view or was lost during the call.</exception>
+        /// <exception cref="Alachisoft.NCache.Runtime.Exceptions.SuspectedException">The member is not in the view or was lost during the call.</exception>
         /// <exception cref="TimeoutException">No reply within <paramref name="timeout"/> milliseconds.</exception>
         public object SendMessage(Address dest, object request, long timeout)
         {
             if (dest.Equals(_localAddress)) return _handler.HandleRequest(_localAddress, request);
             if (!_connections.TryGetValue(dest, out Connection connection))
-                throw new SuspectedException(dest + " is not a member of " + _groupName);
+                throw new Alachisoft.NCache.Runtime.Exceptions.SuspectedException(dest + " is not a member of " + _groupName);
             Task<object> reply = connection.Call(Interlocked.Increment(ref _lastRequestId), request);
             try
             {
@@ -159,7 +159,7 @@ namespace Alachisoft.NGroups
                         rsp.Value = SendMessage(dest, request, timeout);
                         rsp.Received = true;
                     }
-                    catch (SuspectedException)
+                    catch (Alachisoft.NCache.Runtime.Exceptions.SuspectedException)
                     {
                         rsp.Suspected = true;
                     }
@@ -389,7 +389,7 @@ namespace Alachisoft.NGroups
             {
                 foreach (long id in _calls.Keys)
                     if (_calls.TryRemove(id, out TaskCompletionSource<object> call))
-                        call.TrySetException(new SuspectedException(_peer + " left the group."));
+                        call.TrySetException(new Alachisoft.NCache.Runtime.Exceptions.SuspectedException(_peer + " left the group."));
             }
         }
     }

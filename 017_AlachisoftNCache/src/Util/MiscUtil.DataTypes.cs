@@ -37,6 +37,19 @@ namespace Alachisoft.NCache.Util
             return CacheItemType.ItemType.CACHEITEM;
         }
 
+        public static DistributedDataType ItemTypeToDistributedDataType(CacheItemType.ItemType type)
+        {
+            switch (type)
+            {
+                case CacheItemType.ItemType.LIST: return DistributedDataType.List;
+                case CacheItemType.ItemType.QUEUE: return DistributedDataType.Queue;
+                case CacheItemType.ItemType.SET: return DistributedDataType.HashSet;
+                case CacheItemType.ItemType.DICTIONARY: return DistributedDataType.Dictionary;
+                case CacheItemType.ItemType.COUNTER: return DistributedDataType.Counter;
+            }
+            return DistributedDataType.None;
+        }
+
         public static KeyValuePairedEnumerationFilter GetKeyValuePairedEnumerationFilter(int filter)
         {
             return (KeyValuePairedEnumerationFilter)filter;

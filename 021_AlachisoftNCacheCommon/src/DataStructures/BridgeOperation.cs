@@ -12,7 +12,12 @@ namespace Alachisoft.NCache.Common.DataStructures
         // What a target cache replays.
         Insert,
         Remove,
-        ClearOperation
+        ClearOperation,
+        // What a cache's bridge client sends besides: adds, and a data type's notification, creation and state.
+        Add,
+        AddDataTypeNotification,
+        CreateCollection,
+        UpdateCollection
     }
 
     /// <summary>An operation the optimized queues keep by key: what it carries and its size.</summary>
@@ -54,6 +59,21 @@ namespace Alachisoft.NCache.Common.DataStructures
             _size = size;
         }
 
+        /// <summary>An operation of a data type: the entry and the operation that creates the data type.</summary>
+        public BridgeOperation(BridgeOpCodes opCode, string key, object data, object collectionCreateOperation, DateTime bridgeOpTimeStamp)
+            : this(opCode, key, data, 0, bridgeOpTimeStamp)
+        {
+            CollectionCreateOperation = collectionCreateOperation;
+        }
+
+        /// <summary>An operation whose data is a data type's state.</summary>
+        public BridgeOperation(BridgeOpCodes opCode, string key, object data, DateTime bridgeOpTimeStamp)
+            : this(opCode, key, data, 0, bridgeOpTimeStamp)
+        {
+        }
+
+        public object CollectionCreateOperation { get; private set; }
+
         public BridgeOpCodes OpCode { get { return _opCode; } }
         public string Key { get { return _key; } }
         public DateTime BridgeOpTimeStamp { get { return _bridgeOpTimeStamp; } }
@@ -84,6 +104,7 @@ namespace Alachisoft.NCache.Common.DataStructures
             writer.Write(_size);
             writer.Write(_isStateTransferOperation);
             writer.Write(_isCollectionOperation);
+            writer.WriteObject(CollectionCreateOperation);
         }
 
         public void Deserialize(CompactReader reader)
@@ -95,6 +116,7 @@ namespace Alachisoft.NCache.Common.DataStructures
             _size = reader.ReadInt32();
             _isStateTransferOperation = reader.ReadBoolean();
             _isCollectionOperation = reader.ReadBoolean();
+            CollectionCreateOperation = reader.ReadObject();
         }
     }
 }

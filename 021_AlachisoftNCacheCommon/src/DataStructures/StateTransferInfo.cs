@@ -13,7 +13,11 @@ namespace Alachisoft.NCache.Common.DataStructures
         // The bridge's names for the same steps: begun, key list received, ended.
         StartTransfer = BEGIN,
         InTransit = STARTED,
-        WrapUp = COMPLETED
+        WrapUp = COMPLETED,
+        // As a cache's bridge client reads the bridge's state: nothing going on, keys agreed, items moving.
+        Idle = COMPLETED,
+        Negotiating = BEGIN,
+        Transferring = STARTED
     }
 
     /// <summary>A state transfer's status and the keys still to be transferred.</summary>

@@ -10,6 +10,8 @@ namespace Alachisoft.NCache.Common.Enum
     /// <summary>Events the bridge raises to a connected cache.</summary>
     public enum BridgeToCacheEventType
     {
-        CacheRemovedFromBridge
+        CacheRemovedFromBridge,
+        /// <summary>The cache's target was removed from the bridge.</summary>
+        CacheRemoval
     }
 }

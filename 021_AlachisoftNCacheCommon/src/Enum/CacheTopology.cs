@@ -7,6 +7,10 @@ namespace Alachisoft.NCache.Common.Enum
         Clustered,
         Partitioned,
         PartitionedReplica,
-        PartitionOfReplicas
+        PartitionOfReplicas,
+        // Names the caching modules use for their supported topologies.
+        Replicated,
+        PartitionedReplicas,
+        InProc
     }
 }

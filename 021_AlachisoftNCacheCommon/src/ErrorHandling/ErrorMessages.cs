@@ -10,6 +10,8 @@ namespace Alachisoft.NCache.Common.ErrorHandling
         private static readonly Dictionary<int, string> _messages = new Dictionary<int, string>
         {
             { 45013, "Only primitive types, strings and decimals can be added to a HashSet." },
+            { 47001, "The cache is full: the data of the persistence store could not all be loaded." },
+            { 47002, "The data of the persistence store was not loaded in time." },
         };
 
         public static string GetErrorMessage(int errorCode, params string[] parameters)

@@ -1,4 +1,6 @@
 using System;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Common.Module
 {
@@ -7,7 +9,7 @@ namespace Alachisoft.NCache.Common.Module
     /// type is fixed at construction, while the partial flag can be changed later.
     /// </summary>
     [Serializable]
-    public class ExecutionContext
+    public class ExecutionContext : ICompactSerializable
     {
         private bool _allowPartial;
 
@@ -27,6 +29,18 @@ namespace Alachisoft.NCache.Common.Module
         public OperationType OperationType
         {
             get { return _operationType; }
+        }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(_allowPartial);
+            writer.WriteObject(_operationType);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            _allowPartial = reader.ReadBoolean();
+            _operationType = (OperationType)reader.ReadObject();
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Alachisoft.NCache.Common.Protobuf
     /// command parts is filled. Replies carry <see cref="requestID"/> back.
     /// </summary>
     [ProtoContract]
-    public class Command
+    public partial class Command
     {
         [ProtoContract]
         public enum Type
@@ -23,6 +23,7 @@ namespace Alachisoft.NCache.Common.Protobuf
             CLEAR = 8,
             REGISTER_KEY_NOTIF = 9,
             DATA_TYPE = 10,
+            BRIDGE_INIT = 101, BRIDGE_HYBRID_BULK = 102, BRIDGE_GET_REPLICATOR_STATUS = 103, BRIDGE_GET_STATE_TRANSFER_INFO = 104, BRIDGE_GET_TRANSFERABLE_KEY_LIST = 105, BRIDGE_SET_TRANSFERABLE_KEY_LIST = 106, BRIDGE_SIGNAL_END_OF_STATE_TRANSFER = 107, BRIDGE_HEART_BEAT_RECEIVED = 108, BRIDGE_POLL_FOR_RESUMING_REPLICATION = 109, BRIDGE_SYNC_TIME = 110, BRIDGE_REQUEST_STATE_TRANSFER = 111,
         }
 
         [ProtoMember(1)] public Type type { get; set; }
@@ -113,6 +114,14 @@ namespace Alachisoft.NCache.Common.Protobuf
         [ProtoMember(1)] public string name { get; set; }
         [ProtoMember(2)] public Type type { get; set; }
         [ProtoMember(3)] public Method method { get; set; }
+        [ProtoMember(4)] public long initialValue { get; set; }
+        [ProtoMember(5)] public int flag { get; set; }
+        [ProtoMember(6)] public int dsWriteOption { get; set; }
+        [ProtoMember(7)] public int dsReadOption { get; set; }
+        [ProtoMember(8)] public string providerName { get; set; }
+        [ProtoMember(9)] public DataTypeAttributes dataTypeAttributes { get; set; }
+        [ProtoMember(10)] public ObjectQueryInfo objectQueryInfo { get; set; }
+        [ProtoMember(11)] public List<byte[]> objectQueryInfoEncrypted { get; } = new List<byte[]>();
     }
 
     /// <summary>Clear, count or a chunk of a collection.</summary>

@@ -587,6 +587,8 @@ namespace Alachisoft.NCache.Common.Protobuf
     {
       REGISTER = 1,
       UNREGISTER = 2,
+      RegisterKey = REGISTER,
+      UnregisterKey = UNREGISTER,
     }
 
     [global::ProtoBuf.Extended.ProtoMember(3)]

@@ -8,7 +8,7 @@ namespace Alachisoft.NCache.Common.Protobuf
     /// part is filled, and <see cref="requestId"/> is the request's (0 for an event).
     /// </summary>
     [ProtoContract]
-    public class Response
+    public partial class Response
     {
         [ProtoContract]
         public enum Type
@@ -27,6 +27,8 @@ namespace Alachisoft.NCache.Common.Protobuf
             EXCEPTION = 12,
             ITEM_REMOVED_CALLBACK = 13,
             ITEM_UPDATED_CALLBACK = 14,
+            COLLECTION_EVENT = 15,
+            STATUS = 101, NAK = 102, LOGIN_MULTIPLE = 103, ACK = 104, ITEM_ADD_BULK = 105, ITEM_UPDATE_BULK = 106, ITEM_REMOVE_BULK = 107, BRIDGE_SYNC = 108, BRIDGE_STATE = 109, REPLICATOR_CONFIG = 110, BRIDGE_FUNCTIONAL = 111, BRIDGE_SOURCE_QUEUE_FULL = 112, BRIDGE_SOURCE_BLOCK = 113, SERVER_ADDED = 114, HEART_BEAT = 115, BROKER_STOPPED = 116, BRIDGE_TO_CACHE_EVENT = 117, GET_REPLICATOR_STATUS = 118, BRIDGE_SYNC_TIME = 119, BRIDGE_REQUEST_STATE_TRANSFER = 120, BRIDGE_CLEAR_OPERATION_ENQUEUED = 121,
         }
 
         [ProtoMember(1)] public Type responseType { get; set; }

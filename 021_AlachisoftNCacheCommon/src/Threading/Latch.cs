@@ -45,6 +45,16 @@ namespace Alachisoft.NCache.Common.Threading
             }
         }
 
+        /// <summary>Wakes every waiter a last time; the owner uses the latch no more.</summary>
+        public void Dispose()
+        {
+            lock (this)
+            {
+                _updates++;
+                Monitor.PulseAll(this);
+            }
+        }
+
         public bool IsAnyBitsSet(byte bits)
         {
             lock (this) return _status.IsAnyBitSet(bits);

@@ -2,6 +2,7 @@ namespace Alachisoft.NCache.PremiseProvider
 {
     using Alachisoft.NCache.Bridging.Configuration;
     using Alachisoft.NCache.Common;
+    using Alachisoft.NCache.Common.Enum;
     using Alachisoft.NCache.Management;
     using Alachisoft.NCache.Runtime.Exceptions;
     using Alachisoft.NCache.Management.ServiceControl;

@@ -129,7 +129,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 }
 
                 if (this.Port != null)
-                    this.NCache.Port = (long)this.Port;
+                    this.NCache.Port = (int)this.Port;
 
                 // Without an explicit port the default depends on transport: the TCP port when
                 // UseTcp is set, otherwise the HTTP port.

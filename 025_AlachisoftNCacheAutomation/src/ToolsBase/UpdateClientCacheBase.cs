@@ -195,9 +195,9 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 // An explicit port wins; without one the default depends on whether the service
                 // uses TCP or HTTP.
                 if (this.Port != null)
-                    this.NCache.Port = (long)this.Port;
+                    this.NCache.Port = (int)this.Port;
                 if (this.Port == null)
-                    this.NCache.Port = this.NCache.UseTcp ? (long)CacheConfigManager.NCacheTcpPort : CacheConfigManager.HttpPort;
+                    this.NCache.Port = this.NCache.UseTcp ? CacheConfigManager.NCacheTcpPort : CacheConfigManager.HttpPort;
 
                 this.NCache.ServerName = string.IsNullOrEmpty(this.Server) ? Environment.MachineName : this.Server;
                 // Connects with a 30 second timeout.

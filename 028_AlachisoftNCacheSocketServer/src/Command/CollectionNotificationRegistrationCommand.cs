@@ -1,4 +1,5 @@
 using System;
+using Exception = System.Exception;
 using System.Diagnostics;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.Caching;

@@ -10,6 +10,9 @@ namespace Alachisoft.NCache.SocketServer.Command
     {
         protected IList<byte[]> _serializedResponsePackets = new List<byte[]>();
 
+        /// <summary>The view id of clients older than version 1, which send none: the operation is not tied to a view of the cluster.</summary>
+        protected const string forcedViewId = "-1";
+
         public IList<byte[]> SerializedResponsePackets
         {
             get { return _serializedResponsePackets; }

@@ -11,6 +11,7 @@ using Alachisoft.NCache.Runtime;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Util;
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Alachisoft.NCache.Caching.DataTypes;

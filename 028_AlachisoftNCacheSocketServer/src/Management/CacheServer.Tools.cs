@@ -150,5 +150,29 @@ namespace Alachisoft.NCache.Management
             GetServerLicenseInfo(true);
             return message;
         }
+
+        /// <summary>Initialized client processes (those with a client id), by the address they connect from.</summary>
+        public ClientLicense[] LoadClientLicensingInformation(string ipAddress)
+        {
+            return SocketServer.ConnectionManager.ConnectedClients
+                .Where(c => c.ClientID != null && (string.IsNullOrEmpty(ipAddress) || c.ClientIP == ipAddress))
+                .GroupBy(c => c.ClientIP)
+                .Select(g => new ClientLicense { IpAddress = g.Key, Licenses = g.Select(c => c.ClientID).Distinct().Count() })
+                .ToArray();
+        }
+
+        public string ActivateNCache(string key, string authCode, bool reactivation, bool manualActivation, string environment, int clients, string registrationAs, string licenseDuration, bool recurring, bool local, string installTypeAsEnv)
+        {
+            string message = Util.LicensingHelper.ActivateNCache(key, authCode, reactivation, manualActivation, environment, clients, registrationAs, licenseDuration, recurring, local, installTypeAsEnv);
+            GetServerLicenseInfo(true);
+            return message;
+        }
+
+        public string RegisterNCacheEvaluation(string key, string offlineCode, string installType, string registerAs, string installCode, bool local, string installTypeAsEnv)
+        {
+            string message = Util.LicensingHelper.RegisterNCacheEvaluation(key, offlineCode, installType, registerAs, installCode, installTypeAsEnv);
+            GetServerLicenseInfo(true);
+            return message;
+        }
     }
 }

@@ -7,8 +7,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Xml;
+using Alachisoft.NCache.DataPersistence.PersistenceProvider;
 using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Configuration;
+using Alachisoft.NCache.Common.DataPersistence;
+using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.Runtime.CacheLoader;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Runtime.Exceptions;
 
@@ -214,6 +219,105 @@ namespace Alachisoft.NCache.Management
                 }
                 catch (Exception) { } // the cache stopped under the test: the test ends with it
             }) { IsBackground = true, Name = "StressTest:" + cacheId }.Start();
+        }
+
+        public bool ConfigureBridgeToCache(Config.NewDom.CacheServerConfig config, byte[] userId, byte[] password, bool attach, bool hotApply = false)
+        {
+            return RegisterCache(config.Name, config, "", true, userId, password, hotApply);
+        }
+
+        public int GetMaxPort()
+        {
+            int max = 0;
+            if (!File.Exists(CacheConfigManager.ConfigFile)) return max;
+            XmlDocument document = new XmlDocument();
+            document.Load(CacheConfigManager.ConfigFile);
+            foreach (XmlAttribute port in document.SelectNodes("//cache-config//@*[contains(local-name(), 'port')]"))
+                if (int.TryParse(port.Value, out int value) && value > max) max = value;
+            return max;
+        }
+
+        public PersistenceConnectionTest TestPersistenceProviderConnection(PersistenceProviderTestConnection testConnection, bool createNewStore, string storeName, PersistenceProviderType persistenceProviderType, IDictionary parameters)
+        {
+            return PersistenceProvidersHandler.TestPersisenceProviderConnection(testConnection, createNewStore, storeName, persistenceProviderType, parameters);
+        }
+
+        public PersistenceConnectionTest CreatePersistenceProvider(bool createNewStore, string storeName, PersistenceProviderType persistenceProviderType, IDictionary parameters)
+        {
+            return PersistenceProvidersHandler.CreatePersistenceProvider(createNewStore, storeName, persistenceProviderType, parameters);
+        }
+
+        public void TestNodeConnectionWithPersisenceProvider(string storeName, PersistenceProviderType persistenceProviderType, string connectionString, string cacheName)
+        {
+            PersistenceProvidersHandler.TestNodeConnectionWithPersisenceProvider(storeName, persistenceProviderType, connectionString, cacheName);
+        }
+
+        public bool RemovePersistenceOwnershipInfo(Config.Dom.DataPersistence dataPersistence, string cacheName)
+        {
+            if (dataPersistence == null) return false;
+            return PersistenceProvidersHandler.RemovePersistenceOwnershipInfo(dataPersistence.StoreName, dataPersistence.ConnectionString,
+                (PersistenceProviderType)Enum.Parse(typeof(PersistenceProviderType), dataPersistence.ProviderType, true), cacheName);
+        }
+
+        /// <summary>The node's caches load their datasets when they start; none runs a refresher that can be asked to reload now.</summary>
+        public string InvokeDataset(string dataset, RefreshPreference refreshPreference, string cacheName, byte[] userId, byte[] password)
+        {
+            RunningCache(cacheName);
+            throw new ManagementException("Cache '" + cacheName + "' runs no refresher on this node; dataset '" + dataset + "' cannot be reloaded on demand.");
+        }
+
+        public bool VerifyOSUser(string nodeIp, byte[] userId, byte[] password)
+        {
+            return Authorize(userId, password);
+        }
+
+        public void UpdateSecurity(Common.SecurityConfig securityConfig, byte[] userId, byte[] password, bool writeToService, bool isServer, bool disableAutoStart)
+        {
+            File.WriteAllText(Path.Combine(AppUtil.InstallDir, "config", "security.ncconf"), new ConfigurationBuilder(new object[] { securityConfig }).GetXmlString());
+        }
+
+        public void SaveOpenTelemetryConfiguration(OpenTelemetryConfig config, byte[] userId, byte[] password)
+        {
+            new System.Xml.Linq.XElement("configuration",
+                new System.Xml.Linq.XElement("Enable", config.Enabled),
+                new System.Xml.Linq.XElement("Endpoint", config.Endpoint),
+                new System.Xml.Linq.XElement("Protocol", config.Protocol)).Save(Path.Combine(AppUtil.InstallDir, "config", "otel.ncconf"));
+        }
+
+        /// <summary>The caches' collectors run in the service and read otel.ncconf when a cache starts; there is no separate collector to run.</summary>
+        public void ExecuteOpenTelemetryCollector(byte[] userId, byte[] password)
+        {
+        }
+
+        public OpenTelemetryConfig GetOpenTelemetryConfiguration(byte[] userId, byte[] password)
+        {
+            return OpenTelemetryConfigManager.Configuration;
+        }
+
+        public void SavePerfmonLogFilePath(string path)
+        {
+            ApplyServiceConfig("NCacheServer.PerfmonLogsPath", path, null, null);
+        }
+
+        public InstallationTypeProvider GetInstallationTypeProvider()
+        {
+            return InstallationTypeProvider.Provider;
+        }
+
+        /// <summary>The node keeps no encryption keys: its caches' encryption takes its key from each cache's configuration.</summary>
+        public string GetKEK(byte[] encryptedUserName, byte[] encryptedPassword, string publicKey)
+        {
+            throw new ManagementException("This node keeps no key-encryption key.");
+        }
+
+        public string GetCEK(byte[] encryptedUserName, byte[] encryptedPassword, string publicKey)
+        {
+            throw new ManagementException("This node keeps no content-encryption key.");
+        }
+
+        public bool IsPlayGroundInstalled()
+        {
+            return Directory.Exists(Path.Combine(AppUtil.InstallDir, "bin", "playground"));
         }
     }
 }

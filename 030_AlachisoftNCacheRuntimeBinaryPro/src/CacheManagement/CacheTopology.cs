@@ -6,6 +6,10 @@ namespace Alachisoft.NCache.Runtime.CacheManagement
     public enum CacheTopology
     {
         Local,
-        Clustered
+        Clustered,
+        Replicated,
+        Partitioned,
+        PartitionedReplica,
+        Mirror
     }
 }

@@ -71,7 +71,7 @@ namespace Alachisoft.NCache.Tests.Cluster
             WaitFor(() => left != null);
             Assert.Equal(b, left);
             Assert.Single(first.Members);
-            Assert.Throws<SuspectedException>(() => first.SendMessage(b, "ping", 5000));
+            Assert.Throws<Alachisoft.NCache.Runtime.Exceptions.SuspectedException>(() => first.SendMessage(b, "ping", 5000));
         }
     }
 }

@@ -1,13 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Management.Automation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Alachisoft.NCache.Client;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Management;
+using Alachisoft.NCache.SocketServer;
 using Alachisoft.NCache.Tests.Licensing;
 using Alachisoft.NCache.Tests.Management;
 using Xunit;
@@ -212,6 +216,139 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
                     File.Delete(registration);
                 }
             }
+        }
+
+        private string WriteRegistration(string edition)
+        {
+            string registration = Path.Combine(_fixture.Dir, "config", "registration.xml");
+            File.WriteAllText(registration, "<?xml version=\"1.0\"?><LicenseProperties><UserInfo><Email>ops@example.com</Email></UserInfo><Product><ProductName>Cache Server</ProductName>" +
+                "<Edition>" + edition + "</Edition><Version>5.3.0</Version><VersionId>1</VersionId><InstallType>Enterprise</InstallType></Product></LicenseProperties>");
+            return registration;
+        }
+
+        [Fact]
+        public void ConnectedClientsAreListedByTheAddressTheyConnectFrom()
+        {
+            string registration = WriteRegistration("NC-ENT-53");
+            CacheServer previous = CacheProvider.Provider;
+            CacheProvider.Provider = _fixture.Server;
+            ConnectionManager clients = new ConnectionManager();
+            clients.Start(IPAddress.Loopback, 0);
+            try
+            {
+                using (CacheManager.GetCache(ManagementServiceFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", clients.Port) } }))
+                {
+                    var (output, errors) = Run("Get-ConnectedClients", ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort));
+
+                    Assert.Equal("", errors);
+                    Assert.Matches(@"127\.0\.0\.1\s+1\s", output);
+                }
+            }
+            finally
+            {
+                clients.Stop();
+                CacheProvider.Provider = previous;
+                File.Delete(registration);
+            }
+        }
+
+        [Fact]
+        public void ConnectedClientsOfANodeWithoutReadableEditionAreNotListed()
+        {
+            string registration = WriteRegistration("Enterprise");
+            try
+            {
+                var (output, errors) = Run("Get-ConnectedClients", ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort));
+
+                Assert.Contains("Index was outside the bounds of the array", errors);
+                Assert.DoesNotContain("IP-Address", output);
+            }
+            finally
+            {
+                File.Delete(registration);
+            }
+        }
+
+        [Fact]
+        public void LicenceActivationReachesTheLicensingServiceAndReportsItsRefusal()
+        {
+            string registration = WriteRegistration("NC-ENT-53");
+            using (var licensing = new LicenseServerFixture())
+            {
+                Environment.SetEnvironmentVariable("NCACHE_SERVICES_HOST", licensing.Url);
+                try
+                {
+                    var (_, errors) = Run("Register-NCacheLicense", ("Key", "ABCDEFGHIJKLMNOPQRSTUVWX"), ("Environment", "production"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort));
+
+                    Assert.Contains("Activation refused", errors);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("NCACHE_SERVICES_HOST", null);
+                    File.Delete(registration);
+                }
+            }
+        }
+
+        [Fact]
+        public void LicenceActivationWithAKeyOfTheWrongLengthIsRefusedBeforeTheNodeIsCalled()
+        {
+            var (_, errors) = Run("Register-NCacheLicense", ("Key", "SHORTKEY"), ("Environment", "production"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort));
+
+            Assert.Contains("Invalid key specified.", errors);
+        }
+
+        [Fact]
+        public void EvaluationRegistrationRunsTheActivationProgramOnTheNodeAndReportsItsRefusal()
+        {
+            string registration = WriteRegistration("NC-ENT-53");
+            using (var licensing = new LicenseServerFixture())
+            {
+                Environment.SetEnvironmentVariable("NCACHE_SERVICES_HOST", licensing.Url);
+                try
+                {
+                    var (output, errors) = Run("Register-NCache", ("Key", "EVALUATION-KEY"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort));
+
+                    Assert.Contains("The licence record cannot be read by this build.", errors);
+                    Assert.DoesNotContain("successfully registered", output);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("NCACHE_SERVICES_HOST", null);
+                    File.Delete(registration);
+                }
+            }
+        }
+
+        [Fact]
+        public void ClientCacheIsAddedToTheCachesConfigurationAndUpdated()
+        {
+            CacheConfigManager.SaveConfiguration(new CacheServerConfig { Name = "clientcacheowner" }, true);
+            try
+            {
+                var (created, createErrors) = Run("New-ClientCache", ("CacheName", "clientcacheowner"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("Size", 256L));
+                var (updated, updateErrors) = Run("Update-ClientCache", ("CacheName", "clientcacheowner"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("Enable", "false"), ("Eviction", "true"));
+                var section = CacheConfigManager.GetConfiguredCache("clientcacheowner").CacheSettings.ClientCache;
+
+                Assert.Equal("", createErrors + updateErrors);
+                Assert.Contains("Client cache 'clientcacheowner_clientcache' (OutProc) configured", created);
+                Assert.Contains("disabled, size '256mb', eviction 'lru'", updated);
+                Assert.False(section.Enabled);
+                Assert.Equal("256mb", section.Size);
+                Assert.Equal("lru", section.EvictionPolicy);
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("clientcacheowner");
+            }
+        }
+
+        [Fact]
+        public void ClientCacheIsNotUpdatedOnACacheThatHasNone()
+        {
+            var (_, errors) = Run("Update-ClientCache", ("CacheName", ManagementServiceFixture.CacheName), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("Size", 10L));
+
+            Assert.Contains("No client cache is configured for cache", errors);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace Alachisoft.NCache.Client.DataTypes
             {
                 name = key,
                 lockInfo = new LockInfo(),
-                dataTypeManagementCommand = new DataTypeManagementCommand { name = key, type = type, method = method }
+                dataTypeManagementCommand = new DataTypeManagementCommand { name = key, type = type, method = method, dataTypeAttributes = new DataTypeAttributes() }
             };
             DataTypeResponse response = DistributedDataType.Send(_cache, command);
             return response.boolCollectionResponse == null || response.boolCollectionResponse.success;

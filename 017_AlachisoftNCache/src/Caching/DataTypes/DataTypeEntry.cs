@@ -28,6 +28,7 @@ namespace Alachisoft.NCache.Caching.DataTypes
         protected DataTypeEntry()
         {
             base.Type = Type;
+            Flag = new BitSet();
         }
 
         protected DataTypeEntry(ExpirationHint expiryHint, EvictionHint evictionHint)
@@ -64,6 +65,52 @@ namespace Alachisoft.NCache.Caching.DataTypes
         public HashVector KeysDependingOnMe { get; set; }
 
         public bool HasExternalDependency { get; set; }
+
+        public DataGrouping.GroupInfo GroupInfo { get; set; }
+
+        /// <summary>The write-through provider of the data type's changes.</summary>
+        public string ProviderName { get; set; }
+
+        /// <summary>The read-through provider that reloads the data type when it expires.</summary>
+        public string ResyncProviderName { get; set; }
+
+        /// <summary>The tags and named tags the data type is found by.</summary>
+        public Hashtable QueryInfo { get; set; }
+
+        /// <summary>The callbacks a client asked for on the data type as a whole.</summary>
+        public Notifications Notifications { get; set; }
+
+        /// <summary>Adds (or, with <paramref name="unregister"/>, drops) the callbacks of a client; a null one is left out.</summary>
+        public void SetCollectionNotifications(CollectionCallbackInfo addCallback, CollectionCallbackInfo updateCallback, CollectionCallbackInfo removeCallback, bool unregister)
+        {
+            if (collectionNotifications == null)
+                collectionNotifications = new CollectionNotifications();
+            Set(collectionNotifications.AddNotifiers, addCallback, unregister);
+            Set(collectionNotifications.UpdateNotifiers, updateCallback, unregister);
+            Set(collectionNotifications.RemoveNotifiers, removeCallback, unregister);
+        }
+
+        /// <summary>The callbacks registered for the change (added, updated or removed items).</summary>
+        public IList GetCollectionNotifiers(Runtime.Events.EventType eventType)
+        {
+            if (collectionNotifications == null)
+                return new ArrayList();
+            switch (eventType)
+            {
+                case Runtime.Events.EventType.ItemAdded: return collectionNotifications.AddNotifiers.ToArray();
+                case Runtime.Events.EventType.ItemUpdated: return collectionNotifications.UpdateNotifiers.ToArray();
+                default: return collectionNotifications.RemoveNotifiers.ToArray();
+            }
+        }
+
+        private static void Set(System.Collections.Generic.List<object> notifiers, CollectionCallbackInfo callback, bool unregister)
+        {
+            if (callback == null || callback.CallbackId < 0)
+                return;
+            notifiers.Remove(callback);
+            if (!unregister)
+                notifiers.Add(callback);
+        }
 
         public bool HasAddNotifiers
         {

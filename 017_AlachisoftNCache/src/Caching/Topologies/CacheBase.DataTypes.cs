@@ -16,6 +16,7 @@ using Alachisoft.NCache.Common.DataTypes;
 using Alachisoft.NCache.Common.DataTypes.Counter.Operations;
 using Alachisoft.NCache.Common.Locking;
 using Alachisoft.NCache.Runtime.Caching;
+using Alachisoft.NCache.Runtime.Events;
 using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.Caching.Topologies
@@ -200,10 +201,59 @@ namespace Alachisoft.NCache.Caching.Topologies
             T entry = GetDataTypeEntry(operation, context) as T;
             if (entry == null)
                 throw new OperationFailedException("The data structure '" + operation.Name + "' is not a " + typeof(T).Name + ".");
+            TResult result;
             lock (entry)
             {
-                return action(entry);
+                result = action(entry);
             }
+            DataTypesResponseBase response = result as DataTypesResponseBase;
+            if (response != null && response.IdempotentOperation != null)
+                NotifyCollectionChanged(entry, operation);
+            return result;
+        }
+
+        /// <summary>Adds the clients' callbacks of a data type's added, updated and removed items.</summary>
+        public virtual void RegisterCollectionNotification(string collectionName, CollectionCallbackInfo addCallback, CollectionCallbackInfo updateCallback, CollectionCallbackInfo removeCallback, OperationContext operationContext)
+        {
+            SetCollectionNotifications(collectionName, addCallback, updateCallback, removeCallback, false, operationContext);
+        }
+
+        public virtual void UnregisterCollectionNotification(string collectionName, CollectionCallbackInfo addCallback, CollectionCallbackInfo updateCallback, CollectionCallbackInfo removeCallback, OperationContext operationContext)
+        {
+            SetCollectionNotifications(collectionName, addCallback, updateCallback, removeCallback, true, operationContext);
+        }
+
+        private void SetCollectionNotifications(string collectionName, CollectionCallbackInfo addCallback, CollectionCallbackInfo updateCallback, CollectionCallbackInfo removeCallback, bool unregister, OperationContext operationContext)
+        {
+            DataTypeEntry entry = GetDataTypeEntry(new CreateOrGetOperation(collectionName, addCallback.DataType), operationContext);
+            lock (entry)
+            {
+                entry.SetCollectionNotifications(addCallback, updateCallback, removeCallback, unregister);
+            }
+        }
+
+        /// <summary>Tells the cache's clients whose callbacks the change of the operation concerns.</summary>
+        private void NotifyCollectionChanged(DataTypeEntry entry, DataTypesOperationBase operation)
+        {
+            EventType eventType;
+            if (operation is ListAddWithoutIndexOperation || operation is ListAddWithPivotOperation || operation is QueueEnqueueOperation
+                || operation is HashSetAddOperation || operation is DictionaryAddOperation
+                || (operation is ListInsertWithIndexOperation && ((ListInsertWithIndexOperation)operation).OperationType == ListInsertWithIndexOperation.OpType.Insert))
+                eventType = EventType.ItemAdded;
+            else if (operation is ListInsertWithIndexOperation)
+                eventType = EventType.ItemUpdated;
+            else if (operation is ListRemoveWithIndexOperation || operation is ListRemoveWithoutIndexOperation || operation is QueueDequeueOperation
+                || operation is HashSetRemoveOperation || operation is HashSetRemoveRandomOperation || operation is DictionaryRemoveOperation
+                || (operation is CollectionOperation && ((CollectionOperation)operation).OperationType == CollectionOperation.OpType.Clear))
+                eventType = EventType.ItemRemoved;
+            else
+                return;
+
+            Cache cache = Context == null ? null : Context.CacheRoot;
+            if (cache == null)
+                return;
+            foreach (CollectionCallbackInfo callback in entry.GetCollectionNotifiers(eventType))
+                cache.OnCollectionChanged(operation.Name, callback, eventType);
         }
 
         private DataTypeEntry GetDataTypeEntry(DataTypesOperationBase operation, OperationContext context)

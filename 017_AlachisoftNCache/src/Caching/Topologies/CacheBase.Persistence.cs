@@ -15,7 +15,7 @@ namespace Alachisoft.NCache.Caching.Topologies
             return InternalCache != null ? InternalCache.GetCacheEntry(key) : null;
         }
 
-        internal virtual CacheInsResultWithEntry OnCacheEntryLoaded(int bucketId, string key, CacheEntry entry)
+        public virtual CacheInsResultWithEntry OnCacheEntryLoaded(int bucketId, string key, CacheEntry entry)
         {
             return InternalCache != null ? InternalCache.OnCacheEntryLoaded(bucketId, key, entry) : null;
         }
@@ -56,13 +56,18 @@ namespace Alachisoft.NCache.Caching.Topologies
         }
 
         /// <summary>The buckets this node holds data of: a cache that is not partitioned keeps all in bucket 0.</summary>
-        public virtual ArrayList GetFunctionalBuckets()
+        public virtual ICollection GetFunctionalBuckets()
         {
             return new ArrayList { 0 };
         }
 
+        ArrayList IDataPersistenceObserver.GetFunctionalBuckets()
+        {
+            return new ArrayList(GetFunctionalBuckets());
+        }
+
         /// <summary>Has the persistence store load the given buckets into the cache, in the background.</summary>
-        public virtual void LoadPersistedBucketsData(ArrayList buckets)
+        public virtual void LoadPersistedBucketsData(ICollection buckets)
         {
             if (_context.DataPersistenceStore == null)
                 return;

@@ -6,5 +6,8 @@ namespace Alachisoft.NCache.Caching.Util
     internal class CacheInfo
     {
         public string Name { get; set; }
+
+        /// <summary>The cache's definition.</summary>
+        public Alachisoft.NCache.Config.Dom.CacheServerConfig Configuration { get; set; }
     }
 }

@@ -50,6 +50,15 @@ namespace Alachisoft.NCache.Config.Dom
         /// <summary>The read-through providers; null when the cache has no backing source.</summary>
         public BackingSource BackingSource { get; set; }
 
+        /// <summary>The bridge the cache sends its writes to; null when it has none.</summary>
+        public BridgeConfig Bridge { get; set; }
+
+        /// <summary>The caching modules the cache loads; none when its settings name none.</summary>
+        public Modules Modules { get; set; } = new Modules();
+
+        /// <summary>The default expirations; none when its settings name none.</summary>
+        public ExpirationPolicy ExpirationPolicy { get; set; } = new ExpirationPolicy();
+
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
         {
@@ -164,6 +173,18 @@ namespace Alachisoft.NCache.Config.Dom
                     XmlElement backingSource = settings["backing-source"];
                     if (backingSource != null)
                         config.BackingSource = BackingSource.Load(backingSource);
+
+                    XmlElement expirationPolicy = settings["expiration-policy"];
+                    if (expirationPolicy != null)
+                        config.ExpirationPolicy = ExpirationPolicy.Load(expirationPolicy);
+
+                    XmlElement bridge = settings["cache-bridge"];
+                    if (bridge != null)
+                        config.Bridge = BridgeConfig.Load(bridge);
+
+                    XmlElement modules = settings["modules"];
+                    if (modules != null)
+                        config.Modules = Modules.Load(modules);
                 }
                 configs.Add(config);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Alachisoft.NCache.DataPersistence.StorageLogicUnit.Common;
+using Alachisoft.NCache.Cache.DataPersistence.StorageLogicUnit.Indexing;
 using Alachisoft.NCache.DataPersistence.StorageUnit.Common;
 
 namespace Alachisoft.NCache.DataPersistence.StorageUnit
@@ -22,5 +23,16 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         IList<QueuePersistenceOpResult> ClearData();
 
         bool LoadBucketData(int bucketId);
+
+        bool IsAnyBucketRequestedForLoading { get; }
+
+        bool IsAnyBucketFailedDuetoCacheFull { get; }
+
+        /// <summary>Seconds a query waits for the buckets being loaded.</summary>
+        double BucketsLoadWaitTimeoutInterval { get; }
+
+        IPersistedDataIndicesGenerator PersistedDataIndicesGenerator { get; }
+
+        bool DataExistsInPersistenceStore(bool isCoordinatorNode);
     }
 }

@@ -44,7 +44,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         /// These pass-through members throw NullReferenceException until CacheRuntimeContext has
         /// been assigned.
         /// </summary>
-        public Cache Cache
+        public Caching.Cache Cache
         {
             get
             {
@@ -60,10 +60,12 @@ namespace Alachisoft.NCache.Extensibility.Module
         {
             get { return CacheRuntimeContext.IsStartedAsMirror; }
         }
+#if CLUSTER_LAYER
         public StatisticCounter PerfStatsColl
         {
             get { return CacheRuntimeContext.PerfStatsColl; }
         }
+#endif
         public ICachingModuleStatisticCounter ModulePerfStatsColl
         {
             get { return CacheRuntimeContext.ModulePerfStatsColl; }
@@ -74,11 +76,13 @@ namespace Alachisoft.NCache.Extensibility.Module
             get { return CacheRuntimeContext.CacheTopology; }
         }
 
+#if CLUSTER_LAYER
         public NodeInfo Node
         {
             get;
             set;
         }
+#endif
         public IDataFormatService CachingSubSystemDataService
         {
             get { return CacheRuntimeContext.CachingSubSystemDataService; }
@@ -95,10 +99,12 @@ namespace Alachisoft.NCache.Extensibility.Module
             }
         }
 
+#if CLUSTER_LAYER
         public bool RequiresReplication
         {
             get { return CacheRuntimeContext.CacheImpl.RequiresReplication; }
         }
+#endif
         public CacheRenderer Render
         {
             get
@@ -112,10 +118,12 @@ namespace Alachisoft.NCache.Extensibility.Module
             get;
             set;
         }
+#if CLUSTER_LAYER
         public PartitioningStrategy DistributionStrategy
         {
             get { return CacheRuntimeContext.CacheImpl.GetPartitioningStrategy(); }
         }
+#endif
         /// <summary>
         /// For a local topology the address is built once from the renderer's IP and port and then
         /// kept; it stays null while no renderer is set. Any other topology reads it from
@@ -168,6 +176,7 @@ namespace Alachisoft.NCache.Extensibility.Module
                 return addressMap;
             }
         }
+#if CLUSTER_LAYER
         /// <summary>
         /// The cast throws InvalidCastException when the cache implementation is not clustered, so
         /// this must not be read on a local cache.
@@ -176,6 +185,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         {
             get { return ((ClusterCacheBase)CacheRuntimeContext.CacheImpl).Cluster.ActiveServers; }
         }
+#endif
         internal ClusterCacheBase CacheImpl
         {
             get { return (ClusterCacheBase)CacheRuntimeContext.CacheImpl; }
@@ -217,6 +227,7 @@ namespace Alachisoft.NCache.Extensibility.Module
             internal set { _clusterInfo = value; }
         }
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Hands the module name and operation bytes to the cache implementation for replication to
         /// the other servers.
@@ -225,5 +236,6 @@ namespace Alachisoft.NCache.Extensibility.Module
         {
             CacheRuntimeContext.CacheImpl.ReplicateModuleOperation(module, operationBytes);
         }
+#endif
     }
 }

@@ -20,6 +20,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using NodeStatus = Alachisoft.NCache.Caching.Topologies.Clustered.ClusterCacheBase.NodeStatus;
 
 
 namespace Alachisoft.NCache.Extensibility.Module
@@ -28,10 +29,12 @@ namespace Alachisoft.NCache.Extensibility.Module
     {
         protected CacheContext _cacheContext;
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Manages the replication of in-memory state using a pluggable replication strategy.
         /// </summary>
         public CachingModuleReplicationManager ReplicationMgr { get; set; }
+#endif
 
         Hashtable _corresponders;
         public IDistributionManager DistributionMgr { get; set; }
@@ -73,10 +76,12 @@ namespace Alachisoft.NCache.Extensibility.Module
         /// </summary>
         internal Hashtable _bucketStateTxfrStatus = new Hashtable();
 
+#if CLUSTER_LAYER
         /// <summary>
         /// DistributionMap object, for mapping hashcodes to nodes and vice versa.
         /// </summary>
         private DistributionMapPersister _distributionMapPersister;
+#endif
 
         protected bool _doStateTransfer = false;
 
@@ -87,13 +92,19 @@ namespace Alachisoft.NCache.Extensibility.Module
 
         public string Version { get; set; }
 
+#if CLUSTER_LAYER
         SyncDistibutionMapTask _syncMapTask;
+#endif
         object _installMapLock = new object();
 
         object _distributionMapLock = new object();
 
+#if CLUSTER_LAYER
         ModuleStateTransferTask _stateTransferTask;
+#endif
+#if CLUSTER_LAYER
         ModuleStateTrxfrForReplicaTask _porStateTransferTask;
+#endif
 
         /// <summary>
         /// Path of the mapping file on the databse's publi share.
@@ -166,9 +177,11 @@ namespace Alachisoft.NCache.Extensibility.Module
         {
             DistributionMgr.LocalAddress = CacheContext.LocalAddress;
             _cacheContext.NCacheLog.CriticalInfo("CachingModule.Initialize", "Initialize caching module.");
+#if CLUSTER_LAYER
             InstallHashMap(DistributionInfo);
 
             StartSyncMap();
+#endif
             return true;
         }
 
@@ -194,6 +207,7 @@ namespace Alachisoft.NCache.Extensibility.Module
             }
         }
 
+#if CLUSTER_LAYER
         private void StartSyncMap()
         {
             // Only the coordinator runs map sync. The task is created once and restarted on every
@@ -208,7 +222,9 @@ namespace Alachisoft.NCache.Extensibility.Module
                 _syncMapTask.StartSyncMap();
             }
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Only a node not started as a mirror writes the map. The persister is created on first
         /// use for the module map path and cache name. A clone is written so that later changes to
@@ -228,6 +244,7 @@ namespace Alachisoft.NCache.Extensibility.Module
                 }
             }
         }
+#endif
 
         /// <summary>
         /// Removes the cached state that was related to a cache item stored on the object specified by the unique uid
@@ -248,6 +265,7 @@ namespace Alachisoft.NCache.Extensibility.Module
                 _statusLatch.SetStatusBit(NodeStatus.Running, NodeStatus.Initializing);
                 return;
             }
+#if CLUSTER_LAYER
 
             var configuredCacheSize = _cacheContext.CacheConfig;
             int mem_assigned_percent = 0;
@@ -290,8 +308,10 @@ namespace Alachisoft.NCache.Extensibility.Module
             // Any clustered topology other than the two handled above leaves the manager unset,
             // and startup fails here.
             if (DistributionMgr == null) throw new Exception("DistributionManager can not be null");
+#endif
         }
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Every bucket id from 0 up to the total bucket count that this node does not own is
         /// handed to RemoveExtraBucket.
@@ -308,7 +328,9 @@ namespace Alachisoft.NCache.Extensibility.Module
                 }
             }
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Collects StateTranfer information.
         /// </summary>
@@ -316,6 +338,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         {
             throw new NotSupportedException();
         }
+#endif
 
         /// <summary>
         /// Forwards the ModuleOperation to selected target nodes to complete the point in time replication.
@@ -323,6 +346,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         /// <param name="operationContext"></param>
         public virtual void ReplicateOperation(ModuleOperationContext operationContext) { }
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Defines how the local cache gets intialized in a cluster.
         /// Includes distribution map, side of each hashmap, and data.
@@ -360,11 +384,14 @@ namespace Alachisoft.NCache.Extensibility.Module
                 throw;
             }
         }
+#endif
 
+#if CLUSTER_LAYER
         internal DistributionInfo SynchronizeMap(IList<ServerDistributionInfo> serverDistributionInfo)
         {
             return DistributionInfo.Clone() as DistributionInfo;
         }
+#endif
 
         protected void RegisterDataChangeListener()
         {
@@ -382,6 +409,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         {
             _statusLatch.Clear();
             _statusLatch.Dispose();
+#if CLUSTER_LAYER
 
             if (_syncMapTask != null)
             {
@@ -399,11 +427,14 @@ namespace Alachisoft.NCache.Extensibility.Module
                 _porStateTransferTask.Stop();
                 _porStateTransferTask = null;
             }
+#endif
 
             SetBucketCounters();
 
+#if CLUSTER_LAYER
             if (CacheContext.CacheTopology != CacheTopology.Local)
                 PersistAndUpdateMap();
+#endif
 
             _cacheContext.CacheRuntimeContext.ModulePerfStatsColl.Dispose();
 
@@ -523,10 +554,13 @@ namespace Alachisoft.NCache.Extensibility.Module
             throw new NotSupportedException();
         }
 
+#if CLUSTER_LAYER
         public virtual void LoggedOperation(StateTxfrInfo info, int bucketId)
         {
         }
+#endif
 
+#if CLUSTER_LAYER
         public virtual void InstallHashMap(DistributionInfo distributionInfo)
         {
             lock (_installMapLock)
@@ -576,7 +610,9 @@ namespace Alachisoft.NCache.Extensibility.Module
             // while doing so.
             if (_doStateTransfer) StartStateTransfer();
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Returns the distinct server addresses found in the hash map, in first-seen order. A null
         /// map yields an empty list.
@@ -601,7 +637,9 @@ namespace Alachisoft.NCache.Extensibility.Module
 
             return list;
         }
+#endif
 
+#if CLUSTER_LAYER
         private Hashtable GetModuleSubCluster(DistributionInfo info)
         {
             try
@@ -636,19 +674,25 @@ namespace Alachisoft.NCache.Extensibility.Module
             }
 
         }
+#endif
 
+#if CLUSTER_LAYER
         private DistributionInfo GetDistributionMap()
         {
 
             DistributionMapPersister persister = DistributionMapPersisterManager.GetDistributionMapPersister(ModuleMapPath, CacheName);
             return persister.LoadDistributionInfo();
         }
+#endif
 
+#if CLUSTER_LAYER
         private long ToBytes(long mbytes)
         {
             return (mbytes * 1024 * 1024);
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Blocks until the module status is Running. Calling this while a map install holds the
         /// status at Initializing makes the caller wait.
@@ -738,7 +782,9 @@ namespace Alachisoft.NCache.Extensibility.Module
 
            
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Serves one chunk request from a peer's state transfer. The chunk and the expected
         /// transfer id are passed through so the corresponder can continue from where the previous
@@ -783,22 +829,30 @@ namespace Alachisoft.NCache.Extensibility.Module
                 SerilizationStream = info.SerlizationStream
             };
         }
+#endif
 
+#if CLUSTER_LAYER
         public virtual Chunck PerformStateTransferOperation(StateTxfrInfo info, int bucketId, string type)
         {
             return null;
         }
+#endif
 
+#if CLUSTER_LAYER
         public virtual void InstallState(StateTxfrInfo info)
         {
         }
+#endif
 
+#if CLUSTER_LAYER
         public virtual void RemoveBucket(Address requestingNode, int bucketId, string type)
         {
         }
+#endif
 
         #region OverRiden
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Only the coordinator locks buckets. On any other node, or when locking throws, the
         /// result is null, and the requester has to treat null as "nothing locked".
@@ -829,7 +883,9 @@ namespace Alachisoft.NCache.Extensibility.Module
 
             return result;
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Waits for Running, then sorts the requested bucket ids by whether the requester is their
         /// temporary owner. Each bucket is read and changed under the installed map's own lock.
@@ -896,7 +952,9 @@ namespace Alachisoft.NCache.Extensibility.Module
             htResult[BucketLockResult.NotifyOwnerMirror] = tempOwnwedBuckets;
             return htResult;
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Called when each of the node has done transfering state for a module.
         /// </summary>
@@ -916,14 +974,18 @@ namespace Alachisoft.NCache.Extensibility.Module
                 }
             }
         }
+#endif
 
         #endregion
 
+#if CLUSTER_LAYER
         internal void PrintHashMap(string ModuleName)
         {
             ((_cacheContext.CacheRuntimeContext.CacheImpl as ClusterCacheBase)).PrintHashMap(DistributionMgr.InstalledHashMap, DistributionMgr.BucketsOwnershipMap, ModuleName);
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// After a transfer, the bucket stats reported by the node are merged first. Clients are
         /// then told about the new map, and temporary owners are made permanent.
@@ -940,12 +1002,14 @@ namespace Alachisoft.NCache.Extensibility.Module
             DistributionMgr.GetPermanentAddress();
             LoadModuleCounters();
         }
+#endif
 
         public virtual void RemoveExtraBucket(int bucketId)
         {
 
         }
 
+#if CLUSTER_LAYER
         internal void AckModuleStateTxfr(ArrayList bucketIds, Address requestingNode, string type)
         {
             try
@@ -961,7 +1025,9 @@ namespace Alachisoft.NCache.Extensibility.Module
             {
             }
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Waits for Running so the status change is not applied to a map that is still being
         /// installed. The new status is then persisted at once.
@@ -973,7 +1039,9 @@ namespace Alachisoft.NCache.Extensibility.Module
             DistributionMgr.ChangeBucketStatusToStateTransfer(bucketIds, src);
             PersistAndUpdateMap();
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Buckets are released in the manager first, and the map is persisted next, so the saved
         /// map no longer shows them as locked. Only then are the module's per-bucket structures
@@ -985,12 +1053,14 @@ namespace Alachisoft.NCache.Extensibility.Module
             PersistAndUpdateMap();
             InitializBucket(bucketIds);
         }
+#endif
 
         public virtual void InitializBucket(ArrayList bucketId)
         {
 
         }
 
+#if CLUSTER_LAYER
         internal void NotifyClientHashmapChange()
         {
             // Do not delegate if the module is running as a mirror...
@@ -998,7 +1068,9 @@ namespace Alachisoft.NCache.Extensibility.Module
 
             CacheContext.Cache.NotifyModuleClientHashmapChange(Name);
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Clears the member-join flag first, so installing a map handed down this way never starts
         /// a state transfer. The cache on a non-mirror node installs the same map afterwards.
@@ -1012,7 +1084,9 @@ namespace Alachisoft.NCache.Extensibility.Module
             if (!_cacheContext.IsStartedAsMirror)
                 ((CacheContext.CacheImpl as PartitionedCommonBase)).InstallDistributionMap(distributionInfo);
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Copies the manager's current hash map, ownership map, stats and bucket count into the
         /// distribution info, and gives it a new version and a new map id. It then writes it to
@@ -1063,16 +1137,20 @@ namespace Alachisoft.NCache.Extensibility.Module
                 PersistMap();
             }
         }
+#endif
 
+#if CLUSTER_LAYER
         internal DistributionInfo GetDistributionInfo()
         {
             return DistributionMgr?.GetDistributionInfo();
         }
+#endif
 
 
 
         #region Helper Methods
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Execute proxy command on the specified node. Returns the result of the operation.
         /// </summary>
@@ -1084,12 +1162,16 @@ namespace Alachisoft.NCache.Extensibility.Module
         {
             return _cacheContext.CacheImpl.ExecuteProxyCommand(destination, this.Name, this.Version, clientID, payload);
         }
+#endif
 
+#if CLUSTER_LAYER
         public void ExecuteModuleOperation(Address targetNode, object[] arguments)
         {
             _cacheContext.CacheImpl.ExecuteModuleOperation(targetNode, arguments);
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// Only stats for permanently local buckets are filled in, and only where no entry exists
         /// yet. The array is indexed by bucket id and sized to the total bucket count when absent.
@@ -1113,6 +1195,7 @@ namespace Alachisoft.NCache.Extensibility.Module
 
             _cacheContext.CacheImpl._stats.LocalNode.Statistics.ModuleLocalBuckets = bucketStats;
         }
+#endif
 
         protected abstract void GetBucketStats(ref BucketStatistics bucketStatistics, int buckeId);
 
@@ -1142,6 +1225,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         public virtual bool OnMemberLeft(Address address, NodeIdentity identity)
         {
             _doStateTransfer = false;
+#if CLUSTER_LAYER
             if (_corresponders != null)
             {
                 lock (_corresponders.SyncRoot)
@@ -1157,6 +1241,7 @@ namespace Alachisoft.NCache.Extensibility.Module
 
                 }
             }
+#endif
             return true;
 
         }
@@ -1282,11 +1367,14 @@ namespace Alachisoft.NCache.Extensibility.Module
 
         #region GETTERS
 
+#if CLUSTER_LAYER
         internal bool IsClusterUnderStateTransfer()
         {
             return _cacheContext.CacheRuntimeContext.CacheImpl.IsModuleUnderStateTransfer(Name);
         }
+#endif
 
+#if CLUSTER_LAYER
         /// <summary>
         /// True while either the partitioned transfer task or the replica transfer task is running
         /// on this node.
@@ -1305,6 +1393,7 @@ namespace Alachisoft.NCache.Extensibility.Module
 
             return false;
         }
+#endif
         #endregion
 
         /// <summary>

@@ -10,7 +10,6 @@ using Alachisoft.NCache.Caching.Util;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.FeatureUsageData;
 using Alachisoft.NCache.Common.Module;
-using Alachisoft.NCache.Extensibility.Interface;
 
 namespace Alachisoft.NCache.Extensibility.Module
 {

@@ -5,7 +5,6 @@ using System.IO;
 using System;
 using Alachisoft.NCache.Common.Extensibility.Client.RPC;
 using Alachisoft.NCache.Serialization.Formatters;
-using Alachisoft.NCache.Common.Logging;
 using System.Text;
 using System.Collections.Generic;
 using Alachisoft.NCache.Common.Enum;

@@ -16,6 +16,12 @@ namespace Alachisoft.NCache.Common.Collections.Operations
         {
         }
 
+        /// <summary>The value a counter starts at.</summary>
+        public long InitialValue { get; set; }
+
+        /// <summary>How a get may load a missing data type from the data source.</summary>
+        public ReadThruOptions ReadThruOptions { get; set; }
+
         public override void Deserialize(CompactReader reader)
         {
             base.Deserialize(reader);

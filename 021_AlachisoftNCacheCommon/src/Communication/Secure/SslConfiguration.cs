@@ -20,6 +20,9 @@ namespace Alachisoft.NCache.Common.Communication.Secure
 
         public static bool SslConnectionEnabled => Flag("Enable");
 
+        /// <summary>Set by a process that connects to other nodes as their client (a cache to its bridge).</summary>
+        public static bool IsClient { get; set; }
+
         public static bool IsMutualTls => SslConnectionEnabled && Flag("IsMutualTls");
 
         /// <summary>Configured custom leaf certificate; empty when the node uses its provisioned leaf.</summary>

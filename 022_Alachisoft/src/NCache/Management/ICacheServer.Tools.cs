@@ -45,5 +45,14 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>Deactivates the node's licence through the licence activation program; its answer comes back.</summary>
         string DeactivateNCache(string key, bool manualDeactivation);
+
+        /// <summary>The client machines connected to the node's client port, each with its count of client processes; only the one of that address when given.</summary>
+        ClientLicense[] LoadClientLicensingInformation(string ipAddress);
+
+        /// <summary>As the shorter overload, with the activation program's /local switch and the install type named for its environment.</summary>
+        string ActivateNCache(string key, string authCode, bool reactivation, bool manualActivation, string environment, int clients, string registrationAs, string licenseDuration, bool recurring, bool local, string installTypeAsEnv);
+
+        /// <summary>As the shorter overload, with an offline code, a stored install code and the install type named for its environment; the evaluation has no local mode, so <paramref name="local"/> is not read.</summary>
+        string RegisterNCacheEvaluation(string key, string offlineCode, string installType, string registerAs, string installCode, bool local, string installTypeAsEnv);
     }
 }

@@ -1,5 +1,10 @@
+using System.Collections;
 using System.Collections.Generic;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.DataPersistence;
+using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.Runtime.CacheLoader;
 
 namespace Alachisoft.NCache.Management
 {
@@ -60,5 +65,52 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>Starts putting load on the running cache for executionTime seconds; returns at once.</summary>
         void StartStressTest(byte[] userId, byte[] password, string cacheId, int executionTime);
+
+        /// <summary>Writes the cache's configuration as given, with or without the bridge it names; false when it could not be written.</summary>
+        bool ConfigureBridgeToCache(Config.NewDom.CacheServerConfig config, byte[] userId, byte[] password, bool attach, bool hotApply = false);
+
+        /// <summary>The highest port a cache of the node's <c>config.ncconf</c> is given; 0 when none is.</summary>
+        int GetMaxPort();
+
+        PersistenceConnectionTest TestPersistenceProviderConnection(PersistenceProviderTestConnection testConnection, bool createNewStore, string storeName, PersistenceProviderType persistenceProviderType, IDictionary parameters);
+
+        PersistenceConnectionTest CreatePersistenceProvider(bool createNewStore, string storeName, PersistenceProviderType persistenceProviderType, IDictionary parameters);
+
+        void TestNodeConnectionWithPersisenceProvider(string storeName, PersistenceProviderType persistenceProviderType, string connectionString, string cacheName);
+
+        /// <summary>Releases the cache's hold on its persistence store; false when the store had none.</summary>
+        bool RemovePersistenceOwnershipInfo(Config.Dom.DataPersistence dataPersistence, string cacheName);
+
+        /// <summary>Reloads the dataset of the running cache now; a ManagementException when the cache has no refresher here.</summary>
+        string InvokeDataset(string dataset, RefreshPreference refreshPreference, string cacheName, byte[] userId, byte[] password);
+
+        /// <summary>Whether the user may manage the node by its security configuration.</summary>
+        bool VerifyOSUser(string nodeIp, byte[] userId, byte[] password);
+
+        /// <summary>Writes the node's security configuration (<c>security.ncconf</c>).</summary>
+        void UpdateSecurity(SecurityConfig securityConfig, byte[] userId, byte[] password, bool writeToService, bool isServer, bool disableAutoStart);
+
+        /// <summary>Writes the node's OpenTelemetry settings (<c>otel.ncconf</c>).</summary>
+        void SaveOpenTelemetryConfiguration(OpenTelemetryConfig config, byte[] userId, byte[] password);
+
+        /// <summary>Applies the OpenTelemetry settings to the running caches: each restarts with them.</summary>
+        void ExecuteOpenTelemetryCollector(byte[] userId, byte[] password);
+
+        OpenTelemetryConfig GetOpenTelemetryConfiguration(byte[] userId, byte[] password);
+
+        /// <summary>Writes the folder of the performance counter logs into the service's configuration.</summary>
+        void SavePerfmonLogFilePath(string path);
+
+        /// <summary>How the node is installed (server, developer or client), as its folders tell.</summary>
+        InstallationTypeProvider GetInstallationTypeProvider();
+
+        /// <summary>The node's key-encryption key, encrypted with the caller's public key; a ManagementException when the node keeps none.</summary>
+        string GetKEK(byte[] encryptedUserName, byte[] encryptedPassword, string publicKey);
+
+        /// <summary>The node's content-encryption key, encrypted with the caller's public key; a ManagementException when the node keeps none.</summary>
+        string GetCEK(byte[] encryptedUserName, byte[] encryptedPassword, string publicKey);
+
+        /// <summary>Whether the playground is installed with the node.</summary>
+        bool IsPlayGroundInstalled();
     }
 }

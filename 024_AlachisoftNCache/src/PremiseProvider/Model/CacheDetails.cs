@@ -1,5 +1,4 @@
 using System.Collections;
-using Alachisoft.NCache.Common.DatastructureEnums;
 
 
 namespace Alachisoft.NCache.PremiseProvider.Model

@@ -1,4 +1,3 @@
-using Alachisoft.NCache.Common.DatastructureEnums;
 
 namespace Alachisoft.NCache.PremiseProvider.Model
 {

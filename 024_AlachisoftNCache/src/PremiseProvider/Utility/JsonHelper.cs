@@ -2,7 +2,6 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using Alachisoft.NCache.PremiseProvider.ErrorHandling;
 using Newtonsoft.Json;
-using Alachisoft.NCache.PremiseProvider.Messaging.Model;
 
 namespace Alachisoft.NCache.PremiseProvider.Utility
 {

@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using Alachisoft.NCache.Caching.AutoExpiration;
 using System.Collections.Generic;
 using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Runtime.Caching;
@@ -35,6 +37,60 @@ namespace Alachisoft.NCache.Management.APILogging
             item.Arguments["name"] = name;
             item.Arguments["result"] = chunk != null ? chunk.data.Count.ToString() : result.ToString();
             item.Arguments["overload"] = methodOverload.ToString();
+            Log(item);
+        }
+
+        /// <summary>What the log shows of an item's expiration and tags.</summary>
+        public Hashtable GetDependencyExpirationAndQueryInfo(ExpirationHint expirationHint, Hashtable queryInfo)
+        {
+            Hashtable info = new Hashtable();
+            if (expirationHint != null)
+                info["expiration"] = expirationHint.GetType().Name;
+            if (queryInfo != null)
+                foreach (DictionaryEntry entry in queryInfo)
+                    info[entry.Key] = ((ICollection)entry.Value).Count.ToString();
+            return info;
+        }
+
+        public void GenerateCreateCollectionManagementAPILogItem(string name, DataTypeAttributes attributes, Hashtable info, WriteThruOptions writeThruOptions,
+            long initialValue, TimeSpan executionTime, string clientId, string clientIp, string exceptionMessage, int methodOverload)
+        {
+            APILogItem item = NewItem(executionTime, clientId, clientIp, exceptionMessage);
+            item.Arguments["name"] = name;
+            if (attributes != null)
+            {
+                item.Arguments["priority"] = attributes.priority.ToString();
+                if (attributes.group.Length > 0) item.Arguments["group"] = attributes.group;
+            }
+            if (info != null)
+                foreach (DictionaryEntry entry in info)
+                    item.Arguments[entry.Key.ToString()] = entry.Value.ToString();
+            if (writeThruOptions != null)
+                item.Arguments["writethruoptions"] = writeThruOptions.Mode.ToString();
+            item.Arguments["initialvalue"] = initialValue.ToString();
+            item.Arguments["overload"] = methodOverload.ToString();
+            Log(item);
+        }
+
+        public void GenerateGetCollectionManagementAPILogItem(string name, ReadThruOptions readThruOptions, TimeSpan executionTime,
+            string clientId, string clientIp, string exceptionMessage, int methodOverload)
+        {
+            APILogItem item = NewItem(executionTime, clientId, clientIp, exceptionMessage);
+            item.Arguments["name"] = name;
+            if (readThruOptions != null)
+                item.Arguments["readthruoptions"] = readThruOptions.Mode.ToString();
+            item.Arguments["overload"] = methodOverload.ToString();
+            Log(item);
+        }
+
+        public void GenerateCollectionNotification(string name, short addCallbackId, short updateCallbackId, short removeCallbackId,
+            string exceptionMessage, TimeSpan executionTime, string clientId, string clientIp)
+        {
+            APILogItem item = NewItem(executionTime, clientId, clientIp, exceptionMessage);
+            item.Arguments["name"] = name;
+            item.Arguments["addcallback"] = addCallbackId.ToString();
+            item.Arguments["updatecallback"] = updateCallbackId.ToString();
+            item.Arguments["removecallback"] = removeCallbackId.ToString();
             Log(item);
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Alachisoft.NCache.Common.Protobuf;
+using Alachisoft.NCache.Runtime.Events;
 using DataTypesCommand = Alachisoft.NCache.Common.Protobuf.DataTypes;
 
 namespace Alachisoft.NCache.Client.DataTypes
@@ -81,6 +82,53 @@ namespace Alachisoft.NCache.Client.DataTypes
         {
             bool binary = typeof(T) == typeof(string) || typeof(T) == typeof(byte[]) || typeof(T) == typeof(object);
             return ValueSerializer.Deserialize<T>(item.data, binary ? ValueSerializer.BinaryFlag : 0, Cache.Name);
+        }
+
+        public void RegisterNotification(DataTypeDataNotificationCallback callback, EventType eventType, DataTypeEventDataFilter datafilter)
+        {
+            short callbackId = Cache.Messaging.AddCollectionCallback(callback);
+            Notification(CollectionNotifRegCommand.RegistrationType.REGISTER, datafilter, eventType, callbackId);
+        }
+
+        public void UnRegisterNotification(DataTypeDataNotificationCallback callback, EventType eventType)
+        {
+            foreach (short callbackId in Cache.Messaging.RemoveCollectionCallback(callback))
+                Notification(CollectionNotifRegCommand.RegistrationType.UNREGISTER, DataTypeEventDataFilter.None, eventType, callbackId);
+        }
+
+        /// <summary>Registers (or drops) the callback id for each change <paramref name="eventType"/> names; -1 for the others.</summary>
+        private void Notification(CollectionNotifRegCommand.RegistrationType regType, DataTypeEventDataFilter datafilter, EventType eventType, short callbackId)
+        {
+            DataTypesCommand command = NewCommand();
+            command.collectionNotificationCommand = new CollectionNotificationCommand
+            {
+                name = Key,
+                collectionNotifRegCommand = new CollectionNotifRegCommand
+                {
+                    regType = regType,
+                    datafilter = (int)datafilter,
+                    itemType = ItemType,
+                    addCallbackId = (eventType & EventType.ItemAdded) != 0 ? callbackId : -1,
+                    updateCallbackId = (eventType & EventType.ItemUpdated) != 0 ? callbackId : -1,
+                    removeCallbackId = (eventType & EventType.ItemRemoved) != 0 ? callbackId : -1
+                }
+            };
+            Send(command);
+        }
+
+        private CacheItemType.ItemType ItemType
+        {
+            get
+            {
+                switch (Type)
+                {
+                    case DataTypeManagementCommand.Type.List: return CacheItemType.ItemType.LIST;
+                    case DataTypeManagementCommand.Type.Queue: return CacheItemType.ItemType.QUEUE;
+                    case DataTypeManagementCommand.Type.HashSet: return CacheItemType.ItemType.SET;
+                    case DataTypeManagementCommand.Type.Dictionary: return CacheItemType.ItemType.DICTIONARY;
+                    default: return CacheItemType.ItemType.COUNTER;
+                }
+            }
         }
 
         private DataTypeResponse Collection(CollectionCommand.Method method)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Alachisoft.NCache.Runtime.Events;
 
 namespace Alachisoft.NCache.Client.DataTypes.Collections
 {
@@ -21,5 +22,10 @@ namespace Alachisoft.NCache.Client.DataTypes.Collections
         void RemoveAt(int index);
 
         void Clear();
+
+        /// <summary>Calls <paramref name="callback"/> when items of the data type are added, updated or removed, as <paramref name="eventType"/> asks.</summary>
+        void RegisterNotification(DataTypeDataNotificationCallback callback, EventType eventType, DataTypeEventDataFilter datafilter);
+
+        void UnRegisterNotification(DataTypeDataNotificationCallback callback, EventType eventType);
     }
 }

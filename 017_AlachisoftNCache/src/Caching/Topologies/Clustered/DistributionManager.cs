@@ -111,7 +111,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         }
 
         /// <summary>Blocks while the key's bucket is neither functional nor waiting for its data.</summary>
-        public virtual void Wait(object key, string group)
+        public virtual void Wait(object key, string group = null)
         {
             if (key != null && _installedHashMap != null)
             {
@@ -206,6 +206,89 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             foreach (HashMapBucket bucket in _installedHashMap)
                 if (bucket.Status != BucketStatus.Functional) return true;
             return false;
+        }
+
+        /// <summary>
+        /// On the coordinator: the buckets that still go to <paramref name="requestingNode"/> are put
+        /// under transfer (LockAcquired); the others went to another node meanwhile (OwnerChanged).
+        /// </summary>
+        public Hashtable LockBuckets(ArrayList buckets, Address requestingNode)
+        {
+            ArrayList acquired = new ArrayList(), ownerChanged = new ArrayList();
+            EnterRoutingWrite();
+            try
+            {
+                foreach (int bucketId in buckets)
+                {
+                    HashMapBucket bucket = _installedHashMap?[bucketId] as HashMapBucket;
+                    if (bucket != null && requestingNode.Equals(bucket.TempAddress))
+                    {
+                        SetBucketStatus(bucket, requestingNode, BucketStatus.UnderStateTxfr);
+                        acquired.Add(bucketId);
+                    }
+                    else
+                        ownerChanged.Add(bucketId);
+                }
+            }
+            finally
+            {
+                ExitRoutingWrite();
+            }
+            Hashtable result = new Hashtable();
+            result[BucketLockResult.LockAcquired] = acquired;
+            result[BucketLockResult.OwnerChanged] = ownerChanged;
+            return result;
+        }
+
+        /// <summary>The buckets move to <paramref name="owner"/> now: calls on their keys wait until they are released.</summary>
+        public void ChangeBucketStatusToStateTransfer(ArrayList buckets, Address owner)
+        {
+            EnterRoutingWrite();
+            try
+            {
+                foreach (int bucketId in buckets)
+                {
+                    HashMapBucket bucket = _installedHashMap?[bucketId] as HashMapBucket;
+                    if (bucket != null && owner.Equals(bucket.TempAddress))
+                        SetBucketStatus(bucket, owner, BucketStatus.UnderStateTxfr);
+                }
+            }
+            finally
+            {
+                ExitRoutingWrite();
+            }
+        }
+
+        /// <summary>The buckets' data is on <paramref name="owner"/> now: it holds them for good and serves them.</summary>
+        public void ReleaseBuckets(ArrayList buckets, Address owner)
+        {
+            EnterRoutingWrite();
+            try
+            {
+                foreach (int bucketId in buckets)
+                {
+                    HashMapBucket bucket = _installedHashMap?[bucketId] as HashMapBucket;
+                    if (bucket == null || !owner.Equals(bucket.TempAddress)) continue;
+                    bucket.PermanentAddress = owner;
+                    SetBucketStatus(bucket, owner, BucketStatus.Functional);
+                }
+            }
+            finally
+            {
+                ExitRoutingWrite();
+            }
+        }
+
+        /// <summary>Sets the status on the installed bucket and on the owner's own copy of it, whose latch callers wait on.</summary>
+        private void SetBucketStatus(HashMapBucket bucket, Address owner, byte status)
+        {
+            bucket.Status = status;
+            ArrayList owned = _bucketsOwnershipMap?[owner] as ArrayList;
+            int index = owned == null ? -1 : owned.IndexOf(bucket);
+            if (index == -1) return;
+            HashMapBucket ownedBucket = (HashMapBucket)owned[index];
+            if (status == BucketStatus.Functional) ownedBucket.PermanentAddress = owner;
+            ownedBucket.Status = status;
         }
 
         /// <summary>Installs a distribution computed by the coordinator; members that left are dropped.</summary>

@@ -23,6 +23,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         }
 
         /// <summary><paramref name="excludeSelf"/>: a call to all members leaves out the caller.</summary>
+        public Function(int opcode, object operand) : this((byte)opcode, operand)
+        {
+        }
+
         public Function(byte opcode, object operand, bool excludeSelf) : this(opcode, operand)
         {
             _excludeSelf = excludeSelf;

@@ -19,6 +19,26 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             RendererPort = rendererPort;
         }
 
+        public NodeIdentity(bool hasStorage, int rendererPort, IPAddress rendererAddress, string mapping = null)
+            : this(hasStorage, rendererPort, rendererAddress, false, mapping)
+        {
+        }
+
+        public NodeIdentity(bool hasStorage, int rendererPort, IPAddress rendererAddress, bool isStartedAsMirror, string mapping = null)
+        {
+            HasStorage = hasStorage;
+            RendererPort = rendererPort;
+            RendererAddress = rendererAddress;
+            IsStartedAsMirror = isStartedAsMirror;
+            Mapping = mapping;
+        }
+
+        /// <summary>Whether the member keeps data; one that does not only routes calls.</summary>
+        public bool HasStorage { get; set; }
+
+        /// <summary>The address the member's clients are told to use, when it differs from the one it binds.</summary>
+        public string Mapping { get; set; }
+
         public bool IsStartedAsMirror { get; set; }
 
         public string SubGroupName { get; set; }
@@ -39,6 +59,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             string address = reader.ReadObject() as string;
             RendererAddress = address == null ? null : IPAddress.Parse(address);
             RendererPort = reader.ReadInt32();
+            HasStorage = reader.ReadBoolean();
+            Mapping = reader.ReadObject() as string;
         }
 
         public void Serialize(CompactWriter writer)
@@ -47,6 +69,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             writer.WriteObject(SubGroupName);
             writer.WriteObject(RendererAddress?.ToString());
             writer.Write(RendererPort);
+            writer.Write(HasStorage);
+            writer.WriteObject(Mapping);
         }
     }
 }

@@ -15,22 +15,16 @@ using Alachisoft.NCache.Runtime;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.Runtime.Serialization.IO;
 using Alachisoft.NCache.Runtime.Serialization;
-using Alachisoft.NCache.Serialization.Surrogates;
 using System.Net;
 using System.Threading;
 using System.IO;
 using Alachisoft.NCache.Caching.Topologies.Clustered.Operations;
 
-using Alachisoft.NCache.Caching.ErrorHandling;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.Stats;
 using Alachisoft.NCache.Serialization;
-using Alachisoft.NCache.Parser;
 using Alachisoft.NCache.Caching.Queries;
 
-using Alachisoft.NCache.Common.Resources;
-using Alachisoft.NCache.Caching.Enum;
-using Alachisoft.NCache.Common.DataReader;
 using Alachisoft.NCache.Common.Threading;
 
 using Alachisoft.NCache.Runtime.Caching;
@@ -38,23 +32,14 @@ using System.Linq;
 using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Common.Pooling;
 
-using Alachisoft.NCache.Common.Pooling.Util;
 using Alachisoft.NCache.DataPersistence.StorageUnit.Common;
-using Alachisoft.NCache.Common.DataStructures.Clustered.CustomSerialization;
-using Alachisoft.NCache.Common.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Serialization.Formatters;
-using Alachisoft.NCache.Caching.ErrorHandling;
-using Alachisoft.NCache.Common.FeatureUsageProviders;
 using Alachisoft.NCache.Common.Configuration;
-using Alachisoft.NCache.Common.DataReader;
 
-using Alachisoft.NCache.Common.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Serialization;
 
 using Alachisoft.NCache.Caching.Queries;
-using Alachisoft.NCache.Common.Client.Service;
 using Alachisoft.NCache.Common.Collections;
-using Alachisoft.NCache.Common.Collections.Notifications;
 using Alachisoft.NCache.Common.Collections.Operations;
 using Alachisoft.NCache.Common.Collections.Operations.DictionaryOperations;
 using Alachisoft.NCache.Common.Collections.Operations.HashSetOperations;
@@ -62,60 +47,41 @@ using Alachisoft.NCache.Common.Collections.Operations.ListOperations;
 using Alachisoft.NCache.Common.Collections.Operations.QueueOperations;
 using Alachisoft.NCache.Common.Collections.Responses;
 using Alachisoft.NCache.Common.ErrorHandling;
-using Alachisoft.NCache.ErrorHandling;
 using Alachisoft.NCache.Caching.DataTypes;
 using Alachisoft.NCache.Caching.DataTypes.Responses;
 using Alachisoft.NCache.Common.DataTypes;
-using Alachisoft.NCache.Common.DataTypes.Collections;
 using Alachisoft.NCache.Common.DataTypes.Counter.Operations;
 using Alachisoft.NCache.Caching.Collections.ClusterOperations;
-using Alachisoft.NCache.Common.DataTypes.Queues;
 using Alachisoft.NCache.Common.Exceptions;
-using Alachisoft.NCache.Common.Client.StateTransfer.Messages;
 using Alachisoft.NCache.Common.ErrorHandling;
 using Alachisoft.NCache.Common.Locking;
-using Alachisoft.NCache.Common.Queue;
-using Alachisoft.NCache.Common.Stats.Queue;
-using Alachisoft.NCache.Caching.Topologies.Clustered.Data;
 using Alachisoft.NCache.Caching.DatasourceProviders;
 using Alachisoft.NCache.Common.Config;
 using System.Linq.Expressions;
-using Alachisoft.NCache.Parser;
 using System.Text.RegularExpressions;
 using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Common.Util;
-using Alachisoft.NCache.Caching.Messaging.EventService;
 
-using Alachisoft.NCache.Caching.Notifications;
-using Alachisoft.NCache.Caching.Toplogies.Clustered;
 using Alachisoft.NCache.Runtime.Exceptions;
 
 using Alachisoft.NCache.Common.Extensibility.Client.RPC;
 using Alachisoft.NCache.Common.DataStructures;
-using Alachisoft.NCache.Common.DataReader;
-using Alachisoft.NCache.DataPersistence.StorageUnit.Common.Queue;
 using Alachisoft.NCache.Serialization.Formatters;
 
-using Alachisoft.NCache.Caching.ErrorHandling;
 using Alachisoft.NCache.Serialization;
 using Alachisoft.NCache.Common.Logger;
 
 using Alachisoft.NCache.Runtime.Exceptions;
-using Alachisoft.NCache.Common.FeatureUsageProviders;
 using Alachisoft.NCache.Runtime.Events;
-using Alachisoft.NCache.Caching.Notifications;
-using Alachisoft.NCache.Caching.Toplogies.Clustered;
 
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Serialization;
-using Alachisoft.NCache.Caching.Topologies.Clustered.PresistenceQuery;
 using Alachisoft.NCache.DataPersistence.StorageUnit.Common;
-using Alachisoft.NCache.DataPersistence.StorageUnit.Common.Bucket;
 using TimeoutException = Alachisoft.NCache.Runtime.Exceptions.TimeoutException;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {
-    internal class PartitionedCommonBase : ClusterCacheBase
+    internal abstract class PartitionedCommonBase : ClusterCacheBase
     {
         protected const string MCAST_DOMAIN = ".pr20";
 

@@ -23,12 +23,22 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
         public int GetBucketId(string key)
         {
             uint hash = 2166136261;
-            foreach (byte b in Encoding.UTF8.GetBytes(key))
+            foreach (char c in key)
             {
-                hash ^= b;
+                hash ^= c;
                 hash *= 16777619;
             }
             return (int)(hash % MaxBuckets);
+        }
+
+        /// <summary>The keys the bucket holds now.</summary>
+        public ArrayList GetKeyList(int bucketId)
+        {
+            lock (_syncRoot)
+            {
+                HashSet<object> bucket;
+                return _keysByBucket.TryGetValue(bucketId, out bucket) ? new ArrayList(new List<object>(bucket)) : new ArrayList();
+            }
         }
 
         /// <summary>Removes every item of the bucket.</summary>

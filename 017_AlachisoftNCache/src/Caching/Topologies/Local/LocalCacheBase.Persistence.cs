@@ -14,7 +14,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
         }
 
         /// <summary>Puts an entry read from the store into the cache, unless a user changed its key meanwhile.</summary>
-        internal override CacheInsResultWithEntry OnCacheEntryLoaded(int bucketId, string key, CacheEntry entry)
+        public override CacheInsResultWithEntry OnCacheEntryLoaded(int bucketId, string key, CacheEntry entry)
         {
             OperationContext operationContext = new OperationContext(OperationContextFieldName.IsPersistenceOperation, true);
             CacheInsResultWithEntry result = new CacheInsResultWithEntry();

@@ -1,6 +1,8 @@
 using System;
 
 using Alachisoft.NCache.Common.Module;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Common.Extensibility.Client.RPC
 {
@@ -8,7 +10,7 @@ namespace Alachisoft.NCache.Common.Extensibility.Client.RPC
     /// Contains the Remote procedure call information
     /// </summary>
     [Serializable]
-    public class RPCCallInfo
+    public class RPCCallInfo : ICompactSerializable
     {
         /// <summary>
         /// Unique id/ identification for the object
@@ -46,5 +48,30 @@ namespace Alachisoft.NCache.Common.Extensibility.Client.RPC
         public string StaticType { get; set; }
 
         public ExecutionContext OperationExecutionContext { get; set; }
+
+        // A call travels to the module as one compact buffer (the modules read it with CompactBinaryFormatter).
+        public void Serialize(CompactWriter writer)
+        {
+            writer.WriteObject(ObjectUID);
+            writer.WriteObject(Target);
+            writer.WriteObject(TargetType);
+            writer.WriteObject(Arguments);
+            writer.Write(Overload);
+            writer.Write(StaticCall);
+            writer.WriteObject(StaticType);
+            writer.WriteObject(OperationExecutionContext);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            ObjectUID = reader.ReadObject() as string;
+            Target = reader.ReadObject() as string;
+            TargetType = (TargetType)reader.ReadObject();
+            Arguments = reader.ReadObject();
+            Overload = reader.ReadInt32();
+            StaticCall = reader.ReadBoolean();
+            StaticType = reader.ReadObject() as string;
+            OperationExecutionContext = reader.ReadObject() as ExecutionContext;
+        }
     }
 }

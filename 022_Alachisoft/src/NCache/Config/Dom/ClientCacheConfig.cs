@@ -13,21 +13,72 @@ namespace Alachisoft.NCache.Config.Dom
         public string Name { get; set; }
     }
 
-    /// <summary><c>&lt;client-cache&gt;</c> of a cache's settings: the data types its client caches hold in full.</summary>
+    /// <summary><c>&lt;client-cache&gt;</c> of a cache's settings: the client cache its clients keep (name, size, kind, eviction) and the data types it holds in full.</summary>
     [Serializable]
     public class ClientCacheConfig : ICompactSerializable
     {
+        [ConfigurationAttribute("name")]
+        public string Name { get; set; }
+
+        [ConfigurationAttribute("enabled")]
+        public bool Enabled { get; set; }
+
+        [ConfigurationAttribute("inproc")]
+        public bool InProc { get; set; }
+
+        /// <summary>With its unit, as "1024mb".</summary>
+        [ConfigurationAttribute("size")]
+        public string Size { get; set; }
+
+        /// <summary>"regular" or "full-data".</summary>
+        [ConfigurationAttribute("type")]
+        public string Type { get; set; }
+
+        /// <summary>"Object" or "Serialized".</summary>
+        [ConfigurationAttribute("data-format")]
+        public string DataFormat { get; set; }
+
+        /// <summary>Seconds.</summary>
+        [ConfigurationAttribute("clean-interval")]
+        public int CleanupInterval { get; set; }
+
+        /// <summary>"lru", or "none" for no eviction.</summary>
+        [ConfigurationAttribute("eviction-policy")]
+        public string EvictionPolicy { get; set; }
+
+        /// <summary>Seconds between the client's polls of the cache for changes.</summary>
+        [ConfigurationAttribute("polling-interval")]
+        public int PollingInterval { get; set; }
+
         [ConfigurationSection("ref-datasets")]
         public RefDatasets RefDatasets { get; set; }
 
         public void Serialize(CompactWriter writer)
         {
             writer.WriteObject(RefDatasets);
+            writer.Write(Name);
+            writer.Write(Enabled);
+            writer.Write(InProc);
+            writer.Write(Size);
+            writer.Write(Type);
+            writer.Write(DataFormat);
+            writer.Write(CleanupInterval);
+            writer.Write(EvictionPolicy);
+            writer.Write(PollingInterval);
         }
 
         public void Deserialize(CompactReader reader)
         {
             RefDatasets = (RefDatasets)reader.ReadObject();
+            Name = reader.ReadString();
+            Enabled = reader.ReadBoolean();
+            InProc = reader.ReadBoolean();
+            Size = reader.ReadString();
+            Type = reader.ReadString();
+            DataFormat = reader.ReadString();
+            CleanupInterval = reader.ReadInt32();
+            EvictionPolicy = reader.ReadString();
+            PollingInterval = reader.ReadInt32();
         }
     }
 

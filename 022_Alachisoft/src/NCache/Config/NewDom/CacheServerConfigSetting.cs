@@ -41,6 +41,9 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationSection("client-cache")]
         public Dom.ClientCacheConfig ClientCache { get; set; }
 
+        /// <summary>The persistence store of a persistent cache; none when not set.</summary>
+        public Dom.DataPersistence DataPersistence { get; set; }
+
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
         {

@@ -1,4 +1,5 @@
 using System;
+using Alachisoft.NCache.Licensing;
 using Alachisoft.NCache.Licensing.DOM;
 using Alachisoft.NCache.Licensing.RegistryUtil;
 using Alachisoft.NCache.Runtime.Serialization;
@@ -32,7 +33,50 @@ namespace Alachisoft.NCache.Management.Management
             InstallationVersion = product.Version;
             ISReactivated = product.Reactivation;
             LicenseDuration = product.LicenseDuration;
+            TrialKey = RegUtil.LicenseProperties.UserInfo?.TrialKey;
+            InExtendedEvaluation = product.EvalExtension;
+
+            // What the node's licence checks make of the registration.
+            _licenseType = LicenseManager.LicenseMode(null);
+            ExpirationInfo expiration = LicenseManager.GetExpirationInfo();
+            _isPrepetual = expiration.IsPerpatual;
+            _isServerOnly = expiration.IsServerOnly;
+            IsTrialLicense = expiration.IsTrial;
+            _expirationDate = expiration.ExpirationDate.Ticks;
+            _graceDays = expiration.GracePeriod;
+            _isExpired = expiration.ExpirationStatus == ExpirationStatus.Expired;
+            _isExpiring = expiration.ExpirationStatus == ExpirationStatus.InGracePeriod;
+            _expiredFromEvaluation = LicenseManager.ExpiredFromEvaluation;
+            if (expiration.InEvaluation)
+            {
+                _evalPeriod = LicenseManager.EvaluationPeriod;
+                _evaluationDate = LicenseManager.EvaluationDt.Ticks;
+            }
         }
+
+        /// <summary>The licence type the node's licence check gives; Expired (the first) when the store could not be read.</summary>
+        public LicenseManager.LicenseType _licenseType;
+        public bool _isPrepetual;
+        public bool _isServerOnly;
+        public long _expirationDate;
+        public int _graceDays;
+        public bool _isExpired;
+        public bool _isExpiring;
+        public bool _expiredFromEvaluation;
+        public int _evalPeriod;
+        public long _evaluationDate;
+
+        public LicenseManager.LicenseType LicenseType => _licenseType;
+
+        public bool IsServerOnly => _isServerOnly;
+
+        public bool IsTrialLicense { get; set; }
+
+        public bool InExtendedEvaluation { get; set; }
+
+        public string TrialKey { get; set; }
+
+        public string _editionID => EditionID;
 
         public string EditionID { get; set; }
 
@@ -51,6 +95,19 @@ namespace Alachisoft.NCache.Management.Management
             writer.Write(InstallationVersion);
             writer.Write(ISReactivated);
             writer.Write(LicenseDuration);
+            writer.Write((int)_licenseType);
+            writer.Write(_isPrepetual);
+            writer.Write(_isServerOnly);
+            writer.Write(IsTrialLicense);
+            writer.Write(_expirationDate);
+            writer.Write(_graceDays);
+            writer.Write(_isExpired);
+            writer.Write(_isExpiring);
+            writer.Write(_expiredFromEvaluation);
+            writer.Write(_evalPeriod);
+            writer.Write(_evaluationDate);
+            writer.Write(InExtendedEvaluation);
+            writer.Write(TrialKey);
         }
 
         public void Deserialize(CompactReader reader)
@@ -60,6 +117,19 @@ namespace Alachisoft.NCache.Management.Management
             InstallationVersion = reader.ReadString();
             ISReactivated = reader.ReadBoolean();
             LicenseDuration = reader.ReadString();
+            _licenseType = (LicenseManager.LicenseType)reader.ReadInt32();
+            _isPrepetual = reader.ReadBoolean();
+            _isServerOnly = reader.ReadBoolean();
+            IsTrialLicense = reader.ReadBoolean();
+            _expirationDate = reader.ReadInt64();
+            _graceDays = reader.ReadInt32();
+            _isExpired = reader.ReadBoolean();
+            _isExpiring = reader.ReadBoolean();
+            _expiredFromEvaluation = reader.ReadBoolean();
+            _evalPeriod = reader.ReadInt32();
+            _evaluationDate = reader.ReadInt64();
+            InExtendedEvaluation = reader.ReadBoolean();
+            TrialKey = reader.ReadString();
         }
     }
 }

@@ -28,22 +28,8 @@ namespace Alachisoft.NCache.Management.ServiceControl
         public string MachineName => System.Net.Dns.GetHostEntry(ServerName).HostName;
 
         /// <summary>Starts the node's cache service (the <c>ncached</c> unit); only this machine's service can be controlled so.</summary>
-        public void Start(TimeSpan timeout) => ControlService("start", timeout);
+        public void Start(TimeSpan timeout) => ControlService("ncached", "start", timeout);
 
-        public void Stop(TimeSpan timeout) => ControlService("stop", timeout);
-
-        private void ControlService(string action, TimeSpan timeout)
-        {
-            var local = System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName());
-            if (!Array.Exists(System.Net.Dns.GetHostAddresses(ServerName), a => System.Net.IPAddress.IsLoopback(a) || Array.IndexOf(local, a) >= 0))
-                throw new Runtime.Exceptions.ManagementException("The service of node " + ServerName + " can only be controlled on that node.");
-            using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("systemctl", action + " ncached") { RedirectStandardError = true }))
-            {
-                if (!process.WaitForExit((int)timeout.TotalMilliseconds))
-                    throw new Runtime.Exceptions.ManagementException("The service did not " + action + " within " + timeout + ".");
-                if (process.ExitCode != 0)
-                    throw new Runtime.Exceptions.ManagementException(process.StandardError.ReadToEnd().Trim());
-            }
-        }
+        public void Stop(TimeSpan timeout) => ControlService("ncached", "stop", timeout);
     }
 }

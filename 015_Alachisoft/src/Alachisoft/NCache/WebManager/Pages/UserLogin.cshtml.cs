@@ -7,22 +7,16 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Management;
 using Microsoft.AspNetCore.Mvc;
-using Alachisoft.NCache.WebManager.Pages.BaseClasses;
-using Alachisoft.NCache.Web.Statistics;
-using Alachisoft.NCache.Web;
 using System.IO;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Management.ServiceControl;
 using System.Text.RegularExpressions;
 using System.Linq.Expressions;
 using Alachisoft.NCache.WebManager;
-using Alachisoft.NCache.Monitoring;
 using Alachisoft.NCache.PremiseProvider;
-using Alachisoft.NCache.NCCloudPagesProvider;
 using Alachisoft.NCache.PremiseProvider.Model;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using System.Threading;
-using Alachisoft.NCache.Common.Authentication;
 using Alachisoft.NCache.WebManager.Cloud.Identity;
 using Alachisoft.NCache.WebManager.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -195,7 +189,7 @@ namespace Alachisoft.NCache.WebManager.Pages
                                 securityConfig.SecondaryDomainController.Port.ToString(),
                                 userInfo, user.DN, true, _logger);
 
-                            helper.VerifyUsers(ref error);
+                            helper.VerifyUsers(out error);
                             if (String.IsNullOrEmpty(error))
                             {
                                 string search_base = global::QuaroTix.DataSource.Models.DataContext.GetManagerSettings("SearchBase");
@@ -238,7 +232,7 @@ namespace Alachisoft.NCache.WebManager.Pages
                         securityConfig.SecondaryDomainController.Port.ToString(),
                         userInfo, "", true, _logger);
 
-                    Alachisoft.NCache.Common.Group group = helper.VerifyUserInGroup(securityConfig.Administrator.Groups, ref error);
+                    Alachisoft.NCache.Common.Group group = helper.VerifyUserInGroup(securityConfig.Administrator.Groups, out error);
                     if (String.IsNullOrEmpty(error))
                     {
                         string search_base = global::QuaroTix.DataSource.Models.DataContext.GetManagerSettings("SearchBase");

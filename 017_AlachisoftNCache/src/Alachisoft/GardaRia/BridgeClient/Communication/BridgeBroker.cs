@@ -1,4 +1,5 @@
 using System;
+using Alachisoft.NCache.Runtime.Exceptions;
 namespace Alachisoft.NCache.BridgeClient.Communication
 {
     /// <summary>

@@ -23,28 +23,20 @@ using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Config;
 using Alachisoft.NCache.Common.Configuration;
 using Alachisoft.NCache.Config.NewDom;
-using Alachisoft.NCache.PremiseProvider.Response.Server;
-using Alachisoft.NCache.PremiseProvider.Response.Cache;
-using Alachisoft.NCache.PremiseProvider.Response;
 using Alachisoft.NCache.Licensing.DOM;
 using Alachisoft.NCache.NetJNIBridge.JavaWrappers.Scanner;
-using Alachisoft.NCache.PremiseProvider.Models.Server.CacheServer;
-using Alachisoft.NCache.PremiseProvider.Models.Server.Client;
-using Alachisoft.NCache.PremiseProvider.Response.Enum;
 using Alachisoft.NCache.Common.PostActionManagement;
 using Alachisoft.NCache.Common.AssemblyBrowser;
 using TypeInfo = Alachisoft.NCache.Common.AssemblyBrowser.TypeInfo;
 using ServerNode = Alachisoft.NCache.Config.NewDom.ServerNode;
 using CacheServerConfig = Alachisoft.NCache.Config.NewDom.CacheServerConfig;
 using CacheServerConfigSetting = Alachisoft.NCache.Config.NewDom.CacheServerConfigSetting;
-using Alachisoft.NCache.Common.Configuration.Client;
-using Alachisoft.NCache.Common.Data.Client;
+using CacheTopology = Alachisoft.NCache.Runtime.CacheManagement.CacheTopology;
+using UserInfo = Alachisoft.NCache.Licensing.DOM.UserInfo;
+using SecurityMap = Alachisoft.NCache.Common.SecurityConfig;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Monitoring;
-using Alachisoft.NCache.Common.RestClient;
-using Alachisoft.NCache.Common.Security;
 using Alachisoft.NCache.Config.Dom;
-using Alachisoft.NCache.Licensing.Service;
 
 namespace Alachisoft.NCache.PremiseProvider.Utility
 {
@@ -682,7 +674,7 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
             }
         }
 
-        internal static CacheTopology GetCacheTopology(string topologyType)
+        internal static CacheTopology GetCacheTopology(this string topologyType)
         {
             switch (topologyType)
             {

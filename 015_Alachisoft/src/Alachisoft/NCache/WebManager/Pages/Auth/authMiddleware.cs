@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Alachisoft.NCache.Common;
-using Alachisoft.NCache.NCCloudPagesProvider;
 using Alachisoft.NCache.PremiseProvider.Model;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.WebManager.Cloud.Identity;

@@ -1,5 +1,4 @@
 using Alachisoft.NCache.Common;
-using Alachisoft.NCache.WebManager.Pages.BaseClasses;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Management.Management;
 using Alachisoft.NCache.WebManager.DependencyInjection;
@@ -7,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.PremiseProvider;
 using Alachisoft.NCache.Licensing.DOM;
-using Alachisoft.NCache.Licensing.LicenseManager;
 using System.Threading;
 
 namespace Alachisoft.NCache.WebManager.Pages.Licensing

@@ -1,13 +1,8 @@
 using Alachisoft.NCache.Common;
-using Alachisoft.NCache.WebManager.Pages.BaseClasses;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Management.Statistics;
-using Alachisoft.NCache.Web;
-using Alachisoft.NCache.Web.Statistics;
 using Alachisoft.NCache.WebManager.DependencyInjection;
 using Microsoft.AspNetCore.Mvc;
-using Alachisoft.NCache.NCCloudPagesProvider;
-using Alachisoft.NCache.Licensing.LicenseManager;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.Licensing.DOM;
 using Alachisoft.NCache.PremiseProvider;

@@ -1,23 +1,7 @@
-using Alachisoft.GardaRia.Caching.AutoExpiration;
-using Alachisoft.GardaRia.Caching.CacheSynchronization;
-using Alachisoft.GardaRia.Caching.Queries;
-using Alachisoft.GardaRia.Common;
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.Common.Net;
-using Alachisoft.GardaRia.Common.Stats;
 using System.Collections;
-using Alachisoft.GardaRia.Common.DataReader;
-using Alachisoft.GardaRia.Common.Util;
-using Alachisoft.GardaRia.Caching.Util;
-using Alachisoft.GardaRia.Parser;
-using Alachisoft.GardaRia.Common.Pooling;
-using Alachisoft.GardaRia.Database;
-using Alachisoft.GardaRia.Caching.Pooling;
-using Alachisoft.GardaRia.Caching.Topologies.Clustered.Functions;
-using Alachisoft.GardaRia.Caching.Topologies.Clustered.Events;
-using Alachisoft.GardaRia.Caching.Topologies.Clustered.Operations;
+using Alachisoft.NCache.Common.Net;
 
-namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
+namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {
     /// <summary>
     /// Data provider used for state txfr contains entries along with the attributes

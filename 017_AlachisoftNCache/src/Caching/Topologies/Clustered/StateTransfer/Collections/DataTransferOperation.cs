@@ -9,5 +9,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered.StateTransfer.Collectio
     public class DataTransferOperation
     {
         public IList Data { get; set; }
+
+        /// <summary>The bytes the items take.</summary>
+        public int Size { get; set; }
     }
 }

@@ -1,0 +1,69 @@
+using System;
+using System.Collections;
+using Alachisoft.NCache.BridgeClient;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Caching;
+using Alachisoft.NCache.Common.DataStructures;
+using Alachisoft.NCache.Config.Dom;
+
+namespace Alachisoft.NCache.Caching
+{
+    /// <summary>
+    /// A cache whose settings name a bridge sends its adds, updates, removes and clears to it,
+    /// through its bridge replicator, which queues them and sends them in batches.
+    /// </summary>
+    public partial class Cache
+    {
+        private void StartBridgeReplicator()
+        {
+            BridgeConfig bridge = _configuration.Bridge;
+            if (bridge == null) return;
+
+            Hashtable servers = new Hashtable();
+            foreach (string server in bridge.Servers)
+                servers[server] = new Hashtable { { "is-load-balancer", "False" } };
+            Hashtable properties = new Hashtable();
+            properties["id"] = bridge.Id;
+            properties["environment"] = bridge.Environment;
+            properties["port"] = Convert.ToString(bridge.Port);
+            properties["server"] = servers;
+
+            BridgeReplicator replicator = new BridgeReplicator(_context);
+            replicator.Initialize(properties);
+            replicator.SourceCache = _context.CacheImpl;
+            replicator.Start();
+            _context.BridgeReplicator = replicator;
+        }
+
+        private void StopBridgeReplicator()
+        {
+            BridgeReplicator replicator = _context.BridgeReplicator;
+            _context.BridgeReplicator = null;
+            if (replicator != null) replicator.Dispose();
+        }
+
+        /// <summary>Queues the operation for the bridge: an item's bytes as its clients gave them.</summary>
+        private void ReplicateToBridge(BridgeOpCodes opCode, object key, CacheEntry entry)
+        {
+            BridgeReplicator replicator = _context.BridgeReplicator;
+            if (replicator == null) return;
+
+            byte[] data = null;
+            if (entry != null)
+            {
+                object value = entry.Value;
+                if (!(value is UserBinaryObject) && !(value is byte[]))
+                {
+                    BitSet flag = entry.Flag;
+                    value = _socketServerDataService.GetClientData(value, ref flag, null);
+                }
+                data = value is UserBinaryObject ? ((UserBinaryObject)value).GetInternalArray() : value as byte[];
+            }
+            BridgeOperation operation = new BridgeOperation(opCode, key as string, data, data == null ? 0 : data.Length, replicator.UTCBasedHPClock.GetCurrentTime());
+            if (opCode == BridgeOpCodes.ClearOperation)
+                replicator.EnqueueOperation(operation, null);
+            else
+                replicator.EnqueueOperation(operation);
+        }
+    }
+}

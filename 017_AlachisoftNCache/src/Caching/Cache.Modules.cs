@@ -1,0 +1,31 @@
+using Alachisoft.NCache.Caching.Util;
+using Alachisoft.NCache.Common.Threading;
+using Alachisoft.NCache.Extensibility.Module;
+
+namespace Alachisoft.NCache.Caching
+{
+    public partial class Cache
+    {
+        /// <summary>Loads the caching modules the configuration names (see Config.Dom.Modules).</summary>
+        private void StartModules()
+        {
+            _context.TimeSched = new TimeScheduler();
+            _context.TimeSched.Start();
+            _context.CachingModuleManager = new CachingModuleManager();
+            if (_configuration.Modules.ExternalModules != null)
+                _context.CachingModuleManager.LoadModules(new CacheInfo { Name = Name, Configuration = _configuration }, _context);
+        }
+
+        private void StopModules()
+        {
+            _context.CachingModuleManager?.Dispose();
+            _context.TimeSched?.Dispose();
+        }
+
+        /// <summary>The partition this node serves of a partitioned cache; a local cache serves none.</summary>
+        internal string GetCurrentParitionId()
+        {
+            return string.Empty;
+        }
+    }
+}

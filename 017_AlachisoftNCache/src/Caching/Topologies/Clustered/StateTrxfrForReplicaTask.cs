@@ -1,0 +1,51 @@
+using System.Collections;
+using Alachisoft.NCache.Common.DataStructures;
+using Alachisoft.NCache.Common.Net;
+
+namespace Alachisoft.NCache.Caching.Topologies.Clustered
+{
+    /// <summary>
+    /// Copies the buckets of this member's partition from the member that holds them, as a replica
+    /// does: no bucket changes hands, so nothing is locked, announced or released to the others,
+    /// and the holder keeps its data; the copied buckets only start to serve here.
+    /// </summary>
+    internal class StateTrxfrForReplicaTask : StateTransferTask
+    {
+        protected DistributionManager _distMgr;
+
+        public StateTrxfrForReplicaTask(ClusterCacheBase parent, DistributionManager distMgr, Address localAdd) : base(parent, localAdd)
+        {
+            _distMgr = distMgr;
+            _trasferType = StateTxfrResponder.DIFFERENTIAL_STATE_TXFR_REQ;
+        }
+
+        protected override string Name
+        {
+            get { return "StateTrxfrForReplicaTask"; }
+        }
+
+        protected override Hashtable AcquireLockOnBuckets(ArrayList buckets)
+        {
+            Hashtable result = new Hashtable();
+            result[BucketLockResult.LockAcquired] = buckets;
+            return result;
+        }
+
+        protected override void AnnounceStateTransfer(ArrayList buckets)
+        {
+        }
+
+        protected override void ReleaseBuckets(ArrayList bucketIds)
+        {
+            foreach (int bucketId in bucketIds)
+            {
+                HashMapBucket bucket = _distMgr.GetBucketForWait(bucketId, _localAddress);
+                if (bucket != null) bucket.Status = BucketStatus.Functional;
+            }
+        }
+
+        protected override void AcknowledgeStateTransferCompleted(Address owner, ArrayList buckets)
+        {
+        }
+    }
+}

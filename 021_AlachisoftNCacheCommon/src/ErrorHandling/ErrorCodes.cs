@@ -1,0 +1,12 @@
+namespace Alachisoft.NCache.Common.ErrorHandling
+{
+    /// <summary>The codes of the errors the cache reports, by area; <see cref="ErrorMessages"/> holds their text.</summary>
+    public static class ErrorCodes
+    {
+        public static class Persistence
+        {
+            public const int FAILED_TO_LOAD_FROM_PERSISTENCERESOURCE_CACHE_FULL = 47001;
+            public const int LOADING_FROM_PERSISTENCE_RESOURCE_TIMED_OUT = 47002;
+        }
+    }
+}

@@ -1,0 +1,135 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Alachisoft.NCache.BridgeClient;
+using Alachisoft.NCache.Bridging.Queues;
+using Alachisoft.NCache.Client;
+using Alachisoft.NCache.Common.DataStructures;
+using Alachisoft.NCache.Common.DataStructures.Clustered;
+using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Management;
+using Alachisoft.NCache.SocketServer;
+using Alachisoft.NCache.Tests.Cache;
+using Alachisoft.NCache.Tests.Client;
+using Xunit;
+
+namespace Alachisoft.NCache.Tests.Bridge
+{
+    /// <summary>
+    /// A source cache whose settings name a bridge, started in the process with the bridge and
+    /// the bridge's client listener (as the bridge daemon starts them, behind its licence check):
+    /// its writes reach the fixture's cache through the bridge.
+    /// </summary>
+    [Collection("Client API")]
+    public class BridgeClientTests
+    {
+        private const string Source = "sourceCache";
+        private readonly ClientServerFixture _fixture;
+
+        public BridgeClientTests(ClientServerFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        /// <summary>Starts the bridge of a bridge.ncconf with the source active and the fixture's cache its target, and its client listener.</summary>
+        private SocketServer.SocketServer StartBridge(string id, int queueSizeMB)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(BridgeConfigurationManager.ConfigFile));
+            File.WriteAllText(BridgeConfigurationManager.ConfigFile,
+                "<configuration><bridge-config id=\"" + id + "\" bridge-nodes=\"127.0.0.1\" num-bridge-nodes=\"1\" bridge-active=\"127.0.0.1\" bridge-port=\"9900\">" +
+                "<queue optimized=\"False\" size=\"" + queueSizeMB + "\"/><perf-counter enabled=\"False\"/>" +
+                "<cache cache-id=\"" + ClientServerFixture.CacheName + ".west\" status=\"passive\"><server name=\"127.0.0.1:" + _fixture.Connections.Port + "\"/></cache>" +
+                "<cache cache-id=\"" + Source + ".east\" status=\"active\"><server name=\"127.0.0.1:1\"/></cache>" +
+                "</bridge-config></configuration>");
+            BridgeConfigurationManager.ScanConfiguration();
+            BridgeServer server = new BridgeServer();
+            server.BridgeCacheFactory = SocketServer.SocketServer.BridgeCacheFactory;
+            BridgeProvider.Provider = server;
+            server.StartBridge(id, null, null);
+
+            SocketServer.SocketServer clients = new SocketServer.SocketServer(0, 32768, 32768);
+            clients.Start(IPAddress.Loopback, LoggerNames.BridgeLogs, "NCache Bridge", CommandManagerType.NCacheClient, ConnectionManagerType.Management, SocketServerInitializer.BridgeClient);
+            return clients;
+        }
+
+        private static Caching.Cache StartSource(string bridgeId, int bridgePort)
+        {
+            string config = LocalCacheFixture.Config(Source).Replace("    </cache-settings>",
+                "<cache-bridge id=\"" + bridgeId + "\" environment=\"east\" port=\"" + bridgePort + "\"><server name=\"127.0.0.1\"/></cache-bridge></cache-settings>");
+            Caching.Cache cache = Caching.Cache.CreateFromConfigString(config, Source);
+            cache.Start();
+            return cache;
+        }
+
+        private static void WaitUntil(Func<bool> condition)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(30);
+            while (!condition() && DateTime.UtcNow < end) Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void ASourceCachesWritesRemovesAndClearsReachTheTargetThroughTheBridge()
+        {
+            SocketServer.SocketServer clients = StartBridge("bridgeClient", 10);
+            Caching.Cache source = StartSource("bridgeClient", clients.Port);
+            try
+            {
+                using (ICache target = _fixture.Open())
+                {
+                    target.Insert("kept", "until the clear");
+                    LocalCacheFixture.Set(source, "bridged", "from the east");
+                    WaitUntil(() => target.Get<byte[]>("bridged") != null);
+                    Assert.Equal("from the east", Encoding.UTF8.GetString(target.Get<byte[]>("bridged")));
+
+                    source.Remove("bridged", LocalCacheFixture.Context());
+                    WaitUntil(() => !target.Contains("bridged"));
+                    Assert.True(target.Contains("kept"));
+
+                    source.Clear(LocalCacheFixture.Context());
+                    WaitUntil(() => target.Count == 0);
+                }
+            }
+            finally
+            {
+                source.Stop();
+                clients.Stop();
+                new BridgeServer().StopAllBridges();
+            }
+        }
+
+        [Fact]
+        public void ABatchTheBridgeQueueHasNoRoomForComesBackFull()
+        {
+            SocketServer.SocketServer clients = StartBridge("bridgeClientFull", 1);
+            BridgeClientManager manager = new BridgeClientManager(new NCacheLogger(), null, delegate { });
+            try
+            {
+                Hashtable server = new Hashtable { { "127.0.0.1", new Hashtable { { "is-load-balancer", "False" } } } };
+                manager.Initialize(new Hashtable { { "id", "bridgeClientFull" }, { "port", clients.Port.ToString() }, { "server", server } });
+                manager.CacheNameWithAlias = Source + ".east";
+                manager.SrcCacheUniqueID = Guid.NewGuid().ToString();
+                manager.Start();
+
+                byte[] data = new byte[2 * 1024 * 1024];
+                BridgeOperation large = new BridgeOperation(BridgeOpCodes.Insert, "large", data, data.Length, DateTime.UtcNow);
+                HashVector failed = manager.HybridBulk(new object[] { large });
+                Assert.Single(failed);
+                foreach (DictionaryEntry operation in failed)
+                {
+                    Assert.Equal("large", ((BridgeOperation)operation.Key).Key);
+                    Assert.Equal(EnqueuResult.Full, operation.Value);
+                }
+            }
+            finally
+            {
+                manager.Dispose();
+                clients.Stop();
+                new BridgeServer().StopBridge("bridgeClientFull", false);
+            }
+        }
+    }
+}
