@@ -6,7 +6,7 @@ namespace Alachisoft.NCache.Common
     /// <summary>
     /// Inflates values stored compressed (flag bit 2 marks them).
     /// </summary>
-    public static class CompressionUtil
+    public static partial class CompressionUtil
     {
         private const byte CompressedBit = 2;
 

@@ -8,7 +8,7 @@ namespace Alachisoft.NCache.Common
     /// Protects credentials and keys that travel between the tools and the service or sit in
     /// configuration: AES-256-CBC with a random IV written before the cipher text.
     /// </summary>
-    public static class EncryptionUtil
+    public static partial class EncryptionUtil
     {
         private const string InternalSecret = "cache-credentials-transport";
 

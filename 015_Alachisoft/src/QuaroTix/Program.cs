@@ -1,12 +1,18 @@
 using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.PremiseProvider.Model;
 using Alachisoft.NCache.WebManager.DependencyInjection;
 using Alachisoft.NCache.WebManager.Logging;
+using Alachisoft.NCache.WebManager.Pages.Auth;
 using Alachisoft.NCache.WebManager.State;
 using QuaroTix.DataSource.Models;
 
 // The web manager's start: Razor Pages over the session-based state ID, the SQLite state store and the
 // cloud sign-in services the installation calls for (none outside a cloud install).
 var builder = WebApplication.CreateBuilder(args);
+
+// The back end reaches the nodes at the management port of this machine's service settings.
+ManagementConfiguration.NCacheTcpPort = ServiceConfiguration.ManagementPort;
 
 var ncacheLogger = new NCacheLogger();
 ncacheLogger.Initialize(LoggerNames.ManagementLogs);
@@ -35,6 +41,7 @@ using (var db = new DataContext())
 var app = builder.Build();
 app.UseStaticFiles();
 app.UseSession();
+app.Useauth();
 app.MapRazorPages();
 app.MapControllers();
 app.Run();

@@ -17,7 +17,7 @@ namespace Alachisoft.NCache.Caching
             _context = context;
         }
 
-        public object GetClientData(object data, ref BitSet flag, object backingSourceEnvironment = null)
+        public object GetClientData(object data, ref BitSet flag, IBackingSourceEnvironment backingSourceEnvironment = null)
         {
             if (data == null || data is UserBinaryObject)
                 return data;

@@ -32,6 +32,25 @@ namespace Alachisoft.NCache.Caching
             _context.CacheImpl.LoadPersistedBucketsData(_context.CacheImpl.GetFunctionalBuckets());
         }
 
+        /// <summary>Holds back the writes to the persistence store; the changes wait in its queue until <see cref="ResumePersistence"/>.</summary>
+        public void PausePersistence()
+        {
+            PersistenceStore().PausePersistence();
+        }
+
+        public void ResumePersistence()
+        {
+            PersistenceStore().ResumePersistence();
+        }
+
+        private LocalStorageLogicUnit PersistenceStore()
+        {
+            LocalStorageLogicUnit store = _context.DataPersistenceStore as LocalStorageLogicUnit;
+            if (store == null)
+                throw new System.InvalidOperationException("Cache '" + Name + "' keeps no persistence store.");
+            return store;
+        }
+
         private void StopPersistence()
         {
             IStorageLogicUnit store = _context.DataPersistenceStore;

@@ -243,6 +243,10 @@ namespace Alachisoft.NCache.Caching
                         ? CreatePersistenceLocalCache(cacheClasses, cacheClass)
                         : new IndexedLocalCache(cacheClasses, null, cacheClass, null, _context);
                     return new LocalCacheImpl(store, this, _context);
+                case "client-cache":
+                    ClientCache clientCache = new ClientCache(false, null);
+                    clientCache.Attach(new IndexedLocalCache(cacheClasses, null, cacheClass, null, _context), this, _context);
+                    return clientCache;
                 default:
                     throw new ConfigurationException("Cache topology '" + type + "' is not available on this node.");
             }

@@ -3,6 +3,8 @@ using Alachisoft.NCache.Caching.AutoExpiration;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Common.Pooling;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Caching
 {
@@ -10,7 +12,7 @@ namespace Alachisoft.NCache.Caching
     /// An item as the cache keeps it: the value with its flags, kind, expiration, version and lock.
     /// </summary>
     [Serializable]
-    public class CacheEntry : ICloneable
+    public partial class CacheEntry : ICloneable, ICompactSerializable
     {
         private object _value;
         private BitSet _flag;
@@ -149,6 +151,7 @@ namespace Alachisoft.NCache.Caching
         public object LockId
         {
             get { return _lockId; }
+            set { _lockId = value; }
         }
 
         public DateTime LockDate
@@ -243,6 +246,35 @@ namespace Alachisoft.NCache.Caching
         public object Clone()
         {
             return DeepClone(null, true);
+        }
+
+        /// <summary>Entries travel to other members (replicas, bucket transfers) with their metadata and lock.</summary>
+        public virtual void Serialize(CompactWriter writer)
+        {
+            writer.WriteObject(_value);
+            writer.Write(_flag != null ? _flag.Data : (byte)0);
+            writer.Write((byte)_type);
+            writer.WriteObject(_expirationHint);
+            writer.Write(_version);
+            writer.Write(_creationTime);
+            writer.Write(_lastModifiedTime);
+            writer.WriteObject(_lockId);
+            writer.Write(_lockDate);
+            writer.WriteObject(_lockExpiration);
+        }
+
+        public virtual void Deserialize(CompactReader reader)
+        {
+            _value = reader.ReadObject();
+            _flag = new BitSet(reader.ReadByte());
+            _type = (EntryType)reader.ReadByte();
+            _expirationHint = reader.ReadObject() as ExpirationHint;
+            _version = reader.ReadUInt64();
+            _creationTime = reader.ReadDateTime();
+            _lastModifiedTime = reader.ReadDateTime();
+            _lockId = reader.ReadObject();
+            _lockDate = reader.ReadDateTime();
+            _lockExpiration = reader.ReadObject() as LockExpiration;
         }
     }
 }

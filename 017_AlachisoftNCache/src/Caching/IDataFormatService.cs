@@ -7,6 +7,6 @@ namespace Alachisoft.NCache.Caching
     /// </summary>
     public interface IDataFormatService
     {
-        object GetClientData(object data, ref BitSet flag, object backingSourceEnvironment = null);
+        object GetClientData(object data, ref BitSet flag, IBackingSourceEnvironment backingSourceEnvironment = null);
     }
 }

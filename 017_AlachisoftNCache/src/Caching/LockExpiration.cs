@@ -1,4 +1,6 @@
 using System;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Caching
 {
@@ -7,7 +9,7 @@ namespace Alachisoft.NCache.Caching
     /// A zero span means the lock lasts until it is released.
     /// </summary>
     [Serializable]
-    public class LockExpiration
+    public class LockExpiration : ICompactSerializable
     {
         private TimeSpan _lockTTL;
         private DateTime _startTime;
@@ -37,6 +39,18 @@ namespace Alachisoft.NCache.Caching
             if (_lockTTL <= TimeSpan.Zero)
                 return false;
             return DateTime.UtcNow >= _startTime + _lockTTL;
+        }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(_lockTTL);
+            writer.Write(_startTime);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            _lockTTL = reader.ReadTimeSpan();
+            _startTime = reader.ReadDateTime();
         }
     }
 }

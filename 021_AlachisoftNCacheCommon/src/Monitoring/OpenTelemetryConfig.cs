@@ -1,10 +1,12 @@
 using System.IO;
 using System.Xml.Linq;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Common.Monitoring
 {
     /// <summary>A node's OpenTelemetry settings.</summary>
-    public class OpenTelemetryConfig
+    public class OpenTelemetryConfig : ICompactSerializable
     {
         public bool Enabled { get; set; }
 
@@ -13,6 +15,20 @@ namespace Alachisoft.NCache.Common.Monitoring
 
         /// <summary>"grpc" or "http/protobuf".</summary>
         public string Protocol { get; set; }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(Enabled);
+            writer.WriteObject(Endpoint);
+            writer.WriteObject(Protocol);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            Enabled = reader.ReadBoolean();
+            Endpoint = reader.ReadObject() as string;
+            Protocol = reader.ReadObject() as string;
+        }
     }
 
     /// <summary>

@@ -97,6 +97,19 @@ namespace Alachisoft.NCache.Automation.Util
             }
         }
 
+        /// <summary>The comma-separated server names, trimmed, without empty ones.</summary>
+        public static System.Collections.ArrayList GetServers(string servers)
+        {
+            return new System.Collections.ArrayList(servers.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray());
+        }
+
+        /// <summary>What a cache of that store (the configuration's store attribute) and topology is called.</summary>
+        public static string GetStoreDisplayName(string store, string topology)
+        {
+            string kind = string.Equals(topology, "local-cache", StringComparison.OrdinalIgnoreCase) ? "Local Cache" : "Distributed Cache";
+            return string.Equals(store, "distributed-cache-persistence", StringComparison.OrdinalIgnoreCase) ? kind + " with Persistence" : kind;
+        }
+
         /// <summary>"true"/"false" in any case, as bool.TryParse reads them.</summary>
         public static bool TryParseBoolean(string value, out bool result)
         {

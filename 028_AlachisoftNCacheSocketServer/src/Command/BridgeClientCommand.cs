@@ -46,10 +46,11 @@ namespace Alachisoft.NCache.SocketServer.Command
 
         private static ResponseType Initialize(ClientManager clientManager, Common.Protobuf.BridgeCommand command, Common.Protobuf.BridgeResponse result)
         {
-            BridgeWrapper wrapper = new BridgeWrapper(command.bridgeId, clientManager, null, null, null, null, null, command.cacheId, command.srcUniqueId);
             clientManager.CmdExecuter?.Dispose();
+            clientManager.CmdExecuter = null;
             clientManager.ClientID = command.clientId;
             clientManager.UniqueCacheID = command.srcUniqueId;
+            BridgeWrapper wrapper = new BridgeWrapper(command.bridgeId, clientManager, null, null, null, null, null, command.cacheId, command.srcUniqueId);
             clientManager.CmdExecuter = wrapper;
             lock (ConnectionManager.ConnectionTable)
                 ConnectionManager.ConnectionTable[command.clientId] = clientManager;

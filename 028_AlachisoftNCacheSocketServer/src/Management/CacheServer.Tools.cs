@@ -161,6 +161,22 @@ namespace Alachisoft.NCache.Management
                 .ToArray();
         }
 
+        public System.Collections.ArrayList GetActiveNodes(string cacheId)
+        {
+            Caching.Cache cache = GetCacheInstanceIgnoreReplica(cacheId, null, null, false, false, false, null, false);
+            return cache?.ActiveServers ?? new System.Collections.ArrayList();
+        }
+
+        public void PausePersistence(string cacheId)
+        {
+            RunningCache(cacheId).PausePersistence();
+        }
+
+        public void ResumePersistence(string cacheId)
+        {
+            RunningCache(cacheId).ResumePersistence();
+        }
+
         public string ActivateNCache(string key, string authCode, bool reactivation, bool manualActivation, string environment, int clients, string registrationAs, string licenseDuration, bool recurring, bool local, string installTypeAsEnv)
         {
             string message = Util.LicensingHelper.ActivateNCache(key, authCode, reactivation, manualActivation, environment, clients, registrationAs, licenseDuration, recurring, local, installTypeAsEnv);

@@ -5,6 +5,8 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using Alachisoft.NCache.BridgeClient;
+using Alachisoft.NCache.BridgeClient.Commands;
+using Alachisoft.NCache.BridgeClient.Communication;
 using Alachisoft.NCache.Bridging.Queues;
 using Alachisoft.NCache.Client;
 using Alachisoft.NCache.Common.DataStructures;
@@ -98,6 +100,26 @@ namespace Alachisoft.NCache.Tests.Bridge
                 source.Stop();
                 clients.Stop();
                 new BridgeServer().StopAllBridges();
+            }
+        }
+
+        [Fact]
+        public void ABridgeThatIsNotRunningRefusesACachesHandshakeWithItsReason()
+        {
+            SocketServer.SocketServer clients = StartBridge("bridgeClientStopped", 10);
+            new BridgeServer().StopBridge("bridgeClientStopped", false);
+            Connection connection = new Connection(delegate { }, delegate { }, null);
+            try
+            {
+                Assert.True(connection.Connect(IPAddress.Loopback, clients.Port));
+                connection.SendCommand(new InitCommand("client", "bridgeClientStopped", Source + ".east", Guid.NewGuid().ToString()).ToByte(), true);
+                Exception refused = Assert.Throws<Alachisoft.NCache.Runtime.Exceptions.OperationFailedException>(() => connection.RecieveCommandResponse().ParseResponse());
+                Assert.Equal("Bridge is not registered or not fully functional.", refused.Message);
+            }
+            finally
+            {
+                connection.Disconnect();
+                clients.Stop();
             }
         }
 

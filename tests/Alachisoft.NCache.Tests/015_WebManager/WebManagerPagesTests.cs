@@ -37,6 +37,18 @@ namespace Alachisoft.NCache.Tests.WebManager
             Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
         }
 
+        /// <summary>The error page rebuilds the exception a page reported from its details and shows its message.</summary>
+        [Fact]
+        public async Task ErrorPageShowsTheMessageOfTheReportedException()
+        {
+            string details = "{\"Args\":[\"c1\"],\"ErrorFullName\":\"" + typeof(Alachisoft.NCache.WebManager.Exceptions.CacheNotFoundException).AssemblyQualifiedName + "\"}";
+            using var client = _factory.CreateClient();
+
+            string html = await client.GetStringAsync("/ErrorModel?errorMessage=failed&errorDetails=" + Uri.EscapeDataString(details));
+
+            Assert.Contains("Could not find the cache named &#x27;c1&#x27;", html);
+        }
+
         /// <summary>The log viewer lists the web manager's log files and serves one by its name only, whatever folder the request names.</summary>
         [Fact]
         public async Task LogViewerListsAndServesLogFilesOfItsFolderOnly()

@@ -69,9 +69,9 @@ namespace Alachisoft.NCache.Tests.Modules
             new CachingModuleManager().RegisterCachingModule(new ExternalModuleConfiguration { ModuleName = name, AssemblyName = assembly, ClassName = className });
         }
 
-        private static Caching.Cache Start(string cacheName, string moduleName)
+        private static Caching.Cache Start(string cacheName, string moduleName, string parameter = "<parameter name=\"Greeting\" value=\"hi\"/>")
         {
-            string modules = "<modules><module name=\"" + moduleName + "\" enable=\"True\"><parameter name=\"Greeting\" value=\"hi\"/></module></modules>";
+            string modules = "<modules><module name=\"" + moduleName + "\" enable=\"True\">" + parameter + "</module></modules>";
             Caching.Cache cache = Caching.Cache.CreateFromConfigString(LocalCacheFixture.Config(cacheName).Replace("</cache-settings>", modules + "</cache-settings>"), cacheName);
             cache.Start();
             return cache;
@@ -95,9 +95,12 @@ namespace Alachisoft.NCache.Tests.Modules
         }
 
         [Fact]
-        public void AModuleNotRegisteredOrNotForTheTopology_StopsTheCachesStart()
+        public void AModuleNotRegisteredNotForTheTopologyOrWithARelativeIndexPath_StopsTheCachesStart()
         {
             Assert.Contains("does not exist in modules.ncconf", Assert.Throws<ConfigurationException>(() => Start("nomod", "Missing")).Message);
+
+            Deploy("Echo", "Alachisoft.NCache.Tests.dll", typeof(EchoModule).FullName);
+            Assert.Contains("Please provide an absolute path", Assert.Throws<ConfigurationException>(() => Start("relmod", "Echo", "<parameter name=\"IndexPath\" value=\"relative/index\"/>")).Message);
 
             // The sample module of the engine lists no topology, so no cache can load it.
             Deploy("SimpleModule", "Alachisoft.NCache.Cache.dll", "Alachisoft.NCache.Extensibility.Module.SimpleModule");

@@ -1,9 +1,12 @@
 using System.Threading;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Licensing;
 using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Management.Management;
 using Alachisoft.NCache.PremiseProvider;
 using Alachisoft.NCache.PremiseProvider.Model;
+using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.Tests.Management;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -77,14 +80,14 @@ namespace Alachisoft.NCache.Tests.PremiseProvider
             Assert.Contains("not registered", lines[1]);
         }
 
+        /// <summary>The node has no licence: its licence check's refusal is what the back end fetches and words.</summary>
         [Fact]
-        public void PROBE()
+        public void TheNodesLicenceRefusalIsFetchedAndWordedAsExpired()
         {
-            var info = NodeManager.Instance.CreateOrGet(Node).GetServerLicenseInfoAsync(CancellationToken.None, true).Result;
-            System.Console.WriteLine("PROBE " + info.LicenseType + " ed=" + info.EditionID + " exp=" + info._isExpired + " eval=" + info._evalPeriod);
-            System.Console.WriteLine("PROBE2 " + Alachisoft.NCache.PremiseProvider.Utility.Helper.GetMachineStatus());
-            System.Console.WriteLine("PROBE3 " + NodeManager.Instance.FetchLicenseInfo(CancellationToken.None, NullLogger.Instance)?.LicenseType);
-            try { System.Console.WriteLine("PROBE4 " + Alachisoft.NCache.PremiseProvider.Utility.Helper.GetLicenseStatusMessage(info)); } catch (System.Exception e) { System.Console.WriteLine("PROBE4 " + e); }
+            ServerLicenseInfo info = NodeManager.Instance.FetchLicenseInfo(CancellationToken.None, NullLogger.Instance);
+
+            Assert.Equal(LicenseManager.LicenseType.Expired, info.LicenseType);
+            Assert.Equal("License Expired", Helper.GetLicenseStatusMessage(info).Trim());
         }
     }
 }

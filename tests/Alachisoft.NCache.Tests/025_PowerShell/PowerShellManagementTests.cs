@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -8,7 +9,9 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Alachisoft.NCache.Client;
 using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.DataPersistence.PersistenceProvider;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.SocketServer;
@@ -349,6 +352,57 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             var (_, errors) = Run("Update-ClientCache", ("CacheName", ManagementServiceFixture.CacheName), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("Size", 10L));
 
             Assert.Contains("No client cache is configured for cache", errors);
+        }
+
+        /// <summary>Registers a local cache that keeps its data in a LiteDB store under the fixture's install.</summary>
+        private void RegisterPersistedCache(string cacheName)
+        {
+            string lib = Path.Combine(_fixture.Dir, "lib");
+            if (!Directory.Exists(lib)) Directory.CreateSymbolicLink(lib, AppContext.BaseDirectory);
+            string connectionString = Convert.ToBase64String(EncryptionUtil.Encrypt(PersistenceProvidersHandler.CreatePersistenceProvider(true, cacheName + "Store", PersistenceProviderType.LiteDB,
+                new Hashtable { ["Path"] = Path.Combine(_fixture.Dir, "persistence"), ["CacheName"] = cacheName, ["CacheType"] = "local-cache" }).ConnectionString));
+            File.WriteAllText(CacheConfigManager.ConfigFile, File.ReadAllText(CacheConfigManager.ConfigFile).Replace("</configuration>",
+                "<cache-config cache-name=\"" + cacheName + "\" store=\"distributed-cache-persistence\"><cache-settings inproc=\"False\"><logging enabled=\"False\"/><cleanup interval=\"1\"/>" +
+                "<storage type=\"heap\" cache-size=\"64\"/><cache-topology topology=\"local-cache\"/><data-persistence store-name=\"" + cacheName + "Store\">" +
+                "<provider-settings provider-type=\"LiteDB\" connection-string=\"" + connectionString + "\"/><operation-setting persistence-interval=\"1000\"/></data-persistence>" +
+                "</cache-settings></cache-config></configuration>"));
+        }
+
+        [Fact]
+        public void PersistenceIsSuspendedAndResumedOnTheRunningCache()
+        {
+            RegisterPersistedCache("persistedcache");
+            _fixture.Server.StartCache(CacheConfigManager.ConfigFile, "persistedcache");
+            try
+            {
+                var (suspended, suspendErrors) = Run("Suspend-NCacheDataPersistence", ("CacheName", "persistedcache"), ("Servers", "127.0.0.1"));
+                var (resumed, resumeErrors) = Run("Resume-NCacheDataPersistence", ("CacheName", "persistedcache"), ("Servers", "127.0.0.1"));
+
+                Assert.Equal("", suspendErrors + resumeErrors);
+                Assert.Contains("- 127.0.0.1: Successfully completed.", suspended);
+                Assert.Contains("- 127.0.0.1: Successfully completed.", resumed);
+            }
+            finally
+            {
+                _fixture.Server.StopCache("persistedcache");
+                CacheConfigManager.RemoveConfiguration("persistedcache");
+            }
+        }
+
+        [Fact]
+        public void PersistenceOfACacheThatRunsNowhereIsNotSuspended()
+        {
+            RegisterPersistedCache("stoppedcache");
+            try
+            {
+                var (_, errors) = Run("Suspend-NCacheDataPersistence", ("CacheName", "stoppedcache"), ("Servers", "127.0.0.1"));
+
+                Assert.Contains("'stoppedcache' is not running on any server.", errors);
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("stoppedcache");
+            }
         }
     }
 }

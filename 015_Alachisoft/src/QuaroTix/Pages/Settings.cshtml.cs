@@ -19,7 +19,6 @@ using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.PremiseProvider.ErrorHandling;
-using Alachisoft.NCache.WebManager.BridgeHandler;
 using Alachisoft.NCache.Common.Util;
 using Microsoft.Extensions.Configuration;
 using System.Security.Principal;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Alachisoft.NCache.Common.Pooling;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Caching.AutoExpiration
 {
@@ -66,6 +67,18 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
                     return true;
             }
             return false;
+        }
+
+        public override void Serialize(CompactWriter writer)
+        {
+            base.Serialize(writer);
+            writer.WriteObject(_hints.ToArray());
+        }
+
+        public override void Deserialize(CompactReader reader)
+        {
+            base.Deserialize(reader);
+            _hints.AddRange((ExpirationHint[])reader.ReadObject());
         }
     }
 }

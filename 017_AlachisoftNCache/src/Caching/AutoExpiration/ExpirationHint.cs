@@ -1,4 +1,6 @@
 using System;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Caching.AutoExpiration
 {
@@ -7,7 +9,7 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
     /// expiration manager; once expired it stays expired.
     /// </summary>
     [Serializable]
-    public abstract class ExpirationHint
+    public abstract class ExpirationHint : ICompactSerializable
     {
         private bool _hasExpired;
 
@@ -39,5 +41,16 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
         }
 
         protected abstract bool CheckExpired(CacheRuntimeContext context);
+
+        /// <summary>Hints travel with their items to other members.</summary>
+        public virtual void Serialize(CompactWriter writer)
+        {
+            writer.Write(_hasExpired);
+        }
+
+        public virtual void Deserialize(CompactReader reader)
+        {
+            _hasExpired = reader.ReadBoolean();
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using Alachisoft.NCache.Common.Pooling;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Caching.AutoExpiration
 {
@@ -30,6 +31,18 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
         protected override bool CheckExpired(CacheRuntimeContext context)
         {
             return DateTime.UtcNow >= _absoluteTime;
+        }
+
+        public override void Serialize(CompactWriter writer)
+        {
+            base.Serialize(writer);
+            writer.Write(_absoluteTime);
+        }
+
+        public override void Deserialize(CompactReader reader)
+        {
+            base.Deserialize(reader);
+            _absoluteTime = reader.ReadDateTime();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using Alachisoft.NCache.Common.Pooling;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Caching.AutoExpiration
 {
@@ -44,6 +45,20 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
         protected override bool CheckExpired(CacheRuntimeContext context)
         {
             return DateTime.UtcNow >= _lastTimeStamp + _idleTimeToLive;
+        }
+
+        public override void Serialize(CompactWriter writer)
+        {
+            base.Serialize(writer);
+            writer.Write(_idleTimeToLive);
+            writer.Write(_lastTimeStamp);
+        }
+
+        public override void Deserialize(CompactReader reader)
+        {
+            base.Deserialize(reader);
+            _idleTimeToLive = reader.ReadTimeSpan();
+            _lastTimeStamp = reader.ReadDateTime();
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
     /// The backing source of a cache: its read-through providers by lower-cased name, and the
     /// loading of an item the cache misses into the cache.
     /// </summary>
-    public class DatasourceMgr : IDisposable
+    public partial class DatasourceMgr : IDisposable
     {
         private readonly CacheRuntimeContext _context;
         private readonly Dictionary<string, ReadThruProviderMgr> _readers = new Dictionary<string, ReadThruProviderMgr>();
@@ -19,6 +19,7 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
         public DatasourceMgr(string cacheName, BackingSource source, CacheRuntimeContext context)
         {
             _context = context;
+            StartWriters(cacheName, source.Writethru);
             if (source.Readthru == null || !source.Readthru.Enabled)
                 return;
 
@@ -67,6 +68,7 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
             foreach (ReadThruProviderMgr reader in _readers.Values)
                 reader.Dispose();
             _readers.Clear();
+            StopWriters();
         }
     }
 }

@@ -5,6 +5,10 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
     {
         CollectionAdd = 1,
         CollectionRemove,
-        CollectionInsert
+        CollectionInsert,
+        Add,
+        Insert,
+        Remove,
+        RemoveRange
     }
 }

@@ -82,11 +82,17 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
 
         private static IReadThruProvider LoadDotNetProvider(string cacheName, Provider provider)
         {
+            return LoadDotNetProvider<IReadThruProvider>(cacheName, provider, "Read-through");
+        }
+
+        /// <summary>The user's provider class, from its file in the cache's deploy folder or its assembly by name.</summary>
+        internal static T LoadDotNetProvider<T>(string cacheName, Provider provider, string kind) where T : class
+        {
             string path = AppUtil.DeployedAssemblyDir + cacheName + Path.DirectorySeparatorChar + provider.FullProviderName;
             Assembly assembly = File.Exists(path) ? Assembly.LoadFrom(path) : Assembly.Load(provider.AssemblyName);
-            IReadThruProvider reader = assembly.CreateInstance(provider.ClassName) as IReadThruProvider;
+            T reader = assembly.CreateInstance(provider.ClassName) as T;
             if (reader == null)
-                throw new ConfigurationException("Read-through provider '" + provider.ClassName + "' could not be made from '" + path + "'.");
+                throw new ConfigurationException(kind + " provider '" + provider.ClassName + "' could not be made from '" + path + "'.");
             return reader;
         }
 

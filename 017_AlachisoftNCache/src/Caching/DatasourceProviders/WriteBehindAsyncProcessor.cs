@@ -6,7 +6,9 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
         /// <summary>Where a write-behind task stands.</summary>
         public enum TaskState
         {
-            Execute
+            Execute,
+            /// <summary>Queued again, to be retried, after a write through failed for a while.</summary>
+            AddedInSecondaryQueue
         }
     }
 }

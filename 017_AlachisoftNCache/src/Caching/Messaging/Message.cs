@@ -1,10 +1,13 @@
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
+
 namespace Alachisoft.NCache.Caching.Messaging
 {
     /// <summary>
     /// A message published to a topic; it lives until every subscription it was assigned to has
-    /// acknowledged it, or until it expires.
+    /// acknowledged it, or until it expires. It travels to the member that owns its id.
     /// </summary>
-    public class Message
+    public class Message : ICompactSerializable
     {
         public string MessageId { get; set; }
 
@@ -21,6 +24,24 @@ namespace Alachisoft.NCache.Caching.Messaging
         internal bool IsExpired(long nowTicks)
         {
             return ExpirationTime > 0 && CreationTime + ExpirationTime < nowTicks;
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            MessageId = reader.ReadObject() as string;
+            PayLoad = reader.ReadObject();
+            CreationTime = reader.ReadInt64();
+            ExpirationTime = reader.ReadInt64();
+            DeliveryOption = (DeliveryOption)reader.ReadByte();
+        }
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.WriteObject(MessageId);
+            writer.WriteObject(PayLoad);
+            writer.Write(CreationTime);
+            writer.Write(ExpirationTime);
+            writer.Write((byte)DeliveryOption);
         }
     }
 }

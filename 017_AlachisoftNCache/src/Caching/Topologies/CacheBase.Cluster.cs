@@ -7,6 +7,7 @@ using Alachisoft.NCache.Caching.Queries;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.Locking;
 using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.Caching.Topologies
@@ -17,10 +18,12 @@ namespace Alachisoft.NCache.Caching.Topologies
     /// </summary>
     public abstract partial class CacheBase
     {
-        /// <summary>Stores messages of a topic; returns, by message id, the ones that could not be stored.</summary>
+        /// <summary>
+        /// Stores messages of a topic in this layer's topic store, as one message at a time is;
+        /// returns, by message id, the ones that could not be stored.
+        /// </summary>
         public virtual IDictionary StoreMessage(string topic, IDictionary messages, OperationContext context)
         {
-            if (InternalCache != null) return InternalCache.StoreMessage(topic, messages, context);
             Dictionary<string, Exception> failed = new Dictionary<string, Exception>();
             foreach (DictionaryEntry message in messages)
             {
@@ -53,7 +56,7 @@ namespace Alachisoft.NCache.Caching.Topologies
         }
 
         /// <summary>Reads an item with no lock and any version.</summary>
-        public CacheEntry Get(object key, OperationContext operationContext)
+        public virtual CacheEntry Get(object key, OperationContext operationContext)
         {
             ulong version = 0;
             object lockId = null;
@@ -65,6 +68,17 @@ namespace Alachisoft.NCache.Caching.Topologies
         public virtual CacheInsResultWithEntry Insert(object key, CacheEntry cacheEntry, bool notify, bool isUserOperation, object lockId, ulong version, LockAccessType accessType, OperationContext operationContext)
         {
             return Insert(key, cacheEntry, notify, lockId, version, accessType, operationContext);
+        }
+
+        /// <summary>Told of a client that connected to the cache; a layer over another tells the cache beneath.</summary>
+        public virtual void ClientConnected(string client, bool isInproc, ClientInfo clientInfo)
+        {
+            InternalCache?.ClientConnected(client, isInproc, clientInfo);
+        }
+
+        public virtual void ClientDisconnected(string client, bool isInproc)
+        {
+            InternalCache?.ClientDisconnected(client, isInproc);
         }
 
         /// <summary>Stops the cache's background work before it is disposed.</summary>
@@ -155,6 +169,11 @@ namespace Alachisoft.NCache.Caching.Topologies
         public virtual QueryResultSet SearchCQ(string query, IDictionary values, string clientUniqueId, string clientId, bool notifyAdd, bool notifyUpdate, bool notifyRemove, OperationContext operationContext, QueryDataFilters datafilters)
         {
             return IndexedCache.SearchCQ(query, values, clientUniqueId, clientId, notifyAdd, notifyUpdate, notifyRemove, operationContext, datafilters);
+        }
+
+        public virtual DeleteQueryResultSet DeleteQuery(string query, IDictionary values, bool notify, bool isUserOperation, ItemRemoveReason ir, OperationContext operationContext)
+        {
+            return IndexedCache.DeleteQuery(query, values, notify, isUserOperation, ir, operationContext);
         }
 
         public virtual QueryResultSet SearchEntries(string query, IDictionary values, OperationContext operationContext)

@@ -24,6 +24,9 @@ namespace Alachisoft.NCache.Config.Dom
     {
         public Readthru Readthru { get; set; }
 
+        /// <summary>The write-through providers; null when the cache writes to no data source.</summary>
+        public Writethru Writethru { get; set; }
+
         internal static BackingSource Load(XmlElement element)
         {
             BackingSource source = new BackingSource();

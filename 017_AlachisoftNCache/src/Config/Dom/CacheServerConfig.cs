@@ -50,6 +50,9 @@ namespace Alachisoft.NCache.Config.Dom
         /// <summary>The read-through providers; null when the cache has no backing source.</summary>
         public BackingSource BackingSource { get; set; }
 
+        /// <summary>The client cache's settings; null for a cache that is no client cache.</summary>
+        public ClientCacheSettings ClientCacheSettings { get; set; }
+
         /// <summary>The bridge the cache sends its writes to; null when it has none.</summary>
         public BridgeConfig Bridge { get; set; }
 

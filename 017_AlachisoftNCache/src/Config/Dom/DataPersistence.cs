@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Xml;
 using Alachisoft.NCache.Common.Configuration;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Config.Dom
 {
@@ -18,7 +20,7 @@ namespace Alachisoft.NCache.Config.Dom
     /// persistence-retries failed batches) in seconds.
     /// </summary>
     [Serializable]
-    public class DataPersistence
+    public class DataPersistence : ICompactSerializable
     {
         [ConfigurationAttribute(ConfigurationAttributeNames.STORE_NAME)]
         public string StoreName { get; set; }
@@ -37,6 +39,26 @@ namespace Alachisoft.NCache.Config.Dom
 
         [ConfigurationAttribute(ConfigurationAttributeNames.PERSISTENCE_OPERATION_FAILOVER_INTERVAL)]
         public int PersistenceIntervalLonger { get; set; } = 60;
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.WriteObject(StoreName);
+            writer.WriteObject(ProviderType);
+            writer.WriteObject(ConnectionString);
+            writer.Write(PersistenceInterval);
+            writer.Write(PersistenceRetries);
+            writer.Write(PersistenceIntervalLonger);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            StoreName = reader.ReadObject() as string;
+            ProviderType = reader.ReadObject() as string;
+            ConnectionString = reader.ReadObject() as string;
+            PersistenceInterval = reader.ReadInt32();
+            PersistenceRetries = reader.ReadInt32();
+            PersistenceIntervalLonger = reader.ReadInt32();
+        }
 
         internal static DataPersistence Load(XmlElement element)
         {

@@ -49,6 +49,15 @@ namespace Alachisoft.NCache.Management
         /// <summary>The client machines connected to the node's client port, each with its count of client processes; only the one of that address when given.</summary>
         ClientLicense[] LoadClientLicensingInformation(string ipAddress);
 
+        /// <summary>The members (cluster addresses) of the running clustered cache; none for a local cache or one not running here.</summary>
+        System.Collections.ArrayList GetActiveNodes(string cacheId);
+
+        /// <summary>Holds back the running cache's writes to its persistence store; they wait in its queue.</summary>
+        void PausePersistence(string cacheId);
+
+        /// <summary>Lets the running cache's held-back writes go to its persistence store again.</summary>
+        void ResumePersistence(string cacheId);
+
         /// <summary>As the shorter overload, with the activation program's /local switch and the install type named for its environment.</summary>
         string ActivateNCache(string key, string authCode, bool reactivation, bool manualActivation, string environment, int clients, string registrationAs, string licenseDuration, bool recurring, bool local, string installTypeAsEnv);
 

@@ -1,10 +1,12 @@
 using System;
 using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.PremiseProvider.Model
 {
     [Serializable]
-    public class SecurityModel
+    public class SecurityModel : ICompactSerializable
     {
         private string _username;
         private string _password;
@@ -70,5 +72,28 @@ namespace Alachisoft.NCache.PremiseProvider.Model
             Password = password;
             ModifiedUserName = userName;
         }        
+
+        /// <summary>The web manager keeps the signed-in model in its session in this form.</summary>
+        public void Serialize(CompactWriter writer)
+        {
+            foreach (string value in new[] { _username, _password, _port, _secondaryPort, SearchBase, ModifiedUserName, OrganizationUnit,
+                DomainController, SecondaryDomainController, DistinguishedName, ModifiedDistinguishedName })
+                writer.WriteObject(value);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            _username = reader.ReadObject() as string;
+            _password = reader.ReadObject() as string;
+            _port = reader.ReadObject() as string;
+            _secondaryPort = reader.ReadObject() as string;
+            SearchBase = reader.ReadObject() as string;
+            ModifiedUserName = reader.ReadObject() as string;
+            OrganizationUnit = reader.ReadObject() as string;
+            DomainController = reader.ReadObject() as string;
+            SecondaryDomainController = reader.ReadObject() as string;
+            DistinguishedName = reader.ReadObject() as string;
+            ModifiedDistinguishedName = reader.ReadObject() as string;
+        }
     }
 }

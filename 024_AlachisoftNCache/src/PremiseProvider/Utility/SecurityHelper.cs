@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Logger;
-using Alachisoft.NCache.Common.Security.Util;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Management.Util;
 using Microsoft.Extensions.Logging;

@@ -41,7 +41,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
                     // A missing index directory is expected when a path is not yet on disk, so
                     // that one error is dropped and all others are logged.
                     if (!e.Message.Contains("Could not find a part of the path"))
-                        _cacheContext.GardaRiaLog.Error("LuceneCachingModule.UpdateIndexSize", e.ToString());
+                        _cacheContext.NCacheLog.Error("LuceneCachingModule.UpdateIndexSize", e.ToString());
 
                 }
             }
@@ -59,7 +59,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
             }
             catch(Exception ex)
             {
-	        _cacheContext.GardaRiaLog.Error("LuceneCachingModule.LoadLuceneCounters", ex.ToString());
+	        _cacheContext.NCacheLog.Error("LuceneCachingModule.LoadLuceneCounters", ex.ToString());
             }
         }
 

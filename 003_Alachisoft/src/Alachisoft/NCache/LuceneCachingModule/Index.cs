@@ -20,7 +20,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
         public string Name { get; set; }
         public SurrogateIndexWriter Writer { get; protected set; }
         public SurrogateNCacheDirectory Directory { get; protected set; }
-        public Lucene.Net.Facet.Taxonomy.Directory.SurrogateDirectoryTaxonomyWriter TaxoWriter { get; set; }
+        public global::Lucene.Net.Facet.Taxonomy.Directory.SurrogateDirectoryTaxonomyWriter TaxoWriter { get; set; }
         public CacheContext Context { get; protected set; }
         public IndexManager Manager { get; set; }
 

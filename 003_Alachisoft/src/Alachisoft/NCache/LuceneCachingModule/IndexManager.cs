@@ -148,7 +148,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
                     // Each index works on its own clone, so overriding the analyzer never changes
                     // the shared template configuration.
                     if (analyzer != null)
-                        config.Analyzer = analyzer;
+                        config = new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer);
 
                     // Initializing a new object
                     index = new Index(indexName, _indexPath, config, _context);

@@ -21,8 +21,11 @@ using Alachisoft.NCache.Serialization.Formatters;
 using Alachisoft.NCache.Extensibility.Module;
 using Alachisoft.NCache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Caching.Exceptions;
+using Alachisoft.NCache.LuceneCachingModule.ReplicationEngine;
 using Alachisoft.NCache.Cache.Extensibility.Module;
+#if CLUSTER_LAYER
 using Alachisoft.NCache.Extensibility.Module.StateTransfer.LoggedOperation;
+#endif
 using Lucene.Net;
 using Lucene.Net.Analysis;
 using Lucene.Net.Extensibility;
@@ -30,7 +33,9 @@ using Lucene.Net.Facet.LuceneExecutor;
 using Lucene.Net.Facet;
 using Lucene.Net.Index;
 using Lucene.Net.Spatial;
+#if CLUSTER_LAYER
 using LuceneCachingModule;
+#endif
 using ExecutionContext = Alachisoft.NCache.Common.Module.ExecutionContext;
 using ModuleOperationType = Alachisoft.NCache.Common.Module.OperationType;
 
@@ -44,7 +49,9 @@ namespace Alachisoft.NCache.LuceneCachingModule
         string _assemblyPath;
         ModuleConfig _config;
         PerfCounterManager perfCounterManager;
+#if CLUSTER_LAYER
         OperationLog _operationLog = null;
+#endif
         FileStream _fileStream = null;
         public override long ModuleSize
         {
@@ -56,7 +63,9 @@ namespace Alachisoft.NCache.LuceneCachingModule
 
         SerializationBinder _binder = new DistributedToActualBinder();
 
+#if CLUSTER_LAYER
         public Dictionary<Address, StateTransferManager> _stateTransferManagers = new Dictionary<Address, StateTransferManager>();
+#endif
 
         Hashtable _streams = Hashtable.Synchronized(new Hashtable());
 
@@ -117,10 +126,12 @@ namespace Alachisoft.NCache.LuceneCachingModule
             }
         }
 
+#if CLUSTER_LAYER
         public override void InitializeModuleReplicationManager()
         {
             base.InitializeModuleReplicationManager();
         }
+#endif
 
         void LoadDependantAssemblies()
         {
@@ -151,10 +162,12 @@ namespace Alachisoft.NCache.LuceneCachingModule
             _fileStream?.Dispose();
             perfCounterManager.Dispose();
 
+#if CLUSTER_LAYER
             foreach (StateTransferManager exp in _stateTransferManagers.Values)
             {
                 exp?.Dispose();
             }
+#endif
 
             base.Dispose();
         }
@@ -324,7 +337,9 @@ namespace Alachisoft.NCache.LuceneCachingModule
         {
             // A mirror handles client disconnects itself only while its main node is not active.
             // Otherwise the main node replicates the disconnect to it.
+#if CLUSTER_LAYER
             if (_cacheContext.IsStartedAsMirror && IsMainActive()) return;
+#endif
             
             _objectManager.HandleClientDeath(clientID);
 
@@ -339,6 +354,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
              }
         }
 
+#if CLUSTER_LAYER
         private bool IsMainActive()
         {
             bool isMainActive = false;
@@ -350,6 +366,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
             return isMainActive;
 
         }
+#endif
 
         byte[] GetCommandBuffer(RPCCallInfo callInfo)
         {
@@ -376,14 +393,17 @@ namespace Alachisoft.NCache.LuceneCachingModule
         {
             // Queued operations for a bucket are released for execution only after that bucket's
             // files have fully arrived.
+#if CLUSTER_LAYER
             if (_operationLog != null && _operationLog.BucketId == bucketID)
             {
                 _operationLog.EnqueueAllPendingOperationForExecution();
                 _cacheContext.NCacheLog.CriticalInfo($"Bucket is fully Transfered Bucket Id {bucketID} ");
             }
+#endif
            
         }
 
+#if CLUSTER_LAYER
         public override void LoggedOperation(StateTxfrInfo info, int bucketId)
         {
             // An open chunk stream from an unfinished file transfer is closed before logged
@@ -459,11 +479,13 @@ namespace Alachisoft.NCache.LuceneCachingModule
             }
         }
 
+#endif
 
         #endregion
 
         #region Chunk Trfr
 
+#if CLUSTER_LAYER
         public override Chunck PerformStateTransferOperation(StateTxfrInfo info, int bucketId, string type)
         {
             if (info != null)
@@ -661,16 +683,20 @@ namespace Alachisoft.NCache.LuceneCachingModule
                 }
             }
         }
+#endif
 
         public override bool OnMemberLeft(Address address, NodeIdentity identity)
         {
             base.OnMemberLeft(address, identity);
+#if CLUSTER_LAYER
             DisposeStateTransferManager(address);
+#endif
             return true;
         }
 
         #endregion
 
+#if CLUSTER_LAYER
         public override void InstallState(StateTxfrInfo info)
         {
             if (info == null)
@@ -810,6 +836,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
                 throw e;
             }
         }
+#endif
 
         void RegisterChangelisteners()
         {
@@ -830,6 +857,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
             {
                 _cacheContext.ModulePerfStatsColl.IncrementRequestsPerSec();
 
+#if CLUSTER_LAYER
                 Address replicaAddress;
                 //Check for partial operation
                 var result = HandlePartialOperation(destination, callInfo.OperationExecutionContext,
@@ -851,6 +879,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
                     // holding null.
                     return new List<byte[]>();
                 }
+#endif
                     object[] args = null;
                     SurrogateResponse surrogateResponse = null;
 
@@ -1011,6 +1040,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
             }
         }
 
+#if CLUSTER_LAYER
         private PartialOperationResult HandlePartialOperation(Address destination,
             ExecutionContext operationExecutionContext, string clientID, List<byte[]> commandBuffer, TargetType targetType, out Address replicaAddress)
         {
@@ -1173,6 +1203,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
 
             return true;
         }
+#endif
 
         #region Replication related methods
 
@@ -1180,6 +1211,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
         {
             // Only PartitionedReplicas sends operations to a replica node. Other topologies
             // replicate nothing.
+#if CLUSTER_LAYER
             if (_cacheContext.CacheTopology == CacheTopology.PartitionedReplicas)
             {
                 byte[] data = SerializeClusterOperation((operationContext.Operation as LuceneReplicateOperation));
@@ -1190,6 +1222,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
                 ReplicationMgr.ReplicateOperations(ModuleUtil.LUCENE_MODULE_NAME, data,
                     replicationContext);
             }
+#endif
         }
         #endregion
 

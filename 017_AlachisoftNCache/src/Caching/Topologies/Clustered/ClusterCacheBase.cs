@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Threading;
 using Alachisoft.NCache.Caching.Collections.ClusterOperations;
@@ -18,6 +19,7 @@ using Alachisoft.NCache.Common.Threading;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NGroups.Blocks;
+using Alachisoft.NGroups.Util;
 using System.Collections.Generic;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
@@ -245,10 +247,49 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 case OpCodes.CounterOperation:
                     return HandleCounterOperation((CounterClusterOperation)func.Operand);
                 case OpCodes.Store:
-                    StoreMessageBulkOperation messages = (StoreMessageBulkOperation)func.Operand;
-                    return StoreMessage(messages.Topic, messages.Messages, messages.Context);
+                    return HandleStoreMessage((StoreMessageBulkOperation)func.Operand);
+                case OpCodes.StoreMessage:
+                    return HandleStoreMessage((StoreMessageOperation)func.Operand);
             }
             return null;
+        }
+
+        /// <summary>The items on the given members, summed; a member that left or did not answer in time counts none.</summary>
+        protected long Clustered_Count(ArrayList dests)
+        {
+            return SumOfReplies(Cluster.Multicast(dests, new Function((byte)OpCodes.Count, null, false), GroupRequest.GET_ALL, false));
+        }
+
+        /// <summary>The messages of a topic on the given members, summed like <see cref="Clustered_Count"/>.</summary>
+        protected long Clustered_MessageCount(ArrayList dests, string topicName)
+        {
+            return SumOfReplies(Cluster.Multicast(dests, new Function((byte)OpCodes.GetMessageCount, new object[] { topicName }, false), GroupRequest.GET_ALL, false));
+        }
+
+        /// <summary>Adds up the numbers the members answered; a member's failure is thrown.</summary>
+        private static long SumOfReplies(RspList replies)
+        {
+            long sum = 0;
+            for (int i = 0; i < replies.size(); i++)
+            {
+                Rsp reply = (Rsp)replies.elementAt(i);
+                if (!reply.Received) continue;
+                if (reply.Value is Exception failure) throw new GeneralFailureException(failure.Message, failure);
+                sum += Convert.ToInt64(reply.Value);
+            }
+            return sum;
+        }
+
+        /// <summary>Stores, in this member's own store, messages a member sent here as their owner; returns the ones that failed.</summary>
+        protected IDictionary HandleStoreMessage(StoreMessageBulkOperation operation)
+        {
+            return _internalCache.StoreMessage(operation.Topic, operation.Messages, operation.Context);
+        }
+
+        /// <summary>Stores, in this member's own store, a message a member sent here as its owner.</summary>
+        protected bool HandleStoreMessage(StoreMessageOperation operation)
+        {
+            return _internalCache.StoreMessage(operation.Topic, operation.Message, operation.Context);
         }
 
         private object HandleListOperation(ListClusterOperation operation)

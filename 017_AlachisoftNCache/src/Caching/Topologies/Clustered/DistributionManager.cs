@@ -279,6 +279,61 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             }
         }
 
+        /// <summary>
+        /// For clients: each bucket id mapped to the address clients reach the member that serves
+        /// the bucket at (its renderer). Under maintenance a bucket of a member that is away is
+        /// served by that member's replica.
+        /// </summary>
+        public Hashtable GetOwnerHashMapTable(Hashtable renderers, bool isMaintenance, out int bucketSize)
+        {
+            Hashtable table = new Hashtable();
+            bucketSize = TotalBuckets;
+            _routingLock.EnterReadLock();
+            try
+            {
+                if (_installedHashMap == null) return table;
+                foreach (HashMapBucket bucket in _installedHashMap)
+                {
+                    Address owner = bucket.Status == BucketStatus.Functional ? bucket.TempAddress : bucket.PermanentAddress;
+                    if (isMaintenance) owner = GetUndermaintenceReplica(owner) ?? owner;
+                    Address renderer = owner == null ? null : renderers?[owner] as Address;
+                    if (renderer != null) table[bucket.BucketId] = renderer;
+                }
+            }
+            finally
+            {
+                _routingLock.ExitReadLock();
+            }
+            return table;
+        }
+
+        public Hashtable GetOwnerHashMapTable(Hashtable renderers, bool isMaintenance)
+        {
+            int bucketSize;
+            return GetOwnerHashMapTable(renderers, isMaintenance, out bucketSize);
+        }
+
+        /// <summary>The members that hold the data of some bucket now; with no map installed, <paramref name="nodes"/>.</summary>
+        public ArrayList GetPermanentAddress(ArrayList nodes)
+        {
+            if (_installedHashMap == null) return nodes;
+            ArrayList owners = new ArrayList();
+            foreach (HashMapBucket bucket in _installedHashMap)
+                if (bucket.PermanentAddress != null && !owners.Contains(bucket.PermanentAddress)) owners.Add(bucket.PermanentAddress);
+            return owners;
+        }
+
+        /// <summary>Takes the item counts and sizes a member reports for its buckets (bucket id to BucketStatistics).</summary>
+        public void UpdateBucketStats(Hashtable localBuckets, Address owner)
+        {
+            if (localBuckets == null) return;
+            lock (_bucketsStats.SyncRoot)
+            {
+                foreach (DictionaryEntry bucket in localBuckets)
+                    _bucketsStats[bucket.Key] = bucket.Value;
+            }
+        }
+
         /// <summary>Sets the status on the installed bucket and on the owner's own copy of it, whose latch callers wait on.</summary>
         private void SetBucketStatus(HashMapBucket bucket, Address owner, byte status)
         {

@@ -5,7 +5,6 @@ using Alachisoft.NCache.Caching.DatasourceProviders;
 using Alachisoft.NCache.Caching.DataTypes.Responses;
 using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Caching.Topologies.Clustered.Operations;
-using Alachisoft.NCache.Cluster.Blocks;
 using Alachisoft.NCache.Common.Collections.Operations;
 using Alachisoft.NCache.Common.Collections.Operations.DictionaryOperations;
 using Alachisoft.NCache.Common.Collections.Operations.HashSetOperations;

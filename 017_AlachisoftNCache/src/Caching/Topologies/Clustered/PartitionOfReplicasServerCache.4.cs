@@ -4,12 +4,10 @@ using System.Collections;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Runtime.Caching;
-using Alachisoft.NCache.Common.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.Common.Stats;
 using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Caching.AutoExpiration;
-using Alachisoft.NCache.Caching.Topologies.Clustered.Results;
 using Alachisoft.NCache.Caching.Util;
 using Alachisoft.NCache.Util;
 
@@ -17,7 +15,6 @@ using Alachisoft.NCache.Caching.Topologies;
 
 
 
-using Alachisoft.NCache.Caching.DataStructures;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.Monitoring;
 
@@ -30,7 +27,6 @@ using Alachisoft.NCache.Caching.Exceptions;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Common.ErrorHandling;
 using Alachisoft.NCache.Caching.DatasourceProviders;
-using Alachisoft.NCache.Caching.CacheSynchronization;
 using Alachisoft.NCache.Cache.Caching.Topologies.Clustered;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered

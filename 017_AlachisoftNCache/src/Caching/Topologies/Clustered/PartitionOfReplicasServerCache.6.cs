@@ -9,9 +9,7 @@ using Alachisoft.NCache.Common.Stats;
 using Alachisoft.NCache.Runtime.CacheLoader;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
-using Alachisoft.NCache.Common.DataReader;
 using Alachisoft.NCache.Common.ErrorHandling;
-using Alachisoft.NCache.Common.Resources;
 
 using Alachisoft.NGroups;
 using Alachisoft.NCache.Config;
@@ -25,11 +23,8 @@ using Alachisoft.NCache.Caching.Exceptions;
 using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Serialization.Formatters;
-using Alachisoft.NCache.Common.Protobuf.Utils;
-using Alachisoft.NCache.Caching.AsyncProcessor;
 using Alachisoft.NCache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Caching.DatasourceProviders;
-using Alachisoft.NCache.Caching.SharedDatabasePartition;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {

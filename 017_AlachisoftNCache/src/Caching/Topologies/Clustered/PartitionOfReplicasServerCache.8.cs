@@ -7,7 +7,6 @@ using Alachisoft.NCache.Caching.EvictionPolicies;
 using Alachisoft.NCache.Caching.Queries;
 using Alachisoft.NCache.Common.Threading;
 using Alachisoft.NCache.Common.Enum;
-using Alachisoft.NCache.Caching.Topologies.Clustered.Results;
 using Alachisoft.NCache.Caching.Util;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Runtime.Serialization.IO;

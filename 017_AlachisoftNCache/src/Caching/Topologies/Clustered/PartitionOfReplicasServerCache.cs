@@ -8,7 +8,6 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
     using Alachisoft.NCache.Caching.Statistics;
     using Alachisoft.NCache.Caching.CacheLoader;
-    using Alachisoft.NCache.Caching.DataStructures;
     using Alachisoft.NCache.Common.Caching;
     using Alachisoft.NCache.Common.DataStructures;
     using Alachisoft.NCache.Common.DataStructures.Clustered;
@@ -18,28 +17,16 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     using Alachisoft.NCache.Common.Monitoring;
     using Alachisoft.NCache.Common.Threading;
     using Alachisoft.NCache.Common.Util;
-    using Alachisoft.NCache.MapReduce;
     using Alachisoft.NCache.Caching.Messaging;
     using Alachisoft.NCache.Common.Mirroring;
     using Alachisoft.NCache.Config;
     using Alachisoft.NCache.Config.Dom;
-    using Alachisoft.NCache.Common.RetryHelpers;
     using Alachisoft.NCache.Serialization;
-    using Alachisoft.NCache.Common.FeatureUsageReport;
     using Alachisoft.NCache.Common.Stats;
-    using Alachisoft.NCache.Caching.Automation;
-    using Alachisoft.NCache.Caching.Persistence;
     using Alachisoft.NCache.Caching.Topologies.Persistence;
-    using Alachisoft.NCache.Common.Stats.Utilization;
     using Alachisoft.NCache.Caching.Queries;
-    using Alachisoft.NCache.Common.Queries;
-    using Alachisoft.NCache.Common.Queries.Continuous;
-    using Alachisoft.NCache.Caching.Queries.Continuous;
-    using Alachisoft.NCache.Caching.Queries.Continuous.StateTransfer;
     using Alachisoft.NCache.Caching.Util;
-    using Alachisoft.NCache.DependencyAnalyzer;
     using Runtime.Exceptions;
-    using Alachisoft.NCache.Caching.Command;
     using Alachisoft.NCache.Cache.Caching.Topologies.Clustered;
     
     /// <summary>

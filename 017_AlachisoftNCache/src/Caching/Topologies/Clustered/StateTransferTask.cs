@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Threading;
+using Alachisoft.NCache.Caching.Topologies.Clustered.StateTransfer.LoggedOperations;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Locking;
@@ -281,7 +282,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             }
         }
 
-        /// <summary>Adds the chunk's items to this member's store; an item with no entry was removed meanwhile.</summary>
+        /// <summary>Adds the chunk's items to this member's store, or replays its logged operations.</summary>
         protected virtual void AddDataToCache(StateTxfrInfo info, bool addPersitenceContext, ArrayList buckets)
         {
             if (info == null || info.data == null) return;
@@ -290,10 +291,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 foreach (DictionaryEntry item in info.data)
                 {
-                    CacheEntry entry = item.Value as CacheEntry;
-                    if (entry == null)
-                        _parent.InternalCache.Remove(item.Key, ItemRemoveReason.Removed, false, null, 0, LockAccessType.IGNORE_LOCK, context);
-                    else
+                    if (item.Value is InsertLoggedOperation inserted)
+                        ApplyInsertLoggedOperation(inserted);
+                    else if (item.Value is RemoveLoggedOperation removed)
+                        ApplyRemoveLoggedOperation(removed);
+                    else if (item.Value is CacheEntry entry)
                         InsertEntry(item.Key, entry, context);
                 }
             }
@@ -301,6 +303,16 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 OnCacheFull(buckets);
             }
+        }
+
+        protected virtual void ApplyInsertLoggedOperation(InsertLoggedOperation loggedOperation)
+        {
+            InsertEntry(loggedOperation.Key, loggedOperation.Entry, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation));
+        }
+
+        protected virtual void ApplyRemoveLoggedOperation(RemoveLoggedOperation loggedOperation)
+        {
+            _parent.InternalCache.Remove(loggedOperation.Key, ItemRemoveReason.Removed, false, null, 0, LockAccessType.IGNORE_LOCK, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation));
         }
 
         protected void InsertEntry(object key, CacheEntry entry, OperationContext context)

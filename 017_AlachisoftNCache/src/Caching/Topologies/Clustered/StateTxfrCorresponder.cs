@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using Alachisoft.NCache.Caching.Topologies.Clustered.StateTransfer.LoggedOperations;
 using Alachisoft.NCache.Caching.Topologies.Local;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.Locking;
@@ -59,7 +60,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         /// <summary>
         /// The next chunk of the first bucket of <paramref name="bucketIds"/>. A request with the id of
-        /// the chunk sent last is a retry and gets that chunk again.
+        /// the chunk sent last is a retry and gets that chunk again; id 1 starts the bucket afresh.
         /// </summary>
         public StateTxfrInfo TransferBucket(ArrayList bucketIds, bool sparsedBuckets, int expectedTxfrId)
         {
@@ -78,7 +79,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
             lock (this)
             {
-                if (bucketId != _currentBucket)
+                if (bucketId != _currentBucket || expectedTxfrId == 1 && _lastTxfrId != 1)
                 {
                     PopulateDataForNewBucket(bucketId, expectedTxfrId, false);
                 }
@@ -136,8 +137,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         }
 
         /// <summary>
-        /// The changes made to the bucket while its items went out: items added since (with their
-        /// entries) and items removed since (with no entry). Ends the bucket.
+        /// The changes made to the bucket while its items went out, by key: items added since and
+        /// items removed since. Ends the bucket.
         /// </summary>
         protected virtual StateTxfrInfo GetLoggedData(ArrayList bucketIds, bool includeEventMessage)
         {
@@ -151,13 +152,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 if (_sentKeys.ContainsKey(key)) continue;
                 CacheEntry entry = GetEntry(key);
                 if (entry == null) continue;
-                _result[key] = entry;
+                _result[key] = new InsertLoggedOperation(key, entry);
                 size += entry.DataSize;
             }
             foreach (object key in _sentKeys.Keys)
             {
                 if (!keysNow.ContainsKey(key))
-                    _result[key] = null;
+                    _result[key] = new RemoveLoggedOperation(key);
             }
 
             return new StateTxfrInfo(_result, true, size, stream, DataType.LoggedOperations);

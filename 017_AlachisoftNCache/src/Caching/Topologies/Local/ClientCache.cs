@@ -17,7 +17,6 @@ using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Caching.Topologies.Local;
 
 using Alachisoft.NCache.Common;
-using Alachisoft.NCache.Common.DataReader;
 using System.Collections.Generic;
 using Alachisoft.NCache.Caching.Util;
 using Alachisoft.NCache.Runtime;
@@ -25,7 +24,6 @@ using Alachisoft.NCache.Util;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Runtime.Caching;
-using Alachisoft.NCache.Parser;
 using Alachisoft.NCache.Common.Stats;
 using Alachisoft.NCache.Common.DataSource;
 using Alachisoft.NCache.Caching.DatasourceProviders;
@@ -907,7 +905,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             if (readthruOptions.Mode == Runtime.Caching.ReadMode.ReadThru && Context.DsMgr != null && Context.DsMgr.IsReadThruEnabled)
             {
                 // Group info travels in the context because the provider reads it from there.
-                operationContext.Add(OperationContextFieldName.GroupInfo, new GroupInfo(group, subGroup));
+                operationContext.Add(OperationContextFieldName.GroupInfo, new GroupInfo(group, subGroup, null));
                 Context.DsMgr.ResyncCacheItem(key as string, out entry, ref queryInfo, group, subGroup, ClientCacheReadThru, operationContext);
             }
             else
@@ -918,7 +916,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 {
                     if (this.ShouldAllowGetCallToL2())
                     {
-                        operationContext.Add(OperationContextFieldName.GroupInfo, new GroupInfo(group, subGroup));
+                        operationContext.Add(OperationContextFieldName.GroupInfo, new GroupInfo(group, subGroup, null));
                         Context.DsMgr.ResyncCacheItem(key as string, out entry, ref queryInfo, group, subGroup, ClientCacheReadThru, operationContext);
                     }
                 }
@@ -1352,7 +1350,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                     // Data is reshaped into a binary object when the client is out of process, or
                     // when in-proc data-format optimization is not Never. Otherwise the raw value
                     // is returned.
-                    if (!_context.InProc || _context.InMemoryDataFormat != DataFormatOptimization.Never)
+                    if (!_context.InProc || _context.InMemoryDataFormat != DataFormat.Object)
                     {
                         //copy the flags...
                         if (ccItem.Flags.IsAnyBitSet((byte)128))
@@ -1443,31 +1441,28 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 String client = null;
                 short writebehindCallbacks = -1;
 
-                if (notifications.ItemUpdateCallbackListener != null && notifications.ItemUpdateCallbackListener.Count > 0)
+                if (notifications.UpdateCallbackId != -1)
                 {
-                    CallbackInfo cbInfo = notifications.ItemUpdateCallbackListener[0] as CallbackInfo;
-                    updateCallbacks = cbInfo.Callback;
-                    updateCallbackDatafilter = cbInfo.DataFilter;
-                    client = cbInfo.Client;
+                    updateCallbacks = (short)notifications.UpdateCallbackId;
+                    updateCallbackDatafilter = notifications.UpdateDataFilter;
+                    client = notifications.ClientId;
                     operationContext.Add(OperationContextFieldName.UpdateCallbackForOperation, updateCallbacks);
                     operationContext.Add(OperationContextFieldName.UpdateCallbackDataFilter, updateCallbackDatafilter);
                 }
 
-                if (notifications.ItemRemoveCallbackListener != null && notifications.ItemRemoveCallbackListener.Count > 0)
+                if (notifications.RemoveCallbackId != -1)
                 {
-                    CallbackInfo cbInfo = notifications.ItemRemoveCallbackListener[0] as CallbackInfo;
-                    removeCallbacks = cbInfo.Callback;
-                    removeCallbackDatafilter = cbInfo.DataFilter;
-                    client = cbInfo.Client;
+                    removeCallbacks = (short)notifications.RemoveCallbackId;
+                    removeCallbackDatafilter = notifications.RemoveDataFilter;
+                    client = notifications.ClientId;
                     operationContext.Add(OperationContextFieldName.RemoveCallbackForOperation, removeCallbacks);
                     operationContext.Add(OperationContextFieldName.RemoveCallbackDataFilter, removeCallbackDatafilter);
                 }
 
-                if (notifications.WriteBehindOperationCompletedCallback != null)
+                if (notifications.DataSourceWriteCallbackId != -1)
                 {
-                    AsyncCallbackInfo cbInfo = notifications.WriteBehindOperationCompletedCallback as AsyncCallbackInfo;
-                    writebehindCallbacks = cbInfo.Callback;
-                    client = cbInfo.Client;
+                    writebehindCallbacks = notifications.DataSourceWriteCallbackId;
+                    client = notifications.ClientId;
                     operationContext.Add(OperationContextFieldName.WriteBehindAysncCallbackForOperation, writebehindCallbacks);
                 }
 

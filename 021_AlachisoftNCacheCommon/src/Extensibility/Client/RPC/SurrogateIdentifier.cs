@@ -1,5 +1,7 @@
 using Alachisoft.NCache.Common.Extensibility.Client.RPC.Impl;
 using System;
+using Alachisoft.NCache.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Common.Extensibility.Client.RPC
 {
@@ -8,7 +10,7 @@ namespace Alachisoft.NCache.Common.Extensibility.Client.RPC
     /// TypeName to find the instance.
     /// </summary>
     [Serializable]
-    public class SurrogateIdentifier : IMergable
+    public class SurrogateIdentifier : IMergable, ICompactSerializable
     {
         /// <summary>
         /// The callback stays on the local side and is not serialized, so it is null on the
@@ -53,5 +55,17 @@ namespace Alachisoft.NCache.Common.Extensibility.Client.RPC
         }
 
         #endregion IMergable Implementation
+
+        public void Serialize(CompactWriter writer)
+        {
+            writer.Write(ObjectUID);
+            writer.Write(TypeName);
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            ObjectUID = reader.ReadString();
+            TypeName = reader.ReadString();
+        }
     }
 }

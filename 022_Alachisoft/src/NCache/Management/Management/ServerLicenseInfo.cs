@@ -14,9 +14,27 @@ namespace Alachisoft.NCache.Management.Management
     [Serializable]
     public class ServerLicenseInfo : ICompactSerializable
     {
-        /// <param name="throwException">False: a store that cannot be read leaves the fields empty instead of throwing.</param>
+        /// <param name="throwException">False: a store that cannot be read leaves the registration's fields empty instead of throwing.</param>
         public ServerLicenseInfo(bool throwException = true)
         {
+            // What the node's licence checks make of the registration, whether or not it can be read.
+            _licenseType = LicenseManager.LicenseMode(null);
+            ExpirationInfo expiration = LicenseManager.GetExpirationInfo();
+            _isPrepetual = expiration.IsPerpatual;
+            _isServerOnly = expiration.IsServerOnly;
+            IsTrialLicense = expiration.IsTrial;
+            _expirationDate = expiration.ExpirationDate.Ticks;
+            _graceDays = expiration.GracePeriod;
+            _isExpired = expiration.ExpirationStatus == ExpirationStatus.Expired;
+            _isExpiring = expiration.ExpirationStatus == ExpirationStatus.InGracePeriod;
+            _expiredFromEvaluation = LicenseManager.ExpiredFromEvaluation;
+            if (expiration.InEvaluation)
+            {
+                _evalPeriod = LicenseManager.EvaluationPeriod;
+                _evaluationDate = LicenseManager.EvaluationDt.Ticks;
+            }
+
+            EditionID = string.Empty;
             try
             {
                 RegUtil.LoadRegistry();
@@ -35,26 +53,9 @@ namespace Alachisoft.NCache.Management.Management
             LicenseDuration = product.LicenseDuration;
             TrialKey = RegUtil.LicenseProperties.UserInfo?.TrialKey;
             InExtendedEvaluation = product.EvalExtension;
-
-            // What the node's licence checks make of the registration.
-            _licenseType = LicenseManager.LicenseMode(null);
-            ExpirationInfo expiration = LicenseManager.GetExpirationInfo();
-            _isPrepetual = expiration.IsPerpatual;
-            _isServerOnly = expiration.IsServerOnly;
-            IsTrialLicense = expiration.IsTrial;
-            _expirationDate = expiration.ExpirationDate.Ticks;
-            _graceDays = expiration.GracePeriod;
-            _isExpired = expiration.ExpirationStatus == ExpirationStatus.Expired;
-            _isExpiring = expiration.ExpirationStatus == ExpirationStatus.InGracePeriod;
-            _expiredFromEvaluation = LicenseManager.ExpiredFromEvaluation;
-            if (expiration.InEvaluation)
-            {
-                _evalPeriod = LicenseManager.EvaluationPeriod;
-                _evaluationDate = LicenseManager.EvaluationDt.Ticks;
-            }
         }
 
-        /// <summary>The licence type the node's licence check gives; Expired (the first) when the store could not be read.</summary>
+        /// <summary>The licence type the node's licence check gives.</summary>
         public LicenseManager.LicenseType _licenseType;
         public bool _isPrepetual;
         public bool _isServerOnly;

@@ -18,9 +18,7 @@ using Alachisoft.NCache.Caching.Queries;
 using Alachisoft.NCache.Serialization;
 using Alachisoft.NCache.Caching.Events;
 using Alachisoft.NCache.Common.Monitoring;
-using Alachisoft.NCache.Cache.Caching.Statistics;
 
-using Alachisoft.NCache.Persistence;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Cache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Caching.Topologies;
@@ -31,7 +29,6 @@ using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Util;
-using Alachisoft.NCache.Caching.Topologies.Clustered.Functions;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {

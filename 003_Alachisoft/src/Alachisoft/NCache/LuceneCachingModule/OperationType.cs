@@ -1,0 +1,11 @@
+namespace Alachisoft.NCache.LuceneCachingModule
+{
+    /// <summary>The kind of client call a replicated operation carries.</summary>
+    public enum OperationType : byte
+    {
+        ObjectCreation,
+        ObjectinstanceCall,
+        StaticMethod,
+        ClientDisconnect
+    }
+}

@@ -1,0 +1,16 @@
+using Alachisoft.NCache.Caching.CacheSynchronization;
+
+namespace Alachisoft.NCache.Caching
+{
+    public partial class CacheRuntimeContext
+    {
+        /// <summary>The manager of a full-data client cache's datasets; null for any other cache.</summary>
+        public ICacheSyncManager DatasetSyncManager { get; set; }
+
+        /// <summary>Whether values the cache hands out of the process are compressed; off unless set.</summary>
+        public bool CompressionEnabled { get; set; }
+
+        /// <summary>The byte length above which a value is compressed when compression is on.</summary>
+        public long CompressionThreshold { get; set; }
+    }
+}

@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using Alachisoft.NCache.Caching.AutoExpiration;
+using Alachisoft.NCache.Common.Pooling;
+
+namespace Alachisoft.NCache.Caching.Util
+{
+    public static class ConvHelper
+    {
+        /// <summary>
+        /// The hint a client cache keeps its copy of an item under: the item's time expirations
+        /// (fixed, idle), without the dependencies on things outside, which the cache behind it
+        /// watches (a change there removes the copy). Null when only dependencies were given.
+        /// </summary>
+        public static ExpirationHint ConvertExpirationHint(ExpirationHint hint, PoolManager poolManager)
+        {
+            if (hint is FixedExpiration || hint is IdleExpiration)
+                return hint;
+
+            AggregateExpirationHint aggregate = hint as AggregateExpirationHint;
+            if (aggregate == null)
+                return null;
+
+            List<ExpirationHint> kept = new List<ExpirationHint>();
+            foreach (ExpirationHint inner in aggregate.Hints)
+            {
+                ExpirationHint converted = ConvertExpirationHint(inner, poolManager);
+                if (converted != null)
+                    kept.Add(converted);
+            }
+            if (kept.Count == 0)
+                return null;
+            return kept.Count == 1 ? kept[0] : AggregateExpirationHint.Create(poolManager, kept.ToArray());
+        }
+    }
+}

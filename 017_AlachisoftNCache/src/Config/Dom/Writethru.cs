@@ -1,0 +1,15 @@
+using System;
+using Alachisoft.NCache.Common.Configuration;
+
+namespace Alachisoft.NCache.Config.Dom
+{
+    /// <summary>The write-through providers of a cache.</summary>
+    [Serializable]
+    public class Writethru
+    {
+        [ConfigurationAttribute("enabled")]
+        public bool Enabled { get; set; }
+
+        public Provider[] Providers { get; set; } = new Provider[0];
+    }
+}
