@@ -99,6 +99,7 @@ namespace Alachisoft.NCache.SocketServer
             try { _socket.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
             _stream.Dispose();
             _socket.Close();
+            (CmdExecuter as BridgeWrapper)?.OnClientDisconnected(ClientID, UniqueCacheID, 0);
             CmdExecuter?.Dispose();
             _onGone?.Invoke(this);
         }

@@ -12,6 +12,7 @@ using QuaroTix.DataSource.Models;
 var builder = WebApplication.CreateBuilder(args);
 
 // The back end reaches the nodes at the management port of this machine's service settings.
+ServiceConfiguration.Load();
 ManagementConfiguration.NCacheTcpPort = ServiceConfiguration.ManagementPort;
 
 var ncacheLogger = new NCacheLogger();

@@ -42,6 +42,17 @@ namespace Alachisoft.NCache.Caching
             if (replicator != null) replicator.Dispose();
         }
 
+        /// <summary>Sends the cache's writes to the bridge given from now on, or to none when null: its replicator restarts.</summary>
+        public void ApplyBridge(BridgeConfig bridge)
+        {
+            lock (_startStopMutex)
+            {
+                StopBridgeReplicator();
+                _configuration.Bridge = bridge;
+                if (_isRunning) StartBridgeReplicator();
+            }
+        }
+
         /// <summary>Queues the operation for the bridge: an item's bytes as its clients gave them.</summary>
         private void ReplicateToBridge(BridgeOpCodes opCode, object key, CacheEntry entry)
         {

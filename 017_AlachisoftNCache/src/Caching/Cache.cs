@@ -5,6 +5,7 @@ using System.Threading;
 using Alachisoft.NCache.Caching.AutoExpiration;
 using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Caching.Topologies;
+using Alachisoft.NCache.Caching.CacheSynchronization;
 using Alachisoft.NCache.Caching.Topologies.Local;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.DataStructures;
@@ -180,6 +181,7 @@ namespace Alachisoft.NCache.Caching
                 StopDatasourceMgr();
                 StopBridgeReplicator();
                 StopModules();
+                _context.SyncManager?.Dispose();
                 _context.CacheImpl.Dispose();
                 _context.NCacheLog.CriticalInfo("Cache.Dispose", "cache '" + Name + "' stopped.");
                 _context.NCacheLog.Flush();
@@ -245,6 +247,7 @@ namespace Alachisoft.NCache.Caching
                     return new LocalCacheImpl(store, this, _context);
                 case "client-cache":
                     ClientCache clientCache = new ClientCache(false, null);
+                    _context.SyncManager = new CacheSyncManager(_context);
                     clientCache.Attach(new IndexedLocalCache(cacheClasses, null, cacheClass, null, _context), this, _context);
                     return clientCache;
                 default:

@@ -1,3 +1,4 @@
+using Alachisoft.NCache.Caching.CacheSynchronization;
 using Alachisoft.NCache.Common.Locking;
 
 namespace Alachisoft.NCache.Caching
@@ -12,5 +13,8 @@ namespace Alachisoft.NCache.Caching
 
         /// <summary>The type name of the value the item holds, as the client gave it.</summary>
         public string ObjectType { get; set; }
+
+        /// <summary>Ties a client cache's copy to the item in the cache behind it; null for any other entry.</summary>
+        public CacheSyncDependency SyncDependency { get; set; }
     }
 }

@@ -7,6 +7,9 @@ namespace Alachisoft.NCache.Caching
         /// <summary>The manager of a full-data client cache's datasets; null for any other cache.</summary>
         public ICacheSyncManager DatasetSyncManager { get; set; }
 
+        /// <summary>Keeps a client cache's copies in step with the cache behind it; null for any other cache.</summary>
+        public CacheSyncManager SyncManager { get; set; }
+
         /// <summary>Whether values the cache hands out of the process are compressed; off unless set.</summary>
         public bool CompressionEnabled { get; set; }
 

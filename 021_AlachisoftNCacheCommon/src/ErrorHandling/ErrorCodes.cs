@@ -3,6 +3,16 @@ namespace Alachisoft.NCache.Common.ErrorHandling
     /// <summary>The codes of the errors the cache reports, by area; <see cref="ErrorMessages"/> holds their text.</summary>
     public static class ErrorCodes
     {
+        public static class CacheBase
+        {
+            public const int OPERATION_FAILURE = 41001;
+        }
+
+        public static class PartitionOfReplicas
+        {
+            public const int NULL_DEPENDENT_ITEMS_IN_ADD = 43001;
+        }
+
         public static class Persistence
         {
             public const int FAILED_TO_LOAD_FROM_PERSISTENCERESOURCE_CACHE_FULL = 47001;

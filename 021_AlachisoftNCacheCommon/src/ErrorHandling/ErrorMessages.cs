@@ -9,6 +9,8 @@ namespace Alachisoft.NCache.Common.ErrorHandling
     {
         private static readonly Dictionary<int, string> _messages = new Dictionary<int, string>
         {
+            { 41001, "The operation could not be completed on the member that holds the item." },
+            { 43001, "Items the item depends on are not in the cache." },
             { 45013, "Only primitive types, strings and decimals can be added to a HashSet." },
             { 47001, "The cache is full: the data of the persistence store could not all be loaded." },
             { 47002, "The data of the persistence store was not loaded in time." },

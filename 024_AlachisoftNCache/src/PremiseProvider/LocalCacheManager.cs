@@ -123,7 +123,7 @@ namespace Alachisoft.NCache.PremiseProvider
                         // regenerated. Its first parameter value is used as the existing map.
                         if (module.ModuleName.Equals("lucene-net-4.8"))
                         {
-                            if(!moduleDistribution.GenerateMapFromExistingMap(module.Parameters.Parameter[0].ParamValue))
+                            if(!moduleDistribution.GenerateMapFromExistingMap(module.Parameters[0].ParamValue))
                                 throw new Exception($"Failed to generate map from existing module map for {CacheSettings.Name} cache.");
                         }
                     }

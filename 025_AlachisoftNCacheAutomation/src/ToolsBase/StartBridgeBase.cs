@@ -11,6 +11,7 @@ using Alachisoft.NCache.Automation.ToolsOutput;
 using Alachisoft.NCache.Automation.ToolsParametersBase;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.ServiceControl;
+using Alachisoft.NCache.Management.ServiceControl;
 using Alachisoft.NCache.Tools.Common;
 using Alachisoft.NCache.Automation.Util;
 

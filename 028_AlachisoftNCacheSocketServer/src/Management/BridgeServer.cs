@@ -73,6 +73,30 @@ namespace Alachisoft.NCache.Management
             bridge.Stop(isGracefulShutdown);
         }
 
+        public BridgeConfiguration GetBridgeConfiguration(string bridgeName)
+        {
+            return BridgeConfigurationManager.GetBridgeConfiguration(bridgeName);
+        }
+
+        public bool IsActiveNode(string bridgeName)
+        {
+            Bridge bridge = GetBridgeInstance(bridgeName);
+            return bridge != null && bridge.IsActiveNode;
+        }
+
+        public void StartStateTransfer(string bridgeName, string sourceCache, string targetCache)
+        {
+            Bridge bridge = GetBridgeInstance(bridgeName);
+            if (bridge == null)
+                throw new ManagementException("Bridge '" + bridgeName + "' is not running.");
+            bridge.StartStateTransfer(sourceCache, targetCache);
+        }
+
+        public int GetBridgeServerPort()
+        {
+            return BridgeServerPort;
+        }
+
         public void StopAllBridges()
         {
             List<Bridge> bridges;

@@ -32,5 +32,24 @@ namespace Alachisoft.NCache.Management
                 default: return null;
             }
         }
+
+        /// <summary>The cache runs on this node alone, so isNodeSpecific changes nothing; no post actions are configured here.</summary>
+        public void HotApplyBridgeReplicator(string cacheId, bool detach, Common.PostActionManagement.PostActionContext postActionContext = null, bool isNodeSpecific = false)
+        {
+            Caching.Cache cache = RunningCache(cacheId);
+            Config.Dom.BridgeConfig bridge = null;
+            if (!detach)
+                foreach (Config.Dom.CacheServerConfig config in Config.Dom.CacheServerConfig.LoadFile(CacheConfigManager.ConfigFile))
+                    if (string.Equals(config.Name, cacheId, System.StringComparison.OrdinalIgnoreCase)) bridge = config.Bridge;
+            cache.ApplyBridge(bridge);
+        }
+
+        /// <summary>Asks this node's bridge service, on its management port.</summary>
+        public int GetBridgeServerPort()
+        {
+            using (ServiceControl.NCBridgeRPCService service = new ServiceControl.NCBridgeRPCService(null))
+            using (IBridgeServer bridge = service.GetBridgeServer(System.TimeSpan.FromSeconds(30)))
+                return bridge.GetBridgeServerPort();
+        }
     }
 }

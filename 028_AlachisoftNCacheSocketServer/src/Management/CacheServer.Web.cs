@@ -252,11 +252,11 @@ namespace Alachisoft.NCache.Management
             PersistenceProvidersHandler.TestNodeConnectionWithPersisenceProvider(storeName, persistenceProviderType, connectionString, cacheName);
         }
 
-        public bool RemovePersistenceOwnershipInfo(Config.Dom.DataPersistence dataPersistence, string cacheName)
+        public bool RemovePersistenceOwnershipInfo(Config.NewDom.CacheDataPersistence dataPersistence, string cacheName)
         {
             if (dataPersistence == null) return false;
-            return PersistenceProvidersHandler.RemovePersistenceOwnershipInfo(dataPersistence.StoreName, dataPersistence.ConnectionString,
-                (PersistenceProviderType)Enum.Parse(typeof(PersistenceProviderType), dataPersistence.ProviderType, true), cacheName);
+            return PersistenceProvidersHandler.RemovePersistenceOwnershipInfo(dataPersistence.StoreName, dataPersistence.PersistanceProviderSetting.ConnectionString,
+                (PersistenceProviderType)Enum.Parse(typeof(PersistenceProviderType), dataPersistence.PersistanceProviderSetting.ProviderType, true), cacheName);
         }
 
         /// <summary>The node's caches load their datasets when they start; none runs a refresher that can be asked to reload now.</summary>

@@ -86,6 +86,7 @@ namespace Alachisoft.NCache.Tests.Bridge
                     LocalCacheFixture.Set(source, "bridged", "from the east");
                     WaitUntil(() => target.Get<byte[]>("bridged") != null);
                     Assert.Equal("from the east", Encoding.UTF8.GetString(target.Get<byte[]>("bridged")));
+                    Assert.Single(new BridgeServer().GetBridgeInstance("bridgeClient").BridgeMembershipController.BridgeCaches);
 
                     source.Remove("bridged", LocalCacheFixture.Context());
                     WaitUntil(() => !target.Contains("bridged"));
@@ -94,6 +95,27 @@ namespace Alachisoft.NCache.Tests.Bridge
                     source.Clear(LocalCacheFixture.Context());
                     WaitUntil(() => target.Count == 0);
                 }
+            }
+            finally
+            {
+                source.Stop();
+                clients.Stop();
+                new BridgeServer().StopAllBridges();
+            }
+        }
+
+        [Fact]
+        public void ASourceCacheThatStopsLeavesTheBridgesMembership()
+        {
+            SocketServer.SocketServer clients = StartBridge("bridgeClientLeaves", 10);
+            Caching.Cache source = StartSource("bridgeClientLeaves", clients.Port);
+            try
+            {
+                Bridging.Bridge bridge = new BridgeServer().GetBridgeInstance("bridgeClientLeaves");
+                WaitUntil(() => bridge.BridgeMembershipController.BridgeCaches.Count == 1);
+
+                source.Stop();
+                WaitUntil(() => bridge.BridgeMembershipController.BridgeCaches.Count == 0);
             }
             finally
             {

@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.Tests.Management
                 config.ConfigVersion++;
                 Assert.True(server.RegisterCache(cache, config, "", true, null, null, true));
 
-                Assert.Equal(1, server.GetNewConfiguration(cache).ConfigVersion);
+                Assert.Equal(config.ConfigVersion, server.GetNewConfiguration(cache).ConfigVersion);
                 Assert.Equal(128, server.GetCacheConfiguration(cache).Storage.Size);
                 Assert.True(server.IsRunning(cache));
             }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using Alachisoft.NCache.Caching.Topologies.Local;
 using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Locking;
 using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.Runtime.Exceptions;
 
@@ -59,7 +61,16 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
             entry = reader.ReadThru(key, _context);
             if (entry == null)
                 return;
-            _context.CacheRoot.Insert(key, entry, operationContext);
+            // A client cache writes what it is given through to the cache behind it; what it
+            // loaded from there goes straight into its local store, or it would be written back.
+            if (_context.CacheImpl is ClientCache)
+            {
+                if (entry.SyncDependency != null)
+                    _context.SyncManager.AddDependency(key, entry.SyncDependency);
+                _context.CacheImpl.InternalCache.Insert(key, entry, true, null, 0, LockAccessType.IGNORE_LOCK, operationContext);
+            }
+            else
+                _context.CacheRoot.Insert(key, entry, operationContext);
             flag = entry.Flag;
         }
 

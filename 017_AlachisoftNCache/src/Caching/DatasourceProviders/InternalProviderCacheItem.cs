@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using Alachisoft.NCache.Caching.CacheSynchronization;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Runtime.Caching;
 
@@ -26,5 +27,8 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
         public Hashtable QueryInfo { get; set; }
 
         public string SubGroup { get; set; }
+
+        /// <summary>For an item a client cache loads: ties its copy to the item in the cache behind.</summary>
+        public CacheSyncDependency SyncDependency { get; set; }
     }
 }

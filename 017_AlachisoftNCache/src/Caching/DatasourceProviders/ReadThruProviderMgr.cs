@@ -71,6 +71,7 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
             }
 
             CacheEntry entry = new CacheEntry();
+            entry.SyncDependency = (item as InternalProviderCacheItem)?.SyncDependency;
             entry.Value = UserBinaryObject.CreateUserBinaryObject(data);
             entry.Flag = new BitSet(flag);
             if (item.Expiration != null && item.Expiration.Type == ExpirationType.Absolute)

@@ -22,9 +22,11 @@ namespace Alachisoft.NCache.Config.Dom
     [Serializable]
     public class BackingSource
     {
+        [ConfigurationSection("read-thru")]
         public Readthru Readthru { get; set; }
 
         /// <summary>The write-through providers; null when the cache writes to no data source.</summary>
+        [ConfigurationSection("write-thru")]
         public Writethru Writethru { get; set; }
 
         internal static BackingSource Load(XmlElement element)
@@ -60,6 +62,7 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationAttribute("enabled")]
         public bool Enabled { get; set; }
 
+        [ConfigurationSection("provider")]
         public Provider[] Providers { get; set; } = new Provider[0];
     }
 
@@ -82,6 +85,7 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationAttribute("default-provider")]
         public bool IsDefaultProvider { get; set; }
 
+        [ConfigurationSection("parameter")]
         public Parameter[] Parameters { get; set; } = new Parameter[0];
     }
 }

@@ -30,6 +30,14 @@ namespace Alachisoft.NCache.Config.Dom
 
         public string[] Servers { get; set; } = new string[0];
 
+        /// <summary><see cref="Servers"/> as the file holds them, one <c>server</c> element each.</summary>
+        [ConfigurationSection("server")]
+        private BridgeServerName[] ServerNames
+        {
+            get { return Array.ConvertAll(Servers ?? new string[0], name => new BridgeServerName { Name = name }); }
+            set { Servers = Array.ConvertAll(value, server => server.Name); }
+        }
+
         internal static BridgeConfig Load(XmlElement element)
         {
             BridgeConfig bridge = new BridgeConfig
@@ -44,5 +52,13 @@ namespace Alachisoft.NCache.Config.Dom
             bridge.Servers = servers.ToArray();
             return bridge;
         }
+    }
+
+    /// <summary>A bridge node, <c>server</c> of <c>cache-bridge</c>.</summary>
+    [Serializable]
+    public class BridgeServerName
+    {
+        [ConfigurationAttribute("name")]
+        public string Name { get; set; }
     }
 }

@@ -41,10 +41,13 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationAttribute("refresh-on-event")]
         public bool RefreshOnEvent { get; set; }
 
+        [ConfigurationSection("provider")]
         public ProviderAssembly Provider { get; set; } = new ProviderAssembly();
 
+        [ConfigurationSection("parameter")]
         public Parameter[] Parameters { get; set; } = new Parameter[0];
 
+        [ConfigurationSection("dataset")]
         public LoaderTag[] Datasets { get; set; } = new LoaderTag[0];
 
         internal static CacheLoader Load(XmlElement element)

@@ -45,7 +45,7 @@ namespace Alachisoft.NCache.Config.Dom
         public CacheLoader CacheLoader { get; set; }
 
         /// <summary>The persistence store; null when the cache is not persisted.</summary>
-        public DataPersistence DataPersistence { get; set; }
+        public NewDom.CacheDataPersistence DataPersistence { get; set; }
 
         /// <summary>The read-through providers; null when the cache has no backing source.</summary>
         public BackingSource BackingSource { get; set; }
@@ -61,6 +61,12 @@ namespace Alachisoft.NCache.Config.Dom
 
         /// <summary>The default expirations; none when its settings name none.</summary>
         public ExpirationPolicy ExpirationPolicy { get; set; } = new ExpirationPolicy();
+
+        /// <summary>How the members reach each other; null for a cache kept by one member.</summary>
+        public CacheClusterSettings Cluster { get; set; }
+
+        /// <summary>The servers the cache is deployed on.</summary>
+        public List<CacheDeploymentServer> Servers { get; set; } = new List<CacheDeploymentServer>();
 
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
@@ -163,7 +169,11 @@ namespace Alachisoft.NCache.Config.Dom
 
                     XmlElement topology = settings["cache-topology"];
                     if (topology != null)
+                    {
                         config.Topology = Attribute(topology, "topology") ?? config.Topology;
+                        if (topology["cluster-settings"] != null)
+                            config.Cluster = CacheClusterSettings.Load(topology["cluster-settings"]);
+                    }
 
                     XmlElement loader = settings["cache-loader"];
                     if (loader != null)
@@ -171,7 +181,7 @@ namespace Alachisoft.NCache.Config.Dom
 
                     XmlElement persistence = settings["data-persistence"];
                     if (persistence != null)
-                        config.DataPersistence = DataPersistence.Load(persistence);
+                        config.DataPersistence = NewDom.CacheDataPersistence.Load(persistence);
 
                     XmlElement backingSource = settings["backing-source"];
                     if (backingSource != null)
@@ -189,6 +199,9 @@ namespace Alachisoft.NCache.Config.Dom
                     if (modules != null)
                         config.Modules = Modules.Load(modules);
                 }
+                XmlElement deployment = cacheNode["cache-deployment"];
+                if (deployment != null)
+                    config.Servers = CacheDeploymentServer.LoadAll(deployment);
                 configs.Add(config);
             }
             return configs.ToArray();

@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using Alachisoft.NCache.Common.Configuration;
 
 namespace Alachisoft.NCache.Config.Dom
 {
@@ -15,8 +16,10 @@ namespace Alachisoft.NCache.Config.Dom
     [Serializable]
     public class ExpirationPolicy
     {
+        [ConfigurationSection("absolute-expiration")]
         public ExpirationDefault AbsoluteExpiration { get; set; } = new ExpirationDefault();
 
+        [ConfigurationSection("sliding-expiration")]
         public ExpirationDefault SlidingExpiration { get; set; } = new ExpirationDefault();
 
         internal static ExpirationPolicy Load(XmlElement element)
@@ -32,8 +35,10 @@ namespace Alachisoft.NCache.Config.Dom
     public class ExpirationDefault
     {
         /// <summary>Seconds.</summary>
+        [ConfigurationAttribute("default")]
         public int Default { get; set; }
 
+        [ConfigurationAttribute("default-enabled")]
         public bool DefaultEnabled { get; set; }
 
         internal static ExpirationDefault Load(XmlElement element)

@@ -20,6 +20,7 @@ namespace Alachisoft.NCache.Config.Dom
     [Serializable]
     public class Modules
     {
+        [ConfigurationSection("module")]
         public Module[] ExternalModules { get; set; }
 
         internal static Modules Load(XmlElement element)
@@ -48,6 +49,7 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationAttribute("enable")]
         public bool Enable { get; set; }
 
+        [ConfigurationSection("parameter")]
         public Parameter[] Parameters { get; set; }
     }
 }

@@ -10,6 +10,7 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationAttribute("enabled")]
         public bool Enabled { get; set; }
 
+        [ConfigurationSection("provider")]
         public Provider[] Providers { get; set; } = new Provider[0];
     }
 }

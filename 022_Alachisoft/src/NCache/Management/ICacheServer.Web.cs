@@ -79,7 +79,7 @@ namespace Alachisoft.NCache.Management
         void TestNodeConnectionWithPersisenceProvider(string storeName, PersistenceProviderType persistenceProviderType, string connectionString, string cacheName);
 
         /// <summary>Releases the cache's hold on its persistence store; false when the store had none.</summary>
-        bool RemovePersistenceOwnershipInfo(Config.Dom.DataPersistence dataPersistence, string cacheName);
+        bool RemovePersistenceOwnershipInfo(Config.NewDom.CacheDataPersistence dataPersistence, string cacheName);
 
         /// <summary>Reloads the dataset of the running cache now; a ManagementException when the cache has no refresher here.</summary>
         string InvokeDataset(string dataset, RefreshPreference refreshPreference, string cacheName, byte[] userId, byte[] password);

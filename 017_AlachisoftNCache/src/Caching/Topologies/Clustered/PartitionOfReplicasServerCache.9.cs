@@ -16,6 +16,7 @@ using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Common.Maintenance;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.Pooling;
 using Alachisoft.NCache.Common.Protobuf;
@@ -392,7 +393,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
       }
     }
     
-    internal override void Touch(List<string> keys, OperationContext operationContext)
+    public override void Touch(List<string> keys, OperationContext operationContext)
     {
       List<string> ownedList = new List<string>();
       ClusteredArrayList list = new ClusteredArrayList(keys);

@@ -57,6 +57,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 Remove(key, ItemRemoveReason.Removed, false, null, 0, Common.Locking.LockAccessType.IGNORE_LOCK, null);
         }
 
+        public override void EmptyBucket(int bucketId)
+        {
+            RemoveBucketData(bucketId);
+        }
+
         internal override CacheAddResult AddInternal(object key, CacheEntry cacheEntry, bool isUserOperation, OperationContext operationContext)
         {
             CacheAddResult result = base.AddInternal(key, cacheEntry, isUserOperation, operationContext);

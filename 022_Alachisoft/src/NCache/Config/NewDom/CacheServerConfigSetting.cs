@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json;
 using Alachisoft.NCache.Common.Configuration;
 using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.Runtime.Serialization;
@@ -34,15 +35,32 @@ namespace Alachisoft.NCache.Config.NewDom
         public ClientSettings ClientSettings { get; set; }
 
         /// <summary>The caching modules the cache loads; none when not set.</summary>
-        [ConfigurationSection("caching-modules")]
-        public Extensibility.Configuration.ModuleConfiguration Modules { get; set; }
+        [ConfigurationSection("modules")]
+        public Dom.Modules Modules { get; set; }
 
         /// <summary>The client cache settings; none when not set.</summary>
         [ConfigurationSection("client-cache")]
         public Dom.ClientCacheConfig ClientCache { get; set; }
 
         /// <summary>The persistence store of a persistent cache; none when not set.</summary>
-        public Dom.DataPersistence DataPersistence { get; set; }
+        [ConfigurationSection("data-persistence")]
+        public CacheDataPersistence DataPersistence { get; set; }
+
+        /// <summary>The startup loader and refresher; none when not set.</summary>
+        [ConfigurationSection("cache-loader")]
+        public Dom.CacheLoader CacheLoader { get; set; }
+
+        /// <summary>The read- and write-through providers; none when not set.</summary>
+        [ConfigurationSection("backing-source")]
+        public Dom.BackingSource BackingSource { get; set; }
+
+        /// <summary>The default expirations; none when not set.</summary>
+        [ConfigurationSection("expiration-policy")]
+        public Dom.ExpirationPolicy ExpirationPolicy { get; set; }
+
+        /// <summary>The bridge the cache sends its writes to; none when not set.</summary>
+        [ConfigurationSection("cache-bridge")]
+        public Dom.BridgeConfig Bridge { get; set; }
 
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
@@ -70,8 +88,13 @@ namespace Alachisoft.NCache.Config.NewDom
                 writer.Write(ClientSettings.Logging.EnableLogs);
                 writer.Write(ClientSettings.Logging.LogLevel);
             }
-            writer.WriteObject(Modules);
+            WriteSection(writer, Modules);
             writer.WriteObject(ClientCache);
+            writer.WriteObject(DataPersistence);
+            WriteSection(writer, CacheLoader);
+            WriteSection(writer, BackingSource);
+            WriteSection(writer, ExpirationPolicy);
+            WriteSection(writer, Bridge);
         }
 
         public void Deserialize(CompactReader reader)
@@ -92,8 +115,25 @@ namespace Alachisoft.NCache.Config.NewDom
             CacheTopology = new CacheTopology { Topology = reader.ReadString() };
             if (reader.ReadBoolean())
                 ClientSettings = new ClientSettings { Logging = new ClientLogging { EnableLogs = reader.ReadBoolean(), LogLevel = reader.ReadString() } };
-            Modules = (Extensibility.Configuration.ModuleConfiguration)reader.ReadObject();
+            Modules = ReadSection<Dom.Modules>(reader);
             ClientCache = (Dom.ClientCacheConfig)reader.ReadObject();
+            DataPersistence = (CacheDataPersistence)reader.ReadObject();
+            CacheLoader = ReadSection<Dom.CacheLoader>(reader);
+            BackingSource = ReadSection<Dom.BackingSource>(reader);
+            ExpirationPolicy = ReadSection<Dom.ExpirationPolicy>(reader);
+            Bridge = ReadSection<Dom.BridgeConfig>(reader);
+        }
+
+        /// <summary>A section whose classes have no compact form of their own travels as its JSON text; null for none.</summary>
+        private static void WriteSection(CompactWriter writer, object section)
+        {
+            writer.Write(section == null ? null : JsonSerializer.Serialize(section, section.GetType()));
+        }
+
+        private static T ReadSection<T>(CompactReader reader)
+        {
+            string json = reader.ReadString();
+            return json == null ? default(T) : JsonSerializer.Deserialize<T>(json);
         }
     }
 

@@ -14,6 +14,12 @@ namespace Alachisoft.NCache.Config.NewDom
             newDom.CacheSettings.Cleanup.Interval = oldDom.CleanInterval;
             newDom.CacheSettings.Storage = oldDom.Storage;
             newDom.CacheSettings.CacheTopology.Topology = oldDom.Topology;
+            newDom.CacheSettings.Modules = oldDom.Modules;
+            newDom.CacheSettings.DataPersistence = oldDom.DataPersistence;
+            newDom.CacheSettings.CacheLoader = oldDom.CacheLoader;
+            newDom.CacheSettings.BackingSource = oldDom.BackingSource;
+            newDom.CacheSettings.ExpirationPolicy = oldDom.ExpirationPolicy;
+            newDom.CacheSettings.Bridge = oldDom.Bridge;
             return newDom;
         }
 
@@ -28,7 +34,13 @@ namespace Alachisoft.NCache.Config.NewDom
                 Log = settings.Log ?? new Log(),
                 CleanInterval = settings.Cleanup?.Interval ?? new Cleanup().Interval,
                 Storage = settings.Storage ?? new Dom.Storage(),
-                Topology = settings.CacheTopology?.Topology
+                Topology = settings.CacheTopology?.Topology,
+                Modules = settings.Modules ?? new Modules(),
+                DataPersistence = settings.DataPersistence,
+                CacheLoader = settings.CacheLoader,
+                BackingSource = settings.BackingSource,
+                ExpirationPolicy = settings.ExpirationPolicy ?? new ExpirationPolicy(),
+                Bridge = settings.Bridge
             };
         }
     }

@@ -12,7 +12,7 @@ namespace Alachisoft.NCache.Management.ServiceControl
         /// <summary>The name the bridge service serves its <see cref="IBridgeServer"/> under.</summary>
         public const string ObjectName = "BridgeServer";
 
-        public NCBridgeRPCService(string server) : base(server, DefaultPort)
+        public NCBridgeRPCService(string server) : base(server, BridgeConfigurationManager.NCacheTcpPort)
         {
         }
 

@@ -22,7 +22,7 @@ using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Cache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Caching.Topologies;
-using HashVector = Alachisoft.NCache.Common.DataStructures.HashVector;
+using HashVector = Alachisoft.NCache.Common.DataStructures.Clustered.HashVector;
 using Alachisoft.NCache.Common.Configuration;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Runtime.Serialization;

@@ -19,6 +19,10 @@ namespace Alachisoft.NCache.Management
 
         public static string ConfigFile => Path.Combine(CacheConfigManager.ConfigDirectory, ConfigFileName);
 
+        /// <summary>The bridge service's management port the tools call: its default unless set.</summary>
+        public static int NCacheTcpPort { get; set; } = ServiceControl.NCBridgeRPCService.DefaultPort;
+        public static int NCacheHttpPort => CacheConfigManager.HttpPort;
+
         /// <summary>Reads the file again; no file means no bridges.</summary>
         public static void ScanConfiguration()
         {

@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+
+namespace Alachisoft.NCache.Config.Dom
+{
+    /// <summary>
+    /// How the members of a clustered cache reach each other:
+    /// <code>
+    /// &lt;cache-topology topology="partition-of-replicas"&gt;
+    ///   &lt;cluster-settings operation-timeout="60"&gt;   (seconds)
+    ///     &lt;channel tcp-port="7800"/&gt;   (this member's port; its replica listens on the next one)
+    ///   &lt;/cluster-settings&gt;
+    /// &lt;/cache-topology&gt;
+    /// </code>
+    /// </summary>
+    [Serializable]
+    public class CacheClusterSettings
+    {
+        /// <summary>Seconds a call to another member waits for its answer.</summary>
+        public int OpTimeout { get; set; } = 60;
+
+        public ClusterChannelSettings Channel { get; set; } = new ClusterChannelSettings();
+
+        internal static CacheClusterSettings Load(XmlElement element)
+        {
+            CacheClusterSettings cluster = new CacheClusterSettings();
+            cluster.OpTimeout = CacheServerConfig.Number(element, "operation-timeout", cluster.OpTimeout);
+            XmlElement channel = element["channel"];
+            if (channel != null)
+                cluster.Channel.TcpPort = CacheServerConfig.Number(channel, "tcp-port", cluster.Channel.TcpPort);
+            return cluster;
+        }
+    }
+
+    [Serializable]
+    public class ClusterChannelSettings
+    {
+        public int TcpPort { get; set; } = 7800;
+    }
+
+    /// <summary>
+    /// A server the cache is deployed on:
+    /// <code>
+    /// &lt;cache-deployment&gt;&lt;servers&gt;&lt;server-node ip="127.0.0.1" port="7800"/&gt;&lt;/servers&gt;&lt;/cache-deployment&gt;
+    /// </code>
+    /// The port is the member's cluster port, where it differs from this member's (members on one machine).
+    /// </summary>
+    [Serializable]
+    public class CacheDeploymentServer
+    {
+        public string IP { get; set; }
+
+        /// <summary>0 where the member uses the cluster port of this configuration.</summary>
+        public int Port { get; set; }
+
+        internal static List<CacheDeploymentServer> LoadAll(XmlElement deployment)
+        {
+            List<CacheDeploymentServer> servers = new List<CacheDeploymentServer>();
+            foreach (XmlElement node in deployment.GetElementsByTagName("server-node"))
+                servers.Add(new CacheDeploymentServer { IP = CacheServerConfig.Attribute(node, "ip"), Port = CacheServerConfig.Number(node, "port", 0) });
+            return servers;
+        }
+    }
+}

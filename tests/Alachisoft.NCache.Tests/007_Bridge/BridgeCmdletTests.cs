@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Management.Automation;
+using System.Net;
+using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Management;
+using Alachisoft.NCache.SocketServer;
+using Alachisoft.NCache.Tests.Client;
+using Alachisoft.NCache.Tests.PowerShellModule;
+using Xunit;
+
+namespace Alachisoft.NCache.Tests.Bridge
+{
+    /// <summary>The module's bridge cmdlets in a runspace, against a bridge service's management calls served in the process.</summary>
+    [Collection("Client API")]
+    public class BridgeCmdletTests
+    {
+        private readonly ClientServerFixture _fixture;
+
+        public BridgeCmdletTests(ClientServerFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        /// <summary>Runs the cmdlet against a bridge.ncconf holding the given caches, with the bridge service's management port where the tools look for it.</summary>
+        private (string Output, string Errors) RunAgainstBridgeService(string caches, string command, params (string Name, object Value)[] parameters)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(BridgeConfigurationManager.ConfigFile));
+            File.WriteAllText(BridgeConfigurationManager.ConfigFile,
+                "<configuration><bridge-config id=\"bridgeCmdlet\" bridge-nodes=\"127.0.0.1\" num-bridge-nodes=\"1\" bridge-active=\"127.0.0.1\" bridge-port=\"9900\">" +
+                "<queue optimized=\"False\" size=\"10\"/><perf-counter enabled=\"False\"/>" + caches + "</bridge-config></configuration>");
+            BridgeConfigurationManager.ScanConfiguration();
+            new BridgeServer().BridgeCacheFactory = SocketServer.SocketServer.BridgeCacheFactory;
+
+            SocketServer.SocketServer management = new SocketServer.SocketServer(0, 32768, 32768);
+            management.Start(IPAddress.Loopback, LoggerNames.ManagementLogs, "NManagement Bridge Service", CommandManagerType.NCacheManagement, ConnectionManagerType.Management, SocketServerInitializer.None);
+            int toolsPort = BridgeConfigurationManager.NCacheTcpPort;
+            BridgeConfigurationManager.NCacheTcpPort = management.Port;
+            try
+            {
+                using (PowerShell ps = PowerShellModuleTests.Shell())
+                {
+                    ps.AddCommand(command);
+                    foreach (var (name, value) in parameters)
+                        ps.AddParameter(name, value);
+                    string output = string.Join("\n", ps.Invoke().Select(o => o?.ToString()));
+                    return (output, string.Join("\n", ps.Streams.Error.Select(e => e.Exception.Message)));
+                }
+            }
+            finally
+            {
+                BridgeConfigurationManager.NCacheTcpPort = toolsPort;
+                management.Stop();
+            }
+        }
+
+        private string Cache(string id, string status, string server)
+        {
+            return "<cache cache-id=\"" + id + "\" status=\"" + status + "\"><server name=\"" + server + "\"/></cache>";
+        }
+
+        [Fact]
+        public void StartBridgeStartsTheNamedBridgeOnTheBridgeService()
+        {
+            try
+            {
+                var (output, errors) = RunAgainstBridgeService(
+                    Cache(ClientServerFixture.CacheName + ".west", "passive", "127.0.0.1:" + _fixture.Connections.Port) + Cache("sourceCache.east", "active", "127.0.0.1:1"),
+                    "Start-Bridge", ("Name", "bridgeCmdlet"), ("Server", "127.0.0.1"));
+
+                Assert.Equal("", errors);
+                Assert.Contains("Bridge 'bridgeCmdlet' successfully started on 127.0.0.1", output);
+                Assert.True(new BridgeServer().GetRunningBridges().ContainsKey("bridgeCmdlet"));
+            }
+            finally
+            {
+                new BridgeServer().StopAllBridges();
+            }
+        }
+
+        [Fact]
+        public void StartBridgeRefusesABridgeOfOneCache()
+        {
+            var (_, errors) = RunAgainstBridgeService(Cache("sourceCache.east", "active", "127.0.0.1:1"),
+                "Start-Bridge", ("Name", "bridgeCmdlet"), ("Server", "127.0.0.1"));
+
+            Assert.Contains("Minimum two caches are required to start the bridge.", errors);
+            Assert.False(new BridgeServer().GetRunningBridges().ContainsKey("bridgeCmdlet"));
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Alachisoft.NCache.Tests.Management;
+using Alachisoft.NCache.Tests.Security;
+using Alachisoft.NCache.WebManager.Controllers;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+namespace Alachisoft.NCache.Tests.WebManager
+{
+    /// <summary>The pages against the node of the management fixture, through the web manager's own pipeline.</summary>
+    [Collection("Management service")]
+    public class WebManagerNodePagesTests : IClassFixture<WebApplicationFactory<CloudAuthController>>, IClassFixture<SlapdServer>
+    {
+        private readonly ManagementServiceFixture _fixture;
+        private readonly WebApplicationFactory<CloudAuthController> _factory;
+        private readonly SlapdServer _ldap;
+
+        public WebManagerNodePagesTests(ManagementServiceFixture fixture, WebApplicationFactory<CloudAuthController> factory, SlapdServer ldap)
+        {
+            _fixture = fixture;
+            _factory = factory;
+            _ldap = ldap;
+        }
+
+        /// <summary>With the node's security on, pages send to the login, which refuses a wrong password and lets the administrator in.</summary>
+        [SlapdFact]
+        public async Task LoginRefusesAWrongPasswordAndLetsTheAdministratorIn()
+        {
+            string security = Path.Combine(_fixture.Dir, "config", "security.ncconf");
+            File.WriteAllText(security, "<configuration><cache-security enabled=\"True\"><ldap host=\"127.0.0.1\" port=\"" + _ldap.Port + "\"/>" +
+                "<administrators><admin id=\"" + SlapdServer.UserId + "\" dn=\"" + SlapdServer.UserDn + "\"/></administrators></cache-security></configuration>");
+            try
+            {
+                using var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+                Assert.Equal("/Auth/UserLogin", (await client.GetAsync("/")).Headers.Location?.OriginalString);
+
+                var refused = await PostFormAsync(client, "/Auth/UserLogin", new() { ["UserName"] = SlapdServer.UserId, ["Password"] = "wrong" });
+                Assert.Contains("Invalid username or password", await refused.Content.ReadAsStringAsync());
+
+                var signedIn = await PostFormAsync(client, "/Auth/UserLogin", new() { ["UserName"] = SlapdServer.UserId, ["Password"] = SlapdServer.Password });
+                Assert.Equal(HttpStatusCode.Redirect, signedIn.StatusCode);
+                Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/")).StatusCode);
+                Assert.Equal("/", (await client.GetAsync("/Auth/UserLogin")).Headers.Location?.OriginalString);
+            }
+            finally
+            {
+                File.Delete(security);
+            }
+        }
+
+        /// <summary>The settings page applies a new size and clean-up interval to the running cache on the node and shows the node's settings back.</summary>
+        [Fact]
+        public async Task LocalCacheSettingsAreShownAndApplied()
+        {
+            string page = "/LocalCaches/settings/" + ManagementServiceFixture.CacheName;
+            using var client = _factory.CreateClient();
+            try
+            {
+                var saved = await PostFormAsync(client, page + "?handler=SaveSettings", new() { ["cacheSize"] = "100", ["InvalidCleanupInterval"] = "7" }, page);
+                string html = await saved.Content.ReadAsStringAsync();
+
+                Assert.Contains("id=\"InvalidCleanupInterval\" value=\"7\"", html);
+            }
+            finally
+            {
+                await PostFormAsync(client, page + "?handler=SaveSettings", new() { ["cacheSize"] = "64", ["InvalidCleanupInterval"] = "1" }, page);
+            }
+        }
+
+        /// <summary>Posts a page's form with the antiforgery token its GET hands out.</summary>
+        private static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string page, Dictionary<string, string> fields, string formPage = null)
+        {
+            string html = await client.GetStringAsync(formPage ?? page);
+            fields["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+            return await client.PostAsync(page, new FormUrlEncodedContent(fields));
+        }
+    }
+}
