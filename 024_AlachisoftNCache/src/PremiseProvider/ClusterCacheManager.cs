@@ -27,6 +27,9 @@ using Alachisoft.NCache.Monitoring;
 using Alachisoft.NCache.Web.Services;
 using Microsoft.Extensions.Logging;
 
+using CacheServerConfig = Alachisoft.NCache.Config.NewDom.CacheServerConfig;
+using Storage = Alachisoft.NCache.Config.Dom.Storage;
+using CacheNodeStatus = Alachisoft.NCache.PremiseProvider.Model.CacheNodeStatus;
 using SecurityException = Alachisoft.NCache.Runtime.Exceptions.SecurityException;
 using ServerNode = Alachisoft.NCache.Config.NewDom.ServerNode;
 using RuntimeServerNode = Alachisoft.NCache.Runtime.CacheManagement.ServerNode;
@@ -462,7 +465,7 @@ namespace Alachisoft.NCache.PremiseProvider
 
             if (!Helper.IsConfigIdExist(serverInfo))
             {
-                string serversList = Helper.GetNodesString(_cacheConfiguration.CacheDeployment.Servers.NodesList);
+                string serversList = Helper.GetNodesString(new ArrayList(_cacheConfiguration.CacheDeployment.Servers.NodesList));
                 string[] message = new string[] { CacheName, serversList };
                 throw new VersionException(ErrorMessages.GetErrorMessage(ExceptionsCode.CacheNotRegisteredOnServerNode, message), (int)ExceptionsCode.CacheNotRegisteredOnServerNode);
             }
@@ -484,7 +487,7 @@ namespace Alachisoft.NCache.PremiseProvider
         /// </summary>
         public override Task<bool[]> CreateCacheAsync(bool isExistingIndexDirectory, SecurityModel securityModel, CancellationToken cancellationToken)
         {
-            ArrayList serverNodes = _cacheConfiguration.CacheDeployment.Servers.NodesList;
+            List<ServerNode> serverNodes = _cacheConfiguration.CacheDeployment.Servers.NodesList;
             var tasks = new List<Task<bool>>();
             ServerLicenseInfo licenseInfo = _nodeManager.FetchLicenseInfo(cancellationToken, _logger);
             // One resp port shared by every server node is chosen before any node is created.
@@ -931,7 +934,7 @@ namespace Alachisoft.NCache.PremiseProvider
             {
                 var nodeManager = NodeManager.Instance.CreateOrGet(clientCacheNodeIp);
 
-                var clientCacheTask = nodeManager.GetConfigurationAsync(clientCacheName);
+                var clientCacheTask = nodeManager.GetConfigurationAsync(clientCacheName, CancellationToken.None);
 
                 // The fetch is given Helper.DefualtTimeout. When it runs out, null is returned and
                 // the fetch is left running.
@@ -978,7 +981,7 @@ namespace Alachisoft.NCache.PremiseProvider
             var clientCaches = new List<ClientCacheNode>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            ArrayList configuredNodes = _cacheConfiguration?.CacheDeployment?.Servers?.NodesList;
+            List<ServerNode> configuredNodes = _cacheConfiguration?.CacheDeployment?.Servers?.NodesList;
             if (configuredNodes == null)
             {
                 return clientCaches;
@@ -2231,7 +2234,7 @@ namespace Alachisoft.NCache.PremiseProvider
                     string message = string.Empty;
                     if (!Helper.IsConfigIdExist(serverInfo))
                     {
-                        string serversList = Helper.GetNodesString(this._cacheConfiguration.CacheDeployment.Servers.NodesList);
+                        string serversList = Helper.GetNodesString(new ArrayList(this._cacheConfiguration.CacheDeployment.Servers.NodesList));
                         message = ErrorMessages.GetErrorMessage(ExceptionsCode.CacheNotRegisteredOnServerNode, new string[] { CacheName, serversList });
                         return new ValidationInfo((int)ExceptionsCode.CacheNotRegisteredOnServerNode, message, "");
                     }
@@ -2730,7 +2733,7 @@ namespace Alachisoft.NCache.PremiseProvider
             foreach (var node in _cacheConfiguration.CacheDeployment.Servers.ServerNodeList)
             {
                 var connectedNode = GetConnection(node.IP);
-                if (IsCacheRuuningAsync(connectedNode).Result)
+                if (IsCacheRuuningAsync(connectedNode, CancellationToken.None).Result)
                 {
                     var maintenanceInfo = connectedNode.CommunicationServer.GetMaintenanceInfo(CacheName);
                     if (maintenanceInfo == null || ip == maintenanceInfo.Address.IpAddress.ToString())
@@ -3003,7 +3006,7 @@ namespace Alachisoft.NCache.PremiseProvider
 
                     try
                     {
-                        config = connectedNode.GetConfigurationAsync(serverCachedClientCacheName).Result;
+                        config = connectedNode.GetConfigurationAsync(serverCachedClientCacheName, CancellationToken.None).Result;
                     }
                     catch (Exception) { }
 

@@ -16,6 +16,8 @@ using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Runtime.CacheLoader;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.Management.ClientConfiguration.Dom;
+using ClientConfig = Alachisoft.NCache.Management.ClientConfiguration.Dom.ClientConfiguration;
 
 namespace Alachisoft.NCache.Management
 {
@@ -318,6 +320,82 @@ namespace Alachisoft.NCache.Management
         public bool IsPlayGroundInstalled()
         {
             return Directory.Exists(Path.Combine(AppUtil.InstallDir, "bin", "playground"));
+        }
+
+        private static readonly object s_clientConfigLock = new object();
+
+        private static string ClientConfigFile => Path.Combine(CacheConfigManager.ConfigDirectory, "client.ncconf");
+
+        public ClientConfig GetClientConfiguration(string cacheId)
+        {
+            lock (s_clientConfigLock)
+            {
+                if (!File.Exists(ClientConfigFile)) return null;
+                ConfigurationBuilder builder = new ConfigurationBuilder(ClientConfigFile);
+                builder.RegisterRootConfigurationObject(typeof(ClientConfig));
+                builder.ReadConfiguration();
+                if (builder.Configuration == null || builder.Configuration.Length == 0) return null;
+                ClientConfig configuration = (ClientConfig)builder.Configuration[0];
+                configuration.CacheConfigurations = configuration.CacheConfigurations ?? new CacheConfiguration[0];
+                configuration.CacheConfigurationsMap = new Dictionary<string, CacheConfiguration>();
+                foreach (CacheConfiguration cache in configuration.CacheConfigurations)
+                    configuration.CacheConfigurationsMap[cache.CacheId.ToLower()] = cache;
+                return configuration;
+            }
+        }
+
+        public void UpdateClientConfiguration(string cacheId, ClientConfig configuration, Common.PostActionManagement.PostActionContext postActionContext = null)
+        {
+            if (configuration.CacheConfigurationsMap != null)
+            {
+                List<CacheConfiguration> caches = new List<CacheConfiguration>();
+                foreach (KeyValuePair<string, CacheConfiguration> entry in configuration.CacheConfigurationsMap)
+                {
+                    entry.Value.CacheId = entry.Value.CacheId ?? entry.Key;
+                    caches.Add(entry.Value);
+                }
+                configuration.CacheConfigurations = caches.ToArray();
+            }
+            ConfigurationBuilder builder = new ConfigurationBuilder(new object[] { configuration });
+            builder.RegisterRootConfigurationObject(typeof(ClientConfig));
+            lock (s_clientConfigLock)
+            {
+                Directory.CreateDirectory(CacheConfigManager.ConfigDirectory);
+                File.WriteAllText(ClientConfigFile, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n" + builder.GetXmlString() + "</configuration>\n");
+            }
+        }
+
+        public void UpdateClientServersList(string cacheId, CacheServerList serversPriorityList, string serverRuntimeContext, Common.PostActionManagement.PostActionContext postActionContext = null)
+        {
+            lock (s_clientConfigLock)
+            {
+                ClientConfig configuration = GetClientConfiguration(cacheId) ?? new ClientConfig { CacheConfigurationsMap = new Dictionary<string, CacheConfiguration>() };
+                CacheConfiguration cache;
+                if (!configuration.CacheConfigurationsMap.TryGetValue(cacheId.ToLower(), out cache))
+                    configuration.CacheConfigurationsMap[cacheId.ToLower()] = cache = new CacheConfiguration { CacheId = cacheId };
+                cache.ServersPriorityList = serversPriorityList.ServersList;
+                UpdateClientConfiguration(cacheId, configuration, postActionContext);
+            }
+        }
+
+        public void RemoveCacheFromClientConfig(string cacheId)
+        {
+            lock (s_clientConfigLock)
+            {
+                ClientConfig configuration = GetClientConfiguration(cacheId);
+                if (configuration != null && configuration.CacheConfigurationsMap.Remove(cacheId.ToLower()))
+                    UpdateClientConfiguration(cacheId, configuration);
+            }
+        }
+
+        public bool IsUnderStateTransfer(string cacheId)
+        {
+            return RunningCache(cacheId).Context.CacheImpl.IsClusterInStateTransfer();
+        }
+
+        public void BalanceDataloadOnCache(string cacheId)
+        {
+            RunningCache(cacheId).Context.CacheImpl.BalanceDataLoad();
         }
     }
 }

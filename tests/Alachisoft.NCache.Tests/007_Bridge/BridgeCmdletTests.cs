@@ -52,6 +52,10 @@ namespace Alachisoft.NCache.Tests.Bridge
             {
                 BridgeConfigurationManager.NCacheTcpPort = toolsPort;
                 management.Stop();
+                // The cmdlet adds a resolver that throws for any assembly missing from the install's lib; in its own
+                // pwsh process that is harmless, in the test process it would fail other parts' optional loads.
+                AppDomain.CurrentDomain.AssemblyResolve -= (ResolveEventHandler)Delegate.CreateDelegate(typeof(ResolveEventHandler),
+                    typeof(Automation.ToolsBase.StartBridgeBase).GetMethod("GetAssembly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static));
             }
         }
 

@@ -17,7 +17,7 @@ namespace Alachisoft.NCache.Tests.Management
         private const string Definition =
             "<cache-config cache-name=\"" + Cache + "\"><cache-settings inproc=\"False\">" +
             "<logging enabled=\"True\" trace-errors=\"True\" trace-warnings=\"True\" trace-notices=\"False\" trace-debug=\"False\" log-path=\"\"/>" +
-            "<cleanup interval=\"15\"/><storage type=\"heap\" cache-size=\"64\"/><cache-topology topology=\"local-cache\"/>" +
+            "<cleanup interval=\"15\"/><storage type=\"heap\" cache-size=\"64\"/><cache-topology topology=\"partition-of-replicas\"><cluster-settings operation-timeout=\"30\"><channel tcp-port=\"7900\"/></cluster-settings></cache-topology>" +
             "<cache-loader enabled=\"True\" retries=\"2\" retry-interval=\"5\" refresh-on-event=\"False\" refresh-interval=\"3\">" +
             "<provider assembly-name=\"ProductLoader\" class-name=\"ProductLoader.Loader\" full-name=\"ProductLoader.dll\"/>" +
             "<parameter name=\"source\" value=\"/data/products\"/>" +
@@ -29,7 +29,7 @@ namespace Alachisoft.NCache.Tests.Management
             "<expiration-policy><absolute-expiration default=\"300\" default-enabled=\"True\"/><sliding-expiration default=\"60\" default-enabled=\"False\"/></expiration-policy>" +
             "<cache-bridge id=\"myBridge\" environment=\"east\" port=\"9816\"><server name=\"127.0.0.1\"/></cache-bridge>" +
             "<modules><module name=\"SimpleModule\" enable=\"True\"><parameter name=\"IndexPath\" value=\"/tmp/index\"/></module></modules>" +
-            "</cache-settings></cache-config>";
+            "</cache-settings><cache-deployment><servers><server-node ip=\"127.0.0.1\" port=\"7902\"/></servers></cache-deployment></cache-config>";
 
         /// <summary>
         /// As Set-NCacheLogging does it: the cache's definition is fetched over the management port,
@@ -53,6 +53,8 @@ namespace Alachisoft.NCache.Tests.Management
 
                 Dom.CacheServerConfig read = Dom.CacheServerConfig.LoadFile(file).Single(c => c.Name == Cache);
                 Assert.True(read.Log.TraceDebug);
+                Assert.Equal((30, 7900), (read.Cluster.OpTimeout, read.Cluster.Channel.TcpPort));
+                Assert.Equal(7902, Assert.Single(read.Servers).Port);
 
                 Assert.Equal("demoStore", read.DataPersistence.StoreName);
                 Assert.Equal("LiteDB", read.DataPersistence.PersistanceProviderSetting.ProviderType);

@@ -268,7 +268,7 @@ namespace Alachisoft.NCache.Caching.Topologies
         {
         }
 
-        /// <summary>Asks the other members for their status, as a member that joins does; a cache kept by one member has none to ask. Returns whether it waits on them.</summary>
+        /// <summary>Asks the other members for their status, as a member that joins does; a cache kept by one member has none to ask.</summary>
         internal virtual bool DetermineClusterStatus()
         {
             return false;

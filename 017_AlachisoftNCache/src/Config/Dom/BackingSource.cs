@@ -60,7 +60,7 @@ namespace Alachisoft.NCache.Config.Dom
     public class Readthru
     {
         [ConfigurationAttribute("enabled")]
-        public bool Enabled { get; set; }
+        public bool Enabled { get; set; } = true;
 
         [ConfigurationSection("provider")]
         public Provider[] Providers { get; set; } = new Provider[0];

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
+using Alachisoft.NCache.Common.Configuration;
 
 namespace Alachisoft.NCache.Config.Dom
 {
@@ -18,8 +19,10 @@ namespace Alachisoft.NCache.Config.Dom
     public class CacheClusterSettings
     {
         /// <summary>Seconds a call to another member waits for its answer.</summary>
+        [ConfigurationAttribute("operation-timeout")]
         public int OpTimeout { get; set; } = 60;
 
+        [ConfigurationSection("channel")]
         public ClusterChannelSettings Channel { get; set; } = new ClusterChannelSettings();
 
         internal static CacheClusterSettings Load(XmlElement element)
@@ -36,6 +39,7 @@ namespace Alachisoft.NCache.Config.Dom
     [Serializable]
     public class ClusterChannelSettings
     {
+        [ConfigurationAttribute("tcp-port")]
         public int TcpPort { get; set; } = 7800;
     }
 

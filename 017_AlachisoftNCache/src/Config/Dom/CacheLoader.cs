@@ -26,7 +26,7 @@ namespace Alachisoft.NCache.Config.Dom
     public class CacheLoader
     {
         [ConfigurationAttribute("enabled")]
-        public bool Enabled { get; set; }
+        public bool Enabled { get; set; } = true;
 
         [ConfigurationAttribute("retries")]
         public int Retries { get; set; }
@@ -160,7 +160,7 @@ namespace Alachisoft.NCache.Config.Dom
         public string Name { get; set; }
 
         [ConfigurationAttribute("load-at-startup")]
-        public bool LoadAtStartup { get; set; }
+        public bool LoadAtStartup { get; set; } = true;
 
         /// <summary>A <see cref="DatasetScheduleOption"/> name; empty for a dataset never refreshed on schedule.</summary>
         [ConfigurationAttribute("schedule-option")]

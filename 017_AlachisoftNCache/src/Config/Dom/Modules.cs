@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.Config.Dom
         public string ModuleName { get; set; }
 
         [ConfigurationAttribute("enable")]
-        public bool Enable { get; set; }
+        public bool Enable { get; set; } = true;
 
         [ConfigurationSection("parameter")]
         public Parameter[] Parameters { get; set; }

@@ -5,6 +5,7 @@ using Alachisoft.NCache.Common.DataPersistence;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Runtime.CacheLoader;
+using ClientConfig = Alachisoft.NCache.Management.ClientConfiguration.Dom.ClientConfiguration;
 
 namespace Alachisoft.NCache.Management
 {
@@ -112,5 +113,23 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>Whether the playground is installed with the node.</summary>
         bool IsPlayGroundInstalled();
+
+        /// <summary>The node's client settings (<c>client.ncconf</c>), its caches mapped by lower-case name; null when the node has none.</summary>
+        ClientConfig GetClientConfiguration(string cacheId);
+
+        /// <summary>Writes the client settings as given (from the map where it is set) into <c>client.ncconf</c>.</summary>
+        void UpdateClientConfiguration(string cacheId, ClientConfig configuration, Common.PostActionManagement.PostActionContext postActionContext = null);
+
+        /// <summary>Gives the cache's entry in <c>client.ncconf</c> these servers, adding the entry when there is none.</summary>
+        void UpdateClientServersList(string cacheId, ClientConfiguration.Dom.CacheServerList serversPriorityList, string serverRuntimeContext, Common.PostActionManagement.PostActionContext postActionContext = null);
+
+        /// <summary>Takes the cache's entry out of <c>client.ncconf</c>.</summary>
+        void RemoveCacheFromClientConfig(string cacheId);
+
+        /// <summary>Whether the members of the running cache move buckets among them now; a ManagementException when it does not run here.</summary>
+        bool IsUnderStateTransfer(string cacheId);
+
+        /// <summary>Spreads the running cache's items evenly over its members; a ManagementException when it does not run here.</summary>
+        void BalanceDataloadOnCache(string cacheId);
     }
 }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Specialized;
 using System.Threading;
 using Alachisoft.NCache.Cache.Caching.Topologies.Clustered;
+using Alachisoft.NCache.Common.Maintenance;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {
@@ -15,6 +16,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     internal class AsyncItemReplicator : IDisposable
     {
         private const int MaxBatchSize = 1000;
+
+        /// <summary>The member in maintenance while this replicator serves it; null otherwise.</summary>
+        public MaintenanceInfo MaintenanceInfo { get; set; }
+
+        public bool AcquiredForMaintenance => MaintenanceInfo != null;
 
         private readonly CacheRuntimeContext _context;
         private readonly IReplicationHandler _handler;

@@ -5,6 +5,7 @@ using Alachisoft.NCache.Caching.Topologies.Clustered.StateTransfer.LoggedOperati
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Locking;
+using Alachisoft.NCache.Common.Maintenance;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NGroups.Blocks;
@@ -24,6 +25,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     {
         protected ClusterCacheBase _parent;
         protected Address _localAddress;
+
+        /// <summary>The member in maintenance this transfer was started for; null for a transfer after a join or leave.</summary>
+        public MaintenanceInfo MaintenanceInfo { get; set; }
+
+        public bool AcquiredForMaintenance => MaintenanceInfo != null;
 
         /// <summary>One <see cref="BucketsPack"/> per member still to pull from; guarded by _stateTxfrMutex.</summary>
         protected ArrayList _filledBuckets = ArrayList.Synchronized(new ArrayList());

@@ -11,6 +11,8 @@ namespace Alachisoft.NCache.Config.Dom
     {
         [ConfigurationAttribute("ip")]
         public string Name { get; set; }
+
+        public ClientNodeStatus Status { get; set; }
     }
 
     /// <summary><c>&lt;client-cache&gt;</c> of a cache's settings: the client cache its clients keep (name, size, kind, eviction) and the data types it holds in full.</summary>

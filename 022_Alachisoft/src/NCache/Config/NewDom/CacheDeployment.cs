@@ -18,16 +18,24 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationAttribute("deployment-version")]
         public long DeploymentVersion { get; set; }
 
+        /// <summary>The clients of the cache; null when it names none.</summary>
+        [ConfigurationSection("client-nodes")]
+        public Dom.ClientNodes ClientNodes { get; set; }
+
         public void Serialize(CompactWriter writer)
         {
             writer.WriteObject(Servers.ServerNodeList);
             writer.Write(DeploymentVersion);
+            writer.WriteObject(ClientNodes?.NodesList.ConvertAll(node => node.Name).ToArray());
         }
 
         public void Deserialize(CompactReader reader)
         {
             Servers = new ServersNodes { ServerNodeList = (ServerNode[])reader.ReadObject() };
             DeploymentVersion = reader.ReadInt64();
+            string[] clientNodes = (string[])reader.ReadObject();
+            if (clientNodes != null)
+                ClientNodes = new Dom.ClientNodes { Nodes = Array.ConvertAll(clientNodes, name => new Dom.ClientNode { Name = name }) };
         }
     }
 
@@ -57,14 +65,20 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationAttribute("ip")]
         public string IP { get; set; }
 
+        /// <summary>The member's cluster port; 0 where it uses the cluster port of the configuration.</summary>
+        [ConfigurationAttribute("port")]
+        public int Port { get; set; }
+
         public void Serialize(CompactWriter writer)
         {
             writer.Write(IP);
+            writer.Write(Port);
         }
 
         public void Deserialize(CompactReader reader)
         {
             IP = reader.ReadString();
+            Port = reader.ReadInt32();
         }
     }
 }

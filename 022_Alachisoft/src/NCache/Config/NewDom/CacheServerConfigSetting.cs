@@ -82,6 +82,7 @@ namespace Alachisoft.NCache.Config.NewDom
             writer.Write(Storage.Type);
             writer.Write(Storage.Size);
             writer.Write(CacheTopology.Topology);
+            WriteSection(writer, CacheTopology.ClusterSettings);
             writer.Write(ClientSettings?.Logging != null);
             if (ClientSettings?.Logging != null)
             {
@@ -112,7 +113,7 @@ namespace Alachisoft.NCache.Config.NewDom
             };
             Cleanup = new Cleanup { Interval = reader.ReadInt32() };
             Storage = new Dom.Storage { Type = reader.ReadString(), Size = reader.ReadInt64() };
-            CacheTopology = new CacheTopology { Topology = reader.ReadString() };
+            CacheTopology = new CacheTopology { Topology = reader.ReadString(), ClusterSettings = ReadSection<Dom.CacheClusterSettings>(reader) };
             if (reader.ReadBoolean())
                 ClientSettings = new ClientSettings { Logging = new ClientLogging { EnableLogs = reader.ReadBoolean(), LogLevel = reader.ReadString() } };
             Modules = ReadSection<Dom.Modules>(reader);
@@ -172,6 +173,10 @@ namespace Alachisoft.NCache.Config.NewDom
         /// <summary>The topology, such as <c>local-cache</c>.</summary>
         [ConfigurationAttribute("topology")]
         public string Topology { get; set; } = "local-cache";
+
+        /// <summary>How the members reach each other; none for a cache kept by one member.</summary>
+        [ConfigurationSection("cluster-settings")]
+        public Dom.CacheClusterSettings ClusterSettings { get; set; }
 
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType

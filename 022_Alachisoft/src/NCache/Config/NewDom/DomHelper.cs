@@ -14,6 +14,7 @@ namespace Alachisoft.NCache.Config.NewDom
             newDom.CacheSettings.Cleanup.Interval = oldDom.CleanInterval;
             newDom.CacheSettings.Storage = oldDom.Storage;
             newDom.CacheSettings.CacheTopology.Topology = oldDom.Topology;
+            newDom.CacheSettings.CacheTopology.ClusterSettings = oldDom.Cluster;
             newDom.CacheSettings.Modules = oldDom.Modules;
             newDom.CacheSettings.DataPersistence = oldDom.DataPersistence;
             newDom.CacheSettings.CacheLoader = oldDom.CacheLoader;
@@ -35,6 +36,7 @@ namespace Alachisoft.NCache.Config.NewDom
                 CleanInterval = settings.Cleanup?.Interval ?? new Cleanup().Interval,
                 Storage = settings.Storage ?? new Dom.Storage(),
                 Topology = settings.CacheTopology?.Topology,
+                Cluster = settings.CacheTopology?.ClusterSettings,
                 Modules = settings.Modules ?? new Modules(),
                 DataPersistence = settings.DataPersistence,
                 CacheLoader = settings.CacheLoader,
