@@ -22,6 +22,8 @@ namespace Alachisoft.NCache.SocketServer
                 case Common.Protobuf.Command.Type.CLEAR: return new ClearCommand();
                 case Common.Protobuf.Command.Type.REGISTER_KEY_NOTIF: return new RegisterKeyNotificationCommand();
                 case Common.Protobuf.Command.Type.DATA_TYPE: return GetDataTypeCommand(command.dataTypes);
+                case Common.Protobuf.Command.Type.LOCK:
+                case Common.Protobuf.Command.Type.IS_LOCKED: return new Command.LockCommand();
             }
             if (command.bridgeCommand != null) return new BridgeClientCommand();
             return new UnknownCommand();

@@ -17,6 +17,8 @@ namespace Alachisoft.NCache.SocketServer
             };
             if (options.Response is DataTypeResponse dataTypeResponse)
                 response.dataTypeResponse = dataTypeResponse;
+            else if (options.Response is LockResponse lockResponse)
+                response.lockResponse = lockResponse;
             else
                 response.value = (ValueResponse)options.Response;
             return ResponseHelper.SerializeResponse(response);

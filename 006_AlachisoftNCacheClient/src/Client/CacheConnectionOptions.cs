@@ -19,6 +19,9 @@ namespace Alachisoft.NCache.Client
         /// <summary>Connect to the cache on the servers, not to a client cache in front of it.</summary>
         public bool? IgnoreClientCache { get; set; }
 
+        /// <summary>The connection is a client cache's to the cache behind it: with no servers given, it goes to those the client cache was opened with.</summary>
+        public bool FromClientCache { get; set; }
+
         public TimeSpan? ConnectionTimeout { get; set; }
 
         public TimeSpan? ClientRequestTimeOut { get; set; }

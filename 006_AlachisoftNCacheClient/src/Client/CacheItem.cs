@@ -1,8 +1,14 @@
+using System;
+using System.Collections;
+using Alachisoft.NCache.Caching.CacheSynchronization;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Runtime;
 using Alachisoft.NCache.Runtime.Caching;
+using Alachisoft.NCache.Runtime.Dependencies;
 
 namespace Alachisoft.NCache.Client
 {
-    /// <summary>A value with its expiration, as stored in and read from a cache.</summary>
+    /// <summary>A value with its expiration and what the cache keeps beside it, as stored in and read from a cache.</summary>
     public class CacheItem
     {
         public CacheItem()
@@ -17,6 +23,60 @@ namespace Alachisoft.NCache.Client
         public object Value { get; set; }
 
         public Expiration Expiration { get; set; }
+
+        /// <summary>When the item expires, from its absolute expiration; <see cref="Cache.NoAbsoluteExpiration"/> when it has none.</summary>
+        public DateTime AbsoluteExpiration
+        {
+            get { return Expiration != null && Expiration.Type == ExpirationType.Absolute ? DateTime.Now.Add(Expiration.ExpireAfter) : Cache.NoAbsoluteExpiration; }
+        }
+
+        public TimeSpan SlidingExpiration
+        {
+            get { return Expiration != null && Expiration.Type == ExpirationType.Sliding ? Expiration.ExpireAfter : Cache.NoSlidingExpiration; }
+        }
+
+        /// <summary>The version the server gave the item when it was read or last written.</summary>
+        public CacheItemVersion Version { get; set; }
+
+        public CacheItemPriority Priority { get; set; } = CacheItemPriority.Default;
+
+        public string Group { get; set; }
+
+        public string SubGroup { get; set; }
+
+        public Tag[] Tags { get; set; }
+
+        public NamedTagsDictionary NamedTags { get; set; }
+
+        public CacheDependency Dependency { get; set; }
+
+        public CacheSyncDependency SyncDependency { get; set; }
+
+        public ResyncOptions ResyncOptions { get; set; }
+
+        public bool IsResyncExpiredItems
+        {
+            get { return ResyncOptions != null && ResyncOptions.ResyncOnExpiration; }
+        }
+
+        public string ResyncProviderName
+        {
+            get { return ResyncOptions?.ProviderName; }
+        }
+
+        /// <summary>The flags the value is stored with (binary, compressed ...).</summary>
+        public BitSet FlagMap { get; set; }
+
+        public Hashtable QueryInfo { get; set; }
+
+        /// <summary>The bytes the value took on the wire.</summary>
+        public long Size { get; set; }
+
+        public string TypeName { get; set; }
+
+        public CacheItemUpdatedCallback CacheItemUpdatedCallback { get; set; }
+
+        public CacheItemRemovedCallback CacheItemRemovedCallback { get; set; }
 
         public T GetValue<T>()
         {

@@ -26,6 +26,12 @@ namespace Alachisoft.NCache.Client
 
         public event Action<Response> EventReceived;
 
+        /// <summary>The connection was closed, or the server closed it.</summary>
+        public bool IsClosed
+        {
+            get { return _closed; }
+        }
+
         private Connection(TcpClient client, TimeSpan requestTimeout)
         {
             _client = client;

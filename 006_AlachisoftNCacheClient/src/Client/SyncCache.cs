@@ -20,7 +20,8 @@ namespace Alachisoft.NCache.Client
         private readonly string _server;
         private readonly int _port;
         private readonly Dictionary<string, CacheDataNotificationCallback> _callbacks = new Dictionary<string, CacheDataNotificationCallback>();
-        private ICache _cache;
+        /// <summary>One connection per cache, server and user, shared by the sync caches of all the items copied from it.</summary>
+        private static readonly Dictionary<string, Cache> s_connections = new Dictionary<string, Cache>();
 
         /// <param name="server">The server of the cache; this machine when null.</param>
         /// <param name="port">Its client port; the default one when 0.</param>
@@ -32,6 +33,19 @@ namespace Alachisoft.NCache.Client
         }
 
         public string CacheId { get; }
+
+        private string _userName;
+        private string _password;
+
+        /// <summary>The user this cache is reached as, instead of <see cref="UserName"/>; the password may be encrypted.</summary>
+        public void Initialize(string userName, string password, bool isEncrypted, bool isInProc)
+        {
+            lock (_callbacks)
+            {
+                _userName = userName;
+                _password = password;
+            }
+        }
 
         public void RegisterSyncKeyNotifications(string key, SyncEventListener listener)
         {
@@ -58,28 +72,44 @@ namespace Alachisoft.NCache.Client
 
         private ICache Cache()
         {
-            lock (_callbacks)
+            string user = _userName ?? UserName;
+            string id = CacheId + "|" + _server + "|" + _port + "|" + user;
+            lock (s_connections)
             {
-                if (_cache == null)
+                Cache cache;
+                if (!s_connections.TryGetValue(id, out cache) || !cache.IsConnected)
                 {
-                    CacheConnectionOptions options = new CacheConnectionOptions();
+                    CacheConnectionOptions options = new CacheConnectionOptions { FromClientCache = true };
                     if (_server != null || _port != 0)
                         options.ServerList = new List<ServerInfo> { new ServerInfo(_server ?? "127.0.0.1", _port != 0 ? _port : ServerInfo.DefaultPort) };
-                    if (UserName != null)
-                        options.UserCredentials = new Credentials(UserName, Password);
-                    _cache = CacheManager.GetCache(CacheId, options);
+                    if (user != null)
+                        options.UserCredentials = new Credentials(user, _userName != null ? _password : Password);
+                    cache = CacheManager.GetCache(CacheId, options);
+                    s_connections[id] = cache;
                 }
-                return _cache;
+                return cache;
             }
         }
 
+        /// <summary>Drops the notifications of the keys registered here; the shared connection stays for the others.</summary>
         public void Dispose()
         {
+            List<KeyValuePair<string, CacheDataNotificationCallback>> registered;
             lock (_callbacks)
             {
+                registered = new List<KeyValuePair<string, CacheDataNotificationCallback>>(_callbacks);
                 _callbacks.Clear();
-                _cache?.Dispose();
-                _cache = null;
+            }
+            foreach (KeyValuePair<string, CacheDataNotificationCallback> pair in registered)
+            {
+                try
+                {
+                    Cache().MessagingService.UnRegisterCacheNotification(pair.Key, pair.Value, EventType.ItemUpdated | EventType.ItemRemoved);
+                }
+                catch (Runtime.Exceptions.OperationFailedException)
+                {
+                    // The connection is gone, and the registrations with it.
+                }
             }
         }
     }

@@ -34,7 +34,7 @@ namespace Alachisoft.NCache.Client
             return (T)CompactBinaryFormatter.FromByteBuffer(bytes, cacheName);
         }
 
-        private static byte[] Join(IList<byte[]> data)
+        internal static byte[] Join(IList<byte[]> data)
         {
             if (data.Count == 1) return data[0];
             List<byte> joined = new List<byte>();

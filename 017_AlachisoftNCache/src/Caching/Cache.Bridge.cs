@@ -27,6 +27,9 @@ namespace Alachisoft.NCache.Caching
 
         public event MemberLeftCallback MemberLeft;
 
+        /// <summary>Whether the cache is the passive target of its bridge, as its runtime context holds it too.</summary>
+        public bool IsBridgeTargetCache { get; set; }
+
         /// <summary>The id the cache's metrics are published under.</summary>
         public string MonitoringId
         {

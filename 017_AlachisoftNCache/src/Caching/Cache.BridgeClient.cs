@@ -20,8 +20,8 @@ namespace Alachisoft.NCache.Caching
             if (bridge == null) return;
 
             Hashtable servers = new Hashtable();
-            foreach (string server in bridge.Servers)
-                servers[server] = new Hashtable { { "is-load-balancer", "False" } };
+            foreach (Alachisoft.NCache.Cache.Config.Dom.BridgeServerInfo server in bridge.Servers)
+                servers[server.ServerName] = new Hashtable { { "is-load-balancer", "False" } };
             Hashtable properties = new Hashtable();
             properties["id"] = bridge.Id;
             properties["environment"] = bridge.Environment;

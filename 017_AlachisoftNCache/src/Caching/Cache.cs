@@ -259,7 +259,8 @@ namespace Alachisoft.NCache.Caching
 
         #region Operations
 
-        public void Add(object key, object value, ExpirationHint expiryHint, object syncDependency, object evictionHint,
+        /// <returns>The version of the item added.</returns>
+        public ulong Add(object key, object value, ExpirationHint expiryHint, object syncDependency, object evictionHint,
             string group, string subGroup, Hashtable queryInfo, BitSet flag, string providerName, string resyncProviderName,
             OperationContext operationContext, object notification, string typeName, object bridgeOperationTime)
         {
@@ -278,6 +279,7 @@ namespace Alachisoft.NCache.Caching
                     throw new OperationFailedException("Generic operation failure; not enough information is available.");
             }
             ReplicateToBridge(BridgeOpCodes.Insert, key, entry);
+            return entry.Version;
         }
 
         /// <returns>The version of the item now stored.</returns>

@@ -5,5 +5,7 @@ namespace Alachisoft.NCache.Caching
     /// </summary>
     public class EventContext
     {
+        /// <summary>The item the event is about, where the raiser gives it.</summary>
+        public object Item { get; set; }
     }
 }

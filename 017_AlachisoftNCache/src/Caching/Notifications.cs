@@ -33,7 +33,14 @@ namespace Alachisoft.NCache.Caching
 
         public int RemoveCallbackId { get; }
 
-        public short DataSourceWriteCallbackId { get; }
+        public short DataSourceWriteCallbackId { get; private set; }
+
+        /// <summary>The callback told when the item's write behind is done: <see cref="DataSourceWriteCallbackId"/>.</summary>
+        public short WriteBehindOperationCompletedCallback
+        {
+            get { return DataSourceWriteCallbackId; }
+            set { DataSourceWriteCallbackId = value; }
+        }
 
         public short DataSourceItemsAddedCallbackId { get; }
 

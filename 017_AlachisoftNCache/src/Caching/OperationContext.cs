@@ -42,6 +42,7 @@ namespace Alachisoft.NCache.Caching
         GroupInfo,
         ClientViewId,
         ClientLastViewId,
+        IntendedRecipient,
         ClientID,
         CallbackEntry,
         UpdateCallbackForOperation,
@@ -86,6 +87,16 @@ namespace Alachisoft.NCache.Caching
         public bool UseObjectPool { get; set; }
 
         public CancellationToken CancellationToken { get; set; }
+
+        [ThreadStatic]
+        private static bool _isReplicationOperation;
+
+        /// <summary>True on a replica's thread while it replays the operations the member holding the partition sent it.</summary>
+        public static bool IsReplicationOperation
+        {
+            get { return _isReplicationOperation; }
+            set { _isReplicationOperation = value; }
+        }
 
         public void Add(OperationContextFieldName fieldName, object fieldValue)
         {

@@ -44,6 +44,12 @@ namespace Alachisoft.NCache.Common.Caching
             get { return new List<byte[]> { _data }; }
         }
 
+        /// <summary>The bytes as an array of buffers, as they travel beside a reply between members.</summary>
+        public System.Array Data
+        {
+            get { return new byte[][] { _data }; }
+        }
+
         /// <summary>The stored array itself, not a copy.</summary>
         public byte[] GetInternalArray()
         {

@@ -10,6 +10,8 @@ namespace Alachisoft.NCache.Common.DataStructures
         INPROGRESS,
         COMPLETED,
         TIMEDOUT,
+        // A bit of a replica's latch: the replica has its bucket map.
+        HASMAP_INSTALL_COMPLETE = 8,
         // The bridge's names for the same steps: begun, key list received, ended.
         StartTransfer = BEGIN,
         InTransit = STARTED,

@@ -11,6 +11,8 @@ namespace Alachisoft.NCache.Common.Enum
         // Names the caching modules use for their supported topologies.
         Replicated,
         PartitionedReplicas,
-        InProc
+        InProc,
+        // The name the bridge pages use for a partition-of-replicas cache.
+        PartitionReplica
     }
 }

@@ -13,6 +13,11 @@ namespace Alachisoft.NCache.Common.ErrorHandling
             public const int NULL_DEPENDENT_ITEMS_IN_ADD = 43001;
         }
 
+        public static class ServerCache
+        {
+            public const int SERVER_NOT_REACHABLE = 17500;
+        }
+
         public static class Persistence
         {
             public const int FAILED_TO_LOAD_FROM_PERSISTENCERESOURCE_CACHE_FULL = 47001;

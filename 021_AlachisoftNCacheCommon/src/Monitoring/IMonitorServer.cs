@@ -40,7 +40,7 @@ namespace Alachisoft.NCache.Common.Monitoring
     /// <summary>
     /// Performance counters of a server read by category, instance and name.
     /// </summary>
-    public interface IWebStatistics
+    public partial interface IWebStatistics
     {
         Dictionary<string, string> GetPerfmonCategoryNames();
         string[] GetPerfmonInstanceNames(string categoryName);

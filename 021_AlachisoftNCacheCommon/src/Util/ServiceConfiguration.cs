@@ -20,8 +20,8 @@ namespace Alachisoft.NCache.Common.Util
     /// </summary>
     public static class ServiceConfiguration
     {
-        private const string WindowsServiceFile = "Alachisoft.NCache.Service.dll";
-        private const string LinuxServiceFile = "Alachisoft.NCache.Daemon.dll";
+        public const string WindowsServiceFile = "Alachisoft.NCache.Service.dll";
+        public const string LinuxServiceFile = "Alachisoft.NCache.Daemon.dll";
         private const string Prefix = "NCacheServer.";
 
         private static IDictionary<string, string> s_settings;
@@ -181,13 +181,12 @@ namespace Alachisoft.NCache.Common.Util
         }
 
         /// <summary>
-        /// Reads a service's configuration file from the install folder's bin/service directory,
+        /// Reads a service's configuration file from the install folder's bin/&lt;folder&gt; directory,
         /// choosing the Windows or Linux assembly's file name. Null when the file does not exist.
         /// </summary>
-        public static NCacheServiceConfig GetConfiguration(string windowsFileName, string linuxFileName)
+        public static NCacheServiceConfig GetConfiguration(string windowsFileName, string linuxFileName, string folder = "service")
         {
-            string name = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? windowsFileName : linuxFileName;
-            string path = Path.Combine(AppUtil.InstallDir, "bin", "service", name + ".config");
+            string path = ConfigurationPath(windowsFileName, linuxFileName, folder);
             if (!File.Exists(path)) return null;
 
             NCacheServiceConfig config;
@@ -200,6 +199,13 @@ namespace Alachisoft.NCache.Common.Util
                 if (!string.IsNullOrEmpty(item.Key)) config.AppSettings[item.Key] = item.Value;
             }
             return config;
+        }
+
+        /// <summary>The path of a service's configuration file under bin/&lt;folder&gt;, with this OS's assembly name.</summary>
+        public static string ConfigurationPath(string windowsFileName, string linuxFileName, string folder = "service")
+        {
+            string name = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? windowsFileName : linuxFileName;
+            return Path.Combine(AppUtil.InstallDir, "bin", folder, name + ".config");
         }
 
         private static string Str(string name)

@@ -327,7 +327,7 @@ namespace Alachisoft.NCache.PremiseProvider
                         cacheStatus.Status = CacheStatus.Running;
                         cacheNodeStatus.ConnectivityStatus = ConnectivityStatus.Running;
                         cacheNodeStatus.NodeInfo.IsReplica = running.LocalNode.IsStartedAsMirror;
-                        foreach (var node in running.Nodes)
+                        foreach (Caching.Statistics.NodeInfo node in running.Nodes)
                         {
                             Runtime.CacheManagement.ServerNode serverNode1 = new Runtime.CacheManagement.ServerNode();
                             // The local node is skipped so that ConnectedNodes lists only peers.

@@ -9,7 +9,11 @@ namespace Alachisoft.NCache.PremiseProvider
     {
         Added = 0,
         Updated,
-        Removed
+        Removed,
+        // The names another version's callers use.
+        Add = Added,
+        Update = Updated,
+        Remove = Removed
     }
     /// <summary>
     /// Raised with the hook, the affected bridge manager and the kind of change.

@@ -101,6 +101,12 @@ namespace Alachisoft.NCache.PremiseProvider
 
         }
 
+        /// <summary>Pushes the configuration, with the active node it names, to every bridge node.</summary>
+        public Task SetBridgeNodeActive(CancellationToken cancellationToken)
+        {
+            return ApplyConfigurationAsync(cancellationToken);
+        }
+
         /// <summary>
         /// Re-Applies Bridge settings on Server Nodes
         /// 1) Config Version is Incremented each time a "Apply Settings" Option is used by the client
@@ -369,7 +375,7 @@ namespace Alachisoft.NCache.PremiseProvider
             return 0;
         }
 
-        public async Task SynchronizeConfiguration(CancellationToken cancellationToken, ConfigurationVersionOption configurationVersionOption)
+        public async Task SynchronizeConfiguration(CancellationToken cancellationToken, ConfigurationVersionOption configurationVersionOption = ConfigurationVersionOption.Compatible)
         {
             var getConfigurationverionFromAllServer = GetConfigurationVersionFromAllServer(cancellationToken);
             switch (configurationVersionOption)
@@ -494,8 +500,8 @@ namespace Alachisoft.NCache.PremiseProvider
 
             switch (bridgeCacheRole)
             {
-                case BridgeReplicatorRole.ACTIVE:
-                case BridgeReplicatorRole.SECONDARY:
+                case BridgeReplicatorRole.Active:
+                case BridgeReplicatorRole.Passive:
                     changeRoleTask = await bridgeCacheManager.ChangeBridgeCacheStateAsync(bridgeCacheRole, cancellationToken);
                     break;
 

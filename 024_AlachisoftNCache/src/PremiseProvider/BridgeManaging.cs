@@ -359,7 +359,7 @@ namespace Alachisoft.NCache.PremiseProvider
             return TaskHelper.RunTaskAsync(() => CommunicationServer.Authorize(EncryptedUserId, EncryptedPasssword), cancellationToken);
         }
 
-        public System.Threading.Tasks.Task<BridgeConfiguration[]> GetAllBridgesConfigurationAsync(CancellationToken cancellationToken)
+        public System.Threading.Tasks.Task<BridgeConfiguration[]> GetAllBridgesConfigurationAsync(CancellationToken cancellationToken = default)
         {
             return TaskHelper.RunTaskAsync(() => CommunicationServer.GetAllBridgesConfiguration(), cancellationToken);
         }

@@ -9,7 +9,13 @@ namespace Alachisoft.NCache.PremiseProvider
     {
         Added = 0,
         Updated,
-        Removed
+        Removed,
+        // The names another version's callers use.
+        Add = Added,
+        Update = Updated,
+        Remove = Removed,
+        AddCache = Added,
+        RemoveCache = Removed
     }
 
     /// <summary>

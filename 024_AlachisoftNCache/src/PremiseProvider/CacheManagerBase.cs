@@ -22,6 +22,7 @@ using System.Collections;
 using System.Data.Common;
 using Alachisoft.NCache.PremiseProvider.Monitor;
 using Alachisoft.NCache.Common.Enum;
+using StoreType = Alachisoft.NCache.PremiseProvider.Utility.StoreType;
 using Microsoft.Extensions.Logging;
 using Alachisoft.NCache.PremiseProvider.Hook;
 using Alachisoft.NCache.PremiseProvider.Interfaces;

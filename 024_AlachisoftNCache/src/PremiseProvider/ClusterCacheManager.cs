@@ -10,6 +10,7 @@ using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.Enum;
+using StoreType = Alachisoft.NCache.PremiseProvider.Utility.StoreType;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Config.Dom;
@@ -23,8 +24,6 @@ using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.PremiseProvider.ErrorHandling;
 using Alachisoft.NCache.PremiseProvider.Model;
 using Alachisoft.NCache.PremiseProvider.Utility;
-using Alachisoft.NCache.Monitoring;
-using Alachisoft.NCache.Web.Services;
 using Microsoft.Extensions.Logging;
 
 using CacheServerConfig = Alachisoft.NCache.Config.NewDom.CacheServerConfig;
@@ -38,7 +37,6 @@ using ClientNode = Alachisoft.NCache.Config.Dom.ClientNode;
 using CacheServer = Alachisoft.NCache.Management.ClientConfiguration.Dom.CacheServer;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.Monitoring;
-using Alachisoft.NCache.Monitoring.API;
 using Newtonsoft.Json.Linq;
 using Alachisoft.NCache.Runtime.CacheManagement;
 using Alachisoft.NCache.Runtime.Exceptions;
@@ -46,7 +44,6 @@ using Alachisoft.NCache.Caching.EvictionPolicies;
 using Alachisoft.NCache.Common.PostActionManagement;
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
-using Alachisoft.NCache.Bridge;
 using Alachisoft.NCache.Management.Management;
 
 namespace Alachisoft.NCache.PremiseProvider
@@ -225,7 +222,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 };
 
                 cc.CacheSettings.CacheTopology = new CacheTopology { Topology = "client-cache" };
-                cc.CacheSettings.Storage = new Storage
+                cc.CacheSettings.Storage = new Config.Dom.Storage
                 {
                     Type = "heap",
                     Size = ccCfg.SizeInMB
@@ -553,7 +550,7 @@ namespace Alachisoft.NCache.PremiseProvider
                         // Building the Lucene map can fail after the cache already exists on the
                         // nodes. In that case a remove is started as a rollback, and the original
                         // error is logged and rethrown through the inner catch.
-                        GenerateMapForCreateCacheAsync(isExistingIndexDirectory, serverNodes, cancellationToken).Wait();
+                        GenerateMapForCreateCacheAsync(isExistingIndexDirectory, new ArrayList(serverNodes), cancellationToken).Wait();
                     }
                     catch (Exception e)
                     {

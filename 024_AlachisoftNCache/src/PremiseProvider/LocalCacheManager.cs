@@ -1,6 +1,7 @@
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Common.Enum;
+using StoreType = Alachisoft.NCache.PremiseProvider.Utility.StoreType;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.PostActionManagement;

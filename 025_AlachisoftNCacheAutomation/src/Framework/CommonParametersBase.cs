@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 using System.Reflection;
 using Alachisoft.NCache.Automation.NetCore.Util;
+using Alachisoft.NCache.Automation.ToolsBase;
 using Alachisoft.NCache.Automation.ToolsOutput;
+using Newtonsoft.Json.Linq;
 
 namespace Alachisoft.NCache.Automation.Util
 {
@@ -28,6 +31,14 @@ namespace Alachisoft.NCache.Automation.Util
                 .Select(p => (p, a: p.GetCustomAttribute<CLIArgumentAttribute>()))
                 .Where(x => x.a != null)
                 .Select(x => "    " + new CommandParameter(x.a, x.p).ToString().Replace("\n", "\n    ")));
+        }
+
+        /// <summary>The class names a JSON types file declares: each object's "$Index_Class$" value.</summary>
+        protected static List<string> GetJsonTypes(JsonObject jsonObject)
+        {
+            return (jsonObject.objects ?? new List<object>()).OfType<JObject>()
+                .SelectMany(o => o.Properties()).Where(p => p.Name == "$Index_Class$")
+                .Select(p => p.Value.ToString()).ToList();
         }
     }
 

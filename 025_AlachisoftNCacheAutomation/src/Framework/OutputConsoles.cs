@@ -10,7 +10,7 @@ namespace Alachisoft.NCache.Automation.ToolsOutput
         void WriteLine(string format, params object[] args);
         void WriteErrorLine(object message);
         void WriteErrorLine(string format, params object[] args);
-        void WriteWarning(string message);
+        void WriteWarning(string format, params object[] args);
     }
 
     public class PowerShellOutputConsole : IOutputConsole
@@ -27,7 +27,7 @@ namespace Alachisoft.NCache.Automation.ToolsOutput
             _cmdlet.WriteError(new ErrorRecord(e, _cmdlet.GetType().Name, ErrorCategory.NotSpecified, null));
         }
         public void WriteErrorLine(string format, params object[] args) => WriteErrorLine((object)(args.Length == 0 ? format : string.Format(format, args)));
-        public void WriteWarning(string message) => _cmdlet.WriteWarning(message);
+        public void WriteWarning(string format, params object[] args) => _cmdlet.WriteWarning(args.Length == 0 ? format : string.Format(format, args));
     }
 
     public class CommandLineOutputConsole : IOutputConsole
@@ -36,6 +36,6 @@ namespace Alachisoft.NCache.Automation.ToolsOutput
         public void WriteLine(string format, params object[] args) => Console.WriteLine(args.Length == 0 ? format : string.Format(format, args));
         public void WriteErrorLine(object message) => Console.Error.WriteLine(message);
         public void WriteErrorLine(string format, params object[] args) => Console.Error.WriteLine(args.Length == 0 ? format : string.Format(format, args));
-        public void WriteWarning(string message) => Console.WriteLine(message);
+        public void WriteWarning(string format, params object[] args) => Console.WriteLine(args.Length == 0 ? format : string.Format(format, args));
     }
 }

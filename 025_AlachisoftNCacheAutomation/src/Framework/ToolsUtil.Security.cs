@@ -10,5 +10,11 @@ namespace Alachisoft.NCache.Automation.Util
         {
             return !server.IsSecurityEnabled() || server.Authorize(EncryptionUtil.Encrypt(userId), EncryptionUtil.Encrypt(password));
         }
+
+        /// <summary>The distinguished name security.ncconf gives the administrator.</summary>
+        public static string GetDNOfUser(User user) => user?.DN;
+
+        /// <summary>The distinguished name security.ncconf gives the administrators' group.</summary>
+        public static string GetDNOfGroup(Group group) => group?.DN;
     }
 }

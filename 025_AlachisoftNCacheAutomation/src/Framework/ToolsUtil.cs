@@ -152,5 +152,20 @@ namespace Alachisoft.NCache.Automation.Util
         {
             return e.InnerException == null ? e.Message : e.Message + " " + e.InnerException.Message;
         }
+
+        /// <summary>Whether a cache of this store (its configuration's store attribute) can have a client cache: a distributed cache, with or without persistence.</summary>
+        public static bool isSupportedStoreType(string store)
+        {
+            return string.IsNullOrEmpty(store) || store.Equals("distributed-cache", StringComparison.OrdinalIgnoreCase)
+                || store.Equals("distributed-cache-persistence", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>"localhost:port" as "127.0.0.1:port"; any other "host:port" as it is.</summary>
+        public static string ToLocalIp(string endpoint)
+        {
+            int colon = endpoint.LastIndexOf(':');
+            string host = endpoint.Substring(0, colon).Trim();
+            return host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ? IPAddress.Loopback + endpoint.Substring(colon) : endpoint;
+        }
     }
 }

@@ -7,6 +7,7 @@ using Alachisoft.NCache.Automation.ToolsOutput;
 using Alachisoft.NCache.Automation.ToolsParametersBase;
 using System.Management.Automation;
 using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.Tools.Common;
 
 namespace Alachisoft.NCache.Automation.ToolsBase
 {

@@ -9,12 +9,10 @@ using Alachisoft.NCache.Tools.Common;
 using System.Collections;
 using System.Security;
 using System.Threading;
-using Alachisoft.NCache.Data;
 using System.Xml.Serialization;
 using System.Runtime;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Config.NewDom;
-using Alachisoft.NCache.Runtime.Logging;
 using Alachisoft.NCache.Automation.ToolsParametersBase;
 using Alachisoft.NCache.Automation.Util;
 using Alachisoft.NCache.Common.DataPersistence;
@@ -26,7 +24,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
     /// progress until it reports 100 percent or Ctrl+C is pressed.
     /// </summary>
     [Cmdlet("Export", "NCacheNoSQLData")]
-    public class ExportPersistenceDataBase : ExportPersistenceDataParameters, Automation.ToolsBase.IConfiguration
+    public class ExportPersistenceDataBase : ExportPersistenceDataParameters, IConfiguration
     {
         private NCacheRPCService NCache = new NCacheRPCService("");
         private static IOutputConsole logProvider;

@@ -9,6 +9,7 @@ using Alachisoft.NCache.Common.Exceptions;
 using Alachisoft.NCache.Common.PostActionManagement;
 using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.Config.NewDom;
+using CacheServerConfig = Alachisoft.NCache.Config.NewDom.CacheServerConfig;
 using Alachisoft.NCache.Licensing.DOM;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Management.Management;
@@ -910,7 +911,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                             try
                             {
                                 OutputProvider.WriteLine("Creating bridge '{0}' on server '{1}'.", bridgeConfig.ID, targetServer);
-                                bridgeServer.RegisterBridge(bridgeConfig, false, false);
+                                bridgeServer.RegisterBridge(bridgeConfig, false);
                                 OutputProvider.WriteLine("Bridge configuration for '{0}' imported successfully on server '{1}'.", bridgeConfig.ID, targetServer);
                             }
                             catch (Exception e)

@@ -1,7 +1,6 @@
 using System;
 using System.Management.Automation;
 using System.Net;
-using Alachisoft.NCache.Automation.Exceptions;
 using Alachisoft.NCache.Automation.ToolsOutput;
 using Alachisoft.NCache.Automation.ToolsParametersBase;
 using Alachisoft.NCache.Automation.Util;

@@ -21,7 +21,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
     /// separately.
     /// </summary>
     [Cmdlet("Resume", "NCacheNoSQLDataPersistence")]
-    public class ResumeNCacheNoSQLDataPersistence : ResumeNCacheNoSQLDataPersistenceParameters, Automation.ToolsBase.IConfiguration
+    public class ResumeNCacheNoSQLDataPersistence : ResumeNCacheNoSQLDataPersistenceParameters, IConfiguration
     {
         private NCacheRPCService NCache = new NCacheRPCService("");
         private static IOutputConsole logProvider;

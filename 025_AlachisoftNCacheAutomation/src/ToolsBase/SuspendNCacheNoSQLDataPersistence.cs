@@ -22,7 +22,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
     /// separately.
     /// </summary>
     [Cmdlet("Suspend", "NCacheNoSQLDataPersistence")]
-    public class SuspendNCacheNoSQLDataPersistence : SuspendNCacheNoSQLDataPersistenceParameters, Automation.ToolsBase.IConfiguration
+    public class SuspendNCacheNoSQLDataPersistence : SuspendNCacheNoSQLDataPersistenceParameters, IConfiguration
     {
         private NCacheRPCService NCache = new NCacheRPCService("");
         private static IOutputConsole logProvider;

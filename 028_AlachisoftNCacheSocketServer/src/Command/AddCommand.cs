@@ -32,12 +32,15 @@ namespace Alachisoft.NCache.SocketServer.Command
             if (command.type == Common.Protobuf.Command.Type.INSERT)
             {
                 _responseType = Response.Type.INSERT;
-                response.version = cache.Insert(add.key, value, expiration, null, null, null, null, null, flag, null, 0,
-                    LockAccessType.IGNORE_LOCK, null, null, NewContext(), null, null);
+                Common.Protobuf.LockCommand lockCommand = command.lockCommand;
+                response.version = lockCommand == null
+                    ? cache.Insert(add.key, value, expiration, null, null, null, null, null, flag, null, 0, LockAccessType.IGNORE_LOCK, null, null, NewContext(), null, null)
+                    : cache.Insert(add.key, value, expiration, null, null, null, null, null, flag, lockCommand.lockId, lockCommand.version,
+                        (LockAccessType)lockCommand.accessType, null, null, NewContext(), null, null);
             }
             else
             {
-                cache.Add(add.key, value, expiration, null, null, null, null, null, flag, null, null, NewContext(), null, null, null);
+                response.version = cache.Add(add.key, value, expiration, null, null, null, null, null, flag, null, null, NewContext(), null, null, null);
             }
         }
     }

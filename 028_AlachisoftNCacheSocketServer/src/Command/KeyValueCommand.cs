@@ -45,7 +45,7 @@ namespace Alachisoft.NCache.SocketServer.Command
             }
         }
 
-        protected static OperationContext NewContext()
+        internal static OperationContext NewContext()
         {
             return new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation);
         }

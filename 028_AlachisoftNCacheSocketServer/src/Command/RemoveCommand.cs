@@ -15,7 +15,10 @@ namespace Alachisoft.NCache.SocketServer.Command
 
         protected override void Execute(Caching.Cache cache, Common.Protobuf.Command command, ValueResponse response)
         {
-            GetCommand.Fill(response, cache.Remove(command.keyCommand.key, new BitSet(), null, null, 0, LockAccessType.IGNORE_LOCK, null, NewContext()));
+            Common.Protobuf.LockCommand lockCommand = command.lockCommand;
+            GetCommand.Fill(response, lockCommand == null
+                ? cache.Remove(command.keyCommand.key, new BitSet(), null, null, 0, LockAccessType.IGNORE_LOCK, null, NewContext())
+                : cache.Remove(command.keyCommand.key, new BitSet(), null, lockCommand.lockId, lockCommand.version, (LockAccessType)lockCommand.accessType, null, NewContext()));
         }
     }
 }

@@ -18,6 +18,9 @@ namespace Alachisoft.NCache.Management
         private static readonly Dictionary<string, Bridge> s_bridges = new Dictionary<string, Bridge>(StringComparer.OrdinalIgnoreCase);
         private static IMetricsTransporterFactory s_metricsTransporterFactory;
 
+        /// <summary>The node checks the cache service makes too: port probe, sign-in, installation type.</summary>
+        private static readonly CacheServer s_node = new CacheServer();
+
         /// <summary>The port the bridge's caches connect to.</summary>
         public static int BridgeServerPort { get; set; }
 
@@ -78,6 +81,11 @@ namespace Alachisoft.NCache.Management
             return BridgeConfigurationManager.GetBridgeConfiguration(bridgeName);
         }
 
+        public BridgeConfiguration[] GetAllBridgesConfiguration()
+        {
+            return BridgeConfigurationManager.GetConfiguredBridges();
+        }
+
         public bool IsActiveNode(string bridgeName)
         {
             Bridge bridge = GetBridgeInstance(bridgeName);
@@ -95,6 +103,80 @@ namespace Alachisoft.NCache.Management
         public int GetBridgeServerPort()
         {
             return BridgeServerPort;
+        }
+
+        public void RegisterBridge(BridgeConfiguration bridgeConfig, bool hotApply)
+        {
+            if (!BridgeConfigurationManager.SaveConfiguration(bridgeConfig, hotApply))
+                throw new ManagementException("Bridge '" + bridgeConfig.ID + "' is already registered on this node.");
+        }
+
+        public void UnRegisterBridge(string bridgeName)
+        {
+            if (!BridgeConfigurationManager.RemoveConfiguration(bridgeName))
+                throw new ManagementException("Bridge '" + bridgeName + "' is not registered on this node.");
+        }
+
+        public bool IsBridgeRegistered(string bridgeName)
+        {
+            return BridgeConfigurationManager.GetBridgeConfiguration(bridgeName) != null;
+        }
+
+        public ConfigurationVersion GetBridgeConfigurationVersion(string bridgeName)
+        {
+            BridgeConfiguration config = BridgeConfigurationManager.GetBridgeConfiguration(bridgeName);
+            if (config == null) return null;
+            return new ConfigurationVersion { ConfigID = config.ConfigID, ConfigVersion = config.ConfigVersion, DeploymentVersion = config.DeploymentVersion };
+        }
+
+        /// <summary>Unregistered (0), registered but stopped (3) or running (5).</summary>
+        public BridgeStatus GetBridgeStatus(string bridgeName)
+        {
+            int status = !IsBridgeRegistered(bridgeName) ? 0 : GetBridgeInstance(bridgeName) == null ? 3 : 5;
+            return new BridgeStatus { Status = status, LicenseInfo = new Management.ServerLicenseInfo(throwException: false) };
+        }
+
+        public void RemoveCacheFromBridge(string bridgeName, string cacheName)
+        {
+            RunningBridge(bridgeName).RemoveCacheFromBridge(cacheName);
+        }
+
+        public void ReplicatorRoleChange(string bridgeName, string cacheName, int role)
+        {
+            RunningBridge(bridgeName).ReplicatorRoleChange(cacheName, role);
+        }
+
+        public int GetMaxBridgePort()
+        {
+            int max = BridgeServerPort;
+            foreach (BridgeConfiguration config in BridgeConfigurationManager.GetConfiguredBridges())
+                max = Math.Max(max, config.BridgePort);
+            return max;
+        }
+
+        public bool IsBridgePortAvailable(int port)
+        {
+            foreach (BridgeConfiguration config in BridgeConfigurationManager.GetConfiguredBridges())
+                if (config.BridgePort == port) return false;
+            return port != BridgeServerPort && s_node.IsPortAvailable(port, null);
+        }
+
+        public bool Authorize(byte[] userId, byte[] password)
+        {
+            return s_node.Authorize(userId, password);
+        }
+
+        public bool IsDevOrClientInstallation()
+        {
+            return s_node.IsDevOrClientInstallation();
+        }
+
+        private Bridge RunningBridge(string bridgeName)
+        {
+            Bridge bridge = GetBridgeInstance(bridgeName);
+            if (bridge == null)
+                throw new ManagementException("Bridge '" + bridgeName + "' is not running.");
+            return bridge;
         }
 
         public void StopAllBridges()

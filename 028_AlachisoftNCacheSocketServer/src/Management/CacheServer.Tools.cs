@@ -35,29 +35,42 @@ namespace Alachisoft.NCache.Management
         /// </summary>
         public bool ApplyServiceConfig(string key, string value, byte[] userId, byte[] password)
         {
-            string name = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "Alachisoft.NCache.Service.dll" : "Alachisoft.NCache.Daemon.dll";
-            string path = Path.Combine(AppUtil.InstallDir, "bin", "service", name + ".config");
+            return ApplyServiceConfig(new Common.Config.NCacheServiceConfig { AppSettings = new Dictionary<string, string> { { key, value } } }, userId, password);
+        }
+
+        /// <summary>As the one-key overload, for every setting of the configuration.</summary>
+        public bool ApplyServiceConfig(Common.Config.NCacheServiceConfig config, byte[] userId, byte[] password)
+        {
+            string path = ServiceConfiguration.ConfigurationPath(ServiceConfiguration.WindowsServiceFile, ServiceConfiguration.LinuxServiceFile);
             if (!File.Exists(path))
                 throw new ManagementException("The service's configuration file " + path + " was not found.");
-
-            XmlDocument doc = new XmlDocument();
-            doc.Load(path);
-            XmlElement settings = (XmlElement)doc.DocumentElement.SelectSingleNode("appSettings")
-                ?? (XmlElement)doc.DocumentElement.AppendChild(doc.CreateElement("appSettings"));
-            XmlElement add = null;
-            foreach (XmlElement e in settings.SelectNodes("add"))
-                if (string.Equals(e.GetAttribute("key"), key, StringComparison.OrdinalIgnoreCase)) add = e;
-            if (add == null)
-            {
-                add = (XmlElement)settings.AppendChild(doc.CreateElement("add"));
-                add.SetAttribute("key", key);
-            }
-            add.SetAttribute("value", value);
-            doc.Save(path);
+            WriteSettings(path, config.AppSettings);
 
             ServiceConfiguration.Load();
-            return !(key.EndsWith("Port", StringComparison.OrdinalIgnoreCase) || key.Contains("Bind", StringComparison.OrdinalIgnoreCase)
+            return !config.AppSettings.Keys.Any(key => key.EndsWith("Port", StringComparison.OrdinalIgnoreCase) || key.Contains("Bind", StringComparison.OrdinalIgnoreCase)
                 || key.Contains(".Enable", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Sets each key's value in the appSettings of the configuration file, adding the keys it lacks.</summary>
+        private static void WriteSettings(string path, IDictionary<string, string> settings)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.Load(path);
+            XmlElement appSettings = (XmlElement)doc.DocumentElement.SelectSingleNode("appSettings")
+                ?? (XmlElement)doc.DocumentElement.AppendChild(doc.CreateElement("appSettings"));
+            foreach (KeyValuePair<string, string> setting in settings)
+            {
+                XmlElement add = null;
+                foreach (XmlElement e in appSettings.SelectNodes("add"))
+                    if (string.Equals(e.GetAttribute("key"), setting.Key, StringComparison.OrdinalIgnoreCase)) add = e;
+                if (add == null)
+                {
+                    add = (XmlElement)appSettings.AppendChild(doc.CreateElement("add"));
+                    add.SetAttribute("key", setting.Key);
+                }
+                add.SetAttribute("value", setting.Value);
+            }
+            doc.Save(path);
         }
 
         public Config.NewDom.CacheServerConfig GetNewConfiguration(string cacheId, byte[] userId, byte[] password)
@@ -190,5 +203,62 @@ namespace Alachisoft.NCache.Management
             GetServerLicenseInfo(true);
             return message;
         }
+
+        public Config.NewDom.CacheServerConfig[] GetCacheServerConfiguration(byte[] userId, byte[] password)
+        {
+            return CacheConfigManager.GetConfiguredCaches();
+        }
+
+        public Dictionary<string, Dictionary<string, byte[]>> GetAssembliesForAllCaches(List<string> cacheNames)
+        {
+            return cacheNames.ToDictionary(name => name, GetAssemblies);
+        }
+
+        public SecurityConfig GetSecurityMap(byte[] userId, byte[] password)
+        {
+            return GetSecurityMap();
+        }
+
+        public Common.Config.NCacheServiceConfig GetNCacheServiceConfig(byte[] userId, byte[] password)
+        {
+            return ServiceConfiguration.GetConfiguration(ServiceConfiguration.WindowsServiceFile, ServiceConfiguration.LinuxServiceFile);
+        }
+
+        public Common.Config.NCacheServiceConfig GetBridgeServiceConfig(byte[] userId, byte[] password)
+        {
+            return ServiceConfiguration.GetConfiguration(WindowsBridgeServiceFile, LinuxBridgeServiceFile, "bridge");
+        }
+
+        public Common.Config.NCacheServiceConfig GetExecutionServiceConfig(byte[] userId, byte[] password)
+        {
+            return ServiceConfiguration.GetConfiguration(WindowsExecutionServiceFile, LinuxExecutionServiceFile, "loader");
+        }
+
+        public void ApplyBridgeServiceConfig(Common.Config.NCacheServiceConfig config, byte[] userId, byte[] password)
+        {
+            ApplyInstalledServiceConfig(config, WindowsBridgeServiceFile, LinuxBridgeServiceFile, "bridge", "NCache Bridge Service");
+        }
+
+        public void ApplyExecutionServiceConfig(Common.Config.NCacheServiceConfig config, byte[] userId, byte[] password)
+        {
+            ApplyInstalledServiceConfig(config, WindowsExecutionServiceFile, LinuxExecutionServiceFile, "loader", "NCache Execution Service");
+        }
+
+        /// <summary>Writes the settings into the configuration file of a service installed beside this one; it reads them when it starts.</summary>
+        private static void ApplyInstalledServiceConfig(Common.Config.NCacheServiceConfig config, string windowsFileName, string linuxFileName, string folder, string displayName)
+        {
+            string path = ServiceConfiguration.ConfigurationPath(windowsFileName, linuxFileName, folder);
+            if (!File.Exists(path))
+                throw new ManagementException(displayName + " is not installed on this node: " + path + " was not found.");
+            WriteSettings(path, config.AppSettings);
+        }
+
+        public ServerLicenseInfo GetServerLicenseInfo(byte[] userId, byte[] password, bool getLatestInfo)
+        {
+            return GetServerLicenseInfo(getLatestInfo);
+        }
+
+        private const string WindowsBridgeServiceFile = "Alachisoft.NCache.BridgeService.dll", LinuxBridgeServiceFile = "Alachisoft.NCache.BridgeDaemon.dll";
+        private const string WindowsExecutionServiceFile = "Alachisoft.NCache.ExecutionService.dll", LinuxExecutionServiceFile = "Alachisoft.NCache.LoaderDaemon.dll";
     }
 }

@@ -154,7 +154,38 @@ namespace Alachisoft.NCache.Management
             /// <summary>The node runs no cluster, so no cache of it is under cluster maintenance.</summary>
         public bool IsMaintenanceMode(string cacheId)
         {
-            return false;
+            return GetMaintenanceInfo(cacheId) != null;
+        }
+
+        /// <summary>The member of the running cache's cluster that is in maintenance; null for none or a cache not running here.</summary>
+        public Common.Maintenance.MaintenanceInfo GetMaintenanceInfo(string cacheId)
+        {
+            return GetCacheInstanceIgnoreReplica(cacheId, null, null, false, false, false, null, false)?.MaintenanceInfo;
+        }
+
+        /// <summary>Stops the cache on this node with the node marked as in maintenance; false when it is not a running clustered cache.</summary>
+        public bool StopCacheForMaintenance(string cacheId, TimeSpan timeout, bool isGracefulShutdown, byte[] userId, byte[] password)
+        {
+            Caching.Cache cache = GetCacheInstanceIgnoreReplica(cacheId, userId, password, false, false, false, null, false);
+            return cache != null && cache.MarkForMaintenance() && StopCache(cacheId);
+        }
+
+        public bool ExitMaintenanceMode(string cacheId, byte[] userId, byte[] password)
+        {
+            Caching.Cache cache = GetCacheInstanceIgnoreReplica(cacheId, userId, password, false, false, false, null, false);
+            return cache != null && cache.ExitMaintenanceMode();
+        }
+
+        /// <summary>Keeps a module's index map beside its index, as <c>indexName.modulemap</c>.</summary>
+        public void SaveModuleMap(string path, string indexName, byte[] content)
+        {
+            File.WriteAllBytes(Path.Combine(path, indexName + ".modulemap"), content);
+        }
+
+        /// <summary>The bridge the registered cache is attached to; null when it has none.</summary>
+        public Config.Dom.BridgeConfig GetBridgeInfo(string cacheId)
+        {
+            return CacheConfigManager.GetConfiguredCache(cacheId)?.CacheSettings.Bridge;
         }
 
         /// <summary>The hundred ports from the RESP default up, less those resp.ncconf gives a cache and those in use.</summary>
@@ -223,7 +254,7 @@ namespace Alachisoft.NCache.Management
             }) { IsBackground = true, Name = "StressTest:" + cacheId }.Start();
         }
 
-        public bool ConfigureBridgeToCache(Config.NewDom.CacheServerConfig config, byte[] userId, byte[] password, bool attach, bool hotApply = false)
+        public bool ConfigureBridgeToCache(Config.NewDom.CacheServerConfig config, byte[] userId, byte[] password, bool attach = false, bool hotApply = false)
         {
             return RegisterCache(config.Name, config, "", true, userId, password, hotApply);
         }
@@ -275,15 +306,14 @@ namespace Alachisoft.NCache.Management
 
         public void UpdateSecurity(Common.SecurityConfig securityConfig, byte[] userId, byte[] password, bool writeToService, bool isServer, bool disableAutoStart)
         {
-            File.WriteAllText(Path.Combine(AppUtil.InstallDir, "config", "security.ncconf"), new ConfigurationBuilder(new object[] { securityConfig }).GetXmlString());
+            ConfigurationBuilder builder = new ConfigurationBuilder(new object[] { securityConfig });
+            builder.RegisterRootConfigurationObject(typeof(Common.SecurityConfig));
+            File.WriteAllText(Path.Combine(AppUtil.InstallDir, "config", "security.ncconf"), builder.GetXmlString());
         }
 
         public void SaveOpenTelemetryConfiguration(OpenTelemetryConfig config, byte[] userId, byte[] password)
         {
-            new System.Xml.Linq.XElement("configuration",
-                new System.Xml.Linq.XElement("Enable", config.Enabled),
-                new System.Xml.Linq.XElement("Endpoint", config.Endpoint),
-                new System.Xml.Linq.XElement("Protocol", config.Protocol)).Save(Path.Combine(AppUtil.InstallDir, "config", "otel.ncconf"));
+            OpenTelemetryConfigManager.Save(config);
         }
 
         /// <summary>The caches' collectors run in the service and read otel.ncconf when a cache starts; there is no separate collector to run.</summary>

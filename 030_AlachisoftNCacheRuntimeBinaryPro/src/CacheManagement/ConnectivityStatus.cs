@@ -13,6 +13,8 @@ namespace Alachisoft.NCache.Runtime.CacheManagement
         NotConnected,
         NodeConnected,
         NodeNotConnected,
-        CacheStoped
+        CacheStoped,
+        /// <summary>The cache runs on the node.</summary>
+        Running
     }
 }

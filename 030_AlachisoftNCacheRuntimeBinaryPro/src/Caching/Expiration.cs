@@ -8,6 +8,10 @@ namespace Alachisoft.NCache.Runtime.Caching
     [Serializable]
     public class Expiration
     {
+        public Expiration(ExpirationType type) : this(type, TimeSpan.Zero)
+        {
+        }
+
         public Expiration(ExpirationType type, TimeSpan expireAfter)
         {
             Type = type;

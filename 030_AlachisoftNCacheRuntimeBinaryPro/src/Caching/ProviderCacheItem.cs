@@ -8,7 +8,7 @@ namespace Alachisoft.NCache.Runtime.Caching
     [Serializable]
     public class ProviderCacheItem : ProviderItemBase
     {
-        private readonly object _value;
+        private object _value;
 
         public ProviderCacheItem(object value)
         {
@@ -18,6 +18,25 @@ namespace Alachisoft.NCache.Runtime.Caching
         public T GetValue<T>()
         {
             return (T)_value;
+        }
+
+        public string SubGroup { get; set; }
+
+        public void SetValue(object value)
+        {
+            _value = value;
+        }
+
+        /// <summary>When an absolute expiration expires, from now; <see cref="DateTime.MaxValue"/> when it has none.</summary>
+        public DateTime AbsoluteExpiration
+        {
+            get { return Expiration != null && Expiration.Type == ExpirationType.Absolute ? DateTime.Now.Add(Expiration.ExpireAfter) : DateTime.MaxValue; }
+        }
+
+        /// <summary>The sliding expiration's span; zero when it has none.</summary>
+        public TimeSpan SlidingExpiration
+        {
+            get { return Expiration != null && Expiration.Type == ExpirationType.Sliding ? Expiration.ExpireAfter : TimeSpan.Zero; }
         }
     }
 }

@@ -17,5 +17,11 @@ namespace Alachisoft.NCache.Runtime.Caching
         public WriteMode Mode { get; set; }
 
         public string ProviderName { get; set; }
+
+        /// <summary>The changes of the item the client is told of once the data source is written.</summary>
+        public Events.EventType EventType { get; set; }
+
+        /// <summary>Called when a write-behind write of the item to the data source is done.</summary>
+        public Delegate OnDataSourceModified { get; set; }
     }
 }

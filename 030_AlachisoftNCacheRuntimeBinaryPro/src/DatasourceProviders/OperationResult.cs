@@ -24,6 +24,11 @@ namespace Alachisoft.NCache.Runtime.DatasourceProviders
             OperationStatus = status;
         }
 
+        public OperationResult(WriteOperation operation, Status status, Exception exception) : this(operation, status)
+        {
+            Exception = exception;
+        }
+
         public OperationResult(DataTypeWriteOperation operation, Status status)
         {
             DataTypeOperation = operation;

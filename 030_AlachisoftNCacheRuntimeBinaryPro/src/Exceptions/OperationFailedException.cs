@@ -26,5 +26,13 @@ namespace Alachisoft.NCache.Runtime.Exceptions
         public OperationFailedException(int errorCode, string message, Exception inner) : base(errorCode, message, inner)
         {
         }
+
+        /// <summary><paramref name="isTracable"/>: whether the failure is worth a trace in the log.</summary>
+        public OperationFailedException(int errorCode, string message, bool isTracable) : base(errorCode, message)
+        {
+            IsTracable = isTracable;
+        }
+
+        public bool IsTracable { get; }
     }
 }

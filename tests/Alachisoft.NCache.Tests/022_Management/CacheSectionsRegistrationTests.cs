@@ -79,7 +79,7 @@ namespace Alachisoft.NCache.Tests.Management
 
                 Assert.Equal(300, read.ExpirationPolicy.AbsoluteExpiration.Default);
                 Assert.True(read.ExpirationPolicy.AbsoluteExpiration.DefaultEnabled);
-                Assert.Equal(new[] { "127.0.0.1" }, read.Bridge.Servers);
+                Assert.Equal(new[] { "127.0.0.1" }, System.Array.ConvertAll(read.Bridge.Servers, server => server.ServerName));
                 Assert.Equal("east", read.Bridge.Environment);
             }
             finally

@@ -23,7 +23,7 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
 {
     /// <summary>The module's management cmdlets in a runspace, against the management calls of the fixture's node.</summary>
     [Collection("Management service")]
-    public class PowerShellManagementTests
+    public partial class PowerShellManagementTests
     {
         private readonly ManagementServiceFixture _fixture;
 

@@ -32,6 +32,9 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
                 _cleanInterval = Convert.ToInt32(properties["clean-interval"]);
         }
 
+        /// <summary>Set on the member that holds a partition's data, whose cleanups its replica follows.</summary>
+        public bool IsSubCoordinatorNode { get; set; }
+
         /// <summary>Seconds between two cleanups.</summary>
         public int CleanInterval
         {

@@ -61,15 +61,7 @@ namespace Alachisoft.NCache.Caching.DataTypes
             get { return (int)DataSize; }
         }
 
-        /// <summary>Keys whose items depend on this one.</summary>
-        public HashVector KeysDependingOnMe { get; set; }
-
         public bool HasExternalDependency { get; set; }
-
-        public DataGrouping.GroupInfo GroupInfo { get; set; }
-
-        /// <summary>The write-through provider of the data type's changes.</summary>
-        public string ProviderName { get; set; }
 
         /// <summary>The read-through provider that reloads the data type when it expires.</summary>
         public string ResyncProviderName { get; set; }
@@ -129,7 +121,7 @@ namespace Alachisoft.NCache.Caching.DataTypes
 
         public new abstract object Clone();
 
-        public abstract CacheEntry CloneWithoutValue();
+        public abstract override CacheEntry CloneWithoutValue();
 
         /// <summary>Copies what the entry carries besides its data onto a new entry.</summary>
         protected virtual void CloneInternal(CacheEntry entry)

@@ -56,6 +56,13 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
                 return null;
 
             object value = item.GetValue<object>();
+            // A client cache's provider hands the item as it is stored behind, bytes with their flags.
+            BitSet storedFlag = null;
+            if (value is Common.DataSource.ClientCacheItem stored)
+            {
+                value = stored.Value;
+                storedFlag = stored.Flags;
+            }
             byte flag = BinaryFlag;
             byte[] data;
             if (value is JObject java)
@@ -73,7 +80,7 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
             CacheEntry entry = new CacheEntry();
             entry.SyncDependency = (item as InternalProviderCacheItem)?.SyncDependency;
             entry.Value = UserBinaryObject.CreateUserBinaryObject(data);
-            entry.Flag = new BitSet(flag);
+            entry.Flag = value is byte[] && storedFlag != null ? storedFlag : new BitSet(flag);
             if (item.Expiration != null && item.Expiration.Type == ExpirationType.Absolute)
                 entry.ExpirationHint = FixedExpiration.Create(context.FakeObjectPool, DateTime.UtcNow.Add(item.Expiration.ExpireAfter));
             else if (item.Expiration != null && item.Expiration.Type == ExpirationType.Sliding)

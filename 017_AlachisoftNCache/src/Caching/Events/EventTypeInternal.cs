@@ -13,6 +13,9 @@ namespace Alachisoft.NCache.Caching.Events
         /// <summary>Changes to data sets the client watches are waiting.</summary>
         PollRequestEvent = 1,
         /// <summary>Messages of its subscriptions are waiting.</summary>
-        NotificationChannel = 2
+        NotificationChannel = 2,
+        ItemAdded = 4,
+        ItemUpdated = 8,
+        ItemRemoved = 16
     }
 }

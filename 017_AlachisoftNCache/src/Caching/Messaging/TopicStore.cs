@@ -174,6 +174,79 @@ namespace Alachisoft.NCache.Caching.Messaging
             }
         }
 
+        /// <summary>
+        /// Hands a message some client holds to the subscription's client too, or, with
+        /// <paramref name="revoke"/>, takes it back from that client; false when nothing changed.
+        /// </summary>
+        public bool Assign(string topic, string messageId, SubscriptionInfo info, bool revoke)
+        {
+            lock (_sync)
+            {
+                Dictionary<string, Assignment> assigned;
+                _assigned.TryGetValue(info.ClientId, out assigned);
+                if (revoke)
+                {
+                    if (assigned == null || !assigned.ContainsKey(messageId)) return false;
+                    Release(info.ClientId, assigned, messageId);
+                    return true;
+                }
+                if (assigned != null && assigned.ContainsKey(messageId)) return false;
+                Assignment held = FindAssignment(topic, messageId);
+                if (held == null) return false;
+                if (assigned == null)
+                    _assigned[info.ClientId] = assigned = new Dictionary<string, Assignment>(StringComparer.Ordinal);
+                assigned[messageId] = new Assignment { Topic = topic, Message = held.Message, Subscription = held.Subscription };
+                int pending;
+                _pending.TryGetValue(messageId, out pending);
+                _pending[messageId] = pending + 1;
+                return true;
+            }
+        }
+
+        /// <summary>Drops the messages from every client that holds them.</summary>
+        public void RemoveMessages(IEnumerable<MessageInfo> messages)
+        {
+            lock (_sync)
+            {
+                foreach (MessageInfo message in messages)
+                {
+                    List<string> holders = new List<string>();
+                    foreach (KeyValuePair<string, Dictionary<string, Assignment>> client in _assigned)
+                    {
+                        Assignment assignment;
+                        if (client.Value.TryGetValue(message.MessageId, out assignment) && assignment.Topic == message.Topic)
+                            holders.Add(client.Key);
+                    }
+                    foreach (string clientId in holders)
+                        Release(clientId, _assigned[clientId], message.MessageId);
+                }
+            }
+        }
+
+        /// <summary>The messages of the topic some client still has to acknowledge.</summary>
+        public long MessageCount(string topic)
+        {
+            lock (_sync)
+            {
+                HashSet<string> ids = new HashSet<string>(StringComparer.Ordinal);
+                foreach (Dictionary<string, Assignment> assigned in _assigned.Values)
+                    foreach (KeyValuePair<string, Assignment> entry in assigned)
+                        if (entry.Value.Topic == topic) ids.Add(entry.Key);
+                return ids.Count;
+            }
+        }
+
+        private Assignment FindAssignment(string topic, string messageId)
+        {
+            foreach (Dictionary<string, Assignment> assigned in _assigned.Values)
+            {
+                Assignment assignment;
+                if (assigned.TryGetValue(messageId, out assignment) && assignment.Topic == topic)
+                    return assignment;
+            }
+            return null;
+        }
+
         private void Release(string clientId, Dictionary<string, Assignment> assigned, string messageId)
         {
             assigned.Remove(messageId);

@@ -53,6 +53,9 @@ namespace Alachisoft.NCache.Caching.Statistics
             set { _upTime = value; }
         }
 
+        /// <summary>The buckets of a member of a partitioned cache (bucket id to BucketStatistics); null where the store counts none.</summary>
+        public System.Collections.Hashtable LocalBuckets { get; set; }
+
         public void BumpHitCount()
         {
             Interlocked.Increment(ref _hitCount);

@@ -5,7 +5,7 @@ namespace Alachisoft.NCache.Caching.Statistics
 {
     /// <summary>The statistics of a clustered cache: a cache's own, with the nodes of its cluster.</summary>
     [Serializable]
-    public class ClusterCacheStatistics : CacheStatistics
+    public partial class ClusterCacheStatistics : CacheStatistics
     {
         private ArrayList _nodes = new ArrayList();
 
@@ -14,5 +14,8 @@ namespace Alachisoft.NCache.Caching.Statistics
             get { return _nodes; }
             set { _nodes = value; }
         }
+
+        /// <summary>The topology's class name, e.g. "partitioned-replicas-server".</summary>
+        public string ClassName { get; set; }
     }
 }

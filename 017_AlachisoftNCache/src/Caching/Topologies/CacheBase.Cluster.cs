@@ -345,6 +345,48 @@ namespace Alachisoft.NCache.Caching.Topologies
         {
         }
 
+        /// <summary>
+        /// Starts logging the changes made to a bucket of the store while it moves. The store keeps
+        /// no log: the corresponder that sends the bucket finds the keys changed since they went out.
+        /// </summary>
+        internal virtual void StartLogging(int bucketId)
+        {
+        }
+
+        /// <summary>Drops the log of a moved bucket; see <see cref="StartLogging(int)"/>.</summary>
+        internal virtual void RemoveFromLogTbl(int bucketId)
+        {
+        }
+
+        /// <summary>While set, the store takes items beyond its size (state is being brought over).</summary>
+        public bool VirtualUnlimitedSpace { get; set; }
+
+        /// <summary>Removes the items of every bucket not in <paramref name="myOwnedBuckets"/>; a cache not kept by buckets has none.</summary>
+        public virtual void RemoveExtraBuckets(List<int> myOwnedBuckets)
+        {
+        }
+
+        /// <summary>The entries of the keys, by key, as a read of each key in the group is (see <see cref="GetGroup(object, string, string, ref ulong, ref object, ref DateTime, LockExpiration, LockAccessType, OperationContext)"/>).</summary>
+        public virtual Hashtable GetGroup(object[] keys, string group, string subGroup, OperationContext operationContext)
+        {
+            IDictionary entries = Get(keys, operationContext);
+            return entries == null ? null : new Hashtable(entries);
+        }
+
+        /// <summary>The values of the named properties of the key's entry; null when the key is absent.</summary>
+        public virtual Hashtable GetEntryAttributeValues(object key, List<string> attributeNames, OperationContext operationContext)
+        {
+            ulong version = 0;
+            object lockId = null;
+            DateTime lockDate = DateTime.Now;
+            CacheEntry entry = Get(key, ref version, ref lockId, ref lockDate, null, LockAccessType.IGNORE_LOCK, operationContext);
+            if (entry == null) return null;
+            Hashtable values = new Hashtable();
+            foreach (string name in attributeNames)
+                values[name] = typeof(CacheEntry).GetProperty(name)?.GetValue(entry);
+            return values;
+        }
+
         /// <summary>Resumes replication once the members have left maintenance; a cache with no replica has none to resume.</summary>
         internal virtual void StartReplicationAfterMaintenance()
         {

@@ -33,12 +33,18 @@ namespace Alachisoft.NCache.Config.Dom
         {
             BackingSource source = new BackingSource();
             XmlElement readThru = element["read-thru"];
-            if (readThru == null)
-                return source;
+            if (readThru != null)
+                source.Readthru = new Readthru { Enabled = CacheServerConfig.Flag(readThru, "enabled", true), Providers = Providers(readThru) };
+            XmlElement writeThru = element["write-thru"];
+            if (writeThru != null)
+                source.Writethru = new Writethru { Enabled = CacheServerConfig.Flag(writeThru, "enabled", true), Providers = Providers(writeThru) };
+            return source;
+        }
 
-            source.Readthru = new Readthru { Enabled = CacheServerConfig.Flag(readThru, "enabled", true) };
+        private static Provider[] Providers(XmlElement element)
+        {
             List<Provider> providers = new List<Provider>();
-            foreach (XmlElement node in readThru.GetElementsByTagName("provider"))
+            foreach (XmlElement node in element.GetElementsByTagName("provider"))
             {
                 providers.Add(new Provider
                 {
@@ -50,8 +56,7 @@ namespace Alachisoft.NCache.Config.Dom
                     Parameters = CacheServerConfig.Parameters(node)
                 });
             }
-            source.Readthru.Providers = providers.ToArray();
-            return source;
+            return providers.ToArray();
         }
     }
 

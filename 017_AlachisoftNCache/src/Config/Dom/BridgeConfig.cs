@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
+using Alachisoft.NCache.Cache.Config.Dom;
 using Alachisoft.NCache.Common.Configuration;
 
 namespace Alachisoft.NCache.Config.Dom
@@ -28,15 +29,13 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationAttribute("port")]
         public int Port { get; set; } = 9816;
 
-        public string[] Servers { get; set; } = new string[0];
+        /// <summary>The cache's role on the bridge, "active" or "passive".</summary>
+        [ConfigurationAttribute("status")]
+        public string Status { get; set; }
 
-        /// <summary><see cref="Servers"/> as the file holds them, one <c>server</c> element each.</summary>
+        /// <summary>The bridge's nodes, one <c>server</c> element each, in the order of their priority.</summary>
         [ConfigurationSection("server")]
-        private BridgeServerName[] ServerNames
-        {
-            get { return Array.ConvertAll(Servers ?? new string[0], name => new BridgeServerName { Name = name }); }
-            set { Servers = Array.ConvertAll(value, server => server.Name); }
-        }
+        public BridgeServerInfo[] Servers { get; set; } = new BridgeServerInfo[0];
 
         internal static BridgeConfig Load(XmlElement element)
         {
@@ -44,21 +43,15 @@ namespace Alachisoft.NCache.Config.Dom
             {
                 Id = CacheServerConfig.Attribute(element, "id"),
                 Environment = CacheServerConfig.Attribute(element, "environment"),
-                Port = CacheServerConfig.Number(element, "port", 9816)
+                Port = CacheServerConfig.Number(element, "port", 9816),
+                Status = CacheServerConfig.Attribute(element, "status")
             };
-            List<string> servers = new List<string>();
+            List<BridgeServerInfo> servers = new List<BridgeServerInfo>();
             foreach (XmlElement server in element.GetElementsByTagName("server"))
-                servers.Add(server.GetAttribute("name"));
+                servers.Add(new BridgeServerInfo { ServerName = server.GetAttribute("name"), Priority = servers.Count });
             bridge.Servers = servers.ToArray();
             return bridge;
         }
     }
 
-    /// <summary>A bridge node, <c>server</c> of <c>cache-bridge</c>.</summary>
-    [Serializable]
-    public class BridgeServerName
-    {
-        [ConfigurationAttribute("name")]
-        public string Name { get; set; }
-    }
 }

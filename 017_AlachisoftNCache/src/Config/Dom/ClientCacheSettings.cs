@@ -6,6 +6,11 @@ namespace Alachisoft.NCache.Config.Dom
     [Serializable]
     public class ClientCacheSettings
     {
+        [Common.Configuration.ConfigurationAttribute("type")]
         public string Type { get; set; }
+
+        /// <summary>The name of the cache the client cache keeps items of.</summary>
+        [Common.Configuration.ConfigurationAttribute("server-cache")]
+        public string ServerCache { get; set; }
     }
 }

@@ -34,5 +34,16 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         IPersistedDataIndicesGenerator PersistedDataIndicesGenerator { get; }
 
         bool DataExistsInPersistenceStore(bool isCoordinatorNode);
+
+        /// <summary>Starts writing the queued changes out.</summary>
+        void Start();
+
+        void Stop();
+
+        /// <summary>The store's counters, read by name.</summary>
+        Alachisoft.NCache.Cache.DataPersistence.Statistics.IPersistenceStatisticsCounter PersistenceStatsCounter { get; }
+
+        /// <summary>Drops the stored data of the buckets the member no longer owns.</summary>
+        void RemoveExtraBuckets(IList<int> myOwnedBuckets);
     }
 }

@@ -19,7 +19,7 @@ namespace Alachisoft.NCache.Extensibility.Module
     /// </summary>
     public class CachingModuleReplicationManager : IReplicationHandler
     {
-        protected AsyncItemReplicator _asyncReplicator;
+        private protected AsyncItemReplicator _asyncReplicator;
         /// <summary>
         /// Synchronized so single calls are thread-safe. Enumeration still locks SyncRoot, as
         /// GetReplicaNode and GetCoordinatorNode do.

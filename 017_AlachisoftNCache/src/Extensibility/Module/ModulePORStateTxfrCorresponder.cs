@@ -3,7 +3,6 @@ using System.Collections;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Caching.Topologies;
 using Alachisoft.NCache.Caching.Topologies.Clustered;
-using Alachisoft.NCache.Common.Migrations;
 using Alachisoft.NCache.Serialization;
 using Alachisoft.NCache.Common.Net;
 

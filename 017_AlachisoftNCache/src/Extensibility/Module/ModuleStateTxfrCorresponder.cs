@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using Alachisoft.NCache.Caching.Topologies.Clustered;
 using System.IO;
-using Alachisoft.NCache.Common.DataReader;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.DataStructures;
 

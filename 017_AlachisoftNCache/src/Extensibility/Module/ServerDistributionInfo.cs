@@ -22,14 +22,14 @@ namespace Alachisoft.NCache.Extensibility.Module
         /// Fields are read in the order Serialize writes them: address, map, then mirror flag.
         /// Changing one side alone breaks the exchange between nodes.
         /// </summary>
-        public void Deserialize(Runtime.IO.CompactReader reader)
+        public void Deserialize(Runtime.Serialization.IO.CompactReader reader)
         {
             Address = reader.ReadObject() as Address;
             DistributionInfo = reader.ReadObject() as DistributionInfo;
             IsMirror = reader.ReadBoolean();
         }
 
-        public void Serialize(Runtime.IO.CompactWriter writer)
+        public void Serialize(Runtime.Serialization.IO.CompactWriter writer)
         {
             writer.WriteObject(Address);
             writer.WriteObject(DistributionInfo);

@@ -43,6 +43,45 @@ namespace Alachisoft.NCache.Management
             lock (s_lock) return (BridgeConfiguration[])s_bridges.Clone();
         }
 
+        /// <summary>Writes the bridge into the file, in place of its earlier definition; false when one exists and may not be replaced.</summary>
+        public static bool SaveConfiguration(BridgeConfiguration config, bool overwrite)
+        {
+            lock (s_lock)
+            {
+                ScanConfiguration();
+                List<BridgeConfiguration> bridges = new List<BridgeConfiguration>(s_bridges);
+                int index = bridges.FindIndex(b => string.Equals(b.ID, config.ID, StringComparison.OrdinalIgnoreCase));
+                if (index >= 0 && !overwrite) return false;
+                if (index >= 0) bridges[index] = config;
+                else bridges.Add(config);
+                SaveConfiguration(bridges.ToArray());
+                return true;
+            }
+        }
+
+        /// <summary>Takes the bridge out of the file; false when the file has none.</summary>
+        public static bool RemoveConfiguration(string bridgeId)
+        {
+            lock (s_lock)
+            {
+                ScanConfiguration();
+                List<BridgeConfiguration> bridges = new List<BridgeConfiguration>(s_bridges);
+                if (bridges.RemoveAll(b => string.Equals(b.ID, bridgeId, StringComparison.OrdinalIgnoreCase)) == 0) return false;
+                SaveConfiguration(bridges.ToArray());
+                return true;
+            }
+        }
+
+        /// <summary>Writes the file anew with these bridges.</summary>
+        private static void SaveConfiguration(BridgeConfiguration[] bridges)
+        {
+            ConfigurationBuilder builder = new ConfigurationBuilder(bridges);
+            builder.RegisterRootConfigurationObject(typeof(BridgeConfiguration));
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
+            File.WriteAllText(ConfigFile, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n" + builder.GetXmlString() + "</configuration>\n");
+            s_bridges = bridges;
+        }
+
         /// <summary>The named bridge's configuration (name case ignored); null when the file has none.</summary>
         public static BridgeConfiguration GetBridgeConfiguration(string bridgeId)
         {

@@ -10,14 +10,19 @@ namespace Alachisoft.NCache.Management
     {
         public int Status { get; set; }
 
+        /// <summary>The licence registration of the node.</summary>
+        public Management.ServerLicenseInfo LicenseInfo { get; set; }
+
         public void Serialize(CompactWriter writer)
         {
             writer.Write(Status);
+            writer.WriteObject(LicenseInfo);
         }
 
         public void Deserialize(CompactReader reader)
         {
             Status = reader.ReadInt32();
+            LicenseInfo = reader.ReadObject() as Management.ServerLicenseInfo;
         }
     }
 }

@@ -63,5 +63,35 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>As the shorter overload, with an offline code, a stored install code and the install type named for its environment; the evaluation has no local mode, so <paramref name="local"/> is not read.</summary>
         string RegisterNCacheEvaluation(string key, string offlineCode, string installType, string registerAs, string installCode, bool local, string installTypeAsEnv);
+
+        /// <summary>The configuration of every cache registered on the node (config.ncconf).</summary>
+        Config.NewDom.CacheServerConfig[] GetCacheServerConfiguration(byte[] userId, byte[] password);
+
+        /// <summary>The files of each named cache's deploy folder, by cache name.</summary>
+        Dictionary<string, Dictionary<string, byte[]>> GetAssembliesForAllCaches(List<string> cacheNames);
+
+        /// <summary>As <see cref="GetSecurityMap()"/>, for the caller with these credentials.</summary>
+        Common.SecurityConfig GetSecurityMap(byte[] userId, byte[] password);
+
+        /// <summary>The settings of the service's configuration file (bin/service); null when there is none.</summary>
+        Common.Config.NCacheServiceConfig GetNCacheServiceConfig(byte[] userId, byte[] password);
+
+        /// <summary>The settings of the bridge daemon's configuration file (bin/bridge); null when it is not installed.</summary>
+        Common.Config.NCacheServiceConfig GetBridgeServiceConfig(byte[] userId, byte[] password);
+
+        /// <summary>The settings of the loader daemon's configuration file (bin/loader); null when it is not installed.</summary>
+        Common.Config.NCacheServiceConfig GetExecutionServiceConfig(byte[] userId, byte[] password);
+
+        /// <summary>As the one-key overload, for every setting of the configuration.</summary>
+        bool ApplyServiceConfig(Common.Config.NCacheServiceConfig config, byte[] userId, byte[] password);
+
+        /// <summary>Writes the settings into the bridge daemon's configuration file; they take effect when it starts again.</summary>
+        void ApplyBridgeServiceConfig(Common.Config.NCacheServiceConfig config, byte[] userId, byte[] password);
+
+        /// <summary>Writes the settings into the loader daemon's configuration file; they take effect when it starts again.</summary>
+        void ApplyExecutionServiceConfig(Common.Config.NCacheServiceConfig config, byte[] userId, byte[] password);
+
+        /// <summary>As <see cref="GetServerLicenseInfo(bool)"/>, for the caller with these credentials.</summary>
+        ServerLicenseInfo GetServerLicenseInfo(byte[] userId, byte[] password, bool getLatestInfo);
     }
 }

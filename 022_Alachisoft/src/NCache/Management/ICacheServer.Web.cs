@@ -68,7 +68,17 @@ namespace Alachisoft.NCache.Management
         void StartStressTest(byte[] userId, byte[] password, string cacheId, int executionTime);
 
         /// <summary>Writes the cache's configuration as given, with or without the bridge it names; false when it could not be written.</summary>
-        bool ConfigureBridgeToCache(Config.NewDom.CacheServerConfig config, byte[] userId, byte[] password, bool attach, bool hotApply = false);
+        bool ConfigureBridgeToCache(Config.NewDom.CacheServerConfig config, byte[] userId, byte[] password, bool attach = false, bool hotApply = false);
+
+        Config.Dom.BridgeConfig GetBridgeInfo(string cacheId);
+
+        bool StopCacheForMaintenance(string cacheId, System.TimeSpan timeout, bool isGracefulShutdown, byte[] userId, byte[] password);
+
+        bool ExitMaintenanceMode(string cacheId, byte[] userId, byte[] password);
+
+        Common.Maintenance.MaintenanceInfo GetMaintenanceInfo(string cacheId);
+
+        void SaveModuleMap(string path, string indexName, byte[] content);
 
         /// <summary>The highest port a cache of the node's <c>config.ncconf</c> is given; 0 when none is.</summary>
         int GetMaxPort();

@@ -49,7 +49,7 @@ namespace Alachisoft.NCache.PremiseProvider.ErrorHandling
         /// Parameters fill the template's numbered placeholders, so a template with {0} and {1}
         /// needs at least two entries or string.Format throws.
         /// </summary>
-        public static string GetErrorMessage(int errorCode, string[] parameters = null)
+        public static string GetErrorMessage(int errorCode, params string[] parameters)
         {
             string errorMessage;
 

@@ -21,7 +21,9 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
     {
         ReloadDeployment,
         ReloadConfig,
-        OverrideConfig
+        OverrideConfig,
+        Compatible,
+        Bridge
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         /// The token is checked only before starting. Cancelling later neither stops action nor
         /// cancels the returned task. StartNew uses the current task scheduler.
         /// </summary>
-        public static Task<TResult> RunTaskAsync<TResult>(Func<TResult> action,CancellationToken cancellationToken)
+        public static Task<TResult> RunTaskAsync<TResult>(Func<TResult> action,CancellationToken cancellationToken = default)
         {
             if (cancellationToken.IsCancellationRequested)
                 return Task.FromCanceled<TResult>(cancellationToken);

@@ -11,11 +11,10 @@ using Alachisoft.NCache.PremiseProvider.ErrorHandling;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.PremiseProvider.Model;
 using Microsoft.AspNetCore.Mvc;
-using Alachisoft.NCache.WebManager.Middleware;
+using CacheType = Alachisoft.NCache.WebManager.State.Model.CacheType;
 using Alachisoft.NCache.WebManager.Pages;
 using Alachisoft.NCache.WebManager.State;
 using Alachisoft.NCache.WebManager.State.Model;
-using Alachisoft.NCache.WebManager.State.Serialization;
 using Alachisoft.NCache.WebManager.State.Management;
 using Alachisoft.NCache.PremiseProvider;
 

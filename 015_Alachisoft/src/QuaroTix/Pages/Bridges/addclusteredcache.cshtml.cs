@@ -5,12 +5,10 @@ using System.Linq;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Extensions.Logging;
-using Alachisoft.NCache.WebManager.Util;
+using CacheTopology = Alachisoft.NCache.Common.Enum.CacheTopology;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.PremiseProvider;
-using Alachisoft.NCache.PremiseProvider.Caching;
 using Alachisoft.NCache.PremiseProvider.Utility;
-using Alachisoft.NCache.PremiseProvider.Serialization;
 using Alachisoft.NCache.Common.Enum;
 
 namespace QuaroTix.Pages.Bridges

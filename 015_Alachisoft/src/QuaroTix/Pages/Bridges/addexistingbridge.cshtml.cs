@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Alachisoft.NCache.WebManager.Config.Enums;
-using Alachisoft.NCache.WebManager.Util;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Extensions.Logging;
 
 using Alachisoft.NCache.PremiseProvider;
-using Alachisoft.NCache.WebManager.Models;
 using Alachisoft.NCache.PremiseProvider.Utility;
-using Alachisoft.NCache.PremiseProvider.Serialization;
 using System.Collections;
 
 namespace QuaroTix.Pages.Bridges

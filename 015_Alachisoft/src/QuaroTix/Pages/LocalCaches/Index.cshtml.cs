@@ -71,7 +71,7 @@ namespace QuaroTix.Pages.LocalCaches
             {
                 // On the first session there is no saved state, so every local-node cache is
                 // shown, including ones marked removed from view.
-                if (PersistentStateStore.IsFirstSession(StateId, CacheType.Local))
+                if (PersistentStateStore.IsFirstSession(StateId, Alachisoft.NCache.WebManager.State.Model.CacheType.Local))
                 {
                     LoadLocalNodeCaches(sessionCacheManager);
                 }
@@ -267,7 +267,7 @@ namespace QuaroTix.Pages.LocalCaches
         public JsonResult OnGetPollForCacheStatus(string configId)
         {
             var localCacheManager = SessionCacheManager.GetCacheManager(configId) as LocalCacheManager;
-            var liveServerStatus = localCacheManager.GetServerStatus(showNodesStatus:false);
+            var liveServerStatus = localCacheManager.GetServerStatus();
             return new JsonResult(liveServerStatus);
         }
 
@@ -430,7 +430,7 @@ namespace QuaroTix.Pages.LocalCaches
                 }
             }
 
-            localCacheManager.DeployProvider(DLLFiles);
+            localCacheManager.DeployProvider(DLLFiles, CancellationToken.None);
         }
 
         /// <summary>
@@ -495,7 +495,7 @@ namespace QuaroTix.Pages.LocalCaches
             if (cacheNode != null)
             {
                 IDictionary<string, CacheServerConfig> localNodeCachesFromCacheServer =
-                    cacheNode.GetCachesAsync(CacheTopology.Local).Result;
+                    cacheNode.GetCachesAsync(Alachisoft.NCache.Common.Enum.CacheTopology.Local, CancellationToken.None).Result;
                 foreach (var cacheServerConfig in localNodeCachesFromCacheServer)
                 {
                     if (loadRemovedFromView || !manager.IsCacheRemovedFromView(cacheServerConfig.Value.ConfigID))
@@ -586,7 +586,7 @@ namespace QuaroTix.Pages.LocalCaches
                     Name = cacheServerConfig.Name, ConfigId = cacheServerConfig.ConfigID,
                     IsInproc = cacheServerConfig.CacheSettings.InProc,
                     OSPlatform = cacheManager.GetOSPlatForm()
-                    , ServerInfo = cacheManager.GetServerStatus(showNodesStatus: false), 
+                    , ServerInfo = cacheManager.GetServerStatus(), 
                     Topology = cacheServerConfig.CacheSettings.CacheTopology.Topology, StoreType = cacheServerConfig.Store
                 };
                 // The indexer is used, so a ConfigID that is already present is overwritten rather
@@ -610,7 +610,7 @@ namespace QuaroTix.Pages.LocalCaches
                 CacheNode cacheNode = Helper.GetNodeFromAddress(localCacheState.CacheNode);
                 if (cacheNode != null)
                 {
-                    var cacheConfig = cacheNode.GetCacheAsync(localCacheState.CacheName).Result;
+                    var cacheConfig = cacheNode.GetCacheAsync(localCacheState.CacheName, CancellationToken.None).Result;
                     if (cacheConfig != null &&
                         sessionCacheManager.CreateOrGetLocalCacheManager(cacheNode.IP,new CacheManagerParams
                         {
@@ -640,7 +640,7 @@ namespace QuaroTix.Pages.LocalCaches
                 switch (serviceName.ToLowerInvariant())
                 {
                     case "ncache":
-                        var task=cacheNode.StartService();
+                        var task=cacheNode.StartService(CancellationToken.None);
                         task.Wait();
                         if (task.IsCompletedSuccessfully)
                         {
@@ -648,7 +648,7 @@ namespace QuaroTix.Pages.LocalCaches
                         }
                         break;
                     case "ncexecution":
-                        var task2=cacheNode.StartExecutionService();
+                        var task2=cacheNode.StartExecutionService(CancellationToken.None);
                         task2.Wait();
                         if (task2.IsCompletedSuccessfully)
                         {
@@ -686,7 +686,7 @@ namespace QuaroTix.Pages.LocalCaches
                 switch (serviceName.ToLowerInvariant())
                 {
                     case "ncache":
-                        var task=cacheNode.RestartService();
+                        var task=cacheNode.RestartService(CancellationToken.None);
                         task.Wait();
                         if (task.IsCompletedSuccessfully)
                         {
@@ -694,7 +694,7 @@ namespace QuaroTix.Pages.LocalCaches
                         }
                         break;
                     case "ncexecution":
-                        var task2=cacheNode.RestartExecutionService();
+                        var task2=cacheNode.RestartExecutionService(CancellationToken.None);
                         task2.Wait();
                         if (task2.IsCompletedSuccessfully)
                         {
@@ -730,7 +730,7 @@ namespace QuaroTix.Pages.LocalCaches
                 switch (serviceName.ToLowerInvariant())
                 {
                     case "ncache":
-                        var task=cacheNode.StopService();
+                        var task=cacheNode.StopService(CancellationToken.None);
                         task.Wait();
                         if (task.IsCompletedSuccessfully)
                         {
@@ -738,7 +738,7 @@ namespace QuaroTix.Pages.LocalCaches
                         }
                         break;
                     case "ncexecution":
-                        var task2=cacheNode.StopExecutionService();
+                        var task2=cacheNode.StopExecutionService(CancellationToken.None);
                         task2.Wait();
                         if (task2.IsCompletedSuccessfully)
                         {
@@ -773,7 +773,7 @@ namespace QuaroTix.Pages.LocalCaches
                     SessionCacheManager.GetCacheManager(configID) as LocalCacheManager;
                 // Blocks until the stress test call completes, so failures surface in this
                 // request.
-                localCacheManager.StartStressTestAsync(Convert.ToInt32(executionTime), this.securityModel).Wait();
+                localCacheManager.StartStressTestAsync(Convert.ToInt32(executionTime), this.securityModel, CancellationToken.None).Wait();
             }
             catch (SecurityException sec)
             {

@@ -6,19 +6,17 @@ using Microsoft.Extensions.Configuration;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Alachisoft.NCache.Web.Management;
 using Microsoft.Extensions.Logging;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Config.NewDom.Persistence;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Alachisoft.NCache.Common;
-using Alachisoft.NCache.Common.Security;
 using Alachisoft.NCache.PremiseProvider;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
-using Alachisoft.NCache.Common.DataStructures.CustomTypes;
 using Alachisoft.NCache.PremiseProvider.Utility;
+using StoreType = Alachisoft.NCache.PremiseProvider.Utility.StoreType;
 using Alachisoft.NCache.PremiseProvider.ErrorHandling;
 using Alachisoft.NCache.Common.DataPersistence;
 using System.Net.Sockets;
@@ -118,7 +116,7 @@ namespace QuaroTix.Pages.LocalCaches
                 {
                     PersistanceProviderSettings persistenceProviderSettings = new PersistanceProviderSettings();
                     persistenceProviderSettings.ConnectionString = result.ConnectionString;
-                    persistenceProviderSettings.ProviderType = PersistenceProviderTypeUtil.GetPersistenceProvider(providerType);
+                    persistenceProviderSettings.ProviderType = providerType.ToString();
 
                     // The tested settings are kept under a key built from the store name, and
                     // SetConfigValues reads them back under the same key. Renaming the store after
@@ -281,7 +279,7 @@ namespace QuaroTix.Pages.LocalCaches
                             // The start task is not awaited, so this catch only sees exceptions
                             // thrown while starting the call; a start that fails later is not
                             // logged here, and the page redirects before the cache is running.
-                            Task<bool> start = cManager.StartCacheAsync(securityModel, cancellationToken, false);
+                            Task start = cManager.StartCacheAsync(securityModel, cancellationToken, false);
                         }
                         catch (Exception ex)
                         {
@@ -314,7 +312,7 @@ namespace QuaroTix.Pages.LocalCaches
             // All whitespace is removed, not only at the ends, so "my cache" becomes "mycache".
             NewCache.Name = System.Text.RegularExpressions.Regex.Replace(NewCache.Name, @"\s", "");
 
-            NewCache.CacheSettings.CacheTopology = new CacheTopology();
+            NewCache.CacheSettings.CacheTopology = new Alachisoft.NCache.Config.NewDom.CacheTopology();
             NewCache.CacheSettings.CacheTopology.Topology = "local-cache";
 
             var selectedStore = StoreTypeUtil.GetStore(NewCache.Store);

@@ -28,7 +28,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     /// The base of the clustered topologies: the cluster it is a member of and the calls other
     /// members make on it. Its members are added as the topologies that call them come into the build.
     /// </summary>
-    internal abstract class ClusterCacheBase : CacheBase, IClusterParticipant
+    internal abstract partial class ClusterCacheBase : CacheBase, IClusterParticipant
     {
         /// <summary>The operations members call on each other; the code travels as a byte.</summary>
         public enum OpCodes : byte
@@ -41,6 +41,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             AddSyncDependency,
             AnnounceStateTxfr,
             Clear,
+            CloseStream,
             ClusterModuleStateTransfer,
             CollectionOperation,
             Contains,
@@ -60,6 +61,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             GetKeysByTag,
             GetMessageCount,
             GetNextChunk,
+            GetStreamLength,
             GetTag,
             HashSetOperation,
             Hashmap,
@@ -84,6 +86,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             OldNotifyRemove,
             OldNotifyUpdate,
             OnBackEndBucketLoaded,
+            OpenStream,
             Poll,
             PresenceAnnouncement,
             ProxyCommand,
@@ -91,6 +94,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             RegisterCQ,
             RegisterCollectionEvents,
             RegisterEventsKey,
+            ReadFromStream,
             ReleaseBuckets,
             Remove,
             RemoveByTag,
@@ -119,7 +123,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             UnRegisterEventsKey,
             UpdateAsyncIndex,
             UpdateIndex,
-            VerifyDataIntegrity
+            VerifyDataIntegrity,
+            WriteToStream,
+            Touch,
+            BalanceDataLoad,
+            WriteBehindEnqueue,
+            WriteBehindDequeue,
+            InstallView
         }
 
         /// <summary>The states of this member, as bits of <see cref="_statusLatch"/> that calls wait on.</summary>
@@ -250,8 +260,19 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     return HandleStoreMessage((StoreMessageBulkOperation)func.Operand);
                 case OpCodes.StoreMessage:
                     return HandleStoreMessage((StoreMessageOperation)func.Operand);
+                case OpCodes.Touch:
+                    _internalCache.Touch((List<string>)((object[])func.Operand)[0], (OperationContext)((object[])func.Operand)[1]);
+                    return null;
+                case OpCodes.BalanceDataLoad:
+                    StartStateTransfer(true);
+                    return null;
+                case OpCodes.PresenceAnnouncement:
+                    return _stats?.LocalNode;
+                case OpCodes.InstallView:
+                    HandleInstallView((object[])func.Operand);
+                    return null;
             }
-            return null;
+            return HandleNotificationMessage(src, func);
         }
 
         /// <summary>The items on the given members, summed; a member that left or did not answer in time counts none.</summary>

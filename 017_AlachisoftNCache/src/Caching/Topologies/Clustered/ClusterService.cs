@@ -22,7 +22,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     /// servers, and the calls the cache makes on one, several or all of them. Messages go out in
     /// the order they are sent, whatever their priority.
     /// </summary>
-    internal class ClusterService : IRequestHandler
+    internal partial class ClusterService : IRequestHandler
     {
         private readonly IClusterParticipant _participant;
         private readonly TcpChannel _channel;
@@ -39,13 +39,15 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 _identities[member] = peerIdentity;
                 System.Threading.Interlocked.Increment(ref _lastViewId);
-                _participant.OnMemberJoined(member, peerIdentity as NodeIdentity);
+                lock (MembershipMutex) _participant.OnMemberJoined(member, peerIdentity as NodeIdentity);
+                ViewChanged?.Invoke(member, peerIdentity as NodeIdentity, true);
             };
             _channel.MemberLeft += (member, peerIdentity) =>
             {
                 _identities.Remove(member);
                 System.Threading.Interlocked.Increment(ref _lastViewId);
-                _participant.OnMemberLeft(member, peerIdentity as NodeIdentity);
+                lock (MembershipMutex) _participant.OnMemberLeft(member, peerIdentity as NodeIdentity);
+                ViewChanged?.Invoke(member, peerIdentity as NodeIdentity, false);
             };
         }
 

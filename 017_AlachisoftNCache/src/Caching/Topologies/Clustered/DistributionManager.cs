@@ -66,9 +66,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         public ReaderWriterLock Sync => _sync;
 
-        public ArrayList InstalledHashMap => _installedHashMap;
+        public ArrayList InstalledHashMap { get => _installedHashMap; set => _installedHashMap = value; }
 
-        public Hashtable BucketsOwnershipMap => _bucketsOwnershipMap;
+        public Hashtable BucketsOwnershipMap { get => _bucketsOwnershipMap; set => _bucketsOwnershipMap = value; }
 
         public Hashtable BucketStats => _bucketsStats;
 

@@ -51,6 +51,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             set { _cancellable = value; }
         }
 
+        /// <summary>Whether the caller waits for replies; a one-way call sets it false.</summary>
+        public bool ResponseExpected { get; set; } = true;
+
         public override string ToString()
         {
             return "Function(" + _opcode + ")";

@@ -16,7 +16,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     /// (lock, announce, chunks, release, acknowledgement) and carries the operations the
     /// asynchronous replicator sends to the replica.
     /// </summary>
-    internal abstract class PartitionOfReplicasCacheBase : PartitionedCommonBase
+    internal abstract partial class PartitionOfReplicasCacheBase : PartitionedCommonBase
     {
         /// <summary>The partitions by name, each a <see cref="SubCluster"/>.</summary>
         protected IDictionary _subgroups = Hashtable.Synchronized(new Hashtable());
@@ -169,10 +169,18 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             object[] args = (object[])info;
             IList opCodes = (IList)args[0];
             IList operands = (IList)args[1];
-            for (int i = 0; i < opCodes.Count; i++)
+            OperationContext.IsReplicationOperation = true;
+            try
             {
-                Function func = new Function(Convert.ToByte(opCodes[i]), operands[i]);
-                HandleClusterMessage(src, func);
+                for (int i = 0; i < opCodes.Count; i++)
+                {
+                    Function func = new Function(Convert.ToByte(opCodes[i]), operands[i]);
+                    HandleClusterMessage(src, func);
+                }
+            }
+            finally
+            {
+                OperationContext.IsReplicationOperation = false;
             }
             return null;
         }

@@ -15,6 +15,7 @@ using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceQueueSync;
+using Alachisoft.NGroups.Blocks;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {
@@ -180,7 +181,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
             if (_mirrorCache != null)
             {
-                _mirrorCache.LogBackingSourceStatus();
+                _mirrorCache.LogBackingSource();
             }
         }
 
@@ -471,7 +472,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         {
             // In case of start/restart server, the hashmap will install after booting replica.
             if (!_context.IsStartedAsMirror)
-                _mirrorCacheLatch.WaitForAny(StateTransferStatus.HASMAP_INSTALL_COMPLETE);
+                _mirrorCacheLatch.WaitForAny((byte)StateTransferStatus.HASMAP_INSTALL_COMPLETE);
 
             // Without a mirror cache, the map is not forwarded anywhere.
             if (_mirrorCache != null)
@@ -626,7 +627,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 if (_parent != null)
                 {
-                    Function func = new Function((int)OpCodes.Poll, new object[] { _operationContext }, true);
+                    Function func = new Function((int)ClusterCacheBase.OpCodes.Poll, new object[] { _operationContext }, true);
                     _parent.RaiseGeneric(func);
                 }
             }
@@ -695,7 +696,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 if (statsViewer.Address.CompareTo(node) == 0)
                 {
-                    return statsViewer.Status.IsAnyBitSet(NodeStatus.Running);
+                    return statsViewer.Status.IsAnyBitSet(ClusterCacheBase.NodeStatus.Running);
                 }
             }
 

@@ -20,6 +20,7 @@ using Alachisoft.NCache.Caching.DatasourceProviders;
 using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Caching.Topologies;
 using Alachisoft.NCache.Caching.Util;
+using Alachisoft.NCache.Caching.CacheSynchronization;
 using Alachisoft.NCache.Caching.EvictionPolicies;
 using Alachisoft.NCache.Caching.Exceptions;
 using Alachisoft.NCache.Common;

@@ -27,6 +27,7 @@ using Alachisoft.NCache.Caching.Exceptions;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Common.ErrorHandling;
 using Alachisoft.NCache.Caching.DatasourceProviders;
+using Alachisoft.NCache.Caching.CacheSynchronization;
 using Alachisoft.NCache.Cache.Caching.Topologies.Clustered;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered

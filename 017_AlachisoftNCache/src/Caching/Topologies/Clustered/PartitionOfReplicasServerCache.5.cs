@@ -65,7 +65,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 cacheEntryClones = new CacheEntry[cacheEntries.Length];
                 for (int i = 0; i < cacheEntries.Length; i++)
                 {
-                    cacheEntryClones[i] = cacheEntries[i].DeepClone(Context.TransactionalPoolManager, withQueryinfo: false);
+                    cacheEntryClones[i] = cacheEntries[i].DeepClone(Context.TransactionalPoolManager, false);
                 }
             }
 

@@ -25,6 +25,8 @@ using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Serialization.Formatters;
 using Alachisoft.NCache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Caching.DatasourceProviders;
+using Alachisoft.NCache.Common.Resources;
+using Exception = System.Exception;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {

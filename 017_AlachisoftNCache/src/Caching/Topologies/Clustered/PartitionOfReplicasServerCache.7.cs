@@ -11,6 +11,7 @@ using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.Protobuf;
+using Exception = System.Exception;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Serialization;
 using Alachisoft.NCache.Runtime.CacheLoader;
@@ -157,7 +158,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 try
                 {
-                    targetNode = GetTargetNode(key);
+                    targetNode = GetTargetNode(key, null);
 
                     if (targetNode.Equals(this.Cluster.LocalAddress) == true)
                     {
@@ -288,7 +289,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 try
                 {
-                    targetNode = GetTargetNode(key);
+                    targetNode = GetTargetNode(key, null);
 
                     if (targetNode.Equals(this.Cluster.LocalAddress) == true)
                     {
@@ -441,7 +442,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 try
                 {
-                    targetNode = GetTargetNode(collectionName);
+                    targetNode = GetTargetNode(collectionName, null);
 
                     if (targetNode.Equals(this.Cluster.LocalAddress))
                     {
@@ -504,7 +505,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 try
                 {
-                    targetNode = GetTargetNode(collectionName);
+                    targetNode = GetTargetNode(collectionName, null);
 
                     if (targetNode.Equals(this.Cluster.LocalAddress))
                     {
@@ -644,7 +645,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         private void handleEmptyBucket(object info)
         {
             int bucketId = (int)info;
-            InternalCache.RemoveBucketData(bucketId);
+            InternalCache.EmptyBucket(bucketId);
             if (this.CurrentSubCluster.IsCoordinator)
             {
                 ArrayList bucketsToBeReleased = new ArrayList(1);

@@ -84,9 +84,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     else
                     {
                         OpenStreamOperation ismsg = new OpenStreamOperation(key, lockHandle, mode, group, subGroup, hint, evictinHint, operationContext);
-                        Function func = new Function((byte)OperationCode.OpenStream, ismsg);
+                        Function func = new Function((byte)OpCodes.OpenStream, ismsg);
 
-                        lockAcquired = ((OpenStreamResult)Cluster.SendMessage(targetNode, func, this.GetFirstResponse, false, Priority.High)).LockAcquired;
+                        lockAcquired = ((OpenStreamResult)Cluster.SendMessage(targetNode, func, GetFirstResponse, false, Priority.High)).LockAcquired;
                     }
                 }
                 catch (StreamException)
@@ -189,9 +189,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         else
                         {
                             CloseStreamOperation stsMsg = new CloseStreamOperation(key, lockHandle, operationContext);
-                            Function func = new Function((byte)OperationCode.CloseStream, stsMsg);
+                            Function func = new Function((byte)OpCodes.CloseStream, stsMsg);
 
-                            Cluster.SendMessage(targetNode, func, this.GetFirstResponse, false, Priority.High);
+                            Cluster.SendMessage(targetNode, func, GetFirstResponse, false, Priority.High);
                         }
                     }
                 }
@@ -258,7 +258,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         else
                         {
                             ReadFromStreamOperation rfsMsg = new ReadFromStreamOperation(key, lockHandle, offset, length, operationContext);
-                            Function func = new Function((byte)OperationCode.ReadFromStream, rfsMsg);
+                            Function func = new Function((byte)OpCodes.ReadFromStream, rfsMsg);
 
                             result = Cluster.SendMessage(targetNode, func, GroupRequest.GET_ALL, Priority.High) as ReadFromStreamResult;
                             if (result != null)
@@ -331,9 +331,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         else
                         {
                             WriteToStreamOperation wtsMsg = new WriteToStreamOperation(key, lockHandle, vBuffer, srcOffset, dstOffset, length, operationContext);
-                            Function func = new Function((byte)OperationCode.WriteToStream, wtsMsg);
+                            Function func = new Function((byte)OpCodes.WriteToStream, wtsMsg);
 
-                            Cluster.SendMessage(targetNode, func, this.GetFirstResponse, false, Priority.High);
+                            Cluster.SendMessage(targetNode, func, GetFirstResponse, false, Priority.High);
                         }
                     }
                 }
@@ -396,7 +396,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         else
                         {
                             GetStreamLengthOperation gslMsg = new GetStreamLengthOperation(key, lockHandle, operationContext);
-                            Function func = new Function((byte)OperationCode.GetStreamLength, gslMsg);
+                            Function func = new Function((byte)OpCodes.GetStreamLength, gslMsg);
 
                             GetStreamLengthResult result = Cluster.SendMessage(targetNode, func, GroupRequest.GET_ALL, Priority.High) as GetStreamLengthResult;
 
@@ -634,7 +634,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
             try
             {
-                byte opcode = (byte)OperationCode.RegisterSearchCQ;
+                byte opcode = (byte)OpCodes.RegisterCQ;
                 Object[] parameters = { query, clientId, clientUniqueId, notifyAdd, notifyUpdate, notifyRemove, operationContext, datafilters };
 
                 Function func = new Function(opcode, parameters, excludeSelf);
@@ -675,7 +675,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
             try
             {
-                byte opcode = (byte)OperationCode.RegisterSearchEnteriesCQ;
+                byte opcode = (byte)OpCodes.RegisterCQ;
                 Object[] parameters = { query, clientId, clientUniqueId, notifyAdd, notifyUpdate, notifyRemove, operationContext, datafilters };
 
                 Function func = new Function(opcode, parameters, excludeSelf);

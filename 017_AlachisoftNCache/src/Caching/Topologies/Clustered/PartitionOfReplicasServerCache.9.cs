@@ -20,6 +20,7 @@ using Alachisoft.NCache.Common.Maintenance;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.Pooling;
 using Alachisoft.NCache.Common.Protobuf;
+using Exception = System.Exception;
 using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.Caching.Messaging;
 using Alachisoft.NCache.Caching.Statistics;
@@ -657,7 +658,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
               {
                 AcknowledgeMessageOperation op = new AcknowledgeMessageOperation(clientID, entry.Value, operationContext);
                 Function func = new Function((int)OpCodes.AcknowledgeMessageReceipt, op);
-                Cluster.SendMessage(targetNode, func, ResponseMode.GetAll, Priority.Normal);
+                Cluster.SendMessage(targetNode, func, GroupRequest.GET_ALL, Priority.Normal);
               }
             }
             catch (SuspectedException)

@@ -758,7 +758,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 this.Cluster.ViewInstallationLatch.WaitForAny((byte)ViewInstallationStatus.COMPLETED);
             }
 
-            return (GetNodeStatus() == NodeStatus.StateTxfr); //will return true if node is undergoing state transfer.
+            return (GetNodeStatus() == CacheNodeStatus.StateTranfer); //will return true if node is undergoing state transfer.
         }
 
 

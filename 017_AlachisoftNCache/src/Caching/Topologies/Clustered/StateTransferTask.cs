@@ -31,6 +31,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         public bool AcquiredForMaintenance => MaintenanceInfo != null;
 
+        /// <summary>For the cache to leave maintenance when the member in it does not come back in time; maintenance here carries no timeout, so nothing raises it yet.</summary>
+        public event Action TimeoutPassedEvent;
+
         /// <summary>One <see cref="BucketsPack"/> per member still to pull from; guarded by _stateTxfrMutex.</summary>
         protected ArrayList _filledBuckets = ArrayList.Synchronized(new ArrayList());
         protected object _stateTxfrMutex = new object();

@@ -57,6 +57,15 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 Remove(key, ItemRemoveReason.Removed, false, null, 0, Common.Locking.LockAccessType.IGNORE_LOCK, null);
         }
 
+        public override void RemoveExtraBuckets(List<int> myOwnedBuckets)
+        {
+            List<int> extra;
+            lock (_syncRoot)
+                extra = new List<int>(_keysByBucket.Keys);
+            foreach (int bucketId in extra)
+                if (!myOwnedBuckets.Contains(bucketId)) RemoveBucketData(bucketId);
+        }
+
         public override void EmptyBucket(int bucketId)
         {
             RemoveBucketData(bucketId);

@@ -8,7 +8,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceQueueSyn
     /// <summary>
     /// Carries several queue sync tokens in one message.
     /// </summary>
-    internal class AggregateSyncToken : ICompactSerializable
+    public class AggregateSyncToken : ICompactSerializable
     {
         private IList<IPQueueSyncToken> _synchronizationTokens;
 

@@ -3,7 +3,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceQueueSyn
     /// <summary>
     /// Marks how far a bucket's persistence queue has been written to the store.
     /// </summary>
-    internal interface IPQueueSyncToken
+    public interface IPQueueSyncToken
     {
         int BucketId { get; }
         PersistenceQueueMark QueueMark { get; }

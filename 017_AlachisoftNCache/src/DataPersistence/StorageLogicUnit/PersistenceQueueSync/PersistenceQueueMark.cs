@@ -10,7 +10,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceQueueSyn
     /// <remarks>
     /// Queue Mark has to be serializable
     /// </remarks>
-    internal class PersistenceQueueMark : ISizable, ICompactSerializable, ICloneable
+    public class PersistenceQueueMark : ISizable, ICompactSerializable, ICloneable
     {
         public long Id { get; private set; }
 

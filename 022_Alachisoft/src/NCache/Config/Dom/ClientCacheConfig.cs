@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Alachisoft.NCache.Common.Configuration;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Runtime.Serialization.IO;
@@ -52,6 +53,25 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationAttribute("polling-interval")]
         public int PollingInterval { get; set; }
 
+        /// <summary><see cref="Size"/> in MB, without its unit.</summary>
+        public long SizeInMB
+        {
+            get { return long.Parse(new string((Size ?? "0").TakeWhile(char.IsDigit).ToArray()).PadLeft(1, '0')); }
+        }
+
+        [ConfigurationAttribute("default-priority")]
+        public string DefaultPriority { get; set; }
+
+        [ConfigurationAttribute("eviction-ratio", "%")]
+        public decimal EvictionRatio { get; set; }
+
+        [ConfigurationAttribute("compression-enabled")]
+        public bool CompressionEnabled { get; set; }
+
+        /// <summary>In KB.</summary>
+        [ConfigurationAttribute("compression-threshold", "kb")]
+        public long CompressionThreshold { get; set; }
+
         [ConfigurationSection("ref-datasets")]
         public RefDatasets RefDatasets { get; set; }
 
@@ -67,6 +87,10 @@ namespace Alachisoft.NCache.Config.Dom
             writer.Write(CleanupInterval);
             writer.Write(EvictionPolicy);
             writer.Write(PollingInterval);
+            writer.Write(DefaultPriority);
+            writer.Write(EvictionRatio);
+            writer.Write(CompressionEnabled);
+            writer.Write(CompressionThreshold);
         }
 
         public void Deserialize(CompactReader reader)
@@ -81,6 +105,10 @@ namespace Alachisoft.NCache.Config.Dom
             CleanupInterval = reader.ReadInt32();
             EvictionPolicy = reader.ReadString();
             PollingInterval = reader.ReadInt32();
+            DefaultPriority = reader.ReadString();
+            EvictionRatio = reader.ReadDecimal();
+            CompressionEnabled = reader.ReadBoolean();
+            CompressionThreshold = reader.ReadInt64();
         }
     }
 

@@ -62,6 +62,31 @@ namespace Alachisoft.NCache.Config.NewDom
     [Serializable]
     public class ServerNode : ICompactSerializable
     {
+        public ServerNode()
+        {
+        }
+
+        public ServerNode(string ip, bool activeMirrorNode = false)
+        {
+            IP = ip;
+            IsActiveMirrorNode = activeMirrorNode;
+        }
+
+        /// <summary>The node of a mirror cache that starts as the active one.</summary>
+        [ConfigurationAttribute("active-mirror-node")]
+        public bool IsActiveMirrorNode { get; set; }
+
+        /// <summary>Two entries name the same server when their addresses match.</summary>
+        public override bool Equals(object obj)
+        {
+            return obj is ServerNode node && string.Equals(IP, node.IP, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override int GetHashCode()
+        {
+            return (IP ?? string.Empty).ToLowerInvariant().GetHashCode();
+        }
+
         [ConfigurationAttribute("ip")]
         public string IP { get; set; }
 
@@ -73,12 +98,14 @@ namespace Alachisoft.NCache.Config.NewDom
         {
             writer.Write(IP);
             writer.Write(Port);
+            writer.Write(IsActiveMirrorNode);
         }
 
         public void Deserialize(CompactReader reader)
         {
             IP = reader.ReadString();
             Port = reader.ReadInt32();
+            IsActiveMirrorNode = reader.ReadBoolean();
         }
     }
 }

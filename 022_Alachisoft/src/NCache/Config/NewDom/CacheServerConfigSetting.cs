@@ -62,6 +62,41 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationSection("cache-bridge")]
         public Dom.BridgeConfig Bridge { get; set; }
 
+        /// <summary>Eviction, compression, a client cache's synchronization and settings, SQL notifications and counters; none when not set.</summary>
+        [ConfigurationSection("eviction-policy")]
+        public Dom.EvictionPolicy EvictionPolicy { get; set; }
+
+        [ConfigurationSection("compression")]
+        public Dom.Compression Compression { get; set; }
+
+        [ConfigurationSection("synchronization")]
+        public Dom.SynchronizationStrategy SynchronizationStrategy { get; set; }
+
+        [ConfigurationSection("client-cache-settings")]
+        public Dom.ClientCacheSettings ClientCacheSettings { get; set; }
+
+        [ConfigurationSection("sql-dependency")]
+        public Dom.SQLDependencyConfig SQLDependencyConfig { get; set; }
+
+        [ConfigurationSection("perf-counters")]
+        public Dom.PerfCounters PerfCounters { get; set; }
+
+        [ConfigurationSection("encryption")]
+        public Dom.EncryptionInfo Encryption { get; set; }
+
+        /// <summary>How items are serialized, such as "Json"; the binary form when not set.</summary>
+        [ConfigurationAttribute("serialization")]
+        public string SerializationFormatter { get; set; }
+
+        [ConfigurationSection("notifications")]
+        public Notifications Notifications { get; set; }
+
+        [ConfigurationSection("conflict-resolver")]
+        public Dom.ConflictResolver ConflictResolver { get; set; }
+
+        [ConfigurationSection("custom-dependency")]
+        public Dom.CustomDependencyProvider CustomDependency { get; set; }
+
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
         {
@@ -96,6 +131,11 @@ namespace Alachisoft.NCache.Config.NewDom
             WriteSection(writer, BackingSource);
             WriteSection(writer, ExpirationPolicy);
             WriteSection(writer, Bridge);
+            foreach (object section in new object[] { EvictionPolicy, Compression, SynchronizationStrategy, ClientCacheSettings, SQLDependencyConfig, PerfCounters, Encryption })
+                WriteSection(writer, section);
+            writer.Write(SerializationFormatter);
+            foreach (object section in new object[] { Notifications, ConflictResolver, CustomDependency })
+                WriteSection(writer, section);
         }
 
         public void Deserialize(CompactReader reader)
@@ -123,6 +163,17 @@ namespace Alachisoft.NCache.Config.NewDom
             BackingSource = ReadSection<Dom.BackingSource>(reader);
             ExpirationPolicy = ReadSection<Dom.ExpirationPolicy>(reader);
             Bridge = ReadSection<Dom.BridgeConfig>(reader);
+            EvictionPolicy = ReadSection<Dom.EvictionPolicy>(reader);
+            Compression = ReadSection<Dom.Compression>(reader);
+            SynchronizationStrategy = ReadSection<Dom.SynchronizationStrategy>(reader);
+            ClientCacheSettings = ReadSection<Dom.ClientCacheSettings>(reader);
+            SQLDependencyConfig = ReadSection<Dom.SQLDependencyConfig>(reader);
+            PerfCounters = ReadSection<Dom.PerfCounters>(reader);
+            Encryption = ReadSection<Dom.EncryptionInfo>(reader);
+            SerializationFormatter = reader.ReadString();
+            Notifications = ReadSection<Notifications>(reader);
+            ConflictResolver = ReadSection<Dom.ConflictResolver>(reader);
+            CustomDependency = ReadSection<Dom.CustomDependencyProvider>(reader);
         }
 
         /// <summary>A section whose classes have no compact form of their own travels as its JSON text; null for none.</summary>

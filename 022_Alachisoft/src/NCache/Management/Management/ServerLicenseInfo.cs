@@ -35,6 +35,7 @@ namespace Alachisoft.NCache.Management.Management
             }
 
             EditionID = string.Empty;
+            GetOS = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) ? "Windows" : "Linux";
             try
             {
                 RegUtil.LoadRegistry();
@@ -52,6 +53,7 @@ namespace Alachisoft.NCache.Management.Management
             ISReactivated = product.Reactivation;
             LicenseDuration = product.LicenseDuration;
             TrialKey = RegUtil.LicenseProperties.UserInfo?.TrialKey;
+            Email = RegUtil.LicenseProperties.UserInfo?.Email;
             InExtendedEvaluation = product.EvalExtension;
         }
 
@@ -77,6 +79,9 @@ namespace Alachisoft.NCache.Management.Management
 
         public string TrialKey { get; set; }
 
+        /// <summary>The email address the node is registered to.</summary>
+        public string Email { get; set; }
+
         public string _editionID => EditionID;
 
         public string EditionID { get; set; }
@@ -88,6 +93,9 @@ namespace Alachisoft.NCache.Management.Management
         public bool ISReactivated { get; set; }
 
         public string LicenseDuration { get; set; }
+
+        /// <summary>The node's operating system: Windows or Linux.</summary>
+        public string GetOS { get; set; }
 
         public void Serialize(CompactWriter writer)
         {
@@ -109,6 +117,8 @@ namespace Alachisoft.NCache.Management.Management
             writer.Write(_evaluationDate);
             writer.Write(InExtendedEvaluation);
             writer.Write(TrialKey);
+            writer.Write(GetOS);
+            writer.Write(Email);
         }
 
         public void Deserialize(CompactReader reader)
@@ -131,6 +141,8 @@ namespace Alachisoft.NCache.Management.Management
             _evaluationDate = reader.ReadInt64();
             InExtendedEvaluation = reader.ReadBoolean();
             TrialKey = reader.ReadString();
+            GetOS = reader.ReadString();
+            Email = reader.ReadString();
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Linq;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Management.ServiceControl;
+using Alachisoft.NCache.Management.StateTransfer;
 using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.Management.ModuleManagement
@@ -16,6 +17,13 @@ namespace Alachisoft.NCache.Management.ModuleManagement
     {
         private readonly string _cacheName;
         private readonly string[] _nodes;
+        private readonly int _totalBuckets;
+
+        /// <summary>For a map of <paramref name="totalBuckets"/> buckets over the cache's nodes.</summary>
+        public ModuleDistributionGenerator(CacheServerConfig config, int totalBuckets) : this(config)
+        {
+            _totalBuckets = totalBuckets;
+        }
 
         public ModuleDistributionGenerator(CacheServerConfig config)
             : this(config.Name, config.CacheSettings?.CacheTopology?.Topology, new ArrayList(config.CacheDeployment.Servers.NodesList.Select(n => n.IP).ToList()))
@@ -34,6 +42,61 @@ namespace Alachisoft.NCache.Management.ModuleManagement
             using (NCacheRPCService service = new NCacheRPCService(node))
             using (ICacheServer server = service.GetCacheServer(TimeSpan.FromSeconds(30)))
                 return server.ValidateDirectory(path, true);
+        }
+
+        /// <summary>Whether every node (a server node or its address) answers on its management port.</summary>
+        public bool EnsureClusterConnectivity(ArrayList nodes)
+        {
+            try
+            {
+                foreach (object node in nodes)
+                    using (NCacheRPCService service = new NCacheRPCService((node as ServerNode)?.IP ?? node.ToString()))
+                    using (ICacheServer server = service.GetCacheServer(TimeSpan.FromSeconds(30)))
+                        server.GetHostName();
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>The map after the node joins (<see cref="ClusterActivity.Startup"/>) or leaves the cache's nodes.</summary>
+        public bool GenerateAndPropagateMap(ClusterActivity activity, string node, string path)
+        {
+            var nodes = _nodes.Where(n => n != node).ToList();
+            if (activity == ClusterActivity.Startup) nodes.Add(node);
+            return GenerateAndPropagateMap(activity, new ArrayList(nodes), path, false);
+        }
+
+        /// <summary>
+        /// Deals the buckets out to the nodes in turn and has each node keep the map beside the index at the path,
+        /// as the cache's <c>.modulemap</c>; false when a node can't be reached.
+        /// </summary>
+        public bool GenerateAndPropagateMap(ClusterActivity activity, ArrayList nodes, string path, bool isNewMap)
+        {
+            string[] members = nodes.Cast<object>().Select(n => n.ToString()).ToArray();
+            if (members.Length == 0) return false;
+            var map = new
+            {
+                BucketsMap = Enumerable.Range(0, _totalBuckets).Select(id => new { BucketId = id, Address = members[id % members.Length] }).ToList(),
+                IndexName = _cacheName,
+                MapId = Guid.NewGuid().ToString(),
+                LastGeneratedTime = DateTime.Now
+            };
+            byte[] content = System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(map));
+            try
+            {
+                foreach (string member in members)
+                    using (NCacheRPCService service = new NCacheRPCService(member))
+                    using (ICacheServer server = service.GetCacheServer(TimeSpan.FromSeconds(30)))
+                        server.SaveModuleMap(path, _cacheName, content);
+                return true;
+            }
+            catch (ManagementException)
+            {
+                return false;
+            }
         }
 
         /// <summary>Whether the map of the index at the path can be built over the cache's nodes: every one must hold its folder.</summary>

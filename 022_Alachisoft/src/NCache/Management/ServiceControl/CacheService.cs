@@ -11,6 +11,7 @@ namespace Alachisoft.NCache.Management.ServiceControl
         {
             { "NCacheSvc", "ncached" },
             { "NCExecutionSvc", "ncexecution" },
+            { "NCBridgeSvc", "ncachebridged" },
         };
 
         private readonly string _serviceName;

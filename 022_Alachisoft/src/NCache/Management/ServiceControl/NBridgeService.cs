@@ -12,5 +12,13 @@ namespace Alachisoft.NCache.Management.ServiceControl
 
         /// <summary>Connects to the service; a ManagementException when it cannot within the timeout.</summary>
         public abstract IBridgeServer GetBridgeServer(TimeSpan timeout);
+
+        /// <summary>The node's host name, as name resolution gives it for <see cref="ServiceBase.ServerName"/>.</summary>
+        public string MachineName => System.Net.Dns.GetHostEntry(ServerName).HostName;
+
+        /// <summary>Starts the node's bridge service; only this machine's service can be controlled so.</summary>
+        public void Start(TimeSpan timeout) => new CacheService("NCBridgeSvc", ServerName, Port).Start(timeout);
+
+        public void Stop(TimeSpan timeout) => new CacheService("NCBridgeSvc", ServerName, Port).Stop(timeout);
     }
 }

@@ -287,7 +287,7 @@ namespace Alachisoft.NCache.Management.Util
                 cacheServer.StartCache(cacheName, null, Encrypt(userId), Encrypt(password), startContext);
         }
 
-        private static PostActionContext CreatePostActionContext(NewDom.CacheServerConfig cacheConfig, string node, PostActionsEnum eventType)
+        public static PostActionContext CreatePostActionContext(NewDom.CacheServerConfig cacheConfig, string node, PostActionsEnum eventType)
         {
             // Nodes holds only the node being restarted, while Cache.CacheNodes below lists every
             // server in the cache's deployment.

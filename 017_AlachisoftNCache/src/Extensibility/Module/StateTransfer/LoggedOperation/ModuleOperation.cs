@@ -53,7 +53,7 @@ namespace Alachisoft.NCache.Extensibility.Module.StateTransfer.LoggedOperation
         /// The read order must match Serialize: method, overload, arguments, context. An arguments
         /// value that is not an object[] comes back as null.
         /// </summary>
-        public void Deserialize(Runtime.IO.CompactReader reader)
+        public void Deserialize(Runtime.Serialization.IO.CompactReader reader)
         {
             _method = reader.ReadString();
             _overload = reader.ReadInt32();
@@ -61,7 +61,7 @@ namespace Alachisoft.NCache.Extensibility.Module.StateTransfer.LoggedOperation
             _moduleOperationContext = reader.ReadObject() as ModuleOperationContext;
         }
 
-        public void Serialize(Runtime.IO.CompactWriter writer)
+        public void Serialize(Runtime.Serialization.IO.CompactWriter writer)
         {
             writer.Write(_method);
             writer.Write(_overload);

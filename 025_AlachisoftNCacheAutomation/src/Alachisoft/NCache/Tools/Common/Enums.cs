@@ -137,6 +137,7 @@ namespace Alachisoft.NCache.Tools.Common
         /// </summary>
         NCacheService, Security,
         Bridge, Cache, TLS, BridgeService, ExecutionService, Monitoring, OpenTelemetry, Alerts, EmailTemplate, PostActions, Resp,
+        Service,
         All
     }
     public enum RegisterationType

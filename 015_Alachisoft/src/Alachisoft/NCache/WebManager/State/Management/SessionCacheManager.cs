@@ -1,6 +1,5 @@
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.PremiseProvider;
-using Alachisoft.NCache.PremiseProvider.Exceptions;
 using Alachisoft.NCache.PremiseProvider.Hook;
 using Alachisoft.NCache.PremiseProvider.Model;
 using Alachisoft.NCache.PremiseProvider.Utility;
@@ -248,7 +247,7 @@ namespace Alachisoft.NCache.WebManager.State.Management
                     {
                         Name = ch.Value.CacheName,
                         Topology = ch.Value.CacheSettings.CacheSettings.CacheTopology.Topology,
-                        Servers = ch.Value.CacheSettings.CacheDeployment.Servers.NodesList,
+                        Servers = new ArrayList(ch.Value.CacheSettings.CacheDeployment.Servers.NodesList),
                         ConfigId = ch.Value.CacheSettings.ConfigID,
                         ServerInfos = info,
                         OSPlatform = ccm.OSPlatform,
@@ -297,7 +296,7 @@ namespace Alachisoft.NCache.WebManager.State.Management
 
                     // This is the manager's own node list, so removing nodes below changes the
                     // stored deployment in place.
-                    ArrayList nodeIPs = ch.Value.CacheSettings.CacheDeployment.Servers.NodesList;
+                    var nodeIPs = ch.Value.CacheSettings.CacheDeployment.Servers.NodesList;
                     List<ServerNode> removedNodes = new List<ServerNode>();
 
                     foreach (ServerNode node in nodeIPs)
@@ -357,7 +356,7 @@ namespace Alachisoft.NCache.WebManager.State.Management
                     // Client-cache entries are cast to LocalCacheManager as well. This relies on
                     // those managers being LocalCacheManager instances.
                     LocalCacheManager lcm = (LocalCacheManager)ch.Value;
-                    ServerStatus info = lcm.GetServerStatus(fromStatsCollector: true);
+                    ServerStatus info = lcm.GetServerStatus(getLatestInfo: true);
 
                     string osPlatform = lcm.GetOSPlatForm();
 

@@ -168,7 +168,7 @@ namespace Alachisoft.NCache.WebManager.State.Utility
                     {
                         // Skipped when the manager and topology disagree, so no half-built state
                         // reaches the store.
-                        store.AddOrUpdateState(stateId, state);
+                        store.AddOrUpdateState(stateId, (dynamic)state);
                     }
                     break;
 

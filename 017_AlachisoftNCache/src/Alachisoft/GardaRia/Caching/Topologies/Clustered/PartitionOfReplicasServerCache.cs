@@ -23,6 +23,8 @@ using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Cache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Caching.Topologies;
 using HashVector = Alachisoft.NCache.Common.DataStructures.Clustered.HashVector;
+using SuspectedException = Alachisoft.NCache.Runtime.Exceptions.SuspectedException;
+using Alachisoft.NCache.Runtime.Events;
 using Alachisoft.NCache.Common.Configuration;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Runtime.Serialization;
@@ -297,7 +299,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
             do
             {
-                nodes = GetTargetNodes(keyList, group);
+                nodes = (Hashtable)GetTargetNodes(keyList, group);
                 // A non-null empty node map means no node can own the keys. Each key then gets an
                 // OperationFailedException as its value instead of an exception being thrown, so
                 // the results hold either a CacheEntry or an exception for each key.

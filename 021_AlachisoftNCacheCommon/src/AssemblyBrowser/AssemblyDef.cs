@@ -32,6 +32,13 @@ namespace Alachisoft.NCache.Common.AssemblyBrowser
             return new AssemblyDef(new AssemblyLoadContext(null, isCollectible: true).LoadFromStream(stream));
         }
 
+        /// <summary>The named type of the assembly; null when it has none of that name.</summary>
+        public TypeDef GetType(string fullName)
+        {
+            Type type = _assembly.GetType(fullName);
+            return type == null ? null : new TypeDef(type);
+        }
+
         /// <summary>The types of the assembly; those whose dependencies cannot be loaded are left out.</summary>
         public TypeDef[] GetTypes()
         {
@@ -59,6 +66,8 @@ namespace Alachisoft.NCache.Common.AssemblyBrowser
         }
 
         public string FullName => _type.FullName;
+
+        public bool IsClass => _type.IsClass;
 
         /// <summary>The full names of the interfaces the type implements.</summary>
         public string[] GetInterfaceNames()

@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Alachisoft.NCache.Client;
+using Alachisoft.NCache.Runtime.Exceptions;
+using Xunit;
+using FrontCache = Alachisoft.NCache.Client.Cache;
+
+namespace Alachisoft.NCache.Tests.Client
+{
+    /// <summary>A client cache of this machine's config.ncconf opened in front of the service's cache.</summary>
+    [Collection("Client API")]
+    public class ClientCacheFrontTests
+    {
+        private const string ClientCacheName = "frontClientCache";
+        private readonly ClientServerFixture _fixture;
+
+        public ClientCacheFrontTests(ClientServerFixture fixture)
+        {
+            _fixture = fixture;
+            string config = Path.Combine(fixture.Dir, "config", "config.ncconf");
+            string text = File.ReadAllText(config);
+            if (!text.Contains(ClientCacheName))
+                File.WriteAllText(config, text.Replace("</configuration>",
+                    "<cache-config cache-name=\"" + ClientCacheName + "\"><cache-settings inproc=\"True\" auto-start=\"False\"><logging enabled=\"False\"/>" +
+                    "<cleanup interval=\"1\"/><storage type=\"heap\" cache-size=\"16\"/><cache-topology topology=\"client-cache\"/></cache-settings></cache-config></configuration>"));
+        }
+
+        private ICache OpenFront(string clientCacheName = ClientCacheName)
+        {
+            return CacheManager.GetCache(ClientServerFixture.CacheName,
+                new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", _fixture.Connections.Port) } },
+                clientCacheName, null);
+        }
+
+        private static long LocalCount(ICache front)
+        {
+            return ((FrontCache)front).ClientCache.Count;
+        }
+
+        [Fact]
+        public void ClientCacheReadsThroughOnAMissAndWritesThroughToTheServiceCache()
+        {
+            using (ICache other = _fixture.Open())
+            using (ICache front = OpenFront())
+            {
+                other.Insert("front:read", "from behind");
+                other.Insert("front:number", 42L);
+                Assert.Equal("from behind", front.Get<string>("front:read"));
+                Assert.Equal(42L, front.Get<long>("front:number"));
+                Assert.Equal(2, LocalCount(front));
+
+                front.Add("front:written", "from the front");
+                Assert.Equal("from the front", other.Get<string>("front:written"));
+                Assert.Equal(3, LocalCount(front));
+
+                OperationFailedException taken = Assert.Throws<OperationFailedException>(() => front.Add("front:read", "again"));
+                Assert.Equal(80002, taken.ErrorCode);
+                Assert.Equal("from behind", other.Get<string>("front:read"));
+
+                front.Remove("front:written");
+                Assert.False(other.Contains("front:written"));
+                Assert.Null(front.Get<string>("front:written"));
+            }
+        }
+
+        [Fact]
+        public void ChangeByAnotherClientReachesTheClientCache()
+        {
+            using (ICache other = _fixture.Open())
+            using (ICache front = OpenFront())
+            {
+                other.Insert("front:sync", "first");
+                Assert.Equal("first", front.Get<string>("front:sync"));
+                Assert.Equal(1, LocalCount(front));
+
+                other.Insert("front:sync", "second");
+                Assert.True(SpinWait.SpinUntil(() => LocalCount(front) == 0, TimeSpan.FromSeconds(10)));
+                Assert.Equal("second", front.Get<string>("front:sync"));
+
+                other.Remove("front:sync");
+                Assert.True(SpinWait.SpinUntil(() => LocalCount(front) == 0, TimeSpan.FromSeconds(10)));
+                Assert.Null(front.Get<string>("front:sync"));
+            }
+        }
+
+        [Fact]
+        public void CacheThatIsNoClientCacheIsRefusedAsOne()
+        {
+            OperationFailedException refused = Assert.Throws<OperationFailedException>(() => OpenFront(ClientServerFixture.CacheName));
+            Assert.Contains("is not a client cache", refused.Message);
+        }
+
+        [Fact]
+        public void LockOfOneClientIsSeenByAnotherAndRefusedToIt()
+        {
+            using (FrontCache owner = (FrontCache)_fixture.Open())
+            using (FrontCache other = (FrontCache)_fixture.Open())
+            {
+                owner.Insert("front:locked", "value");
+                LockHandle held;
+                Assert.True(owner.Lock("front:locked", TimeSpan.FromSeconds(30), out held));
+
+                LockHandle seen = new LockHandle();
+                Assert.True(other.IsLocked("front:locked", ref seen));
+                Assert.Equal(held.LockId, seen.LockId);
+                LockHandle mine = held;
+                Assert.False(owner.IsLocked("front:locked", ref mine));
+                LockHandle again;
+                Assert.False(other.Lock("front:locked", TimeSpan.FromSeconds(30), out again));
+                Assert.False(other.Lock("front:absent", TimeSpan.FromSeconds(30), out again));
+                owner.Remove("front:locked");
+            }
+        }
+    }
+}
