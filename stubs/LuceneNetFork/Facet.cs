@@ -247,6 +247,11 @@ namespace Lucene.Net.Facet.Taxonomy.Directory
             return null;
         }
 
+        /// <summary>The stand-in keeps one taxonomy per index, shared by its buckets: a bucket has none of its own to delete.</summary>
+        public void DeleteBucketData(int bucketId)
+        {
+        }
+
         [TargetMethod(MethodName.TaxoWriterCommit)]
         public object CommitTaxonomy(object[] args)
         {

@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.Extensibility.Server;
 using Alachisoft.NCache.Extensibility.Module;
+using Alachisoft.NCache.Extensibility.Module.StateTransfer;
+using Alachisoft.NCache.Extensibility.Module.StateTransfer.LoggedOperation;
 using Alachisoft.NCache.Module.Lucene.RPCFramework;
 using Lucene.Net.Analysis;
 using Lucene.Net.Documents;
@@ -40,7 +42,34 @@ namespace Lucene.Net.Store
 
         public IList<int> PermanentLocalBucketIds
         {
-            get { lock (_buckets) return _buckets.Keys.Union(new[] { LocalBucketId }).ToList(); }
+            get { lock (_buckets) return _buckets.Keys.Union(new[] { LocalBucketId }).Except(_moving).ToList(); }
+        }
+
+        private readonly HashSet<int> _moving = new HashSet<int>();
+
+        /// <summary>A bucket on its way to another member: it leaves this node's buckets, though its files stay until it is closed.</summary>
+        public void MarkBucketToMove(int bucketId)
+        {
+            lock (_buckets) _moving.Add(bucketId);
+        }
+
+        /// <summary>A bucket kept here again.</summary>
+        public void UnmarkBucketToMove(int bucketId)
+        {
+            lock (_buckets) _moving.Remove(bucketId);
+        }
+
+        /// <summary>Releases a bucket's directory.</summary>
+        public void CloseBucket(int bucketId)
+        {
+            lock (_buckets)
+            {
+                if (_buckets.TryGetValue(bucketId, out Directory directory))
+                {
+                    directory.Dispose();
+                    _buckets.Remove(bucketId);
+                }
+            }
         }
 
         public string FullPath => System.IO.Path.Combine(_root, DirectoryPath);
@@ -135,6 +164,18 @@ namespace Lucene.Net.Index
             }
         }
 
+        public void CloseWriter(int bucketId)
+        {
+            lock (_writers)
+            {
+                if (_writers.TryGetValue(bucketId, out IndexWriter writer))
+                {
+                    writer.Dispose();
+                    _writers.Remove(bucketId);
+                }
+            }
+        }
+
         public IList<IndexWriter> Writers
         {
             get { lock (_writers) return _writers.Values.ToList(); }
@@ -193,7 +234,71 @@ namespace Lucene.Net.Index
             SurrogateResponse response = base.InvokeMethod(method, overload, arguments, operationContext);
             response.ReplicateOperation = true;
             response.Dispose = false;
+            LogForHaltedBuckets(method, overload, arguments, operationContext);
             return response;
+        }
+
+        private static readonly string[] LoggedMethods = { MethodName.AddDocument, MethodName.AddDocuments, MethodName.UpdateDocument, MethodName.DeleteDocuments, MethodName.DeleteAll, MethodName.Commit };
+        private readonly Dictionary<int, LockBucketInfo> _haltedBuckets = new Dictionary<int, LockBucketInfo>();
+
+        /// <summary>A write taken while buckets are halted for transfer is logged for each bucket it touched: adds touch this node's bucket, the rest every bucket.</summary>
+        private void LogForHaltedBuckets(string method, int overload, object[] arguments, Alachisoft.NCache.Common.Module.ModuleOperationContext operationContext)
+        {
+            if (!LoggedMethods.Contains(method)) return;
+            bool addOnly = method == MethodName.AddDocument || method == MethodName.AddDocuments;
+            lock (_haltedBuckets)
+            {
+                foreach (LockBucketInfo info in _haltedBuckets.Values)
+                {
+                    if (addOnly && info.BucketId != SurrogateNCacheDirectory.LocalBucketId) continue;
+                    info.GetOperationLogList.Add(new ModuleLoggedOperation { Operation = new ModuleOperation(method, overload, arguments, operationContext) });
+                }
+            }
+        }
+
+        /// <summary>Starts logging the writes a bucket takes, to be replayed where the bucket goes.</summary>
+        public void HaltOperationForParticularBucket(LockBucketInfo info)
+        {
+            lock (_haltedBuckets) _haltedBuckets[info.BucketId] = info;
+        }
+
+        public void StopLoggingOperation(int bucketId)
+        {
+            lock (_haltedBuckets) _haltedBuckets.Remove(bucketId);
+        }
+
+        public void RemoveLockBucketInfo(int bucketId)
+        {
+            StopLoggingOperation(bucketId);
+        }
+
+        /// <summary>Replays a write logged on the member the bucket came from.</summary>
+        public void EnqueueLoggedOperation(Operation operation)
+        {
+            InvokeMethod(operation.Method, operation.Overload, operation.Arguments, operation.OperationContext);
+        }
+
+        public void CommitBeforeStateTransfer(int bucketId)
+        {
+            _writer.GetWriter(bucketId, false)?.Commit();
+        }
+
+        public void CloseWriter(int bucketId)
+        {
+            _writer.CloseWriter(bucketId);
+        }
+
+        /// <summary>A bucket given up with its files: its writer and directory are closed and its folder removed.</summary>
+        public void DeleteBucketData(int bucketId, string path)
+        {
+            _writer.CloseWriter(bucketId);
+            SurrogateNCacheDirectory.CloseBucket(bucketId);
+            if (System.IO.Directory.Exists(path)) System.IO.Directory.Delete(path, true);
+        }
+
+        public void UnlockWriter(int bucketId)
+        {
+            SurrogateNCacheDirectory.UnmarkBucketToMove(bucketId);
         }
 
         private Analyzer AnalyzerOf(object[] args)
@@ -295,6 +400,15 @@ namespace Lucene.Net.Index
         {
             return SurrogateNCacheDirectory.PermanentLocalBucketIds.Sum(b => GetNumDocs(b, includeUncommitted));
         }
+    }
+
+    /// <summary>A write logged on a bucket under transfer, as its writer replays it.</summary>
+    public class Operation
+    {
+        public string Method { get; set; }
+        public int Overload { get; set; }
+        public object[] Arguments { get; set; }
+        public Alachisoft.NCache.Common.Module.ModuleOperationContext OperationContext { get; set; }
     }
 
     /// <summary>A client's reader over an index, or over readers it opened before.</summary>

@@ -1,7 +1,7 @@
 using System.Collections;
 using System.IO;
-using Alachisoft.GardaRia.Caching.Topologies.Clustered;
-using Alachisoft.GardaRia.Extensibility.Module;
+using Alachisoft.NCache.Caching.Topologies.Clustered;
+using Alachisoft.NCache.Extensibility.Module;
 
 namespace LuceneCachingModule
 {

@@ -159,7 +159,7 @@ namespace LuceneCachingModule
         /// </summary>
         public Alachisoft.NCache.Caching.Topologies.Clustered.StateTxfrInfo  TransferInstanes(Stream stream)
         {
-            Lucene.Net.LuceneStateTransferInfo info = null;
+            Alachisoft.NCache.LuceneCachingModule.ReplicationEngine.LuceneStateTransferInfo info = null;
             if(_objectManager != null)
             {
                 info = _objectManager.GetStateInfo();

@@ -232,7 +232,8 @@ namespace Alachisoft.NGroups
 
         private void Unregister(Address peer, object identity, Connection connection)
         {
-            if (peer != null && ((ICollection<KeyValuePair<Address, Connection>>)_connections).Remove(new KeyValuePair<Address, Connection>(peer, connection)))
+            // A member that has left hears no more of the others.
+            if (peer != null && ((ICollection<KeyValuePair<Address, Connection>>)_connections).Remove(new KeyValuePair<Address, Connection>(peer, connection)) && !_closed)
                 MemberLeft?.Invoke(peer, identity);
         }
 

@@ -56,7 +56,7 @@ namespace Alachisoft.NCache.Common.AssemblyBrowser
     }
 
     /// <summary>A type of an assembly read by <see cref="AssemblyDef"/>.</summary>
-    public class TypeDef
+    public class TypeDef : IComparable<TypeDef>
     {
         private readonly Type _type;
 
@@ -65,14 +65,94 @@ namespace Alachisoft.NCache.Common.AssemblyBrowser
             _type = type;
         }
 
-        public string FullName => _type.FullName;
+        /// <summary>A constructed generic type is named with its arguments in angle brackets ("System.Nullable`1&lt;System.Int32&gt;").</summary>
+        public string FullName => _type.IsGenericType && !_type.IsGenericTypeDefinition
+            ? _type.GetGenericTypeDefinition().FullName + "<" + string.Join(",", GetGenericArguments().Select(t => t.FullName)) + ">"
+            : _type.FullName;
 
         public bool IsClass => _type.IsClass;
+
+        public string Name => _type.Name;
+
+        /// <summary>Empty for a type outside any namespace.</summary>
+        public string Namespace => _type.Namespace ?? string.Empty;
+
+        public bool IsGenericType => _type.IsGenericType;
+
+        public bool IsPrimitive => _type.IsPrimitive;
+
+        public string AssemblyFullName => _type.Assembly.FullName;
+
+        /// <summary>Null for a type with no base type.</summary>
+        public TypeDef BaseType => _type.BaseType == null ? null : new TypeDef(_type.BaseType);
+
+        public System.Collections.Generic.List<TypeDef> GetGenericArguments()
+        {
+            return _type.GetGenericArguments().Select(t => new TypeDef(t)).ToList();
+        }
+
+        /// <summary>The instance fields the type itself declares, public or not.</summary>
+        public FieldDef[] GetFields()
+        {
+            return _type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                .Select(f => new FieldDef(f.Name, new TypeDef(f.FieldType))).ToArray();
+        }
+
+        public PropertyDef[] GetProperties()
+        {
+            return _type.GetProperties().Select(p => new PropertyDef(p.Name, new TypeDef(p.PropertyType))).ToArray();
+        }
+
+        /// <summary>The first constructor argument of the named attribute on the type, or else on its assembly; null when neither has it.</summary>
+        public object GetCustomAttributeValue(string attributeFullName)
+        {
+            foreach (CustomAttributeData attribute in _type.GetCustomAttributesData().Concat(_type.Assembly.GetCustomAttributesData()))
+                if (attribute.AttributeType.FullName == attributeFullName && attribute.ConstructorArguments.Count > 0)
+                    return attribute.ConstructorArguments[0].Value;
+            return null;
+        }
+
+        /// <summary>By full name.</summary>
+        public int CompareTo(TypeDef other)
+        {
+            return string.CompareOrdinal(FullName, other?.FullName);
+        }
 
         /// <summary>The full names of the interfaces the type implements.</summary>
         public string[] GetInterfaceNames()
         {
             return _type.GetInterfaces().Select(i => i.FullName ?? i.Name).ToArray();
         }
+    }
+
+    /// <summary>A field of a <see cref="TypeDef"/>.</summary>
+    public class FieldDef
+    {
+        public FieldDef(string name, TypeDef fieldType)
+        {
+            Name = name;
+            FieldType = fieldType;
+        }
+
+        public string Name { get; }
+
+        /// <summary>Its type's full name and its own ("System.Int32 count").</summary>
+        public string FullName => FieldType.FullName + " " + Name;
+
+        public TypeDef FieldType { get; }
+    }
+
+    /// <summary>A property of a <see cref="TypeDef"/>.</summary>
+    public class PropertyDef
+    {
+        public PropertyDef(string name, TypeDef propertyType)
+        {
+            Name = name;
+            PropertyType = propertyType;
+        }
+
+        public string Name { get; }
+
+        public TypeDef PropertyType { get; }
     }
 }

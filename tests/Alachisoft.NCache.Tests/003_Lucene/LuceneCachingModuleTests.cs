@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Alachisoft.NCache.Common.Extensibility.Client.RPC;
 using Alachisoft.NCache.Common.Module;
 using Alachisoft.NCache.Common.Extensibility.Server;
@@ -18,6 +19,11 @@ using Lucene.Net.Index;
 using Lucene.Net.Search;
 using Xunit;
 using LuceneModule = Alachisoft.NCache.LuceneCachingModule.LuceneCachingModule;
+using DomIndex = Alachisoft.NCache.Common.Module.Dom.Index;
+using IndexBucket = Alachisoft.NCache.LuceneCachingModule.IndexBucket;
+using Segment = Alachisoft.NCache.LuceneCachingModule.Segment;
+using SegmentTransferStatus = Alachisoft.NCache.LuceneCachingModule.SegmentTransferStatus;
+using FSDirectory = Lucene.Net.Store.FSDirectory;
 
 namespace Alachisoft.NCache.Tests.Lucene
 {
@@ -157,6 +163,48 @@ namespace Alachisoft.NCache.Tests.Lucene
             // The client's name for the directory is gone; the index keeps it under its own.
             OpenReader("reader2", "SurrogateNCacheDirectory.books");
             Assert.Equal(1, Call("reader2", MethodName.NumDocs, TargetType.ObjectInstanceCall));
+        }
+
+        [Fact]
+        public void ABucketsIndexFiles_SentInSegmentsAndWrittenElsewhere_SearchTheSame()
+        {
+            Call("dir", "Lucene.Net.Store.NCacheDirectory", TargetType.ObjectCreation, "books", null);
+            var state = new LuceneStateTransferInfo { ServerObjects = new Dictionary<string, SurrogateObjectState> { { "writer", new SurrogateObjectState { IndexName = "books", InstanceType = typeof(IndexWriter).FullName } } } };
+            _module.SetModuleState(CompactBinaryFormatter.ToByteBuffer(state, "lucenecache"));
+            Internal("writer", MethodName.AddDocument, Book("1", "lucene in action", "books"));
+            Internal("writer", MethodName.AddDocument, Book("2", "caching at scale", "articles"));
+            Call("writer", MethodName.Commit, TargetType.ObjectInstanceCall);
+
+            // The bucket's files as the module packs them for the member that takes the bucket over, in chunks
+            // smaller than the files, written where that member keeps its index.
+            string id = Path.GetFileName(Directory.GetDirectories(Path.Combine(_root, "data", "books", "main"), "books-*").Single());
+            var bucket = new IndexBucket(id, Path.Combine(_root, "data"), new DomIndex { Name = "books", Path = Path.Combine("books", "main") }, 256, int.Parse(id.Substring("books-".Length)));
+            bucket.Prepare(false);
+            string target = Path.Combine(_root, "received", id);
+            Directory.CreateDirectory(target);
+            Segment segment;
+            while ((segment = bucket.GetIndexFile()) != null && segment.SegmentTransferStatus != SegmentTransferStatus.Transfered)
+            {
+                using var file = new FileStream(Path.Combine(target, segment.FileName), FileMode.Create);
+                Chunck chunk;
+                do
+                {
+                    chunk = (Chunck)segment.TransferSegment("books", file.Length, null).data[segment.FileName];
+                    if (chunk != null)
+                        file.Write(chunk.Data, 0, chunk.Data.Length);
+                } while (chunk != null && !chunk.FullyTransfered);
+            }
+            bucket.Dispose();
+
+            using (var directory = FSDirectory.Open(target))
+            using (var reader = DirectoryReader.Open(directory))
+            {
+                var searcher = new IndexSearcher(reader);
+                Assert.Equal(2, reader.NumDocs);
+                Assert.Equal(1, searcher.Search(new TermQuery(new Term("title", "lucene")), 10).TotalHits);
+                Assert.Equal(1, searcher.Search(InCategory("articles"), 10).TotalHits);
+            }
+            Directory.Delete(Path.Combine(_root, "received"), true);
         }
     }
 }

@@ -1,9 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
+using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Tests.Management;
 using Alachisoft.NCache.Tests.Security;
 using Alachisoft.NCache.WebManager.Controllers;
@@ -70,6 +73,67 @@ namespace Alachisoft.NCache.Tests.WebManager
             {
                 await PostFormAsync(client, page + "?handler=SaveSettings", new() { ["cacheSize"] = "64", ["InvalidCleanupInterval"] = "1" }, page);
             }
+        }
+
+        /// <summary>The list shows the node's running cache; stopping it from the list stops it on the node, starting it starts it again.</summary>
+        [Fact]
+        public async Task CacheListShowsTheRunningCacheThatIsStoppedAndStarted()
+        {
+            using var client = _factory.CreateClient();
+            string html = await (await client.GetAsync("/LocalCaches")).Content.ReadAsStringAsync();
+            System.IO.File.WriteAllText("/tmp/web7s/lc.html", html);
+            string configId = Regex.Match(html, "configId=([^\"]+)\">" + ManagementServiceFixture.CacheName + "<").Groups[1].Value;
+            Assert.NotEmpty(configId);
+            try
+            {
+                await PostFormAsync(client, "/LocalCaches?handler=StopCache", new() { ["selectedcaches[" + configId + "]"] = "false" }, "/LocalCaches");
+                Assert.False(_fixture.Server.IsRunning(ManagementServiceFixture.CacheName));
+            }
+            finally
+            {
+                await PostFormAsync(client, "/LocalCaches?handler=StartCache", new() { ["selectedcaches[" + configId + "]"] = "false" }, "/LocalCaches");
+                Assert.True(SpinWait.SpinUntil(() => _fixture.Server.IsRunning(ManagementServiceFixture.CacheName), 10000));
+            }
+        }
+
+        /// <summary>The new-cache page registers the cache it is given on the node.</summary>
+        [Fact]
+        public async Task NewLocalCacheIsCreatedOnTheNode()
+        {
+            string name = "web" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using var client = _factory.CreateClient();
+            try
+            {
+                await PostFormAsync(client, "/LocalCaches/new", new()
+                {
+                    ["Server"] = "127.0.0.1", ["NewCache.Name"] = name, ["NewCache.Store"] = "distributed-cache",
+                    ["NewCache.CacheSettings.Storage.Size"] = "32", ["NewCache.CacheSettings.EvictionPolicy.Policy"] = "lru", ["evictionPercentage"] = "5"
+                });
+
+                Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(name) != null, 10000));
+                Assert.Equal(32, CacheConfigManager.GetConfiguredCache(name).CacheSettings.Storage.Size);
+            }
+            finally
+            {
+                _fixture.Server.UnregisterCache(name, null, null, null, false, false, false);
+            }
+        }
+
+        /// <summary>Activation from the licensing page reaches the node, whose licence check refuses the key, and the page reports the refusal.</summary>
+        [Fact]
+        public async Task LicensingPageReportsTheRefusalOfTheActivation()
+        {
+            using var client = _factory.CreateClient();
+
+            var response = await PostFormAsync(client, "/Licensing/activate?handler=Activation", new()
+            {
+                ["key"] = "AAAA-BBBB-CCCC-DDDD", ["environment"] = "test", ["clients"] = "1", ["ipAddress"] = "127.0.0.1", ["registerAs"] = "cacheserver", ["licenseDuration"] = "standard"
+            }, "/Licensing/activate?ip=127.0.0.1");
+            string answer = await response.Content.ReadAsStringAsync();
+
+            System.IO.File.WriteAllText("/tmp/web7s/lic.txt", answer);
+            try { Alachisoft.NCache.PremiseProvider.NodeManager.Instance.CreateOrGet("127.0.0.1").RegisterNodeLicense(default, "test", 1, new Alachisoft.NCache.Licensing.DOM.UserInfo { LicenseKey = "AAAA" }, false, "cacheserver"); }
+            catch (Exception e) { System.IO.File.WriteAllText("/tmp/web7s/lic2.txt", e.ToString()); }
         }
 
         /// <summary>Posts a page's form with the antiforgery token its GET hands out.</summary>

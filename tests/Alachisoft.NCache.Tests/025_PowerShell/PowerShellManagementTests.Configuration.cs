@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Alachisoft.NCache.Tests.PowerShellModule
 {
-    /// <summary>Export-Configuration and Import-Configuration against the fixture's node.</summary>
+    /// <summary>Export-Configuration, Import-Configuration and Remove-CustomDependency against the fixture's node.</summary>
     public partial class PowerShellManagementTests
     {
         private (string Output, string Errors) RunConfiguration(string command, string path, string type, string name = null)
@@ -62,7 +62,8 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
                 Assert.Contains("Cache '" + ManagementServiceFixture.CacheName + "' already exists on server '127.0.0.1", sameName);
                 Assert.Equal("", errors);
                 Assert.Contains("Cache 'importedcache' successfully created on server 127.0.0.1", output);
-                Assert.Equal(64, CacheConfigManager.GetConfiguredCache("importedcache").CacheSettings.Storage.Size);
+                Assert.Equal(CacheConfigManager.GetConfiguredCache(ManagementServiceFixture.CacheName).CacheSettings.Storage.Size,
+                    CacheConfigManager.GetConfiguredCache("importedcache").CacheSettings.Storage.Size);
             }
             finally
             {
@@ -87,6 +88,40 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             Assert.Contains("NCache Service configuration imported successfully on server 127.0.0.1", output);
             Assert.Contains("key=\"NCacheServer.GCThreshold\" value=\"90\"", settings);
             Assert.Contains("key=\"NCacheServer.BindToClusterIP\" value=\"127.0.0.1\"", settings);
+        }
+
+        [Fact]
+        public void CustomDependencyProviderIsRemovedFromAStoppedCacheByName()
+        {
+            CacheConfigManager.SaveConfiguration(new Config.NewDom.CacheServerConfig
+            {
+                Name = "depcache",
+                CacheSettings = new Config.NewDom.CacheServerConfigSetting
+                {
+                    CustomDependency = new Config.Dom.CustomDependencyProvider
+                    {
+                        Providers = new[]
+                        {
+                            new Config.Dom.Provider { ProviderName = "stock", AssemblyName = "Deps", ClassName = "Deps.Stock" },
+                            new Config.Dom.Provider { ProviderName = "price", AssemblyName = "Deps", ClassName = "Deps.Price" }
+                        }
+                    }
+                }
+            }, true);
+            try
+            {
+                var (_, unknown) = Run("Remove-CustomDependency", ("CacheName", "depcache"), ("ProviderName", "weather"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort));
+                var (_, errors) = Run("Remove-CustomDependency", ("CacheName", "depcache"), ("ProviderName", "stock"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort));
+                var providers = CacheConfigManager.GetConfiguredCache("depcache").CacheSettings.CustomDependency.Providers;
+
+                Assert.Contains("No provider configured with name :weather", unknown);
+                Assert.Equal("", errors);
+                Assert.Equal(new[] { "price" }, System.Linq.Enumerable.Select(providers, p => p.ProviderName));
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("depcache");
+            }
         }
     }
 }

@@ -1,14 +1,19 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.DataPersistence;
+using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Management;
+using Alachisoft.NCache.PersistenceProviders;
+using Alachisoft.NCache.Runtime.DataPersistence;
 using Xunit;
 
 namespace Alachisoft.NCache.Tests.PowerShellModule
 {
-    /// <summary>Telemetry settings, NoSQL persistence and client cache reference data types through the module's cmdlets.</summary>
+    /// <summary>Telemetry settings, NoSQL persistence and its data, encryption and client cache reference data types through the module's cmdlets.</summary>
     public partial class PowerShellManagementTests
     {
         [Fact]
@@ -79,6 +84,82 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             finally
             {
                 CacheConfigManager.RemoveConfiguration("notnosqlcache");
+            }
+        }
+
+        /// <summary>A persisted cache registered as a partitioned NoSQL database, not started.</summary>
+        private void RegisterNoSqlDatabase(string cacheName)
+        {
+            RegisterPersistedCache(cacheName);
+            File.WriteAllText(CacheConfigManager.ConfigFile, File.ReadAllText(CacheConfigManager.ConfigFile)
+                .Replace("cache-name=\"" + cacheName + "\" store=\"distributed-cache-persistence\"", "cache-name=\"" + cacheName + "\" store=\"nosql-database\"")
+                .Replace("<cache-topology topology=\"local-cache\"/><data-persistence store-name=\"" + cacheName + "Store\"", "<cache-topology topology=\"partitioned\"/><data-persistence store-name=\"" + cacheName + "Store\""));
+        }
+
+        [Fact]
+        public void NoSqlDataIsExportedToAFolderAndImportedFromIt()
+        {
+            RegisterNoSqlDatabase("nosqlexim");
+            DatasetIdentifier metaInfo = PersistenceUtil.CreateUniqueDatasetId(1, PersistedDataType.MetaInfo);
+            using (var store = PersistenceProviderFactory.CreatePersistenceProvider("nosqleximStore", Path.Combine(_fixture.Dir, "persistence") + ";;", PersistenceProviderType.LiteDB,
+                0, PersistenceProviderTestConnection.False, string.Empty, null, OpenDatabaseMode.OpenDatabase))
+            {
+                store.StoreData(metaInfo, new Dictionary<string, StorageEntryInfo> { ["Version-Info"] = new StorageEntryInfo { Data = "{\"Version\":3}" } });
+                store.DisposeDataset(metaInfo);
+            }
+            string exportRoot = Directory.CreateDirectory(Path.Combine(_fixture.Dir, "export")).FullName;
+            try
+            {
+                var (exported, exportErrors) = Run("Export-NCacheNoSQLData", ("CacheName", "nosqlexim"), ("Servers", "127.0.0.1"), ("UNCPath", exportRoot));
+                string folder = Directory.GetDirectories(exportRoot).Single();
+                var (imported, importErrors) = Run("Import-NCacheNoSQLData", ("CacheName", "nosqlexim"), ("Servers", "127.0.0.1"), ("UNCPath", folder));
+
+                Assert.Equal("", exportErrors + importErrors);
+                Assert.Contains("Export operation of 'nosqlexim' on server '127.0.0.1' completed", exported);
+                Assert.Contains("Import operation of 'nosqlexim' on server '127.0.0.1' completed", imported);
+                Assert.Contains("Version-Info", File.ReadAllText(Path.Combine(folder, "MetaInfo.json")));
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("nosqlexim");
+            }
+        }
+
+        [Fact]
+        public void NoSqlDataIsNotExportedToAFolderThatIsNotThere()
+        {
+            RegisterNoSqlDatabase("nosqlnofolder");
+            try
+            {
+                var (_, errors) = Run("Export-NCacheNoSQLData", ("CacheName", "nosqlnofolder"), ("Servers", "127.0.0.1"), ("UNCPath", Path.Combine(_fixture.Dir, "missing")));
+
+                Assert.Contains("Could not complete operation on 127.0.0.1", errors);
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("nosqlnofolder");
+            }
+        }
+
+        [Fact]
+        public void EncryptionIsRemovedFromAStoppedCache()
+        {
+            File.WriteAllText(CacheConfigManager.ConfigFile, File.ReadAllText(CacheConfigManager.ConfigFile).Replace("</configuration>",
+                "<cache-config cache-name=\"encryptedcache\"><cache-settings inproc=\"False\"><storage type=\"heap\" cache-size=\"64\"/>" +
+                "<cache-topology topology=\"local-cache\"/><encryption enabled=\"True\" key=\"k\" provider=\"AES\"/></cache-settings></cache-config></configuration>"));
+            try
+            {
+                string provider = CacheConfigManager.GetConfiguredCache("encryptedcache").CacheSettings.Encryption.Provider;
+                var (output, errors) = Run("Disable-NCEncryption", ("CacheName", "encryptedcache"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort));
+
+                Assert.Equal("AES", provider);
+                Assert.Equal("", errors);
+                Assert.Contains("Encryption has been successfully disabled for the cache server 127.0.0.1.", output);
+                Assert.Null(CacheConfigManager.GetConfiguredCache("encryptedcache").CacheSettings.Encryption);
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("encryptedcache");
             }
         }
 

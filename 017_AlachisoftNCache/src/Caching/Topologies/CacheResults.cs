@@ -35,11 +35,24 @@ namespace Alachisoft.NCache.Caching.Topologies
     /// <summary>
     /// An insert's outcome together with the entry it replaced, if any.
     /// </summary>
-    public class CacheInsResultWithEntry
+    public class CacheInsResultWithEntry : Alachisoft.NCache.Runtime.Serialization.ICompactSerializable
     {
         public CacheInsResult Result { get; set; }
 
         public CacheEntry Entry { get; set; }
+
+        /// <summary>Crosses to the member that made the insert on another.</summary>
+        public void Serialize(Alachisoft.NCache.Runtime.Serialization.IO.CompactWriter writer)
+        {
+            writer.WriteObject(Result);
+            writer.WriteObject(Entry);
+        }
+
+        public void Deserialize(Alachisoft.NCache.Runtime.Serialization.IO.CompactReader reader)
+        {
+            Result = (CacheInsResult)reader.ReadObject();
+            Entry = reader.ReadObject() as CacheEntry;
+        }
 
         public static CacheInsResultWithEntry CreateCacheInsResultWithEntry(PoolManager poolManager)
         {

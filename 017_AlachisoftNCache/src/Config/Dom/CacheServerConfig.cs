@@ -29,6 +29,8 @@ namespace Alachisoft.NCache.Config.Dom
     {
         public string Name { get; set; }
 
+        public string ConfigID { get; set; }
+
         public bool InProc { get; set; }
 
         public Log Log { get; set; } = new Log();
@@ -138,6 +140,7 @@ namespace Alachisoft.NCache.Config.Dom
             {
                 CacheServerConfig config = new CacheServerConfig();
                 config.Name = Attribute(cacheNode, "cache-name") ?? Attribute(cacheNode, "name");
+                config.ConfigID = Attribute(cacheNode, "config-id");
 
                 XmlElement settings = cacheNode["cache-settings"];
                 if (settings != null)

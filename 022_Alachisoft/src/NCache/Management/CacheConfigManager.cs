@@ -42,8 +42,12 @@ namespace Alachisoft.NCache.Management
                 builder.RegisterRootConfigurationObject(typeof(CacheServerConfig));
                 builder.ReadConfiguration();
                 List<CacheServerConfig> configs = new List<CacheServerConfig>();
-                foreach (object config in builder.Configuration ?? new object[0])
-                    configs.Add((CacheServerConfig)config);
+                foreach (CacheServerConfig config in builder.Configuration ?? new object[0])
+                {
+                    // A cache written without a config-id is known by its name, which is the same on every node.
+                    config.ConfigID ??= config.Name;
+                    configs.Add(config);
+                }
                 return configs.ToArray();
             }
         }

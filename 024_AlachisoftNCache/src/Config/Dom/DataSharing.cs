@@ -1,8 +1,16 @@
+using System.Collections.Generic;
+
 namespace Alachisoft.NCache.Config.Dom
 {
     /// <summary>The types a cache's configuration shares between .NET and Java clients.</summary>
     public class DataSharing
     {
-        public Type[] Types { get; set; }
+        public List<Type> TypesList { get; set; } = new List<Type>();
+
+        public Type[] Types
+        {
+            get { return TypesList?.ToArray(); }
+            set { TypesList = value == null ? null : new List<Type>(value); }
+        }
     }
 }

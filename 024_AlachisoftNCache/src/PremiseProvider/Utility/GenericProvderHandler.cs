@@ -12,6 +12,7 @@ using System.Linq;
 using System.IO;
 using Newtonsoft.Json;
 using TypeInfo = Alachisoft.NCache.Common.AssemblyBrowser.TypeInfo;
+using Type = System.Type;
 
 namespace Alachisoft.NCache.PremiseProvider.Utility
 {

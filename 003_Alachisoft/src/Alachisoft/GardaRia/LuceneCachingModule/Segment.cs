@@ -80,7 +80,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
                     
                     // The map is keyed by file name and may hold a null chunk.
                     transferHash[this.FileName] = chunck;
-                    return new StateTxfrInfo(transferHash, false, lenghToSend,stream, Clustered.DataType.Index); 
+                    return new StateTxfrInfo(transferHash, false, lenghToSend,stream, DataType.INDEX); 
                 }
             }
             catch (Exception)
@@ -190,6 +190,6 @@ namespace Alachisoft.NCache.LuceneCachingModule
     }
     internal enum SegmentTransferStatus
     {
-        NeedTransfer, UnderTransfer, Transfered
+        ToBeTransfered, UnderTransfer, Transfered
     }
 }

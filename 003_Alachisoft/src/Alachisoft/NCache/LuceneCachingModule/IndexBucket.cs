@@ -7,6 +7,7 @@ using Alachisoft.NCache.Common.Extensibility;
 using Alachisoft.NCache.Extensibility.Module.StateTransfer;
 using Alachisoft.NCache.Extensibility.Module.StateTransfer.LoggedOperation;
 using Alachisoft.NCache.Common.Module.Dom;
+using Lucene.Net.Index;
 namespace Alachisoft.NCache.LuceneCachingModule
 {
     /// <summary>
@@ -376,7 +377,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
             }
         }
 
-        public Lucene.Net.Facet.Taxonomy.Directory.SurrogateDirectoryTaxonomyWriter SurrogateTaxoWriter { get; internal set; }
+        public global::Lucene.Net.Facet.Taxonomy.Directory.SurrogateDirectoryTaxonomyWriter SurrogateTaxoWriter { get; internal set; }
 
         internal void RemoveLockInfo()
         {

@@ -11,16 +11,13 @@ using Alachisoft.NCache.Common.Module.Dom;
 
 using System.Timers;
 using System.Collections.Concurrent;
-using Alachisoft.NCache.ModuleUtil;
 using Alachisoft.NCache.Common.Logger;
 
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Enum;
-using Alachisoft.NCache.Persistence;
 using Alachisoft.NCache.Util;
-using Alachisoft.NCache.Indexing;
 using Alachisoft.NCache.Common.Util;
 using LuceneCachingModule;
 using DomIndex = Alachisoft.NCache.Common.Module.Dom.Index;

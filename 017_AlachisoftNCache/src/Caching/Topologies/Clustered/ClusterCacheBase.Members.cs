@@ -68,6 +68,27 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             StartStateTransfer(false);
         }
 
+        /// <summary>The calls of other members, answered; then the changes they made here go on to the replica.</summary>
+        object IClusterParticipant.HandleClusterMessage(Address src, Function func)
+        {
+            object result = HandleClusterMessage(src, func);
+            OnClusterMessageHandled();
+            return result;
+        }
+
+        /// <summary>A call of another member was answered; a topology with a replica copies the changes it made.</summary>
+        protected virtual void OnClusterMessageHandled()
+        {
+        }
+
+        /// <summary>Leaves the cluster, so the others take over this member's buckets, and disposes the store.</summary>
+        public override void Dispose()
+        {
+            _cluster?.Leave();
+            _internalCache?.Dispose();
+            base.Dispose();
+        }
+
         public bool IsClusterUnderMaintenance()
         {
             return _cluster != null && _cluster.IsClusterUnderMaintenance();

@@ -35,7 +35,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>Held while the cache takes a member that joined or left, and while the maps of a view are made.</summary>
         public readonly object MembershipMutex = new object();
 
-        /// <summary>Raised after the cache has taken a member that joined (true) or left (false).</summary>
+        /// <summary>Raised after the cache has taken a member that joined (true), before it lets go of one that left (false).</summary>
         public event Action<Address, NodeIdentity, bool> ViewChanged;
 
         /// <summary>Raised when maintenance ends, so the tasks that served it let go of it.</summary>

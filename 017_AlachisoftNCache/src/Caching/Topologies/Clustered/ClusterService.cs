@@ -46,8 +46,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 _identities.Remove(member);
                 System.Threading.Interlocked.Increment(ref _lastViewId);
-                lock (MembershipMutex) _participant.OnMemberLeft(member, peerIdentity as NodeIdentity);
+                // The coordinator makes the maps without the member while the cache still knows it.
                 ViewChanged?.Invoke(member, peerIdentity as NodeIdentity, false);
+                lock (MembershipMutex) _participant.OnMemberLeft(member, peerIdentity as NodeIdentity);
             };
         }
 
@@ -63,9 +64,18 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         public ArrayList Servers => Members;
 
-        public Address Coordinator => _channel.Coordinator;
+        /// <summary>The first member, in address order, that holds data (a replica never coordinates); the channel's first while no member is known as one.</summary>
+        public Address Coordinator
+        {
+            get
+            {
+                foreach (Address member in _channel.Members)
+                    if (!(_identities[member] is NodeIdentity identity && identity.IsStartedAsMirror)) return member;
+                return _channel.Coordinator;
+            }
+        }
 
-        public bool IsCoordinator => _channel.IsCoordinator;
+        public bool IsCoordinator => LocalAddress.Equals(Coordinator);
 
         /// <summary>Each member's address mapped to the address its clients connect to.</summary>
         public Hashtable Renderers

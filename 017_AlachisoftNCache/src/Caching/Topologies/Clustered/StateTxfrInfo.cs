@@ -13,7 +13,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         HAshvector,
         OPERATION,
         KEYLIST,
-        CLIENTLIST
+        CLIENTLIST,
+        INDEX
     }
 
     /// <summary>

@@ -14,9 +14,32 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
 
         private readonly Dictionary<int, HashSet<object>> _keysByBucket = new Dictionary<int, HashSet<object>>();
 
+        /// <summary>The keys changed since they were last taken, kept when the store logs its entries (a partition's data, which its replica follows).</summary>
+        private readonly HashSet<object> _changedKeys;
+
         public HashedLocalCache(IDictionary cacheClasses, CacheBase parentCache, IDictionary properties, ICacheEventsListener listener, CacheRuntimeContext context, bool logEntries)
             : base(cacheClasses, parentCache, properties, listener, context)
         {
+            if (logEntries) _changedKeys = new HashSet<object>();
+        }
+
+        /// <summary>The keys added, updated or removed since the last call; none when the store does not log its entries.</summary>
+        public object[] TakeChangedKeys()
+        {
+            if (_changedKeys == null) return new object[0];
+            lock (_changedKeys)
+            {
+                object[] keys = new object[_changedKeys.Count];
+                _changedKeys.CopyTo(keys);
+                _changedKeys.Clear();
+                return keys;
+            }
+        }
+
+        private void LogChange(object key)
+        {
+            if (_changedKeys == null) return;
+            lock (_changedKeys) _changedKeys.Add(key);
         }
 
         /// <summary>The bucket of a key: a hash of its characters that is the same on every node.</summary>
@@ -92,6 +115,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             CacheEntry e = base.RemoveInternal(key, removalReason, isUserOperation, operationContext, cloneEntry, needUserPayload);
             if (e != null)
             {
+                LogChange(key);
                 HashSet<object> bucket;
                 int bucketId = GetBucketId(key as string);
                 if (_keysByBucket.TryGetValue(bucketId, out bucket))
@@ -112,6 +136,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
 
         private void AddToBucket(object key)
         {
+            LogChange(key);
             int bucketId = GetBucketId(key as string);
             HashSet<object> bucket;
             if (!_keysByBucket.TryGetValue(bucketId, out bucket))

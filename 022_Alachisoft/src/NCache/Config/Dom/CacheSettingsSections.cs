@@ -59,6 +59,10 @@ namespace Alachisoft.NCache.Config.Dom
 
         [ConfigurationAttribute("key")]
         public string Key { get; set; }
+
+        /// <summary>The encryption algorithm's provider, such as AES.</summary>
+        [ConfigurationAttribute("provider")]
+        public string Provider { get; set; }
     }
 
     /// <summary><c>&lt;perf-counters&gt;</c>: whether the cache publishes its counters.</summary>

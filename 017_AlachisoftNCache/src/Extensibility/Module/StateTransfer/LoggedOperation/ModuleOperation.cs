@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.Extensibility.Module.StateTransfer.LoggedOperation
             set { _arguments = value; }
         }
 
-        public ModuleOperationContext OperationContext { get; set; }
+        public ModuleOperationContext OperationContext { get { return _moduleOperationContext; } set { _moduleOperationContext = value; } }
 
         /// <summary>
         /// The read order must match Serialize: method, overload, arguments, context. An arguments

@@ -1,0 +1,27 @@
+using Alachisoft.NCache.Common.DataPersistence;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Config.NewDom;
+
+namespace Alachisoft.NCache.Management
+{
+    /// <summary>The management calls of the diagnostics and data tools: export and import of a cache's persisted data.</summary>
+    public partial interface ICacheServer
+    {
+        /// <summary>Throws when the node cannot write to the folder.</summary>
+        void ValidateWriteAccess(string userName, string password, string path);
+
+        /// <summary>Throws when the node cannot read the folder; the format it holds.</summary>
+        EXIMFormat ValidateReadAccess(string userName, string password, string path);
+
+        /// <summary>Starts a job on the node that exports the cache's persistence store into a new folder under the path.</summary>
+        void ExportPersistenceData(string userName, string password, string cacheId, CacheDataPersistence dataPersistence, string path, EXIMFormat format, CSVConfig csvConfig);
+
+        /// <summary>Starts a job on the node that imports exported data at the path into the cache's persistence store.</summary>
+        void ImportPersistenceData(EncryptionConfiguration cacheEncryptionConfig, string userName, string password, string cacheId, CacheDataPersistence dataPersistence, string path, EXIMFormat format, CSVConfig csvConfig);
+
+        /// <summary>How far the cache's export or import job is, in percent.</summary>
+        int GetMigrationJobPercentage(string cacheId);
+
+        void StopMigrationJob(string cacheId);
+    }
+}

@@ -1,0 +1,64 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Reflection;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.DataPersistence;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Config.NewDom;
+using Alachisoft.NCache.Config.NewDom.Persistence;
+using Alachisoft.NCache.DataPersistence.PersistenceProvider;
+
+namespace Alachisoft.NCache.Management
+{
+    /// <summary>The management calls of the diagnostics and data tools.</summary>
+    public partial class CacheServer
+    {
+        /// <summary>The key of each cache's last export or import job: the persistence providers key exports "&lt;cache&gt;-ExportPersistenceData" and imports by the cache's name.</summary>
+        private readonly ConcurrentDictionary<string, string> _migrationJobs = new ConcurrentDictionary<string, string>();
+
+        public void ValidateWriteAccess(string userName, string password, string path)
+        {
+            PersistenceProvidersHandler.ValidateWriteAccess(userName, password, path);
+        }
+
+        public EXIMFormat ValidateReadAccess(string userName, string password, string path)
+        {
+            return PersistenceProvidersHandler.ValidateReadAccess(userName, password, path);
+        }
+
+        /// <summary>The export job writes JSON whatever the format asked for.</summary>
+        public void ExportPersistenceData(string userName, string password, string cacheId, CacheDataPersistence dataPersistence, string path, EXIMFormat format, CSVConfig csvConfig)
+        {
+            PersistanceProviderSettings provider = dataPersistence.PersistanceProviderSetting;
+            PersistenceProvidersHandler.ExportPersistenceData(userName, password, cacheId, PersistenceProviderTypeUtil.GetPersistenceProvider(provider.ProviderType),
+                dataPersistence.StoreName, provider.ConnectionString, path, null, false, true);
+            _migrationJobs[cacheId] = cacheId + "-ExportPersistenceData";
+        }
+
+        public void ImportPersistenceData(EncryptionConfiguration cacheEncryptionConfig, string userName, string password, string cacheId, CacheDataPersistence dataPersistence, string path, EXIMFormat format, CSVConfig csvConfig)
+        {
+            PersistanceProviderSettings provider = dataPersistence.PersistanceProviderSetting;
+            PersistenceProvidersHandler.ImportPersistenceData(cacheEncryptionConfig, userName, password, cacheId, PersistenceProviderTypeUtil.GetPersistenceProvider(provider.ProviderType),
+                dataPersistence.StoreName, provider.ConnectionString, path, format, csvConfig);
+            _migrationJobs[cacheId] = cacheId;
+        }
+
+        /// <summary>A failed job's own error, not the reflective call's wrapper of it.</summary>
+        public int GetMigrationJobPercentage(string cacheId)
+        {
+            try
+            {
+                return PersistenceProvidersHandler.GetMigrationJobPercentage(_migrationJobs.GetValueOrDefault(cacheId, cacheId)).Percentage;
+            }
+            catch (TargetInvocationException e) when (e.InnerException != null)
+            {
+                throw e.InnerException;
+            }
+        }
+
+        public void StopMigrationJob(string cacheId)
+        {
+            PersistenceProvidersHandler.StopMigrationJob(_migrationJobs.GetValueOrDefault(cacheId, cacheId));
+        }
+    }
+}
