@@ -6,7 +6,7 @@ using Alachisoft.NCache.Runtime.Serialization.IO;
 namespace Alachisoft.NCache.Common
 {
     [Serializable]
-    public class Group : ICompactSerializable
+    public class Group : ICompactSerializable, IAdmin
     {
         private string _id;
         private string _dn;

@@ -6,7 +6,7 @@ using Alachisoft.NCache.Runtime.Serialization.IO;
 namespace Alachisoft.NCache.Common
 {
     [Serializable]
-    public class User : ICompactSerializable
+    public class User : ICompactSerializable, IAdmin
     {
         private string _id;
         private string _dn;

@@ -3,6 +3,11 @@ namespace Alachisoft.NCache.Common.ErrorHandling
     /// <summary>The codes of the errors the cache reports, by area; <see cref="ErrorMessages"/> holds their text.</summary>
     public static class ErrorCodes
     {
+        public static class Common
+        {
+            public const int FAILED_TO_MAKE_SPACE_FOR_THE_ITEM = 40001;
+        }
+
         public static class CacheBase
         {
             public const int OPERATION_FAILURE = 41001;

@@ -10,6 +10,7 @@ namespace Alachisoft.NCache.Common.ErrorHandling
         private static readonly Dictionary<int, string> _messages = new Dictionary<int, string>
         {
             { 17500, "No server is available to process the request: the cache behind the client cache is not reachable." },
+            { 40001, "The cache is full: no space could be made for the item." },
             { 41001, "The operation could not be completed on the member that holds the item." },
             { 43001, "Items the item depends on are not in the cache." },
             { 45013, "Only primitive types, strings and decimals can be added to a HashSet." },

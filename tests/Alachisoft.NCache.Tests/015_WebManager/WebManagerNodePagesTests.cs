@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Tests.Licensing;
 using Alachisoft.NCache.Tests.Management;
 using Alachisoft.NCache.Tests.Security;
 using Alachisoft.NCache.WebManager.Controllers;
@@ -80,8 +81,7 @@ namespace Alachisoft.NCache.Tests.WebManager
         public async Task CacheListShowsTheRunningCacheThatIsStoppedAndStarted()
         {
             using var client = _factory.CreateClient();
-            string html = await (await client.GetAsync("/LocalCaches")).Content.ReadAsStringAsync();
-            System.IO.File.WriteAllText("/tmp/web7s/lc.html", html);
+            string html = await client.GetStringAsync("/LocalCaches");
             string configId = Regex.Match(html, "configId=([^\"]+)\">" + ManagementServiceFixture.CacheName + "<").Groups[1].Value;
             Assert.NotEmpty(configId);
             try
@@ -119,21 +119,31 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
-        /// <summary>Activation from the licensing page reaches the node, whose licence check refuses the key, and the page reports the refusal.</summary>
+        /// <summary>Activation from the licensing page runs the node's activation program, whose licence server refuses the key, and the page reports the refusal.</summary>
         [Fact]
         public async Task LicensingPageReportsTheRefusalOfTheActivation()
         {
-            using var client = _factory.CreateClient();
-
-            var response = await PostFormAsync(client, "/Licensing/activate?handler=Activation", new()
+            string registration = Path.Combine(_fixture.Dir, "config", "registration.xml");
+            File.WriteAllText(registration, "<?xml version=\"1.0\"?><LicenseProperties><UserInfo><Email>ops@example.com</Email></UserInfo><Product><ProductName>Cache Server</ProductName>" +
+                "<Edition>NC-ENT-53</Edition><Version>5.3.0</Version><VersionId>1</VersionId><InstallType>Enterprise</InstallType></Product></LicenseProperties>");
+            using var licensing = new LicenseServerFixture();
+            Environment.SetEnvironmentVariable("NCACHE_SERVICES_HOST", licensing.Url);
+            try
             {
-                ["key"] = "AAAA-BBBB-CCCC-DDDD", ["environment"] = "test", ["clients"] = "1", ["ipAddress"] = "127.0.0.1", ["registerAs"] = "cacheserver", ["licenseDuration"] = "standard"
-            }, "/Licensing/activate?ip=127.0.0.1");
-            string answer = await response.Content.ReadAsStringAsync();
+                using var client = _factory.CreateClient();
+                var response = await PostFormAsync(client, "/Licensing/activate?handler=Activation", new()
+                {
+                    ["key"] = "ABCDEFGHIJKLMNOPQRSTUVWX", ["environment"] = "production", ["clients"] = "1", ["ipAddress"] = "127.0.0.1",
+                    ["registerAs"] = "cacheserver", ["licenseDuration"] = "standard"
+                }, "/Licensing/activate?ip=127.0.0.1");
 
-            System.IO.File.WriteAllText("/tmp/web7s/lic.txt", answer);
-            try { Alachisoft.NCache.PremiseProvider.NodeManager.Instance.CreateOrGet("127.0.0.1").RegisterNodeLicense(default, "test", 1, new Alachisoft.NCache.Licensing.DOM.UserInfo { LicenseKey = "AAAA" }, false, "cacheserver"); }
-            catch (Exception e) { System.IO.File.WriteAllText("/tmp/web7s/lic2.txt", e.ToString()); }
+                Assert.Contains("Activation refused", await response.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NCACHE_SERVICES_HOST", null);
+                File.Delete(registration);
+            }
         }
 
         /// <summary>Posts a page's form with the antiforgery token its GET hands out.</summary>

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
+using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.SocketServer;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Tests.Management;
@@ -121,6 +124,40 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             finally
             {
                 CacheConfigManager.RemoveConfiguration("depcache");
+            }
+        }
+
+        [Fact]
+        public void BridgesAreExportedFromTheBridgeServiceAndImportedBack()
+        {
+            File.WriteAllText(BridgeConfigurationManager.ConfigFile,
+                "<configuration><bridge-config id=\"exportBridge\" config-id=\"b1\" bridge-nodes=\"127.0.0.1\" num-bridge-nodes=\"1\" bridge-active=\"127.0.0.1\" bridge-port=\"9900\">" +
+                "<queue optimized=\"False\" size=\"10\"/><perf-counter enabled=\"False\"/>" +
+                "<cache cache-id=\"" + ManagementServiceFixture.CacheName + ".west\" status=\"active\"><server name=\"127.0.0.1:1\"/></cache>" +
+                "</bridge-config></configuration>");
+            BridgeConfigurationManager.ScanConfiguration();
+            SocketServer.SocketServer management = new SocketServer.SocketServer(0, 32768, 32768);
+            management.Start(IPAddress.Loopback, LoggerNames.ManagementLogs, "NManagement Bridge Service", CommandManagerType.NCacheManagement, ConnectionManagerType.Management, SocketServerInitializer.None);
+            int toolsPort = BridgeConfigurationManager.NCacheTcpPort;
+            BridgeConfigurationManager.NCacheTcpPort = management.Port;
+            try
+            {
+                string folder = ExportFolder("Bridge");
+                string exported = File.ReadAllText(Path.Combine(folder, "bridge.ncconf"));
+                new BridgeServer().UnRegisterBridge("exportBridge");
+                var (output, errors) = RunConfiguration("Import-Configuration", folder, "Bridge");
+
+                Assert.Contains("id=\"exportBridge\"", exported);
+                Assert.Equal("", errors);
+                Assert.Contains("Bridge configuration for 'exportBridge' imported successfully on server '127.0.0.1'.", output);
+                Assert.Equal(ManagementServiceFixture.CacheName + ".west", BridgeConfigurationManager.GetBridgeConfiguration("exportBridge").TargetCacheConfigList[0].CacheID);
+            }
+            finally
+            {
+                BridgeConfigurationManager.NCacheTcpPort = toolsPort;
+                management.Stop();
+                File.Delete(BridgeConfigurationManager.ConfigFile);
+                BridgeConfigurationManager.ScanConfiguration();
             }
         }
     }

@@ -38,6 +38,29 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             }
         }
 
+        [SlapdFact]
+        public void SecurityIsDisabledByAnAdministratorTheNodeSignsIn()
+        {
+            string security = Path.Combine(_fixture.Dir, "config", "security.ncconf");
+            using (var ldap = new SlapdServer())
+            {
+                File.WriteAllText(security, "<configuration><cache-security enabled=\"True\"><ldap host=\"127.0.0.1\" port=\"" + ldap.Port + "\"/>" +
+                    "<administrators><admin id=\"" + SlapdServer.UserId + "\" dn=\"" + SlapdServer.UserDn + "\"/></administrators></cache-security></configuration>");
+                try
+                {
+                    var (output, errors) = DisableSecurity(SlapdServer.Password);
+
+                    Assert.Equal("", errors);
+                    Assert.Contains("security successfully disabled", output);
+                    Assert.False(_fixture.Server.GetSecurityMap().Enabled);
+                }
+                finally
+                {
+                    File.Delete(security);
+                }
+            }
+        }
+
         [Fact]
         public void SecurityThatIsOffIsReportedAsAlreadyDisabled()
         {

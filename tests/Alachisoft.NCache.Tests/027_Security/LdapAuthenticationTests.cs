@@ -27,7 +27,7 @@ namespace Alachisoft.NCache.Tests.Security
             provider.Initialize(null, "127.0.0.1", _ldap.Port);
 
             var identity = provider.GetCacheIdentityOfUser(Alice(SlapdServer.Password), out _);
-            Assert.Equal("alice", identity.Name);
+            Assert.Equal(SlapdServer.UserId, identity.Name);
             Assert.Same(identity, provider.Principal.Identity);
 
             Assert.Null(provider.GetCacheIdentityOfUser(Alice("wrong"), out _));
@@ -79,7 +79,7 @@ namespace Alachisoft.NCache.Tests.Security
 
             var found = provider.SearchDirectoryAccounts(admin, "dc=example,dc=com", "ali", false, CancellationToken.None);
             var account = Assert.Single(found.Accounts);
-            Assert.Equal(("alice", SlapdServer.UserDn, "User"), (account.Name, account.DN, account.Type));
+            Assert.Equal((SlapdServer.UserId, SlapdServer.UserDn, "User"), (account.Name, account.DN, account.Type));
             Assert.True(provider.SearchDirectoryAccounts(admin, "dc=example,dc=com", "  ", false, CancellationToken.None).RequiresSearch);
 
             admin.Password = "wrong";

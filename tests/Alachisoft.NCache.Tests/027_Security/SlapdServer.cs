@@ -21,7 +21,8 @@ namespace Alachisoft.NCache.Tests.Security
     /// <summary>
     /// A throwaway slapd on a free loopback port, with a directory made for the test. slapd takes only
     /// DNs as simple-bind names while the provider binds as "UserId@domain" (an AD principal name), so
-    /// alice's password sits on an entry named that way, beside her account entry.
+    /// alice's password sits on an entry named that way, beside her account entry. Her account name
+    /// (sAMAccountName) is that same sign-in name, as in a directory where the bind name is name@domain.
     /// </summary>
     public sealed class SlapdServer : IDisposable
     {
@@ -48,7 +49,7 @@ objectClass: person
 objectClass: user
 cn: alice
 sn: Alice
-sAMAccountName: alice
+sAMAccountName: uid=alice
 objectCategory: person
 memberOf: cn=CacheAdmins,dc=example,dc=com
 

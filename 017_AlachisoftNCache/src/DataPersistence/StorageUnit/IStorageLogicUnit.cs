@@ -43,6 +43,16 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         /// <summary>The store's counters, read by name.</summary>
         Alachisoft.NCache.Cache.DataPersistence.Statistics.IPersistenceStatisticsCounter PersistenceStatsCounter { get; }
 
+        /// <summary>Queues the changes a bucket's holder made to the bucket while it came over.</summary>
+        void AddOperations(int bucketId, System.Collections.ArrayList operations);
+
+        void OnBucketReceiveStarted(int bucketId);
+
+        void OnBucketReceived(int bucketId);
+
+        /// <summary>The bucket's data could not all be taken: the cache is full.</summary>
+        void OnBucketFailedDuetoCacheFull(int bucketId);
+
         /// <summary>Drops the stored data of the buckets the member no longer owns.</summary>
         void RemoveExtraBuckets(IList<int> myOwnedBuckets);
     }

@@ -23,7 +23,9 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         ReloadConfig,
         OverrideConfig,
         Compatible,
-        Bridge
+        Bridge,
+        // Keeps the configuration the manager holds (another version's callers name it).
+        Current
     }
 
     /// <summary>

@@ -1,20 +1,14 @@
-using Alachisoft.GardaRia.Bridge;
-using Alachisoft.GardaRia.Common.Client;
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.Common.Mirror.Api.Paths;
-using Alachisoft.GardaRia.Common.Util;
-using Alachisoft.GardaRia.Config.NewDom;
-using Alachisoft.GardaRia.Management;
-using Alachisoft.GardaRia.PremiseProvider;
-using Alachisoft.GardaRia.PremiseProvider.Model;
-using Alachisoft.GardaRia.PremiseProvider.Utility;
-using Alachisoft.GardaRia.WebManager.Dependency;
-using Alachisoft.GardaRia.WebManager.DependencyInjection;
-using Alachisoft.GardaRia.WebManager.Middleware;
-using Alachisoft.GardaRia.WebManager.Pages;
-using Alachisoft.GardaRia.WebManager.State.Management;
-using Alachisoft.GardaRia.WebManager.State.Model;
-using Alachisoft.GardaRia.WebManagerCore.Data;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Config.NewDom;
+using Alachisoft.NCache.Management;
+using Alachisoft.NCache.PremiseProvider;
+using Alachisoft.NCache.PremiseProvider.Model;
+using Alachisoft.NCache.PremiseProvider.Utility;
+using Alachisoft.NCache.WebManager.DependencyInjection;
+using Alachisoft.NCache.WebManager.Pages;
+using Alachisoft.NCache.WebManager.State.Management;
+using Alachisoft.NCache.WebManager.State.Model;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
@@ -26,11 +20,10 @@ using System.Linq;
 using System.Web;
 using System.Threading.Tasks;
 using System.Threading;
-using Alachisoft.GardaRia.PremiseProvider.ErrorHandling;
-using Alachisoft.GardaRia.Runtime.Exceptions;
-using Alachisoft.GardaRia.ServiceControl;
-using Alachisoft.GardaRia.PremiseProvider.Management;
-using Alachisoft.GardaRia.PremiseProvider.Manager.ManagementApiVersion82.Results;
+using Alachisoft.NCache.PremiseProvider.ErrorHandling;
+using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.Management.ServiceControl;
+using Alachisoft.NCache.Cache.Config.Dom;
 
 namespace QuaroTix.Pages.ClusteredCaches
 {
@@ -68,7 +61,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
             if (ExistingCaches.Count < 1)
             {
-                if (PersistentStateStore.IsFirstSession(StateId, CacheType.Clustered))
+                if (PersistentStateStore.IsFirstSession(StateId, Alachisoft.NCache.WebManager.State.Model.CacheType.Clustered))
                     LoadLocalNodeCaches(sessionCacheManager, true);
                 else
                     LoadCachesFromLastState(sessionCacheManager, PersistentStateStore.GetClusteredCaches(StateId));
@@ -270,7 +263,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             try
             {
                 ClusterCacheManager cacheManager = SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager;
-                Alachisoft.GardaRia.PremiseProvider.Model.SecurityModel securityModel = GetSessionValue<Alachisoft.GardaRia.PremiseProvider.Model.SecurityModel>("GetSecurityModel");
+                Alachisoft.NCache.PremiseProvider.Model.SecurityModel securityModel = GetSessionValue<Alachisoft.NCache.PremiseProvider.Model.SecurityModel>("GetSecurityModel");
                 cacheManager.ClearCacheAsync(securityModel, new CancellationToken());
             }
             catch (SecurityException se)
@@ -327,7 +320,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
         public JsonResult OnPostSaveSecurityCredentials(string serverIP, string userName, string password)
         {
-            Alachisoft.GardaRia.PremiseProvider.Model.SecurityModel securityModel = new Alachisoft.GardaRia.PremiseProvider.Model.SecurityModel();
+            Alachisoft.NCache.PremiseProvider.Model.SecurityModel securityModel = new Alachisoft.NCache.PremiseProvider.Model.SecurityModel();
             securityModel.UserName = userName;
             securityModel.Password = password;
 
@@ -384,7 +377,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
                     try
                     {
-                        NCBridgeRPCService cBridge = new NCBridgeRPCService(server.ServerName, BridgeConfigurationManager.GardaRiaTcpPort);
+                        NCBridgeRPCService cBridge = new NCBridgeRPCService(server.ServerName, BridgeConfigurationManager.NCacheTcpPort);
                         cBridge.GetBridgeServer(Helper.DefualtTimeout);
 
                         bridgeAvailable = true;
@@ -453,7 +446,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             if (node != null)
             {
                 string osInfo = node.GetHostInfo().ToString();
-                foreach (var cacheEntry in node.GetCachesAsync(CacheTopology.Clustered).Result)
+                foreach (var cacheEntry in node.GetCachesAsync(Alachisoft.NCache.Common.Enum.CacheTopology.Clustered, CancellationToken.None).Result)
                 {
                     if (ExistingCaches.ContainsKey(cacheEntry.Value.ConfigID))
                     {
@@ -467,7 +460,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                         {
                             ConfigId = cacheEntry.Value.ConfigID,
                             Name = cacheEntry.Value.Name,
-                            Servers = cacheEntry.Value.CacheDeployment.Servers.NodesList,
+                            Servers = new System.Collections.ArrayList(cacheEntry.Value.CacheDeployment.Servers.NodesList),
                             Topology = cacheEntry.Value.CacheSettings.CacheTopology.Topology,
                             ClientCacheConfigId = cacheManager.GetClientCacheConfigId,
                             ClientCacheEnabled = cacheManager.CacheSettings.CacheSettings.ClientCache != null && cacheManager.CacheSettings.CacheSettings.ClientCache.Enabled,
@@ -527,7 +520,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                         ServerInfos = new System.Collections.ArrayList(),
                         ConfigId = config.ConfigID,
                         OSPlatform = cacheManager.OSPlatform,
-                        Servers = config.CacheDeployment.Servers.NodesList,
+                        Servers = new System.Collections.ArrayList(config.CacheDeployment.Servers.NodesList),
                         Topology = config.CacheSettings.CacheTopology.Topology,
                         ClientCacheConfigId = cacheManager.GetClientCacheConfigId,
                         ClientCacheEnabled = cacheManager.CacheSettings.CacheSettings.ClientCache != null && cacheManager.CacheSettings.CacheSettings.ClientCache.Enabled,
@@ -567,7 +560,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                     CacheNode node = Helper.GetNodeFromAddress(cacheNode);
                     if (node != null)
                     {
-                        var serverConfig = node.GetCacheAsync(clusteredCacheState.CacheName).Result;
+                        var serverConfig = node.GetCacheAsync(clusteredCacheState.CacheName, CancellationToken.None).Result;
                         if (serverConfig != null)
                         {
                             var cacheManager = sessionCacheManager.CreateOrGetClusterCacheManager(new CacheManagerParams { Logger = _logger, CacheConfig = serverConfig }, false);

@@ -9,7 +9,7 @@ using Alachisoft.NCache.PremiseProvider;
 using Alachisoft.NCache.PremiseProvider.ErrorHandling;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.Runtime.Exceptions;
-using Alachisoft.NCache.WebManager.DataSource.Models;
+using QuaroTix.DataSource.Models;
 using Alachisoft.NCache.WebManager.DependencyInjection;
 using Alachisoft.NCache.WebManager.Exceptions;
 using Alachisoft.NCache.WebManager.Handler;
@@ -233,7 +233,7 @@ namespace QuaroTix.Pages.Statistics
             if (node != null)
             {
                 // .Result blocks the request thread until the node has returned its cache list.
-                foreach (KeyValuePair<string, Alachisoft.NCache.Config.NewDom.CacheServerConfig> item in node.GetCachesAsync(cacheTopology).Result)
+                foreach (KeyValuePair<string, Alachisoft.NCache.Config.NewDom.CacheServerConfig> item in node.GetCachesAsync(cacheTopology, System.Threading.CancellationToken.None).Result)
                 {
                     if (item.Value.Name.ToLower().Equals(cacheName.ToLower()))
                     {
@@ -616,7 +616,7 @@ namespace QuaroTix.Pages.Statistics
 
                 // A non-numeric executionTime throws FormatException, which the general catch
                 // returns as a message; the wait keeps the request open until the test task ends.
-                Task task = cacheManager.StartStressTestAsync(Convert.ToInt32(executionTime), securityModel);
+                Task task = cacheManager.StartStressTestAsync(Convert.ToInt32(executionTime), securityModel, System.Threading.CancellationToken.None);
                 if (task != null)
                     task.Wait();
 

@@ -24,7 +24,7 @@ namespace Alachisoft.NCache.Caching.DataTypes.Operations
 
         public DataTypesOperationBase Operation { get; private set; }
 
-        public OperationContext Context { get; private set; }
+        public OperationContext Context { get; internal set; }
 
         public void Deserialize(CompactReader reader)
         {

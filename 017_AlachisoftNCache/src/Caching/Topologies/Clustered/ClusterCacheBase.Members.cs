@@ -49,6 +49,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         public ArrayList Servers => Cluster.Servers;
 
+        /// <summary>The cache's name with this member's address, telling the members' traces apart.</summary>
+        public string UniqueName => Name + "@" + LocalAddress;
+
         /// <summary>
         /// Installs the view the coordinator sent: { bucket maps, ids of the mirror ring, members
         /// that left }; then this member fetches the buckets the maps give it.

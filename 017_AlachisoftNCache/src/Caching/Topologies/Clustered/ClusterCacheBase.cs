@@ -129,7 +129,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             BalanceDataLoad,
             WriteBehindEnqueue,
             WriteBehindDequeue,
-            InstallView
+            InstallView,
+            ReplicaBucketsCopied
         }
 
         /// <summary>The states of this member, as bits of <see cref="_statusLatch"/> that calls wait on.</summary>

@@ -334,6 +334,27 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             }
         }
 
+        /// <summary>A replica holds its copies of the buckets now: its own entries are permanent there and serve.</summary>
+        public void ReleaseReplicaBuckets(ArrayList bucketIds, Address replica)
+        {
+            EnterRoutingWrite();
+            try
+            {
+                ArrayList owned = _bucketsOwnershipMap?[replica] as ArrayList;
+                if (owned == null) return;
+                foreach (HashMapBucket bucket in owned)
+                {
+                    if (!bucketIds.Contains(bucket.BucketId)) continue;
+                    bucket.PermanentAddress = replica;
+                    bucket.Status = BucketStatus.Functional;
+                }
+            }
+            finally
+            {
+                ExitRoutingWrite();
+            }
+        }
+
         /// <summary>Sets the status on the installed bucket and on the owner's own copy of it, whose latch callers wait on.</summary>
         private void SetBucketStatus(HashMapBucket bucket, Address owner, byte status)
         {

@@ -7,6 +7,17 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {
     internal abstract partial class PartitionOfReplicasCacheBase
     {
+        /// <summary>Answers that a replica holds its copies of buckets; the rest as a clustered cache does.</summary>
+        public override object HandleClusterMessage(Address src, Function func)
+        {
+            if (func.Opcode == (byte)OpCodes.ReplicaBucketsCopied)
+            {
+                DistributionMgr.ReleaseReplicaBuckets((ArrayList)func.Operand, src);
+                return null;
+            }
+            return base.HandleClusterMessage(src, func);
+        }
+
         /// <summary>Counts, into the store's statistics, the items of each bucket this member owns under the installed map.</summary>
         protected void UpdateLocalBuckets()
         {

@@ -263,6 +263,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 StateTxfrInfo info = SafeTransferBucket(buckets, owner, sparsedBuckets, expectedTxfrId);
                 if (info == null) return null;
                 AddDataToCache(info, false, buckets);
+                ApplyOperationsOnPersistenceStore(info, (int)buckets[0]);
                 expectedTxfrId++;
                 if (info.transferCompleted) return info;
             }
@@ -304,6 +305,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         ApplyInsertLoggedOperation(inserted);
                     else if (item.Value is RemoveLoggedOperation removed)
                         ApplyRemoveLoggedOperation(removed);
+                    else if (item.Value is CollectionLoggedOperation collection)
+                        ApplyCollectionLoggedOperation(collection);
                     else if (item.Value is CacheEntry entry)
                         InsertEntry(item.Key, entry, context);
                 }
@@ -322,6 +325,27 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         protected virtual void ApplyRemoveLoggedOperation(RemoveLoggedOperation loggedOperation)
         {
             _parent.InternalCache.Remove(loggedOperation.Key, ItemRemoveReason.Removed, false, null, 0, LockAccessType.IGNORE_LOCK, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation));
+        }
+
+        /// <summary>Runs a data type's logged change on this member, as the call of the member that made it would run.</summary>
+        protected virtual void ApplyCollectionLoggedOperation(CollectionLoggedOperation loggedOperation)
+        {
+            ClusterCacheBase.OpCodes opCode;
+            switch (loggedOperation.Operation)
+            {
+                case Collections.ClusterOperations.ListClusterOperation _: opCode = ClusterCacheBase.OpCodes.ListOperation; break;
+                case Collections.ClusterOperations.DictionaryClusterOperation _: opCode = ClusterCacheBase.OpCodes.DictionaryOperation; break;
+                case Collections.ClusterOperations.QueueClusterOperation _: opCode = ClusterCacheBase.OpCodes.QueueOperation; break;
+                case Collections.ClusterOperations.HashSetClusterOperation _: opCode = ClusterCacheBase.OpCodes.HashSetOperation; break;
+                case Collections.ClusterOperations.CounterClusterOperation _: opCode = ClusterCacheBase.OpCodes.CounterOperation; break;
+                default: opCode = ClusterCacheBase.OpCodes.CollectionOperation; break;
+            }
+            _parent.HandleClusterMessage(_localAddress, new Function((byte)opCode, loggedOperation.Operation));
+        }
+
+        /// <summary>Queues, in this member's persistence store, the changes the holder made to the bucket; a cache that persists nothing has none.</summary>
+        protected virtual void ApplyOperationsOnPersistenceStore(StateTxfrInfo info, int bucketId)
+        {
         }
 
         protected void InsertEntry(object key, CacheEntry entry, OperationContext context)

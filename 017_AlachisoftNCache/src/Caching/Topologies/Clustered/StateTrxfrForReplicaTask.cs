@@ -1,6 +1,8 @@
 using System.Collections;
 using Alachisoft.NCache.Common.DataStructures;
+using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Net;
+using Alachisoft.NGroups.Blocks;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {
@@ -44,8 +46,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             }
         }
 
+        /// <summary>All members learn that this replica holds the buckets, so a coordinator that leaves has its buckets fetched from here.</summary>
         protected override void AcknowledgeStateTransferCompleted(Address owner, ArrayList buckets)
         {
+            _parent.Cluster.Broadcast(new Function((byte)ClusterCacheBase.OpCodes.ReplicaBucketsCopied, buckets), GroupRequest.GET_ALL, false, Priority.Normal);
         }
     }
 }

@@ -8,8 +8,6 @@ using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.Stats;
 using Alachisoft.NCache.Common.Tracing;
 using Alachisoft.NCache.DataPersistence.StorageUnit.Common;
-using Alachisoft.NCache.Persistence;
-using Alachisoft.NCache.Persistence.StorageUnit.Common.Operations;
 using Alachisoft.NCache.Runtime.Exceptions;
 using System;
 using System.Collections;
