@@ -7,6 +7,7 @@ using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Caching.Topologies;
 using Alachisoft.NCache.Caching.CacheSynchronization;
 using Alachisoft.NCache.Caching.Topologies.Local;
+using Alachisoft.NCache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Locking;
@@ -250,6 +251,10 @@ namespace Alachisoft.NCache.Caching
                     _context.SyncManager = new CacheSyncManager(_context);
                     clientCache.Attach(new IndexedLocalCache(cacheClasses, null, cacheClass, null, _context), this, _context);
                     return clientCache;
+                case "partition-of-replicas":
+                    PartitionOfReplicasServerCache partitions = new PartitionOfReplicasServerCache(cacheClasses, cacheClass, this, _context, null, false);
+                    partitions.JoinCluster();
+                    return partitions;
                 default:
                     throw new ConfigurationException("Cache topology '" + type + "' is not available on this node.");
             }

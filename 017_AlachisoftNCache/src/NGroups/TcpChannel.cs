@@ -281,8 +281,9 @@ namespace Alachisoft.NGroups
                 {
                     Send(Request, requestId, request);
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException)
                 {
+                    // The connection closed as the member left: the call fails as on a lost member.
                     Fail();
                 }
                 if (Closed) Fail();

@@ -15,8 +15,6 @@ namespace Alachisoft.NCache.Automation.ToolsBase
     using Alachisoft.NCache.Automation.ToolsParametersBase;
     using Alachisoft.NCache.Tools.Common;
     using Alachisoft.NCache.Automation.Util;
-    using Alachisoft.NCache.Common.SecondaryDomainController;
-    using Alachisoft.NCache.Security.Config;
 
     /// <summary>
     /// Picks the path inside AddOrRemoveUserTask, where only AddUser and RemoveUser are passed in.

@@ -1,0 +1,210 @@
+using System.Collections;
+using Alachisoft.NCache.Caching.Topologies.Local;
+using Alachisoft.NCache.Common.Locking;
+using System.Threading;
+using Alachisoft.NCache.Common.DataStructures;
+using Alachisoft.NCache.Common.Mirroring;
+using Alachisoft.NCache.Common.Net;
+using Alachisoft.NGroups.Blocks;
+using Alachisoft.NCache.Serialization.Formatters;
+
+namespace Alachisoft.NCache.Caching.Topologies.Clustered
+{
+    /// <summary>
+    /// The views of the cluster: this member joins with itself as its first member; each time a
+    /// member joins or leaves, the coordinator makes the bucket maps for the new view and every
+    /// member installs them, points its replicator at its partition's replica and fetches the
+    /// buckets the maps give it.
+    /// </summary>
+    internal partial class PartitionOfReplicasServerCache
+    {
+        private readonly object _viewMutex = new object();
+
+        /// <summary>The views the coordinator made and has not sent yet.</summary>
+        private readonly System.Collections.Queue _views = new System.Collections.Queue();
+
+        /// <summary>Set once this member counts itself, which the install of a view needs.</summary>
+        private readonly ManualResetEventSlim _selfJoined = new ManualResetEventSlim();
+
+        /// <summary>Joins the cluster of the configured servers, then starts the replica this process keeps.</summary>
+        internal void JoinCluster()
+        {
+            _cluster.ViewChanged += OnViewChanged;
+            _cluster.Join();
+            // The first member makes the first maps before it counts itself, as the coordinator does for any other.
+            if (Cluster.IsCoordinator)
+            {
+                _selfJoined.Set();
+                InstallView(LocalAddress, _identity, true);
+            }
+            lock (Cluster.MembershipMutex) OnMemberJoined(LocalAddress, _identity);
+            _selfJoined.Set();
+            _mirrorCache?.JoinCluster();
+        }
+
+        /// <summary>
+        /// On the coordinator: the maps of a member that leaves are made at once, while the cache
+        /// still knows the member; those of one that joins, after the cache has taken it. The maps
+        /// go out in order, off the thread that reports the member (replies arrive on it).
+        /// </summary>
+        private void OnViewChanged(Address address, NodeIdentity identity, bool joined)
+        {
+            if (!Cluster.IsCoordinator) return;
+            if (joined)
+            {
+                ThreadPool.QueueUserWorkItem(_ => InstallView(address, identity, true));
+                return;
+            }
+            try
+            {
+                object[] view = MakeView(address, identity, false);
+                lock (_views) _views.Enqueue(view);
+                ThreadPool.QueueUserWorkItem(_ => SendViews());
+            }
+            catch (System.Exception e)
+            {
+                Context.NCacheLog.Error("PoRServer.OnViewChanged", e.ToString());
+            }
+        }
+
+        private void InstallView(Address address, NodeIdentity identity, bool joined)
+        {
+            try
+            {
+                object[] view = MakeView(address, identity, joined);
+                lock (_views) _views.Enqueue(view);
+            }
+            catch (System.Exception e)
+            {
+                Context.NCacheLog.Error("PoRServer.InstallView", e.ToString());
+            }
+            SendViews();
+        }
+
+        /// <summary>{ bucket maps, ids of the mirror ring, members that left } after the member joined or left.</summary>
+        private object[] MakeView(Address address, NodeIdentity identity, bool joined)
+        {
+            lock (Cluster.MembershipMutex)
+            {
+                DistributionInfoData info = new DistributionInfoData(joined ? ClusterActivity.Start : ClusterActivity.Stop, new PartNodeInfo(address, identity.SubGroupName, !identity.IsStartedAsMirror));
+                DistributionMaps maps = GetDistributionMaps(info);
+                ArrayList ring = new ArrayList();
+                foreach (CacheNode node in GetMirrorMap()) ring.Add(node.NodeId);
+                object[] view = new object[] { maps, ring.ToArray(typeof(string)), joined ? new ArrayList() : new ArrayList { address } };
+                // A copy: the next maps are made from the same buckets, and this member installs its own view without a copy.
+                return (object[])CompactBinaryFormatter.FromByteBuffer(CompactBinaryFormatter.ToByteBuffer(view, null), null);
+            }
+        }
+
+        /// <summary>Every member installs the views made so far, in the order they were made.</summary>
+        private void SendViews()
+        {
+            lock (_viewMutex)
+            {
+                while (true)
+                {
+                    object[] view;
+                    lock (_views)
+                    {
+                        if (_views.Count == 0) return;
+                        view = (object[])_views.Dequeue();
+                    }
+                    try
+                    {
+                        Function func = new Function((byte)OpCodes.InstallView, view);
+                        ClusterHelper.ValidateResponses(Cluster.Multicast(Cluster.Members, func, GroupRequest.GET_ALL, false), null, Name, false);
+                    }
+                    catch (System.Exception e)
+                    {
+                        Context.NCacheLog.Error("PoRServer.SendViews", e.ToString());
+                    }
+                }
+            }
+        }
+
+        protected override void HandleInstallView(object[] view)
+        {
+            try
+            {
+                _selfJoined.Wait((int)Cluster.Timeout);
+                lock (Cluster.MembershipMutex) base.HandleInstallView(view);
+            }
+            catch (System.Exception e)
+            {
+                Context.NCacheLog.Error("PoRServer.HandleInstallView", LocalAddress + ": " + e);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// This member's partition as the installed ring names it; the partition's coordinator
+        /// replicates to the partition's other member; then the buckets are fetched.
+        /// </summary>
+        protected override void OnViewInstalled()
+        {
+            Common.Mirroring.GroupInfo gi = ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.GetGroupInfo(Cluster.localIp);
+            if (gi != null)
+                _subgroupid = _isStartedAsMirror ? gi.MirrorGroup : gi.NodeGroup;
+            // A view made before this member joined has no partition or buckets for it yet; the view of its own join has.
+            if (CurrentSubCluster == null || DistributionMgr.GetBucketsList(LocalAddress) == null) return;
+            _groupCoords = Cluster.SubCoordinators;
+            bool isSubCoordinator = CurrentSubCluster.IsCoordinator;
+            UpdateReplica(isSubCoordinator);
+            // A replica named is always served by a replicator, which stops when the replica leaves.
+            if (otherReplica != null) StartAsyncReplicator();
+            UpdateLocalBuckets();
+            base.OnViewInstalled();
+        }
+
+        /// <summary>
+        /// Copies the items this member's store changed to the partition's replica: an item still
+        /// there goes as an insert, one gone as a remove, in the next batch of the replicator.
+        /// </summary>
+        protected override void Replicate()
+        {
+            HashedLocalCache store = _internalCache as HashedLocalCache;
+            if (store == null) return;
+            if (asyncReplicator == null || otherReplica == null)
+            {
+                // Changes made while the partition's replica joins wait for the replicator; alone, nothing is kept.
+                if (CurrentSubCluster == null || CurrentSubCluster.Members.Count < 2) store.TakeChangedKeys();
+                return;
+            }
+            object[] keys = store.TakeChangedKeys();
+            foreach (object key in keys)
+            {
+                OperationContext context = new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation);
+                CacheEntry entry = store.Get(key, context);
+                ReplicationOperation operation = entry != null
+                    ? GetReplicationOperation((int)OpCodes.Insert, new object[] { key, entry, null, context }, 0, null, 0)
+                    : GetReplicationOperation((int)OpCodes.Remove, new object[] { key, ItemRemoveReason.Removed, false, null, null, null, LockAccessType.IGNORE_LOCK, 0UL, null, context }, 0, null, 0);
+                asyncReplicator.EnqueueOperation(key, operation);
+            }
+        }
+
+        protected override void OnClusterMessageHandled()
+        {
+            Replicate();
+        }
+
+        /// <summary>The replica this process keeps and the replicator stop with this member.</summary>
+        public override void Dispose()
+        {
+            base.Dispose();
+            _mirrorCache?.Dispose();
+            lock (Cluster.MembershipMutex)
+            {
+                if (asyncReplicator != null) StopAsyncReplicator();
+                otherReplica = null;
+            }
+        }
+
+        /// <summary>The buckets are here: the member serves them and the view is complete.</summary>
+        internal override void EndStateTransfer(object result)
+        {
+            _statusLatch.SetStatusBit(NodeStatus.Running, (byte)(NodeStatus.Initializing | NodeStatus.StateTxfr));
+            Cluster.MarkClusterStateTransferCompleted();
+            UpdateCacheStatistics();
+        }
+    }
+}

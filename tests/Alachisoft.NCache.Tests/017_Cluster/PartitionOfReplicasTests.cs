@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+using static Alachisoft.NCache.Tests.Cache.LocalCacheFixture;
+
+namespace Alachisoft.NCache.Tests.Cluster
+{
+    /// <summary>
+    /// Two caches whose configuration names the partition-of-replicas topology, on two loopback
+    /// hosts: each keeps half the buckets and, on the port after its own, the replica of the other's.
+    /// </summary>
+    public class PartitionOfReplicasTests
+    {
+        private static string Config(string name, int port, int portA, int portB)
+        {
+            string logPath = Path.Combine(Path.GetTempPath(), "ncache-tests-logs", port.ToString());
+            return "<configuration><cache-config cache-name=\"" + name + "\"><cache-settings inproc=\"False\">" +
+                "<logging enabled=\"True\" trace-errors=\"True\" log-path=\"" + logPath + "\"/>" +
+                "<storage type=\"heap\" cache-size=\"64\"/>" +
+                "<cache-topology topology=\"partition-of-replicas\"><cluster-settings operation-timeout=\"10\"><channel tcp-port=\"" + port + "\"/></cluster-settings></cache-topology>" +
+                "</cache-settings><cache-deployment><servers>" +
+                "<server-node ip=\"127.0.0.1\" port=\"" + portA + "\"/><server-node ip=\"127.0.0.2\" port=\"" + portB + "\"/>" +
+                "</servers></cache-deployment></cache-config></configuration>";
+        }
+
+        /// <summary>A port free on both hosts, with the next one free too (the replica's).</summary>
+        private static int FreePortPair()
+        {
+            while (true)
+            {
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                if (port < 65000 && new[] { port, port + 1 }.All(p => Free(IPAddress.Loopback, p) && Free(IPAddress.Parse("127.0.0.2"), p)))
+                    return port;
+            }
+        }
+
+        private static bool Free(IPAddress address, int port)
+        {
+            try
+            {
+                TcpListener probe = new TcpListener(address, port);
+                probe.Start();
+                probe.Stop();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        private static (Caching.Cache, Caching.Cache) StartPair(string name)
+        {
+            int portA = FreePortPair(), portB;
+            do portB = FreePortPair(); while (Math.Abs(portB - portA) < 2);
+            Caching.Cache a = Caching.Cache.CreateFromConfigString(Config(name, portA, portA, portB), name);
+            Caching.Cache b = Caching.Cache.CreateFromConfigString(Config(name, portB, portA, portB), name);
+            a.Start();
+            b.Start();
+            Thread.Sleep(3000); // the members find each other and hand the buckets over
+            return (a, b);
+        }
+
+        /// <summary>Reads every key on the cache until all are there, or the time is up; returns how many were.</summary>
+        private static int ReadAll(Caching.Cache cache, int count)
+        {
+            int found = 0;
+            for (int attempt = 0; attempt < 300 && found < count; attempt++)
+            {
+                if (attempt > 0) Thread.Sleep(100);
+                found = Enumerable.Range(0, count).Count(i => Get(cache, "key" + i) == "value" + i);
+            }
+            return found;
+        }
+
+        [Fact]
+        public void TwoMembersFormOneClusterAndAWriteOnOneIsReadOnTheOther()
+        {
+            var (a, b) = StartPair("porJoin");
+            try
+            {
+                for (int i = 0; i < 20; i++) Set(a, "key" + i, "value" + i);
+
+                Assert.Equal(20, ReadAll(b, 20));
+                Assert.Equal(20, b.Count);
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+    }
+}
