@@ -27,7 +27,7 @@ namespace Alachisoft.NGroups
     /// The group of a clustered cache over TCP. A member listens on its own address and dials the
     /// cache's configured servers; every pair of members shares one connection (when both dial at
     /// once, the one dialed by the lower address stays). The view is this member and every member it
-    /// has a live connection to, in address order; the first is the coordinator. A lost connection
+    /// has a live connection to, oldest first (by start, then address); the first is the coordinator. A lost connection
     /// is a member that left. Calls carry their request and reply with the compact formatter.
     /// </summary>
     public class TcpChannel : IDisposable
@@ -43,6 +43,8 @@ namespace Alachisoft.NGroups
         private long _lastRequestId;
         private volatile bool _closed;
         private readonly object _identity;
+        private readonly long _startedAt = DateTime.UtcNow.Ticks;
+        private readonly ConcurrentDictionary<Address, long> _peerStartedAt = new ConcurrentDictionary<Address, long>();
 
         public TcpChannel(string groupName, Address localAddress, IEnumerable<Address> initialHosts, IRequestHandler handler)
             : this(groupName, localAddress, initialHosts, handler, null)
@@ -71,10 +73,12 @@ namespace Alachisoft.NGroups
             get
             {
                 List<Address> members = new List<Address>(_connections.Keys) { _localAddress };
-                members.Sort((a, b) => a.CompareTo(b));
+                members.Sort((a, b) => StartedAt(a) != StartedAt(b) ? StartedAt(a).CompareTo(StartedAt(b)) : a.CompareTo(b));
                 return members;
             }
         }
+
+        private long StartedAt(Address member) => member.Equals(_localAddress) ? _startedAt : _peerStartedAt.GetValueOrDefault(member);
 
         public Address Coordinator => Members[0];
 
@@ -94,7 +98,7 @@ namespace Alachisoft.NGroups
                     TcpClient client = new TcpClient(new IPEndPoint(_localAddress.IpAddress, 0));
                     client.Connect(host.IpAddress, host.Port);
                     Connection connection = new Connection(this, client, true);
-                    connection.Send(Hello, 0, new object[] { _groupName, _localAddress, _identity });
+                    connection.Send(Hello, 0, new object[] { _groupName, _localAddress, _identity, _startedAt });
                     connection.Start();
                     connection.Greeted.Wait(TimeSpan.FromSeconds(5));
                 }
@@ -326,7 +330,8 @@ namespace Alachisoft.NGroups
                                 if ((string)hello[0] != _channel._groupName) { Close(); return; }
                                 _peer = (Address)hello[1];
                                 _peerIdentity = hello[2];
-                                if (!_dialedByMe) Send(Hello, 0, new object[] { _channel._groupName, _channel._localAddress, _channel._identity });
+                                _channel._peerStartedAt[_peer] = (long)hello[3];
+                                if (!_dialedByMe) Send(Hello, 0, new object[] { _channel._groupName, _channel._localAddress, _channel._identity, _channel._startedAt });
                                 if (!_channel.Register(_peer, this, out bool isNew)) return;
                                 Greeted.Set();
                                 if (isNew) _channel.MemberJoined?.Invoke(_peer, _peerIdentity);

@@ -146,6 +146,19 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
+        /// <summary>The statistics page of a listed cache shows the default counters of its store, each for the cache's instance.</summary>
+        [Fact]
+        public async Task StatisticsPageShowsTheDefaultCountersOfTheCache()
+        {
+            using var client = _factory.CreateClient();
+            string list = await client.GetStringAsync("/LocalCaches");
+            string configId = Regex.Match(list, "configId=([^\"]+)\">" + ManagementServiceFixture.CacheName + "<").Groups[1].Value;
+
+            string html = await client.GetStringAsync("/Statistics?configId=" + configId);
+
+            Assert.Contains("<td>NCache</td><td>Hits/sec</td><td>" + ManagementServiceFixture.CacheName.ToLower() + "</td>", html);
+        }
+
         /// <summary>Posts a page's form with the antiforgery token its GET hands out.</summary>
         private static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string page, Dictionary<string, string> fields, string formPage = null)
         {
