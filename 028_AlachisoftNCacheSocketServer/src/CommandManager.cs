@@ -26,6 +26,7 @@ namespace Alachisoft.NCache.SocketServer
                 case Common.Protobuf.Command.Type.IS_LOCKED: return new Command.LockCommand();
             }
             if (command.bridgeCommand != null) return new BridgeClientCommand();
+            if (command.toolsCommand != null) return new ToolsCommandHandler();
             return new UnknownCommand();
         }
 

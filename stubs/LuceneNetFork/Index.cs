@@ -30,6 +30,11 @@ namespace Lucene.Net.Store
             IndexName = indexName;
             CacheContext = context;
             DirectoryPath = System.IO.Path.Combine(indexName, context.IsStartedAsMirror ? "replica" : "main");
+            // Bucket folders already on disk (kept from an earlier start, or imported) are opened with the index.
+            if (System.IO.Directory.Exists(FullPath))
+                foreach (string folder in System.IO.Directory.GetDirectories(FullPath, indexName + "-*"))
+                    if (int.TryParse(System.IO.Path.GetFileName(folder).Substring(indexName.Length + 1), out int bucketId))
+                        GetDirectory(bucketId);
         }
 
         public string IndexName { get; }
@@ -369,8 +374,10 @@ namespace Lucene.Net.Index
             return _writer.Writers.Any(w => w.HasUncommittedChanges());
         }
 
+        /// <summary>Waits for the writer to have opened every bucket of the node, so the reader sees them all.</summary>
         public IndexReader GetDirectoryReader(bool applyAllDeletes)
         {
+            _initialization.Wait();
             IndexReader[] readers = _writer.Writers.Select(w => (IndexReader)DirectoryReader.Open(w, applyAllDeletes)).ToArray();
             return readers.Length == 1 ? readers[0] : new MultiReader(readers);
         }

@@ -22,7 +22,7 @@ namespace Alachisoft.NCache.Client
     /// A cache on the service, reached over one connection to its client port; opened with a
     /// client cache, items are read and written through that local cache in front of it.
     /// </summary>
-    public sealed class Cache : ICache
+    public sealed class Cache : ICache, Core.IToolCache
     {
         public static readonly DateTime NoAbsoluteExpiration = DateTime.MaxValue;
 
@@ -33,9 +33,12 @@ namespace Alachisoft.NCache.Client
         private readonly DataTypeManager _dataTypeManager;
         private Caching.Cache _clientCache;
 
-        internal Cache(string name, Connection connection, string clientId)
+        private readonly string _storeType;
+
+        internal Cache(string name, Connection connection, string clientId, string storeType = null)
         {
             Name = name;
+            _storeType = storeType;
             _connection = connection;
             _messagingService = new MessagingService(this);
             _dataTypeManager = new DataTypeManager(this);
@@ -157,9 +160,23 @@ namespace Alachisoft.NCache.Client
                 CompressedValueEntry entry = LocalGet(key, null);
                 return entry == null ? null : new CacheItem(ValueSerializer.Deserialize<object>(((UserBinaryObject)entry.Value).DataList, entry.Flag.Data, Name));
             }
-            ValueResponse value = Send(KeyCommand(Command.Type.GET, key)).value;
-            if (!value.found) return null;
-            return new CacheItem(ValueSerializer.Deserialize<object>(value.data, value.flag, Name));
+            Response response = Send(new Command { toolsCommand = new ToolsCommand { type = ToolsCommand.Type.GET_CACHE_ITEM, key = key } });
+            if (!response.value.found) return null;
+            EntryType entryType = (EntryType)response.cacheItemInfo.entryType;
+            return new CacheItem(DataType(key, entryType) ?? ValueSerializer.Deserialize<object>(response.value.data, response.value.flag, Name)) { EntryType = entryType };
+        }
+
+        /// <summary>The handle of the data structure the key holds; null for plain data (and a counter, which has no handle here).</summary>
+        private object DataType(string key, EntryType entryType)
+        {
+            switch (entryType)
+            {
+                case EntryType.List: return new DataTypes.Collections.DistributedList<object>(this, key);
+                case EntryType.Queue: return new DataTypes.Collections.DistributedQueue<object>(this, key);
+                case EntryType.Set: return new DataTypes.Collections.DistributedHashSet<object>(this, key);
+                case EntryType.Dictionary: return new DataTypes.Collections.DistributedDictionary<string, object>(this, key);
+            }
+            return null;
         }
 
         public void Remove(string key)
@@ -183,6 +200,89 @@ namespace Alachisoft.NCache.Client
             Send(new Command { type = Command.Type.CLEAR });
             if (_clientCache != null)
                 _clientCache.Clear(new BitSet(), null, NewContext());
+        }
+
+        public string GetStoreType()
+        {
+            return _storeType;
+        }
+
+        /// <summary>How this client serializes values (its compact binary form).</summary>
+        public Common.Enum.SerializationFormat SerializationFormat
+        {
+            get { return Common.Enum.SerializationFormat.Binary; }
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            Response keys = Send(new Command { toolsCommand = new ToolsCommand { type = ToolsCommand.Type.GET_KEYS } });
+            return new KeyEnumerator(this, keys.keys);
+        }
+
+        public CacheItem GetInternalCacheItem(string key)
+        {
+            Response response = Send(new Command { toolsCommand = new ToolsCommand { type = ToolsCommand.Type.GET_CACHE_ITEM, key = key } });
+            if (!response.value.found) return null;
+            CacheItemInfo info = response.cacheItemInfo;
+            CacheItem item = new CacheItem
+            {
+                GetSerializedValue = ValueSerializer.Join(response.value.data),
+                FlagMap = new BitSet((byte)response.value.flag),
+                Version = new CacheItemVersion(response.value.version),
+                EntryType = (EntryType)info.entryType,
+                ObjectType = info.typeName,
+                Group = info.group,
+                SubGroup = info.subGroup
+            };
+            if (info.absExpiration != 0)
+                item.Expiration = new Expiration(ExpirationType.Absolute, new DateTime(info.absExpiration, DateTimeKind.Utc) - DateTime.UtcNow);
+            else if (info.sldExpiration != 0)
+                item.Expiration = new Expiration(ExpirationType.Sliding, new TimeSpan(info.sldExpiration));
+            return item;
+        }
+
+        /// <summary>The keys the service listed, each with its value read when asked for.</summary>
+        private sealed class KeyEnumerator : IDictionaryEnumerator
+        {
+            private readonly Cache _cache;
+            private readonly List<string> _keys;
+            private int _index = -1;
+
+            public KeyEnumerator(Cache cache, List<string> keys)
+            {
+                _cache = cache;
+                _keys = keys;
+            }
+
+            public object Key
+            {
+                get { return _keys[_index]; }
+            }
+
+            public object Value
+            {
+                get { return _cache.Get<object>(_keys[_index]); }
+            }
+
+            public DictionaryEntry Entry
+            {
+                get { return new DictionaryEntry(Key, Value); }
+            }
+
+            public object Current
+            {
+                get { return Entry; }
+            }
+
+            public bool MoveNext()
+            {
+                return ++_index < _keys.Count;
+            }
+
+            public void Reset()
+            {
+                _index = -1;
+            }
         }
 
         public void Dispose()

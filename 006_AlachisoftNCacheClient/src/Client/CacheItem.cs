@@ -74,6 +74,23 @@ namespace Alachisoft.NCache.Client
 
         public string TypeName { get; set; }
 
+        /// <summary>What the item is in the cache: plain data or a data structure.</summary>
+        public Common.Caching.EntryType EntryType { get; set; } = Common.Caching.EntryType.CacheData;
+
+        /// <summary>The value as the cache stores it (serialized); set on an item read as stored.</summary>
+        public byte[] GetSerializedValue { get; set; }
+
+        /// <summary>The type name the cache keeps for the value.</summary>
+        public string ObjectType { get; set; }
+
+        /// <summary>The caching module the item belongs to; null for a client's own item.</summary>
+        public Common.Extensibility.ModuleInfo ModuleInfo { get; set; }
+
+        public bool IsModuleData
+        {
+            get { return ModuleInfo != null; }
+        }
+
         public CacheItemUpdatedCallback CacheItemUpdatedCallback { get; set; }
 
         public CacheItemRemovedCallback CacheItemRemovedCallback { get; set; }

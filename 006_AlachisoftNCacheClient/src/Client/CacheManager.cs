@@ -72,9 +72,10 @@ namespace Alachisoft.NCache.Client
                 }
 
                 string clientId = Guid.NewGuid().ToString();
+                Response init;
                 try
                 {
-                    connection.Send(new Command
+                    init = connection.Send(new Command
                     {
                         type = Command.Type.INIT,
                         initCommand = new InitCommand { cacheId = cacheName, clientId = clientId, isDotNetClient = true }
@@ -85,7 +86,7 @@ namespace Alachisoft.NCache.Client
                     connection.Dispose();
                     throw;
                 }
-                return new Cache(cacheName, connection, clientId);
+                return new Cache(cacheName, connection, clientId, init.storeType);
             }
             throw failure;
         }

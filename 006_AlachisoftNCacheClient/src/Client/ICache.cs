@@ -38,5 +38,8 @@ namespace Alachisoft.NCache.Client
         bool Contains(string key);
 
         void Clear();
+
+        /// <summary>Walks the cache's keys (an <see cref="System.Collections.IDictionaryEnumerator"/>: each key with its value).</summary>
+        System.Collections.IEnumerator GetEnumerator();
     }
 }

@@ -1,17 +1,18 @@
 using System.Collections;
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using Alachisoft.NCache.Caching.Statistics;
 using Alachisoft.NCache.Caching.Topologies.Clustered;
+using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Extensibility.Module;
 
 namespace Alachisoft.NCache.Caching
 {
     /// <summary>
-    /// What a clustered topology tells the caching modules of its cache. The modules' own bucket
-    /// distribution, transfer and statistics stand under CLUSTER_LAYER, which this build leaves
-    /// out: a module here keeps its state on the member it runs on, so it hears of members and
-    /// clients, and has no buckets to lock, count or hand over.
+    /// What a clustered topology tells the caching modules of its cache, and the calls the modules
+    /// of other members make on this member's (see ClusterCacheBase.Modules).
     /// </summary>
     public partial class Cache
     {
@@ -44,24 +45,123 @@ namespace Alachisoft.NCache.Caching
                 foreach (string client in clients) module.OnClientDisConnected(client);
         }
 
-        /// <summary>A member has ended a module's bucket transfer from this one; modules transfer no buckets in this build.</summary>
-        internal void SignalEndOfModuleStateTxfr(string moduleName, Address requestingNode)
+        /// <summary>The loaded module of that name (the module's own name, as the other members send it).</summary>
+        private CachingModule ModuleNamed(string moduleName)
         {
+            return LoadedModules().FirstOrDefault(module => module.Name == moduleName);
         }
 
-        /// <summary>Takes a member's module bucket counts; modules keep no buckets in this build.</summary>
+        /// <summary>A member has ended a module's bucket transfer from this one.</summary>
+        internal void SignalEndOfModuleStateTxfr(string moduleName, Address requestingNode)
+        {
+            ModuleNamed(moduleName)?.SignalEndOfModuleStateTxfr(requestingNode);
+        }
+
+        /// <summary>This member's modules count their buckets into its statistics, and their maps take the counts.</summary>
         internal void UpdateModuleBucketsStats(NodeInfo node)
         {
+            if (node.Statistics == null) return;
+            foreach (CachingModule module in LoadedModules())
+            {
+                module.UpdateBucketStatistcs();
+                module.DistributionMgr.UpdateBucketStats(node.Statistics.ModuleLocalBuckets, node.Address);
+            }
         }
 
         internal void UpdateModuleStatistics()
         {
+            foreach (CachingModule module in LoadedModules()) module.UpdateModuleCounters();
         }
 
-        /// <summary>Locks module buckets for a member that pulls them; with no module buckets in this build, none is locked.</summary>
+        /// <summary>Locks a module's buckets for the member that pulls them: operand [buckets, owner, module name].</summary>
         internal Hashtable LockModuleBucketPOR(object info)
         {
-            return new Hashtable();
+            object[] args = (object[])info;
+            return ModuleNamed((string)args[2])?.LockModuleBucketsPOR((ArrayList)args[0], (Address)args[1]);
+        }
+
+        /// <summary>Raised when a module's bucket map changed, with the module's name, for the clients that route by it.</summary>
+        public event Action<string> ModuleHashmapChanged;
+
+        internal void NotifyModuleClientHashmapChange(string moduleName)
+        {
+            ModuleHashmapChanged?.Invoke(moduleName);
+        }
+
+        internal void OnModuleStateTransferStarted()
+        {
+            foreach (CachingModule module in LoadedModules()) module.OnStateTransferStarted();
+        }
+
+        internal void OnModuleStateTransferCompleted()
+        {
+            foreach (CachingModule module in LoadedModules()) module.OnStateTransferCompleted();
+        }
+
+        internal void OnModuleBucketsTransferred(ArrayList bucketIds)
+        {
+            foreach (CachingModule module in LoadedModules())
+                foreach (int bucketId in bucketIds) module.OnBucketTransferCompleted(bucketId);
+        }
+
+        internal void SetModuleState(string moduleName, byte[] state)
+        {
+            ModuleNamed(moduleName)?.SetModuleState(state);
+        }
+
+        /// <summary>A module's operation its coordinator replicated here: [module name, operation, context].</summary>
+        internal object HandleModuleOperationReplication(object[] args)
+        {
+            ModuleNamed((string)args[0])?.OnModuleOperationReplication(args[1], args[2] as Common.Module.ModuleOperationContext);
+            return null;
+        }
+
+        /// <summary>A client's module command another member forwarded here: [module name, version, client id, payload].</summary>
+        internal List<byte[]> HandleModuleProxyCommand(Address local, object[] args)
+        {
+            return ModuleNamed((string)args[0])?.ProcessCommand((string)args[2], (List<byte[]>)args[3], local);
+        }
+
+        /// <summary>Runs a module call another member made (ClusterCacheBase.Modules): [call, module name, arguments...].</summary>
+        internal object HandleModuleCall(Address src, object[] args)
+        {
+            string call = (string)args[0];
+            if (call == "InternalCommand")
+            {
+                foreach (CachingModule each in LoadedModules()) each.ProcessInternalCommand(null, (object[])args[2]);
+                return null;
+            }
+            CachingModule module = ModuleNamed((string)args[1]);
+            if (module == null) return null;
+            switch (call)
+            {
+                case "GetState":
+                    return module.GetModuleState();
+                case "TransferBucket":
+                    return module.TransferBucket((ArrayList)args[2], (Chunck)args[3], (byte)args[4], (int)args[5], src, (bool)args[6]).SerializablePayload;
+                case "EndTransfer":
+                    module.EndStateTransfer(args[2]);
+                    return null;
+                case "AckTransfer":
+                    module.AckModuleStateTxfr((ArrayList)args[2], src, null);
+                    return null;
+                case "ReleaseBuckets":
+                    module.ReleaseBuckets((ArrayList)args[2], src);
+                    return null;
+                case "IsBucketFunctional":
+                    return module.IsBucketFunctional((int)args[2]);
+                case "GetDistributionInfo":
+                    return new ServerDistributionInfo { Address = module.CacheContext.LocalAddress, DistributionInfo = module.GetDistributionInfo(), IsMirror = module.CacheContext.IsStartedAsMirror };
+                case "InstallDistributionMap":
+                    module.InstallDistributionMap((DistributionInfo)args[2]);
+                    return null;
+                case "Replicate":
+                    module.OnModuleOperationRecieved(args[2]);
+                    return null;
+                case "IsUnderStateTransfer":
+                    return module.IsModuleUnderStateTransfer();
+            }
+            return null;
         }
     }
 }

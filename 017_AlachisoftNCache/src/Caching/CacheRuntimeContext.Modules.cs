@@ -28,10 +28,17 @@ namespace Alachisoft.NCache.Caching
             get { return CacheImpl is Topologies.Clustered.ClusterCacheBase; }
         }
 
-        /// <summary>The topology by the configuration's name: a local cache, or one of a cluster.</summary>
+        /// <summary>
+        /// The topology by the configuration's name: a local cache, a partition-of-replicas cache (by
+        /// the name the caching modules give it), or another one of a cluster.
+        /// </summary>
         public CacheTopology CacheTopology
         {
-            get { return CacheRoot.Configuration.CacheType == "clustered-cache" ? CacheTopology.Clustered : CacheTopology.Local; }
+            get
+            {
+                if (CacheRoot.Configuration.CacheType != "clustered-cache") return CacheTopology.Local;
+                return CacheRoot.Configuration.Topology == "partition-of-replicas" ? CacheTopology.PartitionedReplicas : CacheTopology.Clustered;
+            }
         }
 
         /// <summary>The cache keeps its values in the binary form its socket server hands out.</summary>

@@ -11,6 +11,9 @@ namespace Alachisoft.NGroups
 
         public Array UserPayload { get; set; }
 
+        /// <summary>The sender's buffer of the payload; it stays on the sender.</summary>
+        public System.IO.Stream SerilizationStream { get; set; }
+
         public void Deserialize(CompactReader reader)
         {
             SerializablePayload = reader.ReadObject();

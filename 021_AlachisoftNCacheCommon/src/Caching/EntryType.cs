@@ -35,5 +35,10 @@ namespace Alachisoft.NCache.Common.Caching
         Hash = Dictionary,
         CounterValue = Counter,
         CounterBigInt = Counter,
+        DS_Counter = Counter,
+        DS_Dictionary = Dictionary,
+        DS_List = List,
+        DS_HashSet = Set,
+        DS_Queue = Queue,
     }
 }

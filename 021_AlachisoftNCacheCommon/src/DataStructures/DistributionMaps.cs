@@ -37,7 +37,7 @@ namespace Alachisoft.NCache.Common.DataStructures
     }
 
     /// <summary>Everything a node knows about the distribution, as kept or persisted.</summary>
-    public class DistributionInfo
+    public class DistributionInfo : ICompactSerializable
     {
         public DistributionMaps DistributionMaps { get; set; }
 
@@ -54,5 +54,42 @@ namespace Alachisoft.NCache.Common.DataStructures
         public int MapVersion { get; set; }
 
         public long TotalBuckets { get; set; }
+
+        /// <summary>A copy whose maps and stats are lists of their own, so later changes to this one leave it as it was.</summary>
+        public object Clone()
+        {
+            DistributionInfo copy = (DistributionInfo)MemberwiseClone();
+            if (DistributionMaps != null)
+                copy.DistributionMaps = new DistributionMaps(DistributionMaps.Hashmap?.Clone() as ArrayList, DistributionMaps.BucketsOwnershipMap?.Clone() as Hashtable) { LeavingNode = DistributionMaps.LeavingNode };
+            copy.BucketsStats = BucketsStats?.Clone() as Hashtable;
+            copy.PartitionNodesInfo = PartitionNodesInfo?.Clone() as Hashtable;
+            return copy;
+        }
+
+        public void Deserialize(CompactReader reader)
+        {
+            DistributionMaps = reader.ReadObject() as DistributionMaps;
+            BucketsStats = reader.ReadObject() as Hashtable;
+            string[] cacheNodes = reader.ReadObject() as string[];
+            CacheNodes = cacheNodes == null ? null : System.Array.ConvertAll(cacheNodes, id => new Mirroring.CacheNode(id));
+            PartitionNodesInfo = reader.ReadObject() as Hashtable;
+            CacheName = reader.ReadObject() as string;
+            MapId = reader.ReadObject() as string;
+            MapVersion = reader.ReadInt32();
+            TotalBuckets = reader.ReadInt64();
+        }
+
+        /// <summary>A cache node is written as its id.</summary>
+        public void Serialize(CompactWriter writer)
+        {
+            writer.WriteObject(DistributionMaps);
+            writer.WriteObject(BucketsStats);
+            writer.WriteObject(CacheNodes == null ? null : System.Array.ConvertAll(CacheNodes, node => node.NodeId));
+            writer.WriteObject(PartitionNodesInfo);
+            writer.WriteObject(CacheName);
+            writer.WriteObject(MapId);
+            writer.Write(MapVersion);
+            writer.Write(TotalBuckets);
+        }
     }
 }

@@ -86,6 +86,13 @@ namespace Alachisoft.NCache.Common.Module
         /// When Index Bucket status is Acknowledged, first Index Bucket file will read and make
         /// Document, then delete the Index Bucket folder
         /// </summary>
-        Acknowledged
+        Acknowledged,
+
+        /// <summary>
+        /// The import tool's states of a bucket it sends: not sent yet, being sent, sent whole
+        /// </summary>
+        NotStarted,
+        InProgress,
+        COMPLETED
     }
 }

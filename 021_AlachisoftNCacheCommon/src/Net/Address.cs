@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.Common.Net
 
         public IPAddress IpAddress => _ipAddress;
 
-        public int Port => _port;
+        public int Port { get => _port; set => _port = value; }
 
         /// <summary>Negative, zero or positive as this address sorts before, equal to or after <paramref name="other"/>.</summary>
         public int compare(Address other)

@@ -118,8 +118,10 @@ namespace Alachisoft.NCache.PremiseProvider
                 try
                 {
                     //Getting IPs of the servers to fetch monitoring stats
-                    string[] serverIPs = new string[CacheSettings.CacheDeployment.Servers.ServerNodeList.Length];
-                    for (var i = 0; i < CacheSettings.CacheDeployment.Servers.ServerNodeList.Length; i++)
+                    // A local cache's configuration names no servers: its node is the manager's own.
+                    LocalCacheManager local = this as LocalCacheManager;
+                    string[] serverIPs = local != null ? new[] { local.ServerIP } : new string[CacheSettings.CacheDeployment.Servers.ServerNodeList.Length];
+                    for (var i = 0; local == null && i < CacheSettings.CacheDeployment.Servers.ServerNodeList.Length; i++)
                     {
                         serverIPs[i] = CacheSettings.CacheDeployment.Servers.ServerNodeList[i].IP;
                     }

@@ -154,7 +154,7 @@ namespace Alachisoft.NCache.PremiseProvider
             return TaskHelper.RunTaskAsync(() => CommunicationServer.IsCacheRegistered(cacheName), cancellationToken);
         }
 
-        public Task<bool> IsNodeAuthorizedAsync(SecurityModel securityModel, CancellationToken cancellationToken)
+        public Task<bool> IsNodeAuthorizedAsync(SecurityModel securityModel, CancellationToken cancellationToken = default)
         {
             // A null security model sends null for both values, which asks the node to authorize
             // with no credentials.
@@ -171,7 +171,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 cancellationToken);
         }
 
-        public Task<ServerLicenseInfo> GetServerLicenseInfoAsync(CancellationToken cancellationToken, bool getLatestInfo = false)
+        public Task<ServerLicenseInfo> GetServerLicenseInfoAsync(CancellationToken cancellationToken = default, bool getLatestInfo = false)
         {
             // With getLatestInfo the node is asked to refresh its license info; otherwise the
             // node's cached copy is returned, which is cheaper but may be stale.
@@ -274,7 +274,7 @@ namespace Alachisoft.NCache.PremiseProvider
             return TaskHelper.RunTaskAsync(() => CommunicationServer.GetConfigurationId(cacheName), cancellationToken);
         }
 
-        public Task<Dictionary<string, CacheServerConfig>> GetCachesAsync(CacheTopology cacheTopology, CancellationToken cancellationToken)
+        public Task<Dictionary<string, CacheServerConfig>> GetCachesAsync(CacheTopology cacheTopology = CacheTopology.Local, CancellationToken cancellationToken = default)
         {
             return TaskHelper.RunTaskAsync(() => CommunicationServer.GetConfigurationOfAllCaches(cacheTopology), cancellationToken);
         }

@@ -508,10 +508,10 @@ namespace Alachisoft.NCache.PremiseProvider
                     // Disconnected.
                     var counters = GetCacheStatisticsAsync(node, cancellationToken).Result;
                     cacheHealthStatus.Status = CacheStatus.Running;
-                    // When the cache is reachable but not running, ConnectivityStatus is left at
-                    // its default value, not set to Disconnected.
-                    nodeStatus.ConnectivityStatus = ConnectivityStatus.Connected;
+                    nodeStatus.ConnectivityStatus = ConnectivityStatus.Running;
                 }
+                else
+                    nodeStatus.ConnectivityStatus = ConnectivityStatus.CacheStoped;
             }
             catch (Exception)
             {

@@ -1,3 +1,4 @@
+using System.Linq;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Management;
 
@@ -16,5 +17,11 @@ namespace Alachisoft.NCache.Automation.Util
 
         /// <summary>The distinguished name security.ncconf gives the administrators' group.</summary>
         public static string GetDNOfGroup(Group group) => group?.DN;
+
+        /// <summary>The distinguished name security.ncconf gives that administrator (name case ignored); null when it lists none of that name.</summary>
+        public static string GetAdminDnFromSecurityConfig(SecurityConfig securityConfig, string adminName)
+        {
+            return GetDNOfUser(securityConfig.Administrator.Users?.FirstOrDefault(u => string.Equals(u.Id, adminName, System.StringComparison.OrdinalIgnoreCase)));
+        }
     }
 }

@@ -107,6 +107,7 @@ namespace Alachisoft.NCache.Automation.Util
         public static string GetStoreDisplayName(string store, string topology)
         {
             string kind = string.Equals(topology, "local-cache", StringComparison.OrdinalIgnoreCase) ? "Local Cache" : "Distributed Cache";
+            if (string.Equals(store, "distributed-lucene", StringComparison.OrdinalIgnoreCase)) return "Distributed Lucene";
             return string.Equals(store, "distributed-cache-persistence", StringComparison.OrdinalIgnoreCase) ? kind + " with Persistence" : kind;
         }
 

@@ -11,14 +11,11 @@ using Alachisoft.NCache.Management.ServiceControl;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.AssemblyBrowser;
 using Alachisoft.NCache.Config.NewDom;
-using Alachisoft.NCache.Common.Web.Util;
 using Alachisoft.NCache.Common.Exceptions;
 
 using System.IO;
-using Alachisoft.NCache.CacheManagement;
 using Alachisoft.NCache.ServiceControl;
 using Alachisoft.NCache.Common.PostActionManagement;
-using Alachisoft.NCache.SupportUtility.Tools;
 
 namespace Alachisoft.NCache.Automation.ToolsBase
 {
@@ -101,7 +98,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         /// </summary>
         public void AddBackingSource()
         {
-            AssemblyBrowser.AssemblyDef asm = null;
+            AssemblyDef asm = null;
 
             if (!ValidateParameters()) return;
 
@@ -151,7 +148,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     if (cacheServer != null)
                     {
                         // Bug# 635- To not allowing backing source change, when cache is running.
-                        CacheManager.RegisteredCacheConfig registeredCacheConfig = cacheServer.IsClusteredCache(CacheName.ToLower());
+                        var registeredCacheConfig = cacheServer.IsClusteredCache(CacheName.ToLower());
 
                         // A clustered cache may be stopped here but still running on another node,
                         // so every configured node is asked. Any running node aborts the command
@@ -418,7 +415,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         /// new one. The new provider becomes the default when no providers exist yet; otherwise it
         /// follows the DefaultProvider switch.
         /// </summary>
-        public Hashtable GetProvider(Provider[] prov, AssemblyBrowser.AssemblyDef asm)
+        public Hashtable GetProvider(Provider[] prov, AssemblyDef asm)
         {
             Hashtable pHash = new Hashtable();
             Provider pr = new Provider();

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Management.Automation;
 using Alachisoft.NCache.Automation.ToolsOutput;
-using Alachisoft.NCache.Tools.AddDataShare;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Tools.Common;

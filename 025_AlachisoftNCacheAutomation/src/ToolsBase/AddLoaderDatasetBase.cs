@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Management.Automation;
 using Alachisoft.NCache.Automation.ToolsOutput;
 using Alachisoft.NCache.Automation.Util;
@@ -104,7 +105,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
 
                 ICacheServer mgmtServer = null;
-                CacheServerConfig cacheConfiguration = null;
+                Config.NewDom.CacheServerConfig cacheConfiguration = null;
                 try
                 {
                     // Waits up to 30 seconds for the management connection. A TLS failure reports
@@ -157,9 +158,9 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
                     // Dataset names are compared case-insensitively, so "Orders" and "orders"
                     // count as the same dataset.
-                    if (cacheConfiguration.CacheSettings.CacheLoader.Tags != null)
+                    if (cacheConfiguration.CacheSettings.CacheLoader.Datasets != null)
                     {
-                        foreach (LoaderTag loaderTag in cacheConfiguration.CacheSettings.CacheLoader.Tags.DistributionHints)
+                        foreach (LoaderTag loaderTag in cacheConfiguration.CacheSettings.CacheLoader.Datasets)
                         {
                             if (string.Compare(loaderTag.Name, Dataset, true) == 0)
                             {
@@ -181,10 +182,10 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     else
                         newDataset.ScheduleUnit = ScheduleOption.ToString();
 
-                    if (cacheConfiguration.CacheSettings.CacheLoader.Tags == null)
-                        cacheConfiguration.CacheSettings.CacheLoader.Tags = new TagList();
+                    if (cacheConfiguration.CacheSettings.CacheLoader.Datasets == null)
+                        cacheConfiguration.CacheSettings.CacheLoader.Datasets = new LoaderTag[0];
 
-                    cacheConfiguration.CacheSettings.CacheLoader.Tags.AddDataset(newDataset);
+                    cacheConfiguration.CacheSettings.CacheLoader.Datasets = cacheConfiguration.CacheSettings.CacheLoader.Datasets.Append(newDataset).ToArray();
 
                     // Credentials are sent only when both the user ID and the password are
                     // non-empty; otherwise null is passed for both.

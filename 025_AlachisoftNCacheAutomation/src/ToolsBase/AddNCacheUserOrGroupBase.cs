@@ -13,7 +13,6 @@ using System.Security;
 using System.DirectoryServices.Protocols;
 using System.Collections;
 
-using Alachisoft.NCache.ToolUtils;
 using Alachisoft.NCache.Automation.ToolsParametersBase;
 using Alachisoft.NCache.Automation.Util;
 using Alachisoft.NCache.Automation.ToolsOutput;
@@ -464,7 +463,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 
                 return true;
             }
-            catch (SecurityException)
+            catch (Runtime.Exceptions.SecurityException)
             {
                 // A SecurityException is turned into a message asking for node credentials.
                 throw new Exception("Error: Please provide user name and password for store nodes.");

@@ -14,6 +14,7 @@ using Alachisoft.NCache.Tools.Common;
 using Alachisoft.NCache.Security.Config;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Runtime.Exceptions;
+using User = Alachisoft.NCache.Common.User;
 
 namespace Alachisoft.NCache.Automation.ToolsBase
 {
@@ -598,7 +599,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
                     foreach (User u in _newUsers)
                     {
-                        serverconfig.CacheSettings.Security.Users[i] = new Alachisoft.NCache.Security.Config.User() { Id = u.Id, DN = u.DN };
+                        serverconfig.CacheSettings.Security.Users[i] = new User() { Id = u.Id, DN = u.DN };
                         i++;
                     }
                 }
@@ -614,7 +615,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
                     while (e.MoveNext())
                     {
-                        userarray[i] = new Alachisoft.NCache.Security.Config.User();
+                        userarray[i] = new User();
                         if (e.Current != null)
                         {
                             userarray[i].Id = ((User)e.Current).Id;
@@ -634,7 +635,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
                     foreach (User u in _newUsers)
                     {
-                        userarray[i] = new Alachisoft.NCache.Security.Config.User() { Id = u.Id, DN = u.DN };
+                        userarray[i] = new User() { Id = u.Id, DN = u.DN };
                         i++;
                     }
 

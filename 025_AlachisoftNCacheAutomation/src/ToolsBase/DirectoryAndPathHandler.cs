@@ -25,7 +25,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         #region Member Variables
         private readonly string _cacheName;
         #region GetSet
-        internal CacheServerConfig CacheConfig { get; set; }
+        internal Alachisoft.NCache.Config.NewDom.CacheServerConfig CacheConfig { get; set; }
         #region Paths
         #region Readonly
         /// <summary>
@@ -192,7 +192,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         /// Caches the first IndexPath found in an enabled Lucene module. It returns null when none
         /// is found, and repeats the lookup on each call until a value is found.
         /// </summary>
-        private string GetLuceneIndexPathFromCache(Module[] externalModules)
+        private string GetLuceneIndexPathFromCache(Alachisoft.NCache.Config.Dom.Module[] externalModules)
         {
             if (!string.IsNullOrEmpty(_indexPath))
             {
@@ -202,7 +202,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             {
                 if (externalModules != null)
                 {
-                    foreach (Module module in externalModules)
+                    foreach (Alachisoft.NCache.Config.Dom.Module module in externalModules)
                     {
                         if (module.Enable && module.ModuleName.Equals(ModuleUtil.LUCENE_MODULE_NAME))
                         {

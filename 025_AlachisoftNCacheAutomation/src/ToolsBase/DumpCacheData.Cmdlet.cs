@@ -17,14 +17,12 @@ using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Licensing;
 using Alachisoft.NCache.Client;
 using Alachisoft.NCache.Common.DataStructures;
-using Alachisoft.NCache.Common.DataStructures.Clients;
 using System.Reflection;
 using Alachisoft.NCache.Automation.ToolsObject;
 using Alachisoft.NCache.Caching.DataGrouping;
 using Alachisoft.NCache.Automation;
 using Alachisoft.NCache.Common.Messaging;
 using Alachisoft.NCache.Common.Net;
-using Alachisoft.NCache.Client.Option;
 using Alachisoft.NCache.Client.DataTypes.Collections;
 using Alachisoft.NCache.Client.DataTypes.Counter;
 using Alachisoft.NCache.Caching.Topologies.Clustered;
@@ -37,6 +35,7 @@ using Alachisoft.NCache.Client.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Alachisoft.NCache.Serialization.Formatters;
+using Exception = System.Exception;
 
 namespace Alachisoft.NCache.Automation.ToolsBase
 {

@@ -8,7 +8,6 @@ using Alachisoft.NCache.Automation.ToolsOutput;
 using Alachisoft.NCache.Automation.Util;
 using System.Management.Automation.Runspaces;
 using Alachisoft.NCache.Client;
-using Alachisoft.NCache.Common.Serialization;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.Stats;
 using Alachisoft.NCache.Common.DataStructures;

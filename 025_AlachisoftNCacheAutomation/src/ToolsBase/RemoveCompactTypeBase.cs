@@ -1,6 +1,5 @@
 using System;
 using System.Management.Automation;
-using Alachisoft.NCache.Tools.AddDataShare;
 using Alachisoft.NCache.Automation.ToolsOutput;
 using System.Collections;
 using Alachisoft.NCache.Config.NewDom;

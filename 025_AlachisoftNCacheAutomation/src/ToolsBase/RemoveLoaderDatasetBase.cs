@@ -109,7 +109,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     LoaderTag dataset = null;
                     // Dataset names are compared without regard to case, and only the first match
                     // is removed.
-                    foreach (LoaderTag tag in conf.CacheSettings.CacheLoader.Tags.DistributionHints)
+                    foreach (LoaderTag tag in conf.CacheSettings.CacheLoader.Datasets)
                     {
                         if (String.Compare(tag.Name, Dataset, true) == 0)
                         {
@@ -120,7 +120,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
                     if (dataset != null)
                     {
-                        conf.CacheSettings.CacheLoader.Tags.RemoveDataset(dataset);
+                        conf.CacheSettings.CacheLoader.Datasets = Array.FindAll(conf.CacheSettings.CacheLoader.Datasets, d => d != dataset);
                     }
                     else
                     {

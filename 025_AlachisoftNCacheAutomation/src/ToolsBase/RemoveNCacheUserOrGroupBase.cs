@@ -295,7 +295,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                         OutputProvider.WriteLine($"Info: {type} {UserOrGroupName} has been removed successfully.");
                     }
                 }
-                catch (SecurityException)
+                catch (Runtime.Exceptions.SecurityException)
                 {
                     throw new Exception("Error: Please provide user name and password for cache nodes.");
                 }

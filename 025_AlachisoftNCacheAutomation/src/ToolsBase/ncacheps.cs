@@ -19,6 +19,7 @@ using Alachisoft.NCache.Config;
 using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Management.ServiceControl;
+using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.ServiceControl;
 using Alachisoft.NCache.Tools.Common;

@@ -55,6 +55,54 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
 
         private string _nodeUserName = string.Empty;
 
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Enables security on the cache; at least one user has to be added first with -AddUser.")]
+        [Argument("/e", "/enable-security", "-e", "--enable-security", false)]
+        public SwitchParameter EnableSecurity { get; set; }
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Disables security on the cache.")]
+        [Argument("/d", "/disable-security", "-d", "--disable-security", false)]
+        public SwitchParameter DisableSecurity { get; set; }
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Adds the user given with -NewUser to the cache's users.")]
+        [Argument("/a", "/add-user", "-a", "--add-user", false)]
+        public SwitchParameter AddUser { get; set; }
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Removes the user given with -DeleteUser from the cache's users.")]
+        [Argument("/r", "/remove-user", "-r", "--remove-user", false)]
+        public SwitchParameter RemoveUser { get; set; }
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Specifies the host of the LDAP server that signs the users in.")]
+        [Argument("/dc", "/domain-controller", "-dc", "--domain-controller")]
+        public string DomainController { get; set; } = string.Empty;
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Specifies the port of the LDAP server.")]
+        [Argument("/dp", "/domain-controller-port", "-dp", "--domain-controller-port")]
+        public int DomainControllerPort { get; set; } = 389;
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Specifies the host of a secondary LDAP server.")]
+        [Argument("/sdc", "/secondary-ldap", "-sdc", "--secondary-ldap")]
+        public string SecondaryLdap { get; set; } = string.Empty;
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Specifies the port of the secondary LDAP server.")]
+        [Argument("/sdp", "/secondary-ldap-port", "-sdp", "--secondary-ldap-port")]
+        public int SecondaryLdapPort { get; set; } = 389;
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Specifies the user to add.")]
+        [Argument("/nu", "/new-user", "-nu", "--new-user")]
+        public string NewUser { get; set; } = string.Empty;
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Specifies the distinguished name of the user to add.")]
+        [Argument("/nd", "/new-user-dn", "-nd", "--new-user-dn")]
+        public string NewUserDN { get; set; } = string.Empty;
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Specifies the password of the user to add.")]
+        [Argument("/np", "/new-user-password", "-np", "--new-user-password")]
+        public string NewUserPassword { get; set; } = string.Empty;
+
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Specifies the user to remove.")]
+        [Argument("/du", "/delete-user", "-du", "--delete-user")]
+        public string DeleteUser { get; set; } = string.Empty;
+
 
     }
 }

@@ -15,7 +15,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         private string _server = string.Empty;
         private int _port = CacheConfigManager.NCacheTcpPort;
 
-        [Parameter(Mandatory = true, ValueFromPipelineByPropertyName = true, HelpMessage = "Specifies the name of the user or group.")]
+        [Parameter(ValueFromPipelineByPropertyName = true, HelpMessage = "Specifies the name of the user or group.")]
         [CLIArgument("ug", "user-or-group-name", "Specifies the name of the user or group.")]
         public string UserOrGroupName { get; set; }
 

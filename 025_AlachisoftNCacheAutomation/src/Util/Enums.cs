@@ -21,7 +21,9 @@ namespace Alachisoft.NCache.Automation.Util
         CACHEITEM_METADATA = 3,
         DATASTRUCTURE_METADATA = 4,
         Topics = 5,
-        Messages = 6
+        Messages = 6,
+        CacheItemDependencies = 7,
+        DataStructureDependencies = 8
     }
     enum Operations
     {

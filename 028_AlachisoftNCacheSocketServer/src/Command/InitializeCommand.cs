@@ -2,6 +2,7 @@ using System;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Common.ResponseSerialization;
+using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Runtime.Exceptions;
 
@@ -25,12 +26,15 @@ namespace Alachisoft.NCache.SocketServer.Command
                 clientManager.IsDotNetClient = init.isDotNetClient;
                 clientManager.CmdExecuter = new NCache(cache, clientManager);
 
-                _serializedResponsePackets.Add(clientManager.ResponseBuilder.BuildResponse(new ResponseOptions
+                // A cache configured without a store is a plain distributed cache.
+                string store = CacheConfigManager.GetConfiguredCache(init.cacheId)?.Store;
+                _serializedResponsePackets.Add(ResponseHelper.SerializeResponse(new Response
                 {
-                    Response = new ValueResponse { found = true },
-                    RequestId = command.requestID,
-                    CommandId = command.commandID,
-                    ResponseType = Response.Type.INIT
+                    value = new ValueResponse { found = true },
+                    requestId = command.requestID,
+                    commandID = command.commandID,
+                    responseType = Response.Type.INIT,
+                    storeType = string.IsNullOrEmpty(store) ? "distributed-cache" : store
                 }));
             }
             catch (System.Exception e)

@@ -4,9 +4,12 @@ using System.Reflection;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.DataPersistence;
 using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Messaging;
+using Alachisoft.NCache.Common.Pooling.Stats;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Config.NewDom.Persistence;
 using Alachisoft.NCache.DataPersistence.PersistenceProvider;
+using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.Management
 {
@@ -59,6 +62,30 @@ namespace Alachisoft.NCache.Management
         public void StopMigrationJob(string cacheId)
         {
             PersistenceProvidersHandler.StopMigrationJob(_migrationJobs.GetValueOrDefault(cacheId, cacheId));
+        }
+
+        /// <summary>
+        /// The engine's pool managers (Common.Pooling.PoolManager) keep no pool: they hand out new
+        /// objects and take none back, so a cache has no pool whose stats could be read.
+        /// </summary>
+        public PoolStats GetPoolStats(PoolStatsRequest request)
+        {
+            throw new ManagementException("Cache '" + request.CacheId + "' keeps no object, array or string pools on this node: its pool managers hand out new objects and take none back.");
+        }
+
+        public List<TopicBackupItem> GetTopicsForBackup(string cacheId, byte[] userId, byte[] password)
+        {
+            return RunningCache(cacheId).GetTopicsForBackup();
+        }
+
+        public string[] GetTopicMessageIds(string cacheId, string topic, byte[] userId, byte[] password)
+        {
+            return RunningCache(cacheId).GetTopicMessageIds(topic);
+        }
+
+        public TopicMessageChunk GetTopicMessages(string cacheId, string topic, string[] messageIds, byte[] userId, byte[] password)
+        {
+            return RunningCache(cacheId).GetTopicMessages(topic, messageIds);
         }
     }
 }

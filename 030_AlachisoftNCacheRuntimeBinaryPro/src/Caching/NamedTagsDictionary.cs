@@ -8,7 +8,7 @@ namespace Alachisoft.NCache.Runtime.Caching
     /// bool or DateTime value. Enumerates its entries as DictionaryEntry.
     /// </summary>
     [Serializable]
-    public class NamedTagsDictionary : IEnumerable
+    public class NamedTagsDictionary : IEnumerable, INamedTagTypeRetrieval
     {
         private readonly Hashtable _tags = new Hashtable(StringComparer.Ordinal);
 
@@ -35,6 +35,11 @@ namespace Alachisoft.NCache.Runtime.Caching
         public IEnumerator GetEnumerator()
         {
             return _tags.GetEnumerator();
+        }
+
+        public Type GetTypeInternal(object key)
+        {
+            return _tags[key]?.GetType();
         }
     }
 }

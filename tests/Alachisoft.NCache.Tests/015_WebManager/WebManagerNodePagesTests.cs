@@ -18,7 +18,7 @@ namespace Alachisoft.NCache.Tests.WebManager
 {
     /// <summary>The pages against the node of the management fixture, through the web manager's own pipeline.</summary>
     [Collection("Management service")]
-    public class WebManagerNodePagesTests : IClassFixture<WebApplicationFactory<CloudAuthController>>, IClassFixture<SlapdServer>
+    public partial class WebManagerNodePagesTests : IClassFixture<WebApplicationFactory<CloudAuthController>>, IClassFixture<SlapdServer>
     {
         private readonly ManagementServiceFixture _fixture;
         private readonly WebApplicationFactory<CloudAuthController> _factory;

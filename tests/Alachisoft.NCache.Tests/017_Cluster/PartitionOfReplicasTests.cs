@@ -28,7 +28,7 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         /// <summary>A port free on both hosts, with the next one free too (the replica's).</summary>
-        private static int FreePortPair()
+        internal static int FreePortPair()
         {
             while (true)
             {
@@ -60,12 +60,24 @@ namespace Alachisoft.NCache.Tests.Cluster
         {
             int portA = FreePortPair(), portB;
             do portB = FreePortPair(); while (Math.Abs(portB - portA) < 2);
-            Caching.Cache a = Caching.Cache.CreateFromConfigString(Config(name, portA, portA, portB), name);
-            Caching.Cache b = Caching.Cache.CreateFromConfigString(Config(name, portB, portA, portB), name);
-            a.Start();
-            b.Start();
-            Thread.Sleep(3000); // the members find each other and hand the buckets over
+            Caching.Cache a = StartMember(name, portA, portA, portB);
+            Caching.Cache b = StartMember(name, portB, portA, portB);
             return (a, b);
+        }
+
+        /// <summary>Starts the member on <paramref name="port"/> and waits while the members find each other and hand the buckets over.</summary>
+        private static Caching.Cache StartMember(string name, int port, int portA, int portB)
+        {
+            Caching.Cache cache = Caching.Cache.CreateFromConfigString(Config(name, port, portA, portB), name);
+            cache.Start();
+            Thread.Sleep(3000);
+            return cache;
+        }
+
+        /// <summary>Waits while either member (or the replica it keeps) still fetches buckets.</summary>
+        private static void WaitForStateTransfer(params Caching.Cache[] caches)
+        {
+            for (int i = 0; i < 300 && caches.Any(c => c.Context.CacheImpl.IsClusterInStateTransfer()); i++) Thread.Sleep(100);
         }
 
         /// <summary>Reads every key on the cache until all are there, or the time is up; returns how many were.</summary>
@@ -90,6 +102,58 @@ namespace Alachisoft.NCache.Tests.Cluster
 
                 Assert.Equal(20, ReadAll(b, 20));
                 Assert.Equal(20, b.Count);
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
+        [Fact]
+        public void AfterAMemberStopsItsDataIsServedFromTheReplica()
+        {
+            var (a, b) = StartPair("porLeave");
+            try
+            {
+                for (int i = 0; i < 20; i++) Set(a, "key" + i, "value" + i);
+                Assert.Equal(20, ReadAll(b, 20));
+
+                a.Stop();
+
+                Assert.Equal(20, ReadAll(b, 20));
+                WaitForStateTransfer(b);
+                Assert.Equal(20, b.Count);
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
+        [Fact]
+        public void AMemberThatRejoinsReceivesItsShareOfBuckets()
+        {
+            int portA = FreePortPair(), portB;
+            do portB = FreePortPair(); while (Math.Abs(portB - portA) < 2);
+            Caching.Cache a = StartMember("porRejoin", portA, portA, portB);
+            Caching.Cache b = StartMember("porRejoin", portB, portA, portB);
+            try
+            {
+                for (int i = 0; i < 20; i++) Set(a, "key" + i, "value" + i);
+                Assert.Equal(20, ReadAll(b, 20));
+                a.Stop();
+                Assert.Equal(20, ReadAll(b, 20));
+                WaitForStateTransfer(b);
+
+                a = StartMember("porRejoin", portA, portA, portB);
+
+                Assert.Equal(20, ReadAll(a, 20));
+                Assert.InRange(a.Context.CacheImpl.InternalCache.Count, 1, 19); // its own share, not all
+                WaitForStateTransfer(a, b);
+                b.Stop();
+                Assert.Equal(20, ReadAll(a, 20));
             }
             finally
             {

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
+using Alachisoft.NCache.Common.Caching;
+using Alachisoft.NCache.Common.Messaging;
 
 namespace Alachisoft.NCache.Caching.Messaging
 {
@@ -233,6 +235,64 @@ namespace Alachisoft.NCache.Caching.Messaging
                     foreach (KeyValuePair<string, Assignment> entry in assigned)
                         if (entry.Value.Topic == topic) ids.Add(entry.Key);
                 return ids.Count;
+            }
+        }
+
+        /// <summary>The topics with their subscriptions (id and type; the store keeps no policy), for a backup.</summary>
+        public List<TopicBackupItem> GetTopicsForBackup()
+        {
+            lock (_sync)
+            {
+                List<TopicBackupItem> topics = new List<TopicBackupItem>();
+                foreach (KeyValuePair<string, Dictionary<string, Subscription>> topic in _topics)
+                {
+                    TopicBackupItem item = new TopicBackupItem { TopicName = topic.Key };
+                    foreach (KeyValuePair<string, Subscription> subscription in topic.Value)
+                        item.Subscriptions.Add(new TopicSubscriptionItem { SubscriptionName = subscription.Key.Substring(subscription.Key.IndexOf(':') + 1), SubscriptionType = subscription.Value.Type.ToString() });
+                    topics.Add(item);
+                }
+                return topics;
+            }
+        }
+
+        /// <summary>The ids of the topic's messages some client still has to acknowledge.</summary>
+        public string[] GetMessageIds(string topic)
+        {
+            lock (_sync)
+            {
+                HashSet<string> ids = new HashSet<string>(StringComparer.Ordinal);
+                foreach (Dictionary<string, Assignment> assigned in _assigned.Values)
+                    foreach (KeyValuePair<string, Assignment> entry in assigned)
+                        if (entry.Value.Topic == topic) ids.Add(entry.Key);
+                return new List<string>(ids).ToArray();
+            }
+        }
+
+        /// <summary>The topic's messages of these ids, each with its payload as stored; those no longer there are counted as missed.</summary>
+        public TopicMessageChunk GetMessages(string topic, string[] messageIds)
+        {
+            lock (_sync)
+            {
+                TopicMessageChunk chunk = new TopicMessageChunk();
+                foreach (string messageId in messageIds)
+                {
+                    Assignment assignment = FindAssignment(topic, messageId);
+                    if (assignment == null)
+                    {
+                        chunk.MissedMessages++;
+                        continue;
+                    }
+                    object payload = assignment.Message.PayLoad;
+                    chunk.Messages.Add(new TopicMessageItem
+                    {
+                        MessageId = messageId,
+                        TopicName = topic,
+                        Payload = payload is UserBinaryObject binary ? binary.GetFullObject() : payload as byte[],
+                        CreationTime = assignment.Message.CreationTime,
+                        ExpirationTime = assignment.Message.ExpirationTime
+                    });
+                }
+                return chunk;
             }
         }
 

@@ -56,6 +56,9 @@ namespace Alachisoft.NCache.Caching.Statistics
         /// <summary>The buckets of a member of a partitioned cache (bucket id to BucketStatistics); null where the store counts none.</summary>
         public System.Collections.Hashtable LocalBuckets { get; set; }
 
+        /// <summary>The caching modules' buckets of this member, by bucket id; null until a module counts them.</summary>
+        public BucketStatistics[] ModuleLocalBuckets { get; set; }
+
         public void BumpHitCount()
         {
             Interlocked.Increment(ref _hitCount);

@@ -6,6 +6,9 @@ namespace Alachisoft.NCache.Caching.Util
 {
     public static class ConvHelper
     {
+        /// <summary>The absolute expiration of an item that has none.</summary>
+        public static readonly System.DateTime NoAbsoluteExpiration = System.DateTime.MaxValue;
+
         /// <summary>
         /// The hint a client cache keeps its copy of an item under: the item's time expirations
         /// (fixed, idle), without the dependencies on things outside, which the cache behind it

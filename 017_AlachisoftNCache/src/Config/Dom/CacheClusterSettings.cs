@@ -25,6 +25,10 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationSection("channel")]
         public ClusterChannelSettings Channel { get; set; } = new ClusterChannelSettings();
 
+        /// <summary>Whether a write waits for the replica; none when the settings name none.</summary>
+        [ConfigurationSection("replication-strategy")]
+        public ReplicationStrategy ReplicationStrategy { get; set; }
+
         internal static CacheClusterSettings Load(XmlElement element)
         {
             CacheClusterSettings cluster = new CacheClusterSettings();
@@ -34,6 +38,13 @@ namespace Alachisoft.NCache.Config.Dom
                 cluster.Channel.TcpPort = CacheServerConfig.Number(channel, "tcp-port", cluster.Channel.TcpPort);
             return cluster;
         }
+    }
+
+    [Serializable]
+    public class ReplicationStrategy
+    {
+        [ConfigurationAttribute("synchronous")]
+        public bool ReplicateSynchronous { get; set; }
     }
 
     [Serializable]

@@ -40,6 +40,8 @@ namespace Alachisoft.NCache.Config.Dom
 
         public Storage Storage { get; set; } = new Storage();
 
+        public AutoLoadBalancing AutoLoadBalancing { get; set; } = new AutoLoadBalancing();
+
         /// <summary>The topology, such as <c>local-cache</c>.</summary>
         public string Topology { get; set; } = "local-cache";
 
@@ -63,6 +65,9 @@ namespace Alachisoft.NCache.Config.Dom
 
         /// <summary>The default expirations; none when its settings name none.</summary>
         public ExpirationPolicy ExpirationPolicy { get; set; } = new ExpirationPolicy();
+
+        /// <summary>The cache's own security (its users); null when its settings have none.</summary>
+        public Security Security { get; set; }
 
         /// <summary>How the members reach each other; null for a cache kept by one member.</summary>
         public CacheClusterSettings Cluster { get; set; }

@@ -61,7 +61,7 @@ namespace Alachisoft.NCache.Extensibility.Module
             get { return CacheRuntimeContext.IsStartedAsMirror; }
         }
 #if CLUSTER_LAYER
-        public StatisticCounter PerfStatsColl
+        public IStatisticsCounter PerfStatsColl
         {
             get { return CacheRuntimeContext.PerfStatsColl; }
         }

@@ -292,6 +292,7 @@ namespace Alachisoft.NCache.Extensibility.Module
                     DistributionMgr = new Caching.Topologies.Clustered.DistributionManager(mem_assigned_percent, storage_size_bytes, DistributionInfo.DistributionMaps, exist_servers, DistributionInfo.BucketsStats, _cacheContext.NCacheLog, -1, false);
                     break;
                 case CacheTopology.PartitionOfReplicas:
+                case CacheTopology.PartitionedReplicas:
                     MirrorManager mirrorMgr = new MirrorManager(_cacheContext.NCacheLog);
                     // The mirror manager is seeded from the stored cache nodes when they are
                     // present, so replica pairs are known before the first install.

@@ -1,5 +1,8 @@
 using Alachisoft.NCache.Common.DataPersistence;
+using System.Collections.Generic;
 using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Messaging;
+using Alachisoft.NCache.Common.Pooling.Stats;
 using Alachisoft.NCache.Config.NewDom;
 
 namespace Alachisoft.NCache.Management
@@ -23,5 +26,17 @@ namespace Alachisoft.NCache.Management
         int GetMigrationJobPercentage(string cacheId);
 
         void StopMigrationJob(string cacheId);
+
+        /// <summary>The stats of the pools the running cache keeps on the node.</summary>
+        PoolStats GetPoolStats(PoolStatsRequest request);
+
+        /// <summary>The running cache's topics with their subscriptions, for a backup of its data.</summary>
+        List<TopicBackupItem> GetTopicsForBackup(string cacheId, byte[] userId, byte[] password);
+
+        /// <summary>The ids of the topic's messages the running cache still holds.</summary>
+        string[] GetTopicMessageIds(string cacheId, string topic, byte[] userId, byte[] password);
+
+        /// <summary>The topic's messages of these ids the running cache still holds.</summary>
+        TopicMessageChunk GetTopicMessages(string cacheId, string topic, string[] messageIds, byte[] userId, byte[] password);
     }
 }

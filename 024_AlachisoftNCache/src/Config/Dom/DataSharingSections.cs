@@ -4,34 +4,6 @@ using System.Collections.Generic;
 
 namespace Alachisoft.NCache.Config.Dom
 {
-    /// <summary>An attribute (field) of a class: of a query index, or a field a generic type provider does not serialize.</summary>
-    public class Attrib
-    {
-        public string ID { get; set; }
-        public string Name { get; set; }
-        public string Type { get; set; }
-    }
-
-    /// <summary>A class of a cache's query indexes, with the attributes it indexes.</summary>
-    public class Class
-    {
-        public string ID { get; set; }
-        public string Name { get; set; }
-        public Attrib[] Attributes { get; set; }
-
-        /// <summary><see cref="Attributes"/> by name.</summary>
-        public Hashtable AttributesTable
-        {
-            get
-            {
-                Hashtable table = new Hashtable();
-                foreach (Attrib attrib in Attributes ?? new Attrib[0])
-                    table[attrib.Name] = attrib;
-                return table;
-            }
-        }
-    }
-
     /// <summary>The query indexes of a cache: the classes whose attributes are indexed.</summary>
     public class QueryIndex
     {

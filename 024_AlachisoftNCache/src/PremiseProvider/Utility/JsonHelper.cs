@@ -25,7 +25,9 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         Compatible,
         Bridge,
         // Keeps the configuration the manager holds (another version's callers name it).
-        Current
+        Current,
+        // Refreshes nothing: the manager keeps its configuration and rebuilds its client cache managers.
+        Latest
     }
 
     /// <summary>

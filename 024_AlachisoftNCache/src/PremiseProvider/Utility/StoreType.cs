@@ -16,6 +16,7 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         SqlServer = Persistence,
         WithDataLoaderWithPersistence = Persistence,
         LuceneIndex = Lucene,
+        WithDataLoader = Lucene,
         MODULAR = Lucene
     }
 }

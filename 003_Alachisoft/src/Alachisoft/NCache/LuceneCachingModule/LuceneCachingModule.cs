@@ -1047,8 +1047,9 @@ namespace Alachisoft.NCache.LuceneCachingModule
             PartialOperationResult executionResult = PartialOperationResult.Success;
             replicaAddress = null;
 
-            // Replicated caches skip every routing check, so each node runs the call locally.
-            if (_cacheContext.CacheTopology != CacheTopology.Replicated)
+            // Replicated caches skip every routing check, so each node runs the call locally; so does
+            // a local cache, whose one node holds everything.
+            if (_cacheContext.CacheTopology != CacheTopology.Replicated && _cacheContext.CacheTopology != CacheTopology.Local)
             {
                 // With no execution context the call cannot say whether partial results are
                 // allowed, so only a fully running cluster may serve it.

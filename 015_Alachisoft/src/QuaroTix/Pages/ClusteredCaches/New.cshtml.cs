@@ -17,6 +17,7 @@ using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Config.NewDom.Persistence;
 using Alachisoft.NCache.PremiseProvider;
 using Alachisoft.NCache.PremiseProvider.Utility;
+using StoreType = Alachisoft.NCache.PremiseProvider.Utility.StoreType;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.WebManager.DependencyInjection;
@@ -173,7 +174,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 {
                     PersistanceProviderSettings settings = new Alachisoft.NCache.Config.NewDom.Persistence.PersistanceProviderSettings();
                     settings.ConnectionString = persistenceConnectionTestResult.ConnectionString;
-                    settings.ProviderType = PersistenceProviderTypeUtil.GetPersistenceProvider(providerType);
+                    settings.ProviderType = providerType.ToString();
                     // The tested settings are stored under the unique provider name for the store.
                     // SetConfigValues reads them back under the same name when the cache is built
                     // with persistence.
@@ -389,7 +390,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 if (providerInfo.IsServerInstallation && editionId.LicenseType == LicenseManager.LicenseType.EVALUATION_KEY
                 && serverLicense != null)
                 {
-                    bool isRegistered = node.RegisterServerAsync(serverLicense, cancellationToken).Result;
+                    var isRegistered = node.RegisterServerAsync(serverLicense, cancellationToken).Result;
                     editionId = node.GetServerLicenseInfoAsync(cancellationToken, true).Result;
                 }
 
@@ -645,7 +646,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             NewCache.CacheDeployment = cacheDeployment;
             // The deployment always takes the node list from the session, not from the posted
             // form.
-            NewCache.CacheDeployment.Servers.NodesList = Servers;
+            NewCache.CacheDeployment.Servers.NodesList = new List<ServerNode>(Servers.Cast<ServerNode>());
             
 
             if(NewCache.CacheSettings.Encryption != null)
@@ -695,7 +696,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
                 // The port is checked on each server in turn, and the first conflict returns a
                 // warning. An empty string means the port is free everywhere.
-                if (!_nodeManager.CreateOrGet(serverIPs[i]).IsClusterPortAvailableAsync(clusterport).Result)
+                if (!_nodeManager.CreateOrGet(serverIPs[i]).IsClusterPortAvailableAsync(clusterport, CancellationToken.None).Result)
                 {
                     return new JsonResult("This port is already registered on another cluster.\nSpecifying a preregistered port may cause port conflict problems in future.");
                 }

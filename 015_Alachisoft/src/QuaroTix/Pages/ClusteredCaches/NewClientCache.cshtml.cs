@@ -3,23 +3,21 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
-using Alachisoft.GardaRia.Common.Monitoring;
-using Alachisoft.GardaRia.PremiseProvider.Model;
-using Alachisoft.GardaRia.Management;
+using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.PremiseProvider.Model;
+using Alachisoft.NCache.Management;
 using Microsoft.AspNetCore.Mvc;
-using Alachisoft.GardaRia.PremiseProvider;
-using Alachisoft.GardaRia.PremiseProvider.Utility;
+using Alachisoft.NCache.PremiseProvider;
+using Alachisoft.NCache.PremiseProvider.Utility;
 using Microsoft.Extensions.Logging;
-using Alachisoft.GardaRia.Config.Dom;
-using Alachisoft.GardaRia.Runtime.Monitoring;
-using Alachisoft.GardaRia.Runtime.Statistics;
+using Alachisoft.NCache.Config.Dom;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Alachisoft.GardaRia.Config.NewDom;
-using Alachisoft.GardaRia.WebManager.DependencyInjection;
-using Alachisoft.GardaRia.WebManager.Pages;
-using CacheServerConfig = Alachisoft.GardaRia.Config.NewDom.CacheServerConfig;
-using CacheTopology = Alachisoft.GardaRia.Config.NewDom.CacheTopology;
+using Alachisoft.NCache.Config.NewDom;
+using Alachisoft.NCache.WebManager.DependencyInjection;
+using Alachisoft.NCache.WebManager.Pages;
+using CacheServerConfig = Alachisoft.NCache.Config.NewDom.CacheServerConfig;
+using CacheTopology = Alachisoft.NCache.Config.NewDom.CacheTopology;
 
 namespace QuaroTix.Pages.ClusteredCaches
 {
@@ -164,8 +162,6 @@ namespace QuaroTix.Pages.ClusteredCaches
             ClientCache.CacheSettings.CacheTopology.Topology =  "client-cache";
             // This is the default format. The in-proc branch below overrides it with "Object".
             ClientCache.CacheSettings.ClientCacheFormat = "Serialized";
-            ClientCache.CacheSettings.CacheTopology.CacheType = "client-cache";
-            ClientCache.CacheSettings.CacheType = "client-cache";
             ClientCache.CacheSettings.AutoLoadBalancing = new AutoLoadBalancing();
             // This is a new instance, so anything bound from the form into ClientCacheSettings is
             // dropped here. Only Type is set afterwards, and ServerCache is set by the caller.
@@ -176,7 +172,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
             ClientCache.CacheSettings.PerfCounters.Enabled = true;
             ClientCache.CacheSettings.SQLDependencyConfig.UseDefault = true;
-            ClientCache.CacheSettings.AutoStartCacheOnServiceStartup = false;
+            ClientCache.CacheSettings.AutoStart = false;
             if (ClientCache.CacheSettings.EvictionPolicy == null)
             {
                 ClientCache.CacheSettings.EvictionPolicy = new EvictionPolicy();

@@ -188,7 +188,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 cacheServer.Priority = i;
                 cacheConfig.ServersPriorityList.Add(i, cacheServer);
             }        
-            manager.ApplyClientNodeConfiguration(clientConfig, node, ClientNodeIp);
+            manager.ApplyClientNodeConfiguration(clientConfig, node, ClientNodeIp, System.Threading.CancellationToken.None);
 
             return RedirectToPage("./details", new { configId = ConfigId, Cacheid = ClientCacheConfigId });
         }

@@ -408,7 +408,7 @@ namespace QuaroTix.Pages.Environment
             if (string.IsNullOrWhiteSpace(path))
                 throw new Exception("Collector executable path is required.");
 
-            if (!File.Exists(path))
+            if (!System.IO.File.Exists(path))
                 throw new Exception("Collector executable was not found.");
 
             if (!Path.GetFileName(path).Equals("otelcol-contrib.exe", StringComparison.OrdinalIgnoreCase))

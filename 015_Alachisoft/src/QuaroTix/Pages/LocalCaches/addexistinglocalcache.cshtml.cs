@@ -5,7 +5,6 @@ using Alachisoft.NCache.PremiseProvider.ErrorHandling;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.WebManager.DependencyInjection;
 using Alachisoft.NCache.WebManager.Pages;
-using Alachisoft.NCache.WebManager.Security;
 
 using Alachisoft.NCache.WebManager.State.Management;
 using Microsoft.AspNetCore.Mvc;

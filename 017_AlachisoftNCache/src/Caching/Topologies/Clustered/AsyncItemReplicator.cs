@@ -13,7 +13,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     /// <see cref="IReplicationHandler"/> in batches, at least every interval. Keys whose indexes
     /// changed are sent as one UpdateIndex operation with each batch.
     /// </summary>
-    internal class AsyncItemReplicator : IDisposable
+    internal partial class AsyncItemReplicator : IDisposable
     {
         private const int MaxBatchSize = 1000;
 

@@ -57,6 +57,14 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The buckets are now under transfer to the member that asked.</summary>
         LockAcquired,
         /// <summary>The buckets no longer go to the member that asked.</summary>
-        OwnerChanged
+        OwnerChanged,
+        /// <summary>A caching module's lock: the buckets locked for the member that asked.</summary>
+        Success,
+        /// <summary>A caching module's lock: buckets that go to another member, whose mirror is told.</summary>
+        NotifyTargetMirror,
+        /// <summary>A caching module's lock: buckets marked under transfer for the member that asked.</summary>
+        NotifyOwnerMirror,
+        Acquired = Success,
+        AlreadyMarked = NotifyOwnerMirror
     }
 }

@@ -130,7 +130,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             WriteBehindEnqueue,
             WriteBehindDequeue,
             InstallView,
-            ReplicaBucketsCopied
+            ReplicaBucketsCopied,
+            /// <summary>A caching module's call on another member (ClusterCacheBase.Modules).</summary>
+            ModuleCall,
+            /// <summary>A caching module's operation replicated to a replica.</summary>
+            ModuleOperationReplication
         }
 
         /// <summary>The states of this member, as bits of <see cref="_statusLatch"/> that calls wait on.</summary>
@@ -158,7 +162,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The cache on this member that keeps the items.</summary>
         protected CacheBase _internalCache;
 
-        protected ClusterCacheStatistics _stats;
+        protected internal ClusterCacheStatistics _stats;
 
         /// <summary>Milliseconds the cluster takes to settle after a member left, before a call is tried again.</summary>
         protected int _serverFailureWaitTime = 2000;

@@ -22,6 +22,18 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             return combined;
         }
 
+        /// <summary>The replies that came with a value, of <paramref name="type"/> when one is given.</summary>
+        public static System.Collections.IList GetAllNonNullRsp(RspList results, Type type)
+        {
+            System.Collections.ArrayList replies = new System.Collections.ArrayList();
+            for (int i = 0; i < results.size(); i++)
+            {
+                Rsp reply = (Rsp)results.elementAt(i);
+                if (reply.Received && reply.Value != null && (type == null || type.IsInstanceOfType(reply.Value))) replies.Add(reply);
+            }
+            return replies;
+        }
+
         /// <summary>
         /// Throws the failure a member answered with, or, when <paramref name="type"/> is given, a
         /// reply of another type; members that left, or did not answer, are passed over unless

@@ -13,7 +13,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     /// the node that holds it (its temp address); while it waits for its data, its permanent
     /// address names the node the data comes from.
     /// </summary>
-    public class DistributionManager
+    public partial class DistributionManager : IDistributionManager
     {
         public const int DefaultTotalBuckets = 1000;
 

@@ -7,7 +7,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     /// calls on every topology. The clustered calls (maps, ownership, state transfer) are used
     /// only on the clustered paths, which build once the cluster layer does.
     /// </summary>
-    public interface IDistributionManager
+    public partial interface IDistributionManager
     {
         Address LocalAddress { get; set; }
 

@@ -32,6 +32,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The replica of this member's partition, on its coordinator; null elsewhere.</summary>
         protected Address otherReplica;
 
+        /// <summary>Bucket ids released to the member that holds them now, until a view shows it.</summary>
+        protected readonly Hashtable _releasedBuckets = new Hashtable();
+
         protected PartitionOfReplicasCacheBase(IDictionary properties, ICacheEventsListener listener, CacheRuntimeContext context, IClusterEventsListener clusterListener)
             : base(properties, listener, context, clusterListener)
         {
@@ -96,7 +99,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The buckets are on <paramref name="src"/> now.</summary>
         protected void handleReleaseBuckets(object info, Address src)
         {
-            DistributionMgr.ReleaseBuckets((ArrayList)info, src);
+            lock (_releasedBuckets)
+            {
+                foreach (int bucketId in (ArrayList)info) _releasedBuckets[bucketId] = src;
+                DistributionMgr.ReleaseBuckets((ArrayList)info, src);
+            }
         }
 
         /// <summary>All members find the buckets on this member now.</summary>

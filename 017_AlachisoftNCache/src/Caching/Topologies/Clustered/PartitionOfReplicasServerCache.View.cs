@@ -127,12 +127,44 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             try
             {
                 _selfJoined.Wait((int)Cluster.Timeout);
-                lock (Cluster.MembershipMutex) base.HandleInstallView(view);
+                lock (Cluster.MembershipMutex)
+                lock (_releasedBuckets)
+                {
+                    KeepReleasedBuckets((DistributionMaps)view[0]);
+                    base.HandleInstallView(view);
+                }
             }
             catch (System.Exception e)
             {
                 Context.NCacheLog.Error("PoRServer.HandleInstallView", LocalAddress + ": " + e);
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// A view made before a bucket was released to its new holder can arrive after the release:
+        /// the bucket stays with its data there instead of being fetched again. A release is
+        /// forgotten once a view shows it, or gives the bucket to another member. Called under the
+        /// lock of the releases, so none comes between this and the install.
+        /// </summary>
+        private void KeepReleasedBuckets(DistributionMaps maps)
+        {
+            if (maps == null || maps.Hashmap == null) return;
+            ArrayList buckets = new ArrayList(maps.Hashmap);
+            if (maps.BucketsOwnershipMap != null)
+                foreach (ArrayList owned in maps.BucketsOwnershipMap.Values) if (owned != null) buckets.AddRange(owned);
+            foreach (HashMapBucket bucket in maps.Hashmap)
+            {
+                Address holder = _releasedBuckets[bucket.BucketId] as Address;
+                if (holder != null && (!holder.Equals(bucket.TempAddress) || holder.Equals(bucket.PermanentAddress) && bucket.Status == BucketStatus.Functional))
+                    _releasedBuckets.Remove(bucket.BucketId);
+            }
+            foreach (HashMapBucket bucket in buckets)
+            {
+                Address holder = _releasedBuckets[bucket.BucketId] as Address;
+                if (holder == null || !holder.Equals(bucket.TempAddress)) continue;
+                bucket.PermanentAddress = holder;
+                bucket.Status = BucketStatus.Functional;
             }
         }
 
@@ -190,6 +222,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The replica this process keeps and the replicator stop with this member.</summary>
         public override void Dispose()
         {
+            // What is queued for the replica goes before this member leaves.
+            WindUpReplicatorTask();
+            WaitForReplicatorTask(Cluster.Timeout);
             base.Dispose();
             _mirrorCache?.Dispose();
             lock (Cluster.MembershipMutex)

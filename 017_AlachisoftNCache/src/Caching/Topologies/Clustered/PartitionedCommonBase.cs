@@ -81,7 +81,7 @@ using TimeoutException = Alachisoft.NCache.Runtime.Exceptions.TimeoutException;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {
-    internal abstract class PartitionedCommonBase : ClusterCacheBase
+    internal abstract partial class PartitionedCommonBase : ClusterCacheBase
     {
         protected const string MCAST_DOMAIN = ".pr20";
 

@@ -58,6 +58,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             get { return _dataType; }
         }
 
+        /// <summary>The caching module's index the logged operations of this transfer belong to.</summary>
+        public string IndexName { get; set; }
+
         /// <summary>The sender's buffer; it stays on the sender.</summary>
         public Stream SerlizationStream
         {

@@ -97,10 +97,37 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationSection("custom-dependency")]
         public Dom.CustomDependencyProvider CustomDependency { get; set; }
 
+        /// <summary>The classes serialized in the compact form; none when not set.</summary>
+        [ConfigurationSection("compact-serialization")]
+        public Dom.CompactSerialization CompactSerialization { get; set; }
+
+        [ConfigurationSection("security")]
+        public Dom.Security Security { get; set; }
+
+        /// <summary>A client cache's data format, "Object" or "Serialized".</summary>
+        [ConfigurationAttribute("data-format")]
+        public string ClientCacheFormat { get; set; }
+
+        [ConfigurationSection("auto-load-balancing")]
+        public Dom.AutoLoadBalancing AutoLoadBalancing { get; set; }
+
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
         {
             get { return new Dom.CacheServerConfig { Topology = CacheTopology?.Topology }.CacheType; }
+        }
+
+        /// <summary>Gives each section a new cache needs and its settings leave unset its defaults.</summary>
+        public void Initialize()
+        {
+            Log ??= new Log();
+            Cleanup ??= new Cleanup();
+            Storage ??= new Dom.Storage();
+            CacheTopology ??= new CacheTopology();
+            if (CacheTopology.CacheType == "clustered-cache")
+                CacheTopology.ClusterSettings ??= new Dom.CacheClusterSettings();
+            EvictionPolicy ??= new Dom.EvictionPolicy();
+            ExpirationPolicy ??= new Dom.ExpirationPolicy();
         }
 
         public void Serialize(CompactWriter writer)
@@ -134,7 +161,7 @@ namespace Alachisoft.NCache.Config.NewDom
             foreach (object section in new object[] { EvictionPolicy, Compression, SynchronizationStrategy, ClientCacheSettings, SQLDependencyConfig, PerfCounters, Encryption })
                 WriteSection(writer, section);
             writer.Write(SerializationFormatter);
-            foreach (object section in new object[] { Notifications, ConflictResolver, CustomDependency })
+            foreach (object section in new object[] { Notifications, ConflictResolver, CustomDependency, Security, CompactSerialization })
                 WriteSection(writer, section);
         }
 
@@ -174,6 +201,8 @@ namespace Alachisoft.NCache.Config.NewDom
             Notifications = ReadSection<Notifications>(reader);
             ConflictResolver = ReadSection<Dom.ConflictResolver>(reader);
             CustomDependency = ReadSection<Dom.CustomDependencyProvider>(reader);
+            Security = ReadSection<Dom.Security>(reader);
+            CompactSerialization = ReadSection<Dom.CompactSerialization>(reader);
         }
 
         /// <summary>A section whose classes have no compact form of their own travels as its JSON text; null for none.</summary>

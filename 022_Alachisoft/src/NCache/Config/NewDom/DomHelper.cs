@@ -21,6 +21,7 @@ namespace Alachisoft.NCache.Config.NewDom
             newDom.CacheSettings.BackingSource = oldDom.BackingSource;
             newDom.CacheSettings.ExpirationPolicy = oldDom.ExpirationPolicy;
             newDom.CacheSettings.Bridge = oldDom.Bridge;
+            newDom.CacheSettings.Security = oldDom.Security;
             return newDom;
         }
 
@@ -42,7 +43,8 @@ namespace Alachisoft.NCache.Config.NewDom
                 CacheLoader = settings.CacheLoader,
                 BackingSource = settings.BackingSource,
                 ExpirationPolicy = settings.ExpirationPolicy ?? new ExpirationPolicy(),
-                Bridge = settings.Bridge
+                Bridge = settings.Bridge,
+                Security = settings.Security
             };
         }
     }
