@@ -5,6 +5,7 @@ using Alachisoft.NCache.Caching.AutoExpiration;
 using Alachisoft.NCache.Common.Pooling;
 using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Config.Dom;
+using Type = System.Type;
 using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.SocketServer

@@ -218,6 +218,12 @@ namespace Lucene.Net.Index
 
         private IndexWriter Local => _writer.GetWriter(SurrogateNCacheDirectory.LocalBucketId, true);
 
+        /// <summary>What another member needs to open the same writer: its index and type.</summary>
+        public override SurrogateObjectState GetSurrogateObjectState()
+        {
+            return new SurrogateObjectState { ObjectUID = ObjectUID, IndexName = SurrogateNCacheDirectory.IndexName, InstanceType = typeof(IndexWriter).FullName };
+        }
+
         public void InitializeAsync()
         {
             _initialization = Task.Run(() => _writer.InitializeAfterStateTransfer());

@@ -38,6 +38,20 @@ namespace Alachisoft.NCache.Caching
             foreach (CachingModule module in LoadedModules()) module.OnMemberLeft(address, identity);
         }
 
+        /// <summary>On the coordinator: the module's map with a share of its buckets dealt to the member that joins, installed here too.</summary>
+        private DistributionInfo DealModuleJoinMap(CachingModule module, Address joining)
+        {
+            DistributionInfo info = (DistributionInfo)module.DistributionInfo.Clone();
+            info.DistributionMaps = ((DistributionManager)module.DistributionMgr).GetMaps(new DistributionInfoData(ClusterActivity.Start, new PartNodeInfo(joining, joining.IpAddress.ToString(), true)));
+            if (module.DistributionMgr is PartitionedReplicaDistributionManager replicas)
+            {
+                info.CacheNodes = replicas.MirrorMgr.CacheNodes;
+                info.PartitionNodesInfo = replicas.PartNodesInfo;
+            }
+            module.InstallHashMap(info);
+            return info;
+        }
+
         /// <summary>The clients that were connected only to a member that left are gone for the modules too.</summary>
         internal void OnModuleClientsDisconnected(List<string> clients)
         {
@@ -57,20 +71,17 @@ namespace Alachisoft.NCache.Caching
             ModuleNamed(moduleName)?.SignalEndOfModuleStateTxfr(requestingNode);
         }
 
-        /// <summary>This member's modules count their buckets into its statistics, and their maps take the counts.</summary>
+        /// <summary>Takes a member's module bucket counts into the modules' maps.</summary>
         internal void UpdateModuleBucketsStats(NodeInfo node)
         {
-            if (node.Statistics == null) return;
-            foreach (CachingModule module in LoadedModules())
-            {
-                module.UpdateBucketStatistcs();
-                module.DistributionMgr.UpdateBucketStats(node.Statistics.ModuleLocalBuckets, node.Address);
-            }
+            foreach (CachingModule module in LoadedModules()) module.DistributionMgr.UpdateBucketStats(node.Statistics?.ModuleLocalBuckets, node.Address);
         }
 
+        /// <summary>This member's modules count their buckets into its statistics, once it has them.</summary>
         internal void UpdateModuleStatistics()
         {
-            foreach (CachingModule module in LoadedModules()) module.UpdateModuleCounters();
+            if ((_context.CacheImpl as ClusterCacheBase)?.Stats?.LocalNode?.Statistics == null) return;
+            foreach (CachingModule module in LoadedModules()) module.UpdateBucketStatistcs();
         }
 
         /// <summary>Locks a module's buckets for the member that pulls them: operand [buckets, owner, module name].</summary>
@@ -137,6 +148,8 @@ namespace Alachisoft.NCache.Caching
             {
                 case "GetState":
                     return module.GetModuleState();
+                case "JoinMap":
+                    return DealModuleJoinMap(module, src);
                 case "TransferBucket":
                     return module.TransferBucket((ArrayList)args[2], (Chunck)args[3], (byte)args[4], (int)args[5], src, (bool)args[6]).SerializablePayload;
                 case "EndTransfer":

@@ -13,6 +13,8 @@ namespace Alachisoft.NCache.Common.Enum
         PartitionedReplicas,
         InProc,
         // The name the bridge pages use for a partition-of-replicas cache.
-        PartitionReplica
+        PartitionReplica,
+        // Every cache of a node, as the details page looks a cache up by name.
+        All
     }
 }

@@ -11,5 +11,19 @@ namespace Alachisoft.NCache.Common.Enum
         {
             return (PersistenceProviderType)System.Enum.Parse(typeof(PersistenceProviderType), providerType, true);
         }
+
+        /// <summary>The configured name of a provider type.</summary>
+        public static string GetPersistenceProvider(PersistenceProviderType providerType)
+        {
+            return providerType.ToString();
+        }
+
+        /// <summary>The name a page shows for a configured provider type; empty when none is configured.</summary>
+        public static string GetPersistenceProviderDisplayName(string providerType)
+        {
+            if (string.IsNullOrEmpty(providerType))
+                return string.Empty;
+            return GetPersistenceProvider(providerType) == PersistenceProviderType.DBProvider ? "Database" : "LiteDB";
+        }
     }
 }

@@ -79,6 +79,27 @@ namespace Alachisoft.NCache.PremiseProvider
             }
         }
 
+        /// <summary>The cache's configured caching modules by name, each with the form fields its
+        /// checkbox and parameters are posted under (module and parameter names, lower case, run together).</summary>
+        public IDictionary<string, ModuleInfo> GetAllConfiguredModules()
+        {
+            var modules = new Dictionary<string, ModuleInfo>();
+            foreach (Alachisoft.NCache.Config.Dom.Module module in CacheSettings.CacheSettings.Modules?.ExternalModules ?? new Alachisoft.NCache.Config.Dom.Module[0])
+            {
+                var info = new ModuleInfo { CheckboxId = module.ModuleName + "Enabled" };
+                foreach (Parameter parameter in module.Parameters ?? new Parameter[0])
+                    info.Parameters[new string((module.ModuleName + parameter.Name).Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant()] = parameter;
+                modules[module.ModuleName] = info;
+            }
+            return modules;
+        }
+
+        /// <summary>The registration of a caching module in this install's module configuration; null when it is not registered.</summary>
+        public Alachisoft.NCache.Extensibility.Configuration.ExternalModuleConfiguration GetModuleConfiguration(string moduleName)
+        {
+            return new Alachisoft.NCache.Extensibility.Module.CachingModuleManager().GetModuleConfigrution(moduleName);
+        }
+
         public string CacheName
         {
             get { return _cacheConfiguration.Name; }

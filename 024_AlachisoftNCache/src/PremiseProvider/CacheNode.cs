@@ -795,7 +795,7 @@ namespace Alachisoft.NCache.PremiseProvider
             return $"{_serverIP} ({_serverName})";
         }
 
-        public Task<bool> ValidateLucenePath(CancellationToken cancellationToken, string indexPath, bool isLocalExisting)
+        public Task<bool> ValidateLucenePath(CancellationToken cancellationToken, string indexPath, bool isLocalExisting = false)
         {
             var task = TaskHelper.RunTaskAsync(() => CommunicationServer.ValidateDirectory(indexPath, isLocalExisting), cancellationToken);
             var asyncOperation = new AsyncOperation()

@@ -427,5 +427,16 @@ namespace Alachisoft.NCache.Management
         {
             RunningCache(cacheId).Context.CacheImpl.BalanceDataLoad();
         }
+
+        public NewCacheRegisterationInfo GetNewUpdatedCacheConfiguration(string cacheId, string partId, string removedNode)
+        {
+            Config.NewDom.CacheServerConfig config = GetNewConfiguration(cacheId);
+            config.CacheDeployment.Servers.NodesList.RemoveAll(node => node.IP == removedNode);
+            return new NewCacheRegisterationInfo
+            {
+                UpdatedCacheConfig = config,
+                AffectedNodes = config.CacheDeployment.Servers.NodesList.ConvertAll(node => node.IP)
+            };
+        }
     }
 }

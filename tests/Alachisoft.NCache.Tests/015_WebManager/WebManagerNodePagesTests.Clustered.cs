@@ -28,14 +28,14 @@ namespace Alachisoft.NCache.Tests.WebManager
             using var client = _factory.CreateClient();
 
             var response = await PostFormAsync(client, "/ClusteredCaches/New?handler=CheckNode",
-                new() { ["ip"] = "127.0.0.1", ["cacheName"] = "webpor", ["topology"] = "partition-of-replicas" }, "/ClusteredCaches/New");
+                new() { ["ip"] = "127.0.0.1", ["cacheName"] = "webpor", ["topology"] = "partitioned-replica" }, "/ClusteredCaches/New");
 
             Assert.Equal("\"Cannot register cluster cache on client or developer installation.\"", await response.Content.ReadAsStringAsync());
         }
 
         /// <summary>
         /// Past the node check (its server list seeded into the session as the check leaves it; the wizard's own GET clears it, so the form's token comes from another page), the new-cache
-        /// page registers a partition-of-replicas cache with its cluster port on the node.
+        /// page registers a partitioned-replica cache with its cluster port on the node.
         /// </summary>
         [Fact]
         public async Task NewClusteredCacheIsCreatedOnTheNode()
@@ -49,14 +49,14 @@ namespace Alachisoft.NCache.Tests.WebManager
                 await client.GetAsync("/seed-servers");
                 await PostFormAsync(client, "/ClusteredCaches/New", new()
                 {
-                    ["NewCache.Name"] = name, ["NewCache.Store"] = "distributed-cache", ["topology"] = "partition-of-replicas",
+                    ["NewCache.Name"] = name, ["NewCache.Store"] = "distributed-cache", ["topology"] = "partitioned-replica",
                     ["NewCache.CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort"] = "7911",
                     ["NewCache.CacheSettings.Storage.Size"] = "32", ["NewCache.CacheSettings.EvictionPolicy.Policy"] = "lru", ["evictionPercentage"] = "5"
                 }, "/ClusteredCaches/addExistingCaches");
 
                 Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(name) != null, 10000));
                 var config = CacheConfigManager.GetConfiguredCache(name);
-                Assert.Equal("partition-of-replicas", config.CacheSettings.CacheTopology.Topology);
+                Assert.Equal("partitioned-replica", config.CacheSettings.CacheTopology.Topology);
                 Assert.Equal(7911, config.CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort);
             }
             finally
@@ -75,7 +75,7 @@ namespace Alachisoft.NCache.Tests.WebManager
             {
                 var listed = await PostFormAsync(client, "/ClusteredCaches/addExistingCaches?handler=AddExistingCaches", new() { ["ip"] = "127.0.0.1" }, "/ClusteredCaches/addExistingCaches");
 
-                Assert.Contains("\"" + name + "\":\"partition-of-replicas\"", await listed.Content.ReadAsStringAsync());
+                Assert.Contains("\"" + name + "\":\"partitioned-replica\"", await listed.Content.ReadAsStringAsync());
             }
             finally
             {
@@ -143,7 +143,7 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
-        /// <summary>Adds a partition-of-replicas cache of this node to its <c>config.ncconf</c>, known by its name; returns the name.</summary>
+        /// <summary>Adds a partitioned-replica cache of this node to its <c>config.ncconf</c>, known by its name; returns the name.</summary>
         private static string AddClusteredCache()
         {
             string name = "webpor" + Guid.NewGuid().ToString("N").Substring(0, 6);
@@ -151,7 +151,7 @@ namespace Alachisoft.NCache.Tests.WebManager
             string xml = File.ReadAllText(file);
             int end = xml.LastIndexOf("</configuration>", StringComparison.Ordinal);
             File.WriteAllText(file, xml.Substring(0, end) + "<cache-config cache-name=\"" + name + "\"><cache-settings inproc=\"False\" auto-start=\"False\">" +
-                "<storage type=\"heap\" cache-size=\"32\"/><cache-topology topology=\"partition-of-replicas\"><cluster-settings operation-timeout=\"60\"><channel tcp-port=\"7913\"/></cluster-settings></cache-topology>" +
+                "<storage type=\"heap\" cache-size=\"32\"/><cache-topology topology=\"partitioned-replica\"><cluster-settings operation-timeout=\"60\"><channel tcp-port=\"7913\"/></cluster-settings></cache-topology>" +
                 "</cache-settings><cache-deployment><servers><server-node ip=\"127.0.0.1\"/></servers></cache-deployment></cache-config>" + xml.Substring(end));
             return name;
         }

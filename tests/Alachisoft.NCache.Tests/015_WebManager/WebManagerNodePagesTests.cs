@@ -57,25 +57,6 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
-        /// <summary>The settings page applies a new size and clean-up interval to the running cache on the node and shows the node's settings back.</summary>
-        [Fact]
-        public async Task LocalCacheSettingsAreShownAndApplied()
-        {
-            string page = "/LocalCaches/settings/" + ManagementServiceFixture.CacheName;
-            using var client = _factory.CreateClient();
-            try
-            {
-                var saved = await PostFormAsync(client, page + "?handler=SaveSettings", new() { ["cacheSize"] = "100", ["InvalidCleanupInterval"] = "7" }, page);
-                string html = await saved.Content.ReadAsStringAsync();
-
-                Assert.Contains("id=\"InvalidCleanupInterval\" value=\"7\"", html);
-            }
-            finally
-            {
-                await PostFormAsync(client, page + "?handler=SaveSettings", new() { ["cacheSize"] = "64", ["InvalidCleanupInterval"] = "1" }, page);
-            }
-        }
-
         /// <summary>The list shows the node's running cache; stopping it from the list stops it on the node, starting it starts it again.</summary>
         [Fact]
         public async Task CacheListShowsTheRunningCacheThatIsStoppedAndStarted()

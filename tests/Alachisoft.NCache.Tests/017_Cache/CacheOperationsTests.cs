@@ -116,7 +116,7 @@ namespace Alachisoft.NCache.Tests.Cache
         {
             Assert.Throws<ConfigurationException>(() => Caching.Cache.CreateFromConfigString(LocalCacheFixture.Config("one"), "other"));
 
-            Caching.Cache clustered = Caching.Cache.CreateFromConfigString(LocalCacheFixture.Config("pr", topology: "partitioned-replica"), "pr");
+            Caching.Cache clustered = Caching.Cache.CreateFromConfigString(LocalCacheFixture.Config("pr", topology: "partitioned"), "pr");
             Assert.Throws<ConfigurationException>(() => clustered.Start());
             Assert.False(clustered.IsRunning);
 

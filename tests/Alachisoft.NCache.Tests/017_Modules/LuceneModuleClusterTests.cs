@@ -7,8 +7,13 @@ using System.Threading;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Extensibility.Client.RPC;
 using Alachisoft.NCache.Common.Extensibility.Server;
+using Alachisoft.NCache.Common.Mirroring;
 using Alachisoft.NCache.Common.Module;
 using Alachisoft.NCache.Common.Net;
+using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Management.ModuleManagement;
+using Alachisoft.NCache.Management.StateTransfer;
 using Alachisoft.NCache.Extensibility.Configuration;
 using Alachisoft.NCache.Extensibility.Module;
 using Alachisoft.NCache.LuceneCachingModule.ReplicationEngine;
@@ -19,6 +24,7 @@ using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
 using Xunit;
+using NewDom = Alachisoft.NCache.Config.NewDom;
 using LuceneModule = Alachisoft.NCache.LuceneCachingModule.LuceneCachingModule;
 using ExecutionContext = Alachisoft.NCache.Common.Module.ExecutionContext;
 
@@ -46,6 +52,7 @@ namespace Alachisoft.NCache.Tests.Modules
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", _previousDir);
+            ServiceConfiguration.Load();
             try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
@@ -61,24 +68,34 @@ namespace Alachisoft.NCache.Tests.Modules
                 "</servers></cache-deployment></cache-config></configuration>";
         }
 
-        /// <summary>The module's saved map at the index path: the first half of the buckets on member a, the rest on b.</summary>
-        private static void SaveMap(string indexPath, string name, Address a, Address b)
+        /// <summary>
+        /// The map the management writes when the cache is made: dealt by the module's map generator over
+        /// the management port of each node (127.0.0.1 and 127.0.0.2, each served here), beside the index.
+        /// </summary>
+        private void GenerateMap(string indexPath, string name, int portA, int portB)
         {
-            ArrayList map = new ArrayList(), ofA = new ArrayList(), ofB = new ArrayList();
-            for (int id = 0; id < 1000; id++)
+            int managementPort = Tests.Management.ManagementServiceFixture.FreePort();
+            Directory.CreateDirectory(indexPath);
+            Directory.CreateDirectory(Path.Combine(_root, "bin", "service"));
+            File.WriteAllText(Path.Combine(_root, "bin", "service", "Alachisoft.NCache.Daemon.dll.config"),
+                "<configuration><appSettings><add key=\"NCacheServer.ManagementPort\" value=\"" + managementPort + "\"/></appSettings></configuration>");
+            ServiceConfiguration.Load();
+            CacheServer nodeA = new CacheServer(), nodeB = new CacheServer();
+            nodeA.StartManagement(System.Net.IPAddress.Parse("127.0.0.1"), managementPort);
+            nodeB.StartManagement(System.Net.IPAddress.Parse("127.0.0.2"), managementPort);
+            try
             {
-                HashMapBucket bucket = new HashMapBucket(id < 500 ? a : b, id, BucketStatus.Functional);
-                map.Add(bucket);
-                (id < 500 ? ofA : ofB).Add(bucket);
+                var config = new NewDom.CacheServerConfig { Name = name, CacheDeployment = new NewDom.CacheDeployment() };
+                config.CacheSettings.CacheTopology.Topology = "partition-of-replicas";
+                config.CacheDeployment.Servers.NodesList.Add(new NewDom.ServerNode("127.0.0.1") { Port = portA });
+                config.CacheDeployment.Servers.NodesList.Add(new NewDom.ServerNode("127.0.0.2") { Port = portB });
+                Assert.True(new ModuleDistributionGenerator(config, 1000).GenerateAndPropagateMap(ClusterActivity.Startup, new ArrayList { "127.0.0.1", "127.0.0.2" }, indexPath, true));
             }
-            new DistributionMapPersister(indexPath, name).PersistDistributionInfo(new DistributionInfo
+            finally
             {
-                DistributionMaps = new DistributionMaps(map, new Hashtable { { a, ofA }, { b, ofB } }),
-                BucketsStats = new Hashtable(),
-                PartitionNodesInfo = new Hashtable { { "1", new ArrayList { new PartNodeInfo(a, "1", true) } }, { "2", new ArrayList { new PartNodeInfo(b, "2", true) } } },
-                CacheName = name,
-                TotalBuckets = 1000
-            });
+                nodeA.StopManagement();
+                nodeB.StopManagement();
+            }
         }
 
         private static object Call(CachingModule module, Address destination, string objectUid, string target, TargetType type, params object[] arguments)
@@ -106,8 +123,8 @@ namespace Alachisoft.NCache.Tests.Modules
             do portB = PartitionOfReplicasTests.FreePortPair(); while (Math.Abs(portB - portA) < 2);
             Address a = new Address("127.0.0.1", portA), b = new Address("127.0.0.2", portB);
             string pathA = Path.Combine(_root, "index-a"), pathB = Path.Combine(_root, "index-b");
-            SaveMap(pathA, name, a, b);
-            SaveMap(pathB, name, a, b);
+            GenerateMap(pathA, name, portA, portB);
+            GenerateMap(pathB, name, portA, portB);
 
             Caching.Cache cacheA = Caching.Cache.CreateFromConfigString(Config(name, portA, portA, portB, pathA), name);
             cacheA.Start();

@@ -92,5 +92,12 @@ namespace Alachisoft.NCache.Config.Dom
 
         [ConfigurationSection("parameter")]
         public Parameter[] Parameters { get; set; } = new Parameter[0];
+
+        public object Clone()
+        {
+            Provider provider = (Provider)MemberwiseClone();
+            provider.Parameters = (Parameter[])Parameters?.Clone();
+            return provider;
+        }
     }
 }

@@ -50,6 +50,10 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationSection("dataset")]
         public LoaderTag[] Datasets { get; set; } = new LoaderTag[0];
 
+        /// <summary>The datasets each node loads; none when not set.</summary>
+        [ConfigurationSection("distribution-hints")]
+        public TagList Tags { get; set; }
+
         internal static CacheLoader Load(XmlElement element)
         {
             CacheLoader loader = new CacheLoader
@@ -150,6 +154,14 @@ namespace Alachisoft.NCache.Config.Dom
 
         [ConfigurationAttribute("value")]
         public string ParamValue { get; set; }
+    }
+
+    /// <summary>The loader's datasets as they are handed out to the nodes.</summary>
+    [Serializable]
+    public class TagList
+    {
+        [ConfigurationSection("dataset")]
+        public LoaderTag[] DistributionHints { get; set; }
     }
 
     /// <summary>A dataset of the loader: loaded at start or not, and when it is refreshed.</summary>

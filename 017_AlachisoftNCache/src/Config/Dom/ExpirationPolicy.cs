@@ -22,6 +22,10 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationSection("sliding-expiration")]
         public ExpirationDefault SlidingExpiration { get; set; } = new ExpirationDefault();
 
+        /// <summary>Whether any of the default expirations is on, as the settings pages set it.</summary>
+        [ConfigurationAttribute("enabled")]
+        public bool IsExpirationEnabled { get; set; }
+
         internal static ExpirationPolicy Load(XmlElement element)
         {
             ExpirationPolicy policy = new ExpirationPolicy();
@@ -36,10 +40,17 @@ namespace Alachisoft.NCache.Config.Dom
     {
         /// <summary>Seconds.</summary>
         [ConfigurationAttribute("default")]
-        public int Default { get; set; }
+        public long Default { get; set; }
 
         [ConfigurationAttribute("default-enabled")]
         public bool DefaultEnabled { get; set; }
+
+        /// <summary>Seconds of the longer default expiration.</summary>
+        [ConfigurationAttribute("longer")]
+        public long Longer { get; set; }
+
+        [ConfigurationAttribute("longer-enabled")]
+        public bool LongerEnabled { get; set; }
 
         internal static ExpirationDefault Load(XmlElement element)
         {

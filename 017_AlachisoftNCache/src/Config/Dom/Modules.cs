@@ -21,7 +21,7 @@ namespace Alachisoft.NCache.Config.Dom
     public class Modules
     {
         [ConfigurationSection("module")]
-        public Module[] ExternalModules { get; set; }
+        public Module[] ExternalModules { get; set; } = new Module[0];
 
         internal static Modules Load(XmlElement element)
         {

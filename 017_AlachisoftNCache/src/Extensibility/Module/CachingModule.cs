@@ -578,7 +578,7 @@ namespace Alachisoft.NCache.Extensibility.Module
 
                 //Install new mirror addresses...
                 //And update mirror manager...
-                if (_cacheContext.CacheTopology == CacheTopology.PartitionOfReplicas)
+                if (_cacheContext.CacheTopology == CacheTopology.PartitionOfReplicas || _cacheContext.CacheTopology == CacheTopology.PartitionedReplicas)
                 {
                     ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.Update(distributionInfo.CacheNodes);
                     InitializeModuleReplicationManager();

@@ -153,7 +153,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         /// </summary>
         public void SetReplicationData()
         {
-            if (_context.CacheTopology == CacheTopology.Clustered)
+            if (_context.CacheTopology != CacheTopology.Local)
             {
                 ClusterCacheBase clus = _context.CacheImpl as ClusterCacheBase;
                 if (clus != null)

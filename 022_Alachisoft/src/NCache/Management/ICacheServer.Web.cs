@@ -141,5 +141,8 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>Spreads the running cache's items evenly over its members; a ManagementException when it does not run here.</summary>
         void BalanceDataloadOnCache(string cacheId);
+
+        /// <summary>The cache's configuration on this node without the server at the address, and the servers left that must register it.</summary>
+        NewCacheRegisterationInfo GetNewUpdatedCacheConfiguration(string cacheId, string partId, string removedNode);
     }
 }

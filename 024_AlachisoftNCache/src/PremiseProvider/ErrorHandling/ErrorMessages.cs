@@ -43,6 +43,7 @@ namespace Alachisoft.NCache.PremiseProvider.ErrorHandling
             s_errorMessageMap.Add(11009, ExceptionResource.Bridge_Creation_In_Dev_Installation);
             s_errorMessageMap.Add(10023, ExceptionResource.Cache_Not_Running);
             s_errorMessageMap.Add(10024, ExceptionResource.Inproc_Cache_Test_Stress_Not_Supported);
+            s_errorMessageMap.Add(Events.USER_MISSING_ROLE_OPERATION, ExceptionResource.User_Missing_Role_Operation);
         }
 
         /// <summary>

@@ -128,6 +128,12 @@ namespace Alachisoft.NCache.PremiseProvider.ErrorHandling {
             }
         }
         
+        internal static string User_Missing_Role_Operation {
+            get {
+                return ResourceManager.GetString("User_Missing_Role_Operation", resourceCulture);
+            }
+        }
+        
         /// <summary>
         ///   Looks up a localized string similar to Bridge {0} is not registered on this machine &apos;{1}&apos;.
         /// </summary>

@@ -2,7 +2,6 @@ using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Logger;
 using Alachisoft.NCache.Config;
 using Alachisoft.NCache.Config.Dom;
-using Alachisoft.NCache.Config.Dom.Security;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Management.Management;
 using Alachisoft.NCache.Management.ServiceControl;
@@ -637,7 +636,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             var node = Helper.GetBindedIPAddressNode();
             if (node != null)
             {
-                foreach (var pair in node.GetCachesAsync(CacheTopology.All, default).Result)
+                foreach (var pair in node.GetCachesAsync(Alachisoft.NCache.Common.Enum.CacheTopology.All, default).Result)
                 {
                     var configId = pair.Key;
                     var cacheConfig = pair.Value;

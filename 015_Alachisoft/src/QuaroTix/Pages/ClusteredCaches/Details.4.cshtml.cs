@@ -6,7 +6,6 @@ using System.Net.Http;
 
 using Alachisoft.NCache.PremiseProvider;
 using Alachisoft.NCache.PremiseProvider.Model;
-using Alachisoft.NCache.PremiseProvider.Model.Resources;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.WebManager.Pages;
 
@@ -18,9 +17,7 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Enum;
-using Alachisoft.NCache.Common.Management;
 using Alachisoft.NCache.Config.Dom;
-using CacheProfile = Alachisoft.NCache.Config.Dom.CacheProfile;
 using Utility = Alachisoft.NCache.PremiseProvider.Utility;
 using System.Security.Cryptography;
 using System.IO;
@@ -385,7 +382,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             ClusterCacheManager cacheManager = SessionCacheManager.GetCacheManager(CacheConfig.ConfigID) as ClusterCacheManager;
 
             ValidationInfo info = cacheManager.ValidateConfigSynchronization(this.cancellationToken);
-            if (info.validationCode != Alachisoft.NCache.Common.Enum.ValidationCode.None)
+            if (info.validationCode != (int)ValidationCodes.Success)
             {
                 return RedirectToPage("../SyncConfig",
                     new { validationCode = info.validationCode.ToString(), cacheId = configId, cacheName = CacheConfig.Name });

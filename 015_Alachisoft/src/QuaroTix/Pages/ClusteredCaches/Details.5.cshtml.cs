@@ -360,7 +360,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 return new JsonResult(new KeyValuePair<string, ValidationInfo>("validationexception", info));
             }
 
-            CacheServerConfig cacheServerConfig = cacheManager.CacheSettings;
+            Alachisoft.NCache.Config.NewDom.CacheServerConfig cacheServerConfig = cacheManager.CacheSettings;
 
             cacheServerConfig.CacheSettings.Storage.Size = cachesize;
             cacheServerConfig.CacheSettings.Storage.Type = "heap";

@@ -61,9 +61,8 @@ namespace QuaroTix.Pages.ClusteredCaches
             CacheConfig.ConfigVersion = cacheSettings.ConfigVersion;
             CacheConfig.Name = cacheSettings.Name;
             CacheConfig.Alias = cacheSettings.Alias;
-            CacheConfig.CacheSettings.CacheType = cacheSettings.CacheSettings.CacheType;
             CacheConfig.CacheSettings.ClientCacheFormat = cacheSettings.CacheSettings.ClientCacheFormat;
-            CacheConfig.CacheSettings.CacheTopology.CacheType = cacheSettings.CacheSettings.CacheTopology.CacheType;
+            CacheConfig.CacheSettings.CacheTopology.Topology = cacheSettings.CacheSettings.CacheTopology.Topology;
 
             CacheConfig.CacheSettings.ExpirationPolicy.AbsoluteExpiration.Default = DefaultAbsolute;
             CacheConfig.CacheSettings.ExpirationPolicy.AbsoluteExpiration.Longer = DefaultAbsoluteLonger;

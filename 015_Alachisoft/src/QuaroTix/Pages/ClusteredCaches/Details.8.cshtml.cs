@@ -29,8 +29,6 @@ using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.Tools.Common;
 using Alachisoft.NCache.WebManager.Pages;
 using IEnumerable = System.Collections.IEnumerable;
-using Alachisoft.NCache.PremiseProvider.Service.Caching;
-using Alachisoft.NCache.Common.Cluster;
 using Alachisoft.NCache.Common.Monitoring;
 using Utility = Alachisoft.NCache.PremiseProvider.Utility;
 
@@ -244,7 +242,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             }
             catch (Exception) { }
 
-            ConfigurationBuilder builder = new ConfigurationBuilder(System.IO.Path.Combine(dataFolderPath, source.FileName));
+            Alachisoft.NCache.Common.Configuration.ConfigurationBuilder builder = new Alachisoft.NCache.Common.Configuration.ConfigurationBuilder(System.IO.Path.Combine(dataFolderPath, source.FileName));
             DataSharing[] dataSharing = null;
             try
             {
@@ -566,7 +564,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                     cacheConfiguration.SecurityConfiguration = secConf;
                 }
 
-                cluster.ConfigureClientNodeSecurity(clientNodeIp, clientConf);
+                cluster.ConfigureClientNodeSecurity(clientNodeIp, clientConf, cancellationToken);
                 return new JsonResult("");
             }
             catch (SecurityException)

@@ -1,13 +1,10 @@
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
 using Alachisoft.NCache.Config.NewDom;
-using Alachisoft.NCache.Data;
-using Alachisoft.NCache.Parser;
 using Alachisoft.NCache.PremiseProvider;
 using Alachisoft.NCache.PremiseProvider.Model;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using Alachisoft.NCache.Runtime.Exceptions;
-using Alachisoft.NCache.Web.Command;
 using Alachisoft.NCache.WebManager.Exceptions;
 using Alachisoft.NCache.WebManager.Pages;
 using Microsoft.AspNetCore.Mvc;
@@ -25,9 +22,7 @@ using System.Linq;
 using System.Threading;
 using System.Net.NetworkInformation;
 using Alachisoft.NCache.Config.Dom;
-using Alachisoft.NCache.Management.ExceptionHandling;
 using Newtonsoft.Json.Linq;
-using Alachisoft.NCache.Persistence;
 using Alachisoft.NCache.Config.NewDom.Persistence;
 using Alachisoft.NCache.PremiseProvider.ErrorHandling;
 using Microsoft.Extensions.Logging;
@@ -125,7 +120,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             {
                 // Waits synchronously for the configuration sync so failures surface in this catch
                 // rather than being lost on a background task.
-                var temp = (SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager).SynchronizeConfiguration(securityModel);
+                var temp = (SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager).SynchronizeConfiguration(securityModel, cancellationToken, ConfigurationVersionOption.ReloadConfig);
                 temp.Wait();
             }
             catch (Exception exc)
@@ -354,7 +349,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 }
 
                 // Distributed Lucene stores need every module enabled, overriding the checkbox.
-                if (Alachisoft.NCache.Common.Enum.StoreTypeUtil.IsDistributedLucene(cacheManager.CacheSettings.Store))
+                if (StoreTypeUtil.IsDistributedLucene(cacheManager.CacheSettings.Store))
                 {
                     enableValue = true;
                 }
@@ -457,7 +452,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
                 // The execution time is parsed here; non-numeric input throws and is only logged,
                 // and the handler still returns true.
-                var task = cacheManager.StartStressTestAsync(Convert.ToInt32(executionTime), securityModel);
+                var task = cacheManager.StartStressTestAsync(Convert.ToInt32(executionTime), securityModel, cancellationToken);
                 task?.Wait();
             }
             catch (Alachisoft.NCache.Runtime.Exceptions.SecurityException ne)
@@ -493,11 +488,11 @@ namespace QuaroTix.Pages.ClusteredCaches
                 // Tab anchors arrive with a leading '#'; it is stripped so the query value is a
                 // bare tab name, e.g. "#servers" becomes "servers".
                 string activeTabs = ActiveTab.Replace('#', ' ').Trim();
-                return RedirectToPage("./details", new { id = clusterConfigId, ClientCache = clientcacheConfigId, activeTab = activeTabs });
+                return RedirectToPage("./details", new { configId = clusterConfigId, clientCacheConfigId = clientcacheConfigId, activeTab = activeTabs });
             }
             else
             {
-                return RedirectToPage("./details", new { id = clusterConfigId, ClientCache = clientcacheConfigId});
+                return RedirectToPage("./details", new { configId = clusterConfigId, clientCacheConfigId = clientcacheConfigId});
             }
         }
 
@@ -535,7 +530,7 @@ namespace QuaroTix.Pages.ClusteredCaches
        
            // Blocks on the async security map lookup; a node that cannot be reached makes this
            // throw an AggregateException.
-           return nodeManager.CreateOrGet(NodeIp).GetSecurityMap().Result.Enabled;
+           return nodeManager.CreateOrGet(NodeIp).GetSecurityMap(cancellationToken).Result.Enabled;
           
 
         }

@@ -120,7 +120,7 @@ namespace QuaroTix.Pages.ClusteredCaches
         /// Helpers are created per page instance rather than injected; only the logger, inverter
         /// and hosting environment come from the container.
         /// </summary>
-        public DetailsModel(ILogger<DetailsModel> logger, IDependencyInverter inverter, IHostingEnvironment hostingEnvironment) : base(inverter)
+        public DetailsModel(ILogger<DetailsModel> logger, IDependencyInverter inverter, Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment) : base(inverter)
         {
             _logger = logger;
             _treeHelper = new TreeHelper();
@@ -327,7 +327,7 @@ namespace QuaroTix.Pages.ClusteredCaches
         [BindProperty]
         public string ProviderConnectionString { get; set; }
 
-        private readonly IHostingEnvironment _hostingEnvironment;
+        private readonly Microsoft.AspNetCore.Hosting.IHostingEnvironment _hostingEnvironment;
         private const string fullDataClientCache = "full-data";
 
         /// <summary>

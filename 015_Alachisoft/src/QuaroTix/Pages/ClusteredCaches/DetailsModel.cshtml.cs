@@ -1,4 +1,3 @@
-using Alachisoft.NCache.Common.Configuration.Management;
 using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Management;

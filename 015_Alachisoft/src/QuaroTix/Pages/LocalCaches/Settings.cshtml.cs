@@ -2,7 +2,6 @@ using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Configuration;
 using Alachisoft.NCache.Common.DataPersistence;
 using Alachisoft.NCache.Common.Enum;
-using Alachisoft.NCache.Common.JsonConverter;
 using Alachisoft.NCache.Common.PostActionManagement;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Config.Dom;
@@ -13,15 +12,13 @@ using Alachisoft.NCache.PremiseProvider;
 using Alachisoft.NCache.PremiseProvider.ErrorHandling;
 using Alachisoft.NCache.PremiseProvider.Model;
 using Alachisoft.NCache.PremiseProvider.Utility;
-using Alachisoft.NCache.Runtime.Cache;
 using Alachisoft.NCache.Runtime.CacheLoader;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.WebManager.DependencyInjection;
 using Alachisoft.NCache.WebManager.Exceptions;
 using Alachisoft.NCache.WebManager.Pages;
 using Alachisoft.NCache.WebManager.State.Management;
-using Alachisoft.NCache.WebManager.Utility;
-using Alachisoft.QuaroTix.CommonLogic;
+using Alachisoft.NCache.WebManager.State.Model.Server;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
@@ -37,6 +34,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuaroTix.DataSource.Models;
 using Helper = Alachisoft.NCache.PremiseProvider.Utility.Helper;
+using CacheServerConfig = Alachisoft.NCache.Config.NewDom.CacheServerConfig;
+using Parameter = Alachisoft.NCache.Config.Dom.Parameter;
 
 namespace QuaroTix.Pages.LocalCaches
 {
@@ -255,6 +254,7 @@ namespace QuaroTix.Pages.LocalCaches
 
             LocalCacheManager cacheSessionManager = SessionCacheManager.GetCacheManager(configId) as LocalCacheManager;
             CacheConfig = cacheSessionManager.CacheSettings;
+            CacheConfig.CacheSettings.Initialize();
             Name = CacheConfig.Name;
             Topology = CacheConfig.CacheSettings.CacheTopology.Topology;
 

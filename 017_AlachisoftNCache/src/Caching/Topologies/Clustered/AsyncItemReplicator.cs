@@ -10,7 +10,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     /// <summary>
     /// Sends the operations of a partition to its replica in the background: operations are queued
     /// by key (a later operation on a key replaces one not yet sent), and a worker hands them to the
-    /// <see cref="IReplicationHandler"/> in batches, at least every interval. Keys whose indexes
+    /// <see cref="IReplicationHandler"/> in batches as soon as they are queued. Keys whose indexes
     /// changed are sent as one UpdateIndex operation with each batch.
     /// </summary>
     internal partial class AsyncItemReplicator : IDisposable
@@ -84,7 +84,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 if (key == null) key = Guid.NewGuid().ToString();
                 _queue.Remove(key);
                 _queue[key] = operation;
-                if (_queue.Count >= MaxBatchSize) Monitor.PulseAll(_mutex);
+                Monitor.PulseAll(_mutex); // sent at once, not at the interval: until the replica has it, it is lost with this member
             }
         }
 
@@ -123,7 +123,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 bool stopping;
                 lock (_mutex)
                 {
-                    if (!_stopped && _queue.Count < MaxBatchSize)
+                    if (!_stopped && _queue.Count == 0)
                         Monitor.Wait(_mutex, _interval);
                     stopping = _stopped;
                 }

@@ -22,7 +22,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             : base(properties, listener, context, clusterListener)
         {
             _isStartedAsMirror = isStartedAsMirror;
-            _stats = new ClusterCacheStatistics();
+            _stats = new ClusterCacheStatistics { ClassName = "partitioned-replicas-server" };
             _internalCache = new HashedLocalCache(cacheClasses, this, properties, this, context, !isStartedAsMirror);
 
             CacheServerConfig config = context.CacheRoot.Configuration;

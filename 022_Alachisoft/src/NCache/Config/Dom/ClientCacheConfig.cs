@@ -18,7 +18,7 @@ namespace Alachisoft.NCache.Config.Dom
 
     /// <summary><c>&lt;client-cache&gt;</c> of a cache's settings: the client cache its clients keep (name, size, kind, eviction) and the data types it holds in full.</summary>
     [Serializable]
-    public class ClientCacheConfig : ICompactSerializable
+    public class ClientCacheConfig : ICompactSerializable, ICloneable
     {
         [ConfigurationAttribute("name")]
         public string Name { get; set; }
@@ -75,6 +75,17 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationSection("ref-datasets")]
         public RefDatasets RefDatasets { get; set; }
 
+        /// <summary>The logging of the client cache, as the cache's client settings give it; none when not set.</summary>
+        [ConfigurationSection("logging")]
+        public NewDom.ClientLogging Logging { get; set; }
+
+        public object Clone()
+        {
+            ClientCacheConfig clone = (ClientCacheConfig)MemberwiseClone();
+            clone.Logging = Logging == null ? null : new NewDom.ClientLogging { EnableLogs = Logging.EnableLogs, LogLevel = Logging.LogLevel };
+            return clone;
+        }
+
         public void Serialize(CompactWriter writer)
         {
             writer.WriteObject(RefDatasets);
@@ -91,6 +102,12 @@ namespace Alachisoft.NCache.Config.Dom
             writer.Write(EvictionRatio);
             writer.Write(CompressionEnabled);
             writer.Write(CompressionThreshold);
+            writer.Write(Logging != null);
+            if (Logging != null)
+            {
+                writer.Write(Logging.EnableLogs);
+                writer.Write(Logging.LogLevel);
+            }
         }
 
         public void Deserialize(CompactReader reader)
@@ -109,6 +126,8 @@ namespace Alachisoft.NCache.Config.Dom
             EvictionRatio = reader.ReadDecimal();
             CompressionEnabled = reader.ReadBoolean();
             CompressionThreshold = reader.ReadInt64();
+            if (reader.ReadBoolean())
+                Logging = new NewDom.ClientLogging { EnableLogs = reader.ReadBoolean(), LogLevel = reader.ReadString() };
         }
     }
 

@@ -28,6 +28,10 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationAttribute("store")]
         public string Store { get; set; }
 
+        /// <summary>Another name the cache is shown under; none when not set.</summary>
+        [ConfigurationAttribute("alias")]
+        public string Alias { get; set; }
+
         [ConfigurationSection("cache-settings")]
         public CacheServerConfigSetting CacheSettings { get; set; } = new CacheServerConfigSetting();
 

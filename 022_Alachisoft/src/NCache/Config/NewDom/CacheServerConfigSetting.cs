@@ -18,6 +18,9 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationAttribute("auto-start")]
         public bool AutoStart { get; set; }
 
+        /// <summary>The pages' name for <see cref="AutoStart"/>.</summary>
+        public bool AutoStartCacheOnServiceStartup { get { return AutoStart; } set { AutoStart = value; } }
+
         [ConfigurationSection("logging")]
         public Log Log { get; set; } = new Log();
 
@@ -111,6 +114,18 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationSection("auto-load-balancing")]
         public Dom.AutoLoadBalancing AutoLoadBalancing { get; set; }
 
+        /// <summary>The e-mail alerts; none when not set.</summary>
+        [ConfigurationSection("alerts")]
+        public Dom.AlertsNotifications AlertsNotifications { get; set; }
+
+        /// <summary>The types shared between .NET and Java clients; none when not set.</summary>
+        [ConfigurationSection("data-sharing")]
+        public Dom.DataSharing DataSharing { get; set; }
+
+        /// <summary>The query indexes and the Lucene index; none when not set.</summary>
+        [ConfigurationSection("query-indexes")]
+        public Dom.QueryIndex QueryIndices { get; set; }
+
         /// <summary><c>local-cache</c>, <c>client-cache</c> or <c>clustered-cache</c>, as the topology makes it.</summary>
         public string CacheType
         {
@@ -161,8 +176,9 @@ namespace Alachisoft.NCache.Config.NewDom
             foreach (object section in new object[] { EvictionPolicy, Compression, SynchronizationStrategy, ClientCacheSettings, SQLDependencyConfig, PerfCounters, Encryption })
                 WriteSection(writer, section);
             writer.Write(SerializationFormatter);
-            foreach (object section in new object[] { Notifications, ConflictResolver, CustomDependency, Security, CompactSerialization })
+            foreach (object section in new object[] { Notifications, ConflictResolver, CustomDependency, Security, CompactSerialization, AlertsNotifications, DataSharing, QueryIndices })
                 WriteSection(writer, section);
+            WriteSection(writer, ClientSettings?.PerfCounters);
         }
 
         public void Deserialize(CompactReader reader)
@@ -203,6 +219,12 @@ namespace Alachisoft.NCache.Config.NewDom
             CustomDependency = ReadSection<Dom.CustomDependencyProvider>(reader);
             Security = ReadSection<Dom.Security>(reader);
             CompactSerialization = ReadSection<Dom.CompactSerialization>(reader);
+            AlertsNotifications = ReadSection<Dom.AlertsNotifications>(reader);
+            DataSharing = ReadSection<Dom.DataSharing>(reader);
+            QueryIndices = ReadSection<Dom.QueryIndex>(reader);
+            ClientPerfCounters perfCounters = ReadSection<ClientPerfCounters>(reader);
+            if (perfCounters != null)
+                (ClientSettings ??= new ClientSettings()).PerfCounters = perfCounters;
         }
 
         /// <summary>A section whose classes have no compact form of their own travels as its JSON text; null for none.</summary>
@@ -224,6 +246,28 @@ namespace Alachisoft.NCache.Config.NewDom
     {
         [ConfigurationSection("logging")]
         public ClientLogging Logging { get; set; }
+
+        [ConfigurationSection("perf-counters")]
+        public ClientPerfCounters PerfCounters { get; set; }
+
+        /// <summary>Counters are on unless a <c>perf-counters</c> section turns them off.</summary>
+        public bool PerfCountersEnabled
+        {
+            get { return PerfCounters == null || PerfCounters.Enabled; }
+        }
+
+        public object Clone()
+        {
+            return MemberwiseClone();
+        }
+    }
+
+    /// <summary>Whether the cache's clients publish their counters.</summary>
+    [Serializable]
+    public class ClientPerfCounters
+    {
+        [ConfigurationAttribute("enabled")]
+        public bool Enabled { get; set; } = true;
     }
 
     /// <summary>The logging of the cache's clients: on or off, at level "error" or "debug".</summary>

@@ -1,7 +1,14 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
+using Alachisoft.NCache.Caching.Statistics;
+using Alachisoft.NCache.Common.DataStructures;
+using Alachisoft.NCache.Common.Mirroring;
+using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Config.NewDom;
+using Alachisoft.NCache.Extensibility.Module;
+using Alachisoft.NCache.Serialization.Formatters;
 using Alachisoft.NCache.Management.ServiceControl;
 using Alachisoft.NCache.Management.StateTransfer;
 using Alachisoft.NCache.Runtime.Exceptions;
@@ -18,6 +25,9 @@ namespace Alachisoft.NCache.Management.ModuleManagement
         private readonly string _cacheName;
         private readonly string[] _nodes;
         private readonly int _totalBuckets;
+        /// <summary>Each configured node's cluster port; a node not configured yet has the cache's.</summary>
+        private readonly Dictionary<string, int> _ports = new Dictionary<string, int>();
+        private readonly int _clusterPort;
 
         /// <summary>For a map of <paramref name="totalBuckets"/> buckets over the cache's nodes.</summary>
         public ModuleDistributionGenerator(CacheServerConfig config, int totalBuckets) : this(config)
@@ -28,6 +38,8 @@ namespace Alachisoft.NCache.Management.ModuleManagement
         public ModuleDistributionGenerator(CacheServerConfig config)
             : this(config.Name, config.CacheSettings?.CacheTopology?.Topology, new ArrayList(config.CacheDeployment.Servers.NodesList.Select(n => n.IP).ToList()))
         {
+            _clusterPort = config.CacheSettings?.CacheTopology?.ClusterSettings?.Channel.TcpPort ?? 0;
+            foreach (ServerNode node in config.CacheDeployment.Servers.NodesList) _ports[node.IP] = node.Port != 0 ? node.Port : _clusterPort;
         }
 
         public ModuleDistributionGenerator(string cacheName, string topology, ArrayList nodes)
@@ -70,21 +82,27 @@ namespace Alachisoft.NCache.Management.ModuleManagement
         }
 
         /// <summary>
-        /// Deals the buckets out to the nodes in turn and has each node keep the map beside the index at the path,
-        /// as the cache's <c>.modulemap</c>; false when a node can't be reached.
+        /// Deals the buckets out to the nodes (at their cluster ports) in turn and has each node keep the map beside
+        /// the index at the path, as the cache's <c>.modulemap</c> the module loads; false when a node can't be reached.
         /// </summary>
         public bool GenerateAndPropagateMap(ClusterActivity activity, ArrayList nodes, string path, bool isNewMap)
         {
             string[] members = nodes.Cast<object>().Select(n => n.ToString()).ToArray();
             if (members.Length == 0) return false;
-            var map = new
+            Address[] addresses = members.Select(m => new Address(m, _ports.TryGetValue(m, out int port) ? port : _clusterPort)).ToArray();
+            List<HashMapBucket> buckets = Enumerable.Range(0, _totalBuckets).Select(id => new HashMapBucket(addresses[id % addresses.Length], id, BucketStatus.Functional)).ToList();
+            var map = new DistributionInfoMapper
             {
-                BucketsMap = Enumerable.Range(0, _totalBuckets).Select(id => new { BucketId = id, Address = members[id % members.Length] }).ToList(),
-                IndexName = _cacheName,
+                BucketsMap = buckets,
+                BucketOwnershipMap = addresses.ToDictionary(a => a.ToString(), a => buckets.Where(b => b.PermanentAddress.Equals(a)).ToList()),
+                BucketsStats = new Dictionary<int, BucketStatistics>(),
+                PartitionNodesInfo = addresses.ToDictionary(a => a.IpAddress.ToString(), a => new List<PartNodeInfo> { new PartNodeInfo(a, a.IpAddress.ToString(), true) }),
+                CacheNodes = members.Select(m => new CacheNode(m)).ToArray(),
+                CacheName = _cacheName,
                 MapId = Guid.NewGuid().ToString(),
-                LastGeneratedTime = DateTime.Now
+                TotalBuckets = _totalBuckets
             };
-            byte[] content = System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(map));
+            byte[] content = System.Text.Encoding.UTF8.GetBytes(PersistenceModuleJsonFormatter.SerializeObject(map));
             try
             {
                 foreach (string member in members)

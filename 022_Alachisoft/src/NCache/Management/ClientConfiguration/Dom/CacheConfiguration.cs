@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using Alachisoft.NCache.Common.Configuration;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Runtime.Serialization.IO;
@@ -41,6 +42,10 @@ namespace Alachisoft.NCache.Management.ClientConfiguration.Dom
         [ConfigurationAttribute("default-writethru-provider")]
         public string DefaultWriteThruProvider { get; set; }
 
+        /// <summary>How the client node signs in to the cache; none when not set.</summary>
+        [ConfigurationSection("security")]
+        public SecurityConfiguration SecurityConfiguration { get; set; }
+
         /// <summary>Takes the server out of the list; those after it move up one place.</summary>
         public void RemoveServer(string serverName)
         {
@@ -64,6 +69,7 @@ namespace Alachisoft.NCache.Management.ClientConfiguration.Dom
             writer.Write(RetryL1ConnectionInterval);
             writer.Write(DefaultReadThruProvider);
             writer.Write(DefaultWriteThruProvider);
+            writer.Write(SecurityConfiguration == null ? null : JsonSerializer.Serialize(SecurityConfiguration));
         }
 
         public void Deserialize(CompactReader reader)
@@ -76,6 +82,8 @@ namespace Alachisoft.NCache.Management.ClientConfiguration.Dom
             RetryL1ConnectionInterval = reader.ReadInt32();
             DefaultReadThruProvider = reader.ReadString();
             DefaultWriteThruProvider = reader.ReadString();
+            string security = reader.ReadString();
+            SecurityConfiguration = security == null ? null : JsonSerializer.Deserialize<SecurityConfiguration>(security);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Alachisoft.NCache.Common.Configuration;
 
 namespace Alachisoft.NCache.Config.Dom
 {
@@ -7,6 +8,7 @@ namespace Alachisoft.NCache.Config.Dom
     {
         public List<Type> TypesList { get; set; } = new List<Type>();
 
+        [ConfigurationSection("type")]
         public Type[] Types
         {
             get { return TypesList?.ToArray(); }
