@@ -38,20 +38,6 @@ namespace Alachisoft.NCache.Caching
             foreach (CachingModule module in LoadedModules()) module.OnMemberLeft(address, identity);
         }
 
-        /// <summary>On the coordinator: the module's map with a share of its buckets dealt to the member that joins, installed here too.</summary>
-        private DistributionInfo DealModuleJoinMap(CachingModule module, Address joining)
-        {
-            DistributionInfo info = (DistributionInfo)module.DistributionInfo.Clone();
-            info.DistributionMaps = ((DistributionManager)module.DistributionMgr).GetMaps(new DistributionInfoData(ClusterActivity.Start, new PartNodeInfo(joining, joining.IpAddress.ToString(), true)));
-            if (module.DistributionMgr is PartitionedReplicaDistributionManager replicas)
-            {
-                info.CacheNodes = replicas.MirrorMgr.CacheNodes;
-                info.PartitionNodesInfo = replicas.PartNodesInfo;
-            }
-            module.InstallHashMap(info);
-            return info;
-        }
-
         /// <summary>The clients that were connected only to a member that left are gone for the modules too.</summary>
         internal void OnModuleClientsDisconnected(List<string> clients)
         {
@@ -148,8 +134,6 @@ namespace Alachisoft.NCache.Caching
             {
                 case "GetState":
                     return module.GetModuleState();
-                case "JoinMap":
-                    return DealModuleJoinMap(module, src);
                 case "TransferBucket":
                     return module.TransferBucket((ArrayList)args[2], (Chunck)args[3], (byte)args[4], (int)args[5], src, (bool)args[6]).SerializablePayload;
                 case "EndTransfer":

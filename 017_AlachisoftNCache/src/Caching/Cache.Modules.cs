@@ -1,6 +1,4 @@
-using Alachisoft.NCache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Caching.Util;
-using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Threading;
 using Alachisoft.NCache.Extensibility.Module;
 
@@ -16,17 +14,9 @@ namespace Alachisoft.NCache.Caching
             _context.CachingModuleManager = new CachingModuleManager();
             if (_configuration.Modules.ExternalModules != null)
                 _context.CachingModuleManager.LoadModules(new CacheInfo { Name = Name, Configuration = _configuration }, _context);
-            // A module of a clustered cache installs its bucket map once the cache has joined; a member
-            // joining a running cluster takes the map the coordinator deals it, and fetches its buckets.
+            // A module of a clustered cache installs its bucket map once the cache has joined.
             if (_context.IsClusteredImpl)
-                foreach (CachingModule module in LoadedModules())
-                {
-                    DistributionInfo dealt = ((ClusterCacheBase)_context.CacheImpl).TakeModuleJoinMap(module.Name);
-                    if (dealt == null) { module.Initialize(); continue; }
-                    module.DistributionInfo = dealt;
-                    module.OnMemberJoined(module.CacheContext.LocalAddress, null);
-                    module.OnAfterMembershipChange();
-                }
+                foreach (CachingModule module in LoadedModules()) module.Initialize();
         }
 
         private void StopModules()

@@ -252,7 +252,6 @@ namespace Alachisoft.NCache.Caching
                     clientCache.Attach(new IndexedLocalCache(cacheClasses, null, cacheClass, null, _context), this, _context);
                     return clientCache;
                 case "partitioned-replica":
-                case "partition-of-replicas":
                     PartitionOfReplicasServerCache partitions = new PartitionOfReplicasServerCache(cacheClasses, cacheClass, this, _context, null, false);
                     partitions.JoinCluster();
                     return partitions;

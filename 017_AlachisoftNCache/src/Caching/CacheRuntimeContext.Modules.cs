@@ -37,7 +37,7 @@ namespace Alachisoft.NCache.Caching
             get
             {
                 if (CacheRoot.Configuration.CacheType != "clustered-cache") return CacheTopology.Local;
-                return CacheRoot.Configuration.Topology == "partitioned-replica" || CacheRoot.Configuration.Topology == "partition-of-replicas" ? CacheTopology.PartitionedReplicas : CacheTopology.Clustered;
+                return CacheRoot.Configuration.Topology == "partitioned-replica" ? CacheTopology.PartitionedReplicas : CacheTopology.Clustered;
             }
         }
 

@@ -11,7 +11,7 @@ namespace Alachisoft.NCache.Tests.WebManager
     /// <summary>The local cache's settings page against the fixture's node.</summary>
     public partial class WebManagerNodePagesTests
     {
-        /// <summary>A size and clean-up interval saved on the settings page land in the node's configuration of the cache.</summary>
+        /// <summary>A size and clean-up interval saved on the settings page land in the node's configuration of the cache, and so does a second save.</summary>
         [Fact]
         public async Task LocalCacheSettingsPageSavesToTheNode()
         {
@@ -35,8 +35,9 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
             finally
             {
+                // A second save reads back the sections the first one wrote (an empty modules list among them).
                 await PostFormAsync(client, "/LocalCaches/Settings", Form("64", "1"), page);
-                SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(ManagementServiceFixture.CacheName).CacheSettings.Cleanup.Interval == 1, 10000);
+                Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(ManagementServiceFixture.CacheName).CacheSettings.Cleanup.Interval == 1, 10000));
             }
         }
     }

@@ -21,7 +21,7 @@ namespace Alachisoft.NCache.Tests.Cluster
             return "<configuration><cache-config cache-name=\"" + name + "\"><cache-settings inproc=\"False\">" +
                 "<logging enabled=\"True\" trace-errors=\"True\" log-path=\"" + logPath + "\"/>" +
                 "<storage type=\"heap\" cache-size=\"64\"/>" +
-                "<cache-topology topology=\"partition-of-replicas\"><cluster-settings operation-timeout=\"10\"><channel tcp-port=\"" + port + "\"/></cluster-settings></cache-topology>" +
+                "<cache-topology topology=\"partitioned-replica\"><cluster-settings operation-timeout=\"10\"><channel tcp-port=\"" + port + "\"/></cluster-settings></cache-topology>" +
                 "</cache-settings><cache-deployment><servers>" +
                 "<server-node ip=\"127.0.0.1\" port=\"" + portA + "\"/><server-node ip=\"127.0.0.2\" port=\"" + portB + "\"/>" +
                 "</servers></cache-deployment></cache-config></configuration>";

@@ -61,7 +61,7 @@ namespace Alachisoft.NCache.Tests.Modules
             return "<configuration><cache-config cache-name=\"" + name + "\"><cache-settings inproc=\"False\">" +
                 "<logging enabled=\"True\" trace-errors=\"True\" log-path=\"" + Path.Combine(_root, "log-" + port) + "\"/>" +
                 "<storage type=\"heap\" cache-size=\"64\"/>" +
-                "<cache-topology topology=\"partition-of-replicas\"><cluster-settings operation-timeout=\"10\"><channel tcp-port=\"" + port + "\"/></cluster-settings></cache-topology>" +
+                "<cache-topology topology=\"partitioned-replica\"><cluster-settings operation-timeout=\"10\"><channel tcp-port=\"" + port + "\"/></cluster-settings></cache-topology>" +
                 "<modules><module name=\"" + ModuleUtil.LUCENE_MODULE_NAME + "\" enable=\"True\"><parameter name=\"IndexPath\" value=\"" + indexPath + "\"/></module></modules>" +
                 "</cache-settings><cache-deployment><servers>" +
                 "<server-node ip=\"127.0.0.1\" port=\"" + portA + "\"/><server-node ip=\"127.0.0.2\" port=\"" + portB + "\"/>" +
@@ -86,7 +86,7 @@ namespace Alachisoft.NCache.Tests.Modules
             try
             {
                 var config = new NewDom.CacheServerConfig { Name = name, CacheDeployment = new NewDom.CacheDeployment() };
-                config.CacheSettings.CacheTopology.Topology = "partition-of-replicas";
+                config.CacheSettings.CacheTopology.Topology = "partitioned-replica";
                 config.CacheDeployment.Servers.NodesList.Add(new NewDom.ServerNode("127.0.0.1") { Port = portA });
                 config.CacheDeployment.Servers.NodesList.Add(new NewDom.ServerNode("127.0.0.2") { Port = portB });
                 Assert.True(new ModuleDistributionGenerator(config, 1000).GenerateAndPropagateMap(ClusterActivity.Startup, new ArrayList { "127.0.0.1", "127.0.0.2" }, indexPath, true));

@@ -17,7 +17,7 @@ namespace Alachisoft.NCache.Tests.Management
         private const string Definition =
             "<cache-config cache-name=\"" + Cache + "\"><cache-settings inproc=\"False\">" +
             "<logging enabled=\"True\" trace-errors=\"True\" trace-warnings=\"True\" trace-notices=\"False\" trace-debug=\"False\" log-path=\"\"/>" +
-            "<cleanup interval=\"15\"/><storage type=\"heap\" cache-size=\"64\"/><cache-topology topology=\"partition-of-replicas\"><cluster-settings operation-timeout=\"30\"><channel tcp-port=\"7900\"/></cluster-settings></cache-topology>" +
+            "<cleanup interval=\"15\"/><storage type=\"heap\" cache-size=\"64\"/><cache-topology topology=\"partitioned-replica\"><cluster-settings operation-timeout=\"30\"><channel tcp-port=\"7900\"/></cluster-settings></cache-topology>" +
             "<cache-loader enabled=\"True\" retries=\"2\" retry-interval=\"5\" refresh-on-event=\"False\" refresh-interval=\"3\">" +
             "<provider assembly-name=\"ProductLoader\" class-name=\"ProductLoader.Loader\" full-name=\"ProductLoader.dll\"/>" +
             "<parameter name=\"source\" value=\"/data/products\"/>" +

@@ -8,7 +8,7 @@ namespace Alachisoft.NCache.Config.Dom
     /// <summary>
     /// How the members of a clustered cache reach each other:
     /// <code>
-    /// &lt;cache-topology topology="partition-of-replicas"&gt;
+    /// &lt;cache-topology topology="partitioned-replica"&gt;
     ///   &lt;cluster-settings operation-timeout="60"&gt;   (seconds)
     ///     &lt;channel tcp-port="7800"/&gt;   (this member's port; its replica listens on the next one)
     ///   &lt;/cluster-settings&gt;

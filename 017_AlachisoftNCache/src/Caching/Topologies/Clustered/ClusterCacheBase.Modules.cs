@@ -67,13 +67,6 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             if (state != null) _context.CacheRoot.SetModuleState(moduleName, state);
         }
 
-        /// <summary>A member joining a running cluster takes from the coordinator the module map that deals it its share; null on the coordinator.</summary>
-        internal DistributionInfo TakeModuleJoinMap(string moduleName)
-        {
-            if (Cluster.IsCoordinator) return null;
-            return SendModuleCall(Cluster.Coordinator, "JoinMap", moduleName) as DistributionInfo;
-        }
-
         /// <summary>Asks the owner for the next chunk of a module's buckets.</summary>
         internal StateTxfrInfo TransferModuleBucket(Address owner, ArrayList bucketIds, Chunck chunck, byte transferType, int expectedTxfrId, string moduleName)
         {

@@ -40,6 +40,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             lock (Cluster.MembershipMutex) OnMemberJoined(LocalAddress, _identity);
             _selfJoined.Set();
             _mirrorCache?.JoinCluster();
+            _mirrorCacheLatch.SetStatusBit((byte)StateTransferStatus.HASMAP_INSTALL_COMPLETE, 0);
         }
 
         /// <summary>
