@@ -27,6 +27,7 @@ namespace Alachisoft.NCache.SocketServer
             }
             if (command.bridgeCommand != null) return new BridgeClientCommand();
             if (command.toolsCommand != null) return new ToolsCommandHandler();
+            if (command.moduleCommand != null) return new ModuleCommandHandler();
             return new UnknownCommand();
         }
 

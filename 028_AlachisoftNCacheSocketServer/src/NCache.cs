@@ -106,6 +106,7 @@ namespace Alachisoft.NCache.SocketServer
             Cache.ItemUpdated -= OnItemUpdated;
             Cache.ItemRemoved -= OnItemRemoved;
             Cache.CollectionChanged -= OnCollectionChanged;
+            Cache.OnModuleClientsDisconnected(new List<string> { _client.ClientID });
         }
     }
 }

@@ -38,8 +38,8 @@ namespace Alachisoft.NCache.Caching
             foreach (CachingModule module in LoadedModules()) module.OnMemberLeft(address, identity);
         }
 
-        /// <summary>The clients that were connected only to a member that left are gone for the modules too.</summary>
-        internal void OnModuleClientsDisconnected(List<string> clients)
+        /// <summary>The clients that were connected only to a member that left, or that left this one, are gone for the modules too.</summary>
+        public void OnModuleClientsDisconnected(List<string> clients)
         {
             foreach (CachingModule module in LoadedModules())
                 foreach (string client in clients) module.OnClientDisConnected(client);
@@ -117,6 +117,13 @@ namespace Alachisoft.NCache.Caching
         internal List<byte[]> HandleModuleProxyCommand(Address local, object[] args)
         {
             return ModuleNamed((string)args[0])?.ProcessCommand((string)args[2], (List<byte[]>)args[3], local);
+        }
+
+        /// <summary>A client's command for a module of this cache, for the member <paramref name="destination"/> (this one when null).</summary>
+        public List<byte[]> ExecuteModuleCommand(string moduleName, string clientID, List<byte[]> payload, Address destination)
+        {
+            CachingModule module = ModuleNamed(moduleName) ?? throw new Runtime.Exceptions.OperationFailedException("The cache '" + Name + "' has no module '" + moduleName + "'.");
+            return module.ProcessCommand(clientID, payload, destination ?? (_context.CacheImpl as ClusterCacheBase)?.Cluster.LocalAddress);
         }
 
         /// <summary>Runs a module call another member made (ClusterCacheBase.Modules): [call, module name, arguments...].</summary>

@@ -23,6 +23,11 @@ using Alachisoft.NCache.Tests.Cluster;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
+using Lucene.Net.Analysis.Standard;
+using Lucene.Net.Util;
+using Alachisoft.NCache.Common.Protobuf;
+using Command = Alachisoft.NCache.Common.Protobuf.Command;
+using Alachisoft.NCache.SocketServer;
 using Xunit;
 using NewDom = Alachisoft.NCache.Config.NewDom;
 using LuceneModule = Alachisoft.NCache.LuceneCachingModule.LuceneCachingModule;
@@ -98,16 +103,20 @@ namespace Alachisoft.NCache.Tests.Modules
             }
         }
 
-        private static object Call(CachingModule module, Address destination, string objectUid, string target, TargetType type, params object[] arguments)
+        /// <summary>A client's module call as it travels: the compact-serialized call, sent to the member the client is connected to for <paramref name="destination"/>.</summary>
+        private static object Call(NCache.Client.Cache client, Address destination, string objectUid, string target, TargetType type, params object[] arguments)
         {
             var call = new RPCCallInfo { ObjectUID = objectUid, Target = target, TargetType = type, Overload = 1, Arguments = arguments, OperationExecutionContext = new ExecutionContext(false, OperationType.WriteSingle) };
-            List<byte[]> response = module.ProcessCommand("client", new List<byte[]> { CompactBinaryFormatter.ToByteBuffer(call, "lucluster") }, destination);
-            return CompactBinaryFormatter.FromByteBuffer(response[0], "lucluster");
+            var command = new ModuleCommand { moduleName = ModuleUtil.LUCENE_MODULE_NAME, targetIp = destination.IpAddress.ToString(), targetPort = destination.Port };
+            command.payload.Add(CompactBinaryFormatter.ToByteBuffer(call, "lucluster"));
+            Response response = Send(client, new Command { moduleCommand = command });
+            return CompactBinaryFormatter.FromByteBuffer(response.modulePayload[0], "lucluster");
         }
 
-        private static void Internal(CachingModule module, string objectUid, string target, object argument, object second = null)
+        /// <summary>The client's own send of a command (internal to the client library, as the module's client calls it).</summary>
+        private static Response Send(NCache.Client.Cache client, Command command)
         {
-            module.ProcessInternalCommand("client", new object[] { 1, target, objectUid, argument, second, new ModuleOperationContext() });
+            return (Response)typeof(NCache.Client.Cache).GetMethod("Send", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(client, new object[] { command });
         }
 
         private static Document Book(string id, string title)
@@ -116,48 +125,56 @@ namespace Alachisoft.NCache.Tests.Modules
         }
 
         [Fact]
-        public void OnTwoMembers_DocumentsAddedThroughOneMemberForTheOther_AreFoundByASearchThere()
+        public void OnTwoMembers_AClientOfOneMemberIndexesOnTheOther_AndFindsTheDocumentsThere()
         {
             const string name = "lucluster";
             int portA = PartitionOfReplicasTests.FreePortPair(), portB;
             do portB = PartitionOfReplicasTests.FreePortPair(); while (Math.Abs(portB - portA) < 2);
-            Address a = new Address("127.0.0.1", portA), b = new Address("127.0.0.2", portB);
+            Address b = new Address("127.0.0.2", portB);
             string pathA = Path.Combine(_root, "index-a"), pathB = Path.Combine(_root, "index-b");
             GenerateMap(pathA, name, portA, portB);
             GenerateMap(pathB, name, portA, portB);
 
-            Caching.Cache cacheA = Caching.Cache.CreateFromConfigString(Config(name, portA, portA, portB, pathA), name);
-            cacheA.Start();
+            // Member a runs as the service runs it, with its client listener; member b beside it.
+            string configA = Path.Combine(_root, "config-a.ncconf");
+            File.WriteAllText(configA, Config(name, portA, portA, portB, pathA));
+            var serverA = new CacheServer();
+            var connections = new ConnectionManager();
+            serverA.StartCache(configA, name);
+            CacheProvider.Provider = serverA;
             Caching.Cache cacheB = Caching.Cache.CreateFromConfigString(Config(name, portB, portA, portB, pathB), name);
             try
             {
                 cacheB.Start();
                 Thread.Sleep(3000);
-                CachingModule moduleA = cacheA.Context.CachingModuleManager.GetModule(ModuleUtil.LUCENE_MODULE_NAME);
-                CachingModule moduleB = cacheB.Context.CachingModuleManager.GetModule(ModuleUtil.LUCENE_MODULE_NAME);
-                Assert.Equal(b, moduleB.CacheContext.LocalAddress);
+                connections.Start(System.Net.IPAddress.Loopback, 0);
+                using NCache.Client.Cache client = NCache.Client.CacheManager.GetCache(name, new NCache.Client.CacheConnectionOptions { ServerList = new List<NCache.Client.ServerInfo> { new NCache.Client.ServerInfo("127.0.0.1", connections.Port) } });
 
-                // The directory is opened through member a for member b: the call runs on b.
-                Assert.Equal(true, Call(moduleA, b, "dir", "Lucene.Net.Store.NCacheDirectory", TargetType.ObjectCreation, "books", null));
-                var state = new LuceneStateTransferInfo { ServerObjects = new Dictionary<string, SurrogateObjectState> { { "writer", new SurrogateObjectState { IndexName = "books", InstanceType = typeof(IndexWriter).FullName } } } };
-                moduleB.SetModuleState(CompactBinaryFormatter.ToByteBuffer(state, name));
-                Internal(moduleB, "writer", MethodName.AddDocument, Book("1", "lucene in action"));
-                Internal(moduleB, "writer", MethodName.AddDocument, Book("2", "caching at scale"));
-                Assert.Null(Call(moduleA, b, "writer", MethodName.Commit, TargetType.ObjectInstanceCall));
+                Assert.Equal(true, Call(client, b, "dir", "Lucene.Net.Store.NCacheDirectory", TargetType.ObjectCreation, "books", null));
+                Assert.Equal(true, Call(client, b, "writer", typeof(IndexWriter).FullName, TargetType.ObjectCreation,
+                    new SurrogateIdentifier { ObjectUID = "dir" }, new IndexWriterConfig(LuceneVersion.LUCENE_48, new StandardAnalyzer(LuceneVersion.LUCENE_48))));
+                Call(client, b, "writer", MethodName.AddDocument, TargetType.ObjectInstanceCall, Book("1", "lucene in action"));
+                Call(client, b, "writer", MethodName.AddDocument, TargetType.ObjectInstanceCall, Book("2", "caching at scale"));
+                Assert.Null(Call(client, b, "writer", MethodName.Commit, TargetType.ObjectInstanceCall));
 
                 var open = new RPCCallInfo { Target = MethodName.OpenDirectoryReader, TargetType = TargetType.ObjectInstanceCall, StaticCall = true, StaticType = typeof(DirectoryReader).FullName, Overload = 1,
                     Arguments = new object[] { "reader", new SurrogateIdentifier { ObjectUID = "dir" } }, OperationExecutionContext = new ExecutionContext(false, OperationType.WriteSingle) };
-                moduleA.ProcessCommand("client", new List<byte[]> { CompactBinaryFormatter.ToByteBuffer(open, name) }, b);
-                Assert.Equal(2, Call(moduleA, b, "reader", MethodName.NumDocs, TargetType.ObjectInstanceCall));
-                Assert.Equal(true, Call(moduleA, b, "searcher", typeof(IndexSearcher).FullName, TargetType.ObjectCreation, new SurrogateIdentifier { ObjectUID = "reader" }));
-                var hits = new TotalHitCountCollector();
-                Internal(moduleB, "searcher", MethodName.Search, new TermQuery(new Term("title", "lucene")), hits);
+                var command = new ModuleCommand { moduleName = ModuleUtil.LUCENE_MODULE_NAME, targetIp = "127.0.0.2", targetPort = portB };
+                command.payload.Add(CompactBinaryFormatter.ToByteBuffer(open, name));
+                Send(client, new Command { moduleCommand = command });
+                Assert.Equal(2, Call(client, b, "reader", MethodName.NumDocs, TargetType.ObjectInstanceCall));
+                Assert.Equal(true, Call(client, b, "searcher", typeof(IndexSearcher).FullName, TargetType.ObjectCreation, new SurrogateIdentifier { ObjectUID = "reader" }));
+                var hits = (TopDocs)Call(client, b, "searcher", MethodName.Search, TargetType.ObjectInstanceCall, new TermQuery(new Term("title", "lucene")), 10);
                 Assert.Equal(1, hits.TotalHits);
+                var found = (Document)Call(client, b, "searcher", MethodName.Doc, TargetType.ObjectInstanceCall, hits.ScoreDocs[0].Doc);
+                Assert.Equal("1", found.Get("id"));
             }
             finally
             {
+                connections.Stop();
+                CacheProvider.Provider = null;
                 cacheB.Dispose();
-                cacheA.Dispose();
+                serverA.StopAllCaches();
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Runtime.Serialization;
+using Alachisoft.NCache.Runtime.Serialization.IO;
 
 namespace Alachisoft.NCache.Serialization
 {
@@ -18,13 +19,15 @@ namespace Alachisoft.NCache.Serialization
 
         /// <summary>
         /// Registers <paramref name="type"/>; an array type registers its element type, the name
-        /// the format records for arrays. The handle and surrogate of the handle-based format are
-        /// not needed by this one, which names each type.
+        /// the format records for arrays. The handle of the handle-based format is not needed by
+        /// this one, which names each type; a surrogate writes and reads the type's objects.
         /// </summary>
         public static void RegisterCompactType(Type type, short typeHandle, ISerializationSurrogate surrogate)
         {
             Type recorded = type.IsArray ? type.GetElementType() : type;
             s_types[recorded.FullName] = recorded;
+            if (surrogate != null)
+                CompactWriter.RegisterSurrogate(type, surrogate);
         }
 
         private sealed class RegisteredTypeBinder : SerializationBinder

@@ -120,6 +120,17 @@ namespace Alachisoft.NCache.Runtime.Serialization.IO
                         compact.Deserialize(this);
                         return compact;
                     }
+                case CompactTypeCode.Surrogate:
+                    {
+                        Type type = ReadType();
+                        ISerializationSurrogate surrogate = CompactWriter.FindSurrogate(ref type)
+                            ?? throw new SerializationException($"Type '{type.FullName}' has no registered surrogate.");
+                        SerializationInfo info = new SerializationInfo(type, new FormatterConverter());
+                        int count = _reader.ReadInt32();
+                        for (int i = 0; i < count; i++)
+                            info.AddValue(_reader.ReadString(), ReadObject());
+                        return surrogate.SetObjectData(RuntimeHelpers.GetUninitializedObject(type), info, default, null);
+                    }
                 default:
                     throw new SerializationException($"Unknown compact type code {(byte)code}.");
             }

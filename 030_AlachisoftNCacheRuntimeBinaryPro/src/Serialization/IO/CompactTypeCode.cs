@@ -29,6 +29,7 @@ namespace Alachisoft.NCache.Runtime.Serialization.IO
         Array,
         List,
         Dictionary,
-        Compact
+        Compact,
+        Surrogate
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Text;
@@ -9,12 +10,35 @@ namespace Alachisoft.NCache.Runtime.Serialization.IO
     /// <summary>
     /// Writes primitives in a fixed little-endian layout and whole object graphs through
     /// WriteObject, which tags each value with a CompactTypeCode and, for enums, arrays,
-    /// collections and ICompactSerializable objects, records the type so CompactReader can
-    /// recreate it. Strings and byte arrays may be null in both forms.
+    /// collections, ICompactSerializable objects and objects with a registered surrogate, records
+    /// the type so CompactReader can recreate it. Strings and byte arrays may be null in both forms.
     /// </summary>
     public class CompactWriter
     {
+        private static readonly ConcurrentDictionary<Type, ISerializationSurrogate> Surrogates = new ConcurrentDictionary<Type, ISerializationSurrogate>();
+
         private readonly BinaryWriter _writer;
+
+        /// <summary>
+        /// Objects of <paramref name="type"/>, or of a type derived from it that has no surrogate of
+        /// its own, are written as the members the surrogate's GetObjectData fills and read back as
+        /// what its SetObjectData returns.
+        /// </summary>
+        public static void RegisterSurrogate(Type type, ISerializationSurrogate surrogate) => Surrogates[type] = surrogate;
+
+        /// <summary>The surrogate of the nearest registered type, and that type; null when there is none.</summary>
+        internal static ISerializationSurrogate FindSurrogate(ref Type type)
+        {
+            for (Type registered = type; registered != null; registered = registered.BaseType)
+            {
+                if (Surrogates.TryGetValue(registered, out ISerializationSurrogate surrogate))
+                {
+                    type = registered;
+                    return surrogate;
+                }
+            }
+            return null;
+        }
 
         public CompactWriter(Stream stream)
         {
@@ -122,7 +146,20 @@ namespace Alachisoft.NCache.Runtime.Serialization.IO
                         WriteObject(item);
                     return;
                 default:
-                    throw new SerializationException($"Type '{graph.GetType().FullName}' cannot be written by the compact writer.");
+                    Type surrogateType = graph.GetType();
+                    ISerializationSurrogate surrogate = FindSurrogate(ref surrogateType)
+                        ?? throw new SerializationException($"Type '{graph.GetType().FullName}' cannot be written by the compact writer.");
+                    SerializationInfo info = new SerializationInfo(surrogateType, new FormatterConverter());
+                    surrogate.GetObjectData(graph, info, default);
+                    Write(CompactTypeCode.Surrogate);
+                    WriteType(surrogateType);
+                    Write(info.MemberCount);
+                    foreach (SerializationEntry entry in info)
+                    {
+                        _writer.Write(entry.Name);
+                        WriteObject(entry.Value);
+                    }
+                    return;
             }
         }
 
