@@ -19,7 +19,8 @@ var ncacheLogger = new NCacheLogger();
 ncacheLogger.Initialize(LoggerNames.ManagementLogs);
 builder.Logging.AddProvider(new NCacheLoggerProvider(ncacheLogger));
 
-builder.Services.AddRazorPages();
+// The page handlers return Newtonsoft objects (JObject, JArray) in their JSON results.
+builder.Services.AddRazorPages().AddNewtonsoftJson();
 builder.Services.AddControllers();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();

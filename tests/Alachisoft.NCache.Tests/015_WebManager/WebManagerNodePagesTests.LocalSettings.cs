@@ -40,5 +40,24 @@ namespace Alachisoft.NCache.Tests.WebManager
                 Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(ManagementServiceFixture.CacheName).CacheSettings.Cleanup.Interval == 1, 10000));
             }
         }
+
+        /// <summary>The smaller settings page at /LocalCaches/settings/{cache}, served beside the full one, saves the size and clean-up interval it posts.</summary>
+        [Fact]
+        public async Task SmallLocalCacheSettingsPageSavesToTheNode()
+        {
+            string page = "/LocalCaches/settings/" + ManagementServiceFixture.CacheName;
+            using var client = _factory.CreateClient();
+            Assert.Contains("name=\"cacheName\" id=\"cacheName\" value=\"" + ManagementServiceFixture.CacheName + "\"", await client.GetStringAsync(page));
+            try
+            {
+                await PostFormAsync(client, page + "?handler=SaveSettings", new() { ["cacheSize"] = "100", ["InvalidCleanupInterval"] = "7" }, page);
+                Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(ManagementServiceFixture.CacheName).CacheSettings.Cleanup.Interval == 7, 10000));
+                Assert.Equal(100, CacheConfigManager.GetConfiguredCache(ManagementServiceFixture.CacheName).CacheSettings.Storage.Size);
+            }
+            finally
+            {
+                await PostFormAsync(client, page + "?handler=SaveSettings", new() { ["cacheSize"] = "64", ["InvalidCleanupInterval"] = "1" }, page);
+            }
+        }
     }
 }

@@ -1,7 +1,9 @@
+using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Tests.Management;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Alachisoft.NCache.Tests.WebManager
@@ -57,6 +59,16 @@ namespace Alachisoft.NCache.Tests.WebManager
             Assert.Contains("Monitor of " + ManagementServiceFixture.CacheName, html);
             Assert.Contains("Node: 127.0.0.1 · Store: Local Cache", html);
             Assert.Matches("^\\{\"server\":\\{.*\\},\"client\":\\{.*\\},\"interval\"", counters);
+        }
+
+        /// <summary>The monitor's server screens come as Resources/monitor.json holds them.</summary>
+        [Fact]
+        public async Task MonitorScreensDataIsTheMonitorFile()
+        {
+            using var client = _factory.CreateClient();
+            var screens = JObject.Parse(await client.GetStringAsync("/Monitor?handler=ScreensData&screensType=server"));
+
+            Assert.True(JToken.DeepEquals(JObject.Parse(File.ReadAllText("Resources/monitor.json")), screens), screens.ToString());
         }
 
         /// <summary>The environment page lists the node the web manager manages.</summary>
