@@ -133,6 +133,31 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         [Fact]
+        public void AMemberThatStopsWhileTheOtherFetchesItsBucketsHandsThemOverFirst()
+        {
+            int portA = FreePortPair(), portB;
+            do portB = FreePortPair(); while (Math.Abs(portB - portA) < 2);
+            Caching.Cache a = StartMember("porHandover", portA, portA, portB);
+            Caching.Cache b = Caching.Cache.CreateFromConfigString(Config("porHandover", portB, portA, portB), "porHandover");
+            try
+            {
+                for (int i = 0; i < 20; i++) Set(a, "key" + i, "value" + i);
+                b.Start();
+                // a stops once b has begun to fetch its share from a.
+                for (int i = 0; i < 500 && b.Context.CacheImpl.InternalCache.Count == 0; i++) Thread.Sleep(10);
+
+                a.Stop();
+
+                Assert.Equal(20, ReadAll(b, 20));
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
+        [Fact]
         public void AMemberThatRejoinsReceivesItsShareOfBuckets()
         {
             int portA = FreePortPair(), portB;

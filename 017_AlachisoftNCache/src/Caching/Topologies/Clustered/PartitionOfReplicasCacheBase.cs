@@ -182,7 +182,14 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 for (int i = 0; i < opCodes.Count; i++)
                 {
                     Function func = new Function(Convert.ToByte(opCodes[i]), operands[i]);
-                    HandleClusterMessage(src, func);
+                    try
+                    {
+                        HandleClusterMessage(src, func);
+                    }
+                    catch (Runtime.Exceptions.BucketTransferredException)
+                    {
+                        // The key's bucket moves to another member, which takes it from the holder; the rest of the batch is still this replica's.
+                    }
                 }
             }
             finally
