@@ -56,10 +56,17 @@ namespace Alachisoft.NCache.Tests.Cluster
             }
         }
 
-        private static (Caching.Cache, Caching.Cache) StartPair(string name)
+        /// <summary>Two such ports for two members, neither's pair overlapping the other's.</summary>
+        internal static (int, int) TwoPortPairs()
         {
             int portA = FreePortPair(), portB;
             do portB = FreePortPair(); while (Math.Abs(portB - portA) < 2);
+            return (portA, portB);
+        }
+
+        private static (Caching.Cache, Caching.Cache) StartPair(string name)
+        {
+            var (portA, portB) = TwoPortPairs();
             Caching.Cache a = StartMember(name, portA, portA, portB);
             Caching.Cache b = StartMember(name, portB, portA, portB);
             return (a, b);
@@ -135,8 +142,7 @@ namespace Alachisoft.NCache.Tests.Cluster
         [Fact]
         public void AMemberThatStopsWhileTheOtherFetchesItsBucketsHandsThemOverFirst()
         {
-            int portA = FreePortPair(), portB;
-            do portB = FreePortPair(); while (Math.Abs(portB - portA) < 2);
+            var (portA, portB) = TwoPortPairs();
             Caching.Cache a = StartMember("porHandover", portA, portA, portB);
             Caching.Cache b = Caching.Cache.CreateFromConfigString(Config("porHandover", portB, portA, portB), "porHandover");
             try
@@ -160,8 +166,7 @@ namespace Alachisoft.NCache.Tests.Cluster
         [Fact]
         public void AMemberThatRejoinsReceivesItsShareOfBuckets()
         {
-            int portA = FreePortPair(), portB;
-            do portB = FreePortPair(); while (Math.Abs(portB - portA) < 2);
+            var (portA, portB) = TwoPortPairs();
             Caching.Cache a = StartMember("porRejoin", portA, portA, portB);
             Caching.Cache b = StartMember("porRejoin", portB, portA, portB);
             try

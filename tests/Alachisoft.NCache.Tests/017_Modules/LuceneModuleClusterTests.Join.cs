@@ -47,8 +47,7 @@ namespace Alachisoft.NCache.Tests.Modules
         public void AMemberThatJoins_TakesItsBucketsIndexFilesFromTheRunningMember_AndBothFindTheirShare()
         {
             const string name = "lucluster";
-            int portA = PartitionOfReplicasTests.FreePortPair(), portB;
-            do portB = PartitionOfReplicasTests.FreePortPair(); while (Math.Abs(portB - portA) < 2);
+            var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
             Address a = new Address("127.0.0.1", portA), b = new Address("127.0.0.2", portB);
             string pathA = Path.Combine(_root, "index-a"), pathB = Path.Combine(_root, "index-b");
             // One manager keeps the index metadata for the whole process, in the folder of the first

@@ -130,8 +130,7 @@ namespace Alachisoft.NCache.Tests.Modules
         public void OnTwoMembers_AClientOfOneMemberIndexesOnTheOther_AndFindsTheDocumentsThere()
         {
             const string name = "lucluster";
-            int portA = PartitionOfReplicasTests.FreePortPair(), portB;
-            do portB = PartitionOfReplicasTests.FreePortPair(); while (Math.Abs(portB - portA) < 2);
+            var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
             Address b = new Address("127.0.0.2", portB);
             string pathA = Path.Combine(_root, "index-a"), pathB = Path.Combine(_root, "index-b");
             GenerateMap(pathA, name, portA, portB);
