@@ -12,7 +12,7 @@ namespace Alachisoft.NCache.Caching
             _context.TimeSched = new TimeScheduler();
             _context.TimeSched.Start();
             _context.CachingModuleManager = new CachingModuleManager();
-            if (_configuration.Modules.ExternalModules != null)
+            if (_configuration.Modules.ExternalModules?.Length > 0)
                 _context.CachingModuleManager.LoadModules(new CacheInfo { Name = Name, Configuration = _configuration }, _context);
             // A module of a clustered cache installs its bucket map once the cache has joined.
             if (_context.IsClusteredImpl)
