@@ -181,31 +181,14 @@ namespace Lucene.Net.Index
             }
         }
 
-        /// <summary>Near-real-time readers of the open writers, taken while none is closed or opened.</summary>
-        public IndexReader[] GetReaders(bool applyAllDeletes)
-        {
-            lock (_writers) return _writers.Values.Select(w => (IndexReader)DirectoryReader.Open(w, applyAllDeletes)).ToArray();
-        }
-
         public IList<IndexWriter> Writers
         {
             get { lock (_writers) return _writers.Values.ToList(); }
         }
 
-        /// <summary>The writers of this node's buckets open again, over the files a transfer brought.</summary>
         public void InitializeAfterStateTransfer()
         {
-            OpenWriters(true);
-        }
-
-        /// <summary>Opens a writer on each of this node's buckets; <paramref name="reopen"/> closes an open one first.</summary>
-        internal void OpenWriters(bool reopen)
-        {
-            foreach (int bucketId in _directory.PermanentLocalBucketIds)
-            {
-                if (reopen) CloseWriter(bucketId);
-                GetWriter(bucketId, true);
-            }
+            foreach (int bucketId in _directory.PermanentLocalBucketIds) GetWriter(bucketId, true);
         }
 
         public void Dispose()
@@ -243,7 +226,7 @@ namespace Lucene.Net.Index
 
         public void InitializeAsync()
         {
-            _initialization = Task.Run(() => _writer.OpenWriters(false));
+            _initialization = Task.Run(() => _writer.InitializeAfterStateTransfer());
         }
 
         public bool IsInitialized(TimeSpan waitTimeout)
@@ -401,7 +384,7 @@ namespace Lucene.Net.Index
         public IndexReader GetDirectoryReader(bool applyAllDeletes)
         {
             _initialization.Wait();
-            IndexReader[] readers = _writer.GetReaders(applyAllDeletes);
+            IndexReader[] readers = _writer.Writers.Select(w => (IndexReader)DirectoryReader.Open(w, applyAllDeletes)).ToArray();
             return readers.Length == 1 ? readers[0] : new MultiReader(readers);
         }
 

@@ -41,7 +41,7 @@ namespace Alachisoft.NCache.Tests.Modules
     /// member for the other runs on the other.
     /// </summary>
     [Collection("Persistence install")]
-    public partial class LuceneModuleClusterTests : IDisposable
+    public class LuceneModuleClusterTests : IDisposable
     {
         private readonly string _previousDir = Environment.GetEnvironmentVariable("NCACHE_INSTALL_DIR");
         private readonly string _root = Path.Combine(Path.GetTempPath(), "nc-lucene-cluster-" + Guid.NewGuid().ToString("N"));
@@ -74,11 +74,10 @@ namespace Alachisoft.NCache.Tests.Modules
         }
 
         /// <summary>
-        /// The map the management writes when the cache is made (or, through <paramref name="generate"/>, when a
-        /// node is added): dealt by the module's map generator over the management port of each node
-        /// (127.0.0.1 and 127.0.0.2, each served here), beside the index.
+        /// The map the management writes when the cache is made: dealt by the module's map generator over
+        /// the management port of each node (127.0.0.1 and 127.0.0.2, each served here), beside the index.
         /// </summary>
-        private void GenerateMap(string indexPath, string name, int portA, int portB, Func<ModuleDistributionGenerator, bool> generate = null)
+        private void GenerateMap(string indexPath, string name, int portA, int portB)
         {
             int managementPort = Tests.Management.ManagementServiceFixture.FreePort();
             Directory.CreateDirectory(indexPath);
@@ -95,8 +94,7 @@ namespace Alachisoft.NCache.Tests.Modules
                 config.CacheSettings.CacheTopology.Topology = "partitioned-replica";
                 config.CacheDeployment.Servers.NodesList.Add(new NewDom.ServerNode("127.0.0.1") { Port = portA });
                 config.CacheDeployment.Servers.NodesList.Add(new NewDom.ServerNode("127.0.0.2") { Port = portB });
-                var generator = new ModuleDistributionGenerator(config, 1000);
-                Assert.True(generate?.Invoke(generator) ?? generator.GenerateAndPropagateMap(ClusterActivity.Startup, new ArrayList { "127.0.0.1", "127.0.0.2" }, indexPath, true));
+                Assert.True(new ModuleDistributionGenerator(config, 1000).GenerateAndPropagateMap(ClusterActivity.Startup, new ArrayList { "127.0.0.1", "127.0.0.2" }, indexPath, true));
             }
             finally
             {

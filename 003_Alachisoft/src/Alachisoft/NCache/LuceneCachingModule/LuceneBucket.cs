@@ -155,10 +155,8 @@ namespace Alachisoft.NCache.LuceneCachingModule
 							}
 						}
 						else {
-							// This bucket holds nothing of that index: the next index follows.
-							foreach (DomIndex index in _indices)
-								if (index.Name == nextIndexName) index.FullyTransffered = true;
-							return new StateTxfrInfo(false);
+							FullyTransfered = true;
+							return new StateTxfrInfo(true);
 						}
 					}
 
@@ -206,7 +204,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
 						{
 							DomIndex index = (DomIndex)ie.Current;
 
-							if (string.IsNullOrEmpty(requestedIndexName) && !index.FullyTransffered)
+							if (string.IsNullOrEmpty(requestedIndexName))
 							{
 								bestCandidateIndexName = index.Name;
 								break;
@@ -297,7 +295,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
 							HashVector data = new HashVector();
 							data[indexBucket.Id] = oplog;
 
-							return new StateTxfrInfo(data, false, oplog.Count, stream, DataType.OPERATION);
+							return new StateTxfrInfo(data, false, oplog.Count, stream, DataType.INDEX);
 						}
 					}
 				}
