@@ -114,6 +114,48 @@ namespace Alachisoft.NCache.Tests.Serialization
             Assert.Equal('é', arr[6]);
         }
 
+        // Another reader of the format takes what this writer writes: libraries and objects share
+        // one id space, and the header's root id names the root.
+        [Fact]
+        public void GraphIsReadByTheFrameworkNrbfDecoder()
+        {
+            var ann = new Customer { Name = "ann" };
+            var bytes = new BinaryFormatter().SerializeToBytes(new LineItem { Sku = "a", Quantity = 2, Owner = ann });
+
+            var root = (System.Formats.Nrbf.ClassRecord)System.Formats.Nrbf.NrbfDecoder.Decode(new MemoryStream(bytes));
+
+            Assert.Equal(typeof(LineItem).FullName, root.TypeName.FullName);
+            Assert.Equal("a", root.GetString("Sku"));
+            Assert.Equal("ann", root.GetClassRecord("Owner").GetString("Name"));
+        }
+
+        // A List<T> as other writers lay it out: its array's elements refer forward to the items
+        // written after the array.
+        [Fact]
+        public void ListWhoseArrayRefersForwardReadsBack()
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms, Encoding.UTF8);
+            Header(w);
+            w.Write((byte)12); w.Write(2); w.Write(typeof(Point).Assembly.FullName);
+            w.Write((byte)4); w.Write(1); w.Write(typeof(List<Point>).FullName);    // SystemClassWithMembersAndTypes
+            w.Write(3); w.Write("_items"); w.Write("_size"); w.Write("_version");
+            w.Write((byte)2); w.Write((byte)0); w.Write((byte)0); w.Write((byte)8); w.Write((byte)8);
+            w.Write((byte)9); w.Write(3); w.Write(2); w.Write(2);                    // _items -> id 3
+            w.Write((byte)7); w.Write(3); w.Write((byte)0); w.Write(1); w.Write(2);  // BinaryArray id 3, Point[2]
+            w.Write((byte)4); w.Write(typeof(Point).FullName); w.Write(2);
+            w.Write((byte)9); w.Write(4); w.Write((byte)9); w.Write(5);              // forward references
+            w.Write((byte)5); w.Write(4); w.Write(typeof(Point).FullName);
+            w.Write(1); w.Write("X"); w.Write((byte)0); w.Write((byte)8); w.Write(2); w.Write(7);
+            w.Write((byte)1); w.Write(5); w.Write(4); w.Write(9);
+            w.Write((byte)11);
+            ms.Position = 0;
+
+            var list = (List<Point>)new BinaryFormatter().Deserialize(ms);
+
+            Assert.Equal(new[] { 7, 9 }, list.ConvertAll(p => p.X));
+        }
+
         public static IEnumerable<object[]> MalformedStreams()
         {
             yield return new object[] { new byte[] { 5, 1, 0, 0, 0 }, typeof(SerializationException), "Expected SerializedStreamHeader" };

@@ -26,18 +26,14 @@ namespace Alachisoft.NCache.Serialization.Formatters
         private readonly Dictionary<object, int> _objectIds =
             new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
         /// <summary>
-        /// IDs come from one counter shared by strings, Type objects, arrays and class instances,
-        /// so the root object always gets ID 1, which matches the RootId written in the header.
+        /// IDs come from one counter shared by strings, Type objects, arrays, class instances and
+        /// libraries, so the root object always gets ID 1, which matches the RootId written in the header.
         /// </summary>
         private int _nextId = 1;
 
         // Maps assembly-qualified string → LibraryId
         private readonly Dictionary<string, int> _libraryIds =
             new Dictionary<string, int>(StringComparer.Ordinal);
-        /// <summary>
-        /// Library ID 0 is never handed out. A system class writes no library ID at all.
-        /// </summary>
-        private int _nextLibId = 1;
 
         // ----------------------------------------------------------------
         // Construction
@@ -463,8 +459,8 @@ namespace Alachisoft.NCache.Serialization.Formatters
                 return id;
 
             // The library record is written the first time an assembly name is seen. For example,
-            // two types from one assembly share ID 1, and a second assembly gets ID 2.
-            int libId = _nextLibId++;
+            // two types from one assembly share one ID, and a second assembly gets the next free ID.
+            int libId = _nextId++;
             _libraryIds[assemblyStr] = libId;
             _w.WriteRecordType(RecordType.BinaryLibrary);
             _w.WriteInt32(libId);

@@ -663,7 +663,10 @@ internal sealed class NrbfDeserializerEngine
             object? val = ReadInlineValue(out nulls);
             Log($"  BinaryArray element[{flat}/{total}] nullsFollowing={nulls} val={val?.GetType().Name ?? "null"}");
             nullRun = nulls;
-            arr.SetValue(val, ComputeIndices(flat, lengths, rank));
+            if (val is ForwardReference fwd)
+                _fixups.Add(new ArrayFixup(arr, ComputeIndices(flat, lengths, rank), fwd.ObjectId));
+            else
+                arr.SetValue(val, ComputeIndices(flat, lengths, rank));
         }
 
         return arr;
@@ -1064,6 +1067,25 @@ internal sealed class NrbfDeserializerEngine
 
         internal override void Apply(object? resolved)
             => _field.SetValue(_target, resolved);
+    }
+
+    private sealed class ArrayFixup : Fixup
+    {
+        private readonly Array _array;
+        private readonly int[] _indices;
+        private readonly int _objectId;
+
+        internal override int ObjectId => _objectId;
+
+        internal ArrayFixup(Array array, int[] indices, int objectId)
+        {
+            _array    = array;
+            _indices  = indices;
+            _objectId = objectId;
+        }
+
+        internal override void Apply(object? resolved)
+            => _array.SetValue(resolved, _indices);
     }
 
     private sealed class SiFixup : Fixup
