@@ -15,8 +15,9 @@ var builder = WebApplication.CreateBuilder(args);
 ServiceConfiguration.Load();
 ManagementConfiguration.NCacheTcpPort = ServiceConfiguration.ManagementPort;
 
+// The web manager logs into log-files/WebManager, the folder its log viewer lists.
 var ncacheLogger = new NCacheLogger();
-ncacheLogger.Initialize(LoggerNames.ManagementLogs);
+ncacheLogger.Initialize(new System.Collections.Hashtable { ["log-path"] = Path.Combine(Alachisoft.NCache.Common.AppUtil.InstallDir, "log-files", "WebManager"), ["trace-notices"] = true }, null, LoggerNames.ManagementLogs.ToString(), false, false);
 builder.Logging.AddProvider(new NCacheLoggerProvider(ncacheLogger));
 
 // The page handlers return Newtonsoft objects (JObject, JArray) in their JSON results.

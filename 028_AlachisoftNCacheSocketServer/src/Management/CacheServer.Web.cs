@@ -130,8 +130,8 @@ namespace Alachisoft.NCache.Management
 
         public bool CanApplyHotConfiguration(string cacheId, long size)
         {
-            if (!IsRunning(cacheId)) return true;
-            return RunningCache(cacheId).Size <= size * 1024 * 1024;
+            if (!IsRunning(cacheId)) return false;
+            return RunningCache(cacheId).Size > size * 1024 * 1024;
         }
 
         public void WriteCredentialsToServiceConfig(byte[] userName, byte[] password)

@@ -43,12 +43,12 @@ namespace Alachisoft.NCache.Tests.Management
                 Assert.Null(server.GetConfigurationVersion("noSuchCache").ConfigID);
                 Assert.Null(server.GetConfigurationId("noSuchCache"));
 
-                Assert.True(server.CanApplyHotConfiguration(cache, 0));
+                Assert.False(server.CanApplyHotConfiguration(cache, 0));
                 server.StartCache(cache, null, null, null, null);
                 _fixture.Server.GetCacheInstanceIgnoreReplica(cache, null, null, false, false, false, null, false)
                     .Insert("k", new byte[2048], null, null, null, null, null, null, Cache.LocalCacheFixture.Flag(), null, 0, Alachisoft.NCache.Common.Locking.LockAccessType.IGNORE_LOCK, null, null, Cache.LocalCacheFixture.Context(), null, null);
-                Assert.False(server.CanApplyHotConfiguration(cache, 0));
-                Assert.True(server.CanApplyHotConfiguration(cache, 1));
+                Assert.True(server.CanApplyHotConfiguration(cache, 0));
+                Assert.False(server.CanApplyHotConfiguration(cache, 1));
                 Assert.True(server.UnregisterCache(cache, "", null, null, false, false, false));
             }
         }

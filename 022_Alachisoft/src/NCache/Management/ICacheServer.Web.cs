@@ -40,7 +40,7 @@ namespace Alachisoft.NCache.Management
         /// <summary>The values of the counters.</summary>
         List<PerfmonCounterDetails> GetPerfmonValues(List<PerfmonCounterDetails> counters, string cacheName);
 
-        /// <summary>Whether the cache's data fits in size (MB); a cache that does not run here holds none.</summary>
+        /// <summary>Whether the cache's data does not fit in size (MB), as the web manager's hot apply reads it; a cache that does not run here holds none.</summary>
         bool CanApplyHotConfiguration(string cacheId, long size);
 
         /// <summary>Writes the service's administrator credentials (they come encrypted) into its configuration.</summary>
