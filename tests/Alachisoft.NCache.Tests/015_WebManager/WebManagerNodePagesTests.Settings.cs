@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Management;
@@ -59,6 +61,30 @@ namespace Alachisoft.NCache.Tests.WebManager
             Assert.Contains("Monitor of " + ManagementServiceFixture.CacheName, html);
             Assert.Contains("Node: 127.0.0.1 · Store: Local Cache", html);
             Assert.Matches("^\\{\"server\":\\{.*\\},\"client\":\\{.*\\},\"interval\"", counters);
+        }
+
+        /// <summary>Every monitor and statistics link of the cache lists and the details page opens the page of its cache.</summary>
+        [Fact]
+        public async Task MonitorAndStatisticsLinksOpenTheirCachesPage()
+        {
+            string name = AddClusteredCacheWithPolicies();
+            using var client = _factory.CreateClient();
+            try
+            {
+                var links = new List<string>();
+                foreach (string page in new[] { "/LocalCaches", "/ClusteredCaches", "/ClusteredCaches/Details?configId=" + name })
+                    foreach (Match link in Regex.Matches(await client.GetStringAsync(page), "href=\"(/(?:Monitor|Statistics)[^\"]*)\""))
+                        links.Add(WebUtility.HtmlDecode(link.Groups[1].Value));
+
+                Assert.Contains("/Monitor?configId=" + name, links);
+                Assert.Contains("/Statistics?configId=" + name, links);
+                foreach (string link in links)
+                    Assert.True((await client.GetAsync(link)).IsSuccessStatusCode, link);
+            }
+            finally
+            {
+                _fixture.Server.UnregisterCache(name, null, null, null, false, false, false);
+            }
         }
 
         /// <summary>The monitor's server screens come as Resources/monitor.json holds them.</summary>

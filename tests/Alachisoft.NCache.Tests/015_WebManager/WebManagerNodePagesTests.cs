@@ -140,6 +140,24 @@ namespace Alachisoft.NCache.Tests.WebManager
             Assert.Contains("<td>NCache</td><td>Hits/sec</td><td>" + ManagementServiceFixture.CacheName.ToLower() + "</td>", html);
         }
 
+        /// <summary>The fields of the page's first form as a browser posts them: unticked boxes left out, a select's chosen (else first) option.</summary>
+        private static Dictionary<string, string> BrowserForm(string html)
+        {
+            int start = html.IndexOf("<form", StringComparison.Ordinal);
+            string form = html.Substring(start, html.IndexOf("</form>", start, StringComparison.Ordinal) - start);
+            string Attr(string tag, string name) => WebUtility.HtmlDecode(Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"").Groups[1].Value);
+            var fields = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(form, "<input [^>]*>"))
+                if (Attr(input.Value, "name") != "" && (Attr(input.Value, "type") != "checkbox" || Attr(input.Value, "checked") != ""))
+                    fields.TryAdd(Attr(input.Value, "name"), Attr(input.Value, "value"));
+            foreach (Match select in Regex.Matches(form, "<select name=\"([^\"]+)\">(.*?)</select>"))
+            {
+                Match chosen = Regex.Match(select.Groups[2].Value, "<option selected=\"selected\">([^<]*)<");
+                fields[select.Groups[1].Value] = (chosen.Success ? chosen : Regex.Match(select.Groups[2].Value, "<option>([^<]*)<")).Groups[1].Value;
+            }
+            return fields;
+        }
+
         /// <summary>Posts a page's form with the antiforgery token its GET hands out.</summary>
         private static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string page, Dictionary<string, string> fields, string formPage = null)
         {

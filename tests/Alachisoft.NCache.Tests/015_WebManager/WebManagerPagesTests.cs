@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.WebManager.Controllers;
@@ -47,6 +49,21 @@ namespace Alachisoft.NCache.Tests.WebManager
             string html = await client.GetStringAsync("/ErrorModel?errorMessage=failed&errorDetails=" + Uri.EscapeDataString(details));
 
             Assert.Contains("Could not find the cache named &#x27;c1&#x27;", html);
+        }
+
+        /// <summary>The log viewer lists the log the web manager writes and serves it: one of the listed logs holds the viewer's own request.</summary>
+        [Fact]
+        public async Task LogViewerListsAndServesTheWebManagersOwnLog()
+        {
+            string probe = Guid.NewGuid().ToString("N");
+            using var client = _factory.CreateClient();
+
+            string list = await client.GetStringAsync("/LogFileVeiwer?probe=" + probe);
+            var logs = new List<string>();
+            foreach (Match name in Regex.Matches(list, "<td>(ManagementLogs_[^<]+)</td>"))
+                logs.Add(await client.GetStringAsync("/LogFileVeiwer?handler=DownloadFile&fileName=" + name.Groups[1].Value + "&filePath=" + name.Groups[1].Value));
+
+            Assert.Contains(logs, log => log.Contains(probe));
         }
 
         /// <summary>The log viewer lists the web manager's log files and serves one by its name only, whatever folder the request names.</summary>
