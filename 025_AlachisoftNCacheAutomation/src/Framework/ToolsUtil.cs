@@ -23,9 +23,10 @@ namespace Alachisoft.NCache.Automation.Util
             output.WriteLine(string.Empty);
         }
 
+        /// <summary>An address, with or without a port ("127.0.0.1", "127.0.0.1:9800", "[::1]:9800"), that is neither "any" nor broadcast.</summary>
         public static bool IsValidIP(string ip)
         {
-            return IPAddress.TryParse(ip, out IPAddress address) && !IPAddress.Any.Equals(address) && !IPAddress.Broadcast.Equals(address);
+            return IPEndPoint.TryParse(ip, out IPEndPoint endPoint) && !IPAddress.Any.Equals(endPoint.Address) && !IPAddress.Broadcast.Equals(endPoint.Address);
         }
 
         /// <summary>False, and says so, when this machine has no install folder with its configuration.</summary>

@@ -825,7 +825,9 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 return System.Environment.MachineName;
             }
 
-            return servers[0].Trim();
+            // The entry's host only: a client port given with it ("127.0.0.1:9800") is not the
+            // management port the topics are read on.
+            return Alachisoft.NCache.Automation.NetCore.NCacheClient.NCacheClientBuilder.ParseServerList(servers[0].Trim())[0].Name;
         }
 
         internal static bool IsDefaultTopicName(string topicName)

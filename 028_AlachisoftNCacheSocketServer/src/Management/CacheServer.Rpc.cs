@@ -96,6 +96,10 @@ namespace Alachisoft.NCache.Management
 
         public bool RegisterCache(string cacheId, Config.NewDom.CacheServerConfig config, string partId = "", bool overwrite = true, byte[] userId = null, byte[] password = null, bool hotApply = false)
         {
+            // Cache names are matched ignoring case: a caller's other casing of the configured name
+            // keeps the name the cache is configured, served and reached under.
+            if (string.Equals(config.Name, cacheId, StringComparison.OrdinalIgnoreCase))
+                cacheId = config.Name;
             config.Name = cacheId;
             if (!CacheConfigManager.SaveConfiguration(config, overwrite))
                 return false;

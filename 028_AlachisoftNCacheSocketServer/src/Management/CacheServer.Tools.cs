@@ -26,6 +26,8 @@ namespace Alachisoft.NCache.Management
 
         public bool IsSecurityEnabled()
         {
+            // security.ncconf is read again, so a change of the node's security counts from the next call.
+            CacheXMLAuthorizationProvider.LoadSecurity();
             return CacheXMLAuthorizationProvider.isSecurityEnabled();
         }
 

@@ -253,6 +253,17 @@ namespace Alachisoft.NCache.SocketServer.Resp
             return NewContext();
         }
 
+        /// <summary>
+        /// A context for a look at a key that is no read of its value (its type, whether a data type
+        /// is there): the cache counts it as neither hit nor miss.
+        /// </summary>
+        internal static OperationContext NewLookupContext()
+        {
+            OperationContext context = NewContext();
+            context.Add(OperationContextFieldName.InternalOperation, true);
+            return context;
+        }
+
         internal static object ToUserBinaryObject(Cache cache, byte[] value)
         {
             return ToUserBinary(cache, value);
@@ -394,6 +405,11 @@ namespace Alachisoft.NCache.SocketServer.Resp
 
         public byte[] Get(string key, out EntryType? type)
         {
+            return Get(key, out type, NewContext());
+        }
+
+        private byte[] Get(string key, out EntryType? type, OperationContext context)
+        {
             Cache cache = GetCache();
             ulong lockId = 0;
             object lockHandle = null;
@@ -403,7 +419,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             CompressedValueEntry entry = cache.GetGroup(key, BinaryFlag(), null, null,
                 ref lockId, ref lockHandle, ref lockDate, TimeSpan.Zero,
                 LockAccessType.IGNORE_LOCK, new ReadThruOptions(ReadMode.None, null),
-                NewContext());
+                context);
             // A null type means the key is absent, the same condition under which ToBytes returns
             // null.
             type = entry != null && entry.Value != null ? (EntryType?) entry.Type : null;
@@ -414,7 +430,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         public EntryType? GetEntryType(string key)
         {
             EntryType? type;
-            Get(key, out type);
+            Get(key, out type, NewLookupContext());
             return type;
         }
 

@@ -289,6 +289,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
 
                 // Announce the authentication and TLS settings in effect.
                 RespLog.Warn("RespListener.Security", RespAuth.StartupWarning);
+                RespTls.Reload();
                 RespLog.Warn("RespListener.Security", RespTls.StartupDescription);
 
                 // Fail closed: TLS is enabled but no certificate could be resolved, so the listener

@@ -264,7 +264,18 @@ namespace Alachisoft.NCache.SocketServer.Resp
 			}
 		}
 
-		/// <summary>Whether NCache's server-mode TLS is on.</summary>
-		public static bool Enabled { get; } = ReadEnabled();
+		/// <summary>Whether NCache's server-mode TLS is on, as tls.ncconf said when a listener last started.</summary>
+		public static bool Enabled { get; private set; } = ReadEnabled();
+
+		/// <summary>Reads tls.ncconf and the certificate again, for a listener that starts after they changed.</summary>
+		internal static void Reload()
+		{
+			lock (Sync)
+			{
+				_configurationUnreadable = false;
+				Enabled = ReadEnabled();
+				_resolved = false;
+			}
+		}
 	}
 }

@@ -2,13 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Threading;
 using System.Xml;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Communication.Secure;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.RPCFramework.DotNetRPC;
+using Alachisoft.NCache.Common.TLS;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Licensing;
 using Alachisoft.NCache.Management;
@@ -55,6 +59,13 @@ namespace Alachisoft.NCache.Hosting.Service
             CacheProvider.Provider = _cacheServer;
             if (ServiceConfiguration.EnablePrometheusMonitoring || ServiceConfiguration.EnableSnmpMonitoring)
                 _metricServer = new Alachisoft.NCache.MetricServer.MetricServer();
+            // The caches' RESP listeners serve TLS with the node's leaf, so a node with TLS on and no
+            // custom certificate gets its leaf before they start.
+            if (SslConfiguration.SslConnectionEnabled && !SslConfiguration.IsConfiguredPath(SslConfiguration.LeafCertPath))
+            {
+                try { TlsInitializationService.InitializeTlsCertificates(); }
+                catch (Exception e) { AppUtil.LogEvent("NCacheSvc", "ServiceHost.Start: TLS certificate: " + e.Message, EventLogEntryType.Error, EventCategories.Error, EventID.NCacheGeneral); }
+            }
             if (!_cachesStopped)
                 StartCaches();
 
@@ -165,15 +176,21 @@ namespace Alachisoft.NCache.Hosting.Service
         /// <summary>
         /// A cache's count, size and operations per second since the last read, of the instance that
         /// runs under its name now (a management stop and start makes a new one); zero while stopped.
+        /// Expirations are the removals the cache reports as expired; the engine evicts nothing (a
+        /// full cache refuses new items) and a local cache makes no cluster operations, so those
+        /// two are zero; CPU, memory and network are this service process's and its network
+        /// interface's.
         /// </summary>
         private sealed class CacheCounters
         {
-            private static readonly string[] Rates = { "Additions/sec", "Updates/sec", "Deletes/sec", "Hits/sec", "Misses/sec" };
+            private static readonly string[] Rates = { "Additions/sec", "Updates/sec", "Deletes/sec", "Hits/sec", "Misses/sec", "Expirations/sec" };
             private readonly Func<Caching.Cache> _running;
             private Caching.Cache _cache;
-            private long _additions, _updates, _deletes;
-            private long[] _last = new long[5];
+            private long _additions, _updates, _deletes, _expirations;
+            private long[] _last = new long[6];
             private DateTime _lastRead = DateTime.UtcNow;
+            private TimeSpan _lastCpu = Process.GetCurrentProcess().TotalProcessorTime;
+            private long _lastNetwork = NetworkBytes();
 
             public CacheCounters(Func<Caching.Cache> running)
             {
@@ -187,7 +204,11 @@ namespace Alachisoft.NCache.Hosting.Service
                 {
                     cache.ItemAdded += (key, context) => Interlocked.Increment(ref _additions);
                     cache.ItemUpdated += (key, context) => Interlocked.Increment(ref _updates);
-                    cache.ItemRemoved += (key, value, reason, flag, context) => Interlocked.Increment(ref _deletes);
+                    cache.ItemRemoved += (key, value, reason, flag, context) =>
+                    {
+                        Interlocked.Increment(ref _deletes);
+                        if (reason == ItemRemoveReason.Expired) Interlocked.Increment(ref _expirations);
+                    };
                     _last[3] = _last[4] = 0;
                 }
                 return _cache = cache;
@@ -196,9 +217,9 @@ namespace Alachisoft.NCache.Hosting.Service
             public static CounterMetadataCollection Metadata(string cacheName)
             {
                 CounterMetadataCollection metadata = new CounterMetadataCollection { Category = Publisher.Cache, InstanceName = cacheName };
-                foreach (string name in new[] { "Count", "Cache Size" })
+                foreach (string name in new[] { "Count", "Cache Size", "CPU Usage", "Memory Usage", "Network Usage" })
                     metadata.Counters.Add(new CounterMetadata { Name = name, Description = name, Type = CounterType.NumberOfItems64, Category = Publisher.Cache });
-                foreach (string name in new List<string>(Rates) { "Fetches/sec", "Requests/sec" })
+                foreach (string name in new List<string>(Rates) { "Fetches/sec", "Requests/sec", "Evictions/sec", "Cluster ops/sec" })
                     metadata.Counters.Add(new CounterMetadata { Name = name, Description = name, Type = CounterType.RateOfCountsPerSecond, Category = Publisher.Cache });
                 return metadata;
             }
@@ -206,7 +227,7 @@ namespace Alachisoft.NCache.Hosting.Service
             public IDictionary<string, double> Values()
             {
                 Caching.Cache cache = Current();
-                long[] totals = { Interlocked.Read(ref _additions), Interlocked.Read(ref _updates), Interlocked.Read(ref _deletes), cache?.Statistics.HitCount ?? _last[3], cache?.Statistics.MissCount ?? _last[4] };
+                long[] totals = { Interlocked.Read(ref _additions), Interlocked.Read(ref _updates), Interlocked.Read(ref _deletes), cache?.Statistics.HitCount ?? _last[3], cache?.Statistics.MissCount ?? _last[4], Interlocked.Read(ref _expirations) };
                 DateTime now = DateTime.UtcNow;
                 double seconds = Math.Max(0.001, (now - _lastRead).TotalSeconds);
                 Dictionary<string, double> values = new Dictionary<string, double> { ["Count"] = cache?.Count ?? 0, ["Cache Size"] = cache?.Size ?? 0 };
@@ -214,13 +235,41 @@ namespace Alachisoft.NCache.Hosting.Service
                 for (int i = 0; i < totals.Length; i++)
                 {
                     values[Rates[i]] = (totals[i] - _last[i]) / seconds;
-                    requests += values[Rates[i]];
+                    if (i < 5) requests += values[Rates[i]];
                 }
                 values["Fetches/sec"] = values["Hits/sec"] + values["Misses/sec"];
                 values["Requests/sec"] = requests;
+                values["Evictions/sec"] = 0;
+                values["Cluster ops/sec"] = 0;
+
+                // The process's share of all processors, its working set's share of the memory it
+                // may use, and the bytes per second through the service's network interface.
+                Process process = Process.GetCurrentProcess();
+                TimeSpan cpu = process.TotalProcessorTime;
+                values["CPU Usage"] = 100.0 * (cpu - _lastCpu).TotalMilliseconds / (seconds * 1000) / Environment.ProcessorCount;
+                values["Memory Usage"] = 100.0 * process.WorkingSet64 / Math.Max(1, GC.GetGCMemoryInfo().TotalAvailableMemoryBytes);
+                long network = NetworkBytes();
+                values["Network Usage"] = Math.Max(0, network - _lastNetwork) / seconds;
+                _lastCpu = cpu;
+                _lastNetwork = network;
                 _last = totals;
                 _lastRead = now;
                 return values;
+            }
+
+            /// <summary>Bytes sent and received so far by the interface of the service's address (all interfaces when it binds to none).</summary>
+            private static long NetworkBytes()
+            {
+                IPAddress bound = ServiceConfiguration.BindToClusterIP;
+                long bytes = 0;
+                foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if (bound != null && !nic.GetIPProperties().UnicastAddresses.Any(a => a.Address.Equals(bound)))
+                        continue;
+                    IPInterfaceStatistics statistics = nic.GetIPStatistics();
+                    bytes += statistics.BytesReceived + statistics.BytesSent;
+                }
+                return bytes;
             }
         }
 

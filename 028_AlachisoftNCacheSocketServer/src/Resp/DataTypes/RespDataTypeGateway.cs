@@ -92,7 +92,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
             wrongType = false;
             try
             {
-                return Cache.GetDataType(new CreateOrGetOperation(key, type), Context());
+                return Cache.GetDataType(new CreateOrGetOperation(key, type), RespCacheGateway.NewLookupContext());
             }
             catch (Exception e)
             {

@@ -173,9 +173,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             lock (_syncRoot)
             {
                 CacheEntry e = GetInternal(key, true, operationContext, false, true);
+                // The cache's own looks at a key (InternalOperation) are neither hits nor misses.
+                bool counted = operationContext == null || !operationContext.Contains(OperationContextFieldName.InternalOperation);
                 if (e == null || RemoveIfExpired(key, e, operationContext))
                 {
-                    _stats.BumpMissCount();
+                    if (counted) _stats.BumpMissCount();
                     return null;
                 }
 
@@ -198,7 +200,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 version = e.Version;
                 if (e.ExpirationHint != null && e.ExpirationHint.IsVariant)
                     e.ExpirationHint.Reset(_context);
-                _stats.BumpHitCount();
+                if (counted) _stats.BumpHitCount();
                 return e;
             }
         }

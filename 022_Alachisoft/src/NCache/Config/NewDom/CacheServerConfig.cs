@@ -24,9 +24,9 @@ namespace Alachisoft.NCache.Config.NewDom
         [ConfigurationAttribute("config-id")]
         public string ConfigID { get; set; }
 
-        /// <summary>What the cache is: distributed-cache, distributed-cache-persistence, distributed-lucene, ...</summary>
+        /// <summary>What the cache is: distributed-cache (a cache-config without a store), distributed-cache-persistence, distributed-lucene, ...</summary>
         [ConfigurationAttribute("store")]
-        public string Store { get; set; }
+        public string Store { get; set; } = "distributed-cache";
 
         /// <summary>Another name the cache is shown under; none when not set.</summary>
         [ConfigurationAttribute("alias")]
