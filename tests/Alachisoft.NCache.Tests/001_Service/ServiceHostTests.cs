@@ -1,10 +1,18 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Licensing.RegistryUtil;
+using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Management.ServiceControl;
+using Alachisoft.NCache.Management.Util;
+using Alachisoft.NCache.Tests.Common;
 using Alachisoft.NCache.Hosting.Service;
 using Alachisoft.NCache.Hosting.Service.Metering;
 using Alachisoft.NCache.Hosting.Service.Metering.Billing;
@@ -129,6 +137,112 @@ namespace Alachisoft.NCache.Tests.Service
                 finally
                 {
                     host.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public async Task PrometheusMetricsShowExpirationsAndTheNodesUsage()
+        {
+            int respPort = ServiceInstall.FreePort();
+            using (ServiceInstall install = new ServiceInstall(("expiringCache", true, respPort)))
+            {
+                ServiceConfiguration.Load();
+                ServiceHost host = new ServiceHost();
+                host.Start();
+                try
+                {
+                    using (HttpClient http = new HttpClient())
+                    using (TcpClient client = new TcpClient())
+                    {
+                        string url = "http://127.0.0.1:" + install.HttpPort + "/metrics";
+                        // The cache's counters are published once a second, from the first on.
+                        string text = await http.GetStringAsync(url);
+                        for (int i = 0; i < 50 && double.IsNaN(Value(text, "ncache_count")); i++)
+                        {
+                            await Task.Delay(100);
+                            text = await http.GetStringAsync(url);
+                        }
+                        client.Connect(IPAddress.Loopback, respPort);
+                        ServiceInstall.Resp(client.GetStream(), "SET", "short", "1", "PX", "100");
+                        await Task.Delay(300);
+                        // Read after its expiry, the key is removed as expired.
+                        Assert.Equal("$-1\r\n", ServiceInstall.Resp(client.GetStream(), "GET", "short"));
+                        for (int i = 0; i < 50 && !(Value(text, "ncache_expirations_per_sec") > 0); i++)
+                        {
+                            await Task.Delay(100);
+                            text = await http.GetStringAsync(url);
+                        }
+                        Assert.True(Value(text, "ncache_expirations_per_sec") > 0, text);
+                        Assert.Equal(0, Value(text, "ncache_evictions_per_sec"));
+                        Assert.Equal(0, Value(text, "ncache_cluster_ops_per_sec"));
+                        Assert.True(Value(text, "ncache_cpu_usage") >= 0 && Value(text, "ncache_memory_usage") > 0 && Value(text, "ncache_network_usage") >= 0, text);
+                    }
+                }
+                finally
+                {
+                    host.Stop();
+                }
+            }
+        }
+
+        /// <summary>The value of the metric's line in the Prometheus text; NaN when it has none.</summary>
+        private static double Value(string text, string metric)
+        {
+            foreach (string line in text.Split('\n'))
+                if (line.StartsWith(metric + "{"))
+                    return double.Parse(line.Substring(line.LastIndexOf(' ') + 1), System.Globalization.CultureInfo.InvariantCulture);
+            return double.NaN;
+        }
+
+        [Fact]
+        public void RespServesTlsOnceTheLeafIsProvisionedAndPlaintextAfterTlsIsTurnedOffAndTheCacheRestarted()
+        {
+            int respPort = ServiceInstall.FreePort();
+            using (SigningServiceFixture signing = new SigningServiceFixture())
+            using (ServiceInstall install = new ServiceInstall(("tlsCache", true, respPort)))
+            {
+                // TLS is on, the node trusts the signing stand-in's root and has a registered email,
+                // and no leaf is there yet.
+                Directory.CreateDirectory(AppUtil.RootsDir);
+                File.Copy(signing.RootCrtPath, Path.Combine(AppUtil.RootsDir, AppUtil.ROOT_CRT));
+                File.WriteAllText(Path.Combine(install.Dir, "config", "registration.xml"), "<?xml version=\"1.0\"?><LicenseProperties><UserInfo><Email>ops@example.com</Email></UserInfo></LicenseProperties>");
+                File.WriteAllText(Path.Combine(install.Dir, "config", "tls.ncconf"), "<tls-configuration><Enable>True</Enable></tls-configuration>");
+                Environment.SetEnvironmentVariable("NCACHE_SERVICES_HOST", signing.Url);
+                RegUtil.LoadRegistry();
+                ServiceConfiguration.Load();
+                ServiceHost host = new ServiceHost();
+                host.Start();
+                try
+                {
+                    using (TcpClient client = new TcpClient())
+                    {
+                        client.Connect(IPAddress.Loopback, respPort);
+                        using (SslStream tls = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
+                        {
+                            tls.AuthenticateAsClient("127.0.0.1");
+                            Assert.Equal("+PONG\r\n", ServiceInstall.Resp(tls, "PING"));
+                        }
+                    }
+
+                    // What Disable-NCacheTLS does on the node, then a restart of the cache over the management port.
+                    TLSRegistrationHelper.UnRegisterTLS();
+                    using (ICacheServer server = new NCacheRPCService("127.0.0.1").GetCacheServer(TimeSpan.FromSeconds(30)))
+                    {
+                        server.StopCache("tlsCache", null, null, false, false);
+                        server.StartCache("tlsCache", "127.0.0.1", null, null, null);
+                    }
+                    using (TcpClient client = new TcpClient())
+                    {
+                        client.Connect(IPAddress.Loopback, respPort);
+                        Assert.Equal("+PONG\r\n", ServiceInstall.Resp(client.GetStream(), "PING"));
+                    }
+                }
+                finally
+                {
+                    host.Stop();
+                    Environment.SetEnvironmentVariable("NCACHE_SERVICES_HOST", null);
+                    RegUtil.LicenseProperties = null;
                 }
             }
         }

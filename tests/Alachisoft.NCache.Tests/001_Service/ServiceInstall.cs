@@ -66,7 +66,7 @@ namespace Alachisoft.NCache.Tests.Service
         }
 
         /// <summary>Sends one RESP command on the stream and returns the reply's text up to its end.</summary>
-        public static string Resp(NetworkStream stream, params string[] parts)
+        public static string Resp(Stream stream, params string[] parts)
         {
             StringBuilder command = new StringBuilder("*" + parts.Length + "\r\n");
             foreach (string part in parts)

@@ -34,6 +34,7 @@ namespace Alachisoft.NCache.Tests.Management
                 "<configuration><appSettings>" +
                 "<add key=\"NCacheServer.BindToClusterIP\" value=\"127.0.0.1\"/>" +
                 "<add key=\"NCacheServer.ManagementPort\" value=\"" + FreePort() + "\"/>" +
+                "<add key=\"NCacheServer.Port\" value=\"" + FreePort() + "\"/>" +
                 "</appSettings></configuration>");
             File.WriteAllText(Path.Combine(Dir, "config", "config.ncconf"),
                 "<configuration><cache-config cache-name=\"" + CacheName + "\">" +

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Alachisoft.NCache.Tests.PowerShellModule
 {
-    /// <summary>Measure-CachePerformance against the client fixture's cache, which the cmdlet reaches on the client port's default (9800) of its server's address.</summary>
+    /// <summary>Measure-CachePerformance against the client fixture's cache, which the cmdlet reaches on the client port its server entry names.</summary>
     [Collection("Client API")]
     public class PowerShellPerformanceTests
     {
@@ -30,8 +30,8 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
         [Fact]
         public void MeasureCachePerformanceLoadsTheCacheAndReportsItsCounts()
         {
-            ConnectionManager defaultPort = new ConnectionManager();
-            defaultPort.Start(IPAddress.Parse("127.0.0.9"), ServerInfo.DefaultPort);
+            ConnectionManager clientPort = new ConnectionManager();
+            clientPort.Start(IPAddress.Parse("127.0.0.9"), 0);
             try
             {
                 using (ICache cache = _fixture.Open())
@@ -39,7 +39,7 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
                 {
                     cache.Clear();
                     string output = string.Join("\n", ps.AddCommand("Measure-CachePerformance").AddParameter("CacheName", ClientServerFixture.CacheName)
-                        .AddParameter("Server", "127.0.0.9").AddParameter("Duration", 1).AddParameter("ReadWriteRatio", 2).Invoke());
+                        .AddParameter("Server", "127.0.0.9:" + clientPort.Port).AddParameter("Duration", 1).AddParameter("ReadWriteRatio", 2).Invoke());
 
                     Assert.False(ps.HadErrors);
                     long writes = long.Parse(output.Split('\n').Single(l => l.Contains("Total Writes:")).Split(':')[1].Trim());
@@ -50,7 +50,7 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             }
             finally
             {
-                defaultPort.Stop();
+                clientPort.Stop();
             }
         }
     }
@@ -65,7 +65,7 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             Assert.Contains("keeps no object, array or string pools", errors);
         }
 
-        /// <summary>The node's client port (default port) and management calls, both on 127.0.0.9, which Export-CacheData reaches by the one server name.</summary>
+        /// <summary>The node's client port (the install's NCacheServer.Port) and management calls, both on 127.0.0.9, which Export-CacheData reaches by the one server name.</summary>
         [Fact]
         public void CacheDataIsExportedToTheDumpFilesItsCodeNames()
         {
@@ -76,11 +76,11 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             management.Register(NCacheRPCService.ObjectName, typeof(ICacheServer), _fixture.Server);
             management.Start();
             ConnectionManager clients = new ConnectionManager();
-            clients.Start(address, ServerInfo.DefaultPort);
+            clients.Start(address, ServiceConfiguration.Port);
             string path = Path.Combine(_fixture.Dir, "dump");
             try
             {
-                using (ICache cache = CacheManager.GetCache(ManagementServiceFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.9") } }))
+                using (ICache cache = CacheManager.GetCache(ManagementServiceFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.9", ServiceConfiguration.Port) } }))
                 {
                     cache.Insert("dumped", "value");
                     cache.DataTypeManager.CreateList<string>("dumpedList").Add("element");

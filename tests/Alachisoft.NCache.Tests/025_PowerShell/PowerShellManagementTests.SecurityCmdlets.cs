@@ -79,6 +79,34 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
         }
 
         [SlapdFact]
+        public void NodeSecurityIsEnforcedFromTheCallAfterItIsEnabledAndLiftedFromTheCallAfterItIsDisabled()
+        {
+            (string, object)[] list = { ("Server", "127.0.0.1"), ("CacheName", ManagementServiceFixture.CacheName) };
+            using (var ldap = new SlapdServer())
+            {
+                try
+                {
+                    var (_, openErrors) = Run("Get-CacheLogsList", list);
+                    NodeSecurity(ldap, "any", ("AddUser", null), ("NewUser", SlapdServer.UserId), ("NewUserDN", AliceDn), ("NewUserPassword", SlapdServer.Password));
+                    NodeSecurity(ldap, SlapdServer.Password, ("EnableSecurity", null));
+                    var (_, refused) = Run("Get-CacheLogsList", list);
+                    var (_, signedInErrors) = Run("Get-CacheLogsList", [.. list, ("Credentials", Alice)]);
+                    NodeSecurity(ldap, SlapdServer.Password, ("DisableSecurity", null));
+                    var (_, liftedErrors) = Run("Get-CacheLogsList", list);
+
+                    Assert.DoesNotContain("You do not have permissions", openErrors);
+                    Assert.Contains("You do not have permissions", refused);
+                    Assert.DoesNotContain("You do not have permissions", signedInErrors);
+                    Assert.DoesNotContain("You do not have permissions", liftedErrors);
+                }
+                finally
+                {
+                    File.Delete(SecurityFile);
+                }
+            }
+        }
+
+        [SlapdFact]
         public void CacheSecurityIsEnabledForAUserAddedToTheCache()
         {
             using (var ldap = new SlapdServer())

@@ -326,14 +326,17 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
         [Fact]
         public void ClientCacheIsAddedToTheCachesConfigurationAndUpdated()
         {
-            CacheConfigManager.SaveConfiguration(new CacheServerConfig { Name = "clientcacheowner" }, true);
+            CacheConfigManager.SaveConfiguration(new CacheServerConfig { Name = "clientCacheOwner" }, true);
             try
             {
-                var (created, createErrors) = Run("New-ClientCache", ("CacheName", "clientcacheowner"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("Size", 256L));
-                var (updated, updateErrors) = Run("Update-ClientCache", ("CacheName", "clientcacheowner"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("Enable", "false"), ("Eviction", "true"));
-                var section = CacheConfigManager.GetConfiguredCache("clientcacheowner").CacheSettings.ClientCache;
+                var (created, createErrors) = Run("New-ClientCache", ("CacheName", "clientCacheOwner"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("Size", 256L));
+                var (updated, updateErrors) = Run("Update-ClientCache", ("CacheName", "clientCacheOwner"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("Enable", "false"), ("Eviction", "true"));
+                var owner = CacheConfigManager.GetConfiguredCache("clientCacheOwner");
+                var section = owner.CacheSettings.ClientCache;
 
                 Assert.Equal("", createErrors + updateErrors);
+                // The cache keeps the name it is configured and reached under.
+                Assert.Equal("clientCacheOwner", owner.Name);
                 Assert.Contains("Client cache 'clientcacheowner_clientcache' (OutProc) configured", created);
                 Assert.Contains("disabled, size '256mb', eviction 'lru'", updated);
                 Assert.False(section.Enabled);
@@ -342,7 +345,7 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             }
             finally
             {
-                CacheConfigManager.RemoveConfiguration("clientcacheowner");
+                CacheConfigManager.RemoveConfiguration("clientCacheOwner");
             }
         }
 
@@ -387,6 +390,14 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
                 _fixture.Server.StopCache("persistedcache");
                 CacheConfigManager.RemoveConfiguration("persistedcache");
             }
+        }
+
+        [Fact]
+        public void PersistenceOfACacheWithoutOneIsNotSuspended()
+        {
+            var (_, errors) = Run("Suspend-NCacheDataPersistence", ("CacheName", ManagementServiceFixture.CacheName), ("Servers", "127.0.0.1"));
+
+            Assert.Contains("Specified cache is not a persistence cache.", errors);
         }
 
         [Fact]

@@ -46,6 +46,24 @@ namespace Alachisoft.NCache.Tests.Resp
         }
 
         [Fact]
+        public void SetAndDelCountNoHitsOrMissesWhileGetDoes()
+        {
+            string key = Key("stats");
+            Caching.Statistics.CacheStatistics stats = _server.Server.GetStatistics(RespServerFixture.CacheName);
+            long hits = stats.HitCount, misses = stats.MissCount;
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal("+OK", c.Call("SET", key, "v"));
+                Assert.Equal("+OK", c.Call("SET", key, "w"));
+                Assert.Equal(1L, c.Call("DEL", key));
+                Assert.Equal(0L, c.Call("DEL", key));
+                Assert.Equal((hits, misses), (stats.HitCount, stats.MissCount));
+                Assert.Null(c.Call("GET", key));
+            }
+            Assert.Equal((hits, misses + 1), (stats.HitCount, stats.MissCount));
+        }
+
+        [Fact]
         public void KeyspaceCommandsWorkAndWholeKeyspaceScansAreRefused()
         {
             string a = Key("ks"), b = Key("ks"), h = Key("ks");
