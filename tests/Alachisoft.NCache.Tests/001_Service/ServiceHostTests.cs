@@ -144,6 +144,7 @@ namespace Alachisoft.NCache.Tests.Service
         [Fact]
         public async Task PrometheusMetricsShowExpirationsAndTheNodesUsage()
         {
+            const string Cache = "cache_id=\"expiringCache\"";
             int respPort = ServiceInstall.FreePort();
             using (ServiceInstall install = new ServiceInstall(("expiringCache", true, respPort)))
             {
@@ -158,7 +159,7 @@ namespace Alachisoft.NCache.Tests.Service
                         string url = "http://127.0.0.1:" + install.HttpPort + "/metrics";
                         // The cache's counters are published once a second, from the first on.
                         string text = await http.GetStringAsync(url);
-                        for (int i = 0; i < 50 && double.IsNaN(Value(text, "ncache_count")); i++)
+                        for (int i = 0; i < 50 && double.IsNaN(Value(text, "ncache_count", Cache)); i++)
                         {
                             await Task.Delay(100);
                             text = await http.GetStringAsync(url);
@@ -168,15 +169,15 @@ namespace Alachisoft.NCache.Tests.Service
                         await Task.Delay(300);
                         // Read after its expiry, the key is removed as expired.
                         Assert.Equal("$-1\r\n", ServiceInstall.Resp(client.GetStream(), "GET", "short"));
-                        for (int i = 0; i < 50 && !(Value(text, "ncache_expirations_per_sec") > 0); i++)
+                        for (int i = 0; i < 50 && !(Value(text, "ncache_expirations_per_sec", Cache) > 0); i++)
                         {
                             await Task.Delay(100);
                             text = await http.GetStringAsync(url);
                         }
-                        Assert.True(Value(text, "ncache_expirations_per_sec") > 0, text);
-                        Assert.Equal(0, Value(text, "ncache_evictions_per_sec"));
-                        Assert.Equal(0, Value(text, "ncache_cluster_ops_per_sec"));
-                        Assert.True(Value(text, "ncache_cpu_usage") >= 0 && Value(text, "ncache_memory_usage") > 0 && Value(text, "ncache_network_usage") >= 0, text);
+                        Assert.True(Value(text, "ncache_expirations_per_sec", Cache) > 0, text);
+                        Assert.Equal(0, Value(text, "ncache_evictions_per_sec", Cache));
+                        Assert.Equal(0, Value(text, "ncache_cluster_ops_per_sec", Cache));
+                        Assert.True(Value(text, "ncache_cpu_usage", "server_ip=") >= 0 && Value(text, "ncache_memory_usage", "server_ip=") > 0 && Value(text, "ncache_network_usage", "server_ip=") >= 0, text);
                     }
                 }
                 finally
@@ -186,11 +187,11 @@ namespace Alachisoft.NCache.Tests.Service
             }
         }
 
-        /// <summary>The value of the metric's line in the Prometheus text; NaN when it has none.</summary>
-        private static double Value(string text, string metric)
+        /// <summary>The value of the metric's line with the label in the Prometheus text; NaN when it has none.</summary>
+        private static double Value(string text, string metric, string label)
         {
             foreach (string line in text.Split('\n'))
-                if (line.StartsWith(metric + "{"))
+                if (line.StartsWith(metric + "{") && line.Contains(label))
                     return double.Parse(line.Substring(line.LastIndexOf(' ') + 1), System.Globalization.CultureInfo.InvariantCulture);
             return double.NaN;
         }

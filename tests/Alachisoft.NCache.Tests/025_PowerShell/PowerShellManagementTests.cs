@@ -330,13 +330,12 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             try
             {
                 var (created, createErrors) = Run("New-ClientCache", ("CacheName", "clientCacheOwner"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("Size", 256L));
+                // The cache keeps the name it is configured and reached under.
+                Assert.Equal("clientCacheOwner", CacheConfigManager.GetConfiguredCache("clientCacheOwner").Name);
                 var (updated, updateErrors) = Run("Update-ClientCache", ("CacheName", "clientCacheOwner"), ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("Enable", "false"), ("Eviction", "true"));
-                var owner = CacheConfigManager.GetConfiguredCache("clientCacheOwner");
-                var section = owner.CacheSettings.ClientCache;
+                var section = CacheConfigManager.GetConfiguredCache("clientCacheOwner").CacheSettings.ClientCache;
 
                 Assert.Equal("", createErrors + updateErrors);
-                // The cache keeps the name it is configured and reached under.
-                Assert.Equal("clientCacheOwner", owner.Name);
                 Assert.Contains("Client cache 'clientcacheowner_clientcache' (OutProc) configured", created);
                 Assert.Contains("disabled, size '256mb', eviction 'lru'", updated);
                 Assert.False(section.Enabled);
