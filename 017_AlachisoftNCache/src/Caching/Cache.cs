@@ -140,6 +140,7 @@ namespace Alachisoft.NCache.Caching
                 logger.Initialize(LogProperties(_configuration.Log), null, Name, false, _configuration.InProc);
                 _context.NCacheLog = logger;
 
+                InitializePerfCounters();
                 _context.CacheImpl = CreateTopology(CacheProperties(_configuration));
                 _context.ExpiryMgr.Start();
                 StartPersistence();
@@ -184,6 +185,7 @@ namespace Alachisoft.NCache.Caching
                 StopModules();
                 _context.SyncManager?.Dispose();
                 _context.CacheImpl.Dispose();
+                DisposePerfCounters();
                 _context.NCacheLog.CriticalInfo("Cache.Dispose", "cache '" + Name + "' stopped.");
                 _context.NCacheLog.Flush();
                 ((NCacheLogger)_context.NCacheLog).Close();

@@ -30,5 +30,14 @@ namespace Alachisoft.NCache.Caching
 
         /// <summary>The port the cache's clients reach it on; 0 while no server has set it.</summary>
         public int Port { get; set; }
+
+        /// <summary>
+        /// The socket server's counter of this name (requests/sec, clients, queues). The service's
+        /// socket server hands no counters to its caches, so every counter reads 0.
+        /// </summary>
+        public virtual double GetCounterValue(string counterName)
+        {
+            return 0;
+        }
     }
 }

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Xml.Linq;
+using OpenTelemetry.Exporter;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Runtime.Serialization.IO;
 
@@ -103,6 +105,31 @@ namespace Alachisoft.NCache.Common
                 new XElement("ClientEnable", config.ClientEnabled),
                 new XElement("Logs", new XElement("Endpoint", config.Logs?.Endpoint), new XElement("Protocol", config.Logs?.Protocol)),
                 new XElement("Metrics", new XElement("Endpoint", config.Metrics?.Endpoint), new XElement("Protocol", config.Metrics?.Protocol))).Save(FilePath);
+        }
+
+        /// <summary>
+        /// The metrics exporter's endpoint and protocol from the settings: an absolute endpoint URI or the
+        /// "host:port" the tools write (http, or https for "Https"), and "grpc" (the default),
+        /// "http/protobuf" ("HttpProtobuf") or "Https". False when either is unusable.
+        /// </summary>
+        public static bool TryGetMetricsExporter(OpenTelemetryConfig config, out Uri endpoint, out OtlpExportProtocol protocol)
+        {
+            protocol = OtlpExportProtocol.Grpc;
+            string kind = (config?.Protocol ?? "grpc").Trim().ToLowerInvariant();
+            string address = config?.Endpoint;
+            if (address != null && !address.Contains("://"))
+                address = (kind == "https" ? "https://" : "http://") + address;
+            if (config == null || !Uri.TryCreate(address, UriKind.Absolute, out endpoint))
+            {
+                endpoint = null;
+                return false;
+            }
+            switch (kind)
+            {
+                case "grpc": return true;
+                case "http/protobuf": case "httpprotobuf": case "https": protocol = OtlpExportProtocol.HttpProtobuf; return true;
+                default: return false;
+            }
         }
 
         private static OpenTelemetryEndpointConfig ReadEndpoint(XElement element)

@@ -17,7 +17,7 @@ namespace Alachisoft.NCache.Tests.Management
     public class OpenTelemetryClientStatsCollectorTests
     {
         /// <summary>An OTLP/HTTP endpoint on loopback that keeps every request body it receives.</summary>
-        private sealed class OtlpReceiver : IDisposable
+        internal sealed class OtlpReceiver : IDisposable
         {
             private readonly HttpListener _listener = new HttpListener();
             private readonly ConcurrentQueue<string> _bodies = new ConcurrentQueue<string>();
@@ -55,14 +55,20 @@ namespace Alachisoft.NCache.Tests.Management
             /// <summary>The first body that holds the text, waiting up to ten seconds for it.</summary>
             public string WaitFor(string text)
             {
+                return WaitFor(b => b.Contains(text), "'" + text + "'");
+            }
+
+            /// <summary>The first body that matches, waiting up to ten seconds for it.</summary>
+            public string WaitFor(Func<string, bool> match, string what)
+            {
                 var watch = Stopwatch.StartNew();
                 while (watch.Elapsed < TimeSpan.FromSeconds(10))
                 {
-                    string body = _bodies.FirstOrDefault(b => b.Contains(text));
+                    string body = _bodies.FirstOrDefault(match);
                     if (body != null) return body;
                     Thread.Sleep(100);
                 }
-                throw new TimeoutException("No export held '" + text + "'.");
+                throw new TimeoutException("No export held " + what + ".");
             }
 
             public void Dispose() => _listener.Close();

@@ -25,7 +25,7 @@ namespace Alachisoft.NCache.Caching.Statistics
     /// OpenTelemetry stats collector that extends OpenTelemetryStatsCollectorBase
     /// and implements the OTLP-specific counter initialization and population.
     /// </summary>
-    internal class OpenTelemetryStatsCollector : OpenTelemetryStatsCollectorBase, IDisposable, StatisticCounter
+    internal partial class OpenTelemetryStatsCollector : OpenTelemetryStatsCollectorBase, IDisposable, StatisticCounter
     {
         private RateCounter _addPerSec;
         private RateCounter _getPerSec;

@@ -94,6 +94,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                     cacheEntry.Version = 1;
                 result = AddInternal(key, cacheEntry, true, operationContext);
                 PersistAdd(key, result, operationContext);
+                if (result == CacheAddResult.Success || result == CacheAddResult.SuccessNearEviction)
+                    _context.PerfStatsColl?.IncrementAddPerSecStats();
+                _context.PerfStatsColl?.IncrementCountStats(Count);
             }
 
             if (notify && (result == CacheAddResult.Success || result == CacheAddResult.SuccessNearEviction))
@@ -134,6 +137,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
 
                 result.Result = InsertInternal(key, cacheEntry, true, oldEntry, operationContext, true);
                 PersistInsert(key, result.Result, operationContext);
+                if (result.Result == CacheInsResult.Success)
+                    _context.PerfStatsColl?.IncrementAddPerSecStats();
+                else if (result.Result == CacheInsResult.SuccessOverwrite)
+                    _context.PerfStatsColl?.IncrementUpdPerSecStats();
+                _context.PerfStatsColl?.IncrementCountStats(Count);
                 result.Entry = oldEntry;
             }
 
@@ -161,6 +169,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
 
                 e = RemoveInternal(key, ir, true, operationContext, false, true);
                 PersistRemove(key, e, operationContext);
+                _context.PerfStatsColl?.IncrementDelPerSecStats();
+                _context.PerfStatsColl?.IncrementCountStats(Count);
             }
 
             if (e != null && notify)
@@ -173,9 +183,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             lock (_syncRoot)
             {
                 CacheEntry e = GetInternal(key, true, operationContext, false, true);
+                _context.PerfStatsColl?.IncrementGetPerSecStats();
                 if (e == null || RemoveIfExpired(key, e, operationContext))
                 {
                     _stats.BumpMissCount();
+                    _context.PerfStatsColl?.IncrementMissPerSecStats();
                     return null;
                 }
 
@@ -199,6 +211,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 if (e.ExpirationHint != null && e.ExpirationHint.IsVariant)
                     e.ExpirationHint.Reset(_context);
                 _stats.BumpHitCount();
+                _context.PerfStatsColl?.IncrementHitsPerSecStats();
                 return e;
             }
         }
@@ -210,6 +223,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 ClearInternal();
                 PersistClear();
                 _enumerations.Clear();
+                _context.PerfStatsColl?.IncrementCountStats(Count);
             }
 
             ICacheEventsListener listener = Listener;
@@ -320,6 +334,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
 
             CacheEntry removed = RemoveInternal(key, ItemRemoveReason.Expired, false, operationContext, false, true);
             PersistRemove(key, removed, operationContext);
+            _context.PerfStatsColl?.IncrementExpiryPerSecStats();
+            _context.PerfStatsColl?.IncrementCountStats(Count);
             if (removed != null)
                 NotifyItemRemoved(key, removed, ItemRemoveReason.Expired, operationContext);
             return true;
