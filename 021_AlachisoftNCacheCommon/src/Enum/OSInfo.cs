@@ -10,6 +10,7 @@ namespace Alachisoft.NCache.Common.Enum
         Windows = WINDOWS,
         WindowsServer = WINDOWS,
         LINUX = UNIX,
+        Unix = UNIX,
         Windows_Enterprise = WINDOWS,
         Unknown = 2,
         Other

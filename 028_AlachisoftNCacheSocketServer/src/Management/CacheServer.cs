@@ -43,6 +43,7 @@ namespace Alachisoft.NCache.Management
                 cache = Cache.CreateFromConfigFile(configFile, cacheName);
                 cache.Start();
                 _caches[cacheName] = cache;
+                StartPerfmonCollector(cacheName);
                 AppUtil.LogEvent("NCacheSvc", "Cache '" + cacheName + "' started.", EventLogEntryType.Information, EventCategories.Information, EventID.NCacheStart);
                 return cache;
             }
@@ -59,6 +60,7 @@ namespace Alachisoft.NCache.Management
             }
             bool wasRunning = cache.IsRunning;
             cache.Stop();
+            StopPerfmonCollector(cacheName);
             AppUtil.LogEvent("NCacheSvc", "Cache '" + cacheName + "' stopped.", EventLogEntryType.Information, EventCategories.Information, EventID.NCacheGeneral);
             return wasRunning;
         }

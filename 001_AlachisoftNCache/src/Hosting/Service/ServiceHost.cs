@@ -53,6 +53,8 @@ namespace Alachisoft.NCache.Hosting.Service
             LicenseMonitor.VerifyLicenseMonitoring();
 
             CacheProvider.Provider = _cacheServer;
+            CacheServer.Instance = _cacheServer;
+            _cacheServer.StartPerfmonLogger();
             if (ServiceConfiguration.EnablePrometheusMonitoring || ServiceConfiguration.EnableSnmpMonitoring)
                 _metricServer = new Alachisoft.NCache.MetricServer.MetricServer();
             if (!_cachesStopped)
@@ -87,6 +89,9 @@ namespace Alachisoft.NCache.Hosting.Service
             }
             StopPublishers();
             _cacheServer.StopAllCaches();
+            _cacheServer.StopPerfmonLogger();
+            if (ReferenceEquals(CacheServer.Instance, _cacheServer))
+                CacheServer.Instance = null;
             _metricServer?.Dispose();
             _metricServer = null;
             if (ReferenceEquals(CacheProvider.Provider, _cacheServer))

@@ -29,6 +29,9 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationSection("replication-strategy")]
         public ReplicationStrategy ReplicationStrategy { get; set; }
 
+        /// <summary>The topology of the cache these settings belong to (its cache-topology's), as the perfmon logger reads it.</summary>
+        public string Topology { get; set; }
+
         internal static CacheClusterSettings Load(XmlElement element)
         {
             CacheClusterSettings cluster = new CacheClusterSettings();

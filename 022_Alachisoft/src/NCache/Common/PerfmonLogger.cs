@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Common.Enum;
 using System.IO;
 using Alachisoft.NCache.Management;
 using PlaLibrary;
