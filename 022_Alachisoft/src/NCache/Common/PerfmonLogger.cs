@@ -563,10 +563,10 @@ namespace Alachisoft.NCache.Common
         {
             // The first pass waits 10 seconds, then trimming and in-proc checks repeat every 15
             // seconds while perfmon is enabled.
-            Thread.Sleep(10000);
-
             try
             {
+                Thread.Sleep(10000);
+
                 while (_managementTask)
                 {
 
