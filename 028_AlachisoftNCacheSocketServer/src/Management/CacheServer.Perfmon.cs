@@ -47,6 +47,18 @@ namespace Alachisoft.NCache.Management
             _perfmonLogger.ManagementThreadTasks();
         }
 
+        /// <summary>
+        /// The perfmon settings applied while the service runs: a logger starts once they enable it,
+        /// and a running one starts the running caches' sets, or stops them all when disabled.
+        /// </summary>
+        private void ApplyPerfmonSettings()
+        {
+            if (_perfmonLogger == null)
+                StartPerfmonLogger();
+            else
+                _perfmonLogger.ManageHotApplicable();
+        }
+
         public void StopPerfmonLogger()
         {
             IPerfmonLogger logger = _perfmonLogger;

@@ -47,6 +47,7 @@ namespace Alachisoft.NCache.Management
             WriteSettings(path, config.AppSettings);
 
             ServiceConfiguration.Load();
+            ApplyPerfmonSettings();
             return !config.AppSettings.Keys.Any(key => key.EndsWith("Port", StringComparison.OrdinalIgnoreCase) || key.Contains("Bind", StringComparison.OrdinalIgnoreCase)
                 || key.Contains(".Enable", StringComparison.OrdinalIgnoreCase));
         }

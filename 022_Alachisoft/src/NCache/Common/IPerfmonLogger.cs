@@ -12,5 +12,7 @@ namespace Alachisoft.NCache.Common
         void ManagementThreadTasks();
 
         void ManagerServiceRestart();
+
+        void ManageHotApplicable();
     }
 }
