@@ -57,6 +57,8 @@ namespace Alachisoft.NCache.Hosting.Service
             LicenseMonitor.VerifyLicenseMonitoring();
 
             CacheProvider.Provider = _cacheServer;
+            CacheServer.Instance = _cacheServer;
+            _cacheServer.StartPerfmonLogger();
             if (ServiceConfiguration.EnablePrometheusMonitoring || ServiceConfiguration.EnableSnmpMonitoring)
                 _metricServer = new Alachisoft.NCache.MetricServer.MetricServer();
             // The caches' RESP listeners serve TLS with the node's leaf, so a node with TLS on and no
@@ -98,6 +100,9 @@ namespace Alachisoft.NCache.Hosting.Service
             }
             StopPublishers();
             _cacheServer.StopAllCaches();
+            _cacheServer.StopPerfmonLogger();
+            if (ReferenceEquals(CacheServer.Instance, _cacheServer))
+                CacheServer.Instance = null;
             _metricServer?.Dispose();
             _metricServer = null;
             if (ReferenceEquals(CacheProvider.Provider, _cacheServer))
