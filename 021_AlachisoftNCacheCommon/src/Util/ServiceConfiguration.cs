@@ -97,6 +97,12 @@ namespace Alachisoft.NCache.Common.Util
         /// <summary>Whether activations that allow it renew themselves.</summary>
         public static bool AutoRenewal { get; private set; } = true;
 
+        /// <summary>Reads the service's configuration file unless it has been read already.</summary>
+        public static void EnsureLoaded()
+        {
+            if (s_settings == null) Load();
+        }
+
         /// <summary>Reads the service's configuration file and applies its settings.</summary>
         public static void Load()
         {
@@ -169,7 +175,7 @@ namespace Alachisoft.NCache.Common.Util
         /// </summary>
         public static IPAddress LoadBindToClusterIp()
         {
-            if (s_settings == null) Load();
+            EnsureLoaded();
             if (BindToClusterIP != null) return BindToClusterIP;
 
             IPAddress found = NetworkInterface.GetAllNetworkInterfaces()

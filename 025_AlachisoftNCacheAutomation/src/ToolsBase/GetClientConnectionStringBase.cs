@@ -160,6 +160,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
         private Options BuildOptions()
         {
+            ServiceConfiguration.EnsureLoaded();
             Options options = new Options
             {
                 CacheName = CacheName,

@@ -1,5 +1,4 @@
 using Alachisoft.NCache.Automation.Util;
-using Alachisoft.NCache.ManagementLayer.Util;
 using System.Management.Automation;
 
 namespace Alachisoft.NCache.Automation.ToolsParametersBase

@@ -1,7 +1,6 @@
 using System;
 using System.Management.Automation;
 using Alachisoft.NCache.Tools.Common;
-using Alachisoft.NCache.Tools.NhCommand;
 
 
 namespace Alachisoft.NCache.Automation.ToolsParametersBase
@@ -62,7 +61,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         [Parameter(Position = 0, Mandatory = true, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true,
                    HelpMessage = "Specifies the name of the cache.")]
         [ValidateNotNullOrEmpty]
-        [Argument(string.Empty, string.Empty)]
+        [Argument("", "")]
         public String CacheName
         {
             get { return _cacheId; }

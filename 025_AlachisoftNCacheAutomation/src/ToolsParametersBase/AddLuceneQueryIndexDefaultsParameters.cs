@@ -1,7 +1,6 @@
 using System;
 using System.Management.Automation;
 using Alachisoft.NCache.Tools.Common;
-using Alachisoft.NCache.Tools.NhCommand;
 
 
 namespace Alachisoft.NCache.Automation.ToolsParametersBase
@@ -65,7 +64,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         /// </summary>
         [Parameter(Position = 0, Mandatory = true, ValueFromPipelineByPropertyName = true, ValueFromPipeline = false,
                    HelpMessage = "Specifies the name of the cache.")]
-        [Argument(string.Empty, string.Empty)]
+        [Argument("", "")]
         public String CacheName
         {
             get { return _cacheId; }

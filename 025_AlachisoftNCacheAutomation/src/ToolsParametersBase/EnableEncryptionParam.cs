@@ -1,7 +1,6 @@
 using System.Management.Automation;
 using Alachisoft.NCache.Tools.Common;
 using Alachisoft.NCache.Automation.Util;
-using Alachisoft.NCache.Tools.Startup;
 
 
 namespace Alachisoft.NCache.Automation.ToolsParametersBase

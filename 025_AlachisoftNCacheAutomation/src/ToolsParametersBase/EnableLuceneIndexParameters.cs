@@ -1,5 +1,4 @@
 using Alachisoft.NCache.Automation.Util;
-using Alachisoft.NCache.ManagementLayer.Util;
 using System.Management.Automation;
 using Alachisoft.NCache.Tools.Common;
 

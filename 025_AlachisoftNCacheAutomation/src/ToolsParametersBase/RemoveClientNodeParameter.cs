@@ -1,5 +1,4 @@
 using Alachisoft.NCache.Automation.Util;
-using Alachisoft.NCache.ManagementLayer.Util;
 using Alachisoft.NCache.Tools.Common;
 using System.Management.Automation;
 

@@ -51,6 +51,43 @@ namespace Alachisoft.NCache.Management
                 || key.Contains(".Enable", StringComparison.OrdinalIgnoreCase));
         }
 
+        public void SetPublicIPConfiguration(string publicIP, byte[] userId, byte[] password)
+        {
+            ApplyServiceConfig("NCacheServer.PublicIP", publicIP, userId, password);
+        }
+
+        public void UpdateServerMappingConfig(string internalEndPoints, string externalEndPoints)
+        {
+            string[] internalEndPoint = internalEndPoints.Split(':');
+            string[] externalEndPoint = externalEndPoints.Split(':');
+            string[] internalPorts = internalEndPoint[1].Split(',');
+            string[] externalPorts = externalEndPoint[1].Split(',');
+            if (internalPorts.Length != externalPorts.Length)
+                throw new ManagementException("Ranges for internal and external endpoints are not equal.");
+
+            string path = Path.Combine(CacheConfigManager.ConfigDirectory, "server-endpoints.ncconf");
+            XmlDocument doc = new XmlDocument();
+            if (File.Exists(path))
+                doc.Load(path);
+            else
+                doc.AppendChild(doc.CreateElement("configuration"));
+            XmlElement endPoints = (XmlElement)doc.DocumentElement.SelectSingleNode("server-end-points")
+                ?? (XmlElement)doc.DocumentElement.AppendChild(doc.CreateElement("server-end-points"));
+            for (int i = 0; i < internalPorts.Length; i++)
+            {
+                XmlElement mapping = null;
+                foreach (XmlElement e in endPoints.SelectNodes("end-point"))
+                    if (e.GetAttribute("private-ip") == internalEndPoint[0] && e.GetAttribute("private-port") == internalPorts[i].Trim()) mapping = e;
+                if (mapping == null)
+                    mapping = (XmlElement)endPoints.AppendChild(doc.CreateElement("end-point"));
+                mapping.SetAttribute("private-ip", internalEndPoint[0]);
+                mapping.SetAttribute("private-port", internalPorts[i].Trim());
+                mapping.SetAttribute("public-ip", externalEndPoint[0]);
+                mapping.SetAttribute("public-port", externalPorts[i].Trim());
+            }
+            doc.Save(path);
+        }
+
         /// <summary>Sets each key's value in the appSettings of the configuration file, adding the keys it lacks.</summary>
         private static void WriteSettings(string path, IDictionary<string, string> settings)
         {

@@ -25,8 +25,8 @@ namespace Alachisoft.NCache.Management
         public static string DirName { get; set; }
 
         /// <summary>The port of the service's management calls, from the service's settings.</summary>
-        public static int NCacheTcpPort => ServiceConfiguration.ManagementPort;
-        public static int HttpPort => ServiceConfiguration.ServiceHttpPort;
+        public static int NCacheTcpPort { get { ServiceConfiguration.EnsureLoaded(); return ServiceConfiguration.ManagementPort; } }
+        public static int HttpPort { get { ServiceConfiguration.EnsureLoaded(); return ServiceConfiguration.ServiceHttpPort; } }
 
         public static string ConfigDirectory => string.IsNullOrEmpty(DirName) ? Path.Combine(AppUtil.InstallDir, "config") : DirName;
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using Alachisoft.NCache.Common.Util;
 
@@ -44,6 +45,36 @@ namespace Alachisoft.NCache.Management
                 return new XElement("appSettings", settings.Select(pair => new XElement("add", new XAttribute("key", "ncache:" + pair.Key), new XAttribute("value", pair.Value is List<string> list ? string.Join(",", list) : pair.Value)))).ToString();
             object root = options.Flat ? settings.ToDictionary(pair => "ncache:" + pair.Key, pair => pair.Value) : new Dictionary<string, object> { { "ncache", settings } };
             return JsonSerializer.Serialize(root, new JsonSerializerOptions { WriteIndented = true });
+        }
+
+        /// <summary>The appsettings.json text (none: an empty one) with the cache's <c>ncache</c> section, or its flat keys, set; the rest of the file is kept, its comments are not.</summary>
+        public static string MergeIntoAppSettings(string existing, Options options)
+        {
+            JsonObject root = string.IsNullOrWhiteSpace(existing) ? new JsonObject()
+                : JsonNode.Parse(existing, null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }).AsObject();
+            JsonObject generated = JsonNode.Parse(Generate(options, Format.Json)).AsObject();
+            foreach (KeyValuePair<string, JsonNode> pair in generated.ToList())
+            {
+                generated.Remove(pair.Key);
+                root[pair.Key] = pair.Value;
+            }
+            return root.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+        }
+
+        /// <summary>The app.config / web.config text (none: an empty configuration) with the cache's <c>ncache:</c> keys set in its appSettings; other keys are kept.</summary>
+        public static string MergeIntoAppConfig(string existing, Options options)
+        {
+            XDocument document = string.IsNullOrWhiteSpace(existing) ? new XDocument(new XElement("configuration")) : XDocument.Parse(existing);
+            XElement appSettings = document.Root.Element("appSettings");
+            if (appSettings == null)
+                document.Root.Add(appSettings = new XElement("appSettings"));
+            foreach (XElement add in XElement.Parse(Generate(options, Format.Xml)).Elements("add"))
+            {
+                string key = (string)add.Attribute("key");
+                appSettings.Elements("add").Where(e => (string)e.Attribute("key") == key).Remove();
+                appSettings.Add(add);
+            }
+            return document.Declaration == null ? document.ToString() : document.Declaration + System.Environment.NewLine + document;
         }
 
         private static Dictionary<string, object> Settings(Options options)

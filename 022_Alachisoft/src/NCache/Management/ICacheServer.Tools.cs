@@ -25,6 +25,12 @@ namespace Alachisoft.NCache.Management
         /// <summary>As the shorter overload; assemblies of every type go to the same folder.</summary>
         void CopyAssemblies(string cacheId, string assemblyFileName, byte[] buffer, string assemblyType);
 
+        /// <summary>Keeps the address by which the node is reached from outside its network in the service's configuration file (NCacheServer.PublicIP).</summary>
+        void SetPublicIPConfiguration(string publicIP, byte[] userId, byte[] password);
+
+        /// <summary>Maps the internal end point ("ip:port,port...") onto the external one (ports paired by position) in the node's server-endpoints.ncconf; the mappings of other end points are kept.</summary>
+        void UpdateServerMappingConfig(string internalEndPoints, string externalEndPoints);
+
         /// <summary>Turns the node's TLS off (tls.ncconf).</summary>
         void UnRegisterTLS(byte[] encryptedUserName, byte[] encryptedPassword);
 
