@@ -198,7 +198,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                         OutputProvider.WriteLine("Export operation of '" + CacheName + "' on server '" + operationServerName + "' stopped at " + DateTime.Now.ToString("HH:mm:ss tt"));
                         return;
                     }
-                    i = cacheServer.GetMigrationJobPercentage(CacheName);
+                    i = cacheServer.GetMigrationJobPercentage(CacheName).Percentage;
 
                     record.PercentComplete = i;
                     record.StatusDescription = i.ToString() + "%";

@@ -16,7 +16,7 @@ using System.Threading;
 namespace Alachisoft.NCache.Automation.ToolsBase
 {
     [Cmdlet("Import", "NCachePersistenceData")]
-    internal class ImportNCachePersistenceDataBase : ImportNCachePersistenceDataParameters, IConfiguration
+    public class ImportNCachePersistenceDataBase : ImportNCachePersistenceDataParameters, IConfiguration
     {
         #region [IConfiguration Variables]
         /// <summary>

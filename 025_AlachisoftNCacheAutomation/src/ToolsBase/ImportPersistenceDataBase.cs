@@ -232,7 +232,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                         OutputProvider.WriteLine("Import operation of \'" + this.CacheName + "\' on server \'" + operationServerName + "\' stopped at " + System.DateTime.Now.ToString("HH:mm:ss tt"));
                         return;
                     }
-                    i = cacheServer.GetMigrationJobPercentage(this.CacheName);
+                    i = cacheServer.GetMigrationJobPercentage(this.CacheName).Percentage;
                     pr.PercentComplete = i;
                     pr.StatusDescription = i.ToString() + "%";
                     WriteProgress(pr);

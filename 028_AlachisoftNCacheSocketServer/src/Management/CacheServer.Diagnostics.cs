@@ -24,9 +24,22 @@ namespace Alachisoft.NCache.Management
             PersistenceProvidersHandler.ValidateWriteAccess(userName, password, path);
         }
 
+        /// <summary>The check's own error, not the reflective call's wrapper of it.</summary>
         public EXIMFormat ValidateReadAccess(string userName, string password, string path)
         {
-            return PersistenceProvidersHandler.ValidateReadAccess(userName, password, path);
+            try
+            {
+                return PersistenceProvidersHandler.ValidateReadAccess(userName, password, path);
+            }
+            catch (TargetInvocationException e) when (e.InnerException != null)
+            {
+                throw e.InnerException;
+            }
+        }
+
+        public EXIMFormat ValidateReadAccess(byte[] userName, byte[] password, string path)
+        {
+            return ValidateReadAccess(EncryptionUtil.Decrypt(userName), EncryptionUtil.Decrypt(password), path);
         }
 
         /// <summary>The export job writes JSON whatever the format asked for.</summary>
@@ -46,12 +59,17 @@ namespace Alachisoft.NCache.Management
             _migrationJobs[cacheId] = cacheId;
         }
 
+        public void ImportPersistenceData(EncryptionConfiguration cacheEncryptionConfig, byte[] userName, byte[] password, string cacheId, CacheDataPersistence dataPersistence, string path, EXIMFormat format, CSVConfig csvConfig)
+        {
+            ImportPersistenceData(cacheEncryptionConfig, EncryptionUtil.Decrypt(userName), EncryptionUtil.Decrypt(password), cacheId, dataPersistence, path, format, csvConfig);
+        }
+
         /// <summary>A failed job's own error, not the reflective call's wrapper of it.</summary>
-        public int GetMigrationJobPercentage(string cacheId)
+        public ProgressBarResult GetMigrationJobPercentage(string cacheId)
         {
             try
             {
-                return PersistenceProvidersHandler.GetMigrationJobPercentage(_migrationJobs.GetValueOrDefault(cacheId, cacheId)).Percentage;
+                return PersistenceProvidersHandler.GetMigrationJobPercentage(_migrationJobs.GetValueOrDefault(cacheId, cacheId));
             }
             catch (TargetInvocationException e) when (e.InnerException != null)
             {

@@ -16,14 +16,20 @@ namespace Alachisoft.NCache.Management
         /// <summary>Throws when the node cannot read the folder; the format it holds.</summary>
         EXIMFormat ValidateReadAccess(string userName, string password, string path);
 
+        /// <summary>As the other overload, with the caller's credentials encrypted (EncryptionUtil); for the import of a persistent cache's data.</summary>
+        EXIMFormat ValidateReadAccess(byte[] userName, byte[] password, string path);
+
         /// <summary>Starts a job on the node that exports the cache's persistence store into a new folder under the path.</summary>
         void ExportPersistenceData(string userName, string password, string cacheId, CacheDataPersistence dataPersistence, string path, EXIMFormat format, CSVConfig csvConfig);
 
         /// <summary>Starts a job on the node that imports exported data at the path into the cache's persistence store.</summary>
         void ImportPersistenceData(EncryptionConfiguration cacheEncryptionConfig, string userName, string password, string cacheId, CacheDataPersistence dataPersistence, string path, EXIMFormat format, CSVConfig csvConfig);
 
+        /// <summary>As the other overload, with the caller's credentials encrypted (EncryptionUtil): imports into the persistence store of a persistent cache (store distributed-cache-persistence).</summary>
+        void ImportPersistenceData(EncryptionConfiguration cacheEncryptionConfig, byte[] userName, byte[] password, string cacheId, CacheDataPersistence dataPersistence, string path, EXIMFormat format, CSVConfig csvConfig);
+
         /// <summary>How far the cache's export or import job is, in percent.</summary>
-        int GetMigrationJobPercentage(string cacheId);
+        Common.ProgressBarResult GetMigrationJobPercentage(string cacheId);
 
         void StopMigrationJob(string cacheId);
 
