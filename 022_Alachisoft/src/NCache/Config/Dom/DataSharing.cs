@@ -3,7 +3,8 @@ using Alachisoft.NCache.Common.Configuration;
 
 namespace Alachisoft.NCache.Config.Dom
 {
-    /// <summary>The types a cache's configuration shares between .NET and Java clients.</summary>
+    /// <summary>The types a cache's configuration shares between .NET and Java clients; read alone (the cmdlets' and web manager's import files) as its own root.</summary>
+    [ConfigurationRoot("data-sharing")]
     public class DataSharing
     {
         public List<Type> TypesList { get; set; } = new List<Type>();
