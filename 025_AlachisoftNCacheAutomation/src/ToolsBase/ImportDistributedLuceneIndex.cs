@@ -20,12 +20,14 @@ using System.Net.NetworkInformation;
 using Alachisoft.NCache.Tools.Common;
 using Alachisoft.NCache.Automation.Util;
 using Parameter = Alachisoft.NCache.Config.Dom.Parameter;
-using Module = Alachisoft.NCache.Config.Dom.Module;
 
 
 
 namespace Alachisoft.NCache.Automation.ToolsBase
 {
+    using Module = Alachisoft.NCache.Config.Dom.Module;
+    using ServerNode = Alachisoft.NCache.Config.NewDom.ServerNode;
+
     /// <summary>   
     /// Class to transfer lucene index from one cache to another cache 
     /// </summary>

@@ -33,12 +33,12 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
         private const string LuceneCache = "luceneimport";
 
         /// <summary>A stopped distributed-lucene cache of this node, and the module's saved map of its buckets, all of them this node's.</summary>
-        private string RegisterLuceneCache(string store, int buckets)
+        private string RegisterLuceneCache(string store, int buckets, string cacheName = LuceneCache, string indexPath = null)
         {
             // The module's index metadata is one per process and keeps the first index path it is given: the
             // module tests' (003) path is taken.
-            string indexPath = Path.Combine(Path.GetTempPath(), "nc-lucene-" + Environment.ProcessId);
-            var config = new CacheServerConfig { Name = LuceneCache, Store = store, CacheDeployment = new CacheDeployment() };
+            indexPath ??= Path.Combine(Path.GetTempPath(), "nc-lucene-" + Environment.ProcessId);
+            var config = new CacheServerConfig { Name = cacheName, Store = store, CacheDeployment = new CacheDeployment() };
             config.CacheSettings.CacheTopology.Topology = "partitioned-replica";
             config.CacheSettings.Modules = new Dom.Modules { ExternalModules = new[] { new Dom.Module { ModuleName = ModuleUtil.LUCENE_MODULE_NAME, Parameters = new[] { new Dom.Parameter { Name = "IndexPath", ParamValue = indexPath } } } } };
             config.CacheDeployment.Servers.NodesList.Add(new ServerNode("127.0.0.1"));
@@ -46,12 +46,12 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
 
             Address node = new Address("127.0.0.1", 0);
             ArrayList map = new ArrayList(Enumerable.Range(0, buckets).Select(id => new HashMapBucket(node, id, BucketStatus.Functional)).ToArray());
-            new DistributionMapPersister(indexPath, LuceneCache).PersistDistributionInfo(new DistributionInfo
+            new DistributionMapPersister(indexPath, cacheName).PersistDistributionInfo(new DistributionInfo
             {
                 DistributionMaps = new DistributionMaps(map, new Hashtable { { node, map } }),
                 BucketsStats = new Hashtable(),
                 PartitionNodesInfo = new Hashtable { { "1", new ArrayList { new PartNodeInfo(node, "1", true) } } },
-                CacheName = LuceneCache,
+                CacheName = cacheName,
                 TotalBuckets = buckets
             });
             return indexPath;
@@ -114,6 +114,30 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             {
                 module.Dispose();
                 Directory.Delete(Path.Combine(indexPath, "data", "shelf"), true);
+            }
+        }
+
+        [Fact]
+        public void DistributedLuceneIndexIsCopiedFromOneStoppedCacheIntoAnother()
+        {
+            string sourcePath = RegisterLuceneCache("distributed-lucene", 4);
+            Run("Import-LuceneIndex", ("Path", WriteBooks(2000, 6000)), ("CacheName", LuceneCache), ("Server", "127.0.0.1"));
+            string targetPath = RegisterLuceneCache("distributed-lucene", 4, "lucenetarget", Path.Combine(_fixture.Dir, "lucene-target"));
+            try
+            {
+                var (output, errors) = Run("Import-DistributedLuceneIndex", ("SourceCache", LuceneCache), ("TargetCache", "lucenetarget"), ("SourceCacheServer", "127.0.0.1"), ("TargetCacheServer", "127.0.0.1"));
+
+                Assert.Equal("", errors);
+                Assert.Contains("Index Imported", output);
+                long Size(string indexPath) => new DirectoryInfo(Path.Combine(indexPath, "data", "shelf", "main")).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+                Assert.Equal(4, Directory.GetDirectories(Path.Combine(targetPath, "data", "shelf", "main"), "shelf-*").Length);
+                Assert.Equal(Size(sourcePath), Size(targetPath));
+                Assert.Contains("shelf", File.ReadAllText(Path.Combine(targetPath, "data", "modules-metadata.ncconf")));
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("lucenetarget");
+                Directory.Delete(Path.Combine(sourcePath, "data", "shelf"), true);
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Module;
 using Alachisoft.NCache.Common.Monitoring;
@@ -27,5 +28,27 @@ namespace Alachisoft.NCache.Management
 
         /// <summary>Closes the files the node still holds open for the index's buckets.</summary>
         void DisposeIndexClients(string indexName);
+
+        /// <summary>The bytes of the main (not replica) index buckets the node holds in the index folder (<c>&lt;IndexPath&gt;/data</c>) its metadata lists.</summary>
+        long GetDirectorySize(string indexPath, string topology);
+
+        /// <summary>How many main index buckets the node holds in the index folder.</summary>
+        int GetbucketCount(string indexPath, string topology);
+
+        /// <summary>
+        /// Sends each main index bucket the node holds in the index folder to the target cache's
+        /// node that owns that bucket (the ownership map: node address, its bucket ids), into the
+        /// target cache's index folder, and lists the index there; in the background when
+        /// <paramref name="runInBackground"/> is set.
+        /// </summary>
+        void DataPusher(string indexPath, string topology, IDictionary<string, List<int>> ownershipMap, string targetCache, string targetServer, bool runInBackground);
+
+        /// <summary>
+        /// This node's part of the push from the index folder, in percent of the whole import: its
+        /// own progress divided among the source cache's nodes, so that the nodes' answers add up
+        /// to 100 when all are done. With <paramref name="deleteClient"/> the push is forgotten.
+        /// Throws the push's error when it failed.
+        /// </summary>
+        float GetIndexTransferredPercentageOrDeleteClient(string indexPath, bool deleteClient);
     }
 }
