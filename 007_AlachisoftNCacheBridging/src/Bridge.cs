@@ -31,7 +31,7 @@ using Alachisoft.NCache.Runtime.Exceptions;
 namespace Alachisoft.NCache.Bridging
 {
      using Cache = Alachisoft.NCache.Caching.Cache;
-     public class Bridge : IDisposable, IPublisherContextMetaPublisher
+     public partial class Bridge : IDisposable, IPublisherContextMetaPublisher
      {
           private bool _isRunning;
           /// <summary>

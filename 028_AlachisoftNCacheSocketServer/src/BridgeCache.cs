@@ -5,12 +5,13 @@ using Alachisoft.NCache.Bridging;
 using Alachisoft.NCache.Cache.Config.Dom;
 using Alachisoft.NCache.Client;
 using Alachisoft.NCache.Common.DataStructures;
+using Alachisoft.NCache.Serialization.Formatters;
 
 namespace Alachisoft.NCache.SocketServer
 {
     /// <summary>
-    /// A bridge's connection to one target cache, through the client API: replays the bridge's
-    /// operations there. A server named "host:port" is reached on that port, any other on the
+    /// A bridge's connection to one target cache, through the client API and its command path:
+    /// hands the bridge's operations to the target's bridge handler. A server named "host:port" is reached on that port, any other on the
     /// port given.
     /// </summary>
     public class BridgeCache : IBridgeCache
@@ -60,41 +61,31 @@ namespace Alachisoft.NCache.SocketServer
             _cache = CacheManager.GetCache(_cacheId, options);
         }
 
-        /// <summary>Runs each operation on the target cache.</summary>
+        /// <summary>
+        /// Sends the operations to the target cache in one bridge batch, through the client
+        /// protocol's command path: the target's bridge handler applies them as the bridge's, so
+        /// that the target sends none of them back to its own bridge.
+        /// </summary>
         /// <returns>The operations that failed, each with its exception.</returns>
         public Hashtable Replicate(BridgeOperation[] operations, bool compress)
         {
-            Hashtable failed = new Hashtable();
-            foreach (BridgeOperation operation in operations)
+            Alachisoft.NCache.Client.Cache cache = (Alachisoft.NCache.Client.Cache)_cache;
+            long requestId = cache.NewRequestId();
+            Common.Protobuf.HybridBulkCommand bulk = new Common.Protobuf.HybridBulkCommand { requestId = requestId };
+            bulk.data.Add(CompactBinaryFormatter.ToByteBuffer(operations, null));
+            Common.Protobuf.Response response = cache.Send(new Common.Protobuf.Command
             {
-                try
-                {
-                    switch (operation.OpCode)
-                    {
-                        case BridgeOpCodes.Insert:
-                            _cache.Insert(operation.Key, new CacheItem(operation.Data));
-                            break;
-                        case BridgeOpCodes.Remove:
-                            _cache.Remove(operation.Key);
-                            break;
-                        case BridgeOpCodes.ClearOperation:
-                            _cache.Clear();
-                            break;
-                        default:
-                            throw new NotSupportedException("Operation " + operation.OpCode + " is not replayed on a target cache.");
-                    }
-                }
-                catch (Exception e)
-                {
-                    failed[operation] = e;
-                }
-            }
-            return failed;
+                type = Common.Protobuf.Command.Type.HYBRID_BULK,
+                requestID = requestId,
+                hybridBulkCommand = bulk
+            });
+            return CompactBinaryFormatter.FromByteBuffer(response.hybridBulkResponse.binaryResult, null) as Hashtable ?? new Hashtable();
         }
 
+        /// <summary>Empties the target cache as the bridge's clear, which the target sends back to no bridge.</summary>
         public void Clear()
         {
-            _cache.Clear();
+            Replicate(new[] { new BridgeOperation(BridgeOpCodes.ClearOperation, null, DateTime.UtcNow) }, false);
         }
 
         /// <summary>A round trip to the target cache: its item count.</summary>
@@ -112,9 +103,14 @@ namespace Alachisoft.NCache.SocketServer
             }
         }
 
-        /// <summary>The caches reached through the client API keep no bridge role, so there is none to change.</summary>
+        /// <summary>Makes the target cache active (it sends its own writes to its bridge) or the bridge's passive target.</summary>
         public void MakeTargetCacheActivePassive(bool makeActive)
         {
+            ((Alachisoft.NCache.Client.Cache)_cache).Send(new Common.Protobuf.Command
+            {
+                type = Common.Protobuf.Command.Type.BRIDGE_MAKE_TARGET_ACTIVE_PASSIVE,
+                bridgeTargetRoleCommand = new Common.Protobuf.BridgeTargetRoleCommand { makeActive = makeActive }
+            });
         }
 
         public bool IsRunning()

@@ -202,6 +202,9 @@ namespace Alachisoft.NCache.SocketServer
 
         public string ID { get { return _bridgeId; } }
 
+        /// <summary>The connected cache's name with its alias.</summary>
+        public string CacheId { get { return _cacheNameWithAlias; } }
+
         #region	ICommandExecuter Members
 
         public void OnClientConnected(String clientID, string cacheId, ClientInfo clientInfo, long count)

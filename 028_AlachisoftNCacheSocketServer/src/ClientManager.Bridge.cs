@@ -12,6 +12,14 @@ namespace Alachisoft.NCache.SocketServer
             get { return ClientIP; }
         }
 
+        /// <summary>The frame of a reply; an exception reply carries <paramref name="message"/> as its message.</summary>
+        internal byte[] ReplyPacket(Alachisoft.NCache.Common.Protobuf.Response response, string message)
+        {
+            if (response.exception != null && message != null)
+                response.exception.message = message;
+            return Alachisoft.NCache.Common.Util.ResponseHelper.SerializeResponse(response);
+        }
+
         /// <summary>What the client's commands ran on stopped: the connection closes, and the client reconnects.</summary>
         public void OnCacheStopped(string cacheId)
         {

@@ -27,8 +27,12 @@ namespace Alachisoft.NCache.SocketServer
             _socket = socket;
             _stream = new NetworkStream(socket, false);
             _onGone = onGone;
-            ClientIP = ((IPEndPoint)socket.RemoteEndPoint).Address.ToString();
+            ClientSocketId = (IPEndPoint)socket.RemoteEndPoint;
+            ClientIP = ClientSocketId.Address.ToString();
         }
+
+        /// <summary>The address and port the client connects from.</summary>
+        public IPEndPoint ClientSocketId { get; }
 
         public string ClientID { get; internal set; }
 

@@ -9,6 +9,8 @@ namespace Alachisoft.NCache.SocketServer
     {
         public byte[] BuildResponse(ResponseOptions options)
         {
+            if (options.Response is Response whole)
+                return ResponseHelper.SerializeResponse(whole);
             Response response = new Response
             {
                 responseType = options.ResponseType,

@@ -7,6 +7,7 @@ namespace Alachisoft.NCache.SocketServer
     /// </summary>
     public partial class SocketServer
     {
-        public static Alachisoft.NCache.Client.Logs Logger { get; set; }
+        /// <summary>The log the handlers write to; until a host sets one, none, with its levels off.</summary>
+        public static Alachisoft.NCache.Client.Logs Logger { get; set; } = new Alachisoft.NCache.Client.Logs();
     }
 }

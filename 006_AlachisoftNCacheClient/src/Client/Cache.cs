@@ -470,6 +470,12 @@ namespace Alachisoft.NCache.Client
             return _connection.Send(command);
         }
 
+        /// <summary>An id for a command that carries its request id inside as well.</summary>
+        internal long NewRequestId()
+        {
+            return _connection.NewRequestId();
+        }
+
         private Command Store(Command.Type type, string key, CacheItem item)
         {
             if (item == null) throw new ArgumentNullException("item");

@@ -62,7 +62,8 @@ namespace Alachisoft.NCache.Client
             if (_closed)
                 throw new OperationFailedException("Connection with server lost.");
 
-            command.requestID = Interlocked.Increment(ref _lastRequestId);
+            if (command.requestID == 0)
+                command.requestID = NewRequestId();
             TaskCompletionSource<Response> reply = new TaskCompletionSource<Response>(TaskCreationOptions.RunContinuationsAsynchronously);
             _pending[command.requestID] = reply;
             try
@@ -90,6 +91,12 @@ namespace Alachisoft.NCache.Client
             if (response.responseType == Response.Type.EXCEPTION)
                 throw new OperationFailedException(response.exception.errorCode, response.exception.message);
             return response;
+        }
+
+        /// <summary>An id for a request whose command must carry it inside as well (a bridge's commands).</summary>
+        public long NewRequestId()
+        {
+            return Interlocked.Increment(ref _lastRequestId);
         }
 
         private void Receive()

@@ -27,5 +27,11 @@ namespace Alachisoft.NCache.Caching
                 bytes = CompactBinaryFormatter.ToByteBuffer(data, _context.SerializationContext);
             return UserBinaryObject.CreateUserBinaryObject(bytes, _context.FakeObjectPool);
         }
+
+        /// <summary>The cache keeps a client's bytes as they came.</summary>
+        public object GetCacheData(object data, BitSet flag)
+        {
+            return data;
+        }
     }
 }

@@ -53,13 +53,14 @@ namespace Alachisoft.NCache.Caching
             }
         }
 
-        /// <summary>Queues the operation for the bridge: an item's bytes as its clients gave them.</summary>
+        /// <summary>Queues the operation for the bridge: an item goes as a copy of its entry, its value the bytes its clients gave.</summary>
         private void ReplicateToBridge(BridgeOpCodes opCode, object key, CacheEntry entry)
         {
             BridgeReplicator replicator = _context.BridgeReplicator;
             if (replicator == null) return;
 
-            byte[] data = null;
+            CacheEntry data = null;
+            int size = 0;
             if (entry != null)
             {
                 object value = entry.Value;
@@ -68,9 +69,12 @@ namespace Alachisoft.NCache.Caching
                     BitSet flag = entry.Flag;
                     value = _socketServerDataService.GetClientData(value, ref flag, null);
                 }
-                data = value is UserBinaryObject ? ((UserBinaryObject)value).GetInternalArray() : value as byte[];
+                if (value is byte[]) value = UserBinaryObject.CreateUserBinaryObject((byte[])value);
+                data = entry.CloneWithoutValue();
+                data.Value = value;
+                size = (int)data.DataSize;
             }
-            BridgeOperation operation = new BridgeOperation(opCode, key as string, data, data == null ? 0 : data.Length, replicator.UTCBasedHPClock.GetCurrentTime());
+            BridgeOperation operation = new BridgeOperation(opCode, key as string, data, size, replicator.UTCBasedHPClock.GetCurrentTime());
             if (opCode == BridgeOpCodes.ClearOperation)
                 replicator.EnqueueOperation(operation, null);
             else

@@ -147,8 +147,10 @@ namespace Alachisoft.NCache.Caching
             return _context.CacheImpl.HashSetContains(operation, context);
         }
 
+        /// <summary>Clears the data type the operation names; a bridge's clear that names none is a clear of the whole cache.</summary>
         public void ClearCollection(CollectionOperation operation, OperationContext context)
         {
+            if (operation == null) { Clear(null, null, context); return; }
             _context.CacheImpl.ClearCollection(operation, context);
         }
 

@@ -319,7 +319,7 @@ namespace Alachisoft.NCache.Caching
                 case CacheInsResult.Failure:
                     throw new OperationFailedException("Generic operation failure; not enough information is available.");
             }
-            ReplicateToBridge(BridgeOpCodes.Insert, key, entry);
+            if (!IsFromBridge(operationContext)) ReplicateToBridge(BridgeOpCodes.Insert, key, entry);
             return entry.Version;
         }
 
@@ -406,14 +406,14 @@ namespace Alachisoft.NCache.Caching
             CheckKey(key);
             CheckRunning();
             CacheEntry e = _context.CacheImpl.Remove(key, ItemRemoveReason.Removed, true, lockId, version, accessType, operationContext);
-            if (e != null) ReplicateToBridge(BridgeOpCodes.Remove, key, null);
+            if (e != null && !IsFromBridge(operationContext)) ReplicateToBridge(BridgeOpCodes.Remove, key, null);
             return e == null ? null : ToValueEntry(e);
         }
 
         public void Clear(BitSet flag, object callbackEntry, OperationContext operationContext)
         {
             CheckRunning();
-            RunMaybeAsync(operationContext, "Cache.Clear", delegate { _context.CacheImpl.Clear(operationContext); ReplicateToBridge(BridgeOpCodes.ClearOperation, null, null); });
+            RunMaybeAsync(operationContext, "Cache.Clear", delegate { _context.CacheImpl.Clear(operationContext); if (!IsFromBridge(operationContext)) ReplicateToBridge(BridgeOpCodes.ClearOperation, null, null); });
         }
 
         /// <summary>Adds an expiration to an item that exists; false when there is no such item.</summary>

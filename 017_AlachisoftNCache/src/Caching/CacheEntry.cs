@@ -44,7 +44,7 @@ namespace Alachisoft.NCache.Caching
             return entry;
         }
 
-        public object Value
+        public override object Value
         {
             get { return _value; }
             set { _value = value; }

@@ -7,6 +7,6 @@ namespace Alachisoft.NCache.Caching
         public MessageManager MessageManager { get; } = new MessageManager();
 
         /// <summary>The cache's counter collector; null while the cache collects no counters (the collectors wait on the monitoring layer).</summary>
-        public Statistics.IStatisticsCounter PerfStatsColl { get; set; }
+        public Statistics.StatisticCounter PerfStatsColl { get; set; }
     }
 }

@@ -8,5 +8,8 @@ namespace Alachisoft.NCache.Caching
     public interface IDataFormatService
     {
         object GetClientData(object data, ref BitSet flag, IBackingSourceEnvironment backingSourceEnvironment = null);
+
+        /// <summary>A value as a client gave it (its bytes, with its flag), in the form the cache keeps it.</summary>
+        object GetCacheData(object data, BitSet flag);
     }
 }

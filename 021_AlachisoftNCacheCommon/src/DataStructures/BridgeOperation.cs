@@ -17,7 +17,28 @@ namespace Alachisoft.NCache.Common.DataStructures
         Add,
         AddDataTypeNotification,
         CreateCollection,
-        UpdateCollection
+        UpdateCollection,
+        // What a target cache's bridge handler (HybridBulkCommand) applies besides.
+        AddOrInsert,
+        CreateOperation,
+        ListInsert,
+        ListAddAt,
+        ListRemoveAt,
+        ListRangeRemove,
+        ListInsertRange,
+        CreateAndAddUpdateState,
+        AddEvictionHint,
+        AddDependency,
+        Get,
+        RegisterKeyNotificationCallback,
+        UnregisterKeyNotificationCallback,
+        SetVersion,
+        GetVersion,
+        ExecuteTask,
+        CancelTask,
+        OpenStream,
+        CloseStream,
+        WriteStream
     }
 
     /// <summary>An operation the optimized queues keep by key: what it carries and its size.</summary>
@@ -60,7 +81,7 @@ namespace Alachisoft.NCache.Common.DataStructures
         }
 
         /// <summary>An operation of a data type: the entry and the operation that creates the data type.</summary>
-        public BridgeOperation(BridgeOpCodes opCode, string key, object data, object collectionCreateOperation, DateTime bridgeOpTimeStamp)
+        public BridgeOperation(BridgeOpCodes opCode, string key, object data, Collections.Operations.CreateOrGetOperation collectionCreateOperation, DateTime bridgeOpTimeStamp)
             : this(opCode, key, data, 0, bridgeOpTimeStamp)
         {
             CollectionCreateOperation = collectionCreateOperation;
@@ -72,7 +93,7 @@ namespace Alachisoft.NCache.Common.DataStructures
         {
         }
 
-        public object CollectionCreateOperation { get; private set; }
+        public Collections.Operations.CreateOrGetOperation CollectionCreateOperation { get; private set; }
 
         public BridgeOpCodes OpCode { get { return _opCode; } }
         public string Key { get { return _key; } }
@@ -92,6 +113,9 @@ namespace Alachisoft.NCache.Common.DataStructures
             set { _isCollectionOperation = value; }
         }
 
+        /// <summary>Whether the target cache writes a remove behind to its data source.</summary>
+        public bool DoWriteBehind { get; set; }
+
         /// <summary>The key the bridge's queue stores this operation under; not sent.</summary>
         public object QueueCacheKey { get; set; }
 
@@ -105,6 +129,7 @@ namespace Alachisoft.NCache.Common.DataStructures
             writer.Write(_isStateTransferOperation);
             writer.Write(_isCollectionOperation);
             writer.WriteObject(CollectionCreateOperation);
+            writer.Write(DoWriteBehind);
         }
 
         public void Deserialize(CompactReader reader)
@@ -116,7 +141,8 @@ namespace Alachisoft.NCache.Common.DataStructures
             _size = reader.ReadInt32();
             _isStateTransferOperation = reader.ReadBoolean();
             _isCollectionOperation = reader.ReadBoolean();
-            CollectionCreateOperation = reader.ReadObject();
+            CollectionCreateOperation = reader.ReadObject() as Collections.Operations.CreateOrGetOperation;
+            DoWriteBehind = reader.ReadBoolean();
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ProtoBuf.Extended;
 
 namespace Alachisoft.NCache.Common.Protobuf
@@ -8,6 +9,8 @@ namespace Alachisoft.NCache.Common.Protobuf
         [ProtoMember(101)] public BridgeCommand bridgeCommand { get; set; }
         [ProtoMember(102)] public BridgeSyncTimeCommand bridgeSyncTimeCommand { get; set; }
         [ProtoMember(103)] public RequestStateTransferCommand bridgeRequestStateTransferCommand { get; set; }
+        [ProtoMember(104)] public HybridBulkCommand hybridBulkCommand { get; set; }
+        [ProtoMember(105)] public BridgeTargetRoleCommand bridgeTargetRoleCommand { get; set; }
     }
 
     /// <summary>The bridge's replies and the events it pushes to a connected cache.</summary>
@@ -17,6 +20,7 @@ namespace Alachisoft.NCache.Common.Protobuf
         [ProtoMember(102)] public BridgeSyncTimeResponse bridgeSyncTimeResponse { get; set; }
         [ProtoMember(103)] public BridgeRequestStateTransferResponse bridgeRequestStateTransferResponse { get; set; }
         [ProtoMember(104)] public BridgeClearOperationEnqueuedResponse bridgeClearOperationEnqueuedResponse { get; set; }
+        [ProtoMember(105)] public HybridBulkResponse hybridBulkResponse { get; set; }
     }
 
     /// <summary>
@@ -78,5 +82,31 @@ namespace Alachisoft.NCache.Common.Protobuf
     [ProtoContract]
     public class BridgeClearOperationEnqueuedResponse
     {
+    }
+
+    /// <summary>
+    /// A batch of a bridge's operations for the target cache: the compact-serialized
+    /// operations (compressed as <see cref="flag"/> says) and the request's id.
+    /// </summary>
+    [ProtoContract]
+    public class HybridBulkCommand
+    {
+        [ProtoMember(1)] public long requestId { get; set; }
+        [ProtoMember(2)] public int flag { get; set; }
+        [ProtoMember(3)] public List<byte[]> data { get; } = new List<byte[]>();
+    }
+
+    /// <summary>The operations of a batch that failed on the target cache, each with its exception, compact-serialized.</summary>
+    [ProtoContract]
+    public class HybridBulkResponse
+    {
+        [ProtoMember(1)] public byte[] binaryResult { get; set; }
+    }
+
+    /// <summary>The bridge makes its target cache active (it sends its own writes to the bridge) or passive.</summary>
+    [ProtoContract]
+    public class BridgeTargetRoleCommand
+    {
+        [ProtoMember(1)] public bool makeActive { get; set; }
     }
 }

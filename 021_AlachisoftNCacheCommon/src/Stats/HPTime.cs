@@ -27,6 +27,7 @@ namespace Alachisoft.NCache.Common.Stats
         /// <summary>Ticks of another clock at this moment; <see cref="CurrentTime"/> runs on from it.</summary>
         public long BaseTime
         {
+            get { return _baseTicks; }
             set
             {
                 _baseTicks = value;
@@ -37,7 +38,11 @@ namespace Alachisoft.NCache.Common.Stats
         /// <summary>The time on the clock set through <see cref="BaseTime"/>.</summary>
         public HPTime CurrentTime
         {
-            get { return new HPTime { ServerTicks = _baseTicks + Clock.Elapsed.Ticks - _baseSetAt }; }
+            get
+            {
+                long ticks = _baseTicks + Clock.Elapsed.Ticks - _baseSetAt;
+                return new HPTime { ServerTicks = ticks, BaseTime = ticks };
+            }
         }
 
         public int CompareTo(object obj)

@@ -35,6 +35,7 @@ using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.SocketServer.RuntimeLogging;
 using Alachisoft.NCache.Serialization;
 using Alachisoft.NCache.Serialization.Formatters;
+using Exception = System.Exception;
 
 namespace Alachisoft.NCache.SocketServer.Command
 {

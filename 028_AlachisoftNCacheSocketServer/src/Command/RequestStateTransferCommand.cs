@@ -4,6 +4,7 @@ using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Serialization.Formatters;
 using System;
+using Exception = System.Exception;
 
 namespace Alachisoft.NCache.SocketServer.Command
 {

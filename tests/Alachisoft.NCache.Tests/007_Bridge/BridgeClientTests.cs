@@ -7,6 +7,7 @@ using System.Threading;
 using Alachisoft.NCache.BridgeClient;
 using Alachisoft.NCache.BridgeClient.Commands;
 using Alachisoft.NCache.BridgeClient.Communication;
+using Alachisoft.NCache.Bridging;
 using Alachisoft.NCache.Bridging.Queues;
 using Alachisoft.NCache.Client;
 using Alachisoft.NCache.Common.DataStructures;
@@ -101,6 +102,104 @@ namespace Alachisoft.NCache.Tests.Bridge
                 source.Stop();
                 clients.Stop();
                 new BridgeServer().StopAllBridges();
+            }
+        }
+
+        /// <summary>
+        /// A bridge with two caches, both active, both served by the fixture's client listener
+        /// and each sending its writes to the bridge: what one does reaches the other once, and
+        /// nothing comes back to undo it.
+        /// </summary>
+        [Fact]
+        public void WithBothCachesActiveEachSidesWritesRemovesAndClearsReachTheOtherOnceAndStay()
+        {
+            const string id = "bridgeTwoWay";
+            Directory.CreateDirectory(Path.GetDirectoryName(BridgeConfigurationManager.ConfigFile));
+            File.WriteAllText(BridgeConfigurationManager.ConfigFile,
+                "<configuration><bridge-config id=\"" + id + "\" bridge-nodes=\"127.0.0.1\" num-bridge-nodes=\"1\" bridge-active=\"127.0.0.1\" bridge-port=\"9900\">" +
+                "<queue optimized=\"False\" size=\"10\"/><perf-counter enabled=\"False\"/>" +
+                "<cache cache-id=\"src.west\" status=\"active\"><server name=\"127.0.0.1:" + _fixture.Connections.Port + "\"/></cache>" +
+                "<cache cache-id=\"dst.east\" status=\"active\"><server name=\"127.0.0.1:" + _fixture.Connections.Port + "\"/></cache>" +
+                "</bridge-config></configuration>");
+            BridgeConfigurationManager.ScanConfiguration();
+            BridgeServer bridges = new BridgeServer();
+            bridges.BridgeCacheFactory = SocketServer.SocketServer.BridgeCacheFactory;
+            BridgeProvider.Provider = bridges;
+            bridges.StartBridge(id, null, null);
+            SocketServer.SocketServer clients = new SocketServer.SocketServer(0, 32768, 32768);
+            clients.Start(IPAddress.Loopback, LoggerNames.BridgeLogs, "NCache Bridge", CommandManagerType.NCacheClient, ConnectionManagerType.Management, SocketServerInitializer.BridgeClient);
+
+            string config = Path.Combine(_fixture.Dir, "config", "two-way.ncconf");
+            File.WriteAllText(config, "<configuration>" + CacheWithBridge("src", "west", id, clients.Port) + CacheWithBridge("dst", "east", id, clients.Port) + "</configuration>");
+            CacheServer server = CacheProvider.Provider;
+            server.StartCache(config, "src");
+            server.StartCache(config, "dst");
+            try
+            {
+                using (ICache src = _fixture.Open("src"))
+                using (ICache dst = _fixture.Open("dst"))
+                {
+                    src.Insert("br:1", "one");
+                    src.Insert("br:3", "three");
+                    dst.Insert("br:2", "two");
+                    WaitUntil(() => dst.Contains("br:1") && dst.Contains("br:3") && src.Contains("br:2"));
+
+                    src.Remove("br:1");
+                    src.Remove("br:3");
+                    WaitUntil(() => !dst.Contains("br:1") && !dst.Contains("br:3"));
+                    Thread.Sleep(3000);
+                    Assert.False(src.Contains("br:1") || src.Contains("br:3") || dst.Contains("br:1") || dst.Contains("br:3"));
+                    Assert.Equal("two", src.Get<string>("br:2"));
+
+                    src.Clear();
+                    WaitUntil(() => dst.Count == 0);
+                    Thread.Sleep(3000);
+                    Assert.Equal(0, src.Count);
+                    Assert.Equal(0, dst.Count);
+
+                    dst.Insert("br:4", "four");
+                    WaitUntil(() => src.Contains("br:4"));
+                    dst.Clear();
+                    WaitUntil(() => src.Count == 0);
+                    Thread.Sleep(3000);
+                    Assert.Equal(0, src.Count);
+                    Assert.Equal(0, dst.Count);
+                }
+            }
+            finally
+            {
+                server.StopCache("src");
+                server.StopCache("dst");
+                clients.Stop();
+                bridges.StopAllBridges();
+            }
+        }
+
+        private static string CacheWithBridge(string name, string site, string bridgeId, int bridgePort)
+        {
+            string config = LocalCacheFixture.Config(name);
+            return config.Substring("<configuration>".Length, config.Length - "<configuration>".Length - "</configuration>".Length).Replace("    </cache-settings>",
+                "<cache-bridge id=\"" + bridgeId + "\" environment=\"" + site + "\" port=\"" + bridgePort + "\"><server name=\"127.0.0.1\"/></cache-bridge></cache-settings>");
+        }
+
+        /// <summary>The bridge makes its target cache passive (emptied, its writes no longer for the bridge) and active again.</summary>
+        [Fact]
+        public void TheBridgesRoleChangeReachesTheTargetCache()
+        {
+            using (ICache target = _fixture.Open())
+            using (IBridgeCache bridgeCache = SocketServer.SocketServer.BridgeCacheFactory.Create(ClientServerFixture.CacheName, "west",
+                new[] { new Alachisoft.NCache.Cache.Config.Dom.BridgeServerInfo { ServerName = "127.0.0.1:" + _fixture.Connections.Port } }, 1))
+            {
+                bridgeCache.initialize();
+                Caching.Cache cache = CacheProvider.Provider.StartCache(Path.Combine(_fixture.Dir, "config", "config.ncconf"), ClientServerFixture.CacheName);
+                target.Insert("role", "kept while active");
+
+                bridgeCache.MakeTargetCacheActivePassive(false);
+                Assert.True(cache.IsBridgeTargetCache);
+                Assert.False(target.Contains("role"));
+
+                bridgeCache.MakeTargetCacheActivePassive(true);
+                Assert.False(cache.IsBridgeTargetCache);
             }
         }
 

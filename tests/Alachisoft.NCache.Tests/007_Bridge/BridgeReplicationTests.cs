@@ -46,10 +46,17 @@ namespace Alachisoft.NCache.Tests.Bridge
             new BridgeServer().BridgeCacheFactory = SocketServer.SocketServer.BridgeCacheFactory;
         }
 
+        /// <summary>An operation as a source cache sends it: an item goes as an entry holding its bytes.</summary>
         private static BridgeOperation Operation(BridgeOpCodes code, string key, string value = null)
         {
-            byte[] data = value == null ? null : Encoding.UTF8.GetBytes(value);
-            return new BridgeOperation(code, key, data, data == null ? 0 : data.Length, DateTime.UtcNow);
+            Caching.CacheEntry entry = null;
+            if (value != null)
+            {
+                entry = new Caching.CacheEntry();
+                entry.Value = Alachisoft.NCache.Common.Caching.UserBinaryObject.CreateUserBinaryObject(Encoding.UTF8.GetBytes(value));
+                entry.Flag = Alachisoft.NCache.Tests.Cache.LocalCacheFixture.Flag();
+            }
+            return new BridgeOperation(code, key, entry, value == null ? 0 : value.Length, DateTime.UtcNow);
         }
 
         private static void WaitUntil(Func<bool> condition)

@@ -40,6 +40,17 @@ namespace Alachisoft.NCache.Management.APILogging
             Log(item);
         }
 
+        /// <summary>A batch of a bridge's operations applied on the cache: their codes, and whether they came compressed.</summary>
+        public void GeneratHybridBulkAPILogItem(List<string> bridgeOpCodes, bool isCompressed, int methodOverload, string exceptionMessage, TimeSpan executionTime,
+            string clientId, string clientIp)
+        {
+            APILogItem item = NewItem(executionTime, clientId, clientIp, exceptionMessage);
+            item.Arguments["operations"] = string.Join(",", bridgeOpCodes);
+            item.Arguments["compressed"] = isCompressed.ToString();
+            item.Arguments["overload"] = methodOverload.ToString();
+            Log(item);
+        }
+
         /// <summary>What the log shows of an item's expiration and tags.</summary>
         public Hashtable GetDependencyExpirationAndQueryInfo(ExpirationHint expirationHint, Hashtable queryInfo)
         {

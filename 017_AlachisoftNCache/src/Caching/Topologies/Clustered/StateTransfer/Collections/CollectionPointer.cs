@@ -37,7 +37,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered.StateTransfer.Collectio
                 size += SizeOf(_items.Current);
                 _hasMoreData = _items.MoveNext();
             }
-            return new DataTransferOperation { Data = items, Size = size };
+            return new DataTransferOperation { Key = Key, Data = items, Size = size };
         }
 
         protected virtual int SizeOf(object item)

@@ -8,6 +8,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered.StateTransfer.Collectio
     /// </summary>
     public class DataTransferOperation
     {
+        /// <summary>The data type the items belong to.</summary>
+        public string Key { get; set; }
+
         public IList Data { get; set; }
 
         /// <summary>The bytes the items take.</summary>
