@@ -1676,7 +1676,7 @@ namespace Alachisoft.NCache.BridgeClient
 				}
 
 				//Only the coordinator transfers state to the bridge
-				if (!((Caching.Topologies.Clustered.ClusterCacheBase)_cache).Cluster.IsCoordinator)
+				if (_cache is Caching.Topologies.Clustered.ClusterCacheBase && !((Caching.Topologies.Clustered.ClusterCacheBase)_cache).Cluster.IsCoordinator)
 					doStateTransfer = false;
 
 				_hasInitiatedStateTransfer = true;

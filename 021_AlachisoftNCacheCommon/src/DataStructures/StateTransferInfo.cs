@@ -16,10 +16,11 @@ namespace Alachisoft.NCache.Common.DataStructures
         StartTransfer = BEGIN,
         InTransit = STARTED,
         WrapUp = COMPLETED,
-        // As a cache's bridge client reads the bridge's state: nothing going on, keys agreed, items moving.
-        Idle = COMPLETED,
-        Negotiating = BEGIN,
-        Transferring = STARTED
+        // As a cache's bridge client reads the bridge's state: a transfer begun with no keys yet (the
+        // cache sends its keys), keys agreed (the cache takes those still to send), items moving.
+        Idle = BEGIN,
+        Negotiating = STARTED,
+        Transferring = INPROGRESS
     }
 
     /// <summary>A state transfer's status and the keys still to be transferred.</summary>
