@@ -19,8 +19,26 @@ namespace Alachisoft.NCache.Management
 
         public static string ConfigFile => Path.Combine(CacheConfigManager.ConfigDirectory, ConfigFileName);
 
-        /// <summary>The bridge service's management port the tools call: its default unless set.</summary>
-        public static int NCacheTcpPort { get; set; } = ServiceControl.NCBridgeRPCService.DefaultPort;
+        private static int? s_tcpPort;
+
+        /// <summary>
+        /// The bridge service's management port the tools call unless set: the install's
+        /// <c>NBridgeServer.ManagementPort</c> (the bridge daemon's settings in bin/bridge), else its default.
+        /// </summary>
+        public static int NCacheTcpPort
+        {
+            get
+            {
+                if (s_tcpPort == null)
+                {
+                    var settings = Common.Util.ServiceConfiguration.GetConfiguration("Alachisoft.NCache.BridgeService.dll", "Alachisoft.NCache.BridgeDaemon.dll", "bridge")?.AppSettings;
+                    s_tcpPort = settings != null && settings.TryGetValue("NBridgeServer.ManagementPort", out string value) && int.TryParse(value, out int port) && port > 0
+                        ? port : ServiceControl.NCBridgeRPCService.DefaultPort;
+                }
+                return s_tcpPort.Value;
+            }
+            set { s_tcpPort = value; }
+        }
         public static int NCacheHttpPort => CacheConfigManager.HttpPort;
 
         /// <summary>Reads the file again; no file means no bridges.</summary>
