@@ -105,7 +105,7 @@ namespace Alachisoft.NCache.Client
             {
                 byte flag;
                 object value = Local(key, item, out flag);
-                _clientCache.Add(key, value, LocalExpiration(item), null, null, null, null, null, new BitSet(flag), null, null, NewContext(), null, null, null);
+                _clientCache.Add(key, value, LocalExpiration(item), SyncDependency(key), null, null, null, null, new BitSet(flag), null, null, NewContext(), null, null, null);
                 return;
             }
             Send(Store(Command.Type.ADD, key, item));
@@ -122,7 +122,7 @@ namespace Alachisoft.NCache.Client
             {
                 byte flag;
                 object value = Local(key, item, out flag);
-                _clientCache.Insert(key, value, LocalExpiration(item), null, null, null, null, null, new BitSet(flag), null, 0,
+                _clientCache.Insert(key, value, LocalExpiration(item), SyncDependency(key), null, null, null, null, new BitSet(flag), null, 0,
                     LockAccessType.IGNORE_LOCK, null, null, NewContext(), null, null);
                 return;
             }
@@ -166,7 +166,7 @@ namespace Alachisoft.NCache.Client
             return new CacheItem(DataType(key, entryType) ?? ValueSerializer.Deserialize<object>(response.value.data, response.value.flag, Name)) { EntryType = entryType };
         }
 
-        /// <summary>The handle of the data structure the key holds; null for plain data (and a counter, which has no handle here).</summary>
+        /// <summary>The handle of the data structure the key holds; null for plain data.</summary>
         private object DataType(string key, EntryType entryType)
         {
             switch (entryType)
@@ -175,6 +175,7 @@ namespace Alachisoft.NCache.Client
                 case EntryType.Queue: return new DataTypes.Collections.DistributedQueue<object>(this, key);
                 case EntryType.Set: return new DataTypes.Collections.DistributedHashSet<object>(this, key);
                 case EntryType.Dictionary: return new DataTypes.Collections.DistributedDictionary<string, object>(this, key);
+                case EntryType.Counter: return new DataTypes.Counter.Counter(this, key);
             }
             return null;
         }
@@ -521,6 +522,14 @@ namespace Alachisoft.NCache.Client
             if (item == null) throw new ArgumentNullException("item");
             if (item.Value == null) throw new ArgumentNullException("value");
             return UserBinaryObject.CreateUserBinaryObject(ValueSerializer.Serialize(item.Value, Name, out flag), null);
+        }
+
+        /// <summary>Ties the client cache's copy of the key to the item behind it, as a copy read through is.</summary>
+        private CacheSyncDependency SyncDependency(string key)
+        {
+            CacheSyncDependency syncDependency = CacheSyncDependency.Create(CacheImpl.PoolManager, Name, key, new SyncCache(Name, null, 0, true), SyncCache.UserName, null);
+            syncDependency.Password = SyncCache.Password;
+            return syncDependency;
         }
 
         private ExpirationHint LocalExpiration(CacheItem item)

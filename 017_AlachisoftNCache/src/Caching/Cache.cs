@@ -284,7 +284,16 @@ namespace Alachisoft.NCache.Caching
                     throw new OperationFailedException("Generic operation failure; not enough information is available.");
             }
             ReplicateToBridge(BridgeOpCodes.Insert, key, entry);
+            AddSyncDependency(key, syncDependency, operationContext);
             return entry.Version;
+        }
+
+        /// <summary>A client cache's copy written through it is dropped, as a copy read through is, when the item behind changes.</summary>
+        private void AddSyncDependency(object key, object syncDependency, OperationContext operationContext)
+        {
+            CacheSyncDependency sync = syncDependency as CacheSyncDependency;
+            if (sync != null)
+                _context.CacheImpl.Add(key, sync, operationContext);
         }
 
         /// <returns>The version of the item now stored.</returns>
@@ -295,7 +304,9 @@ namespace Alachisoft.NCache.Caching
         {
             CheckKey(key);
             CacheEntry entry = NewEntry(value, expiryHint, flag);
-            return Insert(key, entry, lockId, version, accessType, operationContext);
+            ulong stored = Insert(key, entry, lockId, version, accessType, operationContext);
+            AddSyncDependency(key, syncDependency, operationContext);
+            return stored;
         }
 
         /// <summary>Stores a whole entry, as it is, over whatever the key held.</summary>

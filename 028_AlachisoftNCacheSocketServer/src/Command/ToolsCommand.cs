@@ -68,7 +68,11 @@ namespace Alachisoft.NCache.SocketServer.Command
 
             value.found = true;
             value.flag = entry.Flag != null ? entry.Flag.Data : 0;
-            value.data.AddRange(data.DataList);
+            // A counter's item carries the counter's value, which the client's counter reads.
+            if (entry is Caching.DataTypes.Counter.CounterEntry counter)
+                value.data.Add(BitConverter.GetBytes(counter.CounterValue));
+            else
+                value.data.AddRange(data.DataList);
             value.version = version;
             CacheItemInfo info = new CacheItemInfo { entryType = (int)entry.Type, typeName = entry.ObjectType, group = entry.GroupInfo?.Group, subGroup = entry.GroupInfo?.SubGroup };
             foreach (ExpirationHint hint in entry.ExpirationHint is AggregateExpirationHint aggregate ? aggregate.Hints : new[] { entry.ExpirationHint })

@@ -60,6 +60,22 @@ namespace Alachisoft.NCache.Tests.Client
         }
 
         [Fact]
+        public void ItemAndEnumeratorGiveTheStoredStringNotItsBytes()
+        {
+            using (ICache cache = _fixture.Open())
+            {
+                cache.Insert("user:2", "bob-v2");
+                Assert.Equal("bob-v2", cache.GetCacheItem("user:2").Value);
+
+                System.Collections.IDictionaryEnumerator items = (System.Collections.IDictionaryEnumerator)cache.GetEnumerator();
+                object seen = null;
+                while (items.MoveNext())
+                    if ((string)items.Key == "user:2") seen = items.Value;
+                Assert.Equal("bob-v2", seen);
+            }
+        }
+
+        [Fact]
         public void ObjectsRoundTripInTheCompactFormat()
         {
             using (ICache cache = _fixture.Open())
@@ -96,6 +112,21 @@ namespace Alachisoft.NCache.Tests.Client
                 opened.Clear();
                 Assert.Equal(0, opened.Count);
                 Assert.Null(cache.DataTypeManager.GetList<string>("list:none"));
+            }
+        }
+
+        [Fact]
+        public void CounterOfRespClientsComesBackFromItsItemWithItsValue()
+        {
+            using (ICache cache = _fixture.Open())
+            using (RespClient resp = _fixture.Resp())
+            {
+                resp.Call("INCR", "counter:1");
+                resp.Call("INCRBY", "counter:1", "41");
+
+                // As Export-CacheData reads a counter.
+                Alachisoft.NCache.Client.DataTypes.Counter.ICounter counter = (Alachisoft.NCache.Client.DataTypes.Counter.ICounter)cache.GetCacheItem("counter:1").GetValue<object>();
+                Assert.Equal(42L, counter.Value);
             }
         }
 

@@ -86,6 +86,21 @@ namespace Alachisoft.NCache.Tests.Client
         }
 
         [Fact]
+        public void CopyWrittenThroughTheClientCacheIsDroppedOnAnotherClientsChange()
+        {
+            using (ICache other = _fixture.Open())
+            using (ICache front = OpenFront())
+            {
+                front.Insert("wt:1", "w1");
+                Assert.Equal(1, LocalCount(front));
+
+                other.Insert("wt:1", "w1-changed");
+                Assert.True(SpinWait.SpinUntil(() => LocalCount(front) == 0, TimeSpan.FromSeconds(10)));
+                Assert.Equal("w1-changed", front.Get<string>("wt:1"));
+            }
+        }
+
+        [Fact]
         public void CacheThatIsNoClientCacheIsRefusedAsOne()
         {
             OperationFailedException refused = Assert.Throws<OperationFailedException>(() => OpenFront(ClientServerFixture.CacheName));

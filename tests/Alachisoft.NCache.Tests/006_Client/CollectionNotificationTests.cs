@@ -51,6 +51,30 @@ namespace Alachisoft.NCache.Tests.Client
         }
 
         [Fact]
+        public void ReplacedValueOfADictionaryIsAnUpdateAndANewKeyAnAdd()
+        {
+            using (ICache watcher = _fixture.Open())
+            using (ICache other = _fixture.Open())
+            {
+                IDistributedDictionary<string, string> dictionary = watcher.DataTypeManager.CreateDictionary<string, string>("watched:dict");
+                List<EventType> heard = new List<EventType>();
+                SemaphoreSlim raised = new SemaphoreSlim(0);
+                dictionary.RegisterNotification((name, args) =>
+                {
+                    lock (heard) heard.Add(args.EventType);
+                    raised.Release();
+                }, EventType.ItemAdded | EventType.ItemUpdated, DataTypeEventDataFilter.None);
+
+                IDistributedDictionary<string, string> theirs = other.DataTypeManager.GetDictionary<string, string>("watched:dict");
+                theirs["a"] = "1";
+                Assert.True(raised.Wait(TimeSpan.FromSeconds(10)));
+                theirs["a"] = "11";
+                Assert.True(raised.Wait(TimeSpan.FromSeconds(10)));
+                lock (heard) Assert.Equal(new[] { EventType.ItemAdded, EventType.ItemUpdated }, heard);
+            }
+        }
+
+        [Fact]
         public void TakenNameOrMissingDataTypeIsAnOperationFailure()
         {
             using (ICache cache = _fixture.Open())

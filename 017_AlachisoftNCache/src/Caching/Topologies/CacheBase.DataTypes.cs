@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Alachisoft.NCache.Caching.Collections;
 using Alachisoft.NCache.Caching.DataTypes;
 using Alachisoft.NCache.Caching.DataTypes.Collection;
@@ -14,6 +16,7 @@ using Alachisoft.NCache.Common.Collections.Operations.QueueOperations;
 using Alachisoft.NCache.Common.Collections.Responses;
 using Alachisoft.NCache.Common.DataTypes;
 using Alachisoft.NCache.Common.DataTypes.Counter.Operations;
+using Alachisoft.NCache.Common.JSON;
 using Alachisoft.NCache.Common.Locking;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Events;
@@ -208,7 +211,7 @@ namespace Alachisoft.NCache.Caching.Topologies
             }
             DataTypesResponseBase response = result as DataTypesResponseBase;
             if (response != null && response.IdempotentOperation != null)
-                NotifyCollectionChanged(entry, operation);
+                NotifyCollectionChanged(entry, operation, response);
             return result;
         }
 
@@ -233,10 +236,18 @@ namespace Alachisoft.NCache.Caching.Topologies
         }
 
         /// <summary>Tells the cache's clients whose callbacks the change of the operation concerns.</summary>
-        private void NotifyCollectionChanged(DataTypeEntry entry, DataTypesOperationBase operation)
+        private void NotifyCollectionChanged(DataTypeEntry entry, DataTypesOperationBase operation, DataTypesResponseBase response)
         {
             EventType eventType;
-            if (operation is ListAddWithoutIndexOperation || operation is ListAddWithPivotOperation || operation is QueueEnqueueOperation
+            // A dictionary's add holds the replaced values, null for each key that was new.
+            IList<ExtendedJsonValueBase> oldValues = operation is DictionaryAddOperation ? ((InsertDictionaryResponse)response).OldValues : null;
+            if (oldValues != null && oldValues.Any(value => value != null))
+            {
+                if (oldValues.Any(value => value == null))
+                    NotifyCollectionChanged(entry, operation.Name, EventType.ItemAdded);
+                eventType = EventType.ItemUpdated;
+            }
+            else if (operation is ListAddWithoutIndexOperation || operation is ListAddWithPivotOperation || operation is QueueEnqueueOperation
                 || operation is HashSetAddOperation || operation is DictionaryAddOperation
                 || (operation is ListInsertWithIndexOperation && ((ListInsertWithIndexOperation)operation).OperationType == ListInsertWithIndexOperation.OpType.Insert))
                 eventType = EventType.ItemAdded;
@@ -248,12 +259,16 @@ namespace Alachisoft.NCache.Caching.Topologies
                 eventType = EventType.ItemRemoved;
             else
                 return;
+            NotifyCollectionChanged(entry, operation.Name, eventType);
+        }
 
+        private void NotifyCollectionChanged(DataTypeEntry entry, string name, EventType eventType)
+        {
             Cache cache = Context == null ? null : Context.CacheRoot;
             if (cache == null)
                 return;
             foreach (CollectionCallbackInfo callback in entry.GetCollectionNotifiers(eventType))
-                cache.OnCollectionChanged(operation.Name, callback, eventType);
+                cache.OnCollectionChanged(name, callback, eventType);
         }
 
         private DataTypeEntry GetDataTypeEntry(DataTypesOperationBase operation, OperationContext context)
