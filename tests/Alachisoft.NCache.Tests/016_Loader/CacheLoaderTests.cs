@@ -27,7 +27,11 @@ namespace Alachisoft.NCache.Tests.Loader
 
         public void Init(IDictionary<string, string> parameters, string cacheName) => _cacheName = cacheName;
         public object LoadDatasetOnStartup(string dataset) => Put(dataset);
-        public object RefreshDataset(string dataset, object userContext) => Put(dataset);
+        public object RefreshDataset(string dataset, object userContext)
+        {
+            Thread.Sleep(300); // a source takes a while to read
+            return Put(dataset);
+        }
         public IDictionary<string, RefreshPreference> GetDatasetsToRefresh(IDictionary<string, object> userContexts) => new Dictionary<string, RefreshPreference>();
         public void Dispose() { }
 
@@ -109,6 +113,29 @@ namespace Alachisoft.NCache.Tests.Loader
 
             Assert.Equal("v2", WaitFor(cache, "products", "v2"));
             Assert.Equal("v1", LocalCacheFixture.Get(cache, "customers"));
+        }
+
+        [Fact]
+        public void InProcRefreshOfTwoDatasetsAtOnceRefreshesEachFromItsOwnSource()
+        {
+            Caching.Cache cache = Start("loaderInprocTwo", true, "orders", "products");
+            Assert.Equal("v1", WaitFor(cache, "orders", "v1"));
+            Assert.Equal("v1", WaitFor(cache, "products", "v1"));
+
+            DatasetLoader.Source["loaderInprocTwo/orders"] = "v2";
+            DatasetLoader.Source["loaderInprocTwo/products"] = "v2";
+            // Two schedules falling due together, as the refresher's jobs of one interval do.
+            Barrier together = new Barrier(2);
+            Thread[] jobs = new[] { "orders", "products" }.Select(name => new Thread(() =>
+            {
+                together.SignalAndWait();
+                cache.Context.CRMgr.RegisterJob(new LoaderRefresherDatasetJob { Name = name, ScheduleOption = DatasetScheduleOption.EveryMinutes, ScheduleExpression = "0:0:0:1" }, null).Wait();
+            })).ToArray();
+            foreach (Thread job in jobs) job.Start();
+            foreach (Thread job in jobs) job.Join();
+
+            Assert.Equal("v2", WaitFor(cache, "orders", "v2"));
+            Assert.Equal("v2", WaitFor(cache, "products", "v2"));
         }
 
         [Fact]

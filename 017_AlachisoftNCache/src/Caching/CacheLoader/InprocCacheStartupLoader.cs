@@ -36,13 +36,17 @@ namespace Alachisoft.NCache.Caching.CacheLoader
     /// </summary>
     public class InprocCacheStartupLoader : IDisposable, ICacheStartupLoader
     {
-        private ICacheLoader _cacheLoader = null;
+        // Each loader thread runs its own dataset with its own instance of the user's loader: the
+        // refresher may start a thread for each dataset falling due at once.
+        [ThreadStatic]
+        private static ICacheLoader _cacheLoader;
         private const string DefaultDistributionHint = "default dataset";
 
         private const string EventBasedDistributionHint = "EventBasedDistributionDataset";
 
 
-        private TagLoaderInfo _distributionHint;
+        [ThreadStatic]
+        private static TagLoaderInfo _distributionHint;
 
         private LoaderConfig _config;
         private ILogger NCacheLog;
@@ -489,11 +493,12 @@ namespace Alachisoft.NCache.Caching.CacheLoader
         /// </summary>
         public void Start()
         {
-            _thread = new Thread(new ThreadStart(Run));
-            _thread.Name = "CacheStartupLoader";
+            Thread thread = new Thread(new ThreadStart(Run));
+            thread.Name = "CacheStartupLoader";
             // A background thread does not keep the process alive on shutdown.
-            _thread.IsBackground = true;
-            _thread.Start();
+            thread.IsBackground = true;
+            _thread = thread;
+            thread.Start();
             if (_inLoaderContext) NCacheLog.CriticalInfo("InprocStartupLoader.Start()", "Cache Startup Loader started.");
             else NCacheLog.CriticalInfo("InprocStartupLoader.Start()", "Cache Refresher started.");
         }
@@ -511,7 +516,8 @@ namespace Alachisoft.NCache.Caching.CacheLoader
 
             // Interrupt wakes the thread from its startup sleep or a blocking call; Run swallows
             // the resulting exception.
-            if (_thread != null && _thread.IsAlive)
+            // A loader thread that has run out of datasets leaves another one at its dataset.
+            if (_thread != null && _thread.IsAlive && Thread.CurrentThread.Name != _thread.Name)
             {
                 _thread.Interrupt();
             }
