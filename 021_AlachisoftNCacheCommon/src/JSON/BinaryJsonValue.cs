@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Runtime.Serialization.IO;
+using Newtonsoft.Json;
 
 namespace Alachisoft.NCache.Common.JSON
 {
@@ -22,6 +23,19 @@ namespace Alachisoft.NCache.Common.JSON
             _value = value;
             _size = Bytes.Length;
             _inMemorySize = _size + Overhead;
+        }
+
+        /// <summary>The value as the persistence store's JSON carries it (<see cref="JsonBytes"/>).</summary>
+        [JsonConstructor]
+        private BinaryJsonValue(byte[] bytes)
+            : this(UserBinaryObject.CreateUserBinaryObject(bytes ?? Array.Empty<byte>()))
+        {
+        }
+
+        [JsonProperty("bytes")]
+        private byte[] JsonBytes
+        {
+            get { return Bytes; }
         }
 
         /// <summary>A value that stands for another and keeps the sizes that one was counted with.</summary>
@@ -60,6 +74,12 @@ namespace Alachisoft.NCache.Common.JSON
         public override UserBinaryObject ToUserBinaryObject()
         {
             return _value;
+        }
+
+        /// <summary>Distinct for distinct bytes, as the persistence store keys a set's members by this text.</summary>
+        public override string ToString()
+        {
+            return Convert.ToBase64String(Bytes);
         }
 
         public override bool Equals(object obj)

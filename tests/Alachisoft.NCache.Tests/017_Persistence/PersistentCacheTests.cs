@@ -3,7 +3,20 @@ using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using Alachisoft.NCache.Caching;
+using Alachisoft.NCache.Caching.Collections;
+using Alachisoft.NCache.Caching.DataTypes;
+using Alachisoft.NCache.Caching.DataTypes.List;
+using Alachisoft.NCache.Common.Caching;
+using Alachisoft.NCache.Common.Collections.Operations;
+using Alachisoft.NCache.Common.Collections.Operations.DictionaryOperations;
+using Alachisoft.NCache.Common.Collections.Operations.HashSetOperations;
+using Alachisoft.NCache.Common.Collections.Operations.ListOperations;
+using Alachisoft.NCache.Common.DataStructures.Clustered;
+using Alachisoft.NCache.Common.JSON;
+using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.DataPersistence.PersistenceProvider;
@@ -73,6 +86,39 @@ namespace Alachisoft.NCache.Tests.Persistence
                 Assert.Equal("2", LocalCacheFixture.Get(restarted, "b"));
                 Assert.Null(LocalCacheFixture.Get(restarted, "c"));
                 Assert.True(SpinWait.SpinUntil(() => restarted.Count == 2, TimeSpan.FromSeconds(30)));
+            }
+        }
+
+        private static ExtendedJsonValueBase V(string text) => new BinaryJsonValue(UserBinaryObject.CreateUserBinaryObject(Encoding.UTF8.GetBytes(text), null));
+
+        private static int Count(Caching.Cache cache, string key, DistributedDataType type) =>
+            cache.GetCollectionCount(new CollectionOperation(key, type, null, TimeSpan.Zero) { OperationType = CollectionOperation.OpType.GetCount }, LocalCacheFixture.Context());
+
+        /// <summary>A hash, a list and a set written as the RESP data type gateway writes them (HSET, RPUSH, SADD).</summary>
+        [Fact]
+        public void DataTypesOfAPersistentCache_AreWholeAfterItRestarts()
+        {
+            string connectionString = CreateStore("pdtcache");
+            using (Caching.Cache cache = Start("pdtcache", connectionString))
+            {
+                cache.CreateDataType(new DistributedDictionaryEntry(null, null), new CreateOrGetOperation("ph", DistributedDataType.Dictionary), LocalCacheFixture.Context());
+                cache.DictionaryAdd(new DictionaryAddOperation("ph", null, TimeSpan.Zero)
+                    { OperationType = DictionaryAddOperation.OpType.Update, Collection = new HashVector<string, ExtendedJsonValueBase> { { "f", V("v") }, { "g", V("w") } } }, LocalCacheFixture.Context());
+                cache.CreateDataType(new ListEntry(null, null), new CreateOrGetOperation("pl", DistributedDataType.List), LocalCacheFixture.Context());
+                cache.ListAddWithoutIndex(new ListAddWithoutIndexOperation("pl", null, TimeSpan.Zero)
+                    { Collection = new ClusteredList<ExtendedJsonValueBase> { V("a"), V("b") }, OperationType = ListAddWithoutIndexOperation.OpType.AddRange }, LocalCacheFixture.Context());
+                cache.CreateDataType(new HashSetEntry(null, null), new CreateOrGetOperation("ps", DistributedDataType.Set), LocalCacheFixture.Context());
+                cache.HashSetAdd(new HashSetAddOperation("ps", null, TimeSpan.Zero) { Collection = new ClusteredHashSet<ExtendedJsonValueBase> { V("x"), V("y"), V("z") } }, LocalCacheFixture.Context());
+                Thread.Sleep(1500);
+            }
+
+            using (Caching.Cache restarted = Start("pdtcache", connectionString))
+            {
+                Assert.True(SpinWait.SpinUntil(() => restarted.Count == 3, TimeSpan.FromSeconds(30)));
+                Assert.Equal(2, Count(restarted, "ph", DistributedDataType.Dictionary));
+                Assert.Equal(new[] { "a", "b" }, restarted.ListGetBulk(new ListGetBulkOperation("pl", null, TimeSpan.Zero) { Index = 0, Count = int.MaxValue }, LocalCacheFixture.Context())
+                    .Select(value => Encoding.UTF8.GetString(value.ToUserBinaryObject().GetFullObject())));
+                Assert.Equal(3, Count(restarted, "ps", DistributedDataType.Set));
             }
         }
 

@@ -125,9 +125,11 @@ namespace Alachisoft.NCache.Tests.ReadThru
             Caching.Cache cache = ReadThruCache.Start("javaReadThruCache", "catalog.jar", "test.CatalogReadThru");
             try
             {
+                // A Java string or number is stored as the text every client reads.
                 byte[] stored = ReadThruCache.Read(cache, "isbn-1", ReadMode.ReadThru);
-                Assert.Equal("db/javaReadThruCache:isbn-1", JUTFString.toString((JObject)JSerializationUtil.SafeDeserialize(stored, "javaReadThruCache")));
+                Assert.Equal("db/javaReadThruCache:isbn-1", Encoding.UTF8.GetString(stored));
                 Assert.Equal(stored, ReadThruCache.Read(cache, "isbn-1", ReadMode.None));
+                Assert.Equal("42", Encoding.UTF8.GetString(ReadThruCache.Read(cache, "stock-1", ReadMode.ReadThru)));
 
                 JThrowable error = Assert.Throws<JThrowable>(() => ReadThruCache.Read(cache, "boom", ReadMode.ReadThru));
                 Assert.Equal("java.lang.IllegalStateException: source down", error.Message);

@@ -31,7 +31,7 @@ namespace Alachisoft.NCache.Tests.JNI
                 public ProviderCacheItem loadFromSource(String key) {
                     if (key.equals("boom")) throw new IllegalStateException("source down");
                     if (key.startsWith("gone")) return null;
-                    ProviderCacheItem item = new ProviderCacheItem(key.startsWith("empty") ? null : prefix + key);
+                    ProviderCacheItem item = new ProviderCacheItem(key.startsWith("empty") ? null : key.startsWith("stock") ? (Object) 42L : prefix + key);
                     item.setGroup("books");
                     item.setItemPriority(CacheItemPriority.High);
                     item.setTags(new ArrayList<>(List.of(new Tag("new"))));

@@ -10,6 +10,7 @@ using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.JNIBridge.JavaWrappers.Serialization;
 using Alachisoft.NCache.JNIBridge.Net;
 using Alachisoft.NCache.JNIBridge.Net.JavaWrappers;
+using Alachisoft.NCache.JNIBridge.Util;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.DatasourceProviders;
 using Alachisoft.NCache.Runtime.Exceptions;
@@ -25,6 +26,9 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
     {
         /// <summary>The flag of values stored as plain bytes, the way every client reads them.</summary>
         private const byte BinaryFlag = 128;
+
+        /// <summary>Set beside <see cref="BinaryFlag"/> when the bytes are a string's UTF-8, as the client sets it.</summary>
+        private const byte StringFlag = 64;
 
         private readonly string _cacheName;
 
@@ -65,12 +69,18 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
             }
             byte flag = BinaryFlag;
             byte[] data;
+            // A Java string or number is stored as its text, the way clients and RESP read values.
+            if (value is JObject javaValue)
+                value = DotNetJavaUtility.GetStringOrNumberText(javaValue) ?? value;
             if (value is JObject java)
                 data = JSerializationUtil.SafeSerialization(java, _cacheName);
             else if (value is byte[] bytes)
                 data = bytes;
             else if (value is string text)
+            {
                 data = Encoding.UTF8.GetBytes(text);
+                flag |= StringFlag;
+            }
             else
             {
                 flag = 0;

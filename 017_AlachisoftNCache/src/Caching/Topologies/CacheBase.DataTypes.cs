@@ -5,6 +5,7 @@ using Alachisoft.NCache.Caching.Collections;
 using Alachisoft.NCache.Caching.DataTypes;
 using Alachisoft.NCache.Caching.DataTypes.Collection;
 using Alachisoft.NCache.Caching.DataTypes.Counter;
+using Alachisoft.NCache.Caching.DataTypes.IdempotentOperations;
 using Alachisoft.NCache.Caching.DataTypes.List;
 using Alachisoft.NCache.Caching.DataTypes.Queue;
 using Alachisoft.NCache.Caching.DataTypes.Responses;
@@ -18,6 +19,8 @@ using Alachisoft.NCache.Common.DataTypes;
 using Alachisoft.NCache.Common.DataTypes.Counter.Operations;
 using Alachisoft.NCache.Common.JSON;
 using Alachisoft.NCache.Common.Locking;
+using Alachisoft.NCache.DataPersistence.StorageUnit.Common;
+using Alachisoft.NCache.DataPersistence.Util;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Events;
 using Alachisoft.NCache.Runtime.Exceptions;
@@ -204,6 +207,10 @@ namespace Alachisoft.NCache.Caching.Topologies
             T entry = GetDataTypeEntry(operation, context) as T;
             if (entry == null)
                 throw new OperationFailedException("The data structure '" + operation.Name + "' is not a " + typeof(T).Name + ".");
+            // The entries write their changes in the form the persistence store takes when told so.
+            bool persisted = IsPersistenceEnabled && context != null;
+            if (persisted)
+                context.Add(OperationContextFieldName.PersistenceContext, true);
             TResult result;
             lock (entry)
             {
@@ -211,8 +218,27 @@ namespace Alachisoft.NCache.Caching.Topologies
             }
             DataTypesResponseBase response = result as DataTypesResponseBase;
             if (response != null && response.IdempotentOperation != null)
+            {
+                if (persisted)
+                    PersistDataTypeOperation(response.IdempotentOperation);
                 NotifyCollectionChanged(entry, operation, response);
+            }
             return result;
+        }
+
+        /// <summary>Queues a data type's change for the cache's persistence store.</summary>
+        private void PersistDataTypeOperation(IdempotentOperationBase operation)
+        {
+            AbstractPersistenceOperation persistenceOperation =
+                operation is DictionaryIdempotentOperation dictionary ? PersistenceOperationsUtil.CreateDictionaryOperation(dictionary)
+                : operation is ListIdempotentOperation list ? PersistenceOperationsUtil.CreateListOperation(list)
+                : operation is HashSetIdempotentOperation hashSet ? PersistenceOperationsUtil.CreateHashSetOperation(hashSet)
+                : operation is QueueIdempotentOperation queue ? PersistenceOperationsUtil.CreateQueueOperation(queue)
+                : operation is CounterIdempotentOperation counter ? PersistenceOperationsUtil.CreateCounterOperation(counter)
+                : operation is CollectionIdempotentOperation collection ? PersistenceOperationsUtil.CreateCollectionOperation(collection)
+                : null;
+            if (persistenceOperation != null)
+                _context.DataPersistenceStore.AddOperation(persistenceOperation);
         }
 
         /// <summary>Adds the clients' callbacks of a data type's added, updated and removed items.</summary>

@@ -54,6 +54,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
                                 PopulateListValues(datastructureValues, dataStructures, value as ListEntryValue, cancellationToken);
                                 break;
 
+                            case DistributedDataType.Set:
                             case DistributedDataType.HashSet:
                                 PopulateHashsetValues(dataStructures, (DistributedEntryValueBase)value);
                                 break;

@@ -127,7 +127,8 @@ namespace Alachisoft.NCache.DataPersistence.Util
             var entry = persistenceObserver.GetCacheEntry(key);
             if (entry == null) throw new EntryNotFoundException();
 
-            PersistenceStoreCacheEntry pItem = new PersistenceStoreCacheEntry { Data = entry };
+            // A data structure is stored as one, so that loading joins its stored items to it.
+            object pItem = entry is DataTypeEntry dataTypeEntry ? new PersistenceStoreDataTypeEntry { Data = dataTypeEntry } : new PersistenceStoreCacheEntry { Data = entry };
             StorageEntryInfo persistenceItem = new StorageEntryInfo
             {
                 Data = PersistenceStoreSerializer.SerializeData(pItem),

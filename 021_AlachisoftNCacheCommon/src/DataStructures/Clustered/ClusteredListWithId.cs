@@ -12,9 +12,13 @@ namespace Alachisoft.NCache.Common.DataStructures.Clustered
     {
         private int _lastId;
 
-        /// <summary>Adds the items at the end; <paramref name="version"/> is the last id given.</summary>
+        /// <summary>
+        /// Adds the items at the end; <paramref name="version"/> is the id of the item they follow,
+        /// int.MinValue when the list was empty (the persistence store links them after it).
+        /// </summary>
         public void AddRange(IEnumerable<T> items, out int size, out int version)
         {
+            version = Count > 0 ? this[Count - 1].Id : int.MinValue;
             size = 0;
             foreach (T item in items)
             {
@@ -22,14 +26,13 @@ namespace Alachisoft.NCache.Common.DataStructures.Clustered
                 Add(item);
                 size += item.InMemorySize;
             }
-            version = _lastId;
         }
 
+        /// <summary><paramref name="version"/> is the id of the item the new one goes before, int.MinValue when the list was empty.</summary>
         public void InsertAtHead(T item, out int size, out int version)
         {
-            Insert(0, item, out _);
+            Insert(0, item, out version);
             size = item.InMemorySize;
-            version = item.Id;
         }
 
         public void InsertAtTail(T item, out int size, out int version)

@@ -189,6 +189,27 @@ namespace Alachisoft.NCache.JNIBridge.Util
         }
 
         /// <summary>
+        /// The text of a Java string or number (a number as Java writes it); null for any other value.
+        /// </summary>
+        public static string GetStringOrNumberText(JObject value)
+        {
+            switch ((JavaTypes)JDataTypeUtil.GetType(value))
+            {
+                case JavaTypes.stringType:
+                    return JUTFString.toString(value);
+                case JavaTypes.intType:
+                case JavaTypes.longType:
+                case JavaTypes.floatType:
+                case JavaTypes.doubleType:
+                    return JUTFString.toString(value.toString());
+                case JavaTypes.decimalType:
+                    return JDataTypeUtil.GetString(value);
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
         /// Create jnamedTags dictionary in java
         /// </summary>
         /// <param name="nameTagsDic">named tags dictionary of .net</param>

@@ -51,6 +51,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
         {
             if (removed != null)
                 Persist(PersistenceOperationsUtil.CreateRemoveOperation(key as string), operationContext);
+            // A data structure's stored items go with it.
+            if (removed is DataTypes.DataTypeEntry dataTypeEntry)
+                Persist(PersistenceOperationsUtil.CreateDataTypeRemoveOperation(key as string, dataTypeEntry), operationContext);
         }
 
         private void PersistClear()

@@ -8,8 +8,9 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.Common
         Create,
         Update,
         Remove,
-        EntryStorage,
-        DistributedStructureStorage,
-        DistributedStructureRemoval
+        // The operations' names for the same kinds, which the data structure persister switches on.
+        EntryStorage = Update,
+        DistributedStructureStorage = Create,
+        DistributedStructureRemoval = Remove
     }
 }
