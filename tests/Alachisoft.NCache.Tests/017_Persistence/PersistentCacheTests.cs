@@ -109,6 +109,10 @@ namespace Alachisoft.NCache.Tests.Persistence
                     { Collection = new ClusteredList<ExtendedJsonValueBase> { V("a"), V("b") }, OperationType = ListAddWithoutIndexOperation.OpType.AddRange }, LocalCacheFixture.Context());
                 cache.CreateDataType(new HashSetEntry(null, null), new CreateOrGetOperation("ps", DistributedDataType.Set), LocalCacheFixture.Context());
                 cache.HashSetAdd(new HashSetAddOperation("ps", null, TimeSpan.Zero) { Collection = new ClusteredHashSet<ExtendedJsonValueBase> { V("x"), V("y"), V("z") } }, LocalCacheFixture.Context());
+                Thread.Sleep(500);
+                // LPUSH onto the stored list, in a later write to the store.
+                cache.ListAddWithoutIndex(new ListAddWithoutIndexOperation("pl", null, TimeSpan.Zero)
+                    { Collection = new ClusteredList<ExtendedJsonValueBase> { V("z") }, OperationType = ListAddWithoutIndexOperation.OpType.InsertAtHead }, LocalCacheFixture.Context());
                 Thread.Sleep(1500);
             }
 
@@ -116,7 +120,7 @@ namespace Alachisoft.NCache.Tests.Persistence
             {
                 Assert.True(SpinWait.SpinUntil(() => restarted.Count == 3, TimeSpan.FromSeconds(30)));
                 Assert.Equal(2, Count(restarted, "ph", DistributedDataType.Dictionary));
-                Assert.Equal(new[] { "a", "b" }, restarted.ListGetBulk(new ListGetBulkOperation("pl", null, TimeSpan.Zero) { Index = 0, Count = int.MaxValue }, LocalCacheFixture.Context())
+                Assert.Equal(new[] { "z", "a", "b" }, restarted.ListGetBulk(new ListGetBulkOperation("pl", null, TimeSpan.Zero) { Index = 0, Count = int.MaxValue }, LocalCacheFixture.Context())
                     .Select(value => Encoding.UTF8.GetString(value.ToUserBinaryObject().GetFullObject())));
                 Assert.Equal(3, Count(restarted, "ps", DistributedDataType.Set));
             }

@@ -402,6 +402,8 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
 
             if (_dataPersister != null)
             {
+                // The local store keeps every key in its one bucket, where an operation reads what it builds on.
+                operation.BucketId = Bucket_Id;
                 opeInfo = _dataPersister.AddOperation(operation);
 
                 if (opeInfo != null && opeInfo.IsOperationSuccessful)

@@ -89,7 +89,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
             }
             else
             {
-                cacheItem = PersistenceStoreSerializer.DeserializeData(cacheHandler.LoadCacheItem(bucketId, key, PersistedDataType.Datastructures).Value) as ListEntryValue;
+                cacheItem = PersistenceStoreSerializer.DeserializeData(cacheHandler.LoadCacheItem(bucketId, key, PersistedDataType.Dictionary).Value) as ListEntryValue;
             }
 
             return cacheItem;
@@ -110,7 +110,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
             }
             else
             {
-                cacheItem = PersistenceStoreSerializer.DeserializeData(cacheHandler.LoadCacheItem(bucketId, key, PersistedDataType.Datastructures).Value) as ListEntryValue;
+                cacheItem = PersistenceStoreSerializer.DeserializeData(cacheHandler.LoadCacheItem(bucketId, key, PersistedDataType.Dictionary).Value) as ListEntryValue;
                 operationType = StoreOperationType.Remove;
             }
 
