@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Alachisoft.NCache.Caching.Collections;
 using Alachisoft.NCache.Caching.DataTypes;
 using Alachisoft.NCache.Caching.DataTypes.Collection;
 using Alachisoft.NCache.Caching.DataTypes.Counter;
+using Alachisoft.NCache.Caching.DataTypes.IdempotentOperations;
 using Alachisoft.NCache.Caching.DataTypes.List;
 using Alachisoft.NCache.Caching.DataTypes.Queue;
 using Alachisoft.NCache.Caching.DataTypes.Responses;
@@ -14,7 +17,10 @@ using Alachisoft.NCache.Common.Collections.Operations.QueueOperations;
 using Alachisoft.NCache.Common.Collections.Responses;
 using Alachisoft.NCache.Common.DataTypes;
 using Alachisoft.NCache.Common.DataTypes.Counter.Operations;
+using Alachisoft.NCache.Common.JSON;
 using Alachisoft.NCache.Common.Locking;
+using Alachisoft.NCache.DataPersistence.StorageUnit.Common;
+using Alachisoft.NCache.DataPersistence.Util;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Events;
 using Alachisoft.NCache.Runtime.Exceptions;
@@ -201,6 +207,10 @@ namespace Alachisoft.NCache.Caching.Topologies
             T entry = GetDataTypeEntry(operation, context) as T;
             if (entry == null)
                 throw new OperationFailedException("The data structure '" + operation.Name + "' is not a " + typeof(T).Name + ".");
+            // The entries write their changes in the form the persistence store takes when told so.
+            bool persisted = IsPersistenceEnabled && context != null;
+            if (persisted)
+                context.Add(OperationContextFieldName.PersistenceContext, true);
             TResult result;
             lock (entry)
             {
@@ -208,8 +218,27 @@ namespace Alachisoft.NCache.Caching.Topologies
             }
             DataTypesResponseBase response = result as DataTypesResponseBase;
             if (response != null && response.IdempotentOperation != null)
-                NotifyCollectionChanged(entry, operation);
+            {
+                if (persisted)
+                    PersistDataTypeOperation(response.IdempotentOperation);
+                NotifyCollectionChanged(entry, operation, response);
+            }
             return result;
+        }
+
+        /// <summary>Queues a data type's change for the cache's persistence store.</summary>
+        private void PersistDataTypeOperation(IdempotentOperationBase operation)
+        {
+            AbstractPersistenceOperation persistenceOperation =
+                operation is DictionaryIdempotentOperation dictionary ? PersistenceOperationsUtil.CreateDictionaryOperation(dictionary)
+                : operation is ListIdempotentOperation list ? PersistenceOperationsUtil.CreateListOperation(list)
+                : operation is HashSetIdempotentOperation hashSet ? PersistenceOperationsUtil.CreateHashSetOperation(hashSet)
+                : operation is QueueIdempotentOperation queue ? PersistenceOperationsUtil.CreateQueueOperation(queue)
+                : operation is CounterIdempotentOperation counter ? PersistenceOperationsUtil.CreateCounterOperation(counter)
+                : operation is CollectionIdempotentOperation collection ? PersistenceOperationsUtil.CreateCollectionOperation(collection)
+                : null;
+            if (persistenceOperation != null)
+                _context.DataPersistenceStore.AddOperation(persistenceOperation);
         }
 
         /// <summary>Adds the clients' callbacks of a data type's added, updated and removed items.</summary>
@@ -233,10 +262,18 @@ namespace Alachisoft.NCache.Caching.Topologies
         }
 
         /// <summary>Tells the cache's clients whose callbacks the change of the operation concerns.</summary>
-        private void NotifyCollectionChanged(DataTypeEntry entry, DataTypesOperationBase operation)
+        private void NotifyCollectionChanged(DataTypeEntry entry, DataTypesOperationBase operation, DataTypesResponseBase response)
         {
             EventType eventType;
-            if (operation is ListAddWithoutIndexOperation || operation is ListAddWithPivotOperation || operation is QueueEnqueueOperation
+            // A dictionary's add holds the replaced values, null for each key that was new.
+            IList<ExtendedJsonValueBase> oldValues = operation is DictionaryAddOperation ? ((InsertDictionaryResponse)response).OldValues : null;
+            if (oldValues != null && oldValues.Any(value => value != null))
+            {
+                if (oldValues.Any(value => value == null))
+                    NotifyCollectionChanged(entry, operation.Name, EventType.ItemAdded);
+                eventType = EventType.ItemUpdated;
+            }
+            else if (operation is ListAddWithoutIndexOperation || operation is ListAddWithPivotOperation || operation is QueueEnqueueOperation
                 || operation is HashSetAddOperation || operation is DictionaryAddOperation
                 || (operation is ListInsertWithIndexOperation && ((ListInsertWithIndexOperation)operation).OperationType == ListInsertWithIndexOperation.OpType.Insert))
                 eventType = EventType.ItemAdded;
@@ -248,12 +285,16 @@ namespace Alachisoft.NCache.Caching.Topologies
                 eventType = EventType.ItemRemoved;
             else
                 return;
+            NotifyCollectionChanged(entry, operation.Name, eventType);
+        }
 
+        private void NotifyCollectionChanged(DataTypeEntry entry, string name, EventType eventType)
+        {
             Cache cache = Context == null ? null : Context.CacheRoot;
             if (cache == null)
                 return;
             foreach (CollectionCallbackInfo callback in entry.GetCollectionNotifiers(eventType))
-                cache.OnCollectionChanged(operation.Name, callback, eventType);
+                cache.OnCollectionChanged(name, callback, eventType);
         }
 
         private DataTypeEntry GetDataTypeEntry(DataTypesOperationBase operation, OperationContext context)
