@@ -181,14 +181,31 @@ namespace Lucene.Net.Index
             }
         }
 
+        /// <summary>Near-real-time readers of the open writers, taken while none is closed or opened.</summary>
+        public IndexReader[] GetReaders(bool applyAllDeletes)
+        {
+            lock (_writers) return _writers.Values.Select(w => (IndexReader)DirectoryReader.Open(w, applyAllDeletes)).ToArray();
+        }
+
         public IList<IndexWriter> Writers
         {
             get { lock (_writers) return _writers.Values.ToList(); }
         }
 
+        /// <summary>The writers of this node's buckets open again, over the files a transfer brought.</summary>
         public void InitializeAfterStateTransfer()
         {
-            foreach (int bucketId in _directory.PermanentLocalBucketIds) GetWriter(bucketId, true);
+            OpenWriters(true);
+        }
+
+        /// <summary>Opens a writer on each of this node's buckets; <paramref name="reopen"/> closes an open one first.</summary>
+        internal void OpenWriters(bool reopen)
+        {
+            foreach (int bucketId in _directory.PermanentLocalBucketIds)
+            {
+                if (reopen) CloseWriter(bucketId);
+                GetWriter(bucketId, true);
+            }
         }
 
         public void Dispose()
@@ -226,7 +243,7 @@ namespace Lucene.Net.Index
 
         public void InitializeAsync()
         {
-            _initialization = Task.Run(() => _writer.InitializeAfterStateTransfer());
+            _initialization = Task.Run(() => _writer.OpenWriters(false));
         }
 
         public bool IsInitialized(TimeSpan waitTimeout)
@@ -384,7 +401,7 @@ namespace Lucene.Net.Index
         public IndexReader GetDirectoryReader(bool applyAllDeletes)
         {
             _initialization.Wait();
-            IndexReader[] readers = _writer.Writers.Select(w => (IndexReader)DirectoryReader.Open(w, applyAllDeletes)).ToArray();
+            IndexReader[] readers = _writer.GetReaders(applyAllDeletes);
             return readers.Length == 1 ? readers[0] : new MultiReader(readers);
         }
 

@@ -175,7 +175,7 @@ namespace LuceneCachingModule
             // passed on with the data.
             objectVector["instances"] = SerializeClusterOperation(info);
             _instancesTransfered = true;
-            return new Alachisoft.NCache.Caching.Topologies.Clustered.StateTxfrInfo(objectVector, false, info.ServerObjects.Count, stream, Alachisoft.NCache.Caching.Topologies.Clustered.DataType.INDEX);
+            return new Alachisoft.NCache.Caching.Topologies.Clustered.StateTxfrInfo(objectVector, false, info.ServerObjects.Count, stream, Alachisoft.NCache.Caching.Topologies.Clustered.DataType.CLIENTLIST);
         }
 
         private byte[] SerializeClusterOperation(object operation)

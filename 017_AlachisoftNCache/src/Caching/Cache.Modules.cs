@@ -16,7 +16,11 @@ namespace Alachisoft.NCache.Caching
                 _context.CachingModuleManager.LoadModules(new CacheInfo { Name = Name, Configuration = _configuration }, _context);
             // A module of a clustered cache installs its bucket map once the cache has joined.
             if (_context.IsClusteredImpl)
-                foreach (CachingModule module in LoadedModules()) module.Initialize();
+                foreach (CachingModule module in LoadedModules())
+                {
+                    module.OnJoinedRunningCluster();
+                    module.Initialize();
+                }
         }
 
         private void StopModules()

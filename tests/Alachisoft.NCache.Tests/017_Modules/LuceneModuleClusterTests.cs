@@ -41,7 +41,7 @@ namespace Alachisoft.NCache.Tests.Modules
     /// member for the other runs on the other.
     /// </summary>
     [Collection("Persistence install")]
-    public class LuceneModuleClusterTests : IDisposable
+    public partial class LuceneModuleClusterTests : IDisposable
     {
         private readonly string _previousDir = Environment.GetEnvironmentVariable("NCACHE_INSTALL_DIR");
         private readonly string _root = Path.Combine(Path.GetTempPath(), "nc-lucene-cluster-" + Guid.NewGuid().ToString("N"));
@@ -74,10 +74,11 @@ namespace Alachisoft.NCache.Tests.Modules
         }
 
         /// <summary>
-        /// The map the management writes when the cache is made: dealt by the module's map generator over
-        /// the management port of each node (127.0.0.1 and 127.0.0.2, each served here), beside the index.
+        /// The map the management writes when the cache is made (or, through <paramref name="generate"/>, when a
+        /// node is added): dealt by the module's map generator over the management port of each node
+        /// (127.0.0.1 and 127.0.0.2, each served here), beside the index.
         /// </summary>
-        private void GenerateMap(string indexPath, string name, int portA, int portB)
+        private void GenerateMap(string indexPath, string name, int portA, int portB, Func<ModuleDistributionGenerator, bool> generate = null)
         {
             int managementPort = Tests.Management.ManagementServiceFixture.FreePort();
             Directory.CreateDirectory(indexPath);
@@ -94,7 +95,8 @@ namespace Alachisoft.NCache.Tests.Modules
                 config.CacheSettings.CacheTopology.Topology = "partitioned-replica";
                 config.CacheDeployment.Servers.NodesList.Add(new NewDom.ServerNode("127.0.0.1") { Port = portA });
                 config.CacheDeployment.Servers.NodesList.Add(new NewDom.ServerNode("127.0.0.2") { Port = portB });
-                Assert.True(new ModuleDistributionGenerator(config, 1000).GenerateAndPropagateMap(ClusterActivity.Startup, new ArrayList { "127.0.0.1", "127.0.0.2" }, indexPath, true));
+                var generator = new ModuleDistributionGenerator(config, 1000);
+                Assert.True(generate?.Invoke(generator) ?? generator.GenerateAndPropagateMap(ClusterActivity.Startup, new ArrayList { "127.0.0.1", "127.0.0.2" }, indexPath, true));
             }
             finally
             {
@@ -125,7 +127,7 @@ namespace Alachisoft.NCache.Tests.Modules
         }
 
         [Fact]
-        public void OnTwoMembers_AClientOfOneMemberIndexesOnTheOther_AndFindsTheDocumentsThere()
+        public void OnTwoMembers_AClientOfOneMemberIndexesOnTheOther_AndFindsTheDocumentsThere_AndACallOnAnUnknownObjectGetsThatError()
         {
             const string name = "lucluster";
             var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
@@ -167,6 +169,11 @@ namespace Alachisoft.NCache.Tests.Modules
                 Assert.Equal(1, hits.TotalHits);
                 var found = (Document)Call(client, b, "searcher", MethodName.Doc, TargetType.ObjectInstanceCall, hits.ScoreDocs[0].Doc);
                 Assert.Equal("1", found.Get("id"));
+                Assert.Equal(2, ((TopDocs)Call(client, b, "searcher", MethodName.Search, TargetType.ObjectInstanceCall, new MatchAllDocsQuery(), 10)).TotalHits);
+
+                // The error raised on member b comes back to the client of a as itself.
+                var unknown = Assert.IsType<Alachisoft.NCache.Runtime.Exceptions.ObjectNotInitializedException>(Call(client, b, "no-such-reader", MethodName.NumDocs, TargetType.ObjectInstanceCall));
+                Assert.Equal("Object with the given id is not initialized : ID no-such-reader", unknown.Message);
             }
             finally
             {

@@ -1257,6 +1257,35 @@ namespace Alachisoft.NCache.Extensibility.Module
             Initialize();
             _doStateTransfer = false;
         }
+
+#if CLUSTER_LAYER
+        /// <summary>
+        /// On a member that joins a running cluster, before its first install: the buckets its map
+        /// gives it whose data the coordinator's module map has on another member are to be taken
+        /// from that member; the others install this map, and the join arms the transfer.
+        /// </summary>
+        internal void OnJoinedRunningCluster()
+        {
+            if (CacheContext.ClusterInfo.IsCoordinator || DistributionInfo == null) return;
+            Address local = CacheContext.ClusterInfo.LocalAddress;
+            DistributionInfo held = null;
+            foreach (ServerDistributionInfo info in CacheContext.CacheImpl.AnnounceAndGetDistributionInfos(Name, null))
+                if (info.Address.Equals(CacheContext.CacheImpl.Cluster.Coordinator)) held = info.DistributionInfo;
+            if (held?.DistributionMaps?.Hashmap == null) return;
+            ArrayList buckets = new ArrayList(DistributionInfo.DistributionMaps.Hashmap);
+            buckets.AddRange(DistributionInfo.DistributionMaps.BucketsOwnershipMap[local] as ArrayList ?? new ArrayList());
+            foreach (HashMapBucket bucket in buckets)
+            {
+                Address holder = ((HashMapBucket)held.DistributionMaps.Hashmap[bucket.BucketId]).PermanentAddress;
+                if (!local.Equals(bucket.PermanentAddress) || local.Equals(holder)) continue;
+                bucket.TempAddress = local;
+                bucket.PermanentAddress = holder;
+                bucket.Status = BucketStatus.NeedTransfer;
+            }
+            CacheContext.CacheImpl.SendDistributionMap(DistributionInfo, Name);
+            OnMemberJoined(local, null);
+        }
+#endif
         #endregion
 
         #region - Counters -

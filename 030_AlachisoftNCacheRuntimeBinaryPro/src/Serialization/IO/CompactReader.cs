@@ -168,7 +168,7 @@ namespace Alachisoft.NCache.Runtime.Serialization.IO
         /// Tries the exact assembly first, then any loaded assembly of the same simple name, so a
         /// differing version still binds.
         /// </summary>
-        private static Type FindType(string typeName, string assemblyName)
+        internal static Type FindType(string typeName, string assemblyName)
         {
             Type type = Type.GetType(typeName + ", " + assemblyName, false);
             if (type != null)

@@ -15,7 +15,8 @@ namespace Alachisoft.NCache.Runtime.Serialization.IO
     /// </summary>
     public class CompactWriter
     {
-        private static readonly ConcurrentDictionary<Type, ISerializationSurrogate> Surrogates = new ConcurrentDictionary<Type, ISerializationSurrogate>();
+        /// <summary>Exceptions travel with their type, message and error code (ExceptionSurrogate).</summary>
+        private static readonly ConcurrentDictionary<Type, ISerializationSurrogate> Surrogates = new ConcurrentDictionary<Type, ISerializationSurrogate> { [typeof(Exception)] = new ExceptionSurrogate() };
 
         private readonly BinaryWriter _writer;
 

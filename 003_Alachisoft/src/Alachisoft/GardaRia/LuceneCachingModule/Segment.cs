@@ -80,7 +80,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
                     
                     // The map is keyed by file name and may hold a null chunk.
                     transferHash[this.FileName] = chunck;
-                    return new StateTxfrInfo(transferHash, false, lenghToSend,stream, DataType.INDEX); 
+                    return new StateTxfrInfo(transferHash, false, lenghToSend,stream, DataType.KEYLIST); 
                 }
             }
             catch (Exception)

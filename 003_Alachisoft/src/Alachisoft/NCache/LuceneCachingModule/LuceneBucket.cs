@@ -155,8 +155,10 @@ namespace Alachisoft.NCache.LuceneCachingModule
 							}
 						}
 						else {
-							FullyTransfered = true;
-							return new StateTxfrInfo(true);
+							// This bucket holds nothing of that index: the next index follows.
+							foreach (DomIndex index in _indices)
+								if (index.Name == nextIndexName) index.FullyTransffered = true;
+							return new StateTxfrInfo(false);
 						}
 					}
 
@@ -204,7 +206,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
 						{
 							DomIndex index = (DomIndex)ie.Current;
 
-							if (string.IsNullOrEmpty(requestedIndexName))
+							if (string.IsNullOrEmpty(requestedIndexName) && !index.FullyTransffered)
 							{
 								bestCandidateIndexName = index.Name;
 								break;
@@ -295,7 +297,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
 							HashVector data = new HashVector();
 							data[indexBucket.Id] = oplog;
 
-							return new StateTxfrInfo(data, false, oplog.Count, stream, DataType.INDEX);
+							return new StateTxfrInfo(data, false, oplog.Count, stream, DataType.OPERATION);
 						}
 					}
 				}

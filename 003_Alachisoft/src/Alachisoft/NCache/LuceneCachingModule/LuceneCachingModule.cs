@@ -387,6 +387,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
         public override void InitializBucket(ArrayList bucketId)
         {
             base.InitializBucket(bucketId);
+            _objectManager.InitializBucket(bucketId);
         }
 
         public override void OnBucketTransferCompleted(int bucketID)
@@ -1407,9 +1408,9 @@ namespace Alachisoft.NCache.LuceneCachingModule
 
         public override void UpdateModuleCounters()
         {
-            // The method waits for status bit 2 on the latch, then returns at once if it is not
-            // set. Counters load only while that bit is set.
-            _statusLatch.WaitForAny(2);
+            // The method waits for the Running bit (8) on the status latch, then returns at once if the
+            // counter latch has no bit 2. Counters load only while that bit is set.
+            _statusLatch.WaitForAny(8);
             if (!CounterLatch.IsAnyBitsSet(2))
                 return;
 
@@ -1436,7 +1437,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
             {
                 try
                 {
-                    _statusLatch.WaitForAny(2);
+                    _statusLatch.WaitForAny(8);
 
                         // Counters load on a background task after a fixed 3000 ms delay. Failures
                         // are only logged, so state transfer completion never fails on counters.
