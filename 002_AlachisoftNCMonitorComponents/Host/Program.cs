@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using Alachisoft.NCache.Common.Configuration;
 using Alachisoft.NCMonitor.Components.DOM.Dashboard;
 using Alachisoft.NCMonitor.Components.DOM.Preferences;
 using Alachisoft.NCMonitor.Components.DOM.View;
@@ -37,11 +39,13 @@ namespace Alachisoft.NCMonitor
                 Thread.Sleep(100);
 
             Application.EnableVisualStyles();
-            Form window = new Form { Text = "Monitor - " + args[1] + " on " + args[0], Width = 1000, Height = 640 };
-            TableLayoutPanel grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
+            Form window = new Form { Text = "Monitor - " + args[1] + " on " + args[0], Width = 1280, Height = 800 };
+            TableLayoutPanel grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4 };
             window.Controls.Add(grid);
 
-            PreferenceConfig preferences = new PreferenceConfig { GeneralOptions = new GeneralOptionsConfig(), GraphOptions = new GraphOptionsConfig() };
+            PreferenceConfig preferences = new PreferenceConfig { GeneralOptions = new GeneralOptionsConfig(), GraphOptions = new GraphOptionsConfig(),
+                SystemAlerts = new SystemAlertOptionsConfig { Sources = new[] { new SystemAlertSourceConfig { Name = "NCache" } } } };
+            Dictionary<string, DashboardItemConfig> dashboard = LoadDashboard();
             List<WidgetFormBase> widgets = new List<WidgetFormBase>();
             foreach (ItemConfig item in ViewItemProvider.Items)
             {
@@ -50,16 +54,23 @@ namespace Alachisoft.NCMonitor
                 widget.FormBorderStyle = FormBorderStyle.None;
                 widget.Dock = DockStyle.Fill;
                 widget.DashboardContextSettings = new DashboardContext { IsDashboardActive = true };
-                widget.DashboardItemConfiguration = new DashboardItemConfig { Name = item.Name };
-                grid.Controls.Add(widget);
+                DashboardItemConfig settings;
+                widget.DashboardItemConfiguration = dashboard.TryGetValue(item.Name, out settings) ? settings : new DashboardItemConfig { Name = item.Name };
+                GroupBox box = new GroupBox { Text = item.Title, Dock = DockStyle.Fill };
+                box.Controls.Add(widget);
+                grid.Controls.Add(box);
                 widget.Show();
+                // The widget's window is made before its controllers start: they post what they
+                // collect to it from their own threads.
+                IntPtr handle = widget.Handle;
                 if (widget is IGraphWidget graph)
                     graph.GraphStartTime = DateTime.Now;
                 widget.InitializeWidget(item);
                 widget.UpdateSettings(preferences);
                 widgets.Add(widget);
+                Console.WriteLine("Showing " + item.Name + ": " + widget.GetType().FullName);
             }
-            grid.RowCount = (widgets.Count + 1) / 2;
+            grid.RowCount = (widgets.Count + grid.ColumnCount - 1) / grid.ColumnCount;
             for (int i = 0; i < grid.ColumnCount; i++) grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             for (int i = 0; i < grid.RowCount; i++) grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100f / grid.RowCount));
 
@@ -77,5 +88,29 @@ namespace Alachisoft.NCMonitor
             Application.Run(window);
             return 0;
         }
+
+        /// <summary>The saved settings of the items (config/ncmonitor-dashboard.xml), by item name; none when the file is missing.</summary>
+        private static Dictionary<string, DashboardItemConfig> LoadDashboard()
+        {
+            Dictionary<string, DashboardItemConfig> items = new Dictionary<string, DashboardItemConfig>(StringComparer.OrdinalIgnoreCase);
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", "ncmonitor-dashboard.xml");
+            if (!File.Exists(file))
+                return items;
+            ConfigurationBuilder builder = new ConfigurationBuilder(file);
+            builder.RegisterRootConfigurationObject(typeof(DashboardConfig));
+            builder.ReadConfiguration();
+            foreach (object root in builder.Configuration ?? new object[0])
+                foreach (DashboardItemConfig item in ((DashboardConfig)root).Items ?? new DashboardItemConfig[0])
+                    items[item.Name] = item;
+            return items;
+        }
+    }
+
+    /// <summary>The dashboard's settings file: one entry per item that keeps settings.</summary>
+    [ConfigurationRoot("monitor-dashboard-config")]
+    public class DashboardConfig
+    {
+        [ConfigurationSection("dashboard-item")]
+        public DashboardItemConfig[] Items { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common;
@@ -107,6 +108,7 @@ namespace Alachisoft.NCache.SocketServer
             Cache.ItemRemoved -= OnItemRemoved;
             Cache.CollectionChanged -= OnCollectionChanged;
             Cache.OnModuleClientsDisconnected(new List<string> { _client.ClientID });
+            Cache.OnClientDisconnected(_client.ClientID, Cache.Name, Math.Max(0, Cache.ConnectedClients.Count - 1));
         }
     }
 }

@@ -78,7 +78,7 @@ namespace Alachisoft.NCache.Client
                     init = connection.Send(new Command
                     {
                         type = Command.Type.INIT,
-                        initCommand = new InitCommand { cacheId = cacheName, clientId = clientId, isDotNetClient = true }
+                        initCommand = new InitCommand { cacheId = cacheName, clientId = clientId, isDotNetClient = true, clientProcessId = System.Diagnostics.Process.GetCurrentProcess().Id, clientMachineName = Environment.MachineName }
                     });
                 }
                 catch

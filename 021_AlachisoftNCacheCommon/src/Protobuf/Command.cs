@@ -46,6 +46,8 @@ namespace Alachisoft.NCache.Common.Protobuf
         [ProtoMember(1)] public string cacheId { get; set; }
         [ProtoMember(2)] public string clientId { get; set; }
         [ProtoMember(3)] public bool isDotNetClient { get; set; }
+        [ProtoMember(4)] public int clientProcessId { get; set; }
+        [ProtoMember(5)] public string clientMachineName { get; set; }
     }
 
     /// <summary>An add or insert: the value's bytes, its flag and its expirations in ticks.</summary>

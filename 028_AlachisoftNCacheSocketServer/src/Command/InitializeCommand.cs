@@ -1,9 +1,11 @@
 using System;
+using System.Net;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Common.ResponseSerialization;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.SocketServer.Command
@@ -25,6 +27,17 @@ namespace Alachisoft.NCache.SocketServer.Command
                 clientManager.ClientID = init.clientId;
                 clientManager.IsDotNetClient = init.isDotNetClient;
                 clientManager.CmdExecuter = new NCache(cache, clientManager);
+                // The cache lists its clients (the monitor's client processes).
+                IPAddress address;
+                cache.OnClientConnected(init.clientId, init.cacheId, new ClientInfo
+                {
+                    ClientID = init.clientId,
+                    AppName = "NCache client",
+                    IPAddress = IPAddress.TryParse(clientManager.ClientIP, out address) ? address : null,
+                    MachineName = init.clientMachineName,
+                    ProcessID = init.clientProcessId,
+                    Status = ConnectivityStatus.Connected
+                }, cache.ConnectedClients.Count + 1);
 
                 // A cache configured without a store is a plain distributed cache.
                 string store = CacheConfigManager.GetConfiguredCache(init.cacheId)?.Store;

@@ -2,19 +2,25 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Threading;
 using Alachisoft.NCache.Caching;
+using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.Common.Messaging;
 using Alachisoft.NCache.Common.Monitoring;
 using Alachisoft.NCache.Common.Monitoring.APILogging;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.RPCFramework;
 using Alachisoft.NCache.Common.RPCFramework.DotNetRPC;
+using Alachisoft.NCache.Management.APILogging;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.Serialization;
+using Alachisoft.NCache.SocketServer.RuntimeLogging;
 
 namespace Alachisoft.NCache.Management
 {
@@ -39,6 +45,10 @@ namespace Alachisoft.NCache.Management
         private DateTime _lastSample = DateTime.UtcNow;
         private double _cpuUsage;
         private string _cacheId;
+        private readonly object _eventLock = new object();
+        private readonly Dictionary<string, List<APIRuntimeLogItem>> _apiLogs = new Dictionary<string, List<APIRuntimeLogItem>>(StringComparer.OrdinalIgnoreCase);
+        private string[] _eventSources;
+        private long _eventOffset;
 
         static MonitorServer()
         {
@@ -52,6 +62,7 @@ namespace Alachisoft.NCache.Management
             CompactFormatterServices.RegisterCompactType(typeof(ClientNode), 226, null);
             CompactFormatterServices.RegisterCompactType(typeof(ConfiguredCacheInfo), 227, null);
             CompactFormatterServices.RegisterCompactType(typeof(ClientProcessStats), 228, null);
+            CompactFormatterServices.RegisterCompactType(typeof(APIRuntimeLogItem), 237, null);
         }
 
         public MonitorServer(CacheServer cacheServer, IPAddress address, int port)
@@ -121,10 +132,61 @@ namespace Alachisoft.NCache.Management
             return _cpuUsage;
         }
 
-        /// <summary>This service writes no event log the monitor can read, so there are no events to list.</summary>
-        public void RegisterEventViewerEvents(string[] sources) { }
-        public void UnRegisterEventViewerEvents() { }
-        public EventViewerEvent[] GetLatestEvents() { return new EventViewerEvent[0]; }
+        /// <summary>
+        /// The service's events (log-files/events.log of the install) of the sources named, from
+        /// the start of this service on; each call of <see cref="GetLatestEvents"/> returns those
+        /// written since the last.
+        /// </summary>
+        public void RegisterEventViewerEvents(string[] sources)
+        {
+            lock (_eventLock)
+            {
+                _eventSources = sources;
+                _eventOffset = 0;
+            }
+        }
+
+        public void UnRegisterEventViewerEvents()
+        {
+            lock (_eventLock)
+                _eventSources = null;
+        }
+
+        public EventViewerEvent[] GetLatestEvents()
+        {
+            List<EventViewerEvent> events = new List<EventViewerEvent>();
+            lock (_eventLock)
+            {
+                string file = Path.Combine(AppUtil.InstallDir, "log-files", "events.log");
+                if (_eventSources == null || !File.Exists(file))
+                    return events.ToArray();
+                DateTime started = Process.GetCurrentProcess().StartTime;
+                using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                {
+                    if (stream.Length < _eventOffset)
+                        _eventOffset = 0;
+                    stream.Seek(_eventOffset, SeekOrigin.Begin);
+                    StreamReader reader = new StreamReader(stream);
+                    string text = reader.ReadToEnd();
+                    int end = text.LastIndexOf('\n') + 1;
+                    _eventOffset += System.Text.Encoding.UTF8.GetByteCount(text.Substring(0, end));
+                    foreach (string line in text.Substring(0, end).Split('\n'))
+                    {
+                        // time, type, source, category=, id=, message
+                        string[] fields = line.TrimEnd('\r').Split(new[] { '\t' }, 6);
+                        DateTime time;
+                        EventLogEntryType type;
+                        if (fields.Length < 6 || !DateTime.TryParse(fields[0], CultureInfo.InvariantCulture, DateTimeStyles.None, out time) || time < started
+                            || !Enum.TryParse(fields[1], out type) || Array.IndexOf(_eventSources, fields[2]) < 0)
+                            continue;
+                        long id;
+                        long.TryParse(fields[4].Substring(fields[4].IndexOf('=') + 1), out id);
+                        events.Add(new EventViewerEvent { EventType = type, TimeGenerated = time, Source = fields[2], InstanceID = id, Machine = Environment.MachineName, Message = fields[5] });
+                    }
+                }
+            }
+            return events.ToArray();
+        }
 
         public string GetClusterNIC() { return GetNICForIP(_address.IpAddress.ToString()); }
         public string GetSocketServerNIC() { return GetNICForIP(_address.IpAddress.ToString()); }
@@ -162,11 +224,82 @@ namespace Alachisoft.NCache.Management
             return stats.ToArray();
         }
 
-        public void StartAPILogging(string cacheId, string monitorId, string version) { throw new APILoggingException("This server keeps no API log."); }
-        public void StopAPILogging(string cacheId, string monitorId) { throw new APILoggingException("This server keeps no API log."); }
-        public List<APIRuntimeLogItem> GetAPILogData(string cacheId, string monitorId) { throw new APILoggingException("This server keeps no API log."); }
+        /// <summary>
+        /// Turns the API log of this service on for the monitor (the client calls its command
+        /// handlers log); it stays on while any monitor has it started.
+        /// </summary>
+        public void StartAPILogging(string cacheId, string monitorId, string version)
+        {
+            lock (_apiLogs)
+            {
+                if (!_apiLogs.ContainsKey(monitorId))
+                    _apiLogs[monitorId] = new List<APIRuntimeLogItem>();
+                if (APILogManager.APILogManger == null)
+                    APILogManager.APILogManger = new APILogManager();
+                APILogManager.EnableLogging = true;
+            }
+        }
 
-        public Dictionary<string, TopicStats> GetTopicStats() { return new Dictionary<string, TopicStats>(); }
+        public void StopAPILogging(string cacheId, string monitorId)
+        {
+            lock (_apiLogs)
+            {
+                _apiLogs.Remove(monitorId);
+                if (_apiLogs.Count == 0)
+                {
+                    APILogManager.EnableLogging = false;
+                    APILogManager.APILogManger = null;
+                }
+            }
+        }
+
+        /// <summary>The calls logged since the monitor's last call; refused when it has not started logging here.</summary>
+        public List<APIRuntimeLogItem> GetAPILogData(string cacheId, string monitorId)
+        {
+            lock (_apiLogs)
+            {
+                List<APIRuntimeLogItem> pending;
+                if (!_apiLogs.TryGetValue(monitorId, out pending))
+                    throw new APILoggingException("API logging is not started on this server for monitor '" + monitorId + "'.");
+                APILogManager log = APILogManager.APILogManger;
+                if (log != null)
+                    foreach (APILogItem item in log.TakeItems())
+                    {
+                        APIRuntimeLogItem logged = new APIRuntimeLogItem(item.ExceptionMessage)
+                        {
+                            InstanceID = _address.IpAddress.ToString(),
+                            ClientID = item.ClientID,
+                            ClientNode = item.ClientIP,
+                            GeneratedTime = item.LoggingTime,
+                            ExecutionTime = item.ExecutionTime,
+                            MethodName = item.MethodName,
+                            RuntimeParameters = new Hashtable(item.Arguments)
+                        };
+                        foreach (List<APIRuntimeLogItem> queue in _apiLogs.Values)
+                            queue.Add(logged);
+                    }
+                List<APIRuntimeLogItem> items = new List<APIRuntimeLogItem>(pending);
+                pending.Clear();
+                return items;
+            }
+        }
+
+        /// <summary>The bound cache's topics: the messages each holds and its subscriptions.</summary>
+        public Dictionary<string, TopicStats> GetTopicStats()
+        {
+            Dictionary<string, TopicStats> stats = new Dictionary<string, TopicStats>();
+            Cache cache = BoundCache;
+            if (cache == null || !cache.IsRunning)
+                return stats;
+            foreach (TopicBackupItem topic in cache.GetTopicsForBackup())
+                stats[topic.TopicName] = new TopicStats
+                {
+                    TopicName = topic.TopicName,
+                    CurrentMessageCount = cache.GetTopicMessageIds(topic.TopicName).Length,
+                    SubscriberCount = topic.Subscriptions.Count
+                };
+            return stats;
+        }
 
         /// <summary>A counter of the named cache; replicas are kept by none of these caches.</summary>
         public double GetCounterValue(string counterName, string category, string cacheId, bool replica)
@@ -174,6 +307,13 @@ namespace Alachisoft.NCache.Management
             Cache cache = _cacheServer.GetCacheInstanceIgnoreReplica(cacheId, null, null, false, false, false, string.Empty, false);
             if (cache == null || !cache.IsRunning)
                 throw new ManagementException("Cache '" + cacheId + "' is not running on this server.");
+            if (category != "NCache")
+            {
+                // A caching module's counters (the category it publishes them under, such as "NCache Lucene").
+                if (cache.Context.ModulePerfStatsColl == null)
+                    throw new ManagementException("Cache '" + cacheId + "' keeps no counters of category '" + category + "'.");
+                return cache.Context.ModulePerfStatsColl.GetCounterValue(counterName);
+            }
             switch (counterName)
             {
                 case "Count": return cache.Count;

@@ -1,17 +1,23 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using Alachisoft.NCache.Client;
 using Alachisoft.NCache.Common.Monitoring;
+using Alachisoft.NCache.Common.Monitoring.APILogging;
 using Alachisoft.NCache.Common.RPCFramework.DotNetRPC;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Runtime.Serialization.IO;
 using Alachisoft.NCache.Serialization;
 using Alachisoft.NCache.Serialization.Formatters;
+using Alachisoft.NCache.SocketServer;
 using Alachisoft.NCache.Tests.Resp;
 using Alachisoft.NCMonitor.Components.Controller;
+using Alachisoft.NCMonitor.Components.Controller.NCache.Server;
 using Alachisoft.NCMonitor.Components.Delegates;
 using Alachisoft.NCMonitor.Components.DOM.View;
 using Alachisoft.NCMonitor.Components.Model.Management;
@@ -105,6 +111,88 @@ namespace Alachisoft.NCache.Tests.Monitor
             controller.UnRegisterView(widget);
             Assert.Throws<Alachisoft.NCache.Runtime.Exceptions.ManagementException>(() =>
                 _manager.GetCacheServer("127.0.0.1").GetCounterValue("No such counter", "NCache"));
+        }
+
+        /// <summary>API calls as the console receives them.</summary>
+        private sealed class APILogsWidget : IAPILogsViewWidget, IWidget
+        {
+            public readonly BlockingCollection<APIRuntimeLogItem> Items = new BlockingCollection<APIRuntimeLogItem>();
+            public bool Default { get; set; }
+            public void OnAPILogsViewDetials(object sender, List<APIRuntimeLogItem> e) => e.ForEach(Items.Add);
+            public void InitializeWidget(ItemConfig itemConfig) { }
+            public void DisposeWidget() { }
+        }
+
+        /// <summary>A client's data-type call made while the console logs reaches it with the client and its arguments.</summary>
+        [Fact]
+        public void ClientCallsMadeWhileAPILoggingIsOnReachTheConsole()
+        {
+            ConnectionManager connections = new ConnectionManager();
+            connections.Start(IPAddress.Loopback, 0);
+            try
+            {
+                APILoggingNCacheController controller = (APILoggingNCacheController)ConnectController("ncache-api-logging");
+                _manager.MonitorID = "api-logging-test";
+                APILogsWidget widget = new APILogsWidget();
+                controller.RegisterView(widget);
+                controller.StartLogging();
+                using (ICache cache = CacheManager.GetCache(RespServerFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", connections.Port) } }))
+                    cache.DataTypeManager.CreateList<string>("logged:list");
+
+                Assert.True(widget.Items.TryTake(out APIRuntimeLogItem item, TimeSpan.FromSeconds(20)), "no call reached the console");
+                Assert.Equal("createlist", item.MethodName);
+                Assert.Equal("logged:list", item.RuntimeParameters["name"]);
+                Assert.Equal("127.0.0.1", item.InstanceID);
+                Assert.False(string.IsNullOrEmpty(item.ClientID));
+                controller.StopLogging();
+                controller.UnRegisterView(widget);
+            }
+            finally
+            {
+                connections.Stop();
+            }
+        }
+
+        /// <summary>The host (net48, under Mono and Xvfb) shows a widget for each item of its items file and keeps running.</summary>
+        [Wizard.XvfbFact]
+        public void HostShowsEveryItemOfTheItemsFile()
+        {
+            string host = FindHost();
+            string output = Path.Combine(Path.GetTempPath(), "ncmonitor-host-" + Guid.NewGuid().ToString("N") + ".txt");
+            string[] items = ViewItemProvider.Items.Select(i => i.Name).ToArray();
+            const string script = "mono \"$0\" 127.0.0.1 \"$1\" > \"$2\" 2>&1 & pid=$!; for i in $(seq 120); do " +
+                "[ $(grep -c '^Showing ' \"$2\") -ge \"$3\" ] && break; kill -0 $pid 2>/dev/null || break; sleep 0.5; done; " +
+                "sleep 3; kill -0 $pid 2>/dev/null && echo running; kill $pid";
+            var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            foreach (string arg in new[] { "-a", "-s", "-screen 0 1280x800x24", "sh", "-c", script, host, RespServerFixture.CacheName, output, items.Length.ToString() })
+                start.ArgumentList.Add(arg);
+            start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(Path.GetTempPath(), "ncmonitor-registry-" + Guid.NewGuid().ToString("N"));
+            using (Process process = Process.Start(start))
+            {
+                var stderr = process.StandardError.ReadToEndAsync();
+                string stdout = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(120000), "the host did not end");
+                string shown = File.ReadAllText(output);
+                File.Delete(output);
+                Assert.True(stdout.Contains("running"), "the host stopped: " + shown + stderr.Result);
+                foreach (string item in items)
+                    Assert.Contains("Showing " + item + ": ", shown);
+            }
+        }
+
+        /// <summary>The built host, NCMonitor.exe: in the part's bin folder or beside this build's output.</summary>
+        private static string FindHost()
+        {
+            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+                foreach (string candidate in new[] { Path.Combine(dir.FullName, "002_AlachisoftNCMonitorComponents", "Host", "bin"), Path.Combine(dir.FullName, "NCMonitor") })
+                {
+                    FileInfo exe = Directory.Exists(candidate)
+                        ? new DirectoryInfo(candidate).GetFiles("NCMonitor.exe", SearchOption.AllDirectories).OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()
+                        : null;
+                    if (exe != null)
+                        return exe.FullName;
+                }
+            throw new FileNotFoundException("NCMonitor.exe is not built: build 002_AlachisoftNCMonitorComponents/Host/NCMonitor.csproj first.");
         }
 
         [Fact]

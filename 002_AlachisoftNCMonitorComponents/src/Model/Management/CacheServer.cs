@@ -58,6 +58,7 @@ namespace Alachisoft.NCMonitor.Components.Model.Management
             CompactFormatterServices.RegisterCompactType(typeof(MC.ClientNode[]), 234, null);
             CompactFormatterServices.RegisterCompactType(typeof(MC.ConfiguredCacheInfo[]), 235, null);
             CompactFormatterServices.RegisterCompactType(typeof(MC.ClientProcessStats[]), 236, null);
+            CompactFormatterServices.RegisterCompactType(typeof(MC.APILogging.APIRuntimeLogItem), 237, null);
 
         }
 

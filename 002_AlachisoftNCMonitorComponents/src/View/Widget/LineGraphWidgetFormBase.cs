@@ -12,7 +12,7 @@ using System.Net;
 
 namespace Alachisoft.NCMonitor.Components.View.Widget
 {
-    public partial class LineGraphWidgetFormBase : GraphWidgetFormBase, IGraphWidget, IClusterWidget
+    public partial class LineGraphWidgetFormBase : GraphWidgetFormBase, IGraphWidget, IClusterWidget, ILuceneIndexSizeWidget
     {
         #region fields
 
@@ -97,6 +97,12 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
         #endregion
 
         #region Event Handlers
+
+        /// <summary>An index size (MB) is drawn as any other point of the graph.</summary>
+        public void OnDrawIndexSize(object sender, GraphEventArgs e)
+        {
+            OnDrawPoint(sender, e);
+        }
 
         #region INodeWidget Event Handlers
         /// <summary>

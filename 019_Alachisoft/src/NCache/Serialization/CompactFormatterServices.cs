@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Alachisoft.NCache.Runtime.Serialization.IO;
 
@@ -35,7 +36,54 @@ namespace Alachisoft.NCache.Serialization
             public override Type BindToType(string assemblyName, string typeName)
             {
                 Type type;
-                return s_types.TryGetValue(typeName, out type) ? type : null;
+                if (s_types.TryGetValue(typeName, out type))
+                    return type;
+                // A generic type (a list or dictionary of registered types): its definition as this
+                // end has it, made with each argument bound in turn.
+                int open = typeName.IndexOf('[');
+                if (open < 0 || typeName.EndsWith("]]", StringComparison.Ordinal) == false)
+                    return null;
+                Type definition = Type.GetType(typeName.Substring(0, open), false);
+                if (definition == null || !definition.IsGenericTypeDefinition)
+                    return null;
+                List<Type> arguments = new List<Type>();
+                foreach (string argument in SplitArguments(typeName.Substring(open + 1, typeName.Length - open - 2)))
+                {
+                    int comma = NameEnd(argument);
+                    string name = argument.Substring(0, comma).Trim();
+                    string assembly = comma < argument.Length ? argument.Substring(comma + 1).Trim() : string.Empty;
+                    Type bound = BindToType(assembly, name) ?? Type.GetType(name + (assembly.Length > 0 ? ", " + assembly : string.Empty), false) ?? Type.GetType(name, false);
+                    if (bound == null)
+                        return null;
+                    arguments.Add(bound);
+                }
+                return arguments.Count == definition.GetGenericArguments().Length ? definition.MakeGenericType(arguments.ToArray()) : null;
+            }
+
+            /// <summary>The bracketed arguments of "[a, asm],[b, asm]", each without its brackets.</summary>
+            private static IEnumerable<string> SplitArguments(string text)
+            {
+                int depth = 0, start = 0;
+                for (int i = 0; i < text.Length; i++)
+                {
+                    if (text[i] == '[' && depth++ == 0)
+                        start = i + 1;
+                    else if (text[i] == ']' && --depth == 0)
+                        yield return text.Substring(start, i - start);
+                }
+            }
+
+            /// <summary>Where a type name ends in "name, assembly": its first comma outside brackets.</summary>
+            private static int NameEnd(string argument)
+            {
+                int depth = 0;
+                for (int i = 0; i < argument.Length; i++)
+                {
+                    if (argument[i] == '[') depth++;
+                    else if (argument[i] == ']') depth--;
+                    else if (argument[i] == ',' && depth == 0) return i;
+                }
+                return argument.Length;
             }
         }
     }

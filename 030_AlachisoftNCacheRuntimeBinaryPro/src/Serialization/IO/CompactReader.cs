@@ -166,7 +166,7 @@ namespace Alachisoft.NCache.Runtime.Serialization.IO
 
         /// <summary>
         /// Tries the exact assembly first, then any loaded assembly of the same simple name, so a
-        /// differing version still binds.
+        /// differing version still binds, then the core library of this end.
         /// </summary>
         private static Type FindType(string typeName, string assemblyName)
         {
@@ -175,10 +175,12 @@ namespace Alachisoft.NCache.Runtime.Serialization.IO
                 return type;
 
             string simpleName = new AssemblyName(assemblyName).Name;
+            // Last, the type as this end's core library has it: the writer's core library may be
+            // named otherwise (System.Private.CoreLib, mscorlib).
             return AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a.GetName().Name == simpleName)
                 .Select(a => a.GetType(typeName, false))
-                .FirstOrDefault(t => t != null);
+                .FirstOrDefault(t => t != null) ?? Type.GetType(typeName, false);
         }
 
         /// <summary>
