@@ -39,7 +39,7 @@ namespace Alachisoft.NCMonitor
                 Thread.Sleep(100);
 
             Application.EnableVisualStyles();
-            Form window = new Form { Text = "Monitor - " + args[1] + " on " + args[0], Width = 1280, Height = 800 };
+            Form window = new Form { Text = "Monitor - " + args[1] + " on " + args[0], StartPosition = FormStartPosition.Manual, Bounds = Screen.PrimaryScreen.WorkingArea };
             TableLayoutPanel grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4 };
             window.Controls.Add(grid);
 
@@ -71,6 +71,9 @@ namespace Alachisoft.NCMonitor
                 Console.WriteLine("Showing " + item.Name + ": " + widget.GetType().FullName);
             }
             grid.RowCount = (widgets.Count + grid.ColumnCount - 1) / grid.ColumnCount;
+            // The last widget takes what its row leaves free.
+            if (widgets.Count > 0)
+                grid.SetColumnSpan(widgets[widgets.Count - 1].Parent, grid.ColumnCount - (widgets.Count - 1) % grid.ColumnCount);
             for (int i = 0; i < grid.ColumnCount; i++) grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             for (int i = 0; i < grid.RowCount; i++) grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100f / grid.RowCount));
 
