@@ -21,6 +21,9 @@ namespace Alachisoft.NCache.Cache.Caching.Topologies.Local
         protected ICacheEventsListener _listner;
         protected Common.Logger.ILogger _logger;
 
+        /// <summary>The cache's log, as the managers write their errors to it.</summary>
+        protected Common.Logger.ILogger NCacheLog { get { return _logger; } }
+
         public virtual void ClearCache(bool raisenotification)
         {
 
