@@ -43,7 +43,7 @@ namespace Alachisoft.NGroups
         private long _lastRequestId;
         private volatile bool _closed;
         private readonly object _identity;
-        private readonly long _startedAt = DateTime.UtcNow.Ticks;
+        private long _startedAt = DateTime.UtcNow.Ticks;
         private readonly ConcurrentDictionary<Address, long> _peerStartedAt = new ConcurrentDictionary<Address, long>();
 
         public TcpChannel(string groupName, Address localAddress, IEnumerable<Address> initialHosts, IRequestHandler handler)
@@ -89,6 +89,8 @@ namespace Alachisoft.NGroups
         {
             _listener = new TcpListener(_localAddress.IpAddress, _localAddress.Port);
             _listener.Start();
+            // A member's start is when it listens: one that starts later reaches it when it dials.
+            _startedAt = DateTime.UtcNow.Ticks;
             Task.Run(AcceptLoop);
             foreach (Address host in _initialHosts)
             {

@@ -118,6 +118,29 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         [Fact]
+        public void TwoMembersStartedTogetherFormOneClusterAndServeEveryKeyBothWays()
+        {
+            var (portA, portB) = TwoPortPairs();
+            Caching.Cache a = Caching.Cache.CreateFromConfigString(Config("porTogether", portA, portA, portB), "porTogether");
+            Caching.Cache b = Caching.Cache.CreateFromConfigString(Config("porTogether", portB, portA, portB), "porTogether");
+            try
+            {
+                System.Threading.Tasks.Parallel.Invoke(a.Start, b.Start);
+                WaitForStateTransfer(a, b);
+                for (int i = 0; i < 50; i++) Set(a, "key" + i, "value" + i);
+                for (int i = 50; i < 100; i++) Set(b, "key" + i, "value" + i);
+
+                Assert.Equal(100, ReadAll(a, 100));
+                Assert.Equal(100, ReadAll(b, 100));
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
+        [Fact]
         public void AfterAMemberStopsItsDataIsServedFromTheReplica()
         {
             var (a, b) = StartPair("porLeave");

@@ -26,6 +26,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>Set once this member counts itself, which the install of a view needs.</summary>
         private readonly ManualResetEventSlim _selfJoined = new ManualResetEventSlim();
 
+        /// <summary>Members that joined and whose maps the coordinator has yet to make, in the order they joined.</summary>
+        private readonly System.Collections.Concurrent.ConcurrentQueue<object[]> _joins = new System.Collections.Concurrent.ConcurrentQueue<object[]>();
+
+        /// <summary>Set once this member has joined with its own maps: those of members that join while it joins follow.</summary>
+        private readonly ManualResetEventSlim _joined = new ManualResetEventSlim();
+
         /// <summary>Joins the cluster of the configured servers, then starts the replica this process keeps.</summary>
         internal void JoinCluster()
         {
@@ -39,6 +45,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             }
             lock (Cluster.MembershipMutex) OnMemberJoined(LocalAddress, _identity);
             _selfJoined.Set();
+            _joined.Set();
             _mirrorCache?.JoinCluster();
             _mirrorCacheLatch.SetStatusBit((byte)StateTransferStatus.HASMAP_INSTALL_COMPLETE, 0);
         }
@@ -53,7 +60,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             if (!Cluster.IsCoordinator) return;
             if (joined)
             {
-                ThreadPool.QueueUserWorkItem(_ => InstallView(address, identity, true));
+                _joins.Enqueue(new object[] { address, identity });
+                ThreadPool.QueueUserWorkItem(_ => InstallJoinViews());
                 return;
             }
             try
@@ -70,6 +78,23 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         private void InstallView(Address address, NodeIdentity identity, bool joined)
         {
+            AddView(address, identity, joined);
+            SendViews();
+        }
+
+        /// <summary>The maps of the members that joined, in the order they joined, after this member's own.</summary>
+        private void InstallJoinViews()
+        {
+            _joined.Wait();
+            lock (_joins)
+            {
+                while (_joins.TryDequeue(out object[] join)) AddView((Address)join[0], (NodeIdentity)join[1], true);
+            }
+            SendViews();
+        }
+
+        private void AddView(Address address, NodeIdentity identity, bool joined)
+        {
             try
             {
                 object[] view = MakeView(address, identity, joined);
@@ -79,7 +104,6 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 Context.NCacheLog.Error("PoRServer.InstallView", e.ToString());
             }
-            SendViews();
         }
 
         /// <summary>{ bucket maps, ids of the mirror ring, members that left } after the member joined or left.</summary>
