@@ -32,6 +32,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>Set once this member has joined with its own maps: those of members that join while it joins follow.</summary>
         private readonly ManualResetEventSlim _joined = new ManualResetEventSlim();
 
+        /// <summary>Set once a view that holds this member's partition and buckets is installed.</summary>
+        private readonly ManualResetEventSlim _inView = new ManualResetEventSlim();
+
         /// <summary>Joins the cluster of the configured servers, then starts the replica this process keeps.</summary>
         internal void JoinCluster()
         {
@@ -46,7 +49,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             lock (Cluster.MembershipMutex) OnMemberJoined(LocalAddress, _identity);
             _selfJoined.Set();
             _joined.Set();
-            _mirrorCache?.JoinCluster();
+            if (_mirrorCache != null)
+            {
+                // The replica joins once the maps hold this member, whose partition it names (so too when the members start together).
+                _inView.Wait((int)Cluster.Timeout);
+                _mirrorCache.JoinCluster();
+            }
             _mirrorCacheLatch.SetStatusBit((byte)StateTransferStatus.HASMAP_INSTALL_COMPLETE, 0);
         }
 
@@ -204,6 +212,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 _subgroupid = _isStartedAsMirror ? gi.MirrorGroup : gi.NodeGroup;
             // A view made before this member joined has no partition or buckets for it yet; the view of its own join has.
             if (CurrentSubCluster == null || DistributionMgr.GetBucketsList(LocalAddress) == null) return;
+            _inView.Set();
             _groupCoords = Cluster.SubCoordinators;
             bool isSubCoordinator = CurrentSubCluster.IsCoordinator;
             UpdateReplica(isSubCoordinator);
