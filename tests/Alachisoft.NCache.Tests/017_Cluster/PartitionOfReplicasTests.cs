@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Alachisoft.NCache.Common.Util;
 using Xunit;
 using static Alachisoft.NCache.Tests.Cache.LocalCacheFixture;
 
@@ -15,7 +16,7 @@ namespace Alachisoft.NCache.Tests.Cluster
     /// </summary>
     public class PartitionOfReplicasTests
     {
-        private static string Config(string name, int port, int portA, int portB)
+        internal static string Config(string name, int port, int portA, int portB)
         {
             string logPath = Path.Combine(Path.GetTempPath(), "ncache-tests-logs", port.ToString());
             return "<configuration><cache-config cache-name=\"" + name + "\"><cache-settings inproc=\"False\">" +
@@ -212,6 +213,38 @@ namespace Alachisoft.NCache.Tests.Cluster
             {
                 b.Stop();
                 a.Stop();
+            }
+        }
+    }
+
+    /// <summary>
+    /// A member whose cluster port no server node lists: it sets the service's cluster IP, a
+    /// process-wide setting, so it runs alone.
+    /// </summary>
+    [Collection("Service install")]
+    public class PartitionOfReplicasAddressTests
+    {
+        [Fact]
+        public void AMemberNoServerListsListensOnTheServicesClusterIp()
+        {
+            var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
+            int port;
+            do port = PartitionOfReplicasTests.FreePortPair(); while (Math.Abs(port - portA) < 2 || Math.Abs(port - portB) < 2);
+            System.Reflection.PropertyInfo clusterIp = typeof(ServiceConfiguration).GetProperty(nameof(ServiceConfiguration.BindToClusterIP));
+            object saved = clusterIp.GetValue(null);
+            clusterIp.SetValue(null, IPAddress.Parse("127.0.0.2"));
+            Caching.Cache cache = Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config("porOwnIp", port, portA, portB), "porOwnIp");
+            try
+            {
+                cache.Start();
+
+                using (TcpClient member = new TcpClient())
+                    member.Connect(IPAddress.Parse("127.0.0.2"), port);
+            }
+            finally
+            {
+                cache.Stop();
+                clusterIp.SetValue(null, saved);
             }
         }
     }

@@ -7,6 +7,7 @@ using Alachisoft.NCache.Caching.Topologies.Local;
 using Alachisoft.NCache.Caching.Topologies.Persistence;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.Threading;
+using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Config.Dom;
 
 namespace Alachisoft.NCache.Caching.Topologies.Clustered
@@ -36,9 +37,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 servers.Add(new Address(member.IpAddress, member.Port + 1));
                 if (local == null && member.Port == clusterPort) local = member;
             }
-            if (local == null) local = new Address(IPAddress.Loopback, clusterPort);
+            // A member no server lists is the service's cluster IP on its cluster port.
+            if (local == null) local = new Address(ServiceConfiguration.BindToClusterIP ?? IPAddress.Loopback, clusterPort);
             // A replica keeps the partition of the server before its own in the configured order.
-            int index = servers.IndexOf(local) / 2;
+            int index = servers.FindIndex(server => server.IpAddress.Equals(local.IpAddress)) / 2;
             Address mirrored = servers[((index + config.Servers.Count - 1) % config.Servers.Count) * 2];
             if (isStartedAsMirror) local = new Address(local.IpAddress, clusterPort + 1);
 

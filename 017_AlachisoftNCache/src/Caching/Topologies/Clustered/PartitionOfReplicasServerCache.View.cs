@@ -45,6 +45,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 _selfJoined.Set();
                 InstallView(LocalAddress, _identity, true);
+                _inView.Set();
             }
             lock (Cluster.MembershipMutex) OnMemberJoined(LocalAddress, _identity);
             _selfJoined.Set();
