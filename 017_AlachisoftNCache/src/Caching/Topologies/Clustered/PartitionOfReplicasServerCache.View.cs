@@ -26,6 +26,15 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>Set once this member counts itself, which the install of a view needs.</summary>
         private readonly ManualResetEventSlim _selfJoined = new ManualResetEventSlim();
 
+        /// <summary>Members that joined and whose maps the coordinator has yet to make, in the order they joined.</summary>
+        private readonly System.Collections.Concurrent.ConcurrentQueue<object[]> _joins = new System.Collections.Concurrent.ConcurrentQueue<object[]>();
+
+        /// <summary>Set once this member has joined with its own maps: those of members that join while it joins follow.</summary>
+        private readonly ManualResetEventSlim _joined = new ManualResetEventSlim();
+
+        /// <summary>Set once a view that holds this member's partition and buckets is installed.</summary>
+        private readonly ManualResetEventSlim _inView = new ManualResetEventSlim();
+
         /// <summary>Joins the cluster of the configured servers, then starts the replica this process keeps.</summary>
         internal void JoinCluster()
         {
@@ -36,10 +45,17 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 _selfJoined.Set();
                 InstallView(LocalAddress, _identity, true);
+                _inView.Set();
             }
             lock (Cluster.MembershipMutex) OnMemberJoined(LocalAddress, _identity);
             _selfJoined.Set();
-            _mirrorCache?.JoinCluster();
+            _joined.Set();
+            if (_mirrorCache != null)
+            {
+                // The replica joins once the maps hold this member, whose partition it names (so too when the members start together).
+                _inView.Wait((int)Cluster.Timeout);
+                _mirrorCache.JoinCluster();
+            }
             _mirrorCacheLatch.SetStatusBit((byte)StateTransferStatus.HASMAP_INSTALL_COMPLETE, 0);
         }
 
@@ -53,7 +69,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             if (!Cluster.IsCoordinator) return;
             if (joined)
             {
-                ThreadPool.QueueUserWorkItem(_ => InstallView(address, identity, true));
+                _joins.Enqueue(new object[] { address, identity });
+                ThreadPool.QueueUserWorkItem(_ => InstallJoinViews());
                 return;
             }
             try
@@ -70,6 +87,23 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         private void InstallView(Address address, NodeIdentity identity, bool joined)
         {
+            AddView(address, identity, joined);
+            SendViews();
+        }
+
+        /// <summary>The maps of the members that joined, in the order they joined, after this member's own.</summary>
+        private void InstallJoinViews()
+        {
+            _joined.Wait();
+            lock (_joins)
+            {
+                while (_joins.TryDequeue(out object[] join)) AddView((Address)join[0], (NodeIdentity)join[1], true);
+            }
+            SendViews();
+        }
+
+        private void AddView(Address address, NodeIdentity identity, bool joined)
+        {
             try
             {
                 object[] view = MakeView(address, identity, joined);
@@ -79,7 +113,6 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 Context.NCacheLog.Error("PoRServer.InstallView", e.ToString());
             }
-            SendViews();
         }
 
         /// <summary>{ bucket maps, ids of the mirror ring, members that left } after the member joined or left.</summary>
@@ -180,6 +213,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 _subgroupid = _isStartedAsMirror ? gi.MirrorGroup : gi.NodeGroup;
             // A view made before this member joined has no partition or buckets for it yet; the view of its own join has.
             if (CurrentSubCluster == null || DistributionMgr.GetBucketsList(LocalAddress) == null) return;
+            _inView.Set();
             _groupCoords = Cluster.SubCoordinators;
             bool isSubCoordinator = CurrentSubCluster.IsCoordinator;
             UpdateReplica(isSubCoordinator);
