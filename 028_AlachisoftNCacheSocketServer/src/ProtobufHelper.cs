@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using Alachisoft.NCache.Caching.AutoExpiration;
 using Alachisoft.NCache.Common.Pooling;
@@ -7,6 +8,8 @@ using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Config.Dom;
 using Type = System.Type;
 using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.Runtime.BinaryProtocol.Dependencies;
+using Alachisoft.NCache.Runtime.Dependencies;
 
 namespace Alachisoft.NCache.SocketServer
 {
@@ -33,6 +36,40 @@ namespace Alachisoft.NCache.SocketServer
             if (policy != null && policy.SlidingExpiration.DefaultEnabled)
                 return IdleExpiration.Create(poolManager, TimeSpan.FromSeconds(policy.SlidingExpiration.Default));
             return null;
+        }
+
+        /// <summary>
+        /// The hint of the dependency an item was sent with (the runtime's binary form): a custom
+        /// dependency is made by the cache's provider it names, alone or inside an aggregate; other
+        /// kinds are refused, as this cache keeps no hints for them.
+        /// </summary>
+        public static ExpirationHint GetDependencyHint(Caching.Cache cache, string key, byte[] dependency)
+        {
+            if (dependency == null || dependency.Length == 0)
+                return null;
+            Span<byte> buffer = dependency;
+            List<ExpirationHint> hints = new List<ExpirationHint>();
+            AddDependencyHints(cache, key, DependencyTypesHelper.DeserializeDependency(ref buffer), hints);
+            if (hints.Count == 0)
+                return null;
+            return hints.Count == 1 ? hints[0] : AggregateExpirationHint.Create(cache.Context.FakeObjectPool, hints.ToArray());
+        }
+
+        private static void AddDependencyHints(Caching.Cache cache, string key, CacheDependency dependency, List<ExpirationHint> hints)
+        {
+            if (dependency is CustomDependency custom)
+            {
+                ExpirationHint hint = cache.GetCustomDependency(key, custom.ProviderName, custom.Parameters);
+                if (hint != null)
+                    hints.Add(hint);
+            }
+            else if (dependency.DependencyType == DependencyType.CacheDependency || dependency.DependencyType == DependencyType.AggregateDependency)
+            {
+                foreach (CacheDependency inner in dependency.Dependencies)
+                    AddDependencyHints(cache, key, inner, hints);
+            }
+            else
+                throw new OperationFailedException("The item '" + key + "' names a " + dependency.DependencyType + ", which this cache does not support.");
         }
 
         /// <summary>Tags as the cache's query info holds them: the type and the list of tags.</summary>

@@ -14,6 +14,7 @@ using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Runtime;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Dependencies;
+using Alachisoft.NCache.Runtime.BinaryProtocol.Dependencies;
 using Alachisoft.NCache.Runtime.Events;
 
 namespace Alachisoft.NCache.Client
@@ -506,6 +507,13 @@ namespace Alachisoft.NCache.Client
                 add.absExpiration = absoluteExpiration.ToUniversalTime().Ticks;
             else if (slidingExpiration != NoSlidingExpiration)
                 add.sldExpiration = slidingExpiration.Ticks;
+            if (item?.Dependency != null)
+            {
+                byte[] dependency = new byte[DependencyTypesHelper.GetDependencySize(item.Dependency)];
+                Span<byte> buffer = dependency;
+                DependencyTypesHelper.SerializeDependency(ref buffer, item.Dependency);
+                add.dependency = dependency;
+            }
             return new Command { type = type, addCommand = add, lockCommand = lockCommand };
         }
 

@@ -144,6 +144,7 @@ namespace Alachisoft.NCache.Caching
                 _context.ExpiryMgr.Start();
                 StartPersistence();
                 StartDatasourceMgr();
+                StartCustomDependencyProviders();
                 StartBridgeReplicator();
                 StartModules();
                 _isRunning = true;
@@ -180,6 +181,7 @@ namespace Alachisoft.NCache.Caching
                 StopLoader();
                 StopPersistence();
                 StopDatasourceMgr();
+                StopCustomDependencyProviders();
                 StopBridgeReplicator();
                 StopModules();
                 _context.SyncManager?.Dispose();

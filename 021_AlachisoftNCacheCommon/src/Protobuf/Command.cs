@@ -48,7 +48,7 @@ namespace Alachisoft.NCache.Common.Protobuf
         [ProtoMember(3)] public bool isDotNetClient { get; set; }
     }
 
-    /// <summary>An add or insert: the value's bytes, its flag and its expirations in ticks.</summary>
+    /// <summary>An add or insert: the value's bytes, its flag, its expirations in ticks and its dependency (written as the runtime's DependencyTypesHelper writes it).</summary>
     [ProtoContract]
     public class AddCommand
     {
@@ -57,6 +57,7 @@ namespace Alachisoft.NCache.Common.Protobuf
         [ProtoMember(3)] public int flag { get; set; }
         [ProtoMember(4)] public long absExpiration { get; set; }
         [ProtoMember(5)] public long sldExpiration { get; set; }
+        [ProtoMember(6)] public byte[] dependency { get; set; }
     }
 
     /// <summary>The key of a get, remove or contains; a get may read through the named provider (a <c>ReadMode</c>).</summary>

@@ -28,6 +28,9 @@ namespace Alachisoft.NCache.SocketServer.Command
                 expiration = FixedExpiration.Create(cache.Context.FakeObjectPool, new DateTime(add.absExpiration, DateTimeKind.Utc));
             else if (add.sldExpiration != 0)
                 expiration = IdleExpiration.Create(cache.Context.FakeObjectPool, new TimeSpan(add.sldExpiration));
+            ExpirationHint dependency = ProtobufHelper.GetDependencyHint(cache, add.key, add.dependency);
+            if (dependency != null)
+                expiration = expiration == null ? dependency : AggregateExpirationHint.Create(cache.Context.FakeObjectPool, expiration, dependency);
 
             if (command.type == Common.Protobuf.Command.Type.INSERT)
             {

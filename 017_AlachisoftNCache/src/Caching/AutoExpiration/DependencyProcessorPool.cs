@@ -1,6 +1,5 @@
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Logger;
-using Alachisoft.NCache.Common.Threading.TimeScheduler;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Serialization;
 using System;

@@ -18,6 +18,9 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
         private readonly LocalCacheBase _cache;
         private readonly CacheRuntimeContext _context;
         private readonly HashSet<object> _index = new HashSet<object>();
+        /// <summary>The items kept under a user's dependency, which the extensible dependency manager's workers evaluate.</summary>
+        private readonly Dictionary<object, ExtensibleDependency> _extensibleIndex = new Dictionary<object, ExtensibleDependency>();
+        private readonly ExtensibleDependencyManager<ExtensibleDependency> _extensibleDependencyMgr;
         private readonly int _cleanInterval;
         private Timer _timer;
         private int _cleaning;
@@ -30,6 +33,7 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
             _cleanInterval = DefaultCleanInterval;
             if (properties != null && properties.Contains("clean-interval"))
                 _cleanInterval = Convert.ToInt32(properties["clean-interval"]);
+            _extensibleDependencyMgr = new ExtensibleDependencyManager<ExtensibleDependency>(this, context, context.NCacheLog);
         }
 
         /// <summary>Set on the member that holds a partition's data, whose cleanups its replica follows.</summary>
@@ -65,21 +69,33 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
         /// <summary>Indexes the key when its entry can expire, and forgets it otherwise.</summary>
         public void UpdateIndex(object key, CacheEntry entry)
         {
+            ExtensibleDependency dependency = FindExtensible(entry.ExpirationHint);
             lock (_index)
             {
                 if (entry.ExpirationHint != null)
                     _index.Add(key);
                 else
                     _index.Remove(key);
+                if (dependency != null)
+                    _extensibleIndex[key] = dependency;
+                else
+                    _extensibleIndex.Remove(key);
             }
+            if (dependency != null)
+                _extensibleDependencyMgr.UpdateIndex(key, dependency);
         }
 
         public void RemoveFromIndex(object key)
         {
+            ExtensibleDependency dependency;
             lock (_index)
             {
                 _index.Remove(key);
+                if (_extensibleIndex.TryGetValue(key, out dependency))
+                    _extensibleIndex.Remove(key);
             }
+            if (dependency != null)
+                _extensibleDependencyMgr.RemoveFromIndex(key, dependency);
         }
 
         public void Clear()
@@ -87,7 +103,42 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
             lock (_index)
             {
                 _index.Clear();
+                _extensibleIndex.Clear();
             }
+            _extensibleDependencyMgr.Clear();
+        }
+
+        /// <summary>Removes the items whose user's dependency a worker found changed.</summary>
+        internal void RemoveDependencyChanged(object[] keys)
+        {
+            foreach (object key in keys)
+                _cache.RemoveIfExpired(key, ItemRemoveReason.DependencyChanged);
+        }
+
+        private static ExtensibleDependency FindExtensible(ExpirationHint hint)
+        {
+            if (hint is AggregateExpirationHint aggregate)
+            {
+                foreach (ExpirationHint inner in aggregate.Hints)
+                    if (inner is ExtensibleDependency dependency) return dependency;
+                return null;
+            }
+            return hint as ExtensibleDependency;
+        }
+
+        /// <summary>Hands every item's user's dependency that no worker holds to the workers again.</summary>
+        private void QueueExtensibleDependencies()
+        {
+            KeyValuePair<object, ExtensibleDependency>[] dependencies;
+            lock (_index)
+            {
+                if (_extensibleIndex.Count == 0)
+                    return;
+                dependencies = new KeyValuePair<object, ExtensibleDependency>[_extensibleIndex.Count];
+                ((ICollection<KeyValuePair<object, ExtensibleDependency>>)_extensibleIndex).CopyTo(dependencies, 0);
+            }
+            foreach (KeyValuePair<object, ExtensibleDependency> pair in dependencies)
+                _extensibleDependencyMgr.UpdateIndex(pair.Key, pair.Value);
         }
 
         /// <summary>Removes every indexed item whose expiration has passed.</summary>
@@ -118,6 +169,7 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
             try
             {
                 Cleanup();
+                QueueExtensibleDependencies();
             }
             catch (Exception e)
             {
@@ -134,6 +186,7 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
         {
             Stop();
             Clear();
+            _extensibleDependencyMgr.Dispose();
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Common.Collections.Generic;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Common;

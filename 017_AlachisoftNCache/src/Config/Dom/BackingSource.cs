@@ -41,7 +41,7 @@ namespace Alachisoft.NCache.Config.Dom
             return source;
         }
 
-        private static Provider[] Providers(XmlElement element)
+        internal static Provider[] Providers(XmlElement element)
         {
             List<Provider> providers = new List<Provider>();
             foreach (XmlElement node in element.GetElementsByTagName("provider"))

@@ -54,6 +54,9 @@ namespace Alachisoft.NCache.Config.Dom
         /// <summary>The read-through providers; null when the cache has no backing source.</summary>
         public BackingSource BackingSource { get; set; }
 
+        /// <summary>The custom dependency providers; null when the cache has none.</summary>
+        public CustomDependencyProvider CustomDependency { get; set; }
+
         /// <summary>The client cache's settings; null for a cache that is no client cache.</summary>
         public ClientCacheSettings ClientCacheSettings { get; set; }
 
@@ -194,6 +197,10 @@ namespace Alachisoft.NCache.Config.Dom
                     XmlElement backingSource = settings["backing-source"];
                     if (backingSource != null)
                         config.BackingSource = BackingSource.Load(backingSource);
+
+                    XmlElement customDependency = settings["custom-dependency"];
+                    if (customDependency != null)
+                        config.CustomDependency = new CustomDependencyProvider { Enabled = Flag(customDependency, "enabled", true), Providers = BackingSource.Providers(customDependency) };
 
                     XmlElement expirationPolicy = settings["expiration-policy"];
                     if (expirationPolicy != null)

@@ -64,6 +64,17 @@ namespace Alachisoft.NCache.Common.Collections.Generic
             return first.Value.Value;
         }
 
+        /// <summary>Takes the first key and item; both are left at their defaults when the queue is empty.</summary>
+        public void Dequeue(out TKey key, out TValue value)
+        {
+            key = default(TKey);
+            value = default(TValue);
+            if (_items.Count == 0)
+                return;
+            key = _items.First.Value.Key;
+            value = Dequeue();
+        }
+
         public TValue GetLastQueuedItem()
         {
             return _items.Last == null ? default(TValue) : _items.Last.Value.Value;

@@ -306,24 +306,24 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
         /// Removes the item when its expiration has passed, and tells the listener. Used by the
         /// expiration manager's cleanup.
         /// </summary>
-        internal bool RemoveIfExpired(object key)
+        internal bool RemoveIfExpired(object key, ItemRemoveReason reason = ItemRemoveReason.Expired)
         {
             lock (_syncRoot)
             {
                 CacheEntry e = GetInternal(key, false, null, false, false);
-                return e != null && RemoveIfExpired(key, e, null);
+                return e != null && RemoveIfExpired(key, e, null, reason);
             }
         }
 
-        private bool RemoveIfExpired(object key, CacheEntry e, OperationContext operationContext)
+        private bool RemoveIfExpired(object key, CacheEntry e, OperationContext operationContext, ItemRemoveReason reason = ItemRemoveReason.Expired)
         {
             if (e.ExpirationHint == null || !e.ExpirationHint.DetermineExpiration(_context))
                 return false;
 
-            CacheEntry removed = RemoveInternal(key, ItemRemoveReason.Expired, false, operationContext, false, true);
+            CacheEntry removed = RemoveInternal(key, reason, false, operationContext, false, true);
             PersistRemove(key, removed, operationContext);
             if (removed != null)
-                NotifyItemRemoved(key, removed, ItemRemoveReason.Expired, operationContext);
+                NotifyItemRemoved(key, removed, reason, operationContext);
             return true;
         }
 
