@@ -46,6 +46,14 @@ namespace Alachisoft.NCache.Common
                 Thread.Sleep(PollInterval);
         }
 
+        /// <summary>Waits until the service no longer runs or the timeout passes.</summary>
+        public void WaitForStop(TimeSpan timeout)
+        {
+            DateTime end = DateTime.UtcNow + timeout;
+            while (IsRunning && DateTime.UtcNow < end)
+                Thread.Sleep(PollInterval);
+        }
+
         public void Dispose()
         {
         }

@@ -49,27 +49,20 @@ namespace Alachisoft.NCache.Management
             return 0;
         }
 
+        /// <summary>The address the node's cluster channels bind to; null when the settings name none.</summary>
+        public string ClusterIP
+        {
+            get { return ServiceConfiguration.BindToClusterIP?.ToString(); }
+        }
+
         public string RestartBridgeService(byte[] userId, byte[] password)
         {
-            return RestartService(TlsRestartUtility.BridgeServiceProcessKey);
+            return NodeServiceRestarter.RestartBridgeService(this);
         }
 
         public string RestartExecutionService(byte[] userId, byte[] password)
         {
-            return RestartService(TlsRestartUtility.ExecutionServiceProcessKey);
-        }
-
-        /// <summary>
-        /// A service that does not run here is not started: the caller is told so. One that runs
-        /// is another process this service does not own; it is left running, and the caller is
-        /// told to restart it.
-        /// </summary>
-        private string RestartService(string serviceName)
-        {
-            string displayName = s_services.First(s => s.Service == serviceName).DisplayName;
-            if (GetServiceProcessID(serviceName) == 0)
-                return displayName + " is not running on this node; it was not restarted.";
-            throw new ManagementException(displayName + " runs as its own process, which this service does not restart. Restart it manually to apply the TLS configuration.");
+            return NodeServiceRestarter.RestartExecutionService();
         }
 
         public bool Authorize(byte[] userId, byte[] password)

@@ -88,6 +88,13 @@ namespace Alachisoft.NCache.Tests.Management
                 Assert.False(state.ExecutionServiceRunning);
                 Assert.Equal(Environment.ProcessId, server.GetServiceProcessID("NCacheSvc"));
 
+                // The restarter finds the bridge service by its management port, as its settings in
+                // bin/bridge name it; this process is run by no service manager.
+                Environment.SetEnvironmentVariable("INVOCATION_ID", null);
+                int bridgePort = ManagementServiceFixture.FreePort();
+                Directory.CreateDirectory(Path.Combine(_fixture.Dir, "bin", "bridge"));
+                File.WriteAllText(Path.Combine(_fixture.Dir, "bin", "bridge", "Alachisoft.NCache.BridgeDaemon.dll.config"),
+                    "<configuration><appSettings><add key=\"NBridgeServer.ManagementPort\" value=\"" + bridgePort + "\"/></appSettings></configuration>");
                 TlsRestartStep step = new TlsRestartStep { Kind = TlsRestartUtility.RestartBridgeServiceStep, Node = "127.0.0.1" };
                 Assert.Contains("not running on this node", TlsRestartUtility.RunStep(step, server, null, null, null));
 
@@ -96,16 +103,19 @@ namespace Alachisoft.NCache.Tests.Management
                 string daemon = Path.Combine(_fixture.Dir, "bin", "bridge", "Alachisoft.NCache.BridgeDaemon");
                 Directory.CreateDirectory(Path.GetDirectoryName(daemon));
                 File.CreateSymbolicLink(daemon, "/bin/sleep");
+                TcpListener management = new TcpListener(IPAddress.Loopback, bridgePort);
+                management.Start();
                 using (System.Diagnostics.Process bridge = System.Diagnostics.Process.Start(daemon, "30"))
                 {
                     try
                     {
                         Assert.Equal(bridge.Id, server.GetServiceProcessID(TlsRestartUtility.BridgeServiceProcessKey));
-                        Assert.Throws<ManagementException>(() => TlsRestartUtility.RunStep(step, server, null, null, null));
+                        Assert.Contains("Restart it manually", Assert.Throws<ManagementException>(() => TlsRestartUtility.RunStep(step, server, null, null, null)).Message);
                     }
                     finally
                     {
                         bridge.Kill();
+                        management.Stop();
                     }
                 }
             }

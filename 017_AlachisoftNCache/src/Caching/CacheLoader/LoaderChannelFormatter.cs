@@ -11,7 +11,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
     /// Converts management commands and responses for the loader channel: protobuf envelopes
     /// carrying compact-binary payloads.
     /// </summary>
-    class LoaderChannelFormatter : IChannelFormatter
+    public class LoaderChannelFormatter : IChannelFormatter
     {
         public byte[] Serialize(object graph)
         {

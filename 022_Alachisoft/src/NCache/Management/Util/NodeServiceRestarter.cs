@@ -40,7 +40,7 @@ namespace Alachisoft.NCache.Management.Util
         private const string BridgeWindowsService = "NBridgeSvc";
         private const string ExecutionWindowsService = "NCExecutionSvc";
         private const string BridgeLinuxDaemon = "Alachisoft.NCache.BridgeDaemon";
-        private const string ExecutionLinuxDaemon = "Alachisoft.NCache.ExecutionDaemon";
+        private const string ExecutionLinuxDaemon = "Alachisoft.NCache.LoaderDaemon";
 
         /// <summary>
         /// How long to wait for the old process to stop.
@@ -142,7 +142,7 @@ namespace Alachisoft.NCache.Management.Util
                     }
                     else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                     {
-                        using (ServiceControl control = new ServiceControl(".", windowsService))
+                        using (Alachisoft.NCache.Common.ServiceControl control = new Alachisoft.NCache.Common.ServiceControl(".", windowsService))
                         {
                             // On Windows the service is stopped and then started by name, each
                             // with its own 25-second timeout.
@@ -257,7 +257,7 @@ namespace Alachisoft.NCache.Management.Util
             {
                 NCacheServiceConfig configuration = ServiceConfiguration.GetConfiguration(
                     "Alachisoft.NCache.BridgeService.dll",
-                    "Alachisoft.NCache.BridgeDaemon.dll");
+                    "Alachisoft.NCache.BridgeDaemon.dll", "bridge");
 
                 if (configuration != null && configuration.AppSettings != null)
                 {
