@@ -145,6 +145,7 @@ namespace Alachisoft.NCache.Caching
                 _context.ExpiryMgr.Start();
                 StartPersistence();
                 StartDatasourceMgr();
+                StartCustomDependencyProviders();
                 StartBridgeReplicator();
                 StartModules();
                 _isRunning = true;
@@ -181,6 +182,7 @@ namespace Alachisoft.NCache.Caching
                 StopLoader();
                 StopPersistence();
                 StopDatasourceMgr();
+                StopCustomDependencyProviders();
                 StopBridgeReplicator();
                 StopModules();
                 _context.SyncManager?.Dispose();
