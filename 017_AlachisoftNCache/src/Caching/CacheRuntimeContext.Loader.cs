@@ -24,7 +24,7 @@ namespace Alachisoft.NCache.Caching
     }
 
     /// <summary>The address a cache serves its clients on.</summary>
-    public class CacheRenderer
+    public partial class CacheRenderer
     {
         public IPAddress IPAddress { get; set; } = IPAddress.Loopback;
 

@@ -6,7 +6,6 @@ using System.Net;
 using Alachisoft.NCache.Common;
 using System.Diagnostics;
 using Alachisoft.NCache.Common.Monitoring;
-using Alachisoft.NCache.Monitoring;
 using Alachisoft.NCache.Common.Topologies.Clustered;
 using System.Reflection;
 using Alachisoft.NCache.Common.Logger;

@@ -32,7 +32,7 @@ namespace Alachisoft.NGroups
     /// </summary>
     public class TcpChannel : IDisposable
     {
-        private const byte Hello = 1, Request = 2, Reply = 3, Failure = 4, OneWay = 5;
+        private const byte Hello = 1, Request = 2, Reply = 3, Failure = 4, OneWay = 5, Probe = 6;
 
         private readonly string _groupName;
         private readonly Address _localAddress;
@@ -67,6 +67,52 @@ namespace Alachisoft.NGroups
         public event Action<Address, object> MemberLeft;
 
         public Address LocalAddress => _localAddress;
+
+        /// <summary>Answers the calls of a process that is not a member (a probe): what the cluster-split manager answers. Probes are refused while none is set.</summary>
+        public IRequestHandler ProbeHandler { get; set; }
+
+        /// <summary>
+        /// Calls the member listening on <paramref name="host"/> without joining its group, over a
+        /// connection of its own, and returns its reply.
+        /// </summary>
+        /// <exception cref="TimeoutException">No reply within <paramref name="timeout"/> milliseconds.</exception>
+        public static object Call(Address host, string groupName, object request, long timeout)
+        {
+            using (TcpClient client = new TcpClient())
+            {
+                if (!client.ConnectAsync(host.IpAddress, host.Port).Wait(TimeSpan.FromMilliseconds(timeout)))
+                    throw new TimeoutException("No connection to " + host + " within " + timeout + " ms.");
+                client.ReceiveTimeout = client.SendTimeout = (int)timeout;
+                NetworkStream stream = client.GetStream();
+                byte[] frame = Frame(Probe, 1, new object[] { groupName, request });
+                stream.Write(frame, 0, frame.Length);
+                byte[] header = new byte[13];
+                try
+                {
+                    stream.ReadExactly(header, 0, 13);
+                }
+                catch (IOException e) when (e.InnerException is SocketException s && s.SocketErrorCode == SocketError.TimedOut)
+                {
+                    throw new TimeoutException("No reply from " + host + " within " + timeout + " ms.");
+                }
+                byte[] body = new byte[BitConverter.ToInt32(header, 0)];
+                stream.ReadExactly(body, 0, body.Length);
+                object reply = CompactBinaryFormatter.FromByteBuffer(body, null);
+                if (header[4] == Failure) throw new Exception((string)reply);
+                return reply;
+            }
+        }
+
+        private static byte[] Frame(byte kind, long requestId, object payload)
+        {
+            byte[] body = CompactBinaryFormatter.ToByteBuffer(payload, null);
+            byte[] frame = new byte[13 + body.Length];
+            BitConverter.TryWriteBytes(new Span<byte>(frame, 0, 4), body.Length);
+            frame[4] = kind;
+            BitConverter.TryWriteBytes(new Span<byte>(frame, 5, 8), requestId);
+            body.CopyTo(frame, 13);
+            return frame;
+        }
 
         public List<Address> Members
         {
@@ -296,12 +342,7 @@ namespace Alachisoft.NGroups
 
             public void Send(byte kind, long requestId, object payload)
             {
-                byte[] body = CompactBinaryFormatter.ToByteBuffer(payload, null);
-                byte[] frame = new byte[13 + body.Length];
-                BitConverter.TryWriteBytes(new Span<byte>(frame, 0, 4), body.Length);
-                frame[4] = kind;
-                BitConverter.TryWriteBytes(new Span<byte>(frame, 5, 8), requestId);
-                body.CopyTo(frame, 13);
+                byte[] frame = Frame(kind, requestId, payload);
                 lock (_stream) _stream.Write(frame, 0, frame.Length);
             }
 
@@ -341,6 +382,12 @@ namespace Alachisoft.NGroups
                                 byte kind = header[4];
                                 ThreadPool.QueueUserWorkItem(_ => Handle(kind, requestId, payload));
                                 break;
+                            case Probe:
+                                object[] probe = (object[])payload;
+                                IRequestHandler prober = _channel.ProbeHandler;
+                                if ((string)probe[0] != _channel._groupName || prober == null) { TrySend(Failure, requestId, "No cluster-split manager of " + probe[0] + " here."); Close(); return; }
+                                ThreadPool.QueueUserWorkItem(_ => Answer(prober, requestId, probe[1]));
+                                break;
                             case Reply:
                                 if (_calls.TryRemove(requestId, out TaskCompletionSource<object> reply)) reply.TrySetResult(payload);
                                 break;
@@ -373,6 +420,19 @@ namespace Alachisoft.NGroups
                     return;
                 }
                 if (kind == Request) TrySend(Reply, requestId, result);
+            }
+
+            /// <summary>Answers a probe; the prober closes the connection once it has the reply.</summary>
+            private void Answer(IRequestHandler prober, long requestId, object request)
+            {
+                try
+                {
+                    TrySend(Reply, requestId, prober.HandleRequest(null, request));
+                }
+                catch (Exception e)
+                {
+                    TrySend(Failure, requestId, e.Message);
+                }
             }
 
             private void TrySend(byte kind, long requestId, object payload)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 using static Alachisoft.NCache.Tests.Cache.LocalCacheFixture;
@@ -15,13 +16,13 @@ namespace Alachisoft.NCache.Tests.Cluster
     /// </summary>
     public class PartitionOfReplicasTests
     {
-        private static string Config(string name, int port, int portA, int portB)
+        private static string Config(string name, int port, int portA, int portB, string clusterSettings = "")
         {
             string logPath = Path.Combine(Path.GetTempPath(), "ncache-tests-logs", port.ToString());
             return "<configuration><cache-config cache-name=\"" + name + "\"><cache-settings inproc=\"False\">" +
                 "<logging enabled=\"True\" trace-errors=\"True\" log-path=\"" + logPath + "\"/>" +
                 "<storage type=\"heap\" cache-size=\"64\"/>" +
-                "<cache-topology topology=\"partitioned-replica\"><cluster-settings operation-timeout=\"10\"><channel tcp-port=\"" + port + "\"/></cluster-settings></cache-topology>" +
+                "<cache-topology topology=\"partitioned-replica\"><cluster-settings operation-timeout=\"10\"><channel tcp-port=\"" + port + "\"/>" + clusterSettings + "</cluster-settings></cache-topology>" +
                 "</cache-settings><cache-deployment><servers>" +
                 "<server-node ip=\"127.0.0.1\" port=\"" + portA + "\"/><server-node ip=\"127.0.0.2\" port=\"" + portB + "\"/>" +
                 "</servers></cache-deployment></cache-config></configuration>";
@@ -73,9 +74,9 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         /// <summary>Starts the member on <paramref name="port"/> and waits while the members find each other and hand the buckets over.</summary>
-        private static Caching.Cache StartMember(string name, int port, int portA, int portB)
+        private static Caching.Cache StartMember(string name, int port, int portA, int portB, string clusterSettings = "")
         {
-            Caching.Cache cache = Caching.Cache.CreateFromConfigString(Config(name, port, portA, portB), name);
+            Caching.Cache cache = Caching.Cache.CreateFromConfigString(Config(name, port, portA, portB, clusterSettings), name);
             cache.Start();
             Thread.Sleep(3000);
             return cache;
@@ -184,6 +185,67 @@ namespace Alachisoft.NCache.Tests.Cluster
                 WaitForStateTransfer(a, b);
                 b.Stop();
                 Assert.Equal(20, ReadAll(a, 20));
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
+        /// <summary>Closes every connection the member (and the replica its process keeps) has to the members on <paramref name="other"/>, as a lost link does.</summary>
+        private static void CutLink(Caching.Cache cache, IPAddress other)
+        {
+            var member = (Caching.Topologies.Clustered.PartitionOfReplicasServerCache)cache.Context.CacheImpl;
+            var mirror = typeof(Caching.Topologies.Clustered.PartitionOfReplicasServerCache).GetField("_mirrorCache", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(member);
+            foreach (var node in new[] { member, (Caching.Topologies.Clustered.PartitionOfReplicasServerCache)mirror })
+            {
+                object channel = typeof(Caching.Topologies.Clustered.ClusterService).GetField("_channel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(node.Cluster);
+                var connections = (System.Collections.IDictionary)channel.GetType().GetField("_connections", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(channel);
+                foreach (System.Collections.DictionaryEntry connection in connections)
+                    if (((Alachisoft.NCache.Common.Net.Address)connection.Key).IpAddress.Equals(other))
+                        connection.Value.GetType().GetMethod("Close").Invoke(connection.Value, null);
+            }
+        }
+
+        /// <summary>The members of the cluster the member is in, replicas included.</summary>
+        private static int Members(Caching.Cache cache)
+        {
+            return ((Caching.Topologies.Clustered.ClusterCacheBase)cache.Context.CacheImpl).Cluster.Members.Count;
+        }
+
+        [Fact]
+        public void TwoMembersThatLostEachOtherMergeBackIntoOneCluster()
+        {
+            typeof(Alachisoft.NCache.Common.Util.ServiceConfiguration).GetProperty("DelayInRestartCacheSplitBrain").SetValue(null, 0);
+            const string recovery = "<split-brain-recovery enable=\"True\" detection-interval=\"1\"/>";
+            var (portA, portB) = TwoPortPairs();
+            Caching.Cache a = StartMember("porSplit", portA, portA, portB, recovery);
+            Caching.Cache b = StartMember("porSplit", portB, portA, portB, recovery);
+            try
+            {
+                for (int i = 0; i < 20; i++) Set(i < 10 ? a : b, "key" + i, "value" + i);
+                Assert.Equal(20, ReadAll(a, 20));
+                Assert.Equal(20, ReadAll(b, 20));
+                WaitForStateTransfer(a, b);
+
+                CutLink(a, IPAddress.Parse("127.0.0.2"));
+                for (int i = 0; i < 100 && (Members(a) > 2 || Members(b) > 2); i++) Thread.Sleep(100);
+                Assert.Equal(2, Members(a)); // each server alone, with the replica its process keeps
+                Assert.Equal(2, Members(b));
+                WaitForStateTransfer(a, b);
+                for (int i = 20; i < 30; i++) Set(b, "key" + i, "value" + i); // the winner's split (the higher address, on a tie) writes while alone
+                Assert.Equal(30, ReadAll(b, 30));
+
+                // a's initiator or b's finds the other split; b wins, and a restarts into b's cluster.
+                for (int i = 0; i < 1200 && !(a.IsRunning && Members(a) == 4 && Members(b) == 4); i++) Thread.Sleep(100);
+                Assert.Equal(4, Members(b));
+                Assert.Equal(4, Members(a));
+                Thread.Sleep(3000); // as a member that starts: the members hand the buckets over
+                WaitForStateTransfer(a, b);
+                Assert.Equal(30, ReadAll(a, 30));
+                Assert.Equal(30, ReadAll(b, 30));
+                Assert.InRange(a.Context.CacheImpl.InternalCache.Count, 1, 29); // a holds its share again, not all
             }
             finally
             {

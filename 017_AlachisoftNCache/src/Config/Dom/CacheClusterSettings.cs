@@ -29,6 +29,10 @@ namespace Alachisoft.NCache.Config.Dom
         [ConfigurationSection("replication-strategy")]
         public ReplicationStrategy ReplicationStrategy { get; set; }
 
+        /// <summary>Whether the members of a cluster that split find each other's splits and merge them; off when the settings name none.</summary>
+        [ConfigurationSection("split-brain-recovery")]
+        public ClusterSplitSetting SplitBrainRecovery { get; set; }
+
         /// <summary>The topology of the cache these settings belong to (its cache-topology's), as the perfmon logger reads it.</summary>
         public string Topology { get; set; }
 
@@ -39,7 +43,33 @@ namespace Alachisoft.NCache.Config.Dom
             XmlElement channel = element["channel"];
             if (channel != null)
                 cluster.Channel.TcpPort = CacheServerConfig.Number(channel, "tcp-port", cluster.Channel.TcpPort);
+            XmlElement splitBrain = element[ConfigurationAttributeNames.CLUSTER_SPLIT_DECTETION];
+            if (splitBrain != null)
+            {
+                cluster.SplitBrainRecovery = new ClusterSplitSetting();
+                cluster.SplitBrainRecovery.IsAutoRecoveryEnabled = string.Equals(CacheServerConfig.Attribute(splitBrain, ConfigurationAttributeNames.CLUSTER_SPLIT_ENABLE), "true", StringComparison.OrdinalIgnoreCase);
+                cluster.SplitBrainRecovery.DetectionInterval = CacheServerConfig.Number(splitBrain, ConfigurationAttributeNames.CLUSTER_SPLIT_INTERVAL, cluster.SplitBrainRecovery.DetectionInterval);
+            }
             return cluster;
+        }
+    }
+
+    /// <summary>
+    /// <code>&lt;split-brain-recovery enable="True" detection-interval="60"/&gt;</code> (seconds between
+    /// two searches for other splits of the cluster).
+    /// </summary>
+    [Serializable]
+    public class ClusterSplitSetting
+    {
+        [ConfigurationAttribute(ConfigurationAttributeNames.CLUSTER_SPLIT_ENABLE)]
+        public bool IsAutoRecoveryEnabled { get; set; }
+
+        [ConfigurationAttribute(ConfigurationAttributeNames.CLUSTER_SPLIT_INTERVAL)]
+        public int DetectionInterval { get; set; } = 60;
+
+        public int GetMillSecondinterval
+        {
+            get { return DetectionInterval * 1000; }
         }
     }
 

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Alachisoft.GardaRia.Common;
-using Runtime=Alachisoft.GardaRia.Runtime;
-using Alachisoft.GardaRia.Runtime.Caching;
-using Alachisoft.GardaRia.Common.Util;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Util;
 using System.Threading;
 using System.Diagnostics;
 
-namespace Alachisoft.GardaRia.Caching
+namespace Alachisoft.NCache.Caching
 {
     class Consolidator : IDisposable
     {
@@ -29,7 +27,7 @@ namespace Alachisoft.GardaRia.Caching
         /// <summary>
         /// Record status and availibility of resources.
         /// </summary>
-        private readonly Alachisoft.GardaRia.Common.Threading.Latch _status;
+        private readonly Alachisoft.NCache.Common.Threading.Latch _status;
 
         /// <summary> 
         /// Virtual reference of Logger providing interface for writer.
@@ -59,7 +57,7 @@ namespace Alachisoft.GardaRia.Caching
         /// <summary> 
         /// Maintains the mapping from judgments to their sequence numbers.
         /// </summary>
-        private readonly Dictionary<Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment, long> _judgmentSequence; 
+        private readonly Dictionary<Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment, long> _judgmentSequence; 
         
         /// <summary>
         /// Maintains a mapping between judgements and sequence numbers.
@@ -67,7 +65,7 @@ namespace Alachisoft.GardaRia.Caching
         /// (which is maintained inside consolidator at all times), incrementing it every time a new judgment is added.
         /// Judgments are then removed from the queue until the sequence number of the removed judgment equals the remove sequence variable.
         /// </summary>
-        private readonly Dictionary<long, Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment> _sequenceJudgments;
+        private readonly Dictionary<long, Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment> _sequenceJudgments;
 
         /// <summary> 
         /// Current task status of the consolidator.
@@ -90,10 +88,10 @@ namespace Alachisoft.GardaRia.Caching
             _context = context;
 
             _mutex = new object();
-            _status = new Alachisoft.GardaRia.Common.Threading.Latch(Suspended);
+            _status = new Alachisoft.NCache.Common.Threading.Latch(Suspended);
 
-            _sequenceJudgments = new Dictionary<long, Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment>();
-            _judgmentSequence = new Dictionary<Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment, long>();
+            _sequenceJudgments = new Dictionary<long, Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment>();
+            _judgmentSequence = new Dictionary<Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment, long>();
 
             _clusterSplitManager = container;
 
@@ -116,7 +114,7 @@ namespace Alachisoft.GardaRia.Caching
         /// <summary>
         /// Following method acts as a queue enqueue method.
         /// </summary>
-        internal bool AcceptJudgment(Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment judgment)
+        internal bool AcceptJudgment(Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment judgment)
         {
             // The token is created before the judgment is queued, so the worker and
             // DiscardJudgment can always read CancelTokenSource without a null check.
@@ -151,7 +149,7 @@ namespace Alachisoft.GardaRia.Caching
         /// The worker polls the token and drops the entry itself. Returns false if the judgment is
         /// unknown or if any error occurs.
         /// </summary>
-        internal bool DiscardJudgment(Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment judgment)
+        internal bool DiscardJudgment(Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment judgment)
         {
             try
             {
@@ -162,7 +160,7 @@ namespace Alachisoft.GardaRia.Caching
                         // This finds the queued instance, which holds the token created in
                         // AcceptJudgment. That may not be the same instance as the argument if
                         // MergeJudgment equality is value-based.
-                        Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment sureJudment = _sequenceJudgments[_judgmentSequence[judgment]];
+                        Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment sureJudment = _sequenceJudgments[_judgmentSequence[judgment]];
                         if (sureJudment != null)
                         {
                             _logger.Log(Name, string.Format("Requesting cancellation of token on judgment with lock id: {0}", judgment.ActiveLock),
@@ -207,7 +205,7 @@ namespace Alachisoft.GardaRia.Caching
                 {
                     _statusReport = ConsolidatorTaskStatus.None;
 
-                    Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment judgment = null;
+                    Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment judgment = null;
 
                     lock (_mutex)
                     {
@@ -249,7 +247,7 @@ namespace Alachisoft.GardaRia.Caching
                             // winning or losing task.
                             if (!judgment.CancelTokenSource.IsCancellationRequested)
                             {
-                                _clusterSplitManager.ProcessMergeJudgment(judgment, _clusterSplitManager.Address.IpAddress.ToString(), Alachisoft.GardaRia.Common.Topologies.Clustered.OperationType.Release);
+                                _clusterSplitManager.ProcessMergeJudgment(judgment, _clusterSplitManager.Address.IpAddress.ToString(), Alachisoft.NCache.Common.Topologies.Clustered.OperationType.Release);
                             }
                         }
                     }
@@ -297,7 +295,7 @@ namespace Alachisoft.GardaRia.Caching
             }
         }
 
-        private void WinningActivity(Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment judgment)
+        private void WinningActivity(Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment judgment)
         {
             try
             {
@@ -306,12 +304,12 @@ namespace Alachisoft.GardaRia.Caching
 
                 var isFirst = true;
 
-                Alachisoft.GardaRia.Common.Topologies.Clustered.IClusterSplitManager firstRemoveManager = null;
+                Alachisoft.NCache.Common.Topologies.Clustered.IClusterSplitManager firstRemoveManager = null;
 
                 // The first loser manager is held back and restarted last. Every other manager is
                 // restarted in list order, with a 5 second pause after each. For losers A, B and
                 // C, the order is B, wait, C, wait, then A.
-                foreach (Alachisoft.GardaRia.Common.Topologies.Clustered.IClusterSplitManager winnerSplitManager in judgment.LoserClusterSplitManagers)
+                foreach (Alachisoft.NCache.Common.Topologies.Clustered.IClusterSplitManager winnerSplitManager in judgment.LoserClusterSplitManagers)
                 {
                     if (isFirst)
                     {
@@ -337,7 +335,7 @@ namespace Alachisoft.GardaRia.Caching
             }
         }
 
-        private void RestartLoserNode(Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment judgment, Alachisoft.GardaRia.Common.Topologies.Clustered.IClusterSplitManager remoteSplitManager)
+        private void RestartLoserNode(Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment judgment, Alachisoft.NCache.Common.Topologies.Clustered.IClusterSplitManager remoteSplitManager)
         {
             // The token is checked here and again inside the try, so a revocation during the log
             // call still stops the restart.
@@ -351,7 +349,7 @@ namespace Alachisoft.GardaRia.Caching
             }
 
             //In case we already have a winning node in the losing node list, we skip restarting this node
-            if (Alachisoft.GardaRia.Common.Topologies.Clustered.SplitManagementUtility.GetActivePartitions(_clusterSplitManager.Members).Contains(remoteSplitManager.Address.IpAddress))
+            if (Alachisoft.NCache.Common.Topologies.Clustered.SplitManagementUtility.GetActivePartitions(_clusterSplitManager.Members).Contains(remoteSplitManager.Address.IpAddress))
             {
                 _logger.Log(Name, string.Format("The node {0} is already in winning partition. It will not be restarted", remoteSplitManager.Address.IpAddress), EventLogEntryType.Information, LogLevel.Error);
                 return;
@@ -398,13 +396,13 @@ namespace Alachisoft.GardaRia.Caching
         /// throwing ping uses up one attempt. A successful ping waits 5 seconds and pings again. So
         /// the loop ends on a winner only after three failures, or when the judgment is revoked.
         /// </summary>
-        private void LosingActivity(Alachisoft.GardaRia.Common.Topologies.Clustered.MergeJudgment judgment)
+        private void LosingActivity(Alachisoft.NCache.Common.Topologies.Clustered.MergeJudgment judgment)
         {
             try
             {
                 int pingAttempts = 0;
 
-                foreach (Alachisoft.GardaRia.Common.Topologies.Clustered.IClusterSplitManager remoteSplitManager in judgment.WinnerClusterSplitManagers)
+                foreach (Alachisoft.NCache.Common.Topologies.Clustered.IClusterSplitManager remoteSplitManager in judgment.WinnerClusterSplitManagers)
                 {
                     pingAttempts = 3;
 
@@ -491,7 +489,7 @@ namespace Alachisoft.GardaRia.Caching
         /// <summary>
         /// Active lock
         /// </summary>
-        Alachisoft.GardaRia.Common.Topologies.Clustered.MergeLock _activeLock;
+        Alachisoft.NCache.Common.Topologies.Clustered.MergeLock _activeLock;
         /// <summary>
         /// Time when intered in locked session. Makes the lock to expire after spacified time.
         /// </summary>
@@ -529,16 +527,16 @@ namespace Alachisoft.GardaRia.Caching
         /// Starts the expiry clock when a lock is generated. A lock then acquired before expiry
         /// keeps this start time rather than a new one.
         /// </summary>
-        internal Alachisoft.GardaRia.Common.Topologies.Clustered.MergeLock GenerateLock()
+        internal Alachisoft.NCache.Common.Topologies.Clustered.MergeLock GenerateLock()
         {
             lock (_mutex)
             {
                 _lockInitalTime = DateTime.Now;
-                return new Alachisoft.GardaRia.Common.Topologies.Clustered.MergeLock();
+                return new Alachisoft.NCache.Common.Topologies.Clustered.MergeLock();
             }
         }
 
-        internal bool AcquireLock(Alachisoft.GardaRia.Common.Topologies.Clustered.MergeLock lockInst)
+        internal bool AcquireLock(Alachisoft.NCache.Common.Topologies.Clustered.MergeLock lockInst)
         {
             lock (_mutex)
             {
@@ -563,7 +561,7 @@ namespace Alachisoft.GardaRia.Caching
         #endregion
 
         #region [Releasing the Lock]
-        internal bool ReleaseLock(Alachisoft.GardaRia.Common.Topologies.Clustered.MergeLock lockInst)
+        internal bool ReleaseLock(Alachisoft.NCache.Common.Topologies.Clustered.MergeLock lockInst)
         {
             lock (_mutex)
             {
@@ -594,7 +592,7 @@ namespace Alachisoft.GardaRia.Caching
         }
         #endregion
 
-        internal bool IsThisLockTaken(Alachisoft.GardaRia.Common.Topologies.Clustered.MergeLock lockInst)
+        internal bool IsThisLockTaken(Alachisoft.NCache.Common.Topologies.Clustered.MergeLock lockInst)
         {
             lock (_mutex)
             {

@@ -57,6 +57,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         public Address LocalAddress => _channel.LocalAddress;
 
+        /// <summary>Answers the calls of processes outside the cluster (the cluster-split managers of other splits).</summary>
+        public IRequestHandler ProbeHandler
+        {
+            get { return _channel.ProbeHandler; }
+            set { _channel.ProbeHandler = value; }
+        }
+
         /// <summary>Counts the views this member has seen.</summary>
         public long LastViewID => System.Threading.Interlocked.Read(ref _lastViewId);
 

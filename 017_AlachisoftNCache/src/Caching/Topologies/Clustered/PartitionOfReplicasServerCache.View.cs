@@ -41,6 +41,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             _selfJoined.Set();
             _mirrorCache?.JoinCluster();
             _mirrorCacheLatch.SetStatusBit((byte)StateTransferStatus.HASMAP_INSTALL_COMPLETE, 0);
+            StartClusterSplitManager();
         }
 
         /// <summary>
@@ -223,6 +224,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The replica this process keeps and the replicator stop with this member.</summary>
         public override void Dispose()
         {
+            StopClusterSplitManager();
             // The members that take buckets from this one (or are yet to) have them before it leaves.
             for (long waited = 0; waited < Cluster.Timeout && (_corresponders != null && _corresponders.Count > 0 || DistributionMgr.InStateTransfer()); waited += 100) Thread.Sleep(100);
             // What is queued for the replica goes before this member leaves.
