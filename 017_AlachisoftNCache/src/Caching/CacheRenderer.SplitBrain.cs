@@ -15,6 +15,13 @@ namespace Alachisoft.NCache.Caching
     /// </summary>
     public partial class CacheRenderer
     {
+        /// <summary>
+        /// How the process's host restarts a cache it serves (stops it and starts it with all it
+        /// serves it with); false for a cache it does not serve. Null where caches run without a
+        /// host; a cache not restarted by it stops and starts itself.
+        /// </summary>
+        public static System.Func<Cache, bool> CacheRestarter { get; set; }
+
         public double GetWeightedScore(string cacheName, string serverName)
         {
             return (double)Call(cacheName, serverName, "WeightedScore");

@@ -155,10 +155,12 @@ namespace Alachisoft.NCache.Caching
                 return false;
             }
             Cache cache = _context.CacheRoot;
+            Func<Cache, bool> restarter = CacheRenderer.CacheRestarter;
             Task.Run(() =>
             {
                 try
                 {
+                    if (restarter != null && restarter(cache)) return;
                     cache.Stop();
                     cache.Start();
                 }

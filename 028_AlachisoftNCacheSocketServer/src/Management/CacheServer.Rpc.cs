@@ -38,6 +38,15 @@ namespace Alachisoft.NCache.Management
             listener.Start();
             _managementAddress = address;
             _managementListener = listener;
+            // The loser of a split-brain merge restarts its cache as the management restarts one.
+            Caching.CacheRenderer.CacheRestarter = cache =>
+            {
+                lock (_sync)
+                    if (!_caches.TryGetValue(cache.Name, out Caching.Cache served) || !ReferenceEquals(served, cache)) return false;
+                StopCache(cache.Name);
+                StartServedCache(cache.Name);
+                return true;
+            };
         }
 
         /// <summary>The port the management calls are served on.</summary>
@@ -47,6 +56,7 @@ namespace Alachisoft.NCache.Management
         {
             _managementListener?.Stop();
             _managementListener = null;
+            Caching.CacheRenderer.CacheRestarter = null;
         }
 
         public ArrayList GetRunningCaches(string userId, string password)
