@@ -65,12 +65,11 @@ namespace Alachisoft.NCache.Caching
         }
 
         /// <summary>
-        /// The first member of a cache's cluster coordinates it. The caches this engine builds have
-        /// no cluster, so their one node is that member.
+        /// The first member of a cache's cluster coordinates it; a cache on one node is that member.
         /// </summary>
         public bool IsCoordinator
         {
-            get { return true; }
+            get { return _context.CacheImpl == null || _context.CacheImpl.IsCoordinator; }
         }
 
         /// <summary>Stores a value over whatever the key held; bytes are kept as the cache keeps a client's.</summary>

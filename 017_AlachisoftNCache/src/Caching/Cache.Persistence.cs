@@ -23,13 +23,28 @@ namespace Alachisoft.NCache.Caching
             return new PersistenceInternalLocalCache(cacheClasses, null, cacheClass, null, _context, null);
         }
 
+        /// <summary>
+        /// The persistence store of a clustered cache whose configuration names one, made before
+        /// the topology so that its stores find it.
+        /// </summary>
+        private void CreateClusteredPersistenceStore(string topology)
+        {
+            if (_configuration.DataPersistence == null)
+                return;
+            Hashtable cache = new Hashtable();
+            cache["data-persistence"] = _configuration.DataPersistence.GetProperties();
+            Hashtable properties = new Hashtable();
+            properties["cache"] = cache;
+            _context.DataPersistenceStore = PersistenceStoreFactory.CreateStoreInstance(topology, Name, false, _context, properties, new CacheInfo { Name = Name });
+        }
+
         /// <summary>Starts the persistence store once the topology is up and has it load the stored data.</summary>
         private void StartPersistence()
         {
             if (_context.DataPersistenceStore == null)
                 return;
             _context.DataPersistenceStore.Initialize();
-            _context.CacheImpl.LoadPersistedBucketsData(_context.CacheImpl.GetFunctionalBuckets());
+            _context.CacheImpl.LoadDataFromPersistenceStore();
         }
 
         /// <summary>Holds back the writes to the persistence store; the changes wait in its queue until <see cref="ResumePersistence"/>.</summary>

@@ -254,6 +254,7 @@ namespace Alachisoft.NCache.Caching
                     clientCache.Attach(new IndexedLocalCache(cacheClasses, null, cacheClass, null, _context), this, _context);
                     return clientCache;
                 case "partitioned-replica":
+                    CreateClusteredPersistenceStore(type);
                     PartitionOfReplicasServerCache partitions = new PartitionOfReplicasServerCache(cacheClasses, cacheClass, this, _context, null, false);
                     partitions.JoinCluster();
                     return partitions;

@@ -18,11 +18,17 @@ namespace Alachisoft.NCache.Storage
         NotEnoughSpace
     }
 
+    /// <summary>A store whose size also counts the bytes a persistence store holds in memory for it.</summary>
+    public interface ISizeableIndexStore
+    {
+        Alachisoft.NCache.Common.ISizableIndex ISizablePersistenceStore { get; set; }
+    }
+
     /// <summary>
     /// Keeps the entries on the managed heap and keeps count of the bytes they take, against a
     /// limit. Callers serialize access to it.
     /// </summary>
-    public class ClrHeapStorageProvider : IDisposable
+    public class ClrHeapStorageProvider : IDisposable, ISizeableIndexStore
     {
         private Dictionary<object, CacheEntry> _itemDict = new Dictionary<object, CacheEntry>();
         private Dictionary<object, long> _itemSizes = new Dictionary<object, long>();
@@ -40,9 +46,12 @@ namespace Alachisoft.NCache.Storage
             get { return _itemDict.Count; }
         }
 
+        /// <summary>The persistence store whose queued changes count in <see cref="Size"/>.</summary>
+        public Alachisoft.NCache.Common.ISizableIndex ISizablePersistenceStore { get; set; }
+
         public long Size
         {
-            get { return _dataSize; }
+            get { return _dataSize + (ISizablePersistenceStore != null ? ISizablePersistenceStore.IndexInMemorySize : 0); }
         }
 
         public long MaxSize

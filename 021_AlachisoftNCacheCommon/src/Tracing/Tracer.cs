@@ -12,6 +12,11 @@ namespace Alachisoft.NCache.Common.Tracing
             Write("transfer", module, message, cacheName);
         }
 
+        public static void CorresponderTransferLog(string module, string message, string cacheName)
+        {
+            Write("corresponder transfer", module, message, cacheName);
+        }
+
         public static void LoggedOperations(string module, string message, string cacheName)
         {
             Write("logged operations", module, message, cacheName);

@@ -67,6 +67,8 @@ namespace Alachisoft.NCache.Tests.Persistence
             public void OnBucketCompletelyLoaded(int bucketId) { }
             public void OnAllBucketsDataLoaded() { }
             public ArrayList GetFunctionalBuckets() => new ArrayList { 0 };
+            public int MaxBuckets => 1;
+            public bool IsCoordinator => true;
         }
 
         /// <summary>No counters are kept in these tests.</summary>

@@ -15,14 +15,15 @@ namespace Alachisoft.NCache.Tests.Cluster
     /// </summary>
     public class PartitionOfReplicasTests
     {
-        private static string Config(string name, int port, int portA, int portB)
+        /// <param name="settings">More of the cache's settings, such as its data persistence.</param>
+        internal static string Config(string name, int port, int portA, int portB, string settings = "")
         {
             string logPath = Path.Combine(Path.GetTempPath(), "ncache-tests-logs", port.ToString());
             return "<configuration><cache-config cache-name=\"" + name + "\"><cache-settings inproc=\"False\">" +
                 "<logging enabled=\"True\" trace-errors=\"True\" log-path=\"" + logPath + "\"/>" +
                 "<storage type=\"heap\" cache-size=\"64\"/>" +
                 "<cache-topology topology=\"partitioned-replica\"><cluster-settings operation-timeout=\"10\"><channel tcp-port=\"" + port + "\"/></cluster-settings></cache-topology>" +
-                "</cache-settings><cache-deployment><servers>" +
+                settings + "</cache-settings><cache-deployment><servers>" +
                 "<server-node ip=\"127.0.0.1\" port=\"" + portA + "\"/><server-node ip=\"127.0.0.2\" port=\"" + portB + "\"/>" +
                 "</servers></cache-deployment></cache-config></configuration>";
         }
@@ -73,22 +74,22 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         /// <summary>Starts the member on <paramref name="port"/> and waits while the members find each other and hand the buckets over.</summary>
-        private static Caching.Cache StartMember(string name, int port, int portA, int portB)
+        internal static Caching.Cache StartMember(string name, int port, int portA, int portB, string settings = "")
         {
-            Caching.Cache cache = Caching.Cache.CreateFromConfigString(Config(name, port, portA, portB), name);
+            Caching.Cache cache = Caching.Cache.CreateFromConfigString(Config(name, port, portA, portB, settings), name);
             cache.Start();
             Thread.Sleep(3000);
             return cache;
         }
 
         /// <summary>Waits while either member (or the replica it keeps) still fetches buckets.</summary>
-        private static void WaitForStateTransfer(params Caching.Cache[] caches)
+        internal static void WaitForStateTransfer(params Caching.Cache[] caches)
         {
             for (int i = 0; i < 300 && caches.Any(c => c.Context.CacheImpl.IsClusterInStateTransfer()); i++) Thread.Sleep(100);
         }
 
         /// <summary>Reads every key on the cache until all are there, or the time is up; returns how many were.</summary>
-        private static int ReadAll(Caching.Cache cache, int count)
+        internal static int ReadAll(Caching.Cache cache, int count)
         {
             int found = 0;
             for (int attempt = 0; attempt < 300 && found < count; attempt++)

@@ -82,6 +82,18 @@ namespace Alachisoft.NCache.Caching.Topologies
             }
         }
 
+        /// <summary>The buckets the cache's keys fall into: a cache that is not partitioned keeps all in bucket 0.</summary>
+        public virtual int MaxBuckets
+        {
+            get { return 1; }
+        }
+
+        /// <summary>Whether this node coordinates the cache's cluster; a cache on one node does.</summary>
+        public virtual bool IsCoordinator
+        {
+            get { return true; }
+        }
+
         public virtual void LogLoadingStatusOfBuckets()
         {
         }

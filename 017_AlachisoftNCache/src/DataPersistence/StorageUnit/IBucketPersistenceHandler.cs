@@ -39,5 +39,27 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         void ValidatePause();
 
         void ResumePersistence();
+
+        int BucketId { get; }
+
+        void DisposeConnection();
+
+        /// <summary>The queued changes not yet written, for the member the bucket goes to.</summary>
+        System.Collections.ArrayList GetOperationsToBePersisted(bool moveData, out System.Collections.ArrayList keysList);
+
+        /// <summary>Queues the changes the bucket's previous holder had not written.</summary>
+        void AddOperations(System.Collections.ArrayList operations);
+
+        void OnBucketReceiveStarted();
+
+        void OnBucketReceived();
+
+        void AddQueueMark(Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceQueueSync.PersistenceQueueMark queueMark);
+
+        void AddSyncToken(Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceQueueSync.IPQueueSyncToken syncToken);
+
+        void GeneratePeriodicToken();
+
+        void ApplySyncToken();
     }
 }

@@ -10,7 +10,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
     /// A cache's persistence store as the cache uses it: it takes the cache's changes, writes
     /// them out in batches and loads the stored data back.
     /// </summary>
-    internal interface IStorageLogicUnit : IDisposable
+    internal interface IStorageLogicUnit : IDisposable, Alachisoft.NCache.Common.ISizableIndex
     {
         bool IsPersistenceEnabled { get; }
 
@@ -55,5 +55,14 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
 
         /// <summary>Drops the stored data of the buckets the member no longer owns.</summary>
         void RemoveExtraBuckets(IList<int> myOwnedBuckets);
+
+        /// <summary>The changes queued for the bucket and not yet written, for the member the bucket goes to.</summary>
+        System.Collections.ArrayList GetOperationsToBePersisted(int bucketId, bool removeOperationsInQueue, out System.Collections.ArrayList keysList);
+
+        /// <summary>Stops loading the bucket: it goes to another member.</summary>
+        void CancelBucketLoadingTask(int bucketId);
+
+        /// <summary>Closes the bucket's connection to the store.</summary>
+        void DisposeConnection(int bucketId);
     }
 }

@@ -5,10 +5,9 @@ using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Caching.Util;
 using Alachisoft.NCache.Common.Exceptions;
 using Alachisoft.NCache.Common.Logger;
-using Alachisoft.NCache.Common.Statistics.Stopwatch;
 using Alachisoft.NCache.Common.Threading;
 using Alachisoft.NCache.Common.Util;
-using Alachisoft.NCache.CommonExceptions;
+using Alachisoft.NCache.DataPersistence.StorageLogicUnit.ProcessingQueue;
 using Alachisoft.NCache.DataPersistence.CacheDataHandler;
 using Alachisoft.NCache.DataPersistence.StorageLogicUnit.Common;
 using Alachisoft.NCache.DataPersistence.StorageLogicUnit.PersistenceQueueSync;
@@ -27,6 +26,8 @@ using Alachisoft.NCache.Common;
 
 namespace Alachisoft.NCache.DataPersistence.StorageUnit
 {
+    using DataPersistenceStore = StorageLogicUnit;
+
     /// <summary>
     /// Storage logic unit is responsible for logic associated with data storage e.g. persistence, replication etc.
     /// </summary>

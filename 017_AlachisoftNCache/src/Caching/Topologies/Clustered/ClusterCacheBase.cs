@@ -186,6 +186,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         public ClusterService Cluster => _cluster;
 
+        public override bool IsCoordinator => _cluster != null && _cluster.IsCoordinator;
+
+        public override int MaxBuckets => Local.HashedLocalCache.MaxBuckets;
+
         public override CacheBase InternalCache => _internalCache;
 
         public ClusterCacheStatistics Stats => _stats;

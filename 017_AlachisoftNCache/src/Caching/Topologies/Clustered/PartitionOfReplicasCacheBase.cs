@@ -127,9 +127,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 corresponder = _corresponders[src] as StateTxfrCorresponder;
                 if (corresponder == null)
                 {
-                    corresponder = transferType == StateTxfrResponder.PARTITIAL_STATE_TXFR_REQ
-                        ? new PORStateTxfrCorresponder(this, DistributionMgr, src)
-                        : new StateTxfrCorresponder(this, DistributionMgr, src, transferType);
+                    // A persisted cache's buckets go with the changes its store has not written yet.
+                    if (transferType == StateTxfrResponder.PARTITIAL_STATE_TXFR_REQ && IsPersistenceEnabled)
+                        corresponder = new StateTxfrResponderForPersistence(this, DistributionMgr, src, transferType);
+                    else
+                        corresponder = transferType == StateTxfrResponder.PARTITIAL_STATE_TXFR_REQ
+                            ? new PORStateTxfrCorresponder(this, DistributionMgr, src)
+                            : new StateTxfrCorresponder(this, DistributionMgr, src, transferType);
                     _corresponders[src] = corresponder;
                 }
             }

@@ -377,7 +377,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 // to the sub-cluster coordinator.
                 if (_context.DataPersistenceStore is not null &&
                     _context.DataPersistenceStore.IsPersistenceEnabled)
-                    return CurrentSubCluster.IsCoordinator;
+                    return CurrentSubCluster != null && CurrentSubCluster.IsCoordinator;
                 else
                     return false;
             }

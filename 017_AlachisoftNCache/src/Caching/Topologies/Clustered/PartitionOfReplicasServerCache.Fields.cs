@@ -23,7 +23,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         {
             _isStartedAsMirror = isStartedAsMirror;
             _stats = new ClusterCacheStatistics { ClassName = "partitioned-replicas-server" };
-            _internalCache = new HashedLocalCache(cacheClasses, this, properties, this, context, !isStartedAsMirror);
+            // A member's own partition of a persisted cache reads its buckets from the store while they load.
+            _internalCache = context.DataPersistenceStore != null && !isStartedAsMirror
+                ? new PersistenceHashedLocalCache(cacheClasses, this, properties, this, context, true, QueryAnalyzer)
+                : new HashedLocalCache(cacheClasses, this, properties, this, context, !isStartedAsMirror);
 
             CacheServerConfig config = context.CacheRoot.Configuration;
             int clusterPort = config.Cluster.Channel.TcpPort;

@@ -17,10 +17,45 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
         /// <summary>The keys changed since they were last taken, kept when the store logs its entries (a partition's data, which its replica follows).</summary>
         private readonly HashSet<object> _changedKeys;
 
+        /// <summary>The state kept for each bucket of this store, made by <see cref="InitializeBucketInfo"/>.</summary>
+        protected BucketInfo[] _bucketsInfo;
+
+        protected readonly object _bucketsInfoMutex = new object();
+
         public HashedLocalCache(IDictionary cacheClasses, CacheBase parentCache, IDictionary properties, ICacheEventsListener listener, CacheRuntimeContext context, bool logEntries)
             : base(cacheClasses, parentCache, properties, listener, context)
         {
             if (logEntries) _changedKeys = new HashSet<object>();
+        }
+
+        /// <summary>A store made with the cache's continuous-query analyzer.</summary>
+        public HashedLocalCache(IDictionary cacheClasses, CacheBase parentCache, IDictionary properties, ICacheEventsListener listener, CacheRuntimeContext context, bool logEntries, Queries.ActiveQueryAnalyzer activeQueryAnalyzer)
+            : this(cacheClasses, parentCache, properties, listener, context, logEntries)
+        {
+        }
+
+        /// <summary>The info of the bucket, made when the bucket is first used.</summary>
+        protected virtual BucketInfo InitializeBucketInfo(int bucket)
+        {
+            lock (_bucketsInfoMutex)
+            {
+                if (_bucketsInfo == null) _bucketsInfo = new BucketInfo[MaxBuckets];
+                if (_bucketsInfo[bucket] == null) _bucketsInfo[bucket] = new BucketInfo(bucket);
+                return _bucketsInfo[bucket];
+            }
+        }
+
+        /// <summary>Makes the infos of the buckets this store holds for its member.</summary>
+        public void InitializeBucketInfos(ICollection bucketIds)
+        {
+            foreach (int bucketId in bucketIds)
+                InitializeBucketInfo(bucketId);
+        }
+
+        /// <summary>A replica's store (which logs no entries) leaves persisting to the member whose partition it holds.</summary>
+        protected override bool PersistsChanges
+        {
+            get { return _changedKeys != null; }
         }
 
         /// <summary>The keys added, updated or removed since the last call; none when the store does not log its entries.</summary>
@@ -78,6 +113,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             }
             foreach (object key in keys)
                 Remove(key, ItemRemoveReason.Removed, false, null, 0, Common.Locking.LockAccessType.IGNORE_LOCK, null);
+            lock (_bucketsInfoMutex)
+                if (_bucketsInfo != null) _bucketsInfo[bucketId]?.Clear();
         }
 
         public override void RemoveExtraBuckets(List<int> myOwnedBuckets)
@@ -138,10 +175,27 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
         {
             LogChange(key);
             int bucketId = GetBucketId(key as string);
+            InitializeBucketInfo(bucketId);
             HashSet<object> bucket;
             if (!_keysByBucket.TryGetValue(bucketId, out bucket))
                 _keysByBucket[bucketId] = bucket = new HashSet<object>();
             bucket.Add(key);
+        }
+    }
+
+    /// <summary>What a store keeps of one bucket.</summary>
+    public class BucketInfo
+    {
+        public int BucketId { get; }
+
+        public BucketInfo(int bucketId)
+        {
+            BucketId = bucketId;
+        }
+
+        /// <summary>The bucket's data is gone from the store.</summary>
+        internal virtual void Clear()
+        {
         }
     }
 }

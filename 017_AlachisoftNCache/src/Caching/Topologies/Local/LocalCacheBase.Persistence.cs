@@ -28,7 +28,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
         /// <summary>Queues a change for the cache's persistence store; changes the store makes itself are not queued.</summary>
         private void Persist(AbstractPersistenceOperation operation, OperationContext operationContext)
         {
-            if (_context.DataPersistenceStore == null)
+            if (_context.DataPersistenceStore == null || !PersistsChanges)
                 return;
             if (operationContext != null && operationContext.Contains(OperationContextFieldName.IsPersistenceOperation))
                 return;
@@ -53,9 +53,16 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 Persist(PersistenceOperationsUtil.CreateRemoveOperation(key as string), operationContext);
         }
 
+        /// <summary>Whether this store's changes go to the persistence store; a replica's copy is persisted by the member whose partition it is.</summary>
+        protected virtual bool PersistsChanges
+        {
+            get { return true; }
+        }
+
         private void PersistClear()
         {
-            _context.DataPersistenceStore?.ClearData();
+            if (PersistsChanges)
+                _context.DataPersistenceStore?.ClearData();
         }
     }
 }

@@ -11,32 +11,48 @@ namespace Alachisoft.NCache.DataPersistence.StorageLogicUnit.ProcessingQueue
     internal class AsyncProcessor
     {
         private readonly Queue<IAsyncTask> _tasks = new Queue<IAsyncTask>();
-        private Thread _worker;
+        private readonly List<Thread> _workers = new List<Thread>();
+        private readonly int _threadCount = 1;
         private bool _windingUp;
-        private bool _busy;
+        private int _busy;
+
+        public AsyncProcessor()
+        {
+        }
+
+        /// <summary>Runs the tasks on <paramref name="threadCount"/> threads, each taking the next task in turn.</summary>
+        public AsyncProcessor(int threadCount, bool isBackground, int priority)
+        {
+            _threadCount = System.Math.Max(1, threadCount);
+        }
 
         public void Start()
         {
             lock (_tasks)
             {
-                if (_worker != null) return;
+                if (_workers.Count > 0) return;
                 _windingUp = false;
-                _worker = new Thread(Run) { IsBackground = true, Name = "AsyncProcessor" };
-                _worker.Start();
+                for (int i = 0; i < _threadCount; i++)
+                {
+                    Thread worker = new Thread(Run) { IsBackground = true, Name = "AsyncProcessor" };
+                    _workers.Add(worker);
+                    worker.Start();
+                }
             }
         }
 
         public void Stop()
         {
-            Thread worker;
+            List<Thread> workers;
             lock (_tasks)
             {
-                worker = _worker;
-                _worker = null;
+                workers = new List<Thread>(_workers);
+                _workers.Clear();
                 _tasks.Clear();
                 Monitor.PulseAll(_tasks);
             }
-            worker?.Interrupt();
+            foreach (Thread worker in workers)
+                worker.Interrupt();
         }
 
         public void Enqueue(IAsyncTask task)
@@ -61,7 +77,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageLogicUnit.ProcessingQueue
             var clock = Stopwatch.StartNew();
             lock (_tasks)
             {
-                while ((_tasks.Count > 0 || _busy) && _worker != null)
+                while ((_tasks.Count > 0 || _busy > 0) && _workers.Count > 0)
                 {
                     long left = interval - clock.ElapsedMilliseconds;
                     if (left <= 0) break;
@@ -82,11 +98,11 @@ namespace Alachisoft.NCache.DataPersistence.StorageLogicUnit.ProcessingQueue
                     {
                         while (_tasks.Count == 0)
                         {
-                            if (_worker != Thread.CurrentThread) return;
+                            if (!_workers.Contains(Thread.CurrentThread)) return;
                             Monitor.Wait(_tasks);
                         }
                         task = _tasks.Dequeue();
-                        _busy = true;
+                        _busy++;
                     }
                     try { task.Process(); }
                     catch (ThreadInterruptedException) { throw; }
@@ -95,7 +111,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageLogicUnit.ProcessingQueue
                     {
                         lock (_tasks)
                         {
-                            _busy = false;
+                            _busy--;
                             Monitor.PulseAll(_tasks);
                         }
                     }

@@ -29,5 +29,11 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.Common
         void OnAllBucketsDataLoaded();
 
         ArrayList GetFunctionalBuckets();
+
+        /// <summary>The number of buckets the cache's keys fall into.</summary>
+        int MaxBuckets { get; }
+
+        /// <summary>Whether this member coordinates the cluster.</summary>
+        bool IsCoordinator { get; }
     }
 }

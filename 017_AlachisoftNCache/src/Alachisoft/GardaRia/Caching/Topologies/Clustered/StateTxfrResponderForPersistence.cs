@@ -1,27 +1,12 @@
-using Alachisoft.GardaRia.Common;
-using Alachisoft.GardaRia.Common.DataStructures.Clustered;
-using Alachisoft.GardaRia.Common.Enum;
-using Alachisoft.GardaRia.Common.Net;
-using Alachisoft.GardaRia.Common.Stats;
 using System;
 using System.Collections;
 using System.Threading;
-using Alachisoft.GardaRia.Common.DataReader;
-using Alachisoft.GardaRia.Common.Util;
-using Alachisoft.GardaRia.Caching.Util;
-using Alachisoft.GardaRia.Persistence;
-using Alachisoft.GardaRia.Caching.AutoExpiration;
-using Alachisoft.GardaRia.Caching.CacheSynchronization;
-using Alachisoft.GardaRia.Caching.Queries;
-using Alachisoft.GardaRia.Parser;
-using Alachisoft.GardaRia.Common.Pooling;
-using Alachisoft.GardaRia.Database;
-using Alachisoft.GardaRia.Caching.Pooling;
-using Alachisoft.GardaRia.Caching.Topologies.Clustered.Functions;
-using Alachisoft.GardaRia.Caching.Topologies.Clustered.Events;
-using Alachisoft.GardaRia.Caching.Topologies.Clustered.Operations;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.DataStructures.Clustered;
+using Alachisoft.NCache.Common.Net;
+using Alachisoft.NCache.Common.Tracing;
 
-namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
+namespace Alachisoft.NCache.Caching.Topologies.Clustered
 {
     /// <summary>
     /// Data provider used for state txfr contains entries along with the attributes
@@ -81,7 +66,7 @@ namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
             }
             catch (Exception ex)
             {
-                _parent.Context.GardaRiaLog.Error("StateTxfrResponderForPresistence", ex.Message);
+                _parent.Context.NCacheLog.Error("StateTxfrResponderForPresistence", ex.Message);
                 throw;
             }
             finally
@@ -112,8 +97,8 @@ namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
 
             if (!_isCurrentBucketLoaded) //either bucket is under loading or suffering a differential state transfer
             {
-                if (_parent.Context.GardaRiaLog.IsInfoEnabled)
-                    _parent.Context.GardaRiaLog.Info("StateTxfrResponderForPersistence", $"Bucket: {bucketId} not loaded in-memory, so only messages will be transfered.");
+                if (_parent.Context.NCacheLog.IsInfoEnabled)
+                    _parent.Context.NCacheLog.Info("StateTxfrResponderForPersistence", $"Bucket: {bucketId} not loaded in-memory, so only messages will be transfered.");
 
                 if (Tracer.IsDebugEnabled)
                     Tracer.CorresponderTransferLog($"[uid: {this._uid} bucket: {bucketId}]", "bucket not laoded yet. cancelling the loading.", _parent.UniqueName);
@@ -125,8 +110,8 @@ namespace Alachisoft.GardaRia.Caching.Topologies.Clustered
             }
             else
             {
-                if (_parent.Context.GardaRiaLog.IsInfoEnabled)
-                    _parent.Context.GardaRiaLog.Info("StateTxfrResponderForPersistence", $"Bucket: {bucketId} completely loaded in-memory, so it will be state transfered.");
+                if (_parent.Context.NCacheLog.IsInfoEnabled)
+                    _parent.Context.NCacheLog.Info("StateTxfrResponderForPersistence", $"Bucket: {bucketId} completely loaded in-memory, so it will be state transfered.");
             }
         }
 

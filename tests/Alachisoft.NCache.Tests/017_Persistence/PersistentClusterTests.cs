@@ -1,0 +1,84 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Common.Enum;
+using Alachisoft.NCache.DataPersistence.PersistenceProvider;
+using Alachisoft.NCache.Tests.Cluster;
+using Xunit;
+using static Alachisoft.NCache.Tests.Cache.LocalCacheFixture;
+
+namespace Alachisoft.NCache.Tests.Persistence
+{
+    /// <summary>
+    /// A partition-of-replicas cache whose members persist their buckets to one LiteDB store,
+    /// started and stopped the way the service does it.
+    /// </summary>
+    [Collection("Persistence install")]
+    public class PersistentClusterTests : IDisposable
+    {
+        private readonly string _previousDir = Environment.GetEnvironmentVariable("NCACHE_INSTALL_DIR");
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "nc-pcluster-" + Guid.NewGuid().ToString("N"));
+
+        public PersistentClusterTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "install"));
+            Directory.CreateSymbolicLink(Path.Combine(_root, "install", "lib"), AppContext.BaseDirectory);
+            Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", Path.Combine(_root, "install"));
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", _previousDir);
+            Directory.Delete(_root, true);
+        }
+
+        [Fact]
+        public void EveryKeyOutlivesARestartOfBothMembers_AndAJoiningMemberTakesItsBuckets()
+        {
+            string connectionString = Convert.ToBase64String(EncryptionUtil.Encrypt(
+                PersistenceProvidersHandler.CreatePersistenceProvider(true, "store", PersistenceProviderType.LiteDB,
+                    new Hashtable { ["Path"] = _root, ["CacheName"] = "pcluster", ["CacheType"] = "partitioned-replica" }).ConnectionString));
+            string persistence =
+                "<data-persistence store-name=\"store\">" +
+                "<provider-settings provider-type=\"LiteDB\" connection-string=\"" + connectionString + "\"/>" +
+                "<operation-setting persistence-interval=\"100\"/>" +
+                "</data-persistence>";
+            var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
+
+            Caching.Cache a = PartitionOfReplicasTests.StartMember("pcluster", portA, portA, portB, persistence);
+            Caching.Cache b = PartitionOfReplicasTests.StartMember("pcluster", portB, portA, portB, persistence);
+            try
+            {
+                PartitionOfReplicasTests.WaitForStateTransfer(a, b);
+                for (int i = 0; i < 20; i++) Set(i % 2 == 0 ? a : b, "key" + i, "value" + i);
+                Assert.Equal(20, PartitionOfReplicasTests.ReadAll(b, 20));
+                Thread.Sleep(1500);
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+
+            a = PartitionOfReplicasTests.StartMember("pcluster", portA, portA, portB, persistence);
+            b = null;
+            try
+            {
+                Assert.Equal(20, PartitionOfReplicasTests.ReadAll(a, 20));
+
+                b = PartitionOfReplicasTests.StartMember("pcluster", portB, portA, portB, persistence);
+                PartitionOfReplicasTests.WaitForStateTransfer(a, b);
+                Assert.Equal(20, PartitionOfReplicasTests.ReadAll(b, 20));
+                Assert.InRange(b.Context.CacheImpl.InternalCache.Count, 1, 19); // its own share, not all
+            }
+            finally
+            {
+                b?.Stop();
+                a.Stop();
+            }
+        }
+    }
+}
