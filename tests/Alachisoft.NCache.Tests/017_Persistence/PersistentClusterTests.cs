@@ -79,6 +79,17 @@ namespace Alachisoft.NCache.Tests.Persistence
                 b?.Stop();
                 a.Stop();
             }
+
+            // The buckets the first member handed over stay in the store.
+            a = PartitionOfReplicasTests.StartMember("pcluster", portA, portA, portB, persistence);
+            try
+            {
+                Assert.Equal(20, PartitionOfReplicasTests.ReadAll(a, 20));
+            }
+            finally
+            {
+                a.Stop();
+            }
         }
     }
 }

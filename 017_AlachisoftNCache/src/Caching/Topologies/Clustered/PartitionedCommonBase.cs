@@ -2827,6 +2827,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 OperationContext operationContext = new OperationContext();
                 // Marks the insert as persistence-internal so it is told apart from client writes.
                 operationContext.Add(OperationContextFieldName.PersistenceInternal, true);
+                // The store's own write: the store is not asked for the entry again, nor given it back.
+                operationContext.Add(OperationContextFieldName.IsPersistenceOperation, true);
                 
                 if (cacheEntry != null)
                 {

@@ -45,12 +45,6 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             }
         }
 
-        /// <summary>Makes the infos of the buckets this store holds for its member.</summary>
-        public void InitializeBucketInfos(ICollection bucketIds)
-        {
-            foreach (int bucketId in bucketIds)
-                InitializeBucketInfo(bucketId);
-        }
 
         /// <summary>A replica's store (which logs no entries) leaves persisting to the member whose partition it holds.</summary>
         protected override bool PersistsChanges
@@ -99,7 +93,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             }
         }
 
-        /// <summary>Removes every item of the bucket.</summary>
+        /// <summary>
+        /// Removes every item of the bucket; the bucket's data lives on where it went, so its
+        /// persistence store keeps it.
+        /// </summary>
         public void RemoveBucketData(int bucketId)
         {
             object[] keys;
@@ -112,7 +109,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 bucket.CopyTo(keys);
             }
             foreach (object key in keys)
-                Remove(key, ItemRemoveReason.Removed, false, null, 0, Common.Locking.LockAccessType.IGNORE_LOCK, null);
+            {
+                if (PersistsChanges && _context.DataPersistenceStore != null)
+                    lock (_syncRoot) RemoveInternal(key, ItemRemoveReason.Removed, false, null, false, false);
+                else
+                    Remove(key, ItemRemoveReason.Removed, false, null, 0, Common.Locking.LockAccessType.IGNORE_LOCK, null);
+            }
             lock (_bucketsInfoMutex)
                 if (_bucketsInfo != null) _bucketsInfo[bucketId]?.Clear();
         }
