@@ -30,7 +30,8 @@ namespace Alachisoft.NCache.Common.Monitoring
     public enum MonitoringEntityType
     {
         Cache,
-        Counter
+        Counter,
+        Publisher
     }
 
     public interface IMonitorableEntity

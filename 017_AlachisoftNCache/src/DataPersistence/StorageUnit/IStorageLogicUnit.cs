@@ -62,6 +62,9 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         /// <summary>Stops loading the bucket: it goes to another member.</summary>
         void CancelBucketLoadingTask(int bucketId);
 
+        /// <summary>Sets the store's queue counters from its buckets' queues.</summary>
+        void SetPersistenceCounterValues();
+
         /// <summary>Closes the bucket's connection to the store.</summary>
         void DisposeConnection(int bucketId);
     }

@@ -16,10 +16,9 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
 
         private IPersistenceStatisticsCounter InitializeCounters(CacheInfo cacheInfo, bool inProc, bool isStartingAsMirror)
         {
-            IPersistenceStatisticsCounter counter = new StoreStatisticsCounter();
+            IPersistenceStatisticsCounter counter = new PersistenceCustomStatsCollector(cacheInfo.Name, inProc);
             counter.NCacheLog = _logger;
             counter.IsPORReplica = isStartingAsMirror;
-            counter.InstanceName = counter.GetInstanceName(cacheInfo.Name, 0, inProc);
             counter.InitializePersistencePerfCounters(inProc);
             return counter;
         }

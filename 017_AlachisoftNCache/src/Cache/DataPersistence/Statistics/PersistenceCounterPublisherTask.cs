@@ -1,4 +1,4 @@
-using Alachisoft.NCache.Common.Threading.TimeScheduler;
+using Alachisoft.NCache.Common.Threading;
 using Alachisoft.NCache.DataPersistence.StorageUnit;
 using Task = Alachisoft.NCache.Common.Threading.TimeScheduler.Task;
 

@@ -154,7 +154,7 @@ namespace Alachisoft.NCache.Cache.DataPersistence.Statistics
                 GenerateIDMap(collection);
                 collection.FromReplica = IsPORReplica;
                 collection.Category = Publisher.Cache;
-                collection.Version = StatsPublisher.GardaRiaVersion;
+                collection.Version = StatsPublisher.NCacheVersion;
                 collection.InstanceName = InstanceName;
                 return collection;
             }
@@ -250,15 +250,15 @@ namespace Alachisoft.NCache.Cache.DataPersistence.Statistics
                 }
                 catch (Exception ex)
                 {
-                    if (GardaRiaLog.IsInfoEnabled)
-                        GardaRiaLog.Info("PerfStatsCollector.UserHasAccessRights", ex.Message);
+                    if (NCacheLog.IsInfoEnabled)
+                        NCacheLog.Info("PerfStatsCollector.UserHasAccessRights", ex.Message);
 
                     return false;
                 }
             }
         }
 
-        public ILogger GardaRiaLog
+        public ILogger NCacheLog
         {
             get { return _gardariaLog; }
             set { _gardariaLog = value; }
