@@ -58,9 +58,9 @@ namespace Alachisoft.NCache.Caching
             PersistenceStore().ResumePersistence();
         }
 
-        private LocalStorageLogicUnit PersistenceStore()
+        private IStorageLogicUnit PersistenceStore()
         {
-            LocalStorageLogicUnit store = _context.DataPersistenceStore as LocalStorageLogicUnit;
+            IStorageLogicUnit store = _context.DataPersistenceStore;
             if (store == null)
                 throw new System.InvalidOperationException("Cache '" + Name + "' keeps no persistence store.");
             return store;

@@ -62,6 +62,11 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         /// <summary>Stops loading the bucket: it goes to another member.</summary>
         void CancelBucketLoadingTask(int bucketId);
 
+        /// <summary>Holds back the writes to the store; the changes wait in its queues.</summary>
+        void PausePersistence();
+
+        void ResumePersistence();
+
         /// <summary>Sets the store's queue counters from its buckets' queues.</summary>
         void SetPersistenceCounterValues();
 
