@@ -17,14 +17,16 @@ namespace Alachisoft.NCache.Tests.Cluster
     /// </summary>
     public class PartitionOfReplicasTests
     {
-        internal static string Config(string name, int port, int portA, int portB, string clusterSettings = "")
+        /// <param name="settings">More of the cache's settings, such as its data persistence.</param>
+        /// <param name="clusterSettings">More of its cluster settings, such as its split-brain recovery.</param>
+        internal static string Config(string name, int port, int portA, int portB, string settings = "", string clusterSettings = "")
         {
             string logPath = Path.Combine(Path.GetTempPath(), "ncache-tests-logs", port.ToString());
             return "<configuration><cache-config cache-name=\"" + name + "\"><cache-settings inproc=\"False\">" +
                 "<logging enabled=\"True\" trace-errors=\"True\" log-path=\"" + logPath + "\"/>" +
                 "<storage type=\"heap\" cache-size=\"64\"/>" +
                 "<cache-topology topology=\"partitioned-replica\"><cluster-settings operation-timeout=\"10\"><channel tcp-port=\"" + port + "\"/>" + clusterSettings + "</cluster-settings></cache-topology>" +
-                "</cache-settings><cache-deployment><servers>" +
+                settings + "</cache-settings><cache-deployment><servers>" +
                 "<server-node ip=\"127.0.0.1\" port=\"" + portA + "\"/><server-node ip=\"127.0.0.2\" port=\"" + portB + "\"/>" +
                 "</servers></cache-deployment></cache-config></configuration>";
         }
@@ -75,22 +77,22 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         /// <summary>Starts the member on <paramref name="port"/> and waits while the members find each other and hand the buckets over.</summary>
-        private static Caching.Cache StartMember(string name, int port, int portA, int portB, string clusterSettings = "")
+        internal static Caching.Cache StartMember(string name, int port, int portA, int portB, string settings = "", string clusterSettings = "")
         {
-            Caching.Cache cache = Caching.Cache.CreateFromConfigString(Config(name, port, portA, portB, clusterSettings), name);
+            Caching.Cache cache = Caching.Cache.CreateFromConfigString(Config(name, port, portA, portB, settings, clusterSettings), name);
             cache.Start();
             Thread.Sleep(3000);
             return cache;
         }
 
         /// <summary>Waits while either member (or the replica it keeps) still fetches buckets.</summary>
-        private static void WaitForStateTransfer(params Caching.Cache[] caches)
+        internal static void WaitForStateTransfer(params Caching.Cache[] caches)
         {
             for (int i = 0; i < 300 && caches.Any(c => c.Context.CacheImpl.IsClusterInStateTransfer()); i++) Thread.Sleep(100);
         }
 
         /// <summary>Reads every key on the cache until all are there, or the time is up; returns how many were.</summary>
-        private static int ReadAll(Caching.Cache cache, int count)
+        internal static int ReadAll(Caching.Cache cache, int count)
         {
             int found = 0;
             for (int attempt = 0; attempt < 300 && found < count; attempt++)
@@ -244,8 +246,8 @@ namespace Alachisoft.NCache.Tests.Cluster
             typeof(Alachisoft.NCache.Common.Util.ServiceConfiguration).GetProperty("DelayInRestartCacheSplitBrain").SetValue(null, 0);
             const string recovery = "<split-brain-recovery enable=\"True\" detection-interval=\"1\"/>";
             var (portA, portB) = TwoPortPairs();
-            Caching.Cache a = StartMember("porSplit", portA, portA, portB, recovery);
-            Caching.Cache b = StartMember("porSplit", portB, portA, portB, recovery);
+            Caching.Cache a = StartMember("porSplit", portA, portA, portB, clusterSettings: recovery);
+            Caching.Cache b = StartMember("porSplit", portB, portA, portB, clusterSettings: recovery);
             try
             {
                 for (int i = 0; i < 20; i++) Set(i < 10 ? a : b, "key" + i, "value" + i);
