@@ -30,7 +30,7 @@ namespace Alachisoft.NCache.Tests.Persistence
     /// way the service does it.
     /// </summary>
     [Collection("Persistence install")]
-    public class PersistentCacheTests : IDisposable
+    public partial class PersistentCacheTests : IDisposable
     {
         private readonly string _previousDir = Environment.GetEnvironmentVariable("NCACHE_INSTALL_DIR");
         private readonly string _root = Path.Combine(Path.GetTempPath(), "nc-pcache-" + Guid.NewGuid().ToString("N"));

@@ -16,25 +16,8 @@ namespace Alachisoft.NCache.Tests.Persistence
     /// A partition-of-replicas cache whose members persist their buckets to one LiteDB store,
     /// started and stopped the way the service does it.
     /// </summary>
-    [Collection("Persistence install")]
-    public class PersistentClusterTests : IDisposable
+    public partial class PersistentCacheTests
     {
-        private readonly string _previousDir = Environment.GetEnvironmentVariable("NCACHE_INSTALL_DIR");
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "nc-pcluster-" + Guid.NewGuid().ToString("N"));
-
-        public PersistentClusterTests()
-        {
-            Directory.CreateDirectory(Path.Combine(_root, "install"));
-            Directory.CreateSymbolicLink(Path.Combine(_root, "install", "lib"), AppContext.BaseDirectory);
-            Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", Path.Combine(_root, "install"));
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", _previousDir);
-            Directory.Delete(_root, true);
-        }
-
         [Fact]
         public void EveryKeyOutlivesARestartOfBothMembers_AndAJoiningMemberTakesItsBuckets()
         {
