@@ -82,14 +82,26 @@ namespace Alachisoft.NCache.Caching
                 new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation));
         }
 
-        public void Remove(object key, OperationContext operationContext)
+        public CompressedValueEntry Remove(object key, OperationContext operationContext)
         {
-            Remove(key, null, null, null, 0, LockAccessType.IGNORE_LOCK, null, operationContext);
+            return Remove(key, null, null, null, 0, LockAccessType.IGNORE_LOCK, null, operationContext);
         }
 
         public void Clear(OperationContext operationContext)
         {
             Clear(null, null, operationContext);
+        }
+
+        /// <summary>Empties the cache's own store (a client cache's copies; nothing reaches the cache behind it).</summary>
+        public void Clear()
+        {
+            Clear(new OperationContext(OperationContextFieldName.IgnoreCacheSizeLimits, true));
+        }
+
+        /// <summary>The local store the cache keeps its items in (a client cache's copies).</summary>
+        public Topologies.Local.IndexedLocalCache IndexedLocalCache
+        {
+            get { return _context.CacheImpl.InternalCache as Topologies.Local.IndexedLocalCache; }
         }
 
         /// <summary>Sends a notification to the cache's nodes: with no cluster, this node alone.</summary>

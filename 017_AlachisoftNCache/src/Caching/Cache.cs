@@ -149,6 +149,7 @@ namespace Alachisoft.NCache.Caching
                 StartBridgeReplicator();
                 StartModules();
                 _isRunning = true;
+                StartDatasetSync();
 
                 logger.CriticalInfo("Cache.Start", "cache '" + Name + "' started.");
                 StartLoader();
@@ -186,6 +187,7 @@ namespace Alachisoft.NCache.Caching
                 StopBridgeReplicator();
                 StopModules();
                 _context.SyncManager?.Dispose();
+                StopDatasetSync();
                 _context.CacheImpl.Dispose();
                 DisposePerfCounters();
                 _context.NCacheLog.CriticalInfo("Cache.Dispose", "cache '" + Name + "' stopped.");
@@ -277,6 +279,7 @@ namespace Alachisoft.NCache.Caching
             CheckKey(key);
             CheckRunning();
             CacheEntry entry = NewEntry(value, expiryHint, flag);
+            entry.ObjectType = typeName;
 
             CacheAddResult result = _context.CacheImpl.Add(key, entry, true, operationContext);
             switch (result)
@@ -290,6 +293,7 @@ namespace Alachisoft.NCache.Caching
             }
             ReplicateToBridge(BridgeOpCodes.Insert, key, entry);
             AddSyncDependency(key, syncDependency, operationContext);
+            DatasetKeyAdded(key, typeName, operationContext);
             return entry.Version;
         }
 
@@ -309,6 +313,7 @@ namespace Alachisoft.NCache.Caching
         {
             CheckKey(key);
             CacheEntry entry = NewEntry(value, expiryHint, flag);
+            entry.ObjectType = typeName;
             ulong stored = Insert(key, entry, lockId, version, accessType, operationContext);
             AddSyncDependency(key, syncDependency, operationContext);
             return stored;
@@ -336,6 +341,7 @@ namespace Alachisoft.NCache.Caching
                     throw new OperationFailedException("Generic operation failure; not enough information is available.");
             }
             if (!IsFromBridge(operationContext)) ReplicateToBridge(BridgeOpCodes.Insert, key, entry);
+            DatasetKeyInserted(key, result, entry.ObjectType, operationContext);
             return entry.Version;
         }
 
@@ -423,13 +429,14 @@ namespace Alachisoft.NCache.Caching
             CheckRunning();
             CacheEntry e = _context.CacheImpl.Remove(key, ItemRemoveReason.Removed, true, lockId, version, accessType, operationContext);
             if (e != null && !IsFromBridge(operationContext)) ReplicateToBridge(BridgeOpCodes.Remove, key, null);
+            DatasetKeyRemoved(key, e, operationContext);
             return e == null ? null : ToValueEntry(e);
         }
 
         public void Clear(BitSet flag, object callbackEntry, OperationContext operationContext)
         {
             CheckRunning();
-            RunMaybeAsync(operationContext, "Cache.Clear", delegate { _context.CacheImpl.Clear(operationContext); if (!IsFromBridge(operationContext)) ReplicateToBridge(BridgeOpCodes.ClearOperation, null, null); });
+            RunMaybeAsync(operationContext, "Cache.Clear", delegate { _context.CacheImpl.Clear(operationContext); if (!IsFromBridge(operationContext)) ReplicateToBridge(BridgeOpCodes.ClearOperation, null, null); _datasetNotifications?.ClearCache(true); });
         }
 
         /// <summary>Adds an expiration to an item that exists; false when there is no such item.</summary>

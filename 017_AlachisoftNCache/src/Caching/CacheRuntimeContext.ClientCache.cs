@@ -7,6 +7,9 @@ namespace Alachisoft.NCache.Caching
         /// <summary>The manager of a full-data client cache's datasets; null for any other cache.</summary>
         public ICacheSyncManager DatasetSyncManager { get; set; }
 
+        /// <summary>The cache behind a full-data client cache, as its client reaches it; set before the client cache starts.</summary>
+        public ISyncCache SyncCache { get; set; }
+
         /// <summary>Keeps a client cache's copies in step with the cache behind it; null for any other cache.</summary>
         public CacheSyncManager SyncManager { get; set; }
 

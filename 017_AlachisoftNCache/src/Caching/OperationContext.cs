@@ -78,6 +78,12 @@ namespace Alachisoft.NCache.Caching
         {
         }
 
+        /// <summary>A new context of the pool (the pool hands out new objects) with one field set; <paramref name="id"/> names the caller.</summary>
+        public static OperationContext CreateAndMarkInUse(Common.Pooling.PoolManager poolManager, int id, OperationContextFieldName fieldName, object fieldValue)
+        {
+            return new OperationContext(fieldName, fieldValue);
+        }
+
         public OperationContext(OperationContextFieldName fieldName, object fieldValue)
         {
             Add(fieldName, fieldValue);

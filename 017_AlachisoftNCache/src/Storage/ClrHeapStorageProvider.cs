@@ -54,6 +54,15 @@ namespace Alachisoft.NCache.Storage
             get { return _dataSize + (ISizablePersistenceStore != null ? ISizablePersistenceStore.IndexInMemorySize : 0); }
         }
 
+        /// <summary>
+        /// Whether the store has room to load a dataset again: its size stays under its maximum
+        /// less <paramref name="threshold"/> percent (a store without a maximum always has room).
+        /// </summary>
+        public bool CanResync(int threshold)
+        {
+            return _maxSize <= 0 || Size * 100 < _maxSize * (100 - threshold);
+        }
+
         public long MaxSize
         {
             get { return _maxSize; }

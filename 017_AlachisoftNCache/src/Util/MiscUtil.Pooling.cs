@@ -17,6 +17,10 @@ namespace Alachisoft.NCache.Util
         {
         }
 
+        public static void ReturnOperationContextToPool(OperationContext context, PoolManager poolManager)
+        {
+        }
+
         public static void ReturnCacheInsResultToPool(CacheInsResultWithEntry result, PoolManager poolManager)
         {
         }

@@ -15,5 +15,8 @@ namespace Alachisoft.NCache.Common.Events
 
         /// <summary>Whether the members moved buckets while the result was gathered, so keys may be missing.</summary>
         public bool IsInStateTransfer { get; set; }
+
+        /// <summary>Whether this is the first poll the cache answers the client since the cache started.</summary>
+        public bool FirstPollCall { get; set; }
     }
 }

@@ -12,6 +12,13 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
     public abstract class ExpirationHint : ICompactSerializable
     {
         private bool _hasExpired;
+        private int _bits;
+
+        /// <summary>Marks the hint with a flag bit (2: the item is loaded again from its provider when it expires).</summary>
+        public void SetBit(int bit)
+        {
+            _bits |= bit;
+        }
 
         public bool HasExpired
         {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Collections;
 using System.Diagnostics;
 using System.Linq;
-using Alachisoft.NCache.Caching.Enumeration;
 using Alachisoft.NCache.Caching.Queries;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Threading;
@@ -32,7 +31,6 @@ using Dependency = Alachisoft.NCache.Runtime.Dependencies;
 using Alachisoft.NCache.Common.Pooling;
 using Alachisoft.NCache.Caching.CacheSynchronization;
 using Alachisoft.NCache.Caching.AutoExpiration;
-using Alachisoft.NCache.Caching.Utilities;
 
 namespace Alachisoft.NCache.Caching.CacheSynchronization
 {
@@ -158,6 +156,45 @@ namespace Alachisoft.NCache.Caching.CacheSynchronization
         {
             get { return _pollLockObj; }
             set { _pollLockObj = value; }
+        }
+
+        /// <summary>
+        /// Keeps the client cache <paramref name="cache"/> holding the items of the reference data
+        /// types <paramref name="syncCache"/> names: polls it every <paramref name="pollingInterval"/>
+        /// seconds (the first poll starts the startup load) and touches the items read every
+        /// <paramref name="touchInterval"/> ms.
+        /// </summary>
+        internal DatasetCacheSyncManager(ISyncCache syncCache, Cache cache, CacheRuntimeContext context, int pollingInterval, int touchInterval)
+        {
+            _syncCache = syncCache;
+            _cache = cache;
+            _context = context;
+            _pollingInterval = pollingInterval;
+            _touchInterval = touchInterval;
+            Tracer = CachingTracer.ClientCacheLog;
+            _callbackType = CallbackType.PullBasedCallback;
+            _syncCacheRefDataSets = new HashVector<string, byte>();
+            _keysToBeTouched = new HashVector<string, string>();
+            _touchLock = new object();
+            _pollLockObj = new object();
+            _refDataSetsLock = new ReaderWriterLock();
+            _syncLatch = new Alachisoft.NCache.Common.Threading.Latch(SYNCHRONIZED);
+            _listener = new SyncEventListener(this);
+            _typeMapInfo = _syncCache.GetTypeInfoMap();
+            RefDatasets refDatasets = _syncCache.GetClientRefDatasets();
+            if (refDatasets != null)
+            {
+                _disableL2FallbackOnMiss = refDatasets.DisableL2FallbackOnMiss;
+                if (refDatasets.ResyncPoint > 0) _dataReloadThreshold = refDatasets.ResyncPoint;
+                foreach (RefDataset refDataset in refDatasets.RefDataset ?? new RefDataset[0])
+                    _syncCacheRefDataSets[refDataset.TypeName] = Synchronized;
+            }
+            _loadData = true;
+            _poll = true;
+            _pollingThread = new Thread(PollThread) { IsBackground = true, Name = "DatasetCacheSyncManager.Poll" };
+            _pollingThread.Start();
+            _touchThread = new Thread(TouchThread) { IsBackground = true, Name = "DatasetCacheSyncManager.Touch" };
+            _touchThread.Start();
         }
 
         public  CacheRuntimeContext Context

@@ -7,6 +7,12 @@ namespace Alachisoft.NCache.Caching.EvictionPolicies
     [Serializable]
     public class PriorityEvictionHint : EvictionHint
     {
+        /// <summary>A new hint of the pool (the pool hands out new objects).</summary>
+        public static PriorityEvictionHint Create(Common.Pooling.PoolManager poolManager, CacheItemPriority priority)
+        {
+            return new PriorityEvictionHint(priority);
+        }
+
         public PriorityEvictionHint(CacheItemPriority priority)
         {
             Priority = priority;

@@ -1,13 +1,26 @@
 using System.Collections.Generic;
 using Alachisoft.NCache.Caching.AutoExpiration;
 using Alachisoft.NCache.Common.Pooling;
+using Alachisoft.NCache.Config.Dom;
 
-namespace Alachisoft.NCache.Caching.Util
+// In the namespace its callers name (the client cache's dataset sync calls Common.ConvHelper).
+namespace Alachisoft.NCache.Common
 {
     public static class ConvHelper
     {
         /// <summary>The absolute expiration of an item that has none.</summary>
         public static readonly System.DateTime NoAbsoluteExpiration = System.DateTime.MaxValue;
+
+        /// <summary>
+        /// The hint of an expiration given in ticks: UTC ticks of the moment for an absolute one,
+        /// the idle span for a sliding one.
+        /// </summary>
+        public static ExpirationHint MakeExpirationHint(PoolManager poolManager, ExpirationPolicy policy, long ticks, bool isAbsolute)
+        {
+            if (isAbsolute)
+                return FixedExpiration.Create(poolManager, new System.DateTime(ticks, System.DateTimeKind.Utc));
+            return IdleExpiration.Create(poolManager, new System.TimeSpan(ticks));
+        }
 
         /// <summary>
         /// The hint a client cache keeps its copy of an item under: the item's time expirations

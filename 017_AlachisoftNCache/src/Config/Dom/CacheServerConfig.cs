@@ -60,6 +60,12 @@ namespace Alachisoft.NCache.Config.Dom
         /// <summary>The client cache's settings; null for a cache that is no client cache.</summary>
         public ClientCacheSettings ClientCacheSettings { get; set; }
 
+        /// <summary>Seconds between a full-data client cache's polls of the cache behind it (<c>synchronization interval</c>).</summary>
+        public int SynchronizationInterval { get; set; } = 10;
+
+        /// <summary>The reference data types the cache's full-data client caches hold (<c>client-cache</c>'s <c>ref-datasets</c>); null when none.</summary>
+        public RefDatasets RefDatasets { get; set; }
+
         /// <summary>The bridge the cache sends its writes to; null when it has none.</summary>
         public BridgeConfig Bridge { get; set; }
 
@@ -213,6 +219,18 @@ namespace Alachisoft.NCache.Config.Dom
                     XmlElement modules = settings["modules"];
                     if (modules != null)
                         config.Modules = Modules.Load(modules);
+
+                    XmlElement clientCacheSettings = settings["client-cache-settings"];
+                    if (clientCacheSettings != null)
+                        config.ClientCacheSettings = new ClientCacheSettings { Type = Attribute(clientCacheSettings, "type"), ServerCache = Attribute(clientCacheSettings, "server-cache") };
+
+                    XmlElement synchronization = settings["synchronization"];
+                    if (synchronization != null)
+                        config.SynchronizationInterval = Number(synchronization, "interval", config.SynchronizationInterval);
+
+                    XmlElement refDatasets = settings["client-cache"]?["ref-datasets"];
+                    if (refDatasets != null)
+                        config.RefDatasets = RefDatasets.Load(refDatasets);
                 }
                 XmlElement deployment = cacheNode["cache-deployment"];
                 if (deployment != null)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Alachisoft.NCache.Common.Configuration;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Runtime.Serialization.IO;
@@ -24,6 +25,22 @@ namespace Alachisoft.NCache.Config.Dom
 
         [ConfigurationSection("ref-dataset")]
         public RefDataset[] RefDataset { get; set; }
+
+        /// <summary>The section as a cache's settings hold it.</summary>
+        public static RefDatasets Load(System.Xml.XmlElement element)
+        {
+            List<RefDataset> datasets = new List<RefDataset>();
+            foreach (System.Xml.XmlElement dataset in element.GetElementsByTagName("ref-dataset"))
+                datasets.Add(new RefDataset { TypeName = CacheServerConfig.Attribute(dataset, "type") });
+            return new RefDatasets
+            {
+                Enabled = CacheServerConfig.Flag(element, "enabled", true),
+                ResyncPoint = CacheServerConfig.Number(element, "resync-point", 0),
+                FailQueryOnPartialDataset = CacheServerConfig.Flag(element, "fail-query-on-partial-dataset", false),
+                DisableL2FallbackOnMiss = CacheServerConfig.Flag(element, "disable-l2-fallback-on-miss", false),
+                RefDataset = datasets.ToArray()
+            };
+        }
 
         public void Serialize(CompactWriter writer)
         {

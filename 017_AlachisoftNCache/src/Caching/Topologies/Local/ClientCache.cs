@@ -348,7 +348,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             cacheEntry.Notifications = null;
 
             // Perform store operation at ds..
-            if (!operationContext.Contains(OperationContextFieldName.AddBulkOperation))
+            if (!operationContext.Contains(OperationContextFieldName.AddBulkOperation) && !operationContext.Contains(OperationContextFieldName.IgnoreCacheSizeLimits)) // not for the dataset sync's own copies
             {
                 entryClone.LockId = lockId;
                 entryClone.LockAccessType = accessType;
@@ -777,7 +777,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
         {
             CacheEntry e = null;
             e = base.Remove(key, ir, notify, lockId, version, accessType, operationContext);
-            if (!operationContext.Contains(OperationContextFieldName.RemoveBulkOperation))
+            if (!operationContext.Contains(OperationContextFieldName.RemoveBulkOperation) && !operationContext.Contains(OperationContextFieldName.IgnoreCacheSizeLimits)) // not for the dataset sync's own copies
             {
                 if (e != null)
                 {

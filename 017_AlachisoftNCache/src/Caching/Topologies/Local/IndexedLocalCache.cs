@@ -22,6 +22,15 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             _context.ExpiryMgr = new ExpirationManager(this, properties, _context);
         }
 
+        /// <summary>The store the items are kept in.</summary>
+        public ClrHeapStorageProvider CacheStore
+        {
+            get { return _cacheStore; }
+        }
+
+        /// <summary>The query indexes of the cache's types; null, as the cache defines none.</summary>
+        public Queries.IndexManager IndexManager { get; set; }
+
         private static long GetMaxSize(IDictionary properties)
         {
             IDictionary storage = properties == null ? null : properties["storage"] as IDictionary;
