@@ -24,6 +24,7 @@ namespace Alachisoft.NCache.SocketServer
                 case Common.Protobuf.Command.Type.DATA_TYPE: return GetDataTypeCommand(command.dataTypes);
                 case Common.Protobuf.Command.Type.LOCK:
                 case Common.Protobuf.Command.Type.IS_LOCKED: return new Command.LockCommand();
+                case Common.Protobuf.Command.Type.DATASET: return new Command.DatasetCommand();
                 case Common.Protobuf.Command.Type.HYBRID_BULK: return new Command.HybridBulkCommand();
                 case Common.Protobuf.Command.Type.BRIDGE_SYNC_TIME: return new Command.BridgeSyncTimeCommand();
                 case Common.Protobuf.Command.Type.BRIDGE_REQUEST_STATE_TRANSFER: return new Command.RequestStateTransferCommand();

@@ -108,6 +108,7 @@ namespace Alachisoft.NCache.SocketServer
             Cache.ItemRemoved -= OnItemRemoved;
             Cache.CollectionChanged -= OnCollectionChanged;
             Cache.OnModuleClientsDisconnected(new List<string> { _client.ClientID });
+            Cache.RemoveDatasetClient(_client.ClientID);
             Cache.OnClientDisconnected(_client.ClientID, Cache.Name, Math.Max(0, Cache.ConnectedClients.Count - 1));
         }
     }

@@ -21,6 +21,8 @@ namespace Alachisoft.NCache.SocketServer
                 response.dataTypeResponse = dataTypeResponse;
             else if (options.Response is LockResponse lockResponse)
                 response.lockResponse = lockResponse;
+            else if (options.Response is DatasetResponse datasetResponse)
+                response.datasetResponse = datasetResponse;
             else
                 response.value = (ValueResponse)options.Response;
             return ResponseHelper.SerializeResponse(response);

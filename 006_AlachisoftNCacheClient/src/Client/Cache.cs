@@ -510,6 +510,7 @@ namespace Alachisoft.NCache.Client
             else
                 add.data.Add(ValueSerializer.Serialize(value, Name, out flag));
             add.flag = flag;
+            add.typeName = item?.ObjectType ?? value.GetType().FullName;
             if (absoluteExpiration != NoAbsoluteExpiration)
                 add.absExpiration = absoluteExpiration.ToUniversalTime().Ticks;
             else if (slidingExpiration != NoSlidingExpiration)

@@ -114,6 +114,7 @@ namespace Alachisoft.NCache.Client
                 Readthru = new Readthru { Enabled = true, Providers = new[] { Provider("ClientCacheReadThru", typeof(ClientCacheReadThru), parameters) } },
                 Writethru = new Writethru { Enabled = true, Providers = new[] { Provider("ClientCacheWriteThru", typeof(ClientCacheWriteThru), parameters) } }
             };
+            clientCache.Context.SyncCache = new SyncCache(cacheName, null, 0, true);
             clientCache.Start();
             return clientCache;
         }

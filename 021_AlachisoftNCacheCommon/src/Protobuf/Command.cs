@@ -23,7 +23,7 @@ namespace Alachisoft.NCache.Common.Protobuf
             CLEAR = 8,
             REGISTER_KEY_NOTIF = 9,
             DATA_TYPE = 10,
-            LOCK = 201, IS_LOCKED = 202,
+            LOCK = 201, IS_LOCKED = 202, DATASET = 203,
             BRIDGE_INIT = 101, BRIDGE_HYBRID_BULK = 102, BRIDGE_GET_REPLICATOR_STATUS = 103, BRIDGE_GET_STATE_TRANSFER_INFO = 104, BRIDGE_GET_TRANSFERABLE_KEY_LIST = 105, BRIDGE_SET_TRANSFERABLE_KEY_LIST = 106, BRIDGE_SIGNAL_END_OF_STATE_TRANSFER = 107, BRIDGE_HEART_BEAT_RECEIVED = 108, BRIDGE_POLL_FOR_RESUMING_REPLICATION = 109, BRIDGE_SYNC_TIME = 110, BRIDGE_REQUEST_STATE_TRANSFER = 111, HYBRID_BULK = 112, BRIDGE_MAKE_TARGET_ACTIVE_PASSIVE = 113,
         }
 
@@ -60,6 +60,8 @@ namespace Alachisoft.NCache.Common.Protobuf
         [ProtoMember(4)] public long absExpiration { get; set; }
         [ProtoMember(5)] public long sldExpiration { get; set; }
         [ProtoMember(6)] public byte[] dependency { get; set; }
+        /// <summary>The full name of the value's type (a full-data client cache holds the items of its reference data types).</summary>
+        [ProtoMember(7)] public string typeName { get; set; }
     }
 
     /// <summary>The key of a get, remove or contains; a get may read through the named provider (a <c>ReadMode</c>).</summary>

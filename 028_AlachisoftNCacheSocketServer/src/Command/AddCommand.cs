@@ -37,13 +37,13 @@ namespace Alachisoft.NCache.SocketServer.Command
                 _responseType = Response.Type.INSERT;
                 Common.Protobuf.LockCommand lockCommand = command.lockCommand;
                 response.version = lockCommand == null
-                    ? cache.Insert(add.key, value, expiration, null, null, null, null, null, flag, null, 0, LockAccessType.IGNORE_LOCK, null, null, NewContext(), null, null)
+                    ? cache.Insert(add.key, value, expiration, null, null, null, null, null, flag, null, 0, LockAccessType.IGNORE_LOCK, null, null, NewContext(), null, add.typeName)
                     : cache.Insert(add.key, value, expiration, null, null, null, null, null, flag, lockCommand.lockId, lockCommand.version,
-                        (LockAccessType)lockCommand.accessType, null, null, NewContext(), null, null);
+                        (LockAccessType)lockCommand.accessType, null, null, NewContext(), null, add.typeName);
             }
             else
             {
-                response.version = cache.Add(add.key, value, expiration, null, null, null, null, null, flag, null, null, NewContext(), null, null, null);
+                response.version = cache.Add(add.key, value, expiration, null, null, null, null, null, flag, null, null, NewContext(), null, add.typeName, null);
             }
         }
     }
