@@ -57,6 +57,29 @@ namespace Alachisoft.NCache.Tests.ClientCache
 
         public void UnRegisterSyncKeyNotifications(string key, SyncEventListener listener) { s_listeners.TryRemove(key, out _); }
 
+        // A key-level client cache stands in front of this cache: it keeps no reference data types.
+        public void RegisterPollNotification(SyncEventListener listener) { throw new NotSupportedException(); }
+
+        public IDictionary<string, IList<string>> GetDatasetsKeys(Alachisoft.NCache.Common.Logger.ILogger logger) { throw new NotSupportedException(); }
+
+        public Alachisoft.NCache.Common.Events.PollingResult Poll(bool isNotifiedPoll, int pollId) { throw new NotSupportedException(); }
+
+        public IDictionary GetBulk(string[] keys, Alachisoft.NCache.Common.BitSet flag, bool isInternal) { throw new NotSupportedException(); }
+
+        public object DataAssignment(object item, ref ulong version, ref Alachisoft.NCache.Common.BitSet flag, ref DateTime absoluteExpiration, ref TimeSpan slidingExpiration, ref long size,
+            ref string group, ref string subGroup, ref Hashtable queryInfo, ref Alachisoft.NCache.Runtime.Dependencies.CacheDependency cacheDependency, ref ResyncOptions resyncOptions,
+            ref Alachisoft.NCache.Runtime.CacheItemPriority priority, ref string typeName) { throw new NotSupportedException(); }
+
+        public object Get(string key, ref ulong version, ref Alachisoft.NCache.Common.BitSet flag, ref DateTime absoluteExpiration, ref TimeSpan slidingExpiration, ref long size,
+            ref string group, ref string subGroup, ref Hashtable queryInfo, ref Alachisoft.NCache.Runtime.Dependencies.CacheDependency cacheDependency, ref ResyncOptions resyncOptions,
+            ref Alachisoft.NCache.Runtime.CacheItemPriority priority, ref string typeName) { throw new NotSupportedException(); }
+
+        public RefDatasets GetClientRefDatasets() { throw new NotSupportedException(); }
+
+        public Alachisoft.NCache.Common.Util.TypeInfoMap GetTypeInfoMap() { throw new NotSupportedException(); }
+
+        public void PerformTouch(List<string> keys) { throw new NotSupportedException(); }
+
         public IDictionary<string, ProviderCacheItem> LoadFromSource(ICollection<string> keys) { return null; }
 
         public ProviderDataTypeItem<IEnumerable> LoadDataTypeFromSource(string key, DistributedDataType dataType) { return null; }
