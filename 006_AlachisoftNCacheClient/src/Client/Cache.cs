@@ -106,7 +106,7 @@ namespace Alachisoft.NCache.Client
             {
                 byte flag;
                 object value = Local(key, item, out flag);
-                _clientCache.Add(key, value, LocalExpiration(item), SyncDependency(key), null, null, null, null, new BitSet(flag), null, null, NewContext(), null, null, null);
+                _clientCache.Add(key, value, LocalExpiration(item), SyncDependency(key), null, null, null, null, new BitSet(flag), null, null, NewContext(), null, item.ObjectType ?? item.Value.GetType().FullName, null);
                 return;
             }
             Send(Store(Command.Type.ADD, key, item));
@@ -124,7 +124,7 @@ namespace Alachisoft.NCache.Client
                 byte flag;
                 object value = Local(key, item, out flag);
                 _clientCache.Insert(key, value, LocalExpiration(item), SyncDependency(key), null, null, null, null, new BitSet(flag), null, 0,
-                    LockAccessType.IGNORE_LOCK, null, null, NewContext(), null, null);
+                    LockAccessType.IGNORE_LOCK, null, null, NewContext(), null, item.ObjectType ?? item.Value.GetType().FullName);
                 return;
             }
             Send(Store(Command.Type.INSERT, key, item));
@@ -510,7 +510,7 @@ namespace Alachisoft.NCache.Client
             else
                 add.data.Add(ValueSerializer.Serialize(value, Name, out flag));
             add.flag = flag;
-            add.typeName = item?.ObjectType ?? value.GetType().FullName;
+            add.typeName = clientCacheItem?.GroupDataType ?? item?.ObjectType ?? value.GetType().FullName;
             if (absoluteExpiration != NoAbsoluteExpiration)
                 add.absExpiration = absoluteExpiration.ToUniversalTime().Ticks;
             else if (slidingExpiration != NoSlidingExpiration)

@@ -17,6 +17,8 @@ namespace Alachisoft.NCache.Caching
     public partial class Cache
     {
         private PullBaseDatasetNotificationManager _datasetNotifications;
+        /// <summary>The clients that polled this run of the cache.</summary>
+        private readonly HashSet<string> _pollingClients = new HashSet<string>();
 
         private void StartDatasetSync()
         {
@@ -77,15 +79,28 @@ namespace Alachisoft.NCache.Caching
             _datasetNotifications?.RegisterTypeNotification(clientId, _configuration.RefDatasets.RefDataset);
         }
 
-        /// <summary>The keys of the reference data types changed since the client last polled.</summary>
+        /// <summary>
+        /// The keys of the reference data types changed since the client last polled. The first
+        /// poll of a client since the cache started is marked as such (a client cache that polled
+        /// before loads its datasets again) and registers the client.
+        /// </summary>
         public PollingResult PollDatasets(string clientId, int pollId)
         {
             CheckRunning();
-            return _datasetNotifications == null ? new PollingResult() : _datasetNotifications.Poll(clientId, pollId);
+            bool firstPollCall;
+            lock (_pollingClients)
+                firstPollCall = _pollingClients.Add(clientId);
+            if (firstPollCall)
+                RegisterDatasetNotifications(clientId);
+            PollingResult result = _datasetNotifications == null ? new PollingResult() : _datasetNotifications.Poll(clientId, pollId);
+            result.FirstPollCall = firstPollCall;
+            return result;
         }
 
         public void RemoveDatasetClient(string clientId)
         {
+            lock (_pollingClients)
+                _pollingClients.Remove(clientId);
             _datasetNotifications?.RemoveClient(clientId);
         }
 
