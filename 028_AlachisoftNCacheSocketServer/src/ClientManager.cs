@@ -63,10 +63,13 @@ namespace Alachisoft.NCache.SocketServer
             {
                 while (true)
                 {
-                    Common.Protobuf.Command command = ResponseHelper.ReadFrame<Common.Protobuf.Command>(_stream);
+                    Common.Protobuf.Command command = ResponseHelper.ReadFrame<Common.Protobuf.Command>(_stream, out int received);
                     if (command == null) break;
                     CommandBase handler = CommandManager.GetCommand(command);
                     handler.ExecuteCommand(this, command);
+                    Statistics.StatisticsCounter stats = Statistics.SocketServerRenderer.StatsOf((CmdExecuter as NCache)?.Cache);
+                    stats?.IncrementRequestsPerSecStats(1);
+                    stats?.IncrementBytesReceivedPerSecStats(received);
                     SendResponses(handler.SerializedResponsePackets);
                 }
             }
@@ -85,10 +88,15 @@ namespace Alachisoft.NCache.SocketServer
 
         public void SendResponses(IList<byte[]> packets)
         {
+            Statistics.StatisticsCounter stats = Statistics.SocketServerRenderer.StatsOf((CmdExecuter as NCache)?.Cache);
             lock (_sendMutex)
             {
                 foreach (byte[] packet in packets)
+                {
                     _stream.Write(packet, 0, packet.Length);
+                    stats?.IncrementResponsesPerSecStats(1);
+                    stats?.IncrementBytesSentPerSecStats(packet.Length);
+                }
             }
         }
 

@@ -240,9 +240,9 @@ namespace Alachisoft.NCache.Management
         private void StartServedCache(string cacheId)
         {
             if (IsRunning(cacheId)) return;
-            StartCache(CacheConfigManager.ConfigFile, cacheId);
+            Caching.Cache cache = StartCache(CacheConfigManager.ConfigFile, cacheId);
             int errorCode = 0;
-            RespListener.Start(cacheId, ServiceConfiguration.BindToClusterIP, null, ref errorCode);
+            RespListener.Start(cacheId, ServiceConfiguration.BindToClusterIP, SocketServer.Statistics.SocketServerRenderer.StatsOf(cache), ref errorCode);
         }
 
         /// <summary>The cache running here under the name; a ManagementException when none runs.</summary>

@@ -41,6 +41,7 @@ namespace Alachisoft.NCache.Management
                     return cache;
 
                 cache = Cache.CreateFromConfigFile(configFile, cacheName);
+                cache.Context.Render = new SocketServer.Statistics.SocketServerRenderer();
                 cache.Start();
                 _caches[cacheName] = cache;
                 StartPerfmonCollector(cacheName);

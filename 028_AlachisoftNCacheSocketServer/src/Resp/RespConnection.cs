@@ -211,6 +211,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         {
             MarkActive();
             _state.AddReceived(count);
+            _owner?.Stats?.IncrementBytesReceivedPerSecStats(count);
 
             _reader.Feed(_receiveBuffer, 0, count);
             // Each batch of replies starts empty.
@@ -376,6 +377,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             MarkActive();
             // Bytes are counted before sending, so a failed send is still included in BytesSent.
             _state.AddSent(count);
+            _owner?.Stats?.IncrementBytesSentPerSecStats(count);
             SslStream tls = _tls;
             if (tls != null)
             {

@@ -54,6 +54,12 @@ namespace Alachisoft.NCache.SocketServer.Resp
             _stats = socketServerStats;
         }
 
+        /// <summary>The counter set this listener publishes to; null when it has none.</summary>
+        internal StatisticsCounter Stats
+        {
+            get { return _stats; }
+        }
+
         private RespListener(string cacheName, RespServerConfig config, IPAddress bindIp,
             IRespCommandDispatcher dispatcher, StatisticsCounter stats)
         {

@@ -133,12 +133,12 @@ namespace Alachisoft.NCache.Hosting.Service
             {
                 try
                 {
-                    _cacheServer.StartCache(ConfigFile, cacheName);
+                    Caching.Cache cache = _cacheServer.StartCache(ConfigFile, cacheName);
                     lock (_startedCaches) _startedCaches.Add(cacheName);
                     StartPublisher(cacheName);
 
                     int errorCode = 0;
-                    RespListener listener = RespListener.Start(cacheName, ServiceConfiguration.BindToClusterIP, null, ref errorCode);
+                    RespListener listener = RespListener.Start(cacheName, ServiceConfiguration.BindToClusterIP, SocketServer.Statistics.SocketServerRenderer.StatsOf(cache), ref errorCode);
                     if (listener != null)
                         lock (_respListeners) _respListeners.Add(listener);
                 }
