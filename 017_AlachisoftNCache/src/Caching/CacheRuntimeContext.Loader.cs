@@ -32,8 +32,8 @@ namespace Alachisoft.NCache.Caching
         public int Port { get; set; }
 
         /// <summary>
-        /// The socket server's counter of this name (requests/sec, clients, queues). The service's
-        /// socket server hands no counters to its caches, so every counter reads 0.
+        /// The socket server's counter of this name (requests/sec, clients, queues); 0 here, for a
+        /// cache no socket server renders (the service's socket server renders its caches with its own).
         /// </summary>
         public virtual double GetCounterValue(string counterName)
         {

@@ -66,6 +66,9 @@ namespace Alachisoft.NGroups
 
         public event Action<Address, object> MemberLeft;
 
+        /// <summary>Told of each frame sent to or read from a member: its size in bytes and the milliseconds its socket write or read took.</summary>
+        public Action<int, double> FrameSent, FrameReceived;
+
         public Address LocalAddress => _localAddress;
 
         /// <summary>Answers the calls of a process that is not a member (a probe): what the cluster-split manager answers. Probes are refused while none is set.</summary>
@@ -345,7 +348,9 @@ namespace Alachisoft.NGroups
             public void Send(byte kind, long requestId, object payload)
             {
                 byte[] frame = Frame(kind, requestId, payload);
+                long start = System.Diagnostics.Stopwatch.GetTimestamp();
                 lock (_stream) _stream.Write(frame, 0, frame.Length);
+                _channel.FrameSent?.Invoke(frame.Length, System.Diagnostics.Stopwatch.GetElapsedTime(start).TotalMilliseconds);
             }
 
             public void Close()
@@ -363,7 +368,9 @@ namespace Alachisoft.NGroups
                     {
                         _stream.ReadExactly(header, 0, 13);
                         byte[] body = new byte[BitConverter.ToInt32(header, 0)];
+                        long start = System.Diagnostics.Stopwatch.GetTimestamp();
                         _stream.ReadExactly(body, 0, body.Length);
+                        _channel.FrameReceived?.Invoke(13 + body.Length, System.Diagnostics.Stopwatch.GetElapsedTime(start).TotalMilliseconds);
                         long requestId = BitConverter.ToInt64(header, 5);
                         object payload = CompactBinaryFormatter.FromByteBuffer(body, null);
                         switch (header[4])

@@ -35,6 +35,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             Timeout = timeout;
             _channel = new TcpChannel(cacheName, localAddress, servers, this, identity);
             _identities[localAddress] = identity;
+            _channel.FrameSent = _statsCollector.OnFrameSent;
+            _channel.FrameReceived = _statsCollector.OnFrameReceived;
             _channel.MemberJoined += (member, peerIdentity) =>
             {
                 _identities[member] = peerIdentity;
@@ -133,11 +135,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         public object HandleRequest(Address src, object request)
         {
+            if (!LocalAddress.Equals(src)) _statsCollector.IncrementClusterOps();
             return _participant.HandleClusterMessage(src, (Function)request);
         }
 
         public object SendMessage(Address dest, Function func, byte mode, bool isSeqRequired, Priority priority)
         {
+            _statsCollector.IncrementClusterOps();
             return _channel.SendMessage(dest, func, Timeout);
         }
 
@@ -153,6 +157,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         public RspList Multicast(ArrayList dests, Function func, byte mode, bool isSeqRequired, long timeout)
         {
+            _statsCollector.IncrementClusterOps();
             return _channel.Multicast(dests, func, mode, timeout);
         }
 
@@ -161,6 +166,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         {
             ArrayList dests = Members;
             if (func.ExcludeSelf) dests.Remove(LocalAddress);
+            _statsCollector.IncrementClusterOps();
             return _channel.Multicast(dests, func, mode, Timeout);
         }
     }
