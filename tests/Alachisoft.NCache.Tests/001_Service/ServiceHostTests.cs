@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Security;
@@ -96,6 +97,50 @@ namespace Alachisoft.NCache.Tests.Service
         public async Task PrometheusMetricsShowTheRunningCachesCount()
         {
             await MetricsAfterTwoWrites("svcPromCache", "/metrics", "ncache_count{cache_id=\"svcPromCache\",config_id=\"svcPromCache\",server=\"127.0.0.1\",is_mirror=\"False\"} 2");
+        }
+
+        /// <summary>
+        /// The socket server's counters of a cache, which the cache's OpenTelemetry collector reads
+        /// through its renderer, follow its RESP and client API clients.
+        /// </summary>
+        [Fact]
+        public void SocketServerCountersOfACacheFollowItsClients()
+        {
+            int respPort = ServiceInstall.FreePort();
+            using (ServiceInstall install = new ServiceInstall(("countedCache", true, respPort)))
+            {
+                ServiceConfiguration.Load();
+                ServiceHost host = new ServiceHost();
+                host.Start();
+                try
+                {
+                    Caching.CacheRenderer renderer = CacheServer.Instance.GetCacheInstanceIgnoreReplica("countedCache", null, null, false, false, false, null, false).Context.Render;
+                    using (TcpClient resp = new TcpClient())
+                    using (Alachisoft.NCache.Client.ICache client = Alachisoft.NCache.Client.CacheManager.GetCache("countedCache", new Alachisoft.NCache.Client.CacheConnectionOptions
+                    {
+                        ServerList = new System.Collections.Generic.List<Alachisoft.NCache.Client.ServerInfo> { new Alachisoft.NCache.Client.ServerInfo("127.0.0.1", ServiceConfiguration.Port) }
+                    }))
+                    {
+                        resp.Connect(IPAddress.Loopback, respPort);
+                        // The rates are of the last full second, and the listener counts a connection
+                        // after it has begun serving it, so the writes go on until both show.
+                        string[] rates = { "Requests/sec", "Responses/sec", "Client bytes received/sec", "Client bytes sent/sec" };
+                        for (int i = 0; i < 50 && (rates.Any(name => renderer.GetCounterValue(name) <= 0) || renderer.GetCounterValue("# Clients") != 2); i++)
+                        {
+                            ServiceInstall.Resp(resp.GetStream(), "SET", "a" + i, "1");
+                            client.Insert("b" + i, "2");
+                            Thread.Sleep(100);
+                        }
+
+                        Assert.All(rates, name => Assert.True(renderer.GetCounterValue(name) > 0, name));
+                        Assert.Equal(2, renderer.GetCounterValue("# Clients"));
+                    }
+                }
+                finally
+                {
+                    host.Stop();
+                }
+            }
         }
 
         [Fact]

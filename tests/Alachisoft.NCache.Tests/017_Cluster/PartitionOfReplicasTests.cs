@@ -122,6 +122,31 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         [Fact]
+        public void AMembersClusterCountersFollowItsCallsOnTheOther()
+        {
+            var (a, b) = StartPair("porCounters");
+            try
+            {
+                // What the cache's OpenTelemetry collector reads for its cluster gauges; the rates
+                // are of the last full second, so the writes go on until one has passed.
+                var counters = ((Caching.Topologies.Clustered.ClusterCacheBase)a.Context.CacheImpl).Cluster.StatsCollector;
+                string[] names = { "Cluster ops/sec", "Bytes sent/sec", "Socket send size (bytes)" };
+                for (int i = 0; i < 50 && names.Any(name => counters.GetCounterValue(name) <= 0); i++)
+                {
+                    Set(a, "key" + i, "value" + i);
+                    Thread.Sleep(100);
+                }
+
+                Assert.All(names, name => Assert.True(counters.GetCounterValue(name) > 0, name));
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
+        [Fact]
         public void TwoMembersStartedTogetherFormOneClusterAndServeEveryKeyBothWays()
         {
             var (portA, portB) = TwoPortPairs();
