@@ -6,6 +6,7 @@ namespace Alachisoft.NCache.Caching.DataTypes
     public enum CacheEntryAttributes
     {
         Version,
-        CacheCounter
+        CacheCounter,
+        Value
     }
 }

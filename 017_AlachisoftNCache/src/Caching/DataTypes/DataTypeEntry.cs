@@ -195,11 +195,14 @@ namespace Alachisoft.NCache.Caching.DataTypes
         {
             writer.WritePropertyName(CacheEntryAttributes.Version.ToString());
             writer.WriteValue(Version);
+            writer.WritePropertyName(CacheEntryAttributes.Value.ToString());
+            serializer.Serialize(writer, Value, typeof(object));
         }
 
         public virtual void ReadJson(JObject propertiesMap, JsonSerializer serializer)
         {
             Version = propertiesMap.GetValue(CacheEntryAttributes.Version.ToString()).Value<ulong>();
+            Value = propertiesMap.GetValue(CacheEntryAttributes.Value.ToString())?.ToObject<object>(serializer);
         }
     }
 }
