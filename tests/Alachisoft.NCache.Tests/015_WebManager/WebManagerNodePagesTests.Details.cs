@@ -31,11 +31,11 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
-        /// <summary>The basic settings posted from the details page land in the cache's configuration on the node.</summary>
+        /// <summary>The basic settings posted from the details page land in the cache's configuration on the node, which had no eviction-policy or compression section.</summary>
         [Fact]
         public async Task DetailsPageSettingsLandOnTheNode()
         {
-            string name = AddClusteredCacheWithPolicies();
+            string name = AddClusteredCache();
             using var client = _factory.CreateClient();
             try
             {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
@@ -79,9 +80,8 @@ namespace Alachisoft.NCache.Tests.WebManager
                 if (hot) form["IsHotApply"] = "true";
                 return await PostFormAsync(client, page, form);
             }
-            // A plain save first writes the sections a hot apply edits (eviction, compression).
-            await Save("64", false);
-            Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(ManagementServiceFixture.CacheName).CacheSettings.EvictionPolicy != null, 10000));
+            // The cache's settings lack the eviction-policy and compression sections a hot apply edits, as the service's example config does.
+            File.WriteAllText(CacheConfigManager.ConfigFile, Regex.Replace(File.ReadAllText(CacheConfigManager.ConfigFile), "<(eviction-policy|compression) [^>]*/>", ""));
             _fixture.Server.GetCacheInstanceIgnoreReplica(ManagementServiceFixture.CacheName, null, null, false, false, false, null, false)
                 .Insert("big", new byte[2 * 1024 * 1024], null, null, null, null, null, null, Cache.LocalCacheFixture.Flag(), null, 0, Alachisoft.NCache.Common.Locking.LockAccessType.IGNORE_LOCK, null, null, Cache.LocalCacheFixture.Context(), null, null);
             try

@@ -60,6 +60,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             // refreshed configuration.
             OnPostRefreshCache(configId);
             CacheConfig = cacheManager.CacheSettings;
+            CacheConfig.CacheSettings.Initialize();
             ClientNodeNames = new Dictionary<string, ClientStatus>();
 
             // ClientNodeNames starts as an empty dictionary, so the page always has a map to read,

@@ -361,6 +361,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             }
 
             Alachisoft.NCache.Config.NewDom.CacheServerConfig cacheServerConfig = cacheManager.CacheSettings;
+            cacheServerConfig.CacheSettings.Initialize();
 
             cacheServerConfig.CacheSettings.Storage.Size = cachesize;
             cacheServerConfig.CacheSettings.Storage.Type = "heap";

@@ -852,6 +852,7 @@ namespace QuaroTix.Pages.LocalCaches
             // The hot path edits the manager's own config object in place, copying only fields
             // that are allowed to change on a running cache.
             CacheServerConfig hotConfig = cacheSessionManager.CacheSettings;
+            hotConfig.CacheSettings.Initialize();
 
             hotConfig.CacheSettings.Storage.Size = CacheConfig.CacheSettings.Storage.Size;
             // The storage type is always forced to "heap" on a hot apply.

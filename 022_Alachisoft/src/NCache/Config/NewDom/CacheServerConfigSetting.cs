@@ -143,6 +143,7 @@ namespace Alachisoft.NCache.Config.NewDom
                 CacheTopology.ClusterSettings ??= new Dom.CacheClusterSettings();
             EvictionPolicy ??= new Dom.EvictionPolicy();
             ExpirationPolicy ??= new Dom.ExpirationPolicy();
+            Compression ??= new Dom.Compression();
         }
 
         public void Serialize(CompactWriter writer)
