@@ -104,5 +104,28 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
                 CacheProvider.Provider = previous;
             }
         }
+
+        /// <summary>Test-Stress reaches a server named without a port on the install's NCacheServer.Port.</summary>
+        [Fact]
+        public void StressTestReachesAServerWithoutAPortOnTheInstallsClientPort()
+        {
+            CacheServer previous = CacheProvider.Provider;
+            CacheProvider.Provider = _fixture.Server;
+            ConnectionManager clients = new ConnectionManager();
+            clients.Start(IPAddress.Parse("127.0.0.9"), ServiceConfiguration.Port);
+            try
+            {
+                var (output, errors) = Run("Test-Stress", ("CacheName", ManagementServiceFixture.CacheName), ("Server", "127.0.0.9"),
+                    ("ItemsCount", 2), ("TestCaseIterations", 1), ("NoLogo", null));
+
+                Assert.Equal("", errors);
+                Assert.Contains("Stress test on cache '" + ManagementServiceFixture.CacheName + "' ended.", output);
+            }
+            finally
+            {
+                clients.Stop();
+                CacheProvider.Provider = previous;
+            }
+        }
     }
 }
