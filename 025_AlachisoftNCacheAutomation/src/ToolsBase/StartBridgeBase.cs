@@ -86,6 +86,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     try
                     {
                         _bridgeService = new NCBridgeRPCService(serverName);
+                        SetParameters();
 
                         _bridgeServer = _bridgeService.GetBridgeServer(TimeSpan.FromSeconds(30));
                     }
@@ -106,8 +107,6 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     // A null bridge server stops the whole command, including any remaining
                     // servers.
                     if (_bridgeServer == null) return;
-
-                    SetParameters();
 
                     BridgeConfiguration conf = _bridgeServer.GetBridgeConfiguration(Name);
 

@@ -23,8 +23,9 @@ namespace Alachisoft.NCache.Tests.Bridge
             _fixture = fixture;
         }
 
-        /// <summary>Runs the cmdlet against a bridge.ncconf holding the given caches, with the bridge service's management port where the tools look for it.</summary>
-        private (string Output, string Errors) RunAgainstBridgeService(string caches, string command, params (string Name, object Value)[] parameters)
+        /// <summary>Runs the cmdlet against a bridge.ncconf holding the given caches, with the bridge service's management port where the tools look for it,
+        /// or, with givePort, given as -Port while the tools' own port is a closed one.</summary>
+        private (string Output, string Errors) RunAgainstBridgeService(string caches, bool givePort, string command, params (string Name, object Value)[] parameters)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(BridgeConfigurationManager.ConfigFile));
             File.WriteAllText(BridgeConfigurationManager.ConfigFile,
@@ -36,7 +37,7 @@ namespace Alachisoft.NCache.Tests.Bridge
             SocketServer.SocketServer management = new SocketServer.SocketServer(0, 32768, 32768);
             management.Start(IPAddress.Loopback, LoggerNames.ManagementLogs, "NManagement Bridge Service", CommandManagerType.NCacheManagement, ConnectionManagerType.Management, SocketServerInitializer.None);
             int toolsPort = BridgeConfigurationManager.NCacheTcpPort;
-            BridgeConfigurationManager.NCacheTcpPort = management.Port;
+            BridgeConfigurationManager.NCacheTcpPort = givePort ? Management.ManagementServiceFixture.FreePort() : management.Port;
             try
             {
                 using (PowerShell ps = PowerShellModuleTests.Shell())
@@ -44,6 +45,8 @@ namespace Alachisoft.NCache.Tests.Bridge
                     ps.AddCommand(command);
                     foreach (var (name, value) in parameters)
                         ps.AddParameter(name, value);
+                    if (givePort)
+                        ps.AddParameter("Port", management.Port);
                     string output = string.Join("\n", ps.Invoke().Select(o => o?.ToString()));
                     return (output, string.Join("\n", ps.Streams.Error.Select(e => e.Exception.Message)));
                 }
@@ -70,7 +73,7 @@ namespace Alachisoft.NCache.Tests.Bridge
             try
             {
                 var (output, errors) = RunAgainstBridgeService(
-                    Cache(ClientServerFixture.CacheName + ".west", "passive", "127.0.0.1:" + _fixture.Connections.Port) + Cache("sourceCache.east", "active", "127.0.0.1:1"),
+                    Cache(ClientServerFixture.CacheName + ".west", "passive", "127.0.0.1:" + _fixture.Connections.Port) + Cache("sourceCache.east", "active", "127.0.0.1:1"), false,
                     "Start-Bridge", ("Name", "bridgeCmdlet"), ("Server", "127.0.0.1"));
 
                 Assert.Equal("", errors);
@@ -86,11 +89,29 @@ namespace Alachisoft.NCache.Tests.Bridge
         [Fact]
         public void StartBridgeRefusesABridgeOfOneCache()
         {
-            var (_, errors) = RunAgainstBridgeService(Cache("sourceCache.east", "active", "127.0.0.1:1"),
+            var (_, errors) = RunAgainstBridgeService(Cache("sourceCache.east", "active", "127.0.0.1:1"), false,
                 "Start-Bridge", ("Name", "bridgeCmdlet"), ("Server", "127.0.0.1"));
 
             Assert.Contains("Minimum two caches are required to start the bridge.", errors);
             Assert.False(new BridgeServer().GetRunningBridges().ContainsKey("bridgeCmdlet"));
+        }
+
+        [Fact]
+        public void StartBridgeReachesTheBridgeServiceOnThePortItIsGiven()
+        {
+            try
+            {
+                var (_, errors) = RunAgainstBridgeService(
+                    Cache(ClientServerFixture.CacheName + ".west", "passive", "127.0.0.1:" + _fixture.Connections.Port) + Cache("sourceCache.east", "active", "127.0.0.1:1"), true,
+                    "Start-Bridge", ("Name", "bridgeCmdlet"), ("Server", "127.0.0.1"));
+
+                Assert.Equal("", errors);
+                Assert.True(new BridgeServer().GetRunningBridges().ContainsKey("bridgeCmdlet"));
+            }
+            finally
+            {
+                new BridgeServer().StopAllBridges();
+            }
         }
     }
 }
