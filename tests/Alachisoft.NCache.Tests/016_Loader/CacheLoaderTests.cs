@@ -70,7 +70,9 @@ namespace Alachisoft.NCache.Tests.Loader
             try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
-        private Caching.Cache Start(string name, bool inProc, params string[] datasets)
+        private Caching.Cache Start(string name, bool inProc, params string[] datasets) => StartWithProvider(name, inProc, "Alachisoft.NCache.Tests.dll", datasets);
+
+        private Caching.Cache StartWithProvider(string name, bool inProc, string fullName, params string[] datasets)
         {
             Directory.CreateDirectory(Path.Combine(_root, "deploy", name));
             File.Copy(typeof(DatasetLoader).Assembly.Location, Path.Combine(_root, "deploy", name, "Alachisoft.NCache.Tests.dll"));
@@ -81,7 +83,7 @@ namespace Alachisoft.NCache.Tests.Loader
                 "<logging enabled=\"True\" trace-errors=\"True\" log-path=\"" + Path.Combine(_root, "log-files") + "\"/>" +
                 "<storage type=\"heap\" cache-size=\"64\"/><cache-topology topology=\"local-cache\"/>" +
                 "<cache-loader enabled=\"True\" retries=\"0\" retry-interval=\"0\">" +
-                "<provider assembly-name=\"Alachisoft.NCache.Tests\" class-name=\"" + typeof(DatasetLoader).FullName + "\" full-name=\"Alachisoft.NCache.Tests.dll\"/>" +
+                "<provider assembly-name=\"Alachisoft.NCache.Tests\" class-name=\"" + typeof(DatasetLoader).FullName + "\" full-name=\"" + fullName + "\"/>" +
                 string.Concat(datasets.Select(d => "<dataset name=\"" + d + "\" load-at-startup=\"True\"/>")) +
                 "</cache-loader></cache-settings></cache-config></configuration>";
             Caching.Cache cache = Caching.Cache.CreateFromConfigString(xml, name);
@@ -170,6 +172,23 @@ namespace Alachisoft.NCache.Tests.Loader
                 .Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); })
                 .Single();
             Assert.Contains("the source of 'broken' is down", log);
+        }
+
+        [Fact]
+        public void InProcLoaderWhoseAssemblyIsMissingIsLoggedAndTheProcessGoesOn()
+        {
+            Caching.Cache cache = StartWithProvider("loaderMissing", true, "Missing.dll", "products");
+
+            string log = "";
+            for (DateTime end = DateTime.UtcNow.AddSeconds(60); !log.Contains("Missing.dll") && DateTime.UtcNow < end; Thread.Sleep(200))
+            {
+                cache.Context.NCacheLog.Flush();
+                log = string.Concat(Directory.GetFiles(Path.Combine(_root, "log-files"), "loaderMissing_*")
+                    .Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }));
+            }
+            Thread.Sleep(500);
+            Assert.Contains("Could not load file or assembly", log);
+            Assert.True(cache.IsRunning);
         }
     }
 }

@@ -553,6 +553,8 @@ namespace Alachisoft.NCache.Caching.CacheLoader
             }
             catch (ThreadAbortException) { }
             catch (ThreadInterruptedException) { }
+            // A loader that can't be set up is logged by StartCacheStartupLoader; the process hosting the cache goes on.
+            catch (ConfigurationException) { }
         }
 
         /// <summary>
