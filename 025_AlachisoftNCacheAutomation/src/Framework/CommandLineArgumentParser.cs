@@ -39,7 +39,7 @@ namespace Alachisoft.NCache.Tools.Common
                     value = arg.Substring(sep + 1);
                 if (prop == null)
                 {
-                    if (bare == null) throw new ArgumentException("Invalid argument: " + arg);
+                    if (bare == null || arg.StartsWith(CLIParameters.ShortPrefix)) throw new ArgumentException("Invalid argument: " + arg);
                     prop = bare;
                     value = arg;
                 }

@@ -92,5 +92,14 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
                 Assert.True(cache.Contains("0:2"));
             }
         }
+
+        [Fact]
+        public void StressToolRefusesAnUnknownSwitchInsteadOfTakingItAsTheCacheName()
+        {
+            var tool = new Alachisoft.NCache.Tools.StressTestTool.StressTest();
+
+            var refused = Assert.Throws<System.ArgumentException>(() => tool.InitializeCommandLinePrameters(new[] { "--cache-name", ClientServerFixture.CacheName, "--bogus", "3" }));
+            Assert.Equal("Invalid argument: --bogus", refused.Message);
+        }
     }
 }
