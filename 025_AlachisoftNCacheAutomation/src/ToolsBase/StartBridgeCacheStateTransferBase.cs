@@ -49,6 +49,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     return;
                 }
                 _bridgeService = new NCBridgeRPCService(Server);
+                if (Port != -1) _bridgeService.Port = Port;
 
                 _bridgeServer = _bridgeService.GetBridgeServer(TimeSpan.FromSeconds(30));
 
