@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Alachisoft.NCache.Common.Caching.Statistics.CustomCounters;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.SocketServer.Command;
 
@@ -16,16 +17,17 @@ namespace Alachisoft.NCache.SocketServer
     public sealed partial class ClientManager : IDisposable
     {
         private readonly Socket _socket;
-        private readonly NetworkStream _stream;
+        private readonly CountingStream _stream;
         private readonly object _sendMutex = new object();
         private readonly Action<ClientManager> _onGone;
         private Thread _receiveThread;
         private int _disposed;
+        private long _bytesSent;
 
         internal ClientManager(Socket socket, Action<ClientManager> onGone)
         {
             _socket = socket;
-            _stream = new NetworkStream(socket, false);
+            _stream = new CountingStream(socket);
             _onGone = onGone;
             ClientSocketId = (IPEndPoint)socket.RemoteEndPoint;
             ClientIP = ClientSocketId.Address.ToString();
@@ -44,6 +46,16 @@ namespace Alachisoft.NCache.SocketServer
         public ICommandExecuter CmdExecuter { get; internal set; }
 
         public ResponseBuilder ResponseBuilder { get; } = new ResponseBuilder();
+
+        /// <summary>What the service sees of this client: the commands it sends and the responses it is sent, per second.</summary>
+        public RateOfCounter RequestsPerSec { get; } = new RateOfCounter("Client Requests/sec", null);
+
+        public RateOfCounter ResponsesPerSec { get; } = new RateOfCounter("Client Responses/sec", null);
+
+        /// <summary>The bytes sent to the client and received from it on this connection.</summary>
+        public long BytesSent { get { return Interlocked.Read(ref _bytesSent); } }
+
+        public long BytesReceived { get { return Interlocked.Read(ref _stream.BytesRead); } }
 
         /// <summary>The object pool of the client's cache; null until it has initialized.</summary>
         public Common.Pooling.PoolManager CacheFakePool
@@ -65,6 +77,7 @@ namespace Alachisoft.NCache.SocketServer
                 {
                     Common.Protobuf.Command command = ResponseHelper.ReadFrame<Common.Protobuf.Command>(_stream);
                     if (command == null) break;
+                    RequestsPerSec.Increment();
                     CommandBase handler = CommandManager.GetCommand(command);
                     handler.ExecuteCommand(this, command);
                     SendResponses(handler.SerializedResponsePackets);
@@ -88,7 +101,11 @@ namespace Alachisoft.NCache.SocketServer
             lock (_sendMutex)
             {
                 foreach (byte[] packet in packets)
+                {
                     _stream.Write(packet, 0, packet.Length);
+                    Interlocked.Add(ref _bytesSent, packet.Length);
+                    ResponsesPerSec.Increment();
+                }
             }
         }
 
@@ -106,6 +123,21 @@ namespace Alachisoft.NCache.SocketServer
             (CmdExecuter as BridgeWrapper)?.OnClientDisconnected(ClientID, UniqueCacheID, 0);
             CmdExecuter?.Dispose();
             _onGone?.Invoke(this);
+        }
+
+        /// <summary>The connection's stream; counts the bytes read from the client.</summary>
+        private sealed class CountingStream : NetworkStream
+        {
+            public long BytesRead;
+
+            public CountingStream(Socket socket) : base(socket, false) { }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                int read = base.Read(buffer, offset, count);
+                Interlocked.Add(ref BytesRead, read);
+                return read;
+            }
         }
     }
 }

@@ -20,6 +20,7 @@ using Alachisoft.NCache.Management.APILogging;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.Serialization;
+using Alachisoft.NCache.SocketServer;
 using Alachisoft.NCache.SocketServer.RuntimeLogging;
 
 namespace Alachisoft.NCache.Management
@@ -219,8 +220,13 @@ namespace Alachisoft.NCache.Management
         public ClientProcessStats[] GetClientProcessStats()
         {
             List<ClientProcessStats> stats = new List<ClientProcessStats>();
+            ClientManager[] connections = ConnectionManager.ConnectedClients;
             foreach (ClientInfo info in BoundCache?.ConnectedClients ?? new ClientInfo[0])
-                stats.Add(new ClientProcessStats { Address = new Address(info.IPAddress ?? IPAddress.Loopback, 0), ProcessID = info.ProcessID.ToString(), ServerIPAddress = _address.IpAddress.ToString() });
+            {
+                ClientManager connection = Array.Find(connections, c => c.ClientID == info.ClientID);
+                stats.Add(new ClientProcessStats { Address = new Address(info.IPAddress ?? IPAddress.Loopback, 0), ProcessID = info.ProcessID.ToString(), ServerIPAddress = _address.IpAddress.ToString(),
+                    BytesSent = connection?.BytesSent ?? 0, BytesReceived = connection?.BytesReceived ?? 0 });
+            }
             return stats.ToArray();
         }
 
@@ -307,6 +313,18 @@ namespace Alachisoft.NCache.Management
             Cache cache = _cacheServer.GetCacheInstanceIgnoreReplica(cacheId, null, null, false, false, false, string.Empty, false);
             if (cache == null || !cache.IsRunning)
                 throw new ManagementException("Cache '" + cacheId + "' is not running on this server.");
+            if (category == "NCache Client")
+            {
+                // The client counters of this machine (the monitor asks the server at a client's
+                // address): what this service sees of the cache's clients connected from it.
+                if (counterName != "Client Requests/sec" && counterName != "Client Responses/sec")
+                    throw new ManagementException("This server keeps no client counter '" + counterName + "'.");
+                double value = 0;
+                foreach (ClientManager client in ConnectionManager.ConnectedClients)
+                    if ((client.CmdExecuter as Alachisoft.NCache.SocketServer.NCache)?.Cache == cache && client.ClientIP == _address.IpAddress.ToString())
+                        value += (counterName == "Client Requests/sec" ? client.RequestsPerSec : client.ResponsesPerSec).Value;
+                return value;
+            }
             if (category != "NCache")
             {
                 // A caching module's counters (the category it publishes them under, such as "NCache Lucene").

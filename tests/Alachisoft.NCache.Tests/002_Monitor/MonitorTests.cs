@@ -153,6 +153,39 @@ namespace Alachisoft.NCache.Tests.Monitor
             }
         }
 
+        /// <summary>
+        /// A client connected before the monitor opens is one of the monitor's client nodes, and
+        /// the client counters the server answers for it (what the service sees of its requests)
+        /// reach the client controller's widget.
+        /// </summary>
+        [Fact]
+        public void ClientControllerDrawsTheRequestsTheServerSeesOfAConnectedClient()
+        {
+            ConnectionManager connections = new ConnectionManager();
+            connections.Start(IPAddress.Loopback, 0);
+            try
+            {
+                using (ICache cache = CacheManager.GetCache(RespServerFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", connections.Port) } }))
+                {
+                    IController controller = ConnectController("ncache-client-requests");
+                    for (int i = 0; i < 50 && _manager.GetClientNodes().Count == 0; i++) Thread.Sleep(100);
+                    Assert.Contains(_manager.GetClientNodes(), n => n.Address.IpAddress.ToString() == "127.0.0.1");
+                    GraphWidget widget = new GraphWidget();
+                    controller.RegisterView(widget);
+                    using (Timer calls = new Timer(_ => cache.DataTypeManager.CreateList<string>("client-counted:" + Guid.NewGuid()), null, 0, 50))
+                    {
+                        GraphEventArgs point = widget.WaitFor(p => p.Counter == "Client Requests/sec" && p.Value > 0);
+                        Assert.Equal("127.0.0.1", point.Node);
+                    }
+                    controller.UnRegisterView(widget);
+                }
+            }
+            finally
+            {
+                connections.Stop();
+            }
+        }
+
         /// <summary>The host (net48, under Mono and Xvfb) shows a widget for each item of its items file and keeps running.</summary>
         [Wizard.XvfbFact]
         public void HostShowsEveryItemOfTheItemsFile()

@@ -737,6 +737,11 @@ namespace Alachisoft.NCMonitor.Components.Model.Management
                 {
                     clientNodes.Add(clusterClientNodes.Node);
                 }
+                foreach (ClientServer clientServer in _dictClientNodes.Values)
+                {
+                    if (clientServer.Client.ClientContext == RtContextValue.NCACHE)
+                        clientNodes.Add(clientServer.Client);
+                }
             }
             return clientNodes;
         }
