@@ -857,6 +857,8 @@ namespace Alachisoft.NCache.LuceneCachingModule
             try
             {
                 _cacheContext.ModulePerfStatsColl.IncrementRequestsPerSec();
+                // A call may change an index: the counters (index size, documents) are read again at the next publish.
+                CounterLatch.SetStatusBit(2, 0);
 
 #if CLUSTER_LAYER
                 Address replicaAddress;
