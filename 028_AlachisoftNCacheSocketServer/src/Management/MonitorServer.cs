@@ -224,7 +224,7 @@ namespace Alachisoft.NCache.Management
             foreach (ClientInfo info in BoundCache?.ConnectedClients ?? new ClientInfo[0])
             {
                 ClientManager connection = Array.Find(connections, c => c.ClientID == info.ClientID);
-                stats.Add(new ClientProcessStats { Address = new Address(info.IPAddress ?? IPAddress.Loopback, 0), ProcessID = info.ProcessID.ToString(), ServerIPAddress = _address.IpAddress.ToString(),
+                stats.Add(new ClientProcessStats { Address = new Address(info.IPAddress ?? IPAddress.Loopback, connection?.ClientSocketId.Port ?? 0), ProcessID = info.ProcessID.ToString(), ServerIPAddress = _address.IpAddress.ToString(),
                     BytesSent = connection?.BytesSent ?? 0, BytesReceived = connection?.BytesReceived ?? 0 });
             }
             return stats.ToArray();

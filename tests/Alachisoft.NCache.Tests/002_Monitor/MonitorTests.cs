@@ -186,6 +186,37 @@ namespace Alachisoft.NCache.Tests.Monitor
             }
         }
 
+        /// <summary>A client machine stays in the monitor's client views while one of its clients remains connected.</summary>
+        [Fact]
+        public void ClientControllerKeepsDrawingAMachineWhenOneOfItsClientsLeaves()
+        {
+            ConnectionManager connections = new ConnectionManager();
+            connections.Start(IPAddress.Loopback, 0);
+            var options = new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", connections.Port) } };
+            try
+            {
+                using (ICache staying = CacheManager.GetCache(RespServerFixture.CacheName, options))
+                {
+                    ICache leaving = CacheManager.GetCache(RespServerFixture.CacheName, options);
+                    IController controller = ConnectController("ncache-client-requests");
+                    for (int i = 0; i < 50 && _manager.GetClientNodes().Count < 2; i++) Thread.Sleep(100);
+                    GraphWidget widget = new GraphWidget();
+                    controller.RegisterView(widget);
+                    leaving.Dispose();
+                    for (int i = 0; i < 50 && _manager.GetClientNodes().Count > 1; i++) Thread.Sleep(100);
+                    Thread.Sleep(1500);
+                    while (widget.Points.TryTake(out _)) { }
+                    using (Timer calls = new Timer(_ => staying.DataTypeManager.CreateList<string>("client-staying:" + Guid.NewGuid()), null, 0, 50))
+                        Assert.Equal("127.0.0.1", widget.WaitFor(p => p.Value > 0).Node);
+                    controller.UnRegisterView(widget);
+                }
+            }
+            finally
+            {
+                connections.Stop();
+            }
+        }
+
         /// <summary>The host (net48, under Mono and Xvfb) shows a widget for each item of its items file and keeps running.</summary>
         [Wizard.XvfbFact]
         public void HostShowsEveryItemOfTheItemsFile()

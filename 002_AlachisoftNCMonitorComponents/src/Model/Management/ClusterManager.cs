@@ -383,7 +383,9 @@ namespace Alachisoft.NCMonitor.Components.Model.Management
                         if (clientServer.Servers.Count == 0)
                         {
                             removeList.Add(clientKey);
-                            if (_clientDisconnectedEvent != null)
+                            // The views keep a client machine by its address: it leaves them with its last client.
+                            if (_clientDisconnectedEvent != null && !_dictClientNodes.Values.Any(c => c != clientServer && c.Servers.Count > 0
+                                && c.Client.Address.IpAddress.Equals(clientServer.Client.Address.IpAddress)))
                             {
                                 _clientDisconnectedEvent(_clusterName, clientServer.Client);
                             }

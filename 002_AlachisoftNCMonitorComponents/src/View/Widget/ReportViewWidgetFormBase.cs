@@ -72,7 +72,9 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
         public ReportViewWidgetFormBase()
         {
             InitializeComponent();
-           
+            // Mono sizes a column to its text without the cells' padding and then cuts each
+            // value and counter name to "...": a column is at least as wide as they need.
+            _dataGridReportView.ColumnAdded += (s, e) => e.Column.MinimumWidth = e.Column.Index == 0 ? 170 : 110;
         }
 
         public override bool Default
