@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common.Protobuf;
 using Alachisoft.NCache.Common.ResponseSerialization;
+using Alachisoft.NCache.Management.APILogging;
+using Alachisoft.NCache.SocketServer.RuntimeLogging;
 using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.SocketServer.Command
@@ -18,6 +22,8 @@ namespace Alachisoft.NCache.SocketServer.Command
 
         public override void ExecuteCommand(ClientManager clientManager, Common.Protobuf.Command command)
         {
+            Stopwatch executionTime = Stopwatch.StartNew();
+            string exceptionMessage = null;
             try
             {
                 NCache nCache = clientManager.CmdExecuter as NCache;
@@ -36,12 +42,27 @@ namespace Alachisoft.NCache.SocketServer.Command
             }
             catch (System.Exception e)
             {
+                exceptionMessage = e.Message;
                 _serializedResponsePackets.Add(clientManager.ResponseBuilder.BuildExceptionResponse(new ResponseOptions
                 {
                     Exception = e,
                     RequestId = command.requestID,
                     CommandId = command.commandID
                 }));
+            }
+            finally
+            {
+                // Logging errors are swallowed so they never escape from finally.
+                try
+                {
+                    if (APILogManager.APILogManger != null && APILogManager.EnableLogging)
+                    {
+                        string key = command.keyCommand?.key ?? command.addCommand?.key;
+                        new APILogItemBuilder(ResponseType.ToString().ToLowerInvariant()).GenerateLogDictListAPILogItem(executionTime.Elapsed, clientManager.ClientID, clientManager.ClientIP,
+                            exceptionMessage, null, key == null ? null : new Dictionary<string, string> { ["key"] = key });
+                    }
+                }
+                catch { }
             }
         }
 

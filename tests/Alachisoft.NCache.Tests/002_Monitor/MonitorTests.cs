@@ -137,13 +137,18 @@ namespace Alachisoft.NCache.Tests.Monitor
                 controller.RegisterView(widget);
                 controller.StartLogging();
                 using (ICache cache = CacheManager.GetCache(RespServerFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", connections.Port) } }))
+                {
                     cache.DataTypeManager.CreateList<string>("logged:list");
+                    cache.Insert("logged:key", "v");
+                }
 
                 Assert.True(widget.Items.TryTake(out APIRuntimeLogItem item, TimeSpan.FromSeconds(20)), "no call reached the console");
                 Assert.Equal("createlist", item.MethodName);
                 Assert.Equal("logged:list", item.RuntimeParameters["name"]);
                 Assert.Equal("127.0.0.1", item.InstanceID);
                 Assert.False(string.IsNullOrEmpty(item.ClientID));
+                Assert.True(widget.Items.TryTake(out item, TimeSpan.FromSeconds(20)), "the key-value call did not reach the console");
+                Assert.Equal("logged:key", item.RuntimeParameters["key"]);
                 controller.StopLogging();
                 controller.UnRegisterView(widget);
             }
@@ -172,7 +177,7 @@ namespace Alachisoft.NCache.Tests.Monitor
                     Assert.Contains(_manager.GetClientNodes(), n => n.Address.IpAddress.ToString() == "127.0.0.1");
                     GraphWidget widget = new GraphWidget();
                     controller.RegisterView(widget);
-                    using (Timer calls = new Timer(_ => cache.DataTypeManager.CreateList<string>("client-counted:" + Guid.NewGuid()), null, 0, 50))
+                    using (Timer calls = new Timer(_ => { try { cache.DataTypeManager.CreateList<string>("client-counted:" + Guid.NewGuid()); } catch (Exception) { } }, null, 0, 50))
                     {
                         GraphEventArgs point = widget.WaitFor(p => p.Counter == "Client Requests/sec" && p.Value > 0);
                         Assert.Equal("127.0.0.1", point.Node);
@@ -206,7 +211,7 @@ namespace Alachisoft.NCache.Tests.Monitor
                     for (int i = 0; i < 50 && _manager.GetClientNodes().Count > 1; i++) Thread.Sleep(100);
                     Thread.Sleep(1500);
                     while (widget.Points.TryTake(out _)) { }
-                    using (Timer calls = new Timer(_ => staying.DataTypeManager.CreateList<string>("client-staying:" + Guid.NewGuid()), null, 0, 50))
+                    using (Timer calls = new Timer(_ => { try { staying.DataTypeManager.CreateList<string>("client-staying:" + Guid.NewGuid()); } catch (Exception) { } }, null, 0, 50))
                         Assert.Equal("127.0.0.1", widget.WaitFor(p => p.Value > 0).Node);
                     controller.UnRegisterView(widget);
                 }
