@@ -70,7 +70,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     .ForCache(cacheId)
                     .IgnoreClientCache()
                     .WithCredentials(userId, password)
-                    .AddServers(server, LoadBalancerEnabled)
+                    .Configure(options => ToolsUtil.AddServersInCacheConnectionOptions(server, options, cacheId, LoadBalancerEnabled))
                     .Build();
                 long count = cache.Count;
                 OutputProvider.WriteLine("Adding " + itemCount.ToString() + " items. Size " + dataSize.ToString() +

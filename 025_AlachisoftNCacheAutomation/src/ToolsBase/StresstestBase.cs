@@ -91,12 +91,10 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         protected void StartTesting()
         {
             if (!ValidateParameters()) return;
-            var options = new CacheConnectionOptions
+            var options = ToolsUtil.AddServersInCacheConnectionOptions(Server, new CacheConnectionOptions
             {
-                UserCredentials = UserId == null ? null : new Credentials(UserId, Password),
-                ServerList = Server.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0)
-                    .Select(s => s.Split(':')).Select(p => p.Length > 1 ? new ServerInfo(p[0], int.Parse(p[1])) : new ServerInfo(p[0])).ToList()
-            };
+                UserCredentials = UserId == null ? null : new Credentials(UserId, Password)
+            }, CacheName, false);
             using ICache cache = CacheManager.GetCache(CacheName, options);
             Write("Started stress test on cache '" + CacheName + "' with " + ThreadCount + " thread(s).");
             Task[] workers = Enumerable.Range(0, ThreadCount).Select(t => Task.Run(() => RunThread(cache, t))).ToArray();

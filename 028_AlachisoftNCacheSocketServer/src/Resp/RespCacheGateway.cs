@@ -423,6 +423,9 @@ namespace Alachisoft.NCache.SocketServer.Resp
             // A null type means the key is absent, the same condition under which ToBytes returns
             // null.
             type = entry != null && entry.Value != null ? (EntryType?) entry.Type : null;
+            // A counter's entry holds a placeholder byte; its value is the number, read as GET answers it.
+            if (type == EntryType.CounterValue)
+                return System.Text.Encoding.ASCII.GetBytes(cache.CounterGetOperation(new Common.DataTypes.Counter.Operations.CounterGetOperation(key, null, TimeSpan.Zero), context).ToString(System.Globalization.CultureInfo.InvariantCulture));
             return ToBytes(cache, entry);
         }
 

@@ -851,7 +851,10 @@ namespace Alachisoft.NCache.SocketServer.Resp
         private RespCommandOutcome GetDel(RespRequest request, RespWriter writer)
         {
             if (request.ArgCount != 1) return WriteWrongArity(request, writer);
-            writer.WriteBulkString(_gateway.Remove(KeyOf(request, 0)));
+            // A counter answers with its number, not its entry's placeholder byte.
+            var counter = _gateway.GetEntryType(KeyOf(request, 0)) == EntryType.CounterValue ? CounterText(KeyOf(request, 0)) : null;
+            var removed = _gateway.Remove(KeyOf(request, 0));
+            writer.WriteBulkString(removed == null ? null : counter ?? removed);
             return RespCommandOutcome.Continue;
         }
 

@@ -65,6 +65,29 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             Assert.Contains("keeps no object, array or string pools", errors);
         }
 
+        /// <summary>Add-TestData given a server without a port reaches the install's client port (NCacheServer.Port).</summary>
+        [Fact]
+        public void TestDataIsAddedOnTheInstallsClientPort()
+        {
+            CacheServer previous = CacheProvider.Provider;
+            CacheProvider.Provider = _fixture.Server;
+            ConnectionManager clients = new ConnectionManager();
+            clients.Start(IPAddress.Loopback, ServiceConfiguration.Port);
+            try
+            {
+                var (_, errors) = Run("Add-TestData", ("CacheName", ManagementServiceFixture.CacheName), ("Server", "127.0.0.1"), ("ItemCount", 3));
+
+                Assert.Equal("", errors);
+                using (ICache cache = CacheManager.GetCache(ManagementServiceFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", ServiceConfiguration.Port) } }))
+                    Assert.True(cache.Contains("2"));
+            }
+            finally
+            {
+                clients.Stop();
+                CacheProvider.Provider = previous;
+            }
+        }
+
         /// <summary>The node's client port (the install's NCacheServer.Port) and management calls, both on 127.0.0.9, which Export-CacheData reaches by the one server name.</summary>
         [Fact]
         public void CacheDataIsExportedToTheDumpFilesItsCodeNames()

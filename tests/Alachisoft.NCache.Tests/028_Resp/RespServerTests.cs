@@ -46,6 +46,20 @@ namespace Alachisoft.NCache.Tests.Resp
         }
 
         [Fact]
+        public void StringCommandsReadACounterAsItsNumber()
+        {
+            string key = Key("counter");
+            using (RespClient c = _server.Connect())
+            {
+                c.Call("SET", key, "10");
+                Assert.Equal(11L, c.Call("INCR", key));
+                Assert.Equal("11", c.Call("GETSET", key, "1"));
+                Assert.Equal(2L, c.Call("INCR", key));
+                Assert.Equal("2", c.Call("GETDEL", key));
+            }
+        }
+
+        [Fact]
         public void SetAndDelCountNoHitsOrMissesWhileGetDoes()
         {
             string key = Key("stats");
