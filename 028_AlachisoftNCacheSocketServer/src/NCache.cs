@@ -14,7 +14,7 @@ namespace Alachisoft.NCache.SocketServer
     public sealed class NCache : ICommandExecuter
     {
         private readonly ClientManager _client;
-        private readonly Dictionary<string, int[]> _keyCallbacks = new Dictionary<string, int[]>();
+        private readonly Dictionary<string, List<int[]>> _keyCallbacks = new Dictionary<string, List<int[]>>();
 
         public NCache(Caching.Cache cache, ClientManager client)
         {
@@ -37,15 +37,18 @@ namespace Alachisoft.NCache.SocketServer
             get { return Cache.Name; }
         }
 
-        /// <summary>Registers (or, with <paramref name="unregister"/>, drops) the client's callbacks of a key.</summary>
+        /// <summary>Registers (or, with <paramref name="unregister"/>, drops) one of the client's callbacks of a key; a key may have several.</summary>
         public void RegisterKeyNotification(string key, int updateCallbackId, int removeCallbackId, bool unregister)
         {
             lock (_keyCallbacks)
             {
+                List<int[]> registered;
+                if (!_keyCallbacks.TryGetValue(key, out registered))
+                    _keyCallbacks[key] = registered = new List<int[]>();
                 if (unregister)
-                    _keyCallbacks.Remove(key);
+                    registered.RemoveAll(ids => ids[0] == updateCallbackId || ids[1] == removeCallbackId);
                 else
-                    _keyCallbacks[key] = new[] { updateCallbackId, removeCallbackId };
+                    registered.Add(new[] { updateCallbackId, removeCallbackId });
             }
         }
 
@@ -74,20 +77,22 @@ namespace Alachisoft.NCache.SocketServer
         {
             string name = key as string;
             if (name == null) return;
-            int callbackId;
+            List<int> callbackIds = new List<int>();
             lock (_keyCallbacks)
             {
-                int[] ids;
-                if (!_keyCallbacks.TryGetValue(name, out ids) || ids[which] < 0) return;
-                callbackId = ids[which];
+                List<int[]> registered;
+                if (!_keyCallbacks.TryGetValue(name, out registered)) return;
+                foreach (int[] ids in registered)
+                    if (ids[which] >= 0) callbackIds.Add(ids[which]);
                 if (type == Response.Type.ITEM_REMOVED_CALLBACK)
                     _keyCallbacks.Remove(name);
             }
-            Send(new Response
-            {
-                responseType = type,
-                itemCallback = new ItemCallbackResponse { key = name, callbackId = callbackId, reason = reason }
-            });
+            foreach (int callbackId in callbackIds)
+                Send(new Response
+                {
+                    responseType = type,
+                    itemCallback = new ItemCallbackResponse { key = name, callbackId = callbackId, reason = reason }
+                });
         }
 
         private void Send(Response response)

@@ -35,12 +35,14 @@ namespace Alachisoft.NCache.Client
 
         public void UnRegisterCacheNotification(string key, CacheDataNotificationCallback callback, EventType eventType)
         {
-            Send(key, -1, -1, true);
+            List<int> ids = new List<int>();
             lock (_callbacks)
             {
                 foreach (KeyValuePair<int, CacheDataNotificationCallback> registered in new List<KeyValuePair<int, CacheDataNotificationCallback>>(_callbacks))
-                    if (registered.Value == callback) _callbacks.Remove(registered.Key);
+                    if (registered.Value == callback) { _callbacks.Remove(registered.Key); ids.Add(registered.Key); }
             }
+            foreach (int id in ids)
+                Send(key, id, id, true);
         }
 
         private void Send(string key, int updateCallbackId, int removeCallbackId, bool unregister)
