@@ -14,6 +14,7 @@ namespace Alachisoft.NCache.Runtime.Caching
         Counter,
         HashSet,
         HashVector,
-        AtomicLong
+        /// <summary>The counter's name in another version.</summary>
+        AtomicLong = Counter
     }
 }

@@ -60,6 +60,21 @@ namespace Alachisoft.NCache.Tests.Resp
         }
 
         [Fact]
+        public void CopyAndRenameCarryACounter()
+        {
+            string key = Key("counter"), copy = Key("counter"), renamed = Key("counter");
+            using (RespClient c = _server.Connect())
+            {
+                c.Call("SET", key, "5");
+                c.Call("INCR", key);
+                Assert.Equal(1L, c.Call("COPY", key, copy));
+                Assert.Equal(7L, c.Call("INCR", copy));
+                Assert.Equal("+OK", c.Call("RENAME", key, renamed));
+                Assert.Equal("6", c.Call("GET", renamed));
+            }
+        }
+
+        [Fact]
         public void SetAndDelCountNoHitsOrMissesWhileGetDoes()
         {
             string key = Key("stats");
