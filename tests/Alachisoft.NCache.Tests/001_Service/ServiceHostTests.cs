@@ -58,7 +58,9 @@ namespace Alachisoft.NCache.Tests.Service
                             health = await http.GetAsync("http://127.0.0.1:" + install.HttpPort + "/health");
                         }
                         Assert.Equal(HttpStatusCode.OK, health.StatusCode);
-                        Assert.Contains("demoCache", await health.Content.ReadAsStringAsync());
+                        string report = await health.Content.ReadAsStringAsync();
+                        Assert.Contains("demoCache", report);
+                        Assert.Contains("\"managementPort\": " + ServiceConfiguration.ManagementPort + ",", report);
                     }
                 }
                 finally

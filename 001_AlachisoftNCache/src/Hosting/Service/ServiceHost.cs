@@ -317,6 +317,7 @@ namespace Alachisoft.NCache.Hosting.Service
                 {
                     CacheId = name,
                     ProcessId = Environment.ProcessId,
+                    ManagementPort = ServiceConfiguration.ManagementPort,
                     ProcessRunning = true,
                     ManagementPortHealthy = true,
                     CacheRunning = cache != null && cache.IsRunning
