@@ -54,7 +54,11 @@ namespace Alachisoft.NCache.Client
                 lock (s_serversBehindClientCaches)
                     s_serversBehindClientCaches.TryGetValue(cacheName, out servers);
             if (servers == null || servers.Count == 0)
-                servers = new List<ServerInfo> { new ServerInfo("127.0.0.1") };
+            {
+                // This machine's client port is its install's NCacheServer.Port (9800 without an install).
+                Common.Util.ServiceConfiguration.EnsureLoaded();
+                servers = new List<ServerInfo> { new ServerInfo("127.0.0.1", Common.Util.ServiceConfiguration.Port) };
+            }
 
             System.Exception failure = null;
             foreach (ServerInfo server in servers)

@@ -217,3 +217,40 @@ namespace Alachisoft.NCache.Tests.Client
         }
     }
 }
+
+namespace Alachisoft.NCache.Tests.Client
+{
+    /// <summary>A client given no servers, on a machine whose install moved the client port (the management fixture's install).</summary>
+    [Collection("Management service")]
+    public class ClientDefaultServerTests
+    {
+        private readonly Management.ManagementServiceFixture _fixture;
+
+        public ClientDefaultServerTests(Management.ManagementServiceFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void ClientWithoutServersReachesTheInstallsClientPort()
+        {
+            global::Alachisoft.NCache.Management.CacheServer previous = SocketServer.CacheProvider.Provider;
+            SocketServer.CacheProvider.Provider = _fixture.Server;
+            SocketServer.ConnectionManager clients = new SocketServer.ConnectionManager();
+            clients.Start(System.Net.IPAddress.Loopback, global::Alachisoft.NCache.Common.Util.ServiceConfiguration.Port);
+            try
+            {
+                using (ICache cache = CacheManager.GetCache(Management.ManagementServiceFixture.CacheName))
+                {
+                    cache.Insert("reached", "value");
+                    Assert.Equal("value", cache.Get<string>("reached"));
+                }
+            }
+            finally
+            {
+                clients.Stop();
+                SocketServer.CacheProvider.Provider = previous;
+            }
+        }
+    }
+}
