@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.SocketServer
                     _keyCallbacks[key] = registered = new List<int[]>();
                 if (unregister)
                     registered.RemoveAll(ids => ids[0] == updateCallbackId || ids[1] == removeCallbackId);
-                else
+                else if (!registered.Exists(ids => ids[0] == updateCallbackId && ids[1] == removeCallbackId))
                     registered.Add(new[] { updateCallbackId, removeCallbackId });
             }
         }

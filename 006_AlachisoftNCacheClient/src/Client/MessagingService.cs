@@ -24,11 +24,17 @@ namespace Alachisoft.NCache.Client
 
         public void RegisterCacheNotification(string key, CacheDataNotificationCallback callback, EventType eventType)
         {
-            int id;
+            int id = 0;
             lock (_callbacks)
             {
-                id = ++_lastCallbackId;
-                _callbacks[id] = callback;
+                // A callback registered before keeps its id, so it is raised once per change.
+                foreach (KeyValuePair<int, CacheDataNotificationCallback> registered in _callbacks)
+                    if (registered.Value == callback) id = registered.Key;
+                if (id == 0)
+                {
+                    id = ++_lastCallbackId;
+                    _callbacks[id] = callback;
+                }
             }
             Send(key, (eventType & EventType.ItemUpdated) != 0 ? id : -1, (eventType & EventType.ItemRemoved) != 0 ? id : -1, false);
         }

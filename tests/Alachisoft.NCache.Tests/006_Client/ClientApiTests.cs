@@ -187,19 +187,22 @@ namespace Alachisoft.NCache.Tests.Client
         }
 
         [Fact]
-        public void EachCallbackRegisteredForAKeyIsRaised()
+        public void EachCallbackRegisteredForAKeyIsRaisedOnce()
         {
             using (ICache watcher = _fixture.Open())
             using (ICache other = _fixture.Open())
             {
                 watcher.Insert("twice-watched", "value");
                 List<string> raised = new List<string>();
-                watcher.MessagingService.RegisterCacheNotification("twice-watched", (key, args) => { lock (raised) raised.Add("first"); }, EventType.ItemUpdated);
+                CacheDataNotificationCallback first = (key, args) => { lock (raised) raised.Add("first"); };
+                watcher.MessagingService.RegisterCacheNotification("twice-watched", first, EventType.ItemUpdated);
                 watcher.MessagingService.RegisterCacheNotification("twice-watched", (key, args) => { lock (raised) raised.Add("second"); }, EventType.ItemUpdated);
+                watcher.MessagingService.RegisterCacheNotification("twice-watched", first, EventType.ItemUpdated);
 
                 other.Insert("twice-watched", "updated");
 
                 Assert.True(SpinWait.SpinUntil(() => { lock (raised) return raised.Count == 2; }, TimeSpan.FromSeconds(10)));
+                Thread.Sleep(200);
                 lock (raised) Assert.Equal(new[] { "first", "second" }, raised.OrderBy(name => name));
             }
         }
