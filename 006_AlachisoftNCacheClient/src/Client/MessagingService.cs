@@ -65,6 +65,9 @@ namespace Alachisoft.NCache.Client
         {
             lock (_collectionCallbacks)
             {
+                // A callback registered before keeps its id, so it is raised once per change.
+                foreach (KeyValuePair<short, DataTypeDataNotificationCallback> registered in _collectionCallbacks)
+                    if (registered.Value == callback) return registered.Key;
                 short id = ++_lastCollectionCallbackId;
                 _collectionCallbacks[id] = callback;
                 return id;

@@ -36,6 +36,8 @@ namespace Alachisoft.NCache.Tests.Client
                     raised.Release();
                 };
                 list.RegisterNotification(callback, EventType.ItemAdded | EventType.ItemRemoved, DataTypeEventDataFilter.None);
+                // Registered again, the callback is still raised once per change.
+                list.RegisterNotification(callback, EventType.ItemAdded | EventType.ItemRemoved, DataTypeEventDataFilter.None);
 
                 IDistributedList<string> theirs = other.DataTypeManager.GetList<string>("watched:list");
                 theirs.Add("a");
