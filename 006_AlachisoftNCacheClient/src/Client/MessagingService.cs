@@ -24,23 +24,31 @@ namespace Alachisoft.NCache.Client
 
         public void RegisterCacheNotification(string key, CacheDataNotificationCallback callback, EventType eventType)
         {
-            int id;
+            int id = 0;
             lock (_callbacks)
             {
-                id = ++_lastCallbackId;
-                _callbacks[id] = callback;
+                // A callback registered before keeps its id, so it is raised once per change.
+                foreach (KeyValuePair<int, CacheDataNotificationCallback> registered in _callbacks)
+                    if (registered.Value == callback) id = registered.Key;
+                if (id == 0)
+                {
+                    id = ++_lastCallbackId;
+                    _callbacks[id] = callback;
+                }
             }
             Send(key, (eventType & EventType.ItemUpdated) != 0 ? id : -1, (eventType & EventType.ItemRemoved) != 0 ? id : -1, false);
         }
 
         public void UnRegisterCacheNotification(string key, CacheDataNotificationCallback callback, EventType eventType)
         {
-            Send(key, -1, -1, true);
+            List<int> ids = new List<int>();
             lock (_callbacks)
             {
                 foreach (KeyValuePair<int, CacheDataNotificationCallback> registered in new List<KeyValuePair<int, CacheDataNotificationCallback>>(_callbacks))
-                    if (registered.Value == callback) _callbacks.Remove(registered.Key);
+                    if (registered.Value == callback) { _callbacks.Remove(registered.Key); ids.Add(registered.Key); }
             }
+            foreach (int id in ids)
+                Send(key, id, id, true);
         }
 
         private void Send(string key, int updateCallbackId, int removeCallbackId, bool unregister)
@@ -57,6 +65,9 @@ namespace Alachisoft.NCache.Client
         {
             lock (_collectionCallbacks)
             {
+                // A callback registered before keeps its id, so it is raised once per change.
+                foreach (KeyValuePair<short, DataTypeDataNotificationCallback> registered in _collectionCallbacks)
+                    if (registered.Value == callback) return registered.Key;
                 short id = ++_lastCollectionCallbackId;
                 _collectionCallbacks[id] = callback;
                 return id;

@@ -187,6 +187,27 @@ namespace Alachisoft.NCache.Tests.Client
         }
 
         [Fact]
+        public void EachCallbackRegisteredForAKeyIsRaisedOnce()
+        {
+            using (ICache watcher = _fixture.Open())
+            using (ICache other = _fixture.Open())
+            {
+                watcher.Insert("twice-watched", "value");
+                List<string> raised = new List<string>();
+                CacheDataNotificationCallback first = (key, args) => { lock (raised) raised.Add("first"); };
+                watcher.MessagingService.RegisterCacheNotification("twice-watched", first, EventType.ItemUpdated);
+                watcher.MessagingService.RegisterCacheNotification("twice-watched", (key, args) => { lock (raised) raised.Add("second"); }, EventType.ItemUpdated);
+                watcher.MessagingService.RegisterCacheNotification("twice-watched", first, EventType.ItemUpdated);
+
+                other.Insert("twice-watched", "updated");
+
+                Assert.True(SpinWait.SpinUntil(() => { lock (raised) return raised.Count == 2; }, TimeSpan.FromSeconds(10)));
+                Thread.Sleep(200);
+                lock (raised) Assert.Equal(new[] { "first", "second" }, raised.OrderBy(name => name));
+            }
+        }
+
+        [Fact]
         public void CacheThatDoesNotRunOrServerThatDoesNotAnswerIsAnOperationFailure()
         {
             OperationFailedException missing = Assert.Throws<OperationFailedException>(() => _fixture.Open("noSuchCache"));
@@ -196,6 +217,43 @@ namespace Alachisoft.NCache.Tests.Client
             OperationFailedException unreachable = Assert.Throws<OperationFailedException>(() => CacheManager.GetCache(ClientServerFixture.CacheName,
                 new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", closedPort) } }));
             Assert.Contains("No server is available", unreachable.Message);
+        }
+    }
+}
+
+namespace Alachisoft.NCache.Tests.Client
+{
+    /// <summary>A client given no servers, on a machine whose install moved the client port (the management fixture's install).</summary>
+    [Collection("Management service")]
+    public class ClientDefaultServerTests
+    {
+        private readonly Management.ManagementServiceFixture _fixture;
+
+        public ClientDefaultServerTests(Management.ManagementServiceFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void ClientWithoutServersReachesTheInstallsClientPort()
+        {
+            global::Alachisoft.NCache.Management.CacheServer previous = SocketServer.CacheProvider.Provider;
+            SocketServer.CacheProvider.Provider = _fixture.Server;
+            SocketServer.ConnectionManager clients = new SocketServer.ConnectionManager();
+            clients.Start(System.Net.IPAddress.Loopback, global::Alachisoft.NCache.Common.Util.ServiceConfiguration.Port);
+            try
+            {
+                using (ICache cache = CacheManager.GetCache(Management.ManagementServiceFixture.CacheName))
+                {
+                    cache.Insert("reached", "value");
+                    Assert.Equal("value", cache.Get<string>("reached"));
+                }
+            }
+            finally
+            {
+                clients.Stop();
+                SocketServer.CacheProvider.Provider = previous;
+            }
         }
     }
 }
