@@ -122,6 +122,31 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         [Fact]
+        public void AMemberTheServersListAloneServesAndCountsItsItems()
+        {
+            int port = FreePortPair();
+            string config = Config("porAlone", port, port, port).Replace("<server-node ip=\"127.0.0.2\" port=\"" + port + "\"/>", "");
+            Caching.Cache a = Caching.Cache.CreateFromConfigString(config, "porAlone");
+            try
+            {
+                a.Start();
+                var count = System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (int i = 0; i < 20; i++) Set(a, "key" + i, "value" + i);
+                    return a.Count;
+                });
+
+                Assert.True(count.Wait(TimeSpan.FromSeconds(30)), "the calls did not return");
+                Assert.Equal(20, count.Result);
+                Assert.Equal(20, ReadAll(a, 20));
+            }
+            finally
+            {
+                a.Stop();
+            }
+        }
+
+        [Fact]
         public void AMembersClusterCountersFollowItsCallsOnTheOther()
         {
             var (a, b) = StartPair("porCounters");

@@ -41,13 +41,19 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             _cluster.ViewChanged += OnViewChanged;
             _cluster.Join();
             // The first member makes the first maps before it counts itself, as the coordinator does for any other.
-            if (Cluster.IsCoordinator)
+            bool first = Cluster.IsCoordinator;
+            if (first)
             {
                 _selfJoined.Set();
                 InstallView(LocalAddress, _identity, true);
                 _inView.Set();
             }
-            lock (Cluster.MembershipMutex) OnMemberJoined(LocalAddress, _identity);
+            lock (Cluster.MembershipMutex)
+            {
+                OnMemberJoined(LocalAddress, _identity);
+                // Its own view came before it counted itself: it takes its buckets now (alone, it has nobody to wait for).
+                if (first) lock (_releasedBuckets) OnViewInstalled();
+            }
             _selfJoined.Set();
             _joined.Set();
             if (_mirrorCache != null)
