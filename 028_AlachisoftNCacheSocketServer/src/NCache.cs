@@ -23,6 +23,7 @@ namespace Alachisoft.NCache.SocketServer
             cache.ItemUpdated += OnItemUpdated;
             cache.ItemRemoved += OnItemRemoved;
             cache.CollectionChanged += OnCollectionChanged;
+            cache.CacheStopped += OnCacheStopped;
         }
 
         public Caching.Cache Cache { get; }
@@ -57,6 +58,12 @@ namespace Alachisoft.NCache.SocketServer
         private void OnItemRemoved(object key, object value, ItemRemoveReason reason, BitSet flag, EventContext eventContext)
         {
             Notify(key, 1, Response.Type.ITEM_REMOVED_CALLBACK, (int)reason);
+        }
+
+        /// <summary>The cache stopped: the connection closes, so the client connects again to the cache's next run.</summary>
+        private void OnCacheStopped(string cacheName, EventContext eventContext)
+        {
+            _client.OnCacheStopped(cacheName);
         }
 
         /// <summary>A data type changed: the client hears of it when the callback is its own.</summary>
@@ -107,6 +114,7 @@ namespace Alachisoft.NCache.SocketServer
             Cache.ItemUpdated -= OnItemUpdated;
             Cache.ItemRemoved -= OnItemRemoved;
             Cache.CollectionChanged -= OnCollectionChanged;
+            Cache.CacheStopped -= OnCacheStopped;
             Cache.OnModuleClientsDisconnected(new List<string> { _client.ClientID });
             Cache.RemoveDatasetClient(_client.ClientID);
             Cache.OnClientDisconnected(_client.ClientID, Cache.Name, Math.Max(0, Cache.ConnectedClients.Count - 1));

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Alachisoft.NCache.Client;
+using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Runtime.Serialization.IO;
 using Alachisoft.NCache.SocketServer;
@@ -82,6 +83,36 @@ namespace Alachisoft.NCache.Tests.Client
                         other.Remove("ref:1");
                         Assert.True(SpinWait.SpinUntil(() => LocalKeys(front).SequenceEqual(new[] { "ref:2", "ref:3" }), TimeSpan.FromSeconds(15)), string.Join(",", LocalKeys(front)));
                         Assert.True(SpinWait.SpinUntil(() => front.Get<RefProduct>("ref:2").Name == "changed", TimeSpan.FromSeconds(15)));
+                    }
+                }
+            }
+            finally
+            {
+                CacheProvider.Provider.StopCache(ServerCacheName);
+            }
+        }
+
+        [Fact]
+        public void ReadsServedByTheClientCacheKeepTheServersSlidingItemAlive()
+        {
+            CacheProvider.Provider.StartCache(_config, ServerCacheName);
+            try
+            {
+                using (ICache other = _fixture.Open(ServerCacheName))
+                {
+                    using (ICache front = CacheManager.GetCache(ServerCacheName,
+                        new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", _fixture.Connections.Port) } }, ClientCacheName, null))
+                    {
+                        other.Insert("ref:slide", new CacheItem(new RefProduct { Name = "read" }) { Expiration = new Expiration(ExpirationType.Sliding, TimeSpan.FromSeconds(3)) });
+                        // Until the client cache holds it, the other client's reads keep the item alive.
+                        Assert.True(SpinWait.SpinUntil(() => other.Get<RefProduct>("ref:slide") != null && LocalKeys(front).Contains("ref:slide"), TimeSpan.FromSeconds(15)));
+                        DateTime until = DateTime.UtcNow.AddSeconds(7);
+                        while (DateTime.UtcNow < until)
+                        {
+                            Assert.Equal("read", front.Get<RefProduct>("ref:slide")?.Name);
+                            Thread.Sleep(250);
+                        }
+                        Assert.Equal("read", other.Get<RefProduct>("ref:slide")?.Name);
                     }
                 }
             }

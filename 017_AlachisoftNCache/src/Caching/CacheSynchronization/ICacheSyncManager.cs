@@ -11,5 +11,8 @@ namespace Alachisoft.NCache.Caching.CacheSynchronization
         HashSet<string> GetSyncCacheClientRefDatasets();
 
         bool DisableL2FallbackOnMiss { get; }
+
+        /// <summary>Queues a key read from the client cache, so the cache behind resets its sliding expiration.</summary>
+        void AddToTouch(string key);
     }
 }

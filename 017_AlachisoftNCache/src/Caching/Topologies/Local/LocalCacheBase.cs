@@ -214,7 +214,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
 
                 version = e.Version;
                 if (e.ExpirationHint != null && e.ExpirationHint.IsVariant)
+                {
                     e.ExpirationHint.Reset(_context);
+                    // A full-data client cache's read slides the item in the cache behind it too.
+                    _context.DatasetSyncManager?.AddToTouch((string)key);
+                }
                 if (counted)
                 {
                     _stats.BumpHitCount();
