@@ -51,6 +51,9 @@ namespace Alachisoft.NCache.Common.JSON
             get { return _value.GetFullObject() ?? Array.Empty<byte>(); }
         }
 
+        /// <summary>The flag the client serialized the value with; null for values it did not write.</summary>
+        public int? Flag { get; set; }
+
         public override JsonValueType JsonType
         {
             get { return JsonValueType.Binary; }
@@ -101,6 +104,7 @@ namespace Alachisoft.NCache.Common.JSON
             writer.Write(_size);
             writer.Write(_inMemorySize);
             writer.Write(Id);
+            writer.WriteObject(Flag);
         }
 
         public override void Deserialize(CompactReader reader)
@@ -109,6 +113,7 @@ namespace Alachisoft.NCache.Common.JSON
             _size = reader.ReadInt32();
             _inMemorySize = reader.ReadInt32();
             Id = reader.ReadInt32();
+            Flag = (int?)reader.ReadObject();
         }
     }
 }

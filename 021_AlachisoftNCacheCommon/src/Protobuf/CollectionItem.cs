@@ -23,6 +23,10 @@ namespace Alachisoft.NCache.Common.Protobuf
 
     private string __pbn__key;
 
+    /// <summary>The flag the client serialized the value with; none for values written over RESP.</summary>
+    [global::ProtoBuf.Extended.ProtoMember(3)]
+    public int? flag { get; set; }
+
     global::ProtoBuf.Extended.IExtension global::ProtoBuf.Extended.IExtensible.GetExtensionObject(bool createIfMissing)
       => global::ProtoBuf.Extended.Extensible.GetExtensionObject(ref __pbn__extensionData, createIfMissing);
   }

@@ -139,7 +139,7 @@ namespace Alachisoft.NCache.SocketServer.Command
                             {
                                 foreach (ExtendedJsonValueBase item in collectionChunk.DataChunk)
                                 {
-                                    Common.Protobuf.CollectionItem columnList = new Common.Protobuf.CollectionItem();
+                                    Common.Protobuf.CollectionItem columnList = new Common.Protobuf.CollectionItem { flag = (item as BinaryJsonValue)?.Flag };
                                     UserBinaryObject ubObject = item.ToUserBinaryObject();
 
                                     columnList.data.AddRange(ubObject.DataList);
@@ -162,6 +162,7 @@ namespace Alachisoft.NCache.SocketServer.Command
                                         ubObject = UserBinaryObject.CreateUserBinaryObject(new byte[0], null);
 
                                     columnList.key = pair.Key;
+                                    columnList.flag = (pair.Value as BinaryJsonValue)?.Flag;
                                     columnList.data.AddRange(ubObject.DataList);
 
                                     finalRespose.data.Add(columnList);

@@ -20,7 +20,7 @@ namespace Alachisoft.NCache.SocketServer.Command
                 case Common.Protobuf.DictionaryCommand.Type.DICTIONARY_ADD:
                     HashVector<string, ExtendedJsonValueBase> pairs = new HashVector<string, ExtendedJsonValueBase>();
                     for (int i = 0; i < command.dictionaryAdd.keys.Count; i++)
-                        pairs[command.dictionaryAdd.keys[i]] = new BinaryJsonValue(UserBinaryObject.CreateUserBinaryObject(command.dictionaryAdd.values[i].data));
+                        pairs[command.dictionaryAdd.keys[i]] = new BinaryJsonValue(UserBinaryObject.CreateUserBinaryObject(command.dictionaryAdd.values[i].data)) { Flag = command.dictionaryAdd.values[i].flag };
                     cache.DictionaryAdd(new DictionaryAddOperation(name, LockId(dataTypes), LockTimeout(dataTypes))
                     {
                         Collection = pairs,
@@ -37,7 +37,7 @@ namespace Alachisoft.NCache.SocketServer.Command
                     if (values != null)
                         foreach (ExtendedJsonValueBase value in values)
                         {
-                            CollectionItem item = new CollectionItem();
+                            CollectionItem item = new CollectionItem { flag = (value as BinaryJsonValue)?.Flag };
                             if (value != null) item.data.AddRange(value.ToUserBinaryObject().DataList);
                             response.values.Add(item);
                         }

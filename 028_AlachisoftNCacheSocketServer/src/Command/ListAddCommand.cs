@@ -15,7 +15,7 @@ namespace Alachisoft.NCache.SocketServer.Command
             ListAddWithoutIndex add = dataTypes.listCommand.listAddWithoutIndex;
             ClusteredList<ExtendedJsonValueBase> items = new ClusteredList<ExtendedJsonValueBase>();
             foreach (CollectionItem item in add.data)
-                items.Add(new BinaryJsonValue(UserBinaryObject.CreateUserBinaryObject(item.data)));
+                items.Add(new BinaryJsonValue(UserBinaryObject.CreateUserBinaryObject(item.data)) { Flag = item.flag });
 
             ListAddWithoutIndexOperation operation = new ListAddWithoutIndexOperation(dataTypes.name, LockId(dataTypes), LockTimeout(dataTypes))
             {

@@ -60,7 +60,7 @@ namespace Alachisoft.NCache.SocketServer.Command
                 var operationType = (ListInsertWithIndexOperation.OpType)(Enum.ToObject(typeof(ListInsertWithIndexOperation.OpType), _command.method));
 
                 writeThruOption = new WriteThruOptions((WriteMode)(byte)command.dataTypes.dsWriteOption, command.dataTypes.providerName);
-                item = new BinaryJsonValue(UserBinaryObject.CreateUserBinaryObject(_command.value.data));
+                item = new BinaryJsonValue(UserBinaryObject.CreateUserBinaryObject(_command.value.data)) { Flag = _command.value.flag };
                 var op = new ListInsertWithIndexOperation(key, lockId, lockTimeout) { Index = _command.index, Item = item, OperationType = operationType, WriteThruOptions = writeThruOption };
                 nCache.Cache.ListInsertWithIndex(op, operationContext);
 

@@ -157,6 +157,26 @@ namespace Alachisoft.NCache.Tests.Client
         }
 
         [Fact]
+        public void ObjectsInAListOrDictionaryComeBackAsTheObjects()
+        {
+            using (ICache cache = _fixture.Open())
+            using (RespClient resp = _fixture.Resp())
+            {
+                IDistributedList<object> list = cache.DataTypeManager.CreateList<object>("list:objects");
+                foreach (object value in new object[] { new RefProduct { Name = "tea" }, "text", 7, new byte[] { 1, 2 } }) list.Add(value);
+                resp.Call("RPUSH", "list:objects", "from redis");
+                object[] read = list.ToArray();
+                Assert.Equal("tea", Assert.IsType<RefProduct>(read[0]).Name);
+                Assert.Equal(new object[] { "text", 7, new byte[] { 1, 2 }, System.Text.Encoding.UTF8.GetBytes("from redis") }, read.Skip(1));
+
+                IDistributedDictionary<string, object> dictionary = cache.DataTypeManager.CreateDictionary<string, object>("hash:objects");
+                dictionary["product"] = new RefProduct { Name = "milk" };
+                Assert.Equal("milk", Assert.IsType<RefProduct>(dictionary["product"]).Name);
+                Assert.Equal("milk", Assert.IsType<RefProduct>(dictionary.Single().Value).Name);
+            }
+        }
+
+        [Fact]
         public void ItemRemovedByAnotherClientRaisesTheRegisteredCallback()
         {
             using (ICache watcher = _fixture.Open())

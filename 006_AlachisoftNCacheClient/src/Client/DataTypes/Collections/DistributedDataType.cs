@@ -74,14 +74,15 @@ namespace Alachisoft.NCache.Client.DataTypes
             byte flag;
             CollectionItem item = new CollectionItem();
             item.data.Add(ValueSerializer.Serialize(value, Cache.Name, out flag));
+            item.flag = flag;
             return item;
         }
 
-        /// <summary>A value of a data type: bytes the client stored as binary, or as RESP stores them.</summary>
+        /// <summary>A value of a data type: read with the flag the client stored it with, or as RESP stores them.</summary>
         internal T FromItem<T>(CollectionItem item)
         {
             bool binary = typeof(T) == typeof(string) || typeof(T) == typeof(byte[]) || typeof(T) == typeof(object);
-            return ValueSerializer.Deserialize<T>(item.data, binary ? ValueSerializer.BinaryFlag : 0, Cache.Name);
+            return ValueSerializer.Deserialize<T>(item.data, item.flag ?? (binary ? ValueSerializer.BinaryFlag : 0), Cache.Name);
         }
 
         public void RegisterNotification(DataTypeDataNotificationCallback callback, EventType eventType, DataTypeEventDataFilter datafilter)
