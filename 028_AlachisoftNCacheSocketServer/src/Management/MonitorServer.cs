@@ -21,6 +21,7 @@ using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.Serialization;
 using Alachisoft.NCache.SocketServer;
+using Alachisoft.NCache.SocketServer.Resp;
 using Alachisoft.NCache.SocketServer.RuntimeLogging;
 
 namespace Alachisoft.NCache.Management
@@ -123,7 +124,7 @@ namespace Alachisoft.NCache.Management
                 stats.Status = CacheNodeStatus.Running;
                 stats.ItemCount = cache.Count;
                 stats.DataSize = cache.Size;
-                stats.TotalCacheSize = cache.Statistics.MaxSize;
+                stats.TotalCacheSize = cache.Context.CacheImpl.MaxSize;
             }
             return new[] { stats };
         }
@@ -221,9 +222,15 @@ namespace Alachisoft.NCache.Management
         {
             List<ClientProcessStats> stats = new List<ClientProcessStats>();
             ClientManager[] connections = ConnectionManager.ConnectedClients;
+            List<RespClientEntry> respClients = RespClientDirectory.ClientsOf(_cacheId);
             foreach (ClientInfo info in BoundCache?.ConnectedClients ?? new ClientInfo[0])
             {
                 ClientManager connection = Array.Find(connections, c => c.ClientID == info.ClientID);
+                // A RESP client is its connection (its process id is its port, as its ClientInfo says); the node's pub/sub client stands for the connections subscribed through it.
+                List<RespClientEntry> resp = respClients.FindAll(r => r.ClientId == info.ClientID || (r.Info == null && info.ClientID.StartsWith("resp$")));
+                foreach (RespClientEntry r in resp)
+                    stats.Add(new ClientProcessStats { Address = new Address(r.Address, r.Port), ProcessID = (r.Info?.ProcessID ?? r.Port).ToString(), ServerIPAddress = _address.IpAddress.ToString(), BytesSent = r.BytesSent, BytesReceived = r.BytesReceived });
+                if (resp.Count > 0) continue;
                 stats.Add(new ClientProcessStats { Address = new Address(info.IPAddress ?? IPAddress.Loopback, connection?.ClientSocketId.Port ?? 0), ProcessID = info.ProcessID.ToString(), ServerIPAddress = _address.IpAddress.ToString(),
                     BytesSent = connection?.BytesSent ?? 0, BytesReceived = connection?.BytesReceived ?? 0 });
             }

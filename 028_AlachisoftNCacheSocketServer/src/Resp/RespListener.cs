@@ -168,7 +168,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
 
         /// <summary>
         /// Snapshot of the connections currently holding a registered stats client, with the
-        /// client data the provider publishes.
+        /// client data the provider publishes, and of the subscribers (no client data of their own).
         /// </summary>
         internal List<RespClientEntry> RegisteredClients()
         {
@@ -184,7 +184,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 // entry is never built from a registration that changed between the two reads.
                 lock (s.ClientSync)
                 {
-                    if (!s.ClientRegistered) continue;
+                    if (!s.ClientRegistered && !s.InSubscriberMode) continue;
                     info = s.CacheClientInfo;
                 }
                 entries.Add(new RespClientEntry

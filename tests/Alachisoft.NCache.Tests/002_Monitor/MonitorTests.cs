@@ -67,9 +67,9 @@ namespace Alachisoft.NCache.Tests.Monitor
             }
         }
 
-        private IController ConnectController(string controllerName)
+        private IController ConnectController(string controllerName, string cacheName = RespServerFixture.CacheName)
         {
-            _manager = new ClusterManager(RespServerFixture.CacheName);
+            _manager = new ClusterManager(cacheName);
             ClusterManager.Instance = _manager;
             _manager.Initialize(new[] { "127.0.0.1" });
             for (int i = 0; i < 100 && _manager.GetRunningServerNodes().Count == 0; i++) Thread.Sleep(100);
@@ -95,6 +95,80 @@ namespace Alachisoft.NCache.Tests.Monitor
                 client.Call("SET", "monitor-c", "3");
                 widget.WaitFor(p => p.Value == count + 2);
                 controller.UnRegisterView(widget);
+            }
+        }
+
+        /// <summary>Sizes a controller draws, as the cache-size widget receives them.</summary>
+        private sealed class CacheSizeWidget : ICacheSizeWidget, IWidget
+        {
+            public readonly BlockingCollection<CacheSizeEventArgs> Sizes = new BlockingCollection<CacheSizeEventArgs>();
+            public WidgetNodeLeft OnNodeLeft => null;
+            public WidgetNodeRemoved OnNodeRemoved => null;
+            public bool Default { get; set; }
+            public void OnDrawCacheSize(object sender, CacheSizeEventArgs e) => Sizes.Add(e);
+            public void InitializeWidget(ItemConfig itemConfig) { }
+            public void DisposeWidget() { }
+        }
+
+        /// <summary>The cache-size widget gets the size and the total size of a member of a partitioned-replica cache.</summary>
+        [Fact]
+        public void CacheSizeControllerDrawsTheSizeOfAClusteredCache()
+        {
+            var (portA, portB) = Cluster.PartitionOfReplicasTests.TwoPortPairs();
+            string config = Path.Combine(_fixture.Dir, "monPor.ncconf");
+            File.WriteAllText(config, Cluster.PartitionOfReplicasTests.Config("monPor", portA, portA, portB));
+            Caching.Cache a = _fixture.Server.StartCache(config, "monPor");
+            Caching.Cache b = Cluster.PartitionOfReplicasTests.StartMember("monPor", portB, portA, portB);
+            try
+            {
+                for (int i = 0; i < 20; i++) Cache.LocalCacheFixture.Set(a, "key" + i, new string('x', 1000));
+                IController controller = ConnectController("ncache-cache-size", "monPor");
+                CacheSizeWidget widget = new CacheSizeWidget();
+                controller.RegisterView(widget);
+                Assert.True(widget.Sizes.TryTake(out CacheSizeEventArgs sizes, TimeSpan.FromSeconds(20)), "no size was drawn");
+                Assert.Equal("127.0.0.1", sizes.Node[0].Address.IpAddress.ToString());
+                Assert.True(sizes.CacheSize[0] > 0, "size " + sizes.CacheSize[0]);
+                Assert.True(sizes.TotalCacheSize[0] >= 64, "total " + sizes.TotalCacheSize[0]);
+                controller.UnRegisterView(widget);
+            }
+            finally
+            {
+                b.Stop();
+                _fixture.Server.StopCache("monPor");
+            }
+        }
+
+        /// <summary>Client rows a controller shows, as the client-processes widget receives them.</summary>
+        private sealed class ClientProcessesWidget : IClientProcessStatsWidget, IWidget
+        {
+            public readonly BlockingCollection<ClientProcessStatsEventArgs> Rows = new BlockingCollection<ClientProcessStatsEventArgs>();
+            public WidgetNodeLeft OnNodeLeft => null;
+            public WidgetNodeRemoved OnNodeRemoved => null;
+            public bool Default { get; set; }
+            public void OnClientProcessStats(object sender, ClientProcessStatsEventArgs e) => Rows.Add(e);
+            public void InitializeWidget(ItemConfig itemConfig) { }
+            public void DisposeWidget() { }
+        }
+
+        /// <summary>A RESP client and a RESP subscriber show in the client processes with their own port and the bytes of their connection.</summary>
+        [Fact]
+        public void ClientProcessesShowThePortAndBytesOfRespClients()
+        {
+            using (RespClient client = _fixture.Connect())
+            using (RespClient subscriber = _fixture.Connect())
+            {
+                client.Call("SET", "monitor-resp", "1");
+                subscriber.Call("SUBSCRIBE", "monitor-channel");
+                IController controller = ConnectController("ncache-client-processes");
+                ClientProcessesWidget widget = new ClientProcessesWidget();
+                controller.RegisterView(widget);
+                DateTime end = DateTime.UtcNow.AddSeconds(20);
+                bool shown = false;
+                while (!shown && widget.Rows.TryTake(out ClientProcessStatsEventArgs rows, TimeSpan.FromSeconds(20)) && DateTime.UtcNow < end)
+                    shown = new[] { client.LocalPort, subscriber.LocalPort }.All(port =>
+                        rows.ClientProcessStatsList.Any(r => r.Address.Port == port && r.BytesSent > 0 && r.BytesReceived > 0));
+                controller.UnRegisterView(widget);
+                Assert.True(shown, "the RESP clients' ports and bytes were not shown");
             }
         }
 

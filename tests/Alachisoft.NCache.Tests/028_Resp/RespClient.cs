@@ -23,6 +23,9 @@ namespace Alachisoft.NCache.Tests.Resp
             _stream = new BufferedStream(_client.GetStream());
         }
 
+        /// <summary>The client's own port of the connection.</summary>
+        public int LocalPort => ((IPEndPoint)_client.Client.LocalEndPoint).Port;
+
         public object Call(params string[] parts)
         {
             Send(parts);
