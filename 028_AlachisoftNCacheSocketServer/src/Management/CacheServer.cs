@@ -16,6 +16,9 @@ namespace Alachisoft.NCache.Management
         private readonly Dictionary<string, Cache> _caches = new Dictionary<string, Cache>(StringComparer.OrdinalIgnoreCase);
         private readonly object _sync = new object();
 
+        /// <summary>Raised with the name of each cache started here, at the service's start or later.</summary>
+        public event Action<string> CacheStarted;
+
         /// <summary>Names of the caches that are running now.</summary>
         public IList<string> RunningCaches
         {
@@ -45,6 +48,7 @@ namespace Alachisoft.NCache.Management
                 cache.Start();
                 _caches[cacheName] = cache;
                 StartPerfmonCollector(cacheName);
+                CacheStarted?.Invoke(cache.Name);
                 AppUtil.LogEvent("NCacheSvc", "Cache '" + cacheName + "' started.", EventLogEntryType.Information, EventCategories.Information, EventID.NCacheStart);
                 return cache;
             }

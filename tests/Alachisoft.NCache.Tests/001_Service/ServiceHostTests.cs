@@ -72,6 +72,52 @@ namespace Alachisoft.NCache.Tests.Service
             }
         }
 
+        /// <summary>
+        /// A cache stopped over the management calls leaves the node healthy and is no longer
+        /// listed; a cache started there later is listed and its counters are published.
+        /// </summary>
+        [Fact]
+        public async Task HealthAndMetricsFollowCachesStoppedAndStartedLater()
+        {
+            using (ServiceInstall install = new ServiceInstall(("firstCache", true, ServiceInstall.FreePort()), ("laterCache", false, ServiceInstall.FreePort())))
+            {
+                ServiceConfiguration.Load();
+                ServiceHost host = new ServiceHost();
+                host.Start();
+                try
+                {
+                    using (ICacheServer server = new NCacheRPCService("127.0.0.1").GetCacheServer(TimeSpan.FromSeconds(30)))
+                    {
+                        server.StopCache("firstCache", null, null, false, false);
+                        server.StartCache("laterCache", "127.0.0.1", null, null, null);
+                    }
+                    using (HttpClient http = new HttpClient())
+                    {
+                        // The health report is taken every five seconds, the counters sent every second.
+                        string url = "http://127.0.0.1:" + install.HttpPort;
+                        HttpResponseMessage health = null;
+                        string report = null, metrics = null;
+                        for (int i = 0; i < 120 && !(health?.StatusCode == HttpStatusCode.OK && report.Contains("laterCache") && metrics.Contains("\"cacheName\": \"laterCache\"")); i++)
+                        {
+                            if (health != null) await Task.Delay(100);
+                            health = await http.GetAsync(url + "/health");
+                            report = await health.Content.ReadAsStringAsync();
+                            metrics = await http.GetStringAsync(url + "/metrics/json");
+                        }
+                        Assert.Equal(HttpStatusCode.OK, health.StatusCode);
+                        Assert.Contains("\"cacheId\": \"laterCache\"", report);
+                        Assert.DoesNotContain("firstCache", report);
+                        Assert.Contains("\"cacheName\": \"laterCache\"", metrics);
+                        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(url + "/readyz")).StatusCode);
+                    }
+                }
+                finally
+                {
+                    host.Stop();
+                }
+            }
+        }
+
         [Fact]
         public void MonitorReadsTheRunningCacheFromTheService()
         {

@@ -36,14 +36,13 @@ namespace Alachisoft.NCache.Hosting.Service
         private static readonly TimeSpan HealthInterval = TimeSpan.FromSeconds(5);
 
         private readonly CacheServer _cacheServer = new CacheServer();
-        private readonly List<string> _startedCaches = new List<string>();
         private readonly List<RespListener> _respListeners = new List<RespListener>();
         private HealthMonitor _healthMonitor;
         private ServiceHttpServer _httpServer;
         private readonly ConnectionManager _connectionManager = new ConnectionManager();
         private RPCService<MonitorServer> _monitorService;
         private Alachisoft.NCache.MetricServer.MetricServer _metricServer;
-        private readonly List<MetricsPublisher> _publishers = new List<MetricsPublisher>();
+        private readonly Dictionary<string, MetricsPublisher> _publishers = new Dictionary<string, MetricsPublisher>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Set once billing or the licence has stopped the caches; a later Start then starts none.</summary>
         private volatile bool _cachesStopped;
@@ -59,6 +58,7 @@ namespace Alachisoft.NCache.Hosting.Service
             CacheProvider.Provider = _cacheServer;
             CacheServer.Instance = _cacheServer;
             _cacheServer.StartPerfmonLogger();
+            _cacheServer.CacheStarted += StartPublisher;
             if (ServiceConfiguration.EnablePrometheusMonitoring || ServiceConfiguration.EnableSnmpMonitoring)
                 _metricServer = new Alachisoft.NCache.MetricServer.MetricServer();
             // The caches' RESP listeners serve TLS with the node's leaf, so a node with TLS on and no
@@ -121,7 +121,7 @@ namespace Alachisoft.NCache.Hosting.Service
         {
             lock (_publishers)
             {
-                foreach (MetricsPublisher publisher in _publishers)
+                foreach (MetricsPublisher publisher in _publishers.Values)
                     publisher.Dispose();
                 _publishers.Clear();
             }
@@ -134,8 +134,6 @@ namespace Alachisoft.NCache.Hosting.Service
                 try
                 {
                     Caching.Cache cache = _cacheServer.StartCache(ConfigFile, cacheName);
-                    lock (_startedCaches) _startedCaches.Add(cacheName);
-                    StartPublisher(cacheName);
 
                     int errorCode = 0;
                     RespListener listener = RespListener.Start(cacheName, ServiceConfiguration.BindToClusterIP, SocketServer.Statistics.SocketServerRenderer.StatsOf(cache), ref errorCode);
@@ -151,10 +149,12 @@ namespace Alachisoft.NCache.Hosting.Service
 
         /// <summary>
         /// Publishes the cache's counters every second, to the metric server when there is one and
-        /// to the snapshots /metrics/json reads.
+        /// to the snapshots /metrics/json reads; once per cache, for its runs from then on.
         /// </summary>
         private void StartPublisher(string cacheName)
         {
+            lock (_publishers)
+                if (_publishers.ContainsKey(cacheName)) return;
             Func<Caching.Cache> running = () => _cacheServer.GetCacheInstanceIgnoreReplica(cacheName, null, null, false, false, false, string.Empty, false);
             if (running() == null) return;
             CacheCounters counters = new CacheCounters(running);
@@ -175,7 +175,7 @@ namespace Alachisoft.NCache.Hosting.Service
                 SessionId = server + ":" + cacheName + ":NCache"
             };
             publisher.Initialize();
-            lock (_publishers) _publishers.Add(publisher);
+            lock (_publishers) _publishers[cacheName] = publisher;
         }
 
         /// <summary>
@@ -301,18 +301,18 @@ namespace Alachisoft.NCache.Hosting.Service
         }
 
         /// <summary>
-        /// The health of the caches this service started; they run in this process, so the process
-        /// and its management side are this service, and each cache is healthy while it runs.
+        /// The health of the caches this service holds now; they run in this process, so the process
+        /// and its management side are this service, and each cache is healthy while it runs. A cache
+        /// stopped on purpose is held no more and, as a cache host without a process, not reported.
         /// </summary>
         private HealthCheckReport Verify()
         {
             Stopwatch timer = Stopwatch.StartNew();
             HealthCheckReport report = new HealthCheckReport { ObservedUtc = DateTime.UtcNow, Healthy = true };
-            string[] names;
-            lock (_startedCaches) names = _startedCaches.ToArray();
-            foreach (string name in names)
+            foreach (string name in _cacheServer.GetCaches(false))
             {
                 Caching.Cache cache = _cacheServer.GetCacheInstanceIgnoreReplica(name, null, null, false, false, false, string.Empty, false);
+                if (cache == null) continue;
                 CacheHostHealth health = new CacheHostHealth
                 {
                     CacheId = name,
