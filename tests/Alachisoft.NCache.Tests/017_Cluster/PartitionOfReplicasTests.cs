@@ -310,7 +310,11 @@ namespace Alachisoft.NCache.Tests.Cluster
                 Assert.Equal(2, Members(a)); // each server alone, with the replica its process keeps
                 Assert.Equal(2, Members(b));
                 WaitForStateTransfer(a, b);
-                for (int i = 20; i < 30; i++) Set(b, "key" + i, "value" + i); // the winner's split (the higher address, on a tie) writes while alone
+                // the winner's split (the higher address, on a tie) writes while alone; a bucket still moving answers "due to state transfer"
+                for (int i = 20; i < 30; i++)
+                    for (int attempt = 0; ; attempt++)
+                        try { Set(b, "key" + i, "value" + i); break; }
+                        catch (Exception) when (attempt < 50) { Thread.Sleep(100); }
                 Assert.Equal(30, ReadAll(b, 30));
 
                 // a's initiator or b's finds the other split; b wins, and a restarts into b's cluster.
