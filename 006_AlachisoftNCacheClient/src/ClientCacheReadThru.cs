@@ -100,7 +100,7 @@ namespace Alachisoft.NCache.Client
         /// </summary>
         bool CheckOrInitialize()
         {
-            if (_sourceCache != null)
+            if (_sourceCache != null && _sourceCache.IsConnected)
                 return true;
             CacheConnectionOptions options = new CacheConnectionOptions();
             if (SyncCache.UserName != null)

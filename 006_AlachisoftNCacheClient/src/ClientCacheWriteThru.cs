@@ -587,7 +587,7 @@ namespace Alachisoft.NCache.Client
             // The cache is created lazily on first use, which covers the case where Init swallowed
             // a connection error and left it null. Credentials come from whatever
             // InitializeSyncCache copied from the items.
-            if (this._sourceCache != null)
+            if (this._sourceCache != null && this._sourceCache.IsConnected)
                 return true;
 
             Alachisoft.NCache.Runtime.Security.Credentials credentails = new Alachisoft.NCache.Runtime.Security.Credentials(_user_id, _pass_word);

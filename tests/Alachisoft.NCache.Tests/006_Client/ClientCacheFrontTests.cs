@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using Alachisoft.NCache.Client;
 using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.SocketServer;
 using Xunit;
 using FrontCache = Alachisoft.NCache.Client.Cache;
 
@@ -97,6 +98,24 @@ namespace Alachisoft.NCache.Tests.Client
                 other.Insert("wt:1", "w1-changed");
                 Assert.True(SpinWait.SpinUntil(() => LocalCount(front) == 0, TimeSpan.FromSeconds(10)));
                 Assert.Equal("w1-changed", front.Get<string>("wt:1"));
+            }
+        }
+
+        [Fact]
+        public void MissAndWriteAfterTheCacheBehindRestartsGoThroughAgain()
+        {
+            using (ICache front = OpenFront())
+            {
+                Assert.Null(front.Get<string>("front:restart"));
+                CacheProvider.Provider.StopCache(ClientServerFixture.CacheName);
+                CacheProvider.Provider.StartCache(ClientServerFixture.CacheName, null, null, null, null);
+                using (ICache other = _fixture.Open())
+                {
+                    other.Insert("front:restart", "after the restart");
+                    Assert.Equal("after the restart", front.Get<string>("front:restart"));
+                    front.Insert("front:restart:written", "from the front");
+                    Assert.Equal("from the front", other.Get<string>("front:restart:written"));
+                }
             }
         }
 
