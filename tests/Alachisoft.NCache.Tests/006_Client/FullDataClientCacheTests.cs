@@ -93,6 +93,30 @@ namespace Alachisoft.NCache.Tests.Client
         }
 
         [Fact]
+        public void ClientCacheOpenedAtOnceLoadsTheItemsAlreadyOnTheServerEachTime()
+        {
+            // The startup load races the client cache's start: a few runs in a row catch a load that comes first.
+            for (int run = 0; run < 20; run++)
+            {
+                CacheProvider.Provider.StartCache(_config, ServerCacheName);
+                try
+                {
+                    using (ICache other = _fixture.Open(ServerCacheName))
+                    {
+                        other.Insert("ref:there", new RefProduct { Name = "there" });
+                        using (ICache front = CacheManager.GetCache(ServerCacheName,
+                            new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", _fixture.Connections.Port) } }, ClientCacheName, null))
+                            Assert.True(SpinWait.SpinUntil(() => LocalKeys(front).Contains("ref:there"), TimeSpan.FromSeconds(5)), "run " + run);
+                    }
+                }
+                finally
+                {
+                    CacheProvider.Provider.StopCache(ServerCacheName);
+                }
+            }
+        }
+
+        [Fact]
         public void ReadsServedByTheClientCacheKeepTheServersSlidingItemAlive()
         {
             CacheProvider.Provider.StartCache(_config, ServerCacheName);

@@ -191,6 +191,8 @@ namespace Alachisoft.NCache.Caching.CacheSynchronization
             }
             _loadData = true;
             _poll = true;
+            // The first poll starts the load, whose items the client cache keeps only when it finds this manager on the context.
+            _context.DatasetSyncManager = this;
             _pollingThread = new Thread(PollThread) { IsBackground = true, Name = "DatasetCacheSyncManager.Poll" };
             _pollingThread.Start();
             _touchThread = new Thread(TouchThread) { IsBackground = true, Name = "DatasetCacheSyncManager.Touch" };
