@@ -1023,7 +1023,7 @@ namespace Alachisoft.NCache.Caching.CacheSynchronization
         /// </summary>
         public void Dispose()
         {
-
+            _poll = false;
             _syncCache.Dispose();
             if (_keysToBeTouched != null)
             {
