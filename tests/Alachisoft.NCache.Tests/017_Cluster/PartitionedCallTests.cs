@@ -171,6 +171,29 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         [Fact]
+        public void AMessagePublishedOnOneMemberReachesASubscriberOnTheOther()
+        {
+            var (one, two, localA, localB, b) = Start("prPubSub");
+            try
+            {
+                one.TopicOperation(new TopicOperation("news", TopicOperationType.Create), Context());
+                SubscriptionInfo subscriber = new SubscriptionInfo { ClientId = "c1", SubscriptionId = "news|c1", Type = SubscriptionType.Topic, SubPolicyType = SubscriptionPolicyType.DurableSharedSubscription };
+                one.TopicOperation(new SubscriptionOperation("news", TopicOperationType.AddSubscription, subscriber, false), Context());
+                string id = Enumerable.Range(0, 100).Select(i => "message" + i).First(k => b.Equals(one.DistributionMgr.SelectNode(k, null)));
+                Message message = new Message { MessageId = id, PayLoad = UserBinaryObject.CreateUserBinaryObject(Encoding.UTF8.GetBytes("hello"), null), CreationTime = DateTime.Now.Ticks };
+
+                Assert.Null(two.StoreMessage("news", new Hashtable { [id] = message }, Context()));
+
+                Message received = Assert.Single(one.GetAssignedMessages(new SubscriptionInfo { ClientId = "c1" }, Context()).AssignedMessages["news"].Cast<Message>());
+                Assert.Equal("hello", Encoding.UTF8.GetString(((UserBinaryObject)received.PayLoad).GetFullObject()));
+            }
+            finally
+            {
+                Stop(one, two, localA, localB);
+            }
+        }
+
+        [Fact]
         public void OwnersFailureComesBackToTheCaller()
         {
             var (one, two, localA, localB, b) = Start("prFails");

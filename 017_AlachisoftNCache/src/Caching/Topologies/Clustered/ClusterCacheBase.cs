@@ -134,7 +134,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             /// <summary>A caching module's call on another member (ClusterCacheBase.Modules).</summary>
             ModuleCall,
             /// <summary>A caching module's operation replicated to a replica.</summary>
-            ModuleOperationReplication
+            ModuleOperationReplication,
+            /// <summary>A topic created, or a subscription added or removed, on every member.</summary>
+            TopicOperation,
+            /// <summary>The messages this member holds for a client.</summary>
+            GetAssignedMessages
         }
 
         /// <summary>The states of this member, as bits of <see cref="_statusLatch"/> that calls wait on.</summary>
@@ -269,6 +273,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     return HandleStoreMessage((StoreMessageBulkOperation)func.Operand);
                 case OpCodes.StoreMessage:
                     return HandleStoreMessage((StoreMessageOperation)func.Operand);
+                case OpCodes.TopicOperation:
+                    object[] topicArgs = (object[])func.Operand;
+                    Caching.Messaging.TopicOperation topicOp = topicArgs[2] == null ? new Caching.Messaging.TopicOperation((string)topicArgs[0], (Caching.Messaging.TopicOperationType)topicArgs[1])
+                        : new Caching.Messaging.SubscriptionOperation((string)topicArgs[0], (Caching.Messaging.TopicOperationType)topicArgs[1], new Caching.Messaging.SubscriptionInfo { ClientId = (string)topicArgs[2], SubscriptionId = (string)topicArgs[3], Type = (Caching.Messaging.SubscriptionType)topicArgs[4], SubPolicyType = (Caching.Messaging.SubscriptionPolicyType)topicArgs[5] }, false);
+                    return _internalCache.TopicOperation(topicOp, (OperationContext)topicArgs[6]);
+                case OpCodes.GetAssignedMessages:
+                    return _internalCache.GetAssignedMessages(new Caching.Messaging.SubscriptionInfo { ClientId = (string)((object[])func.Operand)[0] }, (OperationContext)((object[])func.Operand)[1]).AssignedMessages;
                 case OpCodes.Touch:
                     _internalCache.Touch((List<string>)((object[])func.Operand)[0], (OperationContext)((object[])func.Operand)[1]);
                     return null;

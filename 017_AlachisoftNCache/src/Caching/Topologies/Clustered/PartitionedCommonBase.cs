@@ -157,6 +157,34 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         #endregion
 
         /// <summary>
+        /// Topics and subscriptions are kept on every member, as a message is stored on the member
+        /// that owns its id.
+        /// </summary>
+        public override bool TopicOperation(TopicOperation operation, OperationContext context)
+        {
+            SubscriptionInfo info = (operation as SubscriptionOperation)?.SubscriptionInfo;
+            Cluster.Broadcast(new Function((byte)OpCodes.TopicOperation, new object[] { operation.Topic, operation.TopicOperationType, info?.ClientId, info?.SubscriptionId, info?.Type, info?.SubPolicyType, context }), NGroups.Blocks.GroupRequest.GET_ALL, false, Common.Enum.Priority.Normal);
+            return _internalCache.TopicOperation(operation, context);
+        }
+
+        /// <summary>The messages every member holds for the client, by topic.</summary>
+        public override MessageResponse GetAssignedMessages(SubscriptionInfo subscriptionInfo, OperationContext context)
+        {
+            MessageResponse response = _internalCache.GetAssignedMessages(subscriptionInfo, context);
+            NGroups.Util.RspList replies = Cluster.Broadcast(new Function((byte)OpCodes.GetAssignedMessages, new object[] { subscriptionInfo.ClientId, context }), NGroups.Blocks.GroupRequest.GET_ALL, false, Common.Enum.Priority.Normal);
+            for (int i = 0; i < replies.size(); i++)
+            {
+                if (!(((NGroups.Util.Rsp)replies.elementAt(i)).Value is IDictionary<string, IList<object>> assigned)) continue;
+                foreach (KeyValuePair<string, IList<object>> topic in assigned)
+                {
+                    if (response.AssignedMessages.TryGetValue(topic.Key, out IList<object> messages)) foreach (object message in topic.Value) messages.Add(message);
+                    else response.AssignedMessages[topic.Key] = topic.Value;
+                }
+            }
+            return response;
+        }
+
+        /// <summary>
         /// Stores topic messages on the nodes that own their keys. It returns per-key exceptions
         /// only for keys that were not stored, so a null or empty result means all succeeded.
         /// </summary>
