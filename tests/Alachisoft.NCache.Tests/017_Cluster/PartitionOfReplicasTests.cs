@@ -195,6 +195,32 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         [Fact]
+        public void AMemberThatStopsWhileAnotherJoinsLeavesTheJoinerRunning()
+        {
+            // The joiner may meet the leave before any view names its partition.
+            for (int round = 0; round < 5; round++)
+            {
+                var (portA, portB) = TwoPortPairs();
+                Caching.Cache a = StartMember("porStopJoin", portA, portA, portB);
+                Caching.Cache b = Caching.Cache.CreateFromConfigString(Config("porStopJoin", portB, portA, portB), "porStopJoin");
+                try
+                {
+                    var start = System.Threading.Tasks.Task.Run(b.Start);
+                    Thread.Sleep(round * 50);
+                    a.Stop();
+                    start.Wait();
+                    // A leave the joiner failed on ends the process (the channel's reading thread throws).
+                    Thread.Sleep(500);
+                }
+                finally
+                {
+                    b.Stop();
+                    a.Stop();
+                }
+            }
+        }
+
+        [Fact]
         public void AfterAMemberStopsItsDataIsServedFromTheReplica()
         {
             var (a, b) = StartPair("porLeave");

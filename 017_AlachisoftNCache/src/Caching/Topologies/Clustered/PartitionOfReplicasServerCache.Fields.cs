@@ -51,6 +51,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             DistributionMgr.LocalAddress = local;
             _identity = new Identity(true, 0, local.IpAddress, isStartedAsMirror);
             _identity.SubGroupName = (isStartedAsMirror ? mirrored : local).IpAddress.ToString();
+            // Its own partition until a view names it: a member that leaves before then is met with one.
+            _subgroupid = _identity.SubGroupName;
             _cluster = new ClusterService(Name, local, servers, _identity, this, config.Cluster.OpTimeout * 1000L);
             if (!isStartedAsMirror && config.Servers.Count > 1)
                 _mirrorCache = new PartitionOfReplicasServerCache(cacheClasses, properties, null, context, null, true);
