@@ -87,12 +87,12 @@ namespace Alachisoft.NCache.Management
         /// <summary>The index pushes of this node, by the index folder they send from.</summary>
         private readonly Dictionary<string, IndexPush> _indexPushes = new Dictionary<string, IndexPush>();
 
-        /// <summary>A push's bytes, those sent, how many source nodes share the import, and its end.</summary>
+        /// <summary>A push's bytes, those sent, the percent of the import it makes, and its end.</summary>
         private class IndexPush
         {
             public long Total;
             public long Sent;
-            public int Share = 1;
+            public int Share = 100;
             public Task Task;
         }
 
@@ -131,7 +131,12 @@ namespace Alachisoft.NCache.Management
             // The source cache is the one whose Lucene module keeps its index in this folder; each of its nodes pushes its own part.
             foreach (Config.NewDom.CacheServerConfig config in CacheConfigManager.GetConfiguredCaches())
                 if (LuceneIndexPath(config) is string path && Path.GetFullPath(Path.Combine(path, "data")) == Path.GetFullPath(indexPath))
-                    push.Share = Math.Max(1, config.CacheDeployment?.Servers?.ServerNodeList?.Length ?? 1);
+                {
+                    // Whole percents, the first nodes one more, so the import tool's sum of them is exactly 100 once all are done.
+                    Config.NewDom.ServerNode[] nodes = config.CacheDeployment?.Servers?.ServerNodeList ?? new Config.NewDom.ServerNode[0];
+                    int count = Math.Max(1, nodes.Length), index = Array.FindIndex(nodes, node => node.IP == GetClusterIP());
+                    push.Share = 100 / count + (index >= 0 && index < 100 % count ? 1 : 0);
+                }
             lock (_indexPushes)
                 _indexPushes[indexPath] = push;
 
@@ -215,8 +220,8 @@ namespace Alachisoft.NCache.Management
             if (push.Task.IsFaulted)
                 throw new ManagementException("The index push from " + indexPath + " failed: " + push.Task.Exception.GetBaseException().Message);
             if (push.Task.IsCompleted)
-                return 100f / push.Share;
-            return push.Total == 0 ? 0 : Interlocked.Read(ref push.Sent) * 100f / push.Total / push.Share;
+                return push.Share;
+            return push.Total == 0 ? 0 : Interlocked.Read(ref push.Sent) * (float)push.Share / push.Total;
         }
     }
 }

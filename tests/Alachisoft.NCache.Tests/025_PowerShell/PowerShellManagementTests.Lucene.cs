@@ -141,6 +141,23 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             }
         }
 
+        [Fact]
+        public void ASourceNodesPartOfASixNodeDistributedLuceneImportIsAWholePercent()
+        {
+            // Import-DistributedLuceneIndex waits for its nodes' parts to sum to exactly 100; sixths of 100 as floats do not.
+            string sourcePath = RegisterLuceneCache("distributed-lucene", 4);
+            CacheServerConfig config = CacheConfigManager.GetConfiguredCache(LuceneCache);
+            for (int i = 2; i <= 6; i++) config.CacheDeployment.Servers.NodesList.Add(new ServerNode("127.0.0." + i));
+            CacheConfigManager.SaveConfiguration(config, true);
+            var node = new CacheServer();
+            string indexPath = Path.Combine(sourcePath, "data");
+
+            node.DataPusher(indexPath, "partitioned-replica", new Dictionary<string, List<int>>(), LuceneCache, "127.0.0.1", false);
+
+            Assert.Equal(17f, node.GetIndexTransferredPercentageOrDeleteClient(indexPath, false));
+            node.GetIndexTransferredPercentageOrDeleteClient(indexPath, true);
+        }
+
         [Theory]
         [InlineData("distributed-cache", "Specified Cache store is not distributed lucene")]
         [InlineData("distributed-lucene", "Specified index is too short to split. The index size must be greater than 10 MB.")]
