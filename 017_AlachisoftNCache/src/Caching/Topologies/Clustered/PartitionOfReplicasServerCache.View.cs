@@ -39,11 +39,14 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         internal void JoinCluster()
         {
             _cluster.ViewChanged += OnViewChanged;
+            // Members met while joining are taken after this one counts itself (the first member's own maps excepted).
+            Monitor.Enter(Cluster.MembershipMutex);
             _cluster.Join();
             // The first member makes the first maps before it counts itself, as the coordinator does for any other.
             bool first = Cluster.IsCoordinator;
             if (first)
             {
+                Monitor.Exit(Cluster.MembershipMutex);
                 _selfJoined.Set();
                 InstallView(LocalAddress, _identity, true);
                 _inView.Set();
@@ -54,6 +57,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 // Its own view came before it counted itself: it takes its buckets now (alone, it has nobody to wait for).
                 if (first) lock (_releasedBuckets) OnViewInstalled();
             }
+            if (!first) Monitor.Exit(Cluster.MembershipMutex);
             _selfJoined.Set();
             _joined.Set();
             if (_mirrorCache != null)
