@@ -75,14 +75,15 @@ namespace Alachisoft.NCache.SocketServer
             {
                 while (true)
                 {
-                    Common.Protobuf.Command command = ResponseHelper.ReadFrame<Common.Protobuf.Command>(_stream, out int received);
+                    long readBefore = BytesReceived;
+                    Common.Protobuf.Command command = ResponseHelper.ReadFrame<Common.Protobuf.Command>(_stream);
                     if (command == null) break;
                     RequestsPerSec.Increment();
                     CommandBase handler = CommandManager.GetCommand(command);
                     handler.ExecuteCommand(this, command);
                     Statistics.StatisticsCounter stats = Statistics.SocketServerRenderer.StatsOf((CmdExecuter as NCache)?.Cache);
                     stats?.IncrementRequestsPerSecStats(1);
-                    stats?.IncrementBytesReceivedPerSecStats(received);
+                    stats?.IncrementBytesReceivedPerSecStats(BytesReceived - readBefore);
                     SendResponses(handler.SerializedResponsePackets);
                 }
             }

@@ -60,18 +60,10 @@ namespace Alachisoft.NCache.Common.Util
         /// <summary>Reads one frame from the stream; null when the stream ends before a frame starts.</summary>
         public static T ReadFrame<T>(Stream stream)
         {
-            return ReadFrame<T>(stream, out _);
-        }
-
-        /// <summary>Reads one frame as above; <paramref name="frameLength"/> is its size, header included (0 when none came).</summary>
-        public static T ReadFrame<T>(Stream stream, out int frameLength)
-        {
-            frameLength = 0;
             byte[] header = new byte[HeaderLength];
             if (!ReadFully(stream, header))
                 return default(T);
             int length = (header[0] << 24) | (header[1] << 16) | (header[2] << 8) | header[3];
-            frameLength = HeaderLength + length;
             byte[] body = new byte[length];
             if (!ReadFully(stream, body))
                 throw new EndOfStreamException("The connection closed in the middle of a message.");
