@@ -93,6 +93,29 @@ namespace Alachisoft.NCache.Tests.Client
         }
 
         [Fact]
+        public void ItemOfNoReferenceTypeIsReadThroughButNotKept()
+        {
+            CacheProvider.Provider.StartCache(_config, ServerCacheName);
+            try
+            {
+                using (ICache other = _fixture.Open(ServerCacheName))
+                {
+                    other.Insert("order:1", "of no reference type");
+                    using (ICache front = CacheManager.GetCache(ServerCacheName,
+                        new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", _fixture.Connections.Port) } }, ClientCacheName, null))
+                    {
+                        Assert.Equal("of no reference type", front.Get<string>("order:1"));
+                        Assert.Empty(LocalKeys(front));
+                    }
+                }
+            }
+            finally
+            {
+                CacheProvider.Provider.StopCache(ServerCacheName);
+            }
+        }
+
+        [Fact]
         public void ClientCacheOpenedAtOnceLoadsTheItemsAlreadyOnTheServerEachTime()
         {
             // The startup load races the client cache's start: a few runs in a row catch a load that comes first.

@@ -63,8 +63,10 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
                 return;
             // A client cache writes what it is given through to the cache behind it; what it
             // loaded from there goes straight into its local store, or it would be written back.
-            if (_context.CacheImpl is ClientCache)
+            // A full-data one keeps only items of its reference types, as with what it is given.
+            if (_context.CacheImpl is ClientCache clientCache)
             {
+                if (!clientCache.ShouldAddToClientCache(entry)) { flag = entry.Flag; return; }
                 if (entry.SyncDependency != null)
                     _context.SyncManager.AddDependency(key, entry.SyncDependency);
                 _context.CacheImpl.InternalCache.Insert(key, entry, true, null, 0, LockAccessType.IGNORE_LOCK, operationContext);

@@ -1527,7 +1527,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
         /// A full-data client cache keeps only entries whose ObjectType is in a synced dataset, and
         /// returns false when no dataset list is available. Other modes keep everything.
         /// </summary>
-        private bool ShouldAddToClientCache(CacheEntry cacheEntry)
+        internal bool ShouldAddToClientCache(CacheEntry cacheEntry)
         {
             if (_context.CacheRoot.Configuration.ClientCacheSettings?.Type == fullDataClientCache) // full-data client cache scenario 
             {
