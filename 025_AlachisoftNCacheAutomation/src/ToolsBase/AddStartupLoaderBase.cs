@@ -182,9 +182,10 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             AssemblyDef providerAssemblyDef = null;
             Alachisoft.NCache.Config.Dom.Parameter[] hints = new Alachisoft.NCache.Config.Dom.Parameter[20];
             string failedNodes = string.Empty;
+            // A refused parameter prints its error alone, before the try whose finally reports the outcome.
+            if (!ValidateParameters()) return;
             try
             {
-                if (!ValidateParameters()) return;
 
                 // -1 means no port was given, so the default TCP or HTTP management port is used
                 // depending on UseTcp.

@@ -126,6 +126,15 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
         }
 
         [Fact]
+        public void StartupLoaderWithARefusedRefreshIntervalPrintsOnlyTheError()
+        {
+            var (output, errors) = Run("Add-StartupLoader", On("loadcache0", ("AssemblyPath", TestAssembly), ("Class", "Alachisoft.NCache.Tests.Loader.DatasetLoader"), ("RefreshInterval", 0), ("NoDeploy", null)));
+
+            Assert.Contains("Refresh Interval must be in the range of [1-3600]", errors);
+            Assert.DoesNotContain("successfully", output);
+        }
+
+        [Fact]
         public void StartupLoaderIsConfiguredAndItsDatasetsAddedThenRemoved()
         {
             CacheConfigManager.SaveConfiguration(new CacheServerConfig { Name = "loadcache" }, true);
