@@ -24,6 +24,13 @@ namespace Alachisoft.NCache.SocketServer.Command
             CompressedValueEntry entry = cache.GetGroup(command.keyCommand.key, new BitSet(), null, null, ref version, ref lockId, ref lockDate,
                 TimeSpan.Zero, LockAccessType.IGNORE_LOCK, new ReadThruOptions((ReadMode)command.keyCommand.readMode, command.keyCommand.providerName), NewContext());
             Fill(response, entry);
+            // A counter's entry holds a placeholder byte: its number goes as text, as RESP GET answers it, which the client reads as the type asked for.
+            if (entry != null && entry.Type == EntryType.CounterValue)
+            {
+                response.flag = 128 | 64;
+                response.data.Clear();
+                response.data.Add(System.Text.Encoding.ASCII.GetBytes(cache.CounterGetOperation(new Common.DataTypes.Counter.Operations.CounterGetOperation(command.keyCommand.key, null, TimeSpan.Zero), NewContext()).ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            }
             response.version = version;
         }
 

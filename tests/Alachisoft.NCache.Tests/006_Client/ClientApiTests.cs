@@ -131,6 +131,19 @@ namespace Alachisoft.NCache.Tests.Client
         }
 
         [Fact]
+        public void CounterOfRespClientsIsReadAsTheTypeAskedFor()
+        {
+            using (ICache cache = _fixture.Open())
+            using (RespClient resp = _fixture.Resp())
+            {
+                resp.Call("INCRBY", "counter:get", "42");
+
+                Assert.Equal(42L, cache.Get<long>("counter:get"));
+                Assert.Equal("42", cache.Get<string>("counter:get"));
+            }
+        }
+
+        [Fact]
         public void DictionaryOfTheClientIsTheHashRespClientsSee()
         {
             using (ICache cache = _fixture.Open())
