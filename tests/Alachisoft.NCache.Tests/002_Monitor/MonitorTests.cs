@@ -323,6 +323,55 @@ namespace Alachisoft.NCache.Tests.Monitor
             }
         }
 
+        /// <summary>The API logging console reads the client API from the client assembly beside the host, as the README starts it.</summary>
+        [Fact]
+        public void HostHasTheClientAssemblyTheAPIConsoleReads()
+        {
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(FindHost()), ReflectedWebAPI.ClientAssemblyName)), "the console would show no method or key");
+        }
+
+        /// <summary>The API log dialog's OK (under Mono, on Xvfb) gives the console its path and leaves the monitor enabled.</summary>
+        [Wizard.XvfbFact]
+        public void APILogDialogOkLeavesTheMonitorEnabled()
+        {
+            const string script = @"
+using System.Reflection;
+using System.Windows.Forms;
+new System.Threading.Timer(_ => System.Environment.Exit(2), null, 60000, -1);
+var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+var widget = (Form)System.Activator.CreateInstance(Assembly.LoadFrom(System.Environment.GetEnvironmentVariable(""MONITOR_DLL"")).GetType(""Alachisoft.NCMonitor.Components.View.Widget.APILoggingConsoleWidget""));
+var window = new Form();
+widget.TopLevel = false;
+window.Controls.Add(widget);
+widget.Show();
+var timer = new Timer { Interval = 500 };
+timer.Tick += (s, e) => { var dialog = (Form)widget.GetType().GetField(""_path"", flags).GetValue(widget);
+    if (dialog != null && dialog.Visible) { ((TextBox)dialog.GetType().GetField(""_txtFile"").GetValue(dialog)).Text = ""/tmp/api-logs""; ((Button)dialog.GetType().GetField(""_btnOk"", flags).GetValue(dialog)).PerformClick(); } };
+window.Shown += (s, e) => { timer.Start(); ((ToolStripButton)widget.GetType().GetField(""_prefrence"", flags).GetValue(widget)).PerformClick();
+    System.Console.WriteLine(""enabled "" + window.Enabled + "" path "" + widget.GetType().GetProperty(""DumpFilePath"").GetValue(widget)); window.Close(); };
+Application.Run(window);
+";
+            string dir = Path.Combine(Path.GetTempPath(), "ncmonitor-dialog-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "dialog.cs"), script);
+            string host = Path.GetDirectoryName(FindHost());
+            var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = dir };
+            foreach (string arg in new[] { "-a", "csharp", "-r:System.Windows.Forms", "dialog.cs" })
+                start.ArgumentList.Add(arg);
+            // The host's folder resolves the monitor's dependencies; the registry and install are the test's own.
+            start.Environment["MONO_PATH"] = host;
+            start.Environment["MONITOR_DLL"] = Path.Combine(host, "Alachisoft.NCMonitor.Components.dll");
+            start.Environment["HOME"] = start.Environment["NCACHE_INSTALL_DIR"] = dir;
+            start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registry");
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                Assert.True(process.WaitForExit(90000), "the script did not end");
+                Assert.Contains("enabled True path /tmp/api-logs", output);
+            }
+            Directory.Delete(dir, true);
+        }
+
         /// <summary>The built host, NCMonitor.exe: in the part's bin folder or beside this build's output.</summary>
         private static string FindHost()
         {

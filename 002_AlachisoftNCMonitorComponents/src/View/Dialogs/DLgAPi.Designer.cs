@@ -405,7 +405,7 @@ namespace Alachisoft.NCMonitor.Components.View.Dialogs
         private void _btnClose_Click(object sender, System.EventArgs e)
         {
             _cancel = true;
-            this.Hide();
+            this.DialogResult = DialogResult.Cancel;
         }
 
         private void lblCompany_Click(object sender, System.EventArgs e)
@@ -420,7 +420,7 @@ namespace Alachisoft.NCMonitor.Components.View.Dialogs
             {
                 _reportViewWidget.DumpFilePath = _txtFile.Text;
             }
-            this.Hide();
+            this.DialogResult = DialogResult.OK;
             if (_txtFile.Text != null)
             {
                 RegHelper.SetRegValueInCurrentUser(RegHelper.MONITOR_OPTIONS, "LogPath", (object)_txtFile.Text);
