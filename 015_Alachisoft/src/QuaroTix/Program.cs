@@ -42,6 +42,12 @@ using (var db = new DataContext())
 }
 
 var app = builder.Build();
+// An error no page catches shows on the error page with its message.
+app.UseExceptionHandler(errors => errors.Run(context =>
+{
+    context.Response.Redirect("/ErrorModel?errorMessage=" + Uri.EscapeDataString(context.Features.Get<Microsoft.AspNetCore.Diagnostics.IExceptionHandlerFeature>().Error.Message));
+    return Task.CompletedTask;
+}));
 app.UseStaticFiles();
 app.UseSession();
 app.Useauth();

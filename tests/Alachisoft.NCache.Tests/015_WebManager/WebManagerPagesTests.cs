@@ -51,6 +51,17 @@ namespace Alachisoft.NCache.Tests.WebManager
             Assert.Contains("Could not find the cache named &#x27;c1&#x27;", html);
         }
 
+        /// <summary>An error no page catches (a cache the session does not know) shows on the error page with its message, not as an empty 500.</summary>
+        [Fact]
+        public async Task UncaughtErrorShowsTheErrorPageWithItsMessage()
+        {
+            using var client = _factory.CreateClient();
+
+            string html = await client.GetStringAsync("/Monitor?configId=noSuchCache");
+
+            Assert.Contains("Requested cache &#x27;noSuchCache&#x27; could not be found in this session.", html);
+        }
+
         /// <summary>The log viewer lists the log the web manager writes and serves it: one of the listed logs holds the viewer's own request.</summary>
         [Fact]
         public async Task LogViewerListsAndServesTheWebManagersOwnLog()
