@@ -98,6 +98,27 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
+        /// <summary>A hot apply keeps the eviction percentage the form posts.</summary>
+        [Fact]
+        public async Task HotApplyKeepsTheEvictionPercentageOfTheForm()
+        {
+            string page = "/LocalCaches/Settings?cacheName=" + ManagementServiceFixture.CacheName;
+            using var client = _factory.CreateClient();
+            var form = BrowserForm(await client.GetStringAsync(page));
+            form["IsHotApply"] = "true";
+            form["EvictionRatio"] = "7";
+            try
+            {
+                await PostFormAsync(client, page, form);
+                Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(ManagementServiceFixture.CacheName).CacheSettings.EvictionPolicy?.EvictionRatio == 7m, 10000));
+            }
+            finally
+            {
+                form["EvictionRatio"] = "5";
+                await PostFormAsync(client, page, form);
+            }
+        }
+
         /// <summary>The smaller settings page tells a save by its success message and a failed one by the error, each in its own alert.</summary>
         [Fact]
         public async Task SmallSettingsPageShowsTheSuccessOfASaveAndTheErrorOfAFailure()

@@ -859,7 +859,7 @@ namespace QuaroTix.Pages.LocalCaches
             hotConfig.CacheSettings.Storage.Type = "heap";
 
             hotConfig.CacheSettings.EvictionPolicy.Policy = CacheConfig.CacheSettings.EvictionPolicy.Policy;
-            hotConfig.CacheSettings.EvictionPolicy.EvictionRatio = CacheConfig.CacheSettings.EvictionPolicy.EvictionRatio;
+            hotConfig.CacheSettings.EvictionPolicy.EvictionRatio = EvictionRatio;
             hotConfig.CacheSettings.EvictionPolicy.DefaultPriority = CacheConfig.CacheSettings.EvictionPolicy.DefaultPriority;
             hotConfig.CacheSettings.AutoStartCacheOnServiceStartup = CacheConfig.CacheSettings.AutoStartCacheOnServiceStartup;
             hotConfig.CacheSettings.Log.Enabled = CacheConfig.CacheSettings.Log.Enabled;
