@@ -100,11 +100,14 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
-        /// <summary>Activation from the licensing page runs the node's activation program, whose licence server refuses the key, and the page reports the refusal.</summary>
+        /// <summary>Activation from the licensing page runs the node's activation program, whose licence server refuses the key, and the page reports the refusal; the registration record written after the node first read it is kept.</summary>
         [Fact]
         public async Task LicensingPageReportsTheRefusalOfTheActivation()
         {
             string registration = Path.Combine(_fixture.Dir, "config", "registration.xml");
+            // The node has read the record before it is written, as a service started before it.
+            _fixture.Server.GetCachedServerLicenseInfo();
+            Alachisoft.NCache.Licensing.RegistryUtil.RegUtil.LoadRegistry();
             File.WriteAllText(registration, "<?xml version=\"1.0\"?><LicenseProperties><UserInfo><Email>ops@example.com</Email></UserInfo><Product><ProductName>Cache Server</ProductName>" +
                 "<Edition>NC-ENT-53</Edition><Version>5.3.0</Version><VersionId>1</VersionId><InstallType>Enterprise</InstallType></Product></LicenseProperties>");
             using var licensing = new LicenseServerFixture();

@@ -84,11 +84,12 @@ namespace Alachisoft.NCache.Licensing.RegistryUtil
             }
         }
 
-        /// <summary>Stores the installation's code in the registration record.</summary>
+        /// <summary>Stores the installation's code in the registration record, as it is stored now (the record read earlier may be stale).</summary>
         public static void UpdateInstallCode(string installCode)
         {
             lock (s_lock)
             {
+                LoadRegistry();
                 LicenseProperties properties = LicenseProperties;
                 properties.Product ??= new Product();
                 properties.Product.InstallCode = installCode;
