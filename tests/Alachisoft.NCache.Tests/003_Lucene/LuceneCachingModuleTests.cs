@@ -37,14 +37,14 @@ namespace Alachisoft.NCache.Tests.Lucene
     public class LuceneCachingModuleTests : IDisposable
     {
         private readonly string _previousDir = Environment.GetEnvironmentVariable("NCACHE_INSTALL_DIR");
-        // The module's index metadata is one per process and keeps the first index path it is given.
-        private static readonly string _root = Path.Combine(Path.GetTempPath(), "nc-lucene-" + Environment.ProcessId);
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "nc-lucene-" + Guid.NewGuid().ToString("N"));
         private readonly Caching.Cache _cache;
         private readonly LuceneModule _module;
 
         public LuceneCachingModuleTests()
         {
             Directory.CreateDirectory(Path.Combine(_root, "data"));
+            LuceneMetadataFolder.Take();
             Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", _root);
             _cache = Caching.Cache.CreateFromConfigString(LocalCacheFixture.Config("lucenecache"), "lucenecache");
             _cache.Start();
@@ -57,9 +57,7 @@ namespace Alachisoft.NCache.Tests.Lucene
             _module.Dispose();
             _cache.Dispose();
             Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", _previousDir);
-            string index = Path.Combine(_root, "data", "books");
-            if (Directory.Exists(index))
-                Directory.Delete(index, true);
+            try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
         private object Call(string objectUid, string target, TargetType type, params object[] arguments)
@@ -205,6 +203,22 @@ namespace Alachisoft.NCache.Tests.Lucene
                 Assert.Equal(1, searcher.Search(InCategory("articles"), 10).TotalHits);
             }
             Directory.Delete(Path.Combine(_root, "received"), true);
+        }
+    }
+
+    /// <summary>
+    /// The module keeps its index metadata in one manager per process, in the folder of the first index path any
+    /// module is given (ModuleMetaDataManager.GetInstance). Each test class that starts the module gives it this
+    /// folder first: one no class keeps an index in or removes, so each class's index folder is its own.
+    /// </summary>
+    internal static class LuceneMetadataFolder
+    {
+        private static readonly string Folder = Path.Combine(Path.GetTempPath(), "nc-lucene-metadata-" + Guid.NewGuid().ToString("N"));
+
+        internal static void Take()
+        {
+            Directory.CreateDirectory(Folder);
+            Alachisoft.NCache.Common.Module.Dom.ModuleMetaDataManager.GetInstance(Folder);
         }
     }
 }

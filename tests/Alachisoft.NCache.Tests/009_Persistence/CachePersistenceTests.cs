@@ -80,12 +80,12 @@ namespace Alachisoft.NCache.Tests.Persistence
 
         private string CreateStore(string store) => Convert.ToBase64String(EncryptionUtil.Encrypt(
             PersistenceProvidersHandler.CreatePersistenceProvider(true, store, PersistenceProviderType.LiteDB,
-                new Hashtable { ["Path"] = _root, ["CacheName"] = "democache", ["CacheType"] = "local-cache" }).ConnectionString));
+                new Hashtable { ["Path"] = _root, ["CacheName"] = "storecache", ["CacheType"] = "local-cache" }).ConnectionString));
 
         // The cache's "data-persistence" settings, as its configuration hands them over.
         private static ICacheDataHandler StartHandler(string store, string connectionString)
         {
-            var config = new PersistenceConfiguration("democache", new Hashtable
+            var config = new PersistenceConfiguration("storecache", new Hashtable
             {
                 ["data-persistence"] = new Hashtable
                 {
@@ -94,7 +94,7 @@ namespace Alachisoft.NCache.Tests.Persistence
                 },
             });
             ICacheDataHandler handler = new NCacheDataHandler();
-            handler.Initialize("democache", config, DispatchProxy.Create<IPersistenceStatisticsCounter, NoCounters>(), new NCacheLogger());
+            handler.Initialize("storecache", config, DispatchProxy.Create<IPersistenceStatisticsCounter, NoCounters>(), new NCacheLogger());
             return handler;
         }
 
@@ -144,14 +144,14 @@ namespace Alachisoft.NCache.Tests.Persistence
             WriteItems(connectionString);
 
             string exportRoot = Directory.CreateDirectory(Path.Combine(_root, "export")).FullName;
-            PersistenceProvidersHandler.ExportPersistenceData(null, null, "democache", PersistenceProviderType.LiteDB, "store", connectionString, exportRoot, null, false, true);
-            WaitForJob("democache-ExportPersistenceData");
+            PersistenceProvidersHandler.ExportPersistenceData(null, null, "storecache", PersistenceProviderType.LiteDB, "store", connectionString, exportRoot, null, false, true);
+            WaitForJob("storecache-ExportPersistenceData");
             string exported = Directory.GetDirectories(exportRoot).Single();
             SpinWait.SpinUntil(() => File.Exists(Path.Combine(exported, "MetaInfo.json")), TimeSpan.FromSeconds(30));
 
             string target = CreateStore("target");
-            PersistenceProvidersHandler.ImportPersistenceData(null, null, null, "democache", PersistenceProviderType.LiteDB, "target", target, exported, EXIMFormat.JSON, null);
-            WaitForJob("democache");
+            PersistenceProvidersHandler.ImportPersistenceData(null, null, null, "storecache", PersistenceProviderType.LiteDB, "target", target, exported, EXIMFormat.JSON, null);
+            WaitForJob("storecache");
 
             var imported = StartHandler("target", target);
             Assert.Equal("{\"v\":1}", Read(imported, "a"));

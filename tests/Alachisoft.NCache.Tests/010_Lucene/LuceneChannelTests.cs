@@ -21,7 +21,7 @@ namespace Alachisoft.NCache.Tests.Lucene
         [Fact]
         public void FormatterCarriesCallArgumentsBothWays()
         {
-            var formatter = new LuceneFormatter("lucenecache");
+            var formatter = new LuceneFormatter("lucenechannel");
             var args = new object[] { "products", 3, new List<string> { "title", "body" }, new Hashtable { { "k", 1L } } };
 
             var back = (object[])formatter.Deserialize(formatter.Serialize(args));

@@ -51,8 +51,8 @@ namespace Alachisoft.NCache.Tests.Cluster
             Address a = FreeAddress(), b = FreeAddress();
             List<Address> servers = new List<Address> { a, b };
             Member first = new Member(), second = new Member();
-            ClusterService one = new ClusterService("demoCache", a, servers, new NodeIdentity(false, "127.0.0.1", IPAddress.Loopback, 9800), first, 5000);
-            ClusterService two = new ClusterService("demoCache", b, servers, new NodeIdentity(true, "127.0.0.1", IPAddress.Loopback, 9801), second, 5000);
+            ClusterService one = new ClusterService("clusterSvcCache", a, servers, new NodeIdentity(false, "127.0.0.1", IPAddress.Loopback, 9800), first, 5000);
+            ClusterService two = new ClusterService("clusterSvcCache", b, servers, new NodeIdentity(true, "127.0.0.1", IPAddress.Loopback, 9801), second, 5000);
             one.Join();
             two.Join();
             for (int i = 0; i < 100 && (first.Peers.Count == 0 || second.Peers.Count == 0); i++) Thread.Sleep(50);

@@ -51,9 +51,6 @@ namespace Alachisoft.NCache.Tests.Modules
             var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
             Address a = new Address("127.0.0.1", portA), b = new Address("127.0.0.2", portB);
             string pathA = Path.Combine(_root, "index-a"), pathB = Path.Combine(_root, "index-b");
-            // One manager keeps the index metadata for the whole process, in the folder of the first
-            // module that made it: a folder an earlier test may have removed is made again.
-            Directory.CreateDirectory(Alachisoft.NCache.Common.Module.Dom.ModuleMetaDataManager.GetInstance(Path.Combine(pathA, "data")).IndexPath);
             GenerateMap(pathA, name, portA, portB, generator => generator.GenerateAndPropagateMap(ClusterActivity.Startup, new ArrayList { "127.0.0.1" }, pathA, true));
 
             string configA = Path.Combine(_root, "config-a.ncconf");

@@ -49,6 +49,7 @@ namespace Alachisoft.NCache.Tests.Modules
         public LuceneModuleClusterTests()
         {
             Directory.CreateDirectory(Path.Combine(_root, "modules"));
+            Lucene.LuceneMetadataFolder.Take();
             Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", _root);
             Directory.CreateSymbolicLink(Path.Combine(_root, "modules", ModuleUtil.LUCENE_MODULE_NAME), AppContext.BaseDirectory);
             new CachingModuleManager().RegisterCachingModule(new ExternalModuleConfiguration { ModuleName = ModuleUtil.LUCENE_MODULE_NAME, AssemblyName = "Alachisoft.NCache.LuceneCachingModule.dll", ClassName = typeof(LuceneModule).FullName });

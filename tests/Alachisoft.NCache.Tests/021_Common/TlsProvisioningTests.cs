@@ -40,7 +40,7 @@ namespace Alachisoft.NCache.Tests.Common
         }
     }
 
-    [CollectionDefinition("TlsInstall")]
+    [CollectionDefinition("TlsInstall", DisableParallelization = true)]
     public class TlsInstallCollection : ICollectionFixture<SigningServiceFixture>
     {
     }

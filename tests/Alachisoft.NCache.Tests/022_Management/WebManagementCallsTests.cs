@@ -100,7 +100,7 @@ namespace Alachisoft.NCache.Tests.Management
             [Fact]
         public void AClientCachesReferenceDataTypesAndAFractionalVersionAreKeptWithTheCache()
         {
-            const string cache = "refDataCache";
+            const string cache = "webRefDataCache";
             using (ICacheServer server = Connect())
             {
                 NewDom.CacheServerConfig config = server.GetNewConfiguration(ManagementServiceFixture.CacheName);

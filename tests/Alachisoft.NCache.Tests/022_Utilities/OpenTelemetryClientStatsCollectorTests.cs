@@ -78,20 +78,20 @@ namespace Alachisoft.NCache.Tests.Management
         public void ClientStats_AreExportedToTheMappingsMetricsEndpoint()
         {
             using var receiver = new OtlpReceiver();
-            using var collector = new OpenTelemetryClientStatsCollector("demoCache");
+            using var collector = new OpenTelemetryClientStatsCollector("collectorCache");
 
             collector.Initialize(new Hashtable { ["metrics"] = receiver.Url, ["metrics_protocol"] = "http/protobuf" }, "server-1");
             collector.IncrementGetPerSecStats();
 
             string body = receiver.WaitFor("ncache.client.get.count");
-            Assert.Contains("demoCache", body);
+            Assert.Contains("collectorCache", body);
         }
 
         [Fact]
         public void CategorySetBeforeInitialization_MutesTheCountersItDoesNotPublish()
         {
             using var receiver = new OtlpReceiver();
-            using var collector = new OpenTelemetryClientStatsCollector("demoCache");
+            using var collector = new OpenTelemetryClientStatsCollector("collectorCache");
             ((StatisticsCounter)collector).Category = new Category
             {
                 Publish = true,

@@ -35,9 +35,9 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
         /// <summary>A stopped distributed-lucene cache of this node, and the module's saved map of its buckets, all of them this node's.</summary>
         private string RegisterLuceneCache(string store, int buckets, string cacheName = LuceneCache, string indexPath = null)
         {
-            // The module's index metadata is one per process and keeps the first index path it is given: the
-            // module tests' (003) path is taken.
-            indexPath ??= Path.Combine(Path.GetTempPath(), "nc-lucene-" + Environment.ProcessId);
+            // Each cache its own index folder; the module's metadata folder of the process is set apart from them.
+            indexPath ??= Path.Combine(_fixture.Dir, "lucene-" + Guid.NewGuid().ToString("N"));
+            Lucene.LuceneMetadataFolder.Take();
             var config = new CacheServerConfig { Name = cacheName, Store = store, CacheDeployment = new CacheDeployment() };
             config.CacheSettings.CacheTopology.Topology = "partitioned-replica";
             config.CacheSettings.Modules = new Dom.Modules { ExternalModules = new[] { new Dom.Module { ModuleName = ModuleUtil.LUCENE_MODULE_NAME, Parameters = new[] { new Dom.Parameter { Name = "IndexPath", ParamValue = indexPath } } } } };
