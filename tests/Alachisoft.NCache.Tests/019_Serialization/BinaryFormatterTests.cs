@@ -129,6 +129,37 @@ namespace Alachisoft.NCache.Tests.Serialization
             Assert.Equal("ann", root.GetClassRecord("Owner").GetString("Name"));
         }
 
+        // Another writer puts a class's members in declaration order: each is read into the field it names.
+        [Fact]
+        public void MembersInAnotherWritersOrderReadIntoTheFieldsTheyName()
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms, Encoding.UTF8);
+            Header(w);
+            w.Write((byte)12); w.Write(2); w.Write(typeof(LineItem).Assembly.FullName);
+            w.Write((byte)5); w.Write(1); w.Write(typeof(LineItem).FullName);       // ClassWithMembersAndTypes
+            w.Write(2); w.Write("Sku"); w.Write("Quantity"); w.Write((byte)1); w.Write((byte)0); w.Write((byte)8); w.Write(2);
+            w.Write((byte)6); w.Write(3); w.Write("a"); w.Write(2);
+            w.Write((byte)11);
+            ms.Position = 0;
+
+            var item = (LineItem)new BinaryFormatter().Deserialize(ms);
+
+            Assert.Equal(("a", 2), (item.Sku, item.Quantity));
+        }
+
+        // The list's array is referred to and written after the list, as the format has it.
+        [Fact]
+        public void ListOfClassesIsReadByTheFrameworkNrbfDecoder()
+        {
+            var bytes = new BinaryFormatter().SerializeToBytes(new List<LineItem> { new LineItem { Sku = "a", Quantity = 2 } });
+
+            var list = (System.Formats.Nrbf.ClassRecord)System.Formats.Nrbf.NrbfDecoder.Decode(new MemoryStream(bytes));
+            var item = (System.Formats.Nrbf.ClassRecord)((System.Formats.Nrbf.SZArrayRecord<System.Formats.Nrbf.SerializationRecord>)list.GetArrayRecord("_items")).GetArray()[0];
+
+            Assert.Equal(("a", 2), (item.GetString("Sku"), item.GetInt32("Quantity")));
+        }
+
         // A List<T> as other writers lay it out: its array's elements refer forward to the items
         // written after the array.
         [Fact]

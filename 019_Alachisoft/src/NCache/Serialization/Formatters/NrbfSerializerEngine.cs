@@ -35,6 +35,9 @@ namespace Alachisoft.NCache.Serialization.Formatters
         private readonly Dictionary<string, int> _libraryIds =
             new Dictionary<string, int>(StringComparer.Ordinal);
 
+        // Arrays held in a class's fields: the class refers to each, and each is written after the root's record.
+        private readonly Queue<Array> _laterArrays = new Queue<Array>();
+
         // ----------------------------------------------------------------
         // Construction
         // ----------------------------------------------------------------
@@ -61,6 +64,8 @@ namespace Alachisoft.NCache.Serialization.Formatters
             // first object to call AssignId.
             WriteStreamHeader();
             WriteObject(graph, isRoot: true);
+            while (_laterArrays.Count > 0)
+                WriteArray(_laterArrays.Dequeue());
             _w.WriteRecordType(RecordType.MessageEnd);
         }
 
@@ -262,9 +267,17 @@ namespace Alachisoft.NCache.Serialization.Formatters
             if (!isSystemClass)
                 _w.WriteInt32(libId);
 
-            // Write member values
+            // Write member values. The format has no array inline in a class: a field's array is referred to and
+            // written later (not in an ISerializable's or a struct's members, which this reader fills at once).
+            bool arraysLater = surrogate == null && !(obj is ISerializable) && !type.IsValueType;
             for (int i = 0; i < values.Length; i++)
-                WriteMemberValue(binaryTypes[i], typeInfos[i], values[i]);
+                if (arraysLater && values[i] is Array array && !_objectIds.ContainsKey(array))
+                {
+                    WriteReference(AssignId(array));
+                    _laterArrays.Enqueue(array);
+                }
+                else
+                    WriteMemberValue(binaryTypes[i], typeInfos[i], values[i]);
         }
 
         /// <summary>
@@ -351,7 +364,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
         {
             // The array gets its ID before its elements are written, so an element that refers
             // back to the array becomes a reference.
-            int arrId = AssignId(arr);
+            int arrId = _objectIds.TryGetValue(arr, out int laterId) ? laterId : AssignId(arr);
             Type elemType = arr.GetType().GetElementType()!;
             int rank = arr.Rank;
 

@@ -499,15 +499,17 @@ internal sealed class NrbfDeserializerEngine
                     si.AddValue(memberName, memberVal);
                 }
             }
-            else if (fields != null && i < fields.Length)
+            // The record names each member, in its writer's order: a base class's field may carry its class's name ("Base+field").
+            else if (fields != null && (i < fields.Length && fields[i].Name == memberName ? fields[i]
+                : fields.FirstOrDefault(f => f.Name == memberName || f.DeclaringType!.Name + "+" + f.Name == memberName)) is FieldInfo field)
             {
                 if (memberVal is ForwardReference fwd)
                 {
-                    _fixups.Add(new FieldFixup(uninitObj!, fields[i], fwd.ObjectId));
+                    _fixups.Add(new FieldFixup(uninitObj!, field, fwd.ObjectId));
                 }
                 else
                 {
-                    TypeHelpers.SetField(uninitObj!, fields[i], memberVal);
+                    TypeHelpers.SetField(uninitObj!, field, memberVal);
                 }
             }
         }
