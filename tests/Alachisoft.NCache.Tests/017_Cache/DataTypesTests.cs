@@ -45,12 +45,12 @@ namespace Alachisoft.NCache.Tests.Cache
             return values.Select(S).ToList();
         }
 
-        private static void Create(Caching.Cache cache, string key, DistributedDataType type, DataTypeEntry entry)
+        internal static void Create(Caching.Cache cache, string key, DistributedDataType type, DataTypeEntry entry)
         {
             cache.CreateDataType(entry, new CreateOrGetOperation(key, type), Context());
         }
 
-        private static void Push(Caching.Cache cache, string key, ListAddWithoutIndexOperation.OpType type, params string[] values)
+        internal static void Push(Caching.Cache cache, string key, ListAddWithoutIndexOperation.OpType type, params string[] values)
         {
             ListAddWithoutIndexOperation op = new ListAddWithoutIndexOperation(key, null, TimeSpan.Zero);
             op.Collection = new ClusteredList<ExtendedJsonValueBase>(values.Select(V));
@@ -58,7 +58,7 @@ namespace Alachisoft.NCache.Tests.Cache
             cache.ListAddWithoutIndex(op, Context());
         }
 
-        private static List<string> Range(Caching.Cache cache, string key)
+        internal static List<string> Range(Caching.Cache cache, string key)
         {
             ListGetBulkOperation op = new ListGetBulkOperation(key, null, TimeSpan.Zero) { Index = 0, Count = int.MaxValue };
             return S(cache.ListGetBulk(op, Context()));

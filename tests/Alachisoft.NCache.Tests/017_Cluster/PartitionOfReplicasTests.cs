@@ -5,7 +5,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using Alachisoft.NCache.Caching.DataTypes.List;
+using Alachisoft.NCache.Common.Collections.Operations.ListOperations;
 using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Runtime.Caching;
 using Xunit;
 using static Alachisoft.NCache.Tests.Cache.LocalCacheFixture;
 
@@ -113,6 +116,32 @@ namespace Alachisoft.NCache.Tests.Cluster
 
                 Assert.Equal(20, ReadAll(b, 20));
                 Assert.Equal(20, b.Count);
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
+        [Fact]
+        public void ListsMadeOnOneMemberAreWrittenAndReadOnEither()
+        {
+            var (a, b) = StartPair("porTypes");
+            try
+            {
+                var calls = System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (int i = 0; i < 10; i++)
+                    {
+                        Cache.DataTypesTests.Create(a, "list" + i, DistributedDataType.List, new ListEntry(null, null));
+                        Cache.DataTypesTests.Push(b, "list" + i, ListAddWithoutIndexOperation.OpType.AddRange, "x", "y");
+                    }
+                    return Enumerable.Range(0, 10).Count(i => string.Join(",", Cache.DataTypesTests.Range(a, "list" + i)) == "x,y");
+                });
+
+                Assert.True(calls.Wait(TimeSpan.FromSeconds(60)), "the calls did not return");
+                Assert.Equal(10, calls.Result);
             }
             finally
             {

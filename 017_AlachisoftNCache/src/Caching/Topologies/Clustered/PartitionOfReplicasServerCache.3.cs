@@ -38,7 +38,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         public override CacheEntry GetGroup(object key, string group, string subGroup, ref ulong version, ref object lockId, ref DateTime lockDate, LockExpiration lockExpiration, Common.Locking.LockAccessType accessType, OperationContext operationContext)
         {
             // Calls block while the node is still initializing.
-            _statusLatch.WaitForAny(NodeStatus.Initializing);
+            _statusLatch.WaitForAny(NodeStatus.Running);
             if (_internalCache == null) throw new InvalidOperationException();
             CacheEntry value = null;
             bool allowRetry = false;
@@ -378,7 +378,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             if (_internalCache == null) 
                 throw new InvalidOperationException();
 
-            _statusLatch.WaitForAny(NodeStatus.Initializing);            
+            _statusLatch.WaitForAny(NodeStatus.Running);            
 
             bool allowRetry = false;
             // At most three attempts, fewer on small clusters: 2 nodes give 2 attempts, 5 nodes
@@ -572,7 +572,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 if (ServerMonitor.MonitorActivity) ServerMonitor.LogClientActivity("PoRCache.Add_3", "");
                 bool allowRetry = false;
                 bool succeeded = false;
-                _statusLatch.WaitForAny(NodeStatus.Initializing);
+                _statusLatch.WaitForAny(NodeStatus.Running);
                 if (_internalCache == null)
                     throw new InvalidOperationException();
                 Address targetNode = null;

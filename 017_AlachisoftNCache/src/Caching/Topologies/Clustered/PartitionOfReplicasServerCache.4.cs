@@ -800,7 +800,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         public override Hashtable Add(object[] keys, CacheEntry[] cacheEntries, bool notify, OperationContext operationContext)
         {
             if (ServerMonitor.MonitorActivity) ServerMonitor.LogClientActivity("PoRCache.AddBlk", "");
-            _statusLatch.WaitForAny(3);
+            _statusLatch.WaitForAny(NodeStatus.Running);
 
             if (_internalCache == null) throw new InvalidOperationException();
 
