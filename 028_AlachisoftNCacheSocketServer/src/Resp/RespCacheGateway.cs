@@ -408,7 +408,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             return Get(key, out type, NewContext());
         }
 
-        private byte[] Get(string key, out EntryType? type, OperationContext context)
+        internal byte[] Get(string key, out EntryType? type, OperationContext context)
         {
             Cache cache = GetCache();
             ulong lockId = 0;
@@ -425,7 +425,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             type = entry != null && entry.Value != null ? (EntryType?) entry.Type : null;
             // A counter's entry holds a placeholder byte; its value is the number, read as GET answers it.
             if (type == EntryType.CounterValue)
-                return System.Text.Encoding.ASCII.GetBytes(cache.CounterGetOperation(new Common.DataTypes.Counter.Operations.CounterGetOperation(key, null, TimeSpan.Zero), context).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                return System.Text.Encoding.ASCII.GetBytes(cache.CounterGetOperation(new Common.DataTypes.Counter.Operations.CounterGetOperation(key, null, TimeSpan.Zero), NewLookupContext()).ToString(System.Globalization.CultureInfo.InvariantCulture));
             return ToBytes(cache, entry);
         }
 
@@ -636,7 +636,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             DateTime lockDate = DateTime.Now;
             ulong lockId = 0;
             CacheEntry entry = cache.GetCacheEntry(key, null, null, ref lockHandle,
-                ref lockDate, TimeSpan.Zero, LockAccessType.IGNORE_LOCK, NewContext(), ref lockId) as CacheEntry;
+                ref lockDate, TimeSpan.Zero, LockAccessType.IGNORE_LOCK, NewLookupContext(), ref lockId) as CacheEntry;
 
             if (entry == null) return -2;
 

@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             // APPENDs on the same key do not lose data.
             using (dt.Lock(key))
             {
-                byte[] current = gateway.Get(key) ?? Empty;
+                byte[] current = gateway.Get(key, out _, RespCacheGateway.NewLookupContext()) ?? Empty;
                 byte[] combined = new byte[current.Length + suffix.Length];
                 Buffer.BlockCopy(current, 0, combined, 0, current.Length);
                 Buffer.BlockCopy(suffix, 0, combined, current.Length, suffix.Length);
@@ -147,7 +147,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             int newLength;
             using (dt.Lock(key))
             {
-                byte[] current = gateway.Get(key) ?? Empty;
+                byte[] current = gateway.Get(key, out _, RespCacheGateway.NewLookupContext()) ?? Empty;
 
                 // Checked inside the lock so the returned length matches the value as it is now;
                 // an absent key stays absent.

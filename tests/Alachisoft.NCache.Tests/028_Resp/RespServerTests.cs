@@ -93,6 +93,28 @@ namespace Alachisoft.NCache.Tests.Resp
         }
 
         [Fact]
+        public void WritesToDataTypesCountNoHitsAndAGetOfACounterCountsOne()
+        {
+            string text = Key("stats"), counter = Key("stats"), hash = Key("stats"), list = Key("stats"), set = Key("stats");
+            Caching.Statistics.CacheStatistics stats = _server.Server.GetStatistics(RespServerFixture.CacheName);
+            long hits = stats.HitCount, misses = stats.MissCount;
+            using (RespClient c = _server.Connect())
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    c.Call("APPEND", text, "a");
+                    c.Call("INCR", counter);
+                    c.Call("HSET", hash, "f" + i, "v");
+                    c.Call("RPUSH", list, "x");
+                    c.Call("SADD", set, "x" + i);
+                }
+                Assert.Equal((hits, misses), (stats.HitCount, stats.MissCount));
+                Assert.Equal("2", c.Call("GET", counter));
+            }
+            Assert.Equal((hits + 1, misses), (stats.HitCount, stats.MissCount));
+        }
+
+        [Fact]
         public void KeyspaceCommandsWorkAndWholeKeyspaceScansAreRefused()
         {
             string a = Key("ks"), b = Key("ks"), h = Key("ks");

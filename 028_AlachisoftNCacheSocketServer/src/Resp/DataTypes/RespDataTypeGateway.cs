@@ -72,7 +72,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
 
         private static OperationContext Context()
         {
-            return RespCacheGateway.NewOperationContext();
+            return RespCacheGateway.NewLookupContext();
         }
 
         /// <summary>Per-key advisory lock for a read-modify-write command sequence.</summary>
@@ -248,7 +248,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
             try
             {
                 EntryType? entryType;
-                byte[] raw = _gateway.Get(key, out entryType);
+                byte[] raw = _gateway.Get(key, out entryType, RespCacheGateway.NewLookupContext());
                 // Items of any other entry type return null, as does a failure in the catch below,
                 // so null means "no string value here" for every reason.
                 return entryType == EntryType.String ? raw : null;
