@@ -39,12 +39,13 @@ namespace Alachisoft.NCache.SocketServer
 
         public bool IsInitialized
         {
-            get { return _cache != null; }
+            get { return _cache != null && ((Alachisoft.NCache.Client.Cache)_cache).IsConnected; }
         }
 
-        /// <summary>Connects to the first of the servers, in order of priority, that serves the cache.</summary>
+        /// <summary>Connects to the first of the servers, in order of priority, that serves the cache (again, once its connection was lost).</summary>
         public void initialize()
         {
+            _cache?.Dispose();
             List<BridgeServerInfo> servers = new List<BridgeServerInfo>(_servers);
             servers.Sort((a, b) => a.Priority.CompareTo(b.Priority));
             CacheConnectionOptions options = new CacheConnectionOptions { ServerList = new List<ServerInfo>() };
@@ -69,6 +70,7 @@ namespace Alachisoft.NCache.SocketServer
         /// <returns>The operations that failed, each with its exception.</returns>
         public Hashtable Replicate(BridgeOperation[] operations, bool compress)
         {
+            if (!IsInitialized) initialize();
             Alachisoft.NCache.Client.Cache cache = (Alachisoft.NCache.Client.Cache)_cache;
             long requestId = cache.NewRequestId();
             Common.Protobuf.HybridBulkCommand bulk = new Common.Protobuf.HybridBulkCommand { requestId = requestId };
@@ -93,6 +95,7 @@ namespace Alachisoft.NCache.SocketServer
         {
             try
             {
+                if (!IsInitialized) initialize();
                 return _cache.Count;
             }
             catch (Exception)
@@ -106,6 +109,7 @@ namespace Alachisoft.NCache.SocketServer
         /// <summary>Makes the target cache active (it sends its own writes to its bridge) or the bridge's passive target.</summary>
         public void MakeTargetCacheActivePassive(bool makeActive)
         {
+            if (!IsInitialized) initialize();
             ((Alachisoft.NCache.Client.Cache)_cache).Send(new Common.Protobuf.Command
             {
                 type = Common.Protobuf.Command.Type.BRIDGE_MAKE_TARGET_ACTIVE_PASSIVE,

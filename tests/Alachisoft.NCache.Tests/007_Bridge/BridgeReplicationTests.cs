@@ -33,13 +33,13 @@ namespace Alachisoft.NCache.Tests.Bridge
         }
 
         /// <summary>Registers the bridge in bridge.ncconf, beside the fixture's config.ncconf.</summary>
-        private void WriteBridgeConfig(string id, int queueSizeMB)
+        private void WriteBridgeConfig(string id, int queueSizeMB, int targetPort = 0)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(BridgeConfigurationManager.ConfigFile));
             File.WriteAllText(BridgeConfigurationManager.ConfigFile,
                 "<configuration><bridge-config id=\"" + id + "\" bridge-nodes=\"127.0.0.1\" num-bridge-nodes=\"1\" bridge-active=\"127.0.0.1\" bridge-port=\"9900\">" +
                 "<queue optimized=\"False\" size=\"" + queueSizeMB + "\"/><perf-counter enabled=\"False\"/>" +
-                "<cache cache-id=\"" + ClientServerFixture.CacheName + ".west\" status=\"active\"><server name=\"127.0.0.1:" + _fixture.Connections.Port + "\"/></cache>" +
+                "<cache cache-id=\"" + ClientServerFixture.CacheName + ".west\" status=\"active\"><server name=\"127.0.0.1:" + (targetPort == 0 ? _fixture.Connections.Port : targetPort) + "\"/></cache>" +
                 "<cache cache-id=\"" + SourceCache + "\" status=\"passive\"><server name=\"127.0.0.1:1\"/></cache>" +
                 "</bridge-config></configuration>");
             BridgeConfigurationManager.ScanConfiguration();
@@ -101,6 +101,38 @@ namespace Alachisoft.NCache.Tests.Bridge
             {
                 new BridgeServer().StopAllBridges();
                 management.Stop();
+            }
+        }
+
+        /// <summary>The target's client port goes down and comes back (its service restarted): the bridge's next operations reach it.</summary>
+        [Fact]
+        public void ABridgeReachesItsTargetAgainAfterTheTargetsServiceRestarts()
+        {
+            ConnectionManager listener = new ConnectionManager();
+            listener.Start(IPAddress.Loopback, 0);
+            int port = listener.Port;
+            WriteBridgeConfig("bridgeReconnect", 10, port);
+            BridgeServer server = new BridgeServer();
+            server.StartBridge("bridgeReconnect", null, null);
+            try
+            {
+                using (ICache target = _fixture.Open())
+                {
+                    Bridging.Bridge bridge = server.GetBridgeInstance("bridgeReconnect");
+                    bridge.EnqueueBridgeOperations(new[] { Operation(BridgeOpCodes.Insert, "beforeRestart", "one") }, SourceCache);
+                    WaitUntil(() => target.Contains("beforeRestart"));
+
+                    listener.Stop();
+                    listener = new ConnectionManager();
+                    listener.Start(IPAddress.Loopback, port);
+                    bridge.EnqueueBridgeOperations(new[] { Operation(BridgeOpCodes.Insert, "afterRestart", "two") }, SourceCache);
+                    WaitUntil(() => target.Contains("afterRestart"));
+                }
+            }
+            finally
+            {
+                server.StopBridge("bridgeReconnect", false);
+                listener.Stop();
             }
         }
 
