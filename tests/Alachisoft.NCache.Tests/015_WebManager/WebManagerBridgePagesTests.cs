@@ -24,11 +24,12 @@ namespace Alachisoft.NCache.Tests.WebManager
             _factory = factory;
         }
 
+        /// <summary>A bridge written as the README shows, without a config-id: known by its name.</summary>
         [Fact]
         public async Task TheBridgeListShowsTheBridgeOfTheNodeWithItsCaches()
         {
             File.WriteAllText(BridgeConfigurationManager.ConfigFile,
-                "<configuration><bridge-config id=\"pageBridge\" config-id=\"page-config\" bridge-nodes=\"" + Node + "\" num-bridge-nodes=\"1\" bridge-active=\"" + Node + "\" bridge-port=\"9900\">" +
+                "<configuration><bridge-config id=\"pageBridge\" bridge-nodes=\"" + Node + "\" num-bridge-nodes=\"1\" bridge-active=\"" + Node + "\" bridge-port=\"9900\">" +
                 "<queue optimized=\"False\" size=\"10\"/><perf-counter enabled=\"False\"/>" +
                 "<cache cache-id=\"" + ManagementServiceFixture.CacheName + ".west\" status=\"passive\"><server name=\"127.0.0.1:1\"/></cache>" +
                 "<cache cache-id=\"sourceCache.east\" status=\"active\"><server name=\"127.0.0.1:1\"/></cache>" +
@@ -46,6 +47,7 @@ namespace Alachisoft.NCache.Tests.WebManager
                 Assert.Contains("pageBridge</a>", html);
                 Assert.Contains(ManagementServiceFixture.CacheName + ".west (passive)", html);
                 Assert.Contains("sourceCache.east (active)", html);
+                Assert.Contains("<h1>Bridge pageBridge</h1>", await client.GetStringAsync("/Bridges/details?bridgeConfigId=pageBridge"));
             }
             finally
             {

@@ -50,8 +50,12 @@ namespace Alachisoft.NCache.Management
                 ConfigurationBuilder builder = new ConfigurationBuilder(ConfigFile);
                 builder.RegisterRootConfigurationObject(typeof(BridgeConfiguration));
                 builder.ReadConfiguration();
-                foreach (object config in builder.Configuration ?? new object[0])
-                    bridges.Add((BridgeConfiguration)config);
+                foreach (BridgeConfiguration config in builder.Configuration ?? new object[0])
+                {
+                    // A bridge written without a config-id is known by its name, as a cache is.
+                    config.ConfigID ??= config.ID;
+                    bridges.Add(config);
+                }
             }
             lock (s_lock) s_bridges = bridges.ToArray();
         }
