@@ -221,7 +221,9 @@ namespace Alachisoft.NCache.PremiseProvider
                 List<string> bridgeNodes = new List<string>();
                 foreach (var item in Config.Servers)
                 {
-                    bridgeNodes.Add(item.ServerName);
+                    // A server named "host:port" names the cache's client port; the node is the host.
+                    int colon = item.ServerName.LastIndexOf(':');
+                    bridgeNodes.Add(colon > 0 && int.TryParse(item.ServerName.Substring(colon + 1), out _) ? item.ServerName.Substring(0, colon) : item.ServerName);
                 }
                 return bridgeNodes.ToArray();
             }

@@ -1,7 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Common.Logger;
+using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.PremiseProvider;
 using Alachisoft.NCache.SocketServer;
@@ -24,14 +29,16 @@ namespace Alachisoft.NCache.Tests.WebManager
             _factory = factory;
         }
 
-        /// <summary>A bridge written as the README shows, without a config-id: known by its name.</summary>
-        [Fact]
-        public async Task TheBridgeListShowsTheBridgeOfTheNodeWithItsCaches()
+        /// <summary>
+        /// Runs the test against a bridge written as the README shows (no config-id, the caches'
+        /// servers with their client ports) and the bridge service's management calls.
+        /// </summary>
+        private async Task AgainstBridge(Func<HttpClient, Task> test)
         {
             File.WriteAllText(BridgeConfigurationManager.ConfigFile,
                 "<configuration><bridge-config id=\"pageBridge\" bridge-nodes=\"" + Node + "\" num-bridge-nodes=\"1\" bridge-active=\"" + Node + "\" bridge-port=\"9900\">" +
                 "<queue optimized=\"False\" size=\"10\"/><perf-counter enabled=\"False\"/>" +
-                "<cache cache-id=\"" + ManagementServiceFixture.CacheName + ".west\" status=\"passive\"><server name=\"127.0.0.1:1\"/></cache>" +
+                "<cache cache-id=\"" + ManagementServiceFixture.CacheName + ".west\" status=\"active\"><server name=\"127.0.0.1:" + ServiceConfiguration.Port + "\"/></cache>" +
                 "<cache cache-id=\"sourceCache.east\" status=\"active\"><server name=\"127.0.0.1:1\"/></cache>" +
                 "</bridge-config></configuration>");
             BridgeConfigurationManager.ScanConfiguration();
@@ -42,12 +49,7 @@ namespace Alachisoft.NCache.Tests.WebManager
             try
             {
                 using var client = _factory.CreateClient();
-                string html = await client.GetStringAsync("/Bridges");
-
-                Assert.Contains("pageBridge</a>", html);
-                Assert.Contains(ManagementServiceFixture.CacheName + ".west (passive)", html);
-                Assert.Contains("sourceCache.east (active)", html);
-                Assert.Contains("<h1>Bridge pageBridge</h1>", await client.GetStringAsync("/Bridges/details?bridgeConfigId=pageBridge"));
+                await test(client);
             }
             finally
             {
@@ -57,6 +59,44 @@ namespace Alachisoft.NCache.Tests.WebManager
                 File.Delete(BridgeConfigurationManager.ConfigFile);
                 BridgeConfigurationManager.ScanConfiguration();
             }
+        }
+
+        /// <summary>A bridge without a config-id is known by its name.</summary>
+        [Fact]
+        public Task TheBridgeListShowsTheBridgeOfTheNodeWithItsCaches() => AgainstBridge(async client =>
+        {
+            string html = await client.GetStringAsync("/Bridges");
+
+            Assert.Contains("pageBridge</a>", html);
+            Assert.Contains(ManagementServiceFixture.CacheName + ".west (active)", html);
+            Assert.Contains("sourceCache.east (active)", html);
+            Assert.Contains("<h1>Bridge pageBridge</h1>", await client.GetStringAsync("/Bridges/details?bridgeConfigId=pageBridge"));
+        });
+
+        /// <summary>The role change reaches the cache's node on its management port, though the bridge names the cache's client port, and then the bridge.</summary>
+        [Fact]
+        public Task ACachesRoleChangeFromTheDetailsPageReachesTheBridge() => AgainstBridge(async client =>
+        {
+            await client.GetStringAsync("/Bridges");
+            string html = await client.GetStringAsync("/Bridges/details?bridgeConfigId=pageBridge");
+            var response = await client.PostAsync("/Bridges/details?handler=ChangeBridgeCacheRole", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value,
+                ["configID"] = "pageBridge",
+                ["cacheCompleteName"] = ManagementServiceFixture.CacheName + ".west",
+                ["cacheRole"] = "passive"
+            }));
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            DateTime end = DateTime.UtcNow.AddSeconds(10);
+            while (Status() != "passive" && DateTime.UtcNow < end) await Task.Delay(100);
+            Assert.Equal("passive", Status());
+        });
+
+        private static string Status()
+        {
+            BridgeConfigurationManager.ScanConfiguration();
+            return BridgeConfigurationManager.GetBridgeConfiguration("pageBridge").TargetCacheConfigList.Find(c => c.CacheID == ManagementServiceFixture.CacheName + ".west").Status;
         }
     }
 }
