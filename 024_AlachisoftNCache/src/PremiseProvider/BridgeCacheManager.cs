@@ -252,9 +252,10 @@ namespace Alachisoft.NCache.PremiseProvider
                     {
                         antecedent.Result.CacheSettings.Bridge.Status = bridgeStatus;
                     }
-                    foreach (var serverNode in antecedent.Result.CacheDeployment.Servers.ServerNodeList)
+                    // A local cache has no deployment: it is on the node its configuration came from.
+                    foreach (var serverNode in antecedent.Result.CacheDeployment?.Servers.ServerNodeList.Select(s => s.IP) ?? ServerNodesFromBridgeCache.Take(1))
                     {
-                        var cacheNode = _nodeManager.CreateOrGet(serverNode.IP);
+                        var cacheNode = _nodeManager.CreateOrGet(serverNode);
                         var task = TaskHelper.RunTaskAsync(() => cacheNode.CommunicationServer.ConfigureBridgeToCache(antecedent.Result, cacheNode.EncryptedUserId, cacheNode.EncryptedPasssword, false, false), cancellationToken);
                         pendingTasks.Add(task);
                     }

@@ -73,30 +73,44 @@ namespace Alachisoft.NCache.Tests.WebManager
             Assert.Contains("<h1>Bridge pageBridge</h1>", await client.GetStringAsync("/Bridges/details?bridgeConfigId=pageBridge"));
         });
 
-        /// <summary>The role change reaches the cache's node on its management port, though the bridge names the cache's client port, and then the bridge.</summary>
+        /// <summary>
+        /// The role change of a local cache with a cache-bridge reaches the cache's node on its
+        /// management port, though the bridge names the cache's client port, and then the bridge.
+        /// </summary>
         [Fact]
-        public Task ACachesRoleChangeFromTheDetailsPageReachesTheBridge() => AgainstBridge(async client =>
+        public Task ACachesRoleChangeFromTheDetailsPageReachesItsNodeAndTheBridge() => AgainstBridge(async client =>
         {
-            await client.GetStringAsync("/Bridges");
-            string html = await client.GetStringAsync("/Bridges/details?bridgeConfigId=pageBridge");
-            var response = await client.PostAsync("/Bridges/details?handler=ChangeBridgeCacheRole", new FormUrlEncodedContent(new Dictionary<string, string>
+            string config = File.ReadAllText(CacheConfigManager.ConfigFile);
+            File.WriteAllText(CacheConfigManager.ConfigFile, config.Replace("</cache-settings>", "<cache-bridge id=\"pageBridge\" environment=\"west\" port=\"1\"><server name=\"127.0.0.1\"/></cache-bridge></cache-settings>"));
+            try
             {
-                ["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value,
-                ["configID"] = "pageBridge",
-                ["cacheCompleteName"] = ManagementServiceFixture.CacheName + ".west",
-                ["cacheRole"] = "passive"
-            }));
+                await client.GetStringAsync("/Bridges");
+                string html = await client.GetStringAsync("/Bridges/details?bridgeConfigId=pageBridge");
+                var response = await client.PostAsync("/Bridges/details?handler=ChangeBridgeCacheRole", new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value,
+                    ["configID"] = "pageBridge",
+                    ["cacheCompleteName"] = ManagementServiceFixture.CacheName + ".west",
+                    ["cacheRole"] = "passive"
+                }));
 
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            DateTime end = DateTime.UtcNow.AddSeconds(10);
-            while (Status() != "passive" && DateTime.UtcNow < end) await Task.Delay(100);
-            Assert.Equal("passive", Status());
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                DateTime end = DateTime.UtcNow.AddSeconds(10);
+                while (Status() != "passive passive" && DateTime.UtcNow < end) await Task.Delay(100);
+                Assert.Equal("passive passive", Status());
+            }
+            finally
+            {
+                File.WriteAllText(CacheConfigManager.ConfigFile, config);
+            }
         });
 
+        /// <summary>The cache's role in the node's config.ncconf and in the bridge's bridge.ncconf.</summary>
         private static string Status()
         {
             BridgeConfigurationManager.ScanConfiguration();
-            return BridgeConfigurationManager.GetBridgeConfiguration("pageBridge").TargetCacheConfigList.Find(c => c.CacheID == ManagementServiceFixture.CacheName + ".west").Status;
+            return CacheConfigManager.GetConfiguredCache(ManagementServiceFixture.CacheName).CacheSettings.Bridge.Status + " " +
+                BridgeConfigurationManager.GetBridgeConfiguration("pageBridge").TargetCacheConfigList.Find(c => c.CacheID == ManagementServiceFixture.CacheName + ".west").Status;
         }
     }
 }
