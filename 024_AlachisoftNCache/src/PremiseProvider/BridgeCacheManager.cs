@@ -221,7 +221,9 @@ namespace Alachisoft.NCache.PremiseProvider
                 List<string> bridgeNodes = new List<string>();
                 foreach (var item in Config.Servers)
                 {
-                    bridgeNodes.Add(item.ServerName);
+                    // A server named "host:port" names the cache's client port; the node is the host.
+                    int colon = item.ServerName.LastIndexOf(':');
+                    bridgeNodes.Add(colon > 0 && int.TryParse(item.ServerName.Substring(colon + 1), out _) ? item.ServerName.Substring(0, colon) : item.ServerName);
                 }
                 return bridgeNodes.ToArray();
             }
@@ -250,9 +252,10 @@ namespace Alachisoft.NCache.PremiseProvider
                     {
                         antecedent.Result.CacheSettings.Bridge.Status = bridgeStatus;
                     }
-                    foreach (var serverNode in antecedent.Result.CacheDeployment.Servers.ServerNodeList)
+                    // A local cache has no deployment: it is on the node its configuration came from.
+                    foreach (var serverNode in antecedent.Result.CacheDeployment?.Servers.ServerNodeList.Select(s => s.IP) ?? ServerNodesFromBridgeCache.Take(1))
                     {
-                        var cacheNode = _nodeManager.CreateOrGet(serverNode.IP);
+                        var cacheNode = _nodeManager.CreateOrGet(serverNode);
                         var task = TaskHelper.RunTaskAsync(() => cacheNode.CommunicationServer.ConfigureBridgeToCache(antecedent.Result, cacheNode.EncryptedUserId, cacheNode.EncryptedPasssword, false, false), cancellationToken);
                         pendingTasks.Add(task);
                     }
