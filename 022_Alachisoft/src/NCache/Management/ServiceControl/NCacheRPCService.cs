@@ -24,8 +24,11 @@ namespace Alachisoft.NCache.Management.ServiceControl
             return RemoteServerProxy.Connect<ICacheServer>(ServerName, Port, ObjectName, timeout);
         }
 
-        /// <summary>The node's host name, as name resolution gives it for <see cref="ServiceBase.ServerName"/>.</summary>
-        public string MachineName => System.Net.Dns.GetHostEntry(ServerName).HostName;
+        /// <summary>The node's host name, as name resolution gives it for <see cref="ServiceBase.ServerName"/>; an address with no name is its own name.</summary>
+        public string MachineName
+        {
+            get { try { return System.Net.Dns.GetHostEntry(ServerName).HostName; } catch (System.Net.Sockets.SocketException) { return ServerName; } }
+        }
 
         /// <summary>Starts the node's cache service (the <c>ncached</c> unit); only this machine's service can be controlled so.</summary>
         public void Start(TimeSpan timeout) => ControlService("ncached", "start", timeout);
