@@ -1,3 +1,4 @@
+using Alachisoft.NCache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Caching.Util;
 using Alachisoft.NCache.Common.Threading;
 using Alachisoft.NCache.Extensibility.Module;
@@ -11,6 +12,12 @@ namespace Alachisoft.NCache.Caching
         {
             _context.TimeSched = new TimeScheduler();
             _context.TimeSched.Start();
+            // A clustered cache's statistics: its own refreshed each second (the counters are read so), and told to the other members.
+            if (_context.CacheImpl is ClusterCacheBase clustered)
+            {
+                _context.TimeSched.AddTask(new PeriodicStatsUpdater(clustered, 1000));
+                _context.TimeSched.AddTask(new PeriodicPresenceAnnouncer(clustered));
+            }
             _context.CachingModuleManager = new CachingModuleManager();
             if (_configuration.Modules.ExternalModules?.Length > 0)
                 _context.CachingModuleManager.LoadModules(new CacheInfo { Name = Name, Configuration = _configuration }, _context);

@@ -125,6 +125,29 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         [Fact]
+        public void EachMembersStatisticsCountTheItemsAndHitsOfBoth()
+        {
+            var (a, b) = StartPair("porStats");
+            try
+            {
+                for (int i = 0; i < 11; i++) Set(i % 2 == 0 ? a : b, "key" + i, "value" + i);
+                a.Remove("key10", Flag(), null, null, 0, Alachisoft.NCache.Common.Locking.LockAccessType.IGNORE_LOCK, null, Context());
+                Assert.Equal(10, ReadAll(a, 10));
+
+                // What the management call and the counters read; the members tell each other theirs now and then.
+                for (int i = 0; i < 150 && (a.Statistics.Count != 10 || b.Statistics.Count != 10 || b.Statistics.HitCount < 10); i++) Thread.Sleep(100);
+                Assert.Equal(10, a.Statistics.Count);
+                Assert.Equal(10, b.Statistics.Count);
+                Assert.InRange(b.Statistics.HitCount, 10, 100);
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
+        [Fact]
         public void ListsMadeOnOneMemberAreWrittenAndReadOnEither()
         {
             var (a, b) = StartPair("porTypes");

@@ -39,11 +39,13 @@ namespace Alachisoft.NCache.Caching.Statistics
         public long HitCount
         {
             get { return Interlocked.Read(ref _hitCount); }
+            set { Interlocked.Exchange(ref _hitCount, value); }
         }
 
         public long MissCount
         {
             get { return Interlocked.Read(ref _missCount); }
+            set { Interlocked.Exchange(ref _missCount, value); }
         }
 
         /// <summary>When the cache started.</summary>

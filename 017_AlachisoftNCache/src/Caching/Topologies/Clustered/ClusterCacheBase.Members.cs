@@ -157,6 +157,24 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             _cluster.Broadcast(func, GroupRequest.GET_NONE, false, urgent ? Priority.High : Priority.Normal);
         }
 
+        /// <summary>Sends this member's statistics to the others, as its announcer asks now and then.</summary>
+        public void AnnouncePresence(bool urgent)
+        {
+            PublishStats(urgent);
+        }
+
+        /// <summary>This member's entry takes its store's statistics, and the cache's are the members' combined.</summary>
+        protected override void UpdateCacheStatistics()
+        {
+            if (_stats?.LocalNode == null || _internalCache == null) return;
+            _stats.LocalNode.Statistics = _internalCache.Statistics;
+            CacheStatistics combined;
+            lock (_stats.Nodes.SyncRoot) combined = CombineClusterStatistics(_stats);
+            _stats.Count = combined.Count;
+            _stats.HitCount = combined.HitCount;
+            _stats.MissCount = combined.MissCount;
+        }
+
         /// <summary>Statistics a member sent are newer than the ones held for it.</summary>
         protected bool IsReplicationSequenced(NodeInfo existing, NodeInfo received)
         {

@@ -28,7 +28,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
     /// The base of the clustered topologies: the cluster it is a member of and the calls other
     /// members make on it. Its members are added as the topologies that call them come into the build.
     /// </summary>
-    internal abstract partial class ClusterCacheBase : CacheBase, IClusterParticipant
+    internal abstract partial class ClusterCacheBase : CacheBase, IClusterParticipant, IPresenceAnnouncement
     {
         /// <summary>The operations members call on each other; the code travels as a byte.</summary>
         public enum OpCodes : byte

@@ -17,6 +17,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 if (node.IsStartedAsMirror || node.Statistics == null) continue;
                 combined.Count += node.Statistics.Count;
                 combined.MaxSize += node.Statistics.MaxSize;
+                combined.HitCount += node.Statistics.HitCount;
+                combined.MissCount += node.Statistics.MissCount;
             }
             combined.UpTime = s.UpTime;
             return combined;
