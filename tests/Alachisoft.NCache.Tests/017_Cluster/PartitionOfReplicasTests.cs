@@ -391,5 +391,34 @@ namespace Alachisoft.NCache.Tests.Cluster
                 clusterIp.SetValue(null, saved);
             }
         }
+
+        [Fact]
+        public void AReplicaOnAPortNoServerListsServesEveryKeyAfterTheOtherStops()
+        {
+            var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
+            int port;
+            do port = PartitionOfReplicasTests.FreePortPair(); while (Math.Abs(port - portA) < 2 || Math.Abs(port - portB) < 2);
+            System.Reflection.PropertyInfo clusterIp = typeof(ServiceConfiguration).GetProperty(nameof(ServiceConfiguration.BindToClusterIP));
+            object saved = clusterIp.GetValue(null);
+            clusterIp.SetValue(null, IPAddress.Parse("127.0.0.2"));
+            Caching.Cache a = PartitionOfReplicasTests.StartMember("porUnlisted", portA, portA, portB);
+            Caching.Cache b = PartitionOfReplicasTests.StartMember("porUnlisted", port, portA, portB);
+            try
+            {
+                PartitionOfReplicasTests.WaitForStateTransfer(a, b);
+                for (int i = 0; i < 100; i++) Set(a, "key" + i, "value" + i);
+                Assert.Equal(100, PartitionOfReplicasTests.ReadAll(b, 100));
+
+                a.Stop();
+
+                Assert.Equal(100, PartitionOfReplicasTests.ReadAll(b, 100));
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+                clusterIp.SetValue(null, saved);
+            }
+        }
     }
 }

@@ -40,8 +40,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 servers.Add(new Address(member.IpAddress, member.Port + 1));
                 if (local == null && member.Port == clusterPort) local = member;
             }
-            // A member no server lists is the service's cluster IP on its cluster port.
-            if (local == null) local = new Address(ServiceConfiguration.BindToClusterIP ?? IPAddress.Loopback, clusterPort);
+            // A member no server lists is the service's cluster IP on its cluster port; the replica its process keeps dials it there.
+            if (local == null) servers.Add(local = new Address(ServiceConfiguration.BindToClusterIP ?? IPAddress.Loopback, clusterPort));
             // A replica keeps the partition of the server before its own in the configured order.
             int index = servers.FindIndex(server => server.IpAddress.Equals(local.IpAddress)) / 2;
             Address mirrored = servers[((index + config.Servers.Count - 1) % config.Servers.Count) * 2];
