@@ -295,6 +295,43 @@ namespace Alachisoft.NCache.Tests.Cluster
             }
         }
 
+        [Fact]
+        public void MembersThatLeaveOneAfterAnotherLeaveTheLastServingEveryKey()
+        {
+            var (portA, portB) = TwoPortPairs();
+            int portC;
+            do portC = FreePortPair(); while (Math.Abs(portC - portA) < 2 || Math.Abs(portC - portB) < 2);
+            Caching.Cache Start(int port)
+            {
+                string config = Config("porThree", port, portA, portB).Replace("127.0.0.1", "127.0.0.3").Replace("127.0.0.2", "127.0.0.4")
+                    .Replace("</servers>", "<server-node ip=\"127.0.0.5\" port=\"" + portC + "\"/></servers>");
+                Caching.Cache cache = Caching.Cache.CreateFromConfigString(config, "porThree");
+                cache.Start();
+                Thread.Sleep(3000);
+                return cache;
+            }
+            Caching.Cache a = Start(portA), b = Start(portB), c = Start(portC);
+            try
+            {
+                WaitForStateTransfer(a, b, c);
+                for (int i = 0; i < 100; i++) Set(a, "key" + i, "value" + i);
+                Assert.Equal(100, ReadAll(c, 100));
+
+                c.Stop();
+                Assert.Equal(100, ReadAll(a, 100));
+                WaitForStateTransfer(a, b);
+                b.Stop();
+
+                Assert.Equal(100, ReadAll(a, 100));
+            }
+            finally
+            {
+                c.Stop();
+                b.Stop();
+                a.Stop();
+            }
+        }
+
         /// <summary>Closes every connection the member (and the replica its process keeps) has to the members on <paramref name="other"/>, as a lost link does.</summary>
         private static void CutLink(Caching.Cache cache, IPAddress other)
         {

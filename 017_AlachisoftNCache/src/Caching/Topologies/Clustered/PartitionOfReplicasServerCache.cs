@@ -309,6 +309,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             lock (SubGroups.SyncRoot)
             {
                 SubGroups = ShuffleSubGroups(address, identity, false);
+                // The ring loses a partition's holder that left here as the coordinator's maps take it off (the view comes later), so the partition named is one still here.
+                if (!identity.IsStartedAsMirror) ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.RemoveNode(address.IpAddress.ToString());
 
                 // identify the current sub-group:
                 GroupInfo gi = ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.GetGroupInfo(Cluster.localIp);
