@@ -74,5 +74,36 @@ namespace Alachisoft.NCache.Tests.Persistence
                 a.Stop();
             }
         }
+
+        [Fact]
+        public void EveryKeyWrittenThroughBothMembersIsServedAfterBothRestartTogether()
+        {
+            string persistence = "<data-persistence store-name=\"store\"><provider-settings provider-type=\"LiteDB\" connection-string=\"" +
+                Convert.ToBase64String(EncryptionUtil.Encrypt(PersistenceProvidersHandler.CreatePersistenceProvider(true, "store", PersistenceProviderType.LiteDB,
+                    new Hashtable { ["Path"] = _root, ["CacheName"] = "pboth", ["CacheType"] = "partitioned-replica" }).ConnectionString)) +
+                "\"/><operation-setting persistence-interval=\"100\"/></data-persistence>";
+            var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
+            for (int run = 0; run < 2; run++)
+            {
+                Caching.Cache a = Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config("pboth", portA, portA, portB, persistence), "pboth");
+                Caching.Cache b = Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config("pboth", portB, portA, portB, persistence), "pboth");
+                try
+                {
+                    // Started together, as two services are: the second takes its buckets while the first loads them.
+                    System.Threading.Tasks.Parallel.Invoke(a.Start, b.Start);
+                    PartitionOfReplicasTests.WaitForStateTransfer(a, b);
+                    if (run == 0)
+                        for (int i = 0; i < 200; i++) Set(i % 2 == 0 ? a : b, "key" + i, "value" + i);
+                    Assert.Equal(200, PartitionOfReplicasTests.ReadAll(a, 200));
+                    Assert.Equal(200, PartitionOfReplicasTests.ReadAll(b, 200));
+                }
+                finally
+                {
+                    // Stopped at once after the reads: each member writes what it still has queued.
+                    b.Stop();
+                    a.Stop();
+                }
+            }
+        }
     }
 }

@@ -340,6 +340,9 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
                     _persistenceStateLatch.WaitForStatusUpdate(PersistenceThreadStates.RUNNING);
                 }
 
+                // A bucket still this node's writes what it has queued before the queues go.
+                if (TransferState != BucketTransferState.IDLE) PersistInternal();
+
                 _keyBasedOpsPersister?.Dispose();
                 _dataTypeOpsPersister?.Dispose();
                 _clearOpHandler?.Dispose();

@@ -280,12 +280,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 StateTxfrInfoForPersistence persistenceTransferInfo = info as StateTxfrInfoForPersistence;
                 if (persistenceTransferInfo != null)
                 {
-                    // Data is added only when the sender had the bucket loaded; otherwise
-                    // TransferData loads it from persistence instead. Because of this condition,
-                    // the persistence-context argument is always false here.
-                    if (persistenceTransferInfo.IsBucketLoaded)
-                        base.AddDataToCache(persistenceTransferInfo, !persistenceTransferInfo.IsBucketLoaded, buckets);
-                    else if (Tracer.IsDebugEnabled)
+                    // Data is added whether or not the sender had the bucket loaded: a sender
+                    // that had not sends the items changed since the store was written (and the
+                    // changes made during the transfer), and TransferData loads the rest from the
+                    // store.
+                    base.AddDataToCache(persistenceTransferInfo, !persistenceTransferInfo.IsBucketLoaded, buckets);
+                    if (!persistenceTransferInfo.IsBucketLoaded && Tracer.IsDebugEnabled)
                         Tracer.BucketDataStatistics("[" + Name + " bucket: " + buckets[0] + "]", "bucket status is not set to loaded", _parent.UniqueName);
                 }
                 else

@@ -84,6 +84,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         }
 
+        /// <summary>The bucket's last chunk says too whether it was loaded here, so the receiver loads it from the store if not.</summary>
+        protected override StateTxfrInfo GetLoggedData(ArrayList bucketIds, bool includeEventMessage)
+        {
+            return StateTxfrInfoForPersistence.Create(base.GetLoggedData(bucketIds, includeEventMessage), _isCurrentBucketLoaded);
+        }
+
         protected override void PopulateDataForNewBucket(int bucketId, int expectedTxfrId, bool includeEventMessages)
         {
             // This is read before the base populates keys, because the loaded state decides
