@@ -148,6 +148,30 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         [Fact]
+        public void AnAddAndARemoveCountNoHitsOrMissesAndAGetCountsOne()
+        {
+            var (a, b) = StartPair("porHits");
+            try
+            {
+                Func<(long, long)> counts = () => (a.Context.CacheImpl.InternalCache.Statistics.HitCount + b.Context.CacheImpl.InternalCache.Statistics.HitCount,
+                    a.Context.CacheImpl.InternalCache.Statistics.MissCount + b.Context.CacheImpl.InternalCache.Statistics.MissCount);
+                var (hits, misses) = counts();
+                Set(a, "new", "value");
+                a.Remove("new", Flag(), null, null, 0, Alachisoft.NCache.Common.Locking.LockAccessType.IGNORE_LOCK, null, Context());
+                Thread.Sleep(500);
+                Assert.Equal((hits, misses), counts());
+                Set(a, "key", "value");
+                Assert.Equal("value", Get(b, "key"));
+                Assert.Equal((hits + 1, misses), counts());
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
+        [Fact]
         public void ListsMadeOnOneMemberAreWrittenAndReadOnEither()
         {
             var (a, b) = StartPair("porTypes");

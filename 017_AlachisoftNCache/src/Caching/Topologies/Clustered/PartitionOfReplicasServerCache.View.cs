@@ -252,6 +252,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             foreach (object key in keys)
             {
                 OperationContext context = new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation);
+                // The replicator's read of a changed key is no client's fetch: neither hit nor miss.
+                context.Add(OperationContextFieldName.InternalOperation, true);
                 CacheEntry entry = store.Get(key, context);
                 ReplicationOperation operation = entry != null
                     ? GetReplicationOperation((int)OpCodes.Insert, new object[] { key, entry, null, context }, 0, null, 0)
