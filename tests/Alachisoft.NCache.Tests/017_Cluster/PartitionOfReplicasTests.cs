@@ -302,6 +302,8 @@ namespace Alachisoft.NCache.Tests.Cluster
             var (a, b) = StartPair("porLeave");
             try
             {
+                // Each key overwritten: the replica holds the last value.
+                for (int i = 0; i < 20; i++) Set(a, "key" + i, "old");
                 for (int i = 0; i < 20; i++) Set(a, "key" + i, "value" + i);
                 Assert.Equal(20, ReadAll(b, 20));
 

@@ -146,6 +146,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             CacheInsResult result = base.InsertInternal(key, cacheEntry, isUserOperation, oldEntry, operationContext, updateIndex);
             if (result == CacheInsResult.Success)
                 AddToBucket(key);
+            else if (result == CacheInsResult.SuccessOverwrite)
+                LogChange(key);
             return result;
         }
 
