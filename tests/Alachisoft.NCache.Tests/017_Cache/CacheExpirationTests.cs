@@ -70,7 +70,8 @@ namespace Alachisoft.NCache.Tests.Cache
                 Assert.True(cache.AddExpirationHint("k3", FixedExpiration.Create(null, DateTime.UtcNow.AddMilliseconds(100)), Context()));
                 Assert.False(cache.AddExpirationHint("missing", FixedExpiration.Create(null, DateTime.UtcNow), Context()));
 
-                Thread.Sleep(2500);
+                // The clean-up runs each second; a loaded machine may run it late.
+                for (int waited = 0; waited < 10000 && (cache.Count > 0 || reasons.Count < 3); waited += 100) Thread.Sleep(100);
                 Assert.Equal(0, cache.Count);
                 lock (reasons) Assert.Equal(new[] { ItemRemoveReason.Expired, ItemRemoveReason.Expired, ItemRemoveReason.Expired }, reasons);
             }
