@@ -410,6 +410,42 @@ namespace Alachisoft.NCache.Tests.Cluster
             }
         }
 
+        [Fact]
+        public void AMemberOfThreeStartedInReverseOrderStopsAtOnceAfterAnotherLeft()
+        {
+            var (portA, portB) = TwoPortPairs();
+            int portC;
+            do portC = FreePortPair(); while (Math.Abs(portC - portA) < 2 || Math.Abs(portC - portB) < 2);
+            Caching.Cache Start(int port)
+            {
+                string config = Config("porExit", port, portA, portB).Replace("127.0.0.1", "127.0.3.7").Replace("127.0.0.2", "127.0.3.8")
+                    .Replace("</servers>", "<server-node ip=\"127.0.3.9\" port=\"" + portC + "\"/></servers>");
+                Caching.Cache cache = Caching.Cache.CreateFromConfigString(config, "porExit");
+                cache.Start();
+                Thread.Sleep(3000);
+                return cache;
+            }
+            Caching.Cache c = Start(portC), b = Start(portB), a = Start(portA);
+            try
+            {
+                WaitForStateTransfer(a, b, c);
+                for (int i = 0; i < 100; i++) Set(a, "key" + i, "value" + i);
+                b.Stop();
+                Thread.Sleep(1000);
+
+                // A stop waits for no bucket that no member is taking from it.
+                System.Diagnostics.Stopwatch stopping = System.Diagnostics.Stopwatch.StartNew();
+                a.Stop();
+                Assert.InRange(stopping.ElapsedMilliseconds, 0, 5000);
+            }
+            finally
+            {
+                a.Stop();
+                b.Stop();
+                c.Stop();
+            }
+        }
+
         /// <summary>Closes every connection the member (and the replica its process keeps) has to the members on <paramref name="other"/>, as a lost link does.</summary>
         private static void CutLink(Caching.Cache cache, IPAddress other)
         {

@@ -271,8 +271,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         public override void Dispose()
         {
             StopClusterSplitManager();
-            // The members that take buckets from this one (or are yet to) have them before it leaves.
-            for (long waited = 0; waited < Cluster.Timeout && (_corresponders != null && _corresponders.Count > 0 || DistributionMgr.InStateTransfer()); waited += 100) Thread.Sleep(100);
+            // The members that take buckets from this one have them before it leaves; a bucket no member takes is not waited for.
+            for (long waited = 0; waited < Cluster.Timeout && _corresponders != null && _corresponders.Count > 0; waited += 100) Thread.Sleep(100);
             // What is queued for the replica goes before this member leaves.
             WindUpReplicatorTask();
             WaitForReplicatorTask(Cluster.Timeout);
