@@ -410,6 +410,48 @@ namespace Alachisoft.NCache.Tests.Cluster
             }
         }
 
+        [Fact]
+        public void TwoMembersThatLeaveTogetherLeaveTheFirstServingTheKeysItAndItsReplicaHold()
+        {
+            var (portA, portB) = TwoPortPairs();
+            int portC;
+            do portC = FreePortPair(); while (Math.Abs(portC - portA) < 2 || Math.Abs(portC - portB) < 2);
+            Caching.Cache Start(int port)
+            {
+                string config = Config("porTogetherLeave", port, portA, portB).Replace("127.0.0.1", "127.0.2.4").Replace("127.0.0.2", "127.0.2.5")
+                    .Replace("</servers>", "<server-node ip=\"127.0.2.6\" port=\"" + portC + "\"/></servers>");
+                Caching.Cache cache = Caching.Cache.CreateFromConfigString(config, "porTogetherLeave");
+                cache.Start();
+                Thread.Sleep(3000);
+                return cache;
+            }
+            Caching.Cache a = Start(portA), b = Start(portB), c = Start(portC);
+            try
+            {
+                WaitForStateTransfer(a, b, c);
+                for (int i = 0; i < 100; i++) Set(a, "key" + i, "value" + i);
+                Assert.Equal(100, ReadAll(a, 100));
+                // The keys of a's buckets and of c's, whose replica a keeps (each replica keeps the server before its own).
+                var manager = ((Caching.Topologies.Clustered.PartitionOfReplicasServerCache)a.Context.CacheImpl).DistributionMgr;
+                var kept = Enumerable.Range(0, 100).Where(i => ((Alachisoft.NCache.Common.DataStructures.HashMapBucket)manager.InstalledHashMap[manager.GetBucketId("key" + i)]).TempAddress.IpAddress.ToString() != "127.0.2.5").ToList();
+
+                // b and c are gone for a at once, as when both stop together.
+                System.Threading.Tasks.Parallel.Invoke(() => CutLink(a, IPAddress.Parse("127.0.2.5")), () => CutLink(a, IPAddress.Parse("127.0.2.6")));
+
+                // Every read answers (none waits for a member that left), and the kept keys are served.
+                var reads = System.Threading.Tasks.Task.Run(() => { Thread.Sleep(3000); var values = Enumerable.Range(0, 100).Select(i => Get(a, "key" + i)).ToList(); return kept.Count(i => values[i] == "value" + i); });
+                Assert.True(reads.Wait(TimeSpan.FromSeconds(30)), "reads hang");
+                Assert.Equal(kept.Count, reads.Result);
+                Assert.True(a.IsRunning);
+            }
+            finally
+            {
+                c.Stop();
+                b.Stop();
+                a.Stop();
+            }
+        }
+
         /// <summary>Closes every connection the member (and the replica its process keeps) has to the members on <paramref name="other"/>, as a lost link does.</summary>
         private static void CutLink(Caching.Cache cache, IPAddress other)
         {

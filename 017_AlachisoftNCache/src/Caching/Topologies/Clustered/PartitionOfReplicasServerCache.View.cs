@@ -86,8 +86,14 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             }
             try
             {
-                object[] view = MakeView(address, identity, false);
-                lock (_views) _views.Enqueue(view);
+                // Made once the views before it are installed here, as the maps are made from those this member installed, so the views of members
+                // that leave together do not undo each other (a leave is reported on the thread of the connection that closed, which no reply comes on).
+                lock (_viewMutex)
+                {
+                    SendViews();
+                    object[] view = MakeView(address, identity, false);
+                    lock (_views) _views.Enqueue(view);
+                }
                 ThreadPool.QueueUserWorkItem(_ => SendViews());
             }
             catch (System.Exception e)

@@ -758,6 +758,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                                                             oldReplicaBucket.Status = 4;
                                                         }
                                                     }
+                                                    // The source left with the leaving node: the bucket comes here empty, as above for the leaving node's own.
+                                                    else
+                                                    {
+                                                        bucket.PermanentAddress = node.NodeAddress;
+                                                        bucket.TempAddress = node.NodeAddress;
+                                                        bucket.Status = 4;
+                                                    }
                                                 }
                                             }
                                         }
