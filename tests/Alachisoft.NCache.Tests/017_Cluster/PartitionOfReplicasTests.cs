@@ -410,6 +410,37 @@ namespace Alachisoft.NCache.Tests.Cluster
             }
         }
 
+        [Fact]
+        public void ThreeMembersStartedTogetherServeEveryKeyAfterOneStops()
+        {
+            // Started at the same moment: the members join in any order and the coordinator makes the maps of one join while it sends those of another; each replica must still be filed under the partition it keeps, the one before its own in the configuration.
+            var (portA, portB) = TwoPortPairs();
+            int portC;
+            do portC = FreePortPair(); while (Math.Abs(portC - portA) < 2 || Math.Abs(portC - portB) < 2);
+            Caching.Cache[] members = new[] { portA, portB, portC }.Select(port => Caching.Cache.CreateFromConfigString(Config("porThreeTogether", port, portA, portB)
+                .Replace("127.0.0.1", "127.0.1.1").Replace("127.0.0.2", "127.0.1.2").Replace("</servers>", "<server-node ip=\"127.0.1.3\" port=\"" + portC + "\"/></servers>"), "porThreeTogether")).ToArray();
+            try
+            {
+                System.Threading.Tasks.Parallel.Invoke(members[2].Start, members[1].Start, members[0].Start);
+                Thread.Sleep(3000);
+                WaitForStateTransfer(members);
+                for (int i = 0; i < 100; i++) Set(members[i % 3], "key" + i, "value" + i);
+                Assert.All(members, m => Assert.Equal(100, ReadAll(m, 100)));
+
+                Caching.Cache leaving = members.First(m => !((Caching.Topologies.Clustered.ClusterCacheBase)m.Context.CacheImpl).Cluster.IsCoordinator);
+                leaving.Stop();
+
+                // Every key is served, and no read hangs.
+                var reads = System.Threading.Tasks.Task.Run(() => members.Where(m => m != leaving).Select(m => ReadAll(m, 100)).ToArray());
+                Assert.True(reads.Wait(60000));
+                Assert.All(reads.Result, found => Assert.Equal(100, found));
+            }
+            finally
+            {
+                foreach (Caching.Cache m in members) m.Stop();
+            }
+        }
+
         /// <summary>Closes every connection the member (and the replica its process keeps) has to the members on <paramref name="other"/>, as a lost link does.</summary>
         private static void CutLink(Caching.Cache cache, IPAddress other)
         {

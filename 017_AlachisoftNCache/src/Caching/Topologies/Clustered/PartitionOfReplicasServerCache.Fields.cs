@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             Address mirrored = servers[((index + config.Servers.Count - 1) % config.Servers.Count) * 2];
             if (isStartedAsMirror) local = new Address(local.IpAddress, clusterPort + 1);
 
-            DistributionMgr = new PartitionedReplicaDistributionManager(60, _internalCache.MaxSize, null, null, null, new MirrorManager(context.NCacheLog), null, context.NCacheLog);
+            DistributionMgr = new PartitionedReplicaDistributionManager(60, _internalCache.MaxSize, null, null, null, new MirrorManager(context.NCacheLog) { ConfiguredOrder = config.Servers.ConvertAll(server => IPAddress.Parse(server.IP).ToString()) }, null, context.NCacheLog);
             DistributionMgr.LocalAddress = local;
             _identity = new Identity(true, 0, local.IpAddress, isStartedAsMirror);
             _identity.SubGroupName = (isStartedAsMirror ? mirrored : local).IpAddress.ToString();

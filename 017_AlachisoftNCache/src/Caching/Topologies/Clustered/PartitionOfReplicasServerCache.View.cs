@@ -106,11 +106,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         private void InstallJoinViews()
         {
             _joined.Wait();
+            // Each view is installed (here too) before the next is made from this member's maps, which the install resets.
             lock (_joins)
             {
-                while (_joins.TryDequeue(out object[] join)) AddView((Address)join[0], (NodeIdentity)join[1], true);
+                while (_joins.TryDequeue(out object[] join)) InstallView((Address)join[0], (NodeIdentity)join[1], true);
             }
-            SendViews();
         }
 
         private void AddView(Address address, NodeIdentity identity, bool joined)

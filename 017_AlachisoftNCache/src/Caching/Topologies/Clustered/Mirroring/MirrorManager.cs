@@ -28,11 +28,17 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered.Mirroring
             }
         }
 
+        /// <summary>The servers' ids in the configured order, where each replica keeps the server before its own: a server joins the ring at its place in it.</summary>
+        public List<string> ConfiguredOrder { get; set; }
+
         public void AddNode(string nodeId)
         {
             lock (this)
             {
-                if (!_nodes.Contains(nodeId)) _nodes.Add(nodeId);
+                if (_nodes.Contains(nodeId)) return;
+                int order = ConfiguredOrder == null ? -1 : ConfiguredOrder.IndexOf(nodeId);
+                int at = order < 0 ? -1 : _nodes.FindIndex(node => ConfiguredOrder.IndexOf(node) > order);
+                _nodes.Insert(at < 0 ? _nodes.Count : at, nodeId);
             }
         }
 
