@@ -373,8 +373,10 @@ namespace Alachisoft.NCache.Tests.Cluster
             }
         }
 
-        [Fact]
-        public void MembersThatLeaveOneAfterAnotherLeaveTheLastServingEveryKey()
+        [Theory]
+        [InlineData(2, 1)]
+        [InlineData(1, 0)]
+        public void MembersThatLeaveOneAfterAnotherLeaveTheLastServingEveryKey(int first, int second)
         {
             var (portA, portB) = TwoPortPairs();
             int portC;
@@ -395,12 +397,14 @@ namespace Alachisoft.NCache.Tests.Cluster
                 for (int i = 0; i < 100; i++) Set(a, "key" + i, "value" + i);
                 Assert.Equal(100, ReadAll(c, 100));
 
-                c.Stop();
-                Assert.Equal(100, ReadAll(a, 100));
-                WaitForStateTransfer(a, b);
-                b.Stop();
+                Caching.Cache[] members = { a, b, c };
+                Caching.Cache last = members[3 - first - second];
+                members[first].Stop();
+                Assert.Equal(100, ReadAll(last, 100));
+                WaitForStateTransfer(members[second], last);
+                members[second].Stop();
 
-                Assert.Equal(100, ReadAll(a, 100));
+                Assert.Equal(100, ReadAll(last, 100));
             }
             finally
             {

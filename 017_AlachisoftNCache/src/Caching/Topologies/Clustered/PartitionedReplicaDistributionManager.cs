@@ -1077,6 +1077,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     _partitionNodesInfo.Remove(nInfo.SubGroup);
                 }
             }
+            // The partitions are filed by the ring without the member, as the coordinator's maps filed them: a replica now keeps another partition.
+            UpdateReplicaMaps(new DistributionInfoData(ClusterActivity.Stop, nInfo));
         }
 
         /// <summary>
