@@ -446,8 +446,10 @@ namespace Alachisoft.NCache.Tests.Cluster
             }
         }
 
-        [Fact]
-        public void TwoMembersThatLeaveTogetherLeaveTheFirstServingTheKeysItAndItsReplicaHold()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TwoMembersThatLeaveTogetherLeaveTheOtherServingTheKeysItAndItsReplicaHold(bool keepLast)
         {
             var (portA, portB) = TwoPortPairs();
             int portC;
@@ -467,18 +469,21 @@ namespace Alachisoft.NCache.Tests.Cluster
                 WaitForStateTransfer(a, b, c);
                 for (int i = 0; i < 100; i++) Set(a, "key" + i, "value" + i);
                 Assert.Equal(100, ReadAll(a, 100));
-                // The keys of a's buckets and of c's, whose replica a keeps (each replica keeps the server before its own).
+                // The keys of the staying member's buckets and of those of the member before it, whose replica it keeps (each replica keeps the server before its own).
+                Caching.Cache staying = keepLast ? c : a;
+                string lost = keepLast ? "127.0.2.4" : "127.0.2.5";
                 var manager = ((Caching.Topologies.Clustered.PartitionOfReplicasServerCache)a.Context.CacheImpl).DistributionMgr;
-                var kept = Enumerable.Range(0, 100).Where(i => ((Alachisoft.NCache.Common.DataStructures.HashMapBucket)manager.InstalledHashMap[manager.GetBucketId("key" + i)]).TempAddress.IpAddress.ToString() != "127.0.2.5").ToList();
+                var kept = Enumerable.Range(0, 100).Where(i => ((Alachisoft.NCache.Common.DataStructures.HashMapBucket)manager.InstalledHashMap[manager.GetBucketId("key" + i)]).TempAddress.IpAddress.ToString() != lost).ToList();
 
-                // b and c are gone for a at once, as when both stop together.
-                System.Threading.Tasks.Parallel.Invoke(() => CutLink(a, IPAddress.Parse("127.0.2.5")), () => CutLink(a, IPAddress.Parse("127.0.2.6")));
+                // The other two are gone for it at once, as when both stop together; for c, b's leave comes while a is still the coordinator.
+                if (keepLast) { CutLink(c, IPAddress.Parse("127.0.2.5")); Thread.Sleep(1000); CutLink(c, IPAddress.Parse("127.0.2.4")); }
+                else System.Threading.Tasks.Parallel.Invoke(() => CutLink(a, IPAddress.Parse("127.0.2.5")), () => CutLink(a, IPAddress.Parse("127.0.2.6")));
 
                 // Every read answers (none waits for a member that left), and the kept keys are served.
-                var reads = System.Threading.Tasks.Task.Run(() => { Thread.Sleep(3000); var values = Enumerable.Range(0, 100).Select(i => Get(a, "key" + i)).ToList(); return kept.Count(i => values[i] == "value" + i); });
+                var reads = System.Threading.Tasks.Task.Run(() => { Thread.Sleep(3000); var values = Enumerable.Range(0, 100).Select(i => Get(staying, "key" + i)).ToList(); return kept.Count(i => values[i] == "value" + i); });
                 Assert.True(reads.Wait(TimeSpan.FromSeconds(30)), "reads hang");
                 Assert.Equal(kept.Count, reads.Result);
-                Assert.True(a.IsRunning);
+                Assert.True(staying.IsRunning);
             }
             finally
             {
