@@ -23,6 +23,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The views the coordinator made and has not sent yet.</summary>
         private readonly System.Collections.Queue _views = new System.Collections.Queue();
 
+        /// <summary>Views of leaves this member made while another coordinated, by the member that left, until a view of the leave is installed.</summary>
+        private readonly System.Collections.Specialized.OrderedDictionary _uncoveredLeaves = new System.Collections.Specialized.OrderedDictionary();
+
         /// <summary>Set once this member counts itself, which the install of a view needs.</summary>
         private readonly ManualResetEventSlim _selfJoined = new ManualResetEventSlim();
 
@@ -77,7 +80,19 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// </summary>
         private void OnViewChanged(Address address, NodeIdentity identity, bool joined)
         {
-            if (!Cluster.IsCoordinator) return;
+            if (!Cluster.IsCoordinator)
+            {
+                // The coordinator may leave before its view of this leave is installed: the view is made while this member still knows the one that left.
+                try
+                {
+                    if (!joined) lock (Cluster.MembershipMutex) if (DistributionMgr.GetBucketsList(address)?.Count > 0) lock (_uncoveredLeaves) _uncoveredLeaves[address] = MakeView(address, identity, false);
+                }
+                catch (System.Exception e)
+                {
+                    Context.NCacheLog.Error("PoRServer.OnViewChanged", e.ToString());
+                }
+                return;
+            }
             if (joined)
             {
                 _joins.Enqueue(new object[] { address, identity });
@@ -90,6 +105,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 // that leave together do not undo each other (a leave is reported on the thread of the connection that closed, which no reply comes on).
                 lock (_viewMutex)
                 {
+                    // Leaves no view covered yet, as when the former coordinator left with them, go first.
+                    lock (_uncoveredLeaves)
+                    {
+                        foreach (object[] left in _uncoveredLeaves.Values) lock (_views) _views.Enqueue(left);
+                        _uncoveredLeaves.Clear();
+                    }
                     SendViews();
                     object[] view = MakeView(address, identity, false);
                     lock (_views) _views.Enqueue(view);
@@ -181,6 +202,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 lock (Cluster.MembershipMutex)
                 lock (_releasedBuckets)
                 {
+                    lock (_uncoveredLeaves) foreach (Address left in (ArrayList)view[2]) _uncoveredLeaves.Remove(left);
                     KeepReleasedBuckets((DistributionMaps)view[0]);
                     base.HandleInstallView(view);
                 }
