@@ -475,12 +475,14 @@ namespace Alachisoft.NCache.Tests.Cluster
                 var manager = ((Caching.Topologies.Clustered.PartitionOfReplicasServerCache)a.Context.CacheImpl).DistributionMgr;
                 var kept = Enumerable.Range(0, 100).Where(i => ((Alachisoft.NCache.Common.DataStructures.HashMapBucket)manager.InstalledHashMap[manager.GetBucketId("key" + i)]).TempAddress.IpAddress.ToString() != lost).ToList();
 
+                // The replicas have every key (the replicator sends every 2 s).
+                Thread.Sleep(2500);
                 // The other two are gone for it at once, as when both stop together; for c, b's leave comes while a is still the coordinator.
                 if (keepLast) { CutLink(c, IPAddress.Parse("127.0.2.5")); Thread.Sleep(1000); CutLink(c, IPAddress.Parse("127.0.2.4")); }
                 else System.Threading.Tasks.Parallel.Invoke(() => CutLink(a, IPAddress.Parse("127.0.2.5")), () => CutLink(a, IPAddress.Parse("127.0.2.6")));
 
                 // Every read answers (none waits for a member that left), and the kept keys are served.
-                var reads = System.Threading.Tasks.Task.Run(() => { Thread.Sleep(3000); var values = Enumerable.Range(0, 100).Select(i => Get(staying, "key" + i)).ToList(); return kept.Count(i => values[i] == "value" + i); });
+                var reads = System.Threading.Tasks.Task.Run(() => { Thread.Sleep(3000); WaitForStateTransfer(staying); var values = Enumerable.Range(0, 100).Select(i => Get(staying, "key" + i)).ToList(); return kept.Count(i => values[i] == "value" + i); });
                 Assert.True(reads.Wait(TimeSpan.FromSeconds(30)), "reads hang");
                 Assert.Equal(kept.Count, reads.Result);
                 Assert.True(staying.IsRunning);

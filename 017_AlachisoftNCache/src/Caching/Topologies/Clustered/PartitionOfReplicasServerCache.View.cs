@@ -82,10 +82,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         {
             if (!Cluster.IsCoordinator)
             {
-                // The coordinator may leave before its view of this leave is installed: the view is made while this member still knows the one that left.
+                // The coordinator may leave before its view of this leave is installed: a member that may coordinate next (no replica does) makes the view while it still knows the one that left.
                 try
                 {
-                    if (!joined) lock (Cluster.MembershipMutex) if (DistributionMgr.GetBucketsList(address)?.Count > 0) lock (_uncoveredLeaves) _uncoveredLeaves[address] = MakeView(address, identity, false);
+                    if (!joined && !_isStartedAsMirror) lock (Cluster.MembershipMutex) if (DistributionMgr.GetBucketsList(address)?.Count > 0) lock (_uncoveredLeaves) _uncoveredLeaves[address] = MakeView(address, identity, false);
                 }
                 catch (System.Exception e)
                 {
