@@ -283,7 +283,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             // describes the group the leaving node belonged to. Here the leaving node was this
             // node's sub-coordinator, and its write-behind tasks are taken over with true, unlike
             // the false passed on join.
-            if (!CurrentSubCluster.IsCoordinator && object.Equals(CurrentSubCluster.Coordinator, address) &&
+            // A replica the ring has filed under another partition has no sub-cluster of its own here.
+            if (CurrentSubCluster?.IsCoordinator == false && object.Equals(CurrentSubCluster.Coordinator, address) &&
                 _context.DsMgr != null &&
                 _context.DsMgr.IsWriteBehindEnabled)
             {
@@ -292,7 +293,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
             // A non-coordinator that is the replica of a node leaving during maintenance starts
             // the persistence store itself, if the cache has persistence enabled.
-            if (!CurrentSubCluster.IsCoordinator && IsClusterUnderMaintenance() && ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.IsReplicaNode(LocalAddress.IpAddress.ToString(), address.IpAddress.ToString()))
+            if (CurrentSubCluster?.IsCoordinator == false && IsClusterUnderMaintenance() && ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.IsReplicaNode(LocalAddress.IpAddress.ToString(), address.IpAddress.ToString()))
             {
                 _context.NCacheLog.CriticalInfo("OnMemberLeft", "This node is replica of the node that is down for maintenance so starting persistence thread on replica.");
                 if (_context.CacheImpl != null && _context.CacheImpl.IsPersistenceEnabled)
