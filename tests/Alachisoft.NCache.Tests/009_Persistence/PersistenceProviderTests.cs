@@ -68,29 +68,6 @@ namespace Alachisoft.NCache.Tests.Persistence
         }
 
         [Fact]
-        public void LiteDBStore_TwoMembersWritingOneFileInTurn_KeepEachOthersWrites()
-        {
-            string connectionString = PersistenceProviderFactory.CreatePersistenceProviderHandler(true, "store3", PersistenceProviderType.LiteDB,
-                StoreParameters(_root, "demo")).ConnectionString;
-            DatasetIdentifier metaInfo = PersistenceUtil.CreateUniqueDatasetId(0, PersistedDataType.MetaInfo);
-
-            // Each member of a cluster opens the store named by both with its own provider.
-            using (var first = OpenAsCache("store3", connectionString))
-            using (var second = OpenAsCache("store3", connectionString))
-            {
-                first.StoreData(metaInfo, "a", Entry("{\"v\":1}"));
-                second.StoreData(metaInfo, "b", Entry("{\"v\":2}"));
-                first.StoreData(metaInfo, "c", Entry("{\"v\":3}"));
-                Assert.Equal("{\"v\":2}", first.LoadData(metaInfo, "b").Value);
-                first.DisposeDataset(metaInfo);
-                second.DisposeDataset(metaInfo);
-            }
-
-            using (var provider = OpenAsCache("store3", connectionString))
-                Assert.Equal(new Dictionary<string, string> { ["a"] = "{\"v\":1}", ["b"] = "{\"v\":2}", ["c"] = "{\"v\":3}" }, ReadAll(provider, metaInfo));
-        }
-
-        [Fact]
         public void LmdbStore_KeepsDataAcrossReopen_AfterGrowingItsMap()
         {
             var parameters = new Hashtable { ["Path"] = _root, ["CacheSize"] = "64" };

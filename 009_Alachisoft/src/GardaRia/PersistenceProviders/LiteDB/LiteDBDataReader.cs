@@ -77,8 +77,6 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
         /// </summary>
         public void Dispose()
         {
-            // Ends the query, which in shared mode closes the file for the other members.
-            _enumerator?.Dispose();
             if (_releaseHandleOnDispose)
             {
                 _liteDataset?.ReleaseReadLock();

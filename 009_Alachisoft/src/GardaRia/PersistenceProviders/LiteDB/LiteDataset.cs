@@ -274,8 +274,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
             {
                 try
                 {
-                    // Shared: every member names the one store, so each opens the file only for its operation.
-                    var connString = new ConnectionString { Filename = _filePath, Connection = ConnectionType.Shared, ReadOnly = databaseOpenMode == OpenDatabaseMode.ReadOnly };
+                    var connString = new ConnectionString { Filename = _filePath, ReadOnly = databaseOpenMode == OpenDatabaseMode.ReadOnly };
                     var db = new LiteDatabase(connString) as ILiteDatabase;
                     if (databaseOpenMode == OpenDatabaseMode.Write)
                     {
