@@ -1078,7 +1078,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 }
             }
             // The partitions are filed by the ring without the member, as the coordinator's maps filed them: a replica now keeps another partition.
-            UpdateReplicaMaps(new DistributionInfoData(ClusterActivity.Stop, nInfo));
+            // Called on the thread of the connection that closed: an error is logged, not thrown there (it would end the process).
+            try { UpdateReplicaMaps(new DistributionInfoData(ClusterActivity.Stop, nInfo)); }
+            catch (Exception e) { if (NCacheLog != null && NCacheLog.IsErrorEnabled) NCacheLog.Error("DistributionMgr.OnMemberLeft()", e.ToString()); }
         }
 
         /// <summary>
