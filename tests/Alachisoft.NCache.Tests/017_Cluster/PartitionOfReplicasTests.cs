@@ -88,6 +88,32 @@ namespace Alachisoft.NCache.Tests.Cluster
             return cache;
         }
 
+        /// <summary>Three such ports, no member's pair overlapping another's.</summary>
+        private static int[] ThreePortPairs()
+        {
+            var (portA, portB) = TwoPortPairs();
+            int portC;
+            do portC = FreePortPair(); while (Math.Abs(portC - portA) < 2 || Math.Abs(portC - portB) < 2);
+            return new[] { portA, portB, portC };
+        }
+
+        /// <summary>Member <paramref name="member"/> of three on <paramref name="hosts"/>, each on its port of <paramref name="ports"/> (the servers' order); not started.</summary>
+        private static Caching.Cache MemberOfThree(string name, string[] hosts, int[] ports, int member)
+        {
+            string config = Config(name, ports[member], ports[0], ports[1]).Replace("127.0.0.1", hosts[0]).Replace("127.0.0.2", hosts[1])
+                .Replace("</servers>", "<server-node ip=\"" + hosts[2] + "\" port=\"" + ports[2] + "\"/></servers>");
+            return Caching.Cache.CreateFromConfigString(config, name);
+        }
+
+        /// <summary>Starts member <paramref name="member"/> of three, as <see cref="StartMember"/> does.</summary>
+        private static Caching.Cache StartMemberOfThree(string name, string[] hosts, int[] ports, int member)
+        {
+            Caching.Cache cache = MemberOfThree(name, hosts, ports, member);
+            cache.Start();
+            Thread.Sleep(3000);
+            return cache;
+        }
+
         /// <summary>Waits while either member (or the replica it keeps) still fetches buckets.</summary>
         internal static void WaitForStateTransfer(params Caching.Cache[] caches)
         {
@@ -378,19 +404,9 @@ namespace Alachisoft.NCache.Tests.Cluster
         [InlineData(1, 0)]
         public void MembersThatLeaveOneAfterAnotherLeaveTheLastServingEveryKey(int first, int second)
         {
-            var (portA, portB) = TwoPortPairs();
-            int portC;
-            do portC = FreePortPair(); while (Math.Abs(portC - portA) < 2 || Math.Abs(portC - portB) < 2);
-            Caching.Cache Start(int port)
-            {
-                string config = Config("porThree", port, portA, portB).Replace("127.0.0.1", "127.0.0.3").Replace("127.0.0.2", "127.0.0.4")
-                    .Replace("</servers>", "<server-node ip=\"127.0.0.5\" port=\"" + portC + "\"/></servers>");
-                Caching.Cache cache = Caching.Cache.CreateFromConfigString(config, "porThree");
-                cache.Start();
-                Thread.Sleep(3000);
-                return cache;
-            }
-            Caching.Cache a = Start(portA), b = Start(portB), c = Start(portC);
+            int[] ports = ThreePortPairs();
+            Caching.Cache Start(int member) => StartMemberOfThree("porThree", new[] { "127.0.0.3", "127.0.0.4", "127.0.0.5" }, ports, member);
+            Caching.Cache a = Start(0), b = Start(1), c = Start(2);
             try
             {
                 WaitForStateTransfer(a, b, c);
@@ -417,19 +433,9 @@ namespace Alachisoft.NCache.Tests.Cluster
         [Fact]
         public void AMemberOfThreeStartedInReverseOrderStopsAtOnceAfterAnotherLeft()
         {
-            var (portA, portB) = TwoPortPairs();
-            int portC;
-            do portC = FreePortPair(); while (Math.Abs(portC - portA) < 2 || Math.Abs(portC - portB) < 2);
-            Caching.Cache Start(int port)
-            {
-                string config = Config("porExit", port, portA, portB).Replace("127.0.0.1", "127.0.3.7").Replace("127.0.0.2", "127.0.3.8")
-                    .Replace("</servers>", "<server-node ip=\"127.0.3.9\" port=\"" + portC + "\"/></servers>");
-                Caching.Cache cache = Caching.Cache.CreateFromConfigString(config, "porExit");
-                cache.Start();
-                Thread.Sleep(3000);
-                return cache;
-            }
-            Caching.Cache c = Start(portC), b = Start(portB), a = Start(portA);
+            int[] ports = ThreePortPairs();
+            Caching.Cache Start(int member) => StartMemberOfThree("porExit", new[] { "127.0.3.7", "127.0.3.8", "127.0.3.9" }, ports, member);
+            Caching.Cache c = Start(2), b = Start(1), a = Start(0);
             try
             {
                 WaitForStateTransfer(a, b, c);
@@ -455,19 +461,9 @@ namespace Alachisoft.NCache.Tests.Cluster
         [InlineData(true)]
         public void TwoMembersThatLeaveTogetherLeaveTheOtherServingTheKeysItAndItsReplicaHold(bool keepLast)
         {
-            var (portA, portB) = TwoPortPairs();
-            int portC;
-            do portC = FreePortPair(); while (Math.Abs(portC - portA) < 2 || Math.Abs(portC - portB) < 2);
-            Caching.Cache Start(int port)
-            {
-                string config = Config("porTogetherLeave", port, portA, portB).Replace("127.0.0.1", "127.0.2.4").Replace("127.0.0.2", "127.0.2.5")
-                    .Replace("</servers>", "<server-node ip=\"127.0.2.6\" port=\"" + portC + "\"/></servers>");
-                Caching.Cache cache = Caching.Cache.CreateFromConfigString(config, "porTogetherLeave");
-                cache.Start();
-                Thread.Sleep(3000);
-                return cache;
-            }
-            Caching.Cache a = Start(portA), b = Start(portB), c = Start(portC);
+            int[] ports = ThreePortPairs();
+            Caching.Cache Start(int member) => StartMemberOfThree("porTogetherLeave", new[] { "127.0.2.4", "127.0.2.5", "127.0.2.6" }, ports, member);
+            Caching.Cache a = Start(0), b = Start(1), c = Start(2);
             try
             {
                 WaitForStateTransfer(a, b, c);
@@ -503,11 +499,8 @@ namespace Alachisoft.NCache.Tests.Cluster
         public void ThreeMembersStartedTogetherServeEveryKeyAfterOneStops()
         {
             // Started at the same moment: the members join in any order and the coordinator makes the maps of one join while it sends those of another; each replica must still be filed under the partition it keeps, the one before its own in the configuration.
-            var (portA, portB) = TwoPortPairs();
-            int portC;
-            do portC = FreePortPair(); while (Math.Abs(portC - portA) < 2 || Math.Abs(portC - portB) < 2);
-            Caching.Cache[] members = new[] { portA, portB, portC }.Select(port => Caching.Cache.CreateFromConfigString(Config("porThreeTogether", port, portA, portB)
-                .Replace("127.0.0.1", "127.0.1.1").Replace("127.0.0.2", "127.0.1.2").Replace("</servers>", "<server-node ip=\"127.0.1.3\" port=\"" + portC + "\"/></servers>"), "porThreeTogether")).ToArray();
+            int[] ports = ThreePortPairs();
+            Caching.Cache[] members = Enumerable.Range(0, 3).Select(member => MemberOfThree("porThreeTogether", new[] { "127.0.1.1", "127.0.1.2", "127.0.1.3" }, ports, member)).ToArray();
             try
             {
                 System.Threading.Tasks.Parallel.Invoke(members[2].Start, members[1].Start, members[0].Start);
