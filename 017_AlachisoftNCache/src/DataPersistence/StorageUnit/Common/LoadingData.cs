@@ -100,8 +100,9 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.Common
         {
             lock (_mutex)
             {
-                if (_loaderThread != null)
-                    _disposed = true;
+                if (_loaderThread == null)
+                    return;
+                _disposed = true;
             }
 
             _startThread.Set();
