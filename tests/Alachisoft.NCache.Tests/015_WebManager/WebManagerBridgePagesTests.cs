@@ -96,7 +96,8 @@ namespace Alachisoft.NCache.Tests.WebManager
 
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 DateTime end = DateTime.UtcNow.AddSeconds(10);
-                while (Status() != "passive passive" && DateTime.UtcNow < end) await Task.Delay(100);
+                // The bridge's file may be read while the bridge writes it: such a read counts as not yet.
+                while (DateTime.UtcNow < end) { try { if (Status() == "passive passive") break; } catch (System.Xml.XmlException) { } await Task.Delay(100); }
                 Assert.Equal("passive passive", Status());
             }
             finally

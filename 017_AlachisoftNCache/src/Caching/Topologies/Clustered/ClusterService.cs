@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using Alachisoft.NCache.Common.Enum;
@@ -49,8 +50,16 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 _identities.Remove(member);
                 System.Threading.Interlocked.Increment(ref _lastViewId);
                 // The coordinator makes the maps without the member while the cache still knows it.
-                ViewChanged?.Invoke(member, peerIdentity as NodeIdentity, false);
-                lock (MembershipMutex) _participant.OnMemberLeft(member, peerIdentity as NodeIdentity);
+                try
+                {
+                    ViewChanged?.Invoke(member, peerIdentity as NodeIdentity, false);
+                    lock (MembershipMutex) _participant.OnMemberLeft(member, peerIdentity as NodeIdentity);
+                }
+                catch (Exception e)
+                {
+                    // Reported on the thread of the connection that closed: an error is logged there, not thrown (it would end the process).
+                    (_participant as CacheBase)?.NCacheLog?.Error("ClusterService.MemberLeft", e.ToString());
+                }
             };
         }
 
