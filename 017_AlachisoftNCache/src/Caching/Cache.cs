@@ -181,6 +181,8 @@ namespace Alachisoft.NCache.Caching
 
                 _isRunning = false;
                 StopLoader();
+                // The buckets this member still takes stop coming before its persistence store stops.
+                _context.CacheImpl.StopServices();
                 StopPersistence();
                 StopDatasourceMgr();
                 StopCustomDependencyProviders();

@@ -105,5 +105,55 @@ namespace Alachisoft.NCache.Tests.Persistence
                 }
             }
         }
+
+        [Fact]
+        public void AMemberStoppedWhileItTakesItsBuckets_WritesThoseItTookBeforeItsStoreStops()
+        {
+            Assert.Equal(200, StopTheJoiningMemberMidwayThenRestartBoth("pmidway", "127.0.20.1", "127.0.20.2", 0));
+        }
+
+        /// <summary>
+        /// 200 keys written on one member, a second started and stopped while it still takes its buckets (their
+        /// changes not yet written), the first <paramref name="gap"/> ms later; returns how many keys both serve after a restart.
+        /// </summary>
+        private int StopTheJoiningMemberMidwayThenRestartBoth(string name, string hostA, string hostB, int gap)
+        {
+            string persistence = "<data-persistence store-name=\"store\"><provider-settings provider-type=\"LiteDB\" connection-string=\"" +
+                Convert.ToBase64String(EncryptionUtil.Encrypt(PersistenceProvidersHandler.CreatePersistenceProvider(true, "store", PersistenceProviderType.LiteDB,
+                    new Hashtable { ["Path"] = _root, ["CacheName"] = name, ["CacheType"] = "partitioned-replica" }).ConnectionString)) +
+                "\"/><operation-setting persistence-interval=\"30000\"/></data-persistence>";
+            var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
+            Caching.Cache Member(int port) => Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config(name, port, portA, portB, persistence)
+                .Replace("127.0.0.1", hostA).Replace("127.0.0.2", hostB), name);
+
+            Caching.Cache a = Member(portA), b = Member(portB);
+            a.Start();
+            for (int i = 0; i < 200; i++) Set(a, "key" + i, "value" + i);
+            try
+            {
+                b.Start();
+                for (int i = 0; i < 500 && b.Context.CacheImpl.InternalCache.Count < 20; i++) Thread.Sleep(10);
+            }
+            finally
+            {
+                b.Stop();
+                Thread.Sleep(gap);
+                a.Stop();
+            }
+
+            a = Member(portA);
+            b = Member(portB);
+            try
+            {
+                System.Threading.Tasks.Parallel.Invoke(a.Start, b.Start);
+                PartitionOfReplicasTests.WaitForStateTransfer(a, b);
+                return PartitionOfReplicasTests.ReadAll(a, 200);
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
     }
 }

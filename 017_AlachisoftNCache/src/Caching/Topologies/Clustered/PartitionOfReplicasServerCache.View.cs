@@ -295,6 +295,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             Replicate();
         }
 
+        /// <summary>The buckets this member takes stop coming: one its store no longer writes would be dropped at its holder.</summary>
+        internal override void StopServices()
+        {
+            _stateTransferTask?.Stop();
+            base.StopServices();
+        }
+
         /// <summary>The replica this process keeps and the replicator stop with this member.</summary>
         public override void Dispose()
         {

@@ -112,14 +112,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             _worker.Start();
         }
 
+        /// <summary>No bucket is taken after the one being taken now, which ends before this returns.</summary>
         public void Stop()
         {
-            if (_worker != null)
-            {
-                _worker.Interrupt();
-                _worker = null;
-            }
-            _filledBuckets.Clear();
+            lock (_stateTxfrMutex) _filledBuckets.Clear();
+            _worker?.Join();
+            _worker = null;
         }
 
         private bool UpdateStateTransfer(ArrayList myBuckets, int updateId)
