@@ -112,6 +112,12 @@ namespace Alachisoft.NCache.Tests.Persistence
             Assert.Equal(200, StopTheJoiningMemberMidwayThenRestartBoth("pmidway", "127.0.20.1", "127.0.20.2", 0));
         }
 
+        [Fact]
+        public void AMemberStoppedWhileItTakesItsBuckets_LeavesThoseItHadNotTakenWithTheOther()
+        {
+            Assert.Equal(200, StopTheJoiningMemberMidwayThenRestartBoth("pmidway2", "127.0.20.3", "127.0.20.4", 2000));
+        }
+
         /// <summary>
         /// 200 keys written on one member, a second started and stopped while it still takes its buckets (their
         /// changes not yet written), the first <paramref name="gap"/> ms later; returns how many keys both serve after a restart.

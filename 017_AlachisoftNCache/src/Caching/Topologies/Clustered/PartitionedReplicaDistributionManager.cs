@@ -654,7 +654,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                                                         /// use old bucket's permanent as new bucket's permanent address
                                                         /// new assignment made because this set shouuld've been completed earlier on
                                                         /// 'my replica on node join'.
-                                                        if (oldBucket.PermanentAddress.Equals(leavingNodeReplica.NodeAddress))
+                                                        if (oldBucket.PermanentAddress.Equals(leavingNodeReplica.NodeAddress) && tempNewBucket.PermanentAddress.Equals(distInfoData.AffectedNode.NodeAddress))
                                                         {
                                                             bucket.PermanentAddress = leavingNodeReplica.NodeAddress;
                                                             bucket.TempAddress = node.NodeAddress;
