@@ -118,6 +118,41 @@ namespace Alachisoft.NCache.Tests.Persistence
             Assert.Equal(200, StopTheJoiningMemberMidwayThenRestartBoth("pmidway2", "127.0.20.3", "127.0.20.4", 2000));
         }
 
+        [Fact]
+        public void KeysRewrittenWhileTheFirstMemberLoadsItsBucketsKeepTheirNewValuesOnTheJoiningMember()
+        {
+            string persistence = "<data-persistence store-name=\"store\"><provider-settings provider-type=\"LiteDB\" connection-string=\"" +
+                Convert.ToBase64String(EncryptionUtil.Encrypt(PersistenceProvidersHandler.CreatePersistenceProvider(true, "store", PersistenceProviderType.LiteDB,
+                    new Hashtable { ["Path"] = _root, ["CacheName"] = "pstale", ["CacheType"] = "partitioned-replica" }).ConnectionString)) +
+                "\"/><operation-setting persistence-interval=\"1000\"/></data-persistence>";
+            var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
+            Caching.Cache Member(int port) => Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config("pstale", port, portA, portB, persistence)
+                .Replace("127.0.0.1", "127.0.20.5").Replace("127.0.0.2", "127.0.20.6"), "pstale");
+
+            Caching.Cache a = Member(portA), b = null;
+            a.Start();
+            for (int i = 0; i < 200; i++) Set(a, "key" + i, "old" + i);
+            Thread.Sleep(1500);
+            a.Stop();
+
+            // Started again, the first member still loads the old values while the new ones are written and the second takes its buckets.
+            a = Member(portA);
+            try
+            {
+                a.Start();
+                for (int i = 0; i < 200; i++) Set(a, "key" + i, "value" + i);
+                b = Member(portB);
+                b.Start();
+                PartitionOfReplicasTests.WaitForStateTransfer(a, b);
+                Assert.Equal(200, PartitionOfReplicasTests.ReadAll(b, 200));
+            }
+            finally
+            {
+                b?.Stop();
+                a.Stop();
+            }
+        }
+
         /// <summary>
         /// 200 keys written on one member, a second started and stopped while it still takes its buckets (their
         /// changes not yet written), the first <paramref name="gap"/> ms later; returns how many keys both serve after a restart.

@@ -2827,7 +2827,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     ICollection bucketIds = GetFunctionalBuckets();
 
                     if (IsDataPresentInPersistenceStore)
+                    {
+                        // Until a bucket is loaded, the writes to it are logged, so its load keeps them.
+                        foreach (int bucketId in bucketIds)
+                            this.InternalCache.SetBucketLoadStatus(bucketId, Alachisoft.NCache.DataPersistence.StorageUnit.Common.DataLoadState.RequiresLoading);
                         _loadingJob.LoadData();
+                    }
                     else
                     {
                         foreach (int bucketId in bucketIds)

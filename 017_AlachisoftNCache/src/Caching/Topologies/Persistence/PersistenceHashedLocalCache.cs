@@ -237,16 +237,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Persistence
         {
             lock (_bucketsInfoMutex)
             {
-                if (_bucketsInfo != null && _bucketsInfo[bucketId] != null)
+                // A bucket that holds no key yet gets its info here, so the keys written while it loads are logged.
+                var bucketInfo = InitializeBucketInfo(bucketId) as PersistenceBucketInfo;
+                if (bucketInfo != null)
                 {
-                    var bucketInfo = _bucketsInfo[bucketId] as PersistenceBucketInfo;
-                    if (bucketInfo != null)
-                    {
-                        // Setting a state the bucket already has is a no-op. Buckets that have no
-                        // info yet are ignored, so their state is never set here.
-                        if (bucketInfo.OpsDuringLoadHandler.DataLoadState == dataLoadState) return;
-                        bucketInfo.OpsDuringLoadHandler.DataLoadState = dataLoadState;
-                    }
+                    // Setting a state the bucket already has is a no-op.
+                    if (bucketInfo.OpsDuringLoadHandler.DataLoadState == dataLoadState) return;
+                    bucketInfo.OpsDuringLoadHandler.DataLoadState = dataLoadState;
                 }
             }
         }
