@@ -402,6 +402,7 @@ namespace Alachisoft.NCache.Tests.Cluster
         [Theory]
         [InlineData(2, 1)]
         [InlineData(1, 0)]
+        [InlineData(0, 1)]
         public void MembersThatLeaveOneAfterAnotherLeaveTheLastServingEveryKey(int first, int second)
         {
             int[] ports = ThreePortPairs();

@@ -640,11 +640,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     object key = args[0];
                     // Both checks throw BucketTransferredException, the type ClusteredInsert
                     // catches to route keys again. The first applies to a replica during state
-                    // transfer. The second applies to a mirror without permanent ownership of the
-                    // key's bucket, and is skipped while the cluster is under maintenance.
+                    // transfer. The second applies to a mirror whose coordinator neither owns the key's
+                    // bucket nor takes it in (its items go on to the replica as they arrive), and is
+                    // skipped while the cluster is under maintenance.
                     if (verifyOperation && !AllowOperationOnReplicaDuringStateTxfr(key as string, src))
                         throw new Runtime.Exceptions.BucketTransferredException("Operation could not be completed due to state transfer");
-                    if (CurrentSubCluster.Coordinator != null && verifyOperation && key != null && IsStartedAsMirror && !DistributionMgr.VerifyPermanentOwnership(DistributionMgr.GetBucketId((string)key), CurrentSubCluster.Coordinator) && !Cluster.IsClusterUnderMaintenance())
+                    if (CurrentSubCluster.Coordinator != null && verifyOperation && key != null && IsStartedAsMirror && !DistributionMgr.VerifyPermanentOwnership(DistributionMgr.GetBucketId((string)key), CurrentSubCluster.Coordinator) && !DistributionMgr.VerifyTemporaryOwnership(DistributionMgr.GetBucketId((string)key), CurrentSubCluster.Coordinator) && !Cluster.IsClusterUnderMaintenance())
                         throw new Runtime.Exceptions.BucketTransferredException("Operation could not be completed due to state transfer");
 
                     CacheEntry cacheEntry = args[1] as CacheEntry;
