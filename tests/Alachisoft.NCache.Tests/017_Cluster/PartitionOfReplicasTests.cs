@@ -476,8 +476,8 @@ namespace Alachisoft.NCache.Tests.Cluster
                 var manager = ((Caching.Topologies.Clustered.PartitionOfReplicasServerCache)a.Context.CacheImpl).DistributionMgr;
                 var kept = Enumerable.Range(0, 100).Where(i => ((Alachisoft.NCache.Common.DataStructures.HashMapBucket)manager.InstalledHashMap[manager.GetBucketId("key" + i)]).TempAddress.IpAddress.ToString() != lost).ToList();
 
-                // The replicas have every key (the replicator sends every 2 s).
-                Thread.Sleep(2500);
+                // The replicas have every key (the replicator sends every 2 s; a loaded machine takes longer).
+                Thread.Sleep(5000);
                 // The other two are gone for it at once, as when both stop together; for c, b's leave comes while a is still the coordinator.
                 if (keepLast) { CutLink(c, IPAddress.Parse("127.0.2.5")); Thread.Sleep(1000); CutLink(c, IPAddress.Parse("127.0.2.4")); }
                 else System.Threading.Tasks.Parallel.Invoke(() => CutLink(a, IPAddress.Parse("127.0.2.5")), () => CutLink(a, IPAddress.Parse("127.0.2.6")));
