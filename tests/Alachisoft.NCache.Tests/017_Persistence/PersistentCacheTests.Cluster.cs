@@ -78,10 +78,7 @@ namespace Alachisoft.NCache.Tests.Persistence
         [Fact]
         public void EveryKeyWrittenThroughBothMembersIsServedAfterBothRestartTogether()
         {
-            string persistence = "<data-persistence store-name=\"store\"><provider-settings provider-type=\"LiteDB\" connection-string=\"" +
-                Convert.ToBase64String(EncryptionUtil.Encrypt(PersistenceProvidersHandler.CreatePersistenceProvider(true, "store", PersistenceProviderType.LiteDB,
-                    new Hashtable { ["Path"] = _root, ["CacheName"] = "pboth", ["CacheType"] = "partitioned-replica" }).ConnectionString)) +
-                "\"/><operation-setting persistence-interval=\"100\"/></data-persistence>";
+            string persistence = Persistence("pboth", 100);
             var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
             for (int run = 0; run < 2; run++)
             {
@@ -121,13 +118,9 @@ namespace Alachisoft.NCache.Tests.Persistence
         [Fact]
         public void KeysRewrittenWhileTheFirstMemberLoadsItsBucketsKeepTheirNewValuesOnTheJoiningMember()
         {
-            string persistence = "<data-persistence store-name=\"store\"><provider-settings provider-type=\"LiteDB\" connection-string=\"" +
-                Convert.ToBase64String(EncryptionUtil.Encrypt(PersistenceProvidersHandler.CreatePersistenceProvider(true, "store", PersistenceProviderType.LiteDB,
-                    new Hashtable { ["Path"] = _root, ["CacheName"] = "pstale", ["CacheType"] = "partitioned-replica" }).ConnectionString)) +
-                "\"/><operation-setting persistence-interval=\"1000\"/></data-persistence>";
+            string persistence = Persistence("pstale", 1000);
             var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
-            Caching.Cache Member(int port) => Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config("pstale", port, portA, portB, persistence)
-                .Replace("127.0.0.1", "127.0.20.5").Replace("127.0.0.2", "127.0.20.6"), "pstale");
+            Caching.Cache Member(int port) => MemberOn("pstale", port, portA, portB, persistence, "127.0.20.5", "127.0.20.6");
 
             Caching.Cache a = Member(portA), b = null;
             a.Start();
@@ -153,19 +146,31 @@ namespace Alachisoft.NCache.Tests.Persistence
             }
         }
 
+        /// <summary>The data-persistence element of a cache <paramref name="name"/> whose members share one LiteDB store.</summary>
+        private string Persistence(string name, int interval)
+        {
+            return "<data-persistence store-name=\"store\"><provider-settings provider-type=\"LiteDB\" connection-string=\"" +
+                Convert.ToBase64String(EncryptionUtil.Encrypt(PersistenceProvidersHandler.CreatePersistenceProvider(true, "store", PersistenceProviderType.LiteDB,
+                    new Hashtable { ["Path"] = _root, ["CacheName"] = name, ["CacheType"] = "partitioned-replica" }).ConnectionString)) +
+                "\"/><operation-setting persistence-interval=\"" + interval + "\"/></data-persistence>";
+        }
+
+        /// <summary>The member on <paramref name="port"/> of a two-member cache whose servers are on <paramref name="hostA"/> and <paramref name="hostB"/>; not started.</summary>
+        private static Caching.Cache MemberOn(string name, int port, int portA, int portB, string persistence, string hostA, string hostB)
+        {
+            return Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config(name, port, portA, portB, persistence)
+                .Replace("127.0.0.1", hostA).Replace("127.0.0.2", hostB), name);
+        }
+
         /// <summary>
         /// 200 keys written on one member, a second started and stopped while it still takes its buckets (their
         /// changes not yet written), the first <paramref name="gap"/> ms later; returns how many keys both serve after a restart.
         /// </summary>
         private int StopTheJoiningMemberMidwayThenRestartBoth(string name, string hostA, string hostB, int gap)
         {
-            string persistence = "<data-persistence store-name=\"store\"><provider-settings provider-type=\"LiteDB\" connection-string=\"" +
-                Convert.ToBase64String(EncryptionUtil.Encrypt(PersistenceProvidersHandler.CreatePersistenceProvider(true, "store", PersistenceProviderType.LiteDB,
-                    new Hashtable { ["Path"] = _root, ["CacheName"] = name, ["CacheType"] = "partitioned-replica" }).ConnectionString)) +
-                "\"/><operation-setting persistence-interval=\"30000\"/></data-persistence>";
+            string persistence = Persistence(name, 30000);
             var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
-            Caching.Cache Member(int port) => Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config(name, port, portA, portB, persistence)
-                .Replace("127.0.0.1", hostA).Replace("127.0.0.2", hostB), name);
+            Caching.Cache Member(int port) => MemberOn(name, port, portA, portB, persistence, hostA, hostB);
 
             Caching.Cache a = Member(portA), b = Member(portB);
             a.Start();
