@@ -419,9 +419,11 @@ namespace Alachisoft.NCache.Tests.Cluster
                 members[first].Stop();
                 Assert.Equal(100, ReadAll(last, 100));
                 WaitForStateTransfer(members[second], last);
+                // Keys written now reach the replica the ring gives their partition after the leave.
+                for (int i = 100; i < 200; i++) Set(members[second], "key" + i, "value" + i);
                 members[second].Stop();
 
-                Assert.Equal(100, ReadAll(last, 100));
+                Assert.Equal(200, ReadAll(last, 200));
             }
             finally
             {

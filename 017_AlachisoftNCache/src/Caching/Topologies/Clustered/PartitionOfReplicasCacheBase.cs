@@ -66,9 +66,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 if (group == null) _subgroups[name] = group = new SubCluster(name, Cluster.LocalAddress);
                 group.OnMemberJoined(address, identity.IsStartedAsMirror);
             }
-            else if (group != null && group.OnMemberLeft(address))
+            else
             {
-                _subgroups.Remove(name);
+                // A replica the ring filed under another partition leaves that one.
+                foreach (SubCluster left in new ArrayList(_subgroups.Values))
+                    if (left.Members.Contains(address) && left.OnMemberLeft(address)) _subgroups.Remove(left.Name);
             }
             return _subgroups;
         }

@@ -250,6 +250,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             Common.Mirroring.GroupInfo gi = ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.GetGroupInfo(Cluster.localIp);
             if (gi != null)
                 _subgroupid = _isStartedAsMirror ? gi.MirrorGroup : gi.NodeGroup;
+            FileReplicasByRing();
             // A view made before this member joined has no partition or buckets for it yet; the view of its own join has.
             if (CurrentSubCluster == null || DistributionMgr.GetBucketsList(LocalAddress) == null) return;
             _inView.Set();
@@ -260,6 +261,30 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             if (otherReplica != null) StartAsyncReplicator();
             UpdateLocalBuckets();
             base.OnViewInstalled();
+        }
+
+        /// <summary>
+        /// Files each replica under the partition the installed ring gives it, as the maps do: after
+        /// a leave, a replica keeps the partition of the server now before its own, not the one it joined for.
+        /// </summary>
+        private void FileReplicasByRing()
+        {
+            lock (SubGroups.SyncRoot)
+            {
+                foreach (SubCluster group in new ArrayList(SubGroups.Values))
+                {
+                    foreach (Address member in group.Servers)
+                    {
+                        Common.Mirroring.GroupInfo ring = member.Equals(group.Coordinator) ? null : ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.GetGroupInfo(member.IpAddress.ToString());
+                        // Alone in the ring, a server keeps no replica of its own partition.
+                        if (ring == null || ring.MirrorGroup == group.Name || ring.MirrorGroup == ring.NodeGroup) continue;
+                        if (group.OnMemberLeft(member)) SubGroups.Remove(group.Name);
+                        SubCluster to = SubGroups[ring.MirrorGroup] as SubCluster;
+                        if (to == null) SubGroups[ring.MirrorGroup] = to = new SubCluster(ring.MirrorGroup, Cluster.LocalAddress);
+                        to.OnMemberJoined(member, true);
+                    }
+                }
+            }
         }
 
         /// <summary>

@@ -26,8 +26,18 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             get { return "StateTrxfrForReplicaTask"; }
         }
 
+        /// <summary>
+        /// A partition's holder takes the buckets its replica kept for it, after a leave, as any
+        /// member takes a bucket: locked, announced and released to all; the replica keeps its copy.
+        /// </summary>
+        private bool IsHolder
+        {
+            get { return !((PartitionOfReplicasServerCache)_parent).IsStartedAsMirror; }
+        }
+
         protected override Hashtable AcquireLockOnBuckets(ArrayList buckets)
         {
+            if (IsHolder) return base.AcquireLockOnBuckets(buckets);
             Hashtable result = new Hashtable();
             result[BucketLockResult.LockAcquired] = buckets;
             return result;
@@ -35,10 +45,16 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         protected override void AnnounceStateTransfer(ArrayList buckets)
         {
+            if (IsHolder) base.AnnounceStateTransfer(buckets);
         }
 
         protected override void ReleaseBuckets(ArrayList bucketIds)
         {
+            if (IsHolder)
+            {
+                base.ReleaseBuckets(bucketIds);
+                return;
+            }
             foreach (int bucketId in bucketIds)
             {
                 HashMapBucket bucket = _distMgr.GetBucketForWait(bucketId, _localAddress);
@@ -49,7 +65,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>All members learn that this replica holds the buckets, so a coordinator that leaves has its buckets fetched from here.</summary>
         protected override void AcknowledgeStateTransferCompleted(Address owner, ArrayList buckets)
         {
-            _parent.Cluster.Broadcast(new Function((byte)ClusterCacheBase.OpCodes.ReplicaBucketsCopied, buckets), GroupRequest.GET_ALL, false, Priority.Normal);
+            if (!IsHolder) _parent.Cluster.Broadcast(new Function((byte)ClusterCacheBase.OpCodes.ReplicaBucketsCopied, buckets), GroupRequest.GET_ALL, false, Priority.Normal);
         }
     }
 }
