@@ -364,6 +364,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 {
                     StopAsyncReplicator();
                     otherReplica = null;
+                    // A view installed before this leave may have filed the partition's next replica already.
+                    UpdateReplica(CurrentSubCluster?.IsCoordinator == true);
+                    if (otherReplica != null) StartAsyncReplicator();
                 }
 
                 // DatagroupsAtPartition and PartitionsHavingDatagroup are keyed by the sub-group

@@ -254,12 +254,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         private StateTxfrInfo TransferBuckets(ArrayList buckets, Address owner, bool sparsedBuckets)
         {
-            PrepareBucketsForStateTxfr(buckets);
             int expectedTxfrId = 1;
             while (true)
             {
                 StateTxfrInfo info = SafeTransferBucket(buckets, owner, sparsedBuckets, expectedTxfrId);
                 if (info == null) return null;
+                // Dropped once the holder answers: a replica whose holder left keeps its copy for the member that takes the buckets from it.
+                if (expectedTxfrId == 1) PrepareBucketsForStateTxfr(buckets);
                 AddDataToCache(info, false, buckets);
                 ApplyOperationsOnPersistenceStore(info, (int)buckets[0]);
                 expectedTxfrId++;
