@@ -221,9 +221,15 @@ namespace Alachisoft.NCache.Caching.Topologies
             {
                 if (persisted)
                     PersistDataTypeOperation(response.IdempotentOperation);
+                OnDataTypeChanged(operation.Name);
                 NotifyCollectionChanged(entry, operation, response);
             }
             return result;
+        }
+
+        /// <summary>A data type changed in place; a store that keeps a partition's changes for its replica logs it.</summary>
+        protected virtual void OnDataTypeChanged(string key)
+        {
         }
 
         /// <summary>Queues a data type's change for the cache's persistence store.</summary>

@@ -71,6 +71,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             lock (_changedKeys) _changedKeys.Add(key);
         }
 
+        protected override void OnDataTypeChanged(string key)
+        {
+            LogChange(key);
+        }
+
         /// <summary>The bucket of a key: a hash of its characters that is the same on every node.</summary>
         public int GetBucketId(string key)
         {
