@@ -269,13 +269,14 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// </summary>
         private void FileReplicasByRing()
         {
+            Mirroring.MirrorManager mirrors = ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr;
             lock (SubGroups.SyncRoot)
             {
                 foreach (SubCluster group in new ArrayList(SubGroups.Values))
                 {
                     foreach (Address member in group.Servers)
                     {
-                        Common.Mirroring.GroupInfo ring = member.Equals(group.Coordinator) ? null : ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.GetGroupInfo(member.IpAddress.ToString());
+                        Common.Mirroring.GroupInfo ring = member.Equals(group.Coordinator) ? null : mirrors.GetGroupInfo(member.IpAddress.ToString());
                         // Alone in the ring, a server keeps no replica of its own partition.
                         if (ring == null || ring.MirrorGroup == group.Name || ring.MirrorGroup == ring.NodeGroup) continue;
                         if (group.OnMemberLeft(member)) SubGroups.Remove(group.Name);
