@@ -201,11 +201,13 @@ namespace Lucene.Net.Index
         /// <summary>Opens a writer on each of this node's buckets; <paramref name="reopen"/> closes an open one first.</summary>
         internal void OpenWriters(bool reopen)
         {
+            // A reader taken meanwhile sees a bucket's old writer or its new one, never none (a search found no hits).
             foreach (int bucketId in _directory.PermanentLocalBucketIds)
-            {
-                if (reopen) CloseWriter(bucketId);
-                GetWriter(bucketId, true);
-            }
+                lock (_writers)
+                {
+                    if (reopen) CloseWriter(bucketId);
+                    GetWriter(bucketId, true);
+                }
         }
 
         public void Dispose()
