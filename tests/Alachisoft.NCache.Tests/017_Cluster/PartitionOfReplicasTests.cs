@@ -210,11 +210,15 @@ namespace Alachisoft.NCache.Tests.Cluster
                         Cache.DataTypesTests.Create(a, "list" + i, DistributedDataType.List, new ListEntry(null, null));
                         Cache.DataTypesTests.Push(b, "list" + i, ListAddWithoutIndexOperation.OpType.AddRange, "x", "y");
                     }
-                    return Enumerable.Range(0, 10).Count(i => string.Join(",", Cache.DataTypesTests.Range(a, "list" + i)) == "x,y");
+                    int read = Enumerable.Range(0, 10).Count(i => string.Join(",", Cache.DataTypesTests.Range(a, "list" + i)) == "x,y");
+                    // The items travel to the partition's replica: a serves every list once b has left.
+                    Thread.Sleep(3000);
+                    b.Stop();
+                    return (read, Enumerable.Range(0, 10).Count(i => string.Join(",", Cache.DataTypesTests.Range(a, "list" + i)) == "x,y"));
                 });
 
                 Assert.True(calls.Wait(TimeSpan.FromSeconds(60)), "the calls did not return");
-                Assert.Equal(10, calls.Result);
+                Assert.Equal((10, 10), calls.Result);
             }
             finally
             {

@@ -236,6 +236,7 @@ namespace Alachisoft.NCache.Caching.Collections
         {
             base.Deserialize(reader);
             _data = new HashSet<ExtendedJsonValueBase>();
+            ApplyTransferredState();
         }
 
         public override void Serialize(CompactWriter writer)

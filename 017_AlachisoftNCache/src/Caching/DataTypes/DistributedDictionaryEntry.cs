@@ -455,6 +455,7 @@ namespace Alachisoft.NCache.Caching.DataTypes
             base.Deserialize(reader);
             _data = new HashVector<string, ExtendedJsonValueBase>();
             _operationTimeForKeys = new HashVector<string, HPTime>();
+            ApplyTransferredState();
         }
 
         public override void Serialize(CompactWriter writer)

@@ -160,6 +160,11 @@ namespace Alachisoft.NCache.Caching.DataTypes.Collection
             this.collectionSize = reader.ReadInt32();
             this.dataTypeVersion = reader.ReadInt32();
             this.collectionNotifications = (CollectionNotifications)reader.ReadObject();
+            // The items that came along, which the type applies once its store is new (ApplyTransferredState).
+            object[] keys = (object[])reader.ReadObject(), values = (object[])reader.ReadObject();
+            _transferred = new DataTransferOperation { Data = new System.Collections.ArrayList() };
+            for (int i = 0; i < values.Length; i++)
+                _transferred.Data.Add(i < keys.Length ? new DictionaryValue { Key = (string)keys[i], Value = (ExtendedJsonValueBase)values[i] } : new CollectionValue { Value = (ExtendedJsonValueBase)values[i] });
         }
 
         public override void Serialize(CompactWriter writer)
@@ -169,6 +174,25 @@ namespace Alachisoft.NCache.Caching.DataTypes.Collection
             writer.Write(collectionSize);
             writer.Write(this.dataTypeVersion);
             writer.WriteObject(collectionNotifications);
+            // The items travel with the entry, so a partition's replica and a member that takes the bucket keep them.
+            System.Collections.ArrayList keys = new System.Collections.ArrayList(), values = new System.Collections.ArrayList();
+            lock (this)
+                foreach (object item in GetDataState())
+                {
+                    if (item is KeyValuePair<string, ExtendedJsonValueBase> pair) keys.Add(pair.Key);
+                    values.Add(item is KeyValuePair<string, ExtendedJsonValueBase> each ? each.Value : item);
+                }
+            writer.WriteObject(keys.ToArray());
+            writer.WriteObject(values.ToArray());
+        }
+
+        private DataTransferOperation _transferred;
+
+        /// <summary>Fills the entry read from a stream with the items that came along, through ApplyCollectionState.</summary>
+        protected void ApplyTransferredState()
+        {
+            if (_transferred != null) ApplyCollectionState(_transferred, null);
+            _transferred = null;
         }
 
 

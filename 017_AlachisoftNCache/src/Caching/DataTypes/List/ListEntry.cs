@@ -559,6 +559,7 @@ namespace Alachisoft.NCache.Caching.DataTypes.List
             // Only the base entry is serialized; list contents are not, so a deserialized entry
             // always starts with an empty list.
             this._data = new ClusteredListWithId<Alachisoft.NCache.Common.JSON.ExtendedJsonValueBase>();
+            ApplyTransferredState();
         }
 
         public override void Serialize(CompactWriter writer)

@@ -364,6 +364,7 @@ namespace Alachisoft.NCache.Caching.DataTypes.Queue
 
             // Items are not serialized, so a deserialized entry always starts with an empty queue.
             _data = new ClusteredQueueWithId<ExtendedJsonValueBase>();
+            ApplyTransferredState();
         }
 
         public override void Serialize(CompactWriter writer)
