@@ -179,8 +179,12 @@ namespace Alachisoft.NCache.Caching.DataTypes.Collection
             lock (this)
                 foreach (object item in GetDataState())
                 {
-                    if (item is KeyValuePair<string, ExtendedJsonValueBase> pair) keys.Add(pair.Key);
-                    values.Add(item is KeyValuePair<string, ExtendedJsonValueBase> each ? each.Value : item);
+                    if (item is KeyValuePair<string, ExtendedJsonValueBase> pair)
+                    {
+                        keys.Add(pair.Key);
+                        values.Add(pair.Value);
+                    }
+                    else values.Add(item);
                 }
             writer.WriteObject(keys.ToArray());
             writer.WriteObject(values.ToArray());
