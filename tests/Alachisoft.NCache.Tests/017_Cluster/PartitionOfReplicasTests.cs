@@ -427,8 +427,8 @@ namespace Alachisoft.NCache.Tests.Cluster
                 for (int i = 100; i < 200; i++) Set(members[second], "key" + i, "value" + i);
                 members[second].Stop();
 
-                // A key or two written as the second member leaves may still be lost (README: a race left open); the partition left without a replica lost about half.
-                Assert.InRange(ReadAll(last, 200), 196, 200);
+                // The partition left without a replica lost about half; a replica's copy made before a late view lost a key or two.
+                Assert.Equal(200, ReadAll(last, 200));
             }
             finally
             {

@@ -12,7 +12,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         {
             if (func.Opcode == (byte)OpCodes.ReplicaBucketsCopied)
             {
-                DistributionMgr.ReleaseReplicaBuckets((ArrayList)func.Operand, src);
+                lock (_releasedBuckets)
+                {
+                    foreach (int bucketId in (ArrayList)func.Operand) _copiedBuckets[bucketId] = src;
+                    DistributionMgr.ReleaseReplicaBuckets((ArrayList)func.Operand, src);
+                }
                 return null;
             }
             return base.HandleClusterMessage(src, func);

@@ -35,6 +35,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>Bucket ids released to the member that holds them now, until a view shows it.</summary>
         protected readonly Hashtable _releasedBuckets = new Hashtable();
 
+        /// <summary>Bucket ids a replica has copied, to the replica, until a view shows it (guarded by the lock of the releases).</summary>
+        protected readonly Hashtable _copiedBuckets = new Hashtable();
+
         protected PartitionOfReplicasCacheBase(IDictionary properties, ICacheEventsListener listener, CacheRuntimeContext context, IClusterEventsListener clusterListener)
             : base(properties, listener, context, clusterListener)
         {

@@ -239,6 +239,22 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 bucket.PermanentAddress = holder;
                 bucket.Status = BucketStatus.Functional;
             }
+            // So is a replica's copy: a view made before it would have the replica copy the bucket again and,
+            // if the holder left meanwhile, have the bucket's new holder start it empty instead of taking the copy.
+            foreach (int bucketId in new ArrayList(_copiedBuckets.Keys))
+            {
+                Address replica = (Address)_copiedBuckets[bucketId];
+                ArrayList owned = maps.BucketsOwnershipMap?[replica] as ArrayList;
+                int index = owned == null ? -1 : owned.IndexOf(new HashMapBucket(null, bucketId));
+                HashMapBucket bucket = index == -1 ? null : (HashMapBucket)owned[index];
+                if (bucket == null || !replica.Equals(bucket.TempAddress) || bucket.Status == BucketStatus.Functional)
+                    _copiedBuckets.Remove(bucketId);
+                else
+                {
+                    bucket.PermanentAddress = replica;
+                    bucket.Status = BucketStatus.Functional;
+                }
+            }
         }
 
         /// <summary>

@@ -277,7 +277,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 try
                 {
                     Function func = new Function((byte)ClusterCacheBase.OpCodes.TxfrBucket, new object[] { buckets, _trasferType, sparsedBuckets, expectedTxfrId, IsBalanceDataLoad }, true);
-                    return _parent.Cluster.SendMessage(owner, func, GroupRequest.GET_FIRST, Priority.Normal) as StateTxfrInfo;
+                    StateTxfrInfo info = _parent.Cluster.SendMessage(owner, func, GroupRequest.GET_FIRST, Priority.Normal) as StateTxfrInfo;
+                    // A holder that has not installed the view giving this member the bucket answers that it went to
+                    // another (no items); it is asked again while this member is still to take the bucket from it.
+                    if (info == null || info.data != null || expectedTxfrId != 1 || !IsQueued((int)buckets[0], owner)) return info;
+                    Thread.Sleep(100);
                 }
                 catch (SuspectedException)
                 {
@@ -391,6 +395,16 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         {
             if (owner == null || !_parent.Cluster.Members.Contains(owner)) return;
             _parent.Cluster.SendMessage(owner, new Function((byte)ClusterCacheBase.OpCodes.AckStateTxfr, buckets, true), GroupRequest.GET_FIRST, Priority.Normal);
+        }
+
+        /// <summary>Whether the bucket is still queued to be taken from the owner (a later view may give it to another).</summary>
+        private bool IsQueued(int bucketId, Address owner)
+        {
+            lock (_stateTxfrMutex)
+            {
+                int index = _filledBuckets.IndexOf(new BucketsPack(null, owner));
+                return index != -1 && ((BucketsPack)_filledBuckets[index]).BucketIds.Contains(bucketId);
+            }
         }
 
         /// <summary>Takes the buckets off the queue of the member they came from.</summary>

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Threading;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Net;
@@ -33,6 +34,18 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         private bool IsHolder
         {
             get { return !((PartitionOfReplicasServerCache)_parent).IsStartedAsMirror; }
+        }
+
+        /// <summary>
+        /// A replica copies a bucket once its holder has it: a holder still taking the bucket answers
+        /// with nothing, and the replica would drop the items it keeps for the holder to take.
+        /// </summary>
+        protected override StateTxfrInfo TransferData(ArrayList bucketIds, Address owner, bool sparsedBuckets)
+        {
+            while (!IsHolder && !_parent.HasDisposed && _distMgr.InstalledHashMap?[(int)bucketIds[0]] is HashMapBucket bucket && owner.Equals(bucket.TempAddress)
+                && !owner.Equals(bucket.PermanentAddress) && _parent.Cluster.Members.Contains(bucket.PermanentAddress))
+                Thread.Sleep(100);
+            return base.TransferData(bucketIds, owner, sparsedBuckets);
         }
 
         protected override Hashtable AcquireLockOnBuckets(ArrayList buckets)
