@@ -42,8 +42,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// </summary>
         protected override StateTxfrInfo TransferData(ArrayList bucketIds, Address owner, bool sparsedBuckets)
         {
-            while (!IsHolder && !_parent.HasDisposed && _distMgr.InstalledHashMap?[(int)bucketIds[0]] is HashMapBucket bucket && owner.Equals(bucket.TempAddress)
-                && !owner.Equals(bucket.PermanentAddress) && _parent.Cluster.Members.Contains(bucket.PermanentAddress))
+            // A few seconds at most: a view made before the holder took the bucket may never show it taken here.
+            for (int waited = 0; waited < 3000 && !IsHolder && !_parent.HasDisposed && _distMgr.InstalledHashMap?[(int)bucketIds[0]] is HashMapBucket bucket
+                && owner.Equals(bucket.TempAddress) && !owner.Equals(bucket.PermanentAddress) && _parent.Cluster.Members.Contains(bucket.PermanentAddress); waited += 100)
                 Thread.Sleep(100);
             return base.TransferData(bucketIds, owner, sparsedBuckets);
         }
