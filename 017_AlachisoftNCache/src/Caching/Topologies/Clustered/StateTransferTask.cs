@@ -40,7 +40,6 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         private object _updateIdMutex = new object();
         private int updateCount;
 
-        protected ArrayList _correspondingNodes = new ArrayList();
         protected Thread _worker;
         protected bool _isRunning;
         protected byte _trasferType = StateTxfrResponder.PARTITIAL_STATE_TXFR_REQ;
@@ -168,6 +167,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         protected virtual void Process()
         {
             Exception result = null;
+            // This run's own list: a run started once this one is no longer running fills its own.
+            ArrayList correspondingNodes = new ArrayList();
             try
             {
                 _parent.NCacheLog.CriticalInfo(Name + ".Process", "State transfer has started.");
@@ -182,8 +183,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         BucketsTransfered(info.owner, info.bucketIds);
                         continue;
                     }
-                    if (!_correspondingNodes.Contains(info.owner))
-                        _correspondingNodes.Add(info.owner);
+                    if (!correspondingNodes.Contains(info.owner))
+                        correspondingNodes.Add(info.owner);
 
                     TransferData(info.bucketIds, info.owner, false);
                 }
@@ -202,7 +203,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 IsRunning = false;
             }
 
-            foreach (Address node in _correspondingNodes)
+            foreach (Address node in correspondingNodes)
             {
                 try
                 {
@@ -213,7 +214,6 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     _parent.NCacheLog.Error(Name + ".Process", "signalling end of transfer to " + node + ": " + e.Message);
                 }
             }
-            _correspondingNodes.Clear();
             FinalizeStateTransfer(result);
             _parent.NCacheLog.CriticalInfo(Name + ".Process", "State transfer has ended" + (result == null ? "." : " with " + result.Message));
         }
