@@ -43,7 +43,8 @@ namespace Alachisoft.NCache.Client
         bool _isInProc = false;
         bool _isObjectDataFormat;
         bool _internalserialization = false;
-        ReadMode _readMode;
+        [ThreadStatic]
+        static ReadMode _readMode;
 
         #region IReadThruProvider Members
 

@@ -562,8 +562,11 @@ namespace Alachisoft.NCache.Client
             ulong version = 0;
             object lockId = null;
             DateTime lockDate = DateTime.UtcNow;
+            // The client cache reads the options from the context and hands them to the cache behind it.
+            OperationContext context = NewContext();
+            if (readThruOptions != null) context.Add(OperationContextFieldName.ReadthruOptions, readThruOptions);
             return _clientCache.GetGroup(key, new BitSet(), null, null, ref version, ref lockId, ref lockDate, TimeSpan.Zero,
-                LockAccessType.IGNORE_LOCK, readThruOptions, NewContext());
+                LockAccessType.IGNORE_LOCK, null, context);
         }
 
         private static OperationContext NewContext()

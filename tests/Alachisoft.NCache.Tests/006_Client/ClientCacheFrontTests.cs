@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Alachisoft.NCache.Client;
+using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.SocketServer;
 using Xunit;
@@ -15,6 +16,7 @@ namespace Alachisoft.NCache.Tests.Client
     public class ClientCacheFrontTests
     {
         private const string ClientCacheName = "frontClientCache";
+        private const string ReadThruCacheName = "catalogBehind";
         private readonly ClientServerFixture _fixture;
 
         public ClientCacheFrontTests(ClientServerFixture fixture)
@@ -25,12 +27,19 @@ namespace Alachisoft.NCache.Tests.Client
             if (!text.Contains(ClientCacheName))
                 File.WriteAllText(config, text.Replace("</configuration>",
                     "<cache-config cache-name=\"" + ClientCacheName + "\"><cache-settings inproc=\"True\" auto-start=\"False\"><logging enabled=\"False\"/>" +
-                    "<cleanup interval=\"1\"/><storage type=\"heap\" cache-size=\"16\"/><cache-topology topology=\"client-cache\"/></cache-settings></cache-config></configuration>"));
+                    "<cleanup interval=\"1\"/><storage type=\"heap\" cache-size=\"16\"/><cache-topology topology=\"client-cache\"/></cache-settings></cache-config>" +
+                    "<cache-config cache-name=\"" + ReadThruCacheName + "\"><cache-settings inproc=\"False\" auto-start=\"False\"><logging enabled=\"False\"/>" +
+                    "<cleanup interval=\"15\"/><storage type=\"heap\" cache-size=\"16\"/><cache-topology topology=\"local-cache\"/><backing-source><read-thru enabled=\"True\">" +
+                    "<provider provider-name=\"Catalog\" assembly-name=\"Alachisoft.NCache.Tests\" class-name=\"" + typeof(ReadThru.CatalogSource).FullName + "\" full-name=\"CatalogSource.dll\" default-provider=\"True\">" +
+                    "<parameter name=\"prefix\" value=\"db/\"/></provider></read-thru></backing-source></cache-settings></cache-config>" +
+                    "<cache-config cache-name=\"" + ReadThruCacheName + "_clientcache\"><cache-settings inproc=\"True\" auto-start=\"False\"><logging enabled=\"False\"/>" +
+                    "<cleanup interval=\"15\"/><storage type=\"heap\" cache-size=\"16\"/><cache-topology topology=\"client-cache\"/>" +
+                    "<client-cache-settings type=\"full-data\" server-cache=\"" + ReadThruCacheName + "\"/></cache-settings></cache-config></configuration>"));
         }
 
-        private ICache OpenFront(string clientCacheName = ClientCacheName)
+        private ICache OpenFront(string clientCacheName = ClientCacheName, string cacheName = ClientServerFixture.CacheName)
         {
-            return CacheManager.GetCache(ClientServerFixture.CacheName,
+            return CacheManager.GetCache(cacheName,
                 new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", _fixture.Connections.Port) } },
                 clientCacheName, null);
         }
@@ -116,6 +125,33 @@ namespace Alachisoft.NCache.Tests.Client
                     front.Insert("front:restart:written", "from the front");
                     Assert.Equal("from the front", other.Get<string>("front:restart:written"));
                 }
+            }
+        }
+
+        [Fact]
+        public void ReadThroughTheKeyLevelAndTheFullDataClientCacheReturnsTheProvidersValue()
+        {
+            CacheProvider.Provider.StartCache(Path.Combine(_fixture.Dir, "config", "config.ncconf"), ReadThruCacheName);
+            try
+            {
+                using (ICache other = _fixture.Open(ReadThruCacheName))
+                    foreach (string clientCacheName in new[] { ClientCacheName, ReadThruCacheName + "_clientcache" })
+                        using (ICache front = OpenFront(clientCacheName, ReadThruCacheName))
+                        {
+                            foreach (ReadMode mode in new[] { ReadMode.ReadThru, ReadMode.ReadThruForced })
+                                foreach (string providerName in new[] { "Catalog", null })
+                                {
+                                    string key = clientCacheName + ":" + mode + ":" + providerName;
+                                    Assert.Equal("db/" + ReadThruCacheName + ":" + key, front.Get<string>(key, new ReadThruOptions(mode, providerName)));
+                                }
+                            other.Insert(clientCacheName + ":stale", "stale");
+                            Assert.Equal("stale", front.Get<string>(clientCacheName + ":stale"));
+                            Assert.Equal("db/" + ReadThruCacheName + ":" + clientCacheName + ":stale", front.Get<string>(clientCacheName + ":stale", new ReadThruOptions(ReadMode.ReadThruForced, null)));
+                        }
+            }
+            finally
+            {
+                CacheProvider.Provider.StopCache(ReadThruCacheName);
             }
         }
 

@@ -58,6 +58,13 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
             if (reader == null)
                 throw new OperationFailedException("Read-through provider '" + providerName + "' is not configured for this cache.");
 
+            // A client cache's provider asks the cache behind with the caller's read-through options.
+            if (reader.DSReader is Common.DataSource.ICustomReadThru custom)
+            {
+                Runtime.Caching.ReadThruOptions options = operationContext.GetValueByField(OperationContextFieldName.ReadthruOptions) as Runtime.Caching.ReadThruOptions;
+                custom.ReadMode = options?.Mode ?? Runtime.Caching.ReadMode.None;
+                custom.ProviderName = options?.ProviderName;
+            }
             entry = reader.ReadThru(key, _context);
             if (entry == null)
                 return;

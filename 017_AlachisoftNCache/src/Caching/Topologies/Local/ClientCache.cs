@@ -1073,7 +1073,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 readthruOptions = new Runtime.Caching.ReadThruOptions(Runtime.Caching.ReadMode.None, null);
             }
 
-            if (readthruOptions.Mode == Runtime.Caching.ReadMode.ReadThru && Context.DsMgr != null && Context.DsMgr.IsReadThruEnabled)
+            // A forced read is asked of the cache behind even when a local copy is held.
+            if ((readthruOptions.Mode == Runtime.Caching.ReadMode.ReadThru || readthruOptions.Mode == Runtime.Caching.ReadMode.ReadThruForced) && Context.DsMgr != null && Context.DsMgr.IsReadThruEnabled)
             {
                 Context.DsMgr.ResyncCacheItem(key as string, out result, ref queryInfo, null, null, ClientCacheReadThru, operationContext);
             }
