@@ -24,6 +24,7 @@ namespace Alachisoft.NCache.Tests.Serialization
     }
     public class TypeHolder { public Type Kind; }
     public class Point { public int X; }
+    public class Shelf { public Dictionary<string, int> Counts; }
 
     public class BinaryFormatterTests
     {
@@ -158,6 +159,20 @@ namespace Alachisoft.NCache.Tests.Serialization
             var item = (System.Formats.Nrbf.ClassRecord)((System.Formats.Nrbf.SZArrayRecord<System.Formats.Nrbf.SerializationRecord>)list.GetArrayRecord("_items")).GetArray()[0];
 
             Assert.Equal(("a", 2), (item.GetString("Sku"), item.GetInt32("Quantity")));
+        }
+
+        // A dictionary's pairs are referred to and written after the root, as the format has it.
+        [Fact]
+        public void DictionaryInAFieldIsReadByTheFrameworkNrbfDecoderAndRoundTrips()
+        {
+            var shelf = new Shelf { Counts = new Dictionary<string, int> { ["a"] = 2 } };
+            var bytes = new BinaryFormatter().SerializeToBytes(shelf);
+
+            var root = (System.Formats.Nrbf.ClassRecord)System.Formats.Nrbf.NrbfDecoder.Decode(new MemoryStream(bytes));
+            var pair = (System.Formats.Nrbf.ClassRecord)((System.Formats.Nrbf.SZArrayRecord<System.Formats.Nrbf.SerializationRecord>)root.GetClassRecord("Counts").GetArrayRecord("KeyValuePairs")).GetArray()[0];
+
+            Assert.Equal(("a", 2), (pair.GetString("key"), pair.GetInt32("value")));
+            Assert.Equal(2, new BinaryFormatter().RoundTrip(shelf).Counts["a"]);
         }
 
         // A List<T> as other writers lay it out: its array's elements refer forward to the items

@@ -268,8 +268,9 @@ namespace Alachisoft.NCache.Serialization.Formatters
                 _w.WriteInt32(libId);
 
             // Write member values. The format has no array inline in a class: a field's array is referred to and
-            // written later (not in an ISerializable's or a struct's members, which this reader fills at once).
-            bool arraysLater = surrogate == null && !(obj is ISerializable) && !type.IsValueType;
+            // written later (an ISerializable's too, its fixups filling its SerializationInfo; not a struct's or a
+            // surrogate's members, which this reader fills at once).
+            bool arraysLater = surrogate == null && !type.IsValueType;
             for (int i = 0; i < values.Length; i++)
                 if (arraysLater && values[i] is Array array && !_objectIds.ContainsKey(array))
                 {

@@ -476,6 +476,7 @@ internal sealed class NrbfDeserializerEngine
         var fields = hasISerializable ? null : TypeHelpers.GetSerializableMembers(type).Cast<FieldInfo>().ToArray();
 
         // ── Read each member ──────────────────────────────────────────────────
+        bool membersLater = false;
         for (int i = 0; i < tmpl.MemberNames.Length; i++)
         {
             var memberName = tmpl.MemberNames[i];
@@ -493,6 +494,7 @@ internal sealed class NrbfDeserializerEngine
                 {
                     // Forward reference — queue fixup
                     _fixups.Add(new SiFixup(si, memberName, fwd.ObjectId));
+                    membersLater = true;
                 }
                 else
                 {
@@ -534,7 +536,15 @@ internal sealed class NrbfDeserializerEngine
                     new[] { typeof(SerializationInfo), typeof(StreamingContext) },
                     null);
 
-                if (ctor != null)
+                // A member referred to forward (an array written after this record) is in the SerializationInfo only
+                // once the fixups run: the constructor runs then, on the object already handed out.
+                if (ctor != null && membersLater && !type.IsValueType)
+                {
+                    _objects[objectId] = result = TypeHelpers.CreateUninitializedObject(type);
+                    _fixups.Add(new CtorFixup(objectId, ctor, new object?[] { si, _context }));
+                    return result;
+                }
+                else if (ctor != null)
                 {
                     try { result = ctor.Invoke(new object?[] { si, _context }); }
                     catch (Exception ex)
@@ -973,7 +983,7 @@ internal sealed class NrbfDeserializerEngine
 
     private void ApplyFixups()
     {
-        foreach (var fixup in _fixups)
+        foreach (var fixup in _fixups.OrderBy(f => f is CtorFixup))
         {
             if (!_objects.TryGetValue(fixup.ObjectId, out var resolved))
             {
@@ -1107,6 +1117,28 @@ internal sealed class NrbfDeserializerEngine
 
         internal override void Apply(object? resolved)
             => _si.AddValue(_name, resolved);
+    }
+
+    private sealed class CtorFixup : Fixup
+    {
+        private readonly int _objectId;
+        private readonly ConstructorInfo _ctor;
+        private readonly object?[] _args;
+
+        internal override int ObjectId => _objectId;
+
+        internal CtorFixup(int objectId, ConstructorInfo ctor, object?[] args)
+        {
+            _objectId = objectId;
+            _ctor     = ctor;
+            _args     = args;
+        }
+
+        internal override void Apply(object? resolved)
+        {
+            try { _ctor.Invoke(resolved, _args); }
+            catch (Exception ex) { Log($"CtorFixup ISerializable ctor FAILED for {_ctor.DeclaringType?.FullName}: {ex.Message}"); }
+        }
     }
 
     // ──────────────────────────────────────────────────────────────────────
