@@ -25,6 +25,13 @@ namespace Alachisoft.NCache.Tests.Serialization
     public class TypeHolder { public Type Kind; }
     public class Point { public int X; }
     public class Shelf { public Dictionary<string, int> Counts; }
+    public class Tagged : ISerializable
+    {
+        public string[] Tags;
+        public Tagged() { }
+        protected Tagged(SerializationInfo info, StreamingContext context) { Tags = (string[])info.GetValue("Tags", typeof(string[])); }
+        public void GetObjectData(SerializationInfo info, StreamingContext context) => info.AddValue("Tags", Tags);
+    }
 
     public class BinaryFormatterTests
     {
@@ -173,6 +180,17 @@ namespace Alachisoft.NCache.Tests.Serialization
 
             Assert.Equal(("a", 2), (pair.GetString("key"), pair.GetInt32("value")));
             Assert.Equal(2, new BinaryFormatter().RoundTrip(shelf).Counts["a"]);
+        }
+
+        // An ISerializable's array comes after it: its constructor runs once the array is read, on the object shared.
+        [Fact]
+        public void ISerializableWithAnArrayMemberRoundTripsSharedAndWhole()
+        {
+            var tagged = new Tagged { Tags = new[] { "a", "b" } };
+            var back = new BinaryFormatter().RoundTrip(new List<Tagged> { tagged, tagged });
+
+            Assert.Equal(new[] { "a", "b" }, back[0].Tags);
+            Assert.Same(back[0], back[1]);
         }
 
         // A List<T> as other writers lay it out: its array's elements refer forward to the items
