@@ -24,6 +24,14 @@ namespace Alachisoft.NCache.Tests.Serialization
     }
     public class TypeHolder { public Type Kind; }
     public class Point { public int X; }
+    public class Shelf { public Dictionary<string, int> Counts; }
+    public class Tagged : ISerializable
+    {
+        public string[] Tags;
+        public Tagged() { }
+        protected Tagged(SerializationInfo info, StreamingContext context) { Tags = (string[])info.GetValue("Tags", typeof(string[])); }
+        public void GetObjectData(SerializationInfo info, StreamingContext context) => info.AddValue("Tags", Tags);
+    }
 
     public class BinaryFormatterTests
     {
@@ -158,6 +166,31 @@ namespace Alachisoft.NCache.Tests.Serialization
             var item = (System.Formats.Nrbf.ClassRecord)((System.Formats.Nrbf.SZArrayRecord<System.Formats.Nrbf.SerializationRecord>)list.GetArrayRecord("_items")).GetArray()[0];
 
             Assert.Equal(("a", 2), (item.GetString("Sku"), item.GetInt32("Quantity")));
+        }
+
+        // A dictionary's pairs are referred to and written after the root, as the format has it.
+        [Fact]
+        public void DictionaryInAFieldIsReadByTheFrameworkNrbfDecoderAndRoundTrips()
+        {
+            var shelf = new Shelf { Counts = new Dictionary<string, int> { ["a"] = 2 } };
+            var bytes = new BinaryFormatter().SerializeToBytes(shelf);
+
+            var root = (System.Formats.Nrbf.ClassRecord)System.Formats.Nrbf.NrbfDecoder.Decode(new MemoryStream(bytes));
+            var pair = (System.Formats.Nrbf.ClassRecord)((System.Formats.Nrbf.SZArrayRecord<System.Formats.Nrbf.SerializationRecord>)root.GetClassRecord("Counts").GetArrayRecord("KeyValuePairs")).GetArray()[0];
+
+            Assert.Equal(("a", 2), (pair.GetString("key"), pair.GetInt32("value")));
+            Assert.Equal(2, new BinaryFormatter().RoundTrip(shelf).Counts["a"]);
+        }
+
+        // An ISerializable's array comes after it: its constructor runs once the array is read, on the object shared.
+        [Fact]
+        public void ISerializableWithAnArrayMemberRoundTripsSharedAndWhole()
+        {
+            var tagged = new Tagged { Tags = new[] { "a", "b" } };
+            var back = new BinaryFormatter().RoundTrip(new List<Tagged> { tagged, tagged });
+
+            Assert.Equal(new[] { "a", "b" }, back[0].Tags);
+            Assert.Same(back[0], back[1]);
         }
 
         // A List<T> as other writers lay it out: its array's elements refer forward to the items
