@@ -167,9 +167,6 @@ namespace Alachisoft.NCache.SocketServer
                 _nbhost.Server.BridgeCacheFactory = SocketServer.BridgeCacheFactory;
                 _nbhost.Server.MetricsTransporterFactory = _socketServer.MetricsTransporterFactory;
 
-                // Queued only after the providers and factories above are assigned, so the bridges
-                // it starts see them. Start returns without waiting for the bridges to come up.
-                ThreadPool.QueueUserWorkItem(AutoStartBridges);
                 _licenseCheckTimer = new System.Timers.Timer();
                 _licenseCheckTimer.Interval = _lincenseCheckInterval;
                 _licenseCheckTimer.Elapsed += BridgeLicenseVerifier;
@@ -178,6 +175,10 @@ namespace Alachisoft.NCache.SocketServer
                 // The timer first fires only after a full interval, so this call checks the
                 // license once at startup instead of waiting up to a day.
                 BridgeLicenseVerifier(null, null); //explicitly calling it for the first time when bridge starts...
+                // Queued only after the providers and factories above are assigned and the license
+                // checked, so the bridges it starts see them. Start returns without waiting for the
+                // bridges to come up.
+                ThreadPool.QueueUserWorkItem(AutoStartBridges);
             }
             catch (Exception e)
             {
@@ -200,6 +201,7 @@ namespace Alachisoft.NCache.SocketServer
                 if (type == Alachisoft.NCache.Licensing.LicenseManager.LicenseType.Unavailable)
                 {
                     AppUtil.LogEvent(_source, "Bridge stopped because of license expiration.", System.Diagnostics.EventLogEntryType.Warning, 2, 1020, true);
+                    BridgeServer.LicenceRefusal = "the licence has expired";
                     // Stops every running bridge, not only those that were auto-started.
                     new BridgeServer().StopAllBridges();
                 }
@@ -220,9 +222,12 @@ namespace Alachisoft.NCache.SocketServer
                     if (DateTime.Now >= expirationDate)
                     {
                         AppUtil.LogEvent(_source, "Bridge stopped because of license expiration on " + expirationDate.ToString("dd MMMM,yyyy") + ".", System.Diagnostics.EventLogEntryType.Warning, 2, 1020, true);
+                        BridgeServer.LicenceRefusal = "the licence expired on " + expirationDate.ToString("dd MMMM,yyyy");
                         new BridgeServer().StopAllBridges();
                     }
+                    else BridgeServer.LicenceRefusal = null;
                 }
+                else BridgeServer.LicenceRefusal = null;
 
             }
             catch (Exception) { }

@@ -21,6 +21,9 @@ namespace Alachisoft.NCache.Management
         /// <summary>The node checks the cache service makes too: port probe, sign-in, installation type.</summary>
         private static readonly CacheServer s_node = new CacheServer();
 
+        /// <summary>Why the bridge daemon's last licence check stopped the bridges; while set, every start of a bridge is refused with it.</summary>
+        internal static string LicenceRefusal { get; set; }
+
         /// <summary>The port the bridge's caches connect to.</summary>
         public static int BridgeServerPort { get; set; }
 
@@ -53,6 +56,8 @@ namespace Alachisoft.NCache.Management
             BridgeConfiguration config = BridgeConfigurationManager.GetBridgeConfiguration(bridgeName);
             if (config == null)
                 throw new ManagementException("Bridge '" + bridgeName + "' is not registered on this node.");
+            if (LicenceRefusal != null)
+                throw new ManagementException("Bridge '" + bridgeName + "' is not started: " + LicenceRefusal);
             lock (s_bridges)
             {
                 if (s_bridges.ContainsKey(bridgeName))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common;
+using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.Management
 {
@@ -15,6 +16,9 @@ namespace Alachisoft.NCache.Management
     {
         private readonly Dictionary<string, Cache> _caches = new Dictionary<string, Cache>(StringComparer.OrdinalIgnoreCase);
         private readonly object _sync = new object();
+
+        /// <summary>Why billing or the licence has stopped the caches for good; while set, every start of a cache here is refused with it.</summary>
+        public string StopReason { get; private set; }
 
         /// <summary>Raised with the name of each cache started here, at the service's start or later.</summary>
         public event Action<string> CacheStarted;
@@ -37,6 +41,8 @@ namespace Alachisoft.NCache.Management
         /// <summary>Starts the named cache as the configuration file defines it; a running cache of that name is kept.</summary>
         public Cache StartCache(string configFile, string cacheName)
         {
+            if (StopReason != null)
+                throw new ManagementException("Cache '" + cacheName + "' is not started: " + StopReason);
             lock (_sync)
             {
                 Cache cache;
@@ -70,8 +76,10 @@ namespace Alachisoft.NCache.Management
             return wasRunning;
         }
 
-        public void StopAllCaches()
+        /// <summary>Stops every cache; with a reason, for good: every later start is refused with it.</summary>
+        public void StopAllCaches(string reason = null)
         {
+            StopReason = reason ?? StopReason;
             string[] names;
             lock (_sync)
             {

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Common;
@@ -364,18 +365,23 @@ namespace Alachisoft.NCache.Tests.Service
         }
 
         [Fact]
-        public void LicenceExpiryStopsTheCaches()
+        public void LicenceMonitorsStopIsKeptAgainstAManagementStart()
         {
             using (new ServiceInstall(("demoCache", true, ServiceInstall.FreePort())))
             {
                 ServiceConfiguration.Load();
                 ServiceHost host = new ServiceHost();
                 host.Start();
+                // A licence monitor of its own, its hourly check run at once on this install that is not activated.
+                object monitor = Activator.CreateInstance(typeof(LicenseMonitor), nonPublic: true);
+                ((IDisposable)typeof(LicenseMonitor).GetField("_notificationTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor)).Dispose();
                 try
                 {
                     Assert.Equal(new[] { "demoCache" }, CacheProvider.Provider.RunningCaches);
-                    // What the licence monitor calls when it finds the licence expired.
-                    LicenseManager.OnLicenseExpiration.Invoke();
+                    typeof(LicenseMonitor).GetMethod("OnNotifyUser", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(monitor, new object[] { null, null });
+                    Assert.Empty(CacheProvider.Provider.RunningCaches);
+                    using (ICacheServer server = new NCacheRPCService("127.0.0.1").GetCacheServer(TimeSpan.FromSeconds(30)))
+                        Assert.Contains("the licence has expired", Assert.ThrowsAny<Exception>(() => server.StartCache("demoCache", "127.0.0.1", null, null, null)).Message);
                     Assert.Empty(CacheProvider.Provider.RunningCaches);
                 }
                 finally
@@ -386,7 +392,7 @@ namespace Alachisoft.NCache.Tests.Service
         }
 
         [Fact]
-        public async Task HourlyServiceWithoutEntitlementStartsNoCache()
+        public async Task HourlyServiceWithoutEntitlementStartsNoCacheAndRefusesAManagementStart()
         {
             int respPort = ServiceInstall.FreePort();
             Environment.SetEnvironmentVariable("NC_IS_HOURLY", "true");
@@ -397,6 +403,10 @@ namespace Alachisoft.NCache.Tests.Service
                 try
                 {
                     await service.StartAsync(CancellationToken.None);
+                    Assert.Empty(CacheProvider.Provider.RunningCaches);
+                    // A management start (the web manager's Start takes the same call) is refused with the reason.
+                    using (ICacheServer server = new NCacheRPCService("127.0.0.1").GetCacheServer(TimeSpan.FromSeconds(30)))
+                        Assert.Contains("billing safety-net", Assert.ThrowsAny<Exception>(() => server.StartCache("demoCache", "127.0.0.1", null, null, null)).Message);
                     Assert.Empty(CacheProvider.Provider.RunningCaches);
                     using (TcpClient client = new TcpClient())
                         Assert.Throws<SocketException>(() => client.Connect(IPAddress.Loopback, respPort));
@@ -433,7 +443,7 @@ namespace Alachisoft.NCache.Tests.Service
                     ConfigMapStore = new MockUsageReportingStore(),
                     Clock = () => now
                 };
-                billing.StopCachesRequested += _ => host.StopAllCaches();
+                billing.StopCachesRequested += host.StopAllCaches;
                 try
                 {
                     billing.Start();

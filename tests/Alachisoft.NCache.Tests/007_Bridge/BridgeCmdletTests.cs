@@ -97,6 +97,28 @@ namespace Alachisoft.NCache.Tests.Bridge
         }
 
         [Fact]
+        public void StartBridgeIsRefusedAfterTheDaemonsLicenceCheckFoundNoLicence()
+        {
+            // The bridge daemon's licence check, as it runs at its start and daily, on this install that is not activated.
+            typeof(NBridgeHost).GetMethod("BridgeLicenseVerifier", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(new NBridgeHost(), new object[] { null, null });
+            try
+            {
+                var (_, errors) = RunAgainstBridgeService(
+                    Cache(ClientServerFixture.CacheName + ".west", "passive", "127.0.0.1:" + _fixture.Connections.Port) + Cache("sourceCache.east", "active", "127.0.0.1:1"), false,
+                    "Start-Bridge", ("Name", "bridgeCmdlet"), ("Server", "127.0.0.1"));
+
+                Assert.Contains("Failed to start bridge 'bridgeCmdlet'. Error: Bridge 'bridgeCmdlet' is not started: the licence has expired", errors);
+                Assert.False(new BridgeServer().GetRunningBridges().ContainsKey("bridgeCmdlet"));
+            }
+            finally
+            {
+                new BridgeServer().StopAllBridges();
+                // This process's bridge service has no daemon of its own: the other tests' bridges start as before the check.
+                typeof(BridgeServer).GetProperty("LicenceRefusal", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            }
+        }
+
+        [Fact]
         public void StartBridgeReachesTheBridgeServiceOnThePortItIsGiven()
         {
             try

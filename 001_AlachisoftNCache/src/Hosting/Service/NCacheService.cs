@@ -125,7 +125,7 @@ public class NCacheService : BackgroundService
         /// </summary>
         private void StopAllCaches(string message)
         {
-            _serviceHost.StopAllCaches();
+            _serviceHost.StopAllCaches("caches stopped by billing safety-net: " + message);
             AppUtil.LogEvent("NCacheSvc", $"NCacheServic.StopAllCaches : Caches stopped by billing safety-net: {message}", EventLogEntryType.Warning, EventCategories.Information, EventID.NCacheGeneral);
         }
 

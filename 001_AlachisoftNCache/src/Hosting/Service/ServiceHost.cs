@@ -44,15 +44,12 @@ namespace Alachisoft.NCache.Hosting.Service
         private Alachisoft.NCache.MetricServer.MetricServer _metricServer;
         private readonly Dictionary<string, MetricsPublisher> _publishers = new Dictionary<string, MetricsPublisher>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Set once billing or the licence has stopped the caches; a later Start then starts none.</summary>
-        private volatile bool _cachesStopped;
-
         public static string ConfigFile => Path.Combine(AppUtil.InstallDir, "config", "config.ncconf");
 
         public void Start()
         {
             // The licence monitor runs on server installations and stops the caches once the licence has expired.
-            LicenseManager.OnLicenseExpiration = StopAllCaches;
+            LicenseManager.OnLicenseExpiration = () => StopAllCaches("the licence has expired");
             LicenseMonitor.VerifyLicenseMonitoring();
 
             CacheProvider.Provider = _cacheServer;
@@ -68,7 +65,7 @@ namespace Alachisoft.NCache.Hosting.Service
                 try { TlsInitializationService.InitializeTlsCertificates(); }
                 catch (Exception e) { AppUtil.LogEvent("NCacheSvc", "ServiceHost.Start: TLS certificate: " + e.Message, EventLogEntryType.Error, EventCategories.Error, EventID.NCacheGeneral); }
             }
-            if (!_cachesStopped)
+            if (_cacheServer.StopReason == null)
                 StartCaches();
 
             _healthMonitor = new HealthMonitor(Verify, HealthInterval);
@@ -109,12 +106,11 @@ namespace Alachisoft.NCache.Hosting.Service
                 CacheProvider.Provider = null;
         }
 
-        /// <summary>Stops every cache, for good: the service keeps running without them.</summary>
-        public void StopAllCaches()
+        /// <summary>Stops every cache, for good: the service keeps running without them and refuses every start with the reason.</summary>
+        public void StopAllCaches(string reason)
         {
-            _cachesStopped = true;
             StopPublishers();
-            _cacheServer.StopAllCaches();
+            _cacheServer.StopAllCaches(reason);
         }
 
         private void StopPublishers()
