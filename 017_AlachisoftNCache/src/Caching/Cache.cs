@@ -199,6 +199,20 @@ namespace Alachisoft.NCache.Caching
         }
 
         /// <summary>
+        /// Takes the settings a running cache changes in place: the log's levels here, the size,
+        /// clean-up interval and eviction in each layer down to the store; the items stay.
+        /// </summary>
+        public void ApplyHotConfiguration(HotConfig hotConfig)
+        {
+            CheckRunning();
+            _configuration.Log = hotConfig.Log;
+            _configuration.CleanInterval = hotConfig.CleanInterval;
+            _configuration.Storage.Size = hotConfig.CacheMaxSize / (1024 * 1024);
+            ((NCacheLogger)_context.NCacheLog).SetLevels(LogProperties(hotConfig.Log));
+            _context.CacheImpl.ApplyHotConfiguration(hotConfig);
+        }
+
+        /// <summary>
         /// The properties the topologies are made from: the cache's own, with its cache class
         /// under <c>cache-classes</c>.
         /// </summary>

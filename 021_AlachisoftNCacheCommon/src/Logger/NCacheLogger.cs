@@ -50,13 +50,7 @@ namespace Alachisoft.NCache.Common.Logger
         public string Initialize(IDictionary properties, string partitionID, string cacheName, bool isStartedAsMirror, bool inproc, bool isBridgeCache = false, bool addConsoleAppender = false)
         {
             if (properties != null)
-            {
-                bool enabled = ReadFlag(properties, "enabled", true);
-                _error = enabled && ReadFlag(properties, "trace-errors", true);
-                _warn = enabled && ReadFlag(properties, "trace-warnings", _error);
-                _info = enabled && ReadFlag(properties, "trace-notices", false);
-                _debug = enabled && ReadFlag(properties, "trace-debug", false);
-            }
+                SetLevels(properties);
 
             string directory = properties != null && properties["log-path"] is string logPath && logPath.Trim().Length > 0
                 ? logPath.Trim()
@@ -69,6 +63,16 @@ namespace Alachisoft.NCache.Common.Logger
 
             Open(directory, name, addConsoleAppender);
             return Path.GetFileName(LogFilePath);
+        }
+
+        /// <summary>The levels written from now on, from the cache's "log" settings (enabled, trace-errors, trace-warnings, trace-notices, trace-debug).</summary>
+        public void SetLevels(IDictionary properties)
+        {
+            bool enabled = ReadFlag(properties, "enabled", true);
+            _error = enabled && ReadFlag(properties, "trace-errors", true);
+            _warn = enabled && ReadFlag(properties, "trace-warnings", _error);
+            _info = enabled && ReadFlag(properties, "trace-notices", false);
+            _debug = enabled && ReadFlag(properties, "trace-debug", false);
         }
 
         /// <summary>API call log: one CSV file per session in the given folder.</summary>

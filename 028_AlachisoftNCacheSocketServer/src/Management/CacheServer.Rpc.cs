@@ -113,10 +113,12 @@ namespace Alachisoft.NCache.Management
             config.Name = cacheId;
             if (!CacheConfigManager.SaveConfiguration(config, overwrite))
                 return false;
+            // A running cache takes its size, clean-up interval, eviction and logging in place and keeps its items; the rest waits for its next start.
             if (hotApply && IsRunning(cacheId))
             {
-                StopCache(cacheId);
-                StartServedCache(cacheId);
+                Config.Dom.CacheServerConfig applied = DomHelper.convertToOldDom(config);
+                Config.Dom.EvictionPolicy eviction = config.CacheSettings?.EvictionPolicy ?? new Config.Dom.EvictionPolicy();
+                RunningCache(cacheId).ApplyHotConfiguration(new Caching.HotConfig { CacheMaxSize = applied.Storage.Size * 1024 * 1024, CleanInterval = applied.CleanInterval, Log = applied.Log, EvictionEnabled = eviction.Enabled, EvictionPolicy = eviction.Policy, EvictionRatio = eviction.EvictionRatio });
             }
             return true;
         }

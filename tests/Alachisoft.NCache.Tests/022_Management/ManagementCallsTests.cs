@@ -55,6 +55,35 @@ namespace Alachisoft.NCache.Tests.Management
             Assert.Equal(128, running.Configuration.Storage.Size);
         }
 
+        /// <summary>A hot apply of a smaller size and another eviction ratio reaches the running cache in place: its items stay and a write past the new size is refused.</summary>
+        [Fact]
+        public void HotApplyResizesTheRunningCacheAndKeepsItsItems()
+        {
+            const string cache = ManagementServiceFixture.CacheName;
+            Caching.Cache running = _fixture.Server.GetCacheInstanceIgnoreReplica(cache, null, null, false, false, false, null, false);
+            for (int i = 0; i < 30; i++) Cache.LocalCacheFixture.Set(running, "sized" + i, "v" + i);
+            using (ICacheServer server = Connect())
+            {
+                NewDom.CacheServerConfig config = server.GetNewConfiguration(cache);
+                config.CacheSettings.Storage.Size = 1;
+                config.CacheSettings.EvictionPolicy = new Config.Dom.EvictionPolicy { Enabled = true, Policy = "lru", EvictionRatio = 7 };
+                try
+                {
+                    Assert.True(server.RegisterCache(cache, config, "", true, null, null, true));
+
+                    Assert.Equal(1024 * 1024, server.GetStatistics(cache).MaxSize);
+                    Assert.Equal(7m, ((Caching.Topologies.Local.IndexedLocalCache)running.Context.CacheImpl.InternalCache).Eviction.EvictionRatio);
+                    for (int i = 0; i < 30; i++) Assert.Equal("v" + i, Cache.LocalCacheFixture.Get(running, "sized" + i));
+                    Assert.Throws<OperationFailedException>(() => running.Insert("sizedBig", new byte[1024 * 1024], null, null, null, null, null, null, Cache.LocalCacheFixture.Flag(), null, 0, Alachisoft.NCache.Common.Locking.LockAccessType.IGNORE_LOCK, null, null, Cache.LocalCacheFixture.Context(), null, null));
+                }
+                finally
+                {
+                    config.CacheSettings.Storage.Size = 64;
+                    server.RegisterCache(cache, config, "", true, null, null, true);
+                }
+            }
+        }
+
         [Fact]
         public void CallsForACacheThatIsNotRegisteredFailAsManagementErrors()
         {

@@ -109,16 +109,24 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             Assert.False(File.Exists(Path.Combine(_fixture.Dir, "copied", "config.ncconf")));
         }
 
+        /// <summary>The running cache takes the logging in place and keeps its items.</summary>
         [Fact]
         public void CacheLoggingIsSetInTheNodesConfiguration()
         {
+            Caching.Cache cache = _fixture.Server.GetCacheInstanceIgnoreReplica(ManagementServiceFixture.CacheName, null, null, false, false, false, null, false);
+            for (int i = 0; i < 30; i++) Tests.Cache.LocalCacheFixture.Set(cache, "logged" + i, "v" + i);
             var (output, errors) = Run("Set-NCacheLogging", ("CacheName", ManagementServiceFixture.CacheName), ("Enable", "true"), ("Level", "Detail"), ("Server", "127.0.0.1"));
             string config = File.ReadAllText(Path.Combine(_fixture.Dir, "config", "config.ncconf"));
+            bool debug = cache.Context.NCacheLog.IsDebugEnabled;
+            string[] kept = Enumerable.Range(0, 30).Select(i => Tests.Cache.LocalCacheFixture.Get(cache, "logged" + i)).ToArray();
             Run("Set-NCacheLogging", ("CacheName", ManagementServiceFixture.CacheName), ("Enable", "false"), ("Server", "127.0.0.1"));
 
             Assert.Equal("", errors);
             Assert.Contains("enabled, level 'Detail'", output);
             Assert.Contains("trace-debug=\"true\"", config);
+            Assert.True(debug);
+            Assert.False(cache.Context.NCacheLog.IsErrorEnabled);
+            Assert.Equal(Enumerable.Range(0, 30).Select(i => "v" + i), kept);
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
         /// <summary>The items kept under a user's dependency, which the extensible dependency manager's workers evaluate.</summary>
         private readonly Dictionary<object, ExtensibleDependency> _extensibleIndex = new Dictionary<object, ExtensibleDependency>();
         private readonly ExtensibleDependencyManager<ExtensibleDependency> _extensibleDependencyMgr;
-        private readonly int _cleanInterval;
+        private int _cleanInterval;
         private Timer _timer;
         private int _cleaning;
 
@@ -39,10 +39,11 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
         /// <summary>Set on the member that holds a partition's data, whose cleanups its replica follows.</summary>
         public bool IsSubCoordinatorNode { get; set; }
 
-        /// <summary>Seconds between two cleanups.</summary>
+        /// <summary>Seconds between two cleanups; a running manager cleans at the new interval from now on.</summary>
         public int CleanInterval
         {
             get { return _cleanInterval; }
+            set { lock (this) { _cleanInterval = value; _timer?.Change(value * 1000, value * 1000); } }
         }
 
         public void Start()

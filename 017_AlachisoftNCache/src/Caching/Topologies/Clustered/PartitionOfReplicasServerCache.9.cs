@@ -388,6 +388,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
     public override void ApplyHotConfiguration(HotConfig hotConfig)
     {
+      base.ApplyHotConfiguration(hotConfig);
       if (_mirrorCache != null)
       {
         _mirrorCache.ApplyHotConfiguration(hotConfig);

@@ -56,6 +56,17 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             set { _cacheStore.MaxSize = value; }
         }
 
+        /// <summary>The eviction settings the running cache last took (on/off, policy, ratio); the store evicts nothing, so a write that does not fit <see cref="MaxSize"/> is refused.</summary>
+        public HotConfig Eviction { get; private set; }
+
+        /// <summary>Takes the size, clean-up interval and eviction settings of a hot apply in place; the items stay.</summary>
+        public override void ApplyHotConfiguration(HotConfig hotConfig)
+        {
+            MaxSize = hotConfig.CacheMaxSize;
+            _context.ExpiryMgr.CleanInterval = hotConfig.CleanInterval;
+            Eviction = hotConfig;
+        }
+
         internal override CacheAddResult AddInternal(object key, CacheEntry cacheEntry, bool isUserOperation, OperationContext operationContext)
         {
             switch (_cacheStore.Add(key, cacheEntry))
