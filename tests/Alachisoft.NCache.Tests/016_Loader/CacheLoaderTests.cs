@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Alachisoft.NCache.Caching.CacheLoader;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Util;
+using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Management.ServiceControl;
 using Alachisoft.NCache.Runtime.CacheLoader;
 using Alachisoft.NCache.SocketServer;
 using Alachisoft.NCache.Tests.Cache;
@@ -42,6 +45,13 @@ namespace Alachisoft.NCache.Tests.Loader
             LocalCacheFixture.Set(Caches[_cacheName], dataset, value);
             return value;
         }
+    }
+
+    /// <summary>A user loader whose load lasts until the test ends it.</summary>
+    public class SlowLoader : RecordingLoader, ICacheLoader
+    {
+        public static readonly ManualResetEventSlim Loading = new ManualResetEventSlim(), Release = new ManualResetEventSlim();
+        object ICacheLoader.LoadDatasetOnStartup(string dataset) { Loading.Set(); Release.Wait(60000); return null; }
     }
 
     /// <summary>A cache whose configuration names a loader, started the way the service starts it.</summary>
@@ -157,6 +167,51 @@ namespace Alachisoft.NCache.Tests.Loader
             {
                 cache?.Dispose();
                 host.OnStop();
+            }
+        }
+
+        /// <summary>A cache stopped while it loads through the loader service leaves its service running, and SIGTERM then stops it with exit 0.</summary>
+        [Fact]
+        public void CacheStoppedWhileItLoadsLeavesTheServiceToStopCleanly()
+        {
+            int management = RespServerFixture.FreePort();
+            File.WriteAllText(Path.Combine(_root, "bin", "service", "Alachisoft.NCache.Daemon.dll.config"), "<configuration><appSettings><add key=\"NCacheServer.BindToClusterIP\" value=\"127.0.0.1\"/>" +
+                string.Concat(new[] { "Port", "ServiceHttpPort", "MonitorServerPort" }.Select(k => "<add key=\"NCacheServer." + k + "\" value=\"" + RespServerFixture.FreePort() + "\"/>")) +
+                "<add key=\"NCacheServer.ManagementPort\" value=\"" + management + "\"/><add key=\"NCacheServer.LoaderServicePort\" value=\"" + _loaderPort + "\"/>" +
+                "<add key=\"NCacheServer.CacheLoaderStartupDelay\" value=\"1\"/></appSettings></configuration>");
+            Directory.CreateDirectory(Path.Combine(_root, "config"));
+            Directory.CreateDirectory(Path.Combine(_root, "deploy", "loaderStop"));
+            File.Copy(typeof(SlowLoader).Assembly.Location, Path.Combine(_root, "deploy", "loaderStop", "Alachisoft.NCache.Tests.dll"));
+            File.WriteAllText(Path.Combine(_root, "config", "config.ncconf"),
+                "<configuration><cache-config cache-name=\"loaderStop\"><cache-settings inproc=\"False\" auto-start=\"True\"><logging enabled=\"False\"/>" +
+                "<storage type=\"heap\" cache-size=\"64\"/><cache-topology topology=\"local-cache\"/><cache-loader enabled=\"True\" retries=\"0\" retry-interval=\"0\">" +
+                "<provider assembly-name=\"Alachisoft.NCache.Tests\" class-name=\"" + typeof(SlowLoader).FullName + "\" full-name=\"Alachisoft.NCache.Tests.dll\"/>" +
+                "<dataset name=\"products\" load-at-startup=\"True\"/></cache-loader></cache-settings></cache-config></configuration>");
+            var host = new NLoaderHost();
+            host.OnStart();
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardError = true };
+            start.ArgumentList.Add(typeof(Alachisoft.NCache.Hosting.Service.NCacheService).Assembly.Location);
+            start.Environment["NCACHE_INSTALL_DIR"] = _root;
+            using (Process service = Process.Start(start))
+            {
+                try
+                {
+                    var stderr = service.StandardError.ReadToEndAsync();
+                    Assert.True(SlowLoader.Loading.Wait(60000), "the load did not start");
+                    Thread.Sleep(1000); // the heartbeat has asked the loader service and sleeps
+                    using (ICacheServer server = new NCacheRPCService("127.0.0.1", management).GetCacheServer(TimeSpan.FromSeconds(30), true))
+                        server.StopCache("loaderStop", null, null, false, false);
+                    Thread.Sleep(1000);
+                    Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                    Assert.True(service.WaitForExit(30000), "the service did not stop");
+                    Assert.True(service.ExitCode == 0, "exit " + service.ExitCode + ": " + stderr.Result);
+                }
+                finally
+                {
+                    if (!service.HasExited) service.Kill(true);
+                    SlowLoader.Release.Set();
+                    host.OnStop();
+                }
             }
         }
 

@@ -56,7 +56,8 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                 // Start again after it has run throws.
                 if (_thread == null)
                 {
-                    _thread = new Thread(Run);
+                    // Stop's interrupt may find Run asleep outside its handler; it ends the thread there.
+                    _thread = new Thread(() => { try { Run(); } catch (ThreadInterruptedException) { } });
                 }
                 Running = true;
                 _thread.Name = "LoaderSvcHeartbeat";
@@ -150,8 +151,8 @@ namespace Alachisoft.NCache.Caching.CacheLoader
 
                             break;
                         }
-                        // An interrupt during this sleep is not caught by this handler and escapes
-                        // the thread.
+                        // An interrupt during this sleep is not caught by this handler; it ends the
+                        // thread where Start runs it.
                         Thread.Sleep(PoolingThreshold); // Rest for a while on ErrorState..
                         retryCount++;
                     
