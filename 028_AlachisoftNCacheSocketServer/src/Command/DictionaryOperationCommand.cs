@@ -52,5 +52,15 @@ namespace Alachisoft.NCache.SocketServer.Command
                     return new DataTypeResponse { intCollectionResponse = new IntCollectionResponse { value = removed }, returnType = DataTypeResponse.ReturnType.IntCollection };
             }
         }
+
+        protected override string MethodName(DataTypes dataTypes)
+        {
+            switch (dataTypes.dictionaryCommand.type)
+            {
+                case Common.Protobuf.DictionaryCommand.Type.DICTIONARY_ADD: return "DictionaryAdd";
+                case Common.Protobuf.DictionaryCommand.Type.DICTIONARY_GET: return "DictionaryGet";
+                default: return "DictionaryRemove";
+            }
+        }
     }
 }

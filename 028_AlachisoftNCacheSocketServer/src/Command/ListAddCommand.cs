@@ -25,5 +25,7 @@ namespace Alachisoft.NCache.SocketServer.Command
             cache.ListAddWithoutIndex(operation, NewContext());
             return new DataTypeResponse { voidCollectionResponse = new VoidCollectionResponse(), returnType = DataTypeResponse.ReturnType.Void };
         }
+
+        protected override string MethodName(DataTypes dataTypes) => "ListAdd";
     }
 }

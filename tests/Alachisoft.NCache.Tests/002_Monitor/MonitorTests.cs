@@ -197,7 +197,7 @@ namespace Alachisoft.NCache.Tests.Monitor
             public void DisposeWidget() { }
         }
 
-        /// <summary>A client's data-type call made while the console logs reaches it with the client and its arguments.</summary>
+        /// <summary>A client's data-type calls (creating, and adding to, a list and a dictionary) made while the console logs reach it with the client and their arguments.</summary>
         [Fact]
         public void ClientCallsMadeWhileAPILoggingIsOnReachTheConsole()
         {
@@ -212,7 +212,10 @@ namespace Alachisoft.NCache.Tests.Monitor
                 controller.StartLogging();
                 using (ICache cache = CacheManager.GetCache(RespServerFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", connections.Port) } }))
                 {
-                    cache.DataTypeManager.CreateList<string>("logged:list");
+                    cache.DataTypeManager.CreateList<string>("logged:list").Add("a");
+                    var dictionary = cache.DataTypeManager.CreateDictionary<string, int>("logged:dict");
+                    dictionary.Add("a", 1);
+                    dictionary["b"] = 2;
                     cache.Insert("logged:key", "v");
                 }
 
@@ -221,6 +224,11 @@ namespace Alachisoft.NCache.Tests.Monitor
                 Assert.Equal("logged:list", item.RuntimeParameters["name"]);
                 Assert.Equal("127.0.0.1", item.InstanceID);
                 Assert.False(string.IsNullOrEmpty(item.ClientID));
+                foreach (string call in new[] { "ListAdd logged:list", "createdictionary logged:dict", "DictionaryAdd logged:dict", "DictionaryAdd logged:dict" })
+                {
+                    Assert.True(widget.Items.TryTake(out item, TimeSpan.FromSeconds(20)), call + " did not reach the console");
+                    Assert.Equal(call, item.MethodName + " " + item.RuntimeParameters["name"]);
+                }
                 Assert.True(widget.Items.TryTake(out item, TimeSpan.FromSeconds(20)), "the key-value call did not reach the console");
                 Assert.Equal("logged:key", item.RuntimeParameters["key"]);
                 controller.StopLogging();
