@@ -247,6 +247,8 @@ namespace Alachisoft.NCMonitor.Components.Model.Management
         {
             id = "ClientStatsCollector" + id.ToLower();
 
+            // The connect and the running servers' stats both register a node's task, each on its own thread.
+            lock (_dictClientStatsToken)
             if (!_dictClientStatsToken.ContainsKey(id))
             {
                 ClientStatsCollector serverStatsCollectornew = new ClientStatsCollector(node, this);
