@@ -111,6 +111,10 @@ namespace Alachisoft.NCache.Management
             if (string.Equals(config.Name, cacheId, StringComparison.OrdinalIgnoreCase))
                 cacheId = config.Name;
             config.Name = cacheId;
+            // A member the servers list at its own cluster port keeps that port: a configuration applied to every member was read from one of them.
+            int ownPort = CacheConfigManager.GetConfiguredCache(cacheId)?.CacheSettings?.CacheTopology?.ClusterSettings?.Channel.TcpPort ?? 0;
+            if (ownPort != 0 && config.CacheDeployment?.Servers.NodesList.Exists(node => node.Port == ownPort) == true)
+                config.CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort = ownPort;
             if (!CacheConfigManager.SaveConfiguration(config, overwrite))
                 return false;
             // A running cache takes its size, clean-up interval, eviction and logging in place and keeps its items; the rest waits for its next start.
@@ -132,6 +136,9 @@ namespace Alachisoft.NCache.Management
         {
             if (!RegisterCache(cacheId, config, partId, overwrite, userId, password, hotApply))
                 return false;
+            // A member's RESP listener binds its own address (or, with none, its client-server IP), not that of the member the entry was read from.
+            if (respServerConfig?.ContainsKey("bind-ip") == true)
+                respServerConfig["bind-ip"] = GetRespServerConfig(cacheId)?["bind-ip"] ?? "";
             if (respServerConfig != null)
                 WriteRespEntry(cacheId, respServerConfig);
             if (enableResp)

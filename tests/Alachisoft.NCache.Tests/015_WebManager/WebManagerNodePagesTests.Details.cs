@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Management;
@@ -50,6 +53,36 @@ namespace Alachisoft.NCache.Tests.WebManager
                 Assert.Equal("true", await response.Content.ReadAsStringAsync());
                 Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(name).CacheSettings.Storage.Size == 48, 10000));
                 Assert.Equal(10, CacheConfigManager.GetConfiguredCache(name).CacheSettings.EvictionPolicy.EvictionRatio);
+            }
+            finally
+            {
+                _fixture.Server.UnregisterCache(name, null, null, null, false, false, false);
+            }
+        }
+
+        /// <summary>This node is the member on cluster port 15390 of a cache whose other member listens on 15490; the page read the other member's configuration, and the apply leaves this node its own port.</summary>
+        [Fact]
+        public async Task DetailsPageApplyKeepsTheNodesOwnClusterPort()
+        {
+            string name = AddClusteredCache(), file = CacheConfigManager.ConfigFile;
+            void Edit(string from, string to) => File.WriteAllText(file, File.ReadAllText(file).Replace(from, to));
+            Edit("tcp-port=\"7913\"/></cluster-settings></cache-topology></cache-settings><cache-deployment><servers><server-node ip=\"127.0.0.1\"/>",
+                "tcp-port=\"15490\"/></cluster-settings></cache-topology></cache-settings><cache-deployment><servers><server-node ip=\"127.0.0.1\" port=\"15390\"/><server-node ip=\"127.0.54.1\" port=\"15490\"/>");
+            using var client = _factory.CreateClient();
+            try
+            {
+                await client.GetStringAsync("/ClusteredCaches");
+                string html = await client.GetStringAsync("/ClusteredCaches/Details?configId=" + name);
+                Edit("tcp-port=\"15490\"", "tcp-port=\"15390\"");
+                await client.PostAsync("/ClusteredCaches/Details?handler=ApplyBasicConfiguration", new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["configId"] = name, ["cachesize"] = "48", ["compressionEnabled"] = "false", ["thresholdsize"] = "100", ["errorlogging"] = "false", ["autostart"] = "false",
+                    ["evictionEnabled"] = "true", ["policy"] = "lru", ["percentage"] = "5", ["priority"] = "normal", ["isHotApply"] = "false",
+                    ["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value
+                }));
+
+                Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(name).CacheSettings.Storage.Size == 48, 10000));
+                Assert.Equal(15390, CacheConfigManager.GetConfiguredCache(name).CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort);
             }
             finally
             {

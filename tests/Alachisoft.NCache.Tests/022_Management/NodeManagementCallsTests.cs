@@ -77,6 +77,29 @@ namespace Alachisoft.NCache.Tests.Management
             }
         }
 
+        /// <summary>A RESP entry read from another member and applied here takes its settings but not that member's address: this member's listener keeps its own.</summary>
+        [Fact]
+        public void AnAppliedRespEntryKeepsThisMembersBindAddress()
+        {
+            const string cache = "respBindCache";
+            using (ICacheServer server = Connect())
+            {
+                NewDom.CacheServerConfig config = server.GetNewConfiguration(ManagementServiceFixture.CacheName);
+                try
+                {
+                    server.RegisterCache(cache, config, "", true, null, null, false, null, "", null, true, 15382);
+                    server.RegisterCache(cache, config, "", true, null, null, false, null, "", null, respServerConfig: new System.Collections.Hashtable { ["port"] = "15382", ["bind-ip"] = "127.0.54.1", ["max-connections"] = "500" });
+
+                    Assert.Equal("", server.GetRespServerConfig(cache)["bind-ip"]);
+                    Assert.Equal("500", server.GetRespServerConfig(cache)["max-connections"]);
+                }
+                finally
+                {
+                    server.UnregisterCache(cache, "", null, null, false, false, false);
+                }
+            }
+        }
+
         [Fact]
         public void TlsRestartReadsTheNodeAndLeavesServicesThatDoNotRunAlone()
         {
