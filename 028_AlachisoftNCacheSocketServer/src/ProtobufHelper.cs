@@ -48,28 +48,7 @@ namespace Alachisoft.NCache.SocketServer
             if (dependency == null || dependency.Length == 0)
                 return null;
             Span<byte> buffer = dependency;
-            List<ExpirationHint> hints = new List<ExpirationHint>();
-            AddDependencyHints(cache, key, DependencyTypesHelper.DeserializeDependency(ref buffer), hints);
-            if (hints.Count == 0)
-                return null;
-            return hints.Count == 1 ? hints[0] : AggregateExpirationHint.Create(cache.Context.FakeObjectPool, hints.ToArray());
-        }
-
-        private static void AddDependencyHints(Caching.Cache cache, string key, CacheDependency dependency, List<ExpirationHint> hints)
-        {
-            if (dependency is CustomDependency custom)
-            {
-                ExpirationHint hint = cache.GetCustomDependency(key, custom.ProviderName, custom.Parameters);
-                if (hint != null)
-                    hints.Add(hint);
-            }
-            else if (dependency.DependencyType == DependencyType.CacheDependency || dependency.DependencyType == DependencyType.AggregateDependency)
-            {
-                foreach (CacheDependency inner in dependency.Dependencies)
-                    AddDependencyHints(cache, key, inner, hints);
-            }
-            else
-                throw new OperationFailedException("The item '" + key + "' names a " + dependency.DependencyType + ", which this cache does not support.");
+            return cache.GetDependencyHint(key, DependencyTypesHelper.DeserializeDependency(ref buffer));
         }
 
         /// <summary>Tags as the cache's query info holds them: the type and the list of tags.</summary>

@@ -4,6 +4,7 @@ using Alachisoft.NCache.Caching.AutoExpiration;
 using Alachisoft.NCache.Caching.DatasourceProviders;
 using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.Runtime.CustomDependencyProviders;
+using Alachisoft.NCache.Runtime.Dependencies;
 using Alachisoft.NCache.Runtime.Exceptions;
 
 namespace Alachisoft.NCache.Caching
@@ -72,6 +73,36 @@ namespace Alachisoft.NCache.Caching
                 return null;
             dependency.Initialize();
             return new AutoExpiration.ExtensibleDependency(dependency);
+        }
+
+        /// <summary>
+        /// The hint of an item's dependency: a custom dependency is made by the cache's provider it
+        /// names, alone or inside an aggregate; other kinds are refused, as this cache keeps no hints for them.
+        /// </summary>
+        public ExpirationHint GetDependencyHint(string key, CacheDependency dependency)
+        {
+            List<ExpirationHint> hints = new List<ExpirationHint>();
+            AddDependencyHints(key, dependency, hints);
+            if (hints.Count == 0)
+                return null;
+            return hints.Count == 1 ? hints[0] : AggregateExpirationHint.Create(_context.FakeObjectPool, hints.ToArray());
+        }
+
+        private void AddDependencyHints(string key, CacheDependency dependency, List<ExpirationHint> hints)
+        {
+            if (dependency is CustomDependency custom)
+            {
+                ExpirationHint hint = GetCustomDependency(key, custom.ProviderName, custom.Parameters);
+                if (hint != null)
+                    hints.Add(hint);
+            }
+            else if (dependency.DependencyType == DependencyType.CacheDependency || dependency.DependencyType == DependencyType.AggregateDependency)
+            {
+                foreach (CacheDependency inner in dependency.Dependencies)
+                    AddDependencyHints(key, inner, hints);
+            }
+            else
+                throw new OperationFailedException("The item '" + key + "' names a " + dependency.DependencyType + ", which this cache does not support.");
         }
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
+using System.Threading;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Caching;
@@ -10,6 +12,7 @@ using Alachisoft.NCache.JNIBridge.JavaWrappers.Serialization;
 using Alachisoft.NCache.JNIBridge.Net;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.DatasourceProviders;
+using Alachisoft.NCache.Runtime.Dependencies;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Xunit;
 using static Alachisoft.NCache.Tests.Cache.LocalCacheFixture;
@@ -35,17 +38,34 @@ namespace Alachisoft.NCache.Tests.ReadThru
         public void Dispose() { }
     }
 
+    /// <summary>A .NET read-through provider whose items depend on the "flags" provider's flag file named after the key.</summary>
+    public class WatchedCatalogSource : IReadThruProvider
+    {
+        public void Init(IDictionary parameters, string cacheId) { }
+
+        public ProviderCacheItem LoadFromSource(string key)
+        {
+            return new ProviderCacheItem("title:" + key) { Dependency = new CustomDependency("flags", new Dictionary<string, string> { ["flag"] = key + ".flag" }) };
+        }
+
+        public IDictionary<string, ProviderCacheItem> LoadFromSource(ICollection<string> keys) { return null; }
+
+        public ProviderDataTypeItem<IEnumerable> LoadDataTypeFromSource(string key, DistributedDataType dataType) { return null; }
+
+        public void Dispose() { }
+    }
+
     internal static class ReadThruCache
     {
-        public static Caching.Cache Start(string name, string fullName, string className)
+        public static Caching.Cache Start(string name, string fullName, string className, string settings = "", int cleanInterval = 15)
         {
             string provider =
                 "<backing-source><read-thru enabled=\"True\">" +
                 "  <provider provider-name=\"Catalog\" assembly-name=\"Alachisoft.NCache.Tests\" class-name=\"" + className + "\" full-name=\"" + fullName + "\" default-provider=\"True\">" +
                 "    <parameter name=\"prefix\" value=\"db/\"/>" +
                 "  </provider>" +
-                "</read-thru></backing-source>";
-            Caching.Cache cache = Caching.Cache.CreateFromConfigString(Alachisoft.NCache.Tests.Cache.LocalCacheFixture.Config(name).Replace("</cache-settings>", provider + "</cache-settings>"), name);
+                "</read-thru></backing-source>" + settings;
+            Caching.Cache cache = Caching.Cache.CreateFromConfigString(Alachisoft.NCache.Tests.Cache.LocalCacheFixture.Config(name, 64, cleanInterval).Replace("</cache-settings>", provider + "</cache-settings>"), name);
             cache.Start();
             return cache;
         }
@@ -80,6 +100,32 @@ namespace Alachisoft.NCache.Tests.ReadThru
                 Assert.Null(ReadThruCache.Read(cache, "gone-1", ReadMode.ReadThru));
                 Assert.Equal(2, cache.Count);
                 Assert.Throws<OperationFailedException>(() => ReadThruCache.Read(cache, "isbn-3", ReadMode.ReadThru, "noSuchProvider"));
+            }
+            finally
+            {
+                cache.Stop();
+            }
+        }
+
+        [Fact]
+        public void ItemReadThroughWithACustomDependencyGoesOnceItChanges()
+        {
+            string folder = Directory.CreateTempSubdirectory("readThruDep").FullName;
+            string flags = "<custom-dependency enabled=\"True\"><provider provider-name=\"flags\" assembly-name=\"Alachisoft.NCache.Tests\" class-name=\"" +
+                typeof(Client.FlagFileDependencyProvider).FullName + "\" full-name=\"Flags.dll\" default-provider=\"False\">" +
+                "<parameter name=\"folder\" value=\"" + folder + "\"/></provider></custom-dependency>";
+            Caching.Cache cache = ReadThruCache.Start("readThruDepCache", "WatchedCatalog.dll", typeof(WatchedCatalogSource).FullName, flags, 1);
+            try
+            {
+                Assert.Equal("title:isbn-1", Encoding.UTF8.GetString(ReadThruCache.Read(cache, "isbn-1", ReadMode.ReadThru)));
+                Assert.Equal("title:isbn-2", Encoding.UTF8.GetString(ReadThruCache.Read(cache, "isbn-2", ReadMode.ReadThru)));
+
+                File.WriteAllText(Path.Combine(folder, "isbn-1.flag"), "");
+                for (int i = 0; i < 50 && Get(cache, "isbn-1") != null; i++)
+                    Thread.Sleep(100);
+
+                Assert.Null(Get(cache, "isbn-1"));
+                Assert.Equal("title:isbn-2", Get(cache, "isbn-2"));
             }
             finally
             {

@@ -95,6 +95,9 @@ namespace Alachisoft.NCache.Caching.DatasourceProviders
                 entry.ExpirationHint = FixedExpiration.Create(context.FakeObjectPool, DateTime.UtcNow.Add(item.Expiration.ExpireAfter));
             else if (item.Expiration != null && item.Expiration.Type == ExpirationType.Sliding)
                 entry.ExpirationHint = IdleExpiration.Create(context.FakeObjectPool, item.Expiration.ExpireAfter);
+            ExpirationHint dependency = item.Dependency == null ? null : context.CacheRoot.GetDependencyHint(key, item.Dependency);
+            if (dependency != null)
+                entry.ExpirationHint = entry.ExpirationHint == null ? dependency : AggregateExpirationHint.Create(context.FakeObjectPool, entry.ExpirationHint, dependency);
             return entry;
         }
 
