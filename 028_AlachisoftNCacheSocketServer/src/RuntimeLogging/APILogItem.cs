@@ -18,6 +18,6 @@ namespace Alachisoft.NCache.SocketServer.RuntimeLogging
 
         public string ExceptionMessage { get; set; }
 
-        public Dictionary<string, string> Arguments { get; } = new Dictionary<string, string>();
+        public Dictionary<string, object> Arguments { get; } = new Dictionary<string, object>();
     }
 }

@@ -197,8 +197,8 @@ namespace Alachisoft.NCache.Tests.Monitor
             public void DisposeWidget() { }
         }
 
-        /// <summary>A client's data-type calls (creating, and adding to, a list and a dictionary) made while the console logs reach it with the client and their arguments.</summary>
-        [Fact]
+        /// <summary>A client's data-type calls (creating, and adding to, a list and a dictionary) made while the console logs reach it with the client and their arguments, and the console (net48, under Mono) shows the creates' parameters.</summary>
+        [Wizard.XvfbFact]
         public void ClientCallsMadeWhileAPILoggingIsOnReachTheConsole()
         {
             ConnectionManager connections = new ConnectionManager();
@@ -213,6 +213,7 @@ namespace Alachisoft.NCache.Tests.Monitor
                 using (ICache cache = CacheManager.GetCache(RespServerFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", connections.Port) } }))
                 {
                     cache.DataTypeManager.CreateList<string>("logged:list").Add("a");
+                    Assert.ThrowsAny<Exception>(() => cache.DataTypeManager.CreateList<string>("logged:list"));
                     var dictionary = cache.DataTypeManager.CreateDictionary<string, int>("logged:dict");
                     dictionary.Add("a", 1);
                     dictionary["b"] = 2;
@@ -224,15 +225,45 @@ namespace Alachisoft.NCache.Tests.Monitor
                 Assert.Equal("logged:list", item.RuntimeParameters["name"]);
                 Assert.Equal("127.0.0.1", item.InstanceID);
                 Assert.False(string.IsNullOrEmpty(item.ClientID));
-                foreach (string call in new[] { "ListAdd logged:list", "createdictionary logged:dict", "DictionaryAdd logged:dict", "DictionaryAdd logged:dict" })
+                var creates = new System.Collections.ArrayList { item.RuntimeParameters };
+                foreach (string call in new[] { "ListAdd logged:list", "createlist logged:list", "createdictionary logged:dict", "DictionaryAdd logged:dict", "DictionaryAdd logged:dict" })
                 {
                     Assert.True(widget.Items.TryTake(out item, TimeSpan.FromSeconds(20)), call + " did not reach the console");
                     Assert.Equal(call, item.MethodName + " " + item.RuntimeParameters["name"]);
+                    if (call.StartsWith("create")) creates.Add(item.RuntimeParameters);
                 }
                 Assert.True(widget.Items.TryTake(out item, TimeSpan.FromSeconds(20)), "the key-value call did not reach the console");
                 Assert.Equal("logged:key", item.RuntimeParameters["key"]);
                 controller.StopLogging();
                 controller.UnRegisterView(widget);
+                // The console's own parameter column, given the creates' parameters as the service sends them.
+                string dir = Path.Combine(Path.GetTempPath(), "ncmonitor-rows-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(dir);
+                File.WriteAllBytes(Path.Combine(dir, "rows.bin"), CompactBinaryFormatter.ToByteBuffer(creates, null));
+                File.WriteAllText(Path.Combine(dir, "rows.cs"), @"
+var monitor = System.Reflection.Assembly.LoadFrom(System.Environment.GetEnvironmentVariable(""MONITOR_DLL""));
+var widget = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(monitor.GetType(""Alachisoft.NCMonitor.Components.View.Widget.APILoggingConsoleWidget""));
+var rows = monitor.GetType(""Alachisoft.NCache.Serialization.Formatters.CompactBinaryFormatter"").GetMethod(""FromByteBuffer"", new[] { typeof(byte[]), typeof(string) }).Invoke(null, new object[] { System.IO.File.ReadAllBytes(""rows.bin""), null });
+foreach (object row in (System.Collections.ArrayList)rows)
+    System.Console.WriteLine(""row: "" + widget.GetType().GetMethod(""GetParametersValue"", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(widget, new[] { row }));
+");
+                string host = Path.GetDirectoryName(FindHost());
+                var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = dir };
+                foreach (string arg in new[] { "-a", "csharp", "rows.cs" })
+                    start.ArgumentList.Add(arg);
+                start.Environment["MONO_PATH"] = host;
+                start.Environment["MONITOR_DLL"] = Path.Combine(host, "Alachisoft.NCMonitor.Components.dll");
+                using (Process process = Process.Start(start))
+                {
+                    string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                    Assert.True(process.WaitForExit(90000), "the script did not end");
+                    string[] rows = output.Split('\n').Where(line => line.StartsWith("row: ")).ToArray();
+                    Assert.True(rows.Length == 3, output);
+                    Assert.Contains("name = logged:list", rows[0]);
+                    Assert.Contains("name = logged:list", rows[1]);
+                    Assert.Contains("name = logged:dict", rows[2]);
+                }
+                Directory.Delete(dir, true);
             }
             finally
             {

@@ -78,7 +78,7 @@ namespace Alachisoft.NCache.Management.APILogging
                     item.Arguments[entry.Key.ToString()] = entry.Value.ToString();
             if (writeThruOptions != null)
                 item.Arguments["writethruoptions"] = writeThruOptions.Mode.ToString();
-            item.Arguments["initialvalue"] = initialValue.ToString();
+            item.Arguments["initialvalue"] = initialValue;
             item.Arguments["overload"] = methodOverload.ToString();
             Log(item);
         }
