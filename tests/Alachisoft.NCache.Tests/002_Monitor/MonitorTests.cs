@@ -213,6 +213,7 @@ namespace Alachisoft.NCache.Tests.Monitor
                 using (ICache cache = CacheManager.GetCache(RespServerFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", connections.Port) } }))
                 {
                     cache.DataTypeManager.CreateList<string>("logged:list").Add("a");
+                    Assert.ThrowsAny<Exception>(() => cache.DataTypeManager.CreateList<string>("logged:list"));
                     var dictionary = cache.DataTypeManager.CreateDictionary<string, int>("logged:dict");
                     dictionary.Add("a", 1);
                     dictionary["b"] = 2;
@@ -224,15 +225,20 @@ namespace Alachisoft.NCache.Tests.Monitor
                 Assert.Equal("logged:list", item.RuntimeParameters["name"]);
                 Assert.Equal("127.0.0.1", item.InstanceID);
                 Assert.False(string.IsNullOrEmpty(item.ClientID));
-                foreach (string call in new[] { "ListAdd logged:list", "createdictionary logged:dict", "DictionaryAdd logged:dict", "DictionaryAdd logged:dict" })
+                var creates = new System.Collections.ArrayList { item.RuntimeParameters };
+                foreach (string call in new[] { "ListAdd logged:list", "createlist logged:list", "createdictionary logged:dict", "DictionaryAdd logged:dict", "DictionaryAdd logged:dict" })
                 {
                     Assert.True(widget.Items.TryTake(out item, TimeSpan.FromSeconds(20)), call + " did not reach the console");
                     Assert.Equal(call, item.MethodName + " " + item.RuntimeParameters["name"]);
+                    if (call.StartsWith("create")) creates.Add(item.RuntimeParameters);
                 }
                 Assert.True(widget.Items.TryTake(out item, TimeSpan.FromSeconds(20)), "the key-value call did not reach the console");
                 Assert.Equal("logged:key", item.RuntimeParameters["key"]);
                 controller.StopLogging();
                 controller.UnRegisterView(widget);
+                // The console reads a create's initial value as a boxed long; a string made it drop the row's parameters.
+                foreach (System.Collections.IDictionary parameters in creates)
+                    Assert.IsType<long>(parameters["initialvalue"]);
             }
             finally
             {
