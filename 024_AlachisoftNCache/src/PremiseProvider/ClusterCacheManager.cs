@@ -2163,7 +2163,7 @@ namespace Alachisoft.NCache.PremiseProvider
             bool result = false;
             foreach (ServerStatus serverStatus in serverInfos)
             {
-                if (serverStatus.NodeStatus == "Running")
+                if (serverStatus.NodeStatus == "Connected")
                 {
                     result = true;
                     break;

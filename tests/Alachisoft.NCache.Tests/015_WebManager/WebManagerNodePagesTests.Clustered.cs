@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Config.NewDom;
@@ -10,6 +12,7 @@ using Alachisoft.NCache.Management.ClientConfiguration.Dom;
 using Alachisoft.NCache.Management.ServiceControl;
 using CacheServer = Alachisoft.NCache.Management.ClientConfiguration.Dom.CacheServer;
 using Alachisoft.NCache.PremiseProvider.Utility;
+using Alachisoft.NCache.Tests.Management;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -58,6 +61,35 @@ namespace Alachisoft.NCache.Tests.WebManager
                 var config = CacheConfigManager.GetConfiguredCache(name);
                 Assert.Equal("partitioned-replica", config.CacheSettings.CacheTopology.Topology);
                 Assert.Equal(7911, config.CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort);
+            }
+            finally
+            {
+                _fixture.Server.UnregisterCache(name, null, null, null, false, false, false);
+            }
+        }
+
+        /// <summary>The wizard's create form as the page serves it (this node in its server list) makes a cache the node starts.</summary>
+        [Fact]
+        public async Task NewClusteredCacheFromTheServedFormStarts()
+        {
+            string name = "webwiz" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            using var seeded = _factory.WithWebHostBuilder(builder => builder.ConfigureServices(services =>
+                services.AddTransient<IStartupFilter>(_ => new ServersSeed())));
+            using var client = seeded.CreateClient();
+            try
+            {
+                string html = await client.GetStringAsync("/ClusteredCaches/New");
+                await client.GetAsync("/seed-servers");
+                var form = BrowserForm(html.Substring(html.IndexOf("<h2>Cache</h2>", StringComparison.Ordinal)));
+                form["NewCache.Name"] = name;
+                form["NewCache.CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort"] = ManagementServiceFixture.FreePort().ToString();
+                form["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+                await client.PostAsync("/ClusteredCaches/New", new FormUrlEncodedContent(form));
+                Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(name) != null, 10000));
+
+                _fixture.Server.StartCache(CacheConfigManager.ConfigFile, name);
+
+                Assert.True(_fixture.Server.IsRunning(name));
             }
             finally
             {

@@ -13,11 +13,13 @@ namespace Alachisoft.NCache.Tests.WebManager
     /// <summary>The clustered cache's details page against the node of the management fixture.</summary>
     public partial class WebManagerNodePagesTests
     {
-        /// <summary>The details page shows the listed clustered cache with its topology and its server.</summary>
+        /// <summary>The details page shows the listed clustered cache with its topology and its server, running once the node runs it.</summary>
         [Fact]
         public async Task DetailsPageShowsTheClusteredCacheAndItsServer()
         {
-            string name = AddClusteredCacheWithPolicies();
+            string name = AddClusteredCacheWithPolicies(), file = CacheConfigManager.ConfigFile;
+            File.WriteAllText(file, File.ReadAllText(file).Replace("tcp-port=\"7913\"", "tcp-port=\"" + Management.ManagementServiceFixture.FreePort() + "\""));
+            _fixture.Server.StartCache(file, name);
             using var client = _factory.CreateClient();
             try
             {
@@ -26,6 +28,7 @@ namespace Alachisoft.NCache.Tests.WebManager
 
                 Assert.Contains("<h1>" + name + "</h1>", html);
                 Assert.Contains("Topology: partitioned-replica", html);
+                Assert.Contains("running: True", html);
                 Assert.Contains("name=\"nodesToStart\" value=\"127.0.0.1\"", html);
             }
             finally
