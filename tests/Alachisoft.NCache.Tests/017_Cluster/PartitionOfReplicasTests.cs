@@ -604,8 +604,11 @@ namespace Alachisoft.NCache.Tests.Cluster
     [Collection("Service install")]
     public class PartitionOfReplicasAddressTests
     {
-        [Fact]
-        public void AMemberNoServerListsListensOnTheServicesClusterIp()
+        /// <param name="serversOnOnePort">Every server listed on the cluster port, as the web manager's wizard lists them: the member is the one at the service's cluster IP.</param>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AMemberListensOnTheServicesClusterIp(bool serversOnOnePort)
         {
             var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
             int port;
@@ -613,7 +616,7 @@ namespace Alachisoft.NCache.Tests.Cluster
             System.Reflection.PropertyInfo clusterIp = typeof(ServiceConfiguration).GetProperty(nameof(ServiceConfiguration.BindToClusterIP));
             object saved = clusterIp.GetValue(null);
             clusterIp.SetValue(null, IPAddress.Parse("127.0.0.2"));
-            Caching.Cache cache = Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config("porOwnIp", port, portA, portB), "porOwnIp");
+            Caching.Cache cache = Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config("porOwnIp", port, serversOnOnePort ? port : portA, serversOnOnePort ? port : portB), "porOwnIp");
             try
             {
                 cache.Start();

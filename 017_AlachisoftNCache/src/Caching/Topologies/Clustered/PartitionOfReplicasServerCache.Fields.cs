@@ -38,7 +38,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 Address member = new Address(IPAddress.Parse(server.IP), server.Port == 0 ? clusterPort : server.Port);
                 servers.Add(member);
                 servers.Add(new Address(member.IpAddress, member.Port + 1));
-                if (local == null && member.Port == clusterPort) local = member;
+                // Of servers listed on one port (as the web manager's wizard lists them), the one at the service's cluster IP.
+                if (member.Port == clusterPort && (local == null || member.IpAddress.Equals(ServiceConfiguration.BindToClusterIP))) local = member;
             }
             // A member no server lists is the service's cluster IP on its cluster port; the replica its process keeps dials it there.
             if (local == null) servers.Add(local = new Address(ServiceConfiguration.BindToClusterIP ?? IPAddress.Loopback, clusterPort));
