@@ -146,9 +146,9 @@ namespace QuaroTix.Pages.Monitor
                     int runningNodes = 0;
                     for (int i = 0; i < arrServerStatus.Count; i++)
                     {
-                        // A node counts as running when its status text contains "Running", not
-                        // only when it equals it.
-                        if (((ServerStatus)arrServerStatus[i]).NodeStatus.Contains("Running"))
+                        // A node counts as running when its status is "Connected", the status
+                        // GetServerStatus gives a node running the cache ("NotConnected" also contains it).
+                        if (((ServerStatus)arrServerStatus[i]).NodeStatus == "Connected")
                             runningNodes++;
                     }
                     if (runningNodes == 1)
