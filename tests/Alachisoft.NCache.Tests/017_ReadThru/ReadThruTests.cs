@@ -179,6 +179,9 @@ namespace Alachisoft.NCache.Tests.ReadThru
 
                 JThrowable error = Assert.Throws<JThrowable>(() => ReadThruCache.Read(cache, "boom", ReadMode.ReadThru));
                 Assert.Equal("java.lang.IllegalStateException: source down", error.Message);
+                // A null reference in .NET code once the VM runs stays an exception (the process ended: "stack smashing detected").
+                string unset = Environment.GetEnvironmentVariable("JAVA_READ_THRU_TESTS_UNSET");
+                Assert.Throws<NullReferenceException>(() => unset.Length);
             }
             finally
             {

@@ -31,6 +31,13 @@ namespace Alachisoft.NCache.JNIBridge.Net
             public byte ignoreUnrecognized;
         }
 
+        // struct sigaction of glibc (x86-64 and arm64): handler, 128-byte mask, then the flags.
+        private const int SigactionSize = 152, SaFlagsOffset = 136, SA_ONSTACK = 0x08000000;
+        private static readonly int[] HardwareSignals = { 4, 7, 8, 11 }; // SIGILL, SIGBUS, SIGFPE, SIGSEGV
+
+        [DllImport("libc.so.6", SetLastError = true)]
+        private static extern int sigaction(int signal, byte* action, byte* oldAction);
+
         private static readonly object _sync = new object();
         private static IntPtr _jvm;
 
@@ -67,7 +74,21 @@ namespace Alachisoft.NCache.JNIBridge.Net
                 {
                     JavaVMInitArgs args = new JavaVMInitArgs { version = JNI_VERSION_1_8, nOptions = options.Length, options = vmOptions, ignoreUnrecognized = 0 };
                     IntPtr env;
+                    // The VM puts its own handlers before the runtime's and calls them on the faulting
+                    // thread's stack; the runtime's handler, which runs on the signal stack, then writes
+                    // over its own frames (a null reference in .NET ended in "stack smashing detected").
+                    // The VM's handlers keep the signal stack the runtime's asked for.
+                    int* onStack = stackalloc int[HardwareSignals.Length];
+                    byte* action = stackalloc byte[SigactionSize];
+                    for (int i = 0; i < HardwareSignals.Length; i++)
+                        onStack[i] = sigaction(HardwareSignals[i], null, action) == 0 ? *(int*)(action + SaFlagsOffset) & SA_ONSTACK : 0;
                     int rc = create(&vm, &env, &args);
+                    for (int i = 0; i < HardwareSignals.Length; i++)
+                        if (onStack[i] != 0 && sigaction(HardwareSignals[i], null, action) == 0)
+                        {
+                            *(int*)(action + SaFlagsOffset) |= SA_ONSTACK;
+                            sigaction(HardwareSignals[i], action, null);
+                        }
                     if (rc != 0)
                         throw new InvalidOperationException("JNI_CreateJavaVM failed with code " + rc + ".");
                     _jvm = vm;
