@@ -45,6 +45,7 @@ namespace Alachisoft.NGroups
         private readonly object _identity;
         private long _startedAt = DateTime.UtcNow.Ticks;
         private readonly ConcurrentDictionary<Address, long> _peerStartedAt = new ConcurrentDictionary<Address, long>();
+        private readonly object _leaves = new object();
 
         public TcpChannel(string groupName, Address localAddress, IEnumerable<Address> initialHosts, IRequestHandler handler)
             : this(groupName, localAddress, initialHosts, handler, null)
@@ -287,9 +288,11 @@ namespace Alachisoft.NGroups
 
         private void Unregister(Address peer, object identity, Connection connection)
         {
-            // A member that has left hears no more of the others.
-            if (peer != null && ((ICollection<KeyValuePair<Address, Connection>>)_connections).Remove(new KeyValuePair<Address, Connection>(peer, connection)) && !_closed)
-                MemberLeft?.Invoke(peer, identity);
+            // Leaves are reported one at a time, by whichever thread removes the connection, each before the joins that come after it (which wait here).
+            lock (_leaves)
+                // A member that has left hears no more of the others.
+                if (peer != null && ((ICollection<KeyValuePair<Address, Connection>>)_connections).Remove(new KeyValuePair<Address, Connection>(peer, connection)) && !_closed)
+                    MemberLeft?.Invoke(peer, identity);
         }
 
         /// <summary>One TCP connection to a member: frames of length, kind, request id and a formatted payload.</summary>
@@ -302,6 +305,7 @@ namespace Alachisoft.NGroups
             private readonly ConcurrentDictionary<long, TaskCompletionSource<object>> _calls = new ConcurrentDictionary<long, TaskCompletionSource<object>>();
             private Address _peer;
             private object _peerIdentity;
+            private long _peerStartedAt;
 
             public Connection(TcpChannel channel, TcpClient client, bool dialedByMe)
             {
@@ -380,8 +384,12 @@ namespace Alachisoft.NGroups
                                 if ((string)hello[0] != _channel._groupName) { Close(); return; }
                                 _peer = (Address)hello[1];
                                 _peerIdentity = hello[2];
-                                _channel._peerStartedAt[_peer] = (long)hello[3];
+                                _channel._peerStartedAt[_peer] = _peerStartedAt = (long)hello[3];
                                 if (!_dialedByMe) Send(Hello, 0, new object[] { _channel._groupName, _channel._localAddress, _channel._identity, _channel._startedAt });
+                                // A member back on its address: the connection of its former start (closed, or not seen closed yet) is a leave, reported first; so are the leaves under way.
+                                if (!_channel._connections.TryGetValue(_peer, out Connection former) || !former.Closed && former._peerStartedAt == _peerStartedAt) former = null;
+                                former?.Close();
+                                _channel.Unregister(_peer, former?._peerIdentity, former);
                                 if (!_channel.Register(_peer, this, out bool isNew)) return;
                                 Greeted.Set();
                                 if (isNew) _channel.MemberJoined?.Invoke(_peer, _peerIdentity);

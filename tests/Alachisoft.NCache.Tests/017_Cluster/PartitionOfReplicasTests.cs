@@ -403,6 +403,42 @@ namespace Alachisoft.NCache.Tests.Cluster
             }
         }
 
+        [Fact]
+        public void MembersStoppedAndStartedAgainAtOnceOneAfterTheOtherKeepEveryKey()
+        {
+            // Each comes back on its address before the other has seen its connections close: a leave, then a join.
+            var (portA, portB) = TwoPortPairs();
+            Caching.Cache Start(int port)
+            {
+                Caching.Cache cache = Caching.Cache.CreateFromConfigString(Config("porRestart", port, portA, portB).Replace("127.0.0.1", "127.0.0.61").Replace("127.0.0.2", "127.0.0.62"), "porRestart");
+                cache.Start();
+                Thread.Sleep(3000);
+                return cache;
+            }
+            Caching.Cache a = Start(portA), b = Start(portB);
+            try
+            {
+                WaitForStateTransfer(a, b);
+                for (int i = 0; i < 40; i++) Set(i < 20 ? a : b, "key" + i, "value" + i);
+                Assert.Equal(40, ReadAll(a, 40));
+
+                b.Stop();
+                b = Start(portB);
+                Assert.Equal(40, ReadAll(b, 40));
+                WaitForStateTransfer(a, b);
+                a.Stop();
+                a = Start(portA);
+
+                Assert.Equal(40, ReadAll(a, 40));
+                Assert.Equal(40, ReadAll(b, 40));
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
         [Theory]
         [InlineData(2, 1)]
         [InlineData(1, 0)]

@@ -76,7 +76,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>
         /// On the coordinator: the maps of a member that leaves are made at once, while the cache
         /// still knows the member; those of one that joins, after the cache has taken it. The maps
-        /// go out in order, off the thread that reports the member (replies arrive on it).
+        /// go out in order, a join's off the thread that reports the member (replies arrive on it).
         /// </summary>
         private void OnViewChanged(Address address, NodeIdentity identity, bool joined)
         {
@@ -115,7 +115,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     object[] view = MakeView(address, identity, false);
                     lock (_views) _views.Enqueue(view);
                 }
-                ThreadPool.QueueUserWorkItem(_ => SendViews());
+                // Installed before the member can come back (its join waits for this leave): the member back on the address never installs it.
+                SendViews();
             }
             catch (System.Exception e)
             {
@@ -125,7 +126,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         private void InstallView(Address address, NodeIdentity identity, bool joined)
         {
-            AddView(address, identity, joined);
+            // As a leave's, the maps are made once the views before them (a leave's too) are installed here.
+            lock (_viewMutex)
+            {
+                SendViews();
+                AddView(address, identity, joined);
+            }
             SendViews();
         }
 
