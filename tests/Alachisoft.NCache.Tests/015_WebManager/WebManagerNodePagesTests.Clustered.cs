@@ -37,42 +37,14 @@ namespace Alachisoft.NCache.Tests.WebManager
         }
 
         /// <summary>
-        /// Past the node check (its server list seeded into the session as the check leaves it; the wizard's own GET clears it, so the form's token comes from another page), the new-cache
-        /// page registers a partitioned-replica cache with its cluster port on the node.
+        /// Past the node check (its server list seeded into the session as the check leaves it, after the wizard's own GET, which clears it), the create form
+        /// as the page serves it registers a partitioned-replica cache with its cluster port on the node, which the node starts.
         /// </summary>
         [Fact]
-        public async Task NewClusteredCacheIsCreatedOnTheNode()
+        public async Task NewClusteredCacheIsCreatedOnTheNodeAndStarts()
         {
             string name = "webpor" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            using var seeded = _factory.WithWebHostBuilder(builder => builder.ConfigureServices(services =>
-                services.AddTransient<IStartupFilter>(_ => new ServersSeed())));
-            using var client = seeded.CreateClient();
-            try
-            {
-                await client.GetAsync("/seed-servers");
-                await PostFormAsync(client, "/ClusteredCaches/New", new()
-                {
-                    ["NewCache.Name"] = name, ["NewCache.Store"] = "distributed-cache", ["topology"] = "partitioned-replica",
-                    ["NewCache.CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort"] = "7911",
-                    ["NewCache.CacheSettings.Storage.Size"] = "32", ["NewCache.CacheSettings.EvictionPolicy.Policy"] = "lru", ["evictionPercentage"] = "5"
-                }, "/ClusteredCaches/addExistingCaches");
-
-                Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(name) != null, 10000));
-                var config = CacheConfigManager.GetConfiguredCache(name);
-                Assert.Equal("partitioned-replica", config.CacheSettings.CacheTopology.Topology);
-                Assert.Equal(7911, config.CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort);
-            }
-            finally
-            {
-                _fixture.Server.UnregisterCache(name, null, null, null, false, false, false);
-            }
-        }
-
-        /// <summary>The wizard's create form as the page serves it (this node in its server list) makes a cache the node starts.</summary>
-        [Fact]
-        public async Task NewClusteredCacheFromTheServedFormStarts()
-        {
-            string name = "webwiz" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int port = ManagementServiceFixture.FreePort();
             using var seeded = _factory.WithWebHostBuilder(builder => builder.ConfigureServices(services =>
                 services.AddTransient<IStartupFilter>(_ => new ServersSeed())));
             using var client = seeded.CreateClient();
@@ -82,13 +54,15 @@ namespace Alachisoft.NCache.Tests.WebManager
                 await client.GetAsync("/seed-servers");
                 var form = BrowserForm(html.Substring(html.IndexOf("<h2>Cache</h2>", StringComparison.Ordinal)));
                 form["NewCache.Name"] = name;
-                form["NewCache.CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort"] = ManagementServiceFixture.FreePort().ToString();
+                form["NewCache.CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort"] = port.ToString();
                 form["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
                 await client.PostAsync("/ClusteredCaches/New", new FormUrlEncodedContent(form));
+
                 Assert.True(SpinWait.SpinUntil(() => CacheConfigManager.GetConfiguredCache(name) != null, 10000));
-
+                var config = CacheConfigManager.GetConfiguredCache(name);
+                Assert.Equal("partitioned-replica", config.CacheSettings.CacheTopology.Topology);
+                Assert.Equal(port, config.CacheSettings.CacheTopology.ClusterSettings.Channel.TcpPort);
                 _fixture.Server.StartCache(CacheConfigManager.ConfigFile, name);
-
                 Assert.True(_fixture.Server.IsRunning(name));
             }
             finally
