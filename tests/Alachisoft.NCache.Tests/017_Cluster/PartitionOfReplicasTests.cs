@@ -332,6 +332,9 @@ namespace Alachisoft.NCache.Tests.Cluster
             var (a, b) = StartPair("porLeave");
             try
             {
+                // Keys written, then cleared: the replica holds none of them.
+                for (int i = 0; i < 20; i++) Set(a, "gone" + i, "old");
+                a.Clear(new NCache.Common.BitSet(), null, new Caching.OperationContext());
                 // Each key overwritten: the replica holds the last value.
                 for (int i = 0; i < 20; i++) Set(a, "key" + i, "old");
                 for (int i = 0; i < 20; i++) Set(a, "key" + i, "value" + i);
@@ -340,6 +343,7 @@ namespace Alachisoft.NCache.Tests.Cluster
                 a.Stop();
 
                 Assert.Equal(20, ReadAll(b, 20));
+                Assert.DoesNotContain(Enumerable.Range(0, 20), i => Get(b, "gone" + i) != null);
                 WaitForStateTransfer(b);
                 Assert.Equal(20, b.Count);
             }

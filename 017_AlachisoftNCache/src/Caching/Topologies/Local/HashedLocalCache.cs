@@ -176,6 +176,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
 
         internal override void ClearInternal()
         {
+            // Every key goes as removed: the partition's replica empties too.
+            foreach (HashSet<object> bucket in _keysByBucket.Values)
+                foreach (object key in bucket) LogChange(key);
             base.ClearInternal();
             _keysByBucket.Clear();
         }
