@@ -440,6 +440,33 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         [Theory]
+        [InlineData(0, 1, 2)]
+        [InlineData(2, 1, 0)]
+        public void ThreeMembersStoppedAndStartedAgainAtOnceOneAfterAnotherKeepEveryKey(int first, int second, int third)
+        {
+            int[] ports = ThreePortPairs();
+            Caching.Cache[] members = Enumerable.Range(0, 3).Select(m => StartMemberOfThree("porRestartThree", new[] { "127.0.4.1", "127.0.4.2", "127.0.4.3" }, ports, m)).ToArray();
+            try
+            {
+                WaitForStateTransfer(members);
+                for (int i = 0; i < 120; i++) Set(members[i / 40], "key" + i, "value" + i);
+                foreach (int member in new[] { first, second, third })
+                {
+                    members[member].Stop();
+                    members[member] = StartMemberOfThree("porRestartThree", new[] { "127.0.4.1", "127.0.4.2", "127.0.4.3" }, ports, member);
+                    Assert.Equal(120, ReadAll(members[member], 120));
+                    WaitForStateTransfer(members);
+                }
+
+                Assert.All(members, m => Assert.Equal(120, ReadAll(m, 120)));
+            }
+            finally
+            {
+                foreach (Caching.Cache m in members) m.Stop();
+            }
+        }
+
+        [Theory]
         [InlineData(2, 1)]
         [InlineData(1, 0)]
         [InlineData(0, 1)]

@@ -367,7 +367,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             ownedBucket.Status = status;
         }
 
-        /// <summary>Installs a distribution computed by the coordinator; members that left are dropped.</summary>
+        /// <summary>Installs a distribution computed by the coordinator (each member drops a member that leaves as it leaves: one back on its address since is kept).</summary>
         public void InstallHashMap(DistributionMaps distributionMaps, ArrayList leftMbrs)
         {
             _routingLock.EnterWriteLock();
@@ -378,8 +378,6 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 _lastCreatedHashMap = _installedHashMap.Clone() as ArrayList;
                 _bucketsOwnershipMap = distributionMaps.BucketsOwnershipMap;
                 _POTeamBucketsOwnershipMap = POTeamConvertOwnershitMap(_bucketsOwnershipMap);
-                if (leftMbrs != null)
-                    foreach (Address left in leftMbrs) _existingMembers.Remove(left);
             }
             finally
             {

@@ -151,6 +151,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             lock (SubGroups.SyncRoot)
             {
                 SubGroups = ShuffleSubGroups(address, identity, true);
+                // As at a leave, a member that holds maps puts a partition's holder back in the ring as it joins (the coordinator's view comes later).
+                if (!identity.IsStartedAsMirror && DistributionMgr.InstalledHashMap != null) ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.AddNode(address.IpAddress.ToString());
 
                 // identify the current sub-group:
                 GroupInfo gi = ((PartitionedReplicaDistributionManager)DistributionMgr).MirrorMgr.GetGroupInfo(Cluster.LocalAddress.IpAddress.ToString());

@@ -1050,6 +1050,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     _subGroupMap[nInfo.NodeAddress] = nInfo.SubGroup;
                 }
             }
+            // The partitions filed without the holder while it was gone are filed again by the ring with it, as a leave files them.
+            try { if (!identity.IsStartedAsMirror && _installedHashMap != null) UpdateReplicaMaps(new DistributionInfoData(ClusterActivity.Start, nInfo)); }
+            catch (Exception e) { if (NCacheLog != null && NCacheLog.IsErrorEnabled) NCacheLog.Error("DistributionMgr.OnMemberJoined()", e.ToString()); }
         }
 
         internal override void OnMemberLeft(Address mbr, NodeIdentity identity)
