@@ -67,13 +67,17 @@ namespace Alachisoft.NCache.Tests.Client
                 {
                     cache.Add("watched", new CacheItem("v1") { Dependency = new CustomDependency("flags", new Dictionary<string, string> { ["flag"] = "changed.flag" }) });
                     cache.Add("plain", "v2");
+                    AggregateCacheDependency both = new AggregateCacheDependency();
+                    both.Add(new CustomDependency("flags", new Dictionary<string, string> { ["flag"] = "unchanged.flag" }), new CustomDependency("flags", new Dictionary<string, string> { ["flag"] = "changed.flag" }));
+                    cache.Add("both", new CacheItem("v3") { Dependency = both });
                     Assert.Equal("v1", cache.Get<string>("watched"));
 
                     File.WriteAllText(Path.Combine(_fixture.Dir, "changed.flag"), "");
-                    for (int i = 0; i < 100 && cache.Contains("watched"); i++)
+                    for (int i = 0; i < 100 && (cache.Contains("watched") || cache.Contains("both")); i++)
                         Thread.Sleep(100);
 
                     Assert.False(cache.Contains("watched"));
+                    Assert.False(cache.Contains("both"));
                     Assert.Equal("v2", cache.Get<string>("plain"));
                 }
             }

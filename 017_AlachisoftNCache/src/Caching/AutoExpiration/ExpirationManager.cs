@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Alachisoft.NCache.Caching.Topologies.Local;
 
@@ -18,8 +19,8 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
         private readonly LocalCacheBase _cache;
         private readonly CacheRuntimeContext _context;
         private readonly HashSet<object> _index = new HashSet<object>();
-        /// <summary>The items kept under a user's dependency, which the extensible dependency manager's workers evaluate.</summary>
-        private readonly Dictionary<object, ExtensibleDependency> _extensibleIndex = new Dictionary<object, ExtensibleDependency>();
+        /// <summary>The items kept under users' dependencies, which the extensible dependency manager's workers evaluate, each under the item's key and its place in the item's hint.</summary>
+        private readonly Dictionary<object, ExtensibleDependency[]> _extensibleIndex = new Dictionary<object, ExtensibleDependency[]>();
         private readonly ExtensibleDependencyManager<ExtensibleDependency> _extensibleDependencyMgr;
         private int _cleanInterval;
         private Timer _timer;
@@ -70,33 +71,33 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
         /// <summary>Indexes the key when its entry can expire, and forgets it otherwise.</summary>
         public void UpdateIndex(object key, CacheEntry entry)
         {
-            ExtensibleDependency dependency = FindExtensible(entry.ExpirationHint);
+            ExtensibleDependency[] dependencies = FindExtensible(entry.ExpirationHint);
             lock (_index)
             {
                 if (entry.ExpirationHint != null)
                     _index.Add(key);
                 else
                     _index.Remove(key);
-                if (dependency != null)
-                    _extensibleIndex[key] = dependency;
+                if (dependencies.Length > 0)
+                    _extensibleIndex[key] = dependencies;
                 else
                     _extensibleIndex.Remove(key);
             }
-            if (dependency != null)
-                _extensibleDependencyMgr.UpdateIndex(key, dependency);
+            for (int i = 0; i < dependencies.Length; i++)
+                _extensibleDependencyMgr.UpdateIndex((key, i), dependencies[i]);
         }
 
         public void RemoveFromIndex(object key)
         {
-            ExtensibleDependency dependency;
+            ExtensibleDependency[] dependencies;
             lock (_index)
             {
                 _index.Remove(key);
-                if (_extensibleIndex.TryGetValue(key, out dependency))
+                if (_extensibleIndex.TryGetValue(key, out dependencies))
                     _extensibleIndex.Remove(key);
             }
-            if (dependency != null)
-                _extensibleDependencyMgr.RemoveFromIndex(key, dependency);
+            for (int i = 0; dependencies != null && i < dependencies.Length; i++)
+                _extensibleDependencyMgr.RemoveFromIndex((key, i), dependencies[i]);
         }
 
         public void Clear()
@@ -109,37 +110,34 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
             _extensibleDependencyMgr.Clear();
         }
 
-        /// <summary>Removes the items whose user's dependency a worker found changed.</summary>
+        /// <summary>Removes the items whose user's dependency a worker found changed (keys as the workers hold them: the item's key and the dependency's place).</summary>
         internal void RemoveDependencyChanged(object[] keys)
         {
-            foreach (object key in keys)
-                _cache.RemoveIfExpired(key, ItemRemoveReason.DependencyChanged);
+            foreach ((object Key, int) key in keys)
+                _cache.RemoveIfExpired(key.Key, ItemRemoveReason.DependencyChanged);
         }
 
-        private static ExtensibleDependency FindExtensible(ExpirationHint hint)
+        private static ExtensibleDependency[] FindExtensible(ExpirationHint hint)
         {
             if (hint is AggregateExpirationHint aggregate)
-            {
-                foreach (ExpirationHint inner in aggregate.Hints)
-                    if (inner is ExtensibleDependency dependency) return dependency;
-                return null;
-            }
-            return hint as ExtensibleDependency;
+                return aggregate.Hints.OfType<ExtensibleDependency>().ToArray();
+            return hint is ExtensibleDependency dependency ? new[] { dependency } : new ExtensibleDependency[0];
         }
 
         /// <summary>Hands every item's user's dependency that no worker holds to the workers again.</summary>
         private void QueueExtensibleDependencies()
         {
-            KeyValuePair<object, ExtensibleDependency>[] dependencies;
+            KeyValuePair<object, ExtensibleDependency[]>[] dependencies;
             lock (_index)
             {
                 if (_extensibleIndex.Count == 0)
                     return;
-                dependencies = new KeyValuePair<object, ExtensibleDependency>[_extensibleIndex.Count];
-                ((ICollection<KeyValuePair<object, ExtensibleDependency>>)_extensibleIndex).CopyTo(dependencies, 0);
+                dependencies = new KeyValuePair<object, ExtensibleDependency[]>[_extensibleIndex.Count];
+                ((ICollection<KeyValuePair<object, ExtensibleDependency[]>>)_extensibleIndex).CopyTo(dependencies, 0);
             }
-            foreach (KeyValuePair<object, ExtensibleDependency> pair in dependencies)
-                _extensibleDependencyMgr.UpdateIndex(pair.Key, pair.Value);
+            foreach (KeyValuePair<object, ExtensibleDependency[]> pair in dependencies)
+                for (int i = 0; i < pair.Value.Length; i++)
+                    _extensibleDependencyMgr.UpdateIndex((pair.Key, i), pair.Value[i]);
         }
 
         /// <summary>Removes every indexed item whose expiration has passed.</summary>
