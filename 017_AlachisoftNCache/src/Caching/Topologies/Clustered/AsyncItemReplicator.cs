@@ -138,25 +138,28 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 catch (Exception e)
                 {
                     _context.NCacheLog.Error("AsyncItemReplicator.Run", e.ToString());
+                    // What was not sent goes again after the interval, or with the next change.
+                    lock (_mutex) if (!_stopped) Monitor.Wait(_mutex, _interval);
                 }
                 if (stopping) return;
             }
         }
 
-        /// <summary>Sends up to one batch; true when more is queued.</summary>
+        /// <summary>Sends up to one batch; true when more is queued. The batch leaves the queue once the replica has it: one not sent goes again.</summary>
         private bool SendBatch()
         {
             if (!_handler.ShouldContinueReplication()) return false;
 
-            ArrayList opCodes = new ArrayList(), info = new ArrayList(), userPayLoads = new ArrayList(), sizes = new ArrayList();
+            ArrayList opCodes = new ArrayList(), info = new ArrayList(), userPayLoads = new ArrayList(), sizes = new ArrayList(), batch = new ArrayList();
             ulong seqId;
             lock (_mutex)
             {
                 if (_queue.Count == 0 && _updateIndexKeys.Count == 0) return false;
-                while (_queue.Count > 0 && opCodes.Count < MaxBatchSize)
+                foreach (DictionaryEntry entry in _queue)
                 {
-                    ReplicationOperation operation = (ReplicationOperation)_queue[0];
-                    _queue.RemoveAt(0);
+                    if (opCodes.Count == MaxBatchSize) break;
+                    ReplicationOperation operation = (ReplicationOperation)entry.Value;
+                    batch.Add(entry);
                     opCodes.Add(operation.Data.Key);
                     info.Add(operation.Data.Value);
                     sizes.Add(operation.Size);
@@ -167,7 +170,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 {
                     object[] keys = new object[_updateIndexKeys.Count];
                     _updateIndexKeys.Keys.CopyTo(keys, 0);
-                    _updateIndexKeys.Clear();
+                    foreach (object key in keys) batch.Add(new DictionaryEntry(key, null));
                     opCodes.Add((int)ClusterCacheBase.OpCodes.UpdateIndex);
                     info.Add(keys);
                     sizes.Add(0);
@@ -177,7 +180,14 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
             ClusterCacheBase cluster = _context.CacheImpl as ClusterCacheBase;
             _handler.ReplicateOperations(opCodes, info, userPayLoads, sizes, seqId, cluster != null && cluster.Cluster != null ? cluster.Cluster.LastViewID : 0);
-            lock (_mutex) return _queue.Count > 0;
+            lock (_mutex)
+            {
+                // An operation queued meanwhile for a key of the batch replaced the one sent, and stays.
+                foreach (DictionaryEntry entry in batch)
+                    if (entry.Value == null) _updateIndexKeys.Remove(entry.Key);
+                    else if (_queue[entry.Key] == entry.Value) _queue.Remove(entry.Key);
+                return _queue.Count > 0;
+            }
         }
 
         public void Dispose()
