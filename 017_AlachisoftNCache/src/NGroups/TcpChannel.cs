@@ -154,9 +154,9 @@ namespace Alachisoft.NGroups
                     connection.Start();
                     connection.Greeted.Wait(TimeSpan.FromSeconds(5));
                 }
-                catch (SocketException)
+                catch (Exception e) when (e is SocketException || e is IOException)
                 {
-                    // Not running yet: it dials this member when it starts.
+                    // Not running yet, or stopping as it was dialed: it dials this member when it starts.
                 }
             }
         }
