@@ -449,7 +449,8 @@ namespace Alachisoft.NCache.Tests.Cluster
         public void ThreeMembersStoppedAndStartedAgainAtOnceOneAfterAnotherKeepEveryKey(int first, int second, int third)
         {
             int[] ports = ThreePortPairs();
-            Caching.Cache[] members = Enumerable.Range(0, 3).Select(m => StartMemberOfThree("porRestartThree", new[] { "127.0.4.1", "127.0.4.2", "127.0.4.3" }, ports, m)).ToArray();
+            Caching.Cache Start(int member) => StartMemberOfThree("porRestartThree", new[] { "127.0.4.1", "127.0.4.2", "127.0.4.3" }, ports, member);
+            Caching.Cache[] members = Enumerable.Range(0, 3).Select(Start).ToArray();
             try
             {
                 WaitForStateTransfer(members);
@@ -457,7 +458,7 @@ namespace Alachisoft.NCache.Tests.Cluster
                 foreach (int member in new[] { first, second, third })
                 {
                     members[member].Stop();
-                    members[member] = StartMemberOfThree("porRestartThree", new[] { "127.0.4.1", "127.0.4.2", "127.0.4.3" }, ports, member);
+                    members[member] = Start(member);
                     Assert.Equal(120, ReadAll(members[member], 120));
                     WaitForStateTransfer(members);
                 }
