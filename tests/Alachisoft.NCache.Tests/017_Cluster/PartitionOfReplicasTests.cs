@@ -443,7 +443,7 @@ namespace Alachisoft.NCache.Tests.Cluster
             }
         }
 
-        [Theory(Skip = "Left (issue 58): under the suite's load a restarted member may fetch a bucket again from a later view after the other released it, and a key is lost")]
+        [Theory]
         [InlineData(0, 1, 2)]
         [InlineData(2, 1, 0)]
         public void ThreeMembersStoppedAndStartedAgainAtOnceOneAfterAnotherKeepEveryKey(int first, int second, int third)
