@@ -209,7 +209,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 lock (_releasedBuckets)
                 {
                     lock (_uncoveredLeaves) foreach (Address left in (ArrayList)view[2]) _uncoveredLeaves.Remove(left);
-                    KeepReleasedBuckets((DistributionMaps)view[0]);
+                    KeepReleasedBuckets((DistributionMaps)view[0], (ArrayList)view[2]);
                     base.HandleInstallView(view);
                 }
             }
@@ -223,27 +223,34 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>
         /// A view made before a bucket was released to its new holder can arrive after the release:
         /// the bucket stays with its data there instead of being fetched again. A release is
-        /// forgotten once a view shows it, or gives the bucket to another member. Called under the
-        /// lock of the releases, so none comes between this and the install.
+        /// forgotten once a view shows it, or gives the bucket to another member. A view made before
+        /// the release that gives the bucket to another has it taken from the member it was released
+        /// to, which has its data. Called under the lock of the releases, so none comes between this and the install.
         /// </summary>
-        private void KeepReleasedBuckets(DistributionMaps maps)
+        private void KeepReleasedBuckets(DistributionMaps maps, ArrayList left)
         {
             if (maps == null || maps.Hashmap == null) return;
             ArrayList buckets = new ArrayList(maps.Hashmap);
             if (maps.BucketsOwnershipMap != null)
                 foreach (ArrayList owned in maps.BucketsOwnershipMap.Values) if (owned != null) buckets.AddRange(owned);
+            // Made before the release, a view still shows the bucket at the member it came from (unless the member it went to has left since).
+            bool MadeBefore(Address[] release, HashMapBucket bucket) => release[1] != null && release[1].Equals(bucket.PermanentAddress) && !left.Contains(release[0]);
             foreach (HashMapBucket bucket in maps.Hashmap)
             {
-                Address holder = _releasedBuckets[bucket.BucketId] as Address;
-                if (holder != null && (!holder.Equals(bucket.TempAddress) || holder.Equals(bucket.PermanentAddress) && bucket.Status == BucketStatus.Functional))
+                Address[] release = _releasedBuckets[bucket.BucketId] as Address[];
+                if (release != null && !MadeBefore(release, bucket) && (!release[0].Equals(bucket.TempAddress) || release[0].Equals(bucket.PermanentAddress) && bucket.Status == BucketStatus.Functional))
                     _releasedBuckets.Remove(bucket.BucketId);
             }
             foreach (HashMapBucket bucket in buckets)
             {
-                Address holder = _releasedBuckets[bucket.BucketId] as Address;
-                if (holder == null || !holder.Equals(bucket.TempAddress)) continue;
-                bucket.PermanentAddress = holder;
-                bucket.Status = BucketStatus.Functional;
+                Address[] release = _releasedBuckets[bucket.BucketId] as Address[];
+                if (release == null) continue;
+                if (release[0].Equals(bucket.TempAddress))
+                {
+                    bucket.PermanentAddress = release[0];
+                    bucket.Status = BucketStatus.Functional;
+                }
+                else if (MadeBefore(release, bucket)) bucket.PermanentAddress = release[0];
             }
             // So is a replica's copy: a view made before it would have the replica copy the bucket again and,
             // if the holder left meanwhile, have the bucket's new holder start it empty instead of taking the copy.
