@@ -80,6 +80,15 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// </summary>
         private void OnViewChanged(Address address, NodeIdentity identity, bool joined)
         {
+            // A replica heard after the view that names it was installed here: it is filed and replicated to now, as that install would have done (a partition kept replicating to the replica of another's).
+            if (joined && identity.IsStartedAsMirror && !_isStartedAsMirror)
+                lock (Cluster.MembershipMutex)
+                    if (DistributionMgr.GetBucketsList(address) != null && CurrentSubCluster != null)
+                    {
+                        FileReplicasByRing();
+                        UpdateReplica(CurrentSubCluster.IsCoordinator);
+                        if (otherReplica != null) StartAsyncReplicator();
+                    }
             if (!Cluster.IsCoordinator)
             {
                 // The coordinator may leave before its view of this leave is installed: a member that may coordinate next (no replica does) makes the view while it still knows the one that left.
@@ -361,8 +370,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         public override void Dispose()
         {
             StopClusterSplitManager();
-            // The members that take buckets from this one have them before it leaves; a bucket no member takes is not waited for.
-            for (long waited = 0; waited < Cluster.Timeout && _corresponders != null && _corresponders.Count > 0; waited += 100) Thread.Sleep(100);
+            // The members that take or copy buckets from this one have them before it leaves, as do those whose transfer has not begun yet; a bucket no member takes is not waited for.
+            for (long waited = 0; waited < Cluster.Timeout && (_corresponders != null && _corresponders.Count > 0 || HasBucketsToHandOver()); waited += 100) Thread.Sleep(100);
             // What is queued for the replica goes before this member leaves.
             WindUpReplicatorTask();
             WaitForReplicatorTask(Cluster.Timeout);
@@ -373,6 +382,21 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 if (asyncReplicator != null) StopAsyncReplicator();
                 otherReplica = null;
             }
+        }
+
+        /// <summary>Whether a member still here is yet to take a bucket of this one, or to copy it as the partition's replica.</summary>
+        private bool HasBucketsToHandOver()
+        {
+            Hashtable owners = DistributionMgr?.BucketsOwnershipMap;
+            if (owners == null) return false;
+            ArrayList members = Cluster.Members;
+            foreach (DictionaryEntry owned in owners)
+            {
+                if (LocalAddress.Equals(owned.Key) || !members.Contains(owned.Key) || !(owned.Value is ArrayList buckets)) continue;
+                foreach (HashMapBucket bucket in buckets)
+                    if (LocalAddress.Equals(bucket.PermanentAddress) && bucket.Status != BucketStatus.Functional) return true;
+            }
+            return false;
         }
 
         /// <summary>The buckets are here: the member serves them and the view is complete.</summary>
