@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Alachisoft.NCache.Cache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Caching.Topologies.Local;
-using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NGroups.Blocks;
@@ -33,7 +32,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The replica of this member's partition, on its coordinator; null elsewhere.</summary>
         protected Address otherReplica;
 
-        /// <summary>Bucket ids released to the member that holds them now, with the member they came from, until a view shows it.</summary>
+        /// <summary>Bucket ids released to the member that holds them now, until a view shows it.</summary>
         protected readonly Hashtable _releasedBuckets = new Hashtable();
 
         /// <summary>Bucket ids a replica has copied, to the replica, until a view shows it (guarded by the lock of the releases).</summary>
@@ -107,11 +106,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         {
             lock (_releasedBuckets)
             {
-                foreach (int bucketId in (ArrayList)info)
-                {
-                    HashMapBucket bucket = DistributionMgr.InstalledHashMap?[bucketId] as HashMapBucket;
-                    _releasedBuckets[bucketId] = new Address[] { src, bucket != null && src.Equals(bucket.TempAddress) ? bucket.PermanentAddress : null };
-                }
+                foreach (int bucketId in (ArrayList)info) _releasedBuckets[bucketId] = src;
                 DistributionMgr.ReleaseBuckets((ArrayList)info, src);
             }
         }

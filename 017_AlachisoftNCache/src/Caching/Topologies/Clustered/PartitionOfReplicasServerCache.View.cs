@@ -242,24 +242,24 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             ArrayList buckets = new ArrayList(maps.Hashmap);
             if (maps.BucketsOwnershipMap != null)
                 foreach (ArrayList owned in maps.BucketsOwnershipMap.Values) if (owned != null) buckets.AddRange(owned);
-            // Made before the release, a view still shows the bucket at the member it came from (unless the member it went to has left since).
-            bool MadeBefore(Address[] release, HashMapBucket bucket) => release[1] != null && release[1].Equals(bucket.PermanentAddress) && !left.Contains(release[0]);
+            // Made before the release (or where the release came after the bucket moved on), a view shows the bucket on its way from another member than the one it went to (unless that one has left since).
+            bool MadeBefore(Address holder, HashMapBucket bucket) => !holder.Equals(bucket.PermanentAddress) && !Equals(bucket.TempAddress, bucket.PermanentAddress) && !left.Contains(holder);
             foreach (HashMapBucket bucket in maps.Hashmap)
             {
-                Address[] release = _releasedBuckets[bucket.BucketId] as Address[];
-                if (release != null && !MadeBefore(release, bucket) && (!release[0].Equals(bucket.TempAddress) || release[0].Equals(bucket.PermanentAddress) && bucket.Status == BucketStatus.Functional))
+                Address holder = _releasedBuckets[bucket.BucketId] as Address;
+                if (holder != null && !MadeBefore(holder, bucket) && (!holder.Equals(bucket.TempAddress) || holder.Equals(bucket.PermanentAddress) && bucket.Status == BucketStatus.Functional))
                     _releasedBuckets.Remove(bucket.BucketId);
             }
             foreach (HashMapBucket bucket in buckets)
             {
-                Address[] release = _releasedBuckets[bucket.BucketId] as Address[];
-                if (release == null) continue;
-                if (release[0].Equals(bucket.TempAddress))
+                Address holder = _releasedBuckets[bucket.BucketId] as Address;
+                if (holder == null) continue;
+                if (holder.Equals(bucket.TempAddress))
                 {
-                    bucket.PermanentAddress = release[0];
+                    bucket.PermanentAddress = holder;
                     bucket.Status = BucketStatus.Functional;
                 }
-                else if (MadeBefore(release, bucket)) bucket.PermanentAddress = release[0];
+                else if (MadeBefore(holder, bucket)) bucket.PermanentAddress = holder;
             }
             // So is a replica's copy: a view made before it would have the replica copy the bucket again and,
             // if the holder left meanwhile, have the bucket's new holder start it empty instead of taking the copy.
