@@ -232,9 +232,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>
         /// A view made before a bucket was released to its new holder can arrive after the release:
         /// the bucket stays with its data there instead of being fetched again. A release is
-        /// forgotten once a view shows it, or gives the bucket to another member. A view made before
-        /// the release that gives the bucket to another has it taken from the member it was released
-        /// to, which has its data. Called under the lock of the releases, so none comes between this and the install.
+        /// forgotten once a view shows it, or gives the bucket to another member. A view that shows
+        /// the bucket on its way to another from a member other than the one it was released to has it
+        /// taken from that one, which has its data. Called under the lock of the releases, so none comes between this and the install.
         /// </summary>
         private void KeepReleasedBuckets(DistributionMaps maps, ArrayList left)
         {
