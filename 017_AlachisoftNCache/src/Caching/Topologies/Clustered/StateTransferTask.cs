@@ -131,11 +131,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 _filledBuckets.Clear();
                 if (myBuckets == null) return true;
                 // The list is the one of a view installed before this runs: a bucket released here since then is not fetched again (its holder dropped it).
-                ArrayList installed = (_parent as PartitionedCommonBase)?.DistributionMgr?.InstalledHashMap;
+                DistributionManager distMgr = (_parent as PartitionedCommonBase)?.DistributionMgr;
                 foreach (HashMapBucket bucket in myBuckets)
                 {
                     if (!_localAddress.Equals(bucket.TempAddress) || _localAddress.Equals(bucket.PermanentAddress)) continue;
-                    if (installed?[bucket.BucketId] is HashMapBucket now && _localAddress.Equals(now.PermanentAddress)) continue;
+                    if (distMgr != null && distMgr.VerifyPermanentOwnership(bucket.BucketId, _localAddress)) continue;
 
                     BucketsPack pack = new BucketsPack(null, bucket.PermanentAddress);
                     int index = _filledBuckets.IndexOf(pack);
