@@ -68,6 +68,26 @@ namespace Alachisoft.NCache.Tests.Persistence
         }
 
         [Fact]
+        public void LiteDBStore_TwoMembersWritingOneFile_KeepEachOthersRecords()
+        {
+            string connectionString = PersistenceProviderFactory.CreatePersistenceProviderHandler(true, "store3", PersistenceProviderType.LiteDB,
+                StoreParameters(_root, "demo")).ConnectionString;
+            DatasetIdentifier metaInfo = PersistenceUtil.CreateUniqueDatasetId(0, PersistedDataType.MetaInfo);
+
+            // Each member of a cluster opens the store both name with its own provider and writes its record.
+            var first = OpenAsCache("store3", connectionString);
+            var second = OpenAsCache("store3", connectionString);
+            first.StoreData(metaInfo, "a", Entry("{\"v\":1}"));
+            second.StoreData(metaInfo, "b", Entry("{\"v\":2}"));
+            first.StoreData(metaInfo, "c", Entry("{\"v\":3}"));
+            second.Dispose();
+            first.Dispose();
+
+            using (var provider = OpenAsCache("store3", connectionString))
+                Assert.Equal(new Dictionary<string, string> { ["a"] = "{\"v\":1}", ["b"] = "{\"v\":2}", ["c"] = "{\"v\":3}" }, ReadAll(provider, metaInfo));
+        }
+
+        [Fact]
         public void LmdbStore_KeepsDataAcrossReopen_AfterGrowingItsMap()
         {
             var parameters = new Hashtable { ["Path"] = _root, ["CacheSize"] = "64" };

@@ -35,6 +35,10 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
 
         private int _checkpointSize = 200;
 
+        // Held while this process reads or writes the file: the members that name one store open it
+        // from other processes, and each keeps the file open only while it holds this lock.
+        private FileStream _fileLock;
+
         /// <summary>
         /// Initializes a new instance of the <see cref="LiteDataset"/> class for the given dataset.
         /// </summary>
@@ -150,6 +154,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
             {
                 if (_countdownEvent == null || _countdownEvent.IsSet)
                 {
+                    _fileLock = LockFile();
                     _countdownEvent = new CountdownEvent(1);
                     return;
                 }
@@ -158,7 +163,36 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
         }
         private void ReleaseDBAccessor()
         {
-            _countdownEvent?.Signal();
+            lock (this)
+            {
+                _countdownEvent?.Signal();
+                if (_countdownEvent != null && _countdownEvent.IsSet)
+                {
+                    // The last reader or writer closes the file, so the next holder of the lock
+                    // opens it with what this one wrote.
+                    MarkDBforReinitialization();
+                    _fileLock?.Dispose();
+                    _fileLock = null;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Takes the lock file beside the dataset's file, waiting while another process holds it.
+        /// </summary>
+        private FileStream LockFile()
+        {
+            while (true)
+            {
+                try
+                {
+                    return new FileStream(_filePath + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                }
+                catch (IOException ex) when (!(ex is FileNotFoundException || ex is DirectoryNotFoundException))
+                {
+                    Thread.Sleep(_retryInterval);
+                }
+            }
         }
 
         public void ValidateDatabaseDisposal()
@@ -246,6 +280,8 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
                     finally
                     {
                         _database = null;
+                        _fileLock?.Dispose();
+                        _fileLock = null;
                         if (!waitStatus)
                         {
                             int activeCount = _countdownEvent == null ? 0 : _countdownEvent.CurrentCount;
