@@ -142,14 +142,25 @@ namespace Alachisoft.NCache.Caching
 
                 InitializePerfCounters();
                 _context.CacheImpl = CreateTopology(CacheProperties(_configuration));
-                _context.ExpiryMgr.Start();
-                StartPersistence();
-                StartDatasourceMgr();
-                StartCustomDependencyProviders();
-                StartBridgeReplicator();
-                StartModules();
-                _isRunning = true;
-                StartDatasetSync();
+                try
+                {
+                    _context.ExpiryMgr.Start();
+                    StartPersistence();
+                    StartDatasourceMgr();
+                    StartCustomDependencyProviders();
+                    StartBridgeReplicator();
+                    StartModules();
+                    _isRunning = true;
+                    StartDatasetSync();
+                }
+                catch (Exception e)
+                {
+                    // A cache that can't start leaves the cluster it joined: Dispose, taking it as running, stops all Start started.
+                    logger.Error("Cache.Start", "cache '" + Name + "' could not start: " + e);
+                    _isRunning = true;
+                    Dispose();
+                    throw;
+                }
 
                 logger.CriticalInfo("Cache.Start", "cache '" + Name + "' started.");
                 StartLoader();

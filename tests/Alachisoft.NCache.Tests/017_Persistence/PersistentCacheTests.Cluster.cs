@@ -146,6 +146,34 @@ namespace Alachisoft.NCache.Tests.Persistence
             }
         }
 
+        [Fact]
+        public void AMemberWhoseStoreIsDamagedFailsToStart_AndLeavesTheOtherServingAlone()
+        {
+            string persistence = Persistence("pdamaged", 100);
+            var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
+            Caching.Cache a = MemberOn("pdamaged", portA, portA, portB, persistence, "127.0.20.7", "127.0.20.8");
+            Caching.Cache b = MemberOn("pdamaged", portB, portA, portB, persistence, "127.0.20.7", "127.0.20.8");
+            try
+            {
+                a.Start();
+                for (int i = 0; i < 20; i++) Set(a, "key" + i, "value" + i);
+                Thread.Sleep(1500);
+                File.WriteAllBytes(Directory.GetFiles(_root, "metainfo_0.ncdb", SearchOption.AllDirectories).Single(), new byte[8192]); // LiteDB finds no database in it
+
+                Assert.ThrowsAny<Exception>(b.Start);
+                foreach (int port in new[] { portB, portB + 1 }) // the member and the replica its process keeps
+                    Assert.ThrowsAny<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient().Connect("127.0.20.8", port));
+                var cluster = ((Caching.Topologies.Clustered.ClusterCacheBase)a.Context.CacheImpl).Cluster;
+                Assert.True(SpinWait.SpinUntil(() => cluster.Members.Count == 2, TimeSpan.FromSeconds(30)), cluster.Members.Count + " members"); // itself and its replica
+                Assert.Equal(20, PartitionOfReplicasTests.ReadAll(a, 20));
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
         /// <summary>The data-persistence element of a cache <paramref name="name"/> whose members share one LiteDB store.</summary>
         private string Persistence(string name, int interval)
         {
