@@ -188,7 +188,12 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
                 {
                     return new FileStream(_filePath + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 }
-                catch (IOException ex) when (!(ex is FileNotFoundException || ex is DirectoryNotFoundException))
+                catch (DirectoryNotFoundException)
+                {
+                    // Without its folder the file can't be opened either, and the open reports it.
+                    return null;
+                }
+                catch (IOException)
                 {
                     Thread.Sleep(_retryInterval);
                 }
