@@ -8,6 +8,7 @@ using System.Threading;
 using Alachisoft.NCache.Caching;
 using Alachisoft.NCache.Caching.Collections;
 using Alachisoft.NCache.Caching.DataTypes;
+using Alachisoft.NCache.Caching.DataTypes.Counter;
 using Alachisoft.NCache.Caching.DataTypes.List;
 using Alachisoft.NCache.Common.Caching;
 using Alachisoft.NCache.Common.Collections.Operations;
@@ -15,7 +16,9 @@ using Alachisoft.NCache.Common.Collections.Operations.DictionaryOperations;
 using Alachisoft.NCache.Common.Collections.Operations.HashSetOperations;
 using Alachisoft.NCache.Common.Collections.Operations.ListOperations;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
+using Alachisoft.NCache.Common.DataTypes.Counter.Operations;
 using Alachisoft.NCache.Common.JSON;
+using Alachisoft.NCache.Common.Locking;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Enum;
@@ -123,6 +126,46 @@ namespace Alachisoft.NCache.Tests.Persistence
                 Assert.Equal(new[] { "z", "a", "b" }, restarted.ListGetBulk(new ListGetBulkOperation("pl", null, TimeSpan.Zero) { Index = 0, Count = int.MaxValue }, LocalCacheFixture.Context())
                     .Select(value => Encoding.UTF8.GetString(value.ToUserBinaryObject().GetFullObject())));
                 Assert.Equal(3, Count(restarted, "ps", DistributedDataType.Set));
+            }
+        }
+
+        private static long Counter(Caching.Cache cache, long add) => add == 0
+            ? cache.CounterGetOperation(new CounterGetOperation("pc", null, TimeSpan.Zero), LocalCacheFixture.Context())
+            : cache.CounterOperations(new CounterOperation("pc", null, TimeSpan.Zero) { Value = add, OperationType = CounterOperation.OpType.Add }, LocalCacheFixture.Context());
+
+        /// <summary>A counter read as RESP's GET reads it while the stored data still loads: it is the stored counter, and it counts on from it.</summary>
+        [Fact]
+        public void ACounterReadWhileTheStoreLoads_AnswersItsStoredValueAndKeepsIt()
+        {
+            string connectionString = CreateStore("pctr");
+            using (Caching.Cache cache = Start("pctr", connectionString))
+            {
+                cache.CreateDataType(new CounterEntry(0L, null, null), new CreateOrGetOperation("pc", DistributedDataType.Counter), LocalCacheFixture.Context());
+                Assert.Equal(43, Counter(cache, 43));
+                // Keys the store loads before its counters, so that the read below comes while it loads (some 200 ms).
+                for (int i = 0; i < 2000; i++) LocalCacheFixture.Set(cache, "k" + i, "v" + i);
+                Thread.Sleep(1500);
+            }
+
+            using (Caching.Cache restarted = Start("pctr", connectionString))
+            {
+                Assert.False(restarted.Context.CacheImpl.IsBucketLoaded(0));
+                ulong version = 0;
+                object lockId = null;
+                DateTime lockDate = DateTime.Now;
+                CompressedValueEntry read = restarted.GetGroup("pc", LocalCacheFixture.Flag(), null, null, ref version, ref lockId, ref lockDate,
+                    TimeSpan.Zero, LockAccessType.IGNORE_LOCK, null, LocalCacheFixture.Context());
+                Assert.True(read?.Value != null && read.Type == EntryType.CounterValue);
+                Assert.Equal(43, Counter(restarted, 0));
+                Assert.True(SpinWait.SpinUntil(() => restarted.Context.CacheImpl.IsBucketLoaded(0), TimeSpan.FromSeconds(30)));
+                Assert.Equal(44, Counter(restarted, 1));
+                Thread.Sleep(1500);
+            }
+
+            using (Caching.Cache again = Start("pctr", connectionString))
+            {
+                Assert.True(SpinWait.SpinUntil(() => again.Context.CacheImpl.IsBucketLoaded(0), TimeSpan.FromSeconds(30)));
+                Assert.Equal(44, Counter(again, 0));
             }
         }
 

@@ -400,7 +400,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
 
             if (data.Value != null)
             {
-                counterEntry.Value = ((DistributedEntryValueBase)data.Value).Entry;
+                counterEntry.CounterValue = ((CounterEntryValue)data.Value).Value;
             }
             dataStructureRecord.Data = counterEntry;
             return new DictionaryEntry(key, dataStructureRecord);
