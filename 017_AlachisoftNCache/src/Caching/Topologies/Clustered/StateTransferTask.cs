@@ -247,17 +247,20 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             if (locked != null && locked.Count > 0)
             {
                 AnnounceStateTransfer(locked);
-                info = TransferBuckets(locked, owner, sparsedBuckets);
+                int txfrId = 1;
+                info = TransferBuckets(locked, owner, sparsedBuckets, ref txfrId);
                 ReleaseBuckets(locked);
+                // The holder takes writes of the buckets until the release reaches it: they come in one more pull, before it drops its copy.
+                if (info != null && _trasferType == StateTxfrResponder.PARTITIAL_STATE_TXFR_REQ)
+                    TransferBuckets(locked, owner, sparsedBuckets, ref txfrId);
                 BucketsTransfered(owner, locked);
                 AcknowledgeStateTransferCompleted(owner, locked);
             }
             return info;
         }
 
-        private StateTxfrInfo TransferBuckets(ArrayList buckets, Address owner, bool sparsedBuckets)
+        private StateTxfrInfo TransferBuckets(ArrayList buckets, Address owner, bool sparsedBuckets, ref int expectedTxfrId)
         {
-            int expectedTxfrId = 1;
             while (true)
             {
                 StateTxfrInfo info = SafeTransferBucket(buckets, owner, sparsedBuckets, expectedTxfrId);
