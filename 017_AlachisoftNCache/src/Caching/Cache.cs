@@ -287,6 +287,8 @@ namespace Alachisoft.NCache.Caching
                 case "partitioned-replica":
                     CreateClusteredPersistenceStore(type);
                     PartitionOfReplicasServerCache partitions = new PartitionOfReplicasServerCache(cacheClasses, cacheClass, this, _context, null, false);
+                    // The buckets the join's state transfer takes make their persisters with the cache as their observer.
+                    _context.CacheImpl = partitions;
                     partitions.JoinCluster();
                     return partitions;
                 default:

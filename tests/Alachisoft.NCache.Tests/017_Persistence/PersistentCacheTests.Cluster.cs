@@ -174,6 +174,36 @@ namespace Alachisoft.NCache.Tests.Persistence
             }
         }
 
+        [Fact]
+        public void AMemberJoiningARunningMemberTakesItsBucketsWithoutItsTransferEnding()
+        {
+            string persistence = Persistence("pjoin", 100), log = Path.Combine(Path.GetTempPath(), "ncache-tests-logs", "17102");
+            if (Directory.Exists(log)) Directory.Delete(log, true);
+            // The first member lists itself alone; the second also dials the first's replica port, where a listener accepts and never
+            // greets, so its join (and its replica's) waits there 5 s while its state transfer runs.
+            var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse("127.0.66.23"), 17101);
+            silent.Start();
+            Caching.Cache a = Caching.Cache.CreateFromConfigString(PartitionOfReplicasTests.Config("pjoin", 17100, 17100, 17102, persistence)
+                .Replace("127.0.0.1", "127.0.66.23").Replace("<server-node ip=\"127.0.0.2\" port=\"17102\"/>", ""), "pjoin");
+            Caching.Cache b = MemberOn("pjoin", 17102, 17100, 17102, persistence, "127.0.66.23", "127.0.66.24");
+            try
+            {
+                a.Start();
+                for (int i = 0; i < 200; i++) Set(a, "key" + i, "value" + i);
+                Thread.Sleep(500);
+                b.Start();
+                PartitionOfReplicasTests.WaitForStateTransfer(a, b);
+                Assert.Equal(200, PartitionOfReplicasTests.ReadAll(b, 200));
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+                silent.Stop();
+            }
+            Assert.DoesNotContain(Directory.GetFiles(log), file => File.ReadAllText(file).Contains("State transfer has ended with"));
+        }
+
         /// <summary>The data-persistence element of a cache <paramref name="name"/> whose members share one LiteDB store.</summary>
         private string Persistence(string name, int interval)
         {
