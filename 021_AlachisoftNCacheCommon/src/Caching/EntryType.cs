@@ -16,11 +16,6 @@ namespace Alachisoft.NCache.Common.Caching
         Stack,
         Application,
         PersistedCacheEntry,
-        PersistentList,
-        PersistentQueue,
-        PersistentHashSet,
-        PersistentDictionary,
-        PersistentCounter,
 
         String = CacheItem,
         Normal = CacheItem,
@@ -40,5 +35,10 @@ namespace Alachisoft.NCache.Common.Caching
         DS_List = List,
         DS_HashSet = Set,
         DS_Queue = Queue,
+        PersistentList = List,
+        PersistentQueue = Queue,
+        PersistentHashSet = Set,
+        PersistentDictionary = Dictionary,
+        PersistentCounter = Counter,
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -133,6 +134,17 @@ namespace Alachisoft.NCache.Tests.Persistence
             ? cache.CounterGetOperation(new CounterGetOperation("pc", null, TimeSpan.Zero), LocalCacheFixture.Context())
             : cache.CounterOperations(new CounterOperation("pc", null, TimeSpan.Zero) { Value = add, OperationType = CounterOperation.OpType.Add }, LocalCacheFixture.Context());
 
+        private static void AddToHashAndList(Caching.Cache cache, string field, string value, params string[] items)
+        {
+            cache.DictionaryAdd(new DictionaryAddOperation("ph", null, TimeSpan.Zero)
+                { OperationType = DictionaryAddOperation.OpType.Update, Collection = new HashVector<string, ExtendedJsonValueBase> { { field, V(value) } } }, LocalCacheFixture.Context());
+            cache.ListAddWithoutIndex(new ListAddWithoutIndexOperation("pl", null, TimeSpan.Zero)
+                { Collection = new ClusteredList<ExtendedJsonValueBase>(items.Select(V)), OperationType = ListAddWithoutIndexOperation.OpType.AddRange }, LocalCacheFixture.Context());
+        }
+
+        private static IEnumerable<string> List(Caching.Cache cache) => cache.ListGetBulk(new ListGetBulkOperation("pl", null, TimeSpan.Zero) { Index = 0, Count = int.MaxValue }, LocalCacheFixture.Context())
+            .Select(value => Encoding.UTF8.GetString(value.ToUserBinaryObject().GetFullObject()));
+
         /// <summary>A counter read as RESP's GET reads it while the stored data still loads: it is the stored counter, and it counts on from it.</summary>
         [Fact]
         public void ACounterReadWhileTheStoreLoads_AnswersItsStoredValueAndKeepsIt()
@@ -142,6 +154,9 @@ namespace Alachisoft.NCache.Tests.Persistence
             {
                 cache.CreateDataType(new CounterEntry(0L, null, null), new CreateOrGetOperation("pc", DistributedDataType.Counter), LocalCacheFixture.Context());
                 Assert.Equal(43, Counter(cache, 43));
+                cache.CreateDataType(new DistributedDictionaryEntry(null, null), new CreateOrGetOperation("ph", DistributedDataType.Dictionary), LocalCacheFixture.Context());
+                cache.CreateDataType(new ListEntry(null, null), new CreateOrGetOperation("pl", DistributedDataType.List), LocalCacheFixture.Context());
+                AddToHashAndList(cache, "f1", "a", "x", "y", "z");
                 // Keys the store loads before its counters, so that the read below comes while it loads (some 200 ms).
                 for (int i = 0; i < 2000; i++) LocalCacheFixture.Set(cache, "k" + i, "v" + i);
                 Thread.Sleep(1500);
@@ -150,6 +165,9 @@ namespace Alachisoft.NCache.Tests.Persistence
             using (Caching.Cache restarted = Start("pctr", connectionString))
             {
                 Assert.False(restarted.Context.CacheImpl.IsBucketLoaded(0));
+                Assert.Equal(1, Count(restarted, "ph", DistributedDataType.Dictionary));
+                Assert.Equal(new[] { "x", "y", "z" }, List(restarted));
+                AddToHashAndList(restarted, "f2", "b", "w");
                 ulong version = 0;
                 object lockId = null;
                 DateTime lockDate = DateTime.Now;
@@ -166,6 +184,8 @@ namespace Alachisoft.NCache.Tests.Persistence
             {
                 Assert.True(SpinWait.SpinUntil(() => again.Context.CacheImpl.IsBucketLoaded(0), TimeSpan.FromSeconds(30)));
                 Assert.Equal(44, Counter(again, 0));
+                Assert.Equal(2, Count(again, "ph", DistributedDataType.Dictionary));
+                Assert.Equal(new[] { "x", "y", "z", "w" }, List(again));
             }
         }
 

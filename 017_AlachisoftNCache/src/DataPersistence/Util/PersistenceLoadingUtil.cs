@@ -240,14 +240,10 @@ namespace Alachisoft.NCache.DataPersistence.Util
 
         /// <summary>
         /// Rebuilds a single named structure from stored values and returns it paired with its key.
-        /// The hash set pass runs once before the switch, so a queue, list or dictionary key first
-        /// gets a hash set pass as well.
         /// </summary>
         public static DictionaryEntry PopulateValueInDataStructure(string key, object parentDataStructure, IDictionary<string, object> dataStructureValues, EntryType dataType)
         {
-            // For a hash set key this pass runs twice, adding each value a second time; set
-            // semantics decide whether duplicates remain.
-            var pair = PopulateHashSetValues(key, parentDataStructure, dataStructureValues);
+            var pair = new DictionaryEntry(key, parentDataStructure);
                 switch (dataType)
                 {
                     case EntryType.PersistentQueue:
@@ -277,10 +273,9 @@ namespace Alachisoft.NCache.DataPersistence.Util
 
             foreach (var record in dataStructureValues)
             {
-                // The direct cast throws InvalidCastException if any stored value is not a
-                // ListEntryValue, including values that belong to other structures.
-                var pivotValue = (ListEntryValue)record.Value;
-                if (pivotValue.DataStructureName.Equals(key))
+                // The bucket's values of other structures (a hash, a counter) are passed over.
+                var pivotValue = record.Value as ListEntryValue;
+                if (pivotValue != null && pivotValue.DataStructureName.Equals(key))
                 {
                     // This removes chain members from the dictionary being enumerated; the break
                     // right after the batch is added is what keeps the foreach from advancing over
@@ -311,10 +306,10 @@ namespace Alachisoft.NCache.DataPersistence.Util
 
             foreach (var record in dataStructureValues)
             {
-                var pivotValue = (ListEntryValue)record.Value;
+                var pivotValue = record.Value as ListEntryValue;
                 // The match is ordinal string equality on the structure name, so case must agree
                 // exactly.
-                if (pivotValue.DataStructureName.Equals(key))
+                if (pivotValue != null && pivotValue.DataStructureName.Equals(key))
                 {
                     var dataStructureValue = ExtractDataOfNonKeyDataTypes(dataStructureValues, pivotValue);
 
@@ -363,8 +358,8 @@ namespace Alachisoft.NCache.DataPersistence.Util
         }
 
         /// <summary>
-        /// Every stored value must be a DictionaryEntryValue; any other type makes data null and
-        /// the name check throws.
+        /// Stored values that are not a DictionaryEntryValue belong to other structures and are
+        /// passed over.
         /// </summary>
         private static DictionaryEntry PopulateDictionaryValues(string key, object parentStructure, IDictionary<string, object> dataStructureValues)
         {
@@ -373,7 +368,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
             foreach (var record in dataStructureValues)
             {
                 var data = record.Value as DictionaryEntryValue;
-                if (data.DataStructureName.Equals(key))
+                if (data != null && data.DataStructureName.Equals(key))
                 {
                     var dictionaryFirstOperation = new DictionaryAddOperation(data.DataStructureName, null, new TimeSpan())
                     {
