@@ -11,6 +11,7 @@ using Alachisoft.NCache.Common.Extensibility.Client.RPC;
 using Alachisoft.NCache.Common.Module;
 using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Extensibility.Module;
+using Alachisoft.NCache.Lucene.Common.Server;
 using Alachisoft.NCache.Management.StateTransfer;
 using Alachisoft.NCache.Module.Lucene.RPCFramework;
 using Alachisoft.NCache.Serialization.Formatters;
@@ -41,7 +42,9 @@ namespace Alachisoft.NCache.Tests.Modules
             command.payload.Add(CompactBinaryFormatter.ToByteBuffer(open, "lucluster"));
             Send(client, new Command { moduleCommand = command });
             Assert.Equal(true, Call(client, at, searcher, typeof(IndexSearcher).FullName, TargetType.ObjectCreation, new SurrogateIdentifier { ObjectUID = reader }));
-            return (TopDocs)Call(client, at, searcher, MethodName.Search, TargetType.ObjectInstanceCall, new TermQuery(new Term("title", term)), 10);
+            object found = Call(client, at, searcher, MethodName.Search, TargetType.ObjectInstanceCall, new TermQuery(new Term("title", term)), 10);
+            // Each transfer step at the member disposes its readers and searchers; a client opens them again.
+            return found is ViewDisposedException ? Search(client, at, index, term) : (TopDocs)found;
         }
 
         [Fact]
