@@ -124,8 +124,7 @@ namespace Alachisoft.NCache.Tests.Persistence
             {
                 Assert.True(SpinWait.SpinUntil(() => restarted.Count == 3, TimeSpan.FromSeconds(30)));
                 Assert.Equal(2, Count(restarted, "ph", DistributedDataType.Dictionary));
-                Assert.Equal(new[] { "z", "a", "b" }, restarted.ListGetBulk(new ListGetBulkOperation("pl", null, TimeSpan.Zero) { Index = 0, Count = int.MaxValue }, LocalCacheFixture.Context())
-                    .Select(value => Encoding.UTF8.GetString(value.ToUserBinaryObject().GetFullObject())));
+                Assert.Equal(new[] { "z", "a", "b" }, List(restarted));
                 Assert.Equal(3, Count(restarted, "ps", DistributedDataType.Set));
             }
         }
