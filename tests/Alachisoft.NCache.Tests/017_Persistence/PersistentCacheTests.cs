@@ -126,6 +126,17 @@ namespace Alachisoft.NCache.Tests.Persistence
                 Assert.Equal(2, Count(restarted, "ph", DistributedDataType.Dictionary));
                 Assert.Equal(new[] { "z", "a", "b" }, List(restarted));
                 Assert.Equal(3, Count(restarted, "ps", DistributedDataType.Set));
+                // LPOP and RPUSH on the loaded list: the store must be told of the items it holds.
+                restarted.ListRemoveWithIndex(new ListRemoveWithIndexOperation("pl", null, TimeSpan.Zero)
+                    { Arg1 = 0, OperationType = ListRemoveWithIndexOperation.OpType.RemoveSingle }, LocalCacheFixture.Context());
+                AddToHashAndList(restarted, "f", "v", "c");
+                Thread.Sleep(1500);
+            }
+
+            using (Caching.Cache again = Start("pdtcache", connectionString))
+            {
+                Assert.True(SpinWait.SpinUntil(() => again.Count == 3, TimeSpan.FromSeconds(30)));
+                Assert.Equal(new[] { "a", "b", "c" }, List(again));
             }
         }
 

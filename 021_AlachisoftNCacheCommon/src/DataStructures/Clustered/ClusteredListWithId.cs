@@ -6,7 +6,9 @@ namespace Alachisoft.NCache.Common.DataStructures.Clustered
 {
     /// <summary>
     /// Contents of a list data structure. Every value added gets an id of its own, which the
-    /// persistence store keys it by; the sizes handed back are the values' in-memory sizes.
+    /// persistence store keys it by; a value that has one already (loaded from the store, carried
+    /// from another member) keeps it, and new ids go past every id the list holds. The sizes
+    /// handed back are the values' in-memory sizes.
     /// </summary>
     public class ClusteredListWithId<T> : ClusteredList<T> where T : ExtendedJsonValueBase
     {
@@ -22,10 +24,17 @@ namespace Alachisoft.NCache.Common.DataStructures.Clustered
             size = 0;
             foreach (T item in items)
             {
-                item.Id = ++_lastId;
+                if (item.Id == 0) item.Id = ++_lastId;
                 Add(item);
                 size += item.InMemorySize;
             }
+        }
+
+        /// <summary>Adds <paramref name="item"/> at the end with the id it has.</summary>
+        public new void Add(T item)
+        {
+            if (item.Id > _lastId) _lastId = item.Id;
+            base.Add(item);
         }
 
         /// <summary><paramref name="version"/> is the id of the item the new one goes before, int.MinValue when the list was empty.</summary>
