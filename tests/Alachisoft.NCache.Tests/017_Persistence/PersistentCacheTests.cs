@@ -126,7 +126,7 @@ namespace Alachisoft.NCache.Tests.Persistence
                 Assert.Equal(2, Count(restarted, "ph", DistributedDataType.Dictionary));
                 Assert.Equal(new[] { "z", "a", "b" }, List(restarted));
                 Assert.Equal(3, Count(restarted, "ps", DistributedDataType.Set));
-                // LPOP and RPUSH on the loaded list: the store must be told of the items it holds.
+                // LPOP and RPUSH on the loaded list (the hash's f is written again as it was): the store keys the items by the ids they were stored under.
                 restarted.ListRemoveWithIndex(new ListRemoveWithIndexOperation("pl", null, TimeSpan.Zero)
                     { Arg1 = 0, OperationType = ListRemoveWithIndexOperation.OpType.RemoveSingle }, LocalCacheFixture.Context());
                 AddToHashAndList(restarted, "f", "v", "c");
