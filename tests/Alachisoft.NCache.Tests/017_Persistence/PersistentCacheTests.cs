@@ -117,6 +117,9 @@ namespace Alachisoft.NCache.Tests.Persistence
                 // LPUSH onto the stored list, in a later write to the store.
                 cache.ListAddWithoutIndex(new ListAddWithoutIndexOperation("pl", null, TimeSpan.Zero)
                     { Collection = new ClusteredList<ExtendedJsonValueBase> { V("z") }, OperationType = ListAddWithoutIndexOperation.OpType.InsertAtHead }, LocalCacheFixture.Context());
+                // LINSERT pl BEFORE b m: the store links m after the item before it.
+                cache.ListAddWithPivot(new ListAddWithPivotOperation("pl", null, TimeSpan.Zero)
+                    { Pivot = V("b"), Value = V("m"), OperationType = ListAddWithPivotOperation.OpType.InsertBefore }, LocalCacheFixture.Context());
                 Thread.Sleep(1500);
             }
 
@@ -124,19 +127,22 @@ namespace Alachisoft.NCache.Tests.Persistence
             {
                 Assert.True(SpinWait.SpinUntil(() => restarted.Count == 3, TimeSpan.FromSeconds(30)));
                 Assert.Equal(2, Count(restarted, "ph", DistributedDataType.Dictionary));
-                Assert.Equal(new[] { "z", "a", "b" }, List(restarted));
+                Assert.Equal(new[] { "z", "a", "m", "b" }, List(restarted));
                 Assert.Equal(3, Count(restarted, "ps", DistributedDataType.Set));
                 // LPOP and RPUSH on the loaded list (the hash's f is written again as it was): the store keys the items by the ids they were stored under.
                 restarted.ListRemoveWithIndex(new ListRemoveWithIndexOperation("pl", null, TimeSpan.Zero)
                     { Arg1 = 0, OperationType = ListRemoveWithIndexOperation.OpType.RemoveSingle }, LocalCacheFixture.Context());
                 AddToHashAndList(restarted, "f", "v", "c");
+                // LINSERT pl BEFORE a h, at the head: stored as a head insertion.
+                restarted.ListAddWithPivot(new ListAddWithPivotOperation("pl", null, TimeSpan.Zero)
+                    { Pivot = V("a"), Value = V("h"), OperationType = ListAddWithPivotOperation.OpType.InsertBefore }, LocalCacheFixture.Context());
                 Thread.Sleep(1500);
             }
 
             using (Caching.Cache again = Start("pdtcache", connectionString))
             {
                 Assert.True(SpinWait.SpinUntil(() => again.Count == 3, TimeSpan.FromSeconds(30)));
-                Assert.Equal(new[] { "a", "b", "c" }, List(again));
+                Assert.Equal(new[] { "h", "a", "m", "b", "c" }, List(again));
             }
         }
 

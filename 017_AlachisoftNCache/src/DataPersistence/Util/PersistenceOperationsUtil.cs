@@ -177,11 +177,20 @@ namespace Alachisoft.NCache.DataPersistence.Util
             return operation;
         }
 
-        public static ListAdd CreateListAddWithIndexOperation(
+        public static DataTypeEntryStoreOperationBase CreateListAddWithIndexOperation(
             PersistenceListIdempotentOperation idempotentOperation)
         {
             var op = idempotentOperation.DataTypeOp as ListOperations.ListInsertWithIndexOperation;
             int adjacentId = idempotentOperation.AdjacentElementId;
+
+            // An insert at index 0 has no element before it: it is stored as a head insertion,
+            // linked before the element after it, which adjacentId names then.
+            if (op.Index == 0)
+            {
+                Hashtable headValues =
+                    CreateInsertAtHeadEntryValues(new List<ExtendedJsonValueBase> { op.Item }, op.Name, adjacentId, out int headSize);
+                return new ListInsertAtHead(op.Name, headValues, adjacentId, op.Item.Id, headSize);
+            }
 
             // A single indexed insert is wrapped in a one-item list so that it gets the same
             // prev/next link building as bulk adds.

@@ -49,12 +49,16 @@ namespace Alachisoft.NCache.Common.DataStructures.Clustered
             AddRange(new[] { item }, out size, out version);
         }
 
-        /// <summary><paramref name="adjacentItemId"/> is the id of the item now after the new one, int.MinValue at the end.</summary>
+        /// <summary>
+        /// <paramref name="adjacentItemId"/> is the id of the item now before the new one (the persistence
+        /// store links it after that item); at the head, of the item after it; int.MinValue when there is none.
+        /// </summary>
         public void Insert(int index, T item, out int adjacentItemId)
         {
             item.Id = ++_lastId;
             Insert(index, item);
-            adjacentItemId = index + 1 < Count ? this[index + 1].Id : int.MinValue;
+            int adjacent = index > 0 ? index - 1 : 1;
+            adjacentItemId = adjacent < Count ? this[adjacent].Id : int.MinValue;
         }
 
         /// <summary>Puts <paramref name="item"/> in the place of the one at <paramref name="index"/>, which is returned.</summary>
