@@ -391,12 +391,51 @@ namespace Alachisoft.NCache.Tests.Cluster
                 a.Stop();
                 Assert.Equal(20, ReadAll(b, 20));
                 WaitForStateTransfer(b);
+                // Eight items of 12 KB in each of ten buckets, so each goes to a in chunks of two items.
+                var holder = (Caching.Topologies.Clustered.PartitionOfReplicasServerCache)b.Context.CacheImpl;
+                var inBucket = new int[1000];
+                for (int i = 0, placed = 0; placed < 80; i++)
+                {
+                    int bucket = holder.DistributionMgr.GetBucketId("big" + i);
+                    if (bucket % 100 == 0 && inBucket[bucket]++ < 8) { Set(b, "big" + i, new string('x', 12000)); placed++; }
+                }
 
-                a = StartMember("porRejoin", portA, portA, portB);
+                a = Caching.Cache.CreateFromConfigString(Config("porRejoin", portA, portA, portB), "porRejoin");
+                a.Start();
+                // Between two chunks of a bucket b sends to a: one of its items sent is changed, one removed, one added to it.
+                object Field(Type type, object o, string name) => type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+                Type corresponderType = typeof(Caching.Topologies.Clustered.StateTxfrCorresponder);
+                string changed = null, removed = null, added = null;
+                for (var watch = System.Diagnostics.Stopwatch.StartNew(); added == null && watch.Elapsed.TotalSeconds < 60;)
+                {
+                    var corresponders = (System.Collections.Hashtable)Field(typeof(Caching.Topologies.Clustered.PartitionOfReplicasCacheBase), holder, "_corresponders");
+                    object corresponder = corresponders?[((Caching.Topologies.Clustered.ClusterCacheBase)a.Context.CacheImpl).LocalAddress];
+                    if (corresponder == null) continue;
+                    lock (corresponder)
+                    {
+                        var sent = (System.Collections.IList)Field(corresponderType, corresponder, "_keyList");
+                        var last = (Caching.Topologies.Clustered.StateTxfrInfo)Field(corresponderType, corresponder, "_lastInfo");
+                        if ((int)Field(corresponderType, corresponder, "_keyCount") < 2 || last == null || last.transferCompleted) continue;
+                        int bucket = (int)Field(corresponderType, corresponder, "_currentBucket");
+                        changed = (string)sent[0];
+                        removed = (string)sent[1];
+                        Set(b, changed, "changed");
+                        b.Remove(removed, Flag(), null, null, 0, Alachisoft.NCache.Common.Locking.LockAccessType.IGNORE_LOCK, null, Context());
+                        added = Enumerable.Range(0, 100000).Select(i => "added" + i).First(k => holder.DistributionMgr.GetBucketId(k) == bucket);
+                        Set(b, added, "added");
+                    }
+                }
 
+                Assert.NotNull(added);
                 Assert.Equal(20, ReadAll(a, 20));
-                Assert.InRange(a.Context.CacheImpl.InternalCache.Count, 1, 19); // its own share, not all
+                Assert.InRange(a.Context.CacheImpl.InternalCache.Count, 1, b.Count - 1); // its own share, not all
                 WaitForStateTransfer(a, b);
+                foreach (Caching.Cache member in new[] { a, b })
+                {
+                    Assert.Equal("changed", Get(member, changed));
+                    Assert.Null(Get(member, removed));
+                    Assert.Equal("added", Get(member, added));
+                }
                 b.Stop();
                 Assert.Equal(20, ReadAll(a, 20));
             }

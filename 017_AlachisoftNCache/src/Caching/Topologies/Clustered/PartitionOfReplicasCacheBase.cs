@@ -136,9 +136,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     if (transferType == StateTxfrResponder.PARTITIAL_STATE_TXFR_REQ && IsPersistenceEnabled)
                         corresponder = new StateTxfrResponderForPersistence(this, DistributionMgr, src, transferType);
                     else
-                        corresponder = transferType == StateTxfrResponder.PARTITIAL_STATE_TXFR_REQ
-                            ? new PORStateTxfrCorresponder(this, DistributionMgr, src)
-                            : new StateTxfrCorresponder(this, DistributionMgr, src, transferType);
+                        corresponder = new StateTxfrCorresponder(this, DistributionMgr, src, transferType);
                     _corresponders[src] = corresponder;
                 }
             }

@@ -44,7 +44,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The items of the chunk last sent, kept until the requester asks for the next one.</summary>
         protected HashVector _result = new HashVector();
 
-        /// <summary>The keys of the current bucket already sent.</summary>
+        /// <summary>The entries of the current bucket already sent, by key.</summary>
         private readonly Hashtable _sentKeys = new Hashtable();
         private int _lastTxfrId;
         private StateTxfrInfo _lastInfo;
@@ -112,8 +112,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The requester has the chunk sent last: its keys count as sent.</summary>
         protected virtual void UpdateDataOfExistingBucket(int expectedTxfrId)
         {
-            foreach (object key in _result.Keys)
-                _sentKeys[key] = null;
+            foreach (DictionaryEntry sent in _result)
+                _sentKeys[sent.Key] = sent.Value is InsertLoggedOperation logged ? logged.Entry : sent.Value;
             _result = new HashVector();
         }
 
@@ -137,8 +137,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         }
 
         /// <summary>
-        /// The changes made to the bucket while its items went out, by key: items added since and
-        /// items removed since. Ends the bucket.
+        /// The changes made to the bucket while its items went out, by key: items added or changed
+        /// since (the store holds another entry than the one sent) and items removed since. Ends the bucket.
         /// </summary>
         protected virtual StateTxfrInfo GetLoggedData(ArrayList bucketIds, bool includeEventMessage)
         {
@@ -149,9 +149,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             long size = 0;
             foreach (object key in keysNow.Keys)
             {
-                if (_sentKeys.ContainsKey(key)) continue;
                 CacheEntry entry = GetEntry(key);
-                if (entry == null) continue;
+                if (entry == null || ReferenceEquals(_sentKeys[key], entry)) continue;
                 _result[key] = new InsertLoggedOperation(key, entry);
                 size += entry.DataSize;
             }
