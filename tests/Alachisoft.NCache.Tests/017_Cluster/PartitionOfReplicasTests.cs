@@ -391,21 +391,24 @@ namespace Alachisoft.NCache.Tests.Cluster
                 a.Stop();
                 Assert.Equal(20, ReadAll(b, 20));
                 WaitForStateTransfer(b);
-                // Eight items of 12 KB in each of ten buckets, so each goes to a in chunks of two items.
+                // Eight lists in each of ten buckets.
                 var holder = (Caching.Topologies.Clustered.PartitionOfReplicasServerCache)b.Context.CacheImpl;
                 var inBucket = new int[1000];
                 for (int i = 0, placed = 0; placed < 80; i++)
                 {
                     int bucket = holder.DistributionMgr.GetBucketId("big" + i);
-                    if (bucket % 100 == 0 && inBucket[bucket]++ < 8) { Set(b, "big" + i, new string('x', 12000)); placed++; }
+                    if (bucket % 100 != 0 || inBucket[bucket]++ >= 8) continue;
+                    Cache.DataTypesTests.Create(b, "big" + i, DistributedDataType.List, new ListEntry(null, null));
+                    Cache.DataTypesTests.Push(b, "big" + i, ListAddWithoutIndexOperation.OpType.AddRange, "x");
+                    placed++;
                 }
 
                 a = Caching.Cache.CreateFromConfigString(Config("porRejoin", portA, portA, portB), "porRejoin");
                 a.Start();
-                // Between two chunks of a bucket b sends to a: one of its items sent is changed, one removed, one added to it.
+                // Once a has a chunk of a bucket b sends it, before the bucket ends: of its items sent one is pushed to, one removed, one set anew; one is added to it.
                 object Field(Type type, object o, string name) => type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
                 Type corresponderType = typeof(Caching.Topologies.Clustered.StateTxfrCorresponder);
-                string changed = null, removed = null, added = null;
+                string pushed = null, removed = null, changed = null, added = null;
                 for (var watch = System.Diagnostics.Stopwatch.StartNew(); added == null && watch.Elapsed.TotalSeconds < 60;)
                 {
                     var corresponders = (System.Collections.Hashtable)Field(typeof(Caching.Topologies.Clustered.PartitionOfReplicasCacheBase), holder, "_corresponders");
@@ -415,10 +418,12 @@ namespace Alachisoft.NCache.Tests.Cluster
                     {
                         var sent = (System.Collections.IList)Field(corresponderType, corresponder, "_keyList");
                         var last = (Caching.Topologies.Clustered.StateTxfrInfo)Field(corresponderType, corresponder, "_lastInfo");
-                        if ((int)Field(corresponderType, corresponder, "_keyCount") < 2 || last == null || last.transferCompleted) continue;
+                        if ((int)Field(corresponderType, corresponder, "_keyCount") < 3 || last == null || last.transferCompleted) continue;
                         int bucket = (int)Field(corresponderType, corresponder, "_currentBucket");
-                        changed = (string)sent[0];
-                        removed = (string)sent[1];
+                        (pushed, removed, changed) = ((string)sent[0], (string)sent[1], (string)sent[2]);
+                        // a has the chunk (it asks for the next one, which waits for this lock): what goes out now is not in it.
+                        for (int i = 0; i < 300 && !new[] { pushed, removed, changed }.All(k => a.Context.CacheImpl.InternalCache.Contains(k, Context())); i++) Thread.Sleep(100);
+                        Cache.DataTypesTests.Push(b, pushed, ListAddWithoutIndexOperation.OpType.AddRange, "pushed");
                         Set(b, changed, "changed");
                         b.Remove(removed, Flag(), null, null, 0, Alachisoft.NCache.Common.Locking.LockAccessType.IGNORE_LOCK, null, Context());
                         added = Enumerable.Range(0, 100000).Select(i => "added" + i).First(k => holder.DistributionMgr.GetBucketId(k) == bucket);
@@ -432,8 +437,9 @@ namespace Alachisoft.NCache.Tests.Cluster
                 WaitForStateTransfer(a, b);
                 foreach (Caching.Cache member in new[] { a, b })
                 {
-                    Assert.Equal("changed", Get(member, changed));
+                    Assert.Equal("pushed", Cache.DataTypesTests.Range(member, pushed).Last());
                     Assert.Null(Get(member, removed));
+                    Assert.Equal("changed", Get(member, changed));
                     Assert.Equal("added", Get(member, added));
                 }
                 b.Stop();

@@ -21,6 +21,9 @@ namespace Alachisoft.NCache.Caching.DataTypes
     public abstract class DataTypeEntry : CacheEntry, ICloneable, ICompactSerializable, IPersistenceStoreJsonSerializable
     {
         protected int dataTypeVersion;
+
+        /// <summary>The number of changes made to the data (it changes in place).</summary>
+        internal int DataTypeVersion => dataTypeVersion;
         protected CollectionNotifications collectionNotifications;
         protected Transaction transaction;
         private EvictionHint _evictionHint;

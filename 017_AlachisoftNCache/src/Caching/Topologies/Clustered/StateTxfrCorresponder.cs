@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using Alachisoft.NCache.Caching.DataTypes;
 using Alachisoft.NCache.Caching.Topologies.Clustered.StateTransfer.LoggedOperations;
 using Alachisoft.NCache.Caching.Topologies.Local;
 using Alachisoft.NCache.Common.DataStructures.Clustered;
@@ -44,7 +45,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The items of the chunk last sent, kept until the requester asks for the next one.</summary>
         protected HashVector _result = new HashVector();
 
-        /// <summary>The entries of the current bucket already sent, by key.</summary>
+        /// <summary>The items of the current bucket already sent, by key, as <see cref="Mark"/> gives them.</summary>
         private readonly Hashtable _sentKeys = new Hashtable();
         private int _lastTxfrId;
         private StateTxfrInfo _lastInfo;
@@ -109,11 +110,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             _keyList = new ClusteredArrayList(GetBucketKeys(bucketId));
         }
 
-        /// <summary>The requester has the chunk sent last: its keys count as sent.</summary>
+        /// <summary>The requester has the chunk sent last.</summary>
         protected virtual void UpdateDataOfExistingBucket(int expectedTxfrId)
         {
-            foreach (DictionaryEntry sent in _result)
-                _sentKeys[sent.Key] = sent.Value is InsertLoggedOperation logged ? logged.Entry : sent.Value;
             _result = new HashVector();
         }
 
@@ -127,6 +126,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 CacheEntry entry = GetEntry(key);
                 if (entry == null) continue;
                 _result[key] = entry;
+                _sentKeys[key] = Mark(entry);
                 size += entry.DataSize;
             }
 
@@ -138,7 +138,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         /// <summary>
         /// The changes made to the bucket while its items went out, by key: items added or changed
-        /// since (the store holds another entry than the one sent) and items removed since. Ends the bucket.
+        /// since (their <see cref="Mark"/> is another than when they were sent) and items removed since. Ends the bucket.
         /// </summary>
         protected virtual StateTxfrInfo GetLoggedData(ArrayList bucketIds, bool includeEventMessage)
         {
@@ -150,8 +150,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             foreach (object key in keysNow.Keys)
             {
                 CacheEntry entry = GetEntry(key);
-                if (entry == null || ReferenceEquals(_sentKeys[key], entry)) continue;
+                if (entry == null || Equals(_sentKeys[key], Mark(entry))) continue;
                 _result[key] = new InsertLoggedOperation(key, entry);
+                _sentKeys[key] = Mark(entry);
                 size += entry.DataSize;
             }
             foreach (object key in _sentKeys.Keys)
@@ -162,6 +163,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
             return new StateTxfrInfo(_result, true, size, stream, DataType.LoggedOperations);
         }
+
+        /// <summary>An item as it is now: its entry (a write stores another) and a data type's version (its data changes in place).</summary>
+        private static object Mark(CacheEntry entry) => (entry, (entry as DataTypeEntry)?.DataTypeVersion);
 
         private ICollection GetBucketKeys(int bucketId)
         {
