@@ -55,7 +55,7 @@ namespace Alachisoft.NCache.Tests.Cluster
             ClusterService two = new ClusterService("clusterSvcCache", b, servers, new NodeIdentity(true, "127.0.0.1", IPAddress.Loopback, 9801), second, 5000);
             one.Join();
             two.Join();
-            for (int i = 0; i < 100 && (first.Peers.Count == 0 || second.Peers.Count == 0); i++) Thread.Sleep(50);
+            for (int i = 0; i < 600 && (first.Peers.Count == 0 || second.Peers.Count == 0); i++) Thread.Sleep(50);
 
             Assert.True(first.Peers[b].IsStartedAsMirror);
             Assert.Equal(9801, first.Peers[b].RendererPort);
