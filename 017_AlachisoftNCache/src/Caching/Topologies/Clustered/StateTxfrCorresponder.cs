@@ -150,9 +150,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             foreach (object key in keysNow.Keys)
             {
                 CacheEntry entry = GetEntry(key);
-                if (entry == null || Equals(_sentKeys[key], Mark(entry))) continue;
+                if (entry == null) continue;
+                object mark = Mark(entry);
+                if (Equals(_sentKeys[key], mark)) continue;
                 _result[key] = new InsertLoggedOperation(key, entry);
-                _sentKeys[key] = Mark(entry);
+                _sentKeys[key] = mark;
                 size += entry.DataSize;
             }
             foreach (object key in _sentKeys.Keys)
