@@ -339,13 +339,18 @@ namespace Alachisoft.NCache.Tests.Cluster
                 for (int i = 0; i < 20; i++) Set(a, "key" + i, "old");
                 for (int i = 0; i < 20; i++) Set(a, "key" + i, "value" + i);
                 Assert.Equal(20, ReadAll(b, 20));
+                // a's replicator winds up, as a's stop begins; writes b routes to a before it leaves still reach a's replica.
+                a.Context.CacheImpl.WindUpReplicatorTask();
+                a.Context.CacheImpl.WaitForReplicatorTask(10000);
+                for (int i = 0; i < 20; i++) Set(b, "late" + i, "value" + i);
 
                 a.Stop();
 
                 Assert.Equal(20, ReadAll(b, 20));
                 Assert.DoesNotContain(Enumerable.Range(0, 20), i => Get(b, "gone" + i) != null);
+                Assert.All(Enumerable.Range(0, 20), i => Assert.Equal("value" + i, Get(b, "late" + i)));
                 WaitForStateTransfer(b);
-                Assert.Equal(20, b.Count);
+                Assert.Equal(40, b.Count);
             }
             finally
             {

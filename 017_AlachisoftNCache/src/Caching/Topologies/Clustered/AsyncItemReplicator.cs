@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Specialized;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Alachisoft.NCache.Cache.Caching.Topologies.Clustered;
 using Alachisoft.NCache.Common.Maintenance;
@@ -79,13 +80,17 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         public void EnqueueOperation(object key, ReplicationOperation operation)
         {
+            bool woundUp;
             lock (_mutex)
             {
                 if (key == null) key = Guid.NewGuid().ToString();
                 _queue.Remove(key);
                 _queue[key] = operation;
                 Monitor.PulseAll(_mutex); // sent at once, not at the interval: until the replica has it, it is lost with this member
+                woundUp = _stopped;
             }
+            // Once wound up the worker may have sent its last batch: the caller sends it, before this member answers and leaves.
+            if (woundUp) while (SendBatch()) { }
         }
 
         public void AddUpdateIndexKey(object key)
@@ -146,6 +151,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         }
 
         /// <summary>Sends up to one batch; true when more is queued. The batch leaves the queue once the replica has it: one not sent goes again.</summary>
+        [MethodImpl(MethodImplOptions.Synchronized)] // the worker's last batch and a caller's go one after the other, in the order they were queued
         private bool SendBatch()
         {
             if (!_handler.ShouldContinueReplication()) return false;
