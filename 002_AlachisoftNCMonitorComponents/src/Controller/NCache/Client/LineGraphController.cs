@@ -260,10 +260,11 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Client
 
                         foreach (var arg in argumentConfig)
                         {
+                            if (_dictToken.ContainsKey(dictToken(Defines.NCACHE_CLIENT_CATEGORY, arg.Counter, clientIP, RtContextValue.JVCACHE)))
+                                continue;
                             CommonStatsCorrelator.RegisterationToken token = PerfmonClientStatsCorrelator.Instance.RegisterForPerfmonStats(new List<ClientNode>() { node }
                             , arg.Instance, arg.Counter, arg.Category, perfmonStatsCollectedcallback, RtContextValue.JVCACHE);
-                            // There is no existence check here, so Dictionary.Add throws if a
-                            // token for this counter and IP is already registered.
+                            // A token for this counter and IP is registered only once and then shared.
                             _dictToken.Add(dictToken(Defines.NCACHE_CLIENT_CATEGORY, arg.Counter, clientIP, RtContextValue.JVCACHE), token);
                         }
 
