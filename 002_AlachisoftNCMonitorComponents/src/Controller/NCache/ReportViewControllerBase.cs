@@ -73,7 +73,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache
         }
 
         /// <summary>
-        /// Only the node-left handler is detached here, and only when the widget is a report view;
+        /// The node-left and node-joined handlers are detached here, only when the widget is a report view;
         /// each of the widget's correlators is disposed but left in its dictionary.
         /// </summary>
         public override void UnRegisterView(IWidget widget)
@@ -82,6 +82,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache
             {
                 ReportViewWidgetFormBase reportWidget = (ReportViewWidgetFormBase)widget;
                 ClusterManager.Instance.OnNodeLeft -= new NodeLeft(reportWidget.OnRemoveNode);
+                ClusterManager.Instance.OnNodeJoined -= new NodeJoined(reportWidget.OnNodeJoin);
 
                 foreach (KeyValuePair<ItemConfig, StatisticsEventCorrelator> item in reportWidget.EventCorrelators)
                 {
