@@ -212,8 +212,12 @@ public class APILoggingNCacheController : NCacheServerController
 	protected virtual void CreateTask(ServerNode serverNode)
 	{
 		// An existing collector for this server is reused, and the widget count is bumped instead.
-		if (_dictToken.ContainsKey(serverNode.Address.IpAddress.ToString()))
+		if (_dictToken.TryGetValue(serverNode.Address.IpAddress.ToString(), out var existing))
 		{
+			existing.OnAPILogDataCollected -= apiLogdataCollectedCallBack;
+			existing.OnAPILogDataCollected += apiLogdataCollectedCallBack;
+			RemovePollingTask(existing.TaskId);
+			ClusterManager.Instance.PollingManager.AddPollingTask(existing);
 			_widgetCount++;
 			return;
 		}
