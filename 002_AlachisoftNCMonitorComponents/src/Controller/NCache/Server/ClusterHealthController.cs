@@ -200,7 +200,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server
             }
             lock (_synLock)
             {
-                this._eventClusterHealthDetails(this, args);
+                this._eventClusterHealthDetails?.Invoke(this, args);
             }            
         }
 
