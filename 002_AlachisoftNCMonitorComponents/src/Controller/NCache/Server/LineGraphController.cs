@@ -238,7 +238,9 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server
 
                     }
                 }
-                _eventDrawPoint(this, eventArgs);
+                DrawPoint handler = _eventDrawPoint;
+                if (handler != null)
+                    handler(this, eventArgs);
             }
         }
 
