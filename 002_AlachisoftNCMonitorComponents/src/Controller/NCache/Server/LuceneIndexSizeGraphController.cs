@@ -201,7 +201,9 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server
 
 					}
 				}
-				_eventDrawPoint(this, eventArgs);
+				var handler = _eventDrawPoint;
+				if (handler != null)
+					handler(this, eventArgs);
 
 			}
 		}
