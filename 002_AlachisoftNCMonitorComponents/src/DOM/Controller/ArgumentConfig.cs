@@ -110,7 +110,8 @@ public class ArgumentConfig : ICloneable, IControllerArgument
 		{
 			Category = ((Category != null) ? ((string)Category.Clone()) : null),
 			Counter = ((Counter != null) ? ((string)Counter.Clone()) : null),
-			Instance = ((Instance != null) ? ((string)Instance.Clone()) : null)
+			Instance = ((Instance != null) ? ((string)Instance.Clone()) : null),
+			CacheContext = CacheContext
 		};
 	}
 }
