@@ -80,7 +80,8 @@ public class ControllerItemConfig : ICloneable
 		{
 			Name = Name,
 			AssemblyName = AssemblyName,
-			ClassName = ClassName
+			ClassName = ClassName,
+			RunTimeArguments = (ArgumentConfig[])RunTimeArguments?.Clone()
 		};
 	}
 }
