@@ -144,7 +144,7 @@ namespace Alachisoft.NCMonitor.Components.Model.Management
                             }
                             lock (_sync_lock)
                             {
-                                if (_serverNodes[index] != null)
+                                if (_serverNodes.Count > 0)
                                 {
                                     RegisterServerNodeTask();
                                     RegisterClientNodeTask();
@@ -445,7 +445,7 @@ namespace Alachisoft.NCMonitor.Components.Model.Management
                             }
                         }
 
-                        clients.Add(client.Address.IpAddress.ToString(), client);
+                        clients[client.Address.IpAddress.ToString()] = client;
                         #endregion
                     }
                 }
