@@ -61,8 +61,8 @@ namespace Alachisoft.NCMonitor.Components.Model.StatsLogging
 
             StringBuilder stringToWrite = new StringBuilder();
 
-            // The file and header are created once per instance; later calls only write an empty
-            // line to the same file.
+            // The file and header are created once after construction or Stop; later calls only
+            // write an empty line to the same file.
             if (!_headerRow)
             {
                 TimeZone localTimezone = TimeZone.CurrentTimeZone;
@@ -130,8 +130,10 @@ namespace Alachisoft.NCMonitor.Components.Model.StatsLogging
 
         public void Stop()
         {
-            // Requires Start to have opened the file.
-            _outfile.Close();
+            // Closes the file if Start has opened one.
+            if (_outfile != null)
+                _outfile.Close();
+            _headerRow = false;
             _started = false;
         }
 
