@@ -151,7 +151,7 @@ namespace Alachisoft.NCMonitor.Components.Model.StatsLogging
                 _eventLogEnded += _reportViewWidget.OnLogEnded;
                 _eventLogStarted += _reportViewWidget.OnLogStarted;
                 // Period 0 makes each threading timer fire only once.
-                _startLoggingTimer = new System.Threading.Timer(StartLoggingCallBack, null, Convert.ToInt64((startDateTime - DateTime.Now).TotalMilliseconds), 0);
+                _startLoggingTimer = new System.Threading.Timer(StartLoggingCallBack, null, Math.Max(0L, Convert.ToInt64((startDateTime - DateTime.Now).TotalMilliseconds)), 0);
                 _endLoggingTimer = new System.Threading.Timer(EndLoggingCallBack, null, Convert.ToInt64((endDateTime - DateTime.Now).TotalMilliseconds), 0);
                 _isScheduledLogging = true;
             }
@@ -223,6 +223,12 @@ namespace Alachisoft.NCMonitor.Components.Model.StatsLogging
             if (_startLoggingTimer != null)
                 _startLoggingTimer.Dispose();
 
+            if (tim != null)
+            {
+                tim.Stop();
+                tim.Dispose();
+            }
+
             tim = new Timer(1000);
             tim.Enabled = true;
             tim.Elapsed += new ElapsedEventHandler(StartTimer);
@@ -266,7 +272,13 @@ namespace Alachisoft.NCMonitor.Components.Model.StatsLogging
             try
             {
                 // Nodes that have values but no logger are skipped.
-                foreach (string node in _nodeCounterHashTable.Keys)
+                List<string> nodes;
+                lock (lockThis)
+                {
+                    nodes = _nodeCounterHashTable.Keys.ToList();
+                }
+
+                foreach (string node in nodes)
                 {
                     if (_loggers.ContainsKey(node))
                     {
