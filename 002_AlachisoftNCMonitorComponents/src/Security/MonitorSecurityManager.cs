@@ -73,7 +73,7 @@ namespace Alachisoft.NCMonitor.Components.Security
                     // Logon type 9 is LOGON32_LOGON_NEW_CREDENTIALS, and provider 0 is the default
                     // provider. With this type, the supplied credentials apply to outbound network
                     // access while the local identity stays the same.
-                    if (LogonUser(userName, machineName + @"\" + userName, password, 9, 0, ref ptrLoginToken) != 0)
+                    if (LogonUser(userName, machineName, password, 9, 0, ref ptrLoginToken) != 0)
                     {
                         // Level 2 is SecurityImpersonation, which gives a token that
                         // WindowsIdentity can be built from and impersonated.
@@ -81,7 +81,7 @@ namespace Alachisoft.NCMonitor.Components.Security
                         {
                             windowsIdentity = new WindowsIdentity(ptrImpersonatedToken);
                             windowsPrincipal = new WindowsPrincipal(windowsIdentity);
-                            windowsIdentity.Impersonate();
+                            windowsIdentity.Impersonate().Undo();
                             SecurityCredential securityCredential = new SecurityCredential(machineName, userName, password, windowsPrincipal, windowsIdentity);
                             // The entry is stored only after both calls succeed, so a failed
                             // sign-in leaves any earlier credential for this machine in place.
