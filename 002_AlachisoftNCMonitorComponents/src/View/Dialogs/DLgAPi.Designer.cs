@@ -154,6 +154,7 @@ namespace Alachisoft.NCMonitor.Components.View.Dialogs
                     _btnBrowse.Enabled = false;
                     _loggingEnabled.Checked = false;
                 }
+                _noOfLogs.Value = _numLogs;
             }
             catch
             {
