@@ -48,6 +48,7 @@ namespace Alachisoft.NCMonitor.Components.View.Dialogs
             if (startDateTime < DateTime.Now)
             {
                 System.Windows.Forms.MessageBox.Show("Start date & time for logging must be greater than current date & time. Please specify a valid start date & time.", "Information", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+                this.DialogResult = System.Windows.Forms.DialogResult.None;
 
                 return;
             }
@@ -55,6 +56,7 @@ namespace Alachisoft.NCMonitor.Components.View.Dialogs
             if (endDateTime <= startDateTime)
             {
                 System.Windows.Forms.MessageBox.Show("End date & time for logging must be greater than start date & time. Please specify a valid end date & time.", "Information", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+                this.DialogResult = System.Windows.Forms.DialogResult.None;
 
                 return;
             }
