@@ -651,8 +651,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                 {
                     _apilogger.FlushAPILogs();
                 }
-                // This method also runs from the timer thread via OnTimedEvent, where it touches
-                // toolstrip items directly.
+                // This method also runs from OnTimedEvent, which marshals it onto the UI thread.
                 _prefrence.Visible = true;
             }
             catch (Exception ex)
@@ -1541,10 +1540,14 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
 
                 try
                 {
-                    // A missing registry value returns the default 0, which sets LogLimit to 0, so
-                    // trimming keeps at most one row from each batch. Only a read or convert
-                    // failure falls back to 10000.
+                    // A missing registry value returns the default 0, which, like a read or
+                    // convert failure, falls back to 10000.
                     LogLimit = Convert.ToInt32(RegHelper.GetRegValueFromCurrentUser(RegHelper.MONITOR_OPTIONS, "LogNumber", (Int16)0));
+                    if (LogLimit == 0)
+                    {
+                        RegHelper.NewUserKey(RegHelper.MONITOR_OPTIONS, "LogNumber", "10000");
+                        LogLimit = 10000;
+                    }
 
                 }
                 catch
@@ -1578,8 +1581,8 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                     // earlier one, so calling this twice leaves the old timer running.
                     _loggingTimer = new System.Timers.Timer(_interval * 60 * 1000);
                     _loggingTimer.Elapsed += OnTimedEvent;
-                    // AutoReset makes it fire every interval. Each tick calls the stop handler on
-                    // a thread-pool thread, and the stop handler disposes this timer.
+                    // AutoReset makes it fire every interval. Each tick hands the stop handler to
+                    // the UI thread, and the stop handler disposes this timer.
                     _loggingTimer.AutoReset = true;
                     _loggingTimer.Enabled = true;
                 }
@@ -1597,7 +1600,13 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
         {
             using (new BusyCursor())
             {
-                lock (_syncLock)
+                // Messages are pumped while waiting, so a batch blocked in Invoke can finish and
+                // release the lock.
+                while (!System.Threading.Monitor.TryEnter(_syncLock, 10))
+                {
+                    Application.DoEvents();
+                }
+                try
                 {
                     try
                     {
@@ -1616,6 +1625,10 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                         _clearListView = false;
                     }
                 }
+                finally
+                {
+                    System.Threading.Monitor.Exit(_syncLock);
+                }
             }
         }
 
@@ -1628,14 +1641,21 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
         }
         delegate void SetItemCallback(ListViewItem item);
         /// <summary>
-        /// Auto-stop fires on a timer thread and reuses the stop handler, so the stop runs off the
-        /// UI thread.
+        /// Auto-stop fires on a timer thread and reuses the stop handler, which is marshalled onto
+        /// the UI thread.
         /// </summary>
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
             try
             {
-                _btnStopLogging_Click(source, e);
+                if (InvokeRequired)
+                {
+                    BeginInvoke((MethodInvoker)delegate { _btnStopLogging_Click(source, e); });
+                }
+                else
+                {
+                    _btnStopLogging_Click(source, e);
+                }
             }
             catch (Exception ex)
             {
