@@ -201,11 +201,11 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                         {
                             zedGraphControl.GraphPane.YAxis.Scale.Max = e.TotalCacheSize[i];
                             zedGraphControl.GraphPane.YAxis.Scale.MaxGrace = 1;
-                            // Only the unit label switches at 10000; the values themselves are not
-                            // divided.
+                            // At 10000 the unit label switches to GB, and the format divides the
+                            // values by 1000.
                             if (zedGraphControl.GraphPane.YAxis.Scale.Max >= 10000)
                             {
-                                zedGraphControl.GraphPane.YAxis.Scale.Format = "0'GB'";
+                                zedGraphControl.GraphPane.YAxis.Scale.Format = "0,.#'GB'";
                             }
                             else
                             {
