@@ -150,9 +150,8 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                 {
                     this.SuperListCtrl.Items.Add(topic);
                 }
-                // This resumes the form's layout, not SuperListCtrl's, whose layout stays
-                // suspended from above.
-                this.ResumeLayout();
+                // This resumes SuperListCtrl's layout, suspended above.
+                this.SuperListCtrl.ResumeLayout();
             }
         }
 
@@ -189,7 +188,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
             {
                 _nodeWiseTopicStats.Remove(args.Node.Address.IpAddress.ToString());
             }
-            this.ResumeLayout();
+            this.SuperListCtrl.ResumeLayout();
         }
 
         /// <summary>
