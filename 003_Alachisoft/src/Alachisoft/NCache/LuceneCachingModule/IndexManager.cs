@@ -162,10 +162,18 @@ namespace Alachisoft.NCache.LuceneCachingModule
                     _indices.Add(indexName, index);
 
                     // Initialize the Index
-                    index.Initialize();
+                    try
+                    {
+                        index.Initialize();
+                    }
+                    catch
+                    {
+                        _indices.Remove(indexName);
+                        throw;
+                    }
 
                     // Registered only after Initialize succeeds; if Initialize throws, the index
-                    // stays in the dictionary but has no metadata entry.
+                    // is removed from the dictionary and gets no metadata entry.
                     if (_metaDataManger.RegisterIndexMetadata(indexName, index.Directory.DirectoryPath, null, isMirror, false))
                         _context.ModulePerfStatsColl.IncrementIndexesCount(_metaDataManger.GetAllConfiguredIndexesCount(isMirror));
                 }
