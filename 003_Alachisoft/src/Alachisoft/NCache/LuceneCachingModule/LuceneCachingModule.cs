@@ -413,6 +413,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
             {
                 _fileStream?.Close();
                 _fileStream?.Dispose();
+                _fileStream = null;
             }
 
             if (info != null)
