@@ -98,8 +98,8 @@ namespace Alachisoft.NCache.LuceneCachingModule
         /// <summary>
         /// Returns the registered surrogate when the UID is already known, so a repeated create
         /// call does not build a second object. The instanceType checks are independent ifs rather
-        /// than an else chain. An unmatched type leaves response null, and that null is still
-        /// recorded for the client and registered under the UID.
+        /// than an else chain. An unmatched type leaves response null, and a null response is
+        /// neither recorded for the client nor registered under the UID.
         /// </summary>
         public override ServerSurrogateObject CreateInstance(string clientID, string objectUid, string instanceType, object[] constructorArguments, byte[] callBytes = null)
         {
@@ -247,8 +247,11 @@ namespace Alachisoft.NCache.LuceneCachingModule
 
             // Bookkeeping runs after the branches, so a creation that throws leaves no record for
             // the client.
-            AddClientObject(clientID, objectUid);
-            AddInstance(objectUid, response);
+            if (response != null)
+            {
+                AddClientObject(clientID, objectUid);
+                AddInstance(objectUid, response);
+            }
             return response;
         }
 
@@ -854,11 +857,11 @@ namespace Alachisoft.NCache.LuceneCachingModule
         public SurrogateDirectoryTaxonomyWriter GetTaxoWriter(string indexName)
         {
             Index index = this._indexManager.GetIndex(indexName, null, false, _cacheContext.IsStartedAsMirror);
-            if (index != null)
+            if (index == null)
             {
-                return index.TaxoWriter;
+                return null;
             }
-            return CreateDirectoryTaxonomyWriter(indexName, OpenMode.CREATE, DirectoryTaxonomyWriter.DefaultTaxonomyWriterCache());
+            return index.TaxoWriter;
         }
 
         /// <summary>
