@@ -48,17 +48,24 @@ namespace LuceneCachingModule
             try
             {
                 IndexOperationLog iLog = null;
-                // This lookup runs outside _syncLock, so two threads starting the same index can
-                // both reach Add, and the second one throws on the duplicate key.
-                if (!_logs.TryGetValue(indexName, out iLog))
+                // The lookup and the insert both run under _syncLock, and the insert checks again for
+                // a log that another thread created first.
+                lock (_syncLock)
+                {
+                    _logs.TryGetValue(indexName, out iLog);
+                }
+                if (iLog == null)
                 {
                     SurrogateIndexWriter surrogateIndexWriter = _objectManager.GetWriter(indexName);
                     if (surrogateIndexWriter != null)
                     {
                         lock (_syncLock)
                         {
-                            iLog = new IndexOperationLog(surrogateIndexWriter,indexName);
-                            _logs.Add(indexName,iLog);
+                            if (!_logs.TryGetValue(indexName, out iLog))
+                            {
+                                iLog = new IndexOperationLog(surrogateIndexWriter,indexName);
+                                _logs.Add(indexName,iLog);
+                            }
                         }
                     }
                 }
