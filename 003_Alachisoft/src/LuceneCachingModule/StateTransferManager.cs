@@ -104,6 +104,7 @@ namespace LuceneCachingModule
         public void RemoveBucketData(int bucketId, string type)
         {
             lock (_removeLock)
+            lock (_lock)
             {
                 _objectManager.ReleaseRenewableSurrogates();
                 if (_passiveBuckets != null && _passiveBuckets.ContainsKey(bucketId))
