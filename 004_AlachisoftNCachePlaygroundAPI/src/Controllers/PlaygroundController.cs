@@ -168,7 +168,7 @@ namespace Alachisoft.NCache.Playground.API.Controllers
                 url = _configuration.GetSection("ALACHISOFT_URL:BASE_URL").Value;
             }
             url += _configuration.GetSection("ALACHISOFT_URL:LOGOUT").Value;
-            url += "?userId" + _sessionInterface.GetPhpSessionId();
+            url += "?userId=" + _sessionInterface.GetPhpSessionId();
 
             return Ok(new StringResponse() { Data = url });
         }
