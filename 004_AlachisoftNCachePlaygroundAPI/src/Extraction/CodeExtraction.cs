@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.Playground.API.Extraction
 
         private string GetCodeRegion(string code)
         {
-            string pattern = @"#region " + _region + "\r\n" + @"(.*?)#endregion";
+            string pattern = @"#region " + _region + @"\r?\n" + @"(.*?)#endregion";
             Regex regex = new Regex(@pattern, RegexOptions.Singleline);
             Match match = regex.Match(code);
             if (match.Success)
