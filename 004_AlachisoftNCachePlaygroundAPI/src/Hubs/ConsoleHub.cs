@@ -9,7 +9,15 @@ namespace Alachisoft.NCache.Playground.API.Hubs
         
         public delegate void KillProcessOnDisconnect(string connectionId);
         public static event KillProcessOnDisconnect KillProcess;
-        IList<string> connectionIds = new List<string>();
+        static IList<string> connectionIds = new List<string>();
+
+        private static bool IsConnected(string connectionId)
+        {
+            lock (connectionIds)
+            {
+                return connectionIds.Contains(connectionId);
+            }
+        }
 
         public Task ReadLineRecieve(string message, string clientId)
         {
@@ -26,7 +34,7 @@ namespace Alachisoft.NCache.Playground.API.Hubs
 
         public Task WriteLineMessage(string message, string clientId, string connectionId, string processId)
         {
-            if (connectionIds.Contains(connectionId))
+            if (IsConnected(connectionId))
                 return Clients.Client(connectionId).SendAsync("WriteLine", message, clientId, processId);
             else
                 return Clients.Others.SendAsync("WriteLine", message, clientId, processId);
@@ -34,7 +42,7 @@ namespace Alachisoft.NCache.Playground.API.Hubs
 
         public Task DownloadProgress(double percentage, string clientId, string connectionId)
         {
-            if (connectionIds.Contains(connectionId))
+            if (IsConnected(connectionId))
                 return Clients.Client(connectionId).SendAsync("Download", percentage, clientId);
             else
                 return Clients.Others.SendAsync("WriteLine", percentage, clientId);
@@ -46,13 +54,19 @@ namespace Alachisoft.NCache.Playground.API.Hubs
             {
                 KillProcess(Context.ConnectionId);
             }
-            connectionIds.Remove(Context.ConnectionId);
+            lock (connectionIds)
+            {
+                connectionIds.Remove(Context.ConnectionId);
+            }
             return base.OnDisconnectedAsync(exception);
         }
 
         public override Task OnConnectedAsync()
         {
-            connectionIds.Add(Context.ConnectionId);
+            lock (connectionIds)
+            {
+                connectionIds.Add(Context.ConnectionId);
+            }
             return base.OnConnectedAsync();
         }
     }
