@@ -90,6 +90,7 @@ namespace Alachisoft.NCache.Playground.API.Processes
                     _process.WaitForExit();
                 }
                 Kill();
+                _process.WaitForExit();
             }
         }
 
