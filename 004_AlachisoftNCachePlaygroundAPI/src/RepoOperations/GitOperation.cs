@@ -98,6 +98,10 @@ namespace Alachisoft.NCache.Playground.API.RepoOperations
         public bool UpdateSamples()
         {
             var repo = RepoDetails();
+            if (repo == null)
+            {
+                return false;
+            }
             DownloadRepo(out string fileName);
             if (!_downloadSuccess)
             {
