@@ -56,7 +56,7 @@ public class PlaygroundService : IPlaygroundInterface
     {
         var configData = GetConfigurationData();
         var tempPath=Path.GetFullPath(configData.RootDirectory);
-        configData.RootDirectory=tempPath+sampleLang.ToLower();
+        configData.RootDirectory=tempPath;
         var jsonString=System.Text.Json.JsonSerializer.Serialize(configData);
         WriteToFile(_configFile,jsonString);
         return true;
