@@ -69,7 +69,7 @@ public class SessionService : ISessionInterface
         var basePath = Environment.GetEnvironmentVariable("PG_PATH_BASE");
         var pgLevel01 = Environment.GetEnvironmentVariable("PG_LEVEL");
 
-        if (!_isSet || !pgLevel.ToLower().Equals("l1"))
+        if (string.IsNullOrEmpty(_session.GetString("userId")) || !pgLevel.ToLower().Equals("l1"))
         {
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PG_PATH_BASE")))
             {
@@ -165,7 +165,7 @@ public class SessionService : ISessionInterface
 
     public string GetClientIpFromRequest()
     {
-        var ip = _con.Request.HttpContext.Request.Headers["X-Forwarded-Host"].ToString();
+        var ip = _con.Request.HttpContext.Request.Headers["X-Forwarded-For"].ToString().Split(',')[0].Trim();
 
         if (string.IsNullOrEmpty(ip)) ip = _con.Request.HttpContext.Request.Headers["X-Real-IP"].ToString();
 
