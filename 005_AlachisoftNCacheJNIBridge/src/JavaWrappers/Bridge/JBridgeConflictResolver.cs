@@ -30,8 +30,8 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Bridge
             _resolve = _bridgeConflictResolver.GetMethod("resolve", "(Lcom/alachisoft/ncache/runtime/bridge/ProviderBridgeItem;Lcom/alachisoft/ncache/runtime/bridge/ProviderBridgeItem;)Lcom/alachisoft/ncache/runtime/bridge/ConflictResolution;");
             _dispose = _bridgeConflictResolver.GetMethod("dispose", "()V");
 
-            // Any exception while building the instance is swallowed, so a failed construction
-            // leaves the wrapper without a usable handle.
+            // Any exception while building the instance is passed on to the caller, so a failed
+            // construction does not yield a wrapper without a usable handle.
             try
             {
                 this.Handle = JObject.NewObject(_ctr.DeclaringClass.Handle, _ctr.Handle, null);
@@ -46,6 +46,11 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Bridge
                 System.IntPtr localRef = base.Handle;
                 base.Handle = JObject.NewGlobalRef(base.Handle);
                 JObject.DeleteLocalRef(localRef);
+                if (base.Handle == System.IntPtr.Zero)
+                {
+                    JThrowable.CheckAndThrow();
+                    throw new OutOfMemoryException("Global reference for the conflict resolver could not be created.");
+                }
 
                 // These handles and the instance outlive this call, so automatic deletion is
                 // switched off; Dispose releases the global reference.
@@ -56,7 +61,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Bridge
                 base.AvoidDelete = true;
 
             }
-            catch (Exception) { };
+            catch (Exception) { throw; };
         }
 
         /// <summary>
