@@ -81,6 +81,8 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
 
             // Lines 35, 36 and 49 to 50 declare setter handles for type, direction, source version
             // and compare info, so a new Java setter needs both a field and a lookup here.
+            _setCmdParamsType = _sqlCmdParms.GetMethod("setCmdParamsType", "(Lcom/alachisoft/ncache/runtime/dependencies/CmdParamsType;)V");
+            _setSqlParameterDirection = _sqlCmdParms.GetMethod("setSqlParameterDirection", "(Lcom/alachisoft/ncache/runtime/dependencies/SqlParamDirection;)V");
             _setValue = _sqlCmdParms.GetMethod("setValue", "(Ljava/lang/Object;)V");
             _setSize = _sqlCmdParms.GetMethod("setSize", "(I)V");
             _setIsNullable = _sqlCmdParms.GetMethod("setIsNullable", "(Z)V");
