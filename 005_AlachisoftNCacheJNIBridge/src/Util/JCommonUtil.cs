@@ -77,7 +77,6 @@ namespace Alachisoft.NCache.JNIBridge.Util
         public static string GetProviderType(JObject jObject)
         {
             jObject = _getProviderType.CallObject(null, jObject);
-            jObject = _getProviderType.CallObject(null, jObject);
             if (jObject != null)
                 return JUTFString.toString(jObject);
             return null;
