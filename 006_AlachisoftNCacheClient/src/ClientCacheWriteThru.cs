@@ -460,7 +460,7 @@ namespace Alachisoft.NCache.Client
                                 _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
                                 System.Collections.IDictionary failedInsert = null as System.Collections.IDictionary;
 
-                                IDictionary result = (_sourceCache.InsertBulkOperation(cacheItems, writeThruOptions.Mode, null, Caching.Events.EventTypeInternal.None, null, ref versions, true, sOriginalClientId, sSubType2, sSubType, sSubType3, dataFilter, datafilter, true, /*internal*/ out failedInsert, default(CallbackType))) as IDictionary;
+                                IDictionary result = (_sourceCache.InsertBulkOperation(cacheItems, writeThruOptions.Mode, null, Caching.Events.EventTypeInternal.None, writeThruOptions.ProviderName, ref versions, true, sOriginalClientId, sSubType2, sSubType, sSubType3, dataFilter, datafilter, true, /*internal*/ out failedInsert, default(CallbackType))) as IDictionary;
                                 foreach (string key in cacheItems.Keys)
                                 {
                                     if (result.Contains(key))
@@ -695,10 +695,10 @@ namespace Alachisoft.NCache.Client
                     }
 
                     bool updateCount = true;
-                    // Add throws if the client-cache tag is already in the list, for example when
+                    // The client-cache tag is set, replacing any earlier entry, for example when
                     // the same item is made into a cache item twice.
-                    namedTagList.Add(Alachisoft.NCache.Common.AppUtil.ClientCacheNameTag, updateCount);
-                    namedTagsTypeList.Add(Alachisoft.NCache.Common.AppUtil.ClientCacheNameTag, updateCount.GetType().FullName);
+                    namedTagList[Alachisoft.NCache.Common.AppUtil.ClientCacheNameTag] = updateCount;
+                    namedTagsTypeList[Alachisoft.NCache.Common.AppUtil.ClientCacheNameTag] = updateCount.GetType().FullName;
 
                     // The value sent to the server is a ClientCacheItem wrapping the value, query
                     // info, flags and type. It replaces the raw value set in the constructor.
