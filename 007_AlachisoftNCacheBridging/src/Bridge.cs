@@ -1930,7 +1930,7 @@ namespace Alachisoft.NCache.Bridging
 
                     // Metadata is published again because IsReplica, computed from IsActiveNode,
                     // has changed.
-                    _perfStatsColl.StatsPublisher.RepublishMetaData();
+                    _perfStatsColl?.StatsPublisher?.RepublishMetaData();
                }
           }
 
