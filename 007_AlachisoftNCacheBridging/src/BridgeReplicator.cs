@@ -303,8 +303,8 @@ namespace Alachisoft.NCache.Bridging
                                     {
                                         // SetTransferableKeys and EndofStateTransfer work on the
                                         // same table from other threads, so access is serialized
-                                        // on its SyncRoot.
-                                        lock (_transferableKeys.SyncRoot)
+                                        // on _syncObj.
+                                        lock (_syncObj)
                                         {
                                             if (operation.Key != null && _transferableKeys.ContainsKey(operation.Key))
                                             {
@@ -936,7 +936,7 @@ namespace Alachisoft.NCache.Bridging
 
                 // When all attempts fail, every operation in the batch is reported as failed with
                 // a generic exception. This replaces any partial result.
-                if (failed)
+                if (failed || !successfull)
                 {
                     if (failedOperations == null)
                         failedOperations = new Hashtable();
@@ -1108,7 +1108,7 @@ namespace Alachisoft.NCache.Bridging
         {
             if (_transferableKeys != null)
             {
-                lock (_transferableKeys.SyncRoot)
+                lock (_syncObj)
                 {
                     _transferableKeys.Clear();
                 }
@@ -1135,12 +1135,11 @@ namespace Alachisoft.NCache.Bridging
         {
             if (transferableKeysArray != null)
             {
-                // A new table replaces the old one, and the lock is taken on the new table's
-                // SyncRoot. A thread that is still holding the old table's lock is not serialized
-                // with this one.
-                _transferableKeys = new Hashtable();
-                lock (_transferableKeys.SyncRoot)
+                // A new table replaces the old one under _syncObj, which every reader and writer
+                // of the table also locks.
+                lock (_syncObj)
                 {
+                    _transferableKeys = new Hashtable();
                     for (int i = 0; i < transferableKeysArray.Count; ++i)
                     {
                         if (transferableKeysArray[i] != null)
