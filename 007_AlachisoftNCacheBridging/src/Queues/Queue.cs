@@ -177,7 +177,7 @@ namespace Alachisoft.NCache.Bridging.Queues
                     //		 operations inserting the same key. Such case can occur when two
                     //		 cleanup requests came and arte being processed in parallel.
 
-                    lock (key)
+                    lock (_distributedCacheKeys_mutex)
                     {
                         ReplicatorsKeyVersion replicatorKeyVersion;
                         if (_distributedCacheKeys.TryGetValue(key as string, out replicatorKeyVersion))
@@ -284,7 +284,7 @@ namespace Alachisoft.NCache.Bridging.Queues
             {
                 if (_cacheStore != null && bridgeCacheKey != null)
                 {
-                    lock (bridgeCacheKey)
+                    lock (_distributedCacheKeys_mutex)
                     {
                         TimesRemoveGotCalled++;
                         ReplicatorsKeyVersion replicatorKeyVersion;
@@ -692,8 +692,8 @@ namespace Alachisoft.NCache.Bridging.Queues
             lock (_removeableItemList.SyncRoot)
             {
                 object item = null;
-                // RemoveAt(i) followed by i++ skips the item that slides into slot i, so one pass
-                // handles about every second entry.
+                // RemoveAt(i) is followed by stepping i back, so the item that slides into slot i
+                // is handled next and no entry is skipped.
                 for (int i = 0; i < _removeableItemList.Count; i++)
                 {
                     item = (_removeableItemList[i] as BridgeOperation).Key;
@@ -710,6 +710,7 @@ namespace Alachisoft.NCache.Bridging.Queues
                             NCacheLog.Error("Queue.SyncQueue", e.ToString());
                     }
                     _removeableItemList.RemoveAt(i);
+                    i--;
                 }
                 if (_removeableItemList.Count == 0) _removeableItemList.Clear();
             }
