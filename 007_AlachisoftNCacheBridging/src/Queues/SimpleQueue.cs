@@ -126,15 +126,18 @@ namespace Alachisoft.NCache.Bridging.Queues
         {
             // Takes a snapshot of the keys without removing them. Hashtable enumeration order is
             // not insertion order.
-            var objs = new object[_queue.Count];
-            int i = 0;
-            foreach (var queueObject in _queue.Values)
+            lock (_syncMutex)
             {
-                objs[i] = ((QueueObject)queueObject).Value;
-                i++;
-            }
+                var objs = new object[_queue.Count];
+                int i = 0;
+                foreach (var queueObject in _queue.Values)
+                {
+                    objs[i] = ((QueueObject)queueObject).Value;
+                    i++;
+                }
 
-            return objs;
+                return objs;
+            }
         }
 
         /// <summary>
