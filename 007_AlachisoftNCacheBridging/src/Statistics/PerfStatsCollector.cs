@@ -221,6 +221,7 @@ namespace Alachisoft.NCache.Bridging.Statistics
                     _pcMsecPerBridgeOpBase.Dispose();
                     _pcMsecPerBridgeOpBase = null;
                 }
+                _usMsecPerBridgeOp = null;
 
             }
         }
@@ -335,8 +336,9 @@ namespace Alachisoft.NCache.Bridging.Statistics
             }
             catch (InvalidCastException ice)
             {
-                // Starts the whole setup again from the beginning.
-                InitializePerfCounters();
+                // Treated as a failed setup.
+                _populationSuccessful = false;
+                nTrace.warn("Bridge.PerfStatsCollector.PerfStatsCollector()", ice.ToString());
             }
             catch (Exception e)
             {
