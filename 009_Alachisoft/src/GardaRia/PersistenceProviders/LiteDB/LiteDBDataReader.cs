@@ -77,9 +77,16 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
         /// </summary>
         public void Dispose()
         {
-            if (_releaseHandleOnDispose)
+            try
             {
-                _liteDataset?.ReleaseReadLock();
+                _enumerator.Dispose();
+            }
+            finally
+            {
+                if (_releaseHandleOnDispose)
+                {
+                    _liteDataset?.ReleaseReadLock();
+                }
             }
         }
 
