@@ -35,6 +35,8 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
 
         private int _checkpointSize = 200;
 
+        private OpenDatabaseMode _databaseMode;
+
         // Held while this process reads or writes the file: the members that name one store open it
         // from other processes, and each keeps the file open only while it holds this lock.
         private FileStream _fileLock;
@@ -61,9 +63,14 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
         {
             lock (_dbInstanceLock)
             {
+                if (_database != null && databaseOpenMode == OpenDatabaseMode.Write && _databaseMode == OpenDatabaseMode.ReadOnly)
+                {
+                    MarkDBforReinitialization();
+                }
                 if (_database == null)
                 {
                     _database = CreateDBInstance(databaseOpenMode);
+                    _databaseMode = databaseOpenMode;
                 }
                 return _database;
 
