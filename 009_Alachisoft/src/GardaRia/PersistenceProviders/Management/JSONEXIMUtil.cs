@@ -80,26 +80,32 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
             // the writer staying open between calls.
             jsonUserData.Writer.BaseStream.Seek(jsonUserData.Writer.BaseStream.Position, SeekOrigin.Begin);
             string item = jsonUserData.JSONArray.ToString();
-            // The closing bracket is written only if something was written before; a last call on
-            // a still-empty file falls to the else branch and writes no "]".
-            if (isLast && jsonUserData.Writer.BaseStream.Position > 0)
+            // The closing bracket is written only if something was written before or is buffered
+            // now; a last call with nothing written and nothing buffered falls to the else branch
+            // and writes no "]".
+            if (isLast && (jsonUserData.Writer.BaseStream.Position > 0 || jsonUserData.JSONArray.Count > 0))
             {
+                //if jsonarray has some elements, then write it before closing the array
+                if (jsonUserData.JSONArray.Count > 0)
+                {
+                    if (jsonUserData.Writer.BaseStream.Position == 0)
+                    {
+                        //It means file is fresh open
+                        item = item.Substring(0, item.Length - (Environment.NewLine.Length + 1));
+                    }
+                    else
+                    {
+                        //make comma for valid json
+                        item = "," + item.Substring(1, item.Length - (Environment.NewLine.Length + 2));
+                    }
+                    jsonUserData.Writer.Write(item);
+                    jsonUserData.Writer.Flush();
+                }
+
                 //Last set was not sent to write because chunks were not filled completely
                 string lastclosebrace = Environment.NewLine + "]";
                 jsonUserData.Writer.WriteLine(lastclosebrace);
                 jsonUserData.Writer.Flush();
-
-                //if jsonarray has some elements, then write it
-                if (jsonUserData.JSONArray.Count > 0)
-                {
-                    // This rewrites from offset zero, overwriting the chunks already written with
-                    // this final chunk, which keeps its own opening bracket.
-                    jsonUserData.Writer.BaseStream.Seek(0, SeekOrigin.Begin);
-                    //remove all unnecessary newlines from end
-                    item = item.Substring(0, item.Length - (Environment.NewLine.Length + 1));
-                    jsonUserData.Writer.Write(item);
-                    jsonUserData.Writer.Flush();
-                }
 
                 jsonUserData.Writer.Close();
             }
