@@ -184,9 +184,12 @@ namespace Alachisoft.NCache.PersistenceProviders.Cosmos
         {
             DocumentCollection documentCollection = GetOrCreateContainerAsync(datasetId);
             PartitionKey partitionKeyValue = new PartitionKey(key);
-            // Only the collection link and partition key are passed, with no link to a single
-            // document.
-            cosmosClient.DeleteDocumentAsync(documentCollection.DocumentsLink, new RequestOptions { PartitionKey = partitionKeyValue }).Wait();
+            // The document stored under the key is looked up and deleted by its own link.
+            Document document = FindDocument(documentCollection, key, partitionKeyValue);
+            if (document != null)
+            {
+                cosmosClient.DeleteDocumentAsync(document.SelfLink, new RequestOptions { PartitionKey = partitionKeyValue }).Wait();
+            }
         }
 
         public void RemoveData(string datasetId, ICollection<string> keys)
@@ -197,7 +200,11 @@ namespace Alachisoft.NCache.PersistenceProviders.Cosmos
             foreach (var key in keys)
             {
                 PartitionKey partitionKeyValue = new PartitionKey(key);
-                tasks.Add(cosmosClient.DeleteDocumentAsync(documentCollection.DocumentsLink, new RequestOptions { PartitionKey = partitionKeyValue }));
+                Document document = FindDocument(documentCollection, key, partitionKeyValue);
+                if (document != null)
+                {
+                    tasks.Add(cosmosClient.DeleteDocumentAsync(document.SelfLink, new RequestOptions { PartitionKey = partitionKeyValue }));
+                }
             }
 
             // The deletes run concurrently; a failed delete makes Wait throw after all of them
@@ -228,6 +235,14 @@ namespace Alachisoft.NCache.PersistenceProviders.Cosmos
         public void Dispose()
         {
             cosmosClient.Dispose();
+        }
+
+        private Document FindDocument(DocumentCollection documentCollection, string key, PartitionKey partitionKeyValue)
+        {
+            var sqlParameters = new SqlParameterCollection() { new SqlParameter("@key", key) };
+            return cosmosClient.CreateDocumentQuery<Document>(documentCollection.DocumentsLink,
+                new SqlQuerySpec { QueryText = "SELECT * FROM c WHERE c.key = @key", Parameters = sqlParameters },
+                new FeedOptions { PartitionKey = partitionKeyValue }).AsEnumerable().FirstOrDefault();
         }
 
         private void CreateDatabaseAsync()
