@@ -189,9 +189,8 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
                 {
                     var database = readTransaction.OpenDatabase();
                     var stats = database.DatabaseStats;
-                    // Multiplies the last page number, the page size and the page count together,
-                    // so the result grows much faster than the bytes actually stored.
-                    long totalSize = _environment.Info.LastPageNumber * stats.PageSize * (stats.LeafPages + stats.BranchPages + stats.OverflowPages);
+                    // Multiplies the page size by the number of pages in use.
+                    long totalSize = stats.PageSize * (stats.LeafPages + stats.BranchPages + stats.OverflowPages);
                     readTransaction.Commit();
                     return totalSize;
                 }
