@@ -135,9 +135,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
                     {
                         LightningException lighningEx = ex as LightningException;
                         // Only a MapFull status uses up a retry. Any other LightningException
-                        // leaves retries unchanged, so the loop tries again without a limit for as
-                        // long as that error keeps coming.
-                        if (lighningEx.StatusCode == (int)MDBResultCode.MapFull) retries--; // Retry in case of map full
+                        // is rethrown at once.
+                        if (lighningEx.StatusCode != (int)MDBResultCode.MapFull) throw;
+                        retries--; // Retry in case of map full
                         if (retries == 0) throw;
                     }
                     else
@@ -169,9 +169,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
                     {
                         LightningException lighningEx = ex as LightningException;
                         // Only a MapFull status uses up a retry. Any other LightningException
-                        // leaves retries unchanged, so the loop tries again without a limit for as
-                        // long as that error keeps coming.
-                        if (lighningEx.StatusCode == (int)MDBResultCode.MapFull) retries--; // Retry in case of map full
+                        // is rethrown at once.
+                        if (lighningEx.StatusCode != (int)MDBResultCode.MapFull) throw;
+                        retries--; // Retry in case of map full
                         if (retries == 0) throw;
                     }
                     else
@@ -591,12 +591,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             lock (_datasetsLock)
             {
                 _datasetsTable.TryGetValue(datasetId, out lmdbDataset);
-            }
-            if (lmdbDataset == null)
-            {
-                lmdbDataset = CreateDataset(datasetId);
-                lock (_datasetsLock)
+                if (lmdbDataset == null)
                 {
+                    lmdbDataset = CreateDataset(datasetId);
                     _datasetsTable[datasetId] = lmdbDataset;
                 }
             }
@@ -670,6 +667,9 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             catch (Exception ex)
             {
                 lmdbTransaction?.Abort();
+                // Releases the lock taken by the caller when initialization fails.
+                // The caller releases it again in its own finally block.
+                _metaDataDatasetFileLock.ReleaseFileLock();
                 // The original exception is replaced by a plain Exception whose message combines
                 // the outer and inner messages; the exception type and stack trace are not kept.
                 throw new Exception($"{ex.Message} InnerException: {ex.InnerException?.Message}");
@@ -677,9 +677,6 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
             finally
             {
                 lmdbTransaction?.Dispose();
-                // Releases the lock taken by the caller before the caller's own transaction runs.
-                // The caller releases it again in its own finally block.
-                _metaDataDatasetFileLock.ReleaseFileLock();
             }
         }
 
@@ -714,8 +711,7 @@ namespace Alachisoft.NCache.PersistenceProviders.LMDB
                 // processes from using it at the same time. The result of
                 // TryAcquireFileLockForceful is not checked.
                 _metaDataDatasetFileLock.TryAcquireFileLockForceful(TimeSpan.FromSeconds(5));
-                // Must run after the lock is taken. The method releases the file lock in its own
-                // finally block, which means the read below runs after that release.
+                // Must run after the lock is taken. The read below runs while the lock is held.
                 InitializeMetaDataDataset();
 
                 lmdbTransaction = _metaDataDataset.BeginReadTransaction();
