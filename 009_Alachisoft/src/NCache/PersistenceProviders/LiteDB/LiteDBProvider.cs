@@ -706,10 +706,17 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
         /// </summary>
         public void Dispose()
         {
-            // Only the table is cleared; the datasets in it are not disposed here.
+            // The table is cleared under the lock and the datasets it held are disposed after it.
+            List<LiteDataset> datasets;
             lock (this._datasetsLock)
             {
+                datasets = new List<LiteDataset>(this._datasetsTable.Values);
                 this._datasetsTable.Clear();
+            }
+
+            foreach (LiteDataset dataset in datasets)
+            {
+                dataset?.Dispose();
             }
         }
 
@@ -772,10 +779,14 @@ namespace Alachisoft.NCache.PersistenceProviders.LiteDB
                 throw new System.ArgumentNullException("datasetId");
 
             LiteDataset dataset;
-            // This first lookup runs without the lock so that the common case of an existing
-            // dataset takes no lock; the lookup is repeated under the lock because another thread
-            // may have created the same dataset in between.
-            if (!this._datasetsTable.TryGetValue(datasetId, out dataset))
+            // This first lookup takes the lock only briefly; the lookup is repeated under the lock
+            // because another thread may have created the same dataset in between.
+            bool found;
+            lock (this._datasetsLock)
+            {
+                found = this._datasetsTable.TryGetValue(datasetId, out dataset);
+            }
+            if (!found)
             {
                 lock (this._datasetsLock)
                 {
