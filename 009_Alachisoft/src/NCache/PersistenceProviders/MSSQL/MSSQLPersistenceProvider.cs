@@ -442,9 +442,19 @@ namespace Alachisoft.NCache.PersistenceProviders.MSSQL
                     items.Add(key, new StorageEntryInfo { Data = "removed" });
                 }
 
-                // This always targets the cache table, even for metadata datasets, unlike the
-                // single-key overload.
-                MSSQLUtil.Instance.UpsertCacheTable(dataSetIdentifier, items, _connectionString, true, string.Empty);
+                // The metadata table has no removal flag, so its rows are deleted one by one, as
+                // by the single-key overload; every other dataset is flagged in the cache table.
+                if (dataSetIdentifier.IsMetaDataDataset)
+                {
+                    foreach (var key in keys)
+                    {
+                        RemoveData(dataSetIdentifier, key);
+                    }
+                }
+                else
+                {
+                    MSSQLUtil.Instance.UpsertCacheTable(dataSetIdentifier, items, _connectionString, true, string.Empty);
+                }
             }
 
         }
