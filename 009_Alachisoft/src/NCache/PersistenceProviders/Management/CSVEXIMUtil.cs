@@ -95,7 +95,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                         reader.ReadLine();
                         // ReadLine returns null on a file with fewer than two lines, and Split
                         // then throws.
-                        string[] values = reader.ReadLine().Split('\t');
+                        string[] values = reader.ReadLine().Split(new[] { CSVConfig.GetDelimeterValue(csvConfig.ColumnDelimeter) }, StringSplitOptions.None);
                         if (values.Length != 3)
                         {
                             throw new Exception("Data has become corrupt.It doesn't contain three columns");
@@ -128,11 +128,16 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                     string datasetID = string.Empty;
                     // Skips the header line.
                     string recordLineRead = reader.ReadLine();
+                    // The header names the three columns, so the text between its first two names is
+                    // the column delimiter the file was written with.
+                    string delimeter = "\t";
+                    if (recordLineRead != null && recordLineRead.StartsWith("Key") && recordLineRead.IndexOf("DatasetID") > 3)
+                        delimeter = recordLineRead.Substring(3, recordLineRead.IndexOf("DatasetID") - 3);
                     {
                         while (!reader.EndOfStream)
                         {
                             recordLineRead = reader.ReadLine();
-                            string[] columnItems = recordLineRead.Split('\t');
+                            string[] columnItems = recordLineRead.Split(new[] { delimeter }, 3, StringSplitOptions.None);
                             if (columnItems.Length != 3)
                             {
                                 throw new Exception("Data has become corrupt.It doesn't contain three columns");
@@ -170,7 +175,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                 }
             }
         }
-        public override void ValidateReadAccess(string filePath)
+        public override EXIMFormat ValidateReadAccess(string filePath)
         {
             if (Directory.Exists(filePath))
             {
@@ -191,6 +196,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                 }
                 fs.Close();
             }
+            return format;
         }
         public override void ValidateWriteAccess(string baseDirectoryPath)
         {
