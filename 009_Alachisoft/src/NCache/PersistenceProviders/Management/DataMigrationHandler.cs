@@ -139,7 +139,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                                 safeAccessTokenHandle,
                                 delegate ()
                                 {
-                                    EXIMObj.ValidateReadAccess(path);
+                                    format = EXIMObj.ValidateReadAccess(path);
                                 });
                         }
                         if (safeAccessTokenHandle != null)
@@ -150,7 +150,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                 }
                 else
                 {
-                    EXIMObj.ValidateReadAccess(path);
+                    format = EXIMObj.ValidateReadAccess(path);
                 }
 
             }
