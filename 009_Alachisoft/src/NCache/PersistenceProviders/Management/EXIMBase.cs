@@ -35,10 +35,11 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
             if (addTmp)
                 extenstion = ".tmp";
 
-            // A path not ending in ".json" gets the extension appended; one ending in ".json" is
+            // A path ending in neither ".json" nor the wanted extension gets the extension appended;
+            // one ending in ".json" is
             // kept only if that matches the wanted extension, else it throws. With addTmp the
             // wanted extension is ".tmp", so a ".json" path then always throws.
-            if (!path.EndsWith(".json"))
+            if (!path.EndsWith(".json") && !fileExtension.ToLower().Equals(extenstion))
                 path += extenstion;
             else if (fileExtension.ToLower().Equals(extenstion))
                 path = Path.ChangeExtension(path, extenstion);
