@@ -28,8 +28,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Mongo
         private string _databaseName = string.Empty;
         /// <summary>
         /// Holds the collection names seen by the last TestConnection, CreateStore or VerifyStore.
-        /// GetDatasetItemsCount reads this snapshot, so collections created later by
-        /// TryGetCollection are not in it.
+        /// Collections created later by TryGetCollection are not in it.
         /// </summary>
         private List<string> collList = new List<string>();
         /// <summary>
@@ -236,18 +235,21 @@ namespace Alachisoft.NCache.PersistenceProviders.Mongo
                 try
                 {
                     StartMongoTransaction(session);
-                    // Insert adds a new document, so a duplicate key can leave two documents with
-                    // the same Key, because the index is not unique. Any other operation type
-                    // updates the first matching document and does nothing when the key is absent.
+                    // Insert adds a new document, or overwrites the Value of the document that
+                    // already has the same Key, so no duplicate keys are created. Any other
+                    // operation type updates the first matching document and does nothing when
+                    // the key is absent.
                     if (storageEntryInfo.StoreOperationType == StoreOperationType.Insert)
                     {
-                        collection.InsertOne(item);
+                        var insertFilter = CreateSingleKeyFilter(key);
+                        var insertUpdater = Builders<MongoItem>.Update.Set("Value", item.Value);
+                        collection.UpdateOne(session, insertFilter, insertUpdater, new UpdateOptions { IsUpsert = true });
                     }
                     else
                     {
                         var filter = CreateSingleKeyFilter(key);
                         var updater = Builders<MongoItem>.Update.Set("Value", storageEntryInfo.Data);
-                        collection.UpdateOne(filter, updater);
+                        collection.UpdateOne(session, filter, updater);
                     }
                     CommitMongoTransaction(session);
                 }
@@ -307,7 +309,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Mongo
                     StartMongoTransaction(session);
                     // All the writes go in a single BulkWrite call, and on a non-standalone server
                     // they commit or abort together.
-                    collection.BulkWrite(mongoItems.AsEnumerable());
+                    collection.BulkWrite(session, mongoItems.AsEnumerable());
                     CommitMongoTransaction(session);
                 }
                 catch (Exception)
@@ -412,7 +414,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Mongo
                 try
                 {
                     StartMongoTransaction(session);
-                    collection.DeleteOne(filter);
+                    collection.DeleteOne(session, filter);
                     CommitMongoTransaction(session);
                 }
                 catch (Exception)
@@ -451,7 +453,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Mongo
                 try
                 {
                     StartMongoTransaction(session);
-                    collection.DeleteMany(filter);
+                    collection.DeleteMany(session, filter);
                     CommitMongoTransaction(session);
                 }
                 catch
@@ -585,9 +587,9 @@ namespace Alachisoft.NCache.PersistenceProviders.Mongo
         public long GetDatasetItemsCount(DatasetIdentifier dataSetIdentifier)
         {
             string datasetId = dataSetIdentifier.DatasetId;
-            // Decides by the snapshot in collList, so a dataset created after that snapshot counts
+            // Decides by the current collection names on the server, so a missing dataset counts
             // as 0.
-            if (!collList.Contains(datasetId))
+            if (!DatasetExists(datasetId))
             {
                 return 0;
             }
