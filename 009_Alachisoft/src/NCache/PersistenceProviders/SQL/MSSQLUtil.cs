@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
         public string CreateInsertSingleQuery()
         {
             return "INSERT into " + StringConstants.tableName + " WITH (ROWLOCK) (" + StringConstants.keyColName + ", "
-                + StringConstants.valColName + ", " + StringConstants.datasetColName + ") values(@val1, @val2, @val3)";
+                + StringConstants.valColName + ", " + StringConstants.datasetColName + ", " + StringConstants.is_deleted + ") values(@val1, @val2, @val3, 0)";
         }
 
         public string CreateUpdateSingleQuery()
@@ -63,7 +63,7 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
                 "IF @@ROWCOUNT = 0 " +
                 "\r\n                BEGIN " +
                 "\r\n                  INSERT into " + StringConstants.tableName + " WITH (ROWLOCK) (" +
-                StringConstants.keyColName + ", " + StringConstants.valColName + ", " + StringConstants.datasetColName + ") values(@val1, @val2, @val3);\r\n                END\r\n            ";
+                StringConstants.keyColName + ", " + StringConstants.valColName + ", " + StringConstants.datasetColName + ", " + StringConstants.is_deleted + ") values(@val1, @val2, @val3, 0);\r\n                END\r\n            ";
         }
 
         /// <summary>
