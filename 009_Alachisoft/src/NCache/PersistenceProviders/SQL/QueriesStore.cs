@@ -24,13 +24,13 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
         public string CreateInsertSingleQuery()
         {
             return
-                "INSERT into " + StringConstants.tableNmae + " WITH (ROWLOCK) (" + StringConstants.keyColName + ", " +
+                "INSERT into " + StringConstants.tableName + " WITH (ROWLOCK) (" + StringConstants.keyColName + ", " +
                 StringConstants.valColName + ", " + StringConstants.datasetColName + ") values(@val1, @val2, @val3)";
         }
 
         public string CreateUpdateSingleQuery()
         {
-            return "UPDATE " + StringConstants.tableNmae + " WITH (ROWLOCK) SET " + StringConstants.valColName +
+            return "UPDATE " + StringConstants.tableName + " WITH (ROWLOCK) SET " + StringConstants.valColName +
                    " = @val2 WHERE " +
                    StringConstants.keyColName + " = @val1 AND " + StringConstants.datasetColName + " = @val3";
         }
@@ -41,14 +41,14 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
         /// </summary>
         public string CreateUpsertSingleQuery()
         {
-            return @"UPDATE " + StringConstants.tableNmae + @" WITH (ROWLOCK) 
+            return @"UPDATE " + StringConstants.tableName + @" WITH (ROWLOCK) 
                 SET " + StringConstants.valColName +
                    @" = @val2 
                 WHERE " + StringConstants.keyColName + " = @val1 AND " + StringConstants.datasetColName +
                    @" = @val3;
                 IF @@ROWCOUNT = 0 
                 BEGIN 
-                  INSERT into " + StringConstants.tableNmae + " WITH (ROWLOCK) (" + StringConstants.keyColName +
+                  INSERT into " + StringConstants.tableName + " WITH (ROWLOCK) (" + StringConstants.keyColName +
                    ", " + StringConstants.valColName + ", " + StringConstants.datasetColName +
                    @") values(@val1, @val2, @val3);
                 END
@@ -57,13 +57,13 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
 
         public string CreateSelectSingleRecordQuery()
         {
-            return "Select " + StringConstants.valColName + " from " + StringConstants.tableNmae + " where " +
+            return "Select " + StringConstants.valColName + " from " + StringConstants.tableName + " where " +
                    StringConstants.keyColName + " = @key and " + StringConstants.datasetColName + " = @dsId and " +
                    StringConstants.is_deleted + " =0";
         }
         public string CreateMetaInfoFetchRecordQuery()
         {
-            return "Select " + StringConstants.valColName + " from " + StringConstants.metaInfoTableNmae + " where " +
+            return "Select " + StringConstants.valColName + " from " + StringConstants.metaInfoTableName + " where " +
                     StringConstants.keyColName + " = @key";
         }
 
@@ -75,7 +75,7 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
         {
             return QueryFormatter.GetFormattedInClauseQuery(
                 "Select " + StringConstants.keyColName + "," + StringConstants.valColName + " from " +
-                StringConstants.tableNmae + " where " +
+                StringConstants.tableName + " where " +
                 StringConstants.keyColName + " In ({0}) and " + StringConstants.datasetColName +
                 " = @dsId and " + StringConstants.is_deleted + " =0", keys, out paramNames);
         }
@@ -83,13 +83,13 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
         public string CreateSelectDatasetQuery()
         {
             return "Select " + StringConstants.keyColName + "," + StringConstants.valColName + " from " +
-                   StringConstants.tableNmae + " where " +
+                   StringConstants.tableName + " where " +
                    StringConstants.datasetColName + " = @dsId and " + StringConstants.is_deleted + " =0";
         }
         public string CreateSelectMetaInfoQuery()
         {
             return "Select " + StringConstants.keyColName + "," + StringConstants.valColName + " from " +
-                    StringConstants.metaInfoTableNmae;
+                    StringConstants.metaInfoTableName;
         }
 
         /// <summary>
@@ -98,19 +98,19 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
         /// </summary>
         public string CreateRemoveSingleRecordQuery()
         {
-            return "delete from " + StringConstants.tableNmae + " WITH (ROWLOCK) where " + StringConstants.keyColName +
+            return "delete from " + StringConstants.tableName + " WITH (ROWLOCK) where " + StringConstants.keyColName +
                    " = @key and " + StringConstants.datasetColName + " = @dsId and  " + StringConstants.is_deleted +
                    " = 0";
         }
         public string CreateRemoveSingleRecordQueryForMetaInfo()
         {
-            return "delete from " + StringConstants.metaInfoTableNmae + " WITH (ROWLOCK) where " + StringConstants.keyColName +
+            return "delete from " + StringConstants.metaInfoTableName + " WITH (ROWLOCK) where " + StringConstants.keyColName +
                    " = @key";
         }
 
         public string CreateRemoveMultipleRecordQuery(ICollection<string> keys, out string[] paramNames)
         {
-            return QueryFormatter.GetFormattedInClauseQuery("delete from " + StringConstants.tableNmae + " WITH (ROWLOCK) where " +
+            return QueryFormatter.GetFormattedInClauseQuery("delete from " + StringConstants.tableName + " WITH (ROWLOCK) where " +
                                                             StringConstants.keyColName + " In ({0}) and " +
                                                             StringConstants.datasetColName + " = @dsId", keys,
                 out paramNames);
@@ -118,7 +118,7 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
 
         public string CreateRemoveDatasetQuery()
         {
-            return "delete from " + StringConstants.tableNmae + " WITH (ROWLOCK) where " +
+            return "delete from " + StringConstants.tableName + " WITH (ROWLOCK) where " +
                    StringConstants.datasetColName + " = @dsId";
         }
         /// <summary>
@@ -127,12 +127,12 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
         /// </summary>
         public string CreateClearQuery()
         {
-            return "delete from " + StringConstants.tableNmae + " ";
+            return "delete from " + StringConstants.tableName + " ";
         }
 
         public string CreateDeleteDatabaseQuery()
         {
-            return "DELETE FROM " + StringConstants.tableNmae + " WITH (ROWLOCK);";
+            return "DELETE FROM " + StringConstants.tableName + " WITH (ROWLOCK);";
         }
 
         public string CreateDropDatabaseQuery(string database)
@@ -144,7 +144,7 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
 
         public string CreateCountQuery()
         {
-            return "SELECT COUNT(*) FROM " + StringConstants.tableNmae + " WHERE " + StringConstants.datasetColName +
+            return "SELECT COUNT(*) FROM " + StringConstants.tableName + " WHERE " + StringConstants.datasetColName +
                    " = @dsId and " + StringConstants.is_deleted + " =0";
         }
     }
