@@ -27,9 +27,14 @@ namespace Alachisoft.NCache.Module.Lucene.Helper
             Type resolvedType = null;
 
             var key = typeName + "$" + assemblyName;
-            // The read happens outside the lock, so it can race with an Add from another thread on
+            // The read takes the same lock as the Add, so it does not race with another thread on
             // the same binder.
-            if (_cachedTypes.TryGetValue(key, out resolvedType) == false)
+            bool found;
+            lock (this)
+            {
+                found = _cachedTypes.TryGetValue(key, out resolvedType);
+            }
+            if (found == false)
             {
                 // The trailing comma limits the type-name rewrite to assembly references inside
                 // generic arguments and leaves namespaces such as Lucene.Net.Index untouched.
@@ -57,7 +62,7 @@ namespace Alachisoft.NCache.Module.Lucene.Helper
                     ass = AppDomain.CurrentDomain.Load(assemblyName);
                 }
                 resolvedType = ass.GetType(typeName);
-                // Only the write is guarded; a null result is never cached, so an unresolved name
+                // The write is guarded as well; a null result is never cached, so an unresolved name
                 // is retried on every call.
                 lock (this)
                 {
