@@ -25,7 +25,12 @@ namespace Alachisoft.NCache.Module.Lucene.Helper
 
             // Built before rewriting, so the cache hits on the distributed names as received.
             var key = typeName + "$" + assemblyName;
-            if (_cachedTypes.TryGetValue(key, out resolvedType) == false)
+            bool found;
+            lock (this)
+            {
+                found = _cachedTypes.TryGetValue(key, out resolvedType);
+            }
+            if (found == false)
             {
                 // Every occurrence of "Distributed" is removed, including any inside namespaces or
                 // generic arguments, not just the assembly prefix.
