@@ -11,7 +11,7 @@ namespace Alachisoft.NCache.MetricServer.MetricsAgents
     public partial class PrometheusAgent : IMetricsAgent
     {
         /// <summary>
-        /// Null until Start runs, so Dispose before Start throws.
+        /// Null until Start runs.
         /// </summary>
         private Prometheus.MetricServer server = null;
 
@@ -104,7 +104,7 @@ namespace Alachisoft.NCache.MetricServer.MetricsAgents
 
         public void Dispose()
         {
-            server.Stop();
+            server?.Stop();
             server = null;
             _logger.Info("Metric Server", "Prometheus agent has been stopped successfully");
         }
