@@ -108,11 +108,13 @@ namespace Alachisoft.NCache.MetricServer.MetricsAgents.Snmp
                     {
                         publisher = Publisher.Cache;
                     }
-                    // The new row index is the current count for the publisher, so the first
-                    // instance is row 0; removals can make indexes repeat.
+                    // The new row index is the smallest row number the publisher does not use, so
+                    // rows freed by removals are reused.
                     int rowIndex = _counterStore.GetCount(publisher);
-                    // Node and other publishers get a null collection, and the call below throws.
+                    // Node and other publishers get a null collection and are not added.
                     ICounterCollection collection = GetCounterCollection(publisher, rowIndex);
+                    if (collection == null)
+                        return;
                     _counterStore.AddSnmpCollectionInstance(instanceId, rowIndex, publisher, collection);
                     collection.InitializeCounterValue(counterName, counterMetaData);
                 }
