@@ -272,11 +272,16 @@ namespace Alachisoft.NCache.MetricServer.Sessions
                 counterDatas.AddRange(results);               
                 return counterDatas
                .GroupBy(x => x.Timestamp)
-               .ToDictionary(x => x.Key, data => data.Select(counterdata => new KeyValuePair<string, double>(metrics.Where(meta => meta.Id == counterdata.CounterId).Select(counter => counter.Name).FirstOrDefault(), counterdata.Data)).ToList());
+               .ToDictionary(x => x.Key, data => data.Select(counterdata => new KeyValuePair<string, double>(metrics.Where(meta => meta.Id == GetMetadataCounterId(counterdata.CounterId)).Select(counter => counter.Name).FirstOrDefault(), counterdata.Data)).ToList());
             }
             return null;
 
 
+        }
+        private short GetMetadataCounterId(short counterId)
+        {
+            short metadataId;
+            return countersIDMap.TryGetValue(counterId, out metadataId) ? metadataId : counterId;
         }
         /// <summary>
         /// Loads defaults when nothing is stored. That path reads al.Version, so al must be set
@@ -347,11 +352,10 @@ namespace Alachisoft.NCache.MetricServer.Sessions
             result = null;
             lock (_countersIndex)
             {
-                DateTime now = DateTime.Now;
-                // Compares local time minus the interval with UTC time, so the result depends on
-                // the machine's time zone offset. With a 30 second interval and a local clock 5
-                // hours ahead of UTC it is true; at a zero offset it is always false.
-                if (now.Subtract(TimeSpan.FromSeconds(_inMemoryInterval)) >= DateTime.UtcNow)
+                DateTime now = DateTime.UtcNow;
+                // Both sides use UTC time, so the result does not depend on the machine's time
+                // zone offset.
+                if (now.Subtract(TimeSpan.FromSeconds(_inMemoryInterval)) <= DateTime.UtcNow)
                 {
                     IEnumerator<MutableKeyValuePair<CounterData, bool>> data = _countersIndex.GetCurrentData(true);
                     result = new List<CounterData>();
