@@ -33,7 +33,7 @@ namespace Alachisoft.NCache.MetricServer.Sessions.MetricsSessions
 
 
         /// <summary>
-        /// No bridge object is kept, so GetParamsList throws when a value is published.
+        /// No bridge object is kept, so server and replica flag are published as empty values.
         /// </summary>
         public BridgeSession(string sessionId ,string bridgeconfigId, string bridgeName) : base(sessionId, MetricPublisher.Bridge, "")
         {
@@ -60,7 +60,7 @@ namespace Alachisoft.NCache.MetricServer.Sessions.MetricsSessions
         {
             // Label values in order name, config id, server, replica flag; they must match the
             // bridge labels.
-            return new List<string> { _bridgeName, _bridgeconfigId, _bridge.Server, _bridge.IsReplica.ToString() };
+            return new List<string> { _bridgeName, _bridgeconfigId, _bridge != null ? _bridge.Server : string.Empty, _bridge != null ? _bridge.IsReplica.ToString() : string.Empty };
         }
 
         #endregion
