@@ -60,10 +60,9 @@ namespace Alachisoft.NCMonitor.Web.Controller.Client
                     foreach (ClientNode clientNode in this.clientNodes)
                     {
 
-                        // This check builds its key with the node's own ClientContext, but the add
-                        // below always uses NCACHEWEB, so the two keys match only when the node's
-                        // context is NCACHEWEB.
-                        if (!_dictToken.ContainsKey(this.dictToken(Components.Util.Defines.NCACHE_CLIENT_CATEGORY, config.Counter, clientNode.Address.IpAddress.ToString(), clientNode.ClientContext)))
+                        // This check builds its key with NCACHEWEB, the same context the add
+                        // below uses, so the two keys match.
+                        if (!_dictToken.ContainsKey(this.dictToken(Components.Util.Defines.NCACHE_CLIENT_CATEGORY, config.Counter, clientNode.Address.IpAddress.ToString(), Alachisoft.NCache.Common.RtContextValue.NCACHEWEB)))
                         {
                             // A registration token is kept per (counter, client address, context);
                             // it is needed later to unregister.
