@@ -62,7 +62,7 @@ namespace Alachisoft.NCMonitor.Web.Controller.Client
 
                     foreach (ArgumentConfig config in this.argumentConfig)
                     {
-                        if (!this._dictToken.ContainsKey(this.dictToken(Components.Util.Defines.NCACHE_CLIENT_CATEGORY, config.Counter, node.Address.IpAddress.ToString(), node.ClientContext)))
+                        if (!this._dictToken.ContainsKey(this.dictToken(Components.Util.Defines.NCACHE_CLIENT_CATEGORY, config.Counter, node.Address.IpAddress.ToString(), Alachisoft.NCache.Common.RtContextValue.NCACHEWEB)))
                         {
                             CommonStatsCorrelator.RegisterationToken token = CommonStatsCorrelator.Instance.RegisterForPerfmonStats(node, nic, config.Counter, config.Category, this.perfmonStatsCollectedcallback, Alachisoft.NCache.Common.RtContextValue.NCACHEWEB,_clusterManager);
                             this._dictToken.Add(this.dictToken(Components.Util.Defines.NCACHE_CLIENT_CATEGORY, config.Counter, node.Address.IpAddress.ToString(), Alachisoft.NCache.Common.RtContextValue.NCACHEWEB), token);
@@ -157,12 +157,12 @@ namespace Alachisoft.NCMonitor.Web.Controller.Client
 
                 foreach (ArgumentConfig config in this.argumentConfig)
                 {
-                    if (!this._dictToken.ContainsKey(this.dictToken(Components.Util.Defines.NCACHE_CLIENT_CATEGORY, config.Counter, clientNode.Address.IpAddress.ToString(), clientNode.ClientContext)))
+                    if (!this._dictToken.ContainsKey(this.dictToken(Components.Util.Defines.NCACHE_CLIENT_CATEGORY, config.Counter, clientNode.Address.IpAddress.ToString(), Alachisoft.NCache.Common.RtContextValue.NCACHEWEB)))
                     {
                         CommonStatsCorrelator.RegisterationToken token = CommonStatsCorrelator.Instance.RegisterForPerfmonStats(clientNode, nic, config.Counter, config.Category, this.perfmonStatsCollectedcallback, Alachisoft.NCache.Common.RtContextValue.NCACHEWEB,_clusterManager);
-                        // Here both the check and the add use the node's own context, unlike
-                        // RegisterToken, which stores the key under NCACHEWEB.
-                        this._dictToken.Add(this.dictToken(Components.Util.Defines.NCACHE_CLIENT_CATEGORY, config.Counter, clientNode.Address.IpAddress.ToString(), clientNode.ClientContext), token);
+                        // Here both the check and the add use NCACHEWEB, as RegisterToken and
+                        // the disconnect handler do.
+                        this._dictToken.Add(this.dictToken(Components.Util.Defines.NCACHE_CLIENT_CATEGORY, config.Counter, clientNode.Address.IpAddress.ToString(), Alachisoft.NCache.Common.RtContextValue.NCACHEWEB), token);
                     }
                 }
 
