@@ -112,8 +112,8 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
         {
             lock (_synLock)
             {
-                // Node handlers are registered again here, and are not removed.
-                RegisterNodeHandler();
+                // Node handlers are removed here.
+                UnRegisterNodeHandler();
                 if (serverNodes == null)
                 {
                     Initialize(null);
@@ -144,9 +144,12 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
                     Initialize(null);
                 }
 
-                foreach (ServerNode serverNode in serverNodes)
+                if (serverNodes != null)
                 {
-                    RemoveToken();
+                    foreach (ServerNode serverNode in serverNodes)
+                    {
+                        RemoveToken();
+                    }
                 }
 
             }
@@ -243,8 +246,8 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
                 _dictToken.Remove(serverNode.Address.IpAddress.ToString());
             }
 
-            // The plain IP label is used here, without the replica suffix.
-            _statsReceiver.OnNodeLeftHandler(serverNode.Address.IpAddress.ToString());
+            // The label is built the same way as in CreateTask, including the replica suffix.
+            _statsReceiver.OnNodeLeftHandler(serverNode.IsReplica ? serverNode.Address.IpAddress.ToString() + " (replica)" : serverNode.Address.IpAddress.ToString());
         }
 
         protected override void UnRegisterNodeHandler()
