@@ -135,7 +135,11 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
             lock (_synLock)
             {
                 ServerNode serverNode = (ServerNode)node;
-                if (serverNode.IsReplica) return;
+                if (serverNode.IsReplica)
+                {
+                    _statsReceiver.OnNodeLeftHandler(serverNode.Address.IpAddress.ToString() + " (replica)");
+                    return;
+                }
 
                 if (_dictCPUUsageToken.TryGetValue(serverNode.Address.IpAddress.ToString(), out CPUUsageCollector statsReg))
                 {
