@@ -68,14 +68,14 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
         }
 
         /// <summary>
-        /// Removes node handlers through the base class, then detaches the callback from each
+        /// Removes node handlers, then detaches the callback from each
         /// collector and stops its polling before clearing the dictionary.
         /// </summary>
         protected override void UnRegisterToken()
         {
             lock (_synLock)
             {
-                base.UnRegisterNodeHandler();
+                UnRegisterNodeHandler();
                 foreach (Alachisoft.NCMonitor.Components.Model.Management.ClusterHealth.ClusterHealthStatsCollector token in _dictToken.Values)
                 {
                     token.OnClusterHealthStatsUpdateEvent -= eventClusterHealthStatsCollectedcallback;
