@@ -145,8 +145,8 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
                 ServerNode serverNode = (ServerNode)node;
                 _statsReceiver.OnNodeLeftHandler((((ServerNode)node).IsReplica) ? ((ServerNode)node).Address.IpAddress.ToString() + " (replica)" : ((ServerNode)node).Address.IpAddress.ToString());
 
-                // For a replica, a counter not in IncludedReplicaCounters returns from the whole
-                // method, so later counters in argumentConfig are not processed either.
+                // For a replica, a counter not in IncludedReplicaCounters is skipped, and later
+                // counters in argumentConfig are still processed.
                 foreach (ArgumentConfig argConfig in argumentConfig)
                 {
                     string key = argConfig.Counter + serverNode.Address.IpAddress.ToString();
@@ -158,7 +158,7 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
                         }
                         else
                         {
-                            return;
+                            continue;
                         }
                     }
 
