@@ -22,8 +22,7 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
         internal WebStatsReceiver _statsReceiver;
 
         /// <summary>
-        /// Raised without a null check in OnNodeLeftHandler, so a node leaving with no subscriber
-        /// throws NullReferenceException while the lock is held.
+        /// Raised from OnNodeLeftHandler while the lock is held, when a subscriber is present.
         /// </summary>
         protected override event WidgetNodeLeft EventClusterNodeLeft;
 
@@ -162,7 +161,8 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
                 // every server departure.
                 NodeEventArgs eventArgs = new NodeEventArgs();
                 eventArgs.Node = cNode;
-                EventClusterNodeLeft(this, eventArgs);
+                WidgetNodeLeft nodeLeft = EventClusterNodeLeft;
+                if (nodeLeft != null) nodeLeft(this, eventArgs);
             }
             _statsReceiver.OnNodeLeftHandler(((ServerNode)node).IsReplica ? node.Address.IpAddress.ToString() + " (replica)" : node.Address.IpAddress.ToString());
         }
