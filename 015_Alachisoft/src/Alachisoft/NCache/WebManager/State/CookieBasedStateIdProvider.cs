@@ -13,16 +13,15 @@ namespace Alachisoft.NCache.WebManager.State
 
         public CookieBasedStateIdProvider(double browsingStateTimeout)
         {
-            // Expiry is fixed when the provider is built, using local time. For example, a timeout
-            // of 7 gives a date 7 days after construction, and each later append reuses that same
-            // date.
+            // Expiry is a relative lifetime sent with each append. For example, a timeout
+            // of 7 gives a lifetime of 7 days counted from the moment each cookie is written.
             _persistentCookieOptions = new Microsoft.AspNetCore.Http.CookieOptions
             {
                 Path = "/",
                 HttpOnly = true,
                 IsEssential = true,
                 SameSite = Microsoft.AspNetCore.Http.SameSiteMode.Lax,
-                Expires = System.DateTime.Now.Add(System.TimeSpan.FromDays(browsingStateTimeout))
+                MaxAge = System.TimeSpan.FromDays(browsingStateTimeout)
             };
         }
 
