@@ -152,6 +152,7 @@ namespace Alachisoft.NCache.WebManager.State.Management
             IDictionary<string, BridgeDetails> existingbridges = new Dictionary<string, BridgeDetails>();
             // Stays null when no bridge node is reachable or reading fails.
             HashSet<string> bridgesOnDisk = null;
+            string localNodeIP = null;
             try
             {
                 BridgeNode bridgeNode = null;
@@ -168,7 +169,10 @@ namespace Alachisoft.NCache.WebManager.State.Management
                     {
                     }
                     if (bridgeNode != null)
+                    {
+                        localNodeIP = localIPAddresses[i];
                         break;
+                    }
                 }
 
                 if (bridgeNode != null)
@@ -189,9 +193,14 @@ namespace Alachisoft.NCache.WebManager.State.Management
                 bridgesOnDisk = null;
             }
 
-            // Only managers held in memory are listed.
+            // Only managers held in memory are listed; one hosted on the local node is skipped when that
+            // node's stored set is known and no longer holds it.
             foreach (var item in _bridgeManagers)
             {
+                if (bridgesOnDisk != null && !bridgesOnDisk.Contains(item.Key) &&
+                    item.Value.BridgeSettings.GetBridgeNodeList().Contains(localNodeIP))
+                    continue;
+
                 var servers = item.Value.GetBridgeServerStatus();
 
                 BridgeDetails bridge = new BridgeDetails
