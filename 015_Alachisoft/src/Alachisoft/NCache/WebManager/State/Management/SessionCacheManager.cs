@@ -404,9 +404,9 @@ namespace Alachisoft.NCache.WebManager.State.Management
             if (_removedCacheManagers.TryGetValue(manager.CacheSettings.ConfigID, out var removedCacheManager) &&
                 removedCacheManager == manager)
             {
-                // Retries the removal until it succeeds when forgetting is requested. If another
-                // thread has already removed the key, this loop never ends.
-                while (forgetWhenFound && !_removedCacheManagers.Remove(manager.CacheSettings.ConfigID)) { }
+                // Removes the entry once when forgetting is requested. If another thread has
+                // already removed the key, there is nothing left to remove.
+                if (forgetWhenFound) { _removedCacheManagers.Remove(manager.CacheSettings.ConfigID); }
                 return true;
             }
 
