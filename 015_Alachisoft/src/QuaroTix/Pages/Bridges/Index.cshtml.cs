@@ -318,7 +318,14 @@ namespace QuaroTix.Pages.Bridges
             Task[] taskArray = tasks.ToArray();
             // Waits at most 60 seconds overall; tasks still running after that count as not
             // completed and their saved state is dropped below.
-            Task.WaitAll(taskArray, TimeSpan.FromSeconds(60));
+            try
+            {
+                Task.WaitAll(taskArray, TimeSpan.FromSeconds(60));
+            }
+            catch (AggregateException ex)
+            {
+                _logger.LogError(ex, "Exception occurred while loading bridges from last state");
+            }
             foreach (var task in tasks)
             {
                 // The saved state is recovered from the task's AsyncState, which holds the tuple
