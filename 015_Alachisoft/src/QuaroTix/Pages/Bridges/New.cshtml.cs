@@ -90,8 +90,9 @@ namespace QuaroTix.Pages.Bridges
             NewBridge.ConfigID = Guid.NewGuid().ToString();
             // removing "space" character from bridge name 
             NewBridge.ID = Regex.Replace(NewBridge.ID, @"\s", "");
-            // Assumes at least one node was checked; with none in session, BridgeNodesIP is null
-            // and this throws.
+            // Needs at least one checked node in session; without one there is nothing to create.
+            if (BridgeNodesIP == null || BridgeNodesIP.Count == 0)
+                return RedirectToPage("./index");
             NewBridge.BridgeNodes = BridgeNodesIP[0].ToString();
 
             if (BridgeNodesIP.Count == 2)
