@@ -114,15 +114,16 @@ namespace QuaroTix.Pages.Bridges
            
              existingCaches = node.GetCachesAsync(CacheTopology.Replicated | CacheTopology.Partitioned | CacheTopology.PartitionReplica, cancellationToken).Result;
 
+            var selectedCaches = Caches;
             foreach (KeyValuePair<string, CacheServerConfig> entry in existingCaches)
             {
-                if (!Caches.ContainsKey(entry.Key))
+                if (!selectedCaches.ContainsKey(entry.Key))
                 {
-                    Caches.Add(entry.Key, entry.Value.CacheSettings.CacheTopology.Topology);
+                    selectedCaches.Add(entry.Key, entry.Value.CacheSettings.CacheTopology.Topology);
                 }
             }
             HttpContext.Session.Set("ExistingClusteredCaches", Helper.Serialize(existingCaches));
-            HttpContext.Session.Set("SelectedClusteredCaches", Helper.Serialize(Caches));
+            HttpContext.Session.Set("SelectedClusteredCaches", Helper.Serialize(selectedCaches));
             if (Caches.Count < 1)
             {
                 return new JsonResult("No Cache Exists on Given Node");
