@@ -114,7 +114,7 @@ namespace QuaroTix.Pages.Bridges
                 cache.ConnectionRetryInterval = ConnectionRetryInterval;
                 cache.ReplicatorVirtualQueueSize = BridgeConfig.ReplicatorVirtualQueueSize;
             }
-            bridgeManager.ApplyConfigurationAsync(cancellationToken);
+            bridgeManager.ApplyConfigurationAsync(cancellationToken).Wait();
             return RedirectToPage("./details", new { bridgeConfigId = BridgeConfigId });
         }
 
@@ -195,11 +195,14 @@ namespace QuaroTix.Pages.Bridges
                             details.Add(node, message);
                             
                         }
-                        // The user name is quoted when a security model is present and left empty
-                        // otherwise.
-                        message = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", remoteMananger.IP });
-                        _logger.LogError(message);
-                        details.Add(node, message);
+                        else
+                        {
+                            // The user name is quoted when a security model is present and left empty
+                            // otherwise.
+                            message = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", remoteMananger.IP });
+                            _logger.LogError(message);
+                            details.Add(node, message);
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -373,6 +376,7 @@ namespace QuaroTix.Pages.Bridges
             if (errorCode != 0)
             {
                 RedirectToPage("../SyncBridgeConfig", new { errorCode = errorCode.ToString(), configId = configID,bridgeId = bridgeMngr.BridgeName });
+                return new JsonResult(errorCode);
             }
 
             // Caches are removed one at a time, in the order given. The result holds only caches
