@@ -192,6 +192,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             var session = SessionCacheManager;
             foreach (var i_nodeToRemove in nodesToRemove)
             {
+                isOwnNode = false;
                 try
                 {
                     var clusterCacheManager = session.GetCacheManager(configId) as ClusterCacheManager;
@@ -213,9 +214,8 @@ namespace QuaroTix.Pages.ClusteredCaches
                             {
                                 if (i_nodeToRemove.Equals(validationInfo.Node))
                                 {
-                                    // isOwnNode is never reset inside the loop. Once it is set,
-                                    // later nodes in the same request also skip the maintenance
-                                    // check and the stop.
+                                    // isOwnNode is reset for each node, so only this node skips
+                                    // the maintenance check and the stop.
                                     isOwnNode = true;
                                 }
                             }
@@ -257,9 +257,8 @@ namespace QuaroTix.Pages.ClusteredCaches
                         if (!e.Message.Contains("No connection could be made because the target machine actively refused it"))
                         {
                             _logger.LogError(e.Message, i_nodeToRemove);
-                            // If this key is already present, the later "Node removed from " Add
-                            // throws ArgumentException for the same key. The outer catch then ends
-                            // the request with that error.
+                            // If the removal below then succeeds, its "Node removed from " result
+                            // replaces this error under the same key.
                             resultResponsePerServer.Add(i_nodeToRemove, "Error: " + e.Message);
                         }
                     }
@@ -268,7 +267,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                     task.Wait();
                     if (task.IsCompletedSuccessfully)
                     {
-                        resultResponsePerServer.Add(i_nodeToRemove, "Node removed from ");
+                        resultResponsePerServer[i_nodeToRemove] = "Node removed from ";
                     }
                 }
                 catch (Exception e)
