@@ -100,10 +100,13 @@ namespace QuaroTix.Pages.ClusteredCaches
                         nodeManager.downloadTask.Remove(taskID);
                 }
 
-                var appFolder = Path.Combine(Path.GetTempPath(), "NCache-LogFolder", nodeIP);
+                var logRoot = Path.GetFullPath(Path.Combine(Path.GetTempPath(), "NCache-LogFolder")) + Path.DirectorySeparatorChar;
+                var appFolder = Path.GetFullPath(Path.Combine(logRoot, nodeIP));
 
-                var filePath = Path.Combine(appFolder, fileName);
-                if (!System.IO.File.Exists(filePath))
+                var filePath = Path.GetFullPath(Path.Combine(appFolder, fileName));
+                if (!appFolder.StartsWith(logRoot, StringComparison.Ordinal)
+                    || !filePath.StartsWith(appFolder + Path.DirectorySeparatorChar, StringComparison.Ordinal)
+                    || !System.IO.File.Exists(filePath))
                 {
                     return NotFound("Zip file not found.");
                 }
