@@ -122,7 +122,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             }
             // The alerts section stays null only when e-mail alerts are off and the server config
             // has no alerts section. In every other case it is rebuilt from new objects, so any
-            // existing alert setting not copied below is replaced, including a stored password
+            // existing alert setting not copied below is replaced. A stored password is kept
             // when none is entered.
             if (!CacheConfig.CacheSettings.AlertsNotifications.EMailNotifications.EmailNotificationEnabled && cacheServerConfig.CacheSettings.AlertsNotifications == null)
             {
@@ -130,6 +130,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             }
             else
             {
+                var existingPassword = cacheServerConfig.CacheSettings.AlertsNotifications?.EMailNotifications?.Password;
                 cacheServerConfig.CacheSettings.AlertsNotifications = new AlertsNotifications();
                 cacheServerConfig.CacheSettings.AlertsNotifications.EMailNotifications = new EmailNotifications();
                 if (!string.IsNullOrEmpty(EMailNotificationPassword))
@@ -153,6 +154,10 @@ namespace QuaroTix.Pages.ClusteredCaches
                             _logger?.LogError(ex.ToString());
                         }
                     }
+                }
+                else
+                {
+                    cacheServerConfig.CacheSettings.AlertsNotifications.EMailNotifications.Password = existingPassword;
                 }
                 // SmtpPort is cast to int. The server value is replaced even when the view left
                 // the port at its default.
@@ -207,9 +212,9 @@ namespace QuaroTix.Pages.ClusteredCaches
                 string users = "";
                 string gmsaUsers = "";
                 string groups = "";
-                // The gMSA users and groups are read only when Users is non-null. A payload with
-                // groups but no users therefore builds no group list.
-                if (securityObject != null && securityObject.Users != null)
+                // Users, gMSA users and groups are each read when present, independently of one
+                // another.
+                if (securityObject != null)
                 {
                     if (securityObject.Users != null)
                     {
