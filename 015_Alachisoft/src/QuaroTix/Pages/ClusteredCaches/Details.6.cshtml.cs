@@ -163,10 +163,10 @@ namespace QuaroTix.Pages.ClusteredCaches
                 // parameters, not just leaves them unchanged.
                 if (session_crparams.Count > 0)
                 {
-                    if (CacheConfig.CacheSettings.ConflictResolver.Parameters == null)
+                    if (CacheConfig.CacheSettings.ConflictResolver.Parameters == null || CacheConfig.CacheSettings.ConflictResolver.Parameters.Length != session_crparams.Count)
                     {
-                        // An existing Parameters array is reused, so entries are written by index
-                        // starting at 0 in dictionary enumeration order.
+                        // An existing Parameters array of matching length is reused, so entries are
+                        // written by index starting at 0 in dictionary enumeration order.
                         CacheConfig.CacheSettings.ConflictResolver.Parameters = new Alachisoft.NCache.Config.Dom.Parameter[session_crparams.Count];
                     }
                     int i = 0;
@@ -184,7 +184,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 }
             }
 
-            if (CacheConfig.CacheSettings.CacheLoader != null && string.IsNullOrEmpty(CacheConfig.CacheSettings.CacheLoader.Provider.AssemblyName))
+            if (CacheConfig.CacheSettings.CacheLoader == null || string.IsNullOrEmpty(CacheConfig.CacheSettings.CacheLoader.Provider.AssemblyName))
             {
                 CacheConfig.CacheSettings.CacheLoader = null;
             }
@@ -202,7 +202,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 {
                     if (session_clparams.Count > 0)
                     {
-                        if (CacheConfig.CacheSettings.CacheLoader.Parameters == null)
+                        if (CacheConfig.CacheSettings.CacheLoader.Parameters == null || CacheConfig.CacheSettings.CacheLoader.Parameters.Length != session_clparams.Count)
                         {
                             CacheConfig.CacheSettings.CacheLoader.Parameters = new Alachisoft.NCache.Config.Dom.Parameter[session_clparams.Count];
                         }
@@ -424,7 +424,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
                 LoaderTag[] nodes = Newtonsoft.Json.JsonConvert.DeserializeObject<LoaderTag[]>(ViewDistributionDatasets);
 
-                if (nodes != null)
+                if (nodes != null && CacheConfig.CacheSettings.CacheLoader != null)
                 {
                     tagList.DistributionHints = nodes;
                     CacheConfig.CacheSettings.CacheLoader.Tags = tagList;
