@@ -335,9 +335,9 @@ namespace QuaroTix.Pages.ClusteredCaches
                             Provider providerFromSavedConfig;
                             if (!currentProviders.TryGetValue(providerName, out providerFromSavedConfig))
                             {
-                                // The fallback for an edit reads the Readthru provider list of the
+                                // The fallback for an edit reads the Writethru provider list of the
                                 // saved configuration.
-                                var providersInSavedConfig = SessionCacheManager.GetCacheManager(CacheConfig.ConfigID).CacheSettings.CacheSettings.BackingSource?.Readthru?.Providers;
+                                var providersInSavedConfig = SessionCacheManager.GetCacheManager(CacheConfig.ConfigID).CacheSettings.CacheSettings.BackingSource?.Writethru?.Providers;
 
                                 if (providersInSavedConfig != null && providersInSavedConfig.Length > 0)
                                 {
@@ -543,7 +543,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 // A timeout of 0 means no limit (TimeSpan.MaxValue). Any other value is taken as
                 // minutes, for example 15 becomes 00:15:00.
                 var task = clusterCacheManager.StopServerNodeForMaintenanceAsync(ip, (timeout == 0) ? TimeSpan.MaxValue : new TimeSpan(0, timeout, 0), isGracefulStop, securityModel, cancellationToken);
-                task.Wait();
+                task.GetAwaiter().GetResult();
                 if (task.IsCompletedSuccessfully)
                 {
                     return new JsonResult(true);
