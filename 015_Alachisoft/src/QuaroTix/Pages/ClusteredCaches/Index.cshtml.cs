@@ -183,7 +183,18 @@ namespace QuaroTix.Pages.ClusteredCaches
                 }
             }
 
-            Task.WaitAll(taskList.ToArray());
+            try
+            {
+                Task.WaitAll(taskList.ToArray());
+            }
+            catch (AggregateException ae) when (ae.Flatten().InnerExceptions.OfType<SecurityException>().Any())
+            {
+                SecurityException se = ae.Flatten().InnerExceptions.OfType<SecurityException>().First();
+                string serverIP = se.Data["ServerIP"].ToString();
+                string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+
+                return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
+            }
             return new JsonResult(true);
         }
 
@@ -224,7 +235,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                         }
                         else
                         {
-                            cacheManager.RemoveCacheAsync(securityModel, cancellationToken, removePersistedData);
+                            cacheManager.RemoveCacheAsync(securityModel, cancellationToken, removePersistedData).GetAwaiter().GetResult();
                             sessionCacheManager.RemoveCacheManager(selectedcaches[x]);
                         }
                     }
@@ -264,7 +275,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             {
                 ClusterCacheManager cacheManager = SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager;
                 Alachisoft.NCache.PremiseProvider.Model.SecurityModel securityModel = GetSessionValue<Alachisoft.NCache.PremiseProvider.Model.SecurityModel>("GetSecurityModel");
-                cacheManager.ClearCacheAsync(securityModel, new CancellationToken());
+                cacheManager.ClearCacheAsync(securityModel, new CancellationToken()).GetAwaiter().GetResult();
             }
             catch (SecurityException se)
             {
@@ -418,7 +429,7 @@ namespace QuaroTix.Pages.ClusteredCaches
         public Dictionary<string, CacheDetails> GetNonlocalNodeCaches()
         {
             var nonLocalCaches = new Dictionary<string, CacheDetails>();
-            string binIPAddress = Helper.GetBindedIPAddressNode().IP;
+            string binIPAddress = Helper.GetBindedIPAddressNode()?.IP;
 
             foreach (KeyValuePair<string, CacheDetails> entry in ExistingCaches)
             {
