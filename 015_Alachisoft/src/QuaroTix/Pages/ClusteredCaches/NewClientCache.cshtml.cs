@@ -105,7 +105,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                     disableL2FallbackOnMiss = IsDisableL2FallbackOnMiss();
                 }
 
-                cacheManager.CreateClientCacheAsync(ClientCache, securityModel, refDatasetList, isSQLQueryAllowed, asyncResyncPoint, disableL2FallbackOnMiss, cancellationToken);
+                await cacheManager.CreateClientCacheAsync(ClientCache, securityModel, refDatasetList, isSQLQueryAllowed, asyncResyncPoint, disableL2FallbackOnMiss, cancellationToken);
             }
 
             return RedirectToPage("./details", new { configId = ClusterConfigId, cacheId = ClientCache.ConfigID });
