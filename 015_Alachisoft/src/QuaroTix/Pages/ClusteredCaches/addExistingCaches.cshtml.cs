@@ -177,23 +177,27 @@ namespace QuaroTix.Pages.ClusteredCaches
                 return new JsonResult(exc.InnerException.Message);
             }
 
+            if (node == null)
+                return new JsonResult(ErrorMessages.GetErrorMessage(10014, new string[] { ip }));
+
             // Only clustered topologies are requested, so local caches on the node are never
             // listed.
             existingCaches = node.GetCachesAsync(Alachisoft.NCache.Common.Enum.CacheTopology.Clustered).Result;
             osPlatform = node.GetHostInfo().ToString();
+            var selectedCaches = Caches;
             foreach (var existingCache in existingCaches)
             {
                 // Caches already selected from another node are kept, so caches from several nodes
                 // build up in one list, keyed by cache name.
-                if (!(Caches.ContainsKey(existingCache.Key)))
+                if (!(selectedCaches.ContainsKey(existingCache.Key)))
                 {
-                    Caches.Add(existingCache.Key, existingCache.Value.CacheSettings.CacheTopology.Topology);
+                    selectedCaches.Add(existingCache.Key, existingCache.Value.CacheSettings.CacheTopology.Topology);
                 }
             }
             HttpContext.Session.Set("ExistingClusteredCaches", Helper.Serialize(existingCaches));
             // Written after the loop so the additions made to the in-memory Caches copy persist
             // for the next request.
-            HttpContext.Session.Set("SelectedClusteredCaches", Helper.Serialize(Caches));
+            HttpContext.Session.Set("SelectedClusteredCaches", Helper.Serialize(selectedCaches));
 
             // The session is updated before this check, so an empty result still replaces the
             // earlier discovery list.
