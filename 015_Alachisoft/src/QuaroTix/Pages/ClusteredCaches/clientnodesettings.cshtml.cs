@@ -166,8 +166,8 @@ namespace QuaroTix.Pages.ClusteredCaches
             // page was loaded.
             var cacheConfig = clientConfig.CacheConfigurationsMap[manager.CacheName.ToLower()];
 
-            // ServerPort is shown but never written back, so changing it on the form has no
-            // effect.
+            // ServerPort and the connection settings are written back to the node configuration.
+            clientConfig.NodeConfiguration.ServerPort = ServerPort;
             clientConfig.NodeConfiguration.ConnectionTimeout = ConnectionTimeout;
             clientConfig.NodeConfiguration.ConnectionRetries = ConnectionRetries;
             clientConfig.NodeConfiguration.RetryInterval = RetryInterval;
