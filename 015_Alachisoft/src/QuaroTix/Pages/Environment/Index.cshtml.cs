@@ -968,9 +968,10 @@ namespace QuaroTix.Pages.Environment
                 DataContext.InsertManagerSettings("MonitorAPILoggingMaxDuration", ManagerSettings.MonitorAPILoggingMaxDuration.ToString());
                 DataContext.InsertManagerSettings("MonitorAPILoggingFileEnabled", ManagerSettings.MonitorAPILoggingFileEnabled.ToString());
                 DataContext.InsertManagerSettings("DisplayNodeNameEnabled", ManagerSettings.DisplayNodeNameEnabled.ToString());
-                if (!string.IsNullOrEmpty(ManagerSettings.PerfmonLogsPath) && !Directory.Exists(ManagerSettings.PerfmonLogsPath.ToString()))
+                if (!string.IsNullOrEmpty(ManagerSettings.PerfmonLogsPath))
                 {
-                    Directory.CreateDirectory(ManagerSettings.PerfmonLogsPath.ToString());
+                    if (!Directory.Exists(ManagerSettings.PerfmonLogsPath.ToString()))
+                        Directory.CreateDirectory(ManagerSettings.PerfmonLogsPath.ToString());
                     DataContext.InsertManagerSettings("PerfmonLogsPath", ManagerSettings.PerfmonLogsPath.ToString());
                 }
                 return RedirectSuccess();
@@ -1028,7 +1029,7 @@ namespace QuaroTix.Pages.Environment
             JArray bridgeScreens = new JArray();
 
             StringValues Counters = Request.Form["counterCheckBox"];
-            foreach (var counterInfo in Counters.ToString().Split(','))
+            foreach (var counterInfo in Counters.ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] data = counterInfo.Split(':');
                 string screenName = data[0];
