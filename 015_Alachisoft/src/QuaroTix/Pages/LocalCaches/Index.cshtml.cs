@@ -241,7 +241,7 @@ namespace QuaroTix.Pages.LocalCaches
                         return new JsonResult("demoCache require for playground");
                     }
                     
-                    localCacheManager.RemoveCacheAsync(securityModel, cancellationToken,removePersistedData);
+                    localCacheManager.RemoveCacheAsync(securityModel, cancellationToken,removePersistedData).GetAwaiter().GetResult();
                     manager.RemoveCacheManager(selectedcaches[i]);
                 }
                 catch (SecurityException sec)
@@ -371,7 +371,7 @@ namespace QuaroTix.Pages.LocalCaches
                     SessionCacheManager.GetCacheManager(configId) as LocalCacheManager;
                 SecurityModel securityModel = GetSessionValue<SecurityModel>("GetSecurityModel");
                 CancellationToken cancellationToken = new CancellationToken();
-                localCacheManager.ClearCacheAsync(securityModel, cancellationToken);
+                localCacheManager.ClearCacheAsync(securityModel, cancellationToken).GetAwaiter().GetResult();
             }
             catch (SecurityException sec)
             {
