@@ -257,7 +257,7 @@ namespace QuaroTix.Pages.LocalCaches
             {
                 var node = nodeManager.CreateOrGet(Server, null);
                 // The port is fetched but not passed to the cache configuration shown here.
-                var port = node.GetNextClusterAvailablePortAsync(cancellationToken).Result;
+                var port = node?.GetNextClusterAvailablePortAsync(cancellationToken).Result;
 
                 var createCacheManagerParams = new CacheManagerParams() { CacheConfig = NewCache };
 
