@@ -164,25 +164,26 @@ namespace QuaroTix.Pages.LocalCaches
             // The node's full cache list is stored as returned, including names already listed, so
             // OnPost can look up configs for every name.
             existingCaches = node.GetCachesAsync().Result;
+            var selectedCaches = this.Caches;
             foreach (var c in existingCaches)
             {
                 // A name already in the list keeps its first topology, so a repeated lookup adds
                 // no duplicates.
-                if (!this.Caches.ContainsKey(c.Key))
+                if (!selectedCaches.ContainsKey(c.Key))
                 {
-                    this.Caches.Add(c.Key, c.Value.CacheSettings.CacheTopology.Topology);
+                    selectedCaches.Add(c.Key, c.Value.CacheSettings.CacheTopology.Topology);
                 }
             }
 
             // Both session keys must be written together, since OnPost reads configs from one and
             // the page lists names from the other.
             HttpContext.Session.Set("ExistingLocalCaches", Alachisoft.NCache.PremiseProvider.Utility.Helper.Serialize(existingCaches));
-            HttpContext.Session.Set("SelectedLocalCaches", Alachisoft.NCache.PremiseProvider.Utility.Helper.Serialize(Caches));
+            HttpContext.Session.Set("SelectedLocalCaches", Alachisoft.NCache.PremiseProvider.Utility.Helper.Serialize(selectedCaches));
 
             // An empty result returns a message string instead of an empty dictionary, so the
             // client can tell "nothing found" apart from a list.
-            if (this.Caches.Count < 1) return new JsonResult("No local caches found on the given node");
-            else return new JsonResult(this.Caches);
+            if (selectedCaches.Count < 1) return new JsonResult("No local caches found on the given node");
+            else return new JsonResult(selectedCaches);
         }
         public void OnPostClearSessionedCaches()
         {
