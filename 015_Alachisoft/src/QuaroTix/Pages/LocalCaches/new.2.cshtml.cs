@@ -43,8 +43,8 @@ namespace QuaroTix.Pages.LocalCaches
         {
             try
             {
-                // Throws if CacheName is null; the catch below turns that into a page error. Only
-                // validation uses the trimmed, lowercased name.
+                // Throws if CacheName is null; the catch below turns that into a page error. Both
+                // validation and creation use the trimmed, lowercased name.
                 var cacheName = AddCacheRequest.CacheName.Trim().ToLower();
 
                 (bool isValid, List<ErrorMessages> addCacheErrors) = CheckValidations(cacheName);
@@ -59,6 +59,7 @@ namespace QuaroTix.Pages.LocalCaches
                 // Cleared so a non-empty list after creation can only come from the creation step.
                 ErrorMessages.Clear();
 
+                AddCacheRequest.CacheName = cacheName;
                 var addCacheResult = AddOrUpdateCache(AddCacheRequest, false);
 
                 if (!addCacheResult.Success)
