@@ -669,7 +669,7 @@ namespace QuaroTix.Pages
 
             var myArray = Request.Form["counterCheckBox"];
 
-            foreach (string counter in myArray.ToString().Split(','))
+            foreach (string counter in myArray.ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
 
                 string[] counter_parts = counter.Split(':');
