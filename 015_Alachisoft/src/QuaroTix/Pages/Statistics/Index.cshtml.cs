@@ -494,11 +494,24 @@ namespace QuaroTix.Pages.Statistics
                 defaultCounters = cacheManager.GetDefaultCounters().ToString();
             }
 
-            // The default counter list is written only when no selection is saved yet, so an
-            // existing selection is never overwritten and the key always holds a value after
-            // saving custom counters.
+            // The posted selection is stored; without one, the default counter list is written
+            // only when no selection is saved yet, so the key always holds a value after saving
+            // custom counters.
             string value = DataContext.GetManagerSettings(key);
-            if (string.IsNullOrEmpty(value))
+            if (ncacheCounters != null && ncacheCounters.Count > 0)
+            {
+                JArray selectedCounters = new JArray();
+                foreach (string counter in ncacheCounters)
+                {
+                    selectedCounters.Add(new JObject
+                    {
+                        {StatisticsHandler.CategoryKey, string.IsNullOrEmpty(category) ? "NCache" : category},
+                        {StatisticsHandler.CounterKey, counter}
+                    });
+                }
+                value = selectedCounters.ToString();
+            }
+            else if (string.IsNullOrEmpty(value))
             {
                 value = defaultCounters;
             }
