@@ -157,11 +157,13 @@ namespace Alachisoft.NCache.BridgeClient.Communication
                 if (val > 0) _connectionMutexTimeout = val;
 
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                if (GardaRiaLog.IsErrorEnabled) GardaRiaLog.Error("Broker.StartServices", e.ToString());
+                throw;
             }
-            // Applied even when reading the configuration failed and its exception was swallowed,
-            // so a sync command always waits at least 60000 ms.
+            // Applied after reading the configuration, so a sync command always waits at least
+            // 60000 ms.
             if (_operationTimeout < 60000)
             {
                 _operationTimeout = 60000;
@@ -603,8 +605,8 @@ namespace Alachisoft.NCache.BridgeClient.Communication
             try
             {
                 string ipAddress = string.Empty;
-                // Keeps trying until connected or interrupted. Other exceptions are swallowed and
-                // retried at once, without the sleep.
+                // Keeps trying until connected or interrupted. Other exceptions are logged and
+                // retried after the same sleep.
                 do
                 {
                     try
@@ -626,7 +628,18 @@ namespace Alachisoft.NCache.BridgeClient.Communication
                     {
                         break;
                     }
-                    catch (System.Exception) { }
+                    catch (System.Exception e)
+                    {
+                        LogException(e);
+                        try
+                        {
+                            System.Threading.Thread.Sleep(_retryInterval * 5);
+                        }
+                        catch (System.Threading.ThreadInterruptedException)
+                        {
+                            break;
+                        }
+                    }
                 } while (!connected);
 
                 if (connected)
@@ -906,7 +919,7 @@ namespace Alachisoft.NCache.BridgeClient.Communication
                         catch { }
                     }
 
-                    if (retry <= 0)
+                    if (retry < 0)
                     {
                         _connection.Disconnect();
                         connected = false;
