@@ -170,7 +170,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                 }
                 catch (Exception)
                 {
-
+                    System.Threading.Thread.Sleep(new TimeSpan(0, 0, 0, 20));
                 }
             }
         }
