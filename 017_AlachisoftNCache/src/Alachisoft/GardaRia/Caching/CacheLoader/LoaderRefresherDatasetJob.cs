@@ -67,13 +67,14 @@ namespace Alachisoft.NCache.Caching.CacheLoader
         }
         public object Clone()
         {
-            // RefreshOnce and Preference are not copied, so a clone has them at their defaults.
             return new LoaderRefresherDatasetJob
             {
                 Name = this.Name,
                 LoadAtStartUp = this.LoadAtStartUp,
+                RefreshOnce = this.RefreshOnce,
                 ScheduleExpression = this.ScheduleExpression,
-                ScheduleOption = this.ScheduleOption
+                ScheduleOption = this.ScheduleOption,
+                Preference = this.Preference
             };
         }
     }
