@@ -177,9 +177,9 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         if (operation is ISizable)
                             byteContent += ((ISizable)operation).Size;
                         // The operation that pushes the total past the threshold is left for the
-                        // next chunk. With a threshold of 100 and sizes 60 and 50, only the first
-                        // operation is sent.
-                        if (byteContent > _threshold)
+                        // next chunk, unless it is the first in this chunk. With a threshold of 100
+                        // and sizes 60 and 50, only the first operation is sent.
+                        if (byteContent > _threshold && chunkedPersistenceOperations.Count > 0)
                             break;
                         // The counter keeps growing until the next acknowledgement resets it. That
                         // reset tells the code how much of the queue's front to remove.
