@@ -507,12 +507,12 @@ namespace Alachisoft.NCache.BridgeClient
                         {
                             // This measures the time since the last reply this thread sent, not
                             // since the dequeued heartbeat. For example, a reply sent 10 seconds
-                            // ago gives 10, which is inside (0, 30000) seconds, so the heartbeat
-                            // is dropped without a reply. TotalSeconds is compared against 30000,
-                            // so the window is 30000 seconds, not milliseconds.
+                            // ago gives 10000, which is inside (0, 30000) milliseconds, so the heartbeat
+                            // is dropped without a reply. TotalMilliseconds is compared against 30000,
+                            // so the window is 30000 milliseconds.
                             TimeSpan timeSpan = DateTime.Now - (DateTime)previousHeartBeat;
                             //Filter heartbeats
-                            if (timeSpan.TotalSeconds > 0 && timeSpan.TotalSeconds < 30000)
+                            if (timeSpan.TotalMilliseconds > 0 && timeSpan.TotalMilliseconds < 30000)
                                 continue;
                         }
 
