@@ -272,8 +272,10 @@ namespace Alachisoft.NCache.BridgeClient
 									OnQueueFull();
 									foreach (System.Collections.DictionaryEntry item in failedOperations)
 									{
-										_failedOperations.Enqueue(item.Value as Common.DataStructures.BridgeOperation);
+										_failedOperations.Enqueue(item.Key as Common.DataStructures.BridgeOperation);
 									}
+									operationQueueSize = 0;
+									operationList.Clear();
 									throw new Exception("Bridge replicator queue does not have enough space to perform replication.");
 								}
 							}
@@ -945,6 +947,8 @@ namespace Alachisoft.NCache.BridgeClient
 
 					continue;
 				}
+				catch (ThreadAbortException) { throw; }
+				catch (ThreadInterruptedException) { throw; }
 				catch (Exception e)
 				{
 					NCacheLog.Error("BridgeReplicator.DoBridgeOperation", e.ToString());
@@ -1192,7 +1196,7 @@ namespace Alachisoft.NCache.BridgeClient
 		{
 			Common.DataStructures.IOptimizedQueueOperation operation = null;
 
-			if (_queue != null && _queue.Count > 0 && (_replicatorStatus.AreAllBitsSet(BridgeReplicator.ACTIVE)))
+			if (_queue != null && (_queue.Count > 0 || _failedOperations.Count > 0) && (_replicatorStatus.AreAllBitsSet(BridgeReplicator.ACTIVE)))
 			{
 				try
 				{
@@ -1629,7 +1633,17 @@ namespace Alachisoft.NCache.BridgeClient
 
 					if (NCacheLog.IsInfoEnabled) NCacheLog.Info("BridgeStateTransfer.SendDataToBridge", "bulk operation size:" + operations.Length);
 
-					_replicator.DoBridgeOperation(operations, false);
+					var failedOperations = _replicator.DoBridgeOperation(operations, false);
+					while (failedOperations != null)
+					{
+						_replicator.OnQueueFull();
+						System.Collections.ArrayList retryList = new System.Collections.ArrayList();
+						foreach (System.Collections.DictionaryEntry item in failedOperations)
+						{
+							retryList.Add(item.Key);
+						}
+						failedOperations = _replicator.DoBridgeOperation((Common.DataStructures.BridgeOperation[])retryList.ToArray(typeof(Common.DataStructures.BridgeOperation)), false);
+					}
 				}
 			}
 
