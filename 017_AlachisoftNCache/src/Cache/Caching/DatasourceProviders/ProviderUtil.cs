@@ -185,7 +185,7 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
                 SerializeOracleParams(oracleDep, writer);
                 writer.Write(oracleDep.ConnectionString);
                 writer.Write(oracleDep.CommandText);
-                writer.Write(oracleDep.CommandType.ToString());
+                writer.Write((int)oracleDep.CommandType);
                 return;
             }
             DBCacheDependency dbCacheDependency = dependency as DBCacheDependency;
@@ -221,8 +221,8 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
             {
                 writer.Write(kvp.Key);
                 SqlCmdParams value = kvp.Value;
-                writer.Write(value.Type.ToString());
-                writer.Write(value.Direction.ToString());
+                writer.Write((int)value.Type);
+                writer.Write((int)value.Direction);
                 writer.WriteObject(value.Value);
                 writer.Write(value.Size);
                 writer.Write(value.IsNullable);
@@ -235,8 +235,8 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
                 writer.WriteObject(value.SqlValue);
                 writer.Write(value.TypeName);
                 writer.Write(value.UdtTypeName);
-                writer.Write(value.SourceVersion.ToString());
-                writer.Write(value.CompareInfo.ToString());
+                writer.Write((int)value.SourceVersion);
+                writer.Write((int)value.CompareInfo);
             }
         }
 
@@ -249,8 +249,8 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
             {
                 writer.Write(kvp.Key);
                 OracleCmdParams value = kvp.Value;
-                writer.Write(value.Direction.ToString());
-                writer.Write(value.Type.ToString());
+                writer.Write((int)value.Direction);
+                writer.Write((int)value.Type);
                 writer.WriteObject(value.Value);
             }
         }
