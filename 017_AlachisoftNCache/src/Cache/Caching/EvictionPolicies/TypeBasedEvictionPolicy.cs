@@ -275,9 +275,10 @@ namespace Alachisoft.NCache.Cache.Caching.EvictionPolicies
             _dataTypeLock.AcquireReaderLock(Timeout.Infinite);
             try
             {
-                if (entry.ObjectType != null && dataTypesWithEviction.ContainsKey(entry.ObjectType))
+                string objecttype = entry.ObjectType ?? nullType;
+                if (dataTypesWithEviction.ContainsKey(objecttype))
                 {
-                    dataTypesWithEviction[entry.ObjectType].Remove(key, entry);
+                    dataTypesWithEviction[objecttype].Remove(key, entry);
                 }
             }
             finally
@@ -356,7 +357,8 @@ namespace Alachisoft.NCache.Cache.Caching.EvictionPolicies
                 if (!_dataTypes.Contains(type))
                 {
                     _dataTypes.Insert(0, type);
-                    dataTypesWithEviction.Add(type, EvictionPolicyFactory.CreateEvictionPolicy(_properties, _logger));
+                    if (!dataTypesWithEviction.ContainsKey(type))
+                        dataTypesWithEviction.Add(type, EvictionPolicyFactory.CreateEvictionPolicy(_properties, _logger));
                 }
             }
             finally
