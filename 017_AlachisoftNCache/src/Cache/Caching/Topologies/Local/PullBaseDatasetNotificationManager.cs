@@ -60,10 +60,10 @@ namespace Alachisoft.NCache.Cache.Caching.Topologies.Local
         HashVector<string, NotificationInfo> _removedKeys;
 
         /// <summary>
-        /// Static, so the change and notify times are shared by every instance in the process.
+        /// Change and notify times of this instance.
         /// </summary>
-        private static HPTime _lastNotifyTime = HPTime.Now;
-        private static HPTime _lastChangeTime = HPTime.Now;
+        private HPTime _lastNotifyTime = HPTime.Now;
+        private HPTime _lastChangeTime = HPTime.Now;
 
         /// <summary>
         /// Per client: pollId mapped to the result returned for it. Only the latest poll's result
@@ -231,18 +231,21 @@ namespace Alachisoft.NCache.Cache.Caching.Topologies.Local
             // Results are cached per client by pollId because FilterKeys consumes what it returns.
             // A repeated poll with the same pollId gets the same keys again instead of an empty
             // result. A new pollId discards the cached result and fetches fresh changes.
-            if (lastPollResult.TryGetValue(clientId, out lastClientPollResults))
+            lock (this)
             {
-                if (lastClientPollResults.TryGetValue(pollId, out result)) 
+                if (lastPollResult.TryGetValue(clientId, out lastClientPollResults) && lastClientPollResults != null)
                 {
-                    if (result != null) 
+                    if (lastClientPollResults.TryGetValue(pollId, out result)) 
                     {
-                        return result;
+                        if (result != null) 
+                        {
+                            return result;
+                        }
                     }
-                }
-                else
-                {
-                    lastPollResult[clientId] = null;
+                    else
+                    {
+                        lastPollResult[clientId] = null;
+                    }
                 }
             }
 
@@ -274,7 +277,10 @@ namespace Alachisoft.NCache.Cache.Caching.Topologies.Local
             
             hashVal.Add(pollId, result);
 
-            lastPollResult[clientId] = hashVal;
+            lock (this)
+            {
+                lastPollResult[clientId] = hashVal;
+            }
             
             if (Tracer.IsDebugEnabled)
             {
@@ -340,6 +346,7 @@ namespace Alachisoft.NCache.Cache.Caching.Topologies.Local
         private ClusteredList<string> FilterKeys(string clientId, HashVector<string, NotificationInfo> keysList)
         {
             ClusteredList<string> result = new ClusteredList<string>();
+            List<string> emptiedKeys = new List<string>();
             
             IDictionaryEnumerator ide = (IDictionaryEnumerator)keysList.GetEnumerator();
             while (ide.MoveNext())
@@ -363,9 +370,14 @@ namespace Alachisoft.NCache.Cache.Caching.Topologies.Local
                     }
                     else
                     {
-                        keysList.Remove(key);
+                        emptiedKeys.Add(key);
                     }
                 }
+            }
+
+            foreach (string key in emptiedKeys)
+            {
+                keysList.Remove(key);
             }
 
             return result;
@@ -448,7 +460,12 @@ namespace Alachisoft.NCache.Cache.Caching.Topologies.Local
                 //Check if any dataset changes have been made from last poll interval
                 if (IsDatasetModified())
                 {
-                    foreach (string clientId in _clients)
+                    List<string> clients;
+                    lock (this)
+                    {
+                        clients = _clients.ToList();
+                    }
+                    foreach (string clientId in clients)
                     {
                         _listner.OnPollNotify(clientId, -1, EventTypeInternal.PollRequestEvent);
                     }
