@@ -211,6 +211,8 @@ namespace Alachisoft.NCache.Caching.AutoExpiration
                             continue;
                     }
                     _processDependency.RemoveExpiredKeys();
+                    if (processStatus == ProcessDependency.None)
+                        processStatus = ProcessDependency.Atomic;
                 }while(true);
             }
             catch (Exception e)
