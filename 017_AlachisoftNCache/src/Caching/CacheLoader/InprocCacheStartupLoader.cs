@@ -185,6 +185,21 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                             }
                         }
 
+                        if (_cacheLoader != null)
+                        {
+                            try
+                            {
+                                _cacheLoader.Dispose();
+                            }
+                            catch (Exception exc)
+                            {
+                                if (NCacheLog != null && NCacheLog.IsErrorEnabled)
+                                {
+                                    NCacheLog.Error("CacheStartupLoader.Initialize()", exc.ToString());
+                                }
+                            }
+                            _cacheLoader = null;
+                        }
                         if (connectorAssembly != null)
                             _cacheLoader = (ICacheLoader)connectorAssembly.CreateInstance(fullName);
                         if (_cacheLoader == null)
@@ -613,7 +628,8 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                     catch (Exception e)
                     {
                         NCacheLog.Error("CacheStartupLoader.Initialize", "ICacheLoader.Init() Error: " + e.ToString());
-                        throw;
+                        OnTagLoadingTaskCompleted(Common.Enum.LoaderStatus.Completed, _distributionHint.Tag, _distributionHint.LoaderDistInfo.UserContext);
+                        continue;
                     }
 
 
