@@ -638,6 +638,7 @@ namespace Alachisoft.NCache.Caching.CacheSynchronization
         {
             if (_syncCacheRefDataSets == null && _syncCache != null)
             {
+                _syncCacheRefDataSets = new HashVector<string, byte>();
                 try
                 {
                     RefDatasets refDatasets = _syncCache.GetClientRefDatasets();
@@ -897,6 +898,7 @@ namespace Alachisoft.NCache.Caching.CacheSynchronization
                         catch (Exception ex)
                         {
                             Context.NCacheLog?.Error("DatasetCacheSyncManager.CheckAndReloadInsyncType()", ex.Message);
+                            UpdateStatus(dataType, UnSync);
                         }
                     }
 
@@ -1000,6 +1002,7 @@ namespace Alachisoft.NCache.Caching.CacheSynchronization
                         // surviving locally.
                         _cache.Clear();
                         // The task is kept so Poll can relaunch it if it ends without completing.
+                        _isLoadingCompleted = false;
                         _startupLoadingTask = Task.Factory.StartNew(() => this.LoadDataOnStart());
                     }
                     catch (Exception e)
