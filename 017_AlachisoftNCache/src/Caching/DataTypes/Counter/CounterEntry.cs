@@ -209,7 +209,15 @@ namespace Alachisoft.NCache.Caching.DataTypes.Counter
             switch (operation.OpCode)
             {
                 case CounterOpCodes.IncrementBy:
-                    IncrementBy((CounterOperation)operation.DataTypeOp, operation.Context);
+                    // Subtractions and sets are recorded under the increment code as well, so the
+                    // operation's own type decides which change is rerun.
+                    CounterOperation counterOperation = (CounterOperation)operation.DataTypeOp;
+                    if (counterOperation.OperationType == CounterOperation.OpType.Subtract)
+                        DecrementBy(counterOperation, operation.Context);
+                    else if (counterOperation.OperationType == CounterOperation.OpType.Set)
+                        SetValue(counterOperation, operation.Context);
+                    else
+                        IncrementBy(counterOperation, operation.Context);
                     break;
                 case CounterOpCodes.DecrementBy:
                     DecrementBy((CounterOperation)operation.DataTypeOp, operation.Context);
