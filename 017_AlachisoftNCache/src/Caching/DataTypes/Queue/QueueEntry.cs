@@ -264,7 +264,7 @@ namespace Alachisoft.NCache.Caching.DataTypes.Queue
             for (int i = -1; i <= listIndex; i++)
                 clonedQueueList.MoveNext();
 
-            while (listIndex < _data.Count)
+            while (listIndex + 1 < _data.Count)
             {
                 ExtendedJsonValueBase item = clonedQueueList.Current;
                 clonedQueueList.MoveNext();
@@ -281,9 +281,9 @@ namespace Alachisoft.NCache.Caching.DataTypes.Queue
                     break;
             }
 
-            // The returned index is the next start position; last is true once it reaches Count.
+            // The returned index is the next start position; last is true once no items remain after it.
             return
-               new GetCollectionChunkResponse(dataTypeVersion, listIndex, listIndex == _data.Count, items);
+               new GetCollectionChunkResponse(dataTypeVersion, listIndex, listIndex + 1 >= _data.Count, items);
         }
 
         public override int GetCollectionCount(CollectionOperation operation, OperationContext context)
