@@ -9,14 +9,14 @@ namespace Alachisoft.NCache.Caching
     internal class LoggingPhaseConstant
     {
         /// <summary>
-        /// Failure is 0xA, which equals Detection | 0x8 (Successful's bit), not a separate bit.
-        /// Marking failure for a peer therefore also sets both of those bits in the set.
+        /// Failure is 0x10, a separate bit from Detection and Successful.
+        /// Marking failure for a peer therefore sets only its own bit in the set.
         /// </summary>
         internal const byte None = (byte) 0x1,
             Detection = (byte) 0x2,
             Starting = (byte) 0x4,
             Successful = (byte) 0x8,
-            failure = (byte) 0xA;
+            failure = (byte) 0x10;
     }
 
     /// <summary>
