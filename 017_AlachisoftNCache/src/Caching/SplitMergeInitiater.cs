@@ -207,11 +207,12 @@ namespace Alachisoft.NCache.Caching
             var configuredMemebers = ConfigHelper.GetServerListFromConfig(_cacheName);
             var ownMembers = SplitManagementUtility.GetActivePartitions(_clusterSplitManager.Members);
 
-            // A running member missing from configuration is only logged; discovery still goes on
-            // with the configured list.
+            // A running member missing from configuration is logged and discovery stops with an
+            // empty report.
             if (!configuredMemebers.IsSupersetOf(ownMembers))
             {
                 _logger.Log(Name, "Unconfigured members are detected in running state. Can not perform discovery" + " of cluster-splits.", EventLogEntryType.Information, LogLevel.Warn);
+                return new DiscoveryReport();
             }
 
             var discReport = new DiscoveryReport();
@@ -233,7 +234,7 @@ namespace Alachisoft.NCache.Caching
 
                     // A member whose first listed member is our own coordinator belongs to our
                     // split and is not counted as another split.
-                    if (otherMembers.Count > 0 && otherMembers.First().IpAddress != discReport.OwnCoordinator)
+                    if (otherMembers.Count > 0 && !Equals(otherMembers.First().IpAddress, discReport.OwnCoordinator))
                     {
                         // The flag is overwritten by each member probed, so only the last probe
                         // decides it; an odd member count sets it true, so 3 members give true and
