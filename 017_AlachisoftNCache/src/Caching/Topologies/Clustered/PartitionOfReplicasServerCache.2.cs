@@ -198,7 +198,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             else
             {
                 if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PartitionedMirror.StartStateTxfr", " I'm not current group coordinator.");
-                if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PartitionedMirror.StartStateTxfr", "                  Total Buckets : " + tmpBucketsPrimary.Count);
+                if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PartitionedMirror.StartStateTxfr", "                  Total Buckets : " + (tmpBucketsPrimary != null ? tmpBucketsPrimary.Count.ToString() : "null"));
                 if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PartitionedMirror.StartStateTxfr", " Partitioned StateTrxfr Buckets : " + partitionTempBuckets.Count);
                 if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PartitionedMirror.StartStateTxfr", "         POR StateTrxfr Buckets : " + primaryTempBuckets.Count);
 
