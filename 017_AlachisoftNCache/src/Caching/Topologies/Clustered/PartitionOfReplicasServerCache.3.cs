@@ -478,10 +478,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 }
             } while (retries > 0);
 
-            // Any result other than Success or SuccessNotRemoved, or a caught exception, removes
-            // the key from the node that was targeted before anything is rethrown. targetNode is
+            // Any result other than Success, SuccessNotRemoved or KeyExists, or a caught exception,
+            // removes the key from the node that was targeted before anything is rethrown. targetNode is
             // never null here, because a null target throws inside the loop.
-            if ((result != CacheAddResult.Success && result != CacheAddResult.SuccessNotRemoved) || retEx != null)
+            if ((result != CacheAddResult.Success && result != CacheAddResult.SuccessNotRemoved && result != CacheAddResult.KeyExists) || retEx != null)
             {
                 if (targetNode.Equals(Cluster.LocalAddress))
                 {
