@@ -765,7 +765,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         {
                             // A dependency that could not be linked invalidates every key
                             // depending on it. The removed entries are not returned to the caller.
-                            addRes1 = Remove((((ArrayList)dependencyHashTable[en.Key])).ToArray(), ItemRemoveReason.DependencyChanged, false, operationContext);
+                            KeyDependencyInfo[] dependencyInfos = ((ArrayList)dependencyHashTable[en.Key]).ToArray(typeof(KeyDependencyInfo)) as KeyDependencyInfo[];
+                            object[] dependentKeys = new object[dependencyInfos.Length];
+                            for (int i = 0; i < dependencyInfos.Length; ++i)
+                            {
+                                dependentKeys[i] = dependencyInfos[i].Key;
+                            }
+                            addRes1 = Remove(dependentKeys, ItemRemoveReason.DependencyChanged, false, operationContext);
                         }
                         finally
                         {
