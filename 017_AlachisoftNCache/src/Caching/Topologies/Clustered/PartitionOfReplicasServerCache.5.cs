@@ -102,7 +102,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     }
                     else
                     {
-                        MiscUtil.ReturnEntriesToPool(cacheEntryClones, Context.TransactionalPoolManager);
+                        // Every clone was already returned to the pool in the loop above.
                     }
                 }
                 else if (cacheEntryClones != null)
