@@ -561,6 +561,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                             {
                                 //No WriteBehind, mark the cloned cacheEntry as disposable object
                                 MiscUtil.ReturnEntryToPool(entryClones[i], Context.TransactionalPoolManager);
+                                entryClones[i] = null;
                             }
 
                             DequeueIndexUpdateOperation(keys[i]);
