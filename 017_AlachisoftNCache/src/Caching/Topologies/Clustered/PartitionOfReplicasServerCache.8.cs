@@ -362,7 +362,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     retry = true;
                     if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PartitionedOfReplica.WriteToStram()", se.ToString());
 
-                    if (retries == 0) throw;
+                    if (retries <= 1) throw;
                     else
                     {
                         retries--;
