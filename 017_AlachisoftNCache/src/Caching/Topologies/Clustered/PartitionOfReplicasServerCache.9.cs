@@ -617,7 +617,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
           continue;
         }
         break;
-      } while (retry > 0);
+      } while (true);
       return true;
     }
 
