@@ -229,7 +229,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
                 if (failedResult != null)
                 {
-                    failedResult.Clear();
+                    failedResult = null;
                 }
                 if (toBeRetried != null)
                 {
@@ -413,8 +413,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
         /// <summary>
         /// Routes the list add to the node owning the list name, with the same retry rules as the
-        /// other data-type methods. In this method the check for maxTries 0 comes before the
-        /// decrement, and there is no settle-time sleep after a node drops.
+        /// other data-type methods. In this method there is no settle-time sleep after a node
+        /// drops.
         /// </summary>
         public override CollectionResponseBase ListAddWithoutIndex(ListAddWithoutIndexOperation operation, OperationContext context)
         {
@@ -486,10 +486,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     doRetry = false; //to stop wasting time in doing a retry if we know that the node has failed.
 
                     if (NCacheLog.IsInfoEnabled) NCacheLog.Info("PartitionedCommonBase.ListAddWithoutIndex()", exp.ToString());
-                    // The budget is checked before it is decremented. With 3 nodes the call allows
-                    // up to 2 suspected-node retries before rethrowing.
-                    if (maxTries == 0) throw;
+                    // The try is spent before the check. With 3 nodes, 2 tries allow one retry
+                    // and rethrow on the second suspected failure.
                     maxTries -= 1; //Attempted, reducing counter.
+                    if (maxTries <= 0) throw;
                     continue;
                 }
 
