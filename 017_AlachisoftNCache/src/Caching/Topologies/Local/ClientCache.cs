@@ -1036,6 +1036,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                         {
                             locked = ClientCacheReadThruProvider.Lock(key, ref lockId, ref lockDate, new TimeSpan());
                         }
+                        if (!locked)
+                        {
+                            result = null;
+                        }
                     }
                     else if (accessType == LockAccessType.DONT_ACQUIRE)
                     {
@@ -1043,9 +1047,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                     }
                 }
 
-                // Whenever the provider reports true, the entry is withheld. That covers both a
-                // lock held by another caller and a lock just acquired.
-                if (locked)
+                // When the provider reports a lock held by another caller, the entry is withheld.
+                if (locked && accessType != LockAccessType.ACQUIRE)
                 {
                     result = null;
                 }
