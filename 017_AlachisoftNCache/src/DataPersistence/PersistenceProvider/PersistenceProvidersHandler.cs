@@ -246,7 +246,7 @@ namespace Alachisoft.NCache.DataPersistence.PersistenceProvider
         {
             double[] versionsAsDouble = Array.ConvertAll<string, double>(version.Split(new char[] { ',' }, StringSplitOptions.None), double.Parse);
 
-            if (versionsAsDouble[0] >= 4 && versionsAsDouble[1] >= 7 && versionsAsDouble[2] >= 2)
+            if (versionsAsDouble[0] > 4 || (versionsAsDouble[0] == 4 && (versionsAsDouble[1] > 7 || (versionsAsDouble[1] == 7 && versionsAsDouble[2] >= 2))))
             {
                 isInstalled = true;
             }
