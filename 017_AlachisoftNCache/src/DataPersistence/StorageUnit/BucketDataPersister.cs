@@ -43,9 +43,8 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         private readonly object _sizeSyncLock = new object();
 
         /// <summary>
-        /// Only RUNNING, IDLE and PAUSED are written here. Any other value, including
-        /// EXECUTING_AUTO, is ignored, so PersistData's assignment of EXECUTING_AUTO has no effect
-        /// through this setter.
+        /// Only RUNNING, IDLE, PAUSED and EXECUTING_AUTO are written here. Any other value is
+        /// ignored.
         /// </summary>
         public byte PersistenceState
         {
@@ -53,6 +52,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
             set
             {
                 if (value == PersistenceThreadStates.RUNNING ||
+                    value == PersistenceThreadStates.EXECUTING_AUTO ||
                     value == PersistenceThreadStates.IDLE ||
                     value == PersistenceThreadStates.PAUSED)
                 {
@@ -217,7 +217,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         /// Three outcomes: null while a batch is already RUNNING, a completed null task when the
         /// bucket has been handed off (transfer IDLE), and otherwise a task created with new Task
         /// that has not been started, which the caller must Start. The check-and-set of
-        /// EXECUTING_AUTO happens outside the lock.
+        /// EXECUTING_AUTO happens inside the lock.
         /// </summary>
         public Task<PersistedOperationsInfo> PersistData()
         {
@@ -242,9 +242,9 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
                         // twice.
                         return new Task<PersistedOperationsInfo>(() => { return ReturnNull(); });
                     }
-                }
 
-                PersistenceState = PersistenceThreadStates.EXECUTING_AUTO;
+                    PersistenceState = PersistenceThreadStates.EXECUTING_AUTO;
+                }
                 return new Task<PersistedOperationsInfo>(() => { return PersistInternal(); });
             }
             catch (Exception)
