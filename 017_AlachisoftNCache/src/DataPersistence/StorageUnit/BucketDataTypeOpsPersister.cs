@@ -179,17 +179,18 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
 
                 int insertedAt = 0;
                 int itemsTillTokenObject = 0;
+                long visitedQueueSize = 0;
                 foreach (var operation in _updateDataStructureOperations)
                 {
                     insertedAt++;
-                    // This sums the size of every operation visited, including those after the
-                    // last match, so the observer can be decremented by more than was removed.
-                    removedQueueSize += operation.Size;
+                    // Only the sizes up to the last match count toward the decrement.
+                    visitedQueueSize += operation.Size;
 
                     if (operation.AssociatedQueueMark != null && synchronizationToken.QueueMark.Address.Equals(operation.AssociatedQueueMark.Address) &&
                         synchronizationToken.QueueMark.Id >= operation.AssociatedQueueMark.Id)
                     {
                         itemsTillTokenObject = insertedAt;
+                        removedQueueSize = visitedQueueSize;
                         if (operation.AssociatedQueueMark.Id == synchronizationToken.QueueMark.Id)
                         {
                             break;
@@ -320,6 +321,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
                                             // A later create on the same key within a batch
                                             // replaces the earlier entry.
                                             storageEnrties[operation.Key] = storageEntry;
+                                            keysToRemove.RemoveAll(k => k == operation.Key);
                                         }
                                         catch (EntryNotFoundException) { }
                                         break;
