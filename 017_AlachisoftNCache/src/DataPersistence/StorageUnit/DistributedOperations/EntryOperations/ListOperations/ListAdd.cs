@@ -42,6 +42,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
 
                 var existingEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, adjacentEntryKey, itemsToStore, out StoreOperationType operationType) as ListEntryValue;
                 ListEntryValue existingNextEntry = null;
+                StoreOperationType nextOperationType = default(StoreOperationType);
                 // The adjacent element's old successor becomes the successor of the inserted run;
                 // it is null when inserting at the tail.
                 lastElementKey = existingEntry?.NextElementKey;
@@ -50,7 +51,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
                 {
                     // The successor is loaded before the adjacent element's link is overwritten,
                     // since it is found through that link.
-                    existingNextEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, lastElementKey, itemsToStore) as ListEntryValue;
+                    existingNextEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, lastElementKey, itemsToStore, out nextOperationType) as ListEntryValue;
                 }
                 if (existingEntry != null)
                 {
@@ -65,9 +66,8 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
                     existingNextEntry.PreviousElementKey = firstCollectionElementKey;
 
                     keysToRemove.Remove(lastElementKey);
-                    // The successor is written with the adjacent element's operation type, not one
-                    // loaded for itself.
-                    itemsToStore[lastElementKey] = PersistenceStoreUtil.CreatePersistenceStoreDSEntryValue(existingNextEntry, operationType);
+                    // The successor is written with the operation type loaded for itself.
+                    itemsToStore[lastElementKey] = PersistenceStoreUtil.CreatePersistenceStoreDSEntryValue(existingNextEntry, nextOperationType);
                 }
             }
 
