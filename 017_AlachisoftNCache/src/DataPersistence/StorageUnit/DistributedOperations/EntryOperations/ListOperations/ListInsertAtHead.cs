@@ -28,9 +28,12 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
                 var key = $"{Key}${_adjacentElementId}";
                 var value = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, key, itemsToStore, out var operationType) as ListEntryValue;
 
-                value.PreviousElementKey = $"{Key}${_firstCollectionElementId}";
-                keysToRemove.Remove(key);
-                itemsToStore[key] = PersistenceStoreUtil.CreatePersistenceStoreDSEntryValue(value, operationType);
+                if (value != null)
+                {
+                    value.PreviousElementKey = $"{Key}${_firstCollectionElementId}";
+                    keysToRemove.Remove(key);
+                    itemsToStore[key] = PersistenceStoreUtil.CreatePersistenceStoreDSEntryValue(value, operationType);
+                }
             }
 
             if (_storageEntries != null)
