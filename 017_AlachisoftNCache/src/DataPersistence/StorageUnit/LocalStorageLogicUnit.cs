@@ -310,8 +310,9 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
 
         private void RemoveSafeDeletedRows()
         {
+            CancellationTokenSource token = _token;
             _logger.CriticalInfo("RemoveSafeDeletedRows", "Thread responsible for data persistence softly removed rows to permanently remove.");
-            while (!_token.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
@@ -347,8 +348,8 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
             if (_thread == null || !_thread.IsAlive)
             {
                 // A non-null token means the threads were started before and Stop has not run, so
-                // no second pair of threads is created. Clear disposes the token but leaves the
-                // field set.
+                // no second pair of threads is created. Clear disposes the token and resets the
+                // field.
                 if (_token == null)
                 {
                     if (_logger.IsDebugEnabled) _logger.Debug("SLU: Start().");
@@ -617,9 +618,10 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
 
         private void PersistData()
         {
+            CancellationTokenSource token = _token;
             _persistenceThreadState.WaitForAny((byte)PersistenceThreadState.ThreadStarted);
             _logger.CriticalInfo("Data Persistence Store Run()", "Thread responsible for data persistence has started.");
-            while (!_token.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
@@ -710,9 +712,10 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
             if (_thread != null) _thread.Interrupt();
             if (_removalThread != null) _removalThread.Interrupt();
 
-            // The token is disposed here, but its field stays set, so a later Start does not
-            // create new threads.
+            // The token is disposed here and its field reset, so a later Start creates new
+            // threads.
             this._token.Dispose();
+            this._token = null;
             _thread = null;
         }
         #endregion
