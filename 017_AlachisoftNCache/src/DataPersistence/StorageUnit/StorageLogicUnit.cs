@@ -174,16 +174,16 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         /// </summary>
         public void PausePersistence()
         {
-            // The bucket dictionary is iterated here without _persistersMutex. A bucket created or
-            // removed at the same moment could break the enumeration.
+            // The buckets are iterated over a copy taken under _persistersMutex, so a bucket created
+            // or removed at the same moment cannot break the enumeration.
             if (this._persistenceThreadState.IsAnyBitsSet(State.PersistenceStarted))
             {
                 this._persistenceThreadState.SetStatusBit(State.PersistenceSuspendRequested, State.PersistenceStarted);
-                foreach (KeyValuePair<int, IBucketPersistenceHandler> bucket in _bucketWiseDataPersisters)
+                foreach (KeyValuePair<int, IBucketPersistenceHandler> bucket in GetBucketPersistersSnapshot())
                 {
                     bucket.Value.PausePersistence();
                 }
-                foreach (KeyValuePair<int, IBucketPersistenceHandler> bucket in _bucketWiseDataPersisters)
+                foreach (KeyValuePair<int, IBucketPersistenceHandler> bucket in GetBucketPersistersSnapshot())
                 {
                     bucket.Value.ValidatePause();
                 }
@@ -201,7 +201,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
             if (this._persistenceThreadState.IsAnyBitsSet(State.PersistenceSuspended))
             {
                 this._persistenceThreadState.SetStatusBit(State.PersistenceResumeRequested, State.PersistenceSuspended);
-                foreach (KeyValuePair<int, IBucketPersistenceHandler> bucket in _bucketWiseDataPersisters)
+                foreach (KeyValuePair<int, IBucketPersistenceHandler> bucket in GetBucketPersistersSnapshot())
                 {
                     bucket.Value.ResumePersistence();
                 }
@@ -1053,6 +1053,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
             _persistenceCancellationToken?.Dispose();
             _persistenceThread = null;
             _persistenceRemovalThread = null;
+            if (IsDisposing) _queueSyncCancellationToken?.Cancel();
             _queueSyncThread?.Interrupt();
             _queueSyncCancellationToken?.Dispose();
             _queueSyncThread = null;
@@ -1068,6 +1069,14 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
             }
         }
 
+        private List<KeyValuePair<int, IBucketPersistenceHandler>> GetBucketPersistersSnapshot()
+        {
+            lock (_persistersMutex)
+            {
+                return new List<KeyValuePair<int, IBucketPersistenceHandler>>(_bucketWiseDataPersisters);
+            }
+        }
+
         private IBucketPersistenceHandler GetAnyBucketPersister()
         {
             lock (_persistersMutex)
@@ -1079,11 +1088,11 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         private IBucketPersistenceHandler GetOrCreateBucketPersister(int bucketId)
         {
             IBucketPersistenceHandler persister = null;
-            // The first lookup runs without the lock so the common case of an existing persister
-            // takes no lock. Under the lock the dictionary is checked again, so two callers racing
-            // for the same bucket get one persister and no duplicate. Removal in Dispose(int) and
-            // DisposeAllBuckets happens under the lock, so this unlocked read can race with it.
-            if (!_bucketWiseDataPersisters.TryGetValue(bucketId, out persister))
+            // The first lookup takes the lock through GetBucketPersister. Under the lock the
+            // dictionary is checked again, so two callers racing for the same bucket get one
+            // persister and no duplicate. Removal in Dispose(int) and DisposeAllBuckets happens
+            // under the same lock.
+            if ((persister = GetBucketPersister(bucketId)) == null)
             {
                 lock (_persistersMutex)
                 {
@@ -1163,7 +1172,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         /// <summary>
         /// This applies sync tokens on a replica for the buckets marked by AddSyncToken, sleeping
         /// one batch interval first. Interrupt exceptions are swallowed, so the loop ends only when
-        /// its token is cancelled. StopThreads disposes that token without cancelling it.
+        /// its token is cancelled. StopThreads cancels that token when the store is disposed.
         /// </summary>
         private void SyncPersistenceQueueOnReplica()
         {
