@@ -569,8 +569,8 @@ namespace Alachisoft.NCache.Extensibility.Module
                 // While a new map is being installed, the status is switched back to Initializing.
                 // Callers that wait for Running (state transfer, bucket locking, status changes)
                 // block until the install completes at line 514.
-                _statusLatch.SetStatusBit(NodeStatus.Initializing, NodeStatus.Running);
                 if (distributionInfo == null) return;
+                _statusLatch.SetStatusBit(NodeStatus.Initializing, NodeStatus.Running);
                 distributionInfo.Clone();
 
                 // Update across the modules...
@@ -827,7 +827,7 @@ namespace Alachisoft.NCache.Extensibility.Module
             return new OperationResponse()
             {
                 SerializablePayload = info,
-                SerilizationStream = info.SerlizationStream
+                SerilizationStream = info?.SerlizationStream
             };
         }
 #endif
