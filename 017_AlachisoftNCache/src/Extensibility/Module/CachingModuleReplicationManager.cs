@@ -119,6 +119,7 @@ namespace Alachisoft.NCache.Extensibility.Module
                         if(_UndelivedOperation != null)
                         {
                             Cluster.SendMessage(otherReplica, _UndelivedOperation, ClusterMessageType.Message, true, Priority.High);
+                            _UndelivedOperation = null;
                         }
                         Cluster.SendMessage(otherReplica, replicatingOperation, ClusterMessageType.Message, true, Priority.High);
                     }
