@@ -67,6 +67,7 @@ namespace Alachisoft.NCache.Extensibility.Module
                     ? 1
                     : transferType);
             _transferTypeChanged = _cacheContext.IsStartedAsMirror && transferType == 2;
+            _actualTransferType = transferType;
 
 
             stream = new MemoryStream((int)_threshold);
@@ -84,8 +85,8 @@ namespace Alachisoft.NCache.Extensibility.Module
 
             if (bucketIds != null)
             {
-                // A bucket whose temporary ownership does not match the requesting node is only
-                // logged. It stays in the list and is still sent.
+                // A bucket whose temporary ownership does not match the requesting node is
+                // logged and removed from the list, so it is not sent.
                 for (int i = bucketIds.Count - 1; i >= 0; i -= 1)
                 {
                     int bucket = (int)bucketIds[i];
@@ -95,6 +96,7 @@ namespace Alachisoft.NCache.Extensibility.Module
                         if (_cacheContext.NCacheLog.IsInfoEnabled)
                             _cacheContext.NCacheLog.Info("ModuleStateTxfrCorresponder.TransferBucket",
                                 bucket + " ownership changed");
+                        bucketIds.RemoveAt(i);
                     }
                 }
             }
