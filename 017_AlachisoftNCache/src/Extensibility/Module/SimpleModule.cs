@@ -17,7 +17,7 @@ namespace Alachisoft.NCache.Extensibility.Module
     /// </summary>
     internal class SimpleModule : CachingModule
     {
-        private IList<CacheTopology> topologies = new List<CacheTopology>();
+        private IList<CacheTopology> topologies = null;
         public SimpleModule(CacheContext context): base(context)
         {
             Name = "SimpleModule";
@@ -35,8 +35,8 @@ namespace Alachisoft.NCache.Extensibility.Module
         }
 
         /// <summary>
-        /// The list is filled here only when the setter has assigned null, since the field starts
-        /// as an empty list.
+        /// The list is filled here on first read, or when the setter has assigned null, since the
+        /// field starts as null.
         /// </summary>
         public override IList<CacheTopology> SupportedTopologies
         {
