@@ -138,7 +138,15 @@ namespace Alachisoft.NCache.Extensibility.Module
                 catch (Exception ex)
                 {
                     _cacheContext.NCacheLog?.Error("MapSyncTask.Run", ex.ToString());
-                    Thread.Sleep(TimeSpan.FromSeconds(1));
+                    try
+                    {
+                        Thread.Sleep(TimeSpan.FromSeconds(1));
+                    }
+                    catch (ThreadInterruptedException)
+                    {
+                        _cacheContext.NCacheLog?.CriticalInfo("ModuleMapSync.Run", "job terminated");
+                        break;
+                    }
                 }
             }
         }
