@@ -149,7 +149,7 @@ namespace Alachisoft.NCache.Extensibility.Statistics
                 //Requests received by the module
                 new CounterCreationData("Requests/sec",
                     "Number of requests received by the distributed module.",
-                    PerformanceCounterType.CounterTimer),
+                    PerformanceCounterType.RateOfCountsPerSecond64),
 
             };
 
