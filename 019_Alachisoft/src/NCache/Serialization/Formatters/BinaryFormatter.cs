@@ -44,10 +44,8 @@ namespace Alachisoft.NCache.Serialization.Formatters
 
             if (serializationStream.CanSeek && serializationStream.Length > 0 && serializationStream.Position != 0)
             {
-                if (serializationStream.ReadByte() == 0)
+                if (serializationStream.ReadByte() >= 0)
                     serializationStream.Seek(-1, SeekOrigin.Current); // back 1
-                else
-                    serializationStream.Seek(0, SeekOrigin.Begin); // reset
             }
 
             using var reader = new NrbfReader(serializationStream, leaveOpen: true);
