@@ -37,7 +37,9 @@ namespace Alachisoft.NCache.Serialization.Formatters
             if (IsPermittedBclType(typeName))
             {
                 var bclType = LoadType(assemblyName, typeName);
-                if (bclType != null && bclType.IsGenericType)
+                if (bclType != null && bclType.IsArray)
+                    EnsurePermitted(bclType);
+                else if (bclType != null && bclType.IsGenericType)
                 {
                     foreach (var arg in bclType.GetGenericArguments())
                         EnsurePermitted(arg);
