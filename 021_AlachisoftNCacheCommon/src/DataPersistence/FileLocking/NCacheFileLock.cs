@@ -89,7 +89,7 @@ namespace Alachisoft.NCache.Common.DataPersistence.FileLocking
                 if (watch.Elapsed > lockTimeout)
                 {
                     DeleteFileLock();
-                    AcquireFileLock();
+                    return AcquireFileLock();
                 }
 
                 Thread.Sleep(TimeSpan.FromMilliseconds(100));
