@@ -74,8 +74,8 @@ namespace Alachisoft.NCache.Common.FeatureUsageData.Dom
             // Fields are read back in the same order Serialize writes them; reordering either side
             // breaks existing payloads.
             _name = reader.ReadObject() as string;
-            _noOfCaches = reader.ReadInt32();
-            _maxClusterSize = reader.ReadInt32();
+            _noOfCaches = (int)reader.ReadObject();
+            _maxClusterSize = (int)reader.ReadObject();
             _storeType = reader.ReadObject() as string;
         }
 
@@ -86,7 +86,7 @@ namespace Alachisoft.NCache.Common.FeatureUsageData.Dom
         public void Serialize(Runtime.Serialization.IO.CompactWriter writer)
         {
             writer.WriteObject(_name);
-            // The integers are written with WriteObject but read back with ReadInt32, so the two
+            // The integers are written with WriteObject and read back with ReadObject, so the two
             // sides must agree on how a boxed int is encoded.
             writer.WriteObject(_noOfCaches);
             writer.WriteObject(_maxClusterSize);
