@@ -137,9 +137,13 @@ namespace Alachisoft.NCache.Common.Module.Dom
                     lock (_metaDataLock)
                     {
                         LoadMetaData();
-                        // Removes the object found before the reload. Whether the reloaded list
-                        // still holds that same entry depends on how Indexes.Remove compares
-                        // entries.
+                        // Looks the entry up again in the reloaded list, so the object removed is
+                        // the one that list holds.
+                        index = this.GetExistingModuleIndex(indexName, false);
+                        if (index == null)
+                        {
+                            return false;
+                        }
                         MetaData.Indexes.Remove(index);
                         SaveConfiguration();
                         return true;
