@@ -6,7 +6,7 @@ namespace Alachisoft.NCache.Common.Module
 {
     /// <summary>
     /// Holds one open stream per handler and reads or writes a file in chunks of at most CHUNK_SIZE
-    /// bytes. Reads share a reader lock, and writes take the writer lock.
+    /// bytes. Reads and writes both take the writer lock, since each moves the shared stream.
     /// </summary>
     public class FileHandler : IFileHandler
     {
@@ -76,7 +76,7 @@ namespace Alachisoft.NCache.Common.Module
             int bytesToRead = 0;
             try
             {
-                _readerWriterLock.AcquireReaderLock(Timeout.Infinite);
+                _readerWriterLock.AcquireWriterLock(Timeout.Infinite);
 
                 if (_fileStream == null)
                     _fileStream = new FileStream(name, FileMode.Open, FileAccess.Read);
@@ -115,7 +115,7 @@ namespace Alachisoft.NCache.Common.Module
             }
             finally
             {
-                _readerWriterLock.ReleaseReaderLock();
+                _readerWriterLock.ReleaseWriterLock();
             }
 
             return buffer;
