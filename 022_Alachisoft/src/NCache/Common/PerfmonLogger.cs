@@ -620,8 +620,8 @@ namespace Alachisoft.NCache.Common
             try
             {
                 // In-proc instance names have the form "name-pid:port", so "app-1234:9800" gives
-                // 1234. ToInt16 fails for a pid above 32767, and any parse failure gives 0.
-                pid = Convert.ToInt16(instanceName.Split('-')[1].Split(':')[0]);
+                // 1234. Any parse failure gives 0.
+                pid = Convert.ToInt32(instanceName.Split('-')[1].Split(':')[0]);
             }
             catch
             {
@@ -898,7 +898,7 @@ namespace Alachisoft.NCache.Common
                                                 }
                                             }
                                         }
-                                        else if (set.GetValue("ncache-cache") == "true")
+                                        else if (set.GetValue("ncache-cache") == "true" && !caches.Contains(set.GetValue("cache-name")))
                                         {
                                             if (set.Status == DataCollectorSetStatus.plaRunning)
                                             {
