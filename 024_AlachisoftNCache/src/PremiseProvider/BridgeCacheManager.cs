@@ -31,8 +31,7 @@ namespace Alachisoft.NCache.PremiseProvider
         internal TargetCacheCofiguration Config { get; }
 
         /// <summary>
-        /// Returns the list before the continuation runs. The continuation then assigns a new list,
-        /// so callers always get an empty list and cannot wait on the per-server saves.
+        /// Returns a list holding one task that completes when the per-server saves complete.
         /// </summary>
         internal List<Task> RemoveBridgeFromCache(CancellationToken cancellationToken)
         {
@@ -47,7 +46,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 config = cacheNode.GetConfigurationAsync(Config.ActualCacheName, cancellationToken);
                 break;
             }
-            config.ContinueWith((antecedent) =>
+            nodeLevelTask.Add(config.ContinueWith((antecedent) =>
             {
                 if (antecedent.Result != null && antecedent.Result.CacheSettings.Bridge != null)
                 {
@@ -55,9 +54,10 @@ namespace Alachisoft.NCache.PremiseProvider
                     // The version is bumped so servers treat the saved copy as newer than the one
                     // they hold.
                     antecedent.Result.ConfigVersion = antecedent.Result.ConfigVersion + 1;
-                    nodeLevelTask = RemoveBridgeFromCacheInternal(antecedent.Result, cancellationToken);
+                    return Task.WhenAll(RemoveBridgeFromCacheInternal(antecedent.Result, cancellationToken));
                 }
-            }, TaskContinuationOptions.OnlyOnRanToCompletion);
+                return Task.FromResult(0);
+            }, TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap());
             return nodeLevelTask;
         }
 
@@ -72,7 +72,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 config = cacheNode.GetConfigurationAsync(Config.ActualCacheName, cancellationToken);
                 break;
             }
-            config.ContinueWith((antecedent) =>
+            nodeLevelTask.Add(config.ContinueWith((antecedent) =>
             {
                 if (antecedent.Result != null && antecedent.Result.CacheSettings.Bridge != null)
                 {
@@ -80,9 +80,10 @@ namespace Alachisoft.NCache.PremiseProvider
                     // of the others as they were.
                     var servers = RemoveNodeFromBridgeServers(bridgeNode, antecedent.Result.CacheSettings.Bridge.Servers);
                     antecedent.Result.CacheSettings.Bridge.Servers = servers;
-                    nodeLevelTask = UpdateCacheConfigOnBridgeDeploymentChange(antecedent.Result, cancellationToken);
+                    return Task.WhenAll(UpdateCacheConfigOnBridgeDeploymentChange(antecedent.Result, cancellationToken));
                 }
-            }, TaskContinuationOptions.OnlyOnRanToCompletion);
+                return Task.FromResult(0);
+            }, TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap());
             return nodeLevelTask;
         }
         /// <summary>
@@ -138,7 +139,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 config = cacheNode.GetConfigurationAsync(Config.ActualCacheName, cancellationToken);
                 break;
             }
-            config.ContinueWith((antecedent) =>
+            nodeLevelTask.Add(config.ContinueWith((antecedent) =>
             {
                 if (antecedent.Result != null && antecedent.Result.CacheSettings.Bridge != null)
                 {
@@ -150,9 +151,10 @@ namespace Alachisoft.NCache.PremiseProvider
                             .Distinct(StringComparer.OrdinalIgnoreCase)
                             .Select((ip, index) => new BridgeServerInfo { ServerName = ip, Priority = index }).ToArray();
                     antecedent.Result.CacheSettings.Bridge.Servers = nodes;
-                    nodeLevelTask = UpdateCacheConfigOnBridgeDeploymentChange(antecedent.Result, cancellationToken);
+                    return Task.WhenAll(UpdateCacheConfigOnBridgeDeploymentChange(antecedent.Result, cancellationToken));
                 }
-            }, TaskContinuationOptions.OnlyOnRanToCompletion);
+                return Task.FromResult(0);
+            }, TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap());
             return nodeLevelTask;
         }
         /// <summary>
@@ -246,6 +248,7 @@ namespace Alachisoft.NCache.PremiseProvider
             }
             var changeBridgeCacheState = config.ContinueWith((antecedent) =>
             {
+                List<Task> saveTasks = new List<Task>();
                 if (antecedent.Result != null && antecedent.Result.CacheSettings.Bridge != null)
                 {
                     if (bridgeStatus != null)
@@ -257,12 +260,13 @@ namespace Alachisoft.NCache.PremiseProvider
                     {
                         var cacheNode = _nodeManager.CreateOrGet(serverNode);
                         var task = TaskHelper.RunTaskAsync(() => cacheNode.CommunicationServer.ConfigureBridgeToCache(antecedent.Result, cacheNode.EncryptedUserId, cacheNode.EncryptedPasssword, false, false), cancellationToken);
-                        pendingTasks.Add(task);
+                        saveTasks.Add(task);
                     }
                 }
-            }, TaskContinuationOptions.OnlyOnRanToCompletion);
-            // The per-server tasks are added inside the continuation after this list is handed to
-            // WhenAll, so the await covers only the fetch and the continuation, not the saves.
+                return Task.WhenAll(saveTasks);
+            }, TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
+            // The continuation task completes only when the per-server saves complete, so the
+            // await covers the fetch and the saves.
             pendingTasks.Add(changeBridgeCacheState);
             await Task.WhenAll(pendingTasks);
             return changeBridgeCacheState;
