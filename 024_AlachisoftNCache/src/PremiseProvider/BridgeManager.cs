@@ -277,13 +277,13 @@ namespace Alachisoft.NCache.PremiseProvider
             {
                 BridgeNode bridgeNode = _nodeManager.CreateOrGet(node);
                 Task task = TaskHelper.RunTaskAsync(() => bridgeNode.CommunicationServer.StopBridge(BridgeName, false), cancellationToken);
-                task.Wait();
+                try { task.Wait(); } catch (AggregateException) { }
                 tasks.Add(task);
             }
 
             // AsyncOperation is created to prevent app_settings file changes 
             // if user has changed the configuration and stopped the bridge.
-            var operation = Task.CompletedTask;
+            var operation = Task.WhenAll(tasks);
             AsyncOperation asyncOperation = new AsyncOperation()
             {
                 Task = operation,
@@ -323,6 +323,8 @@ namespace Alachisoft.NCache.PremiseProvider
                     break;
                 }
             }
+            if (task == null)
+                task = Task.FromException(new Exception("No bridge node is active."));
             AsyncOperation asyncOperation = new AsyncOperation()
             {
                 Task = task,
@@ -538,7 +540,8 @@ namespace Alachisoft.NCache.PremiseProvider
             {
                 foreach (TargetCacheCofiguration bridgeCacheConfig in _configuration.TargetCacheConfigList)
                 {
-                    return _cacheManagers[bridgeCacheConfig.CacheID].IsSameConfiguration(cacheServerConfig);
+                    if (_cacheManagers[bridgeCacheConfig.CacheID].IsSameConfiguration(cacheServerConfig))
+                        return true;
                 }
             }
             return false;
@@ -934,7 +937,11 @@ namespace Alachisoft.NCache.PremiseProvider
                     throw new System.Management.ManagementException(ErrorMessages.GetErrorMessage(11006, null));
                 }
             })
-                .ContinueWith(e => BridgeChanged?.Invoke(this.Hook, this, BridgeChangeType.Updated));
+                .ContinueWith(e =>
+                {
+                    e.GetAwaiter().GetResult();
+                    BridgeChanged?.Invoke(this.Hook, this, BridgeChangeType.Updated);
+                });
         }
 
         private void UpdatedConfigVersion(double configVersion)
@@ -977,7 +984,7 @@ namespace Alachisoft.NCache.PremiseProvider
             }
 
             _configuration.BridgeNodes = string.Join(",", serverNodeList.ToArray());
-            _configuration.BridgeActive = _configuration.BridgeNodes;
+            _configuration.BridgeActive = serverNodeList.Contains(_configuration.BridgeActive) ? _configuration.BridgeActive : (serverNodeList.Count > 0 ? (string)serverNodeList[0] : string.Empty);
 
             // Returns true if any bridge node is left otherwise false
             return serverNodeList.Count > 0 ? true : false;
