@@ -42,12 +42,18 @@ namespace Alachisoft.NCache.PremiseProvider
 
             // Turns a known host name into its IP. An IP address or an unknown name is used as
             // given.
-            if (_nameIP.TryGetValue(server, out var value))
-                server = value;
+            BridgeNode node;
+            bool found;
+            lock (_mutex)
+            {
+                if (_nameIP.TryGetValue(server, out var value))
+                    server = value;
+                found = _bridgeNodes.TryGetValue(server, out node);
+            }
 
-            // The lookup runs outside the lock, so two callers can both miss and both connect. The
-            // lock below settles that race: the first node stored wins.
-            if (!_bridgeNodes.TryGetValue(server, out var node))
+            // The lookup and the store take the lock separately, so two callers can both miss and
+            // both connect. The lock below settles that race: the first node stored wins.
+            if (!found)
             {
                 node = new BridgeNode();
                 var task = System.Threading.Tasks.Task.Run(() => node.Initialize(server));
@@ -173,8 +179,10 @@ namespace Alachisoft.NCache.PremiseProvider
             {
                 // Stored under the address exactly as given, not under node.IP, so a later
                 // CreateOrGet by host name resolves through _nameIP to the IP key and may not find
-                // this node. The indexer replaces any earlier node for the same server.
-                _bridgeNodes[server] = node;
+                // this node. Only an authorized node is stored; the indexer replaces any earlier
+                // node for the same server.
+                if (result) _bridgeNodes[server] = node;
+                else _bridgeNodes.Remove(server);
             }
 
             return result;
@@ -188,19 +196,22 @@ namespace Alachisoft.NCache.PremiseProvider
         {
             if (server == null) return;
 
-            if (_nameIP.TryGetValue(server, out var value))
-                server = value;
-
-            // Keys are IPs, so an unknown name or IP leaves everything untouched. The extra name
-            // alias added in CreateOrGet for a caller-given host name is not removed here.
-            if (!_bridgeNodes.TryGetValue(server, out var node)) return;
-
-            if (node.Name != null)
+            lock (_mutex)
             {
-                if (_nameIP.ContainsKey(node.Name)) _nameIP.Remove(node.Name);
-            }
+                if (_nameIP.TryGetValue(server, out var value))
+                    server = value;
 
-            _bridgeNodes.Remove(server);
+                // Keys are IPs, so an unknown name or IP leaves everything untouched. The extra name
+                // alias added in CreateOrGet for a caller-given host name is not removed here.
+                if (!_bridgeNodes.TryGetValue(server, out var node)) return;
+
+                if (node.Name != null)
+                {
+                    if (_nameIP.ContainsKey(node.Name)) _nameIP.Remove(node.Name);
+                }
+
+                _bridgeNodes.Remove(server);
+            }
         }
 
         private bool ShouldCreateNewSecureConnection(string server, string username, string password)
@@ -374,7 +385,7 @@ namespace Alachisoft.NCache.PremiseProvider
         /// </summary>
         public System.Threading.Tasks.Task StartService(CancellationToken cancellationToken, TimeSpan? serviceStartTimeout = null)
         {
-            using NBridgeService bridgeService = new NCBridgeRPCService(_serverAddress, BridgeConfigurationManager.NCacheTcpPort);
+            NBridgeService bridgeService = new NCBridgeRPCService(_serverAddress, BridgeConfigurationManager.NCacheTcpPort);
             var timeout = serviceStartTimeout ?? Helper.DefualtTimeout;
             // The service is told how long to wait for start-up; when no limit is given, the
             // default timeout applies.
@@ -382,6 +393,7 @@ namespace Alachisoft.NCache.PremiseProvider
             // Reconnects CommunicationServer once the start finishes, since the old proxy refers
             // to the stopped service. The continuation is not returned, so callers cannot await
             // it.
+            task.ContinueWith(_ => ((IDisposable)bridgeService).Dispose());
             task.ContinueWith(ServiceActionCompleted);
             return task;
         }
@@ -397,6 +409,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 LinuxRemoteServiceControl.PerformLinuxManagementCommand(_serverAddress, sshPort, sudoerUsername, password, command);
             }, cancellationToken).ContinueWith(parentTask =>
             {              
+                parentTask.GetAwaiter().GetResult();
                 // Reconnection is tried up to 3 times right after the start; errors are swallowed,
                 // so the returned task finishes even if every try fails.
                 for (int i = 0; i < 3; i++)
@@ -464,6 +477,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 LinuxRemoteServiceControl.PerformLinuxManagementCommand(_serverAddress, sshPort, sudoerUsername, password, command);
             }, cancellationToken).ContinueWith(parentTask =>
             {
+                parentTask.GetAwaiter().GetResult();
                 // Same reconnect retry as the start path, up to 3 attempts with errors ignored.
                 for (int i = 0; i < 3; i++)
                 {
