@@ -373,9 +373,9 @@ namespace Alachisoft.NCache.PremiseProvider
                 // The fetched configuration replaces the local one before it is applied.
                 // ApplyConfigurationAsync then pushes this new copy to the servers.
                 _cacheConfiguration = antecedent.Result;
-                // The Task returned here is not awaited. CacheChanged therefore fires before the
-                // apply has finished and regardless of whether it succeeds.
-                ApplyConfigurationAsync(securityModel, cancellationToken, true);
+                // The apply is waited on here. CacheChanged fires only after it has finished
+                // successfully.
+                ApplyConfigurationAsync(securityModel, cancellationToken, true).GetAwaiter().GetResult();
                 this.CacheChanged?.Invoke(this.Hook, this, CacheChangeType.Updated);
             });
         }
@@ -591,7 +591,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 // The Task is faulted with this exception rather than moved to the Canceled state.
                 // Callers see IsFaulted, not IsCanceled.
                 tcs.SetException(new OperationCanceledException("Memory dump operation was canceled."));
-            }, cancellationToken);
+            });
 
             return tcs.Task;
         }
