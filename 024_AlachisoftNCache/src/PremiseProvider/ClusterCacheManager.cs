@@ -646,11 +646,11 @@ namespace Alachisoft.NCache.PremiseProvider
                 {
                     return RemovePersistenceOwnershipInfoAsync(securityModel, cancellationToken);
                 }
-            }).ContinueWith(e =>
+            }).Unwrap().ContinueWith(e =>
             {
                 return RemoveCacheContinuityAsync(securityModel, cancellationToken, removePersistedData);
 
-            }, TaskContinuationOptions.OnlyOnRanToCompletion);
+            }, TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
 
             AsyncOperation asyncOperation = new AsyncOperation()
             {
@@ -1523,7 +1523,7 @@ namespace Alachisoft.NCache.PremiseProvider
 
             // Reference datasets are set only for full-data caches with a non-empty list. In every
             // other case any earlier datasets are cleared.
-            if (clientCacheConfig.CacheSettings.ClientCacheSettings.Type == fullDataClientCache
+            if (clientCacheConfig.CacheSettings.ClientCacheSettings?.Type == fullDataClientCache
                 && refList != null && refList.Length > 0)
             {
                 // The array is sized only when it is first created. The loop below assumes an
@@ -1909,6 +1909,7 @@ namespace Alachisoft.NCache.PremiseProvider
                     cacheNodeStatus.ConnectivityStatus = ConnectivityStatus.Connected;
                     cacheNodeStatus.NodeInfo.IsReplica = clusterCacheStatistics.LocalNode.IsStartedAsMirror;
 
+                    int nodesInView = 0;
                     foreach (NodeInfo nodes in clusterCacheStatistics.Nodes)
                     {
                         RuntimeServerNode serverNode = new RuntimeServerNode();
@@ -1929,14 +1930,15 @@ namespace Alachisoft.NCache.PremiseProvider
 
                         if (clusterCacheStatistics.ClassName == "partitioned-replicas-server")
                         {
-                            totalNodesInCache = totalNodesInCache + 2;
+                            nodesInView = nodesInView + 2;
                         }
                         else
                         {
-                            totalNodesInCache = totalNodesInCache + 1;
+                            nodesInView = nodesInView + 1;
                         }
                     }
 
+                    totalNodesInCache = Math.Max(totalNodesInCache, nodesInView);
                     cacheServerNodesStatus.Add(cacheNodeStatus);
                 }
             }
@@ -3368,12 +3370,13 @@ namespace Alachisoft.NCache.PremiseProvider
                 var bridgeConfiguration = bridgeNodeManager.CreateOrGet(nodeNames[0])
                     .CommunicationServer.GetBridgeConfiguration(bridgeName);
 
-                if (bridgeConfiguration == null && bridgeServerInfos.Length != 0)
+                if (bridgeConfiguration == null && nodeNames.Count > 1)
                     bridgeConfiguration = bridgeNodeManager.CreateOrGet(nodeNames[1])
                         .CommunicationServer.GetBridgeConfiguration(bridgeName);
 
-                if (bridgeConfiguration != null)
-                    bridgeConfiguration.ConfigVersion++;
+                if (bridgeConfiguration == null)
+                    return;
+                bridgeConfiguration.ConfigVersion++;
 
                 foreach (var targetCache in bridgeConfiguration.TargetCacheConfigList)
                 {
