@@ -205,7 +205,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 // would only surface on the returned task.
                 task.Wait();
             }
-            catch (ManagementException)
+            catch (Exception ex) when (ex is ManagementException || (ex as AggregateException)?.InnerException is ManagementException)
             {
                 var details = new[] { CacheName, ServerIP };
                 throw new ManagementException(ErrorMessages.GetErrorMessage(10006,
@@ -285,7 +285,7 @@ namespace Alachisoft.NCache.PremiseProvider
                         return Task.FromResult(true);
                     
                     return RemovePersistenceOwnershipInfoAsync(securityModel, cancellationToken);
-                })).ContinueWith(e => RemoveCacheAsyncInternal(Node, securityModel, cancellationToken, removePersistedData, postActionContext), TaskContinuationOptions.OnlyOnRanToCompletion)
+                }).Unwrap()).ContinueWith(e => RemoveCacheAsyncInternal(Node, securityModel, cancellationToken, removePersistedData, postActionContext), TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap()
             };
 
             task = Task.WhenAll(tasks);
