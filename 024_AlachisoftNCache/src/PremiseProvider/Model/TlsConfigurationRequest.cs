@@ -20,6 +20,7 @@ namespace Alachisoft.NCache.PremiseProvider.Model
         /// </summary>
         public void Validate()
         {
+            ClientCertificatePath = string.IsNullOrWhiteSpace(ClientCertificatePath) ? null : ClientCertificatePath.Trim();
             LeafCertificatePath = string.IsNullOrWhiteSpace(LeafCertificatePath) ? null : LeafCertificatePath.Trim();
             LeafCertificatePassword = LeafCertificatePath == null || string.IsNullOrEmpty(LeafCertificatePassword) ? null : LeafCertificatePassword;
             if (!Enabled)
