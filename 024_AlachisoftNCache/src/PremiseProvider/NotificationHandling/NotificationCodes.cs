@@ -133,9 +133,9 @@ namespace Alachisoft.NCache.PremiseProvider.NotificationHandling
         /// </summary>
         public const string CANNOT_REMOVE_CACHE_FAILURE = "CANNOT_REMOVE_CACHE_FAILURE";
         public const string MAKE_ACTIVE_SERVER_NODE_SUCCESS = "MAKE_ACTIVE_SERVER_NODE_SUCCESS";
-        public const string MAKE_ACTIVE_SERVER_NODE_FAILURE = "MAKE_ACTIVE_SERVER_NODE_FAILURE ";
+        public const string MAKE_ACTIVE_SERVER_NODE_FAILURE = "MAKE_ACTIVE_SERVER_NODE_FAILURE";
         public const string RESTART_BRIDGE_SUCCESS = "RESTART_BRIDGE_SUCCESS";
-        public const string RESTART_BRIDGE_FAILURE = "RESTART_BRIDGE_FAILURE ";
+        public const string RESTART_BRIDGE_FAILURE = "RESTART_BRIDGE_FAILURE";
         public const string LEAVE_BRIDGE_CACHE_SUCCESS = "LEAVE_BRIDGE_CACHE_SUCCESS";
         public const string LEAVE_BRIDGE_CACHE_FAILURE = "LEAVE_BRIDGE_CACHE_FAILURE";
         public const string START_TEST_STRESS_SUCCESS = "START_TEST_STRESS_SUCCESS";
