@@ -928,10 +928,10 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
 
                 foreach (Type typeInfo in dataSharing.TypesList)
                 {
-                    // Only the unsigned map is cleared per type. The signed map is replaced on
-                    // each type that has classes, so a type without classes keeps adding to the
-                    // previous type's map. Dictionary.Add then throws if an Order repeats.
+                    // Both maps are cleared per type, so Orders from an earlier type do not
+                    // collide with this one.
                     unsignedAttributesToDisplay.Clear();
+                    signedAttributesToDisplay.Clear();
                     PortableAttribute[] typeAttributesList = null;
                     if (typeInfo.AttributeList != null && typeInfo.AttributeList.PortableAttributes != null && typeInfo.AttributeList.PortableAttributes.Length > 0)
                     {
