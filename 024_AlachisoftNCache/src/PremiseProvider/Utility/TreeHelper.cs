@@ -920,7 +920,7 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
                             };
 
                             //checking that field is nuallable or not. if nullable then retain actual type.
-                            if (field.FullName.StartsWith("System.Nullable"))
+                            if (field.FieldType.FullName.StartsWith("System.Nullable"))
                             {
                                 data.Type = field.FieldType.FullName.Split(new char[] { '<', '>' })[1];
                             }
@@ -1017,7 +1017,7 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         }
         /// <summary>
         /// Anything not marked "java" is treated as .NET, so JSON classes are looked up in
-        /// DotNetType here. isTypeT is not passed on to the .NET lookup.
+        /// DotNetType here. isTypeT is passed on to the .NET lookup only.
         /// </summary>
         public List<Model.TreeObject> GetFieldForCompactTypes(Dictionary<string, string> list, bool isTypeT=false)
         {
@@ -1034,7 +1034,7 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
                 }
                 else
                 {
-                    List<Model.TreeObject> fields = GetDotNetFieldForCompactTypes(pair);
+                    List<Model.TreeObject> fields = GetDotNetFieldForCompactTypes(pair, isTypeT);
                     if (fields.Count > 0)
                     {
                         result.AddRange(fields);
