@@ -183,8 +183,13 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                         return;
                     }
 
-                    // When extraction returns false, the provider list is left unchanged, but the
-                    // configuration is still re-registered with a bumped version.
+                    // When extraction returns false, nothing is registered or deployed.
+                    if (!retvalue)
+                    {
+                        isSuccessful = false;
+                        OutputProvider.WriteErrorLine("Error: Specified class could not be extracted from the assembly.");
+                        return;
+                    }
                     if (retvalue)
                     {
                         //if a provider already exist, cache it in oldProvs variable
@@ -269,7 +274,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     // Deployment uses the original Server and Port values, not the per-node names
                     // set in the loop, and runs even if some nodes failed.
                     if (!NoDeploy)
-                        ToolOperations.DeployAssembly(Server, Port, AssemblyPath, CacheName, DependentAssemblyPath, UserId, Password, logErr);
+                        ToolOperations.DeployAssembly(Server, Port, AssemblyPath, CacheName, DependentAssemblyPath, UserId, Password, new LogErrors(msg => { isSuccessful = false; OutputProvider.WriteErrorLine(msg); }));
 
                 }
                 return;
