@@ -290,8 +290,16 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 {
                     // A missing cache config stops the whole loop, so caches after it in the list
                     // are not processed.
+                    string targetServer = NCache.ServerName;
+                    SecurityConfig targetSecurity = securityConfiguration;
                     foreach (string cache in caches)
                     { 
+                        if (NCache.ServerName != targetServer)
+                        {
+                            NCache.ServerName = targetServer;
+                            cacheServer = NCache.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
+                            securityConfiguration = targetSecurity;
+                        }
                         CacheServerConfig serverConfig = cacheServer.GetNewConfiguration(cache);
                         if (serverConfig == null)
                         {
@@ -402,6 +410,10 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     // into it.
                     serverConfig.CacheSettings.Security = new Alachisoft.NCache.Config.Dom.Security();
                 }
+
+                _newUsers.Clear();
+                _newGroups.Clear();
+                _newGmsaUsers.Clear();
                 
                 if (isGmsa)
                 {
@@ -644,7 +656,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
             lock (_syncSecurityMap)
             {
-                users = securityConfig.Administrator.Users;
+                users = securityConfig.Administrator.Users ?? new User[0];
                 groups = securityConfig.Administrator.Groups;
 
                 if (!isGroup && users != null)
