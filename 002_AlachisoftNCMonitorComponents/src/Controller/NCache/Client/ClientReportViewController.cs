@@ -48,5 +48,15 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Client
             ClusterManager.Instance.OnClientDisconnected += new ClientDisconnected(reportWidget.OnRemoveNode);
             ClusterManager.Instance.OnClientConnected += new ClientConnected(reportWidget.OnNodeJoin);
         }
+
+        public override void UnRegisterView(IWidget widget)
+        {
+            if (widget is ReportViewWidgetFormBase)
+            {
+                ClusterManager.Instance.OnClientDisconnected -= new ClientDisconnected(((ReportViewWidgetFormBase)widget).OnRemoveNode);
+                ClusterManager.Instance.OnClientConnected -= new ClientConnected(((ReportViewWidgetFormBase)widget).OnNodeJoin);
+            }
+            base.UnRegisterView(widget);
+        }
     }
 }
