@@ -241,7 +241,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Client
                     eventArgs.IfStatsSourceIP = _ifStatsSourceIp;
                     eventArgs.Counter = stats.Name;
                     eventArgs.Value = stats.Value;
-                    _eventDrawPoint(this, eventArgs);
+                    _eventDrawPoint?.Invoke(this, eventArgs);
                 }
             }
         }
