@@ -244,12 +244,9 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server
             }
         }
 
-        /// <summary>
-        /// Throws if called with no subscribers, since there is no null check.
-        /// </summary>
         protected void DrawPoint(GraphEventArgs args)
         {
-            _eventDrawPoint(this, args);
+            _eventDrawPoint?.Invoke(this, args);
         }
         #endregion
 
