@@ -210,7 +210,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server
 
 		protected void DrawPoint(GraphEventArgs args)
 		{
-			_eventDrawPoint(this, args);
+			_eventDrawPoint?.Invoke(this, args);
 		}
 		#endregion
 
