@@ -178,7 +178,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server
                 graphEventArgs.Counter = null;
                 graphEventArgs.Value = cpuUsage;
                 graphEventArgs.IfStatsSourceIP = CommonStatsCorrelator.Instance.IfSourceIP;                
-                this.EventDrawPoint(this, graphEventArgs);
+                this.EventDrawPoint?.Invoke(this, graphEventArgs);
             }
         }
 
