@@ -28,7 +28,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server
                 args.Value = stats.Value / Components.Util.Defines.MB;
                 //additonal information
                 args.IfStatsSourceIP = IfStatsSourceIP;
-                EventDrawPoint(this, args);
+                EventDrawPoint?.Invoke(this, args);
             }
         }
     }
