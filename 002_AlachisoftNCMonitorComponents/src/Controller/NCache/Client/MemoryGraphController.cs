@@ -34,7 +34,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Client
                     args.ClientContext = "JvCache";
                 }                
                 args.IfStatsSourceIP = true;
-                EventDrawPoint(this, args);
+                EventDrawPoint?.Invoke(this, args);
             }
         }
     }
