@@ -96,7 +96,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server
                     // 100,000,000 bps gives 10.
                     args.Value = ((stats.Value * 8 / currentBandwidth) * 100);
                     args.IfStatsSourceIP = IfStatsSourceIP;
-                    EventDrawPoint(this, args);
+                    EventDrawPoint?.Invoke(this, args);
                 }
             }
         }
