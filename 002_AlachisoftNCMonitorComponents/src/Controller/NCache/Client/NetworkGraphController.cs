@@ -95,7 +95,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Client
                     // Bits per second over bandwidth gives a percent, for example 2,500,000 B/s on
                     // 1,000,000,000 bps gives 2.
                     args.Value = ((stats.Value * 8 / currentBandwidth) * 100);
-                    EventDrawPoint(this, args);
+                    EventDrawPoint?.Invoke(this, args);
                 }
             }
         }
