@@ -62,6 +62,38 @@ loggerType.GetMethod(""Stop"").Invoke(logger, null);
             Directory.Delete(dir, true);
         }
 
+        /// <summary>Logging stopped and started again writes the new rows to a new file with its own header.</summary>
+        [Fact]
+        public void LoggingStartedAgainAfterStopWritesANewFile()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ncmonitor-csv-restart-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string script = Path.Combine(dir, "restart.cs");
+            File.WriteAllText(script, Script + @"
+System.Threading.Thread.Sleep(50);
+loggerType.GetMethod(""LogStats"").Invoke(logger, new object[] { System.DateTime.Now, new Dictionary<string, double> { { ""a"", 5 }, { ""b"", 9 } }, ""n1"" });
+loggerType.GetMethod(""Stop"").Invoke(logger, null);
+");
+            var start = new ProcessStartInfo("csharp") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = dir };
+            start.ArgumentList.Add(script);
+            start.Environment["MONITOR_DLL"] = FindMonitorAssembly();
+            start.Environment["NCACHE_INSTALL_DIR"] = Path.Combine(dir, "install");
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                Assert.True(process.WaitForExit(60000), "the script did not end");
+                Assert.True(process.ExitCode == 0, output);
+            }
+
+            string[][] files = Directory.GetFiles(dir).Where(f => f.EndsWith("_n1.csv")).OrderBy(f => f)
+                .Select(f => File.ReadAllLines(f).Where(l => l.Length > 0).ToArray()).ToArray();
+            Assert.Equal(2, files.Length);
+            string[] second = files.Single(lines => lines.Length == 2);
+            Assert.StartsWith("\"(PDH-CSV 4.0)", second[0]);
+            Assert.EndsWith(",\"5\",\"9\"", second[1]);
+            Directory.Delete(dir, true);
+        }
+
         /// <summary>The net48 build of 002 (the monitor's, beside NCMonitor.exe or in the part's bin folder).</summary>
         private static string FindMonitorAssembly()
         {

@@ -246,6 +246,37 @@ namespace Alachisoft.NCache.Tests.Monitor
             }
         }
 
+        /// <summary>A second console that starts and stops logging, then starts it again, still gets the client's calls.</summary>
+        [Fact]
+        public void ConsoleStartedAgainAfterASecondConsoleStoppedGetsTheCalls()
+        {
+            ConnectionManager connections = new ConnectionManager();
+            connections.Start(IPAddress.Loopback, 0);
+            try
+            {
+                APILoggingNCacheController controller = (APILoggingNCacheController)ConnectController("ncache-api-logging");
+                _manager.MonitorID = "api-logging-restart-test";
+                APILogsWidget widget = new APILogsWidget();
+                controller.RegisterView(widget);
+                controller.StartLogging();
+                controller.StartLogging();
+                controller.StopLogging();
+                controller.StartLogging();
+                using (ICache cache = CacheManager.GetCache(RespServerFixture.CacheName, new CacheConnectionOptions { ServerList = new List<ServerInfo> { new ServerInfo("127.0.0.1", connections.Port) } }))
+                    cache.DataTypeManager.CreateList<string>("restarted:list");
+
+                Assert.True(widget.Items.TryTake(out APIRuntimeLogItem item, TimeSpan.FromSeconds(20)), "no call reached the console");
+                Assert.Equal("restarted:list", item.RuntimeParameters["name"]);
+                controller.StopLogging();
+                controller.StopLogging();
+                controller.UnRegisterView(widget);
+            }
+            finally
+            {
+                connections.Stop();
+            }
+        }
+
         /// <summary>
         /// A client connected before the monitor opens is one of the monitor's client nodes, and
         /// the client counters the server answers for it (what the service sees of its requests)
