@@ -150,7 +150,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server
 				EventViewerEventArgs eventArgs = new EventViewerEventArgs();
 				eventArgs.Node = node.Address.IpAddress.ToString();
 				eventArgs.EventDetails = eventStats;
-				_eventEventViewerDetails(this, eventArgs);
+				_eventEventViewerDetails?.Invoke(this, eventArgs);
 			}
 		}
 
