@@ -150,7 +150,7 @@ public class CacheSizeGraphController : NCacheServerController
 				cacheSizeEventArgs.TotalCacheSize.Add((float)(cacheNodeStatistic.TotalCacheSize / Defines.MB));
 			}
 			cacheSizeEventArgs.IfSourceIP = CommonStatsCorrelator.Instance.IfSourceIP;
-			_eventDrawCacheSize(this, cacheSizeEventArgs);
+			_eventDrawCacheSize?.Invoke(this, cacheSizeEventArgs);
 		}
 	}
 
