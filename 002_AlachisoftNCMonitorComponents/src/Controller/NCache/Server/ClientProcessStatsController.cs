@@ -163,7 +163,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Server
                 ClientProcessStatsEventArgs e = new ClientProcessStatsEventArgs();
                 e.Node = node.Address.IpAddress.ToString();
                 e.ClientProcessStatsList = clientProcessStats;
-                this._eventClientProcessStats(this, e);
+                this._eventClientProcessStats?.Invoke(this, e);
             }
         }
 
