@@ -1,4 +1,5 @@
 using Alachisoft.NCache.Common.DataPersistence;
+using Alachisoft.NCache.Common.Enum;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,7 +24,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
         public abstract IEnumerable<List<JSONDocument>> ReadData(string filePath,
             EncryptionConfiguration _cacheEncryptionConfig, String cacheId, bool readingMetadata = false);
         public abstract long ReadCount(string filePath, CSVConfig csvConfig);
-        public abstract void ValidateReadAccess(string filePath);
+        public abstract EXIMFormat ValidateReadAccess(string filePath);
         public abstract void ValidateWriteAccess(string baseDirectoryPath);
         public abstract string GetTmpFilePath(string directory, string fileName);
         public abstract void ChangeFileType(string path);
