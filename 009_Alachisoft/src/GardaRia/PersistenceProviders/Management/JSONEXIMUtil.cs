@@ -1,5 +1,6 @@
 using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.DataPersistence;
+using Alachisoft.NCache.Common.Enum;
 using Alachisoft.NCache.DataPersistence.Serialization;
 using Newtonsoft.Json.Linq;
 using System;
@@ -321,7 +322,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
         /// Takes a directory; the check opens its first file and reads one line, which throws if
         /// the directory is empty.
         /// </summary>
-        public override void ValidateReadAccess(string filePath)
+        public override EXIMFormat ValidateReadAccess(string filePath)
         {
             if (!Directory.Exists(filePath))
                 throw new Exception("The specified directory '" + filePath + "' does not exist");
@@ -334,6 +335,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                 }
                 s.Close();
             }
+            return EXIMFormat.JSON;
         }
 
 
