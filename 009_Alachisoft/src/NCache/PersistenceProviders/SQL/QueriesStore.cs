@@ -25,7 +25,7 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
         {
             return
                 "INSERT into " + StringConstants.tableName + " WITH (ROWLOCK) (" + StringConstants.keyColName + ", " +
-                StringConstants.valColName + ", " + StringConstants.datasetColName + ") values(@val1, @val2, @val3)";
+                StringConstants.valColName + ", " + StringConstants.datasetColName + ", " + StringConstants.is_deleted + ") values(@val1, @val2, @val3, 0)";
         }
 
         public string CreateUpdateSingleQuery()
@@ -49,8 +49,8 @@ namespace Alachisoft.NCache.PersistenceProviders.SQL
                 IF @@ROWCOUNT = 0 
                 BEGIN 
                   INSERT into " + StringConstants.tableName + " WITH (ROWLOCK) (" + StringConstants.keyColName +
-                   ", " + StringConstants.valColName + ", " + StringConstants.datasetColName +
-                   @") values(@val1, @val2, @val3);
+                   ", " + StringConstants.valColName + ", " + StringConstants.datasetColName + ", " + StringConstants.is_deleted +
+                   @") values(@val1, @val2, @val3, 0);
                 END
             ";
         }
