@@ -356,7 +356,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                     {
                         // Flushes what is left after the last chunk, then closes the files and
                         // changes their extension only once all writes succeeded.
-                        eximBase.WriteUserData(_path, ref userDataTypes);
+                        eximBase.WriteUserData(_path, ref userDataTypes, true);
                         eximBase.CloseStreams(ref userDataTypes);
                         eximBase.ChangeAllFileExtensions(userDataTypes);
                     }
