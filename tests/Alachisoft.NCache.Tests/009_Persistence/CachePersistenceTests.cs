@@ -158,6 +158,24 @@ namespace Alachisoft.NCache.Tests.Persistence
             Assert.Null(Read(imported, "b"));
         }
 
+        [Fact]
+        public void Export_WritesEachItemFileAsOneJsonArray()
+        {
+            string connectionString = CreateStore("store");
+            WriteItems(connectionString);
+
+            string exportRoot = Directory.CreateDirectory(Path.Combine(_root, "export")).FullName;
+            PersistenceProvidersHandler.ExportPersistenceData(null, null, "storecache", PersistenceProviderType.LiteDB, "store", connectionString, exportRoot, null, false, true);
+            WaitForJob("storecache-ExportPersistenceData");
+            string exported = Directory.GetDirectories(exportRoot).Single();
+            SpinWait.SpinUntil(() => File.Exists(Path.Combine(exported, "MetaInfo.json")), TimeSpan.FromSeconds(30));
+
+            string[] itemFiles = Directory.GetFiles(exported).Where(f => Path.GetFileName(f) != "MetaInfo.json").ToArray();
+            Assert.NotEmpty(itemFiles);
+            var keys = itemFiles.SelectMany(f => Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(f))).Select(item => (string)item["Key"]).ToList();
+            Assert.Equal(new[] { "a" }, keys);
+        }
+
         private static void WaitForJob(string jobKey)
         {
             var clock = Stopwatch.StartNew();

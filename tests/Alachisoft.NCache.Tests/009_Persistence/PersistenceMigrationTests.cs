@@ -101,5 +101,35 @@ namespace Alachisoft.NCache.Tests.Persistence
             using (var csv = new CSVEXIMUtil())
                 Assert.Throws<ArgumentException>(() => csv.Write(Path.Combine(_root, "bad.csv"), documents, sameDelimiters));
         }
+
+        [Fact]
+        public void CsvWrittenWithCommaColumns_ReadsBackTheDocuments()
+        {
+            var documents = new List<JSONDocument>
+            {
+                new JSONDocument("a", "ce_1", "{\"v\":[1,2]}"),
+                new JSONDocument("b", "ce_2", "plain"),
+            };
+            string file = Path.Combine(_root, "comma.csv");
+            var config = new CSVConfig { ColumnDelimeter = Delimeter.Comma, RowDelimeter = Delimeter.LF };
+
+            using (var csv = new CSVEXIMUtil())
+                csv.Write(file, documents, config);
+
+            List<List<string>> chunks;
+            using (var csv = new CSVEXIMUtil())
+                chunks = csv.ReadData(file, null, "democache").Select(chunk => chunk.Select(d => d.Key + "|" + d.DatasetID + "|" + d.Data).ToList()).ToList();
+
+            Assert.Equal(new[] { new[] { "a|ce_1|{\"v\":[1,2]}" }, new[] { "b|ce_2|plain" } }, chunks.Select(c => c.ToArray()).ToArray());
+        }
+
+        [Fact]
+        public void ValidateReadAccess_OfAnExportFolder_AnswersJson()
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(_root, "validate")).FullName;
+            File.WriteAllText(Path.Combine(folder, "MetaInfo.json"), "[]");
+
+            Assert.Equal(EXIMFormat.JSON, PersistenceProviderFactory.ValidateReadAccess(null, null, folder));
+        }
     }
 }
