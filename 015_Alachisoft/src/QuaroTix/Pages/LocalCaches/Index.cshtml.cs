@@ -550,7 +550,14 @@ namespace QuaroTix.Pages.LocalCaches
             var remainingTasks = tasks.ToArray();
             // Waits at most 60 seconds overall. Tasks still running after that count as not
             // completed successfully, and their saved state is removed below.
-            Task.WaitAll(remainingTasks,TimeSpan.FromSeconds(60));
+            try
+            {
+                Task.WaitAll(remainingTasks,TimeSpan.FromSeconds(60));
+            }
+            catch (AggregateException ex)
+            {
+                _logger.LogError(ex, "Exception occurred while loading caches from last state");
+            }
             
             foreach (var task in tasks)
             {
