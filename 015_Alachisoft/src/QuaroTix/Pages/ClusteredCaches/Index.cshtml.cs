@@ -510,7 +510,14 @@ namespace QuaroTix.Pages.ClusteredCaches
             }
 
             Task[] taskArray = tasks.ToArray();
-            Task.WaitAll(taskArray, 60000);
+            try
+            {
+                Task.WaitAll(taskArray, 60000);
+            }
+            catch (AggregateException ex)
+            {
+                _logger.LogError(ex, "Exception occurred while loading caches from last state");
+            }
             foreach (Task<CacheServerConfig> task in tasks)
             {
                 ClusteredCacheState current = task.AsyncState as ClusteredCacheState;
