@@ -276,9 +276,9 @@ namespace Alachisoft.NCache.WebManager.State.Management
                  removedBridgeManager == manager)
             {
                 // Forget bridge manager if desired
-                while (forgetWhenFound && !_removedBridgeManagers.Remove(manager.BridgeSettings.ConfigID))
+                if (forgetWhenFound)
                 {
-                    //Repeat until removed
+                    _removedBridgeManagers.Remove(manager.BridgeSettings.ConfigID);
                 }
                 
                 // By default the removal record is forgotten, so a second lookup for the same
