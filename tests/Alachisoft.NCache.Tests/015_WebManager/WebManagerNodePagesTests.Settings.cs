@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Alachisoft.NCache.Management;
@@ -95,6 +97,30 @@ namespace Alachisoft.NCache.Tests.WebManager
             var screens = JObject.Parse(await client.GetStringAsync("/Monitor?handler=ScreensData&screensType=server"));
 
             Assert.True(JToken.DeepEquals(JObject.Parse(File.ReadAllText("Resources/monitor.json")), screens), screens.ToString());
+        }
+
+        /// <summary>A perfmon logs path naming a folder that already exists is saved by the monitor settings form.</summary>
+        [Fact]
+        public async Task MonitorSettingsSaveAPerfmonLogsPathThatExists()
+        {
+            string saved = QuaroTix.DataSource.Models.DataContext.GetManagerSettings("PerfmonLogsPath");
+            string folder = Path.Combine(_fixture.Dir, "perfmon-existing");
+            Directory.CreateDirectory(folder);
+            using var client = _factory.CreateClient();
+            try
+            {
+                string html = await client.GetStringAsync("/Environment");
+                var form = BrowserForm(html.Substring(html.IndexOf("<h2>Monitor</h2>", StringComparison.Ordinal)));
+                form["ManagerSettings.PerfmonLogsPath"] = folder;
+                form["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+                await client.PostAsync("/Environment?handler=ApplyMonitorSettingsForm", new FormUrlEncodedContent(form));
+
+                Assert.Equal(folder, QuaroTix.DataSource.Models.DataContext.GetManagerSettings("PerfmonLogsPath"));
+            }
+            finally
+            {
+                QuaroTix.DataSource.Models.DataContext.InsertManagerSettings("PerfmonLogsPath", saved);
+            }
         }
 
         /// <summary>The environment page lists the node the web manager manages.</summary>
