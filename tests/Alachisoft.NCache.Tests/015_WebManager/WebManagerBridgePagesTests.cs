@@ -106,6 +106,27 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         });
 
+        /// <summary>Stopping the bridge on a node that no longer holds it answers with the node's message, not a server error.</summary>
+        [Fact]
+        public Task StoppingANodeThatNoLongerHoldsTheBridgeReportsIt() => AgainstBridge(async client =>
+        {
+            await client.GetStringAsync("/Bridges");
+            string html = await client.GetStringAsync("/Bridges/details?bridgeConfigId=pageBridge");
+            File.WriteAllText(BridgeConfigurationManager.ConfigFile, "<configuration></configuration>");
+            BridgeConfigurationManager.ScanConfiguration();
+
+            var response = await client.PostAsync("/Bridges/details?handler=StopNode", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value,
+                ["configId"] = "pageBridge",
+                ["bridgeName"] = "pageBridge",
+                ["nodesToStop"] = Node
+            }));
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("pageBridge", await response.Content.ReadAsStringAsync());
+        });
+
         /// <summary>The cache's role in the node's config.ncconf and in the bridge's bridge.ncconf.</summary>
         private static string Status()
         {
