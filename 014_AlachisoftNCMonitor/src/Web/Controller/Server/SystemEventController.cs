@@ -118,9 +118,7 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
         {
             lock (_synLock)
             {
-                // This unbinds the base handlers, not the override below, so which handlers are
-                // removed depends on the base class.
-                base.UnRegisterNodeHandler();
+                UnRegisterNodeHandler();
 
                 foreach (SystemEventCollector collector in _dictToken.Values)
                 {
