@@ -74,13 +74,13 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
         }
 
         /// <summary>
-        /// This calls the base class's UnRegisterNodeHandler, not the override in this class.
+        /// Removes node handlers, then detaches the callback from each collector.
         /// </summary>
         protected override void UnRegisterToken()
         {
             lock (_synLock)
             {
-                base.UnRegisterNodeHandler();
+                UnRegisterNodeHandler();
                 foreach (ClientProcessStatsCollector token in _dictToken.Values)
                 {
                     token.OnClientProcessStatsCollectedEvent -= clientProcessStatsCollectedcallback;
