@@ -202,8 +202,9 @@ namespace Alachisoft.NCache.PremiseProvider
             lock (_mutex)
             {
                 // Stored under the server string as given, not the resolved IP, replacing any node
-                // already under that key without disposing it.
-                _cacheNodes[server] = node;
+                // already under that key without disposing it. Only an authorized node is stored.
+                if (authorized) _cacheNodes[server] = node;
+                else _cacheNodes.Remove(server);
             }
 
             return authorized;
