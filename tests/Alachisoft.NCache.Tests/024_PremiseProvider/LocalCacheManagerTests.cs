@@ -80,6 +80,19 @@ namespace Alachisoft.NCache.Tests.PremiseProvider
             Assert.Contains("not registered", lines[1]);
         }
 
+        /// <summary>A reset of a cache the node does not hold fails with the node's not-registered error.</summary>
+        [Fact]
+        public void AResetOfACacheTheNodeDoesNotHaveFailsAsNotRegistered()
+        {
+            NewDom.CacheServerConfig config = NodeManager.Instance.CreateOrGet(Node).CommunicationServer.GetNewConfiguration(ManagementServiceFixture.CacheName);
+            config.Name = "notOnTheNode";
+            var manager = new LocalCacheManager(Node, config, NodeManager.Instance, UICommunicator.Instance, NullLogger.Instance);
+
+            var error = Assert.IsType<Alachisoft.NCache.Runtime.Exceptions.ManagementException>(Record.Exception(() => { manager.ResetCacheConfiguration(new SecurityModel(), CancellationToken.None); }));
+
+            Assert.Equal("Cache 'notOnTheNode' is not registered on this machine '127.0.0.1'", error.Message);
+        }
+
         /// <summary>The node has no licence: its licence check's refusal is what the back end fetches and words.</summary>
         [Fact]
         public void TheNodesLicenceRefusalIsFetchedAndWordedAsExpired()
