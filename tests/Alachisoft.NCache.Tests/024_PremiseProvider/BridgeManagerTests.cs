@@ -106,6 +106,25 @@ namespace Alachisoft.NCache.Tests.PremiseProvider
             });
         }
 
+        /// <summary>Removing a node from a bridge of three leaves the active node as it was.</summary>
+        [Fact]
+        public void RemovingANodeOfABridgeOfThreeKeepsOneActiveNode()
+        {
+            AgainstBridgeService(() =>
+            {
+                BridgeConfiguration bridge = Bridge();
+                bridge.BridgeNodes = Node + ",127.0.0.2,127.0.0.3";
+                bridge.BridgeActive = "127.0.0.2";
+                var manager = new BridgeManager(bridge, BridgeNodeManager.Instance, UICommunicator.Instance);
+
+                Task removal = manager.RemoveBridgeNodeAsync(Node, CancellationToken.None);
+
+                Assert.Equal("127.0.0.2,127.0.0.3", manager.BridgeSettings.BridgeNodes);
+                Assert.Equal("127.0.0.2", manager.BridgeSettings.BridgeActive);
+                ((IAsyncResult)removal).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30));
+            });
+        }
+
         [Fact]
         public void AManagerWhoseConfigurationTheNodeDoesNotHoldIsOutOfSync()
         {
