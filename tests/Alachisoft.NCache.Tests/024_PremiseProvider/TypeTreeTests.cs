@@ -36,6 +36,19 @@ namespace Alachisoft.NCache.Tests.PremiseProvider
             Assert.Equal(new[] { "count", "name" }, type.children.Select(f => f.text).OrderBy(t => t));
         }
 
+        /// <summary>A .NET class picked as a type argument (T) is listed without its fields.</summary>
+        [Fact]
+        public void AClassPickedAsATypeArgumentIsListedWithoutItsFields()
+        {
+            var helper = new TreeHelper();
+            helper.ExtractFiles(new List<IFormFile> { Upload(typeof(UploadedType).Assembly.Location) }, "typeTreeNetTypeArgument");
+
+            TreeObject type = Assert.Single(helper.GetFieldForCompactTypes(new Dictionary<string, string> { { typeof(UploadedType).FullName, "net" } }, true));
+
+            Assert.Equal(typeof(UploadedType).FullName, type.text);
+            Assert.Empty(type.children);
+        }
+
         [Fact]
         public void AnUploadedJarIsListedByPackageAndItsFieldsKeepTheirJavaTypes()
         {
