@@ -128,7 +128,7 @@ public class APILoggingNCacheController : NCacheServerController
 	{
 		lock (_synLock)
 		{
-			base.RegisterNodeHandler();
+			base.UnRegisterNodeHandler();
 			if (serverNodes == null)
 			{
 				base.Initialize((IControllerArgument[])null);
