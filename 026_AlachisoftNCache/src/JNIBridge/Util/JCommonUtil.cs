@@ -81,7 +81,6 @@ namespace Alachisoft.NCache.JNIBridge.Util
         public static String GetProviderType(JObject jObject)
         {
             JObject result = _getProviderType.CallObject(null, jObject);
-            result = _getProviderType.CallObject(null, result);
             return result != null ? JUTFString.toString(result) : null;
         }
     }
