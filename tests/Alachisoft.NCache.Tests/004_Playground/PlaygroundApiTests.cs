@@ -167,6 +167,81 @@ namespace Alachisoft.NCache.Tests.Playground
             Assert.Equal("p3", error["processId"].GetValue<string>());
         }
 
+        [Fact]
+        public async Task ChoosingTheSampleLanguageKeepsTheSamplesFound()
+        {
+            await _f.Client.GetAsync("playground/upgrade-playground");
+            Assert.True((await _f.Client.GetFromJsonAsync<JsonObject>("playground/set-info?sampleLang=dotnet"))["isValid"].GetValue<bool>());
+            var extracted = await _f.Client.PostAsJsonAsync("playground/extract-code", new { OperationType = Hello });
+            Assert.Equal(HttpStatusCode.OK, extracted.StatusCode);
+            Assert.Contains("Hello from the sample", (await extracted.Content.ReadFromJsonAsync<JsonObject>())["tabs"][0]["code"].GetValue<string>());
+        }
+
+        [Fact]
+        public void RegionOfASampleWithLineFeedEndingsIsExtracted()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "playground-lf-" + Guid.NewGuid().ToString("N") + ".cs");
+            File.WriteAllText(file, "class Program\n{\n    static void Main()\n    {\n#region Sample\n        System.Console.WriteLine(\"Hello\");\n#endregion\n    }\n}\n");
+            try
+            {
+                Assert.Contains("System.Console.WriteLine(\"Hello\");", new Alachisoft.NCache.Playground.API.Extraction.CodeExtraction("Sample").Extract(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public async Task HubLineForOneConnectionReachesOnlyThatConnection()
+        {
+            var (mine, myLines) = await _f.ConnectHub();
+            var (other, otherLines) = await _f.ConnectHub();
+            var (writer, _) = await _f.ConnectHub();
+            await writer.InvokeAsync("WriteLineMessage", "only for mine", "c5", mine.ConnectionId, "p5");
+            await WaitFor(() => myLines.Contains(("only for mine", "p5")));
+            await Task.Delay(500);
+            Assert.DoesNotContain(otherLines, l => l.process == "p5");
+            await writer.DisposeAsync();
+            await other.DisposeAsync();
+            await mine.DisposeAsync();
+        }
+
+        [Fact]
+        public async Task EachUserOfASharedEnvironmentLevelGetsTheirOwnEnvironment()
+        {
+            // Each user has a client and a session of their own.
+            var users = new System.Collections.Generic.Dictionary<string, (HttpClient client, string cookie)>();
+            foreach (string user in new[] { "first-user", "second-user" })
+            {
+                var client = _f.Factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false, BaseAddress = _f.Client.BaseAddress });
+                var started = await client.GetAsync("playground/get-session-id");
+                await started.Content.ReadFromJsonAsync<JsonObject>();
+                users[user] = (client, started.Headers.GetValues("X-Session-Cookie").Single());
+            }
+
+            Environment.SetEnvironmentVariable("PG_LEVEL", "L1");
+            try
+            {
+                foreach (var (user, (client, cookie)) in users)
+                {
+                    var set = new HttpRequestMessage(HttpMethod.Get, "playground/set-env?userId=" + user + "&userName=" + user);
+                    set.Headers.Add("X-Session-Cookie", cookie);
+                    Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(set)).StatusCode);
+
+                    var get = new HttpRequestMessage(HttpMethod.Get, "playground/get-env");
+                    get.Headers.Add("X-Session-Cookie", cookie);
+                    var env = await (await client.SendAsync(get)).Content.ReadFromJsonAsync<JsonObject>();
+                    Assert.True(env["isValid"].GetValue<bool>());
+                    Assert.Equal(user, env["userId"].GetValue<string>());
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PG_LEVEL", null);
+            }
+        }
+
         private static async Task WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 100 && !condition(); i++)
