@@ -1863,7 +1863,17 @@ namespace Alachisoft.NCache.BridgeClient
 
 					if (NCacheLog.IsInfoEnabled) NCacheLog.Info("BridgeStateTransfer.SendDataToBridge", "Bulk operation size:" + operations.Length);
 
-					_replicator.DoBridgeOperation(operations, false);
+					var failedOperations = _replicator.DoBridgeOperation(operations, false);
+					while (failedOperations != null)
+					{
+						_replicator.OnQueueFull();
+						System.Collections.ArrayList retryList = new System.Collections.ArrayList();
+						foreach (System.Collections.DictionaryEntry item in failedOperations)
+						{
+							retryList.Add(item.Key);
+						}
+						failedOperations = _replicator.DoBridgeOperation((Common.DataStructures.BridgeOperation[])retryList.ToArray(typeof(Common.DataStructures.BridgeOperation)), false);
+					}
 				}
 			}
 
