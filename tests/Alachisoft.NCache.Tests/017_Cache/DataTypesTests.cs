@@ -297,5 +297,42 @@ namespace Alachisoft.NCache.Tests.Cache
             replica.ExecuteIdempotentOperation((Caching.DataTypes.IdempotentOperations.CounterIdempotentOperation)change);
             Assert.Equal(3, replica.CounterValue);
         }
+
+        [Fact]
+        public void ReplayedSubtractionAndSetLeaveTheReplicaAtTheOriginsValue()
+        {
+            CounterEntry origin = new CounterEntry(10L, null, null);
+            CounterEntry replica = new CounterEntry(10L, null, null);
+
+            var subtraction = origin.DecrementBy(new CounterOperation("c", null, TimeSpan.Zero) { Value = 3 }, Context()).IdempotentOperation;
+            replica.ExecuteIdempotentOperation((Caching.DataTypes.IdempotentOperations.CounterIdempotentOperation)subtraction);
+            Assert.Equal(7, replica.CounterValue);
+
+            var set = origin.SetValue(new CounterOperation("c", null, TimeSpan.Zero) { Value = 50 }, Context()).IdempotentOperation;
+            replica.ExecuteIdempotentOperation((Caching.DataTypes.IdempotentOperations.CounterIdempotentOperation)set);
+            Assert.Equal(origin.CounterValue, replica.CounterValue);
+        }
+
+        [Fact]
+        public void ChunksWalkTheWholeQueueAndAnEmptyQueueIsOneLastChunk()
+        {
+            Caching.Cache cache = Start("queueChunkCache");
+            try
+            {
+                Create(cache, "q", DistributedDataType.Queue, new QueueEntry(null, null));
+                GetCollectionChunkOperation op = new GetCollectionChunkOperation("q", DistributedDataType.Queue, null, TimeSpan.Zero) { OperationType = CollectionOperation.OpType.GetChunk, Index = -1 };
+                Assert.True(cache.GetCollectionChunk(op, Context()).IsLastChunk);
+
+                cache.QueueEnqueue(new QueueEnqueueOperation("q", null, TimeSpan.Zero)
+                    { Collection = new ClusteredList<ExtendedJsonValueBase> { V("1"), V("2") }, OperationType = QueueOperationBase.OpType.EnqueueBulk }, Context());
+                GetCollectionChunkResponse chunk = (GetCollectionChunkResponse)cache.GetCollectionChunk(op, Context());
+                Assert.Equal(new[] { "1", "2" }, S(chunk.DataChunk));
+                Assert.True(chunk.IsLastChunk);
+            }
+            finally
+            {
+                cache.Stop();
+            }
+        }
     }
 }
