@@ -43,6 +43,15 @@ namespace Alachisoft.NCache.Tests.Modules
         }
     }
 
+    /// <summary>A user's module for replicated caches only.</summary>
+    public class ReplicatedEchoModule : EchoModule
+    {
+        public ReplicatedEchoModule(CacheContext context) : base(context)
+        {
+            SupportedTopologies = new List<CacheTopology> { CacheTopology.Replicated };
+        }
+    }
+
     /// <summary>A cache loads the modules its configuration names from the install's modules folder, as registered in modules.ncconf.</summary>
     [Collection("Persistence install")]
     public class CachingModuleTests : IDisposable
@@ -102,9 +111,18 @@ namespace Alachisoft.NCache.Tests.Modules
             Deploy("Echo", "Alachisoft.NCache.Tests.dll", typeof(EchoModule).FullName);
             Assert.Contains("Please provide an absolute path", Assert.Throws<ConfigurationException>(() => Start("relmod", "Echo", "<parameter name=\"IndexPath\" value=\"relative/index\"/>")).Message);
 
-            // The sample module of the engine lists no topology, so no cache can load it.
+            Deploy("ReplicatedEcho", "Alachisoft.NCache.Tests.dll", typeof(ReplicatedEchoModule).FullName);
+            Assert.Contains("does not support Local Topology", Assert.Throws<ConfigurationException>(() => Start("replmod", "ReplicatedEcho")).Message);
+        }
+
+        [Fact]
+        public void TheSampleModuleOfTheEngine_LoadsInALocalCache()
+        {
             Deploy("SimpleModule", "Alachisoft.NCache.Cache.dll", "Alachisoft.NCache.Extensibility.Module.SimpleModule");
-            Assert.Contains("does not support Local Topology", Assert.Throws<ConfigurationException>(() => Start("simplemod", "SimpleModule")).Message);
+            using (Caching.Cache cache = Start("simplemod", "SimpleModule"))
+            {
+                Assert.Equal(new[] { "SimpleModule" }, cache.Context.CachingModuleManager.ConfiguredModules);
+            }
         }
     }
 }
