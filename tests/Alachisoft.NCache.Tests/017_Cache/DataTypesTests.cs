@@ -304,11 +304,11 @@ namespace Alachisoft.NCache.Tests.Cache
             CounterEntry origin = new CounterEntry(10L, null, null);
             CounterEntry replica = new CounterEntry(10L, null, null);
 
-            var subtraction = origin.DecrementBy(new CounterOperation("c", null, TimeSpan.Zero) { Value = 3 }, Context()).IdempotentOperation;
+            var subtraction = origin.DecrementBy(new CounterOperation("c", null, TimeSpan.Zero) { Value = 3, OperationType = CounterOperation.OpType.Subtract }, Context()).IdempotentOperation;
             replica.ExecuteIdempotentOperation((Caching.DataTypes.IdempotentOperations.CounterIdempotentOperation)subtraction);
             Assert.Equal(7, replica.CounterValue);
 
-            var set = origin.SetValue(new CounterOperation("c", null, TimeSpan.Zero) { Value = 50 }, Context()).IdempotentOperation;
+            var set = origin.SetValue(new CounterOperation("c", null, TimeSpan.Zero) { Value = 50, OperationType = CounterOperation.OpType.Set }, Context()).IdempotentOperation;
             replica.ExecuteIdempotentOperation((Caching.DataTypes.IdempotentOperations.CounterIdempotentOperation)set);
             Assert.Equal(origin.CounterValue, replica.CounterValue);
         }
