@@ -382,7 +382,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                         // even when registration failed on some nodes.
                         if (!NoDeploy)
                         {
-                            ToolOperations.DeployAssembly(Server, Port, AssemblyPath, CacheName, DependentAssemblyPath, UserId, Password, logErr);
+                            ToolOperations.DeployAssembly(Server, Port, AssemblyPath, CacheName, DependentAssemblyPath, UserId, Password, new LogErrors(msg => { wasSuccessfull = false; OutputProvider.WriteErrorLine(msg); }));
                         }
 
                     }
