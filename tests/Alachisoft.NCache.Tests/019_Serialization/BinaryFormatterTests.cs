@@ -89,6 +89,18 @@ namespace Alachisoft.NCache.Tests.Serialization
             Assert.Equal("second", ((Customer)formatter.Deserialize(ms)).Name);
         }
 
+        [Fact]
+        public void ReadingPastTheLastGraphFailsInsteadOfStartingOver()
+        {
+            var formatter = new BinaryFormatter();
+            using var ms = new MemoryStream();
+            formatter.Serialize(ms, new Customer { Name = "only" });
+            ms.Position = 0;
+
+            Assert.Equal("only", ((Customer)formatter.Deserialize(ms)).Name);
+            Assert.Throws<EndOfStreamException>(() => formatter.Deserialize(ms));
+        }
+
         // Records and encodings of the format that this writer never emits but other writers do:
         // ClassWithId reusing metadata, a library declared inline, a run of nulls, and primitives
         // as the format encodes them (decimal as text, DateTime kind in the top bits, UTF-8 char).
