@@ -91,6 +91,42 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
         }
 
         [Fact]
+        public void CustomDependencyWhoseDependentAssemblyIsMissingIsNotReportedAsConfigured()
+        {
+            CacheConfigManager.SaveConfiguration(new CacheServerConfig { Name = "depcache3" }, true);
+            try
+            {
+                var (output, errors) = Run("Add-CustomDependency", On("depcache3", ("AssemblyPath", TestAssembly), ("Class", typeof(StockDependency).FullName), ("ProviderName", "stock"),
+                    ("DependentAssemblyPath", Path.Combine(_fixture.Dir, "missing-dependency.dll"))));
+
+                Assert.Contains("Could not deploy assembly", errors);
+                Assert.DoesNotContain("Custom Dependency configured successfully.", output);
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("depcache3");
+            }
+        }
+
+        [Fact]
+        public void BackingSourceWhoseDependentAssemblyIsMissingIsNotReportedAsConfigured()
+        {
+            CacheConfigManager.SaveConfiguration(new CacheServerConfig { Name = "sourcecache3" }, true);
+            try
+            {
+                var (output, errors) = Run("Add-BackingSource", On("sourcecache3", ("AssemblyPath", TestAssembly), ("Class", "Alachisoft.NCache.Tests.ReadThru.CatalogSource"),
+                    ("ProviderName", "catalog"), ("ReadThru", null), ("DependentAssemblyPath", Path.Combine(_fixture.Dir, "missing-dependency.dll"))));
+
+                Assert.Contains("Could not deploy assembly", errors);
+                Assert.DoesNotContain("Backing Source configured successfully.", output);
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("sourcecache3");
+            }
+        }
+
+        [Fact]
         public void CompactTypesAreRemovedOneByOneAndTheSectionWithTheLast()
         {
             CacheConfigManager.SaveConfiguration(new CacheServerConfig
