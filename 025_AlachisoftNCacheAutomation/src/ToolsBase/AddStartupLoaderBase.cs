@@ -377,7 +377,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     // addressed to Server and Port as given, not to each cluster node.
                     if (!NoDeploy)
                     {
-                        ToolOperations.DeployAssembly(Server, Port, AssemblyPath, CacheName, DependentAssemblyPath, UserId, Password, logErr);
+                        ToolOperations.DeployAssembly(Server, Port, AssemblyPath, CacheName, DependentAssemblyPath, UserId, Password, new LogErrors(msg => { success = false; PrintMessage(msg); }));
                     }
                 }
             }
