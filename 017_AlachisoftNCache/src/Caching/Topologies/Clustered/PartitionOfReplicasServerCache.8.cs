@@ -114,7 +114,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     isRetry = true;
                     if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PartitionedOfReplica.OpendStream()", se.ToString());
 
-                    if (retries == 0) throw;
+                    if (retries <= 1) throw;
                     else
                     {
                         retries--;
@@ -220,7 +220,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     retry = true;
                     if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PartitionedOfReplica.CloseStream()", se.ToString());
 
-                    if (retries == 0) throw;
+                    if (retries <= 1) throw;
                     else
                     {
                         retries--;
@@ -295,7 +295,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     retry = true;
                     if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PartitionedOfReplica.ReadFromStream()", se.ToString());
 
-                    if (retries == 0) throw;
+                    if (retries <= 1) throw;
                     else
                     {
                         retries--;
@@ -433,7 +433,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     retry = true;
                     if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PartitionedOfReplica.GetStreamLength()", se.ToString());
 
-                    if (retries == 0) throw;
+                    if (retries <= 1) throw;
                     else
                     {
                         retries--;
