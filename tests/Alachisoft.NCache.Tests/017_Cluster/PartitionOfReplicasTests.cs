@@ -198,6 +198,35 @@ namespace Alachisoft.NCache.Tests.Cluster
         }
 
         [Fact]
+        public void AnAddOfATakenKeyFailsOnEitherMemberAndKeepsTheValue()
+        {
+            var (a, b) = StartPair("porAddTaken");
+            try
+            {
+                for (int i = 0; i < 10; i++) Set(a, "key" + i, "value" + i);
+                for (int i = 0; i < 10; i++)
+                {
+                    Caching.Cache cache = i % 2 == 0 ? a : b;
+                    object other = Alachisoft.NCache.Common.Caching.UserBinaryObject.CreateUserBinaryObject(System.Text.Encoding.UTF8.GetBytes("other"), null);
+                    Assert.Throws<Alachisoft.NCache.Runtime.Exceptions.OperationFailedException>(() =>
+                        cache.Add("key" + i, other, null, null, null, null, null, null, Flag(), null, null, Context(), null, null, null));
+                }
+
+                // The keys are spread over both members' buckets, so the add met the key both where it was made and on the other.
+                for (int i = 0; i < 10; i++)
+                {
+                    Assert.Equal("value" + i, Get(a, "key" + i));
+                    Assert.Equal("value" + i, Get(b, "key" + i));
+                }
+            }
+            finally
+            {
+                b.Stop();
+                a.Stop();
+            }
+        }
+
+        [Fact]
         public void ListsMadeOnOneMemberAreWrittenAndReadOnEither()
         {
             var (a, b) = StartPair("porTypes");
