@@ -204,6 +204,39 @@ namespace Alachisoft.NCache.Tests.Persistence
             Assert.DoesNotContain(Directory.GetFiles(log), file => File.ReadAllText(file).Contains("State transfer has ended with"));
         }
 
+        [Fact]
+        public void AListItemLargerThanATransferChunkStillQueuedForTheStore_IsTakenByAJoiningMember()
+        {
+            string persistence = Persistence("pbig", 30000);
+            var (portA, portB) = PartitionOfReplicasTests.TwoPortPairs();
+            Caching.Cache a = MemberOn("pbig", portA, portA, portB, persistence, "127.0.20.9", "127.0.20.10");
+            Caching.Cache b = MemberOn("pbig", portB, portA, portB, persistence, "127.0.20.9", "127.0.20.10");
+            string big = new string('x', 30000);
+            try
+            {
+                a.Start();
+                for (int i = 0; i < 10; i++)
+                {
+                    Cache.DataTypesTests.Create(a, "list" + i, Alachisoft.NCache.Runtime.Caching.DistributedDataType.List, new Caching.DataTypes.List.ListEntry(null, null));
+                    Cache.DataTypesTests.Push(a, "list" + i, Alachisoft.NCache.Common.Collections.Operations.ListOperations.ListAddWithoutIndexOperation.OpType.AddRange, big);
+                }
+                var joined = System.Threading.Tasks.Task.Run(() =>
+                {
+                    b.Start();
+                    PartitionOfReplicasTests.WaitForStateTransfer(a, b);
+                    return (a.Context.CacheImpl.IsClusterInStateTransfer() || b.Context.CacheImpl.IsClusterInStateTransfer(),
+                        Enumerable.Range(0, 10).Count(i => string.Join(",", Cache.DataTypesTests.Range(b, "list" + i)) == big));
+                });
+                Assert.True(joined.Wait(TimeSpan.FromSeconds(60)), "the calls did not return");
+                Assert.Equal((false, 10), joined.Result);
+            }
+            finally
+            {
+                // A member whose state transfer never ends does not stop either.
+                System.Threading.Tasks.Task.Run(() => { b.Stop(); a.Stop(); }).Wait(TimeSpan.FromSeconds(30));
+            }
+        }
+
         /// <summary>The data-persistence element of a cache <paramref name="name"/> whose members share one LiteDB store.</summary>
         private string Persistence(string name, int interval)
         {
