@@ -1633,17 +1633,7 @@ namespace Alachisoft.NCache.BridgeClient
 
 					if (NCacheLog.IsInfoEnabled) NCacheLog.Info("BridgeStateTransfer.SendDataToBridge", "bulk operation size:" + operations.Length);
 
-					var failedOperations = _replicator.DoBridgeOperation(operations, false);
-					while (failedOperations != null)
-					{
-						_replicator.OnQueueFull();
-						System.Collections.ArrayList retryList = new System.Collections.ArrayList();
-						foreach (System.Collections.DictionaryEntry item in failedOperations)
-						{
-							retryList.Add(item.Key);
-						}
-						failedOperations = _replicator.DoBridgeOperation((Common.DataStructures.BridgeOperation[])retryList.ToArray(typeof(Common.DataStructures.BridgeOperation)), false);
-					}
+					SendUntilTaken(operations);
 				}
 			}
 
@@ -1848,6 +1838,25 @@ namespace Alachisoft.NCache.BridgeClient
 				}
 			}
 
+			/// <summary>
+			/// Sends the operations and, while the bridge's queue is full, waits for space and sends again
+			/// those it did not take.
+			/// </summary>
+			private void SendUntilTaken(Common.DataStructures.BridgeOperation[] operations)
+			{
+				var failedOperations = _replicator.DoBridgeOperation(operations, false);
+				while (failedOperations != null)
+				{
+					_replicator.OnQueueFull();
+					System.Collections.ArrayList retryList = new System.Collections.ArrayList();
+					foreach (System.Collections.DictionaryEntry item in failedOperations)
+					{
+						retryList.Add(item.Key);
+					}
+					failedOperations = _replicator.DoBridgeOperation((Common.DataStructures.BridgeOperation[])retryList.ToArray(typeof(Common.DataStructures.BridgeOperation)), false);
+				}
+			}
+
 			private void SendDataToBridge(Queue<Alachisoft.NCache.Common.DataStructures.BridgeOperation> dataTypeOperations)
 			{
 				if (dataTypeOperations != null && dataTypeOperations.Count > 0)
@@ -1863,17 +1872,7 @@ namespace Alachisoft.NCache.BridgeClient
 
 					if (NCacheLog.IsInfoEnabled) NCacheLog.Info("BridgeStateTransfer.SendDataToBridge", "Bulk operation size:" + operations.Length);
 
-					var failedOperations = _replicator.DoBridgeOperation(operations, false);
-					while (failedOperations != null)
-					{
-						_replicator.OnQueueFull();
-						System.Collections.ArrayList retryList = new System.Collections.ArrayList();
-						foreach (System.Collections.DictionaryEntry item in failedOperations)
-						{
-							retryList.Add(item.Key);
-						}
-						failedOperations = _replicator.DoBridgeOperation((Common.DataStructures.BridgeOperation[])retryList.ToArray(typeof(Common.DataStructures.BridgeOperation)), false);
-					}
+					SendUntilTaken(operations);
 				}
 			}
 
