@@ -157,18 +157,7 @@ namespace Alachisoft.NCache.Caching.Topologies
 
         public virtual CounterResponse CounterOperations(CounterOperation operation, OperationContext context)
         {
-            return Run<CounterEntry, CounterResponse>(operation, context, entry =>
-            {
-                switch (operation.OperationType)
-                {
-                    case CounterOperation.OpType.Subtract:
-                        return entry.DecrementBy(operation, context);
-                    case CounterOperation.OpType.Set:
-                        return entry.SetValue(operation, context);
-                    default:
-                        return entry.IncrementBy(operation, context);
-                }
-            });
+            return Run<CounterEntry, CounterResponse>(operation, context, entry => entry.Apply(operation, context));
         }
 
         public virtual CounterResponse CounterGetOperation(CounterGetOperation operation, OperationContext context)

@@ -137,6 +137,22 @@ namespace Alachisoft.NCache.Caching.DataTypes.Counter
         }
 
         /// <summary>
+        /// Runs the change the operation's type names: a subtraction, a set, or else an addition.
+        /// </summary>
+        public CounterResponse Apply(CounterOperation operation, OperationContext context)
+        {
+            switch (operation.OperationType)
+            {
+                case CounterOperation.OpType.Subtract:
+                    return DecrementBy(operation, context);
+                case CounterOperation.OpType.Set:
+                    return SetValue(operation, context);
+                default:
+                    return IncrementBy(operation, context);
+            }
+        }
+
+        /// <summary>
         /// The counter is overwritten, not adjusted. OldValue keeps the prior value for the caller.
         /// </summary>
         public CounterResponse SetValue(CounterOperation operation, OperationContext context)
@@ -211,13 +227,7 @@ namespace Alachisoft.NCache.Caching.DataTypes.Counter
                 case CounterOpCodes.IncrementBy:
                     // Subtractions and sets are recorded under the increment code as well, so the
                     // operation's own type decides which change is rerun.
-                    CounterOperation counterOperation = (CounterOperation)operation.DataTypeOp;
-                    if (counterOperation.OperationType == CounterOperation.OpType.Subtract)
-                        DecrementBy(counterOperation, operation.Context);
-                    else if (counterOperation.OperationType == CounterOperation.OpType.Set)
-                        SetValue(counterOperation, operation.Context);
-                    else
-                        IncrementBy(counterOperation, operation.Context);
+                    Apply((CounterOperation)operation.DataTypeOp, operation.Context);
                     break;
                 case CounterOpCodes.DecrementBy:
                     DecrementBy((CounterOperation)operation.DataTypeOp, operation.Context);
