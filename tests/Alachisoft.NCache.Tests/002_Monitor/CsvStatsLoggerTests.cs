@@ -40,16 +40,7 @@ loggerType.GetMethod(""Stop"").Invoke(logger, null);
             Directory.CreateDirectory(dir);
             string script = Path.Combine(dir, "log.cs");
             File.WriteAllText(script, Script);
-            var start = new ProcessStartInfo("csharp") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = dir };
-            start.ArgumentList.Add(script);
-            start.Environment["MONITOR_DLL"] = FindMonitorAssembly();
-            start.Environment["NCACHE_INSTALL_DIR"] = Path.Combine(dir, "install");
-            using (Process process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-                Assert.True(process.WaitForExit(60000), "the script did not end");
-                Assert.True(process.ExitCode == 0, output);
-            }
+            RunScript(dir, script);
 
             // The logger joins its path with backslashes, so on Linux the whole path is one file name.
             string file = Directory.GetFiles(dir).Single(f => f.EndsWith("_n1.csv"));
@@ -60,6 +51,21 @@ loggerType.GetMethod(""Stop"").Invoke(logger, null);
             Assert.Matches("^\"\\d\\d/\\d\\d/\\d{4} \\d\\d:\\d\\d:\\d\\d\\.\\d{3}\",\"3\",\"7\"$", lines[1]);
             Assert.EndsWith(",\"4\",\"8\"", lines[2]);
             Directory.Delete(dir, true);
+        }
+
+        /// <summary>Runs the C# script under Mono's csharp in the folder, with the monitor's assembly and an install folder of its own.</summary>
+        private static void RunScript(string dir, string script)
+        {
+            var start = new ProcessStartInfo("csharp") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = dir };
+            start.ArgumentList.Add(script);
+            start.Environment["MONITOR_DLL"] = FindMonitorAssembly();
+            start.Environment["NCACHE_INSTALL_DIR"] = Path.Combine(dir, "install");
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                Assert.True(process.WaitForExit(60000), "the script did not end");
+                Assert.True(process.ExitCode == 0, output);
+            }
         }
 
         /// <summary>Logging stopped and started again writes the new rows to a new file with its own header.</summary>
@@ -74,16 +80,7 @@ System.Threading.Thread.Sleep(50);
 loggerType.GetMethod(""LogStats"").Invoke(logger, new object[] { System.DateTime.Now, new Dictionary<string, double> { { ""a"", 5 }, { ""b"", 9 } }, ""n1"" });
 loggerType.GetMethod(""Stop"").Invoke(logger, null);
 ");
-            var start = new ProcessStartInfo("csharp") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = dir };
-            start.ArgumentList.Add(script);
-            start.Environment["MONITOR_DLL"] = FindMonitorAssembly();
-            start.Environment["NCACHE_INSTALL_DIR"] = Path.Combine(dir, "install");
-            using (Process process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-                Assert.True(process.WaitForExit(60000), "the script did not end");
-                Assert.True(process.ExitCode == 0, output);
-            }
+            RunScript(dir, script);
 
             string[][] files = Directory.GetFiles(dir).Where(f => f.EndsWith("_n1.csv")).OrderBy(f => f)
                 .Select(f => File.ReadAllLines(f).Where(l => l.Length > 0).ToArray()).ToArray();

@@ -149,6 +149,11 @@ namespace Alachisoft.NCache.Tests.Persistence
             string exported = Directory.GetDirectories(exportRoot).Single();
             SpinWait.SpinUntil(() => File.Exists(Path.Combine(exported, "MetaInfo.json")), TimeSpan.FromSeconds(30));
 
+            string[] itemFiles = Directory.GetFiles(exported).Where(f => Path.GetFileName(f) != "MetaInfo.json").ToArray();
+            Assert.NotEmpty(itemFiles);
+            var keys = itemFiles.SelectMany(f => Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(f))).Select(item => (string)item["Key"]).ToList();
+            Assert.Equal(new[] { "a" }, keys);
+
             string target = CreateStore("target");
             PersistenceProvidersHandler.ImportPersistenceData(null, null, null, "storecache", PersistenceProviderType.LiteDB, "target", target, exported, EXIMFormat.JSON, null);
             WaitForJob("storecache");
@@ -156,24 +161,6 @@ namespace Alachisoft.NCache.Tests.Persistence
             var imported = StartHandler("target", target);
             Assert.Equal("{\"v\":1}", Read(imported, "a"));
             Assert.Null(Read(imported, "b"));
-        }
-
-        [Fact]
-        public void Export_WritesEachItemFileAsOneJsonArray()
-        {
-            string connectionString = CreateStore("store");
-            WriteItems(connectionString);
-
-            string exportRoot = Directory.CreateDirectory(Path.Combine(_root, "export")).FullName;
-            PersistenceProvidersHandler.ExportPersistenceData(null, null, "storecache", PersistenceProviderType.LiteDB, "store", connectionString, exportRoot, null, false, true);
-            WaitForJob("storecache-ExportPersistenceData");
-            string exported = Directory.GetDirectories(exportRoot).Single();
-            SpinWait.SpinUntil(() => File.Exists(Path.Combine(exported, "MetaInfo.json")), TimeSpan.FromSeconds(30));
-
-            string[] itemFiles = Directory.GetFiles(exported).Where(f => Path.GetFileName(f) != "MetaInfo.json").ToArray();
-            Assert.NotEmpty(itemFiles);
-            var keys = itemFiles.SelectMany(f => Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(f))).Select(item => (string)item["Key"]).ToList();
-            Assert.Equal(new[] { "a" }, keys);
         }
 
         private static void WaitForJob(string jobKey)

@@ -112,43 +112,11 @@ namespace Alachisoft.NCache.Tests.WebManager
 
                 await PostFormAsync(client, "/ClusteredCaches/clientnodesettings", new()
                 {
-                    ["ClientNodeIp"] = "127.0.0.1", ["ConfigId"] = name, ["ConnectionTimeout"] = "9", ["ConnectionRetries"] = "3", ["RetryInterval"] = "1",
+                    ["ClientNodeIp"] = "127.0.0.1", ["ConfigId"] = name, ["ServerPort"] = "9810", ["ConnectionTimeout"] = "9", ["ConnectionRetries"] = "3", ["RetryInterval"] = "1",
                     ["ClientRequestTimeout"] = "90", ["servers"] = "127.0.0.1"
                 }, page);
 
                 Assert.Equal(9, server.GetClientConfiguration(name).NodeConfiguration.ConnectionTimeout);
-            }
-            finally
-            {
-                server.RemoveCacheFromClientConfig(name);
-                _fixture.Server.UnregisterCache(name, null, null, null, false, false, false);
-            }
-        }
-
-        /// <summary>A server port changed on the client node settings page is written to the node's client configuration.</summary>
-        [Fact]
-        public async Task ClientNodeSettingsSaveTheChangedServerPort()
-        {
-            string name = AddClusteredCache();
-            using var server = new NCacheRPCService("").GetCacheServer(new TimeSpan(0, 0, 30), true);
-            server.UpdateClientConfiguration(name, new ClientConfiguration
-            {
-                NodeConfiguration = new NodeConfiguration { ServerPort = 9800, ConnectionTimeout = 5, ConnectionRetries = 3, RetryInterval = 1, RequestTimeout = 90 },
-                CacheConfigurationsMap = new Dictionary<string, CacheConfiguration>
-                {
-                    [name.ToLower()] = new CacheConfiguration { CacheId = name, ServersPriorityList = new Dictionary<int, CacheServer> { [0] = new CacheServer { ServerName = "127.0.0.1" } } }
-                }
-            });
-            using var client = _factory.CreateClient();
-            try
-            {
-                await client.GetStringAsync("/ClusteredCaches");
-                await PostFormAsync(client, "/ClusteredCaches/clientnodesettings", new()
-                {
-                    ["ClientNodeIp"] = "127.0.0.1", ["ConfigId"] = name, ["ServerPort"] = "9810", ["ConnectionTimeout"] = "5", ["ConnectionRetries"] = "3", ["RetryInterval"] = "1",
-                    ["ClientRequestTimeout"] = "90", ["servers"] = "127.0.0.1"
-                }, "/ClusteredCaches/clientnodesettings?configId=" + name + "&ip=127.0.0.1");
-
                 Assert.Equal(9810, server.GetClientConfiguration(name).NodeConfiguration.ServerPort);
             }
             finally
