@@ -85,9 +85,10 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     bucket.Status = Status.InProgress;
                     try
                     {
-                        SendIndexInChunks(server.Address, bucket, directoryFiles, bucket.Id);
-
-                        bucket.Status = Status.COMPLETED;
+                        if (SendIndexInChunks(server.Address, bucket, directoryFiles, bucket.Id))
+                        {
+                            bucket.Status = Status.COMPLETED;
+                        }
 
                         _bucketStateHandler.AddBucketStatus(bucket);
                     }
