@@ -75,11 +75,11 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
                 ProgressRecord record = new ProgressRecord(3, "Index Splitting", "Converting native lucene index into distributed lucene index");
 
-                // Polls every 5 s and ends only when the directory count equals _totalBuckets
-                // exactly. The splitter task's outcome is not observed, so if it fails or yields a
-                // different count, the loop never exits.
+                // Polls every 5 s and ends when the directory count equals _totalBuckets
+                // exactly, or stops once the splitter task has finished without producing that count.
                 while (numberOfDirectories != _totalBuckets)
                 {
+                    bool splitterFinished = t.IsCompleted;
                     try
                     {
                         numberOfDirectories = _directoryAndPathHandler.IndexDirectoryCount;
@@ -96,6 +96,13 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     catch (Exception e)
                     {
                        
+                    }
+
+                    if (splitterFinished && numberOfDirectories != _totalBuckets)
+                    {
+                        t.Wait();
+                        OutputProvider.WriteErrorLine($"Error: index split produced {numberOfDirectories} directories, expected {_totalBuckets}.");
+                        return false;
                     }
                 }
 
