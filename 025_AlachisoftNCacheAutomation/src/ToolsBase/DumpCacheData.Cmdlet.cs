@@ -155,9 +155,9 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
                         // Entries that are not plain cache data are deferred into dsKeys and
                         // skipped in this pass, so they are not counted as failures or written
-                        // here. Because item is used before its null check, a null item ends up in
-                        // the catch block and is counted there.
-                        if (!dsBackup && item.EntryType != Common.Caching.EntryType.CacheData)
+                        // here. A null item is passed on to the null branch below and counted
+                        // there.
+                        if (!dsBackup && item != null && item.EntryType != Common.Caching.EntryType.CacheData)
                         {
                             dsKeys.Add(enm.Key.ToString(), item);
                             continue;
