@@ -109,6 +109,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             foreach (string server in nodes)
             {
                 NCacheRPCService cache = new NCacheRPCService(server);
+                cache.Port = NCache.Port;
 
                 try
                 {
@@ -117,8 +118,9 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 catch (Exception e)
                 {
                     WriteVerbose(String.Format("NCache service could not be contacted on server.Due to: {0}", e));
-                    // Unreachable servers are not added to unavailableNodesCount. Only
-                    // write-access failures are counted.
+                    // Unreachable servers are counted in unavailableNodesCount, as are
+                    // write-access failures.
+                    unavailableNodesCount++;
                     continue;
                 }
                 try
@@ -157,8 +159,8 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             {
                 throw new Exception("NCache service could not be contacted on specified servers.");
             }
-            // Every server failed the write-access check. Those errors are already printed, so the
-            // method returns quietly.
+            // Every server was unreachable or failed the write-access check. Those errors are already
+            // reported, so the method returns quietly.
             if (nodes.Count == unavailableNodesCount)
             {
                 return false;
