@@ -203,9 +203,13 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                         string id = string.Empty;
                         if (compactToRemove != null && compactToRemove.Count != 0)
                         {
-                            // The RemoveClass result is ignored, so an unknown class name still
-                            // re-registers the unchanged list and reports success.
-                            RemoveClass(Class, ref compactToRemove, ref id);
+                            // An unknown class name leaves the configuration untouched.
+                            if (!RemoveClass(Class, ref compactToRemove, ref id))
+                            {
+                                success = false;
+                                OutputProvider.WriteLine("No related compact types have been found to be configured on cache '{0}'.", CacheName);
+                                return;
+                            }
                         }
 
                         if (compactToRemove.Count == 0)
