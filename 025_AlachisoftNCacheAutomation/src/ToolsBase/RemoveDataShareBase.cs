@@ -110,12 +110,14 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 catch (Alachisoft.NCache.Common.Exceptions.TLSException e)
                 {
                     OutputProvider.WriteErrorLine("Error: " + e.ToString());
+                    isSuccess = false;
                     return;
 
                 }
                 catch (Exception)
                 {
                     OutputProvider.WriteErrorLine("Error: NCache service could not be contacted on server.");
+                    isSuccess = false;
                     return;
                 }
 
