@@ -51,6 +51,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             {
                 if (!ValidateParameters())
                 {
+                    isSuccess = false;
                     return;
                 }
                 if (Port == -1)
@@ -210,8 +211,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                         OutputProvider.WriteLine("\nDataset '" + Dataset + "' removed successfully.");
                 }
                 // A failure adds this summary after the detailed error lines; an early return from
-                // validation leaves isSuccess true and prints the success line unless IsUsage is
-                // set.
+                // validation clears isSuccess and also prints this summary.
                 if (!isSuccess ) 
                 {
                         OutputProvider.WriteErrorLine("\nUnable to remove dataset '" + Dataset + "'.");   
