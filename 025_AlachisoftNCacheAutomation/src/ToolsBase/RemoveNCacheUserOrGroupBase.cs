@@ -278,7 +278,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                                 OutputProvider.WriteLine("Removing identity from '{0}'.", NCache.ServerName);
                                 // A failure on one node is reported and the loop moves on to the
                                 // rest; nodes already updated keep the change.
-                                cacheServer.RegisterCache(CacheName, serverConfig, "", true, enName, enPassword, true, null, "", null);
+                                cacheServer.RegisterCache(cache, serverConfig, "", true, enName, enPassword, true, null, "", null);
                                 OutputProvider.WriteLine($"Info: {type} {UserOrGroupName} has been removed successfully from {NCache.ServerName}.");
                             }
                             catch (Exception ex)
@@ -291,7 +291,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     else
                     {
                         serverConfig.ConfigVersion++;
-                        cacheServer.RegisterCache(CacheName, serverConfig, "", true, enName, enPassword, true, null, "", null);
+                        cacheServer.RegisterCache(cache, serverConfig, "", true, enName, enPassword, true, null, "", null);
                         OutputProvider.WriteLine($"Info: {type} {UserOrGroupName} has been removed successfully.");
                     }
                 }
@@ -409,11 +409,11 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 NCache.ServerName = server;
                 NCache.Port = Port;
                 cacheServer = NCache.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
-                // A null proxy is only reported; the next member access on it would throw and end
-                // the command.
+                // A null proxy is reported and that server is skipped.
                 if (cacheServer == null)
                 {
                     OutputProvider.WriteErrorLine("Error: NCache service could not be contacted on server.");
+                    continue;
                 }
                 if (!VerifyAdminCredentials())
                 {
