@@ -112,6 +112,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             {
 
                 NCacheRPCService ncacheService = new NCacheRPCService(server.ToString());
+                ncacheService.Port = NCache.Port;
                 try
                 {
                     cacheServer = ncacheService.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
@@ -167,6 +168,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 {
 
                     NCacheRPCService ncacheService = new NCacheRPCService(node.IpAddress.ToString());
+                    ncacheService.Port = NCache.Port;
                     try
                     {
 
