@@ -58,15 +58,16 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 return;
             }
             OutputProvider.WriteLine("Resuming persistence on cache '" + CacheName + "'." + Environment.NewLine);
-            // The port is applied only to this default connection. The per-node connections below
-            // are created without it.
+            // The port is set on this default connection and copied to the per-node connections
+            // below.
             if (Port != -1)
                 NCache.Port = Port;
             if (Port == -1)
                 NCache.Port = NCache.UseTcp ? CacheConfigManager.NCacheTcpPort : CacheConfigManager.HttpPort;
 
             // The node loop below replaces this connection before anything else uses it.
-            cacheServer = NCache.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
+            if (String.IsNullOrEmpty(Servers))
+                cacheServer = NCache.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
 
 
             System.Collections.ArrayList nodes = null;
@@ -87,6 +88,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             foreach (string server in nodes)
             {
                 NCacheRPCService nCache = new NCacheRPCService(server);
+                nCache.Port = NCache.Port;
 
                 try
                 {
@@ -136,6 +138,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 foreach (Address serverAddress in nodesToExecute)
                 {
                     NCacheRPCService nCache = new NCacheRPCService(serverAddress.IpAddress.ToString());
+                    nCache.Port = NCache.Port;
                     try
                     {
                         cacheServer = nCache.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
