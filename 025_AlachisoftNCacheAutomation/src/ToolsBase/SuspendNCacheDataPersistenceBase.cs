@@ -116,6 +116,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             {
 
                 NCacheRPCService ncacheService = new NCacheRPCService(server.ToString());
+                ncacheService.Port = NCache.Port;
                 try
                 {
                     cacheServer = ncacheService.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
@@ -169,6 +170,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 {
 
                     NCacheRPCService ncacheService = new NCacheRPCService(node.IpAddress.ToString());
+                    ncacheService.Port = NCache.Port;
                     try
                     {
                         cacheServer = ncacheService.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
