@@ -59,15 +59,21 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 return;
             }
             OutputProvider.WriteLine("Suspending persistence on cache '" + CacheName + "'." + Environment.NewLine);
-            // The port is applied only to this default connection. The per-node connections below
-            // are created without it.
+            // The port is applied to this default connection and copied to the per-node
+            // connections below.
             if (Port != -1)
                 NCache.Port = Port;
             if (Port == -1)
                 NCache.Port = NCache.UseTcp ? CacheConfigManager.NCacheTcpPort : CacheConfigManager.HttpPort;
 
             // The node loop below replaces this connection before anything else uses it.
-            cacheServer = NCache.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
+            try
+            {
+                cacheServer = NCache.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
+            }
+            catch (Exception)
+            {
+            }
 
             System.Collections.ArrayList nodes = null;
             // With no servers given, only the local machine is queried.
@@ -86,6 +92,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             foreach (string server in nodes)
             {
                 NCacheRPCService nCache = new NCacheRPCService(server);
+                nCache.Port = NCache.Port;
 
                 try
                 {
@@ -135,6 +142,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 foreach (Address serverAddress in nodesToExecute)
                 {
                     NCacheRPCService nCache = new NCacheRPCService(serverAddress.IpAddress.ToString());
+                    nCache.Port = NCache.Port;
                     try
                     {
                         cacheServer = nCache.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
