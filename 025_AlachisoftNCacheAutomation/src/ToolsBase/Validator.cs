@@ -32,7 +32,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             _cacheName = cacheName;
             // Trailing separators are removed, so "C:\idx\" and "C:\idx" are treated as the same
             // path.
-            _path = path.TrimEnd('\\', '/');
+            _path = path?.TrimEnd('\\', '/');
             _server = server;
 
             _directoryAndPathHandler = directoryAndPathHandler;
