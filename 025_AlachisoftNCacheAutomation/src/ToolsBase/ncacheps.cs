@@ -534,10 +534,10 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                     transactionalPoolDataTable.Rows.Add($"{transactionalPoolType.Key}", stat.Count, stat.Capacity);
                 }
                 
-                // Only these three tables are passed for printing; the array pool table is built
-                // above but not among them.
+                // All four tables built above are passed for printing.
                 PrintDataTables("Center", "Center", stringPoolDataTable);
                 PrintDataTables("Left", "Center", poolDataTable);
+                PrintDataTables("Left", "Center", arrayPoolDataTable);
                 PrintDataTables("Left", "Center", transactionalPoolDataTable);
             }
             else
@@ -594,14 +594,20 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         }
         private int GetConsoleEnvironmentWidth()
         {
-            // Fallback width, used only when the console width is below zero.
+            // Fallback width, used when the console width is not positive or not available.
             const int maxWidth = 238;
 
-                // Console.WindowWidth can throw when there is no console; that exception reaches
-                // the catch in BeginProcessing.
-                if (Console.WindowWidth >= 0)
+                // Console.WindowWidth can throw when there is no console; the fallback is used then.
+                try
                 {
-                    return Console.WindowWidth;
+                    if (Console.WindowWidth > 0)
+                    {
+                        return Console.WindowWidth;
+                    }
+                }
+                catch (Exception)
+                {
+                    // ignored
                 }
             
 
