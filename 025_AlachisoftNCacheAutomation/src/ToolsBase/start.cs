@@ -469,7 +469,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
                 lock (_syncSecurityMap)
                 {
-                    currentUsers = securityConfig.Administrator.Users;
+                    currentUsers = securityConfig.Administrator.Users ?? new User[0];
                     if (currentUsers != null)
                     {
                         foreach (User user in _newUsers)
