@@ -81,7 +81,7 @@ namespace Alachisoft.NCache.Automation.ToolsCommon
                 }
                 // Only the documents are passed on; the per-entry analyzers stored with them are
                 // unused, and the writer's StandardAnalyzer applies.
-                writers[key].AddDocuments(kvp.Value);
+                writers[key].AddDocuments(kvp.Value.Keys);
 
             }
 
