@@ -128,7 +128,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
             set { _port = value; }
         }
 
-        [Parameter(Mandatory = true, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true, HelpMessage = "Specifies the provider name.")]
+        [Parameter(Mandatory = true, ValueFromPipelineByPropertyName = true, ValueFromPipeline = false, HelpMessage = "Specifies the provider name.")]
         [CLIArgument("pn", "provider-name", "Specifies the provider name.", false, false)]
         public string ProviderName
         {
@@ -149,7 +149,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
             set { _nodeploy = value; }
         }
 
-        [Parameter(Mandatory = false, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true, HelpMessage = "Specifies the path of the assembly which will be configured as a startup loader. ")]
+        [Parameter(Mandatory = false, ValueFromPipelineByPropertyName = true, ValueFromPipeline = false, HelpMessage = "Specifies the path of the assembly which will be configured as a startup loader. ")]
         [CLIArgument("dap", "dependent-assembly-path", "Specifies the dependent assembly path.", false, false)]
         public string DependentAssemblyPath
         {
