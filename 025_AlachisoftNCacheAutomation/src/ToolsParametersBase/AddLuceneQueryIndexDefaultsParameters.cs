@@ -78,7 +78,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         /// The merge factor is given through /merge-factor or --merge-factor.
         /// </summary>
         [Parameter(Mandatory = true, ValueFromPipelineByPropertyName = true, ValueFromPipeline = false, HelpMessage = "Specifies the merge factor of the lucene index against the type")]
-        [Argument("/m", "/merge-factor", "-t", "--merge-factor")]
+        [Argument("/m", "/merge-factor", "-m", "--merge-factor")]
         public int MergeFactor
         {
             get { return _mergefactor; }
