@@ -60,7 +60,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         /// </summary>
 
         [Parameter(
-           Position = 0,
+           Position = 1,
            Mandatory = false,
            ValueFromPipelineByPropertyName = true,
            ValueFromPipeline = true,
