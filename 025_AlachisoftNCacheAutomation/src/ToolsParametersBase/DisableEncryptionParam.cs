@@ -28,16 +28,14 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         [CLIArgument("s", "server", "Specifies a server name where the NCache service is running. The default is the local machine.")]
         public string Server
         {
-            // Backed by a static field, so every instance shares one server name. Setting it on
-            // one instance changes it for all, and the value outlives any single instance for the
-            // life of the process.
+            // Backed by an instance field, so each instance holds its own server name.
             set
             {
-                DisableEncryptionParam._serverName = value;
+                this._serverName = value;
             }
             get
             {
-                return DisableEncryptionParam._serverName;
+                return this._serverName;
             }
         }
         /// <summary>
@@ -94,10 +92,9 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
             }
         }
         /// <summary>
-        /// Static, and initialised to an empty string only once. Constructing an instance never
-        /// resets it.
+        /// Initialised to an empty string for every new instance.
         /// </summary>
-        private static string _serverName = string.Empty;
+        private string _serverName = string.Empty;
         #endregion
 
         /// <summary>
