@@ -12,10 +12,10 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
     public class EnableEncryptionParam : ParameterBase
     {
         /// <summary>
-        /// The server and key fields are static, so their values are shared by every instance of
+        /// The key field is static, so its value is shared by every instance of
         /// this class in the process.
         /// </summary>
-        private static string _serverName = string.Empty;
+        private string _serverName = string.Empty;
         private static string _key = string.Empty;
         private EncryptionProviderType? _encryptionProvider;
         private string _cacheName = string.Empty;
