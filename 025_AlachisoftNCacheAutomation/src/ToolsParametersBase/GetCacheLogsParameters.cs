@@ -42,10 +42,10 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         }
 
         /// <summary>
-        /// This shares Position 0 with FileNames, so positional binding between the two depends on
-        /// PowerShell's resolution of that order.
+        /// This follows FileNames at Position 1, so it binds from the second positional
+        /// argument.
         /// </summary>
-        [Parameter(Position = 0, Mandatory = true, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true, HelpMessage = "Specifies the destination directory in which you want to copy the log-files.")]
+        [Parameter(Position = 1, Mandatory = true, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true, HelpMessage = "Specifies the destination directory in which you want to copy the log-files.")]
         [ValidateNotNullOrEmpty]
         [CLIArgument("d", "destination", "Specifies the destination directory in which you want to copy the log-files.")]
         public string Destination 
