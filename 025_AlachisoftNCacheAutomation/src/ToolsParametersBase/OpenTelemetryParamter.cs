@@ -77,10 +77,10 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         [Parameter(Mandatory = false,
                    ValueFromPipelineByPropertyName = true,
                    ValueFromPipeline = false,
-                   HelpMessage = "Specifies the OpenTelemetry logs endpoint.")]
-        [CLIArgument("otellog",
-                     "openTelemtrylog-endpoint",
-                     "Specifies the OpenTelemetry logs endpoint.",
+                   HelpMessage = "Specifies the OpenTelemetry metrics protocol.")]
+        [CLIArgument("otelmp",
+                     "openTelemtryMetrics-protocol",
+                     "Specifies the OpenTelemetry metrics protocol.",
                      null,
                      false)]
         public OpenTelemetryProtocol? MetricsProtocol { get => _metricsProtocol; set => _metricsProtocol = value; }
@@ -93,10 +93,10 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         [Parameter(Mandatory = false,
                    ValueFromPipelineByPropertyName = true,
                    ValueFromPipeline = false,
-                   HelpMessage = "Specifies the OpenTelemetry logs endpoint.")]
-        [CLIArgument("otellog",
-                     "openTelemtrylog-endpoint",
-                     "Specifies the OpenTelemetry logs endpoint.",
+                   HelpMessage = "Specifies the OpenTelemetry logs protocol.")]
+        [CLIArgument("otellp",
+                     "openTelemtrylog-protocol",
+                     "Specifies the OpenTelemetry logs protocol.",
                      null,
                      false)]
         public OpenTelemetryProtocol? LogsProtocol { get => _logsProtocol; set => _logsProtocol = value; }
