@@ -53,17 +53,16 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
     }
 
     /// <summary>
-    /// The setter returns void in Java, but it is invoked through CallObject and the result is
-    /// ignored.
+    /// The setter returns void in Java and is invoked through CallVoid.
     /// </summary>
     public void SetType(OracleCmdParamsType type)
     {
-      _setType.CallObject(this, JOracleDependencyUtil.GetOracleCmdParamsType(type));
+      _setType.CallVoid(this, JOracleDependencyUtil.GetOracleCmdParamsType(type));
     }
 
     public void SetDirection(OracleParameterDirection direction)
     {
-      _setDirection.CallObject(this, JOracleDependencyUtil.GetOracleParameterDirection(direction));
+      _setDirection.CallVoid(this, JOracleDependencyUtil.GetOracleParameterDirection(direction));
     }
 
     /// <summary>
