@@ -35,6 +35,8 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
             _getUdtTypeName = _sqlCmdParms.GetMethod("getUdtTypeName", "()Ljava/lang/String;");
             _getSourceVersion = _sqlCmdParms.GetMethod("getSourceVersion", "()Lcom/alachisoft/ncache/runtime/dependencies/SqlDataRowVersion;");
             _getCompareInfo = _sqlCmdParms.GetMethod("getCompareInfo", "()Lcom/alachisoft/ncache/runtime/dependencies/SqlCmpOptions;");
+            _setCmdParamsType = _sqlCmdParms.GetMethod("setCmdParamsType", "(Lcom/alachisoft/ncache/runtime/dependencies/CmdParamsType;)V");
+            _setSqlParameterDirection = _sqlCmdParms.GetMethod("setSqlParameterDirection", "(Lcom/alachisoft/ncache/runtime/dependencies/SqlParamDirection;)V");
             _setValue = _sqlCmdParms.GetMethod("setValue", "(Ljava/lang/Object;)V");
             _setSize = _sqlCmdParms.GetMethod("setSize", "(I)V");
             _setIsNullable = _sqlCmdParms.GetMethod("setIsNullable", "(Z)V");
@@ -159,8 +161,8 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
         }
 
         /// <summary>
-        /// _setCmdParamsType and _setSqlParameterDirection are not assigned in the static
-        /// constructor, so these two setters rely on fields that stay null.
+        /// _setCmdParamsType and _setSqlParameterDirection are assigned in the static
+        /// constructor like the other method handles.
         /// </summary>
         public void SetCmdParamsType(Runtime.Dependencies.CmdParamsType cmdParametersType)
         {
