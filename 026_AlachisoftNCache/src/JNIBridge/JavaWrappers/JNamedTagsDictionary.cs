@@ -109,7 +109,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers
 		public void AddDecimal(string key, decimal value)
 		{
 			if (key != null)
-				_addDecimal.CallVoid(this, new JUTFString(key), JDataTypeUtil.GetDecimal(value.ToString()));
+				_addDecimal.CallVoid(this, new JUTFString(key), JDataTypeUtil.GetDecimal(value.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 		}
 
 		public void AddDate(string key, DateTime value)
