@@ -32,8 +32,7 @@ namespace Alachisoft.NCache.JNIBridge.Net.JavaWrappers
             this._loadDataTypeFromSource = _readThruProvider.GetMethod("loadDataStructureFromSource", "(Ljava/lang/String;Lcom/alachisoft/ncache/runtime/datasourceprovider/DistributedDataStructureType;)Lcom/alachisoft/ncache/runtime/datasourceprovider/ProviderDataStructureItem;");
             this._stop = this._readThruProvider.GetMethod("close", "()V");
 
-            // Any failure while creating the Java instance is swallowed, leaving Handle unset;
-            // later calls then run against that handle.
+            // Any failure while creating the Java instance is rethrown to the caller.
             try
 			{
 				// The constructor returns a local reference; a zero handle means the Java
@@ -61,6 +60,7 @@ namespace Alachisoft.NCache.JNIBridge.Net.JavaWrappers
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}
 
