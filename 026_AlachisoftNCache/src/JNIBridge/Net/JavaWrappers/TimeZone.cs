@@ -21,7 +21,7 @@ namespace Alachisoft.NCache.JNIBridge.Net.JavaWrappers
 			_getRawOffset = _timeZone.GetMethod("getRawOffset", "()I");
 		}
 
-		public TimeZone() : base(_ctr)
+		public TimeZone() : base(_getDefault.CallObject(_timeZone))
 		{ }
 
 		public TimeZone(JObject other) : base(other)
