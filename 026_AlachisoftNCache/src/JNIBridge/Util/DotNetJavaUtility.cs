@@ -15,6 +15,7 @@ using Alachisoft.NCache.Runtime.Exceptions;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Alachisoft.NCache.JNIBridge.Util
 {
@@ -133,19 +134,19 @@ namespace Alachisoft.NCache.JNIBridge.Util
                         string strValue = JUTFString.toString(value.toString());
                         switch (type)
                         {
-                            // The Parse calls run under the current .NET culture, so Java text
-                            // such as "1.5" can fail where the decimal separator differs.
+                            // The numeric Parse calls use the invariant culture, matching the
+                            // dot decimal separator of Java text such as "1.5".
                             case JavaTypes.intType:
-                                jNamedTags.Add(key, int.Parse(strValue));
+                                jNamedTags.Add(key, int.Parse(strValue, CultureInfo.InvariantCulture));
                                 break;
                             case JavaTypes.longType:
-                                jNamedTags.Add(key, long.Parse(strValue));
+                                jNamedTags.Add(key, long.Parse(strValue, CultureInfo.InvariantCulture));
                                 break;
                             case JavaTypes.floatType:
-                                jNamedTags.Add(key, float.Parse(strValue));
+                                jNamedTags.Add(key, float.Parse(strValue, CultureInfo.InvariantCulture));
                                 break;
                             case JavaTypes.doubleType:
-                                jNamedTags.Add(key, double.Parse(strValue));
+                                jNamedTags.Add(key, double.Parse(strValue, CultureInfo.InvariantCulture));
                                 break;
                             case JavaTypes.stringType:
                                 jNamedTags.Add(key, strValue);
@@ -167,7 +168,7 @@ namespace Alachisoft.NCache.JNIBridge.Util
                                 jNamedTags.Add(key, bool.Parse(strValue));
                                 break;
                             case JavaTypes.decimalType:
-                                jNamedTags.Add(key, decimal.Parse(strValue));
+                                jNamedTags.Add(key, decimal.Parse(strValue, CultureInfo.InvariantCulture));
                                 break;
                             case JavaTypes.dateType:
                                 JDateTime jDatetime = new JDateTime(new JDate(value));
