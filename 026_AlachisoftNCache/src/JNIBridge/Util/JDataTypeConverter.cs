@@ -148,9 +148,8 @@ namespace Alachisoft.NCache.JNIBridge.Util
                     dataType = "java.lang.Byte[]";
                     break;
                 case "char[]":
-                    // The result uses "Char", not "Character", so it differs from the scalar char
-                    // mapping above.
-                    dataType = "java.lang.Char[]";
+                    // The result uses "Character", matching the scalar char mapping above.
+                    dataType = "java.lang.Character[]";
                     break;
                 case "boolean[]":
                     dataType = "java.lang.Boolean[]";
