@@ -76,7 +76,7 @@ namespace Alachisoft.NCache.NetJNIBridge.JavaWrappers
         public void SetData(object data)
         {
             if (data != null)
-                _setDataInternal.CallObject(this, data);
+                _setDataInternal.CallVoid(this, data);
         }
 
         public void SetCounter(long value)
