@@ -30,7 +30,7 @@ namespace Alachisoft.NCache.Security
         DomainController _secondaryDomainController = new DomainController();
         int _secondarySecurityPort;
 
-        IDictionary _users = new Dictionary<string, string>();
+        IDictionary _users = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         IDictionary _gmsaUsers = new Dictionary<string, string>();
         List<Group> _groupsList = new List<Group>();
         KeyValuePair<string, string> DefaultUser;
@@ -237,7 +237,7 @@ namespace Alachisoft.NCache.Security
                 userName = userName.ToLower();
                 if (DefaultUser.Key != null && DefaultUser.Key.ToLower().Trim().Equals(userName.ToLower().Trim()))
                 {
-                    if (DefaultUser.Value != null && DefaultUser.Value.ToLower().Trim().Equals(password.ToLower().Trim()))
+                    if (DefaultUser.Value != null && DefaultUser.Value.Equals(password, StringComparison.Ordinal))
                     {
                         return true; //Default User is Authorized
                     }
