@@ -255,7 +255,7 @@ namespace Alachisoft.NCache.Security
                                 LDAP = _node.Attributes["domain_controler"].Value;
                                 foreach (XmlNode userNode in _node.ChildNodes)
                                 {
-                                    cacheUsers[userNode.Attributes["id"].Value] = userNode.Attributes["dn"].Value;
+                                    cacheUsers[userNode.Attributes["id"].Value.ToLower()] = userNode.Attributes["dn"].Value;
                                 }
                                 found = true;
                                 break;
