@@ -362,7 +362,7 @@ namespace Alachisoft.NCache.Security
                 string dN = _innerSecurityProvider.GetDNOfUser(adminUserId, adminPass, userName, searchBase);
                 lock (_sync_mutex)
                 {
-                    this._dnUserCache.Add(key, dN);
+                    this._dnUserCache[key] = dN;
                 }
                 return dN;
             }
