@@ -127,13 +127,19 @@ namespace Alachisoft.NCache.Security
 
         internal WindowsDirectorySearchConnection(string host, int port, string user, string password)
         {
-            connection = new System.DirectoryServices.Protocols.LdapConnection(new LdapDirectoryIdentifier(host, port), new NetworkCredential(user, password), AuthType.Basic) { Timeout = TimeSpan.FromSeconds(5) };
+            connection = new System.DirectoryServices.Protocols.LdapConnection(new LdapDirectoryIdentifier(host, port), new NetworkCredential(user, password), port == 636 || port == 3269 || user.Contains('=') ? AuthType.Basic : AuthType.Negotiate) { Timeout = TimeSpan.FromSeconds(5) };
             try
             {
                 connection.SessionOptions.ProtocolVersion = 3;
                 // Ports 636 and 3269 are the standard LDAPS and Global Catalog SSL ports. Any
-                // other port binds without SSL.
+                // other port binds without SSL, using a signed and sealed Negotiate bind instead,
+                // except a DN as the user name, which Negotiate does not take.
                 connection.SessionOptions.SecureSocketLayer = port == 636 || port == 3269;
+                if (connection.AuthType == AuthType.Negotiate)
+                {
+                    connection.SessionOptions.Signing = true;
+                    connection.SessionOptions.Sealing = true;
+                }
                 connection.SessionOptions.ReferralChasing = ReferralChasingOptions.None;
                 connection.Bind();
             }
