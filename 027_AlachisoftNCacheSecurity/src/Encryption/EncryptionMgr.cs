@@ -61,7 +61,11 @@ namespace Alachisoft.NCache.Security.Encryption
         public static void InitializeEncryption(bool enabled, string key, string cacheName, string provider)
         {
             cacheName = cacheName.ToLower();
-            _encryptionManagers[cacheName] = CreateObject(enabled, key, cacheName, provider);
+            EncryptionMgr mgr = CreateObject(enabled, key, cacheName, provider);
+            lock (_encryptionManagers)
+            {
+                _encryptionManagers[cacheName] = mgr;
+            }
         }
 
         private static EncryptionMgr CreateObject(bool enabled, String key, string cacheName, string provider)
@@ -153,9 +157,12 @@ namespace Alachisoft.NCache.Security.Encryption
 
         public static EncryptionMgr GetEncryptionMgr(string cacheName)
         {
-            if (_encryptionManagers.ContainsKey(cacheName))
+            lock (_encryptionManagers)
             {
-                return _encryptionManagers[cacheName];
+                if (_encryptionManagers.ContainsKey(cacheName))
+                {
+                    return _encryptionManagers[cacheName];
+                }
             }
             return null;
         }
