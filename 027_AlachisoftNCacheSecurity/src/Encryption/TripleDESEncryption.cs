@@ -31,7 +31,7 @@ namespace Alachisoft.NCache.Security.Encryption
                 int keysize = dataEncryptor.KeySize;
                 byte[] keyArray = ConvertStringToByteArray(key);
 
-                byte[] iv = ConvertStringToByteArray(s_iv);
+                byte[] iv = ConvertStringToByteArray(s_iv.Substring(0, dataEncryptor.BlockSize / 8));
                 Array.Resize(ref iv, blocksize / 8);
                 dataEncryptor.IV = iv;
                 dataEncryptor.Key = keyArray;
@@ -53,7 +53,7 @@ namespace Alachisoft.NCache.Security.Encryption
                 TripleDESCryptoServiceProvider dataEncryptor = new TripleDESCryptoServiceProvider();
                 byte[] keyArray = ConvertStringToByteArray(key);
 
-                byte[] iv = ConvertStringToByteArray(s_iv);
+                byte[] iv = ConvertStringToByteArray(s_iv.Substring(0, dataEncryptor.BlockSize / 8));
                 Array.Resize(ref iv, dataEncryptor.BlockSize / 8);
                 dataEncryptor.IV = iv;
                 dataEncryptor.Key = keyArray;
