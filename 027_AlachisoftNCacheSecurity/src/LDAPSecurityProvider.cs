@@ -984,23 +984,29 @@ namespace Alachisoft.NCache.Security
             else
                 ldapConnection = new LdapConnection(new LdapDirectoryIdentifier(_secondaryDomainController, _secondaryPort));
 
-            string domain = GetDomainfromDN(searchbase);
-            domain = adminUserId + "@" + domain;
-            ldapConnection.Bind(new NetworkCredential(domain, adminPass));
-
-            var searchRequest = new SearchRequest(searchbase, "(sAMAccountName=" + EscapeLdapFilterValue(userName) + ")", System.DirectoryServices.Protocols.SearchScope.Subtree);
-            var searchResponse = (SearchResponse)ldapConnection.SendRequest(searchRequest);
-            if (searchResponse.Entries.Count > 0)
+            try
             {
-                var entry = searchResponse.Entries[0].Attributes["distinguishedName"];
-                if (entry != null)
+                string domain = GetDomainfromDN(searchbase);
+                domain = adminUserId + "@" + domain;
+                ldapConnection.Bind(new NetworkCredential(domain, adminPass));
+
+                var searchRequest = new SearchRequest(searchbase, "(sAMAccountName=" + EscapeLdapFilterValue(userName) + ")", System.DirectoryServices.Protocols.SearchScope.Subtree);
+                var searchResponse = (SearchResponse)ldapConnection.SendRequest(searchRequest);
+                if (searchResponse.Entries.Count > 0)
                 {
-                    userDN = entry.GetValues(typeof(string))[0].ToString();
-                    return userDN;
+                    var entry = searchResponse.Entries[0].Attributes["distinguishedName"];
+                    if (entry != null)
+                    {
+                        userDN = entry.GetValues(typeof(string))[0].ToString();
+                        return userDN;
+                    }
                 }
-            }
                 
-            ldapConnection.Dispose();
+            }
+            finally
+            {
+                ldapConnection.Dispose();
+            }
             return userDN;
         }
 
@@ -1017,24 +1023,39 @@ namespace Alachisoft.NCache.Security
                 domain = adminUserInformation.UserId + "@" + domain;
                 ldapConnection.Bind(new NetworkCredential(domain, adminUserInformation.Password));
 
-                var searchRequest = new SearchRequest(searchBase, "(objectClass=group)", System.DirectoryServices.Protocols.SearchScope.Subtree);
-                var searchResponse = (SearchResponse)ldapConnection.SendRequest(searchRequest);
-
-                // No paging is used here, so the server's size limit caps how many groups come
-                // back.
-                foreach (SearchResultEntry searchEntry in searchResponse.Entries)
+                byte[] cookie = null;
+                int pageSize = 1000;
+                do
                 {
-                    string userId = null, userDn = null;
+                    var searchRequest = new SearchRequest(searchBase, "(objectClass=group)", System.DirectoryServices.Protocols.SearchScope.Subtree);
+                    searchRequest.Controls.Clear();
+                    PageResultRequestControl pageControl = new PageResultRequestControl();
+                    pageControl.PageSize = pageSize;
+                    pageControl.Cookie = cookie;
+                    searchRequest.Controls.Add(pageControl);
 
-                    if (searchEntry.Attributes.Contains("sAMAccountName"))
-                        userId = searchEntry.Attributes["sAMAccountName"][0].ToString();
-                    if (searchEntry.Attributes.Contains("distinguishedName"))
-                        userDn = searchEntry.Attributes["distinguishedName"][0].ToString();
+                    var searchResponse = (SearchResponse)ldapConnection.SendRequest(searchRequest);
 
-                    // Entries missing either attribute are skipped rather than added with nulls.
-                    if (userId != null && userDn != null)
-                        groupDNs.Add(new Group(userId, userDn));
-                }
+                    // Results are paged, so the server's size limit does not cap how many groups
+                    // come back.
+                    foreach (SearchResultEntry searchEntry in searchResponse.Entries)
+                    {
+                        string userId = null, userDn = null;
+
+                        if (searchEntry.Attributes.Contains("sAMAccountName"))
+                            userId = searchEntry.Attributes["sAMAccountName"][0].ToString();
+                        if (searchEntry.Attributes.Contains("distinguishedName"))
+                            userDn = searchEntry.Attributes["distinguishedName"][0].ToString();
+
+                        // Entries missing either attribute are skipped rather than added with nulls.
+                        if (userId != null && userDn != null)
+                            groupDNs.Add(new Group(userId, userDn));
+                    }
+
+                    PageResultResponseControl pageResponse = (PageResultResponseControl)searchResponse.Controls[0];
+                    cookie = pageResponse.Cookie;
+
+                } while (cookie != null && cookie.Length != 0);
 
             }
 
@@ -1242,48 +1263,55 @@ namespace Alachisoft.NCache.Security
                 ldapConnection = new LdapConnection(new LdapDirectoryIdentifier(_secondaryDomainController, _secondaryPort), new NetworkCredential(domain, userInformation.Password), AuthType.Kerberos);
 
             }
-            ldapConnection.SessionOptions.ProtocolVersion = 3;
-
-            // The bind realm comes from the user's own DN when it is present, otherwise from
-            // newUserDn. So at least one of them must hold DC components.
-            if (string.IsNullOrEmpty(userInformation.UserDn))
+            try
             {
-                var newDn = string.Empty;
-                newDn = GetDomainfromDN(newUserDn);
+                ldapConnection.SessionOptions.ProtocolVersion = 3;
 
-                domain = userInformation.UserId + "@" + newDn;
-                ldapConnection.Bind(new NetworkCredential(domain, userInformation.Password));
+                // The bind realm comes from the user's own DN when it is present, otherwise from
+                // newUserDn. So at least one of them must hold DC components.
+                if (string.IsNullOrEmpty(userInformation.UserDn))
+                {
+                    var newDn = string.Empty;
+                    newDn = GetDomainfromDN(newUserDn);
+
+                    domain = userInformation.UserId + "@" + newDn;
+                    ldapConnection.Bind(new NetworkCredential(domain, userInformation.Password));
+                }
+                else
+                {
+                    var dn = string.Empty;
+                    dn = GetDomainfromDN(userInformation.UserDn);
+
+                    domain = userInformation.UserId + "@" + dn;
+                    ldapConnection.Bind(new NetworkCredential(domain, userInformation.Password));
+                }
+
+
+                // When a new account is given, it is looked up with a base-scope search at its DN that
+                // also matches the expected sAMAccountName. Otherwise the caller's own DN entry is
+                // read, which confirms the bind and the entry exist.
+                if (!string.IsNullOrEmpty(newUserDn))
+                {
+                    SearchRequest newSearchRequest = new SearchRequest(newUserDn, "(sAMAccountName=" + EscapeLdapFilterValue(newUserName) + ")", System.DirectoryServices.Protocols.SearchScope.Base);
+                    SearchResponse newSearchResponse = (SearchResponse)ldapConnection.SendRequest(newSearchRequest);
+                    if (newSearchResponse.Entries.Count > 0)
+                        { return newSearchResponse.Entries[0]; }
+                    return null;
+                }
+
+                else
+                {
+                    searchRequest = new SearchRequest(userInformation.UserDn, "(objectClass=*)", System.DirectoryServices.Protocols.SearchScope.Base);
+                    searchResponse = (SearchResponse)ldapConnection.SendRequest(searchRequest);
+                    if (searchResponse.Entries.Count > 0)
+                        { return searchResponse.Entries[0]; }
+
+                    return null;
+                }
             }
-            else
+            finally
             {
-                var dn = string.Empty;
-                dn = GetDomainfromDN(userInformation.UserDn);
-
-                domain = userInformation.UserId + "@" + dn;
-                ldapConnection.Bind(new NetworkCredential(domain, userInformation.Password));
-            }
-
-
-            // When a new account is given, it is looked up with a base-scope search at its DN that
-            // also matches the expected sAMAccountName. Otherwise the caller's own DN entry is
-            // read, which confirms the bind and the entry exist.
-            if (!string.IsNullOrEmpty(newUserDn))
-            {
-                SearchRequest newSearchRequest = new SearchRequest(newUserDn, "(sAMAccountName=" + EscapeLdapFilterValue(newUserName) + ")", System.DirectoryServices.Protocols.SearchScope.Base);
-                SearchResponse newSearchResponse = (SearchResponse)ldapConnection.SendRequest(newSearchRequest);
-                if (newSearchResponse.Entries.Count > 0)
-                    { return newSearchResponse.Entries[0]; }
-                return null;
-            }
-
-            else
-            {
-                searchRequest = new SearchRequest(userInformation.UserDn, "(objectClass=*)", System.DirectoryServices.Protocols.SearchScope.Base);
-                searchResponse = (SearchResponse)ldapConnection.SendRequest(searchRequest);
-                if (searchResponse.Entries.Count > 0)
-                    { return searchResponse.Entries[0]; }
-
-                return null;
+                ldapConnection.Dispose();
             }
             
         }
@@ -1495,8 +1523,8 @@ namespace Alachisoft.NCache.Security
         }
 
         /// <summary>
-        /// Binds with the user's DN as the name, not a UPN. Any exception is turned into false, so
-        /// bad credentials and an unreachable server look the same to the caller.
+        /// Binds with the user's DN as the name, not a UPN. Any exception is turned into false,
+        /// except an unavailable primary with a secondary configured, which is rethrown for failover.
         /// </summary>
         private bool VerifyConnectionToDomain(bool usePrimaryController, UserInfo userInformation)
         {
@@ -1512,12 +1540,23 @@ namespace Alachisoft.NCache.Security
                     else
                         ldapConnection = new LdapConnection(new LdapDirectoryIdentifier(_secondaryDomainController, _secondaryPort), new NetworkCredential(userInformation.UserId, userInformation.Password), AuthType.Kerberos);
 
-                    ldapConnection.Bind(new NetworkCredential(userInformation.UserDn, userInformation.Password));
+                    try
+                    {
+                        ldapConnection.Bind(new NetworkCredential(userInformation.UserDn, userInformation.Password));
+                    }
+                    finally
+                    {
+                        ldapConnection.Dispose();
+                    }
                     isConnected = true;
                 }
 
 
                 return isConnected;
+            }
+            catch (LdapException ex) when (usePrimaryController && SecondaryDCConfigured && ex.Message.Contains("LDAP server is unavailable"))
+            {
+                throw;
             }
             catch (Exception ex)
             {
@@ -1528,7 +1567,8 @@ namespace Alachisoft.NCache.Security
 
         /// <summary>
         /// Makes an anonymous LDAP v3 bind with a 5-second timeout to test that the controller
-        /// answers at all. No credentials are checked, and any exception means "down".
+        /// answers at all. No credentials are checked, and any exception means "down", except an
+        /// unavailable primary with a secondary configured, which is rethrown for failover.
         /// </summary>
         private bool VerifyDomainControllerStatus(bool usePrimaryController)
         {
@@ -1550,6 +1590,10 @@ namespace Alachisoft.NCache.Security
                 }
 
 
+            }
+            catch (LdapException ex) when (usePrimaryController && SecondaryDCConfigured && ex.Message.Contains("LDAP server is unavailable"))
+            {
+                throw;
             }
             catch (Exception ex)
             {
