@@ -623,10 +623,14 @@ namespace Alachisoft.NCache.Security
         /// This walks memberOf recursively. A direct match against any configured group DN wins
         /// first, and only then are the user's groups searched as accounts in turn, depth-first.
         /// The configured group returned is the first one reached, not necessarily the outermost.
-        /// Nothing guards against cycles in group nesting, so a membership loop recurses without
-        /// end.
+        /// Groups already visited are skipped, so a membership loop in group nesting ends.
         /// </summary>
         public Group FindLastParentGroup(LdapConnection ldapConnection, string searchBase, string userName,out string failureReason, Group[] groups)
+        {
+            return FindLastParentGroup(ldapConnection, searchBase, userName, out failureReason, groups, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        }
+
+        private Group FindLastParentGroup(LdapConnection ldapConnection, string searchBase, string userName, out string failureReason, Group[] groups, HashSet<string> visited)
         {
             failureReason = string.Empty;
             var searchResultUsers = ldapConnection.Search(searchBase, "(sAMAccountName=" + EscapeLdapFilterValue(userName) + ")",null, LdapSearchScope.LDAP_SCOPE_SUBTREE);
@@ -651,6 +655,8 @@ namespace Alachisoft.NCache.Security
 
                     foreach (var userGroup in allUserGroups)
                     {
+                        if (!visited.Add(userGroup))
+                            continue;
                         // This takes the text between the first "CN=" and the first comma.
                         // Example: "CN=Admins,OU=Groups,DC=corp,DC=local" gives "Admins". A DN
                         // whose first comma comes before "CN=", or that has no comma, makes
@@ -658,7 +664,7 @@ namespace Alachisoft.NCache.Security
                         var groupName = userGroup.Substring(userGroup.IndexOf("CN=") + 3, userGroup.IndexOf(",") - userGroup.IndexOf("CN=") - 3);
                         // A failed branch overwrites failureReason, but a later successful branch
                         // returns with it set to null by the match above.
-                        Group result = FindLastParentGroup(ldapConnection, searchBase, groupName, out failureReason, groups);
+                        Group result = FindLastParentGroup(ldapConnection, searchBase, groupName, out failureReason, groups, visited);
                         if (result != null)
                             return result;
                     }
@@ -901,6 +907,8 @@ namespace Alachisoft.NCache.Security
                 {
                     try
                     {
+                        if (string.IsNullOrEmpty(pass))
+                            throw new LdapException("Password is empty.");
                         string userDN = GetDomainfromDN(groups[i].DN);
                         userDN = userName + "@" + userDN;
                         ldapConnection.Bind("SIMPLE", userDN, pass);
