@@ -449,7 +449,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                 return WrongArgs(writer, "xreadgroup");
             string group = Text(request.GetArg(1));
             string consumer = Text(request.GetArg(2));
-            int pos = 3; int count = 0;
+            int pos = 3; int count = 0; int blockMs = -1;
             while (pos < request.ArgCount)
             {
                 if (request.ArgEquals(pos, "COUNT") && pos + 1 < request.ArgCount)
@@ -458,13 +458,19 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                     count = (int)Math.Min(cv, (long)int.MaxValue); pos += 2;
                 }
                 else if (request.ArgEquals(pos, "NOACK")) { pos += 1; }
-                else if (request.ArgEquals(pos, "BLOCK") && pos + 1 < request.ArgCount) { pos += 2; }
+                else if (request.ArgEquals(pos, "BLOCK") && pos + 1 < request.ArgCount)
+                {
+                    if (!TryLong(request.GetArg(pos + 1), out long bv) || bv < 0) { writer.WriteError("ERR timeout is not an integer or out of range"); return RespCommandOutcome.Continue; }
+                    blockMs = bv == 0 ? MaxBlockMs : (int)Math.Min(bv, (long)MaxBlockMs); pos += 2;
+                }
                 else if (request.ArgEquals(pos, "STREAMS")) { pos++; break; }
                 else { writer.WriteError("ERR syntax error"); return RespCommandOutcome.Continue; }
             }
             int rest = request.ArgCount - pos;
             if (rest <= 0 || rest % 2 != 0) { writer.WriteError("ERR Unbalanced XREADGROUP list of streams"); return RespCommandOutcome.Continue; }
             int streamKeys = rest / 2;
+            int deadline = Environment.TickCount + Math.Max(0, blockMs);
+        poll:
             var results = new List<KeyValuePair<string, List<RespStreamEntry>>>();
             for (int i = 0; i < streamKeys; i++)
             {
@@ -514,6 +520,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                 }
             }
             // A null reply comes only when every stream was a '>' read that found nothing new.
+            if (results.Count == 0 && blockMs >= 0 && Environment.TickCount < deadline) { Thread.Sleep(BlockPollMs); goto poll; }
             if (results.Count == 0) { writer.WriteNull(); return RespCommandOutcome.Continue; }
             writer.WriteArrayHeader(results.Count);
             foreach (KeyValuePair<string, List<RespStreamEntry>> result in results)
