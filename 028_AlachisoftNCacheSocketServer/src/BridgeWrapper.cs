@@ -246,8 +246,8 @@ namespace Alachisoft.NCache.SocketServer
         public void Dispose()
         {
 #pragma warning disable CA1806 // suppress the result of the unsubscription operation
-            // Only OnStartStateTransfer handlers that belong to this bridge and client are
-            // removed; the other events subscribed in the constructor stay attached.
+            // OnStartStateTransfer handlers that belong to this bridge and client are removed
+            // here; the other events subscribed in the constructor are detached below.
             Delegate[] invocationList = _bridge.StateTransferInvocationList;
             if (invocationList != null)
             {
@@ -267,6 +267,13 @@ namespace Alachisoft.NCache.SocketServer
                 }
             }
 #pragma warning restore CA1806 // restore the result of the unsubscription operation
+
+            _bridge.MemberJoined -= OnBridgeNodeJoined;
+            _bridge.OnQueueFull -= OnQueueFull;
+            _bridge.OnBridgeIsFunctional -= OnBridgeIsFunctional;
+            _bridge.OnBridgeStopped -= OnBridgeStopped;
+            _bridge.ReplicatorStatusEvent -= OnGetReplicatorStatus;
+            _bridge.BridgeToCacheEvent -= OnBridgeToCacheEvent;
 
             // After Dispose, the members that use _bridge throw NullReferenceException.
             _bridge = null;
