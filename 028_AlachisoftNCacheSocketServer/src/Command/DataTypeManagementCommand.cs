@@ -240,7 +240,7 @@ namespace Alachisoft.NCache.SocketServer.Command
             
             // A callback id of -1 means no data-source-added callback was requested. Any other id
             // registers one notification on the structure as a whole.
-            if(((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.dataTypeAttributes.datasourceItemAddedCallbackId != -1)
+            if(cmdDataTypeAttributes != null && ((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.dataTypeAttributes.datasourceItemAddedCallbackId != -1)
             {
                 Notifications notification = null;
                 {
