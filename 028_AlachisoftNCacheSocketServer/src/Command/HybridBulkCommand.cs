@@ -260,14 +260,14 @@ namespace Alachisoft.NCache.SocketServer.Command
                                         key = bridgeOperation.Key;
                                         object[] args = bridgeOperation.Data as object[];
                                         CallbackInfo callBack1 = args[0] as CallbackInfo;
-                                        CallbackInfo callBack2 = args[0] as CallbackInfo;
+                                        CallbackInfo callBack2 = args[1] as CallbackInfo;
                                         nCache.Cache.RegisterKeyNotificationCallback((string)key, callBack1, callBack2, PopulateOperationContext(bridgeOperation));
                                         break;
                                     case BridgeOpCodes.UnregisterKeyNotificationCallback:
                                         key = bridgeOperation.Key;
                                         args = bridgeOperation.Data as object[];
                                         callBack1 = args[0] as CallbackInfo;
-                                        callBack2 = args[0] as CallbackInfo;
+                                        callBack2 = args[1] as CallbackInfo;
                                         nCache.Cache.UnregisterKeyNotificationCallback((string)key, callBack1, callBack2, PopulateOperationContext(bridgeOperation));
                                         break;
                                     case BridgeOpCodes.SetVersion:
