@@ -141,7 +141,8 @@ namespace Alachisoft.NCache.SocketServer
                 // catch logs it before rethrowing.
                 try
                 {
-                    _bindToIP = System.Net.IPAddress.Parse(_ip);
+                    if (_ip.Length > 0)
+                        _bindToIP = System.Net.IPAddress.Parse(_ip);
                 }
                 catch (Exception)
                 {
