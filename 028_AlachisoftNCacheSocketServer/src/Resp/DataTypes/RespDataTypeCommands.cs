@@ -52,29 +52,36 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
         private static RespCommandOutcome AdoptStringAsCounter(RespDataTypeGateway dt, string key, long delta,
             RespWriter writer)
         {
-            byte[] current = dt.GetString(key);
-            if (current == null)
-                return WrongType(writer);
-
-            if (!TryParseStrictLong(current, out long base_))
-            {
-                writer.WriteError("ERR value is not an integer or out of range");
-                return RespCommandOutcome.Continue;
-            }
-
             long result;
-            try
-            {
-                result = checked(base_ + delta);
-            }
-            catch (OverflowException)
-            {
-                writer.WriteError("ERR increment or decrement would overflow");
-                return RespCommandOutcome.Continue;
-            }
-
             using (dt.Lock(key))
             {
+                byte[] current = dt.GetString(key);
+                // Another INCR may have made the key a counter while this one waited for the lock.
+                if (current == null && dt.Exists(key, DistributedDataType.Counter, out _))
+                {
+                    try { writer.WriteInteger(dt.CounterAdd(key, delta)); }
+                    catch (OverflowException) { writer.WriteError("ERR increment or decrement would overflow"); }
+                    return RespCommandOutcome.Continue;
+                }
+                if (current == null)
+                    return WrongType(writer);
+
+                if (!TryParseStrictLong(current, out long base_))
+                {
+                    writer.WriteError("ERR value is not an integer or out of range");
+                    return RespCommandOutcome.Continue;
+                }
+
+                try
+                {
+                    result = checked(base_ + delta);
+                }
+                catch (OverflowException)
+                {
+                    writer.WriteError("ERR increment or decrement would overflow");
+                    return RespCommandOutcome.Continue;
+                }
+
                 long ttlMs = dt.GetTtlMilliseconds(key);
                 dt.DeleteKey(key);
                 if (!dt.Ensure(key, DistributedDataType.Counter))
@@ -347,6 +354,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
                 }
                 dt.ListPush(key, values, atHead);
                 length = dt.Count(key, DistributedDataType.List);
+                RespBlockingWait.Signal(key);
             }
 
             writer.WriteInteger(length);
@@ -804,8 +812,11 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
             //an empty container is deleted, as redis does
             try
             {
-                if (dt.Count(key, type) == 0)
-                    dt.DeleteKey(key);
+                using (dt.Lock(key))
+                {
+                    if (dt.Count(key, type) == 0)
+                        dt.DeleteKey(key);
+                }
             }
             catch (Exception ex)
             {
