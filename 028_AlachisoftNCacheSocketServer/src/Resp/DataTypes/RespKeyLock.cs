@@ -62,7 +62,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
         {
             if (cache == null) return new RespKeyLock(null, null, null, false);
             string lockKey = key;
-            long deadline = Environment.TickCount + AcquireBudgetMs;
+            int started = Environment.TickCount;
             while (true)
             {
                 try
@@ -71,15 +71,17 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
                     // 10 seconds.
                     if (cache.Lock(lockKey, LeaseTime, out object lockId, out System.DateTime _, RespCacheGateway.NewOperationContext()))
                         return new RespKeyLock(cache, lockKey, lockId, true);
+                    // A missing key hands back no holder's id: there is nothing to wait for.
+                    if (lockId == null) return new RespKeyLock(null, null, null, false);
                 }
                 catch (Exception caught)
                 {
                     RespLog.Detail("RespKeyLock.Acquire", key + ": " + caught.Message);
                     return new RespKeyLock(null, null, null, false);
                 }
-                // TickCount is in milliseconds and the deadline is checked only after a failed
+                // TickCount is in milliseconds and the budget is checked only after a failed
                 // attempt, so at least one attempt is always made.
-                if (Environment.TickCount >= deadline)
+                if (unchecked(Environment.TickCount - started) >= AcquireBudgetMs)
                 {
                     RespLog.Detail("RespKeyLock.Acquire", "gave up waiting for '" + key + "'; proceeding without the lock");
                     return new RespKeyLock(null, null, null, false);
