@@ -110,18 +110,21 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
                 // second case is a type error, and a missing destination is created further down
                 // by Ensure.
                 if (!dt.Exists(destination, DistributedDataType.List, out bool destinationExists) && destinationExists) { wrongType = true; return true; }
-                using (dt.Lock(source))
+                bool sameList = string.Equals(source, destination, StringComparison.Ordinal);
+                // Both keys are locked in ordinal order so that two opposite moves cannot deadlock.
+                bool sourceFirst = string.CompareOrdinal(source, destination) <= 0;
+                using (dt.Lock(sourceFirst ? source : destination))
+                using (sameList ? (IDisposable)null : dt.Lock(sourceFirst ? destination : source))
                 {
                     int count = dt.Count(source, DistributedDataType.List);
                     if (count == 0) return false;
                     int index = fromHead ? 0 : count - 1;
                     moved = RespValueCodec.FromRaw(dt.ListItemAt(source, index)) ?? new byte[0];
-                    // The destination type is checked again under the source lock because the
+                    // The destination type is checked again under the locks because the
                     // earlier Exists check ran unlocked. On a mismatch the element has not been
                     // removed from the source yet, so nothing is lost.
                     if (!dt.Ensure(destination, DistributedDataType.List)) { wrongType = true; return true; }
                     dt.ListPush(destination, new List<byte[]> { moved }, toHead);
-                    bool sameList = string.Equals(source, destination, StringComparison.Ordinal);
                     // When source and destination are the same list and the element was pushed at
                     // the head, every index shifts up by one, so the original element now sits at
                     // index + 1. Pushing at the tail leaves the original index unchanged.
