@@ -754,6 +754,9 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 return RespCommandOutcome.Continue;
             }
 
+            // Existence is read before any collection is removed, so XX sees the key as it was.
+            var existedBefore = onlyIfExisting && _gateway.Contains(key);
+
             // A collection under this key is removed whole before the string is
             // written (SCR-472).
             if (!onlyIfAbsent && IsCollectionType(_gateway.GetEntryType(key)))
@@ -782,7 +785,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 return RespCommandOutcome.Continue;
             }
 
-            if (onlyIfExisting && !_gateway.Contains(key))
+            if (onlyIfExisting && !existedBefore)
             {
                 if (returnOld) writer.WriteBulkString(oldValue);
                 else writer.WriteNull();
