@@ -484,6 +484,11 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 RespLog.Detail("RespConnection.Push", _remote + " push failed: " + ex.SocketErrorCode);
                 return false;
             }
+            catch (System.IO.IOException ex)
+            {
+                RespLog.Detail("RespConnection.Push", _remote + " push failed: " + ex.Message);
+                return false;
+            }
         }
 
         /// <summary>
