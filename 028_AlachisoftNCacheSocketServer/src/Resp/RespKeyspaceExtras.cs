@@ -254,9 +254,9 @@ namespace Alachisoft.NCache.SocketServer.Resp
             // mixing with the copied ones.
             if (replace)
             {
-                // The destination is removed using the source's type, so its stream check runs
-                // against the destination key.
-                Remove(destination, type, gateway, dt, streams);
+                // The destination is removed using its own type, so a stream held there loses
+                // its backing keys as well.
+                Remove(destination, gateway.GetEntryType(destination) ?? type, gateway, dt, streams);
             }
 
             if (!CopyOne(source, destination, type, gateway, dt, writer))
