@@ -171,7 +171,13 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 Buffer.BlockCopy(current, 0, combined, 0, current.Length);
                 // Bytes between the old end and the offset stay zero, which is the padding.
                 Buffer.BlockCopy(patch, 0, combined, (int)offset, patch.Length);
+                long ttlMs = gateway.GetTtlMilliseconds(key);
                 gateway.Set(key, combined, null);
+                if (ttlMs >= 0)
+                {
+                    gateway.AddExpiration(key, gateway.CreateAbsoluteExpiration(
+                        DateTime.UtcNow.AddMilliseconds(ttlMs)));
+                }
                 newLength = combined.Length;
             }
 
