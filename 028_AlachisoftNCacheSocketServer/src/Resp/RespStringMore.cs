@@ -52,13 +52,14 @@ namespace Alachisoft.NCache.SocketServer.Resp
 			using (dt.Lock(key))
 			{
 				double current = 0d;
+				bool wasCounter = false;
 				// A counter key is read through the data-type gateway rather than as raw bytes. It
 				// is then deleted so the string written below does not sit beside a counter entry.
 				if (dt.Exists(key, DistributedDataType.Counter, out _))
 				{
 					current = dt.CounterGet(key);
 					// The counter is replaced by a plain string value below.
-					dt.DeleteKey(key);
+					wasCounter = true;
 				}
 				else
 				{
@@ -89,6 +90,8 @@ namespace Alachisoft.NCache.SocketServer.Resp
 				// The TTL is read before the overwrite so that it can be reapplied afterwards.
 				// Only a non-negative value is reapplied, as an absolute time from now.
 				long ttlMs = gateway.GetTtlMilliseconds(key);
+				if (wasCounter)
+					dt.DeleteKey(key);
 				gateway.Set(key, Encoding.UTF8.GetBytes(formatted), null);
 				if (ttlMs >= 0)
 					gateway.AddExpiration(key, gateway.CreateAbsoluteExpiration(DateTime.UtcNow.AddMilliseconds(ttlMs)));
