@@ -299,6 +299,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                 // so ids stay increasing within the same ms and after a clamp.
                 long seq = _dt.CounterAdd(seqKey, 1);
                 assigned = new RespStreamId(now, seq);
+                if (assigned.CompareTo(last) <= 0) assigned = last.Next();
             }
             var entry = new RespStreamEntry { Id = assigned, Fields = fields };
             // Entries are pushed in assignment order, but readers still sort by id because
