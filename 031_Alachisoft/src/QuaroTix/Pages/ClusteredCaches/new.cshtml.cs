@@ -532,7 +532,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
 				if (StartManually == "1") {
 					nCache = new NCache(true, false);
-					nCache.Server = ClusterPort.ToString();
+					nCache.Server = Dns.GetHostName();
 					nCache.ConfigurationStatus = Status.Modified;
 					nCache.ConfiguredAt = NCacheConfigLocation.Local;
                     nCache.CacheType = CacheTopologyTypeEnum.Clustered;
@@ -541,9 +541,9 @@ namespace QuaroTix.Pages.ClusteredCaches
                     if ((nCache != null && nCache.CacheType == "clustered-cache")) {
 						if (EnableEvictionPolicy) {
 							Alachisoft.NCache.Management.EvictionPolicy evictionPolicy = new Alachisoft.NCache.Management.EvictionPolicy();
-							// The default policy is AbsoluteExpiration whatever EvictionPolicy is
-							// chosen; the choice only decides how Priority is set.
-							evictionPolicy.DefaultPolicy = EvictionTypes.AbsoluteExpiration;
+							// The default policy is the chosen EvictionPolicy; the choice also
+							// decides how Priority is set.
+							evictionPolicy.DefaultPolicy = EvictionPolicy;
 							switch (EvictionPolicy) {
 								case EvictionTypes.LFU:
 									// Enum.Parse is case-sensitive. It throws ArgumentException
@@ -605,7 +605,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 				
 				if (IsIndexOnDisk)
 				{
-					newConfiguration.IndexDir = String.Empty;
+					newConfiguration.IndexDir = IndexDirectory;
 				}
 
 				if (_enabledCacheLoggers != null && _enabledCacheLoggers.Count > 0)
@@ -638,7 +638,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 					newConfiguration.EnableRollback = EnableRollback;
 					newConfiguration.StoreName = StoreName;
 
-                    string idProvider = newConfiguration.ProviderInstance;
+                    string idProvider = ProviderInstance;
 					
 					Providers.DataSourceProvider datasource = Providers.GetDataSourceProvider(idProvider);
                     if (datasource != null && datasource.AdminInfo != null)
@@ -727,10 +727,10 @@ namespace QuaroTix.Pages.ClusteredCaches
 						newConfiguration.EnableReadThru = true;
 						newConfiguration.InsertLoaderName = AssemblyName;
 						newConfiguration.InsertLoaderClass = ClassName;
-						newConfiguration.LoaderParam1 = AssemblyName;
-						newConfiguration.LoaderParam2 = ClassName;
-						newConfiguration.LoaderParam3 = Parameter1;
-						newConfiguration.LoaderParam4 = Parameter2;
+						newConfiguration.LoaderParam1 = Parameter1;
+						newConfiguration.LoaderParam2 = Parameter2;
+						newConfiguration.LoaderParam3 = Parameter3;
+						newConfiguration.LoaderParam4 = Parameter4;
 						newConfiguration.LoaderArgs = "";
 						// Parameter3 to Parameter5 are joined with no separator, and null counts
 						// as empty. For example, "a", "b" and null give "ab".
