@@ -37,6 +37,7 @@ namespace QuaroTix.Pages.LocalCaches
 
         public string IsCacheRunning { get; set; }
       
+        [BindProperty]
         public string Server { get; set; }
         public string EditCacheName { get; set; }
         [BindProperty]
@@ -162,7 +163,7 @@ namespace QuaroTix.Pages.LocalCaches
             }
             if (pageType == "PREVIEW")
             {
-                storeName = !string.IsNullOrEmpty(_cacheCluster.Stores[CacheName]) ? _cacheCluster.Stores[CacheName] : "";
+                storeName = !string.IsNullOrEmpty(_cacheCluster.Stores[cache]) ? _cacheCluster.Stores[cache] : "";
                 if (string.IsNullOrEmpty(storeName))
                     storeName = CacheName;
             }
@@ -324,13 +325,13 @@ namespace QuaroTix.Pages.LocalCaches
                                         {
                                             deleteIndex = true;
                                             TempData["status"] = "DELETE_INDEXES_TRUE";
-                                            return new RedirectToPageResult("/Localcaches/edit" + CacheName + "?server=" + Server);
+                                            return new RedirectToPageResult("/Localcaches/edit/" + CacheName + "?server=" + Server);
                                         }
                                     }
                                 }
                             }
 
-                            res = _cacheCluster.CreateCache(maxSize, CacheName, indexDirectory, FieldListToIndex, FieldListToStore, FieldListToTokenize, AnalyzerTypeName, DefaultFieldName, deleteIndex, indexType, storeName, autostart, cacheTopologies, inMemoryFormat, Location, clusterName, clusterName, configCertificate, encryptionType, encryptionProviderString, encryptionKeyFileContents, compressionEnabled, int.Parse(compressionThreshold), cacheNotification, evictionPolicy, defaultPriority, cacheEvictionPercentage, cacheClenupInterval, cacheStart);
+                            res = _cacheCluster.CreateCache(maxSize, CacheName, indexDirectory, FieldListToIndex, FieldListToStore, FieldListToTokenize, AnalyzerTypeName, DefaultFieldName, deleteIndex, indexType, storeName, autostart, cacheTopologies, inMemoryFormat, Location, clusterName, clusterName, configCertificate, encryptionType, encryptionProviderString, encryptionKeyFileContents, compressionEnabled, int.Parse(compressionThreshold.Trim().Split(' ')[0]), cacheNotification, evictionPolicy, defaultPriority, cacheEvictionPercentage, cacheClenupInterval, cacheStart);
 
                             if (res != "")
                             {
