@@ -77,7 +77,8 @@ namespace Alachisoft.NCache.SetACLVISTA
                     proc.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
                     proc.Start();
 
-                    EventLog.WriteEntry(sSource, "Process Started::", EventLogEntryType.Warning, 234);
+                    if (!string.IsNullOrEmpty(sSource))
+                        EventLog.WriteEntry(sSource, "Process Started::", EventLogEntryType.Warning, 234);
                     // Waits until the script has exited, so the helper does not return before the
                     // permissions are set.
                     do
