@@ -108,12 +108,12 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             csvConfig.TextQualifier = "'";
             var operationFailedCount = 0;
             // Tries each server in turn and stops at the first that answers, grants read access to
-            // the folder and has the cache registered. Servers that cannot be contacted are
-            // skipped without counting as failures. A server that is contacted but rejects access
-            // counts as a failure.
+            // the folder and has the cache registered. A server that cannot be contacted, or is
+            // contacted but rejects access, counts as a failure.
             foreach (string server in serversList)
             {
                 NCacheRPCService cacheService = new NCacheRPCService(server);
+                cacheService.Port = NCache.Port;
                 try
                 {
                     cacheServer = cacheService.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
@@ -121,6 +121,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 catch (Exception e)
                 {
                     WriteVerbose($"NCache service could not be contacted on server.Due to: {e}");
+                    operationFailedCount++;
                     continue;
                 }
                 try
@@ -181,7 +182,8 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             if (cacheServer == null)
                 throw new Exception("NCache service could not be contacted on specified servers.");
 
-            // Aborts only when every server in the list failed the read-access step.
+            // Aborts when every server in the list could not be contacted or failed the
+            // read-access step.
             if (serversList.Count == operationFailedCount)
             {
                 return false;
