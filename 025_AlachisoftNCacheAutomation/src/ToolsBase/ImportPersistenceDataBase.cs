@@ -118,6 +118,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             foreach (object server in servers)
             {
                 NCacheRPCService ncacheservice = new NCacheRPCService(server.ToString());
+                ncacheservice.Port = this.NCache.Port;
                 try
                 {
                     cacheServer = ncacheservice.GetCacheServer(new TimeSpan(0, 0, 0, 30), true);
@@ -125,9 +126,10 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 }
                 catch (Exception ex)
                 {
-                    // A connection failure is written only as verbose output and is not counted in
+                    // A connection failure is written only as verbose output and is counted in
                     // FailedServeCount.
                     base.WriteVerbose(string.Format("NCache service could not be contacted on server.Due to: {0}", ex));
+                    FailedServeCount++;
                     continue;
                 }
 
