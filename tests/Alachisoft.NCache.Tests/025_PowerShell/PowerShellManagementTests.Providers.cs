@@ -200,5 +200,30 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
                 CacheConfigManager.RemoveConfiguration("loadcache");
             }
         }
+
+        [Fact]
+        public void CompactTypeOfAnUnknownClassIsNotReportedAsRemoved()
+        {
+            CacheConfigManager.SaveConfiguration(new CacheServerConfig
+            {
+                Name = "compactcache2",
+                CacheSettings = new CacheServerConfigSetting
+                {
+                    CompactSerialization = new Config.Dom.CompactSerialization { CompactClasses = new[] { new Config.Dom.CompactClass { ID = "3001", Name = "Shop.Product", Type = "net" } } }
+                }
+            }, true);
+            try
+            {
+                var (output, _) = Run("Remove-CompactType", On("compactcache2", ("Class", "Shop.Order")));
+
+                Assert.Contains("No related compact types have been found", output);
+                Assert.DoesNotContain("Successfully removed compact type.", output);
+                Assert.Equal("3001", Assert.Single(CacheConfigManager.GetConfiguredCache("compactcache2").CacheSettings.CompactSerialization.CompactClasses).ID);
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("compactcache2");
+            }
+        }
     }
 }
