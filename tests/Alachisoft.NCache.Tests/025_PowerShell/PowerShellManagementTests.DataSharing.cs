@@ -1,6 +1,7 @@
 using System.IO;
 using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Management;
+using Alachisoft.NCache.Tests.Management;
 using Xunit;
 
 namespace Alachisoft.NCache.Tests.PowerShellModule
@@ -59,6 +60,15 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             {
                 CacheConfigManager.RemoveConfiguration("unsharingCache");
             }
+        }
+
+        [Fact]
+        public void PortableTypesAreNotReportedAsRemovedWhenTheNodeCannotBeContacted()
+        {
+            var (output, errors) = Run("Remove-PortableType", ("CacheName", "unsharingCache"), ("Server", "127.0.0.1"), ("Port", ManagementServiceFixture.FreePort()));
+
+            Assert.Contains("NCache service could not be contacted on server.", errors);
+            Assert.DoesNotContain("Data sharing classes removed from configuration.", output);
         }
     }
 }
