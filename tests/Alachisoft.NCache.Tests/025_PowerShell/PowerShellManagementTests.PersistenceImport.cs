@@ -7,6 +7,7 @@ using Alachisoft.NCache.Config.NewDom;
 using Alachisoft.NCache.Management;
 using Alachisoft.NCache.PersistenceProviders;
 using Alachisoft.NCache.Runtime.DataPersistence;
+using Alachisoft.NCache.Tests.Management;
 using Xunit;
 
 namespace Alachisoft.NCache.Tests.PowerShellModule
@@ -49,6 +50,17 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             {
                 CacheConfigManager.RemoveConfiguration("persistimport");
             }
+        }
+
+        [Theory]
+        [InlineData("Export-NCacheNoSQLData")]
+        [InlineData("Import-NCacheNoSQLData")]
+        [InlineData("Import-NCachePersistenceData")]
+        public void PersistenceDataCmdletsCallTheNodeOnTheGivenPort(string command)
+        {
+            var (_, errors) = Run(command, ("CacheName", ManagementServiceFixture.CacheName), ("Servers", "127.0.0.1"), ("Port", ManagementServiceFixture.FreePort()), ("UNCPath", _fixture.Dir));
+
+            Assert.Contains("NCache service could not be contacted on specified servers.", errors);
         }
     }
 }
