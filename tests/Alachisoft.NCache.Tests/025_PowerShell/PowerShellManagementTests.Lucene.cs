@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Alachisoft.NCache.Common.DataStructures;
 using Alachisoft.NCache.Common.Extensibility.Client.RPC;
 using Alachisoft.NCache.Common.Extensibility.Server;
@@ -168,6 +169,20 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             var (_, errors) = Run("Import-LuceneIndex", ("Path", WriteBooks(10, 100)), ("CacheName", LuceneCache), ("Server", "127.0.0.1"));
 
             Assert.Contains(error, errors);
+        }
+
+        [Fact]
+        public void LuceneIndexImportOfAFolderWithoutAnIndexEndsWithTheSplittersError()
+        {
+            RegisterLuceneCache("distributed-lucene", 4);
+            string path = Directory.CreateDirectory(Path.Combine(_fixture.Dir, "noindex")).FullName;
+            File.WriteAllBytes(Path.Combine(path, "books.dat"), new byte[11 * 1024 * 1024]);
+
+            var import = Task.Run(() => Run("Import-LuceneIndex", ("Path", path), ("CacheName", LuceneCache), ("Server", "127.0.0.1")));
+
+            Assert.True(import.Wait(TimeSpan.FromMinutes(1)));
+            Assert.Contains("Usage: MultiPassIndexSplitter", import.Result.Errors);
+            Assert.DoesNotContain("successfully", import.Result.Output);
         }
     }
 }
