@@ -433,7 +433,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 }
                 else if (AccessLevel == Tools.Common.AccessLevelSecurity.Cache)
                 {
-                    CacheServerConfig cacheConfig = cacheServer.GetCacheConfiguration(CacheName);
+                    CacheServerConfig cacheConfig = cacheServer.GetCacheConfiguration(caches[0]);
                     if (cacheConfig.Security.Users != null && cacheConfig.Security.Users.Length != 0)
                     {
                         _dn = ToolsUtil.GetDNOfUser(cacheConfig.Security.Users[0]);
