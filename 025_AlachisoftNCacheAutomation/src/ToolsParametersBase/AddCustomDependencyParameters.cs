@@ -112,7 +112,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
             }
         }
 
-        [Parameter(Mandatory = true, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true,
+        [Parameter(Mandatory = true, ValueFromPipelineByPropertyName = true, ValueFromPipeline = false,
             HelpMessage = "Specifies the provider name.")]
         [CLIArgument("pn", "provider-name", "Specifies the provider name.", false, false)]
         public String ProviderName
@@ -144,7 +144,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         /// This property is backed by _deployAssemblyPath and reads as an empty string when not
         /// given.
         /// </summary>
-        [Parameter(Mandatory = false, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true,
+        [Parameter(Mandatory = false, ValueFromPipelineByPropertyName = true, ValueFromPipeline = false,
             HelpMessage = "Specifies the path of the assembly which will be configured as a startup loader. ")]
         [CLIArgument("dap", "dependent-assembly-path", "Specifies the dependent assembly path.", false, false)]
         public String DependentAssemblyPath
