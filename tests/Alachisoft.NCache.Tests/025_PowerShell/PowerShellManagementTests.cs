@@ -399,6 +399,31 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             }
         }
 
+        /// <summary>A node serving its management calls on another port than the install's: -Port reaches it.</summary>
+        [Fact]
+        public void PersistenceIsSuspendedAndResumedOnANodeAtTheGivenPort()
+        {
+            RegisterPersistedCache("portpersistedcache");
+            CacheServer node = new CacheServer();
+            node.StartCache(CacheConfigManager.ConfigFile, "portpersistedcache");
+            node.StartManagement(IPAddress.Parse("127.0.0.2"), 0);
+            try
+            {
+                var (suspended, suspendErrors) = Run("Suspend-NCacheDataPersistence", ("CacheName", "portpersistedcache"), ("Servers", "127.0.0.2"), ("Port", node.ManagementPort));
+                var (resumed, resumeErrors) = Run("Resume-NCacheDataPersistence", ("CacheName", "portpersistedcache"), ("Servers", "127.0.0.2"), ("Port", node.ManagementPort));
+
+                Assert.Equal("", suspendErrors + resumeErrors);
+                Assert.Contains("- 127.0.0.2: Successfully completed.", suspended);
+                Assert.Contains("- 127.0.0.2: Successfully completed.", resumed);
+            }
+            finally
+            {
+                node.StopManagement();
+                node.StopCache("portpersistedcache");
+                CacheConfigManager.RemoveConfiguration("portpersistedcache");
+            }
+        }
+
         [Fact]
         public void PersistenceOfACacheWithoutOneIsNotSuspended()
         {
