@@ -71,6 +71,33 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             }
         }
 
+        /// <summary>A node serving its management calls on another port than the install's, and no service on this machine at that port: -Port reaches the listed node.</summary>
+        [Fact]
+        public void NoSqlPersistenceIsSuspendedAndResumedOnANodeAtTheGivenPort()
+        {
+            RegisterPersistedCache("nosqlportcache");
+            File.WriteAllText(CacheConfigManager.ConfigFile, File.ReadAllText(CacheConfigManager.ConfigFile)
+                .Replace("cache-name=\"nosqlportcache\" store=\"distributed-cache-persistence\"", "cache-name=\"nosqlportcache\" store=\"nosql-database\""));
+            CacheServer node = new CacheServer();
+            node.StartCache(CacheConfigManager.ConfigFile, "nosqlportcache");
+            node.StartManagement(System.Net.IPAddress.Parse("127.0.0.2"), 0);
+            try
+            {
+                var (suspended, suspendErrors) = Run("Suspend-NCacheNoSQLDataPersistence", ("CacheName", "nosqlportcache"), ("Servers", "127.0.0.2"), ("Port", node.ManagementPort));
+                var (resumed, resumeErrors) = Run("Resume-NCacheNoSQLDataPersistence", ("CacheName", "nosqlportcache"), ("Servers", "127.0.0.2"), ("Port", node.ManagementPort));
+
+                Assert.Equal("", suspendErrors + resumeErrors);
+                Assert.Contains("- 127.0.0.2: Successfully completed.", suspended);
+                Assert.Contains("- 127.0.0.2: Successfully completed.", resumed);
+            }
+            finally
+            {
+                node.StopManagement();
+                node.StopCache("nosqlportcache");
+                CacheConfigManager.RemoveConfiguration("nosqlportcache");
+            }
+        }
+
         [Fact]
         public void NoSqlPersistenceCmdletsRefuseOtherCaches()
         {
@@ -160,6 +187,28 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             finally
             {
                 CacheConfigManager.RemoveConfiguration("encryptedcache");
+            }
+        }
+
+        /// <summary>A run without -Server goes to this machine's node, whatever server an earlier run named.</summary>
+        [Fact]
+        public void EncryptionIsRemovedOnThisMachinesNodeWhenNoServerIsGivenAfterARunThatGaveOne()
+        {
+            File.WriteAllText(CacheConfigManager.ConfigFile, File.ReadAllText(CacheConfigManager.ConfigFile).Replace("</configuration>",
+                "<cache-config cache-name=\"unnamedservercache\"><cache-settings inproc=\"False\"><storage type=\"heap\" cache-size=\"64\"/>" +
+                "<cache-topology topology=\"local-cache\"/></cache-settings></cache-config></configuration>"));
+            try
+            {
+                var (named, namedErrors) = Run("Disable-NCEncryption", ("CacheName", "unnamedservercache"), ("Server", "localhost"), ("Port", ServiceConfiguration.ManagementPort));
+                var (local, localErrors) = Run("Disable-NCEncryption", ("CacheName", "unnamedservercache"), ("Port", ServiceConfiguration.ManagementPort));
+
+                Assert.Equal("", namedErrors + localErrors);
+                Assert.Contains("for the cache server localhost.", named);
+                Assert.Contains("for the cache server 127.0.0.1.", local);
+            }
+            finally
+            {
+                CacheConfigManager.RemoveConfiguration("unnamedservercache");
             }
         }
 
