@@ -160,6 +160,38 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
         }
 
         [SlapdFact]
+        public void UserIsAddedToAndRemovedFromEachListedCachesUsers()
+        {
+            File.WriteAllText(CacheConfigManager.ConfigFile, File.ReadAllText(CacheConfigManager.ConfigFile).Replace("</configuration>",
+                "<cache-config cache-name=\"usercache2\"><cache-settings inproc=\"False\"><storage type=\"heap\" cache-size=\"64\"/>" +
+                "<cache-topology topology=\"local-cache\"/></cache-settings></cache-config></configuration>"));
+            string caches = ManagementServiceFixture.CacheName + ",usercache2";
+            using (var ldap = new SlapdServer())
+            {
+                EnableNodeSecurityForAlice(ldap);
+                try
+                {
+                    (string, object)[] parameters = { ("UserOrGroupName", SlapdServer.UserId), ("AccessLevel", "Cache"), ("CacheName", caches),
+                        ("Server", "127.0.0.1"), ("Port", ServiceConfiguration.ManagementPort), ("NodeAdminCredentials", Alice) };
+                    var (_, addErrors) = Run("Add-NCacheUserOrGroup", [.. parameters, ("UserOrGroupDN", AliceDn)]);
+                    var (_, removeErrors) = Run("Remove-NCacheUserOrGroup", parameters);
+
+                    Assert.Equal("", addErrors + removeErrors);
+                    Assert.Null(CacheConfigManager.GetConfiguredCache(ManagementServiceFixture.CacheName).CacheSettings.Security.Users);
+                    Assert.Null(CacheConfigManager.GetConfiguredCache("usercache2").CacheSettings.Security.Users);
+                    Assert.Null(CacheConfigManager.GetConfiguredCache(caches));
+                }
+                finally
+                {
+                    File.Delete(SecurityFile);
+                    RemoveCacheSecurity();
+                    CacheConfigManager.RemoveConfiguration("usercache2");
+                    CacheConfigManager.RemoveConfiguration(caches);
+                }
+            }
+        }
+
+        [SlapdFact]
         public void UserTheDirectoryDoesNotHaveIsNotAdded()
         {
             using (var ldap = new SlapdServer())
