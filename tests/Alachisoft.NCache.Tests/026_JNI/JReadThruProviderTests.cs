@@ -56,5 +56,13 @@ namespace Alachisoft.NCache.Tests.JNI
             Assert.Equal("java.lang.IllegalStateException: source down", error.Message);
             Assert.NotNull(provider.LoadFromSource("isbn-3"));
         }
+
+        [Fact]
+        public void JavaConstructorFailureIsThrownByTheWrapper()
+        {
+            var error = Assert.Throws<JThrowable>(() => new JReadThruProvider("test.CatalogReadThru$Offline"));
+
+            Assert.Equal("java.lang.IllegalStateException: source unreachable", error.Message);
+        }
     }
 }

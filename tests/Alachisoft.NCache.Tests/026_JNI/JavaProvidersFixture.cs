@@ -51,6 +51,10 @@ namespace Alachisoft.NCache.Tests.JNI
                 public ProviderDataStructureItem loadDataStructureFromSource(String key, DistributedDataStructureType type) { return null; }
 
                 public void close() { }
+
+                public static class Offline extends CatalogReadThru {
+                    public Offline() { throw new IllegalStateException("source unreachable"); }
+                }
             }
             """;
 
