@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Globalization;
 using Alachisoft.NCache.JNIBridge.JavaWrappers;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.DatasourceProviders;
@@ -23,6 +25,32 @@ namespace Alachisoft.NCache.Tests.JNI
             Assert.Equal(WriteOperationType.Update, result.Operation.OperationType);
             Assert.Equal(2, result.Operation.RetryCount);
             Assert.Equal("books", result.Operation.ProviderItem.Group);
+        }
+
+        [Fact]
+        public void NamedTagNumbersKeepTheirValueUnderACommaCulture()
+        {
+            using IWriteThruProvider provider = new JWriteThruProvider("test.RejectingWriteThru", "books");
+            provider.Init(null, "books");
+            var item = new ProviderCacheItem("row-7") { NamedTags = new NamedTagsDictionary() };
+            item.NamedTags.Add("price", 12.5m);
+            item.NamedTags.Add("weight", 0.25);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                OperationResult result = provider.WriteToDataSource(new WriteOperation("isbn-7", item, WriteOperationType.Add, 0));
+
+                var tags = new Hashtable();
+                foreach (DictionaryEntry tag in result.Operation.ProviderItem.NamedTags)
+                    tags[tag.Key] = tag.Value;
+                Assert.Equal(12.5m, tags["price"]);
+                Assert.Equal(0.25, tags["weight"]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }
