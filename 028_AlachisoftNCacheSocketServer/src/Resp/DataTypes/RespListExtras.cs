@@ -493,7 +493,11 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
 
             byte[] moved;
 
-            using (dt.Lock(source))
+            bool sameList = string.Equals(source, destination, StringComparison.Ordinal);
+            // Both keys are locked in ordinal order so that two opposite moves cannot deadlock.
+            bool sourceFirst = string.CompareOrdinal(source, destination) <= 0;
+            using (dt.Lock(sourceFirst ? source : destination))
+            using (sameList ? (IDisposable)null : dt.Lock(sourceFirst ? destination : source))
             {
                 int sourceCount = dt.Count(source, DistributedDataType.List);
                 // The source can be emptied between the existence check and taking the lock. In
@@ -523,7 +527,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
                 dt.ListPush(destination, new List<byte[]> { moved }, addLeft);
 
                 // after the push the source may have shifted
-                int removeAt = (string.Equals(source, destination, StringComparison.Ordinal) && addLeft)
+                int removeAt = (sameList && addLeft)
                     ? takeAt + 1 // pushing left shifted every index up
                     : takeAt;
 
