@@ -202,9 +202,11 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
                 dt.SetAdd(destination, new List<byte[]> { member });
             int removed;
             using (dt.Lock(source))
+            {
                 removed = dt.SetRemove(source, new List<byte[]> { member });
-            // A source emptied by the move is deleted, since empty sets do not stay as keys.
-            if (dt.Count(source, DistributedDataType.Set) == 0) dt.DeleteKey(source);
+                // A source emptied by the move is deleted, since empty sets do not stay as keys.
+                if (dt.Count(source, DistributedDataType.Set) == 0) dt.DeleteKey(source);
+            }
             writer.WriteInteger(removed > 0 ? 1 : 0);
             return RespCommandOutcome.Continue;
         }
