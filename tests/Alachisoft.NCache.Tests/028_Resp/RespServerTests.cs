@@ -46,6 +46,56 @@ namespace Alachisoft.NCache.Tests.Resp
         }
 
         [Fact]
+        public void SetXXReplacesAList()
+        {
+            string key = Key("setxx");
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal(1L, c.Call("RPUSH", key, "a"));
+                Assert.Equal("+OK", c.Call("SET", key, "v", "XX"));
+                Assert.Equal("v", c.Call("GET", key));
+            }
+        }
+
+        [Fact]
+        public void XAddAfterAHigherIdGeneratesTheNextId()
+        {
+            string st = Key("stream");
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal("99999999999999-5", c.Call("XADD", st, "99999999999999-5", "f", "a"));
+                Assert.Equal("99999999999999-6", c.Call("XADD", st, "*", "f", "b"));
+            }
+        }
+
+        [Fact]
+        public void XReadGroupWithBlockWaitsForANewEntry()
+        {
+            string st = Key("stream");
+            using (RespClient reader = _server.Connect())
+            using (RespClient writer = _server.Connect())
+            {
+                Assert.Equal("+OK", reader.Call("XGROUP", "CREATE", st, "g", "$", "MKSTREAM"));
+                Task add = Task.Run(() => { Thread.Sleep(300); writer.Call("XADD", st, "1-1", "f", "v"); });
+                object reply = reader.Call("XREADGROUP", "GROUP", "g", "c", "BLOCK", "5000", "STREAMS", st, ">");
+                add.Wait();
+                Assert.Equal(new object[] { new object[] { st, new object[] { new object[] { "1-1", new object[] { "f", "v" } } } } }, reply);
+            }
+        }
+
+        [Fact]
+        public void AppendsToNewKeysDoNotWaitForALock()
+        {
+            using (RespClient c = _server.Connect())
+            {
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                for (int i = 0; i < 4; i++)
+                    Assert.Equal(1L, c.Call("APPEND", Key("append"), "a"));
+                Assert.True(watch.ElapsedMilliseconds < 2000, watch.ElapsedMilliseconds + " ms");
+            }
+        }
+
+        [Fact]
         public void StringCommandsReadACounterAsItsNumber()
         {
             string key = Key("counter");
