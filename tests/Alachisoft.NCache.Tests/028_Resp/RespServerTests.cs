@@ -388,5 +388,48 @@ namespace Alachisoft.NCache.Tests.Resp
                 Assert.Contains("no cache host is running on this node", ready);
             }
         }
+
+        [Fact]
+        public void IncrByFloatOnACounterKeepsTheCounterOnOverflowAndItsExpiry()
+        {
+            string n = Key("ctr");
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal(1L, c.Call("INCR", n));
+                Assert.Equal(1L, c.Call("EXPIRE", n, "100"));
+                Assert.Equal("-ERR increment would produce NaN or Infinity", c.Call("INCRBYFLOAT", n, "inf"));
+                Assert.Equal("1", c.Call("GET", n));
+                Assert.Equal("2.5", c.Call("INCRBYFLOAT", n, "1.5"));
+                Assert.InRange((long)c.Call("TTL", n), 1L, 100L);
+            }
+        }
+
+        [Fact]
+        public void SetRangeKeepsTheExpiry()
+        {
+            string k = Key("str");
+            using (RespClient c = _server.Connect())
+            {
+                Assert.Equal("+OK", c.Call("SET", k, "hello", "EX", "100"));
+                Assert.Equal(5L, c.Call("SETRANGE", k, "0", "J"));
+                Assert.Equal("Jello", c.Call("GET", k));
+                Assert.InRange((long)c.Call("TTL", k), 1L, 100L);
+            }
+        }
+
+        [Fact]
+        public void RenamingAStringOntoAStreamLeavesNoStreamBehind()
+        {
+            string s = Key("str"), st = Key("stream");
+            using (RespClient c = _server.Connect())
+            {
+                c.Call("SET", s, "v");
+                Assert.Equal("1-1", c.Call("XADD", st, "1-1", "f", "a"));
+                Assert.Equal("+OK", c.Call("RENAME", s, st));
+                Assert.Equal("v", c.Call("GETDEL", st));
+                Assert.Equal(1L, c.Call("RPUSH", st, "x"));
+                Assert.Equal("+list", c.Call("TYPE", st));
+            }
+        }
     }
 }
