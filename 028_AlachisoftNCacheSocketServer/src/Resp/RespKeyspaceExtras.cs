@@ -962,7 +962,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
 
             // STORE replaces whatever the destination was, creating a list only for a
             // non-empty result (an empty one removes the key entirely).
-            dt.DeleteKey(store);
+            new RespStreamStore(dt).Delete(store);
             if (output.Count > 0)
             {
                 if (!dt.Ensure(store, DistributedDataType.List))
