@@ -5,6 +5,7 @@ using System.Text;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.SocketServer.Resp.Protocol;
 using Alachisoft.NCache.SocketServer.Resp.PubSub;
+using Alachisoft.NCache.SocketServer.Resp.Streams;
 
 namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
 {
@@ -58,7 +59,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
             // rather than present and empty.
             if (result.Count == 0)
             {
-                dt.DeleteKey(destination);
+                new RespStreamStore(dt).Delete(destination);
                 writer.WriteInteger(0);
                 return RespCommandOutcome.Continue;
             }
@@ -67,7 +68,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
             {
                 // This command family replaces its destination wholesale;
                 // a value that still cannot hold a set remains WRONGTYPE.
-                dt.DeleteKey(destination);
+                new RespStreamStore(dt).Delete(destination);
                 if (!dt.Ensure(destination, DistributedDataType.Set))
                     return WrongType(writer);
             }
