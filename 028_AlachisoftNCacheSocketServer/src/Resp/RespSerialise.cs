@@ -251,7 +251,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
 
             if (replace)
             {
-                dt.DeleteKey(key);
+                new RespStreamStore(dt).Delete(key);
             }
 
             if (!Rebuild(key, tag, blobs, gateway, dt, writer))
