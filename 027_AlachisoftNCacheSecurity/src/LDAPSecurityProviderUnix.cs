@@ -1193,6 +1193,8 @@ namespace Alachisoft.NCache.Security
             }
 
            
+            if (string.IsNullOrEmpty(userInformation.Password))
+                throw new LdapException("Password is empty.");
             if (string.IsNullOrEmpty(userInformation.UserDn))
             {
                 string domainName = GetDomainfromDN(newUserDn);
