@@ -2,6 +2,8 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
+using Alachisoft.NCache.Common;
 using Alachisoft.NCache.Common.Util;
 using Alachisoft.NCache.Security;
 using Alachisoft.NCache.Security.Util;
@@ -53,6 +55,31 @@ namespace Alachisoft.NCache.Tests.Security
 
             Assert.True(provider.VerifyUser(Alice(SlapdServer.Password), out _));
             Assert.False(provider.VerifyUser(Alice("wrong"), out _));
+        }
+
+        [SlapdFact]
+        public void AnEmptyPasswordSignsNoOneIn()
+        {
+            var provider = new LDAPSecurityProviderUnix();
+            provider.Initialize(null, "127.0.0.1", _ldap.Port);
+            var admins = new[] { new Group("CacheAdmins", "cn=CacheAdmins,dc=example,dc=com") };
+
+            Assert.NotNull(provider.AuthorizeUserUsingGroups(SlapdServer.UserId, SlapdServer.Password, admins, out _));
+            Assert.Null(provider.AuthorizeUserUsingGroups(SlapdServer.UserId, "", admins, out _));
+            Assert.Throws<LdapForNet.LdapException>(() => provider.VerifyUser(Alice(""), out _));
+        }
+
+        [SlapdFact]
+        public void GroupsNestedInALoopAreWalkedOnce()
+        {
+            var provider = new LDAPSecurityProviderUnix();
+            provider.Initialize(null, "127.0.0.1", _ldap.Port);
+
+            Group found = provider.AuthorizeUserUsingGroups(SlapdServer.UserId, SlapdServer.Password, new[] { new Group("Auditors", "cn=Auditors,dc=example,dc=com") }, out _);
+            Assert.Equal("Auditors", found.Id);
+            var walk = Task.Run(() => provider.AuthorizeUserUsingGroups(SlapdServer.UserId, SlapdServer.Password, new[] { new Group("Owners", "cn=Owners,dc=example,dc=com") }, out _));
+            Assert.True(walk.Wait(TimeSpan.FromSeconds(30)), "The walk through the membership loop did not end.");
+            Assert.Null(walk.Result);
         }
 
         [SlapdFact]

@@ -23,6 +23,8 @@ namespace Alachisoft.NCache.Tests.Security
     /// DNs as simple-bind names while the provider binds as "UserId@domain" (an AD principal name), so
     /// alice's password sits on an entry named that way, beside her account entry. Her account name
     /// (sAMAccountName) is that same sign-in name, as in a directory where the bind name is name@domain.
+    /// As Active Directory does, it takes a name with an empty password as an anonymous bind. Alice is
+    /// also in Operators, and Operators and Auditors are members of each other.
     /// </summary>
     public sealed class SlapdServer : IDisposable
     {
@@ -52,12 +54,27 @@ sn: Alice
 sAMAccountName: uid=alice
 objectCategory: person
 memberOf: cn=CacheAdmins,dc=example,dc=com
+memberOf: CN=Operators,dc=example,dc=com
 
 dn: uid=alice@example.com
 objectClass: account
 objectClass: simpleSecurityObject
 uid: alice@example.com
 userPassword: alice-pw
+
+dn: cn=Operators,dc=example,dc=com
+objectClass: organizationalRole
+objectClass: user
+cn: Operators
+sAMAccountName: Operators
+memberOf: CN=Auditors,dc=example,dc=com
+
+dn: cn=Auditors,dc=example,dc=com
+objectClass: organizationalRole
+objectClass: user
+cn: Auditors
+sAMAccountName: Auditors
+memberOf: CN=Operators,dc=example,dc=com
 ";
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "slapd-" + Guid.NewGuid().ToString("N"));
@@ -76,6 +93,7 @@ include {_dir}/ad.schema
 pidfile {_dir}/slapd.pid
 modulepath /usr/lib/ldap
 moduleload back_mdb
+allow bind_anon_dn
 database mdb
 suffix """"
 directory {_dir}/db
