@@ -43,11 +43,11 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         }
 
         /// <summary>
-        /// This parameter shares position 0 and the "k"/"key" CLI names and help text with Key, so
-        /// the two can collide when bound by position or by short name.
+        /// This parameter shares the "k"/"key" CLI names and help text with Key, so the two can
+        /// collide when bound by short name.
         /// </summary>
         [Parameter(
-            Position = 0,
+            Position = 1,
             Mandatory = false,
             ValueFromPipelineByPropertyName = true,
             ValueFromPipeline = true,
@@ -65,7 +65,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
         /// Set Server Name
         /// </summary>
         [Parameter(
-            Position = 0,
+            Position = 2,
             Mandatory = false,
             ValueFromPipelineByPropertyName = true,
             ValueFromPipeline = true,

@@ -55,7 +55,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
             set { _key = value; }
         }
 
-        [Parameter(Position = 0, Mandatory = false, HelpMessage = "Environment name for which the machine is being activated should be specified here. Only required at the time of activation/re-activation.")]
+        [Parameter(Position = 1, Mandatory = false, HelpMessage = "Environment name for which the machine is being activated should be specified here. Only required at the time of activation/re-activation.")]
         [ValidateNotNullOrEmpty()]
         [CLIArgument("", "environment", "Environment name for which the machine is being activated should be specified here. Only required at the time of activation/re-activation.", null, false)]
         public string Environment
@@ -73,7 +73,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
             set { _installType = value; }
         }
 
-        [Parameter(Position = 0, Mandatory = false, HelpMessage = "Number of client licenses that need to be activated with the specified environment. Only required at the time of activation/re-activation for Client-Server (Containerized) licensing.")]
+        [Parameter(Position = 2, Mandatory = false, HelpMessage = "Number of client licenses that need to be activated with the specified environment. Only required at the time of activation/re-activation for Client-Server (Containerized) licensing.")]
         [ValidateNotNullOrEmpty()]
         [CLIArgument("", "clients", "Number of client licenses that need to be activated with the specified environment. Only required at the time of activation/re-activation for Client-Server (Containerized) licensing.", null, false)]
         public int Clients
@@ -82,7 +82,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
             set { _clients = value; }
         }
 
-        [Parameter(Position = 0, Mandatory = false, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true, HelpMessage = "Specifies a server name where the NCache service is running. The default is the local machine.")]
+        [Parameter(Position = 3, Mandatory = false, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true, HelpMessage = "Specifies a server name where the NCache service is running. The default is the local machine.")]
         [ValidateNotNullOrEmpty()]
         [CLIArgument("s", "server", "Specifies a server name where the NCache service is running. The default is the local machine.", null, false)]
         public string Server
@@ -99,7 +99,7 @@ namespace Alachisoft.NCache.Automation.ToolsParametersBase
             set { _managementPort = value; }
         }
 
-        [Parameter(Position = 0, Mandatory = false, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true, HelpMessage = "Auth Code provided by Alachisoft support department for offline activation.")]
+        [Parameter(Position = 4, Mandatory = false, ValueFromPipelineByPropertyName = true, ValueFromPipeline = true, HelpMessage = "Auth Code provided by Alachisoft support department for offline activation.")]
         [CLIArgument("ac", "auth-code", "Auth Code provided by Alachisoft support department for offline activation.", false, false)]
         public string AuthCode
         {
