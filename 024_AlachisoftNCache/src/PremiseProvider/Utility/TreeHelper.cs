@@ -1562,7 +1562,7 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
                         retVal = "java.lang.Byte[]";
                         break;
                     case "char[]":
-                        retVal = "java.lang.Char[]";
+                        retVal = "java.lang.Character[]";
                         break;
                     case "boolean[]":
                         retVal = "java.lang.Boolean[]";
