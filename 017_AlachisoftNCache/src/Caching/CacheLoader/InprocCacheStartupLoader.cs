@@ -185,21 +185,8 @@ namespace Alachisoft.NCache.Caching.CacheLoader
                             }
                         }
 
-                        if (_cacheLoader != null)
-                        {
-                            try
-                            {
-                                _cacheLoader.Dispose();
-                            }
-                            catch (Exception exc)
-                            {
-                                if (NCacheLog != null && NCacheLog.IsErrorEnabled)
-                                {
-                                    NCacheLog.Error("CacheStartupLoader.Initialize()", exc.ToString());
-                                }
-                            }
-                            _cacheLoader = null;
-                        }
+                        // A loader made by an earlier run is disposed before the new one is made.
+                        ((IDisposable)this).Dispose();
                         if (connectorAssembly != null)
                             _cacheLoader = (ICacheLoader)connectorAssembly.CreateInstance(fullName);
                         if (_cacheLoader == null)
