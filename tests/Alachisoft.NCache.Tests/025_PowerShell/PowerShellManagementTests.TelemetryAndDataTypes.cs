@@ -78,24 +78,7 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             RegisterPersistedCache("nosqlportcache");
             File.WriteAllText(CacheConfigManager.ConfigFile, File.ReadAllText(CacheConfigManager.ConfigFile)
                 .Replace("cache-name=\"nosqlportcache\" store=\"distributed-cache-persistence\"", "cache-name=\"nosqlportcache\" store=\"nosql-database\""));
-            CacheServer node = new CacheServer();
-            node.StartCache(CacheConfigManager.ConfigFile, "nosqlportcache");
-            node.StartManagement(System.Net.IPAddress.Parse("127.0.0.2"), 0);
-            try
-            {
-                var (suspended, suspendErrors) = Run("Suspend-NCacheNoSQLDataPersistence", ("CacheName", "nosqlportcache"), ("Servers", "127.0.0.2"), ("Port", node.ManagementPort));
-                var (resumed, resumeErrors) = Run("Resume-NCacheNoSQLDataPersistence", ("CacheName", "nosqlportcache"), ("Servers", "127.0.0.2"), ("Port", node.ManagementPort));
-
-                Assert.Equal("", suspendErrors + resumeErrors);
-                Assert.Contains("- 127.0.0.2: Successfully completed.", suspended);
-                Assert.Contains("- 127.0.0.2: Successfully completed.", resumed);
-            }
-            finally
-            {
-                node.StopManagement();
-                node.StopCache("nosqlportcache");
-                CacheConfigManager.RemoveConfiguration("nosqlportcache");
-            }
+            SuspendAndResumeOnANodeAtTheGivenPort("nosqlportcache", "Suspend-NCacheNoSQLDataPersistence", "Resume-NCacheNoSQLDataPersistence");
         }
 
         [Fact]

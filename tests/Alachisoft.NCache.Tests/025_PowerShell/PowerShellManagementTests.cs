@@ -404,13 +404,19 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
         public void PersistenceIsSuspendedAndResumedOnANodeAtTheGivenPort()
         {
             RegisterPersistedCache("portpersistedcache");
+            SuspendAndResumeOnANodeAtTheGivenPort("portpersistedcache", "Suspend-NCacheDataPersistence", "Resume-NCacheDataPersistence");
+        }
+
+        /// <summary>Starts the cache on a node whose management listens on 127.0.0.2 at a port of its own, then suspends and resumes its persistence there with -Port.</summary>
+        private void SuspendAndResumeOnANodeAtTheGivenPort(string cacheName, string suspendCmdlet, string resumeCmdlet)
+        {
             CacheServer node = new CacheServer();
-            node.StartCache(CacheConfigManager.ConfigFile, "portpersistedcache");
+            node.StartCache(CacheConfigManager.ConfigFile, cacheName);
             node.StartManagement(IPAddress.Parse("127.0.0.2"), 0);
             try
             {
-                var (suspended, suspendErrors) = Run("Suspend-NCacheDataPersistence", ("CacheName", "portpersistedcache"), ("Servers", "127.0.0.2"), ("Port", node.ManagementPort));
-                var (resumed, resumeErrors) = Run("Resume-NCacheDataPersistence", ("CacheName", "portpersistedcache"), ("Servers", "127.0.0.2"), ("Port", node.ManagementPort));
+                var (suspended, suspendErrors) = Run(suspendCmdlet, ("CacheName", cacheName), ("Servers", "127.0.0.2"), ("Port", node.ManagementPort));
+                var (resumed, resumeErrors) = Run(resumeCmdlet, ("CacheName", cacheName), ("Servers", "127.0.0.2"), ("Port", node.ManagementPort));
 
                 Assert.Equal("", suspendErrors + resumeErrors);
                 Assert.Contains("- 127.0.0.2: Successfully completed.", suspended);
@@ -419,8 +425,8 @@ namespace Alachisoft.NCache.Tests.PowerShellModule
             finally
             {
                 node.StopManagement();
-                node.StopCache("portpersistedcache");
-                CacheConfigManager.RemoveConfiguration("portpersistedcache");
+                node.StopCache(cacheName);
+                CacheConfigManager.RemoveConfiguration(cacheName);
             }
         }
 
