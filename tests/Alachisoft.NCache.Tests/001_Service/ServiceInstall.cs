@@ -56,14 +56,8 @@ namespace Alachisoft.NCache.Tests.Service
             Environment.SetEnvironmentVariable("NCACHE_INSTALL_DIR", Dir);
         }
 
-        public static int FreePort()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
+        /// <summary>A free port that no other test is handed (see <see cref="Cluster.PartitionOfReplicasTests.FreePortPair"/>).</summary>
+        public static int FreePort() => Cluster.PartitionOfReplicasTests.FreePortPair();
 
         /// <summary>Sends one RESP command on the stream and returns the reply's text up to its end.</summary>
         public static string Resp(Stream stream, params string[] parts)

@@ -34,17 +34,27 @@ namespace Alachisoft.NCache.Tests.Cluster
                 "</servers></cache-deployment></cache-config></configuration>";
         }
 
-        /// <summary>A port free on both hosts, with the next one free too (the replica's).</summary>
+        /// <summary>Ports handed out in this run: test classes run side by side, and no two members get the same port.</summary>
+        private static readonly System.Collections.Generic.HashSet<int> HandedOut = new System.Collections.Generic.HashSet<int>();
+
+        /// <summary>
+        /// A port free on both hosts, with the next one free too (the replica's). It is taken below the
+        /// system's ephemeral range, so no connection of another test takes it before the member listens.
+        /// </summary>
         internal static int FreePortPair()
         {
             while (true)
             {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                if (port < 65000 && new[] { port, port + 1 }.All(p => Free(IPAddress.Loopback, p) && Free(IPAddress.Parse("127.0.0.2"), p)))
+                int port = Random.Shared.Next(20000, 32766);
+                lock (HandedOut)
+                {
+                    if (HandedOut.Contains(port) || HandedOut.Contains(port + 1) ||
+                        !new[] { port, port + 1 }.All(p => Free(IPAddress.Loopback, p) && Free(IPAddress.Parse("127.0.0.2"), p)))
+                        continue;
+                    HandedOut.Add(port);
+                    HandedOut.Add(port + 1);
                     return port;
+                }
             }
         }
 

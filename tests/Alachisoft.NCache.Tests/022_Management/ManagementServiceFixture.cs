@@ -48,14 +48,8 @@ namespace Alachisoft.NCache.Tests.Management
             Server.StartManagement(ServiceConfiguration.LoadBindToClusterIp(), ServiceConfiguration.ManagementPort);
         }
 
-        public static int FreePort()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
+        /// <summary>A free port that no other test is handed (see <see cref="Cluster.PartitionOfReplicasTests.FreePortPair"/>).</summary>
+        public static int FreePort() => Cluster.PartitionOfReplicasTests.FreePortPair();
 
         public void Dispose()
         {

@@ -88,14 +88,8 @@ namespace Alachisoft.NCache.Tests.Resp
                 "\" bind-ip=\"127.0.0.1\"/></resp-servers></configuration>");
         }
 
-        public static int FreePort()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
+        /// <summary>A free port that no other test is handed (see <see cref="Cluster.PartitionOfReplicasTests.FreePortPair"/>).</summary>
+        public static int FreePort() => Cluster.PartitionOfReplicasTests.FreePortPair();
 
         public void Dispose()
         {
