@@ -36,6 +36,11 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
             if (!dt.Ensure(key, DistributedDataType.Counter))
                 return AdoptStringAsCounter(dt, key, delta, writer);
 
+            return AddToCounter(dt, key, delta, writer);
+        }
+
+        private static RespCommandOutcome AddToCounter(RespDataTypeGateway dt, string key, long delta, RespWriter writer)
+        {
             try
             {
                 writer.WriteInteger(dt.CounterAdd(key, delta));
@@ -58,11 +63,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
                 byte[] current = dt.GetString(key);
                 // Another INCR may have made the key a counter while this one waited for the lock.
                 if (current == null && dt.Exists(key, DistributedDataType.Counter, out _))
-                {
-                    try { writer.WriteInteger(dt.CounterAdd(key, delta)); }
-                    catch (OverflowException) { writer.WriteError("ERR increment or decrement would overflow"); }
-                    return RespCommandOutcome.Continue;
-                }
+                    return AddToCounter(dt, key, delta, writer);
                 if (current == null)
                     return WrongType(writer);
 
