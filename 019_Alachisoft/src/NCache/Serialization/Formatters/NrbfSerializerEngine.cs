@@ -17,7 +17,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
         // Fields
         // ----------------------------------------------------------------
 
-        private readonly NrbfWriter _w;
+        private readonly NrbfWriter _writer;
         private readonly ISurrogateSelector? _surrogates;
         private readonly SerializationBinder? _binder;
         private readonly StreamingContext _context;
@@ -48,7 +48,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
             SerializationBinder? binder,
             StreamingContext context)
         {
-            _w = writer;
+            _writer = writer;
             _surrogates = surrogates;
             _binder = binder;
             _context = context;
@@ -66,7 +66,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
             WriteObject(graph, isRoot: true);
             while (_laterArrays.Count > 0)
                 WriteArray(_laterArrays.Dequeue());
-            _w.WriteRecordType(RecordType.MessageEnd);
+            _writer.WriteRecordType(RecordType.MessageEnd);
         }
 
         // ----------------------------------------------------------------
@@ -75,11 +75,11 @@ namespace Alachisoft.NCache.Serialization.Formatters
 
         private void WriteStreamHeader()
         {
-            _w.WriteRecordType(RecordType.SerializedStreamHeader);
-            _w.WriteInt32(1); // RootId
-            _w.WriteInt32(1); // HeaderId
-            _w.WriteInt32(1); // MajorVersion
-            _w.WriteInt32(0); // MinorVersion
+            _writer.WriteRecordType(RecordType.SerializedStreamHeader);
+            _writer.WriteInt32(1); // RootId
+            _writer.WriteInt32(1); // HeaderId
+            _writer.WriteInt32(1); // MajorVersion
+            _writer.WriteInt32(0); // MinorVersion
         }
 
         // ----------------------------------------------------------------
@@ -92,7 +92,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
             // never takes up an object ID.
             if (obj == null)
             {
-                _w.WriteRecordType(RecordType.ObjectNull);
+                _writer.WriteRecordType(RecordType.ObjectNull);
                 return;
             }
 
@@ -106,10 +106,10 @@ namespace Alachisoft.NCache.Serialization.Formatters
                 // _objectIds, so the same Type written twice produces two string records, not one
                 // record and a reference.
                 int typeId = AssignId(obj);
-                _w.WriteRecordType(RecordType.BinaryObjectString);
-                _w.WriteInt32(typeId);
+                _writer.WriteRecordType(RecordType.BinaryObjectString);
+                _writer.WriteInt32(typeId);
                 // Sentinel: \x01RuntimeType:<assembly-qualified-name>
-                _w.WriteLengthPrefixedString(
+                _writer.WriteLengthPrefixedString(
                     "\x01RuntimeType:" +
                     (typeObj.AssemblyQualifiedName ?? typeObj.FullName ?? typeObj.Name));
                 return;
@@ -121,9 +121,9 @@ namespace Alachisoft.NCache.Serialization.Formatters
                 // Boxed primitives are written inline by value and get no ID, so equal primitives
                 // are never shared through references.
                 TypeHelpers.TryGetPrimitiveType(type, out PrimitiveType pt);
-                _w.WriteRecordType(RecordType.MemberPrimitiveTyped);
-                _w.WritePrimitiveType(pt);
-                _w.WritePrimitiveValue(pt, obj);
+                _writer.WriteRecordType(RecordType.MemberPrimitiveTyped);
+                _writer.WritePrimitiveType(pt);
+                _writer.WritePrimitiveValue(pt, obj);
                 return;
             }
 
@@ -139,9 +139,9 @@ namespace Alachisoft.NCache.Serialization.Formatters
                 }
 
                 int strId = AssignId(obj);
-                _w.WriteRecordType(RecordType.BinaryObjectString);
-                _w.WriteInt32(strId);
-                _w.WriteLengthPrefixedString((string)obj);
+                _writer.WriteRecordType(RecordType.BinaryObjectString);
+                _writer.WriteInt32(strId);
+                _writer.WriteLengthPrefixedString((string)obj);
                 return;
             }
 
@@ -167,8 +167,8 @@ namespace Alachisoft.NCache.Serialization.Formatters
 
         private void WriteReference(int objectId)
         {
-            _w.WriteRecordType(RecordType.MemberReference);
-            _w.WriteInt32(objectId);
+            _writer.WriteRecordType(RecordType.MemberReference);
+            _writer.WriteInt32(objectId);
         }
 
         // ----------------------------------------------------------------
@@ -246,26 +246,26 @@ namespace Alachisoft.NCache.Serialization.Formatters
 
             // Write object header
             if (isSystemClass)
-                _w.WriteRecordType(RecordType.SystemClassWithMembersAndTypes);
+                _writer.WriteRecordType(RecordType.SystemClassWithMembersAndTypes);
             else
-                _w.WriteRecordType(RecordType.ClassWithMembersAndTypes);
+                _writer.WriteRecordType(RecordType.ClassWithMembersAndTypes);
 
-            _w.WriteInt32(objectId);
-            _w.WriteLengthPrefixedString(TypeHelpers.GetTypeName(type));
-            _w.WriteInt32(memberNames.Length);
+            _writer.WriteInt32(objectId);
+            _writer.WriteLengthPrefixedString(TypeHelpers.GetTypeName(type));
+            _writer.WriteInt32(memberNames.Length);
 
             foreach (var name in memberNames)
-                _w.WriteLengthPrefixedString(name);
+                _writer.WriteLengthPrefixedString(name);
 
             foreach (var bt in binaryTypes)
-                _w.WriteBinaryType(bt);
+                _writer.WriteBinaryType(bt);
 
             WriteBinaryTypeInfos(binaryTypes, typeInfos);
 
             // Only ClassWithMembersAndTypes has a trailing library ID. The system variant leaves
             // it out, so libId is only used when this is not a system class.
             if (!isSystemClass)
-                _w.WriteInt32(libId);
+                _writer.WriteInt32(libId);
 
             // Write member values. The format has no array inline in a class: a field's array is referred to and
             // written later (an ISerializable's too, its fixups filling its SerializationInfo; not a struct's or a
@@ -313,20 +313,20 @@ namespace Alachisoft.NCache.Serialization.Formatters
                 {
                     case BinaryType.Primitive:
                     case BinaryType.PrimitiveArray:
-                        _w.WritePrimitiveType((PrimitiveType)typeInfos[i]);
+                        _writer.WritePrimitiveType((PrimitiveType)typeInfos[i]);
                         break;
 
                     case BinaryType.SystemClass:
-                        _w.WriteLengthPrefixedString((string)typeInfos[i]);
+                        _writer.WriteLengthPrefixedString((string)typeInfos[i]);
                         break;
 
                     case BinaryType.Class:
                         {
                             var t = (Type)typeInfos[i];
-                            _w.WriteLengthPrefixedString(TypeHelpers.GetTypeName(t));
+                            _writer.WriteLengthPrefixedString(TypeHelpers.GetTypeName(t));
                             // This is expected to find an existing ID, because
                             // PredeclareClassTypeInfoLibraries already ran for these same entries.
-                            _w.WriteInt32(EnsureLibrary(t));
+                            _writer.WriteInt32(EnsureLibrary(t));
                             break;
                         }
                 }
@@ -337,7 +337,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
         {
             if (value == null)
             {
-                _w.WriteRecordType(RecordType.ObjectNull);
+                _writer.WriteRecordType(RecordType.ObjectNull);
                 return;
             }
 
@@ -348,7 +348,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
                 // goes through WriteObject, which writes its own record.
                 case
                 BinaryType.Primitive:
-                    _w.WritePrimitiveValue((PrimitiveType)typeInfo, value);
+                    _writer.WritePrimitiveValue((PrimitiveType)typeInfo, value);
                     break;
 
                 default:
@@ -375,23 +375,23 @@ namespace Alachisoft.NCache.Serialization.Formatters
                 && TypeHelpers.TryGetPrimitiveType(elemType, out var pt)
                 && pt != PrimitiveType.String)
             {
-                _w.WriteRecordType(RecordType.ArraySinglePrimitive);
-                _w.WriteInt32(arrId);
-                _w.WriteInt32(arr.Length);
-                _w.WritePrimitiveType(pt);
+                _writer.WriteRecordType(RecordType.ArraySinglePrimitive);
+                _writer.WriteInt32(arrId);
+                _writer.WriteInt32(arr.Length);
+                _writer.WritePrimitiveType(pt);
                 // Elements of a primitive array are written as raw values, with no per-element
                 // records.
                 foreach (var elem in arr)
-                    _w.WritePrimitiveValue(pt, elem);
+                    _writer.WritePrimitiveValue(pt, elem);
                 return;
             }
 
             // Fast path: single-dim zero-based string array
             if (rank == 1 && arr.GetLowerBound(0) == 0 && elemType == typeof(string))
             {
-                _w.WriteRecordType(RecordType.ArraySingleString);
-                _w.WriteInt32(arrId);
-                _w.WriteInt32(arr.Length);
+                _writer.WriteRecordType(RecordType.ArraySingleString);
+                _writer.WriteInt32(arrId);
+                _writer.WriteInt32(arr.Length);
                 // String elements go through WriteObject, so a null element becomes ObjectNull and
                 // a repeated string instance becomes a MemberReference.
                 foreach (var elem in arr)
@@ -402,9 +402,9 @@ namespace Alachisoft.NCache.Serialization.Formatters
             // Fast path: single-dim zero-based object[]
             if (rank == 1 && arr.GetLowerBound(0) == 0 && elemType == typeof(object))
             {
-                _w.WriteRecordType(RecordType.ArraySingleObject);
-                _w.WriteInt32(arrId);
-                _w.WriteInt32(arr.Length);
+                _writer.WriteRecordType(RecordType.ArraySingleObject);
+                _writer.WriteInt32(arrId);
+                _writer.WriteInt32(arr.Length);
                 foreach (var elem in arr)
                     WriteObject(elem);
                 return;
@@ -412,8 +412,8 @@ namespace Alachisoft.NCache.Serialization.Formatters
 
             // General inline BinaryArray
             if (TypeHelpers.GetBinaryType(elemType, out var libInfo) == BinaryType.Class) EnsureLibrary((Type)libInfo);
-            _w.WriteRecordType(RecordType.BinaryArray);
-            _w.WriteInt32(arrId);
+            _writer.WriteRecordType(RecordType.BinaryArray);
+            _writer.WriteInt32(arrId);
 
             // Offset variants are used only when some dimension has a nonzero lower bound. In that
             // case the lower bounds are written after the lengths, one per dimension.
@@ -422,17 +422,17 @@ namespace Alachisoft.NCache.Serialization.Formatters
                 ? hasOffset ? BinaryArrayType.SingleOffset : BinaryArrayType.Single
                 : hasOffset ? BinaryArrayType.RectangularOffset : BinaryArrayType.Rectangular;
 
-            _w.WriteByte((byte)arrayType);
-            _w.WriteInt32(rank);
+            _writer.WriteByte((byte)arrayType);
+            _writer.WriteInt32(rank);
             for (int d = 0; d < rank; d++)
-                _w.WriteInt32(arr.GetLength(d));
+                _writer.WriteInt32(arr.GetLength(d));
             if (hasOffset)
                 for (int d = 0; d < rank; d++)
-                    _w.WriteInt32(arr.GetLowerBound(d));
+                    _writer.WriteInt32(arr.GetLowerBound(d));
 
             TypeHelpers.GetBinaryType(elemType, out var elemInfo);
             BinaryType elemBT = TypeHelpers.GetBinaryType(elemType, out var elemTypeInfo);
-            _w.WriteBinaryType(elemBT);
+            _writer.WriteBinaryType(elemBT);
             // The element type info is written right after the element's binary type and before
             // any element value.
             WriteSingleBinaryTypeInfo(elemBT, elemInfo);
@@ -447,16 +447,16 @@ namespace Alachisoft.NCache.Serialization.Formatters
             {
                 case BinaryType.Primitive:
                 case BinaryType.PrimitiveArray:
-                    _w.WritePrimitiveType((PrimitiveType)typeInfo);
+                    _writer.WritePrimitiveType((PrimitiveType)typeInfo);
                     break;
                 case BinaryType.SystemClass:
-                    _w.WriteLengthPrefixedString((string)typeInfo);
+                    _writer.WriteLengthPrefixedString((string)typeInfo);
                     break;
                 case BinaryType.Class:
                     {
                         var t = (Type)typeInfo;
-                        _w.WriteLengthPrefixedString(TypeHelpers.GetTypeName(t));
-                        _w.WriteInt32(EnsureLibrary(t));
+                        _writer.WriteLengthPrefixedString(TypeHelpers.GetTypeName(t));
+                        _writer.WriteInt32(EnsureLibrary(t));
                         break;
                     }
             }
@@ -476,9 +476,9 @@ namespace Alachisoft.NCache.Serialization.Formatters
             // two types from one assembly share one ID, and a second assembly gets the next free ID.
             int libId = _nextId++;
             _libraryIds[assemblyStr] = libId;
-            _w.WriteRecordType(RecordType.BinaryLibrary);
-            _w.WriteInt32(libId);
-            _w.WriteLengthPrefixedString(assemblyStr);
+            _writer.WriteRecordType(RecordType.BinaryLibrary);
+            _writer.WriteInt32(libId);
+            _writer.WriteLengthPrefixedString(assemblyStr);
             return libId;
         }
 

@@ -13,7 +13,7 @@ namespace Alachisoft.NCache.Serialization.Formatters.Wire;
 /// </summary>
 internal sealed class NrbfDeserializerEngine
 {
-    private readonly NrbfReader _r;
+    private readonly NrbfReader _reader;
     private readonly ISurrogateSelector _surrogates;
     private readonly SerializationBinder? _binder;
     private readonly StreamingContext _context;
@@ -64,7 +64,7 @@ internal sealed class NrbfDeserializerEngine
     internal NrbfDeserializerEngine(NrbfReader reader, ISurrogateSelector? surrogates,
         SerializationBinder? binder, StreamingContext context)
     {
-        _r = reader;
+        _reader = reader;
         _surrogates = surrogates;
         _binder = binder;
         _context = context;
@@ -82,7 +82,7 @@ internal sealed class NrbfDeserializerEngine
         SerializationBinder? binder, StreamingContext context,
         Dictionary<int, object?> sharedObjects)
     {
-        _r = reader;
+        _reader = reader;
         _surrogates = surrogates;
         _binder = binder;
         _context = context;
@@ -109,7 +109,7 @@ internal sealed class NrbfDeserializerEngine
         while (true)
         {
             RecordType rt;
-            try { rt = _r.ReadRecordType(); }
+            try { rt = _reader.ReadRecordType(); }
             catch (EndOfStreamException)
             {
                 Log("Deserialize() EndOfStreamException reading RecordType — goto done");
@@ -127,7 +127,7 @@ internal sealed class NrbfDeserializerEngine
 
                     case RecordType.SerializedStreamHeader:
                         // Consume and ignore — should not appear twice
-                        _r.ReadInt32(); _r.ReadInt32(); _r.ReadInt32(); _r.ReadInt32();
+                        _reader.ReadInt32(); _reader.ReadInt32(); _reader.ReadInt32(); _reader.ReadInt32();
                         break;
 
                     case RecordType.BinaryLibrary:
@@ -163,8 +163,8 @@ internal sealed class NrbfDeserializerEngine
 
                     case RecordType.BinaryObjectString:
                     {
-                        int strId = _r.ReadInt32();
-                        string str = _r.ReadLengthPrefixedString();
+                        int strId = _reader.ReadInt32();
+                        string str = _reader.ReadLengthPrefixedString();
                         var _ = DecodeStringValue(strId, str);
                         if (rootId < 0) rootId = strId;
                         break;
@@ -205,8 +205,8 @@ internal sealed class NrbfDeserializerEngine
                     case RecordType.MemberPrimitiveTyped:
                     {
                         // Top-level member-only primitive (e.g. stream that is just boxed primitive)
-                        var pt = _r.ReadPrimitiveType();
-                        var val = _r.ReadPrimitiveValue(pt);
+                        var pt = _reader.ReadPrimitiveType();
+                        var val = _reader.ReadPrimitiveValue(pt);
                         int vid = _nextId++;
                         _objects[vid] = val;
                         if (rootId < 0) rootId = vid;
@@ -217,7 +217,7 @@ internal sealed class NrbfDeserializerEngine
                     case RecordType.MemberReference:
                     {
                         // Top-level reference — consume and ignore (root set elsewhere)
-                        int refId = _r.ReadInt32();
+                        int refId = _reader.ReadInt32();
                         break;
                     }
 
@@ -226,10 +226,10 @@ internal sealed class NrbfDeserializerEngine
                     case RecordType.ObjectNull:
                         break;
                     case RecordType.ObjectNullMultiple256:
-                        _r.ReadByte(); // count
+                        _reader.ReadByte(); // count
                         break;
                     case RecordType.ObjectNullMultiple:
-                        _r.ReadInt32(); // count
+                        _reader.ReadInt32(); // count
                         break;
 
                     default:
@@ -254,16 +254,16 @@ internal sealed class NrbfDeserializerEngine
         }
 
         // No recognized root record — fall back to the object with the highest ObjectId
-        object? firstVal=null;
-        int firstKey=-1;
-        foreach (var _kv in _objects)
+        object? lastValue=null;
+        int lastKey=-1;
+        foreach (var entry in _objects)
         {
-            if (_kv.Key > firstKey) { firstKey = _kv.Key; firstVal = _kv.Value; }
+            if (entry.Key > lastKey) { lastKey = entry.Key; lastValue = entry.Value; }
         }
-        if (firstVal is not null)
+        if (lastValue is not null)
         {
-            Log($"Deserialize() rootId fallback: returning lastObj type={firstVal.GetType().Name} key={firstKey}");
-            return firstVal;
+            Log($"Deserialize() rootId fallback: returning lastObj type={lastValue.GetType().Name} key={lastKey}");
+            return lastValue;
         }
 
         // Stream was empty or contained only library/header records — return null
@@ -285,7 +285,7 @@ internal sealed class NrbfDeserializerEngine
         while (true)
         {
             RecordType rt;
-            try { rt = _r.ReadRecordType(); }
+            try { rt = _reader.ReadRecordType(); }
             catch (EndOfStreamException) { Log("DeserializeBody() EndOfStreamException reading rt — break"); break; }
 
             Trace($"DeserializeBody() rt={rt} ({(int)(byte)rt})");
@@ -299,7 +299,7 @@ internal sealed class NrbfDeserializerEngine
             {
                 try
                 {
-                    int rid = _r.ReadInt32(), hid = _r.ReadInt32(), maj = _r.ReadInt32(), min = _r.ReadInt32();
+                    int rid = _reader.ReadInt32(), hid = _reader.ReadInt32(), maj = _reader.ReadInt32(), min = _reader.ReadInt32();
                     Log($"DeserializeBody() inner SerializedStreamHeader: {rid:X8} {hid:X8} {maj:X8} {min:X8} — consuming and continuing");
                 }
                 catch (EndOfStreamException) { break; }
@@ -335,43 +335,43 @@ internal sealed class NrbfDeserializerEngine
 
     private void ReadStreamHeader()
     {
-        var rt = _r.ReadRecordType();
+        var rt = _reader.ReadRecordType();
         Log($"ReadStreamHeader() rt={rt} ({(int)(byte)rt})");
         if (rt != RecordType.SerializedStreamHeader)
             throw new SerializationException($"Expected SerializedStreamHeader, got {rt}.");
-        int rootId = _r.ReadInt32();
-        int headerId = _r.ReadInt32();
-        int major = _r.ReadInt32();
-        int minor = _r.ReadInt32();
+        int rootId = _reader.ReadInt32();
+        int headerId = _reader.ReadInt32();
+        int major = _reader.ReadInt32();
+        int minor = _reader.ReadInt32();
         Log($"ReadStreamHeader() RootId={rootId} HeaderId={headerId} Major={major} Minor={minor}");
     }
 
     private void ReadBinaryLibrary()
     {
-        int libId = _r.ReadInt32();
-        string libName = _r.ReadLengthPrefixedString();
+        int libId = _reader.ReadInt32();
+        string libName = _reader.ReadLengthPrefixedString();
         _libraries[libId] = libName;
         Log($"ReadBinaryLibrary() id={libId} name={libName}");
     }
 
     private object? ReadClassWithMembersAndTypes(bool isSystem, out int objectId, out bool isFirst)
     {
-        objectId = _r.ReadInt32();
-        string typeName = _r.ReadLengthPrefixedString();
-        int memberCount = _r.ReadInt32();
+        objectId = _reader.ReadInt32();
+        string typeName = _reader.ReadLengthPrefixedString();
+        int memberCount = _reader.ReadInt32();
         Log($"ReadClassWithMembersAndTypes() id={objectId} type={typeName} memberCount={memberCount}");
 
         var memberNames = new string[memberCount];
         for (int i = 0; i < memberCount; i++)
         {
-            memberNames[i] = _r.ReadLengthPrefixedString();
+            memberNames[i] = _reader.ReadLengthPrefixedString();
             Log($"  member[{i}] name={memberNames[i]}");
         }
 
         var binaryTypes = new BinaryType[memberCount];
         for (int i = 0; i < memberCount; i++)
         {
-            binaryTypes[i] = _r.ReadBinaryType();
+            binaryTypes[i] = _reader.ReadBinaryType();
             Log($"  member[{i}] binaryType={binaryTypes[i]}");
         }
 
@@ -385,14 +385,14 @@ internal sealed class NrbfDeserializerEngine
             }
             catch (Exception ex)
             {
-                var window = _r.TryReadWindowHex(24, 24);
+                var window = _reader.TryReadWindowHex(24, 24);
                 Trace($"  member[{i}] typeInfo READ FAILED bt={binaryTypes[i]} ex={ex.GetType().Name}: {ex.Message}");
                 Trace($"  member[{i}] typeInfo READ FAILED window +/-24: {window}");
                 throw;
             }
         }
 
-        int libraryId = isSystem ? 0 : _r.ReadInt32();
+        int libraryId = isSystem ? 0 : _reader.ReadInt32();
         string? libraryName = libraryId != 0 && _libraries.TryGetValue(libraryId, out var ln) ? ln : null;
         Log($"  libraryId={libraryId} assemblyName={libraryName ?? "(system)"}");
 
@@ -405,8 +405,8 @@ internal sealed class NrbfDeserializerEngine
 
     private object? ReadClassWithId(out int objectId)
     {
-        objectId = _r.ReadInt32();
-        int metadataId = _r.ReadInt32();
+        objectId = _reader.ReadInt32();
+        int metadataId = _reader.ReadInt32();
         Log($"ReadClassWithId() id={objectId} metadataId={metadataId}");
 
         if (!_classTemplates.TryGetValue(metadataId, out var tmpl))
@@ -418,13 +418,13 @@ internal sealed class NrbfDeserializerEngine
 
     private object? ReadClassWithMembersNoTypes(out int objectId)
     {
-        objectId = _r.ReadInt32();
-        string typeName = _r.ReadLengthPrefixedString();
-        int memberCount = _r.ReadInt32();
+        objectId = _reader.ReadInt32();
+        string typeName = _reader.ReadLengthPrefixedString();
+        int memberCount = _reader.ReadInt32();
 
         var memberNames = new string[memberCount];
         for (int i = 0; i < memberCount; i++)
-            memberNames[i] = _r.ReadLengthPrefixedString();
+            memberNames[i] = _reader.ReadLengthPrefixedString();
 
         Log($"ReadClassWithMembersNoTypes() id={objectId} type={typeName} memberCount={memberCount}");
 
@@ -580,13 +580,13 @@ internal sealed class NrbfDeserializerEngine
 
     private Array ReadArraySinglePrimitive(out int objectId)
     {
-        objectId = _r.ReadInt32();
-        int length = _r.ReadInt32();
-        var pt = _r.ReadPrimitiveType();
+        objectId = _reader.ReadInt32();
+        int length = _reader.ReadInt32();
+        var pt = _reader.ReadPrimitiveType();
         var elemType = PrimitiveTypeToClrType(pt);
         var arr = Array.CreateInstance(elemType, length);
         for (int i = 0; i < length; i++)
-            arr.SetValue(_r.ReadPrimitiveValue(pt), i);
+            arr.SetValue(_reader.ReadPrimitiveValue(pt), i);
 
         Log($"ReadArraySinglePrimitive() id={objectId} length={length} pt={pt}");
         return arr;
@@ -594,8 +594,8 @@ internal sealed class NrbfDeserializerEngine
 
     private Array ReadArraySingleObject(out int objectId)
     {
-        objectId = _r.ReadInt32();
-        int length = _r.ReadInt32();
+        objectId = _reader.ReadInt32();
+        int length = _reader.ReadInt32();
         var arr = new object?[length];
         // Register early so MemberReference cycles resolve
         _objects[objectId] = arr;
@@ -614,8 +614,8 @@ internal sealed class NrbfDeserializerEngine
 
     private Array ReadArraySingleString(out int objectId)
     {
-        objectId = _r.ReadInt32();
-        int length = _r.ReadInt32();
+        objectId = _reader.ReadInt32();
+        int length = _reader.ReadInt32();
         var arr = new string?[length];
         _objects[objectId] = arr;
         Log($"ReadArraySingleString() id={objectId} length={length}");
@@ -633,12 +633,12 @@ internal sealed class NrbfDeserializerEngine
 
     private Array ReadBinaryArray(out int objectId)
     {
-        objectId = _r.ReadInt32();
-        var bat  = _r.ReadBinaryArrayType();
-        int rank = _r.ReadInt32();
+        objectId = _reader.ReadInt32();
+        var bat  = _reader.ReadBinaryArrayType();
+        int rank = _reader.ReadInt32();
 
         var lengths = new int[rank];
-        for (int i = 0; i < rank; i++) lengths[i] = _r.ReadInt32();
+        for (int i = 0; i < rank; i++) lengths[i] = _reader.ReadInt32();
 
         Log($"ReadBinaryArray() id={objectId} bat={bat} rank={rank} lengths=[{string.Join(",", lengths)}]");
 
@@ -646,10 +646,10 @@ internal sealed class NrbfDeserializerEngine
         if (bat is BinaryArrayType.SingleOffset or BinaryArrayType.JaggedOffset or BinaryArrayType.RectangularOffset)
         {
             lowerBounds = new int[rank];
-            for (int i = 0; i < rank; i++) lowerBounds[i] = _r.ReadInt32();
+            for (int i = 0; i < rank; i++) lowerBounds[i] = _reader.ReadInt32();
         }
 
-        var elemBT  = _r.ReadBinaryType();
+        var elemBT  = _reader.ReadBinaryType();
         var elemInfo = ReadBinaryTypeInfo(elemBT);
 
         var elemType = BinaryTypeToClrType(elemBT, elemInfo);
@@ -693,7 +693,7 @@ internal sealed class NrbfDeserializerEngine
     private object? ReadInlineValue(out int nullsFollowing)
     {
         nullsFollowing = 0;
-        var rt = _r.ReadRecordType();
+        var rt = _reader.ReadRecordType();
         Trace($"ReadInlineValue() rt={rt} ({(int)(byte)rt})");
         return ReadInlineValueAfterRecordType(rt, ref nullsFollowing);
     }
@@ -706,23 +706,23 @@ internal sealed class NrbfDeserializerEngine
                 return null;
 
             case RecordType.ObjectNullMultiple256:
-                nullsFollowing = _r.ReadByte() - 1;
+                nullsFollowing = _reader.ReadByte() - 1;
                 return null;
 
             case RecordType.ObjectNullMultiple:
-                nullsFollowing = _r.ReadInt32() - 1;
+                nullsFollowing = _reader.ReadInt32() - 1;
                 return null;
 
             case RecordType.BinaryObjectString:
             {
-                int id = _r.ReadInt32();
-                string value = _r.ReadLengthPrefixedString();
+                int id = _reader.ReadInt32();
+                string value = _reader.ReadLengthPrefixedString();
                 return DecodeStringValue(id, value);
             }
 
             case RecordType.MemberReference:
             {
-                int refId = _r.ReadInt32();
+                int refId = _reader.ReadInt32();
                 if (_objects.TryGetValue(refId, out var resolved))
                     return resolved;
                 return new ForwardReference(refId);
@@ -730,8 +730,8 @@ internal sealed class NrbfDeserializerEngine
 
             case RecordType.MemberPrimitiveTyped:
             {
-                var pt  = _r.ReadPrimitiveType();
-                var val = _r.ReadPrimitiveValue(pt);
+                var pt  = _reader.ReadPrimitiveType();
+                var val = _reader.ReadPrimitiveValue(pt);
                 return val;
             }
 
@@ -789,7 +789,7 @@ internal sealed class NrbfDeserializerEngine
             // (memberPrimitiveTyped, byte[], object containing a baked payload)
             case RecordType.SerializedStreamHeader:
             {
-                int rootId = _r.ReadInt32(), hid = _r.ReadInt32(), maj = _r.ReadInt32(), min = _r.ReadInt32();
+                int rootId = _reader.ReadInt32(), hid = _reader.ReadInt32(), maj = _reader.ReadInt32(), min = _reader.ReadInt32();
                 bool sentinel = maj == 1 && min == 0 && hid == 1 && rootId >= 1;
                 Log($"ReadInlineValueAfterRecordType() SerializedStreamHeader: " +
                     $"RootId={rootId} HeaderId={hid} " +
@@ -797,11 +797,11 @@ internal sealed class NrbfDeserializerEngine
                 if (sentinel)
                 {
                     // baked-payload: parse records until MessageEnd
-                    var nested = new NrbfDeserializerEngine(_r, _surrogates, _binder, _context, _objects);
+                    var nested = new NrbfDeserializerEngine(_reader, _surrogates, _binder, _context, _objects);
                     return nested.DeserializeBody(out int _);
                 }
                 Log($"ReadInlineValueAfterRecordType() non-standard header — consume envelope bytes and continue with DeserializeBody");
-                var nested2 = new NrbfDeserializerEngine(_r, _surrogates, _binder, _context, _objects);
+                var nested2 = new NrbfDeserializerEngine(_reader, _surrogates, _binder, _context, _objects);
                 return nested2.DeserializeBody(out int _);
             }
 
@@ -817,12 +817,12 @@ internal sealed class NrbfDeserializerEngine
 
     private void ThrowUnexpectedInlineRecordType(RecordType rt, string callSite)
     {
-        long streamPos = _r.StreamPosition;
-        int pushback = _r.PushbackCount;
-        string ctx = _r.CanSeek
+        long streamPos = _reader.StreamPosition;
+        int pushback = _reader.PushbackCount;
+        string ctx = _reader.CanSeek
             ? $"streamPos={streamPos}, pushbackCount={pushback}, objects={_objects.Count}, libraries={_libraries.Count}, templates={_classTemplates.Count}, inlineContext=[{_lastInlineContext}]"
             : $"streamPos=(non-seekable), pushbackCount={pushback}, objects={_objects.Count}, libraries={_libraries.Count}, templates={_classTemplates.Count}, inlineContext=[{_lastInlineContext}]";
-        string windowHex = _r.TryReadWindowHex(32, 32);
+        string windowHex = _reader.TryReadWindowHex(32, 32);
         string recentEvents = string.Join(" || ", _recentEvents);
         Log($"{callSite} UNEXPECTED rt={rt} ({(int)(byte)rt}) {ctx}");
         Log($"{callSite} WINDOW_HEX +/-32: {windowHex}");
@@ -842,7 +842,7 @@ internal sealed class NrbfDeserializerEngine
         switch (bt)
         {
             case BinaryType.Primitive:
-                return _r.ReadPrimitiveValue((PrimitiveType)typeInfo!);
+                return _reader.ReadPrimitiveValue((PrimitiveType)typeInfo!);
 
             case BinaryType.String:
             case BinaryType.Object:
@@ -868,10 +868,10 @@ internal sealed class NrbfDeserializerEngine
         {
             case BinaryType.Primitive:
             case BinaryType.PrimitiveArray:
-                return _r.ReadPrimitiveType();
+                return _reader.ReadPrimitiveType();
 
             case BinaryType.SystemClass:
-                return _r.ReadLengthPrefixedString(); // additional type name like "System.String[]"
+                return _reader.ReadLengthPrefixedString(); // additional type name like "System.String[]"
 
             case BinaryType.Class:
                 return ReadClassTypeInfo();
@@ -883,8 +883,8 @@ internal sealed class NrbfDeserializerEngine
 
     private ClassTypeInfo ReadClassTypeInfo()
     {
-        string className = _r.ReadLengthPrefixedString();
-        int libId = _r.ReadInt32();
+        string className = _reader.ReadLengthPrefixedString();
+        int libId = _reader.ReadInt32();
         string? assemblyName = _libraries.TryGetValue(libId, out var ln) ? ln : null;
         return new ClassTypeInfo(className, assemblyName);
     }

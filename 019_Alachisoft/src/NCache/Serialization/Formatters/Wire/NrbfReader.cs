@@ -16,23 +16,23 @@ namespace Alachisoft.NCache.Serialization.Formatters.Wire
     /// </summary>
     internal sealed class NrbfReader : IDisposable
     {
-        private readonly Stream _s;
+        private readonly Stream _stream;
         private readonly bool _leaveOpen;
         private Queue<byte> _pushback = new Queue<byte>();
 
         internal NrbfReader(Stream stream, bool leaveOpen)
         {
-            _s = stream;
+            _stream = stream;
             _leaveOpen = leaveOpen;
         }
 
-        internal bool CanSeek => _s.CanSeek;
+        internal bool CanSeek => _stream.CanSeek;
         internal int PushbackCount => _pushback.Count;
-        internal long StreamPosition => _s.CanSeek ? _s.Position - _pushback.Count : -1;
+        internal long StreamPosition => _stream.CanSeek ? _stream.Position - _pushback.Count : -1;
 
         internal byte ReadByte()
         {
-            int b = _pushback.Count > 0 ? _pushback.Dequeue() : _s.ReadByte();
+            int b = _pushback.Count > 0 ? _pushback.Dequeue() : _stream.ReadByte();
             if (b < 0) throw new EndOfStreamException();
             return (byte)b;
         }
@@ -116,7 +116,7 @@ namespace Alachisoft.NCache.Serialization.Formatters.Wire
         {
             int i = 0;
             while (i < buf.Length && _pushback.Count > 0) buf[i++] = _pushback.Dequeue();
-            if (i < buf.Length) _s.ReadExactly(buf[i..]);
+            if (i < buf.Length) _stream.ReadExactly(buf[i..]);
         }
 
         /// <summary>
@@ -128,22 +128,22 @@ namespace Alachisoft.NCache.Serialization.Formatters.Wire
         {
             try
             {
-                if (_s.CanSeek)
+                if (_stream.CanSeek)
                 {
-                    long here = _s.Position;
+                    long here = _stream.Position;
                     long start = Math.Max(0, here - before);
                     var buf = new byte[(int)(here - start) + after];
-                    _s.Position = start;
+                    _stream.Position = start;
                     int got = 0, n;
-                    while (got < buf.Length && (n = _s.Read(buf, got, buf.Length - got)) > 0) got += n;
-                    _s.Position = here;
+                    while (got < buf.Length && (n = _stream.Read(buf, got, buf.Length - got)) > 0) got += n;
+                    _stream.Position = here;
                     int back = (int)(here - start);
                     return BitConverter.ToString(buf, 0, back) + " | " + BitConverter.ToString(buf, back, Math.Max(0, got - back));
                 }
 
                 var ahead = new List<byte>();
                 int b;
-                while (ahead.Count < after && (b = _pushback.Count > 0 ? _pushback.Dequeue() : _s.ReadByte()) >= 0)
+                while (ahead.Count < after && (b = _pushback.Count > 0 ? _pushback.Dequeue() : _stream.ReadByte()) >= 0)
                     ahead.Add((byte)b);
                 _pushback = new Queue<byte>(ahead.Concat(_pushback));
                 return "| " + BitConverter.ToString(ahead.ToArray());
@@ -156,7 +156,7 @@ namespace Alachisoft.NCache.Serialization.Formatters.Wire
 
         public void Dispose()
         {
-            if (!_leaveOpen) _s.Dispose();
+            if (!_leaveOpen) _stream.Dispose();
         }
     }
 }
