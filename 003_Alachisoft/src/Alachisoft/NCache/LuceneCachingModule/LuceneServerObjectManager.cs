@@ -903,9 +903,9 @@ namespace Alachisoft.NCache.LuceneCachingModule
         /// <summary>
         /// The index count is refreshed only when registration reports a change.
         /// </summary>
-        internal void RegisterIndexMetadata(string indexName, string path, string p, bool v, bool isTaxonomy)
+        internal void RegisterIndexMetadata(string indexName, string path, string objectUID, bool isMirror, bool isTaxonomy)
         {
-            if(_indexManager.MetaDataManager.RegisterIndexMetadata(indexName, path, p, v, isTaxonomy))
+            if(_indexManager.MetaDataManager.RegisterIndexMetadata(indexName, path, objectUID, isMirror, isTaxonomy))
             {
                 _cacheContext.ModulePerfStatsColl.IncrementIndexesCount(_indexManager.MetaDataManager.GetAllConfiguredIndexesCount(_cacheContext.IsStartedAsMirror));
             }
