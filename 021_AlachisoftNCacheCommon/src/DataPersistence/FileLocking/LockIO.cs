@@ -15,8 +15,7 @@ namespace Alachisoft.NCache.Common.DataPersistence.FileLocking
 
         public static bool LockExists(string lockFilePath)
         {
-            bool exists = File.Exists(lockFilePath);
-            return exists;
+            return File.Exists(lockFilePath);
         }
 
         public static FileLockContent ReadLock(string lockFilePath)

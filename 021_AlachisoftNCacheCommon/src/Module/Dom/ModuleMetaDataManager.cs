@@ -343,8 +343,7 @@ namespace Alachisoft.NCache.Common.Module.Dom
             if (indicesArray == null)
                 return null;
 
-            var _indices =MetaData.Indexes.Index.ToArray();
-            return _indices;
+            return MetaData.Indexes.Index.ToArray();
         }
 
         /// <summary>

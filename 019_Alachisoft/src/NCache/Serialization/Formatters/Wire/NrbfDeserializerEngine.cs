@@ -731,8 +731,7 @@ internal sealed class NrbfDeserializerEngine
             case RecordType.MemberPrimitiveTyped:
             {
                 var pt  = _reader.ReadPrimitiveType();
-                var val = _reader.ReadPrimitiveValue(pt);
-                return val;
+                return _reader.ReadPrimitiveValue(pt);
             }
 
             case RecordType.BinaryLibrary:
