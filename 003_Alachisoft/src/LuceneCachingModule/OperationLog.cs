@@ -123,7 +123,7 @@ namespace LuceneCachingModule
                 // InvalidCastException.
                 Operation operation = new Operation()
                 {
-                    Arguments = (object[])moduleOperation.Arguments,
+                    Arguments = moduleOperation.Arguments,
                     Method = moduleOperation.Method,
                     OperationContext = moduleOperation.OperationContext,
                     Overload = moduleOperation.Overload

@@ -62,7 +62,7 @@ namespace Alachisoft.NCache.Common.DataPersistence
                     return (T)serializer.Deserialize(token.CreateReader(), type);
                 }
             }
-            return (T)serializer.Deserialize<T>(token.CreateReader());
+            return serializer.Deserialize<T>(token.CreateReader());
         }
 
         public static Hashtable DeserializeNamedTagToJSON(JObject propertiesMap, JsonSerializer serializer)

@@ -209,17 +209,17 @@ namespace Alachisoft.NCache.Runtime.BinaryProtocol.QueryInfo
 
             // Any set bit needs typeName set, which the With methods and constructors ensure.
             BinaryProtocolUtils.WriteString(ref buffer, typeName.StringValue, typeName.ByteCount);
-            if (queryInfoHeader.IsSet((long) Flags.QUERY_INFO))
+            if (queryInfoHeader.IsSet(Flags.QUERY_INFO))
             {
                 queryInfo.Serialize(ref buffer);
             }
 
-            if (queryInfoHeader.IsSet((long) Flags.NAMED_TAG_INFO))
+            if (queryInfoHeader.IsSet(Flags.NAMED_TAG_INFO))
             {
                 namedTagInfo.Serialize(ref buffer);
             }
 
-            if (queryInfoHeader.IsSet((long) Flags.TAG_INFO))
+            if (queryInfoHeader.IsSet(Flags.TAG_INFO))
             {
                 tagInfo.Serialize(ref buffer);
             }
@@ -238,17 +238,17 @@ namespace Alachisoft.NCache.Runtime.BinaryProtocol.QueryInfo
             this.typeName = new BinaryProtocolString(typeName);
 
             // Reading must keep the same section order as Serialize or the buffer will be misread.
-            if (queryInfoHeader.IsSet((long) Flags.QUERY_INFO))
+            if (queryInfoHeader.IsSet(Flags.QUERY_INFO))
             {
                 queryInfo = new QueryInfoBuilder(ref buffer, this);
             }
 
-            if (queryInfoHeader.IsSet((long) Flags.NAMED_TAG_INFO))
+            if (queryInfoHeader.IsSet(Flags.NAMED_TAG_INFO))
             {
                 namedTagInfo = new NamedTagInfoBuilder(ref buffer, this);
             }
 
-            if (queryInfoHeader.IsSet((long) Flags.TAG_INFO))
+            if (queryInfoHeader.IsSet(Flags.TAG_INFO))
             {
                 tagInfo = new TagInfoBuilder(ref buffer, this);
             }

@@ -145,7 +145,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
                     response = index.Writer;
                     // The analyzer is stored under the client's UID, not the writer's UID, so that
                     // GetStateInfo can look it up for transfer.
-                    AddWriterAnalyzer(objectUid, ((LiveIndexWriterConfig)indexWriterConfig).Analyzer);
+                    AddWriterAnalyzer(objectUid, indexWriterConfig.Analyzer);
 
                 }
             }

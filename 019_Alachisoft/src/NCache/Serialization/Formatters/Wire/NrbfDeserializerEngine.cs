@@ -295,7 +295,7 @@ internal sealed class NrbfDeserializerEngine
 
             // A nested baked-payload may itself embed another SerializedStreamHeader + MessageEnd.
             // Consume that header and continue so the real value record that follows is read.
-            if ((byte)rt == (byte)RecordType.SerializedStreamHeader)
+            if (rt == RecordType.SerializedStreamHeader)
             {
                 try
                 {
