@@ -134,10 +134,10 @@ namespace Alachisoft.NCache.Runtime.BinaryProtocol
         public static unsafe void WriteString(ref Span<byte> buffer, string str)
         {
             // -1 is the null marker that ReadString maps back to null.
-            int v = -1;
+            int nullMarker = -1;
             if (str == null)
             {
-                MemoryMarshal.Write(buffer, ref v);
+                MemoryMarshal.Write(buffer, ref nullMarker);
                 buffer = buffer.Slice(4);
                 return;
             }
