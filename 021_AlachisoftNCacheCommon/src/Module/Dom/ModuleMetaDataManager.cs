@@ -180,8 +180,8 @@ namespace Alachisoft.NCache.Common.Module.Dom
 
             if (MetaData.Indexes.Index != null)
             {
-                var _indexes =MetaData.Indexes.Index.ToArray();
-                foreach (var item in _indexes)
+                var indexes =MetaData.Indexes.Index.ToArray();
+                foreach (var item in indexes)
                 {
                     // Unlike GetExistingModuleIndex, these type checks are case-sensitive.
                     if (item.Type.Equals("replica") && isMirror == true)
