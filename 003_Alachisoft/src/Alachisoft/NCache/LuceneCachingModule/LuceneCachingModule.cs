@@ -563,8 +563,7 @@ namespace Alachisoft.NCache.LuceneCachingModule
                     // keeps main and replica copies apart.
                     if (_cacheContext.CacheTopology == CacheTopology.PartitionedReplicas)
                     {
-                        var str = type;
-                        dataPath = Path.Combine(dataPath, str);
+                        dataPath = Path.Combine(dataPath, type);
                     }
 
                     if (!Directory.Exists(dataPath))
