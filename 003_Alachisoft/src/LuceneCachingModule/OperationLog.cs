@@ -119,8 +119,6 @@ namespace LuceneCachingModule
         {
             try
             {
-                // The cast requires Arguments to be an object[], otherwise this throws
-                // InvalidCastException.
                 Operation operation = new Operation()
                 {
                     Arguments = moduleOperation.Arguments,
