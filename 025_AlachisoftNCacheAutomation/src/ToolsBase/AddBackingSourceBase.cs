@@ -147,7 +147,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
                     if (cacheServer != null)
                     {
-                        // Bug# 635- To not allowing backing source change, when cache is running.
+                        // The backing source is not changed while the cache is running.
                         var registeredCacheConfig = cacheServer.IsClusteredCache(CacheName.ToLower());
 
                         // A clustered cache may be stopped here but still running on another node,
