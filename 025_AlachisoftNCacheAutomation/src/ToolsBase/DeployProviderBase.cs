@@ -74,7 +74,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 if ((Server != null) || (Server != string.Empty))
                     this.NCache.ServerName = Server;
                 if (Port != -1)
-                    this.NCache.Port = (int)Port;
+                    this.NCache.Port = Port;
 
                 byte[] userId = null;
                 byte[] password = null;

@@ -311,7 +311,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
         public void InitializeCommandLinePrameters(string[] args)
         {
-            object instance = (object)this;
+            object instance = this;
             // Fills this instance's parameter properties from the raw command-line arguments.
             CommandLineArgumentParser.CommandLineParser(ref instance, args);
         }

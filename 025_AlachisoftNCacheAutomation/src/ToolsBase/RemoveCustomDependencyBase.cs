@@ -310,7 +310,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
         public void InitializeCommandLinePrameters(string[] args)
         {
-            object instance = (object)this;
+            object instance = this;
             CommandLineArgumentParser.CommandLineParser(ref instance, args);
         }
 

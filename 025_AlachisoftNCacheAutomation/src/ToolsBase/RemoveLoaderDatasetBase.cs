@@ -243,7 +243,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
         public void InitializeCommandLinePrameters(string[] args)
         {
-            object instance = (object)this;
+            object instance = this;
             CommandLineArgumentParser.CommandLineParser(ref instance, args);
             // The command-line path sets up the error console that PrintMessage writes to.
             logProvider = new CommandLineOutputConsole();

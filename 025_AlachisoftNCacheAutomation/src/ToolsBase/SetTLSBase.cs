@@ -273,8 +273,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         private ArrayList GetServers(string servers)
         {
             // The local node is ordered last, so remote nodes are handled before the local one.
-            var list = new ArrayList(TLSRegistrationHelper.OrderLocalNodeLast(servers.Split(',')));
-            return list;
+            return new ArrayList(TLSRegistrationHelper.OrderLocalNodeLast(servers.Split(',')));
         }
 
         public void InitializeCommandLinePrameters(string[] args)

@@ -614,7 +614,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             // when UseTcp is set, else HttpPort.
             if (NCache.Port == -1)
             {
-                NCache.Port = (int)(NCache.UseTcp ? CacheConfigManager.NCacheTcpPort : CacheConfigManager.HttpPort);
+                NCache.Port = NCache.UseTcp ? CacheConfigManager.NCacheTcpPort : CacheConfigManager.HttpPort;
             }
             // Printed after the server list and port are resolved, with the TOOLNAME set by
             // BeginProcessing.
@@ -746,7 +746,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             // cmdlet.
             if (NCache.Port == -1)
             {
-                NCache.Port = (int)(NCache.UseTcp ? CacheConfigManager.NCacheTcpPort : CacheConfigManager.HttpPort);
+                NCache.Port = NCache.UseTcp ? CacheConfigManager.NCacheTcpPort : CacheConfigManager.HttpPort;
             }
             ToolsUtil.PrintLogo(base.OutputProvider, base.printLogo, TOOLNAME);
         }
