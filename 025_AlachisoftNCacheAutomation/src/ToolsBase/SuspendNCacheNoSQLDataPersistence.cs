@@ -32,8 +32,8 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
         public void InitializeCommandLinePrameters(string[] args)
         {
-            object mt = (object)this;
-            CommandLineArgumentParser.CommandLineParser(ref mt, args);
+            object parameters = this;
+            CommandLineArgumentParser.CommandLineParser(ref parameters, args);
             logProvider = new CommandLineOutputConsole();
             OutputProvider.WriteLine("Done");
         }

@@ -43,8 +43,8 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
         public void InitializeCommandLinePrameters(string[] args)
         {
-            object _object = (object)this;
-            CommandLineArgumentParser.CommandLineParser(ref _object, args);
+            object parameters = this;
+            CommandLineArgumentParser.CommandLineParser(ref parameters, args);
         }
 
         /// <summary>
