@@ -32,7 +32,7 @@ namespace Alachisoft.NCache.Automation
         {
             // The parser takes the object by reference and fills its parameter properties from the
             // raw arguments.
-            object obj = (UnSetTLSBase)this;
+            object obj = this;
             CommandLineArgumentParser.CommandLineParser(ref obj, args);
         }
         #endregion

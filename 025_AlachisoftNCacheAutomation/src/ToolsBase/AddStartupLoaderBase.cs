@@ -137,7 +137,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 int code = 0;
                 foreach (char ch in input.ToCharArray())
                 {
-                    code = (int)ch;
+                    code = ch;
                     if (((code < 48) && (code != 45)) || ((code > 57) && (code < 65) && (code != 58)) || ((code > 90) && (code < 97) && (code != 95)) || (code > 122))
                         return false;
                 }

@@ -531,7 +531,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                         }
                     }
                     record.objectType = (string.IsNullOrEmpty(item.ObjectType) ? string.Empty : item.ObjectType);
-                    record.flag = (int)(item.FlagMap.Data);
+                    record.flag = item.FlagMap.Data;
                     record.isModuleData = item.IsModuleData;
                     if (item.IsModuleData)
                     {

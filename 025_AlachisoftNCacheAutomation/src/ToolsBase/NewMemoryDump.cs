@@ -94,7 +94,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 var response = serverNode.TakeMemoryDump(ProcessId, CacheName, WaitForCompletion);
                 // Polls every _seconds (5 s) until the server reports the dump process finished.
                 // There is no timeout.
-                if ((bool)WaitForCompletion)
+                if (WaitForCompletion)
                 {
                     while (true)
                     {

@@ -22,7 +22,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         {
             // The parser takes a ref object and fills the properties through their CLIArgument
             // attributes.
-            object tempObject = (SendForcedHeartbeatBase)this;
+            object tempObject = this;
             Tools.Common.CommandLineArgumentParser.CommandLineParser(ref tempObject, args);
         }
 
