@@ -109,7 +109,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             {
                 this.OutputProvider.WriteLine("Starting Backup ...\n");
             }
-            int memCapacity = 1048576;
+            int memCapacity = CAPACITY;
             // True means no exception was caught. The catch block sets it to false, so the run is
             // reported as failed even when the error threshold was never reached.
             bool errorOccured = true; 
@@ -339,7 +339,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             mstream.Position = 0;
             byte[] array = mstream.ToArray();
             destStream.Write(array, 0, array.Length);
-            mstream = new MemoryStream(1048576);
+            mstream = new MemoryStream(CAPACITY);
             destStream.Close();
         }
 
@@ -850,7 +850,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         {
             int file = 1;
             int folder = 0;
-            const int memCapacity = 1048576;
+            const int memCapacity = CAPACITY;
             MemoryStream mstream = new MemoryStream(memCapacity);
 
             foreach (TopicBackupItem topic in topics)
@@ -871,7 +871,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         {
             int file = 1;
             int folder = 0;
-            const int memCapacity = 1048576;
+            const int memCapacity = CAPACITY;
             MemoryStream mstream = new MemoryStream(memCapacity);
 
             foreach (TopicMessageItem message in messages)
