@@ -71,7 +71,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 string[] arg = new string[] { "-out", indexSplitPath, "-num", _totalBuckets.ToString(), userDefinedPath, "-indexName", indexName };
 
 
-               var t= Task.Factory.StartNew(() => { MultiPassIndexSplitter.Main(arg.ToArray()); });
+               var splitterTask= Task.Factory.StartNew(() => { MultiPassIndexSplitter.Main(arg.ToArray()); });
 
                 ProgressRecord record = new ProgressRecord(3, "Index Splitting", "Converting native lucene index into distributed lucene index");
 
@@ -79,7 +79,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
                 // exactly, or stops once the splitter task has finished without producing that count.
                 while (numberOfDirectories != _totalBuckets)
                 {
-                    bool splitterFinished = t.IsCompleted;
+                    bool splitterFinished = splitterTask.IsCompleted;
                     try
                     {
                         numberOfDirectories = _directoryAndPathHandler.IndexDirectoryCount;
@@ -100,7 +100,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
                     if (splitterFinished && numberOfDirectories != _totalBuckets)
                     {
-                        t.Wait();
+                        splitterTask.Wait();
                         OutputProvider.WriteErrorLine($"Error: index split produced {numberOfDirectories} directories, expected {_totalBuckets}.");
                         return false;
                     }
