@@ -84,13 +84,13 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         /// Checks that the class is not already in the list.
         /// </summary>
         /// <returns>true if class does not exist.</returns>
-        private bool ValidateClass(string cl, ArrayList cc)
+        private bool ValidateClass(string className, ArrayList compactClasses)
         {
-            foreach (object o in cc)
+            foreach (object o in compactClasses)
             {
                 // Every element must be a Config.Dom.Class; any other type throws a null
                 // reference.
-                if ((o as Config.Dom.Class).Name.Equals(cl))
+                if ((o as Config.Dom.Class).Name.Equals(className))
                 {
                     return false;
                 }
@@ -102,17 +102,17 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         /// Removes the class from the compact class list.
         /// </summary>
         /// <returns>true if class was found and removed.</returns>
-        private bool RemoveClass(string cl, ref List<Config.Dom.CompactClass> cc, ref string id)
+        private bool RemoveClass(string className, ref List<Config.Dom.CompactClass> compactClasses, ref string id)
         {
             int index = -1;
             bool canRemove = false;
             // If a name appears more than once, the last match gives the index and id, and only
             // that one entry is removed.
-            foreach (Config.Dom.CompactClass c in cc)
+            foreach (Config.Dom.CompactClass c in compactClasses)
             {
-                if (cl.Equals(c.Name))
+                if (className.Equals(c.Name))
                 {
-                    index = cc.IndexOf(c);
+                    index = compactClasses.IndexOf(c);
                     id = c.ID;
                     canRemove = true;
                 }
@@ -120,7 +120,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
             if (index != -1)
             {
-                cc.RemoveAt(index);
+                compactClasses.RemoveAt(index);
             }
 
             return canRemove;
