@@ -549,12 +549,12 @@ namespace Alachisoft.NCache.Automation.ToolsBase
             ProgressRecord partialProgress = new ProgressRecord(1, "Indexes Imported...", "Percentage Completed");
 
             int percentage = 0;
-            double percentage_ = 0.0;
-            while (percentage_ != 100)
+            double sentPercentage = 0.0;
+            while (sentPercentage != 100)
             {
                 partialProgress.RecordType = ProgressRecordType.Processing;
-                percentage_ = GetIndexSentPercentageOrDeleteClient(sourceServers, false);
-                percentage = (int)percentage_;
+                sentPercentage = GetIndexSentPercentageOrDeleteClient(sourceServers, false);
+                percentage = (int)sentPercentage;
                 partialProgress.PercentComplete = percentage;
                 partialProgress.StatusDescription = percentage.ToString() + "/" + (100).ToString() + "%";
 
