@@ -24,8 +24,8 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
         public void InitializeCommandLinePrameters(string[] args)
         {
-            object _object = this;
-            CommandLineArgumentParser.CommandLineParser(ref _object, args);
+            object parameters = this;
+            CommandLineArgumentParser.CommandLineParser(ref parameters, args);
         }
 
         public bool ValidateParameters()

@@ -557,8 +557,8 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
         public void InitializeCommandLinePrameters(string[] args)
         {
-            object _thisInstance = this;
-            CommandLineArgumentParser.CommandLineParser(ref _thisInstance, args);
+            object parameters = this;
+            CommandLineArgumentParser.CommandLineParser(ref parameters, args);
         }
 
         protected override void BeginProcessing()
@@ -710,8 +710,8 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
         public void InitializeCommandLinePrameters(string[] args)
         {
-            object _thisInstance = this;
-            CommandLineArgumentParser.CommandLineParser(ref _thisInstance, args);
+            object parameters = this;
+            CommandLineArgumentParser.CommandLineParser(ref parameters, args);
         }
 
         public bool ValidateParameters()
@@ -846,8 +846,8 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
         public void InitializeCommandLinePrameters(string[] args)
         {
-            object _thisInstance = this;
-            CommandLineArgumentParser.CommandLineParser(ref _thisInstance, args);
+            object parameters = this;
+            CommandLineArgumentParser.CommandLineParser(ref parameters, args);
         }
 
         public bool ValidateParameters()
