@@ -112,7 +112,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
 
             for (int i = 0; i < tags.Length; i++)
             {
-                if (IsUnicode(tags[i].ToLower()))
+                if (IsValidTagName(tags[i].ToLower()))
                 {
                     loadertags[i] = new LoaderTag();
                     loadertags[i].Name = tags[i].ToLower();
@@ -130,7 +130,7 @@ namespace Alachisoft.NCache.Automation.ToolsBase
         /// Accepts only digits, ASCII letters, '-', ':' and '_' (codes 45, 48-58, 65-90, 95,
         /// 97-122). Any other character, including a space, returns false.
         /// </summary>
-        private bool IsUnicode(string input)
+        private bool IsValidTagName(string input)
         {
             try
             {
