@@ -918,8 +918,7 @@ namespace Alachisoft.NCache.PremiseProvider
 
         public Task<ConfigurationVersion> GetBridgeConfigurationVersion(BridgeNode bridgeNode, CancellationToken cancellationToken)
         {
-            var task = TaskHelper.RunTaskAsync(() => bridgeNode.CommunicationServer.GetBridgeConfigurationVersion(BridgeName), cancellationToken);
-            return task;
+            return TaskHelper.RunTaskAsync(() => bridgeNode.CommunicationServer.GetBridgeConfigurationVersion(BridgeName), cancellationToken);
         }
 
         private Task ResyncBridgeConfigFromServer(BridgeNode connection, CancellationToken cancellationToken)

@@ -154,8 +154,7 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
 
         public static object DeSerialize(byte[] bytes)
         {
-            object obj = CompactBinaryFormatter.FromByteBuffer(bytes, (string)null);
-            return obj;
+            return CompactBinaryFormatter.FromByteBuffer(bytes, (string)null);
 
         }
 
@@ -630,14 +629,12 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
 
         public static JObject ParseJsonObject(string filePath)
         {
-            JObject jsonData = JObject.Parse(File.ReadAllText(filePath));
-            return jsonData;
+            return JObject.Parse(File.ReadAllText(filePath));
         }
 
         public static JArray ParseJsonArray(string filePath)
         { 
-            JArray jsonData = JArray.Parse(File.ReadAllText(filePath));
-            return jsonData;
+            return JArray.Parse(File.ReadAllText(filePath));
         }
 
         /// <summary>
@@ -650,8 +647,7 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
 
         public static byte[] Serialize(object value)
         {
-            byte[] bytes = CompactBinaryFormatter.ToByteBuffer(value, (string)null);
-            return bytes;
+            return CompactBinaryFormatter.ToByteBuffer(value, (string)null);
         }
 
         /// <summary>

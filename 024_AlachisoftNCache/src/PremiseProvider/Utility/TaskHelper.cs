@@ -15,16 +15,14 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         {
             if (cancellationToken.IsCancellationRequested)
                 return Task.FromCanceled<TResult>(cancellationToken);
-            Task<TResult> task = Task.Factory.StartNew(action);
-            return task;
+            return Task.Factory.StartNew(action);
         }
 
         internal static Task RunTaskAsync(Action action, CancellationToken cancellationToken)
         {
             if (cancellationToken.IsCancellationRequested)
                 return Task.FromCanceled(cancellationToken);
-            Task task = Task.Factory.StartNew(action);
-            return task;
+            return Task.Factory.StartNew(action);
         }
 
         /// <summary>

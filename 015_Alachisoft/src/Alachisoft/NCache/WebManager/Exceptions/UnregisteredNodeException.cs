@@ -15,8 +15,7 @@ namespace Alachisoft.NCache.WebManager.Exceptions
         {
             get
             {
-                var message = ErrorMessages.GetErrorMessage(NodeNotRegisteredErrorCode, Array.Empty<string>());
-                return message;
+                return ErrorMessages.GetErrorMessage(NodeNotRegisteredErrorCode, Array.Empty<string>());
             }
         }
         public UnregisteredNodeException(System.Exception innerException = null) : base(innerException)
