@@ -464,7 +464,7 @@ namespace Alachisoft.NCache.PremiseProvider
             {
                 string serversList = Helper.GetNodesString(new ArrayList(_cacheConfiguration.CacheDeployment.Servers.NodesList));
                 string[] message = new string[] { CacheName, serversList };
-                throw new VersionException(ErrorMessages.GetErrorMessage(ExceptionsCode.CacheNotRegisteredOnServerNode, message), (int)ExceptionsCode.CacheNotRegisteredOnServerNode);
+                throw new VersionException(ErrorMessages.GetErrorMessage(ExceptionsCode.CacheNotRegisteredOnServerNode, message), ExceptionsCode.CacheNotRegisteredOnServerNode);
             }
 
             // The config is pulled back from the node with the highest deployment version, which
@@ -2235,29 +2235,29 @@ namespace Alachisoft.NCache.PremiseProvider
                     {
                         string serversList = Helper.GetNodesString(new ArrayList(this._cacheConfiguration.CacheDeployment.Servers.NodesList));
                         message = ErrorMessages.GetErrorMessage(ExceptionsCode.CacheNotRegisteredOnServerNode, new string[] { CacheName, serversList });
-                        return new ValidationInfo((int)ExceptionsCode.CacheNotRegisteredOnServerNode, message, "");
+                        return new ValidationInfo(ExceptionsCode.CacheNotRegisteredOnServerNode, message, "");
                     }
 
                     message = $"Cache '{CacheName}' not registered on target node '{serverIP}'.";
-                    return new ValidationInfo((int)ExceptionsCode.CacheNotFoundOnNode, message, serverIP);
+                    return new ValidationInfo(ExceptionsCode.CacheNotFoundOnNode, message, serverIP);
                 }
 
                 if (!configId.Equals(serverConfigId, StringComparison.InvariantCultureIgnoreCase))
                 {
                     var message = ErrorMessages.GetErrorMessage(ExceptionsCode.DifferentConfigIdFound, new string[] { CacheName, serverIP});
-                    return new ValidationInfo((int)ExceptionsCode.DifferentConfigIdFound, message, "");
+                    return new ValidationInfo(ExceptionsCode.DifferentConfigIdFound, message, "");
                 }
 
                 // Check deployment changes, if current version is less than received version
                 // means cache configuration is not in sync.
                 if (deploymentVersion < serverDeploymentVersion)
                 {
-                    return new ValidationInfo((int)ExceptionsCode.DifferentDeploymentIdFound, "Cache is not synchronized across server nodes.", "");
+                    return new ValidationInfo(ExceptionsCode.DifferentDeploymentIdFound, "Cache is not synchronized across server nodes.", "");
                 }
 
                 if (configVersion < serverConfigVersion)
                 {
-                    return new ValidationInfo((int)ExceptionsCode.DifferentVersionIdFound, "Cache is not synchronized across server nodes.", "");
+                    return new ValidationInfo(ExceptionsCode.DifferentVersionIdFound, "Cache is not synchronized across server nodes.", "");
                 }
             }
 

@@ -159,9 +159,8 @@ namespace QuaroTix.Pages.ClusteredCaches
                 {
                     cacheServerConfig.CacheSettings.AlertsNotifications.EMailNotifications.Password = existingPassword;
                 }
-                // SmtpPort is cast to int. The server value is replaced even when the view left
-                // the port at its default.
-                cacheServerConfig.CacheSettings.AlertsNotifications.EMailNotifications.SmtpPort = (int)SmtpPort;
+                // The server value is replaced even when the view left the port at its default.
+                cacheServerConfig.CacheSettings.AlertsNotifications.EMailNotifications.SmtpPort = SmtpPort;
 
                 cacheServerConfig.CacheSettings.AlertsNotifications.EMailNotifications.SmtpServer = CacheConfig.CacheSettings.AlertsNotifications.EMailNotifications.SmtpServer;
                 cacheServerConfig.CacheSettings.AlertsNotifications.EMailNotifications.Sender = CacheConfig.CacheSettings.AlertsNotifications.EMailNotifications.Sender;
