@@ -336,17 +336,17 @@ namespace Alachisoft.NCache.PremiseProvider
                         cacheNodeStatus.NodeInfo.IsReplica = running.LocalNode.IsStartedAsMirror;
                         foreach (Caching.Statistics.NodeInfo node in running.Nodes)
                         {
-                            Runtime.CacheManagement.ServerNode serverNode1 = new Runtime.CacheManagement.ServerNode();
+                            Runtime.CacheManagement.ServerNode peerNode = new Runtime.CacheManagement.ServerNode();
                             // The local node is skipped so that ConnectedNodes lists only peers.
                             if (!running.LocalNode.Address.Equals(node.Address))
                             {
-                                serverNode1.ServerIP = node.Address.IpAddress.ToString();
-                                serverNode1.Port = node.Address.Port;
+                                peerNode.ServerIP = node.Address.IpAddress.ToString();
+                                peerNode.Port = node.Address.Port;
                                 if (node.IsStartedAsMirror)
                                 {
-                                    serverNode1.IsReplica = true;
+                                    peerNode.IsReplica = true;
                                 }
-                                connectedNodeList.Add(serverNode1);
+                                connectedNodeList.Add(peerNode);
                             }
                             // Reassigned on every iteration; the last assignment holds the full
                             // peer list.

@@ -3260,13 +3260,13 @@ namespace Alachisoft.NCache.PremiseProvider
 
             if (isRestartRequest)
             {
-                var allTask1 = applyConfigTask.ContinueWith(e =>
+                var restartTask = applyConfigTask.ContinueWith(e =>
                 {
                     RestartCacheAsync(securityModel, cancellationToken, isGraceFul);
                 });
 
 
-                task = Task.WhenAll(allTask1);
+                task = Task.WhenAll(restartTask);
             }
             task = Task.WhenAll(applyConfigTask);
 
@@ -3588,14 +3588,14 @@ namespace Alachisoft.NCache.PremiseProvider
                             new string[] { CacheName, connectedNode.IP }));
                         ThrowSecurityExceptionIfOccured(e, connectedNode.IP);
 
-                        AsyncOperation asyncOperation1 = new AsyncOperation()
+                        AsyncOperation failedOperation = new AsyncOperation()
                         {
                             Task = allTasks,
                             Type = OperationType.STARTTESTSTRESS,
                             Name = LocalizedText.Start_Test_Stress.FormatText(),
                             Parameters = new string[] { CacheName, connectedNode.IP }
                         };
-                        RunningTask.Add(asyncOperation1);
+                        RunningTask.Add(failedOperation);
 
                         break;
                     }

@@ -287,13 +287,13 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
                 }
                 else
                 {
-                    CompactClass compactClass1 = new CompactClass() { ID = Convert.ToString(1), Name = type.FullName, Assembly = type.Assembly.FullName, Type = "net", IsGeneric = type.IsGenericType };
-                    if (compactClass1.IsGeneric)
-                        compactClass1.NumberOfArgs = type.GetGenericArguments().Length.ToString();
+                    CompactClass argumentClass = new CompactClass() { ID = Convert.ToString(1), Name = type.FullName, Assembly = type.Assembly.FullName, Type = "net", IsGeneric = type.IsGenericType };
+                    if (argumentClass.IsGeneric)
+                        argumentClass.NumberOfArgs = type.GetGenericArguments().Length.ToString();
                     else
-                        compactClass1.NumberOfArgs = string.Empty;
+                        argumentClass.NumberOfArgs = string.Empty;
 
-                    genHandler.GenericArgsCompactTypeList.Add(compactClass1);
+                    genHandler.GenericArgsCompactTypeList.Add(argumentClass);
                 }
 
             }

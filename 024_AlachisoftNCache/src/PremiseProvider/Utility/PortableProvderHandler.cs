@@ -123,12 +123,12 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
                 //adding portable group attributes
                 if (type.AttributeList.PortableAttributes.Length != 0)
                 {
-                    List<Config.Dom.PortableAttribute> list1 = new List<Config.Dom.PortableAttribute>();
+                    List<Config.Dom.PortableAttribute> portableAttributes = new List<Config.Dom.PortableAttribute>();
                     foreach (Config.Dom.PortableAttribute attributeObj in type.AttributeList.PortableAttributes)
                     {
-                        list1.Add(attributeObj);
+                        portableAttributes.Add(attributeObj);
                     }
-                    objClassParent.data.attributeListUnion = list1;
+                    objClassParent.data.attributeListUnion = portableAttributes;
                 }
 
                 /* prepopulating our third level, which is the either the sourceClass or the targetClass */

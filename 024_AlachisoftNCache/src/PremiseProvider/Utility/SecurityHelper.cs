@@ -382,16 +382,16 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
             for (int i = 0; i < newAdminitratorList.Count(); i++)
             {
                 // A match means the id is already stored and needs no directory lookup.
-                bool toBeUpdated = false;
+                bool alreadyStored = false;
                 for (int j = 0; j < oldAdministrators.Count; j++)
                 {
                     if (MatchesAccount(newAdminitratorList[i], (oldAdministrators[j] as User).Id, (oldAdministrators[j] as User).DN, distinguishedNames))
                     {
-                        toBeUpdated = true;
+                        alreadyStored = true;
                         break;
                     }
                 }
-                if (!toBeUpdated)
+                if (!alreadyStored)
                     actualList.Add(newAdminitratorList[i]);
             }
 
@@ -399,16 +399,16 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
             for (int i = 0; i < oldAdministrators.Count; i++)
             {
                 // A match here keeps the stored entry; no match removes it.
-                bool toBeRemoved = false;
+                bool stillListed = false;
                 for (int j = 0; j < newAdminitratorList.Count(); j++)
                 {
                     if (MatchesAccount(newAdminitratorList[j], (oldAdministrators[i] as User).Id, (oldAdministrators[i] as User).DN, distinguishedNames))
                     {
-                        toBeRemoved = true;
+                        stillListed = true;
                         break;
                     }
                 }
-                if (!toBeRemoved)
+                if (!stillListed)
                 {
                     oldAdministrators.Remove(oldAdministrators[i]);
                     // Stepping back keeps the element that shifted into slot i from being skipped.
@@ -439,32 +439,32 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
             //first identify the users which are not in the old list yet
             for (int i = 0; i < newAdminitratorList.Count(); i++)
             {
-                bool toBeUpdated = false;
+                bool alreadyStored = false;
                 for (int j = 0; j < oldAdministrators.Count; j++)
                 {
                     if (MatchesAccount(newAdminitratorList[i], (oldAdministrators[j] as GmsaUser).Id, (oldAdministrators[j] as GmsaUser).DN, distinguishedNames))
                     {
-                        toBeUpdated = true;
+                        alreadyStored = true;
                         break;
                     }
                 }
-                if (!toBeUpdated)
+                if (!alreadyStored)
                     actualList.Add(newAdminitratorList[i]);
             }
 
             //next remove the ones which has been removed form admininstrator's list.
             for (int i = 0; i < oldAdministrators.Count; i++)
             {
-                bool toBeRemoved = false;
+                bool stillListed = false;
                 for (int j = 0; j < newAdminitratorList.Count(); j++)
                 {
                     if (MatchesAccount(newAdminitratorList[j], (oldAdministrators[i] as GmsaUser).Id, (oldAdministrators[i] as GmsaUser).DN, distinguishedNames))
                     {
-                        toBeRemoved = true;
+                        stillListed = true;
                         break;
                     }
                 }
-                if (!toBeRemoved)
+                if (!stillListed)
                 {
                     oldAdministrators.Remove(oldAdministrators[i]);
                     i--;
@@ -491,36 +491,36 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
             //first identify the users which are not in the old list yet
             for (int i = 0; i < newAdminitratorList.Count(); i++)
             {
-                bool toBeUpdated = false;
+                bool alreadyStored = false;
                 for (int j = 0; j < oldAdministrators.Length; j++)
                 {
                     if (MatchesAccount(newAdminitratorList[i], oldAdministrators[j].Id, oldAdministrators[j].DN, distinguishedNames))
                     {
-                        toBeUpdated = true;
+                        alreadyStored = true;
                         break;
                     }
                 }
-                if (!toBeUpdated)
+                if (!alreadyStored)
                     actualList.Add(newAdminitratorList[i]);
             }
 
             //next remove the ones which has been removed form admininstrator's list.
             for (int i = 0; i < oldAdministrators.Length; i++)
             {
-                bool toBeRemoved = false;
+                bool stillListed = false;
                 for (int j = 0; j < newAdminitratorList.Count(); j++)
                 {
                     if (MatchesAccount(newAdminitratorList[j], oldAdministrators[i].Id, oldAdministrators[i].DN, distinguishedNames))
                     {
-                        toBeRemoved = true;
+                        stillListed = true;
                         break;
                     }
                 }
-                if (!toBeRemoved)
+                if (!stillListed)
                 {
-                    var temp = oldAdministrators.ToList();
-                    temp.RemoveAt(i);
-                    oldAdministrators = temp.ToArray();
+                    var remainingAdministrators = oldAdministrators.ToList();
+                    remainingAdministrators.RemoveAt(i);
+                    oldAdministrators = remainingAdministrators.ToArray();
                     i--;
                 }
             }
@@ -545,36 +545,36 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
             //first identify the groups which are not in the old list yet
             for (int i = 0; i < newAdminitratorList.Count(); i++)
             {
-                bool toBeUpdated = false;
+                bool alreadyStored = false;
                 for (int j = 0; j < oldAdministrators.Length; j++)
                 {
                     if (MatchesAccount(newAdminitratorList[i], oldAdministrators[j].Id, oldAdministrators[j].DN, distinguishedNames))
                     {
-                        toBeUpdated = true;
+                        alreadyStored = true;
                         break;
                     }
                 }
-                if (!toBeUpdated)
+                if (!alreadyStored)
                     actualList.Add(newAdminitratorList[i]);
             }
 
             //next remove the ones which has been removed form admininstrator's list.
             for (int i = 0; i < oldAdministrators.Length; i++)
             {
-                bool toBeRemoved = false;
+                bool stillListed = false;
                 for (int j = 0; j < newAdminitratorList.Count(); j++)
                 {
                     if (MatchesAccount(newAdminitratorList[j], oldAdministrators[i].Id, oldAdministrators[i].DN, distinguishedNames))
                     {
-                        toBeRemoved = true;
+                        stillListed = true;
                         break;
                     }
                 }
-                if (!toBeRemoved)
+                if (!stillListed)
                 {
-                    var temp = oldAdministrators.ToList();
-                    temp.RemoveAt(i);
-                    oldAdministrators = temp.ToArray();
+                    var remainingAdministrators = oldAdministrators.ToList();
+                    remainingAdministrators.RemoveAt(i);
+                    oldAdministrators = remainingAdministrators.ToArray();
                     i--;
                 }
             }

@@ -319,9 +319,9 @@ namespace QuaroTix.Pages.Bridges
                     // was posted.
                     if (manager.IsNodeAlreadyAdded(bridgeManagerNode.IP))
                     {
-                        string tmp = ErrorMessages.GetErrorMessage(10016, new string[] { ip });
-                        _logger.LogError(tmp, ip);
-                        return new JsonResult("Error: " + tmp);
+                        string errorMessage = ErrorMessages.GetErrorMessage(10016, new string[] { ip });
+                        _logger.LogError(errorMessage, ip);
+                        return new JsonResult("Error: " + errorMessage);
                     }
                     var task = manager.AddBridgeNodeAsync(bridgeManagerNode.IP, cancellationToken);
                     task.Wait();

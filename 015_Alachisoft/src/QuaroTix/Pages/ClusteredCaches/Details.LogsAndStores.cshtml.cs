@@ -145,12 +145,12 @@ namespace QuaroTix.Pages.ClusteredCaches
 
                 parameters.Add("CacheServerCount", serverList.Count.ToString());
                 int index = 0;
-                foreach (ServerStatus status1 in serverList)
+                foreach (ServerStatus serverStatus in serverList)
                 {
-                    strIp = status1.NodeIpAndName;
-                    var node = nodeManager.CreateOrGet(status1.NodeIP);
+                    strIp = serverStatus.NodeIpAndName;
+                    var node = nodeManager.CreateOrGet(serverStatus.NodeIP);
                     if (node == null)
-                        throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { status1.NodeIpAndName }));
+                        throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { serverStatus.NodeIpAndName }));
 
                     var persistenceProviderTestConnection = PersistenceProviderTestConnection.None;
 
@@ -230,9 +230,9 @@ namespace QuaroTix.Pages.ClusteredCaches
             {
                 var persistenceType = PersistenceProviderTypeUtil.GetPersistenceProvider(parameters["ProviderType"]);
 
-                foreach (ServerStatus status1 in serverList)
+                foreach (ServerStatus serverStatus in serverList)
                 {
-                    strIp = status1.NodeIP;
+                    strIp = serverStatus.NodeIP;
                     var node = nodeManager.CreateOrGet(strIp);
                     if (node == null)
                         throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { strIp }));
@@ -283,11 +283,11 @@ namespace QuaroTix.Pages.ClusteredCaches
             bool isWindows = false;
             try
             {
-                foreach (ServerStatus status1 in serverList)
+                foreach (ServerStatus serverStatus in serverList)
                 {
-                    var node = nodeManager.CreateOrGet(status1.NodeIP);
+                    var node = nodeManager.CreateOrGet(serverStatus.NodeIP);
                     if (node == null)
-                        throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { status1.NodeIP }));
+                        throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { serverStatus.NodeIP }));
                     if(node.GetHostInfo() == OSInfo.Windows)
                     {
                         isWindows = true;
@@ -313,9 +313,9 @@ namespace QuaroTix.Pages.ClusteredCaches
                 if(!path.EndsWith(cacheManager.CacheName))
                     path = Path.Combine(path, cacheManager.CacheName);
 
-                foreach (ServerStatus status1 in serverList)
+                foreach (ServerStatus serverStatus in serverList)
                 {
-                    strIp = status1.NodeIP;
+                    strIp = serverStatus.NodeIP;
                     var node = NodeManager.Instance.CreateOrGet(strIp);
                     if (node == null)
                         throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { strIp }));

@@ -91,11 +91,11 @@ namespace QuaroTix.Pages.ClusteredCaches
         {
             // Settings edited on the page are parked in a cache under a provider-specific key;
             // when present they win over the settings in the passed config.
-            var temp = Helper.GetCacheObject<PersistanceProviderSettings>(Helper.GetUniqueProviderName(ProviderSettingsKey));
+            var parkedSettings = Helper.GetCacheObject<PersistanceProviderSettings>(Helper.GetUniqueProviderName(ProviderSettingsKey));
 
-            if (temp != null)
+            if (parkedSettings != null)
             {
-                DataPersistence.PersistanceProviderSetting = temp;
+                DataPersistence.PersistanceProviderSetting = parkedSettings;
                 // Clears the parked entry after it is used, so a later save without edits falls
                 // back to the config's settings instead of reusing stale ones.
                 Helper.AddCacheObject(Helper.GetUniqueProviderName(ProviderSettingsKey), null);
@@ -120,8 +120,8 @@ namespace QuaroTix.Pages.ClusteredCaches
             {
                 // Waits synchronously for the configuration sync so failures surface in this catch
                 // rather than being lost on a background task.
-                var temp = (SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager).SynchronizeConfiguration(securityModel, cancellationToken, ConfigurationVersionOption.ReloadConfig);
-                temp.Wait();
+                var syncTask = (SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager).SynchronizeConfiguration(securityModel, cancellationToken, ConfigurationVersionOption.ReloadConfig);
+                syncTask.Wait();
             }
             catch (Exception exc)
             {

@@ -343,8 +343,8 @@ namespace QuaroTix.Pages.ClusteredCaches
             Dictionary<string, Alachisoft.NCache.Common.AssemblyBrowser.TypeInfo> objInCache = Utility.Helper.GetTypeInfo(constantsType);
             _treeHelper.DotNetType = objInCache;
 
-            Dictionary<string, List<Fields>> objInCache1 = Utility.Helper.GetCacheObject<Dictionary<string, List<Fields>>>(Utility.Constants.JavaType);
-            _treeHelper.JavaTypes = objInCache1;
+            Dictionary<string, List<Fields>> javaTypes = Utility.Helper.GetCacheObject<Dictionary<string, List<Fields>>>(Utility.Constants.JavaType);
+            _treeHelper.JavaTypes = javaTypes;
 
             Dictionary<string, List<Utility.JsonAttribute>> jsonClasses = Utility.Helper.GetCacheObject<Dictionary<string, List<Utility.JsonAttribute>>>(Utility.Constants.JsonType);
             _treeHelper.JsonTypes = jsonClasses;
@@ -442,19 +442,19 @@ namespace QuaroTix.Pages.ClusteredCaches
 
                                 if (cluster?.CacheSettings.CacheDeployment?.Servers?.NodesList != null)
                                 {
-                                    foreach (object node1 in cluster.CacheSettings.CacheDeployment.Servers.NodesList)
+                                    foreach (object serverNode in cluster.CacheSettings.CacheDeployment.Servers.NodesList)
                                     {
-                                        CacheNode nodee = nodeManager.CreateOrGet(((Alachisoft.NCache.Config.NewDom.ServerNode)node1).IP);
+                                        CacheNode cacheNode = nodeManager.CreateOrGet(((Alachisoft.NCache.Config.NewDom.ServerNode)serverNode).IP);
                                         try
                                         {
-                                            EncryptionUtil.CredentialsEncryptionKey = nodee.GetCEKFromServer(securityModel, cancellationToken);
+                                            EncryptionUtil.CredentialsEncryptionKey = cacheNode.GetCEKFromServer(securityModel, cancellationToken);
 
                                             securityConfiguration.User.Password = EncryptionUtil.DecryptKey(securityConfiguration.User.Password, isDataServiceEncryption: true);
                                             break;
                                         }
                                         catch (Exception ex)
                                         {
-                                            nodee?.AddDecryptionFailureNotofication();
+                                            cacheNode?.AddDecryptionFailureNotofication();
                                             _logger?.LogError(ex.ToString());
                                         }
                                     }
@@ -541,11 +541,11 @@ namespace QuaroTix.Pages.ClusteredCaches
                             {
                                 if (cluster?.CacheSettings.CacheDeployment?.Servers?.NodesList != null)
                                 {
-                                    foreach (object node1 in cluster.CacheSettings.CacheDeployment.Servers.NodesList)
+                                    foreach (object serverNode in cluster.CacheSettings.CacheDeployment.Servers.NodesList)
                                     {
                                         try
                                         {
-                                            EncryptionUtil.CredentialsEncryptionKey = nodeManager.CreateOrGet(((Alachisoft.NCache.Config.NewDom.ServerNode)node1).IP).GetCEKFromServer(securityModel, cancellationToken);
+                                            EncryptionUtil.CredentialsEncryptionKey = nodeManager.CreateOrGet(((Alachisoft.NCache.Config.NewDom.ServerNode)serverNode).IP).GetCEKFromServer(securityModel, cancellationToken);
                                             secConf.User.Password = EncryptionUtil.EncryptKey(secConf.User.Password, isDataServiceEncryption: true);
                                             break;
                                         }

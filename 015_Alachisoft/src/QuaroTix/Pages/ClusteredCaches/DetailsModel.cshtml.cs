@@ -104,9 +104,9 @@ namespace QuaroTix.Pages.ClusteredCaches
                             }
                             break;
                         case "ncexecution":
-                            var task2 = nodeInfo.StartExecutionService(cancellationToken);
-                            task2.Wait();
-                            if (task2.IsCompletedSuccessfully)
+                            var executionServiceTask = nodeInfo.StartExecutionService(cancellationToken);
+                            executionServiceTask.Wait();
+                            if (executionServiceTask.IsCompletedSuccessfully)
                             {
                                 processingResult.Add(node, "service started");
                             }
@@ -151,9 +151,9 @@ namespace QuaroTix.Pages.ClusteredCaches
                             }
                             break;
                         case "ncexecution":
-                            var task2 = nodeInfo.RestartExecutionService(cancellationToken);
-                            task2.Wait();
-                            if (task2.IsCompletedSuccessfully)
+                            var executionServiceTask = nodeInfo.RestartExecutionService(cancellationToken);
+                            executionServiceTask.Wait();
+                            if (executionServiceTask.IsCompletedSuccessfully)
                             {
                                 processingResult.Add(node, "service restarted");
                             }
@@ -194,9 +194,9 @@ namespace QuaroTix.Pages.ClusteredCaches
                             }
                             break;
                         case "ncexecution":
-                            var task2 = nodeInfo.StopExecutionService(cancellationToken);
-                            task2.Wait();
-                            if (task2.IsCompletedSuccessfully)
+                            var executionServiceTask = nodeInfo.StopExecutionService(cancellationToken);
+                            executionServiceTask.Wait();
+                            if (executionServiceTask.IsCompletedSuccessfully)
                             {
                                 processingResult.Add(node, "service stopped");
                             }

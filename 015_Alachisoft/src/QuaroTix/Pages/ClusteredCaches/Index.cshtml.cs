@@ -95,14 +95,14 @@ namespace QuaroTix.Pages.ClusteredCaches
             if (string.IsNullOrEmpty(dumpPath))
                 return new JsonResult(true);
 
-            var t = new CancellationToken();
+            var cancellationToken = new CancellationToken();
             var sessionCacheManager = SessionCacheManager;
             for (int x = 0; x < selectedcaches.Length; x++)
             {
                 try
                 {
                     ClusterCacheManager cacheManager = sessionCacheManager.GetCacheManager(selectedcaches[x]) as ClusterCacheManager;
-                    cacheManager.SavePerfmonLogs(dumpPath, t);
+                    cacheManager.SavePerfmonLogs(dumpPath, cancellationToken);
                 }
                 catch (Exception e)
                 {

@@ -422,12 +422,12 @@ namespace QuaroTix.Pages.ClusteredCaches
                     if (result.Contains("Success"))
                     {
                         bool isSuccessfullyAdded = false;
-                        ServerNode node1 = new Alachisoft.NCache.Config.NewDom.ServerNode(node.IP);
+                        ServerNode serverNode = new Alachisoft.NCache.Config.NewDom.ServerNode(node.IP);
                         // Duplicates are found through ServerNode equality on the IP. A repeated
                         // node is not added again, but the port and list are still saved.
-                        if (array != null && !array.Contains(node1))
+                        if (array != null && !array.Contains(serverNode))
                         {
-                            array.Add(node1);
+                            array.Add(serverNode);
                             isSuccessfullyAdded = true;
                             // In the mirrored topology the first node in the list is always
                             // flagged as the active mirror.

@@ -655,9 +655,9 @@ namespace QuaroTix.Pages.LocalCaches
                         }
                         break;
                     case "ncexecution":
-                        var task2=cacheNode.StartExecutionService(CancellationToken.None);
-                        task2.Wait();
-                        if (task2.IsCompletedSuccessfully)
+                        var executionServiceTask=cacheNode.StartExecutionService(CancellationToken.None);
+                        executionServiceTask.Wait();
+                        if (executionServiceTask.IsCompletedSuccessfully)
                         {
                             dic.Add(nodeIP, "service started");
                         }
@@ -701,9 +701,9 @@ namespace QuaroTix.Pages.LocalCaches
                         }
                         break;
                     case "ncexecution":
-                        var task2=cacheNode.RestartExecutionService(CancellationToken.None);
-                        task2.Wait();
-                        if (task2.IsCompletedSuccessfully)
+                        var executionServiceTask=cacheNode.RestartExecutionService(CancellationToken.None);
+                        executionServiceTask.Wait();
+                        if (executionServiceTask.IsCompletedSuccessfully)
                         {
                             dic.Add(nodeIP, "service restarted");
                         }
@@ -745,9 +745,9 @@ namespace QuaroTix.Pages.LocalCaches
                         }
                         break;
                     case "ncexecution":
-                        var task2=cacheNode.StopExecutionService(CancellationToken.None);
-                        task2.Wait();
-                        if (task2.IsCompletedSuccessfully)
+                        var executionServiceTask=cacheNode.StopExecutionService(CancellationToken.None);
+                        executionServiceTask.Wait();
+                        if (executionServiceTask.IsCompletedSuccessfully)
                         {
                             dic.Add(nodeIP, "service stopped");
                         }

@@ -1420,16 +1420,16 @@ namespace QuaroTix.Pages.LocalCaches
                 }
                 // The tree JSON maps keys to types, and only the values are kept. A null result
                 // gives an empty list.
-                Dictionary<string, Alachisoft.NCache.Config.Dom.Type> result1 = JsonConvert.DeserializeObject<Dictionary<string, Alachisoft.NCache.Config.Dom.Type>>(this.PortableTypesTreeData);
-                List<Alachisoft.NCache.Config.Dom.Type> clist1 = new List<Alachisoft.NCache.Config.Dom.Type>();
-                if (result1 != null)
+                Dictionary<string, Alachisoft.NCache.Config.Dom.Type> portableTypes = JsonConvert.DeserializeObject<Dictionary<string, Alachisoft.NCache.Config.Dom.Type>>(this.PortableTypesTreeData);
+                List<Alachisoft.NCache.Config.Dom.Type> typesList = new List<Alachisoft.NCache.Config.Dom.Type>();
+                if (portableTypes != null)
                 {
-                    foreach (var kvp in result1)
+                    foreach (var kvp in portableTypes)
                     {
-                        clist1.Add(kvp.Value);
+                        typesList.Add(kvp.Value);
                     }
                 }
-                CacheConfig.CacheSettings.DataSharing.TypesList = clist1;
+                CacheConfig.CacheSettings.DataSharing.TypesList = typesList;
             }
 
             if (this.ViewSecurityInfo != null && !this.ViewSecurityInfo.Equals(EmptyArray))
@@ -2508,9 +2508,9 @@ namespace QuaroTix.Pages.LocalCaches
                 {
                     Provider[] cdProviderList = new Provider[cdProvidersList.Count];
                     int counter = 0;
-                    foreach (KeyValuePair<string, Provider> cdProvider1 in cdProvidersList)
+                    foreach (KeyValuePair<string, Provider> providerEntry in cdProvidersList)
                     {
-                        cdProviderList[counter++] = cdProvider1.Value;
+                        cdProviderList[counter++] = providerEntry.Value;
                     }
                     if (CacheConfig.CacheSettings.CustomDependency.Providers == null)
                     {

@@ -522,13 +522,13 @@ namespace Alachisoft.NCache.WebManager.Cloud.AWS.Identity
         {
             // Converts base64url to standard base64 and restores padding: a length of 6 gets "=="
             // to make 8. A length of 1 mod 4 is left alone and fails to decode.
-            var s = (input ?? "").Replace('-', '+').Replace('_', '/');
-            switch (s.Length % 4)
+            var base64 = (input ?? "").Replace('-', '+').Replace('_', '/');
+            switch (base64.Length % 4)
             {
-                case 2: s += "=="; break;
-                case 3: s += "="; break;
+                case 2: base64 += "=="; break;
+                case 3: base64 += "="; break;
             }
-            return Convert.FromBase64String(s);
+            return Convert.FromBase64String(base64);
         }
     }
 }
