@@ -348,7 +348,7 @@ namespace Alachisoft.NCache.PremiseProvider
                     {
                         formatedServerNodeList = Helper.GetBridgeNodesString(_configuration.GetBridgeNodeList());
                         var args = new string[] { BridgeName, formatedServerNodeList };
-                        ErrorMessages.GetErrorMessage(11006, args);
+                        ErrorMessages.GetErrorMessage(ErrorCodes.Communication.BRIDGE_NOT_REGISTERED, args);
                         return 11006;
                     }
                     else
@@ -360,7 +360,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 else if (!_configuration.ConfigID.Equals(configurationVersion.Value.ConfigID, StringComparison.InvariantCultureIgnoreCase))
                 {
                     var args = new string[] { BridgeName, configurationVersion.Key };
-                    ErrorMessages.GetErrorMessage(11003, args);
+                    ErrorMessages.GetErrorMessage(ErrorCodes.Communication.BRIDGE_CONFIG_ID_MISMATCH, args);
                     return 11003;
                 }
                 else if (_configuration.DeploymentVersion < configurationVersion.Value.DeploymentVersion)
@@ -933,7 +933,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 }
                 else
                 {
-                    throw new System.Management.ManagementException(ErrorMessages.GetErrorMessage(11006, null));
+                    throw new System.Management.ManagementException(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.BRIDGE_NOT_REGISTERED, null));
                 }
             })
                 .ContinueWith(e =>

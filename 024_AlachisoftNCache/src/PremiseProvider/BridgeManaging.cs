@@ -62,7 +62,7 @@ namespace Alachisoft.NCache.PremiseProvider
                     // Initialization runs on a worker so the caller waits at most 60 seconds. On
                     // timeout the worker keeps running and the half-built node is simply dropped.
                     if (!task.Wait(TimeSpan.FromSeconds(60)))
-                        throw new Exception(ErrorMessages.GetErrorMessage(11008, server));
+                        throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.BRIDGE_NODE_NOT_AVAILABLE, server));
                 }
                 catch (AggregateException aggregateException)
                 {
@@ -121,7 +121,7 @@ namespace Alachisoft.NCache.PremiseProvider
 
         private static string GetBridgeNodeUnavailableMessage(string server, Exception exception)
         {
-            var message = ErrorMessages.GetErrorMessage(11008, server);
+            var message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.BRIDGE_NODE_NOT_AVAILABLE, server);
             var baseMessage = exception.GetBaseException().Message;
             // The reason is appended only when it adds text not already in the standard message.
             if (!string.IsNullOrWhiteSpace(baseMessage) && !message.Contains(baseMessage))
@@ -164,7 +164,7 @@ namespace Alachisoft.NCache.PremiseProvider
                 // Uses a shorter limit than CreateOrGet, 10 seconds against 60, because this path
                 // runs while the user waits on the login prompt.
                 if (!task.Wait(TimeSpan.FromSeconds(10)))
-                    throw new Exception(ErrorMessages.GetErrorMessage(11008, server));
+                    throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.BRIDGE_NODE_NOT_AVAILABLE, server));
             }
             catch (AggregateException aggregateException)
             {

@@ -366,9 +366,9 @@ namespace Alachisoft.NCache.PremiseProvider
             return TaskHelper.RunTaskAsync(() => connection.CommunicationServer.GetNewConfiguration(CacheName), cancellationToken).ContinueWith(antecedent =>
             {
                 if (antecedent.IsFaulted && antecedent.Exception.InnerExceptions.Count > 0)
-                    throw new ManagementException(ErrorMessages.GetErrorMessage(10017, new[] { CacheName }));
+                    throw new ManagementException(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_DOES_NOT_EXIST, new[] { CacheName }));
                 else if (antecedent.Result == null)
-                    throw new ManagementException(ErrorMessages.GetErrorMessage(10017, new[] { CacheName }));
+                    throw new ManagementException(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_DOES_NOT_EXIST, new[] { CacheName }));
 
                 // The fetched configuration replaces the local one before it is applied.
                 // ApplyConfigurationAsync then pushes this new copy to the servers.

@@ -208,7 +208,7 @@ namespace Alachisoft.NCache.PremiseProvider
             catch (Exception ex) when (ex is ManagementException || (ex as AggregateException)?.InnerException is ManagementException)
             {
                 var details = new[] { CacheName, ServerIP };
-                throw new ManagementException(ErrorMessages.GetErrorMessage(10006,
+                throw new ManagementException(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_NOT_REGISTERED,
                     details));
             }
 
@@ -793,7 +793,7 @@ namespace Alachisoft.NCache.PremiseProvider
                     // Only security failures are rethrown. Other failures are logged and recorded
                     // with the task that failed, then returned.
                     ThrowSecurityExceptionIfOccured(ex, node.IP);
-                    _logger.LogError(ex, ErrorMessages.GetErrorMessage(10001, new[] { CacheName, node.IP }));
+                    _logger.LogError(ex, ErrorMessages.GetErrorMessage(ErrorCodes.Communication.GENERAL_PROBLEM, new[] { CacheName, node.IP }));
                 }
 
                 var operationN = new AsyncOperation()

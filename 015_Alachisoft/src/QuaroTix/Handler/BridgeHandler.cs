@@ -24,7 +24,7 @@ namespace QuaroTix.Handler
             // and runs on the calling thread.
             if (!node.IsNodeAuthorizedAsync(ct).Result)
             {
-                retVal = ErrorMessages.GetErrorMessage(10012, new string[2] { "", node.Name });
+                retVal = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[2] { "", node.Name });
             }
 
             if (!string.IsNullOrEmpty(retVal))
@@ -47,7 +47,7 @@ namespace QuaroTix.Handler
             // name to look up.
             if (bridgeName != null && node.IsBridgeAlreadyExistAsync(bridgeName, ct).Result)
             {
-                return ErrorMessages.GetErrorMessage(11002, new string[] { node.IP });
+                return ErrorMessages.GetErrorMessage(ErrorCodes.Communication.BRIDGE_ALREADY_REGISTERED, new string[] { node.IP });
             }
 
             return "Success";

@@ -65,7 +65,7 @@ namespace QuaroTix.Handler
             {
                 if (cacheName != null && node.IsCacheAlreadyExistAsync(cacheName, ct).Result)
                 {
-                    return ErrorMessages.GetErrorMessage(10002, new string[1] { node.GetNodeIpAndName() });
+                    return ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_ALREADY_REGISTERED, new string[1] { node.GetNodeIpAndName() });
                 }
             }
             return "Success";

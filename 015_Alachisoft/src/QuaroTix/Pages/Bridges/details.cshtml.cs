@@ -149,7 +149,7 @@ namespace QuaroTix.Pages.Bridges
                         string message = string.Empty;
                         if (!bridgeExists)
                         {
-                            message = ErrorMessages.GetErrorMessage(11006, new string[] { bridgeName, node });
+                            message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.BRIDGE_NOT_REGISTERED, new string[] { bridgeName, node });
                             _logger.LogError(message);
                             details.Add(node, message);
                         }
@@ -190,7 +190,7 @@ namespace QuaroTix.Pages.Bridges
                         string message = string.Empty;
                         if (!bridgeExists) 
                         {
-                            message = ErrorMessages.GetErrorMessage(10006, new string[] { bridgeName, node });
+                            message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_NOT_REGISTERED, new string[] { bridgeName, node });
                             _logger.LogError(message);
                             details.Add(node, message);
                             
@@ -199,7 +199,7 @@ namespace QuaroTix.Pages.Bridges
                         {
                             // The user name is quoted when a security model is present and left empty
                             // otherwise.
-                            message = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", remoteMananger.IP });
+                            message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", remoteMananger.IP });
                             _logger.LogError(message);
                             details.Add(node, message);
                         }
@@ -310,7 +310,7 @@ namespace QuaroTix.Pages.Bridges
                     // do not share configuration with.
                     if (TaskVersion.Result?.ConfigID != null && manager.BridgeSettings.ConfigID != TaskVersion.Result.ConfigID)
                     {
-                        msg = ErrorMessages.GetErrorMessage(11002, new string[] { bridgeManagerNode.IP });
+                        msg = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.BRIDGE_ALREADY_REGISTERED, new string[] { bridgeManagerNode.IP });
                         _logger.LogError(msg, ip);
                         return new JsonResult(msg);
                     }
@@ -319,7 +319,7 @@ namespace QuaroTix.Pages.Bridges
                     // was posted.
                     if (manager.IsNodeAlreadyAdded(bridgeManagerNode.IP))
                     {
-                        string errorMessage = ErrorMessages.GetErrorMessage(10016, new string[] { ip });
+                        string errorMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_ALREADY_ADDED, new string[] { ip });
                         _logger.LogError(errorMessage, ip);
                         return new JsonResult("Error: " + errorMessage);
                     }
@@ -496,14 +496,14 @@ namespace QuaroTix.Pages.Bridges
                 }
                 else
                 {
-                    string message = ErrorMessages.GetErrorMessage(11006, new string[] { bridgeName, ip });
+                    string message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.BRIDGE_NOT_REGISTERED, new string[] { bridgeName, ip });
                     _logger.LogError(message);
                     return new JsonResult(message);
                 }
             }
             catch(SecurityException)
             {
-                string message = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", ip });
+                string message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", ip });
                 _logger.LogError(message);
                 return new JsonResult(new KeyValuePair<string, string>("securityException", message));
             }

@@ -150,7 +150,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                     strIp = serverStatus.NodeIpAndName;
                     var node = nodeManager.CreateOrGet(serverStatus.NodeIP);
                     if (node == null)
-                        throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { serverStatus.NodeIpAndName }));
+                        throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new[] { serverStatus.NodeIpAndName }));
 
                     var persistenceProviderTestConnection = PersistenceProviderTestConnection.None;
 
@@ -235,7 +235,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                     strIp = serverStatus.NodeIP;
                     var node = nodeManager.CreateOrGet(strIp);
                     if (node == null)
-                        throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { strIp }));
+                        throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new[] { strIp }));
 
                     persistenceConnection = node.CreatePersisenceProvider(this.cancellationToken, false, parameters["StoreName"],
                         persistenceType, parameters).Result;
@@ -287,7 +287,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 {
                     var node = nodeManager.CreateOrGet(serverStatus.NodeIP);
                     if (node == null)
-                        throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { serverStatus.NodeIP }));
+                        throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new[] { serverStatus.NodeIP }));
                     if(node.GetHostInfo() == OSInfo.Windows)
                     {
                         isWindows = true;
@@ -318,7 +318,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                     strIp = serverStatus.NodeIP;
                     var node = NodeManager.Instance.CreateOrGet(strIp);
                     if (node == null)
-                        throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { strIp }));
+                        throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new[] { strIp }));
 
                     node.ValidateLucenePath(this.cancellationToken, path).Wait();
                 }

@@ -189,7 +189,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 // Expects the server to attach its IP under "ServerIP" in the exception data;
                 // without that entry this line throws inside the catch.
                 var serverip = ne.Data["ServerIP"].ToString();
-                var errormessage = ErrorMessages.GetErrorMessage(10012,
+                var errormessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                             securityModel == null ? "" : "'" + securityModel.UserName + "'", serverip);
 
                 return new JsonResult(new KeyValuePair<string, string>("securityException", errormessage)); ;
@@ -458,7 +458,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             catch (Alachisoft.NCache.Runtime.Exceptions.SecurityException ne)
             {
                 var serverip = ne.Data["ServerIP"].ToString();
-                var errormessage = ErrorMessages.GetErrorMessage(10012,
+                var errormessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                             securityModel == null ? "" : "'" + securityModel.UserName + "'", serverip);
 
                 return new JsonResult(new KeyValuePair<string, string>("securityException", errormessage)); ;

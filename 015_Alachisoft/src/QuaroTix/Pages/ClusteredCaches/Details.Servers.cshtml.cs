@@ -97,7 +97,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                     // If cluster config ID is not null then compare cluster configID with cache manager Config ID
                     if (configurationVersionTask.Result?.ConfigID != null && clusteredManager.ConfigId != configurationVersionTask.Result.ConfigID)
                     {
-                        var error = ErrorMessages.GetErrorMessage(10002, new string[] { node.GetNodeIpAndName() });
+                        var error = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_ALREADY_REGISTERED, new string[] { node.GetNodeIpAndName() });
                         _logger.LogError(error, ip);
                         return new JsonResult("Error: " + error);
                     }
@@ -111,7 +111,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                   
                     if (clusteredManager.IsNodeAlreadyAdded(node.IP))
                     {
-                        var error = ErrorMessages.GetErrorMessage(10016, new string[] { node.GetNodeIpAndName() });
+                        var error = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_ALREADY_ADDED, new string[] { node.GetNodeIpAndName() });
 
                         _logger.LogError(error, ip);
                         return new JsonResult("Error: " + error);
@@ -160,7 +160,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
             catch (SecurityException ex)
             {
-                string mssg = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", ip });
+                string mssg = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", ip });
                 _logger.LogError(mssg);
                 return new JsonResult(new KeyValuePair<string, string>("securityException", mssg));
             }
@@ -245,7 +245,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
                     catch (SecurityException ex)
                     {
-                        string mssg = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", i_nodeToRemove });
+                        string mssg = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", i_nodeToRemove });
                         _logger.LogError(mssg);
                         return new JsonResult(new KeyValuePair<string, string>("securityException", mssg));
                     }
@@ -332,14 +332,14 @@ namespace QuaroTix.Pages.ClusteredCaches
                     }
                     else
                     {
-                        var message = ErrorMessages.GetErrorMessage(10006, new string[] { cacheName, i_nodeToStart });
+                        var message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_NOT_REGISTERED, new string[] { cacheName, i_nodeToStart });
                         resultResponsePerServer.Add(i_nodeToStart, message);
                         _logger.LogError(message);
                     }
                 }
                 catch (SecurityException ex)
                 {
-                    string mssg =  ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", i_nodeToStart}) ;
+                    string mssg =  ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", i_nodeToStart}) ;
                     _logger.LogError(mssg);
                     return new JsonResult(new KeyValuePair<string, string>("securityException", mssg));
                 }
@@ -403,14 +403,14 @@ namespace QuaroTix.Pages.ClusteredCaches
                     }
                     else
                     {
-                        var message = ErrorMessages.GetErrorMessage(10006, new string[] { cacheName, i_nodeToStop });
+                        var message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_NOT_REGISTERED, new string[] { cacheName, i_nodeToStop });
                         resultResponsePerServer.Add(i_nodeToStop, message);
                         _logger.LogError(message);
                     }
                 }
                 catch (SecurityException ex)
                 {
-                    string mssg = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" +securityModel.UserName + "'", i_nodeToStop });
+                    string mssg = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" +securityModel.UserName + "'", i_nodeToStop });
                     _logger.LogError(mssg);
                     return new JsonResult(new KeyValuePair<string, string>("securityException", mssg));
                 }
@@ -451,7 +451,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 }
                 catch (SecurityException ex)
                 {
-                    string mssg = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", i_nodeToRestart });
+                    string mssg = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", i_nodeToRestart });
                     _logger.LogError(mssg);
                     return new JsonResult(new KeyValuePair<string, string>("securityException", mssg));
                 }
@@ -492,14 +492,14 @@ namespace QuaroTix.Pages.ClusteredCaches
                     }
                     else
                     {
-                        var message = ErrorMessages.GetErrorMessage(10006, new string[] { cacheName, i_nodeToRestart });
+                        var message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_NOT_REGISTERED, new string[] { cacheName, i_nodeToRestart });
                         resultResponseMessage.Add(i_nodeToRestart, message);
                         _logger.LogError(message);
                     }
                 }
                 catch (SecurityException ex)
                 {
-                    string mssg = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", i_nodeToRestart });
+                    string mssg = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", i_nodeToRestart });
                     _logger.LogError(mssg);
                     return new JsonResult(new KeyValuePair<string, string>("securityException", mssg));
                 }
@@ -545,14 +545,14 @@ namespace QuaroTix.Pages.ClusteredCaches
                     }
                     else
                     {
-                        var message = ErrorMessages.GetErrorMessage(10006, new string[] { cacheName, i_nodeToRestart });
+                        var message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_NOT_REGISTERED, new string[] { cacheName, i_nodeToRestart });
                         resultResponseMessage.Add(i_nodeToRestart, message);
                         _logger.LogError(message);
                     }
                 }
                 catch (SecurityException ex)
                 {
-                    string mssg = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", i_nodeToRestart });
+                    string mssg = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", i_nodeToRestart });
                     _logger.LogError(mssg);
                     return new JsonResult(new KeyValuePair<string, string>("securityException", mssg));
                 }

@@ -400,7 +400,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 }
                 catch (SecurityException)
                 {
-                    string errorMsg = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", nodeIP });
+                    string errorMsg = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", nodeIP });
                     _logger.LogError(errorMsg);
                     return new JsonResult(new KeyValuePair<string, string>("securityException", errorMsg));
                 }
@@ -569,7 +569,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             }
             catch (SecurityException)
             {
-                string errorMsg = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", clientNodeIp });
+                string errorMsg = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", clientNodeIp });
                 _logger.LogError(errorMsg);
                 return new JsonResult(new KeyValuePair<string, string>("securityException", errorMsg));
             }

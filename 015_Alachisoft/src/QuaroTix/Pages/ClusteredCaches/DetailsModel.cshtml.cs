@@ -553,7 +553,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             {
                 // The user name is quoted in the message and left empty when there is no security
                 // model. The node IP is the second placeholder.
-                var errorMessage = ErrorMessages.GetErrorMessage(10012, new[] { securityModel == null ? string.Empty : @"'" + securityModel.UserName + @"'", ip });
+                var errorMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new[] { securityModel == null ? string.Empty : @"'" + securityModel.UserName + @"'", ip });
                 _logger.LogError(errorMessage);
                 // Security failures return a pair keyed "securityException", so the client can
                 // tell them apart from plain error strings.
@@ -596,7 +596,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 }
                 else
                 {
-                    string errorMsg = ErrorMessages.GetErrorMessage(10006, new string[] { cacheName, ip });
+                    string errorMsg = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_NOT_REGISTERED, new string[] { cacheName, ip });
                     _logger.LogError(errorMsg);
                     return new JsonResult(errorMsg);
                 }
@@ -605,7 +605,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             }
             catch (SecurityException)
             {
-                var errorMessage = ErrorMessages.GetErrorMessage(10012, new[] { securityModel == null ? "" : @"'" + securityModel.UserName + @"'", ip });
+                var errorMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new[] { securityModel == null ? "" : @"'" + securityModel.UserName + @"'", ip });
                 _logger.LogError(errorMessage);
                 return new JsonResult(new KeyValuePair<string, string>("securityException", errorMessage));
 

@@ -128,7 +128,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 catch (SecurityException se)
                 {
                     string serverIP = se.Data["ServerIP"].ToString();
-                    string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+                    string errMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
 
                     return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
                 }
@@ -151,7 +151,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 catch (SecurityException se)
                 {
                     string serverIP = se.Data["ServerIP"].ToString();
-                    string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+                    string errMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
 
                     return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
                 }
@@ -177,7 +177,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 catch (SecurityException se)
                 {
                     string serverIP = se.Data["ServerIP"].ToString();
-                    string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+                    string errMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
 
                     return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
                 }
@@ -191,7 +191,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             {
                 SecurityException se = ae.Flatten().InnerExceptions.OfType<SecurityException>().First();
                 string serverIP = se.Data["ServerIP"].ToString();
-                string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+                string errMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
 
                 return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
             }
@@ -243,7 +243,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 catch (SecurityException se)
                 {
                     string serverIP = se.Data["ServerIP"].ToString();
-                    string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+                    string errMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
 
                     return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
                 }
@@ -280,7 +280,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             catch (SecurityException se)
             {
                 string serverIP = se.Data["ServerIP"].ToString();
-                string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+                string errMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
 
                 return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
             }
@@ -414,7 +414,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             catch (SecurityException se)
             {
                 string serverIP = se.Data["ServerIP"].ToString();
-                string errMessage = ErrorMessages.GetErrorMessage(10012, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
+                string errMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, securityModel == null || securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIP);
 
                 return new JsonResult(new KeyValuePair<string, string>("securityException", errMessage));
             }

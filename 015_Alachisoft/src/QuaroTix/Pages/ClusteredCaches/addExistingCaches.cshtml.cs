@@ -131,7 +131,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
 
                 if (node == null)
-                    throw new Exception(ErrorMessages.GetErrorMessage(10014, new string[] { ip }));
+                    throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new string[] { ip }));
 
                 // The node is rejected when it has no licence at all. The check blocks on the
                 // async call.
@@ -147,7 +147,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 // security model exists.
                 if (!node.IsNodeAuthorizedAsync(securityModel).Result)
                 {
-                    return new JsonResult(ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", node.GetNodeIpAndName() }));
+                    return new JsonResult(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", node.GetNodeIpAndName() }));
                 }
             }
             catch (Exception exc)
@@ -155,7 +155,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 // Any failure, including a null node, is reported to the client as the same
                 // generic "cannot connect" message.
                 _logger.LogError(exc.Message, ip);
-                return new JsonResult(ErrorMessages.GetErrorMessage(10014, new string[] { ip }));
+                return new JsonResult(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new string[] { ip }));
             }
             // The string "true" signals success to the page script; any other string is an error
             // message to show.
@@ -178,7 +178,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             }
 
             if (node == null)
-                return new JsonResult(ErrorMessages.GetErrorMessage(10014, new string[] { ip }));
+                return new JsonResult(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new string[] { ip }));
 
             // Only clustered topologies are requested, so local caches on the node are never
             // listed.

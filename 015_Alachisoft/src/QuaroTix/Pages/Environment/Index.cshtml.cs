@@ -767,7 +767,7 @@ namespace QuaroTix.Pages.Environment
                 bool nodeAvailable = node.IsNodeAuthorizedAsync(securityObj,cancellationToken).Result;
                 if (!nodeAvailable)
                 {
-                    return new JsonResult(ErrorMessages.GetErrorMessage(10012,
+                    return new JsonResult(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                        securityObj == null ? "" : "'" + securityObj.UserName + "'", node.GetNodeIpAndName()));
                 }
             }
@@ -781,7 +781,7 @@ namespace QuaroTix.Pages.Environment
                     return new JsonResult(tlsMessage);
                 }
 
-                return new JsonResult(ErrorMessages.GetErrorMessage(10014,
+                return new JsonResult(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE,
                     new[] { ip }));
             }
 
@@ -942,7 +942,7 @@ namespace QuaroTix.Pages.Environment
                 }
                 catch (Exception)
                 {
-                    statusTable.Add(rawNode, ErrorMessages.GetErrorMessage(10014, new[] { rawNode }));
+                    statusTable.Add(rawNode, ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new[] { rawNode }));
                 }
             }
 
@@ -992,7 +992,7 @@ namespace QuaroTix.Pages.Environment
                 var node = _nodeManager.CreateOrGet(ip, null, 60);
                 if (node == null)
                 {
-                    throw new Exception(ErrorMessages.GetErrorMessage(10014,
+                    throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE,
                         new[] { ip }));
                 }
 
@@ -1004,7 +1004,7 @@ namespace QuaroTix.Pages.Environment
             }
             catch (SecurityException)
             {
-                string message = ErrorMessages.GetErrorMessage(10012,
+                string message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                     securityObj == null ? "" : "'" + securityObj.UserName + "'", ip);
                 _logger.LogError(message);
                 return new JsonResult(new KeyValuePair<string, string>("securityException", message));

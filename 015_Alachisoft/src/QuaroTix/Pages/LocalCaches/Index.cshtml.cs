@@ -136,7 +136,7 @@ namespace QuaroTix.Pages.LocalCaches
                     catch (SecurityException sec)
                     {
                         string severIP = sec.Data["ServerIP"].ToString();
-                        string message = ErrorMessages.GetErrorMessage(10012,
+                        string message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                             new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", severIP });
                         // A security failure ends the whole request at once, before WaitAll. Tasks
                         // already launched for earlier entries are not awaited here.
@@ -192,7 +192,7 @@ namespace QuaroTix.Pages.LocalCaches
                     catch (SecurityException sec)
                     {
                         string severIP = sec.Data["ServerIP"].ToString();
-                        string message = ErrorMessages.GetErrorMessage(10012,
+                        string message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                             new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", severIP });
                         return new JsonResult(new KeyValuePair<string, string>("securityException", message));
                     }
@@ -247,7 +247,7 @@ namespace QuaroTix.Pages.LocalCaches
                 catch (SecurityException sec)
                 {
                     string severIP = sec.Data["ServerIP"].ToString();
-                    string message = ErrorMessages.GetErrorMessage(10012,
+                    string message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                         new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", severIP });
                     return new JsonResult(new KeyValuePair<string, string>("securityException", message));
                 }
@@ -302,7 +302,7 @@ namespace QuaroTix.Pages.LocalCaches
                     catch (SecurityException sec)
                     {
                         string severIP = sec.Data["ServerIP"].ToString();
-                        string message = ErrorMessages.GetErrorMessage(10012,
+                        string message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                             new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", severIP });
                         return new JsonResult(new KeyValuePair<string, string>("securityException", message));
                     }
@@ -376,7 +376,7 @@ namespace QuaroTix.Pages.LocalCaches
             catch (SecurityException sec)
             {
                 string severIP = sec.Data["ServerIP"].ToString();
-                string message = ErrorMessages.GetErrorMessage(10012,
+                string message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                     new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", severIP });
                 return new JsonResult(new KeyValuePair<string, string>("securityException", message));
             }
@@ -400,7 +400,7 @@ namespace QuaroTix.Pages.LocalCaches
             catch (SecurityException sec)
             {
                 string severIP = sec.Data["ServerIP"].ToString();
-                string message = ErrorMessages.GetErrorMessage(10012,
+                string message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                     new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", severIP });
                 return new JsonResult(new KeyValuePair<string, string>("securityException", message));
             }
@@ -785,7 +785,7 @@ namespace QuaroTix.Pages.LocalCaches
             catch (SecurityException sec)
             {
                 string severIP = sec.Data["ServerIP"].ToString();
-                string message = ErrorMessages.GetErrorMessage(10012,
+                string message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED,
                     new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", severIP });
                 return new JsonResult(new KeyValuePair<string, string>("securityException", message));
             }

@@ -92,7 +92,7 @@ namespace QuaroTix.Pages.LocalCaches
                     var currentNode = nodeManager.CreateOrGet(serverIPs[i], null);
                     if (currentNode == null)
                     {
-                        throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] {  serverIPs[i] }));
+                        throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new[] {  serverIPs[i] }));
                     }
 
                     PersistenceProviderTestConnection persistenceProviderTestConnection = default(PersistenceProviderTestConnection);
@@ -153,7 +153,7 @@ namespace QuaroTix.Pages.LocalCaches
                 var currentNode = nodeManager.CreateOrGet(ipAddress, null);
                 if (currentNode == null)
                 {
-                    throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { ipAddress }));
+                    throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new[] { ipAddress }));
                 }
 
                 var result = currentNode.CreatePersisenceProvider(cancellationToken, bool.Parse(parameters["IsNewPersistenceStore"]), parameters["StoreName"], providerType, parameters).Result;
@@ -192,7 +192,7 @@ namespace QuaroTix.Pages.LocalCaches
                 var currentNode = nodeManager.CreateOrGet(ipAddress, null);
                 if (currentNode == null)
                 {
-                    throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { ipAddress }));
+                    throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new[] { ipAddress }));
                 }
                 // Any host other than LINUX, and any error including an unreachable node, is
                 // reported as false.
@@ -220,7 +220,7 @@ namespace QuaroTix.Pages.LocalCaches
                 var currentNode = nodeManager.CreateOrGet(serverIP, null);
                 if(currentNode == null)
                 {
-                    throw new Exception(ErrorMessages.GetErrorMessage(10014, new[] { serverIP }));
+                    throw new Exception(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AVAILABLE, new[] { serverIP }));
                 }
                 // The cache name is appended unless the path already ends with it, so "D:\idx"
                 // becomes "D:\idx\mycache". This is a plain text comparison, so
@@ -423,7 +423,7 @@ namespace QuaroTix.Pages.LocalCaches
                 {
                     // Returns the error text as the body. A non-authorized node yields message
                     // 10012, naming the user in quotes when a security model exists.
-                    return new JsonResult(ErrorMessages.GetErrorMessage(10012, new[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", node.GetNodeIpAndName() }));
+                    return new JsonResult(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", node.GetNodeIpAndName() }));
                 }
 
             }
@@ -449,7 +449,7 @@ namespace QuaroTix.Pages.LocalCaches
                 bool isCacheAvailable = node.IsCacheAlreadyExistAsync(cacheName, cancellationToken).Result;
                 if (isCacheAvailable)
                 {
-                    return new JsonResult(ErrorMessages.GetErrorMessage(10002, new[] { node.GetNodeIpAndName() }));
+                    return new JsonResult(ErrorMessages.GetErrorMessage(ErrorCodes.Communication.CACHE_ALREADY_REGISTERED, new[] { node.GetNodeIpAndName() }));
                 }
 
             }

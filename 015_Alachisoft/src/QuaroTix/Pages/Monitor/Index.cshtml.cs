@@ -603,7 +603,7 @@ namespace QuaroTix.Pages.Monitor
                 var nodeIp = se.Data["ServerIP"].ToString();
                 // The user name is quoted when a security model is present, and left empty
                 // otherwise.
-                var errorMessage = ErrorMessages.GetErrorMessage(10012, new[] { (securityModel == null) ? "" : "'" + securityModel.UserName + "'", nodeIp });
+                var errorMessage = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new[] { (securityModel == null) ? "" : "'" + securityModel.UserName + "'", nodeIp });
                 _logger.LogError(errorMessage);
                 return new JsonResult(errorMessage);
 

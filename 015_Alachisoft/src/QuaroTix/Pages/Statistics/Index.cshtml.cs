@@ -642,7 +642,7 @@ namespace QuaroTix.Pages.Statistics
                 var serverIp = e.Data["ServerIP"].ToString();
                 // The user name is quoted only when a security model is present; otherwise that
                 // part of the message is empty.
-                var message = ErrorMessages.GetErrorMessage(10012, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIp });
+                var message = ErrorMessages.GetErrorMessage(ErrorCodes.Communication.NODE_NOT_AUTHORIZED, new string[] { securityModel == null ? "" : "'" + securityModel.UserName + "'", serverIp });
                 _logger.LogError(message);
                 return new JsonResult(message);
             }
