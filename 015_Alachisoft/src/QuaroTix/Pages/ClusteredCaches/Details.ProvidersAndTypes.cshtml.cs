@@ -256,7 +256,7 @@ namespace QuaroTix.Pages.ClusteredCaches
             ClusterCacheManager cacheManager = SessionCacheManager.GetCacheManager(configId) as ClusterCacheManager;
             ValidationInfo validation = cacheManager.ValidateConfigSynchronization(cancellationToken);
 
-            if (validation.validationCode != 0)
+            if (validation.validationCode != (int)ValidationCodes.Success)
             {
                 KeyValuePair<string, ValidationInfo> validationAlert = new KeyValuePair<string, ValidationInfo>("validationexception", validation);
                 return new JsonResult(validationAlert);

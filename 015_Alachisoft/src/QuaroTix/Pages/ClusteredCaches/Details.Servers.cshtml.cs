@@ -86,7 +86,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                         }
                     }
                     ValidationInfo validationInfo = clusteredManager.ValidateConfigSynchronization(cancellationToken);
-                    if (validationInfo.validationCode != 0)
+                    if (validationInfo.validationCode != (int)ValidationCodes.Success)
                     {
                         return new JsonResult(new KeyValuePair<string, ValidationInfo>("validationexception", validationInfo));
                     }
@@ -206,11 +206,11 @@ namespace QuaroTix.Pages.ClusteredCaches
                         }
 
                         ValidationInfo validationInfo = clusterCacheManager.ValidateConfigSynchronization(cancellationToken);
-                        if (validationInfo.validationCode != 0)
+                        if (validationInfo.validationCode != (int)ValidationCodes.Success)
                         {
-                            // Code 10007 is tolerated only when it names the node being removed.
+                            // CACHE_REGISTERED_ANY_NODE is tolerated only when it names the node being removed.
                             // The node's own out-of-sync state is no reason to block its removal.
-                            if (validationInfo.validationCode == 10007)
+                            if (validationInfo.validationCode == ErrorCodes.Communication.CACHE_REGISTERED_ANY_NODE)
                             {
                                 if (i_nodeToRemove.Equals(validationInfo.Node))
                                 {

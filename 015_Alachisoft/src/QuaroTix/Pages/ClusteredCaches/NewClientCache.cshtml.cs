@@ -77,7 +77,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                 ValidationInfo result = cacheManager.ValidateConfigSynchronization(cancellationToken);
                 // Any nonzero validation code means the cluster configuration is out of sync.
                 // Creation is abandoned and the user is sent to the sync page with that code.
-                if (result.validationCode != 0)
+                if (result.validationCode != (int)ValidationCodes.Success)
                 {
                     return RedirectToPage("../SyncConfig",
                         new
