@@ -302,13 +302,13 @@ namespace QuaroTix.Pages.ClusteredCaches
             }
             catch (AggregateException e)
             {
-                Exception x = null;
+                Exception innermost = null;
                 // Walks to the innermost exception so the client sees the root cause rather than
                 // the wrapper text, for example "One or more errors occurred.". The loop body is
-                // empty on purpose, and x ends on the last link of the chain.
-                for (x = e; x.InnerException != null; x = x.InnerException);
+                // empty on purpose, and innermost ends on the last link of the chain.
+                for (innermost = e; innermost.InnerException != null; innermost = innermost.InnerException);
 
-                return new JsonResult(new { message = x.Message });
+                return new JsonResult(new { message = innermost.Message });
             }
             catch (Exception e)
             {

@@ -17,15 +17,15 @@ namespace Alachisoft.NCache.WebManager.Pages
             string rootDirectory = Path.Combine(Common.AppUtil.InstallDir, "log-files", "WebManager");
             
 
-            DirectoryInfo d = new DirectoryInfo(rootDirectory );
+            DirectoryInfo logDirectory = new DirectoryInfo(rootDirectory );
 
             // Only the top level of the folder is listed; a missing folder throws
             // DirectoryNotFoundException.
-            FileInfo[] Files_Path = d.GetFiles();
+            FileInfo[] logFiles = logDirectory.GetFiles();
 
             Files = new List<FileModel>();
 
-            foreach (FileInfo item in Files_Path)
+            foreach (FileInfo item in logFiles)
             {
                 Files.Add(new FileModel { FileName = item.Name ,FilePath=item.FullName});
 
