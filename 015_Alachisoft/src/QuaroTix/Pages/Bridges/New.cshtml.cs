@@ -23,7 +23,7 @@ namespace QuaroTix.Pages.Bridges
     /// </summary>
     public class NewModel : AbstractPageModel
     {
-        private const int NodeUnavailableErrorCode = 11008;
+        private const int NodeUnavailableErrorCode = ErrorCodes.Communication.BRIDGE_NODE_NOT_AVAILABLE;
 
         private const int DevOrClientInstallationErrorCode = 11009;
 

@@ -33,8 +33,8 @@ namespace QuaroTix.Pages.ClusteredCaches
 {
     public class NewModel : AbstractPageModel
     {
-        private const int NodeCreateInitFailed = 10014;
-        private const int InvalidCredentialsOrNoPermission = 10012;
+        private const int NodeCreateInitFailed = ErrorCodes.Communication.NODE_NOT_AVAILABLE;
+        private const int InvalidCredentialsOrNoPermission = ErrorCodes.Communication.NODE_NOT_AUTHORIZED;
 
         [BindProperty]
         public CacheServerConfig NewCache { get; set; }
