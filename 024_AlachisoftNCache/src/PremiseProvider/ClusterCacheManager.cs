@@ -472,9 +472,7 @@ namespace Alachisoft.NCache.PremiseProvider
             var server = Helper.GetLatestServer(serverInfo, VersionInfoType.Deployment);
             var latestServerNode = GetConnection(server);
 
-            var task = ResyncCacheConfigFromServer(latestServerNode, securityModel, cancellationToken);
-
-            return task;
+            return ResyncCacheConfigFromServer(latestServerNode, securityModel, cancellationToken);
         }
 
         /// <summary>
