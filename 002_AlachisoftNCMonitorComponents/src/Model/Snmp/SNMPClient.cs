@@ -150,7 +150,6 @@ namespace Alachisoft.NCMonitor.Components.Model.Snmp
                 {
                     lock (this)
                     {
-                        //Ticket # 3804
                         //It was showing simultaneous counters RED and Green, which was wrong
                         //That's because, in this case messenger would throw ObjectDisposedException essentially causing counters to show not connected
                         //While this routine was still clearing this window panes for not connected
