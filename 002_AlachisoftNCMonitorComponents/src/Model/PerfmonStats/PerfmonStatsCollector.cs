@@ -23,14 +23,14 @@ namespace Alachisoft.NCMonitor.Components.Model.PerfmonStats
         /// </summary>
         protected static bool exceptionFlag = true;
         protected static bool counterNameFlag = false;
-        protected PerformanceStatistics c;
+        protected PerformanceStatistics _statistics;
         protected bool exceptionOccured;
         protected IList<string> oids;
         /// <summary>
         /// Static record of the last counter name that was initialized. Moving between collectors
         /// with different names re-enables the exception throw.
         /// </summary>
-        private static string tempName = null;
+        private static string lastCounterName = null;
         /// <summary>
         /// Null means not yet queried. CollectStats fetches it lazily when Initialize failed or was
         /// skipped.
@@ -52,9 +52,9 @@ namespace Alachisoft.NCMonitor.Components.Model.PerfmonStats
                 _isReplica = _node.IsReplica;
 
             if (_isReplica)
-                c = new PerformanceStatistics(instance + "-replica", counter, category);
+                _statistics = new PerformanceStatistics(instance + "-replica", counter, category);
             else
-                c = new PerformanceStatistics(instance, counter, category);
+                _statistics = new PerformanceStatistics(instance, counter, category);
         }
 
         public override void Initialize()
@@ -70,9 +70,9 @@ namespace Alachisoft.NCMonitor.Components.Model.PerfmonStats
                 ip = DnsCache.Instance.ResolveAddress(_node.Address.IpAddress);
             try
             {
-                if (tempName != _name)
+                if (lastCounterName != _name)
                 {
-                    tempName = _name;
+                    lastCounterName = _name;
                     counterNameFlag = true;
                 }
 
@@ -108,8 +108,8 @@ namespace Alachisoft.NCMonitor.Components.Model.PerfmonStats
             {
                 if(_category == "JvCache")
                 {
-                    c.Value = 0.0f;
-                    RaiseEvent(c);
+                    _statistics.Value = 0.0f;
+                    RaiseEvent(_statistics);
                     return;
                 }
 
@@ -130,20 +130,20 @@ namespace Alachisoft.NCMonitor.Components.Model.PerfmonStats
                         // The replica flag is only passed through when the counter itself is
                         // replica-specific.
                         if (_isReplica && Alachisoft.NCache.Common.Util.CounterUtil.IsReplicaCounter(this._name) == true)
-                            c.Value = (float)server.GetCounterValue(this._name, this.c.Category, this._isReplica);
+                            _statistics.Value = (float)server.GetCounterValue(this._name, this._statistics.Category, this._isReplica);
                         else
-                            c.Value = (float)server.GetCounterValue(this._name, this.c.Category, false); // the 'isReplica' param will only be considered for NCache Cache Server counters
+                            _statistics.Value = (float)server.GetCounterValue(this._name, this._statistics.Category, false); // the 'isReplica' param will only be considered for NCache Cache Server counters
                     }
 
-                    RaiseEvent(c);
+                    RaiseEvent(_statistics);
                 }
                 catch (Exception e)
                 {
                     // On failure subscribers still receive a 0 value, so graphs keep advancing.
                     // Only the first error per collector is logged.
-                    c.Value = 0.0f;
-                    RaiseEvent(c);
-                    RaisePerfmonStatsCollectorExceptionEvent(c, e);
+                    _statistics.Value = 0.0f;
+                    RaiseEvent(_statistics);
+                    RaisePerfmonStatsCollectorExceptionEvent(_statistics, e);
 
                     if (!exceptionOccured)
                     {

@@ -46,16 +46,16 @@ namespace Alachisoft.NCMonitor.Components.Model.PerfmonStats
                 if (!Disposed)
                 {
                     CacheServer server = _clusterManager.GetCacheServer(_node.Address.IpAddress.ToString());
-                    c.Value = (float)server.GetPerfmonValue(_name, this.c.Category, this._instance, this._isReplica);
+                    _statistics.Value = (float)server.GetPerfmonValue(_name, this._statistics.Category, this._instance, this._isReplica);
                     if (DebugCounter != null)
                     {
                         if (string.Compare(_name, DebugCounter) == 0)
                         {
-                            Console.WriteLine($"Counter: {_name} Value: {c.Value} fromm {_node.Address} ");
+                            Console.WriteLine($"Counter: {_name} Value: {_statistics.Value} fromm {_node.Address} ");
                         }
                     }
                    
-                    RaiseEvent(c);
+                    RaiseEvent(_statistics);
                 }
             }
             catch (Exception e)
