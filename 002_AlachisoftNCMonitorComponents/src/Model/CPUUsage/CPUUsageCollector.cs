@@ -26,7 +26,7 @@ namespace Alachisoft.NCMonitor.Components.Model.CPUUsage
         }
         protected event CPUStatsCollected _cpuStatsCollectedEvent;
         private ClusterManager _clusterManager;
-        private string _cluterid;
+        private string _clusterid;
         private ServerNode _node;
         private bool exceptionOccured;
 
@@ -34,7 +34,7 @@ namespace Alachisoft.NCMonitor.Components.Model.CPUUsage
         {
             this._clusterManager = clusterManager;
 
-            _cluterid = clusterManager.Name;
+            _clusterid = clusterManager.Name;
             _node = node;
             this.TaskId = "CPUUsageCollector";
         }

@@ -23,7 +23,7 @@ namespace Alachisoft.NCMonitor.Components.Model.Management
         protected event ClientStatsCollected _clientStatsUpdateEvent;
 
         ClusterManager _clusterManager;
-        String _cluterid;
+        String _clusterid;
         ServerNode _node;
         bool exceptionOccured = false;
         /// <summary>
@@ -33,7 +33,7 @@ namespace Alachisoft.NCMonitor.Components.Model.Management
         public ClientStatsCollector(ServerNode node, ClusterManager clusterManager)
         {
             _clusterManager = clusterManager;
-            _cluterid = clusterManager.Name;
+            _clusterid = clusterManager.Name;
             _node = node;
             this.TaskId = "ClientStatsCollector";
         }
@@ -58,7 +58,7 @@ namespace Alachisoft.NCMonitor.Components.Model.Management
                 if (!Disposed)
                 {
                     List<ClientNode> clients = _clusterManager.GetCacheServer(
-                        _node.Address.IpAddress.ToString()).GetUpdatedCacheClients(_cluterid);
+                        _node.Address.IpAddress.ToString()).GetUpdatedCacheClients(_clusterid);
                     
                     if(clients != null)
                         if (_clientStatsUpdateEvent != null)

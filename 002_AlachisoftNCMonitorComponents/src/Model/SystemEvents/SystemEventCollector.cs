@@ -39,7 +39,7 @@ namespace Alachisoft.NCMonitor.Components.Model.SystemEvents
         protected event EventViewerStatsCollected _eventViewerStatsUpdateEvent;
         private static event ErrorMessage _errorMessage;
         private ClusterManager _clusterManager;
-        private string _cluterid;
+        private string _clusterid;
         private object _syncLock = new object();
         private bool exceptionOccured;
         private ServerNode _node;
@@ -48,7 +48,7 @@ namespace Alachisoft.NCMonitor.Components.Model.SystemEvents
         {
             this._clusterManager = clusterManager;
 
-            _cluterid = clusterManager.Name;
+            _clusterid = clusterManager.Name;
             _node = node;
             // This id differs from the class name; the polling manager keys tasks by this string.
             this.TaskId = "EventViewerStatsCollector";

@@ -53,7 +53,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
         private bool _breakLoop;
         private bool _autoEnabled = true;
         private bool _clearListView = false;
-        private bool _disopose;
+        private bool _disposed;
         private int _interval = 30;
         int lastX;
         int lasty;
@@ -305,13 +305,13 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
             {
                 if (DisposeOnWindows.Dispose)
                 {
-                    _disopose = true;
+                    _disposed = true;
                 }
                 if (!_loggingStarted)
                 {
                     return;
                 }
-                if (_disopose)
+                if (_disposed)
                 {
                     return;
                 }
@@ -343,7 +343,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                         // parameters, exception.
                         foreach (var item in e)
                         {
-                            if (_disopose)
+                            if (_disposed)
                             {
                                 break;
                             }
@@ -385,7 +385,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                     }
                     // Pause sets _breakLoop, so while paused incoming rows are not shown but are
                     // still written to the log file when file logging is on.
-                    if (!_breakLoop && !_disopose)
+                    if (!_breakLoop && !_disposed)
                     {
                         try
                         {
@@ -1741,7 +1741,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
         {
             // Setting the flag first makes any in-flight or later log batch return without
             // touching the disposed list.
-            _disopose = true;
+            _disposed = true;
             if (disposing && components != null)
             {
                 components.Dispose();
