@@ -110,35 +110,35 @@ namespace Alachisoft.NCMonitor.Components.View.Dialogs
                 }
 
                 _numTime.Value = _timeInterval;
-                bool t = false;
-                string checkedd = "False";
+                bool enabled = false;
+                string enabledText = "False";
                 try
                 {
-                    checkedd = (string)RegHelper.GetRegValueFromCurrentUser(RegHelper.MONITOR_OPTIONS, "Enabled");
+                    enabledText = (string)RegHelper.GetRegValueFromCurrentUser(RegHelper.MONITOR_OPTIONS, "Enabled");
 
-                    if (string.IsNullOrEmpty(checkedd))
+                    if (string.IsNullOrEmpty(enabledText))
                     {
                         RegHelper.NewUserKey(RegHelper.MONITOR_OPTIONS, "Enabled", "False");
-                        checkedd = "False";
+                        enabledText = "False";
                     }
 
                 }
                 catch
                 {
                     RegHelper.NewUserKey(RegHelper.MONITOR_OPTIONS, "Enabled", "False");
-                    checkedd = "False";
+                    enabledText = "False";
                 }
 
                 try
                 {
-                    t = System.Convert.ToBoolean(checkedd);
+                    enabled = System.Convert.ToBoolean(enabledText);
                 }
                 catch
                 {
-                    t = false;
+                    enabled = false;
                 }
 
-                if (t)
+                if (enabled)
                 {
                     _cancel = false;
                     _lblPath.Enabled = true;
