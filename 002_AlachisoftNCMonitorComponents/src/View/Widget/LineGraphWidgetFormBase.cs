@@ -59,8 +59,8 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                 GraphPane pane = zedGraphControl.GraphPane;
                 pane.YAxis.Scale.Min = 0;
                 
-                pane.XAxis.Scale.Min = (XDate)new XDate(_startDateTime.Year, _startDateTime.Month, _startDateTime.Day, _startDateTime.Hour, _startDateTime.Minute, _startDateTime.Second);
-                pane.XAxis.Scale.Max = (XDate)new XDate(_startDateTime.Year, _startDateTime.Month, _startDateTime.Day,
+                pane.XAxis.Scale.Min = new XDate(_startDateTime.Year, _startDateTime.Month, _startDateTime.Day, _startDateTime.Hour, _startDateTime.Minute, _startDateTime.Second);
+                pane.XAxis.Scale.Max = new XDate(_startDateTime.Year, _startDateTime.Month, _startDateTime.Day,
                     _startDateTime.Hour, _startDateTime.Minute + TimeInterval, _startDateTime.Second);
 
                 pane.XAxis.Type = AxisType.Date;
@@ -150,16 +150,15 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                 {
                     nodeData = new PointPairList();
                     _dictionaryNodes.Add(e.Node + e.ClientContext, nodeData);
-                    var name = node;
-                    zedGraphControl.GraphPane.AddCurve(name, nodeData, NodeColorPicker.GetColor(e.Node + e.ClientContext), SymbolType.None);
+                    zedGraphControl.GraphPane.AddCurve(node, nodeData, NodeColorPicker.GetColor(e.Node + e.ClientContext), SymbolType.None);
                     _dictionaryCurveItem.Add(e.Node + e.ClientContext, zedGraphControl.GraphPane.CurveList.Count - 1);
                 }
 
                 // Truncated to whole seconds.
-                double x = (XDate)new XDate(System.DateTime.Now.Year, System.DateTime.Now.Month, System.DateTime.Now.Day,
+                double x = new XDate(System.DateTime.Now.Year, System.DateTime.Now.Month, System.DateTime.Now.Day,
                 System.DateTime.Now.Hour, System.DateTime.Now.Minute, System.DateTime.Now.Second);
 
-                nodeData.Add(x, (double)e.Value);
+                nodeData.Add(x, e.Value);
 
                 if (DashboardContextSettings.IsDashboardActive)
                 {
@@ -168,9 +167,9 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                     // start TimeInterval minutes earlier.
                     if (zedGraphControl.GraphPane.XAxis.Scale.Max < x)
                     {
-                        zedGraphControl.GraphPane.XAxis.Scale.Min = (XDate)new XDate(System.DateTime.Now.Year, System.DateTime.Now.Month, System.DateTime.Now.Day,
+                        zedGraphControl.GraphPane.XAxis.Scale.Min = new XDate(System.DateTime.Now.Year, System.DateTime.Now.Month, System.DateTime.Now.Day,
                        System.DateTime.Now.Hour, System.DateTime.Now.Minute - TimeInterval, System.DateTime.Now.Second);
-                        zedGraphControl.GraphPane.XAxis.Scale.Max = (XDate)new XDate(System.DateTime.Now.Year, System.DateTime.Now.Month, System.DateTime.Now.Day,
+                        zedGraphControl.GraphPane.XAxis.Scale.Max = new XDate(System.DateTime.Now.Year, System.DateTime.Now.Month, System.DateTime.Now.Day,
                         System.DateTime.Now.Hour, System.DateTime.Now.Minute, System.DateTime.Now.Second);
                     }
 
