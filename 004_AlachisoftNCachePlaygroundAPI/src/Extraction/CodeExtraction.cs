@@ -52,8 +52,7 @@ namespace Alachisoft.NCache.Playground.API.Extraction
             Match match = regex.Match(code);
             if (match.Success)
             {
-                string region = match.Groups[1].Value;
-                return region;
+                return match.Groups[1].Value;
             }
             throw new Exception(String.Format(Messages.NO_REGION_FOUND, _region));
         }

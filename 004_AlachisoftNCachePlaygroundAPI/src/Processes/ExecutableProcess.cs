@@ -186,7 +186,7 @@ namespace Alachisoft.NCache.Playground.API.Processes
 
         private ProcessStartInfo GetInfo(string file)
         {
-            ProcessStartInfo info = new ProcessStartInfo
+            return new ProcessStartInfo
             {
                 FileName = file,
                 RedirectStandardOutput = true,
@@ -195,7 +195,6 @@ namespace Alachisoft.NCache.Playground.API.Processes
                 StandardErrorEncoding = System.Text.Encoding.UTF8,
                 StandardOutputEncoding = System.Text.Encoding.UTF8
             };
-            return info;
         }
 
         private void KillProcessCallback(string connection)

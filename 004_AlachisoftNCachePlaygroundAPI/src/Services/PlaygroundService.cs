@@ -45,9 +45,8 @@ public class PlaygroundService : IPlaygroundInterface
     {
         if (_appSettingsConfiguration != null)
         {
-            var value = _appSettingsConfiguration.GetSection(sectionName)
+            return _appSettingsConfiguration.GetSection(sectionName)
                 .Value;
-            return value;
         }
         return "";
     }
@@ -111,8 +110,7 @@ public class PlaygroundService : IPlaygroundInterface
         }
         using (StreamReader levelJson = File.OpenText(levelName))
         {
-            var levelOptions = (LevelOption)new JsonSerializer().Deserialize(levelJson, typeof(LevelOption));
-            return levelOptions;
+            return (LevelOption)new JsonSerializer().Deserialize(levelJson, typeof(LevelOption));
         }
     }
 
@@ -205,8 +203,7 @@ public class PlaygroundService : IPlaygroundInterface
         {
             throw new Exception(string.Format(Messages.DIRECTORY_MISSING, directory));
         }
-        var operations = GetOperationByTypeInternal(directory, configData.JsonFile);
-        return operations;
+        return GetOperationByTypeInternal(directory, configData.JsonFile);
     }
 
     private string GetFileName(string fileName, string fileType)
@@ -217,8 +214,7 @@ public class PlaygroundService : IPlaygroundInterface
     private string ExtractCodeInternal(string regionToDisplay, string csFilePath)
     {
         CodeExtraction extraction = new CodeExtraction(regionToDisplay);
-        string code = extraction.Extract(csFilePath);
-        return code;
+        return extraction.Extract(csFilePath);
     }
 
     private string GetOperationLevelCode(string file, string region)
@@ -228,8 +224,7 @@ public class PlaygroundService : IPlaygroundInterface
             throw new Exception(string.Format(Messages.FILE_MISSING, Path.GetFileName(file),
                 Path.GetDirectoryName(file)));
         }
-        string code = ExtractCodeInternal(region, file);
-        return code;
+        return ExtractCodeInternal(region, file);
     }
 
     private OperationJson GetJsonDetails(string directory, string fileName)
@@ -241,8 +236,7 @@ public class PlaygroundService : IPlaygroundInterface
         }
         using (StreamReader operationJson = File.OpenText(jsonFile))
         {
-            var operationDetails = (OperationJson)new JsonSerializer().Deserialize(operationJson, typeof(OperationJson));
-            return operationDetails;
+            return (OperationJson)new JsonSerializer().Deserialize(operationJson, typeof(OperationJson));
         }
     }
     
@@ -343,8 +337,7 @@ public class PlaygroundService : IPlaygroundInterface
         string SignalRUrl = GetSignalRUrl();
         ExecutableProcess process = new ExecutableProcess(_configurationJsonFile, SignalRUrl,
             request.SignalR.ClientId,request.SignalR.ConnectionId, request.SignalR.WebProcessId, request.SampleLang, _logger,_appSettingsConfiguration,0);
-        var status = process.RunConfigurationScript(request.CacheName, request.ScriptPath, appConfigPath, request.Servers);
-        return status;
+        return process.RunConfigurationScript(request.CacheName, request.ScriptPath, appConfigPath, request.Servers);
     }
 
     private string GetSignalRUrl()
@@ -506,8 +499,7 @@ public class PlaygroundService : IPlaygroundInterface
         var configData = GetConfigurationData();
         GitOperation gitOperation = new GitOperation(configData.SampleGitUrl, configData.GitBranch,
             Path.GetFullPath(configData.RootDirectory), configData.RefFile,GetSignalRUrl());
-        bool status = gitOperation.UpdateSamples();
-        return status;
+        return gitOperation.UpdateSamples();
     }
 
     public GitResponse CheckUpdate()
@@ -520,8 +512,7 @@ public class PlaygroundService : IPlaygroundInterface
             gitOperation.UpdateSamples();
         }
 
-        var response = gitOperation.CheckUpdate();
-        return response;
+        return gitOperation.CheckUpdate();
     }
 
     public bool CompileAndRunProject(BuildRequest request)
@@ -545,8 +536,7 @@ public class PlaygroundService : IPlaygroundInterface
             }
             ExecutableProcess process = new ExecutableProcess(Path.GetFullPath(_buildFile), SignalRUrl,
                 request.SignalR.ClientId,request.SignalR.ConnectionId, request.SignalR.WebProcessId, request.SampleLang, _logger,_appSettingsConfiguration,0);
-            var status = process.RunBuildScript(directory);
-            return status;
+            return process.RunBuildScript(directory);
         }
         catch
         {

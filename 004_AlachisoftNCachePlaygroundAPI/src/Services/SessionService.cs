@@ -131,7 +131,7 @@ public class SessionService : ISessionInterface
         if (string.IsNullOrEmpty(_session.GetString("userId")))
             return new EnvironmentInfo { IsValid = false };
 
-        var envInfo = new EnvironmentInfo
+        return new EnvironmentInfo
         {
             IsValid = true,
             UserName = _session.GetString("userName"),
@@ -141,8 +141,6 @@ public class SessionService : ISessionInterface
             ExpiryTime = _session.GetString("expiryTime"),
             ClientIp = GetClientIpFromSession()
         };
-
-        return envInfo;
     }
 
     public string GetUserIdFromSession()
