@@ -258,7 +258,7 @@ namespace Alachisoft.NCMonitor.Web.Controller
                 {
                     // The index size is stored as a pair of address and size, so the value must
                     // unbox to double or the cast throws.
-                    _dataBuffer[e.IsReplica ? e.Node + " (replica)" : e.Node].Values.Add(new KeyValuePair<string, double>(e.IsReplica ? e.Node + " (replica)" : e.Node, (double)e.Value));
+                    _dataBuffer[e.IsReplica ? e.Node + " (replica)" : e.Node].Values.Add(new KeyValuePair<string, double>(e.IsReplica ? e.Node + " (replica)" : e.Node, e.Value));
                 }
                 else
                 {
@@ -267,7 +267,7 @@ namespace Alachisoft.NCMonitor.Web.Controller
                          {
                              CounterName = e.Counter,
                              NodeIp = e.IsReplica ? e.Node + " (replica)" : e.Node,
-                             Values = new List<object>() { new KeyValuePair<string, double>(e.IsReplica ? e.Node + " (replica)" : e.Node, (double)e.Value) }
+                             Values = new List<object>() { new KeyValuePair<string, double>(e.IsReplica ? e.Node + " (replica)" : e.Node, e.Value) }
                          });
                 }
             }
