@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.MetricServer.Sessions
         protected string sessionGuid = string.Empty;
         public CounterIDMap CounterIDMapCommon { get; set; } = new CounterIDMap();
         public List<Counter> CountersMetadata = new List<Counter>();
-        protected PublisherVersion al;
+        protected PublisherVersion publisherVersion;
         #endregion
 
         /// <summary>
@@ -284,14 +284,14 @@ namespace Alachisoft.NCache.MetricServer.Sessions
             return countersIDMap.TryGetValue(counterId, out metadataId) ? metadataId : counterId;
         }
         /// <summary>
-        /// Loads defaults when nothing is stored. That path reads al.Version, so al must be set
-        /// first.
+        /// Loads defaults when nothing is stored. That path reads publisherVersion.Version, so
+        /// publisherVersion must be set first.
         /// </summary>
         public IList<Counter> GetCountersMetadata()
         {
             if (CountersMetadata == null || CountersMetadata.Count == 0)
             {
-                InitializeCounterMetadata(al.Version);
+                InitializeCounterMetadata(publisherVersion.Version);
             }
             return CountersMetadata;
         }
@@ -317,10 +317,10 @@ namespace Alachisoft.NCache.MetricServer.Sessions
                 CounterIDMapCommon.AssignAndAddCounters(counterMetadataCollection);
                 foreach (var counter in countersMeta)
                 {
-                    var tempId = CounterIDMapCommon.GetCounerID(counter.Name);
-                    var Id = counter.Id;
-                    if (!countersIDMap.ContainsKey(tempId))
-                        countersIDMap.Add(tempId, Id);
+                    var counterId = CounterIDMapCommon.GetCounerID(counter.Name);
+                    var metadataId = counter.Id;
+                    if (!countersIDMap.ContainsKey(counterId))
+                        countersIDMap.Add(counterId, metadataId);
                 }
             }
         }
