@@ -48,21 +48,21 @@ namespace Alachisoft.NCache.MetricServer.MetricsAgents.Snmp
 
             // Only read requests are mapped: GET and GETNEXT for all versions, GETBULK for v2 and
             // v3.
-            HandlerMapping handlerMapping1 = new HandlerMapping("v1", "GET", new GetV1MessageHandler());
-            HandlerMapping handlerMapping2 = new HandlerMapping("v2,v3", "GET", new GetMessageHandler());
-            HandlerMapping handlerMapping3 = new HandlerMapping("v1", "GETNEXT", new GetNextV1MessageHandler());
-            HandlerMapping handlerMapping4 = new HandlerMapping("v2,v3", "GETNEXT", new GetNextMessageHandler());
-            HandlerMapping handlerMapping5 = new HandlerMapping("v2,v3", "GETBULK", new GetBulkMessageHandler());
+            HandlerMapping getV1Mapping = new HandlerMapping("v1", "GET", new GetV1MessageHandler());
+            HandlerMapping getMapping = new HandlerMapping("v2,v3", "GET", new GetMessageHandler());
+            HandlerMapping getNextV1Mapping = new HandlerMapping("v1", "GETNEXT", new GetNextV1MessageHandler());
+            HandlerMapping getNextMapping = new HandlerMapping("v2,v3", "GETNEXT", new GetNextMessageHandler());
+            HandlerMapping getBulkMapping = new HandlerMapping("v2,v3", "GETBULK", new GetBulkMessageHandler());
 
             // Version 1 and 2 requests are accepted with the "public" community.
-            var membership1 = new Version1MembershipProvider(new OctetString("public"), null);
-            var membership2 = new Version2MembershipProvider(new OctetString("public"), null);
-            var membership3 = new Version3MembershipProvider();
-            var membership4 = new ComposedMembershipProvider(new IMembershipProvider[] { membership1, membership2, membership3 });
+            var v1Membership = new Version1MembershipProvider(new OctetString("public"), null);
+            var v2Membership = new Version2MembershipProvider(new OctetString("public"), null);
+            var v3Membership = new Version3MembershipProvider();
+            var membership = new ComposedMembershipProvider(new IMembershipProvider[] { v1Membership, v2Membership, v3Membership });
 
-            var factory = new MessageHandlerFactory(new[] { handlerMapping1, handlerMapping2, handlerMapping3, handlerMapping4, handlerMapping5 });
-            var app = new SnmpApplicationFactory(_counterStore, membership4, factory);
-            _snmpListeningEngine = new SnmpEngine(app, new Listener { Users = users }, new EngineGroup());
+            var factory = new MessageHandlerFactory(new[] { getV1Mapping, getMapping, getNextV1Mapping, getNextMapping, getBulkMapping });
+            var applicationFactory = new SnmpApplicationFactory(_counterStore, membership, factory);
+            _snmpListeningEngine = new SnmpEngine(applicationFactory, new Listener { Users = users }, new EngineGroup());
         }
         public void Start()
         {
