@@ -17,12 +17,12 @@ public class SessionService : ISessionInterface
     private readonly ISession _session;
     private ILoggerInterface _logger;
     private readonly IConfiguration _configuration;
-    private HttpContext _con;
+    private HttpContext _httpContext;
 
     public SessionService(IHttpContextAccessor httpContextAccessor, ILoggerInterface logger,
         IConfiguration configuration)
     {
-        _con = httpContextAccessor.HttpContext;
+        _httpContext = httpContextAccessor.HttpContext;
         _session = httpContextAccessor.HttpContext.Session;
         _logger = logger;
         _configuration = configuration;
@@ -163,11 +163,11 @@ public class SessionService : ISessionInterface
 
     public string GetClientIpFromRequest()
     {
-        var ip = _con.Request.HttpContext.Request.Headers["X-Forwarded-For"].ToString().Split(',')[0].Trim();
+        var ip = _httpContext.Request.HttpContext.Request.Headers["X-Forwarded-For"].ToString().Split(',')[0].Trim();
 
-        if (string.IsNullOrEmpty(ip)) ip = _con.Request.HttpContext.Request.Headers["X-Real-IP"].ToString();
+        if (string.IsNullOrEmpty(ip)) ip = _httpContext.Request.HttpContext.Request.Headers["X-Real-IP"].ToString();
 
-        if (string.IsNullOrEmpty(ip)) ip = _con.Request.HttpContext.Connection.RemoteIpAddress.ToString();
+        if (string.IsNullOrEmpty(ip)) ip = _httpContext.Request.HttpContext.Connection.RemoteIpAddress.ToString();
 
         return ip;
     }
