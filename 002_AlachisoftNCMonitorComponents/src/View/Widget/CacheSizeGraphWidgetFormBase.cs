@@ -51,22 +51,22 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
 
             // Series are stacked in the order they are added, so green sits at the bottom and red
             // on top.
-            BarItem lineItem = myPane.AddBar("", _lstGreen, Color.Green);
-            lineItem.Bar.Border.IsVisible = false;
-            HatchBrush brush = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkHorizontal, Color.Transparent, Color.Green);
-            lineItem.Bar.Fill = new Fill(brush);
+            BarItem greenBar = myPane.AddBar("", _lstGreen, Color.Green);
+            greenBar.Bar.Border.IsVisible = false;
+            HatchBrush greenBrush = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkHorizontal, Color.Transparent, Color.Green);
+            greenBar.Bar.Fill = new Fill(greenBrush);
             
 
 
-            BarItem lineItem2 = myPane.AddBar("", _lstYellow, Color.Yellow);
-            lineItem2.Bar.Border.IsVisible = false;
-            HatchBrush brush2 = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkHorizontal, Color.Transparent, Color.Yellow);
-            lineItem2.Bar.Fill = new Fill(brush2);
+            BarItem yellowBar = myPane.AddBar("", _lstYellow, Color.Yellow);
+            yellowBar.Bar.Border.IsVisible = false;
+            HatchBrush yellowBrush = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkHorizontal, Color.Transparent, Color.Yellow);
+            yellowBar.Bar.Fill = new Fill(yellowBrush);
 
-            BarItem lineItem3 = myPane.AddBar("", _lstRed, Color.Red);
-            lineItem3.Bar.Border.IsVisible = false;
-            HatchBrush brush3 = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkHorizontal, Color.Transparent, Color.Red);
-            lineItem3.Bar.Fill = new Fill(brush3);
+            BarItem redBar = myPane.AddBar("", _lstRed, Color.Red);
+            redBar.Bar.Border.IsVisible = false;
+            HatchBrush redBrush = new System.Drawing.Drawing2D.HatchBrush(System.Drawing.Drawing2D.HatchStyle.DarkHorizontal, Color.Transparent, Color.Red);
+            redBar.Bar.Fill = new Fill(redBrush);
 
             // Calculate the Axis Scale Ranges
             zedGraphControl.AxisChange();
