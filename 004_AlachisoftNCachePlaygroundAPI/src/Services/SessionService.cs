@@ -67,7 +67,6 @@ public class SessionService : ISessionInterface
             pgLevel = _configuration.GetSection("DEFAULT_VALUES")["LEVEL"];
 
         var basePath = Environment.GetEnvironmentVariable("PG_PATH_BASE");
-        var pgLevel01 = Environment.GetEnvironmentVariable("PG_LEVEL");
 
         if (string.IsNullOrEmpty(_session.GetString("userId")) || !pgLevel.ToLower().Equals("l1"))
         {
