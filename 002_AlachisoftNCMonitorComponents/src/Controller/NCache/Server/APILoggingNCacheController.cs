@@ -71,10 +71,9 @@ public class APILoggingNCacheController : NCacheServerController
 	{
 		if (!(DisposeOnWindows.Dispose) && _apiViwerDetails != null && apiStats != null)
 		{
-			List<APIRuntimeLogItem> e = apiStats;
 			if (_apiViwerDetails != null)
 			{
-				_apiViwerDetails(this, e);
+				_apiViwerDetails(this, apiStats);
 			}
 		}
 	}
@@ -110,12 +109,12 @@ public class APILoggingNCacheController : NCacheServerController
 	{
 		if (widget is IAPILogsViewWidget)
 		{
-			IAPILogsViewWidget e = (IAPILogsViewWidget)widget;
+			IAPILogsViewWidget apiLogsWidget = (IAPILogsViewWidget)widget;
 			if (_apiViwerDetails == null)
 			{
 				RegisterToken();
 			}
-			OnAPILogsDetails += e.OnAPILogsViewDetials;
+			OnAPILogsDetails += apiLogsWidget.OnAPILogsViewDetials;
 		}
 	}
 
@@ -194,8 +193,8 @@ public class APILoggingNCacheController : NCacheServerController
 	{
 		if (widget is IAPILogsViewWidget)
 		{
-			IAPILogsViewWidget e = (IAPILogsViewWidget)widget;
-			OnAPILogsDetails -= e.OnAPILogsViewDetials;
+			IAPILogsViewWidget apiLogsWidget = (IAPILogsViewWidget)widget;
+			OnAPILogsDetails -= apiLogsWidget.OnAPILogsViewDetials;
 			_unregisterVIew = true;
 			_widgetCount--;
 			if (_apiViwerDetails == null)

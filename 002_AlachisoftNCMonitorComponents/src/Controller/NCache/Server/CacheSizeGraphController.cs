@@ -61,15 +61,15 @@ public class CacheSizeGraphController : NCacheServerController
 	{
 		if (widget is ICacheSizeWidget)
 		{
-			ICacheSizeWidget e = (ICacheSizeWidget)widget;
+			ICacheSizeWidget cacheSizeWidget = (ICacheSizeWidget)widget;
 			if (_eventDrawCacheSize == null)
 			{
 				RegisterToken();
 			}
-			OnDrawCacheSize += e.OnDrawCacheSize;
-			if (e.OnNodeLeft != null)
+			OnDrawCacheSize += cacheSizeWidget.OnDrawCacheSize;
+			if (cacheSizeWidget.OnNodeLeft != null)
 			{
-				OnClusterNodeLeft += e.OnNodeLeft;
+				OnClusterNodeLeft += cacheSizeWidget.OnNodeLeft;
 			}
 		}
 	}
@@ -81,15 +81,15 @@ public class CacheSizeGraphController : NCacheServerController
 	{
 		if (widget is ICacheSizeWidget)
 		{
-			ICacheSizeWidget e = (ICacheSizeWidget)widget;
-			OnDrawCacheSize -= e.OnDrawCacheSize;
+			ICacheSizeWidget cacheSizeWidget = (ICacheSizeWidget)widget;
+			OnDrawCacheSize -= cacheSizeWidget.OnDrawCacheSize;
 			if (_eventDrawCacheSize == null)
 			{
 				UnRegisterToken();
 			}
-			if (e.OnNodeLeft != null)
+			if (cacheSizeWidget.OnNodeLeft != null)
 			{
-				OnClusterNodeLeft -= e.OnNodeLeft;
+				OnClusterNodeLeft -= cacheSizeWidget.OnNodeLeft;
 			}
 		}
 	}
