@@ -90,8 +90,8 @@ namespace Alachisoft.NCMonitor.Components
 
         public void StartAPILogging()
         {
-            var ApiLoggingController = _serverControllers.Values.OfType<Web.Controller.Server.APILoggingNCacheController>().FirstOrDefault();
-            ApiLoggingController?.StartLogging();
+            var apiLoggingController = _serverControllers.Values.OfType<Web.Controller.Server.APILoggingNCacheController>().FirstOrDefault();
+            apiLoggingController?.StartLogging();
         }
         public void StopAPILogging()
         {
@@ -182,9 +182,9 @@ namespace Alachisoft.NCMonitor.Components
                     controller.InitializeWeb(_clusterManager.Instance);
 
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                _logger.LogError(e1.ToString());
+                _logger.LogError(ex.ToString());
                 return false;
             }
 

@@ -315,12 +315,12 @@ namespace Alachisoft.NCMonitor.Web.Controller
                 return;
             }
 
-            var cpStt = new List<object>();
+            var processStatsEntries = new List<object>();
             // Each client process is keyed by its own address, not by the reporting node.
-            foreach (ClientProcessStats i in e.ClientProcessStatsList)
+            foreach (ClientProcessStats processStats in e.ClientProcessStatsList)
             {
-                cpStt.Add(new KeyValuePair<string, ClientProcessStats>(i.Address.IpAddress.ToString(),
-                 i));
+                processStatsEntries.Add(new KeyValuePair<string, ClientProcessStats>(processStats.Address.IpAddress.ToString(),
+                 processStats));
             }
             lock (_dataBuffer)
             {
@@ -329,7 +329,7 @@ namespace Alachisoft.NCMonitor.Web.Controller
                     // Client process stats replace the previous list, so only the latest report
                     // per node reaches the dashboard.
                     _dataBuffer[e.Node].Values.Clear();
-                    _dataBuffer[e.Node].Values.AddRange(cpStt);
+                    _dataBuffer[e.Node].Values.AddRange(processStatsEntries);
                 }
                 else
                 {
@@ -338,7 +338,7 @@ namespace Alachisoft.NCMonitor.Web.Controller
                          {
                              CounterName = "c-process-stats",
                              NodeIp = e.Node,
-                             Values = new List<object>(cpStt)
+                             Values = new List<object>(processStatsEntries)
                          });
                 }
             }
