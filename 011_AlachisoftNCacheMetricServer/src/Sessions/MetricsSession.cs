@@ -103,10 +103,10 @@ namespace Alachisoft.NCache.MetricServer.Sessions
         /// </summary>
         protected void UpdatedPublisher()
         {
-            var str = _sessionId.Split(':');
-            if (str.Length > 1)
+            var sessionIdParts = _sessionId.Split(':');
+            if (sessionIdParts.Length > 1)
             {
-                string type = str[1];
+                string type = sessionIdParts[1];
                 if (type.Equals("NCache"))
                 {
                     this._publisher = MetricPublisher.NCache;
