@@ -56,7 +56,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
         private bool _disposed;
         private int _interval = 30;
         int lastX;
-        int lasty;
+        int lastY;
         ReflectedWebAPI webAPi;
         IDictionary<string, IDictionary<string, List<OverloadInfo>>> _methodDic;
         private APILoggingNCacheController _controller;
@@ -162,7 +162,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
 
                 // A new tooltip is shown only when both X and Y differ from the last shown point,
                 // so moving along a single axis keeps the old tooltip.
-                if (listItem != null && e.X != lastX && e.Y != lasty)
+                if (listItem != null && e.X != lastX && e.Y != lastY)
                 {
                     _toolTip.Tag = "";
                     _toolTip.ToolTipTitle = "";
@@ -170,7 +170,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                     // resulting exception is only logged.
                     _toolTip.Show(listItem.GetSubItemAt(e.X, e.Y).Text.ToString(), list, e.Location.X, e.Location.Y, 5000);
                     lastX = e.X;
-                    lasty = e.Y;
+                    lastY = e.Y;
                 }
             }
             catch (Exception ex)

@@ -164,14 +164,14 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                         // This is one percent of the node's total size. With a total of 1000 MB it
                         // is 10, so green holds up to 600, yellow up to 200 and red the rest. A
                         // used size of 850 gives 600 green, 200 yellow and 50 red.
-                        float _cachesize = ((float)e.TotalCacheSize[i] / 100.0f);
+                        float onePercent = ((float)e.TotalCacheSize[i] / 100.0f);
 
-                        double tempSize = (double)e.CacheSize[i] - (_cachesize * 60);
+                        double aboveGreen = (double)e.CacheSize[i] - (onePercent * 60);
 
                         //Initialize the points to zero.
                         this._lstGreen[index].Y = this._lstYellow[index].Y = this._lstRed[index].Y = 0;
                         // A used size at or under 60% is all green.
-                        if (tempSize <= 0)
+                        if (aboveGreen <= 0)
                         {
                             this._lstGreen[index].Y = e.CacheSize[i];
                             this._lstYellow[index].Y = 0;
@@ -179,20 +179,20 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                         }
                         else
                         {
-                            this._lstGreen[index].Y = _cachesize * 60;  //60% Healthy Zone
+                            this._lstGreen[index].Y = onePercent * 60;  //60% Healthy Zone
 
-                            double temp = tempSize - _cachesize * 20;
+                            double aboveYellow = aboveGreen - onePercent * 20;
 
                             // An overflow that stays within the next 20% is all yellow.
-                            if (temp <= 0)
+                            if (aboveYellow <= 0)
                             {
-                                this._lstYellow[index].Y = tempSize;
+                                this._lstYellow[index].Y = aboveGreen;
                                 this._lstRed[index].Y = 0;
                             }
                             else
                             {
-                                this._lstYellow[index].Y = (_cachesize * 20);
-                                this._lstRed[index].Y = temp;
+                                this._lstYellow[index].Y = (onePercent * 20);
+                                this._lstRed[index].Y = aboveYellow;
                             }
                         }
 
