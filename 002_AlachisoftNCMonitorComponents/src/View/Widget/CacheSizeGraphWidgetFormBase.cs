@@ -164,7 +164,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                         // This is one percent of the node's total size. With a total of 1000 MB it
                         // is 10, so green holds up to 600, yellow up to 200 and red the rest. A
                         // used size of 850 gives 600 green, 200 yellow and 50 red.
-                        float onePercent = ((float)e.TotalCacheSize[i] / 100.0f);
+                        float onePercent = (e.TotalCacheSize[i] / 100.0f);
 
                         double aboveGreen = (double)e.CacheSize[i] - (onePercent * 60);
 
