@@ -166,11 +166,11 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
         {
             lock (_synLock)
             {
-                Alachisoft.NCache.Common.Monitoring.ServerNode cNode = (Alachisoft.NCache.Common.Monitoring.ServerNode)node;
+                Alachisoft.NCache.Common.Monitoring.ServerNode serverNode = (Alachisoft.NCache.Common.Monitoring.ServerNode)node;
                 SystemEventCollector collector = null;
                 // The lookup uses the address without lower-casing while CreateTask stores the
                 // lower-cased id.
-                if (!_dictToken.TryGetValue(cNode.Address.IpAddress.ToString(), out collector))
+                if (!_dictToken.TryGetValue(serverNode.Address.IpAddress.ToString(), out collector))
                 {
                     return;
                 }
@@ -181,7 +181,7 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
                 collector.Disposed = true;
                 collector.UnRegisterSources();
                 _clusterManager.PollingManager.RemovePollingTask(collector.TaskId);
-                _dictToken.Remove(cNode.Address.IpAddress.ToString());
+                _dictToken.Remove(serverNode.Address.IpAddress.ToString());
             }
             // This runs outside the lock so the receiver is not called while _synLock is held; it
             // also runs when the node had no collector, except on the early return above.

@@ -144,23 +144,23 @@ namespace Alachisoft.NCMonitor.Web.Controller.Server
         {
             lock (this.SynLock)
             {
-                ServerNode cNode = (ServerNode)node;
+                ServerNode serverNode = (ServerNode)node;
                 TopicStatsCollector collector = null;
 
-                if (DictToken.TryGetValue(cNode.Address.IpAddress.ToString(), out collector))
+                if (DictToken.TryGetValue(serverNode.Address.IpAddress.ToString(), out collector))
                 {
                     collector.OnTopicStatsCollectedEvent -= this.StatsCollectedcallback;
                     // Marked disposed before the polling task is removed, so an in-flight poll can
                     // stop reporting.
                     collector.Disposed = true;
                     _clusterManager.PollingManager.RemovePollingTask(collector.TaskId);
-                    DictToken.Remove(cNode.Address.IpAddress.ToString());
+                    DictToken.Remove(serverNode.Address.IpAddress.ToString());
                 }
 
                 // The left event fires even when no collector was found, so listeners hear about
                 // every server departure.
                 NodeEventArgs eventArgs = new NodeEventArgs();
-                eventArgs.Node = cNode;
+                eventArgs.Node = serverNode;
                 WidgetNodeLeft nodeLeft = EventClusterNodeLeft;
                 if (nodeLeft != null) nodeLeft(this, eventArgs);
             }
