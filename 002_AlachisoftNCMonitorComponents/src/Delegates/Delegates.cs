@@ -19,7 +19,7 @@ namespace Alachisoft.NCMonitor.Components.Delegates
     /// Raised when a node joins the named cluster. It carries the cluster name and the node that
     /// joined.
     /// </summary>
-    public delegate void NodeAddedToCluster(string cluser, Node node);
+    public delegate void NodeAddedToCluster(string cluster, Node node);
 
     public delegate void CacheStatsCollected(ServerNode node, List<CacheNodeStatistics> cacheStats);
     public delegate void ClientStatsCollected(ServerNode node, List<ClientNode> clientStats);

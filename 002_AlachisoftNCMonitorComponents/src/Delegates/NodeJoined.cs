@@ -5,5 +5,5 @@ namespace Alachisoft.NCMonitor.Components.Delegates
     /// <summary>
     /// Raised when a node joins the named cluster; the parameter name is kept as spelled.
     /// </summary>
-    public delegate void NodeJoined(string cluser, Node node);
+    public delegate void NodeJoined(string cluster, Node node);
 }

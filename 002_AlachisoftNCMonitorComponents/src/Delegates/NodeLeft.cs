@@ -5,5 +5,5 @@ namespace Alachisoft.NCMonitor.Components.Delegates
     /// <summary>
     /// Raised when a node leaves the named cluster, as distinct from explicit removal.
     /// </summary>
-    public delegate void NodeLeft(string cluser, Node node);
+    public delegate void NodeLeft(string cluster, Node node);
 }

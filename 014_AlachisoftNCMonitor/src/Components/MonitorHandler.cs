@@ -46,7 +46,7 @@ namespace Alachisoft.NCMonitor.Components
         /// Keeps the node address list free of duplicates, so a node that joins twice is listed
         /// once.
         /// </summary>
-        private void OnNodeJoined(string cluser, Node node)
+        private void OnNodeJoined(string cluster, Node node)
         {
             if (!_connectedIPAddresses.Contains(node.Address.IpAddress.ToString()))
             {
@@ -54,7 +54,7 @@ namespace Alachisoft.NCMonitor.Components
             }
         }
 
-        private void OnNodeLeft(string cluser, Node node)
+        private void OnNodeLeft(string cluster, Node node)
         {
             if (_connectedIPAddresses.Contains(node.Address.IpAddress.ToString()))
             {

@@ -436,7 +436,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
             }
         }
 
-        public void OnRemoveNode(string cluser, Node node)
+        public void OnRemoveNode(string cluster, Node node)
         {
             // The grid is only changed on the UI thread. Unregistering from the correlators runs
             // on the calling thread whether or not the column removal was marshalled.
@@ -447,7 +447,7 @@ namespace Alachisoft.NCMonitor.Components.View.Widget
                 BeginInvoke(d, new object[] { node });
             }
             foreach (KeyValuePair<ItemConfig, StatisticsEventCorrelator> pair in _eventsCorrelators)
-                pair.Value.UnRegisterNode(cluser, node);
+                pair.Value.UnRegisterNode(cluster, node);
         }
 
         /// <summary>
