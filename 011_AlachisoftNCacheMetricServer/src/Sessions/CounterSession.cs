@@ -160,7 +160,7 @@ namespace Alachisoft.NCache.MetricServer.Sessions
                 _logger.Error("MetricServer", ex.ToString());
             }
         }
-        public virtual void PublishMetric(string instancsName, CounterData counterData)
+        public virtual void PublishMetric(string instanceName, CounterData counterData)
         {
         }
         #endregion
