@@ -115,7 +115,7 @@ namespace Alachisoft.NCMonitor.Components.Model.PerfmonStats
                 {
                     // A failed or disconnected read is published as 0, so the graph shows zero
                     // rather than a gap.
-                    _stats.Value = (float)0;
+                    _stats.Value = 0;
                 }
 
                 this.RaiseEvent ( _stats );
