@@ -88,7 +88,7 @@ namespace Alachisoft.NCache.SocketServer.Command
             object dataSize = operationContext.GetValueByField(OperationContextFieldName.DataSize);
             // Convert.ToInt64 accepts any boxed numeric type, so the context may store the size as
             // int or long.
-            if (dataSize != null) DataTypeEntry.DataSize = (long)Convert.ToInt64(dataSize);
+            if (dataSize != null) DataTypeEntry.DataSize = Convert.ToInt64(dataSize);
 
             DataTypeEntry.ResyncProviderName = resyncProviderName;
 
@@ -200,7 +200,7 @@ namespace Alachisoft.NCache.SocketServer.Command
 
             // Read for every type but only used to construct a Counter. It is also passed on the
             // operation and written to the log.
-            initialValue = ((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.initialValue;
+            initialValue = command.dataTypes.dataTypeManagementCommand.initialValue;
             dataTypeEntry = null;
             switch (dataType)
             {
@@ -224,27 +224,27 @@ namespace Alachisoft.NCache.SocketServer.Command
             // The client flag is carried through a BitSet taken from the client's pool. The byte
             // cast keeps only its low 8 bits.
             var bitSet = Common.BitSet.CreateAndMarkInUse(clientManager.CacheFakePool, 0);
-            bitSet.Data = (byte)((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.flag;
+            bitSet.Data = (byte)command.dataTypes.dataTypeManagementCommand.flag;
             dataTypeEntry.Flag.Data = bitSet.Data;
             // Must run after the flag is copied and before the cache call, because it sets
             // version, group, size and query info on the entry.
             SetDataTypeEntry(dataTypeEntry, operationContext);
 
             // The wire value is narrowed to a byte before being read as a WriteMode.
-            writeThruOption = new WriteThruOptions((WriteMode)(byte)((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.dsWriteOption, ((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.providerName);
+            writeThruOption = new WriteThruOptions((WriteMode)(byte)command.dataTypes.dataTypeManagementCommand.dsWriteOption, command.dataTypes.dataTypeManagementCommand.providerName);
             dataTypeEntry.ProviderName = writeThruOption.ProviderName;
             dataTypeEntry.ResyncProviderName = resyncProviderName;
 
 
-            CreateOrGetOperation operation = new CreateOrGetOperation(((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.name, dataType) { InitialValue = initialValue, WriteThruOptions = writeThruOption };
+            CreateOrGetOperation operation = new CreateOrGetOperation(command.dataTypes.dataTypeManagementCommand.name, dataType) { InitialValue = initialValue, WriteThruOptions = writeThruOption };
             
             // A callback id of -1 means no data-source-added callback was requested. Any other id
             // registers one notification on the structure as a whole.
-            if(cmdDataTypeAttributes != null && ((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.dataTypeAttributes.datasourceItemAddedCallbackId != -1)
+            if(cmdDataTypeAttributes != null && command.dataTypes.dataTypeManagementCommand.dataTypeAttributes.datasourceItemAddedCallbackId != -1)
             {
                 Notifications notification = null;
                 {
-                    notification = new Notifications(clientManager.ClientID, Convert.ToInt32(((Common.Protobuf.Command)command).requestID), -1, -1, (short)(((Common.Protobuf.Command)command).requestID.Equals("-1") ? -1 : 0), (short)((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.dataTypeAttributes.datasourceItemAddedCallbackId, EventDataFilter.None, EventDataFilter.None, 0);
+                    notification = new Notifications(clientManager.ClientID, Convert.ToInt32(command.requestID), -1, -1, (short)(command.requestID.Equals("-1") ? -1 : 0), (short)command.dataTypes.dataTypeManagementCommand.dataTypeAttributes.datasourceItemAddedCallbackId, EventDataFilter.None, EventDataFilter.None, 0);
                     dataTypeEntry.Notifications = notification; //Events on data structures are only applicable on the whole data structure
                 }
             }
@@ -262,13 +262,13 @@ namespace Alachisoft.NCache.SocketServer.Command
                 returnType = Common.Protobuf.DataTypeResponse.ReturnType.Void
             };
 
-            ResponseHelper.SetResponse(response, ((Common.Protobuf.Command)command).requestID, ((Common.Protobuf.Command)command).commandID);
+            ResponseHelper.SetResponse(response, command.requestID, command.commandID);
 
             ResponseOptions responseOptions = new ResponseOptions
             {
                 Response = response,
-                CommandId = ((Common.Protobuf.Command)command).commandID,
-                RequestId = ((Common.Protobuf.Command)command).requestID,
+                CommandId = command.commandID,
+                RequestId = command.requestID,
                 ResponseType = Common.Protobuf.Response.Type.DATA_STRUCTURE_OPERATION
             };
 
@@ -296,12 +296,12 @@ namespace Alachisoft.NCache.SocketServer.Command
             {
                 if (nCache != null)
                 {
-                    _command = ((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand;
+                    _command = command.dataTypes.dataTypeManagementCommand;
 
                     OperationContext operationContext = new OperationContext(OperationContextFieldName.OperationType,
                         Caching.OperationContextOperationType.CacheOperation);
 
-                    string dataTypeName = ((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.name;
+                    string dataTypeName = command.dataTypes.dataTypeManagementCommand.name;
                     bool operationType = _command.method.Equals(Common.Protobuf.DataTypeManagementCommand.Method.Create);
 
                     var dataType = MiscUtil.ProtoDataTypeToDistributedDataType(_command.type);
@@ -314,12 +314,10 @@ namespace Alachisoft.NCache.SocketServer.Command
                     {
                         // Unlike the write-through option, the provider name here comes from the
                         // outer dataTypes message, not from the management command.
-                        readThruOption = new ReadThruOptions((ReadMode)(byte)((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.dsReadOption, ((Common.Protobuf.Command)command).dataTypes.providerName);
+                        readThruOption = new ReadThruOptions((ReadMode)(byte)command.dataTypes.dataTypeManagementCommand.dsReadOption, command.dataTypes.providerName);
 
                         CreateOrGetOperation operation = new CreateOrGetOperation(dataTypeName, dataType) { ReadThruOptions = readThruOption };
-                        // The cache result is unboxed to bool and returned as the success flag. A
-                        // result that is not a bool throws here and is sent back as an exception
-                        // reply.
+                        // The cache result is returned as the success flag.
                         var creation = nCache.Cache.GetDataType(operation, operationContext);
                         // Only the get path stops the timer here. On the create path and on
                         // failure, the time read in finally also covers building the reply.
@@ -327,7 +325,7 @@ namespace Alachisoft.NCache.SocketServer.Command
 
                         Common.Protobuf.BoolCollectionResponse getListRespose = new Common.Protobuf.BoolCollectionResponse()
                         {
-                            success = (bool)creation
+                            success = creation
                         };
 
                         Common.Protobuf.DataTypeResponse response = new Common.Protobuf.DataTypeResponse()
@@ -336,13 +334,13 @@ namespace Alachisoft.NCache.SocketServer.Command
                             returnType = Common.Protobuf.DataTypeResponse.ReturnType.Bool
                         };
 
-                        ResponseHelper.SetResponse(response, ((Common.Protobuf.Command)command).requestID, ((Common.Protobuf.Command)command).commandID);
+                        ResponseHelper.SetResponse(response, command.requestID, command.commandID);
 
                         ResponseOptions responseOptions = new ResponseOptions
                         {
                             Response = response,
-                            CommandId = ((Common.Protobuf.Command)command).commandID,
-                            RequestId = ((Common.Protobuf.Command)command).requestID,
+                            CommandId = command.commandID,
+                            RequestId = command.requestID,
                             ResponseType = Common.Protobuf.Response.Type.DATA_STRUCTURE_OPERATION
                         };
 
@@ -356,8 +354,8 @@ namespace Alachisoft.NCache.SocketServer.Command
                 ResponseOptions responseOptions = new ResponseOptions
                 {
                     Exception = e,
-                    RequestId = ((Common.Protobuf.Command)command).requestID,
-                    CommandId = ((Common.Protobuf.Command)command).commandID
+                    RequestId = command.requestID,
+                    CommandId = command.commandID
                 };
                 _serializedResponsePackets.Add(clientManager.ResponseBuilder.BuildExceptionResponse(responseOptions));
             }
@@ -397,8 +395,8 @@ namespace Alachisoft.NCache.SocketServer.Command
                             APILogItemBuilder logItem = new APILogItemBuilder(methodOperation);
                             System.Collections.Hashtable info = logItem.GetDependencyExpirationAndQueryInfo(expirationHint, queryInfo);
 
-                            logItem.GenerateCreateCollectionManagementAPILogItem(((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.name, ((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.dataTypeAttributes, info, writeThruOption
-                                , initialValue, span, clientManager.ClientID, clientManager.ClientIP, exception, ((Common.Protobuf.Command)command).MethodOverload);
+                            logItem.GenerateCreateCollectionManagementAPILogItem(command.dataTypes.dataTypeManagementCommand.name, command.dataTypes.dataTypeManagementCommand.dataTypeAttributes, info, writeThruOption
+                                , initialValue, span, clientManager.ClientID, clientManager.ClientIP, exception, command.MethodOverload);
                         }
                         else
                         {
@@ -423,8 +421,8 @@ namespace Alachisoft.NCache.SocketServer.Command
                             }
                             APILogItemBuilder logItem = new APILogItemBuilder(methodOperation);
 
-                            logItem.GenerateGetCollectionManagementAPILogItem(((Common.Protobuf.Command)command).dataTypes.dataTypeManagementCommand.name, readThruOption
-                                , span, clientManager.ClientID, clientManager.ClientIP, exception, ((Common.Protobuf.Command)command).MethodOverload);
+                            logItem.GenerateGetCollectionManagementAPILogItem(command.dataTypes.dataTypeManagementCommand.name, readThruOption
+                                , span, clientManager.ClientID, clientManager.ClientIP, exception, command.MethodOverload);
                         }
                     }
                 }

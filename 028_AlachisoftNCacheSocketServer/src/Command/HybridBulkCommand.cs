@@ -165,7 +165,7 @@ namespace Alachisoft.NCache.SocketServer.Command
                             if (DebugAnalysis.EnableDetailLogging)
                             {
                                 BridgeActivityMonitor.GetBridgeMonitor(nCache.Cache.Name + clientManager.UniqueCacheID + " OnTarget")
-                                    .NodeActivity((string)bridgeOperation.Key, bridgeOperation);
+                                    .NodeActivity(bridgeOperation.Key, bridgeOperation);
                             }
 
                             if (SocketServer.Logger.IsDetailedLogsEnabled)
@@ -186,7 +186,7 @@ namespace Alachisoft.NCache.SocketServer.Command
                                     case BridgeOpCodes.Insert:
                                         key = bridgeOperation.Key;
                                         entry = bridgeOperation.Data as CacheEntry;
-                                        UserBinaryObject userData = (UserBinaryObject)((CacheItemBase)entry).Value;
+                                        UserBinaryObject userData = (UserBinaryObject)entry.Value;
 
                                         entry.UpdateActualDataLength();
 
@@ -203,7 +203,7 @@ namespace Alachisoft.NCache.SocketServer.Command
                                         }
 
                                         BitSet flag = entry.Flag;
-                                        object val = nCache.Cache.SocketServerDataService.GetCacheData(((CacheItemBase)entry).Value, flag);
+                                        object val = nCache.Cache.SocketServerDataService.GetCacheData(entry.Value, flag);
                                         entry.Flag.Data = flag.Data;
                                         object retVal = nCache.Cache.Insert(key, val, entry.ExpirationHint, entry.SyncDependency,
                                             entry.EvictionHint, group, subGroup, entry.QueryInfo, entry.Flag, entry.Version, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheInvalidation), entry.BridgeOpTimeStamp, entry.Notifications, groupType);

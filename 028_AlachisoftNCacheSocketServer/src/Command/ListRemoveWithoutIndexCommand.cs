@@ -73,8 +73,7 @@ namespace Alachisoft.NCache.SocketServer.Command
                 }
 
                 var op = new ListRemoveWithoutIndexOperation(key, lockId, lockTimeout) { Collection = items, WriteThruOptions = writeThruOption};
-                // The cache's count is narrowed to int to fit the response's value field.
-                result = (int)nCache.Cache.ListRemoveWithoutIndex(op, operationContext);
+                result = nCache.Cache.ListRemoveWithoutIndex(op, operationContext);
 
                 executionTime.Stop();
                 var intCollectionResponse = new Common.Protobuf.IntCollectionResponse()

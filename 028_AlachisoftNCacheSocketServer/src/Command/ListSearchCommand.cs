@@ -60,7 +60,7 @@ namespace Alachisoft.NCache.SocketServer.Command
                 item = new BinaryJsonValue(UserBinaryObject.CreateUserBinaryObject(_command.item.data));
 
                 var op = new ListSearchOperation(key, lockId, lockTimeout) { Item = item }; 
-                result = (int)nCache.Cache.ListSearch(op, operationContext);
+                result = nCache.Cache.ListSearch(op, operationContext);
 
                 // Stopped only on success, so a failed call's logged time includes building the
                 // exception response.
