@@ -454,14 +454,14 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
             {
                 if (request.ArgEquals(pos, "COUNT") && pos + 1 < request.ArgCount)
                 {
-                    if (!TryLong(request.GetArg(pos + 1), out long cv) || cv < 0) { writer.WriteError("ERR value is not an integer or out of range"); return RespCommandOutcome.Continue; }
-                    count = (int)Math.Min(cv, (long)int.MaxValue); pos += 2;
+                    if (!TryLong(request.GetArg(pos + 1), out long countValue) || countValue < 0) { writer.WriteError("ERR value is not an integer or out of range"); return RespCommandOutcome.Continue; }
+                    count = (int)Math.Min(countValue, (long)int.MaxValue); pos += 2;
                 }
                 else if (request.ArgEquals(pos, "NOACK")) { pos += 1; }
                 else if (request.ArgEquals(pos, "BLOCK") && pos + 1 < request.ArgCount)
                 {
-                    if (!TryLong(request.GetArg(pos + 1), out long bv) || bv < 0) { writer.WriteError("ERR timeout is not an integer or out of range"); return RespCommandOutcome.Continue; }
-                    blockMs = bv == 0 ? MaxBlockMs : (int)Math.Min(bv, (long)MaxBlockMs); pos += 2;
+                    if (!TryLong(request.GetArg(pos + 1), out long blockValue) || blockValue < 0) { writer.WriteError("ERR timeout is not an integer or out of range"); return RespCommandOutcome.Continue; }
+                    blockMs = blockValue == 0 ? MaxBlockMs : (int)Math.Min(blockValue, (long)MaxBlockMs); pos += 2;
                 }
                 else if (request.ArgEquals(pos, "STREAMS")) { pos++; break; }
                 else { writer.WriteError("ERR syntax error"); return RespCommandOutcome.Continue; }
