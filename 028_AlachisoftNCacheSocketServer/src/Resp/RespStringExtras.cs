@@ -166,7 +166,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     return RespCommandOutcome.Continue;
                 }
 
-                int end = (int)Math.Max((long)current.Length, offset + patch.Length);
+                int end = (int)Math.Max(current.Length, offset + patch.Length);
                 byte[] combined = new byte[end];
                 Buffer.BlockCopy(current, 0, combined, 0, current.Length);
                 // Bytes between the old end and the offset stay zero, which is the padding.

@@ -44,7 +44,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                     }
                     // Values above int.MaxValue are clamped rather than rejected, because no
                     // stream this store holds can exceed an int length.
-                    maxLen = (int)Math.Min(maxLenValue, (long)int.MaxValue);
+                    maxLen = (int)Math.Min(maxLenValue, int.MaxValue);
                     pos++;
                     continue;
                 }
@@ -144,7 +144,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                     writer.WriteError("ERR value is not an integer or out of range");
                     return RespCommandOutcome.Continue;
                 }
-                count = (int)Math.Min(countValue, (long)int.MaxValue);
+                count = (int)Math.Min(countValue, int.MaxValue);
             }
 
             if (!store.Exists(key, out bool isStream))
@@ -241,7 +241,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
             }
 
             // Both strategies reply with the number of entries removed, as returned by the store.
-            writer.WriteInteger(isMaxLen ? store.Trim(key, (int)Math.Min(maxLenValue, (long)int.MaxValue)) : store.TrimByMinId(key, minId));
+            writer.WriteInteger(isMaxLen ? store.Trim(key, (int)Math.Min(maxLenValue, int.MaxValue)) : store.TrimByMinId(key, minId));
             return RespCommandOutcome.Continue;
         }
 
@@ -259,7 +259,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                 {
                     if (!TryLong(request.GetArg(pos + 1), out long countValue) || countValue < 0)
                     { writer.WriteError("ERR value is not an integer or out of range"); return RespCommandOutcome.Continue; }
-                    count = (int)Math.Min(countValue, (long)int.MaxValue);
+                    count = (int)Math.Min(countValue, int.MaxValue);
                     pos += 2;
                 }
                 else if (request.ArgEquals(pos, "BLOCK") && pos + 1 < request.ArgCount)
@@ -267,7 +267,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                     if (!TryLong(request.GetArg(pos + 1), out long blockValue) || blockValue < 0)
                     { writer.WriteError("ERR timeout is not an integer or out of range"); return RespCommandOutcome.Continue; }
                     // BLOCK 0 means "block forever" in Redis; cap it so the wait loop still terminates.
-                    blockMs = blockValue == 0 ? MaxBlockMs : (int)Math.Min(blockValue, (long)MaxBlockMs);
+                    blockMs = blockValue == 0 ? MaxBlockMs : (int)Math.Min(blockValue, MaxBlockMs);
                     pos += 2;
                 }
                 else if (request.ArgEquals(pos, "STREAMS"))
@@ -455,13 +455,13 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                 if (request.ArgEquals(pos, "COUNT") && pos + 1 < request.ArgCount)
                 {
                     if (!TryLong(request.GetArg(pos + 1), out long countValue) || countValue < 0) { writer.WriteError("ERR value is not an integer or out of range"); return RespCommandOutcome.Continue; }
-                    count = (int)Math.Min(countValue, (long)int.MaxValue); pos += 2;
+                    count = (int)Math.Min(countValue, int.MaxValue); pos += 2;
                 }
                 else if (request.ArgEquals(pos, "NOACK")) { pos += 1; }
                 else if (request.ArgEquals(pos, "BLOCK") && pos + 1 < request.ArgCount)
                 {
                     if (!TryLong(request.GetArg(pos + 1), out long blockValue) || blockValue < 0) { writer.WriteError("ERR timeout is not an integer or out of range"); return RespCommandOutcome.Continue; }
-                    blockMs = blockValue == 0 ? MaxBlockMs : (int)Math.Min(blockValue, (long)MaxBlockMs); pos += 2;
+                    blockMs = blockValue == 0 ? MaxBlockMs : (int)Math.Min(blockValue, MaxBlockMs); pos += 2;
                 }
                 else if (request.ArgEquals(pos, "STREAMS")) { pos++; break; }
                 else { writer.WriteError("ERR syntax error"); return RespCommandOutcome.Continue; }
