@@ -259,16 +259,16 @@ namespace Alachisoft.NCache.SocketServer.Command
                                     case BridgeOpCodes.RegisterKeyNotificationCallback:
                                         key = bridgeOperation.Key;
                                         object[] args = bridgeOperation.Data as object[];
-                                        CallbackInfo callBack1 = args[0] as CallbackInfo;
-                                        CallbackInfo callBack2 = args[1] as CallbackInfo;
-                                        nCache.Cache.RegisterKeyNotificationCallback((string)key, callBack1, callBack2, PopulateOperationContext(bridgeOperation));
+                                        CallbackInfo updateCallback = args[0] as CallbackInfo;
+                                        CallbackInfo removeCallback = args[1] as CallbackInfo;
+                                        nCache.Cache.RegisterKeyNotificationCallback((string)key, updateCallback, removeCallback, PopulateOperationContext(bridgeOperation));
                                         break;
                                     case BridgeOpCodes.UnregisterKeyNotificationCallback:
                                         key = bridgeOperation.Key;
                                         args = bridgeOperation.Data as object[];
-                                        callBack1 = args[0] as CallbackInfo;
-                                        callBack2 = args[1] as CallbackInfo;
-                                        nCache.Cache.UnregisterKeyNotificationCallback((string)key, callBack1, callBack2, PopulateOperationContext(bridgeOperation));
+                                        updateCallback = args[0] as CallbackInfo;
+                                        removeCallback = args[1] as CallbackInfo;
+                                        nCache.Cache.UnregisterKeyNotificationCallback((string)key, updateCallback, removeCallback, PopulateOperationContext(bridgeOperation));
                                         break;
                                     case BridgeOpCodes.SetVersion:
                                         key = bridgeOperation.Key;
