@@ -189,7 +189,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             }
         }
 
-        // Statistics hook (SCR-539), once per dispatched command.
+        // Statistics hook, once per dispatched command.
         private readonly Alachisoft.NCache.SocketServer.Statistics.StatisticsCounter _stats;
 
         public RespCommandOutcome Dispatch(RespRequest request, RespWriter writer, RespConnectionState state)
@@ -206,7 +206,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             try
             {
                 // AUTH gate - when the cache is secure, a data connection must authenticate
-                // before any data command (RSEC-210); an unauthenticated one is refused with
+                // before any data command; an unauthenticated one is refused with
                 // NOAUTH and kept open for a follow-up AUTH.
                 if (RespAuth.Blocks(request, writer, state))
                 {
@@ -230,9 +230,9 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     return RespCommandOutcome.Continue;
                 }
 
-            // RSUBSC-159 - a subscriber-mode connection may only run P/(S)SUBSCRIBE,
+            // A subscriber-mode connection may only run P/(S)SUBSCRIBE,
             // RESET, PING or QUIT. Anything else is refused here, before it can reach
-            // the cache. PING is allowed (RSUBSC-169) and replies as a pub/sub message.
+            // the cache. PING is allowed and replies as a pub/sub message.
             if (state.InSubscriberMode && !RespPubSubCommands.IsAllowedInSubscriberMode(request.Name))
             {
                 writer.WriteError("ERR Can't execute '" + (request.Name ?? "?").ToLowerInvariant()
@@ -243,7 +243,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 // Names are matched exactly, so they are expected here already in upper case.
                 switch (request.Name)
                 {
-                    // SCR-498 - Redis streams.
+                    // Redis streams.
                     case "XADD": return RespStreamCommands.XAdd(request, writer, _streams);
                     case "XLEN": return RespStreamCommands.XLen(request, writer, _streams);
                     case "XRANGE": return RespStreamCommands.XRange(request, writer, _streams, false);
@@ -258,7 +258,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     case "XPENDING": return RespStreamCommands.XPending(request, writer, _streams);
                     case "XCLAIM": return RespStreamCommands.XClaim(request, writer, _streams);
                     case "XSETID": return RespStreamCommands.XSetId(request, writer, _streams);
-                    // SCR-494 - the remaining string commands.
+                    // The remaining string commands.
                     case "STRLEN": return RespStringExtras.StrLen(request, writer, _gateway);
                     case "APPEND": return RespStringExtras.Append(request, writer, _gateway, _dataTypes);
                     case "SUBSTR":
@@ -268,18 +268,18 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     // milliseconds. The same convention runs through the expiry commands below.
                     case "EXPIRETIME": return RespStringExtras.ExpireTime(request, writer, _gateway, 1000);
                     case "PEXPIRETIME": return RespStringExtras.ExpireTime(request, writer, _gateway, 1);
-                    // SCR-495 - the remaining string commands.
+                    // More string commands.
                     case "INCRBYFLOAT": return RespStringMore.IncrByFloat(request, writer, _gateway, _dataTypes);
                     case "MSETNX": return RespStringMore.MSetNx(request, writer, _gateway);
                     case "LCS": return RespStringMore.Lcs(request, writer, _gateway, _dataTypes);
-                    // SCR-496 - keyspace and misc commands.
+                    // Keyspace and misc commands.
                     case "COPY": return RespKeyspaceExtras.Copy(request, writer, _gateway, _dataTypes, _streams);
                     case "RENAME": return RespKeyspaceExtras.Rename(request, writer, _gateway, _dataTypes, _streams, false);
                     case "RENAMENX": return RespKeyspaceExtras.Rename(request, writer, _gateway, _dataTypes, _streams, true);
                     case "OBJECT": return RespKeyspaceExtras.Object(request, writer, _gateway, _dataTypes, _streams);
                     case "SORT": return RespKeyspaceExtras.Sort(request, writer, _gateway, _dataTypes, false);
                     case "SORT_RO": return RespKeyspaceExtras.Sort(request, writer, _gateway, _dataTypes, true);
-                    // SCR-497 - serialisation and keyspace.
+                    // Serialisation and keyspace.
                     case "DUMP": return RespSerialise.Dump(request, writer, _gateway, _dataTypes, _streams);
                     case "RESTORE": return RespSerialise.Restore(request, writer, _gateway, _dataTypes);
                     case "RANDOMKEY": return RespSerialise.RandomKey(request, writer, _gateway);
@@ -307,7 +307,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     case "HINCRBYFLOAT": return RespHashExtras.HIncrByFloat(request, writer, _dataTypes);
                     case "HRANDFIELD": return RespHashExtras.HRandField(request, writer, _dataTypes);
                     case "HSCAN": return RespHashExtras.HScan(request, writer, _dataTypes);
-                    // Hash field expiry (SCR-432).
+                    // Hash field expiry.
                     case "HEXPIRE": return RespHashExpiry.Expire(request, writer, _dataTypes, "HEXPIRE", 1000, false);
                     case "HPEXPIRE": return RespHashExpiry.Expire(request, writer, _dataTypes, "HPEXPIRE", 1, false);
                     case "HEXPIREAT": return RespHashExpiry.Expire(request, writer, _dataTypes, "HEXPIREAT", 1000, true);
@@ -330,7 +330,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     case "LINDEX": return RespDataTypeCommands.LIndex(request, writer, _dataTypes);
                     case "LSET": return RespDataTypeCommands.LSet(request, writer, _dataTypes);
                     case "LRANGE": return RespDataTypeCommands.LRange(request, writer, _dataTypes);
-                    // SCR-493 - the rest of the list surface.
+                    // The rest of the list surface.
                     case "LREM": return RespListExtras.LRem(request, writer, _dataTypes);
                     case "LPOS": return RespListExtras.LPos(request, writer, _dataTypes);
                     case "LINSERT": return RespListExtras.LInsert(request, writer, _dataTypes);
@@ -352,7 +352,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     case "SMEMBERS": return RespDataTypeCommands.SMembers(request, writer, _dataTypes);
                     case "SPOP": return RespDataTypeCommands.SPop(request, writer, _dataTypes);
                     case "SRANDMEMBER": return RespDataTypeCommands.SRandMember(request, writer, _dataTypes);
-                    // SCR-494 - multi-set algebra.
+                    // Multi-set algebra.
                     case "SDIFF": return RespSetAlgebra.Combine(request, writer, _dataTypes, "SDIFF");
                     case "SINTER": return RespSetAlgebra.Combine(request, writer, _dataTypes, "SINTER");
                     case "SUNION": return RespSetAlgebra.Combine(request, writer, _dataTypes, "SUNION");
@@ -392,7 +392,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                         _gateway, RespClusterCommands.Enabled);
                     case "CLUSTER":
                         // With cluster support off, CLUSTER is refused rather than
-                        // reporting a one-node cluster (SCR-428).
+                        // reporting a one-node cluster.
                         if (!RespClusterCommands.Enabled)
                         {
                             // Refused before any slot map is built.
@@ -448,7 +448,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         // PING answers according to the mode the connection is in: a +PONG (or the
         // argument as a bulk) in normal mode, but a two-element ["pong", arg] push
         // while the connection is in subscriber mode - which is how a client keeps
-        // its subscription alive in that mode (RSUBSC-169). "pong" carries an empty
+        // its subscription alive in that mode. "pong" carries an empty
         // argument when none was sent.
         private static RespCommandOutcome Ping(RespRequest request, RespWriter writer, RespConnectionState state)
         {
@@ -514,7 +514,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         }
 
         // QUIT answers +OK and asks the connection loop to close, for clients that
-        // close the connection explicitly (SCR-424).
+        // close the connection explicitly.
         private static RespCommandOutcome Quit(RespWriter writer)
         {
             writer.WriteSimpleString("OK");
@@ -523,7 +523,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
 
         // GETEX answers like GET - current value, WRONGTYPE on a collection - and
         // adjusts the key's expiry in the same step: EX/PX/EXAT/PXAT to set one,
-        // PERSIST to clear it, or nothing at all for a plain read (SCR-425). When an
+        // PERSIST to clear it, or nothing at all for a plain read. When an
         // option is given the key is locked, so the read and the expiry change happen
         // as one step rather than racing another connection's write.
         private RespCommandOutcome GetEx(RespRequest request, RespWriter writer)
@@ -628,8 +628,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         }
 
         // GET answers a counter with its number as a bulk string. A collection is
-        // refused with WRONGTYPE rather than played back as some string form of it
-        // (SCR-429).
+        // refused with WRONGTYPE rather than played back as some string form of it.
         private RespCommandOutcome Get(RespRequest request, RespWriter writer)
         {
             if (request.ArgCount != 1) return WriteWrongArity(request, writer);
@@ -732,7 +731,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 return WriteSyntaxError(writer);
             }
 
-            // SCR-431 - KEEPTTL keeps the current deadline and cannot be combined with
+            // KEEPTTL keeps the current deadline and cannot be combined with
             // an explicit one in the same command.
             if (keepTtl && deadline.HasValue)
             {
@@ -758,7 +757,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             var existedBefore = onlyIfExisting && _gateway.Contains(key);
 
             // A collection under this key is removed whole before the string is
-            // written (SCR-472).
+            // written.
             if (!onlyIfAbsent && IsCollectionType(_gateway.GetEntryType(key)))
             {
                 DeleteWhole(key);
@@ -767,7 +766,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             if (onlyIfAbsent)
             {
                 // Cache.Add fails when the key already exists - a false outcome here
-                // covers both that and other cache-side refusals (SCR-427).
+                // covers both that and other cache-side refusals.
                 var added = _gateway.Add(key, value, ExpirationFor(deadline));
                 // With GET, the reply is the old value whether or not the add succeeded.
                 if (returnOld)
@@ -876,7 +875,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         }
 
         // A stream is removed through the stream store, so its backing entries go
-        // with it (SCR-472); any other key is deleted through the gateway.
+        // with it; any other key is deleted through the gateway.
         private bool DeleteWhole(string key)
         {
             try
@@ -911,7 +910,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         }
 
         // TOUCH counts the keys that exist, and resets each one's last-access time
-        // to now through the cache's touch (SCR-429).
+        // to now through the cache's touch.
         private RespCommandOutcome Touch(RespRequest request, RespWriter writer)
         {
             if (request.ArgCount < 1) return WriteWrongArity(request, writer);
@@ -959,7 +958,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             for (var i = 0; i < values.Length; i++)
             {
                 // A counter is answered as its number, the same way GET answers
-                // one (SCR-429).
+                // one.
                 if (entryTypes[i] == EntryType.CounterValue)
                 {
                     // A null becomes a RESP null in its own slot, not a short
@@ -970,7 +969,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 if (IsCollectionType(entryTypes[i]))
                 {
                     // MGET has no way to say "this key is the wrong type", so a
-                    // collection answers nil in its slot (SCR-429).
+                    // collection answers nil in its slot.
                     writer.WriteNull();
                     continue;
                 }
@@ -990,7 +989,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             // Pairs are written one by one, so a failure partway leaves the earlier pairs stored.
             for (var i = 0; i < request.ArgCount; i += 2)
             {
-                // Set, not AddBulk (SCR-472) - MSET overwrites keys that already
+                // Set, not AddBulk - MSET overwrites keys that already
                 // exist.
                 _gateway.Set(KeyOf(request, i), request.GetArg(i + 1), null);
             }
@@ -1000,7 +999,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         }
 
         // NCache has one database per cache name, so FLUSHDB and FLUSHALL mean the
-        // same thing here: an empty cache (SCR-424). ASYNC and SYNC are accepted and
+        // same thing here: an empty cache. ASYNC and SYNC are accepted and
         // both clear at once.
         private RespCommandOutcome Flush(RespRequest request, RespWriter writer)
         {
@@ -1055,7 +1054,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
 
         // Decides whether an EXPIRE variant's requested deadline should be
         // applied at all, given the key's current remaining time-to-live and
-        // the option the client passed (SCR-427). GT and LT compare the new
+        // the option the client passed. GT and LT compare the new
         // deadline against the key's current one.
         private bool ExpiryConditionHolds(string key, string condition, System.DateTime deadline)
         {
@@ -1098,7 +1097,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         }
 
         // Sets a key's deadline, relative to now or as an absolute Unix time, subject
-        // to the NX/XX/GT/LT option (SCR-427). Answers 1 when applied, 0 otherwise.
+        // to the NX/XX/GT/LT option. Answers 1 when applied, 0 otherwise.
         private RespCommandOutcome Expire(RespRequest request, RespWriter writer, long unitInMilliseconds, bool absolute)
         {
             if (request.ArgCount < 2 || request.ArgCount > 3)
@@ -1144,7 +1143,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             if (deadline <= System.DateTime.UtcNow)
             {
                 // A deadline that has already passed deletes the key - the same rule
-                // GETEX and SET follow (SCR-424).
+                // GETEX and SET follow.
                 writer.WriteInteger(DeleteWhole(key) ? 1 : 0);
                 return RespCommandOutcome.Continue;
             }
@@ -1153,7 +1152,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             if (applied)
             {
                 // A stream's backing keys get the same deadline as the stream
-                // itself (SCR-498).
+                // itself.
                 try
                 {
                     if (_streams.IsStream(key))
@@ -1176,7 +1175,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             else
             {
                 // Nothing to apply the expiry to: answered with 0, as Redis does
-                // for a missing key (SCR-424).
+                // for a missing key.
                 RespLog.Detail(nameof(RespCommandDispatcher) + ".Expire",
                     "no key '" + key + "' to set an expiry on.");
             }
@@ -1188,7 +1187,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         // Both TTL forms read as Redis does. A key with no deadline is -1 and a missing
         // key -2, neither of which is a number of the requested unit - so those pass
         // through unchanged, and only a genuine deadline is converted. PTTL is the same
-        // read at a unit of one (SCR-434). Rounded up, so a deadline 100 ms away is 1
+        // read at a unit of one. Rounded up, so a deadline 100 ms away is 1
         // second and never the misleading 0 a truncation gives.
         private RespCommandOutcome Ttl(RespRequest request, RespWriter writer, long unitInMilliseconds)
         {
@@ -1263,7 +1262,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
 
         // Refuses a relative duration that does not move the key forward at all,
         // instead of letting it resolve to a deadline already in the past and silently
-        // removing the key (SCR-568).
+        // removing the key.
         private static RespCommandOutcome WriteInvalidExpire(RespWriter writer, string command)
         {
             writer.WriteError("ERR invalid expire time in '" + command + "' command");
