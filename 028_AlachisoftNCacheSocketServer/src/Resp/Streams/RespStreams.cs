@@ -95,17 +95,17 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
             int len = 8 + 8 + 4;
             foreach (var f in Fields)
                 len += 4 + (f.Key?.Length ?? 0) + 4 + (f.Value?.Length ?? 0);
-            var b = new byte[len];
-            int o = 0;
-            WriteLong(b, ref o, Id.Ms);
-            WriteLong(b, ref o, Id.Seq);
-            WriteInt(b, ref o, Fields.Count);
+            var buffer = new byte[len];
+            int offset = 0;
+            WriteLong(buffer, ref offset, Id.Ms);
+            WriteLong(buffer, ref offset, Id.Seq);
+            WriteInt(buffer, ref offset, Fields.Count);
             foreach (var f in Fields)
             {
-                WriteBytes(b, ref o, f.Key);
-                WriteBytes(b, ref o, f.Value);
+                WriteBytes(buffer, ref offset, f.Key);
+                WriteBytes(buffer, ref offset, f.Value);
             }
-            return b;
+            return buffer;
         }
 
         public static RespStreamEntry Decode(byte[] buffer)
@@ -114,73 +114,73 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
             if (buffer == null || buffer.Length < 8 + 8 + 4) return null;
             try
             {
-                int o = 0;
-                var e = new RespStreamEntry();
-                long ms = ReadLong(buffer, ref o);
-                long seq = ReadLong(buffer, ref o);
-                e.Id = new RespStreamId(ms, seq);
-                int n = ReadInt(buffer, ref o);
+                int offset = 0;
+                var entry = new RespStreamEntry();
+                long ms = ReadLong(buffer, ref offset);
+                long seq = ReadLong(buffer, ref offset);
+                entry.Id = new RespStreamId(ms, seq);
+                int n = ReadInt(buffer, ref offset);
                 // Caps the field count at 2^20 so a corrupt count cannot drive a huge loop before
                 // the length checks stop it.
                 if (n < 0 || n > 1 << 20) return null;
                 for (int i = 0; i < n; i++)
                 {
-                    var k = ReadBytes(buffer, ref o);
-                    var v = ReadBytes(buffer, ref o);
+                    var name = ReadBytes(buffer, ref offset);
+                    var value = ReadBytes(buffer, ref offset);
                     // A truncated length or body makes the whole entry undecodable rather than
                     // partially read.
-                    if (k == null || v == null) return null;
-                    e.Fields.Add(new KeyValuePair<byte[], byte[]>(k, v));
+                    if (name == null || value == null) return null;
+                    entry.Fields.Add(new KeyValuePair<byte[], byte[]>(name, value));
                 }
-                return e;
+                return entry;
             }
             catch { return null; }
         }
 
-        private static void WriteLong(byte[] b, ref int o, long v)
+        private static void WriteLong(byte[] buffer, ref int offset, long value)
         {
-            for (int i = 0; i < 8; i++) b[o + i] = (byte)(v >> (8 * i));
-            o += 8;
+            for (int i = 0; i < 8; i++) buffer[offset + i] = (byte)(value >> (8 * i));
+            offset += 8;
         }
-        private static long ReadLong(byte[] b, ref int o)
+        private static long ReadLong(byte[] buffer, ref int offset)
         {
-            long v = 0;
-            for (int i = 0; i < 8; i++) v |= ((long)b[o + i]) << (8 * i);
-            o += 8;
-            return v;
+            long value = 0;
+            for (int i = 0; i < 8; i++) value |= ((long)buffer[offset + i]) << (8 * i);
+            offset += 8;
+            return value;
         }
-        private static void WriteInt(byte[] b, ref int o, int v)
+        private static void WriteInt(byte[] buffer, ref int offset, int value)
         {
-            for (int i = 0; i < 4; i++) b[o + i] = (byte)(v >> (8 * i));
-            o += 4;
+            for (int i = 0; i < 4; i++) buffer[offset + i] = (byte)(value >> (8 * i));
+            offset += 4;
         }
-        private static int ReadInt(byte[] b, ref int o)
+        private static int ReadInt(byte[] buffer, ref int offset)
         {
-            int v = 0;
+            int value = 0;
             // The fourth byte's shift sets the sign bit, so a length of 0x80000000 or more reads
             // as negative and ReadBytes rejects it.
-            for (int i = 0; i < 4; i++) v |= b[o + i] << (8 * i);
-            o += 4;
-            return v;
+            for (int i = 0; i < 4; i++) value |= buffer[offset + i] << (8 * i);
+            offset += 4;
+            return value;
         }
-        private static void WriteBytes(byte[] b, ref int o, byte[] value)
+        private static void WriteBytes(byte[] buffer, ref int offset, byte[] value)
         {
             int n = value?.Length ?? 0;
-            WriteInt(b, ref o, n);
-            if (n > 0) Buffer.BlockCopy(value, 0, b, o, n);
-            o += n;
+            WriteInt(buffer, ref offset, n);
+            if (n > 0) Buffer.BlockCopy(value, 0, buffer, offset, n);
+            offset += n;
         }
-        private static byte[] ReadBytes(byte[] b, ref int o)
+        private static byte[] ReadBytes(byte[] buffer, ref int offset)
         {
             // Bounds are checked before reading, so a short buffer returns null instead of relying
             // on the exception path.
-            if (o + 4 > b.Length) return null;
-            int n = ReadInt(b, ref o);
-            if (n < 0 || o + n > b.Length) return null;
-            var v = new byte[n];
-            if (n > 0) Buffer.BlockCopy(b, o, v, 0, n);
-            o += n;
-            return v;
+            if (offset + 4 > buffer.Length) return null;
+            int n = ReadInt(buffer, ref offset);
+            if (n < 0 || offset + n > buffer.Length) return null;
+            var value = new byte[n];
+            if (n > 0) Buffer.BlockCopy(buffer, offset, value, 0, n);
+            offset += n;
+            return value;
         }
     }
 
