@@ -45,18 +45,17 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
             if (string.IsNullOrEmpty(text)) return false;
             if (text == "-") { id = Min; return true; }
             if (text == "+") { id = Max; return true; }
-            var s = text;
             // Only the first dash splits, so "5-3-1" fails on the tail; a leading minus such as
             // "-5" splits at index 0 and fails on the empty head.
-            int dash = s.IndexOf('-');
+            int dash = text.IndexOf('-');
             if (dash < 0)
             {
-                if (!long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var ms)) return false;
+                if (!long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var ms)) return false;
                 id = new RespStreamId(ms, missingSeq);
                 return true;
             }
-            if (!long.TryParse(s.Substring(0, dash), NumberStyles.Integer, CultureInfo.InvariantCulture, out var hi)) return false;
-            var tail = s.Substring(dash + 1);
+            if (!long.TryParse(text.Substring(0, dash), NumberStyles.Integer, CultureInfo.InvariantCulture, out var hi)) return false;
+            var tail = text.Substring(dash + 1);
             if (tail == "*") { id = new RespStreamId(hi, missingSeq); return true; }
             if (!long.TryParse(tail, NumberStyles.Integer, CultureInfo.InvariantCulture, out var lo)) return false;
             id = new RespStreamId(hi, lo);
@@ -324,8 +323,8 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
             if (parts == null) return list;
             foreach (var p in parts)
             {
-                var e = RespStreamEntry.Decode(RespValueCodec.FromRaw(p));
-                if (e != null) list.Add(e);
+                var entry = RespStreamEntry.Decode(RespValueCodec.FromRaw(p));
+                if (entry != null) list.Add(entry);
             }
             // Undecodable elements are skipped here, so indexes in this list do not match the
             // backing list; index-based deletes use ReadInListOrder instead.
@@ -366,8 +365,8 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
             // A duplicate stored id is removed for each copy present in the list.
             for (int i = all.Count - 1; i >= 0; i--) // descending: earlier indexes stay valid
             {
-                var e = all[i];
-                if (e != null && want.Contains(e.Id.ToString()))
+                var entry = all[i];
+                if (entry != null && want.Contains(entry.Id.ToString()))
                 {
                     _dt.ListRemoveAt(key, i);
                     removed++;
@@ -441,10 +440,10 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
 
         public RespStreamId LastId(string key)
         {
-            var v = MetaGet(key, FieldLastId);
+            var storedId = MetaGet(key, FieldLastId);
             // A stored last id wins over the entries present, so it survives deleting the top
             // entry.
-            if (v != null && RespStreamId.TryParse(v, 0, out var id)) return id;
+            if (storedId != null && RespStreamId.TryParse(storedId, 0, out var id)) return id;
             // No stored last id: the highest id present.
             var all = All(key);
             return all.Count == 0 ? RespStreamId.Min : all[all.Count - 1].Id;
@@ -461,11 +460,11 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
 
         public bool GroupDestroy(string key, string group)
         {
-            string f = GroupPrefix + group;
+            string field = GroupPrefix + group;
             // Only the cursor field is removed; the group's pending and consumer fields stay in
             // the metadata.
-            if (MetaGet(key, f) == null) return false;
-            _dt.HashRemove(MetaKey(key), new List<string> { f });
+            if (MetaGet(key, field) == null) return false;
+            _dt.HashRemove(MetaKey(key), new List<string> { field });
             return true;
         }
 
@@ -473,8 +472,8 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
         /// through. Unparseable/absent = Min.</summary>
         public RespStreamId GroupCursor(string key, string group)
         {
-            var v = MetaGet(key, GroupPrefix + group);
-            return (v != null && RespStreamId.TryParse(v, 0, out var id)) ? id : RespStreamId.Min;
+            var storedCursor = MetaGet(key, GroupPrefix + group);
+            return (storedCursor != null && RespStreamId.TryParse(storedCursor, 0, out var id)) ? id : RespStreamId.Min;
         }
 
         public void SetGroupCursor(string key, string group, RespStreamId id)
@@ -489,9 +488,9 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
         /// was pending.</summary>
         public bool AckPending(string key, string group, RespStreamId id)
         {
-            string f = PendingField(group, id);
-            if (MetaGet(key, f) == null) return false;
-            _dt.HashRemove(MetaKey(key), new List<string> { f });
+            string field = PendingField(group, id);
+            if (MetaGet(key, field) == null) return false;
+            _dt.HashRemove(MetaKey(key), new List<string> { field });
             return true;
         }
 
@@ -514,16 +513,16 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                 var raw = RespValueCodec.FromRaw(pair.Value);
                 if (raw != null)
                 {
-                    string v = Encoding.UTF8.GetString(raw);
-                    int bar = v.IndexOf('|');
+                    string value = Encoding.UTF8.GetString(raw);
+                    int bar = value.IndexOf('|');
                     if (bar >= 0)
                     {
-                        consumer = v.Substring(0, bar);
+                        consumer = value.Substring(0, bar);
                         // A bad stamp leaves ms at 0, which makes the entry look maximally idle to
                         // Claim.
-                        long.TryParse(v.Substring(bar + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out ms);
+                        long.TryParse(value.Substring(bar + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out ms);
                     }
-                    else consumer = v;
+                    else consumer = value;
                 }
                 list.Add(new RespPendingEntry { Id = id, Consumer = consumer, DeliveredMs = ms });
             }
@@ -565,9 +564,9 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
         /// false when the consumer already exists.</summary>
         public bool ConsumerCreate(string key, string group, string consumer)
         {
-            string f = ConsumerField(group, consumer);
-            if (MetaGet(key, f) != null) return false;
-            MetaSet(key, f, Now().ToString(CultureInfo.InvariantCulture));
+            string field = ConsumerField(group, consumer);
+            if (MetaGet(key, field) != null) return false;
+            MetaSet(key, field, Now().ToString(CultureInfo.InvariantCulture));
             return true;
         }
 
@@ -593,9 +592,9 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
                 if (pair.Key == null || !pair.Key.StartsWith(prefix, StringComparison.Ordinal)) continue;
                 var raw = RespValueCodec.FromRaw(pair.Value);
                 if (raw == null) continue;
-                string v = Encoding.UTF8.GetString(raw);
-                int bar = v.IndexOf('|');
-                string owner = bar >= 0 ? v.Substring(0, bar) : v;
+                string value = Encoding.UTF8.GetString(raw);
+                int bar = value.IndexOf('|');
+                string owner = bar >= 0 ? value.Substring(0, bar) : value;
                 if (!string.Equals(owner, consumer, StringComparison.Ordinal)) continue;
                 doomed.Add(pair.Key);
                 released++;
@@ -622,16 +621,16 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
             {
                 if (pair.Key == null) continue;
                 var raw = RespValueCodec.FromRaw(pair.Value);
-                string v = raw == null ? string.Empty : Encoding.UTF8.GetString(raw);
+                string value = raw == null ? string.Empty : Encoding.UTF8.GetString(raw);
                 if (pair.Key.StartsWith(consumerPrefix, StringComparison.Ordinal))
                 {
-                    long.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var stamp);
+                    long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var stamp);
                     seen[pair.Key.Substring(consumerPrefix.Length)] = stamp;
                 }
                 else if (pair.Key.StartsWith(pendingPrefix, StringComparison.Ordinal))
                 {
-                    int bar = v.IndexOf('|');
-                    string owner = bar >= 0 ? v.Substring(0, bar) : v;
+                    int bar = value.IndexOf('|');
+                    string owner = bar >= 0 ? value.Substring(0, bar) : value;
                     // Pending entries without an owner are not counted under any consumer.
                     if (string.IsNullOrEmpty(owner)) continue;
                     pendingCounts.TryGetValue(owner, out var count);
@@ -682,19 +681,19 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
         {
             try
             {
-                string k = MetaKey(key);
+                string metaKey = MetaKey(key);
                 bool wrongType;
-                if (!_dt.Exists(k, DistributedDataType.Dictionary, out wrongType))
+                if (!_dt.Exists(metaKey, DistributedDataType.Dictionary, out wrongType))
                 {
                     return null;
                 }
                 // Existence is checked first so an absent field returns null, which callers treat
                 // as "no value".
-                if (!_dt.HashContains(k, field))
+                if (!_dt.HashContains(metaKey, field))
                 {
                     return null;
                 }
-                var vals = _dt.HashGet(k, new List<string> { field });
+                var vals = _dt.HashGet(metaKey, new List<string> { field });
                 if (vals == null) return null;
                 foreach (var v in vals)
                 {
@@ -715,13 +714,13 @@ namespace Alachisoft.NCache.SocketServer.Resp.Streams
         {
             try
             {
-                string k = MetaKey(key);
+                string metaKey = MetaKey(key);
                 // If the metadata key holds another type the write is silently dropped and only
                 // logged on exception.
-                if (!_dt.Ensure(k, DistributedDataType.Dictionary)) return;
+                if (!_dt.Ensure(metaKey, DistributedDataType.Dictionary)) return;
                 var fields = new Dictionary<string, byte[]>(StringComparer.Ordinal);
                 fields[field] = Encoding.UTF8.GetBytes(value);
-                _dt.HashSet(k, fields);
+                _dt.HashSet(metaKey, fields);
             }
             catch (Exception ex)
             {
