@@ -338,13 +338,13 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
                 IEnumerable<Common.JSON.ExtendedJsonValueBase> raw = dt.HashGet(key, fields);
 
                 var values = new Dictionary<string, byte[]>(StringComparer.Ordinal);
-                int v = 0;
+                int fieldIndex = 0;
                 if (raw != null)
                     foreach (Common.JSON.ExtendedJsonValueBase value in raw)
                     {
-                        if (v < fields.Count)
-                            values[fields[v]] = RespValueCodec.FromRaw(value);
-                        v++;
+                        if (fieldIndex < fields.Count)
+                            values[fields[fieldIndex]] = RespValueCodec.FromRaw(value);
+                        fieldIndex++;
                     }
 
                 // Values are read before any expiry change, so even a deadline in the past still
