@@ -128,11 +128,11 @@ namespace Alachisoft.NCache.SocketServer.Http
         /// <summary>A <c>{"error": "&lt;message&gt;"}</c> envelope, escaped like any other string value.</summary>
         public static string ErrorObject(string message)
         {
-            JsonWriter w = new JsonWriter();
-            w.BeginObject();
-            w.Property("error", message);
-            w.EndObject();
-            return w.ToString();
+            JsonWriter writer = new JsonWriter();
+            writer.BeginObject();
+            writer.Property("error", message);
+            writer.EndObject();
+            return writer.ToString();
         }
 
         private void StartItem()

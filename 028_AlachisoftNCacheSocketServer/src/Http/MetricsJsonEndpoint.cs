@@ -30,56 +30,56 @@ namespace Alachisoft.NCache.SocketServer.Http
         {
             IReadOnlyCollection<MetricsSnapshot> snapshots = MetricsSnapshotStore.GetSnapshots();
 
-            JsonWriter w = new JsonWriter();
-            w.BeginObject();
+            JsonWriter writer = new JsonWriter();
+            writer.BeginObject();
             // The "o" format of a UTC time gives an ISO 8601 round-trip string ending in Z.
-            w.Property("exportedAt", DateTime.UtcNow.ToString("o"));
+            writer.Property("exportedAt", DateTime.UtcNow.ToString("o"));
 
             // Use the first version stamped on a snapshot; fall back to this build's version.
             string version = snapshots.Select(x => x.Version).FirstOrDefault(x => !string.IsNullOrEmpty(x));
             if (string.IsNullOrEmpty(version)) version = ServiceVersion.Value;
             // An empty string is written when no version is available from either source.
-            w.Property("version", version ?? string.Empty);
+            writer.Property("version", version ?? string.Empty);
 
-            w.PropertyName("metrics");
-            w.BeginArray();
+            writer.PropertyName("metrics");
+            writer.BeginArray();
             foreach (MetricsSnapshot snapshot in snapshots)
             {
-                w.BeginObject();
-                w.Property("category", snapshot.Category.ToString());
+                writer.BeginObject();
+                writer.Property("category", snapshot.Category.ToString());
 
                 // Client snapshots report the client's address and the cache it belongs to.
                 if (snapshot.Category == Publisher.CLIENT)
                 {
-                    w.Property("clientAddress", snapshot.InstanceName ?? string.Empty);
-                    w.Property("cacheName", snapshot.CacheConfigID ?? string.Empty);
+                    writer.Property("clientAddress", snapshot.InstanceName ?? string.Empty);
+                    writer.Property("cacheName", snapshot.CacheConfigID ?? string.Empty);
                 }
                 else
                 {
-                    w.Property("cacheName", snapshot.InstanceName ?? string.Empty);
+                    writer.Property("cacheName", snapshot.InstanceName ?? string.Empty);
                     // Only non-client snapshots carry fromReplica.
-                    w.Property("fromReplica", snapshot.FromReplica);
+                    writer.Property("fromReplica", snapshot.FromReplica);
                 }
-                w.Property("sessionId", snapshot.SessionId);
+                writer.Property("sessionId", snapshot.SessionId);
 
-                w.PropertyName("values");
-                w.BeginObject();
+                writer.PropertyName("values");
+                writer.BeginObject();
                 foreach (KeyValuePair<short, double> counter in snapshot.Values)
                 {
                     // Counter keys are short ids, and names are looked up per session.
                     string name = MetricsMetadataStore.GetCounterName(snapshot.SessionId, counter.Key);
                     // Values are written as JSON strings in invariant culture, so 0.5 becomes
                     // "0.5", never "0,5".
-                    w.Property(name, counter.Value.ToString(CultureInfo.InvariantCulture));
+                    writer.Property(name, counter.Value.ToString(CultureInfo.InvariantCulture));
                 }
-                w.EndObject();
+                writer.EndObject();
 
-                w.EndObject();
+                writer.EndObject();
             }
-            w.EndArray();
+            writer.EndArray();
 
-            w.EndObject();
-            return ServiceHttpResponse.Json(HttpStatusCode.OK, w.ToString());
+            writer.EndObject();
+            return ServiceHttpResponse.Json(HttpStatusCode.OK, writer.ToString());
         }
     }
 }
