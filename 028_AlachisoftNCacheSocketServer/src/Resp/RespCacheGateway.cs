@@ -287,7 +287,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 Management.CacheServer provider = CacheProvider.Provider;
                 if (provider != null)
                     resolved = provider.GetCacheInstanceIgnoreReplica(
-                        _cacheName.ToLower(), (byte[]) null, (byte[]) null, false, false, true, "", false);
+                        _cacheName.ToLower(), null, null, false, false, true, "", false);
             }
             catch (Exception ex)
             {

@@ -27,11 +27,11 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
 
         public static byte[] FromRaw(ExtendedJsonValueBase value)
         {
-            if ((object)value == null) return null;
+            if (value == null) return null;
             try
             {
                 UserBinaryObject utf8 = value.ToUserBinaryObject();
-                if ((object)utf8 == null) return new byte[0];
+                if (utf8 == null) return new byte[0];
                 return utf8.GetFullObject() ?? new byte[0];
             }
             catch
@@ -59,7 +59,7 @@ namespace Alachisoft.NCache.SocketServer.Resp.DataTypes
         /// </summary>
         public static byte[] FromTagged(ExtendedJsonValueBase value)
         {
-            if ((object)value == null) return null;
+            if (value == null) return null;
             string token = null;
             try { token = value.ToJson(); }
             catch { }
