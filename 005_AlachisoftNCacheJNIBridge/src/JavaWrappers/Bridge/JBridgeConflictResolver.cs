@@ -70,18 +70,18 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Bridge
         /// </summary>
         public void Init(IDictionary parameters)
         {
-            JHashMap _map = new JHashMap();
+            JHashMap map = new JHashMap();
 
             if (parameters != null)
             {
-                IDictionaryEnumerator _enu = parameters.GetEnumerator();
-                while (_enu.MoveNext())
+                IDictionaryEnumerator enumerator = parameters.GetEnumerator();
+                while (enumerator.MoveNext())
                 {
-                    _map.Put(new JUTFString(_enu.Key.ToString()), new JUTFString(_enu.Value.ToString()));
+                    map.Put(new JUTFString(enumerator.Key.ToString()), new JUTFString(enumerator.Value.ToString()));
                 }
             }
 
-            _init.CallVoid(this, (Object)_map);
+            _init.CallVoid(this, (Object)map);
         }
 
         /// <summary>

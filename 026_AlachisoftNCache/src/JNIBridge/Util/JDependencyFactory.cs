@@ -141,18 +141,18 @@ namespace Alachisoft.NCache.JNIBridge.Util
                 default:
                     // A null or empty list, or null elements in it, are skipped, so an empty
                     // aggregate is returned instead of an error.
-                    JList localList = jDependency.GetDependencies();
-                    if (localList != null)
+                    JList dependencies = jDependency.GetDependencies();
+                    if (dependencies != null)
                     {
-                        int i = localList.Size();
-                        if (i > 0)
+                        int count = dependencies.Size();
+                        if (count > 0)
                         {
-                            for (int j = 0; j < i; j++)
+                            for (int j = 0; j < count; j++)
                             {
-                                JObject localObject1 = localList.Get(j);
-                                if (localObject1 != null)
+                                JObject child = dependencies.Get(j);
+                                if (child != null)
                                 {
-                                    GetAggregateCacheDependency(new JCacheDependency(localObject1), aggregateCacheDependency);
+                                    GetAggregateCacheDependency(new JCacheDependency(child), aggregateCacheDependency);
                                 }
                             }
                         }
@@ -273,10 +273,10 @@ namespace Alachisoft.NCache.JNIBridge.Util
                     CacheDependency cacheDependency = dependencies[i];
                     if (cacheDependency != null)
                     {
-                        JObject jDependency2 = GetJCacheDependency(cacheDependency);
-                        if (jDependency2 != null)
+                        JObject childJDependency = GetJCacheDependency(cacheDependency);
+                        if (childJDependency != null)
                         {
-                            list.Add(jDependency2);
+                            list.Add(childJDependency);
                         }
                     }
                 }

@@ -196,7 +196,7 @@ namespace Alachisoft.NCache.NetJNIBridge.JavaWrappers
         /// </summary>
         public IDictionary<string, string> GetStartupParams()
         {
-            IDictionary<string, string> params1 = new Dictionary<string, string>();
+            IDictionary<string, string> startupParams = new Dictionary<string, string>();
             JObject result = _getStartupParams.CallObject(this);
             if (result == null)
             {
@@ -212,11 +212,11 @@ namespace Alachisoft.NCache.NetJNIBridge.JavaWrappers
                 JObject val = mapTag.Get(key);
                 if (key != null && val != null)
                 {
-                    params1.Add(JUTFString.toString(key), JUTFString.toString(val));
+                    startupParams.Add(JUTFString.toString(key), JUTFString.toString(val));
                 }
             }
 
-            return params1;
+            return startupParams;
         }
 
         public string GetUserName()

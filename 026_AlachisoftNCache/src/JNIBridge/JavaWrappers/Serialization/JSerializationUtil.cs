@@ -161,8 +161,8 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Serialization
                         JObject obj = hashtableValue.Get(j);
                         if (obj != null)
                         {
-                            string value0 = JUTFString.toString(obj.toString());
-                            arrayListValue.Add(value0);
+                            string stringValue = JUTFString.toString(obj.toString());
+                            arrayListValue.Add(stringValue);
                         }
                         else
                         {
@@ -211,8 +211,8 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Serialization
                         JObject obj = hashtableValue.Get(j);
                         if (obj != null)
                         {
-                            string value0 = JUTFString.toString(obj.toString());
-                            arrayListValue.Add(value0);
+                            string stringValue = JUTFString.toString(obj.toString());
+                            arrayListValue.Add(stringValue);
                         }
                         else
                         {
