@@ -599,12 +599,12 @@ namespace Alachisoft.NCache.Bridging
                     CreateQueue();
 
                     int replicatorId = 0;
-                    foreach (TargetCacheCofiguration config1 in _bridgeConfig.TargetCacheConfigList)
+                    foreach (TargetCacheCofiguration targetConfig in _bridgeConfig.TargetCacheConfigList)
                     {
                         // Each replicator gets its own role latch, which starts Passive. The
                         // configured status then flips it to Active where needed.
                         Latch latch = new Latch(BridgeReplicatorStatus.Passive);
-                        BridgeReplicator replicator = new BridgeReplicator(replicatorId, config1, NCacheLog, _topology,
+                        BridgeReplicator replicator = new BridgeReplicator(replicatorId, targetConfig, NCacheLog, _topology,
                             true, _bridgeConfig.PerfCounterConfig.PerfEnabled, _bridgeConfig.QueueConfig.OptimizationEnabled, _transporterFactory, _bridgeConfig.ID, _bridgeConfig.ConfigID ,publisher.SessionId);
                         replicator.OnConnectedToRemoteCache += OnConnectedToRemoteCache;
                         replicator.OnGetBridgeOperation += OnReplicatorGetBridgeOperation;
@@ -614,7 +614,7 @@ namespace Alachisoft.NCache.Bridging
 
                         // Any status other than "active", in any letter case, leaves the
                         // replicator passive.
-                        if (config1.Status.ToLower().Equals("active"))
+                        if (targetConfig.Status.ToLower().Equals("active"))
                         {
                             latch.SetStatusBit(BridgeReplicatorStatus.Active, BridgeReplicatorStatus.Passive);
                         }

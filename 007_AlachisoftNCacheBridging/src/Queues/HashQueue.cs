@@ -301,11 +301,11 @@ namespace Alachisoft.NCache.Bridging.Queues
                     // add only the lacking indexes from source.
 
                     // get the object at that position in source queue
-                    object temp = stateTxfrInfo.Queue[i.ToString()];
+                    object queuedItem = stateTxfrInfo.Queue[i.ToString()];
 
                     // if source slot is empty then there is nothing to transfer for that index.
-                    if (temp != null)
-                        AddToQueue(temp);
+                    if (queuedItem != null)
+                        AddToQueue(queuedItem);
                 }
             }			
 		}

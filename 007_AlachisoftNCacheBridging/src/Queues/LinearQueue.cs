@@ -243,8 +243,8 @@ namespace Alachisoft.NCache.Bridging.Queues
                 _index = stateTxfrInfo.Index;
 				for(int i = 0; i < stateTxfrInfo.Queue.Count; i++)
 				{
-					object temp = stateTxfrInfo.Queue[i];
-                      AddToQueue(temp);
+					object queuedItem = stateTxfrInfo.Queue[i];
+                      AddToQueue(queuedItem);
 				}
 			}
 		}

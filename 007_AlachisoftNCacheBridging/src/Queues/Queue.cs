@@ -247,9 +247,9 @@ namespace Alachisoft.NCache.Bridging.Queues
             {
                 if (_cacheStore != null)
                 {
-                    object tmp = "";
-                    DateTime dt = default(DateTime);
-                    entry = (CacheEntry)_cacheStore.GetCacheEntry(cacheKey, null, null, ref tmp, ref dt, TimeSpan.Zero, LockAccessType.GET, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation), ref itemVersion);
+                    object lockId = "";
+                    DateTime lockDate = default(DateTime);
+                    entry = (CacheEntry)_cacheStore.GetCacheEntry(cacheKey, null, null, ref lockId, ref lockDate, TimeSpan.Zero, LockAccessType.GET, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation), ref itemVersion);
 
                     if (entry != null)
                     {
@@ -355,9 +355,9 @@ namespace Alachisoft.NCache.Bridging.Queues
             srcCacheCompleteName = string.Empty;
             try
             {
-                object tmp = "";
-                DateTime dt = default(DateTime);
-                entry = (CacheEntry)_cacheStore.GetCacheEntry(cacheKey, null, null, ref tmp, ref dt, TimeSpan.Zero, LockAccessType.GET, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation), ref version);
+                object lockId = "";
+                DateTime lockDate = default(DateTime);
+                entry = (CacheEntry)_cacheStore.GetCacheEntry(cacheKey, null, null, ref lockId, ref lockDate, TimeSpan.Zero, LockAccessType.GET, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation), ref version);
 
 
                 //entry not found against cacheKey - Max idle might have expired entry
