@@ -317,17 +317,17 @@ namespace Alachisoft.NCache.PersistenceProviders.MSSQL
                 throw new ArgumentNullException("datasetId");
             }
 
-            string cq = string.Empty;
+            string query = string.Empty;
 
             // Metadata datasets read from the metadata table; every other dataset reads the cache
             // table.
             if (!dataSetIdentifier.IsMetaDataDataset)
             {
-                cq = MSSQLUtil.Instance.CreateSelectDatasetQuery(string.Empty);
+                query = MSSQLUtil.Instance.CreateSelectDatasetQuery(string.Empty);
             }
             else
             {
-                cq = MSSQLUtil.Instance.CreateSelectMetaInfoQuery(string.Empty);
+                query = MSSQLUtil.Instance.CreateSelectMetaInfoQuery(string.Empty);
             }
 
             using (SqlConnection connection = new SqlConnection(MSSQLUtil.Instance.GetConnectionString(_connectionString, MSSQLUtil.ConnectionMode.PersistenceDatabase)))
@@ -336,7 +336,7 @@ namespace Alachisoft.NCache.PersistenceProviders.MSSQL
                 {
                     connection.Open();
 
-                    using (SqlCommand command = new SqlCommand(cq, connection))
+                    using (SqlCommand command = new SqlCommand(query, connection))
                     {
                         command.Parameters.Add(new SqlParameter("@dsId", dataSetIdentifier.DatasetId));
 
@@ -600,7 +600,7 @@ namespace Alachisoft.NCache.PersistenceProviders.MSSQL
             // All rows are copied into a list before the connection closes, so the returned reader
             // still works after the finally block runs. The cost is that the whole dataset is held
             // in memory.
-            string cq = MSSQLUtil.Instance.CreateSelectDatasetQuery(string.Empty);
+            string query = MSSQLUtil.Instance.CreateSelectDatasetQuery(string.Empty);
             List<KeyValuePair<string, string>> result = new List<KeyValuePair<string, string>>();
             using (SqlConnection connection = new SqlConnection(MSSQLUtil.Instance.GetConnectionString(_connectionString, MSSQLUtil.ConnectionMode.PersistenceDatabase)))
             {
@@ -608,7 +608,7 @@ namespace Alachisoft.NCache.PersistenceProviders.MSSQL
                 {
                     connection.Open();
 
-                    using (SqlCommand command = new SqlCommand(cq, connection))
+                    using (SqlCommand command = new SqlCommand(query, connection))
                     {
                         command.Parameters.Add(new SqlParameter("@dsId", dataSetIdentifier.DatasetId));
 

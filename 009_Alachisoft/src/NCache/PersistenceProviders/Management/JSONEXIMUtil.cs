@@ -207,10 +207,10 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                         {
                             if (jsonReader.TokenType == Newtonsoft.Json.JsonToken.StartObject)
                             {
-                                var o = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.Linq.JToken.ReadFrom(jsonReader);
+                                var jsonItem = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.Linq.JToken.ReadFrom(jsonReader);
  
                                 if(!readingMetadata)
-                                    InjectPayloadInJSON(o, cacheEncryptionConfig, cacheId);
+                                    InjectPayloadInJSON(jsonItem, cacheEncryptionConfig, cacheId);
 
 
 
@@ -218,10 +218,10 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                                 // Items that carry an "Entry" section store that section as Data;
                                 // otherwise Data is the raw string for metadata or the serialized
                                 // "Data" object.
-                                if (o.ContainsKey("Entry"))
-                                    jsonDoc = new JSONDocument() { Key = o.GetValue("Key").ToString(), DatasetID = o.GetValue("DatasetID").ToString(), Data = Newtonsoft.Json.JsonConvert.SerializeObject(o["Entry"]) };
+                                if (jsonItem.ContainsKey("Entry"))
+                                    jsonDoc = new JSONDocument() { Key = jsonItem.GetValue("Key").ToString(), DatasetID = jsonItem.GetValue("DatasetID").ToString(), Data = Newtonsoft.Json.JsonConvert.SerializeObject(jsonItem["Entry"]) };
                                 else
-                                    jsonDoc = new JSONDocument() { Key = o.GetValue("Key").ToString(), DatasetID = o.GetValue("DatasetID").ToString(), Data = readingMetadata ? (o.GetValue("Data") as JToken).Value<string>() : Newtonsoft.Json.JsonConvert.SerializeObject(o["Data"]) };
+                                    jsonDoc = new JSONDocument() { Key = jsonItem.GetValue("Key").ToString(), DatasetID = jsonItem.GetValue("DatasetID").ToString(), Data = readingMetadata ? (jsonItem.GetValue("Data") as JToken).Value<string>() : Newtonsoft.Json.JsonConvert.SerializeObject(jsonItem["Data"]) };
 
                                 //if this is very first record then make DatasetId equal to jsonDoc.DatasetID.
                                 if (string.IsNullOrEmpty(datasetID))
@@ -269,9 +269,9 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
             {
                 var entry = payloadSection.SelectToken("Entry") as JObject;
                 bitset = new BitSet(entry.Value<byte>("Bitset"));
-                var jubo = Common.Caching.SmallUserBinaryObject.CreateUserBinaryObject(ExtractPayloadFromJson(cacheItemWithMetadata, cacheEncryptionConfig, bitset, cacheId));
-                JToken j = JToken.Parse(PersistenceStoreSerializer.SerializeData(jubo));
-                entry["UserObject"] = j;
+                var userBinaryObject = Common.Caching.SmallUserBinaryObject.CreateUserBinaryObject(ExtractPayloadFromJson(cacheItemWithMetadata, cacheEncryptionConfig, bitset, cacheId));
+                JToken userObject = JToken.Parse(PersistenceStoreSerializer.SerializeData(userBinaryObject));
+                entry["UserObject"] = userObject;
             }
             else //if it is an item in cache
             {
@@ -280,8 +280,8 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
  
                 var data = payloadSection.SelectToken("Data") as JObject;
                 bitset = new BitSet(data["Flag"].Value<byte>("Data"));
-                JToken j = JToken.Parse(PersistenceStoreSerializer.SerializeData(Common.Caching.UserBinaryObject.CreateUserBinaryObject(ExtractPayloadFromJson(cacheItemWithMetadata, cacheEncryptionConfig, bitset, cacheId))));
-                data["Value"] = j;
+                JToken value = JToken.Parse(PersistenceStoreSerializer.SerializeData(Common.Caching.UserBinaryObject.CreateUserBinaryObject(ExtractPayloadFromJson(cacheItemWithMetadata, cacheEncryptionConfig, bitset, cacheId))));
+                data["Value"] = value;
             }
             cacheItemWithMetadata.Remove("payload");
         }
