@@ -683,10 +683,10 @@ namespace Alachisoft.NCache.Management
                             string formerDir = Path.Combine(digitpath, zero + (serialNumber - 1));
                             string latestDir = Path.Combine(path, digit + serialNumber);
                             StringBuilder sb;
-                            var dir1 = new DirectoryInfo(formerDir);
+                            var formerDirectory = new DirectoryInfo(formerDir);
                             sb = new StringBuilder();
-                            var csv1 = dir1.GetFiles("*.csv");
-                            foreach (var file in csv1)
+                            var csvFiles = formerDirectory.GetFiles("*.csv");
+                            foreach (var file in csvFiles)
                             {
                                 using (StreamReader fileContent = new StreamReader(file.OpenRead()))
                                 {
@@ -696,11 +696,11 @@ namespace Alachisoft.NCache.Management
                                     }
                                 }
                             }
-                            var dir = new DirectoryInfo(latestDir);
-                            csv1 = dir.GetFiles("*.csv");
+                            var latestDirectory = new DirectoryInfo(latestDir);
+                            csvFiles = latestDirectory.GetFiles("*.csv");
                             try
                             {
-                                foreach (var file in csv1)
+                                foreach (var file in csvFiles)
                                 {
                                     using (StreamReader fileContent = new StreamReader(file.OpenRead()))
                                     {
