@@ -249,7 +249,7 @@ namespace Alachisoft.NCache.Bridging.Queues
                 {
                     object lockId = "";
                     DateTime lockDate = default(DateTime);
-                    entry = (CacheEntry)_cacheStore.GetCacheEntry(cacheKey, null, null, ref lockId, ref lockDate, TimeSpan.Zero, LockAccessType.GET, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation), ref itemVersion);
+                    entry = _cacheStore.GetCacheEntry(cacheKey, null, null, ref lockId, ref lockDate, TimeSpan.Zero, LockAccessType.GET, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation), ref itemVersion);
 
                     if (entry != null)
                     {
@@ -357,7 +357,7 @@ namespace Alachisoft.NCache.Bridging.Queues
             {
                 object lockId = "";
                 DateTime lockDate = default(DateTime);
-                entry = (CacheEntry)_cacheStore.GetCacheEntry(cacheKey, null, null, ref lockId, ref lockDate, TimeSpan.Zero, LockAccessType.GET, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation), ref version);
+                entry = _cacheStore.GetCacheEntry(cacheKey, null, null, ref lockId, ref lockDate, TimeSpan.Zero, LockAccessType.GET, new OperationContext(OperationContextFieldName.OperationType, OperationContextOperationType.CacheOperation), ref version);
 
 
                 //entry not found against cacheKey - Max idle might have expired entry

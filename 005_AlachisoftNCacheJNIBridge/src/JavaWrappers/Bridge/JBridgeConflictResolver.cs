@@ -81,7 +81,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Bridge
                 }
             }
 
-            _init.CallVoid(this, (Object)map);
+            _init.CallVoid(this, map);
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Bridge
         {
             // The opcode and version enums are sent as their integer values, so the Java side has
             // to use the same numbering.
-            return _getBridgeProviderItem.CallObject(null, new JUTFString(bridgeItem.Key), (Object)bridgeItem.Value, (int)bridgeItem.OpCode, (int)bridgeItem.BridgeItemVersion);
+            return _getBridgeProviderItem.CallObject(null, new JUTFString(bridgeItem.Key), bridgeItem.Value, (int)bridgeItem.OpCode, (int)bridgeItem.BridgeItemVersion);
         }
     }
 }

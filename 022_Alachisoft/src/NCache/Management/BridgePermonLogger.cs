@@ -678,9 +678,7 @@ namespace Alachisoft.NCache.Management
                             {
                                 digit = "_";
                             }
-                            string digitpath = path;
-                            string zero = digit;
-                            string formerDir = Path.Combine(digitpath, zero + (serialNumber - 1));
+                            string formerDir = Path.Combine(path, digit + (serialNumber - 1));
                             string latestDir = Path.Combine(path, digit + serialNumber);
                             StringBuilder sb;
                             var formerDirectory = new DirectoryInfo(formerDir);

@@ -415,7 +415,7 @@ namespace Alachisoft.NCache.JNIBridge.Util
             jLoaderConfig.SetStartupParams(config.StartupParams);
             jLoaderConfig.SetUserName(config.UserName);
             jLoaderConfig.SetPassword(config.Password);
-            jLoaderConfig.SetUserContext((object)config.UserContext);
+            jLoaderConfig.SetUserContext(config.UserContext);
             return jLoaderConfig;
         }
 

@@ -221,7 +221,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                                 if (jsonItem.ContainsKey("Entry"))
                                     jsonDoc = new JSONDocument() { Key = jsonItem.GetValue("Key").ToString(), DatasetID = jsonItem.GetValue("DatasetID").ToString(), Data = Newtonsoft.Json.JsonConvert.SerializeObject(jsonItem["Entry"]) };
                                 else
-                                    jsonDoc = new JSONDocument() { Key = jsonItem.GetValue("Key").ToString(), DatasetID = jsonItem.GetValue("DatasetID").ToString(), Data = readingMetadata ? (jsonItem.GetValue("Data") as JToken).Value<string>() : Newtonsoft.Json.JsonConvert.SerializeObject(jsonItem["Data"]) };
+                                    jsonDoc = new JSONDocument() { Key = jsonItem.GetValue("Key").ToString(), DatasetID = jsonItem.GetValue("DatasetID").ToString(), Data = readingMetadata ? jsonItem.GetValue("Data").Value<string>() : Newtonsoft.Json.JsonConvert.SerializeObject(jsonItem["Data"]) };
 
                                 //if this is very first record then make DatasetId equal to jsonDoc.DatasetID.
                                 if (string.IsNullOrEmpty(datasetID))
