@@ -21,9 +21,8 @@ namespace Alachisoft.NCache.Security
         public IPrincipal GetRoles(IIdentity userIdentity)
         {
             ValidateParameters(userIdentity);
-            StringCollection _roles = CollectAllUserRoles(userIdentity);
-            CachePrincipal principal = new CachePrincipal(userIdentity, _roles);
-            return principal;
+            StringCollection roles = CollectAllUserRoles(userIdentity);
+            return new CachePrincipal(userIdentity, roles);
         }
             
 

@@ -28,8 +28,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Bridge
         /// </summary>
         public int value()
         {
-            int val = (int)_value.CallInt(this);
-            return val;
+            return _value.CallInt(this);
         }
     }
 }
