@@ -10,7 +10,7 @@ namespace Alachisoft.NCache.Client
         /// that made the change are left as they are: the cache's operations carry none.
         /// </summary>
         private DataSourceProviders.InternalWriteOperation GetWriteOperation(Runtime.DatasourceProviders.WriteOperation operation, ref string clientId,
-            ref short subType, ref short subType2, ref short subType3, ref EventDataFilter updateDataFilter, ref EventDataFilter removeDataFilter)
+            ref short removeCallbackId, ref short updateCallbackId, ref short dsCallbackId, ref EventDataFilter updateDataFilter, ref EventDataFilter removeDataFilter)
         {
             return operation as DataSourceProviders.InternalWriteOperation;
         }

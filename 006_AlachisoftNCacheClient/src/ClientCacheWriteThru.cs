@@ -83,9 +83,9 @@ namespace Alachisoft.NCache.Client
 
             object oLockId = null;
             string sOriginalClientId = null;
-            short sSubType2 = -1, sSubType3 = -1, sSubType = -1;
-            EventDataFilter dataFilter = EventDataFilter.None;
-            EventDataFilter datafilter = EventDataFilter.None;
+            short updateCallbackId = -1, dsCallbackId = -1, removeCallbackId = -1;
+            EventDataFilter updateDataFilter = EventDataFilter.None;
+            EventDataFilter removeDataFilter = EventDataFilter.None;
 
 
             LockAccessType lockAccessType = LockAccessType.DEFAULT;
@@ -97,9 +97,9 @@ namespace Alachisoft.NCache.Client
             if (!IsOperationValid(operation))
                 return ReturnResult(operation, new Exception("ProviderCacheItem is null"));
 
-            // This fills the client ID, sub types and data filters by ref. The Add and Update
+            // This fills the client ID, callback ids and data filters by ref. The Add and Update
             // calls below forward them to the server.
-            DataSourceProviders.InternalWriteOperation writeOps = GetWriteOperation(operation, ref sOriginalClientId, ref sSubType, ref sSubType2, ref sSubType3,ref  dataFilter, ref datafilter);
+            DataSourceProviders.InternalWriteOperation writeOps = GetWriteOperation(operation, ref sOriginalClientId, ref removeCallbackId, ref updateCallbackId, ref dsCallbackId,ref  updateDataFilter, ref removeDataFilter);
 
             DataSourceProviders.InternalProviderCacheItem item = operation.ProviderItem as DataSourceProviders.InternalProviderCacheItem;
 
@@ -149,8 +149,8 @@ namespace Alachisoft.NCache.Client
                                     cacheItem.Priority, writeThruOptions.Mode,
                                     null, null, null, Caching.Events.EventTypeInternal.None,
                                     cacheItem.IsResyncExpiredItems, cacheItem.Group, cacheItem.SubGroup, cacheItem.Tags, writeThruOptions.ProviderName,
-                                     cacheItem.ResyncProviderName, cacheItem.NamedTags,cacheItem.CacheItemUpdatedCallback,cacheItem.CacheItemRemovedCallback, dataFilter, datafilter, ref lockCookie, true,
-                                    sOriginalClientId, sSubType2, sSubType, sSubType3);
+                                     cacheItem.ResyncProviderName, cacheItem.NamedTags,cacheItem.CacheItemUpdatedCallback,cacheItem.CacheItemRemovedCallback, updateDataFilter, removeDataFilter, ref lockCookie, true,
+                                    sOriginalClientId, updateCallbackId, removeCallbackId, dsCallbackId);
                             // AddOperation hands back the new server version as an object. The
                             // cast assumes it is a boxed ulong and throws otherwise; the catch
                             // below then reports that throw as the operation's result.
@@ -220,10 +220,10 @@ namespace Alachisoft.NCache.Client
 
                             long lockCookie = 0;
 
-                            // When GetWriteOperation left all three sub types at -1, the update is
+                            // When GetWriteOperation left all three callback ids at -1, the update is
                             // sent under this client's own ID. Only the update path does this; add
                             // and delete pass sOriginalClientId through unchanged.
-                            if (sSubType == -1 && sSubType2 == -1 && sSubType3 == -1)
+                            if (removeCallbackId == -1 && updateCallbackId == -1 && dsCallbackId == -1)
                             {
                                 sOriginalClientId = _sourceCache.CacheImpl.ClientID;
                             }
@@ -234,8 +234,8 @@ namespace Alachisoft.NCache.Client
                                     null, null, null, Caching.Events.EventTypeInternal.None,
                                     cacheItem.IsResyncExpiredItems, cacheItem.Group, cacheItem.SubGroup, oLockId != null ? new LockHandle((string)oLockId, DateTime.Now) : null,
                                     cacheItem.Version, lockAccessType, cacheItem.Tags, writeThruOptions.ProviderName,
-                                    cacheItem.ResyncProviderName, cacheItem.NamedTags, cacheItem.CacheItemUpdatedCallback, cacheItem.CacheItemRemovedCallback, dataFilter, datafilter, ref lockCookie, true,
-                                   sOriginalClientId, sSubType2, sSubType, sSubType3);
+                                    cacheItem.ResyncProviderName, cacheItem.NamedTags, cacheItem.CacheItemUpdatedCallback, cacheItem.CacheItemRemovedCallback, updateDataFilter, removeDataFilter, ref lockCookie, true,
+                                   sOriginalClientId, updateCallbackId, removeCallbackId, dsCallbackId);
                             // InsertOperation may return null, and then the earlier L2 version on
                             // writeOps is left as it was.
                             if (obj != null)
@@ -330,10 +330,10 @@ namespace Alachisoft.NCache.Client
         private Runtime.DatasourceProviders.OperationResult[] BulkWriteToDataSource(Runtime.DatasourceProviders.WriteOperation[] ops, Runtime.DatasourceProviders.WriteOperationType type)
         {
             string sOriginalClientId = null;
-            short sSubType = -1, sSubType2 = -1, sSubType3 = -1;
+            short removeCallbackId = -1, updateCallbackId = -1, dsCallbackId = -1;
 
-            EventDataFilter dataFilter = EventDataFilter.None;
-            EventDataFilter datafilter = EventDataFilter.None;
+            EventDataFilter updateDataFilter = EventDataFilter.None;
+            EventDataFilter removeDataFilter = EventDataFilter.None;
 
             Dictionary<string, DataSourceProviders.InternalOperationResult> resultCollection = new Dictionary<string, DataSourceProviders.InternalOperationResult>();
 
@@ -342,7 +342,7 @@ namespace Alachisoft.NCache.Client
             {
                 // These ref values are overwritten on every loop pass. The single bulk call below
                 // therefore uses only those from the last operation.
-                DataSourceProviders.InternalWriteOperation writeOps = GetWriteOperation(item, ref sOriginalClientId, ref sSubType, ref sSubType2, ref sSubType3, ref dataFilter, ref datafilter);
+                DataSourceProviders.InternalWriteOperation writeOps = GetWriteOperation(item, ref sOriginalClientId, ref removeCallbackId, ref updateCallbackId, ref dsCallbackId, ref updateDataFilter, ref removeDataFilter);
 
                 resultCollection[item.Key] = new DataSourceProviders.InternalOperationResult(item, Runtime.DatasourceProviders.OperationResult.Status.Failure);
 
@@ -406,7 +406,7 @@ namespace Alachisoft.NCache.Client
                                 _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
                                 System.Collections.IDictionary failedAdd = null as System.Collections.IDictionary;
 
-                                IDictionary result = (_sourceCache.AddBulkOperation(cacheItems, writeThruOptions.Mode, null, Caching.Events.EventsUtil.GetEventTypeInternal(writeThruOptions.EventType), writeThruOptions.ProviderName, ref versions, true, sOriginalClientId, sSubType2, sSubType, sSubType3, dataFilter, datafilter, true /*isInternal*/, out failedAdd, default(CallbackType))) as IDictionary;
+                                IDictionary result = (_sourceCache.AddBulkOperation(cacheItems, writeThruOptions.Mode, null, Caching.Events.EventsUtil.GetEventTypeInternal(writeThruOptions.EventType), writeThruOptions.ProviderName, ref versions, true, sOriginalClientId, updateCallbackId, removeCallbackId, dsCallbackId, updateDataFilter, removeDataFilter, true /*isInternal*/, out failedAdd, default(CallbackType))) as IDictionary;
                                 foreach (string key in cacheItems.Keys)
                                 {
                                     // A key present in result failed on the server. Its value,
@@ -460,7 +460,7 @@ namespace Alachisoft.NCache.Client
                                 _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
                                 System.Collections.IDictionary failedInsert = null as System.Collections.IDictionary;
 
-                                IDictionary result = (_sourceCache.InsertBulkOperation(cacheItems, writeThruOptions.Mode, null, Caching.Events.EventTypeInternal.None, writeThruOptions.ProviderName, ref versions, true, sOriginalClientId, sSubType2, sSubType, sSubType3, dataFilter, datafilter, true, /*internal*/ out failedInsert, default(CallbackType))) as IDictionary;
+                                IDictionary result = (_sourceCache.InsertBulkOperation(cacheItems, writeThruOptions.Mode, null, Caching.Events.EventTypeInternal.None, writeThruOptions.ProviderName, ref versions, true, sOriginalClientId, updateCallbackId, removeCallbackId, dsCallbackId, updateDataFilter, removeDataFilter, true, /*internal*/ out failedInsert, default(CallbackType))) as IDictionary;
                                 foreach (string key in cacheItems.Keys)
                                 {
                                     if (result.Contains(key))
