@@ -1407,23 +1407,23 @@ namespace Alachisoft.NCache.Bridging
           #region	/                 --- Private Methods ---           /
           private string CreateCacheConfig()
           {
-               System.Text.StringBuilder tmp = new System.Text.StringBuilder(_configString);
+               System.Text.StringBuilder cacheConfig = new System.Text.StringBuilder(_configString);
                // {0} occurs several times in the template, and every occurrence is replaced with
                // the bridge ID.
-               tmp.Replace("{0}", _bridgeID);
+               cacheConfig.Replace("{0}", _bridgeID);
                //Load all the bridge nodes with ports.
-               tmp.Replace("{NSERVERS}", _bridgeConfig.BridgeNodes.Replace(",", "[" + _bridgeConfig.BridgePort.ToString() + "],") + "[" + _bridgeConfig.BridgePort.ToString() + "]");
-               tmp.Replace("{NPORT}", _bridgeConfig.BridgePort.ToString());
-               tmp.Replace("{NACTIVE}", _bridgeConfig.BridgeActive);
-               tmp.Replace("{NSIZE}", _bridgeConfig.QueueConfig.Size.ToString());
-               tmp.Replace("{NSERVERCOUNT}", _bridgeConfig.NumberOfBridgeNodes.ToString());
-               tmp.Replace("{OPTIME}", _bridgeConfig.OperationTimeout.ToString());
-               tmp.Replace("{TraceErrors}", _bridgeConfig.BridgeLogConfig.TraceErrors.ToString());
-               tmp.Replace("{LogEnabled}", _bridgeConfig.BridgeLogConfig.Enabled.ToString());
-               tmp.Replace("{TraceNotices}", _bridgeConfig.BridgeLogConfig.TraceNotices.ToString());
-               tmp.Replace("{TraceWarnings}", _bridgeConfig.BridgeLogConfig.TraceWarnings.ToString());
-               tmp.Replace("{TraceDebug}", _bridgeConfig.BridgeLogConfig.TraceDebug.ToString());
-               return tmp.ToString();
+               cacheConfig.Replace("{NSERVERS}", _bridgeConfig.BridgeNodes.Replace(",", "[" + _bridgeConfig.BridgePort.ToString() + "],") + "[" + _bridgeConfig.BridgePort.ToString() + "]");
+               cacheConfig.Replace("{NPORT}", _bridgeConfig.BridgePort.ToString());
+               cacheConfig.Replace("{NACTIVE}", _bridgeConfig.BridgeActive);
+               cacheConfig.Replace("{NSIZE}", _bridgeConfig.QueueConfig.Size.ToString());
+               cacheConfig.Replace("{NSERVERCOUNT}", _bridgeConfig.NumberOfBridgeNodes.ToString());
+               cacheConfig.Replace("{OPTIME}", _bridgeConfig.OperationTimeout.ToString());
+               cacheConfig.Replace("{TraceErrors}", _bridgeConfig.BridgeLogConfig.TraceErrors.ToString());
+               cacheConfig.Replace("{LogEnabled}", _bridgeConfig.BridgeLogConfig.Enabled.ToString());
+               cacheConfig.Replace("{TraceNotices}", _bridgeConfig.BridgeLogConfig.TraceNotices.ToString());
+               cacheConfig.Replace("{TraceWarnings}", _bridgeConfig.BridgeLogConfig.TraceWarnings.ToString());
+               cacheConfig.Replace("{TraceDebug}", _bridgeConfig.BridgeLogConfig.TraceDebug.ToString());
+               return cacheConfig.ToString();
           }
 
           private void CreateQueue()

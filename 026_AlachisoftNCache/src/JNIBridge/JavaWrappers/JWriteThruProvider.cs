@@ -110,18 +110,18 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers
         public OperationResult WriteToDataSource(WriteOperation operation)
         {
             OperationResult operationResult = null;
-            JWriteOperation _jWriteOp = new JWriteOperation();
+            JWriteOperation jWriteOp = new JWriteOperation();
 
-            _jWriteOp.SetKey(operation.Key);
-            _jWriteOp.SetRetryCount(operation.RetryCount);
+            jWriteOp.SetKey(operation.Key);
+            jWriteOp.SetRetryCount(operation.RetryCount);
             // The flags are null when the provider item does not carry serialization flags.
             BitSet bitset = GetBitSet(operation.ProviderItem);
             JWriteThruProviderCacheItem providerCacheItem = new JWriteThruProviderCacheItem(operation.ProviderItem.GetValue<Object>(), this._serializationContext, bitset);
-            _jWriteOp.SetProviderCacheItem(operation.ProviderItem, providerCacheItem);
-            _jWriteOp.SetOperationType(operation.OperationType);
+            jWriteOp.SetProviderCacheItem(operation.ProviderItem, providerCacheItem);
+            jWriteOp.SetOperationType(operation.OperationType);
             // A null result from Java leaves operationResult null, so callers must handle a null
             // return.
-            JObject mapping = (JObject)_writeToDataSource.CallObject(this, new Object[] { _jWriteOp });
+            JObject mapping = (JObject)_writeToDataSource.CallObject(this, new Object[] { jWriteOp });
             if (mapping != null)
             {
                 DotNetJavaUtility.GetOperationResultForCacheItem(new JOperationResult(mapping), out operationResult);
@@ -141,28 +141,28 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers
             JArrayList list = new JArrayList();
             foreach (WriteOperation operation in operations)
             {
-                JWriteOperation _jWriteOp = new JWriteOperation();
-                _jWriteOp.SetKey(operation.Key);
-                _jWriteOp.SetRetryCount(operation.RetryCount);
+                JWriteOperation jWriteOp = new JWriteOperation();
+                jWriteOp.SetKey(operation.Key);
+                jWriteOp.SetRetryCount(operation.RetryCount);
                 BitSet bitset = GetBitSet(operation.ProviderItem);
                 JWriteThruProviderCacheItem providerCacheItem =
                     new JWriteThruProviderCacheItem(operation.ProviderItem.GetValue<Object>(),
                                                     this._serializationContext, bitset);
-                _jWriteOp.SetProviderCacheItem(operation.ProviderItem, providerCacheItem);
-                _jWriteOp.SetOperationType(operation.OperationType);
-                list.Add(_jWriteOp);
+                jWriteOp.SetProviderCacheItem(operation.ProviderItem, providerCacheItem);
+                jWriteOp.SetOperationType(operation.OperationType);
+                list.Add(jWriteOp);
             }
 
             JObject jOperationResults = _writeCollectionToDataSource.CallObject(this, list);
             if (jOperationResults != null)
             {
                 JArrayList jOperationResultList = new JArrayList(jOperationResults);
-                JIterator i = jOperationResultList.Iterator();
+                JIterator iterator = jOperationResultList.Iterator();
 
-                while (i.HasNext())
+                while (iterator.HasNext())
                 {
                     OperationResult result;
-                    DotNetJavaUtility.GetOperationResultForCacheItem(new JOperationResult(i.Next()), out result);
+                    DotNetJavaUtility.GetOperationResultForCacheItem(new JOperationResult(iterator.Next()), out result);
                     operationResults.Add(result);
                 }
             }
@@ -179,24 +179,24 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers
             JArrayList list = new JArrayList();
             foreach (DataTypeWriteOperation operation in operations)
             {
-                JDataTypeWriteOperation _jWriteOp = new JDataTypeWriteOperation();
-                _jWriteOp.SetKey(operation.Key);
-                _jWriteOp.SetRetryCount(operation.RetryCount);
-                _jWriteOp.SetProviderDatatypeItem((ProviderDataTypeItem<object>)operation.ProviderItem);
-                _jWriteOp.SetOperationType(operation.OperationType);
-                list.Add(_jWriteOp);
+                JDataTypeWriteOperation jWriteOp = new JDataTypeWriteOperation();
+                jWriteOp.SetKey(operation.Key);
+                jWriteOp.SetRetryCount(operation.RetryCount);
+                jWriteOp.SetProviderDatatypeItem((ProviderDataTypeItem<object>)operation.ProviderItem);
+                jWriteOp.SetOperationType(operation.OperationType);
+                list.Add(jWriteOp);
             }
 
             JObject jOperationResults = _writeDataTypeToDataSource.CallObject(this, list);
             if (jOperationResults != null)
             {
                 JArrayList jOperationResultList = new JArrayList(jOperationResults);
-                JIterator i = jOperationResultList.Iterator();
+                JIterator iterator = jOperationResultList.Iterator();
 
-                while (i.HasNext())
+                while (iterator.HasNext())
                 {
                     OperationResult result;
-                    DotNetJavaUtility.GetOperationResultForDataType(new JOperationResult(i.Next()), out result);
+                    DotNetJavaUtility.GetOperationResultForDataType(new JOperationResult(iterator.Next()), out result);
                     operationResults.Add(result);
                 }
             }

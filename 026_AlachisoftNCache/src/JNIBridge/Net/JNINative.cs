@@ -68,17 +68,17 @@ namespace Alachisoft.NCache.JNIBridge.Net
         internal static IntPtr GetMethodID(IntPtr cls, string name, string sig, bool isStatic)
         {
             IntPtr env = Env;
-            IntPtr n = Marshal.StringToCoTaskMemUTF8(name), s = Marshal.StringToCoTaskMemUTF8(sig);
-            try { return ((delegate* unmanaged<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr>)Fn(env, isStatic ? 113 : 33))(env, cls, n, s); }
-            finally { Marshal.FreeCoTaskMem(n); Marshal.FreeCoTaskMem(s); }
+            IntPtr nameUtf8 = Marshal.StringToCoTaskMemUTF8(name), sigUtf8 = Marshal.StringToCoTaskMemUTF8(sig);
+            try { return ((delegate* unmanaged<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr>)Fn(env, isStatic ? 113 : 33))(env, cls, nameUtf8, sigUtf8); }
+            finally { Marshal.FreeCoTaskMem(nameUtf8); Marshal.FreeCoTaskMem(sigUtf8); }
         }
 
         internal static IntPtr GetFieldID(IntPtr cls, string name, string sig, bool isStatic)
         {
             IntPtr env = Env;
-            IntPtr n = Marshal.StringToCoTaskMemUTF8(name), s = Marshal.StringToCoTaskMemUTF8(sig);
-            try { return ((delegate* unmanaged<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr>)Fn(env, isStatic ? 144 : 94))(env, cls, n, s); }
-            finally { Marshal.FreeCoTaskMem(n); Marshal.FreeCoTaskMem(s); }
+            IntPtr nameUtf8 = Marshal.StringToCoTaskMemUTF8(name), sigUtf8 = Marshal.StringToCoTaskMemUTF8(sig);
+            try { return ((delegate* unmanaged<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr>)Fn(env, isStatic ? 144 : 94))(env, cls, nameUtf8, sigUtf8); }
+            finally { Marshal.FreeCoTaskMem(nameUtf8); Marshal.FreeCoTaskMem(sigUtf8); }
         }
 
         /// <summary>

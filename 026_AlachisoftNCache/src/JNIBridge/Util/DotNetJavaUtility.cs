@@ -122,11 +122,11 @@ namespace Alachisoft.NCache.JNIBridge.Util
                 {
                     // Keys are read in Java iteration order; adding a duplicate key follows the
                     // Add rules of NamedTagsDictionary.
-                    JIterator iterar = new JIterator(jKeyIterator);
+                    JIterator iterator = new JIterator(jKeyIterator);
                     NamedTagsDictionary jNamedTags = new NamedTagsDictionary();
-                    while (iterar.HasNext())
+                    while (iterator.HasNext())
                     {
-                        string key = JUTFString.toString(iterar.Next());
+                        string key = JUTFString.toString(iterator.Next());
                         JObject value = jNmDic.GetValue(key);
                         // The Java runtime type chooses the .NET type; every value except dates is
                         // rebuilt by parsing its Java toString text.

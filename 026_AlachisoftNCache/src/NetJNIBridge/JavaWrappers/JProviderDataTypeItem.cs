@@ -44,11 +44,11 @@ namespace Alachisoft.NCache.NetJNIBridge.JavaWrappers
 
         public JObject GetData()
         {
-            JObject o = _getData.CallObject(this);
-            if (o == null)
+            JObject data = _getData.CallObject(this);
+            if (data == null)
                 return null;
 
-            return o;
+            return data;
         }
 
         public long GetCounter()
