@@ -332,8 +332,8 @@ namespace Alachisoft.NCache.Bridging
 
                                     if (DebugAnalysis.EnableDetailLogging && operation.Key != null)
                                     {
-                                        GetLogger(_targetCacheFullName).Add((string)operation.Key, operation);
-                                        BridgeActivityMonitor.GetBridgeMonitor(_targetCacheFullName + _targetCache.UniqueID + "ToTarget").NodeActivity((string)operation.Key, operation);
+                                        GetLogger(_targetCacheFullName).Add(operation.Key, operation);
+                                        BridgeActivityMonitor.GetBridgeMonitor(_targetCacheFullName + _targetCache.UniqueID + "ToTarget").NodeActivity(operation.Key, operation);
                                     }
 
                                     operations.Add(operation);

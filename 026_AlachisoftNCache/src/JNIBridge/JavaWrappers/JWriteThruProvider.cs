@@ -121,7 +121,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers
             jWriteOp.SetOperationType(operation.OperationType);
             // A null result from Java leaves operationResult null, so callers must handle a null
             // return.
-            JObject mapping = (JObject)_writeToDataSource.CallObject(this, new Object[] { jWriteOp });
+            JObject mapping = _writeToDataSource.CallObject(this, new Object[] { jWriteOp });
             if (mapping != null)
             {
                 DotNetJavaUtility.GetOperationResultForCacheItem(new JOperationResult(mapping), out operationResult);
