@@ -404,9 +404,9 @@ namespace Alachisoft.NCache.Client
                             if (this.CheckOrInitialize())
                             {
                                 _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
-                                System.Collections.IDictionary failedAdd = null as System.Collections.IDictionary;
+                                System.Collections.IDictionary failedAdd = null;
 
-                                IDictionary result = (_sourceCache.AddBulkOperation(cacheItems, writeThruOptions.Mode, null, Caching.Events.EventsUtil.GetEventTypeInternal(writeThruOptions.EventType), writeThruOptions.ProviderName, ref versions, true, sOriginalClientId, updateCallbackId, removeCallbackId, dsCallbackId, updateDataFilter, removeDataFilter, true /*isInternal*/, out failedAdd, default(CallbackType))) as IDictionary;
+                                IDictionary result = (_sourceCache.AddBulkOperation(cacheItems, writeThruOptions.Mode, null, Caching.Events.EventsUtil.GetEventTypeInternal(writeThruOptions.EventType), writeThruOptions.ProviderName, ref versions, true, sOriginalClientId, updateCallbackId, removeCallbackId, dsCallbackId, updateDataFilter, removeDataFilter, true /*isInternal*/, out failedAdd, default(CallbackType)));
                                 foreach (string key in cacheItems.Keys)
                                 {
                                     // A key present in result failed on the server. Its value,
@@ -415,7 +415,7 @@ namespace Alachisoft.NCache.Client
                                     // Success.
                                     if (result.Contains(key))
                                     {
-                                        resultCollection[key] = ReturnResult((resultCollection[key] as Runtime.DatasourceProviders.OperationResult).Operation as Runtime.DatasourceProviders.WriteOperation, result[key] as Exception);
+                                        resultCollection[key] = ReturnResult(resultCollection[key].Operation, result[key] as Exception);
                                     }
                                     else
                                     {
@@ -441,7 +441,7 @@ namespace Alachisoft.NCache.Client
                                 throw ex;
                             foreach (string key in cacheItems.Keys)
                             {
-                                resultCollection[key] = ReturnResult((resultCollection[key] as Runtime.DatasourceProviders.OperationResult).Operation as Runtime.DatasourceProviders.WriteOperation, ex);
+                                resultCollection[key] = ReturnResult(resultCollection[key].Operation, ex);
                             }
 
                         }
@@ -458,14 +458,14 @@ namespace Alachisoft.NCache.Client
                             if (this.CheckOrInitialize())
                             {
                                 _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
-                                System.Collections.IDictionary failedInsert = null as System.Collections.IDictionary;
+                                System.Collections.IDictionary failedInsert = null;
 
-                                IDictionary result = (_sourceCache.InsertBulkOperation(cacheItems, writeThruOptions.Mode, null, Caching.Events.EventTypeInternal.None, writeThruOptions.ProviderName, ref versions, true, sOriginalClientId, updateCallbackId, removeCallbackId, dsCallbackId, updateDataFilter, removeDataFilter, true, /*internal*/ out failedInsert, default(CallbackType))) as IDictionary;
+                                IDictionary result = (_sourceCache.InsertBulkOperation(cacheItems, writeThruOptions.Mode, null, Caching.Events.EventTypeInternal.None, writeThruOptions.ProviderName, ref versions, true, sOriginalClientId, updateCallbackId, removeCallbackId, dsCallbackId, updateDataFilter, removeDataFilter, true, /*internal*/ out failedInsert, default(CallbackType)));
                                 foreach (string key in cacheItems.Keys)
                                 {
                                     if (result.Contains(key))
                                     {
-                                        resultCollection[key] = ReturnResult((resultCollection[key] as Runtime.DatasourceProviders.OperationResult).Operation as Runtime.DatasourceProviders.WriteOperation, result[key] as Exception);
+                                        resultCollection[key] = ReturnResult(resultCollection[key].Operation, result[key] as Exception);
                                     }
                                     else
                                     {
@@ -486,7 +486,7 @@ namespace Alachisoft.NCache.Client
                                 throw ex;
                             foreach (string key in cacheItems.Keys)
                             {
-                                resultCollection[key] = ReturnResult((resultCollection[key] as Runtime.DatasourceProviders.OperationResult).Operation as Runtime.DatasourceProviders.WriteOperation, ex);
+                                resultCollection[key] = ReturnResult(resultCollection[key].Operation, ex);
                             }
 
                         }
@@ -519,7 +519,7 @@ namespace Alachisoft.NCache.Client
                                 throw ex;
                             foreach (string key in cacheItems.Keys)
                             {
-                                resultCollection[key] = ReturnResult((resultCollection[key] as Runtime.DatasourceProviders.OperationResult).Operation as Runtime.DatasourceProviders.WriteOperation, ex);
+                                resultCollection[key] = ReturnResult(resultCollection[key].Operation, ex);
                             }
                         }
                         finally

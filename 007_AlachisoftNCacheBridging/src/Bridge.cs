@@ -525,7 +525,7 @@ namespace Alachisoft.NCache.Bridging
                {
                     // Start resets the shutdown latch, so a bridge stopped earlier, gracefully or
                     // by disposal, can be started again.
-                    _shutDownStatusLatch.SetStatusBit(BridgeShutDownStatusBit.BridgeZero, (byte)(BridgeShutDownStatusBit.BridgeIsGracefulDown | BridgeShutDownStatusBit.BridgeStatusDisposed));
+                    _shutDownStatusLatch.SetStatusBit(BridgeShutDownStatusBit.BridgeZero, BridgeShutDownStatusBit.BridgeIsGracefulDown | BridgeShutDownStatusBit.BridgeStatusDisposed);
                     _stateTransferCorresponder = new StateTransferCorresponder();
                     _bridgeConfig = bridgeConfig;
 
@@ -692,7 +692,7 @@ namespace Alachisoft.NCache.Bridging
                catch (Exception exc)
                {
                     NCacheLog?.Error("Bridge.Start", exc.ToString());
-                    AppUtil.LogEvent("NCache Bridge", exc.ToString(), EventLogEntryType.Error, (short)1030, 1, true);
+                    AppUtil.LogEvent("NCache Bridge", exc.ToString(), EventLogEntryType.Error, 1030, 1, true);
 
                     // Partial startup is torn down before the original exception is rethrown. A
                     // failure during teardown is ignored, so the startup error is the one
@@ -1184,7 +1184,7 @@ namespace Alachisoft.NCache.Bridging
                     }
 
                     //WriteToEventLog
-                    AppUtil.LogEvent("NCache Bridge", msg, EventLogEntryType.Information, (short)1018, 3, true);
+                    AppUtil.LogEvent("NCache Bridge", msg, EventLogEntryType.Information, 1018, 3, true);
 
                     //Inform Replictors In State Transfer
                     InformPassiveNodeAboutStateTransfer();
@@ -1539,7 +1539,7 @@ namespace Alachisoft.NCache.Bridging
                }
 
                //WriteToEventLog
-               AppUtil.LogEvent("NCache Bridge", msg, EventLogEntryType.Information, (short)1018, 3, true);
+               AppUtil.LogEvent("NCache Bridge", msg, EventLogEntryType.Information, 1018, 3, true);
 
                //Clear the state transfer counter
                if (_perfStatsColl != null)
@@ -2215,9 +2215,9 @@ namespace Alachisoft.NCache.Bridging
                                    }
                                    continue;
                               }
-                              else unresolvedKeys.Add(keyObj as string);
+                              else unresolvedKeys.Add(keyObj);
                          }
-                         else unresolvedKeys.Add(keyObj as string);
+                         else unresolvedKeys.Add(keyObj);
                     }
 
                     // Keys with no stored entry, or with nothing left to dequeue, are removed from

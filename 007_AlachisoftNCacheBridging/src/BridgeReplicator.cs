@@ -377,7 +377,7 @@ namespace Alachisoft.NCache.Bridging
                     }
                     finally
                     {
-                        (operations as List<BridgeOperation>).Clear();
+                        operations.Clear();
                         operationKeyMap.Clear();
                         operationUniqueCacheIDMap.Clear();
                         keyVersionMap.Clear();

@@ -99,7 +99,7 @@ namespace Alachisoft.NCache.Security
 
                 for (int i = 0; i < administrators.Users.Length; i++)
                 {
-                    User user = administrators.Users[i] as User;
+                    User user = administrators.Users[i];
                     idList.Add(user.Id.ToString().ToLower());
                 }
 

@@ -255,7 +255,7 @@ namespace Alachisoft.NCache.Management
                 // created.
                 collector.SampleInterval = 5;
                 collector.LogOverwrite = true;
-                collector.PerformanceCounters = (Array)counters;
+                collector.PerformanceCounters = counters;
                 return collector;
 
             }
@@ -273,7 +273,7 @@ namespace Alachisoft.NCache.Management
             pmomCounters = GetCountersfromCategory(category, bridgeID);
             if (pmomCounters != null)
             {
-                counters.AddRange((IEnumerable<string>)pmomCounters);
+                counters.AddRange(pmomCounters);
             }
             return counters.ToArray();
         }
@@ -598,7 +598,7 @@ namespace Alachisoft.NCache.Management
                     return;
                 }
 
-                System.Collections.IEnumerator _enumerator = (System.Collections.IEnumerator)_dataCollectorSetCollection.GetEnumerator();
+                System.Collections.IEnumerator _enumerator = _dataCollectorSetCollection.GetEnumerator();
                 try
                 {
                     while (_enumerator.MoveNext())
@@ -753,7 +753,7 @@ namespace Alachisoft.NCache.Management
                 try
                 {
                     _dataCollectorSetCollection.GetDataCollectorSets(null, null);
-                    System.Collections.IEnumerator _enumerator = (System.Collections.IEnumerator)_dataCollectorSetCollection.GetEnumerator();
+                    System.Collections.IEnumerator _enumerator = _dataCollectorSetCollection.GetEnumerator();
                     while (_enumerator.MoveNext())
                     {
                         try

@@ -104,7 +104,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers
         public void Dispose()
         {
             _stop.CallVoid(this);
-            JObject.DeleteGlobalRef((IntPtr)this.Handle);
+            JObject.DeleteGlobalRef(this.Handle);
         }
 
         public OperationResult WriteToDataSource(WriteOperation operation)

@@ -409,8 +409,7 @@ namespace Alachisoft.NCache.JNIBridge.Util
             jLoaderConfig.SetFullName(config.FullName);
             jLoaderConfig.SetToLoad(config.ToLoad);
             jLoaderConfig.SetTag(config.Tag);
-            // The cast throws when TagList is not an IDictionary<string, object>.
-            jLoaderConfig.SetTagList((IDictionary<string, object>)config.TagList);
+            jLoaderConfig.SetTagList(config.TagList);
             jLoaderConfig.SetEnableTags(config.EnableTags);
             jLoaderConfig.SetStartupParams(config.StartupParams);
             jLoaderConfig.SetUserName(config.UserName);

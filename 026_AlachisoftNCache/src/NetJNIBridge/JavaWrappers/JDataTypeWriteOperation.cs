@@ -57,7 +57,7 @@ namespace Alachisoft.NCache.NetJNIBridge.JavaWrappers
         {
             // The as JObject cast turns a non-JObject result into null, which takes the fallback
             // below.
-            JObject type = _getOperationType.CallObject(this) as JObject;
+            JObject type = _getOperationType.CallObject(this);
             if (type != null)
             {
                 return JEnumUtil.GetDataTypeWriteOperationTypeValue(type);
@@ -73,7 +73,7 @@ namespace Alachisoft.NCache.NetJNIBridge.JavaWrappers
         /// <returns></returns>
         public JProviderDataTypeItem GetDataTypeItem()
         {
-            JObject jItem = _getDataTypeItem.CallObject(this) as JObject;
+            JObject jItem = _getDataTypeItem.CallObject(this);
             if (jItem != null)
             {
                 return new JProviderDataTypeItem(jItem);

@@ -38,7 +38,7 @@ namespace Alachisoft.NCache.NetJNIBridge.JavaWrappers
 
         public JObject GetExpireAfter()
         {
-            return _getExpireAfter.CallObject(this) as JObject;
+            return _getExpireAfter.CallObject(this);
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace Alachisoft.NCache.NetJNIBridge.JavaWrappers
         /// </summary>
         public int GetExpirationType()
         {
-            JObject type = _getExpirationType.CallObject(this) as JObject;
+            JObject type = _getExpirationType.CallObject(this);
             if (type != null)
             {
                 return JEnumUtil.GetExpirationTypeValue(type);

@@ -44,11 +44,10 @@ namespace Alachisoft.NCache.NetJNIBridge.Util
         {
             // The first argument is null because the Java method is static and needs no receiver.
             var obj = _getLoaderStatus.CallObject(null, ((int)status));
-            // Returns null when the Java side has no enum for the value or returns a non-JObject
-            // result.
+            // Returns null when the Java side has no enum for the value.
             if (obj != null)
             {
-                return obj as JObject;
+                return obj;
             }
             return null;
         }
@@ -67,7 +66,7 @@ namespace Alachisoft.NCache.NetJNIBridge.Util
             var obj = _getLoggerName.CallObject(null, ((int)names));
             if (obj != null)
             {
-                return obj as JObject;
+                return obj;
             }
             return null;
         }

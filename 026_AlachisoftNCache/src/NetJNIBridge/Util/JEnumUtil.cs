@@ -73,7 +73,7 @@ namespace Alachisoft.NCache.NetJNIBridge.Util
             var obj = _getExpirationType.CallObject(null, ((int)type));
             if (obj != null)
             {
-                return obj as JObject;
+                return obj;
             }
             return null;
         }
@@ -92,7 +92,7 @@ namespace Alachisoft.NCache.NetJNIBridge.Util
             var obj = _getWriteOperationType.CallObject(null, ((int)type));
             if (obj != null)
             {
-                return obj as JObject;
+                return obj;
             }
             return null;
         }
@@ -107,7 +107,7 @@ namespace Alachisoft.NCache.NetJNIBridge.Util
             var obj = _getDataTypeWriteOperationType.CallObject(null, ((int)type));
             if (obj != null)
             {
-                return obj as JObject;
+                return obj;
             }
             return null;
         }
@@ -127,7 +127,7 @@ namespace Alachisoft.NCache.NetJNIBridge.Util
             var obj = _getDataStructureType.CallObject(null, ((int)type));
             if (obj != null)
             {
-                return obj as JObject;
+                return obj;
             }
             return null;
         }
@@ -154,7 +154,7 @@ namespace Alachisoft.NCache.NetJNIBridge.Util
             var obj = _getKeyDepenedencyType.CallObject(null, ((int)type));
             if (obj != null)
             {
-                return obj as JObject;
+                return obj;
             }
             return null;
         }
@@ -171,7 +171,7 @@ namespace Alachisoft.NCache.NetJNIBridge.Util
             var obj = _getSerializationFormat.CallObject(null, ((int)type));
             if (obj != null)
             {
-                return obj as JObject;
+                return obj;
             }
             return null;
         }
@@ -186,7 +186,7 @@ namespace Alachisoft.NCache.NetJNIBridge.Util
             var obj = _getUserObjectType.CallObject(null, ((int)type));
             if (obj != null)
             {
-                return obj as JObject;
+                return obj;
             }
             return null;
         }

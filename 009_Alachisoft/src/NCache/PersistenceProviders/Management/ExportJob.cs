@@ -238,11 +238,11 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                 mappingType = params_type.ToString();
                 if (mappingType != null)
                     mappingType = mappingType.Split(',')[0];
-                ((((JToken)persistenceStoreCacheEntry).SelectToken("Entry") as JObject)).Remove("UserObject");
+                (persistenceStoreCacheEntry.SelectToken("Entry") as JObject).Remove("UserObject");
             }
             else if(itemType == PersistenceExportItemType.CacheItem)
             {
-                ((((JToken)persistenceStoreCacheEntry).SelectToken("Data") as JObject)).Remove("Value");
+                (persistenceStoreCacheEntry.SelectToken("Data") as JObject).Remove("Value");
             }
             if (string.IsNullOrEmpty(mappingType))
                 mappingType = "UnknownTypes";
@@ -462,7 +462,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Management
                         {
                             KeyValuePair<string, string> kvp = reader.Current;
                             var persistenceStoreCacheEntry = JObject.Parse(kvp.Value);
-                            var persistenceStoreObject = PersistenceStoreSerializer.DeserializeData<CacheEntry>(((JToken)persistenceStoreCacheEntry.SelectToken("Data")).ToString());
+                            var persistenceStoreObject = PersistenceStoreSerializer.DeserializeData<CacheEntry>(persistenceStoreCacheEntry.SelectToken("Data").ToString());
 
                             byte[] value = (persistenceStoreObject.Value as UserBinaryObject).GetFullObject();
 
