@@ -1022,7 +1022,6 @@ namespace Alachisoft.NCache.Common
                                 }
                             }
 
-                            var tempValue = logFile;
                             latestFolder = new DirectoryInfo(latestDir);
                             files = latestFolder.GetFiles("*.csv");
 
@@ -1053,7 +1052,7 @@ namespace Alachisoft.NCache.Common
                                 if (e is System.IO.IOException)
                                 {
 
-                                    return System.Text.Encoding.ASCII.GetBytes(tempValue.ToString());
+                                    return System.Text.Encoding.ASCII.GetBytes(logFile.ToString());
                                 }
 
 
