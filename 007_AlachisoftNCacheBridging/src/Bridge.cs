@@ -779,9 +779,9 @@ namespace Alachisoft.NCache.Bridging
                if (isGracefulDown)
                {
                     _shutDownStatusLatch.SetStatusBit(BridgeShutDownStatusBit.BridgeIsGracefulDown, BridgeShutDownStatusBit.BridgeIsStopped);
-                    string tmpTimeout = GracefulTimeout.GetBridgeGracefulShutDownTimeout(ref graceFulTimeout, ref blockInterval);
-                    if (tmpTimeout != null)
-                         NCacheLog.CriticalInfo("Bridge.GracefulShutDown", tmpTimeout);
+                    string timeoutNote = GracefulTimeout.GetBridgeGracefulShutDownTimeout(ref graceFulTimeout, ref blockInterval);
+                    if (timeoutNote != null)
+                         NCacheLog.CriticalInfo("Bridge.GracefulShutDown", timeoutNote);
                     NCacheLog.CriticalInfo("Bridge.Stop", "Graceful Shutdown Timeout: " + graceFulTimeout);
                     NCacheLog.CriticalInfo("Bridge.Stop", "Starting Graceful Shutdown Processor...");
                     lock (_shutdownMutex)
@@ -813,9 +813,9 @@ namespace Alachisoft.NCache.Bridging
           {
                int graceFulTimeout = 180;
                int blockInterval = 3;
-               string tmpTimeout = GracefulTimeout.GetBridgeGracefulShutDownTimeout(ref graceFulTimeout, ref blockInterval);
-               if (tmpTimeout != null)
-                    NCacheLog.CriticalInfo("Bridge.GracefulShutDown", tmpTimeout);
+               string timeoutNote = GracefulTimeout.GetBridgeGracefulShutDownTimeout(ref graceFulTimeout, ref blockInterval);
+               if (timeoutNote != null)
+                    NCacheLog.CriticalInfo("Bridge.GracefulShutDown", timeoutNote);
                try
                {
                     NCacheLog.CriticalInfo("Bridge.ShutDownGraceful", "Waiting For" + blockInterval + "seconds...");
