@@ -79,11 +79,11 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
     public Dictionary<string, OracleCmdParams> GetCommandParams()
     {
       Dictionary<string, OracleCmdParams> cmdParams = new Dictionary<string, OracleCmdParams>();
-      JHashMap hmVar = _getCommandParams.CallHashMap(this);
+      JHashMap jCommandParams = _getCommandParams.CallHashMap(this);
 
-      if (hmVar == null)
+      if (jCommandParams == null)
         return null;
-      Net.JSet entries = hmVar.KeySet();
+      Net.JSet entries = jCommandParams.KeySet();
 
       if (entries == null)
         return null;
@@ -99,7 +99,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
           Net.JObject key = iter.Next();
           // Each value is wrapped as a JOracleCmdParams without a type check; a value of another
           // Java class fails on the first getter.
-          JOracleCmdParams oracleCmdParamsObj = new JOracleCmdParams(hmVar.Get(key));
+          JOracleCmdParams oracleCmdParamsObj = new JOracleCmdParams(jCommandParams.Get(key));
           OracleCmdParams cmdParam = new OracleCmdParams();
           Net.JObject paramsType = oracleCmdParamsObj.GetType();
           // Type, direction and value are copied only when non-null, so a missing Java field
@@ -166,17 +166,17 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
     {
       if (commandParams != null)
       {
-        JHashMap hmVar = new JHashMap();
+        JHashMap jCommandParams = new JHashMap();
 
         foreach (KeyValuePair<string, OracleCmdParams> cmdParams in commandParams)
         {
-          JOracleCmdParams tempParam = new JOracleCmdParams();
-          tempParam.SetType(cmdParams.Value.Type);
-          tempParam.SetValue(cmdParams.Value.Value);
-          tempParam.SetDirection(cmdParams.Value.Direction);
-          hmVar.Put(new Net.JUTFString(cmdParams.Key), tempParam);
+          JOracleCmdParams jCmdParams = new JOracleCmdParams();
+          jCmdParams.SetType(cmdParams.Value.Type);
+          jCmdParams.SetValue(cmdParams.Value.Value);
+          jCmdParams.SetDirection(cmdParams.Value.Direction);
+          jCommandParams.Put(new Net.JUTFString(cmdParams.Key), jCmdParams);
         }
-        _setCommandParams.CallVoid(this, hmVar);
+        _setCommandParams.CallVoid(this, jCommandParams);
       }
     }
   }

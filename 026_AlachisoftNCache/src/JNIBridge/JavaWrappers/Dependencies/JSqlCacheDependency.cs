@@ -77,11 +77,11 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
     public Dictionary<string, SqlCmdParams> GetCommandParams()
     {
       Dictionary<string, SqlCmdParams> cmdParams = new Dictionary<string, SqlCmdParams>();
-      JHashMap hmVar = _getCommandParams.CallHashMap(this);
+      JHashMap jCommandParams = _getCommandParams.CallHashMap(this);
 
-      if (hmVar == null)
+      if (jCommandParams == null)
         return null;
-      Net.JSet entries = hmVar.KeySet();
+      Net.JSet entries = jCommandParams.KeySet();
 
       if (entries == null)
         return null;
@@ -94,7 +94,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
         if (iter.HasNext())
         {
           Net.JObject key = iter.Next();
-          JSqlCmdParams sqlCmdParamsObj = new JSqlCmdParams(hmVar.Get(key));
+          JSqlCmdParams sqlCmdParamsObj = new JSqlCmdParams(jCommandParams.Get(key));
           SqlCmdParams cmdParam = new SqlCmdParams();
 
           #region [ Fill SqlDependency params ]
@@ -191,38 +191,38 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
     {
       if (commandParams != null)
       {
-        JHashMap hmVar = new JHashMap();
+        JHashMap jCommandParams = new JHashMap();
 
         foreach (KeyValuePair<string, SqlCmdParams> cmdParams in commandParams)
         {
-          JSqlCmdParams tempParam = new JSqlCmdParams();
+          JSqlCmdParams jCmdParams = new JSqlCmdParams();
 
           #region [ Set JSqlCmdParams values ]
-          tempParam.SetCmdParamsType(cmdParams.Value.Type);
-          tempParam.SetSqlParameterDirection(cmdParams.Value.Direction);
-          tempParam.SetValue(cmdParams.Value.Value);
-          tempParam.SetSize(cmdParams.Value.Size);
-          tempParam.SetIsNullable(cmdParams.Value.IsNullable);
-          tempParam.SetLocaleId(cmdParams.Value.LocaleID);
+          jCmdParams.SetCmdParamsType(cmdParams.Value.Type);
+          jCmdParams.SetSqlParameterDirection(cmdParams.Value.Direction);
+          jCmdParams.SetValue(cmdParams.Value.Value);
+          jCmdParams.SetSize(cmdParams.Value.Size);
+          jCmdParams.SetIsNullable(cmdParams.Value.IsNullable);
+          jCmdParams.SetLocaleId(cmdParams.Value.LocaleID);
           // Setoffset calls Java setOffset, while the getter uses getoffset; the two names differ
           // only in case.
-          tempParam.Setoffset(cmdParams.Value.Offset);
-          tempParam.SetPrecision(cmdParams.Value.Precision);
-          tempParam.SetScale(cmdParams.Value.Scale);
-          tempParam.SetSourceColumn(cmdParams.Value.SourceColumn);
-          tempParam.SetSourceColumnNullMapping(cmdParams.Value.SourceColumnNullMapping);
-          tempParam.SetSqlValue(cmdParams.Value.SqlValue);
-          tempParam.SetTypeName(cmdParams.Value.TypeName);
-          tempParam.SetUdtTypeName(cmdParams.Value.UdtTypeName);
+          jCmdParams.Setoffset(cmdParams.Value.Offset);
+          jCmdParams.SetPrecision(cmdParams.Value.Precision);
+          jCmdParams.SetScale(cmdParams.Value.Scale);
+          jCmdParams.SetSourceColumn(cmdParams.Value.SourceColumn);
+          jCmdParams.SetSourceColumnNullMapping(cmdParams.Value.SourceColumnNullMapping);
+          jCmdParams.SetSqlValue(cmdParams.Value.SqlValue);
+          jCmdParams.SetTypeName(cmdParams.Value.TypeName);
+          jCmdParams.SetUdtTypeName(cmdParams.Value.UdtTypeName);
           // This copies SrcVersion, but reading back fills SourceVersion, so the two property
           // names must refer to the same value for a round trip to hold.
-          tempParam.SetSourceVersion(cmdParams.Value.SrcVersion);
-          tempParam.SetCompareInfo(cmdParams.Value.CompareInfo);
+          jCmdParams.SetSourceVersion(cmdParams.Value.SrcVersion);
+          jCmdParams.SetCompareInfo(cmdParams.Value.CompareInfo);
           #endregion
 
-          hmVar.Put(new Net.JUTFString(cmdParams.Key), tempParam);
+          jCommandParams.Put(new Net.JUTFString(cmdParams.Key), jCmdParams);
         }
-        _setCommandParams.CallVoid(this, hmVar);
+        _setCommandParams.CallVoid(this, jCommandParams);
       }
     }
   }
