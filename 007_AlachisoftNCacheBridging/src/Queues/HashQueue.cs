@@ -149,7 +149,7 @@ namespace Alachisoft.NCache.Bridging.Queues
         /// <returns>if queue is empty or if another thread is busy processing the queue. returns null</returns>
         internal override object DequeueInternal()
         {
-            object deqeue_Obj = null;
+            object dequeued = null;
 
             try
             {
@@ -160,7 +160,7 @@ namespace Alachisoft.NCache.Bridging.Queues
                         // Skips slots emptied by re-enqueued keys. For example, enqueue A (slot
                         // 0), B (1), then A again (slot 0 emptied, A at 2). Dequeue then skips 0
                         // and returns B, and the next call returns A.
-                        while (deqeue_Obj == null)
+                        while (dequeued == null)
                         {
                             // Returns null when the queue is empty.
                             if (_head >= _tail && !_tailMaxReached) { break; }
@@ -171,11 +171,11 @@ namespace Alachisoft.NCache.Bridging.Queues
                             last = ++_head;
 
                             // Stored values must be strings, or this cast throws.
-                            deqeue_Obj = (string)_queue[last.ToString()];
+                            dequeued = (string)_queue[last.ToString()];
 
-                            if (deqeue_Obj != null)
+                            if (dequeued != null)
                             {
-                                _map.Remove((string)deqeue_Obj);
+                                _map.Remove((string)dequeued);
                                 _queue.Remove(last.ToString());
                             }
                         }
@@ -187,7 +187,7 @@ namespace Alachisoft.NCache.Bridging.Queues
                 throw ex;
             }
 
-            return deqeue_Obj;
+            return dequeued;
         }
 
         /// <summary>

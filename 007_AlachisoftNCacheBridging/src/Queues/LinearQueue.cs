@@ -151,7 +151,7 @@ namespace Alachisoft.NCache.Bridging.Queues
         /// <returns>if queue is empty or if another thread is busy processing the queue. returns null</returns>
         internal override object DequeueInternal()
         {
-            object deqeue_Obj = null;
+            object dequeued = null;
 
             try
             {
@@ -161,7 +161,7 @@ namespace Alachisoft.NCache.Bridging.Queues
 
                     // Slots here are never emptied early, so the loop normally takes one pass. It
                     // exits with null when head has caught up with tail.
-                    while (deqeue_Obj == null)
+                    while (dequeued == null)
                     {
                         if (_head >= _tail && !_tailMaxReached) { break; }
 
@@ -172,7 +172,7 @@ namespace Alachisoft.NCache.Bridging.Queues
 
                         lock (_queue.SyncRoot)
                         {
-                            deqeue_Obj = _queue[index];
+                            dequeued = _queue[index];
 
                             _queue.Remove(index);
                         }
@@ -186,7 +186,7 @@ namespace Alachisoft.NCache.Bridging.Queues
                 throw ex;
             }
 
-            return deqeue_Obj;
+            return dequeued;
         }
 
         /// <summary>
