@@ -80,14 +80,13 @@ namespace Alachisoft.NCache.Caching.CacheLoader
         /// </summary>
         private ManagementCommand GetManagementCommand(String method, int overload)
         {
-            var cmd = new ManagementCommand
+            return new ManagementCommand
             {
                 methodName = method,
                 overload = overload,
                 objectName = "LoaderServer",
                 source = ManagementCommand.SourceType.ADMIN
             };
-            return cmd;
         }
 
         /// <summary>A loader service that can't be reached is a broken channel to its callers.</summary>

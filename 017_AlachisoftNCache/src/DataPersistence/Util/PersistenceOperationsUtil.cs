@@ -49,8 +49,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
 
         public static DistributedStructureStorage CreateDataTypeStoreOperation(string key)
         {
-            DistributedStructureStorage operation = new DistributedStructureStorage(key);
-            return operation;
+            return new DistributedStructureStorage(key);
         }
 
         public static DistributedStructureRemoval CreateDataTypeRemoveOperation(string key,
@@ -59,8 +58,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
             // Removal carries the ids the entry reports as affected, so that its linked element
             // records can be removed along with the structure.
             ArrayList affectedDataIds = dataTypeEntry.GetAffectedDataIds();
-            DistributedStructureRemoval operation = new DistributedStructureRemoval(key, affectedDataIds);
-            return operation;
+            return new DistributedStructureRemoval(key, affectedDataIds);
         }
 
         public static ClearCollection CreateDataTypeClearOperation(
@@ -68,9 +66,8 @@ namespace Alachisoft.NCache.DataPersistence.Util
         {
             // DataTypeOp must be a CollectionOperation; otherwise the as-cast gives null and
             // reading Name throws.
-            ClearCollection operation = new ClearCollection((clearOperation.DataTypeOp as CollectionOperation).Name,
+            return new ClearCollection((clearOperation.DataTypeOp as CollectionOperation).Name,
                 clearOperation.AffectedKeys);
-            return operation;
         }
 
         public static CounterStorage CreateCounterStorageOperation(CounterIdempotentOperation idempotentOperation,
@@ -91,9 +88,8 @@ namespace Alachisoft.NCache.DataPersistence.Util
             entryValues.Add(op.Name, entryValue);
 
             // The final flag is true only when the idempotent operation's Version equals 1.
-            CounterStorage operation = new CounterStorage(op.Name, entryValues,
+            return new CounterStorage(op.Name, entryValues,
                 idempotentOperation.Version == 1);
-            return operation;
         }
 
         public static DictionaryAdd CreateDictionaryAddOperation(
@@ -103,15 +99,13 @@ namespace Alachisoft.NCache.DataPersistence.Util
 
             Hashtable dictionary = CreateDistributedEntryValues(op.Collection, op.Name, op.Type, out int size);
 
-            var operation = new DictionaryAdd(op.Name, dictionary, idempotentOperation.UpdatedKeys, size);
-            return operation;
+            return new DictionaryAdd(op.Name, dictionary, idempotentOperation.UpdatedKeys, size);
         }
 
         public static DictionaryRemove CreateDictionaryRemoveOperation(
             DictionaryRemoveOperation dataTypesOperation)
         {
-            var operation = new DictionaryRemove(dataTypesOperation.Name, dataTypesOperation.Collection);
-            return operation;
+            return new DictionaryRemove(dataTypesOperation.Name, dataTypesOperation.Collection);
         }
 
         public static HashSetAdd CreateHashSetAddOperation(HashSetOperations.HashSetAddOperation dataTypesOperation)
@@ -123,8 +117,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
                 dataTypesOperation.Collection.ToDictionary(x => x.ToString()), dataTypesOperation.Name, dataTypesOperation.Type,
                 out int size);
 
-            var operation = new HashSetAdd(dataTypesOperation.Name, dictionary, size);
-            return operation;
+            return new HashSetAdd(dataTypesOperation.Name, dictionary, size);
         }
 
         public static HashSetRemove CreateHashSetRemoveOperation(
@@ -134,8 +127,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
             // Removed members are identified by the same ToString() text that was used as their
             // key when they were added.
             var collection = dataTypesOperation.Collection.Select(x => x.ToString());
-            var operation = new HashSetRemove(dataTypesOperation.Name, collection.ToList());
-            return operation;
+            return new HashSetRemove(dataTypesOperation.Name, collection.ToList());
         }
 
         public static QueueEnqueue CreateQueueEnqueueOperation(
@@ -148,8 +140,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
 
             // The id of the first enqueued element is passed separately, so Collection must hold
             // at least one element; an empty batch throws here.
-            var operation = new QueueEnqueue(op.Name, listValues, adjacentId, op.Collection[0].Id, size);
-            return operation;
+            return new QueueEnqueue(op.Name, listValues, adjacentId, op.Collection[0].Id, size);
         }
 
         public static QueueDequeue CreateQueueDequeueOperation(
@@ -159,8 +150,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
             // was enqueued.
             List<string> removedItemIds = new List<string> { $"{operation.Name}${operation.Item.Id}" };
 
-            var dictOperation = new QueueDequeue(operation.Name, removedItemIds);
-            return dictOperation;
+            return new QueueDequeue(operation.Name, removedItemIds);
         }
 
         public static ListAdd CreateListAddWithoutIndexOperation(
@@ -173,8 +163,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
 
             // As with enqueue, Collection[0] must exist; the first new element's id anchors the
             // chain after adjacentElementId.
-            var operation = new ListAdd(op.Name, listValues, adjacentId, op.Collection[0].Id, size);
-            return operation;
+            return new ListAdd(op.Name, listValues, adjacentId, op.Collection[0].Id, size);
         }
 
         public static DataTypeEntryStoreOperationBase CreateListAddWithIndexOperation(
@@ -197,8 +186,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
             Hashtable listValues =
                 CreateListEntryValues(new List<ExtendedJsonValueBase> { op.Item }, op.Name, op.Type, adjacentId, out int size);
 
-            var operation = new ListAdd(op.Name, listValues, adjacentId, op.Item.Id, size);
-            return operation;
+            return new ListAdd(op.Name, listValues, adjacentId, op.Item.Id, size);
         }
 
         public static ListInsertAtHead CreateListInsertAtHeadOperation(
@@ -210,8 +198,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
             Hashtable listValues = CreateInsertAtHeadEntryValues(op.Collection, op.Name, adjacentId, out int size);
 
             // Head insertion always records its entries with type List, whatever op.Type holds.
-            var operation = new ListInsertAtHead(op.Name, listValues, adjacentId, op.Collection[0].Id, size);
-            return operation;
+            return new ListInsertAtHead(op.Name, listValues, adjacentId, op.Collection[0].Id, size);
         }
 
         public static ListUpdate CreateListUpdateOperation(ListIdempotentOperation idempotentOperation)
@@ -223,8 +210,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
             // rebuilt, because the element's position does not change.
             listValues.Add($"{op.Name}${op.Item.Id}", op.Item);
 
-            var operation = new ListUpdate(op.Name, listValues, op.Item.Size);
-            return operation;
+            return new ListUpdate(op.Name, listValues, op.Item.Size);
         }
 
         public static ListRemove CreateListRemoveOperation(string dataStructureName,
@@ -238,8 +224,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
                 removedIds.Add($"{dataStructureName}${id}");
             }
 
-            var operation = new ListRemove(dataStructureName, removedIds);
-            return operation;
+            return new ListRemove(dataStructureName, removedIds);
         }
 
         #region Helper Methods

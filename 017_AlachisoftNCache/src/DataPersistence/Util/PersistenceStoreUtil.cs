@@ -129,12 +129,11 @@ namespace Alachisoft.NCache.DataPersistence.Util
 
             // A data structure is stored as one, so that loading joins its stored items to it.
             object pItem = entry is DataTypeEntry dataTypeEntry ? new PersistenceStoreDataTypeEntry { Data = dataTypeEntry } : new PersistenceStoreCacheEntry { Data = entry };
-            StorageEntryInfo persistenceItem = new StorageEntryInfo
+            return new StorageEntryInfo
             {
                 Data = PersistenceStoreSerializer.SerializeData(pItem),
                 StoreOperationType = itemOpType == CacheItemOpType.InsertOrAdd ? StoreOperationType.Add : StoreOperationType.Remove
             };
-            return persistenceItem;
         }
 
         /// <summary>

@@ -98,12 +98,11 @@ namespace Alachisoft.NCache.Extensibility.Module
         /// </summary>
         protected override Hashtable AcquireLockOnBuckets(ArrayList buckets)
         {
-            Hashtable locks = new Hashtable
+            return new Hashtable
             {
                 [BucketLockResult.LockAcquired] = null,
                 [BucketLockResult.OwnerChanged] = buckets
             };
-            return locks;
         }
 
         public override void AcknowledgeStateTransferCompleted(Address owner, ArrayList buckets)

@@ -146,8 +146,7 @@ namespace Alachisoft.NCache.Caching.DataTypes.Collection
         {
             // The entry is cloned without its value, and the items come separately from
             // GetDataState.
-            var stateContainer = new CollectionState() { Data = this.GetDataState(), Entry = (DataTypeEntry)this.CloneWithoutValue() };
-            return stateContainer;
+            return new CollectionState() { Data = this.GetDataState(), Entry = (DataTypeEntry)this.CloneWithoutValue() };
         }
 
 

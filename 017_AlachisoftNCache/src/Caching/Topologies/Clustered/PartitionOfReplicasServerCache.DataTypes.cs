@@ -129,8 +129,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 {
                     //Params list={Topicname with prefix}
                     string internalTopicName = ((object[])info)[0] as string;
-                    long count = Local_MessageCount(internalTopicName);
-                    return count;
+                    return Local_MessageCount(internalTopicName);
                 }
                 catch (Exception e)
                 {

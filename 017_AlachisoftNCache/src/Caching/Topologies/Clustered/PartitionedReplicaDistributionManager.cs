@@ -369,8 +369,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     _bucketsOwnershipMap = GetBucketsOwnershipMap(_lastCreatedHashMap);
 
 
-                    var distMaps = new DistributionMaps(_lastCreatedHashMap, _bucketsOwnershipMap);
-                    return distMaps;
+                    return new DistributionMaps(_lastCreatedHashMap, _bucketsOwnershipMap);
                 }
 
                 #endregion
