@@ -21,7 +21,7 @@ namespace Alachisoft.NCache.Caching
             Hashtable log = cache["log"] as Hashtable ?? new Hashtable();
             Hashtable cacheClass = (Hashtable)((Hashtable)cache["cache-classes"])[name];
             Hashtable internalCache = cacheClass["internal-cache"] as Hashtable ?? cacheClass;
-            Hashtable heap = (Hashtable)((Hashtable)((Hashtable)internalCache["storage"])["heap"]);
+            Hashtable heap = (Hashtable)((Hashtable)internalCache["storage"])["heap"];
 
             XElement config = new XElement("configuration",
                 new XElement("cache-config", new XAttribute("cache-name", name),
