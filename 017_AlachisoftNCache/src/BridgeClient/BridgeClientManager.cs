@@ -565,15 +565,15 @@ namespace Alachisoft.NCache.BridgeClient
                 // only see failures of StartNew itself.
                 for (int i = invkList.Length - 1; i >= 0; i--)
                 {
-                    QueueFullCallback qfcbk =
+                    QueueFullCallback callback =
                        (QueueFullCallback)invkList[i];
                     try
                     {
-                        new TaskFactory().StartNew(() => qfcbk.Invoke());
+                        new TaskFactory().StartNew(() => callback.Invoke());
                     }
                     catch (SocketException se)
                     {
-                        _queueFullEvent -= qfcbk;
+                        _queueFullEvent -= callback;
                     }
                     catch (Exception e)
                     {
@@ -615,15 +615,15 @@ namespace Alachisoft.NCache.BridgeClient
                 Delegate[] invkList = _startStateTransferEvent.GetInvocationList();
                 for (int i = invkList.Length - 1; i >= 0; i--)
                 {
-                    StartStateTransferCallBack sstcb =
+                    StartStateTransferCallBack callback =
                        (StartStateTransferCallBack)invkList[i];
                     try
                     {
-                        new TaskFactory().StartNew(() => sstcb.Invoke());
+                        new TaskFactory().StartNew(() => callback.Invoke());
                     }
                     catch (SocketException se)
                     {
-                        _startStateTransferEvent -= sstcb;
+                        _startStateTransferEvent -= callback;
                     }
                     catch (Exception e)
                     {
@@ -634,17 +634,17 @@ namespace Alachisoft.NCache.BridgeClient
 
         internal void StartStateTransferAsyncCallbackHandler(IAsyncResult ar)
         {
-            StartStateTransferCallBack sstcb = (StartStateTransferCallBack)ar.AsyncState;
+            StartStateTransferCallBack callback = (StartStateTransferCallBack)ar.AsyncState;
             try
             {
-                sstcb.EndInvoke(ar);
+                callback.EndInvoke(ar);
             }
             catch (SocketException e)
             {
                 StartStateTransferCallBack startStateTransferEventLocal = _startStateTransferEvent;
                 lock (startStateTransferEventLocal)
                 {
-                    _startStateTransferEvent -= sstcb;
+                    _startStateTransferEvent -= callback;
                 }
             }
             catch (Exception e)
@@ -659,15 +659,15 @@ namespace Alachisoft.NCache.BridgeClient
                 Delegate[] invkList = _bridgeFunctionalEvent.GetInvocationList();
                 for (int i = invkList.Length - 1; i >= 0; i--)
                 {
-                    BridgeFunctionalCallback bfcbk =
+                    BridgeFunctionalCallback callback =
                        (BridgeFunctionalCallback)invkList[i];
                     try
                     {
-                        new TaskFactory().StartNew(() => bfcbk.Invoke());
+                        new TaskFactory().StartNew(() => callback.Invoke());
                     }
                     catch (SocketException se)
                     {
-                        _bridgeFunctionalEvent -= bfcbk;
+                        _bridgeFunctionalEvent -= callback;
                     }
                     catch (Exception e)
                     {
@@ -703,15 +703,15 @@ namespace Alachisoft.NCache.BridgeClient
                 Delegate[] invkList = _bridgeStoppedEvent.GetInvocationList();
                 for (int i = invkList.Length - 1; i >= 0; i--)
                 {
-                    BridgeStoppedCallBack bscbk =
+                    BridgeStoppedCallBack callback =
                        (BridgeStoppedCallBack)invkList[i];
                     try
                     {
-                        new TaskFactory().StartNew(() => bscbk.Invoke());
+                        new TaskFactory().StartNew(() => callback.Invoke());
                     }
                     catch (SocketException se)
                     {
-                        _bridgeStoppedEvent -= bscbk;
+                        _bridgeStoppedEvent -= callback;
                     }
                     catch (Exception e)
                     {
@@ -747,15 +747,15 @@ namespace Alachisoft.NCache.BridgeClient
                 Delegate[] invkList = _replicatorStatusEvent.GetInvocationList();
                 for (int i = invkList.Length - 1; i >= 0; i--)
                 {
-                    ReplicatorStatusCallback rscbk =
+                    ReplicatorStatusCallback callback =
                        (ReplicatorStatusCallback)invkList[i];
                     try
                     {
-                        new TaskFactory().StartNew(() => rscbk.Invoke(replicatorEventType));
+                        new TaskFactory().StartNew(() => callback.Invoke(replicatorEventType));
                     }
                     catch (SocketException se)
                     {
-                        _replicatorStatusEvent -= rscbk;
+                        _replicatorStatusEvent -= callback;
                     }
                     catch (Exception e)
                     {
@@ -791,15 +791,15 @@ namespace Alachisoft.NCache.BridgeClient
                 Delegate[] invkList = _bridgeToCacheEvent.GetInvocationList();
                 for (int i = invkList.Length - 1; i >= 0; i--)
                 {
-                    BridgeToCacheEventCallBack rscbk =
+                    BridgeToCacheEventCallBack callback =
                        (BridgeToCacheEventCallBack)invkList[i];
                     try
                     {
-                        new TaskFactory().StartNew(() => rscbk.Invoke(bridgeToCacheEventType));
+                        new TaskFactory().StartNew(() => callback.Invoke(bridgeToCacheEventType));
                     }
                     catch (SocketException se)
                     {
-                        _bridgeToCacheEvent -= rscbk;
+                        _bridgeToCacheEvent -= callback;
                     }
                     catch (Exception e)
                     {
