@@ -482,11 +482,11 @@ namespace Alachisoft.NCache.Caching.Statistics
             OpenTelemetryStatsCollector?.IncrementDSUpdatePerSec();
         }
 
-        public void IncrementDSUpdatePerSecBy(long p)
+        public void IncrementDSUpdatePerSecBy(long value)
         {
-            PerfStatsCollector?.IncrementDSUpdatePerSecBy(p);
-            CustomStatsCollector?.IncrementDSUpdatePerSecBy(p);
-            OpenTelemetryStatsCollector?.IncrementDSUpdatePerSecBy(p);
+            PerfStatsCollector?.IncrementDSUpdatePerSecBy(value);
+            CustomStatsCollector?.IncrementDSUpdatePerSecBy(value);
+            OpenTelemetryStatsCollector?.IncrementDSUpdatePerSecBy(value);
         }
 
         public void IncrementEvictionIndexSize()

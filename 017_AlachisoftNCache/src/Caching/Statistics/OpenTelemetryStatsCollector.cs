@@ -1392,9 +1392,9 @@ namespace Alachisoft.NCache.Caching.Statistics
             _dsUpdatePerSec?.Add(1, _metricTags);
         }
 
-        public void IncrementDSUpdatePerSecBy(long p)
+        public void IncrementDSUpdatePerSecBy(long value)
         {
-            _dsUpdatePerSec?.Add(p, _metricTags);
+            _dsUpdatePerSec?.Add(value, _metricTags);
         }
 
         public void MsecPerDSWriteBeginSample()

@@ -89,7 +89,7 @@ namespace Alachisoft.NCache.Caching.Statistics
 
         void IncrementDSUpdatePerSec();
 
-        void IncrementDSUpdatePerSecBy(long p);
+        void IncrementDSUpdatePerSecBy(long value);
 
         void IncrementEvictionIndexSize();
 
