@@ -786,7 +786,7 @@ namespace Alachisoft.NCache.BridgeClient
 					operations[i] = opList[i] as Common.DataStructures.BridgeOperation;
 					if (Common.Logger.DebugAnalysis.EnableDetailLogging)
 					{
-						GetLogger(_cacheNameWithAlias).Add((string)operations[i].Key, operations[i]);
+						GetLogger(_cacheNameWithAlias).Add(operations[i].Key, operations[i]);
 					}
 				}
 			}
@@ -1174,7 +1174,7 @@ namespace Alachisoft.NCache.BridgeClient
 
 					if (Common.Logger.DebugAnalysis.EnableDetailLogging)
 					{
-						Common.Logger.BridgeActivityMonitor.GetBridgeMonitor(_cacheNameWithAlias + _clientMgr.SrcCacheUniqueID + "--ToBridge").NodeActivity((string)operation.Key, operation);
+						Common.Logger.BridgeActivityMonitor.GetBridgeMonitor(_cacheNameWithAlias + _clientMgr.SrcCacheUniqueID + "--ToBridge").NodeActivity(operation.Key, operation);
 					}
 
 					_queue.Enqueue(key, operation);

@@ -12,11 +12,11 @@ namespace Alachisoft.NCache.Caching
         /// Failure is 0x10, a separate bit from Detection and Successful.
         /// Marking failure for a peer therefore sets only its own bit in the set.
         /// </summary>
-        internal const byte None = (byte) 0x1,
-            Detection = (byte) 0x2,
-            Starting = (byte) 0x4,
-            Successful = (byte) 0x8,
-            failure = (byte) 0x10;
+        internal const byte None = 0x1,
+            Detection = 0x2,
+            Starting = 0x4,
+            Successful = 0x8,
+            failure = 0x10;
     }
 
     /// <summary>

@@ -95,7 +95,7 @@ namespace Alachisoft.NCache.Caching
 
                 // First() throws on an empty split set, so each reported split is expected to hold
                 // at least one address.
-                if (IsNotifyAlready(otherSplit.First<IPAddress>(), (byte)LoggingPhaseConstant.Detection))
+                if (IsNotifyAlready(otherSplit.First<IPAddress>(), LoggingPhaseConstant.Detection))
                 {
                     // A repeat detection for a known split goes to the cache log only, tagged as
                     // an error.
@@ -107,7 +107,7 @@ namespace Alachisoft.NCache.Caching
                     Log(name, cacheLogMsg, EventLogEntryType.Warning, LogLevel.EventViewer);
                     // The mark is set after the alert and event entry, so an exception from either
                     // leaves the split unmarked and it alerts again next time.
-                    AddNotifyIds(otherSplit.First<IPAddress>(), (byte)LoggingPhaseConstant.Detection);
+                    AddNotifyIds(otherSplit.First<IPAddress>(), LoggingPhaseConstant.Detection);
                 }
             }
         }
@@ -125,7 +125,7 @@ namespace Alachisoft.NCache.Caching
             int id = 1028;
             // Any status other than Success or Failure keeps these defaults: event id 1028, phase
             // None and empty messages.
-            byte phase = (byte)LoggingPhaseConstant.None;
+            byte phase = LoggingPhaseConstant.None;
             EventLogEntryType logEntryType = EventLogEntryType.Information;
 
             switch (status)
@@ -135,7 +135,7 @@ namespace Alachisoft.NCache.Caching
                         id = 1028;
                         msg = LogMessageResource.MergeProcessCompletedForEmailAlert;
                         cacheLogMsg = LogMessageResource.MergeProcessCompleted;
-                        phase = (byte)LoggingPhaseConstant.Successful;
+                        phase = LoggingPhaseConstant.Successful;
                         break;
                     }
                 case ConsolidatorTaskStatus.Failure:
@@ -143,7 +143,7 @@ namespace Alachisoft.NCache.Caching
                         id = 1029;
                         msg = LogMessageResource.MergeProcessFailureForEmailAlert;
                         cacheLogMsg = LogMessageResource.MergeProcessFialed;
-                        phase = (byte)LoggingPhaseConstant.failure;
+                        phase = LoggingPhaseConstant.failure;
                         logEntryType = EventLogEntryType.Error;
                         break;
                     }
@@ -193,7 +193,7 @@ namespace Alachisoft.NCache.Caching
            IPAddress otherMember= judgment.AmIWinner ? judgment.LoserCoordSplitManager.Address.IpAddress : judgment.WinnerCoordSplitManager.Address.IpAddress;
            // Event id 1027 marks the start of a merge, with 1028 for completion and 1029 for
            // failure.
-           LogEntries(name, cacheLogMessage, alertMsg.ToString(), otherMember, 1027, (byte)LoggingPhaseConstant.Starting, EventLogEntryType.Information, "ProcessStarted");
+           LogEntries(name, cacheLogMessage, alertMsg.ToString(), otherMember, 1027, LoggingPhaseConstant.Starting, EventLogEntryType.Information, "ProcessStarted");
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ namespace Alachisoft.NCache.Caching.CacheLoader
             ToLoad = reader.ReadBoolean();
             RefreshOnce = reader.ReadBoolean();
             TagLoaderStatus = (Common.Enum.LoaderStatus)reader.ReadInt32();
-            UserContext = (object)reader.ReadObject();
+            UserContext = reader.ReadObject();
             Preference = (Runtime.CacheLoader.RefreshPreference)reader.ReadInt32();
         }
 

@@ -1147,7 +1147,7 @@ namespace Alachisoft.NCache.Caching.CacheSynchronization
 
                     // Polling runs while PREPARING_FOR_SYNCING or SYNCHRONIZED is set, and is held
                     // off while a node-leave resync owns the latch.
-                    _syncLatch.WaitForAny((byte)(PREPARING_FOR_SYNCING | SYNCHRONIZED));
+                    _syncLatch.WaitForAny(PREPARING_FOR_SYNCING | SYNCHRONIZED);
                     timer = Stopwatch.StartNew();
                     var result = _syncCache.Poll(isNotifiedPoll, this._pollId);
 

@@ -1018,9 +1018,9 @@ namespace Alachisoft.NCache.Caching.Statistics
                 Dictionary<short, double> values = new Dictionary<short, double>();
                 lock (_otlpInstruments)
                 {
-                    var CacheCountID = (short)(_counterIDMap?.GetCounerID("ncache.cache.items.count") ?? -10);
-                    var CacheSizeID = (short)(_counterIDMap?.GetCounerID("ncache.cache.size.bytes") ?? -11);
-                    var ClusterOpsID = (short)(_counterIDMap?.GetCounerID("Cluster ops/sec") ?? -12);
+                    var CacheCountID = _counterIDMap?.GetCounerID("ncache.cache.items.count") ?? -10;
+                    var CacheSizeID = _counterIDMap?.GetCounerID("ncache.cache.size.bytes") ?? -11;
+                    var ClusterOpsID = _counterIDMap?.GetCounerID("Cluster ops/sec") ?? -12;
 
                     if (CacheCountID != -10)
                         values.Add(CacheCountID, Interlocked.Read(ref _cacheCount));
@@ -1043,7 +1043,7 @@ namespace Alachisoft.NCache.Caching.Statistics
                     }
                 }
 
-                return new IntervalCounterDataCollection { Values = (IDictionary<short, double>)values, Timestamp = DateTime.UtcNow, FromReplica = IsPORReplica, PublisherType = PublisherType, InstanceName = InstanceName };
+                return new IntervalCounterDataCollection { Values = values, Timestamp = DateTime.UtcNow, FromReplica = IsPORReplica, PublisherType = PublisherType, InstanceName = InstanceName };
             }
         }
 

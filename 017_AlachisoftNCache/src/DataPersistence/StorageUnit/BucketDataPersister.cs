@@ -867,11 +867,11 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         {
             if (_persistenceStateLatch.IsAnyBitsSet(PersistenceThreadStates.RUNNING))
             {
-                _persistenceThreadStateLatch.SetStatusBit(PersistenceThreadStates.PAUSE_REQUESTED, (byte)(PersistenceThreadStates.NONE | PersistenceThreadStates.PAUSED));
+                _persistenceThreadStateLatch.SetStatusBit(PersistenceThreadStates.PAUSE_REQUESTED, PersistenceThreadStates.NONE | PersistenceThreadStates.PAUSED);
             }
             else
             {
-                _persistenceThreadStateLatch.SetStatusBit(PersistenceThreadStates.PAUSED, (byte)(PersistenceThreadStates.NONE | PersistenceThreadStates.PAUSE_REQUESTED));
+                _persistenceThreadStateLatch.SetStatusBit(PersistenceThreadStates.PAUSED, PersistenceThreadStates.NONE | PersistenceThreadStates.PAUSE_REQUESTED);
             }
         }
 
@@ -887,7 +887,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         {
             // Clears both PAUSED and PAUSE_REQUESTED, so a request still waiting is dropped as
             // well.
-            _persistenceThreadStateLatch.SetStatusBit(PersistenceThreadStates.NONE, (byte)(PersistenceThreadStates.PAUSED | PersistenceThreadStates.PAUSE_REQUESTED));
+            _persistenceThreadStateLatch.SetStatusBit(PersistenceThreadStates.NONE, PersistenceThreadStates.PAUSED | PersistenceThreadStates.PAUSE_REQUESTED);
         }
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
             {
                 // True only in the fully paused state; it stays false while a pause or resume is
                 // still in progress.
-                return _persistenceThreadState.IsAnyBitsSet((byte)PersistenceThreadState.ThreadPaused);
+                return _persistenceThreadState.IsAnyBitsSet(PersistenceThreadState.ThreadPaused);
             }
         }
 
@@ -191,7 +191,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         {
             // The latch begins in the Started state, so the persistence thread starts writing
             // without any explicit resume.
-            _persistenceThreadState = new Latch((byte)PersistenceThreadState.ThreadStarted);
+            _persistenceThreadState = new Latch(PersistenceThreadState.ThreadStarted);
             PersistenceConfiguration persistenceConfiguration = new PersistenceConfiguration(cacheName, (IDictionary)properties["cache"]);
             if( properties.Contains("encryption"))
             {
@@ -224,18 +224,18 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
 
         public void PausePersistence()
         {
-            if (_persistenceThreadState.IsAnyBitsSet((byte)PersistenceThreadState.ThreadStarted))
+            if (_persistenceThreadState.IsAnyBitsSet(PersistenceThreadState.ThreadStarted))
             {
                 // The state goes Started, then Pausing, then Paused; the Paused bit is set only
                 // after ValidatePause returns, so IsPersistenceThreadPaused becomes true only once
                 // the persister has confirmed it stopped. A call made when the state is not
                 // Started does nothing.
-                _persistenceThreadState.SetStatusBit((byte)PersistenceThreadState.ThreadPausing, (byte)PersistenceThreadState.ThreadStarted);
+                _persistenceThreadState.SetStatusBit(PersistenceThreadState.ThreadPausing, PersistenceThreadState.ThreadStarted);
                   
                 this._dataPersister.PausePersistence();
                 this._dataPersister.ValidatePause();
 
-                _persistenceThreadState.SetStatusBit((byte)PersistenceThreadState.ThreadPaused, (byte)PersistenceThreadState.ThreadPausing);
+                _persistenceThreadState.SetStatusBit(PersistenceThreadState.ThreadPaused, PersistenceThreadState.ThreadPausing);
                 
                 this._logger?.CriticalInfo("SuspendPersistence()", "Data persistence has been suspended for all buckets");
             }
@@ -243,17 +243,17 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
 
         public void ResumePersistence()
         {
-            if (_persistenceThreadState.IsAnyBitsSet((byte)PersistenceThreadState.ThreadPaused))
+            if (_persistenceThreadState.IsAnyBitsSet(PersistenceThreadState.ThreadPaused))
             {
                 // This mirrors the pause steps: Paused, then Resuming, then Started. Setting
                 // Started last is what releases the WaitForAny in PersistData. A call made when
                 // the state is not Paused does nothing.
-                _persistenceThreadState.SetStatusBit((byte)PersistenceThreadState.ThreadResuming, (byte)PersistenceThreadState.ThreadPaused);
+                _persistenceThreadState.SetStatusBit(PersistenceThreadState.ThreadResuming, PersistenceThreadState.ThreadPaused);
                
 
                 this._dataPersister.ResumePersistence();
 
-                _persistenceThreadState.SetStatusBit((byte)PersistenceThreadState.ThreadStarted, (byte)PersistenceThreadState.ThreadResuming);
+                _persistenceThreadState.SetStatusBit(PersistenceThreadState.ThreadStarted, PersistenceThreadState.ThreadResuming);
                 _logger?.CriticalInfo("ResumePersistence()", "Data persistence has been resumed for all suspended buckets");
             }
         }
@@ -619,7 +619,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
         private void PersistData()
         {
             CancellationTokenSource token = _token;
-            _persistenceThreadState.WaitForAny((byte)PersistenceThreadState.ThreadStarted);
+            _persistenceThreadState.WaitForAny(PersistenceThreadState.ThreadStarted);
             _logger.CriticalInfo("Data Persistence Store Run()", "Thread responsible for data persistence has started.");
             while (!token.IsCancellationRequested)
             {
@@ -639,7 +639,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
                     // Waiting on the latch here holds the thread while persistence is paused,
                     // pausing or resuming; it carries on only once ResumePersistence has put the
                     // state back to ThreadStarted.
-                    _persistenceThreadState.WaitForAny((byte)PersistenceThreadState.ThreadStarted);
+                    _persistenceThreadState.WaitForAny(PersistenceThreadState.ThreadStarted);
 
                     if (this._dataPersister != null)
                     {

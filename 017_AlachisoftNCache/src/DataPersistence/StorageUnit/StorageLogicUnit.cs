@@ -102,7 +102,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit
             var persistenceConfiguration = new PersistenceConfiguration(cacheName, (IDictionary)properties["cache"]);
             if (properties.Contains("encryption"))
             {
-                _encryptionConfiguration = new EncryptionConfiguration(cacheName, ((IDictionary)properties));
+                _encryptionConfiguration = new EncryptionConfiguration(cacheName, properties);
                 IsEncryptionEnabled = true;
             }
             _configuration = persistenceConfiguration;

@@ -56,7 +56,7 @@ namespace Alachisoft.NCache.DataPersistence.Util
 
                             case DistributedDataType.Set:
                             case DistributedDataType.HashSet:
-                                PopulateHashsetValues(dataStructures, (DistributedEntryValueBase)value);
+                                PopulateHashsetValues(dataStructures, value);
                                 break;
 
                             case DistributedDataType.Dictionary:

@@ -106,7 +106,7 @@ namespace Alachisoft.NCache.Extensibility.Module
             {
                 if (otherReplica != null)
                 {
-                    byte opCode = (byte)ReplicationOperation.Replicate;
+                    byte opCode = ReplicationOperation.Replicate;
                     Function replicatingOperation = new Function(opCode, new object[] { opCodes, info, compilationInfo, seqId, viewId }, true);
                     // userPayLoads must be a ClusteredArrayList. Any other list fails the cast,
                     // and that failure is rethrown as GeneralFailureException below.
@@ -276,7 +276,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         {
             // Module operations carry no key, so the bucket ownership check is skipped. Size and
             // payload size are passed as 0.
-            EnqueOperationForReplication(null, (int)ReplicationOperation.ModuleOperation, new object[] { module, operationBytes, operationContext }, 0, null, 0);
+            EnqueOperationForReplication(null, ReplicationOperation.ModuleOperation, new object[] { module, operationBytes, operationContext }, 0, null, 0);
         }
 
         private void EnqueOperationForReplication(object key, int opCode, object data, int size, Array userPayLoad, long payLoadSize)

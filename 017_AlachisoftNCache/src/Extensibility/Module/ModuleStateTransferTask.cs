@@ -50,7 +50,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         private StringBuilder sb = new StringBuilder();
         protected ArrayList _correspondingNodes = new ArrayList();
 
-        protected byte _trasferType = (byte)1;
+        protected byte _trasferType = 1;
 
         /// <summary>
         /// MB is static, so it is already set when this instance initializer runs. The default is 5
@@ -64,7 +64,7 @@ namespace Alachisoft.NCache.Extensibility.Module
         private string _cacheserver = "NCache";
 
         private static long MB = (long)1024 * 1024;
-        private long _gcThreshhold = (long)1024 * MB * 2;
+        private long _gcThreshhold = 1024 * MB * 2;
 
         public bool IsRunning
         {
@@ -279,7 +279,7 @@ namespace Alachisoft.NCache.Extensibility.Module
 
             try
             {
-                AppUtil.LogEvent(_cacheserver, $"\"{_cacheContext.CacheRuntimeContext.SerializationContext}({_cacheContext.ClusterInfo.LocalAddress})\" has started module state transfer.", System.Diagnostics.EventLogEntryType.Information, (short)3, 1043, true);
+                AppUtil.LogEvent(_cacheserver, $"\"{_cacheContext.CacheRuntimeContext.SerializationContext}({_cacheContext.ClusterInfo.LocalAddress})\" has started module state transfer.", System.Diagnostics.EventLogEntryType.Information, 3, 1043, true);
 
                 _cacheContext.NCacheLog.CriticalInfo(Name + ".Process", "State Transfer has started.");
                 _cacheContext.CacheImpl.RaiseModuleStateTransferStartedEvent();
@@ -375,7 +375,7 @@ namespace Alachisoft.NCache.Extensibility.Module
                     else
                         _cacheContext.NCacheLog.CriticalInfo(Name + ".Process", "Module Main State transfer has completed");
                     _cacheContext.NCacheLog.CriticalInfo(Name + ".Process", $"Module State transfer has ended");
-                    AppUtil.LogEvent(_cacheserver, $"\"{_cacheContext.CacheRuntimeContext.SerializationContext}({_cacheContext.ClusterInfo.LocalAddress})\" has ended module state transfer.", System.Diagnostics.EventLogEntryType.Information, (short)3, 1043, true);
+                    AppUtil.LogEvent(_cacheserver, $"\"{_cacheContext.CacheRuntimeContext.SerializationContext}({_cacheContext.ClusterInfo.LocalAddress})\" has ended module state transfer.", System.Diagnostics.EventLogEntryType.Information, 3, 1043, true);
 
                     // The lock on the log object keeps the hash map dump from interleaving with
                     // other writers that lock it.
@@ -570,7 +570,7 @@ namespace Alachisoft.NCache.Extensibility.Module
                     firstTry = false;
 
                     // Evaluates to false, so each pass starts as not completed.
-                    transferCompleted = (byte)0 > 1;
+                    transferCompleted = 0 > 1;
                     txfrInfo = null;
                     try
                     {

@@ -86,157 +86,157 @@ namespace Alachisoft.NCache.Extensibility.Statistics
                     // monitoring tools stop listing it once the collector is gone; it must run
                     // before Dispose, which releases the counter handle.
                     _pcWriterQueueCount.RemoveInstance();
-                    ((Component)_pcWriterQueueCount).Dispose();
+                    _pcWriterQueueCount.Dispose();
                     _pcWriterQueueCount = null;
                 }
                 if(_pcWriterReplicaQueueCount!=null)
                 {
                     _pcWriterReplicaQueueCount.RemoveInstance();
-                    ((Component)_pcWriterReplicaQueueCount).Dispose();
+                    _pcWriterReplicaQueueCount.Dispose();
                     _pcWriterReplicaQueueCount = null;
                 }
                 if(_pcTotalIndexes!=null)
                 {
                     _pcTotalIndexes.RemoveInstance();
-                    ((Component)_pcTotalIndexes).Dispose();
+                    _pcTotalIndexes.Dispose();
                     _pcTotalIndexes = null;
                 }
                 if(_pcLiveInstances!=null)
                 {
                     _pcLiveInstances.RemoveInstance();
-                    ((Component)_pcLiveInstances).Dispose();
+                    _pcLiveInstances.Dispose();
                     _pcLiveInstances = null;
                 }
                 if(_pcTotalDocuments!=null)
                 {
                     _pcTotalDocuments.RemoveInstance();
-                    ((Component)_pcTotalDocuments).Dispose();
+                    _pcTotalDocuments.Dispose();
                     _pcTotalDocuments = null;
                 }
                 if(_pcTotalIndexSize!=null)
                 {
                     _pcTotalIndexSize.RemoveInstance();
-                    ((Component)_pcTotalIndexSize).Dispose();
+                    _pcTotalIndexSize.Dispose();
                     _pcTotalIndexSize = null;
                 }
                 if(_pcUpdatesPerSec!=null)
                 {
                     _pcUpdatesPerSec.RemoveInstance();
-                    ((Component)_pcUpdatesPerSec).Dispose();
+                    _pcUpdatesPerSec.Dispose();
                     _pcUpdatesPerSec = null;
                 }
                 if(_pcSearchesPerSec!=null)
                 {
                     _pcSearchesPerSec.RemoveInstance();
-                    ((Component)_pcSearchesPerSec).Dispose();
+                    _pcSearchesPerSec.Dispose();
                     _pcSearchesPerSec = null;
                 }
                 if(_pcAdditionsPerSec!=null)
                 {
                     _pcAdditionsPerSec.RemoveInstance();
-                    ((Component)_pcAdditionsPerSec).Dispose();
+                    _pcAdditionsPerSec.Dispose();
                     _pcAdditionsPerSec = null;
                 }
                 if(_pcFetchesPerSec!=null)
                 {
                     _pcFetchesPerSec.RemoveInstance();
-                    ((Component)_pcFetchesPerSec).Dispose();
+                    _pcFetchesPerSec.Dispose();
                     _pcFetchesPerSec = null;
                 }
                 if(_pcDeletesPerSec!=null)
                 {
                     _pcDeletesPerSec.RemoveInstance();
-                    ((Component)_pcDeletesPerSec).Dispose();
+                    _pcDeletesPerSec.Dispose();
                     _pcDeletesPerSec = null;
                 }
                 if(_pcMsecPerSearchAvg!=null)
                 {
                     _pcMsecPerSearchAvg.RemoveInstance();
-                    ((Component)_pcMsecPerSearchAvg).Dispose();
+                    _pcMsecPerSearchAvg.Dispose();
                     _pcMsecPerSearchAvg = null;
                 }
                 if(_pcMsecPerSearchAvgBase!=null)
                 {
                     _pcMsecPerSearchAvgBase.RemoveInstance();
-                    ((Component)_pcMsecPerSearchAvgBase).Dispose();
+                    _pcMsecPerSearchAvgBase.Dispose();
                     _pcMsecPerSearchAvgBase = null;
                 }
                 if(_pcMsecPerFetchAvg!=null)
                 {
                     _pcMsecPerFetchAvg.RemoveInstance();
-                    ((Component)_pcMsecPerFetchAvg).Dispose();
+                    _pcMsecPerFetchAvg.Dispose();
                     _pcMsecPerFetchAvg = null;
                 }
                 if(_pcMsecPerFetchAvgBase!=null)
                 {
                     _pcMsecPerFetchAvgBase.RemoveInstance();
-                    ((Component)_pcMsecPerFetchAvgBase).Dispose();
+                    _pcMsecPerFetchAvgBase.Dispose();
                     _pcMsecPerFetchAvgBase = null;
                 }
                 if(_pcMsecPerWriteAvg!=null)
                 {
                     _pcMsecPerWriteAvg.RemoveInstance();
-                    ((Component)_pcMsecPerWriteAvg).Dispose();
+                    _pcMsecPerWriteAvg.Dispose();
                     _pcMsecPerWriteAvg = null;
                 }
                 if(_pcMsecPerWriteAvgBase!=null)
                 {
                     _pcMsecPerWriteAvgBase.RemoveInstance();
-                    ((Component)_pcMsecPerWriteAvgBase).Dispose();
+                    _pcMsecPerWriteAvgBase.Dispose();
                     _pcMsecPerWriteAvgBase = null;
                 }
                 if(_pcMsecPerUpdateAvg!=null)
                 {
                     _pcMsecPerUpdateAvg.RemoveInstance();
-                    ((Component)_pcMsecPerUpdateAvg).Dispose();
+                    _pcMsecPerUpdateAvg.Dispose();
                     _pcMsecPerUpdateAvg = null;
                 }
                 if(_pcMsecPerUpdateAvgBase!=null)
                 {
                     _pcMsecPerUpdateAvgBase.RemoveInstance();
-                    ((Component)_pcMsecPerUpdateAvgBase).Dispose();
+                    _pcMsecPerUpdateAvgBase.Dispose();
                     _pcMsecPerUpdateAvgBase = null;
                 }
                 if(_pcMsecPerDeleteAvg!=null)
                 {
                     _pcMsecPerDeleteAvg.RemoveInstance();
-                    ((Component)_pcMsecPerDeleteAvg).Dispose();
+                    _pcMsecPerDeleteAvg.Dispose();
                     _pcMsecPerDeleteAvg = null;
                 }
                 if(_pcMsecPerDeleteAvgBase!=null)
                 {
                     _pcMsecPerDeleteAvgBase.RemoveInstance();
-                    ((Component)_pcMsecPerDeleteAvgBase).Dispose();
+                    _pcMsecPerDeleteAvgBase.Dispose();
                     _pcMsecPerDeleteAvgBase = null;
                 }
                 if (_pcRequestsPerSec != null)
                 {
                     _pcRequestsPerSec.RemoveInstance();
-                    ((Component)_pcRequestsPerSec).Dispose();
+                    _pcRequestsPerSec.Dispose();
                     _pcRequestsPerSec = null;
                 }
                 if(_pcTotalCommits!=null)
                 {
                     _pcTotalCommits.RemoveInstance();
-                    ((Component)_pcTotalCommits).Dispose();
+                    _pcTotalCommits.Dispose();
                     _pcTotalCommits = null;
                 }
                 if(_pcStateTransferPerSec!=null)
                 {
                     _pcStateTransferPerSec.RemoveInstance();
-                    ((Component)_pcStateTransferPerSec).Dispose();
+                    _pcStateTransferPerSec.Dispose();
                     _pcStateTransferPerSec = null;
                 }
                 if(_pcBucketsToSend!=null)
                 {
                     _pcBucketsToSend.RemoveInstance();
-                    ((Component)_pcBucketsToSend).Dispose();
+                    _pcBucketsToSend.Dispose();
                     _pcBucketsToSend = null;
                 }
                 if(_pcBucketsToReceive!=null)
                 {
                     _pcBucketsToReceive.RemoveInstance();
-                    ((Component)_pcBucketsToReceive).Dispose();
+                    _pcBucketsToReceive.Dispose();
                     _pcBucketsToReceive = null;
                 }
 

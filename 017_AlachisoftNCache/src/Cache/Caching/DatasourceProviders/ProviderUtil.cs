@@ -28,11 +28,11 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
             // Every section starts with a presence flag, so a reader must consume the flag before
             // any payload. Type 0 means no expiration. ExpireAfter goes out as TimeSpan ticks,
             // e.g. 5 minutes is 3,000,000,000 ticks.
-            if (((Runtime.Caching.ProviderItemBase)provider).Expiration.Type != 0)
+            if (provider.Expiration.Type != 0)
             {
                 writer.Write(true);
-                writer.Write((int)((Runtime.Caching.ProviderItemBase)provider).Expiration.Type);
-                writer.Write(((Runtime.Caching.ProviderItemBase)provider).Expiration.ExpireAfter.Ticks);
+                writer.Write((int)provider.Expiration.Type);
+                writer.Write(provider.Expiration.ExpireAfter.Ticks);
             }
             else
             {
@@ -44,11 +44,11 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
         {
             // The flag reflects ResyncItemOnExpiration. The option values and provider name follow
             // only when it is true.
-            if (((Runtime.Caching.ProviderItemBase)provider).ResyncItemOnExpiration)
+            if (provider.ResyncItemOnExpiration)
             {
                 writer.Write(true);
-                writer.Write(((Runtime.Caching.ProviderItemBase)provider).ResyncOptions.ResyncOnExpiration);
-                writer.Write(((Runtime.Caching.ProviderItemBase)provider).ResyncOptions.ProviderName);
+                writer.Write(provider.ResyncOptions.ResyncOnExpiration);
+                writer.Write(provider.ResyncOptions.ProviderName);
             }
             else
             {
@@ -58,10 +58,10 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
 
         public static void SerializeDependency(CompactWriter writer, ProviderItemBase provider)
         {
-            if (((Runtime.Caching.ProviderItemBase)provider).Dependency != null)
+            if (provider.Dependency != null)
             {
                 writer.Write(true);
-                SerializeDependencyDetails(((Runtime.Caching.ProviderItemBase)provider).Dependency, writer);
+                SerializeDependencyDetails(provider.Dependency, writer);
             }
             else
             {
@@ -73,10 +73,10 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
         {
             // Null and empty group names are both written as absent, so an empty group reads back
             // as no group.
-            if (!string.IsNullOrEmpty(((Runtime.Caching.ProviderItemBase)provider).Group))
+            if (!string.IsNullOrEmpty(provider.Group))
             {
                 writer.Write(true);
-                writer.WriteObject(((Runtime.Caching.ProviderItemBase)provider).Group);
+                writer.WriteObject(provider.Group);
             }
             else
             {
@@ -88,14 +88,14 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
         {
             // A null array writes false, while an empty array writes true followed by an empty
             // list. Only each tag's name is kept.
-            if (((Runtime.Caching.ProviderItemBase)provider).Tags != null)
+            if (provider.Tags != null)
             {
                 writer.Write(true);
 
                 List<string> tagList = new List<string>();
 
-                for (int i = 0; i < ((Runtime.Caching.ProviderItemBase)provider).Tags.Length; i++)
-                    tagList.Add(((Runtime.Caching.ProviderItemBase)provider).Tags[i].TagName);
+                for (int i = 0; i < provider.Tags.Length; i++)
+                    tagList.Add(provider.Tags[i].TagName);
 
                 SerializationUtility.SerializeList(tagList, writer);
             }
@@ -107,11 +107,11 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
 
         public static void SerializeNamedTags(CompactWriter writer, ProviderItemBase provider)
         {
-            if (((Runtime.Caching.ProviderItemBase)provider).NamedTags != null)
+            if (provider.NamedTags != null)
             {
                 writer.Write(true);
 
-                Runtime.Caching.NamedTagsDictionary namedTags = ((Runtime.Caching.ProviderItemBase)provider).NamedTags;
+                Runtime.Caching.NamedTagsDictionary namedTags = provider.NamedTags;
 
                 // The value list and the type information are written as two dictionaries in this
                 // order. DeserializeNamedTags reads them back in the same order.
@@ -129,11 +129,11 @@ namespace Alachisoft.NCache.Cache.Caching.DatasourceProviders
 
         public static void SerializeIsJavaReadThrough(CompactWriter writer, ProviderItemBase provider)
         {
-            if (((Runtime.Caching.ProviderItemBase)provider).IsJavaReadThrough)
+            if (provider.IsJavaReadThrough)
             {
                 writer.Write(true);
                 // When this branch runs, the value written after the flag is always true.
-                writer.Write(((Runtime.Caching.ProviderItemBase)provider).IsJavaReadThrough);
+                writer.Write(provider.IsJavaReadThrough);
             }
             else
             {

@@ -112,7 +112,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         {
             if (_statusLatch.IsAnyBitsSet(NodeStatus.Running)) return CacheNodeStatus.Running;
             if (_statusLatch.IsAnyBitsSet(NodeStatus.StateTxfr)) return CacheNodeStatus.StateTranfer;
-            if (_statusLatch.IsAnyBitsSet((byte)(NodeStatus.Initializing | NodeStatus.Joining))) return CacheNodeStatus.Initializing;
+            if (_statusLatch.IsAnyBitsSet(NodeStatus.Initializing | NodeStatus.Joining)) return CacheNodeStatus.Initializing;
             return CacheNodeStatus.NotRunning;
         }
 

@@ -533,10 +533,10 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                             if (index != -1)
                             {
                                 keysForCurrNode[jj] = keys[index];
-                                entriesForCurrNode[jj] = cacheEntries[index] as CacheEntry;
+                                entriesForCurrNode[jj] = cacheEntries[index];
                                 if (!cloneList.ContainsKey((string)keys[index]))
                                 {
-                                    cloneList.Add((string)keys[index], (CacheEntry)cacheEntries[index]);
+                                    cloneList.Add((string)keys[index], cacheEntries[index]);
                                 }
                                 jj++;
                             }

@@ -118,7 +118,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         allowRetry = false;
                         continue;
                     }
-                    throw new Alachisoft.NCache.Runtime.Exceptions.GeneralFailureException(e.Message, (Exception)e);
+                    throw new Alachisoft.NCache.Runtime.Exceptions.GeneralFailureException(e.Message, e);
                 }
                 catch (StateTransferException)
                 {
@@ -328,12 +328,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     {
                         UserBinaryObject userBinaryObject = (UserBinaryObject)value.Value;
                         opResponse.UserPayload = userBinaryObject.Data;
-                        valuePair[0] = (object)value.CloneWithoutValue();
+                        valuePair[0] = value.CloneWithoutValue();
                     }
                     else
                     {
                         opResponse.UserPayload = null;
-                        valuePair[0] = (object)value.Clone();
+                        valuePair[0] = value.Clone();
                     }
                     #region OPTIMIZED_MAINTANENCE_INDEXING
 
@@ -346,8 +346,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
                 }
                 valuePair[1] = lockId;
-                valuePair[2] = (object)DateTime.SpecifyKind(lockDate, DateTimeKind.Utc);
-                valuePair[3] = (object)version;
+                valuePair[2] = DateTime.SpecifyKind(lockDate, DateTimeKind.Utc);
+                valuePair[3] = version;
                 opResponse.SerializablePayload = valuePair;
                 return opResponse;
             }
@@ -624,7 +624,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                             allowRetry = false;
                             continue;
                         }
-                        throw new Alachisoft.NCache.Runtime.Exceptions.GeneralFailureException(e.Message, (Exception)e);
+                        throw new Alachisoft.NCache.Runtime.Exceptions.GeneralFailureException(e.Message, e);
                     }
 
                     catch (StateTransferException)

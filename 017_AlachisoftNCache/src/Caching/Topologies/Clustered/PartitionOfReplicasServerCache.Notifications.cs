@@ -218,7 +218,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             Address targetNode = null;
             string[] reqNodeKeys = null;
 
-            nodes = (Hashtable)GetTargetNodes(lstKeys);
+            nodes = GetTargetNodes(lstKeys);
             if (nodes != null && nodes.Count != 0)
             {
                 IDictionaryEnumerator ide = nodes.GetEnumerator();
@@ -343,7 +343,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             Address targetNode = null;
             string[] reqNodeKeys = null;
 
-            nodes = (Hashtable)GetTargetNodes(lstKeys);
+            nodes = GetTargetNodes(lstKeys);
             if (nodes != null && nodes.Count != 0)
             {
                 IDictionaryEnumerator ide = nodes.GetEnumerator();

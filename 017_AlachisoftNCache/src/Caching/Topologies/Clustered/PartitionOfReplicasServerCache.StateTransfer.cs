@@ -360,7 +360,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 if (Context.NCacheLog.IsInfoEnabled) Context.NCacheLog.Info("PorServer.DetermineClusterStatus", "going to determine cluster status");
                 Function func = new Function((byte)OpCodes.PresenceAnnouncement, null);
-                RspList rsps = Cluster.Multicast(Cluster.Servers, func, (byte)2, false);
+                RspList rsps = Cluster.Multicast(Cluster.Servers, func, 2, false);
 
                 for (int i = 0; i < rsps.size(); i++)
                 {
@@ -368,7 +368,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     NodeInfo info = rsp.Value as NodeInfo;
                     // Responses that carry no NodeInfo are skipped.
                     if (info != null)
-                        handlePresenceAnnouncement(rsp.Sender as Address, info);
+                        handlePresenceAnnouncement(rsp.Sender, info);
                 }
             }
             catch (System.NullReferenceException e)
@@ -572,7 +572,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                             reqArgs[0] = indexKeys.ToArray();
                             reqArgs[1] = operationContext;
                             Function func = new Function((byte)OpCodes.UpdateAsyncIndex, reqArgs);
-                            Cluster.SendMessage(otherReplica, func, (byte)2, false, Alachisoft.NCache.Common.Enum.Priority.High);
+                            Cluster.SendMessage(otherReplica, func, 2, false, Alachisoft.NCache.Common.Enum.Priority.High);
 
                         }
                     }
@@ -593,7 +593,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         reqArgs[0] = key;
                         reqArgs[1] = operationContext;
                         Function func = new Function((byte)OpCodes.UpdateAsyncIndex, reqArgs);
-                        Cluster.SendMessage(otherReplica, func, (byte)2, false, Alachisoft.NCache.Common.Enum.Priority.High);
+                        Cluster.SendMessage(otherReplica, func, 2, false, Alachisoft.NCache.Common.Enum.Priority.High);
                     }
                 }
             }
@@ -681,7 +681,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             // Stats are published before waiting, and the call then blocks until the node is
             // Initializing or Running.
             PublishStats(false);
-            _statusLatch.WaitForAny((byte)(NodeStatus.Initializing | NodeStatus.Running));
+            _statusLatch.WaitForAny(NodeStatus.Initializing | NodeStatus.Running);
         }
 
         public override void ClientDisconnected(string client, bool isInproc)

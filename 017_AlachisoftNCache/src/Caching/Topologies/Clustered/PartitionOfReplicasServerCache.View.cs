@@ -402,7 +402,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
         /// <summary>The buckets are here: the member serves them and the view is complete.</summary>
         internal override void EndStateTransfer(object result)
         {
-            _statusLatch.SetStatusBit(NodeStatus.Running, (byte)(NodeStatus.Initializing | NodeStatus.StateTxfr));
+            _statusLatch.SetStatusBit(NodeStatus.Running, NodeStatus.Initializing | NodeStatus.StateTxfr);
             Cluster.MarkClusterStateTransferCompleted();
             UpdateCacheStatistics();
         }

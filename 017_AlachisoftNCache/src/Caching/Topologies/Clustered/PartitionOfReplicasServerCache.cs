@@ -747,7 +747,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             {
                 object[] parameters = operand as object[];
 
-                return _internalCache.GetEntryAttributeValues((object)parameters[0], (List<string>)parameters[1], parameters[2] as OperationContext);
+                return _internalCache.GetEntryAttributeValues(parameters[0], (List<string>)parameters[1], parameters[2] as OperationContext);
             }
             catch (System.Exception)
             {

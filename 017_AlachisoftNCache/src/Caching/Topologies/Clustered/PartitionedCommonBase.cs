@@ -2689,7 +2689,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                 args[1] = version;
                 args[2] = clientID;
                 args[3] = payload;
-                Function func = new Function((int)opcode, args);
+                Function func = new Function(opcode, args);
                 response = this.Cluster.SendMessage(destination, func, (byte)ResponseType.Get, Alachisoft.NCache.Common.Enum.Priority.Normal) as List<byte[]>;
             }
             catch (SuspectedException suspectedException)

@@ -1307,7 +1307,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 }
                 else if (operationResult?.OperationStatus == OperationResult.Status.RetryOperation)
                 {
-                    WriteOperation writeOperation = (WriteOperation)operationResult.Operation;
+                    WriteOperation writeOperation = operationResult.Operation;
                     if (writeOperation != null)
                     {
                         DSWriteOperation dsWriteOperation = new DSWriteOperation(_context, writeOperation.Key, entryClone, opCode, ClientCacheWriteThru, null);
@@ -1357,13 +1357,13 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                     if (!_context.InProc || _context.InMemoryDataFormat != DataFormat.Object)
                     {
                         //copy the flags...
-                        if (ccItem.Flags.IsAnyBitSet((byte)128))
+                        if (ccItem.Flags.IsAnyBitSet(128))
                         {
-                            flag.SetBit((byte)128);
+                            flag.SetBit(128);
                         }
-                        if (ccItem.Flags.IsAnyBitSet((byte)32))
+                        if (ccItem.Flags.IsAnyBitSet(32))
                         {
-                            flag.SetBit((byte)32);
+                            flag.SetBit(32);
                         }
                         // encrypt, ccItem.Value is byte[]
                         if (ccItem != null && ccItem.Value != null && !_context.InProc)
@@ -1393,7 +1393,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                 {
                     byte[] buffer = (data as UserBinaryObject).GetFullObject();
                     // Decompression happens first, reversing the order used in GetClientData.
-                    if (flag.IsAnyBitSet((byte)2))
+                    if (flag.IsAnyBitSet(2))
                     {
                         buffer = CompressionUtil.Decompress(buffer, flag);
                     }

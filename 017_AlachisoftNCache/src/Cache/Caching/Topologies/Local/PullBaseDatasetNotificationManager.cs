@@ -348,7 +348,7 @@ namespace Alachisoft.NCache.Cache.Caching.Topologies.Local
             ClusteredList<string> result = new ClusteredList<string>();
             List<string> emptiedKeys = new List<string>();
             
-            IDictionaryEnumerator ide = (IDictionaryEnumerator)keysList.GetEnumerator();
+            IDictionaryEnumerator ide = keysList.GetEnumerator();
             while (ide.MoveNext())
             {
                 string key = ide.Key as string;
@@ -393,7 +393,7 @@ namespace Alachisoft.NCache.Cache.Caching.Topologies.Local
             try
             {
                 //number of interval after which client cache last poll time should be checked
-                float maxIntervalCountToCheckLastDeadclientTime = (float)_deadClientInterval / (float)_pollRequestInterval;
+                float maxIntervalCountToCheckLastDeadclientTime = _deadClientInterval / (float)_pollRequestInterval;
 
                 HPTime lastDeadClientTimeCheck = HPTime.Now;
 

@@ -517,7 +517,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                     {
                         writeBehindEntry = entry.DeepClone(Context.TransactionalPoolManager, false);
 
-                        ((CacheEntry)writeBehindEntry).ProviderName = providerName;
+                        writeBehindEntry.ProviderName = providerName;
 
 
                         if (notification != null)
@@ -525,12 +525,12 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                             // If the entry already has notifications, only its write-behind
                             // completion callback is replaced, so its other callbacks are kept;
                             // otherwise the caller's notifications are attached as a whole.
-                            if (((CacheEntry)writeBehindEntry).Notifications != null)
+                            if (writeBehindEntry.Notifications != null)
                             {
-                                ((CacheEntry)writeBehindEntry).Notifications.WriteBehindOperationCompletedCallback = notification.WriteBehindOperationCompletedCallback;
+                                writeBehindEntry.Notifications.WriteBehindOperationCompletedCallback = notification.WriteBehindOperationCompletedCallback;
                             }
                             else
-                                ((CacheEntry)writeBehindEntry).Notifications = notification;
+                                writeBehindEntry.Notifications = notification;
 
 
                         }

@@ -40,7 +40,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
             {
                 var adjacentEntryKey = $"{Key}${_adjacentElementId}";
 
-                var existingEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, adjacentEntryKey, itemsToStore, out StoreOperationType operationType) as ListEntryValue;
+                var existingEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, adjacentEntryKey, itemsToStore, out StoreOperationType operationType);
                 ListEntryValue existingNextEntry = null;
                 StoreOperationType nextOperationType = default(StoreOperationType);
                 // The adjacent element's old successor becomes the successor of the inserted run;
@@ -51,7 +51,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
                 {
                     // The successor is loaded before the adjacent element's link is overwritten,
                     // since it is found through that link.
-                    existingNextEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, lastElementKey, itemsToStore, out nextOperationType) as ListEntryValue;
+                    existingNextEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, lastElementKey, itemsToStore, out nextOperationType);
                 }
                 if (existingEntry != null)
                 {

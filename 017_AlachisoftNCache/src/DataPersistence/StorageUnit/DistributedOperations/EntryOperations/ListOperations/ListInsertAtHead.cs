@@ -26,7 +26,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
             if (_adjacentElementId != int.MinValue)
             {
                 var key = $"{Key}${_adjacentElementId}";
-                var value = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, key, itemsToStore, out var operationType) as ListEntryValue;
+                var value = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, key, itemsToStore, out var operationType);
 
                 if (value != null)
                 {

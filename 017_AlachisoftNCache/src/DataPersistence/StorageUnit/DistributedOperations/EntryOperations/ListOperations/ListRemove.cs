@@ -22,14 +22,14 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
             foreach (var item in _keys)
             {
                 var itemKey = item as string;
-                var value = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, itemKey, itemsToStore) as ListEntryValue;
+                var value = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, itemKey, itemsToStore);
 
                 if (value != null)
                 {
                     var previousKey = value.PreviousElementKey;
                     if (previousKey != null)
                     {
-                        var previousValue = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, previousKey, itemsToStore, out var operationType) as ListEntryValue;
+                        var previousValue = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, previousKey, itemsToStore, out var operationType);
                         if (previousValue != null)
                         {
                             previousValue.NextElementKey = value.NextElementKey;
@@ -41,7 +41,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
                     var nextKey = value.NextElementKey;
                     if (nextKey != null)
                     {
-                        var nextValue = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, nextKey, itemsToStore, out var storeOperationType) as ListEntryValue;
+                        var nextValue = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, nextKey, itemsToStore, out var storeOperationType);
                         if (nextValue != null)
                         {
                             nextValue.PreviousElementKey = value.PreviousElementKey;

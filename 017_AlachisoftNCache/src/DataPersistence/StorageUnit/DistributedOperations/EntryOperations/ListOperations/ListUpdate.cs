@@ -24,7 +24,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
                 foreach (DictionaryEntry item in _storageEntries)
                 {
                     var itemKey = item.Key as string;
-                    var value = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, itemKey, itemsToStore, out var operationType) as ListEntryValue;
+                    var value = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, itemKey, itemsToStore, out var operationType);
 
                     if(value != null)
                     {

@@ -37,13 +37,13 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
                 var itemKey = entryKey as string;
                 // Loads from the pending batch or the cache, so an element enqueued earlier in the
                 // same batch is found too. Keys that resolve to nothing are skipped.
-                var currentEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, itemKey, itemsToStore) as ListEntryValue;
+                var currentEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, itemKey, itemsToStore);
 
                 if (currentEntry != null)
                 {
                     if (currentEntry.NextElementKey != null)
                     {
-                        var adjacentEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, currentEntry.NextElementKey, itemsToStore, out StoreOperationType adjacentEntryOperationType) as ListEntryValue;
+                        var adjacentEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, currentEntry.NextElementKey, itemsToStore, out StoreOperationType adjacentEntryOperationType);
 
                         if (adjacentEntry != null)
                         {

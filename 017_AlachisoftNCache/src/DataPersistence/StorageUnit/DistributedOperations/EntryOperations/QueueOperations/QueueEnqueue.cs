@@ -37,7 +37,7 @@ namespace Alachisoft.NCache.DataPersistence.StorageUnit.DistributedOperations.En
             {
                 var adjacentEntryKey = $"{Key}${_adjacentElementId}";
 
-                var existingEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, adjacentEntryKey, itemsToStore, out StoreOperationType operationType) as ListEntryValue;
+                var existingEntry = PersistenceStoreUtil.LoadItem(cacheHandler, BucketId, adjacentEntryKey, itemsToStore, out StoreOperationType operationType);
 
                 if (existingEntry != null)
                 {
