@@ -26,9 +26,7 @@ namespace Alachisoft.NCache.DataPersistence.Serialization
                 throw new ArgumentNullException(nameof(data));
 
             // Declared as object, so the stored text names its type and reads back as it was.
-            var retJson = JsonConvert.SerializeObject(data, typeof(object), _jsonSerializerSettings);
-
-            return retJson;
+            return JsonConvert.SerializeObject(data, typeof(object), _jsonSerializerSettings);
         }
 
         public static object DeserializeData(string json)
@@ -36,9 +34,7 @@ namespace Alachisoft.NCache.DataPersistence.Serialization
             if (String.IsNullOrEmpty(json))
                 return null;
 
-            var obj = JsonConvert.DeserializeObject(json, _jsonSerializerSettings);
-
-            return obj;
+            return JsonConvert.DeserializeObject(json, _jsonSerializerSettings);
         }
 
         public static T DeserializeData<T>(string json)
@@ -46,9 +42,7 @@ namespace Alachisoft.NCache.DataPersistence.Serialization
             if (String.IsNullOrEmpty(json))
                 return default(T);
 
-            var returnValue = JsonConvert.DeserializeObject<T>(json, _jsonSerializerSettings);
-
-            return returnValue;
+            return JsonConvert.DeserializeObject<T>(json, _jsonSerializerSettings);
         }
     }
 }

@@ -52,9 +52,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             try
             {
                 // The key set is gathered using the cluster timeout, converted to int.
-                IEnumerator ie = MiscUtil.GetKeyset(_internalCache, Convert.ToInt32(this.Cluster.Timeout));
-
-                return ie;
+                return MiscUtil.GetKeyset(_internalCache, Convert.ToInt32(this.Cluster.Timeout));
             }
             catch (Exception e)
             {

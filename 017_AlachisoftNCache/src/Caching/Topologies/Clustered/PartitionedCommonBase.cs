@@ -392,9 +392,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
             _statusLatch.WaitForAny(NodeStatus.Initializing | NodeStatus.Running);
             if (_internalCache == null) throw new InvalidOperationException();
 
-            bool response = _internalCache.AssignPendingEventMessages(numberOfMessages);
-
-            return response;
+            return _internalCache.AssignPendingEventMessages(numberOfMessages);
         }
 
         public override void PerformAutoAckOfEventMessages(TopicWiseAutoAckMessages bulkAutoAckEventMessages)

@@ -479,9 +479,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                             // the fix-ups above take effect here.
                             _bucketsOwnershipMap = calcOwnerShipMap;
                             _POTeamBucketsOwnershipMap = POTeamConvertOwnershitMap(_bucketsOwnershipMap);
-                            DistributionMaps distMaps = new DistributionMaps(oldCalcHashMap, _bucketsOwnershipMap);
-
-                            return distMaps;
+                            return new DistributionMaps(oldCalcHashMap, _bucketsOwnershipMap);
                             #endregion
 
                         }
