@@ -879,11 +879,11 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
 
                 if (_partitionNodesInfo != null)
                 {
-                    IDictionaryEnumerator tmp = _partitionNodesInfo.GetEnumerator();
-                    while (tmp.MoveNext())
+                    IDictionaryEnumerator partitions = _partitionNodesInfo.GetEnumerator();
+                    while (partitions.MoveNext())
                     {
-                        string subGroup = tmp.Key as string;
-                        nodes = tmp.Value as ArrayList;
+                        string subGroup = partitions.Key as string;
+                        nodes = partitions.Value as ArrayList;
 
                         if (nodes != null)
                         {

@@ -1006,7 +1006,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             //Set the version to the version returned from resync
             if (result != null)
             {
-                UInt64 tmp = result.Version;
+                UInt64 resyncedVersion = result.Version;
                 // A version mismatch drops the entry, but the out version is still set to the
                 // version that was found.
                 if (accessType == LockAccessType.MATCH_VERSION)
@@ -1017,7 +1017,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                         result = null;
                     }
                 }
-                version = tmp;
+                version = resyncedVersion;
             }
             // Lock handling needs the provider. Without one, the entry is returned with no lock
             // check.
@@ -1100,7 +1100,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
             //Set the version to the version returned from resync
             if (result != null)
             {
-                UInt64 tmp = result.Version;
+                UInt64 resyncedVersion = result.Version;
                 if (accessType == LockAccessType.MATCH_VERSION)
                 {
                     if (version != result.Version)
@@ -1114,7 +1114,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Local
                         }
                     }
                 }
-                version = tmp;
+                version = resyncedVersion;
             }
             if (result != null)
             {
