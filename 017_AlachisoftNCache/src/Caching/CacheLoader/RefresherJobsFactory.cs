@@ -324,26 +324,26 @@ namespace Alachisoft.NCache.Caching.CacheLoader
 
             if (!willJobRunWithinDay.Item1)
             {
-                ScheduleExpression expression1 = ParseExpression(job.ScheduleExpression, job.Name, job.ScheduleOption).First();
-                if (expression1 != null)
+                ScheduleExpression expression = ParseExpression(job.ScheduleExpression, job.Name, job.ScheduleOption).First();
+                if (expression != null)
                 {
                     // Hour and minute are added to local midnight, e.g. 2:30 gives today 02:30
                     // local time.
-                    var s = DateTime.Today.AddHours(expression1.Hours).AddMinutes(expression1.Minutes);
+                    var startAt = DateTime.Today.AddHours(expression.Hours).AddMinutes(expression.Minutes);
 
-                    if (s >= DateTime.Now)
+                    if (startAt >= DateTime.Now)
                     {
-                        ITrigger todaysTrigger = TriggerBuilder.Create().StartAt(s).ForJob(job.Name).Build();
+                        ITrigger todaysTrigger = TriggerBuilder.Create().StartAt(startAt).ForJob(job.Name).Build();
                         _scheduler.ScheduleJob(todaysTrigger);
                     }
 
                     else
                     {
-                        s = DateTime.Today.AddDays(1).AddHours(expression1.Hours).AddMinutes(expression1.Minutes);
-                        ITrigger tomorrowTrigger = TriggerBuilder.Create().StartAt(s).ForJob(job.Name).Build();
+                        startAt = DateTime.Today.AddDays(1).AddHours(expression.Hours).AddMinutes(expression.Minutes);
+                        ITrigger tomorrowTrigger = TriggerBuilder.Create().StartAt(startAt).ForJob(job.Name).Build();
                         _scheduler.ScheduleJob(tomorrowTrigger);
                     }
-                    scheduleNextDailyJobMessage = $"Refresher for the dataset '{job.Name}' is scheduled to run at: {s.ToLocalTime():dd/MM/yyyy HH:mm}.";
+                    scheduleNextDailyJobMessage = $"Refresher for the dataset '{job.Name}' is scheduled to run at: {startAt.ToLocalTime():dd/MM/yyyy HH:mm}.";
                 }
             }
             return scheduleNextDailyJobMessage;

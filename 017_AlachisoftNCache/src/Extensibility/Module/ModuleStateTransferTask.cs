@@ -479,11 +479,11 @@ namespace Alachisoft.NCache.Extensibility.Module
                         }
 
                         // now start combining the lists
-                        IEnumerator run2 = newbuckets.GetEnumerator();
+                        IEnumerator newBucketEnumerator = newbuckets.GetEnumerator();
 
-                        while (run2.MoveNext())
+                        while (newBucketEnumerator.MoveNext())
                         {
-                            HashMapBucket bucket = run2.Current as HashMapBucket;
+                            HashMapBucket bucket = newBucketEnumerator.Current as HashMapBucket;
 
                             // Only buckets held here temporarily while another node is still their
                             // permanent owner are pulled. They are grouped into one pack per

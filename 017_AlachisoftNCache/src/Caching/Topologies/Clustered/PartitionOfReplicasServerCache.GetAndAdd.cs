@@ -271,8 +271,8 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                         ArrayList altered = null;
                         while (enumerator.MoveNext())
                         {
-                            var value1 = enumerator.Value as CacheEntry;
-                            if (value1 != null)
+                            var entry = enumerator.Value as CacheEntry;
+                            if (entry != null)
                             {
                                 // The list is created only when a hit is found, so a batch with no
                                 // hits needs no index update.
@@ -282,7 +282,7 @@ namespace Alachisoft.NCache.Caching.Topologies.Clustered
                                 // Only hits are counted in a bulk get. Misses are not counted.
                                 _stats.BumpHitCount();
 
-                                if (value1.ExpirationHint != null && value1.ExpirationHint.IsVariant)
+                                if (entry.ExpirationHint != null && entry.ExpirationHint.IsVariant)
                                 {
                                     altered.Add(enumerator.Key);
                                 }
