@@ -110,9 +110,18 @@ namespace Alachisoft.NCache.Tests.Management
                 Assert.Equal(size, server.GetNewConfiguration(ManagementServiceFixture.CacheName).CacheSettings.Storage.Size);
 
                 Assert.True(server.RegisterCache("addedCache", config, "", false));
-                Assert.True(server.IsCacheRegistered("addedCache"));
-                Assert.False(server.IsRunning("addedCache"));
-                Assert.Equal(2, CacheConfigManager.GetConfiguredCaches().Length);
+                try
+                {
+                    Assert.True(server.IsCacheRegistered("addedCache"));
+                    Assert.False(server.IsRunning("addedCache"));
+                    Assert.Equal(2, CacheConfigManager.GetConfiguredCaches().Length);
+                }
+                finally
+                {
+                    // The added cache is a copy of the fixture cache's configuration; left registered, it takes the
+                    // fixture cache's place in the web manager's list of the same node.
+                    server.UnregisterCache("addedCache", "", null, null, false, false, false);
+                }
             }
         }
 
