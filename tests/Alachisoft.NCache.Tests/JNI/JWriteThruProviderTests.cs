@@ -1,8 +1,10 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using Alachisoft.NCache.JNIBridge.JavaWrappers;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.DatasourceProviders;
+using Alachisoft.NCache.Runtime.Dependencies;
 using Xunit;
 
 namespace Alachisoft.NCache.Tests.JNI
@@ -51,6 +53,19 @@ namespace Alachisoft.NCache.Tests.JNI
             {
                 CultureInfo.CurrentCulture = culture;
             }
+        }
+
+        [Fact]
+        public void OracleDependencyParameterValueReachesJava()
+        {
+            using IWriteThruProvider provider = new JWriteThruProvider("test.RejectingWriteThru", "books");
+            provider.Init(null, "books");
+            var parameters = new Dictionary<string, OracleCmdParams> { [":id"] = new OracleCmdParams { Type = OracleCmdParamsType.Int32, Value = 5 } };
+            var item = new ProviderCacheItem("row-5") { Dependency = new OracleCacheDependency("conn", "select id from books where id = :id", OracleCommandType.Text, parameters) };
+
+            OperationResult result = provider.WriteToDataSource(new WriteOperation("isbn-5", item, WriteOperationType.Add, 0));
+
+            Assert.Equal("5", ((OracleCacheDependency)result.Operation.ProviderItem.Dependency).CommandParams[":id"].Value);
         }
     }
 }

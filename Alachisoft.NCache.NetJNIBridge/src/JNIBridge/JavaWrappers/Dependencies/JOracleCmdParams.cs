@@ -66,12 +66,12 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
     }
 
     /// <summary>
-    /// Only values that are already Java objects are passed on; any other .NET value becomes null
-    /// on the Java side.
+    /// A Java object or null is passed on as it is; any other .NET value is sent as its invariant
+    /// text, the Java string that GetValue's readers take back.
     /// </summary>
     public void SetValue(object value)
     {
-      _setValue.CallObject(this, value as Net.JObject);
+      _setValue.CallObject(this, value == null || value is Net.JObject ? value : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
     }
   }
 }

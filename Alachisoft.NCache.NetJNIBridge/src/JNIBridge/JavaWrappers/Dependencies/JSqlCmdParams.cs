@@ -191,11 +191,11 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
     }
 
     /// <summary>
-    /// A value that is not already a Java object is sent as null.
+    /// A value that is not already a Java object or null is sent as its invariant text.
     /// </summary>
     public void SetValue(object value)
     {
-      _setValue.CallObject(this, value as Net.JObject);
+      _setValue.CallObject(this, value == null || value is Net.JObject ? value : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
     }
 
     public void SetSize(int size)
@@ -244,7 +244,7 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Dependencies
 
     public void SetSqlValue(object value)
     {
-      _setSqlValue.CallVoid(this, value as Net.JObject);
+      _setSqlValue.CallVoid(this, value == null || value is Net.JObject ? value : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
     }
 
     public void SetTypeName(String typeName)
