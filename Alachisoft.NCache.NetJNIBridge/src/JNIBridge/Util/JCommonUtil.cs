@@ -75,8 +75,7 @@ namespace Alachisoft.NCache.JNIBridge.Util
         }
 
         /// <summary>
-        /// The Java method is called twice. The second call receives the object that the first call
-        /// returned, and a null from the first call is passed on as is.
+        /// The Java method is called once, on the given object; a null result is returned as null.
         /// </summary>
         public static String GetProviderType(JObject jObject)
         {
