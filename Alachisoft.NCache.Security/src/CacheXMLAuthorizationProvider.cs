@@ -124,7 +124,7 @@ namespace Alachisoft.NCache.Security
             catch (Exception ex)
             {
                 Configuration = Configuration ?? new SecurityConfig();
-                Configuration.Enabled = false;
+                if (!File.Exists(c_configFileName)) Configuration.Enabled = false;
             }
         }
         private static void LoadXml()

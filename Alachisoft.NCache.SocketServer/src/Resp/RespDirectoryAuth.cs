@@ -25,7 +25,8 @@ namespace Alachisoft.NCache.SocketServer.Resp
 
         private static bool ReadEnabled()
         {
-            // A missing or unreadable security configuration means security is off.
+            // A missing security configuration means security is off; an unreadable one keeps the
+            // settings read before it, and is off when none were.
             try
             {
                 CacheXMLAuthorizationProvider.LoadSecurity();

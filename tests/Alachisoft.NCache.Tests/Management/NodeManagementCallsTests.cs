@@ -184,6 +184,27 @@ namespace Alachisoft.NCache.Tests.Management
         }
 
         [Fact]
+        public void AnUnreadableSecurityConfigurationKeepsTheNodesSecurityOn()
+        {
+            string security = Path.Combine(_fixture.Dir, "config", "security.ncconf");
+            using (ICacheServer server = Connect())
+            {
+                File.WriteAllText(security, "<configuration><cache-security enabled=\"True\"><ldap host=\"127.0.0.1\" port=\"3890\"/></cache-security></configuration>");
+                try
+                {
+                    Assert.True(server.IsSecurityEnabled());
+                    File.WriteAllText(security, "<configuration><cache-security enabled=\"True\">");
+                    Assert.True(server.IsSecurityEnabled());
+                }
+                finally
+                {
+                    File.Delete(security);
+                }
+                Assert.False(server.IsSecurityEnabled());
+            }
+        }
+
+        [Fact]
         public void LogFilesAreListedAndReadInTheLogFolderOnly()
         {
             string logs = Path.Combine(_fixture.Dir, "log-files");
