@@ -72,7 +72,7 @@ namespace Alachisoft.NCache.Security
                     idList.Add(user.Id.ToString().ToLower());
                 }
                 // Authorized , if user is logged in as administrator.                
-                return idList.Any(id => context.ToLower().Contains(id.ToLower()));
+                return idList.Any(id => context.ToLower() == id.ToLower());
             }
 
             return false;

@@ -10,6 +10,7 @@ using Alachisoft.NCache.Management;
 using Alachisoft.NCache.Management.ServiceControl;
 using Alachisoft.NCache.Management.Util;
 using Alachisoft.NCache.Runtime.Exceptions;
+using Alachisoft.NCache.Security;
 using Alachisoft.NCache.Tests.Cache;
 using Xunit;
 using NewDom = Alachisoft.NCache.Config.NewDom;
@@ -201,6 +202,23 @@ namespace Alachisoft.NCache.Tests.Management
                     File.Delete(security);
                 }
                 Assert.False(server.IsSecurityEnabled());
+            }
+        }
+
+        [Fact]
+        public void OnlyAnAdministratorOfTheNodeIsAuthorizedAsOne()
+        {
+            SecurityConfig loaded = CacheXMLAuthorizationProvider.Configuration;
+            CacheXMLAuthorizationProvider.Configuration = new SecurityConfig { Enabled = true, Administrator = new Administrators { Users = new[] { new User("al", "cn=al,dc=example,dc=com") } } };
+            try
+            {
+                var provider = new CacheXMLAuthorizationProvider();
+                Assert.True(provider.AuthorizeNode(null, "Al"));
+                Assert.False(provider.AuthorizeNode(null, "alice"));
+            }
+            finally
+            {
+                CacheXMLAuthorizationProvider.Configuration = loaded;
             }
         }
 
