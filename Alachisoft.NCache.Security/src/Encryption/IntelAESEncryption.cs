@@ -198,7 +198,7 @@ namespace Alachisoft.NCache.Security.Encryption
                 {
                     _pKeyHandle = IntPtr.Zero;
                 }
-                return Encrypt(data, keyNotUsed);
+                return ReTryEncrypt(data, keyNotUsed);
             }
         }
 
@@ -260,7 +260,7 @@ namespace Alachisoft.NCache.Security.Encryption
                 {
                     _pKeyHandle = IntPtr.Zero;
                 }
-                return Decrypt(data, keyNotUsed);
+                return ReTryDecrypt(data, keyNotUsed);
             }
         }
 
@@ -340,7 +340,7 @@ namespace Alachisoft.NCache.Security.Encryption
                     _pKeyHandle = IntPtr.Zero;
                 }
 
-                return ReTryEncrypt(data, keyNotUsed);
+                throw;
             }
 
         }
@@ -394,7 +394,7 @@ namespace Alachisoft.NCache.Security.Encryption
                 {
                     _pKeyHandle = IntPtr.Zero;
                 }
-                return ReTryDecrypt(data, keyNotUsed);
+                throw;
             }
 
         }
