@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Alachisoft.NCache.PremiseProvider.Utility;
 using Microsoft.AspNetCore.Http;
 using Xunit;
+using TypeInfo = Alachisoft.NCache.Common.AssemblyBrowser.TypeInfo;
 
 namespace Alachisoft.NCache.Tests.PremiseProvider
 {
@@ -33,6 +36,24 @@ namespace Alachisoft.NCache.Tests.PremiseProvider
             var error = Assert.Throws<Exception>(() => Helper.ExtractFile(Upload("providers.jar", new byte[] { 0x50, 0x4B, 5, 6 }), "IReadThruProvider", "upload-" + Guid.NewGuid().ToString("N")));
 
             Assert.Contains("only accepts DLL files", error.Message);
+        }
+
+        /// <summary>Two requests keep and read the type info of one upload at the same time; each reads back what was kept.</summary>
+        [Fact]
+        public void TypeInfoKeptAndReadByTwoRequestsAtOnceIsReadBack()
+        {
+            string id = "upload-" + Guid.NewGuid().ToString("N");
+            var types = new Dictionary<string, TypeInfo>();
+            void Request()
+            {
+                for (int i = 0; i < 100000; i++)
+                {
+                    Helper.AddCacheObject(id, types);
+                    Assert.Same(types, Helper.GetTypeInfo(id));
+                }
+            }
+
+            Task.WaitAll(Task.Run(Request), Task.Run(Request));
         }
     }
 }

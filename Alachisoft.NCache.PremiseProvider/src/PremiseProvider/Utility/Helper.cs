@@ -67,17 +67,20 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         private static readonly NodeManager _nodeManager = NodeManager.Instance;
         /// <summary>
         /// Stores a value under the id with "typeInfo" appended, replacing any earlier entry. The
-        /// store is a plain Dictionary, so concurrent requests are not synchronized here.
+        /// store is a plain Dictionary, so each access takes its lock for concurrent requests.
         /// </summary>
         public static void AddCacheObject(string id, object value)
         {
             id += "typeInfo";
-            if (sessionStore.ContainsKey(id))
+            lock (sessionStore)
             {
-                sessionStore.Remove(id);
-            }
+                if (sessionStore.ContainsKey(id))
+                {
+                    sessionStore.Remove(id);
+                }
 
-            sessionStore.Add(id, value);
+                sessionStore.Add(id, value);
+            }
         }
 
         // Helper method to map BridgeStatus.Status to a string
@@ -149,7 +152,10 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         public static bool ContainTypeInfo(string id)
         {
             id += "typeInfo";
-            return sessionStore.ContainsKey(id);
+            lock (sessionStore)
+            {
+                return sessionStore.ContainsKey(id);
+            }
         }
 
         public static object DeSerialize(byte[] bytes)
@@ -524,9 +530,12 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         {
             Dictionary<string, Alachisoft.NCache.Config.Dom.Type> typeInfo = null;
             id += "typeInfo";
-            if (sessionStore.ContainsKey(id))
+            lock (sessionStore)
             {
-                typeInfo = sessionStore[id] as Dictionary<string, Alachisoft.NCache.Config.Dom.Type>;
+                if (sessionStore.ContainsKey(id))
+                {
+                    typeInfo = sessionStore[id] as Dictionary<string, Alachisoft.NCache.Config.Dom.Type>;
+                }
             }
 
             return typeInfo;
@@ -550,9 +559,12 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         {
             Dictionary<string, TypeInfo> typeInfo = null;
             id += "typeInfo";
-            if (sessionStore.ContainsKey(id))
+            lock (sessionStore)
             {
-                typeInfo = sessionStore[id] as Dictionary<string, TypeInfo>;
+                if (sessionStore.ContainsKey(id))
+                {
+                    typeInfo = sessionStore[id] as Dictionary<string, TypeInfo>;
+                }
             }
 
             return typeInfo;
@@ -561,8 +573,11 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         public static Dictionary<string, List<Fields>> GetJavaTypeInfo(string id)
         {
             id += "typeInfo";
-            if (sessionStore.ContainsKey(id))
-                return sessionStore[id] as Dictionary<string, System.Collections.Generic.List<Fields>>;
+            lock (sessionStore)
+            {
+                if (sessionStore.ContainsKey(id))
+                    return sessionStore[id] as Dictionary<string, System.Collections.Generic.List<Fields>>;
+            }
             return null;
         }
         public static string GetUniqueProviderName(string storeName)
@@ -578,9 +593,12 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         {
             T obj = default(T);
             id += "typeInfo";
-            if (sessionStore.ContainsKey(id))
+            lock (sessionStore)
             {
-                obj = (T)sessionStore[id];
+                if (sessionStore.ContainsKey(id))
+                {
+                    obj = (T)sessionStore[id];
+                }
             }
 
             return obj;
@@ -642,7 +660,10 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
         /// </summary>
         public static void RemoveTypeInfo(string id)
         {
-            sessionStore.Remove(id);
+            lock (sessionStore)
+            {
+                sessionStore.Remove(id);
+            }
         }
 
         public static byte[] Serialize(object value)
@@ -955,7 +976,10 @@ namespace Alachisoft.NCache.PremiseProvider.Utility
 
         public static void ClearSessionEntries()
         {
-            sessionStore.Clear();
+            lock (sessionStore)
+            {
+                sessionStore.Clear();
+            }
         }
 
 
