@@ -33,7 +33,7 @@ namespace Alachisoft.NCache.PremiseProvider
 
         public CacheNode CacheNode
         {
-            get { return _cacheNodes.Values.GetEnumerator().Current;}
+            get { return _cacheNodes.Values.FirstOrDefault();}
         }
         private NodeManager()
         {

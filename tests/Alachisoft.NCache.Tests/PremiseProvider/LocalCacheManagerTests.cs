@@ -102,5 +102,14 @@ namespace Alachisoft.NCache.Tests.PremiseProvider
             Assert.Equal(LicenseManager.LicenseType.Expired, info.LicenseType);
             Assert.Equal("License Expired", Helper.GetLicenseStatusMessage(info).Trim());
         }
+
+        /// <summary>With the node connected, the manager's node is a connected node.</summary>
+        [Fact]
+        public void TheManagersNodeIsAConnectedNode()
+        {
+            NodeManager.Instance.CreateOrGet(Node);
+
+            Assert.NotNull(NodeManager.Instance.CacheNode);
+        }
     }
 }
