@@ -126,6 +126,38 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
+        /// <summary>A client node whose cache has no security section takes the security posted from the details page with no user and GMSA off.</summary>
+        [Fact]
+        public async Task ClientNodeSecurityWithNoUserAndGmsaOffIsApplied()
+        {
+            string name = AddClusteredCache();
+            using var server = new NCacheRPCService("").GetCacheServer(new TimeSpan(0, 0, 30), true);
+            server.UpdateClientConfiguration(name, new ClientConfiguration
+            {
+                NodeConfiguration = new NodeConfiguration { ServerPort = 9800, ConnectionTimeout = 5, ConnectionRetries = 3, RetryInterval = 1, RequestTimeout = 90 },
+                CacheConfigurationsMap = new Dictionary<string, CacheConfiguration>
+                {
+                    [name.ToLower()] = new CacheConfiguration { CacheId = name, ServersPriorityList = new Dictionary<int, CacheServer> { [0] = new CacheServer { ServerName = "127.0.0.1" } } }
+                }
+            });
+            using var client = _factory.CreateClient();
+            try
+            {
+                await client.GetStringAsync("/ClusteredCaches");
+                var response = await PostFormAsync(client, "/ClusteredCaches/Details?handler=ConfigureClientNodeSecurity", new()
+                {
+                    ["securityconfiguration"] = "{\"GmsaSettings\":{\"EnableGmsa\":false}}", ["clientNodeIp"] = "127.0.0.1", ["configId"] = name
+                }, "/ClusteredCaches/Details?configId=" + name);
+
+                Assert.Equal("\"\"", await response.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                server.RemoveCacheFromClientConfig(name);
+                _fixture.Server.UnregisterCache(name, null, null, null, false, false, false);
+            }
+        }
+
         /// <summary>The new client cache page gives the listed clustered cache its client cache on the node.</summary>
         [Fact]
         public async Task NewClientCacheIsAddedToTheClusteredCache()

@@ -530,7 +530,7 @@ namespace QuaroTix.Pages.ClusteredCaches
 
                     if (string.IsNullOrEmpty(secConf?.User?.UserId) && string.IsNullOrEmpty(secConf?.User?.Password))
                     {
-                        cacheConfiguration.SecurityConfiguration.User = null;
+                        if (cacheConfiguration.SecurityConfiguration != null) cacheConfiguration.SecurityConfiguration.User = null;
                     }
                     else
                     {
