@@ -37,6 +37,26 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
+        /// <summary>The details page of a cache with a caching module shows the cache, its modules kept in the page's session.</summary>
+        [Fact]
+        public async Task DetailsPageShowsACacheWithACachingModule()
+        {
+            string name = AddClusteredCache(), file = CacheConfigManager.ConfigFile;
+            string settings = "<cache-config cache-name=\"" + name + "\"><cache-settings inproc=\"False\" auto-start=\"False\">";
+            File.WriteAllText(file, File.ReadAllText(file).Replace(settings, settings + "<modules><module name=\"lucene\" enable=\"True\"><parameter name=\"IndexPath\" value=\"/tmp/index\"/></module></modules>"));
+            using var client = _factory.CreateClient();
+            try
+            {
+                await client.GetStringAsync("/ClusteredCaches");
+
+                Assert.Contains("<h1>" + name + "</h1>", await client.GetStringAsync("/ClusteredCaches/Details?configId=" + name));
+            }
+            finally
+            {
+                _fixture.Server.UnregisterCache(name, null, null, null, false, false, false);
+            }
+        }
+
         /// <summary>The basic settings posted from the details page land in the cache's configuration on the node, which had no eviction-policy or compression section.</summary>
         [Fact]
         public async Task DetailsPageSettingsLandOnTheNode()
