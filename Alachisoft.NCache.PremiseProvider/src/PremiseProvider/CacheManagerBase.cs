@@ -85,12 +85,7 @@ namespace Alachisoft.NCache.PremiseProvider
         {
             var modules = new Dictionary<string, ModuleInfo>();
             foreach (Alachisoft.NCache.Config.Dom.Module module in CacheSettings.CacheSettings.Modules?.ExternalModules ?? new Alachisoft.NCache.Config.Dom.Module[0])
-            {
-                var info = new ModuleInfo { CheckboxId = module.ModuleName + "Enabled" };
-                foreach (Parameter parameter in module.Parameters ?? new Parameter[0])
-                    info.Parameters[new string((module.ModuleName + parameter.Name).Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant()] = parameter;
-                modules[module.ModuleName] = info;
-            }
+                modules[module.ModuleName] = ModuleInfo.FromModule(module);
             return modules;
         }
 

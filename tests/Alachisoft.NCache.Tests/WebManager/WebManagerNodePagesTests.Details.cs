@@ -57,6 +57,25 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
+        /// <summary>A module removed on the details page after its load is taken out of the page's modules.</summary>
+        [Fact]
+        public async Task AModuleRemovedOnTheDetailsPageIsTaken()
+        {
+            string name = AddClusteredCache();
+            using var client = _factory.CreateClient();
+            try
+            {
+                await client.GetStringAsync("/ClusteredCaches");
+                var response = await PostFormAsync(client, "/ClusteredCaches/Details?handler=RemoveModule", new() { ["moduleName"] = "lucene" }, "/ClusteredCaches/Details?configId=" + name);
+
+                Assert.Equal("true", await response.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                _fixture.Server.UnregisterCache(name, null, null, null, false, false, false);
+            }
+        }
+
         /// <summary>The basic settings posted from the details page land in the cache's configuration on the node, which had no eviction-policy or compression section.</summary>
         [Fact]
         public async Task DetailsPageSettingsLandOnTheNode()

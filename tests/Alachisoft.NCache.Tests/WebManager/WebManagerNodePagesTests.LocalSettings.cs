@@ -44,6 +44,21 @@ namespace Alachisoft.NCache.Tests.WebManager
             }
         }
 
+        /// <summary>A module added on the settings page after its load is taken into the page's modules.</summary>
+        [Fact]
+        public async Task AModuleAddedOnTheSettingsPageIsTaken()
+        {
+            string page = "/LocalCaches/Settings?cacheName=" + ManagementServiceFixture.CacheName;
+            using var client = _factory.CreateClient();
+
+            var response = await PostFormAsync(client, "/LocalCaches/Settings?handler=AddModule", new()
+            {
+                ["moduleName"] = "lucene", ["parameters[IndexPath]"] = "/tmp/index", ["editProvider"] = "false"
+            }, page);
+
+            Assert.Equal("{}", await response.Content.ReadAsStringAsync());
+        }
+
         /// <summary>The settings form posted as the browser sends it, no expiration ticked, saves the new size and leaves expiration off.</summary>
         [Fact]
         public async Task SettingsFormWithNoExpirationTickedSavesTheSize()

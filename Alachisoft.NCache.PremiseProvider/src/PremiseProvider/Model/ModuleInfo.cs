@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Alachisoft.NCache.Config.Dom;
 using Alachisoft.NCache.Runtime.Serialization;
 using Alachisoft.NCache.Runtime.Serialization.IO;
@@ -14,6 +15,15 @@ namespace Alachisoft.NCache.PremiseProvider.Model
         public string CheckboxId { get; set; }
 
         public Dictionary<string, Parameter> Parameters { get; set; } = new Dictionary<string, Parameter>();
+
+        /// <summary>The entry of a module: its checkbox field and its parameters by form field.</summary>
+        public static ModuleInfo FromModule(Module module)
+        {
+            var info = new ModuleInfo { CheckboxId = module.ModuleName + "Enabled" };
+            foreach (Parameter parameter in module.Parameters ?? new Parameter[0])
+                info.Parameters[new string((module.ModuleName + parameter.Name).Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant()] = parameter;
+            return info;
+        }
 
         /// <summary>The settings pages keep the modules in their session in this form: the checkbox
         /// field, the count of parameters, then each parameter's form field, name and value.</summary>

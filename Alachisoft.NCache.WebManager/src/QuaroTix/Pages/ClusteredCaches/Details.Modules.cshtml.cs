@@ -264,13 +264,13 @@ namespace QuaroTix.Pages.ClusteredCaches
             // nothing is changed and false is returned.
             if (HttpContext.Session.TryGetValue("CachingModules", out byte[] moduleInfoObj))
             {
-                IDictionary<string, Module> modules = (IDictionary<string, Module>)Helper.DeSerialize(moduleInfoObj);
+                IDictionary<string, ModuleInfo> modules = (IDictionary<string, ModuleInfo>)Helper.DeSerialize(moduleInfoObj);
                 if (editProvider)
                 {
-                    Module oldModule;
-                    // A module not yet edited in this session is looked up in the saved cache
-                    // configuration so its other settings can be kept.
-                    if (!modules.TryGetValue(moduleName, out oldModule))
+                    Module oldModule = null;
+                    // A module not among this session's modules is looked up in the saved cache
+                    // configuration.
+                    if (!modules.ContainsKey(moduleName))
                     {
                         var moduleInConfig = (SessionCacheManager.GetCacheManager(CacheConfig.ConfigID).CacheSettings.CacheSettings.Modules.ExternalModules);
                         if (moduleInConfig != null && moduleInConfig.Length > 0)
@@ -279,13 +279,13 @@ namespace QuaroTix.Pages.ClusteredCaches
 
                     if (oldModule != null)
                     {
-                        // Only the parameters are replaced, so fields like Enable on the existing
-                        // module survive the edit.
+                        // Only the parameters are replaced; the session keeps the module's form
+                        // fields, and the save takes Enable from its checkbox.
                         oldModule.Parameters = module.Parameters; //copy parameters so that other values are not lost
                         module = oldModule;
                     }
 
-                    modules[moduleName] = module;
+                    modules[moduleName] = ModuleInfo.FromModule(module);
                     HttpContext.Session.Set("CachingModules", Helper.Serialize(modules));
                     return new JsonResult(true);
                 }
@@ -295,7 +295,7 @@ namespace QuaroTix.Pages.ClusteredCaches
                     // must be used instead.
                     if (!modules.ContainsKey(moduleName))
                     {
-                        modules.Add(moduleName, module);
+                        modules.Add(moduleName, ModuleInfo.FromModule(module));
                         HttpContext.Session.Set("CachingModules", Helper.Serialize(modules));
                         return new JsonResult(true);
                     }
@@ -308,7 +308,7 @@ namespace QuaroTix.Pages.ClusteredCaches
         {
             if (HttpContext.Session.TryGetValue("CachingModules", out byte[] moduleObj))
             {
-                IDictionary<string, Module> modules = (IDictionary<string, Module>)Helper.DeSerialize(moduleObj);
+                IDictionary<string, ModuleInfo> modules = (IDictionary<string, ModuleInfo>)Helper.DeSerialize(moduleObj);
                 // Removing a name that is not present is not an error and still returns true.
                 modules.Remove(moduleName);
 

@@ -2598,14 +2598,14 @@ namespace QuaroTix.Pages.LocalCaches
             }
 
             byte[] modules;
-            IDictionary<string, Module> externalModule = new Dictionary<string, Module>();
+            IDictionary<string, ModuleInfo> externalModule = new Dictionary<string, ModuleInfo>();
             if (HttpContext.Session.TryGetValue("CachingModules", out modules))
             {
-                externalModule = Helper.DeSerialize(modules) as IDictionary<string, Module>;
+                externalModule = Helper.DeSerialize(modules) as IDictionary<string, ModuleInfo>;
                 if (editProvider)
                 {
-                    Module previousProvider;
-                    if (!externalModule.TryGetValue(moduleName, out previousProvider))
+                    Module previousProvider = null;
+                    if (!externalModule.ContainsKey(moduleName))
                     {
                         Module[] providers = SessionCacheManager.GetCacheManager(CacheConfig.ConfigID).CacheSettings.CacheSettings.Modules.ExternalModules;
                         if (providers != null && providers.Length != 0)
@@ -2618,7 +2618,7 @@ namespace QuaroTix.Pages.LocalCaches
                     }
 
                     // An edit stores the module even when no previous entry exists.
-                    externalModule[moduleName] = retModule;
+                    externalModule[moduleName] = ModuleInfo.FromModule(retModule);
                     HttpContext.Session.Set("CachingModules", Helper.Serialize(externalModule));
                     return new JsonResult(_errors);
                 }
@@ -2626,7 +2626,7 @@ namespace QuaroTix.Pages.LocalCaches
                 {
                     if (!externalModule.ContainsKey(moduleName))
                     {
-                        externalModule.Add(moduleName, retModule);
+                        externalModule.Add(moduleName, ModuleInfo.FromModule(retModule));
                         HttpContext.Session.Set("CachingModules", Helper.Serialize(externalModule));
                         return new JsonResult(_errors);
                     }
@@ -2655,10 +2655,10 @@ namespace QuaroTix.Pages.LocalCaches
         public JsonResult OnPostRemoveModule(string moduleName)
         {
             byte[] modules;
-            IDictionary<string, Module> externalModule = new Dictionary<string, Module>();
+            IDictionary<string, ModuleInfo> externalModule = new Dictionary<string, ModuleInfo>();
             if (HttpContext.Session.TryGetValue("CachingModules", out modules))
             {
-                externalModule = Helper.DeSerialize(modules) as IDictionary<string, Module>;
+                externalModule = Helper.DeSerialize(modules) as IDictionary<string, ModuleInfo>;
                 // Removing a name that is not present still returns true.
                 externalModule.Remove(moduleName);
                 HttpContext.Session.Set("CachingModules", Helper.Serialize(externalModule));
