@@ -185,16 +185,15 @@ namespace Alachisoft.NCache.Bridging
                     if (srcCacheInfo != null)
                     {
 
-                        // An unknown client reads as null, which Convert.ToInt32 turns into 0. The
-                        // count then becomes -1 and is stored under that client, so the client
-                        // list is no longer empty and the cache is kept.
+                        // An unknown client reads as null, which Convert.ToInt32 turns into 0, so
+                        // its count becomes -1 and nothing is stored for it below.
                         int clientRef = Convert.ToInt32(srcCacheInfo.ClientLst[ClientID]);
                         clientRef--;
 
                         // A client's entry leaves the list only when its reference count reaches
                         // zero. Two AddCache calls for the same client therefore need two
                         // RemoveCache calls before the client is gone.
-                        if (clientRef == 0)
+                        if (clientRef <= 0)
                         {
                             srcCacheInfo.ClientLst.Remove(ClientID);
                         }

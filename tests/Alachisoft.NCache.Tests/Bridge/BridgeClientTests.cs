@@ -225,6 +225,18 @@ namespace Alachisoft.NCache.Tests.Bridge
         }
 
         [Fact]
+        public void ARemoveForAClientThatNeverConnectedLeavesTheSourceCachesClientsAsTheyWere()
+        {
+            BridgeMembershipController membership = new BridgeMembershipController(new NCacheLogger());
+            membership.AddCache("source-unique", "connected", Source + ".east");
+
+            membership.RemoveCache("source-unique", "never-connected");
+
+            SrcCacheInfo info = (SrcCacheInfo)membership.BridgeSrcCacheInfo["source-unique"];
+            Assert.Equal(new object[] { "connected" }, new ArrayList(info.ClientLst.Keys).ToArray());
+        }
+
+        [Fact]
         public void ABridgeThatIsNotRunningRefusesACachesHandshakeWithItsReason()
         {
             SocketServer.SocketServer clients = StartBridge("bridgeClientStopped", 10);
