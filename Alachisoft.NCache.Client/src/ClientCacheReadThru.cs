@@ -140,8 +140,8 @@ namespace Alachisoft.NCache.Client
                 if (CheckOrInitialize())
                 {
                     // Internal serialization is turned on only when the client cache is in-proc
-                    // and stores object data; the finally block always restores it to true, even
-                    // if the fetch throws.
+                    // and stores object data; the finally block leaves it in that mode, even if the
+                    // fetch throws.
                     _sourceCache.InternalSerializationEnabled = _isInProc && _isObjectDataFormat;
                     ReadThruOptions readThruOptions = new ReadThruOptions(this.ReadMode, _providerName);
                     // The version and lock handle are passed by reference, so the thread-static
@@ -173,8 +173,10 @@ namespace Alachisoft.NCache.Client
             }
             finally
             {
+                // Not reset to the default: loads on other threads share this connection and may
+                // still be fetching in this mode.
                 if (_sourceCache != null)
-                    _sourceCache.InternalSerializationEnabled = true;
+                    _sourceCache.InternalSerializationEnabled = _isInProc && _isObjectDataFormat;
             }
         }
 
@@ -360,8 +362,10 @@ namespace Alachisoft.NCache.Client
             }
             finally
             {
+                // Not reset to the default: loads on other threads share this connection and may
+                // still be fetching in this mode.
                 if (_sourceCache != null)
-                    _sourceCache.InternalSerializationEnabled = true;
+                    _sourceCache.InternalSerializationEnabled = _isInProc && _isObjectDataFormat;
             }
 
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using Alachisoft.NCache.Client;
 using Alachisoft.NCache.Runtime.Caching;
+using Alachisoft.NCache.Runtime.DatasourceProviders;
 using Alachisoft.NCache.Runtime.Exceptions;
 using Alachisoft.NCache.SocketServer;
 using Xunit;
@@ -152,6 +153,22 @@ namespace Alachisoft.NCache.Tests.Client
             finally
             {
                 CacheProvider.Provider.StopCache(ReadThruCacheName);
+            }
+        }
+
+        [Fact]
+        public void LoadsOnManyThreadsAtOnceEachFetchTheBytesAsStoredBehind()
+        {
+            using (ICache other = _fixture.Open())
+            using (ICache front = OpenFront()) // names the servers behind the client cache, which the provider connects to
+            using (IReadThruProvider readThru = (IReadThruProvider)Activator.CreateInstance(
+                typeof(FrontCache).Assembly.GetType("Alachisoft.NCache.Client.ClientCacheReadThru"), true))
+            {
+                readThru.Init(new System.Collections.Hashtable { { "ServerCache", ClientServerFixture.CacheName }, { "InProc", "True" } }, ClientCacheName);
+                for (int i = 0; i < 200; i++)
+                    other.Insert("front:many:" + i, "value " + i);
+                System.Threading.Tasks.Parallel.For(0, 200, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 8 },
+                    i => Assert.IsType<byte[]>(((Alachisoft.NCache.Common.DataSource.ClientCacheItem)readThru.LoadFromSource("front:many:" + i).GetValue<object>()).Value));
             }
         }
 
