@@ -173,6 +173,16 @@ namespace Alachisoft.NCache.SocketServer.Resp
         // pub/sub hub. Zero when it is unavailable or fails.
         internal Func<long> ConnectedClientsProvider { get; set; }
 
+        // INFO's, CLIENT LIST's and CONFIG GET's figures, supplied by the listener too, so each
+        // listener's clients are answered with its own. An unset or throwing one reads as zero
+        // in INFO; CONFIG GET leaves an unset one out.
+        internal Func<long> ConnectionsReceivedProvider { get; set; }
+        internal Func<int> MaxConnectionsProvider { get; set; }
+        internal Func<long> RejectedConnectionsProvider { get; set; }
+        internal Func<string> ClientListProvider { get; set; }
+        internal Func<int> PortProvider { get; set; }
+        internal Func<int> IdleTimeoutProvider { get; set; }
+
         private long ConnectedClients
         {
             get
@@ -385,11 +395,11 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     case "SELECT": return RespHandshakeCommands.Select(request, writer);
                     case "RESET": return RespHandshakeCommands.Reset(writer, state, _pubsub);
 
-                    case "CLIENT": return RespHandshakeCommands.Client(request, writer, state);
+                    case "CLIENT": return RespHandshakeCommands.Client(request, writer, state, this);
                     case "COMMAND": return RespHandshakeCommands.Command(request, writer);
-                    case "CONFIG": return RespHandshakeCommands.Config(request, writer);
+                    case "CONFIG": return RespHandshakeCommands.Config(request, writer, this);
                     case "INFO": return RespInfo.Write(request, writer, _cacheName, _respPort,
-                        _gateway, RespClusterCommands.Enabled);
+                        _gateway, RespClusterCommands.Enabled, this);
                     case "CLUSTER":
                         // With cluster support off, CLUSTER is refused rather than
                         // reporting a one-node cluster.

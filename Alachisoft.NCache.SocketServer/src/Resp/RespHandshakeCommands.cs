@@ -17,12 +17,6 @@ namespace Alachisoft.NCache.SocketServer.Resp
         /// <summary>The Redis version the server reports, the same as INFO's redis_version.</summary>
         private const string RedisVersion = "6.2.0";
 
-        // Wired by the listener that started last (see RespListener.Start).
-        internal static Func<string> ClientListProvider { get; set; }
-        internal static Func<int> PortProvider { get; set; }
-        internal static Func<int> MaxConnectionsProvider { get; set; }
-        internal static Func<int> IdleTimeoutProvider { get; set; }
-
         public static string NCacheVersion { get { return Common.Monitoring.Version.GetVersion(); } }
 
         public static RespCommandOutcome Hello(RespRequest request, RespWriter writer, RespConnectionState state, string cacheName,
@@ -146,7 +140,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             return RespCommandOutcome.Continue;
         }
 
-        public static RespCommandOutcome Client(RespRequest request, RespWriter writer, RespConnectionState state)
+        public static RespCommandOutcome Client(RespRequest request, RespWriter writer, RespConnectionState state, RespCommandDispatcher dispatcher)
         {
             if (request.ArgCount < 1) return WrongArity(writer, "client");
             string sub = request.GetArgAsString(0).ToUpperInvariant();
@@ -181,7 +175,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     writer.WriteSimpleString("OK");
                     break;
                 case "LIST":
-                    Func<string> list = ClientListProvider;
+                    Func<string> list = dispatcher.ClientListProvider;
                     writer.WriteBulkString(list != null ? list() : DescribeClient(state) + "\n");
                     break;
                 case "INFO":
@@ -283,7 +277,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         }
 
         /// <summary>CONFIG GET over the settings of resp.ncconf the listener started with.</summary>
-        public static RespCommandOutcome Config(RespRequest request, RespWriter writer)
+        public static RespCommandOutcome Config(RespRequest request, RespWriter writer, RespCommandDispatcher dispatcher)
         {
             if (request.ArgCount < 1) return WrongArity(writer, "config");
             if (!request.ArgEquals(0, "GET"))
@@ -295,9 +289,9 @@ namespace Alachisoft.NCache.SocketServer.Resp
 
             List<KeyValuePair<string, Func<int>>> parameters = new List<KeyValuePair<string, Func<int>>>
             {
-                new KeyValuePair<string, Func<int>>("port", PortProvider),
-                new KeyValuePair<string, Func<int>>("maxclients", MaxConnectionsProvider),
-                new KeyValuePair<string, Func<int>>("timeout", IdleTimeoutProvider),
+                new KeyValuePair<string, Func<int>>("port", dispatcher.PortProvider),
+                new KeyValuePair<string, Func<int>>("maxclients", dispatcher.MaxConnectionsProvider),
+                new KeyValuePair<string, Func<int>>("timeout", dispatcher.IdleTimeoutProvider),
             };
             List<string> reply = new List<string>();
             foreach (KeyValuePair<string, Func<int>> parameter in parameters)

@@ -16,22 +16,6 @@ namespace Alachisoft.NCache.SocketServer.Resp
     /// </summary>
     internal static class RespInfo
     {
-        /// <summary>
-        /// Live connection counts the listener owns. Left unset when no listener
-        /// exists; the counts then read as zero rather than failing the INFO reply.
-        /// </summary>
-        internal static Func<long> ConnectedClientsProvider { get; set; }
-        /// <summary>
-        /// This is read through Ask, so an unset or throwing provider reports zero.
-        /// </summary>
-        internal static Func<long> ConnectionsReceivedProvider { get; set; }
-        /// <summary>
-        /// Clients reads this with its own zero fallback, since Ask takes only Func&lt;long&gt;.
-        /// </summary>
-        internal static Func<int> MaxConnectionsProvider { get; set; }
-        /// <summary>Connections the listener turned away.</summary>
-        internal static Func<long> RejectedConnectionsProvider { get; set; }
-
         private static readonly string Module = "RespInfo";
 
         private static readonly string Crlf = "\r\n";
@@ -115,7 +99,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
         /// sections, so <c>INFO memory</c> is a short reply rather than the whole
         /// table. An unknown section name is ignored, as Redis ignores it.
         /// </summary>
-        public static RespCommandOutcome Write(RespRequest request, RespWriter writer, string cacheName, int respPort, RespCacheGateway gateway, bool clusterEnabled)
+        public static RespCommandOutcome Write(RespRequest request, RespWriter writer, string cacheName, int respPort, RespCacheGateway gateway, bool clusterEnabled, RespCommandDispatcher dispatcher)
         {
             HashSet<string> wanted = Select(request);
             StringBuilder sb = new StringBuilder();
@@ -127,7 +111,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             {
                 if (wanted.Contains(section))
                 {
-                    Append(sb, section, cacheName, respPort, gateway, clusterEnabled);
+                    Append(sb, section, cacheName, respPort, gateway, clusterEnabled, dispatcher);
                 }
             }
 
@@ -171,7 +155,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             return wanted;
         }
 
-        private static void Append(StringBuilder sb, string section, string cacheName, int respPort, RespCacheGateway gateway, bool clusterEnabled)
+        private static void Append(StringBuilder sb, string section, string cacheName, int respPort, RespCacheGateway gateway, bool clusterEnabled, RespCommandDispatcher dispatcher)
         {
             // Every section ends with CRLF, so this extra CRLF leaves a blank line between
             // sections. The first section gets no leading blank line.
@@ -186,7 +170,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     Server(sb, cacheName, respPort, clusterEnabled);
                     break;
                 case "clients":
-                    Clients(sb);
+                    Clients(sb, dispatcher);
                     break;
                 case "memory":
                     Memory(sb, gateway);
@@ -195,7 +179,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
                     Persistence(sb);
                     break;
                 case "stats":
-                    Stats(sb, gateway);
+                    Stats(sb, gateway, dispatcher);
                     break;
                 case "replication":
                     Replication(sb);
@@ -233,15 +217,15 @@ namespace Alachisoft.NCache.SocketServer.Resp
             Line(sb, "uptime_in_days", Num(uptime / 86400));
         }
 
-        private static void Clients(StringBuilder sb)
+        private static void Clients(StringBuilder sb, RespCommandDispatcher dispatcher)
         {
             sb.Append("# Clients").Append(Crlf);
-            Line(sb, "connected_clients", Num(Ask(ConnectedClientsProvider)));
+            Line(sb, "connected_clients", Num(Ask(dispatcher.ConnectedClientsProvider)));
 
             // This is the same fallback Ask gives the long providers: no provider or a throwing
             // provider reads as zero.
             int max = 0;
-            Func<int> provider = MaxConnectionsProvider;
+            Func<int> provider = dispatcher.MaxConnectionsProvider;
             if (provider != null)
             {
                 try
@@ -304,10 +288,10 @@ namespace Alachisoft.NCache.SocketServer.Resp
             Line(sb, "aof_last_write_status", "ok");
         }
 
-        private static void Stats(StringBuilder sb, RespCacheGateway gateway)
+        private static void Stats(StringBuilder sb, RespCacheGateway gateway, RespCommandDispatcher dispatcher)
         {
             sb.Append("# Stats").Append(Crlf);
-            Line(sb, "total_connections_received", Num(Ask(ConnectionsReceivedProvider)));
+            Line(sb, "total_connections_received", Num(Ask(dispatcher.ConnectionsReceivedProvider)));
             Line(sb, "total_commands_processed", Num(CommandsProcessed()));
 
             // Served from this member's own point of view, not a cluster-wide sum.
@@ -317,7 +301,7 @@ namespace Alachisoft.NCache.SocketServer.Resp
             Line(sb, "keyspace_misses", Num(cacheStats == null ? 0 : cacheStats.MissCount));
             Line(sb, "expired_keys", "0");
             Line(sb, "evicted_keys", "0");
-            Line(sb, "rejected_connections", Num(Ask(RejectedConnectionsProvider)));
+            Line(sb, "rejected_connections", Num(Ask(dispatcher.RejectedConnectionsProvider)));
         }
 
         private static void Replication(StringBuilder sb)

@@ -325,9 +325,8 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 RespCommandDispatcher ownedDispatcher = new RespCommandDispatcher(cacheName, config.Port, bindIp, stats);
                 RespListener listener = new RespListener(cacheName, config, bindIp, ownedDispatcher, stats);
 
-                // The lambdas capture this listener. RespInfo and RespHandshakeCommands are
-                // static, so the last listener started answers INFO and CONFIG GET for the whole
-                // process.
+                // The lambdas capture this listener and are set on its own dispatcher, so INFO,
+                // CLIENT LIST and CONFIG GET answer for this listener alone.
                 ownedDispatcher.ConnectedClientsProvider = () => listener.ConnectionCount;
 
                 // When the cache stops, the port is released first. Stop(false) then tears the
@@ -336,20 +335,18 @@ namespace Alachisoft.NCache.SocketServer.Resp
                 ownedDispatcher.CacheStopped = () => listener.Stop(false);
 
                 // INFO's wiring.
-                RespInfo.ConnectedClientsProvider = () => listener.ConnectionCount;
-                RespInfo.ConnectionsReceivedProvider = () => listener.ConnectionsReceived;
-                RespInfo.MaxConnectionsProvider = () => config.MaxConnections;
-                RespInfo.RejectedConnectionsProvider = () => listener.ConnectionsRejected;
+                ownedDispatcher.ConnectionsReceivedProvider = () => listener.ConnectionsReceived;
+                ownedDispatcher.MaxConnectionsProvider = () => config.MaxConnections;
+                ownedDispatcher.RejectedConnectionsProvider = () => listener.ConnectionsRejected;
 
                 // CLIENT LIST's wiring.
-                RespHandshakeCommands.ClientListProvider = () => listener.DescribeClients();
+                ownedDispatcher.ClientListProvider = () => listener.DescribeClients();
 
                 // CONFIG GET's wiring: the configuration that started this listener answers for it.
-                RespHandshakeCommands.PortProvider = () => config.Port;
-                RespHandshakeCommands.MaxConnectionsProvider = () => config.MaxConnections;
-                RespHandshakeCommands.IdleTimeoutProvider = () => config.IdleTimeout;
-                // If Bind throws, the providers assigned above still point at this unbound
-                // listener, and the exception propagates after being logged.
+                ownedDispatcher.PortProvider = () => config.Port;
+                ownedDispatcher.IdleTimeoutProvider = () => config.IdleTimeout;
+                // If Bind throws, this listener and its dispatcher are dropped, and the exception
+                // propagates after being logged.
                 listener.Bind(ref ErrorCode);
 
                 // Only a listener that actually bound a port is registered.

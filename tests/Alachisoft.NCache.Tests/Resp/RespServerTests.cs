@@ -335,6 +335,27 @@ namespace Alachisoft.NCache.Tests.Resp
         }
 
         [Fact]
+        public void ConfigGetAnswersForTheCachesOwnListenerWhileAnotherCachesListenerRuns()
+        {
+            string respConfig = System.IO.Path.Combine(_server.Dir, "config", "resp.ncconf");
+            string original = System.IO.File.ReadAllText(respConfig);
+            System.IO.File.WriteAllText(respConfig, original.Replace("</resp-servers>", "<resp-server cache-id=\"respOtherCache\" enabled=\"true\" port=\"" +
+                RespServerFixture.FreePort() + "\" bind-ip=\"127.0.0.1\"/></resp-servers>"));
+            int errorCode = 0;
+            SocketServer.Resp.RespListener other = SocketServer.Resp.RespListener.Start("respOtherCache", IPAddress.Loopback, null, ref errorCode);
+            try
+            {
+                using (RespClient c = _server.Connect())
+                    Assert.Equal(new object[] { "port", _server.RespPort.ToString() }, c.Call("CONFIG", "GET", "port"));
+            }
+            finally
+            {
+                other.Stop();
+                System.IO.File.WriteAllText(respConfig, original);
+            }
+        }
+
+        [Fact]
         public async Task HttpEndpointsAnswer()
         {
             using (HttpClient http = new HttpClient())
