@@ -135,9 +135,8 @@ namespace Alachisoft.NCache.Client
                         if (this.CheckOrInitialize())
                         {
                             // Internal serialization is turned off for every call except the
-                            // in-process object-data-format case. The finally block below sets it
-                            // back to true, so the flag is only changed for the span of this one
-                            // server call.
+                            // in-process object-data-format case. The finally block below leaves it
+                            // in that mode.
                             _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
 
                             long lockCookie = 0;
@@ -171,11 +170,10 @@ namespace Alachisoft.NCache.Client
                         return ReturnResult(operation, ex);
                     }finally
                     {
-                        // This always restores serialization to true, whatever it was before the
-                        // try. A failing AddOperation therefore still leaves the cache in its
-                        // default state.
+                        // Not reset to the default: writes on other threads share this connection
+                        // and may still be sending in this mode, even after a failing AddOperation.
                         if (_sourceCache != null)
-                            _sourceCache.InternalSerializationEnabled = true;
+                            _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
                     }
 
                 case Runtime.DatasourceProviders.WriteOperationType.Delete:
@@ -205,7 +203,7 @@ namespace Alachisoft.NCache.Client
                     finally
                     {
                         if (_sourceCache != null)
-                            _sourceCache.InternalSerializationEnabled = true;
+                            _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
                     }
 
                 case Runtime.DatasourceProviders.WriteOperationType.Update:
@@ -254,7 +252,7 @@ namespace Alachisoft.NCache.Client
                     finally
                     {
                         if (_sourceCache != null)
-                            _sourceCache.InternalSerializationEnabled = true;
+                            _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
                     }
 
 
@@ -448,7 +446,7 @@ namespace Alachisoft.NCache.Client
                         finally
                         {
                             if (_sourceCache != null)
-                                _sourceCache.InternalSerializationEnabled = true;
+                                _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
                         }
 
                         break;
@@ -493,7 +491,7 @@ namespace Alachisoft.NCache.Client
                         finally
                         {
                             if (_sourceCache != null)
-                                _sourceCache.InternalSerializationEnabled = true;
+                                _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
                         }
 
                         break;
@@ -525,7 +523,7 @@ namespace Alachisoft.NCache.Client
                         finally
                         {
                             if (_sourceCache != null)
-                                _sourceCache.InternalSerializationEnabled = true;
+                                _sourceCache.InternalSerializationEnabled = (_isInProc && _isObjectDataFormat) ? true : false;
                         }
 
                         break;

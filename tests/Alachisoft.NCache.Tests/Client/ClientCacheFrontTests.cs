@@ -173,6 +173,25 @@ namespace Alachisoft.NCache.Tests.Client
         }
 
         [Fact]
+        public void WritesOnManyThreadsAtOnceEachStoreTheBytesAsGivenBehind()
+        {
+            using (ICache other = _fixture.Open())
+            using (ICache front = OpenFront()) // names the servers behind the client cache, which the provider connects to
+            using (IWriteThruProvider writeThru = (IWriteThruProvider)Activator.CreateInstance(
+                typeof(FrontCache).Assembly.GetType("Alachisoft.NCache.Client.ClientCacheWriteThru"), true))
+            {
+                writeThru.Init(new System.Collections.Hashtable { { "ServerCache", ClientServerFixture.CacheName }, { "InProc", "True" } }, ClientCacheName);
+                System.Threading.Tasks.Parallel.For(0, 1000, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 8 },
+                    i => writeThru.WriteToDataSource(new Alachisoft.NCache.Caching.DatasourceProviders.InternalWriteOperation("front:written:many:" + i,
+                        new Alachisoft.NCache.Caching.DatasourceProviders.InternalProviderCacheItem(System.Text.Encoding.UTF8.GetBytes("value " + i))
+                        { Flags = new Alachisoft.NCache.Common.BitSet(128 | 64) }, // the bytes of a string, as the client cache keeps them
+                        WriteOperationType.Add, 0, Alachisoft.NCache.Caching.DatasourceProviders.InternalWriteOperation.WriteOption.WriteThru, null)));
+                for (int i = 0; i < 1000; i++)
+                    Assert.Equal("value " + i, other.Get<object>("front:written:many:" + i));
+            }
+        }
+
+        [Fact]
         public void CacheThatIsNoClientCacheIsRefusedAsOne()
         {
             OperationFailedException refused = Assert.Throws<OperationFailedException>(() => OpenFront(ClientServerFixture.CacheName));
