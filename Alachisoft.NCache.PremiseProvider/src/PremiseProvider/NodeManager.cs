@@ -221,9 +221,9 @@ namespace Alachisoft.NCache.PremiseProvider
 
         public void Delete(string server)
         {
-            // The indexer throws KeyNotFoundException when the server is not registered, so
-            // callers must pass a known key.
-            var node = _cacheNodes[server];
+            // A server that is not registered, as when its channel has already dropped, leaves
+            // both dictionaries untouched.
+            _cacheNodes.TryGetValue(server, out var node);
             if (node != null)
             {
                 if (node.Name != null)
@@ -242,9 +242,14 @@ namespace Alachisoft.NCache.PremiseProvider
         public void DisconnectNode(string server)
         {
             // Disposes the connection before removing the node, so the entry never refers to a
-            // live connection after removal.
-            var node = _cacheNodes[server];
-            ((IDisposable)node.CommunicationServer).Dispose();
+            // live connection after removal. A host name is swapped for its IP as in CreateOrGet; a
+            // server with no node, never connected or its channel dropped, has nothing to dispose.
+            if (_nameIP.TryGetValue(server, out var nameIp))
+            {
+                server = nameIp;
+            }
+            _cacheNodes.TryGetValue(server, out var node);
+            ((IDisposable)node?.CommunicationServer)?.Dispose();
             Delete(server);
         }
 

@@ -111,5 +111,18 @@ namespace Alachisoft.NCache.Tests.PremiseProvider
 
             Assert.NotNull(NodeManager.Instance.CacheNode);
         }
+
+        /// <summary>A reconnect to a node whose channel has dropped, as a TLS change makes it, opens a new connection.</summary>
+        [Fact]
+        public void AReconnectToANodeWhoseChannelDroppedConnectsAgain()
+        {
+            CacheNode old = NodeManager.Instance.CreateOrGet(Node);
+            NodeManager.Instance.ChannelDisconnected(Node, "dropped");
+
+            CacheNode node = NodeManager.Instance.ReconnectNode(Node);
+
+            Assert.NotSame(old, node);
+            Assert.Same(node, NodeManager.Instance.CreateOrGet(Node));
+        }
     }
 }
