@@ -33,7 +33,7 @@ namespace Alachisoft.NCache.PremiseProvider
 
         public CacheNode CacheNode
         {
-            get { return _cacheNodes.Values.FirstOrDefault();}
+            get { lock (_mutex) return _cacheNodes.Values.FirstOrDefault();}
         }
         private NodeManager()
         {
@@ -52,16 +52,24 @@ namespace Alachisoft.NCache.PremiseProvider
         public void ChangeNodeLevelSecurity(string serverIp, string userName, string password)
         {
             CacheNode node = null;
+            bool found;
+            lock (_mutex)
+            {
+                found = _cacheNodes.TryGetValue(serverIp, out node);
+            }
 
-            if (_cacheNodes.TryGetValue(serverIp, out node))
+            if (found)
             {
 
                 // Re-initializes the existing node with the new credentials; the entry is then put
                 // back under the same key.
                 node.Initialize(node._serverIP, userName, password);
 
-                _cacheNodes.Remove(serverIp);
-                _cacheNodes.Add(serverIp, node);
+                lock (_mutex)
+                {
+                    _cacheNodes.Remove(serverIp);
+                    _cacheNodes.Add(serverIp, node);
+                }
             }
         }
 
@@ -81,15 +89,20 @@ namespace Alachisoft.NCache.PremiseProvider
             }
 
             CacheNode node = null;
+            bool found;
 
             // Host names (matched case-insensitively) are swapped for the IP recorded on an
             // earlier connect, because _cacheNodes is keyed by IP.
-            if (_nameIP.TryGetValue(server, out var nameIp))
+            lock (_mutex)
             {
-                server = nameIp;
+                if (_nameIP.TryGetValue(server, out var nameIp))
+                {
+                    server = nameIp;
+                }
+                found = _cacheNodes.TryGetValue(server, out node);
             }
 
-            if (!_cacheNodes.TryGetValue(server, out node))
+            if (!found)
             {
                 node = new CacheNode(this);
                 // The connect runs on a worker task bounded by tasktimout seconds (default 60); a
@@ -221,22 +234,25 @@ namespace Alachisoft.NCache.PremiseProvider
 
         public void Delete(string server)
         {
-            // A server that is not registered, as when its channel has already dropped, leaves
-            // both dictionaries untouched.
-            _cacheNodes.TryGetValue(server, out var node);
-            if (node != null)
+            lock (_mutex)
             {
-                if (node.Name != null)
+                // A server that is not registered, as when its channel has already dropped, leaves
+                // both dictionaries untouched.
+                _cacheNodes.TryGetValue(server, out var node);
+                if (node != null)
                 {
-                    if (_nameIP.ContainsKey(node.Name))
+                    if (node.Name != null)
                     {
-                        _nameIP.Remove(node.Name);
+                        if (_nameIP.ContainsKey(node.Name))
+                        {
+                            _nameIP.Remove(node.Name);
+                        }
                     }
                 }
+                // Only the name-to-IP entry for the node's own name is removed; any alias added from a
+                // host name in CreateOrGet stays.
+                _cacheNodes.Remove(server);
             }
-            // Only the name-to-IP entry for the node's own name is removed; any alias added from a
-            // host name in CreateOrGet stays.
-            _cacheNodes.Remove(server);
         }
 
         public void DisconnectNode(string server)
@@ -244,11 +260,15 @@ namespace Alachisoft.NCache.PremiseProvider
             // Disposes the connection before removing the node, so the entry never refers to a
             // live connection after removal. A host name is swapped for its IP as in CreateOrGet; a
             // server with no node, never connected or its channel dropped, has nothing to dispose.
-            if (_nameIP.TryGetValue(server, out var nameIp))
+            CacheNode node;
+            lock (_mutex)
             {
-                server = nameIp;
+                if (_nameIP.TryGetValue(server, out var nameIp))
+                {
+                    server = nameIp;
+                }
+                _cacheNodes.TryGetValue(server, out node);
             }
-            _cacheNodes.TryGetValue(server, out var node);
             ((IDisposable)node?.CommunicationServer)?.Dispose();
             Delete(server);
         }
