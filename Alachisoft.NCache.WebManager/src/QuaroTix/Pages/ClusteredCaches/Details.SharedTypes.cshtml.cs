@@ -444,9 +444,10 @@ namespace QuaroTix.Pages.ClusteredCaches
                                 {
                                     foreach (object serverNode in cluster.CacheSettings.CacheDeployment.Servers.NodesList)
                                     {
-                                        CacheNode cacheNode = nodeManager.CreateOrGet(((Alachisoft.NCache.Config.NewDom.ServerNode)serverNode).IP);
+                                        CacheNode cacheNode = null;
                                         try
                                         {
+                                            cacheNode = nodeManager.CreateOrGet(((Alachisoft.NCache.Config.NewDom.ServerNode)serverNode).IP);
                                             EncryptionUtil.CredentialsEncryptionKey = cacheNode.GetCEKFromServer(securityModel, cancellationToken);
 
                                             securityConfiguration.User.Password = EncryptionUtil.DecryptKey(securityConfiguration.User.Password, isDataServiceEncryption: true);
@@ -551,8 +552,11 @@ namespace QuaroTix.Pages.ClusteredCaches
                                         }
                                         catch (Exception ex)
                                         {
+                                            // A server that fails is logged and the next one is tried; the error is
+                                            // returned only when the last server fails too.
                                             _logger?.LogError(ex.ToString());
-                                            return new JsonResult("Error: " + ex.Message);
+                                            if (serverNode == cluster.CacheSettings.CacheDeployment.Servers.NodesList[^1])
+                                                return new JsonResult("Error: " + ex.Message);
                                         }
 
                                     }
