@@ -127,6 +127,23 @@ namespace Alachisoft.NCache.Tests.WebManager
             Assert.Contains("pageBridge", await response.Content.ReadAsStringAsync());
         });
 
+        /// <summary>A cache's environment that no cache of the bridge has is free, though a cache id of the bridge holds its name.</summary>
+        [Fact]
+        public Task AnEnvironmentThatOnlyACacheIdOfTheBridgeHoldsIsFree() => AgainstBridge(async client =>
+        {
+            await client.GetStringAsync("/Bridges");
+            string html = await client.GetStringAsync("/Bridges/addclusteredcache?configId=pageBridge&bridgename=pageBridge");
+
+            var response = await client.PostAsync("/Bridges/addclusteredcache?handler=CheckCacheFullName", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["__RequestVerificationToken"] = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value,
+                ["configId"] = "pageBridge",
+                ["cacheFullName"] = "orders.source"
+            }));
+
+            Assert.Equal("true", await response.Content.ReadAsStringAsync());
+        });
+
         /// <summary>The cache's role in the node's config.ncconf and in the bridge's bridge.ncconf.</summary>
         private static string Status()
         {

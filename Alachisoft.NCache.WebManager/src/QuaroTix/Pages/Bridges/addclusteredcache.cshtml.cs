@@ -171,7 +171,7 @@ namespace QuaroTix.Pages.Bridges
 
             foreach (var target in bridgeManager.BridgeSettings.TargetCacheConfigList)
             {
-                if (target.CacheID.Contains(cacheName, StringComparison.InvariantCultureIgnoreCase))
+                if (target.Environment.Equals(cacheName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     unique = false;
                     break;
