@@ -2199,7 +2199,8 @@ namespace Alachisoft.NCache.Bridging
                          {
                               ulong version;
                               string sourceCacheCompleteName;
-                              BridgeOperation operation = _queue.Dequeue(out cacheKey, out version, out sourceCacheCompleteName);
+                              BridgeOperation operation;
+                              version = _queue.FetchOperationFromCache(cacheKey, out operation, out sourceCacheCompleteName);
                               if (operation != null)
                               {
                                    foreach (int id in replicatorsKV.Replicators)
@@ -2220,8 +2221,8 @@ namespace Alachisoft.NCache.Bridging
                          else unresolvedKeys.Add(keyObj);
                     }
 
-                    // Keys with no stored entry, or with nothing left to dequeue, are removed from
-                    // the distributed store, so they are not retried later.
+                    // Keys with no stored entry, or whose operation is no longer in the cache, are
+                    // removed from the distributed store, so they are not retried later.
                     if (unresolvedKeys.Count > 0)
                     {
                          foreach (string unresolvedKey in unresolvedKeys)
