@@ -208,17 +208,16 @@ namespace Alachisoft.NCache.Bridging
                         }
                         else
                         {
-                            // The sleep runs while holding the lock on _bridgeSrcCacheInfo, so
-                            // every AddCache and RemoveCache call on this controller waits the
-                            // full interval. With the default of 5000, a cache losing its last
-                            // client stalls all membership changes for five seconds.
-                            System.Threading.Thread.Sleep(_tryReconnectToBridgeInterval);
+                            // The wait gives the cache's clients the interval (5000 by default)
+                            // to reconnect; it releases the lock on _bridgeSrcCacheInfo meanwhile,
+                            // so AddCache and RemoveCache calls go on during it.
+                            System.Threading.Monitor.Wait(_bridgeSrcCacheInfo, _tryReconnectToBridgeInterval);
                             // The entry is read again after the delay and dropped only if it still
-                            // has no clients. The lock is held throughout, so no AddCache can run
-                            // in between and add one.
+                            // has no clients; a client that reconnected in between keeps it, and
+                            // another RemoveCache may already have dropped it.
                             srcCacheInfo = _bridgeSrcCacheInfo[srcCacheUniqueID] as SrcCacheInfo;
 
-                            if (srcCacheInfo.ClientLst.Count < 1)
+                            if (srcCacheInfo != null && srcCacheInfo.ClientLst.Count < 1)
                             {
                                 _bridgeSrcCacheInfo.Remove(srcCacheUniqueID);
                                 _bridgeCaches.Remove(srcCacheUniqueID);

@@ -237,6 +237,24 @@ namespace Alachisoft.NCache.Tests.Bridge
         }
 
         [Fact]
+        public void AClientReconnectingWhileItsCachesLastClientLeavesIsAddedAtOnceAndKeepsTheCache()
+        {
+            BridgeMembershipController membership = new BridgeMembershipController(new NCacheLogger());
+            membership.AddCache("source-leaving", "first", Source + ".east");
+            Thread remover = new Thread(() => membership.RemoveCache("source-leaving", "first"));
+            remover.Start();
+            Thread.Sleep(500);
+
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            membership.AddCache("source-leaving", "second", Source + ".east");
+            Assert.True(watch.ElapsedMilliseconds < 2500, "AddCache waited " + watch.ElapsedMilliseconds + " ms");
+            remover.Join();
+
+            SrcCacheInfo info = (SrcCacheInfo)membership.BridgeSrcCacheInfo["source-leaving"];
+            Assert.Equal(new object[] { "second" }, new ArrayList(info.ClientLst.Keys).ToArray());
+        }
+
+        [Fact]
         public void ABridgeThatIsNotRunningRefusesACachesHandshakeWithItsReason()
         {
             SocketServer.SocketServer clients = StartBridge("bridgeClientStopped", 10);
