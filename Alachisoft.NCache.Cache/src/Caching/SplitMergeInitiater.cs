@@ -221,6 +221,9 @@ namespace Alachisoft.NCache.Caching
             // After this the set holds configured members not in the own split, plus own members
             // not configured, and each is probed as a possible other split.
             configuredMemebers.SymmetricExceptWith(ownMembers);
+            // Each probe below can only clear this, so it stays set only when every member probed
+            // is in another split that is unhealthy.
+            discReport.AllOtherSplitsAreUnhealthy = configuredMemebers.Count > 0;
 
             foreach (var member in configuredMemebers)
             {
@@ -236,10 +239,9 @@ namespace Alachisoft.NCache.Caching
                     // split and is not counted as another split.
                     if (otherMembers.Count > 0 && !Equals(otherMembers.First().IpAddress, discReport.OwnCoordinator))
                     {
-                        // The flag is overwritten by each member probed, so only the last probe
-                        // decides it; an odd member count sets it true, so 3 members give true and
-                        // 4 give false.
-                        discReport.AllOtherSplitsAreUnhealthy = (otherMembers.Count % 2) != 0;
+                        // A split is unhealthy by the rule the own cluster is judged by: an odd
+                        // member count, so 3 members keep the flag and 4 clear it.
+                        discReport.AllOtherSplitsAreUnhealthy &= (otherMembers.Count % 2) != 0;
                         discReport.AddOtherSplit(SplitManagementUtility.GetActivePartitions(otherMembers));
                     }
                     else
