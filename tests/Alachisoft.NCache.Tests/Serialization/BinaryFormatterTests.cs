@@ -232,6 +232,16 @@ namespace Alachisoft.NCache.Tests.Serialization
             Assert.Equal(new[] { 7, 9 }, list.ConvertAll(p => p.X));
         }
 
+        // The order's array is referred to and written after the object array, whose element refers forward to it.
+        [Fact]
+        public void ObjectArrayElementReferringForwardReadsBack()
+        {
+            var order = new Order { Counts = new[] { 3 } };
+            var back = new BinaryFormatter().RoundTrip(new object[] { order, order.Counts });
+
+            Assert.Same(((Order)back[0]).Counts, back[1]);
+        }
+
         public static IEnumerable<object[]> MalformedStreams()
         {
             yield return new object[] { new byte[] { 5, 1, 0, 0, 0 }, typeof(SerializationException), "Expected SerializedStreamHeader" };

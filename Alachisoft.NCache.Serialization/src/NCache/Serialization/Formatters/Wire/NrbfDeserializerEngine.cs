@@ -604,7 +604,11 @@ internal sealed class NrbfDeserializerEngine
         while (i < length)
         {
             int nulls;
-            arr[i] = ReadInlineValue(out nulls);
+            object? val = ReadInlineValue(out nulls);
+            if (val is ForwardReference fwd)
+                _fixups.Add(new ArrayFixup(arr, new[] { i }, fwd.ObjectId));
+            else
+                arr[i] = val;
             i++;
             // MultiNull: skip remainder of run
             i += nulls;
