@@ -242,6 +242,19 @@ namespace Alachisoft.NCache.Tests.Serialization
             Assert.Same(((Order)back[0]).Counts, back[1]);
         }
 
+        // A rectangular array's primitive elements are raw values, as its declared element type has it.
+        [Fact]
+        public void RectangularIntArrayIsReadByTheFrameworkNrbfDecoderAndRoundTrips()
+        {
+            var grid = new[,] { { 1, 2 }, { 3, 4 } };
+            var bytes = new BinaryFormatter().SerializeToBytes(grid);
+
+            var record = (System.Formats.Nrbf.ArrayRecord)System.Formats.Nrbf.NrbfDecoder.Decode(new MemoryStream(bytes));
+
+            Assert.Equal(grid, (int[,])record.GetArray(typeof(int[,])));
+            Assert.Equal(grid, new BinaryFormatter().RoundTrip(grid));
+        }
+
         public static IEnumerable<object[]> MalformedStreams()
         {
             yield return new object[] { new byte[] { 5, 1, 0, 0, 0 }, typeof(SerializationException), "Expected SerializedStreamHeader" };

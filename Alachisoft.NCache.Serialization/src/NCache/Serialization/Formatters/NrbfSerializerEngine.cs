@@ -438,7 +438,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
             WriteSingleBinaryTypeInfo(elemBT, elemInfo);
 
             foreach (var elem in arr)
-                WriteObject(elem);
+                WriteMemberValue(elemBT, elemInfo, elem);
         }
 
         private void WriteSingleBinaryTypeInfo(BinaryType bt, object typeInfo)

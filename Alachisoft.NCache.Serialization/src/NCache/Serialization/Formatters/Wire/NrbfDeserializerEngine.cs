@@ -675,8 +675,9 @@ internal sealed class NrbfDeserializerEngine
         for (int flat = 0; flat < total; flat++)
         {
             if (nullRun > 0) { nullRun--; continue; }
-            int nulls;
-            object? val = ReadInlineValue(out nulls);
+            int nulls = 0;
+            // A primitive element is a raw value with no record in front, as the declared element type has it.
+            object? val = elemBT == BinaryType.Primitive ? _reader.ReadPrimitiveValue((PrimitiveType)elemInfo!) : ReadInlineValue(out nulls);
             Log($"  BinaryArray element[{flat}/{total}] nullsFollowing={nulls} val={val?.GetType().Name ?? "null"}");
             nullRun = nulls;
             if (val is ForwardReference fwd)
