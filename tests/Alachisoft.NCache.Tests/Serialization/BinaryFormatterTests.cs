@@ -32,6 +32,10 @@ namespace Alachisoft.NCache.Tests.Serialization
         protected Tagged(SerializationInfo info, StreamingContext context) { Tags = (string[])info.GetValue("Tags", typeof(string[])); }
         public void GetObjectData(SerializationInfo info, StreamingContext context) => info.AddValue("Tags", Tags);
     }
+    public class SentAsPoint : ISerializable
+    {
+        public void GetObjectData(SerializationInfo info, StreamingContext context) { info.SetType(typeof(Point)); info.AddValue("X", 5); }
+    }
 
     public class BinaryFormatterTests
     {
@@ -253,6 +257,15 @@ namespace Alachisoft.NCache.Tests.Serialization
 
             Assert.Equal(grid, (int[,])record.GetArray(typeof(int[,])));
             Assert.Equal(grid, new BinaryFormatter().RoundTrip(grid));
+        }
+
+        // A type that its GetObjectData redirects with SetType is read back as that type.
+        [Fact]
+        public void TypeSetInGetObjectDataIsTheTypeReadBack()
+        {
+            var back = new BinaryFormatter().RoundTrip<object>(new SentAsPoint());
+
+            Assert.Equal(5, Assert.IsType<Point>(back).X);
         }
 
         public static IEnumerable<object[]> MalformedStreams()

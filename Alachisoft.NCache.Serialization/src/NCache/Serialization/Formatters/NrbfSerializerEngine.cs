@@ -180,7 +180,6 @@ namespace Alachisoft.NCache.Serialization.Formatters
             // The ID is assigned before any member is visited, so members that point back to this
             // object resolve to this ID.
             int objectId = AssignId(obj);
-            bool isSystemClass = TypeHelpers.IsSystemType(type);
 
             // Gather serializable members and their binary encoding
             string[] memberNames;
@@ -203,6 +202,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
                     type,
                     new FormatterConverter());
                 surrogate.GetObjectData(obj, si, _context);
+                type = si.ObjectType;   // the type SetType names, if it was called
                 ExtractFromSerializationInfo(si, out memberNames, out binaryTypes,
                     out typeInfos, out values);
             }
@@ -212,6 +212,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
                     type,
                     new FormatterConverter());
                 spObj.GetObjectData(si, _context);
+                type = si.ObjectType;
                 ExtractFromSerializationInfo(si, out memberNames, out binaryTypes,
                     out typeInfos, out values);
             }
@@ -238,6 +239,7 @@ namespace Alachisoft.NCache.Serialization.Formatters
             }
 
             // Library of the class itself
+            bool isSystemClass = TypeHelpers.IsSystemType(type);
             int libId = isSystemClass ? 0 : EnsureLibrary(type);
 
             // Pre-declare ALL class library IDs referenced in typeInfos BEFORE
