@@ -268,6 +268,17 @@ namespace Alachisoft.NCache.Tests.Serialization
             Assert.Equal(5, Assert.IsType<Point>(back).X);
         }
 
+        // An array whose lower bound is not zero is read back into its own indices.
+        [Fact]
+        public void ArrayWithNonzeroLowerBoundRoundTrips()
+        {
+            var arr = Array.CreateInstance(typeof(int), new[] { 2 }, new[] { 1 });
+            arr.SetValue(7, 2);
+            var back = (Array)new BinaryFormatter().RoundTrip<object>(arr);
+
+            Assert.Equal((1, 7), (back.GetLowerBound(0), (int)back.GetValue(2)));
+        }
+
         public static IEnumerable<object[]> MalformedStreams()
         {
             yield return new object[] { new byte[] { 5, 1, 0, 0, 0 }, typeof(SerializationException), "Expected SerializedStreamHeader" };

@@ -681,9 +681,9 @@ internal sealed class NrbfDeserializerEngine
             Log($"  BinaryArray element[{flat}/{total}] nullsFollowing={nulls} val={val?.GetType().Name ?? "null"}");
             nullRun = nulls;
             if (val is ForwardReference fwd)
-                _fixups.Add(new ArrayFixup(arr, ComputeIndices(flat, lengths, rank), fwd.ObjectId));
+                _fixups.Add(new ArrayFixup(arr, ComputeIndices(flat, lengths, lowerBounds, rank), fwd.ObjectId));
             else
-                arr.SetValue(val, ComputeIndices(flat, lengths, rank));
+                arr.SetValue(val, ComputeIndices(flat, lengths, lowerBounds, rank));
         }
 
         return arr;
@@ -1149,12 +1149,12 @@ internal sealed class NrbfDeserializerEngine
     // Static helper functions
     // ──────────────────────────────────────────────────────────────────────
 
-    private static int[] ComputeIndices(int flatIndex, int[] lengths, int rank)
+    private static int[] ComputeIndices(int flatIndex, int[] lengths, int[]? lowerBounds, int rank)
     {
         var indices = new int[rank];
         for (int i = rank - 1; i >= 0; i--)
         {
-            indices[i] = flatIndex % lengths[i];
+            indices[i] = flatIndex % lengths[i] + (lowerBounds?[i] ?? 0);
             flatIndex  /= lengths[i];
         }
         return indices;
