@@ -93,8 +93,9 @@ namespace Alachisoft.NCache.PersistenceProviders.Cosmos
             {
                 CosmosItem cosmosItem = new CosmosItem { Key = config.Key, Value = config.Value.Data };
                 PartitionKey partitionKeyValue = new PartitionKey(config.Key);
-                // Only inserts are written here; every other operation type in the batch is
-                // skipped. The creates run concurrently, and one failure surfaces as an
+                // Inserts are created; every other operation type in the batch (an update, or a
+                // remove that carries the entry's new data) is upserted, as the single-entry
+                // StoreData does. The writes run concurrently, and one failure surfaces as an
                 // AggregateException from Wait.
                 switch (config.Value.StoreOperationType)
                 {
@@ -105,6 +106,7 @@ namespace Alachisoft.NCache.PersistenceProviders.Cosmos
                         break;
 
                     default:
+                        tasks.Add(cosmosClient.UpsertDocumentAsync(documentCollection.DocumentsLink, cosmosItem, new RequestOptions { PartitionKey = partitionKeyValue }));
                         break;
                 }
             }
