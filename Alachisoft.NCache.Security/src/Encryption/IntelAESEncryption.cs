@@ -15,6 +15,8 @@ namespace Alachisoft.NCache.Security.Encryption
         private object _KeyHandleLock;
         private int _keyObjectSize = 0;
         private object _keyObjectSizeLock;
+        // The key object buffer the key handle keeps using; pinned and held for as long as the handle.
+        private byte[] _keyObject;
         private string _key;
         private object _keyLock;
 
@@ -276,12 +278,13 @@ namespace Alachisoft.NCache.Security.Encryption
 
             lock (_keyObjectSizeLock)
             {
-                byte[] keyObject = new byte[_keyObjectSize];
+                byte[] keyObject = GC.AllocateArray<byte>(_keyObjectSize, pinned: true);
 
                 lock (_AlgHandleLock)
                 {
                     lock (_KeyHandleLock)
                     {
+                        _keyObject = keyObject;
                         ntStatus = BCryptGenerateSymmetricKey(_pAlgHandle, ref _pKeyHandle, keyObject, _keyObjectSize, key, key.Length, 0);
                     }
                 }
