@@ -1,7 +1,11 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Alachisoft.NCache.Common.DataStructures;
+using Alachisoft.NCache.Common.Net;
 using Alachisoft.NCache.Common.Extensibility.Client.RPC;
 using Alachisoft.NCache.Common.Module;
 using Alachisoft.NCache.Common.Extensibility.Server;
@@ -21,6 +25,11 @@ using Xunit;
 using LuceneModule = Alachisoft.NCache.LuceneCachingModule.LuceneCachingModule;
 using DomIndex = Alachisoft.NCache.Common.Module.Dom.Index;
 using IndexBucket = Alachisoft.NCache.LuceneCachingModule.IndexBucket;
+using LuceneBucket = Alachisoft.NCache.LuceneCachingModule.LuceneBucket;
+using LuceneServerObjectManager = Alachisoft.NCache.LuceneCachingModule.LuceneServerObjectManager;
+using StateTransferManager = LuceneCachingModule.StateTransferManager;
+using IndexMap = LuceneCachingModule.IndexMap;
+using IndexMapPersister = LuceneCachingModule.IndexMapPersister;
 using Segment = Alachisoft.NCache.LuceneCachingModule.Segment;
 using SegmentTransferStatus = Alachisoft.NCache.LuceneCachingModule.SegmentTransferStatus;
 using FSDirectory = Lucene.Net.Store.FSDirectory;
@@ -203,6 +212,42 @@ namespace Alachisoft.NCache.Tests.Lucene
                 Assert.Equal(1, searcher.Search(InCategory("articles"), 10).TotalHits);
             }
             Directory.Delete(Path.Combine(_root, "received"), true);
+        }
+
+        [Fact]
+        public void ABucketFinalizedAfterItsIndexMapsLoad_PersistsTheLoadedMapWithTheBucketsStatus()
+        {
+            Call("dir", "Lucene.Net.Store.NCacheDirectory", TargetType.ObjectCreation, "books", null);
+            var state = new LuceneStateTransferInfo { ServerObjects = new Dictionary<string, SurrogateObjectState> { { "writer", new SurrogateObjectState { IndexName = "books", InstanceType = typeof(IndexWriter).FullName } } } };
+            _module.SetModuleState(CompactBinaryFormatter.ToByteBuffer(state, "lucenecache"));
+            Internal("writer", MethodName.AddDocument, Book("1", "lucene in action", "books"));
+            Call("writer", MethodName.Commit, TargetType.ObjectInstanceCall);
+            string id = Path.GetFileName(Directory.GetDirectories(Path.Combine(_root, "data", "books", "main"), "books-*").Single());
+            int bucketId = int.Parse(id.Substring("books-".Length));
+            var objects = (LuceneServerObjectManager)typeof(LuceneModule).GetField("_objectManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_module);
+            string data = Path.Combine(_root, "data");
+            var owner = new Address("127.0.0.1", 7800);
+
+            var hashMap = new ArrayList(Enumerable.Range(0, bucketId + 1).Select(i => new HashMapBucket(owner, i, BucketStatus.UnderStateTxfr)).ToArray());
+            string key = "books" + objects.CacheContext.CacheConfig.ConfigID;
+            // The map an earlier call of the transfer persisted, which this call loads, updates and persists again.
+            new IndexMapPersister(objects.MetaDataMgr.IndexPath, key).PersistIndexMap(new IndexMap(key, 1) { MapId = "earlier", InstalledHashMap = hashMap });
+            try
+            {
+                var bucket = new LuceneBucket(new StateTransferManager(objects, _cache.Context.NCacheLog, data, owner, false), bucketId, objects, _cache.Context.NCacheLog, data);
+                bucket.LoadHashMap(hashMap);
+                bucket.LoadIndexesMap();
+                bucket.FinalizeBucketForIndex((IndexBucket)bucket.CurrentBucket[id]);
+                bucket.Dispose();
+
+                IndexMap map = new IndexMapPersister(objects.MetaDataMgr.IndexPath, key).LaodIndexMap();
+                Assert.Equal("earlier", map.MapId);
+                Assert.Equal(BucketStatus.Functional, ((HashMapBucket)map.InstalledHashMap[bucketId]).Status);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(objects.MetaDataMgr.IndexPath, key + ".modulemap"));
+            }
         }
     }
 

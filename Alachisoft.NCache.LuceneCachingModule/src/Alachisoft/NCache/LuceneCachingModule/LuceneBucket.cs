@@ -427,12 +427,13 @@ namespace Alachisoft.NCache.LuceneCachingModule
 						while (ie.MoveNext())
 						{
 							DomIndex index = (DomIndex)ie.Current;
-							// The key appends the string hash code, which is not stable across
-							// processes in .NET Core, so a saved map may not be found again.
-							string key = index.Name + index.Name.GetHashCode().ToString();
+							// Keyed and read from where FinalizeBucketForIndex and RemoveIndexMap
+							// keep the map: the index name followed by the config id, in the
+							// metadata index path.
+							string key = index.Name + _serverObjectManager.CacheContext.CacheConfig.ConfigID;
 							IndexMap indexMap = null;
 
-							IndexMapPersister persister = new IndexMapPersister(_serverObjectManager.CacheContext.CacheConfig.Name, key);
+							IndexMapPersister persister = new IndexMapPersister(_serverObjectManager.MetaDataMgr.IndexPath, key);
 
 							indexMap = persister.LaodIndexMap();
 
