@@ -51,7 +51,7 @@ namespace Alachisoft.NCache.Tests.Monitor
         {
             public readonly BlockingCollection<GraphEventArgs> Points = new BlockingCollection<GraphEventArgs>();
             public DateTime GraphStartTime { get; set; }
-            public WidgetNodeLeft OnNodeLeft => null;
+            public WidgetNodeLeft OnNodeLeft { get; set; }
             public WidgetNodeRemoved OnNodeRemoved => null;
             public bool Default { get; set; }
             public void OnDrawPoint(object sender, GraphEventArgs e) => Points.Add(e);
@@ -338,6 +338,29 @@ namespace Alachisoft.NCache.Tests.Monitor
             finally
             {
                 connections.Stop();
+            }
+        }
+
+        /// <summary>A JVCACHE client machine that leaves every server is unregistered from the client graph and its line dropped.</summary>
+        [Fact]
+        public void ClientControllerDropsTheLineOfAJvCacheMachineThatLeaves()
+        {
+            IController controller = ConnectController("ncache-client-requests");
+            var left = new BlockingCollection<NodeEventArgs>();
+            GraphWidget widget = new GraphWidget { OnNodeLeft = (sender, e) => left.Add(e) };
+            controller.RegisterView(widget);
+            var client = new ClientNode("jvhost:10.1.2.3:4", new Alachisoft.NCache.Common.Net.Address("10.1.2.3", 9800)) { ClientContext = Alachisoft.NCache.Common.RtContextValue.JVCACHE };
+            var seen = typeof(ClusterManager).GetMethod("OnClientStatsCollectedHandler", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            try
+            {
+                seen.Invoke(_manager, new object[] { _manager.GetRunningServerNodes()[0], new List<ClientNode> { client } });
+                seen.Invoke(_manager, new object[] { _manager.GetRunningServerNodes()[0], new List<ClientNode>() });
+                Assert.True(left.TryTake(out NodeEventArgs gone, TimeSpan.FromSeconds(5)), "the line of the machine that left stayed");
+                Assert.Equal("JvCache", gone.ClientContext);
+            }
+            finally
+            {
+                controller.UnRegisterView(widget);
             }
         }
 

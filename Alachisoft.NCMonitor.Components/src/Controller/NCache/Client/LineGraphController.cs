@@ -77,7 +77,7 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Client
 
         protected void RaiseClientDisconnected(LineGraphController controller, NodeEventArgs nodeEventArgs)
         {
-            _eventClientDisconnected(controller, nodeEventArgs);
+            _eventClientDisconnected?.Invoke(controller, nodeEventArgs);
         }
 
         public override void RegisterView(IWidget widget)
@@ -329,10 +329,10 @@ namespace Alachisoft.NCMonitor.Components.Controller.NCache.Client
                             if (_dictToken.TryGetValue(dictToken(Defines.NCACHE_CLIENT_CATEGORY, arg.Counter, ip, RtContextValue.JVCACHE), out registrationToken))
                             {
                                 string address = GetClientIp(node);
-                                // counter starts at -1 and is never changed before the check, so
-                                // the branch that unregisters the token and notifies the widget
-                                // never runs.
-                                int counter = -1;
+                                // The cluster manager keeps JVCACHE clients by address and reports
+                                // one as disconnected only once no client at that address is left
+                                // on any server, so no client process of this address remains.
+                                int counter = 0;
                                 CommonStatsCollectorBase rootCollector;
 
                                 if (PerfmonClientStatsCorrelator.Instance.TryGetStatsCollector(PerfmonClientStatsCorrelator.Instance.Id(address, arg.Category, arg.Counter, arg.Instance), out rootCollector))
