@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using Alachisoft.NCache.JNIBridge.JavaWrappers;
+using Alachisoft.NCache.JNIBridge.Net;
 using Alachisoft.NCache.Runtime.Caching;
 using Alachisoft.NCache.Runtime.DatasourceProviders;
 using Alachisoft.NCache.Runtime.Dependencies;
@@ -27,6 +28,18 @@ namespace Alachisoft.NCache.Tests.JNI
             Assert.Equal(WriteOperationType.Update, result.Operation.OperationType);
             Assert.Equal(2, result.Operation.RetryCount);
             Assert.Equal("books", result.Operation.ProviderItem.Group);
+        }
+
+        [Fact]
+        public void BridgeItemWrapsTheJavaItemItIsGiven()
+        {
+            JObject javaItem = JClass.ForName("com/alachisoft/ncache/utility/bridge/BridgeUtil")
+                .GetStaticMethod("getBridgeProviderItem", "(Ljava/lang/String;Ljava/lang/Object;II)Lcom/alachisoft/ncache/runtime/bridge/ProviderBridgeItem;")
+                .CallObject(null, "isbn-3", "row-3", 1, 2);
+
+            var item = new Alachisoft.NCache.JNIBridge.JavaWrappers.Bridge.JProviderBridgeItem(javaItem);
+
+            Assert.Equal("isbn-3", JUTFString.toString(JClass.ForName("com/alachisoft/ncache/runtime/bridge/ProviderBridgeItem").GetMethod("getKey", "()Ljava/lang/Object;").CallObject(item)));
         }
 
         [Fact]

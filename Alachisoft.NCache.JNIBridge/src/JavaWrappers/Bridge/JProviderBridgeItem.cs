@@ -32,9 +32,10 @@ namespace Alachisoft.NCache.JNIBridge.JavaWrappers.Bridge
         public JProviderBridgeItem() : base(_ctr) { }
 
         /// <summary>
-        /// The given object is kept in its own field, and the base is still built through _ctr.
+        /// Wraps a Java ProviderBridgeItem that already exists rather than constructing a new one;
+        /// the given object is also kept in its own field.
         /// </summary>
-        public JProviderBridgeItem(JObject providerBridgeItem) : base(_ctr)
+        public JProviderBridgeItem(JObject providerBridgeItem) : base(providerBridgeItem)
         {
             this._jProviderBridgeItem = providerBridgeItem;
         }
