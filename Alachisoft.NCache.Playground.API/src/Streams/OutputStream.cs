@@ -10,10 +10,6 @@ namespace Alachisoft.NCache.Playground.API.Streams
         private StringBuilder errorMessage = new StringBuilder();
         public void RegisterWriteLineEvent(ref Process process, string client, string connection, string webConsole)
         {
-            // Async reads start before the handlers are attached, so lines arriving in between can
-            // be missed.
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
             DataReceivedEventHandler myWriteLineEvent = (sender, e) => {
 
                 // A null Data marks the end of the stream; this exact cgroup line is filtered from
@@ -45,6 +41,9 @@ namespace Alachisoft.NCache.Playground.API.Streams
             };
             process.ErrorDataReceived += myErrorEvent;
             process.OutputDataReceived += myWriteLineEvent;
+            // Async reads start once the handlers are attached, so no early line is missed.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
 
         }
         private void StreamOutput(string data, string client, string connection, string webConsole)
