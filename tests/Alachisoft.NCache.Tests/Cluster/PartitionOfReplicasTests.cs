@@ -546,6 +546,7 @@ namespace Alachisoft.NCache.Tests.Cluster
                 for (int i = 0; i < 120; i++) Set(members[i / 40], "key" + i, "value" + i);
                 foreach (int member in new[] { first, second, third })
                 {
+                    Thread.Sleep(5000); // the replicas have every key (the replicator sends every 2 s)
                     members[member].Stop();
                     members[member] = Start(member);
                     Assert.Equal(120, ReadAll(members[member], 120));
@@ -723,6 +724,7 @@ namespace Alachisoft.NCache.Tests.Cluster
                 Assert.Equal(20, ReadAll(a, 20));
                 Assert.Equal(20, ReadAll(b, 20));
                 WaitForStateTransfer(a, b);
+                Thread.Sleep(5000); // each replica has the other's keys (the replicator sends every 2 s)
 
                 CutLink(a, IPAddress.Parse("127.0.0.2"));
                 for (int i = 0; i < 100 && (Members(a) > 2 || Members(b) > 2); i++) Thread.Sleep(100);
