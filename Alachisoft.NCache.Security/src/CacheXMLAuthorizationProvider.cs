@@ -142,7 +142,7 @@ namespace Alachisoft.NCache.Security
                     break;
                 }
             }
-            Configuration = config;
+            Configuration = config ?? Configuration ?? new SecurityConfig();
         }
         private static void CombinePath()
         {

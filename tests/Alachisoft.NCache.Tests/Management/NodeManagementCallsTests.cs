@@ -196,6 +196,8 @@ namespace Alachisoft.NCache.Tests.Management
                     Assert.True(server.IsSecurityEnabled());
                     File.WriteAllText(security, "<configuration><cache-security enabled=\"True\">");
                     Assert.True(server.IsSecurityEnabled());
+                    File.WriteAllText(security, "<configuration></configuration>");
+                    Assert.True(server.IsSecurityEnabled());
                 }
                 finally
                 {
