@@ -254,6 +254,7 @@ namespace Alachisoft.NCache.Security.Encryption
                     }
                     return ReTryDecrypt(data, keyNotUsed);
                 }               
+                Array.Resize(ref plainText, plainTextSize);
                 return plainText;
             }
             catch (Exception)
@@ -389,6 +390,7 @@ namespace Alachisoft.NCache.Security.Encryption
                 {
                     throw new Exception("IntelAesEncryption: Error decrypting data. NTStatus =" + returnCode.ToString());
                 }
+                Array.Resize(ref plainText, plainTextSize);
                 return plainText;
             }
             catch (Exception)
