@@ -36,6 +36,14 @@ namespace Alachisoft.NCache.Tests.Serialization
     {
         public void GetObjectData(SerializationInfo info, StreamingContext context) { info.SetType(typeof(Point)); info.AddValue("X", 5); }
     }
+    public class PointDoubler : ISurrogateSelector, ISerializationSurrogate
+    {
+        public void ChainSelector(ISurrogateSelector selector) { }
+        public ISurrogateSelector GetNextSelector() => null;
+        public ISerializationSurrogate GetSurrogate(Type type, StreamingContext context, out ISurrogateSelector selector) { selector = this; return type == typeof(Point) ? this : null; }
+        public void GetObjectData(object obj, SerializationInfo info, StreamingContext context) => info.AddValue("X", ((Point)obj).X);
+        public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector) => new Point { X = info.GetInt32("X") * 2 };
+    }
 
     public class BinaryFormatterTests
     {
@@ -277,6 +285,53 @@ namespace Alachisoft.NCache.Tests.Serialization
             var back = (Array)new BinaryFormatter().RoundTrip<object>(arr);
 
             Assert.Equal((1, 7), (back.GetLowerBound(0), (int)back.GetValue(2)));
+        }
+
+        // A surrogate's SetObjectData may hand back another object than the one it was given: that object is the one read.
+        [Fact]
+        public void ObjectASurrogateReturnsIsTheObjectRead()
+        {
+            var back = new BinaryFormatter { SurrogateSelector = new PointDoubler() }.RoundTrip(new Point { X = 5 });
+
+            Assert.Equal(10, back.X);
+        }
+
+        // A class record without member types names its library after the member names (unless it is a system class).
+        [Fact]
+        public void ClassWithMembersRecordReadsItsLibrary()
+        {
+            var bytes = Bytes(w =>
+            {
+                Header(w);
+                w.Write((byte)12); w.Write(2); w.Write(typeof(Point).Assembly.FullName);
+                w.Write((byte)3); w.Write(1); w.Write(typeof(Point).FullName); w.Write(1); w.Write("X"); w.Write(2);
+                w.Write((byte)8); w.Write((byte)8); w.Write(7);
+                w.Write((byte)11);
+            });
+
+            Assert.Equal(7, ((Point)new BinaryFormatter().Deserialize(new MemoryStream(bytes))).X);
+        }
+
+        // A payload with its own header inside an array, whose array refers forward to a point written after it.
+        [Fact]
+        public void ForwardReferenceInsideAnEmbeddedPayloadIsResolved()
+        {
+            var bytes = Bytes(w =>
+            {
+                Header(w);
+                w.Write((byte)16); w.Write(1); w.Write(1);
+                w.Write((byte)0); w.Write(1); w.Write(1); w.Write(1); w.Write(0);
+                w.Write((byte)16); w.Write(10); w.Write(1); w.Write((byte)9); w.Write(11);
+                w.Write((byte)12); w.Write(2); w.Write(typeof(Point).Assembly.FullName);
+                w.Write((byte)5); w.Write(11); w.Write(typeof(Point).FullName);
+                w.Write(1); w.Write("X"); w.Write((byte)0); w.Write((byte)8); w.Write(2); w.Write(7);
+                w.Write((byte)11);
+                w.Write((byte)11);
+            });
+
+            var outer = (object[])new BinaryFormatter().Deserialize(new MemoryStream(bytes));
+
+            Assert.Equal(7, ((Point)((object[])outer[0])[0]).X);
         }
 
         public static IEnumerable<object[]> MalformedStreams()

@@ -76,17 +76,19 @@ internal sealed class NrbfDeserializerEngine
     /// Constructor used for a nested <c>SerializedStreamHeader</c>.
     /// Inherits the parent's <paramref name="sharedObjects"/> registry so that
     /// MemberReference records inside the baked-payload can resolve ObjectIds
-    /// that were assigned by the outer engine before the header was encountered.
+    /// that were assigned by the outer engine before the header was encountered,
+    /// and the parent's <paramref name="sharedFixups"/>, which the outer engine applies at its end.
     /// </summary>
     private NrbfDeserializerEngine(NrbfReader reader, ISurrogateSelector? surrogates,
         SerializationBinder? binder, StreamingContext context,
-        Dictionary<int, object?> sharedObjects)
+        Dictionary<int, object?> sharedObjects, List<Fixup> sharedFixups)
     {
         _reader = reader;
         _surrogates = surrogates;
         _binder = binder;
         _context = context;
         _objects = sharedObjects;   // re-use parent's registry
+        _fixups = sharedFixups;
         bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["AllowSerializationLogging"], out bool _log);
         _allowSerializationLogging = _log;
     }
@@ -155,7 +157,7 @@ internal sealed class NrbfDeserializerEngine
                     case RecordType.SystemClassWithMembers:
                     case RecordType.ClassWithMembers:
                     {
-                        var obj = ReadClassWithMembersNoTypes(out int objId);
+                        var obj = ReadClassWithMembersNoTypes(rt == RecordType.SystemClassWithMembers, out int objId);
                         if (rootId < 0) rootId = objId;
                         if (obj != null) _objects[objId] = obj;
                         break;
@@ -416,7 +418,7 @@ internal sealed class NrbfDeserializerEngine
         return ReadClassBody(objectId, tmpl);
     }
 
-    private object? ReadClassWithMembersNoTypes(out int objectId)
+    private object? ReadClassWithMembersNoTypes(bool isSystem, out int objectId)
     {
         objectId = _reader.ReadInt32();
         string typeName = _reader.ReadLengthPrefixedString();
@@ -426,12 +428,14 @@ internal sealed class NrbfDeserializerEngine
         for (int i = 0; i < memberCount; i++)
             memberNames[i] = _reader.ReadLengthPrefixedString();
 
+        int libraryId = isSystem ? 0 : _reader.ReadInt32();
+        string? libraryName = libraryId != 0 && _libraries.TryGetValue(libraryId, out var ln) ? ln : null;
         Log($"ReadClassWithMembersNoTypes() id={objectId} type={typeName} memberCount={memberCount}");
 
         // All members are Object type — values are always inline
         var binaryTypes = Enumerable.Repeat(BinaryType.Object, memberCount).ToArray();
         var typeInfos = new object?[memberCount];
-        var tmpl = new ClassTemplate(typeName, null, memberNames, binaryTypes, typeInfos);
+        var tmpl = new ClassTemplate(typeName, libraryName, memberNames, binaryTypes, typeInfos);
         _classTemplates[objectId] = tmpl;
 
         return ReadClassBody(objectId, tmpl);
@@ -524,8 +528,7 @@ internal sealed class NrbfDeserializerEngine
             {
                 // Use surrogate to construct the object
                 var surrogateObj = TypeHelpers.CreateUninitializedObject(type);
-                surrogate.SetObjectData(surrogateObj, si!, _context, _surrogates);
-                result = surrogateObj;
+                result = surrogate.SetObjectData(surrogateObj, si!, _context, _surrogates) ?? surrogateObj;
             }
             else
             {
@@ -801,11 +804,11 @@ internal sealed class NrbfDeserializerEngine
                 if (sentinel)
                 {
                     // baked-payload: parse records until MessageEnd
-                    var nested = new NrbfDeserializerEngine(_reader, _surrogates, _binder, _context, _objects);
+                    var nested = new NrbfDeserializerEngine(_reader, _surrogates, _binder, _context, _objects, _fixups);
                     return nested.DeserializeBody(out int _);
                 }
                 Log($"ReadInlineValueAfterRecordType() non-standard header — consume envelope bytes and continue with DeserializeBody");
-                var nested2 = new NrbfDeserializerEngine(_reader, _surrogates, _binder, _context, _objects);
+                var nested2 = new NrbfDeserializerEngine(_reader, _surrogates, _binder, _context, _objects, _fixups);
                 return nested2.DeserializeBody(out int _);
             }
 
