@@ -285,16 +285,15 @@ namespace QuaroTix.Pages.ClusteredCaches
         public bool EnableNotificationProcessor { get; set; } = false;
 
         /// <summary>
-        /// Required is checked whether or not the notification processor is enabled, so an empty
-        /// path fails validation.
+        /// Required is checked only while the notification processor is enabled; OnPostAsync drops
+        /// the check when it is off.
         /// </summary>
         [BindProperty]
         [Required]
         public string AssemblyPath { get; set; }
 
         /// <summary>
-        /// The same applies to the class name: empty input fails validation even with the processor
-        /// off.
+        /// The same applies to the class name.
         /// </summary>
         [BindProperty]
         [Required]
@@ -438,6 +437,11 @@ namespace QuaroTix.Pages.ClusteredCaches
         {
             // A failed DataAnnotations check returns the page without setting the error cookie;
             // the messages come from ModelState instead.
+            if (!EnableNotificationProcessor)
+            {
+                ModelState.Remove(nameof(AssemblyPath));
+                ModelState.Remove(nameof(AssemblyClass));
+            }
             if (!ModelState.IsValid)
             {
                 return Page();
