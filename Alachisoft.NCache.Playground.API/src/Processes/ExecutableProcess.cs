@@ -53,7 +53,8 @@ namespace Alachisoft.NCache.Playground.API.Processes
                 {"-File", _processPath},
                 {"-cache", cacheName},
                 {"-directory", directory},
-                {"-config", configPath}
+                {"-config", configPath},
+                {"-servers", servers}
             };
 
             var info = GetInfo(_powershell);

@@ -48,6 +48,8 @@ namespace Alachisoft.NCache.Tests.Playground
             string apiDir = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "MvcTestingAppManifest.json")))
                 .AsObject().First(a => a.Key.StartsWith("Alachisoft.NCache.Playground.API,")).Value.GetValue<string>();
             string config = Path.Combine(_dir, "config.json");
+            string configureScript = Path.Combine(_dir, "configure.ps1");
+            File.WriteAllText(configureScript, "param($cache,$directory,$config,$servers)\nWrite-Output \"$cache on $servers\"\n");
             File.WriteAllText(config, new JsonObject
             {
                 ["RootDirectory"] = Path.Combine(_dir, "samples"), ["JsonFile"] = "features.json", ["RegionToDisplay"] = "Sample",
@@ -58,6 +60,7 @@ namespace Alachisoft.NCache.Tests.Playground
             Factory = new WebApplicationFactory<PlaygroundController>().WithWebHostBuilder(b => b
                 .UseSetting("APP_CONFIGURATION", config)
                 .UseSetting("BUILD_SAMPLE", Path.Combine(apiDir, "Scripts", "build.ps1"))
+                .UseSetting("CACHE_CONFIGURATION", configureScript)
                 .UseSetting("VERIFY_DOTNET", Path.Combine(apiDir, "Scripts", "verify-dotnet.ps1"))
                 .UseSetting("Serilog:WriteTo:0:Args:path", Path.Combine(_dir, "logs", "playground.log")));
             Factory.UseKestrel(0);
@@ -175,6 +178,23 @@ namespace Alachisoft.NCache.Tests.Playground
             var extracted = await _f.Client.PostAsJsonAsync("playground/extract-code", new { OperationType = Hello });
             Assert.Equal(HttpStatusCode.OK, extracted.StatusCode);
             Assert.Contains("Hello from the sample", (await extracted.Content.ReadFromJsonAsync<JsonObject>())["tabs"][0]["code"].GetValue<string>());
+        }
+
+        [Fact]
+        public async Task ConfiguringACachePassesTheRequestedServersToTheConfigurationScript()
+        {
+            await _f.Client.GetAsync("playground/upgrade-playground");
+            var extracted = await (await _f.Client.PostAsJsonAsync("playground/extract-code", new { OperationType = Hello })).Content.ReadFromJsonAsync<JsonObject>();
+            Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(extracted["tabs"][0]["path"].GetValue<string>()), "bin"));
+            var (hub, lines) = await _f.ConnectHub();
+            var configured = await _f.Client.PostAsJsonAsync("playground/configure-cache", new
+            {
+                OperationType = Hello, CacheName = "demoCache", Servers = "127.0.0.1,127.0.0.2", ScriptPath = Path.GetTempPath(),
+                SignalR = new { hub.ConnectionId, ClientId = "c6", WebProcessId = "configure" }
+            });
+            Assert.Equal(HttpStatusCode.OK, configured.StatusCode);
+            await WaitFor(() => lines.Contains(("demoCache on 127.0.0.1,127.0.0.2", "configure")));
+            await hub.DisposeAsync();
         }
 
         [Fact]
