@@ -435,13 +435,13 @@ namespace QuaroTix.Pages.ClusteredCaches
         /// </summary>
         public async Task<IActionResult> OnPostAsync()
         {
-            // A failed DataAnnotations check returns the page without setting the error cookie;
-            // the messages come from ModelState instead.
             if (!EnableNotificationProcessor)
             {
                 ModelState.Remove(nameof(AssemblyPath));
                 ModelState.Remove(nameof(AssemblyClass));
             }
+            // A failed DataAnnotations check returns the page without setting the error cookie;
+            // the messages come from ModelState instead.
             if (!ModelState.IsValid)
             {
                 return Page();
